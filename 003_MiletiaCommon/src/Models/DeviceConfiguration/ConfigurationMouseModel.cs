@@ -1,0 +1,27 @@
+using System;
+
+namespace Miletia.Common.Models.DeviceConfiguration
+{
+    /// <summary>
+    /// Mouse settings message with the same fields as ConfigMouseInit.
+    /// </summary>
+    [Serializable()]
+    public class ConfigurationMouseModel : IModelCommand
+    {
+        public Int32 MessageNumber { get; set; }
+
+        public String[] MessageParams { get; set; }
+
+        public Boolean RightHand { get; set; }
+
+        public Int32 DblClickSpeed { get; set; }
+
+        public Int32 CursorSpeed { get; set; }
+
+        public Boolean CursorShadow { get; set; }
+
+        public Boolean HideCursorWhenTyping { get; set; }
+
+        public String Message { get; set; }
+    }
+}

@@ -1,0 +1,33 @@
+using System;
+using Miletia.Common.Agent;
+
+namespace Miletia.Common.Models.Inventory
+{
+    /// <summary>
+    /// Network interface entry that extends NetworkBaseModel with gateway, DNS and DHCP details.
+    /// </summary>
+    [Serializable]
+    public class NetworkInterfaceModel : NetworkBaseModel
+    {
+        public string AdapterName { get; set; }
+
+        public string Gateway { get; set; }
+
+        public string Dns { get; set; }
+
+        public bool Dhcp { get; set; }
+
+        public string IpStatus { get; set; }
+
+        public bool DnsAuto { get; set; }
+
+        public string DnsSecondary { get; set; }
+
+        public string Domain { get; set; }
+
+        /// <summary>
+        /// Speed is kept as text with no fixed unit.
+        /// </summary>
+        public string Speed { get; set; }
+    }
+}

@@ -1,0 +1,28 @@
+namespace Miletia.Manager.Queue
+{
+    /// <summary>
+    /// Etat de la mise à jour de l'agent
+    /// </summary>
+    public enum AgentUpdateCategory
+    {
+        /// <summary>
+        /// Mise à jour effectuée et installée sans erreur
+        /// </summary>
+        UpToDate = 1,
+
+        /// <summary>
+        /// Mise à jour non installée
+        /// </summary>
+        NotUpToDate = 2,
+
+        /// <summary>
+        /// Echec pour la mise à jour de l'agent
+        /// </summary>
+        UpdateFailed = 3,
+
+        /// <summary>
+        /// Non installé ou inconnu
+        /// </summary>
+        NotInstalled = 4
+    }
+}

@@ -1,0 +1,8 @@
+namespace Miletia.AndroidDevicesManagement.Manager.Models;
+
+using System;
+
+[Serializable]
+public class RebootAndroidModel : AndroidModel
+{
+}

@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+using Miletia.Manager.Common.Domain.Config.ReadOnly;
+using Miletia.Manager.Common.Domain.Inventory.CustomField;
+
+namespace Miletia.Manager.Common.Domain.Inventory.ReadOnly
+{
+    /// <summary>
+    /// Read-only view of an enrolled agent together with its custom fields.
+    /// </summary>
+    public class CustomFieldViewPoco : AgentEnrolledBasePoco
+    {
+        public virtual IList<CustomFieldPoco> CustomFields { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+namespace Miletia.Manager.Common.Domain.Inventory.System
+{
+    /// <summary>
+    /// Names start with an underscore because an identifier cannot begin with a digit.
+    /// </summary>
+    public enum OsArchitecture
+    {
+        Unknown = 0,
+        _64_Bit = 1,
+        _32_Bit = 2
+    }
+}

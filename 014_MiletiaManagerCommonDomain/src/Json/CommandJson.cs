@@ -1,0 +1,49 @@
+using System;
+using System.Runtime.Serialization;
+using Miletia.Common.Command;
+using Miletia.Common.Models;
+using Miletia.Common.Utils;
+using Miletia.Manager.Common.Domain.Tasks;
+
+namespace Miletia.Manager.Common.Domain.Json
+{
+    [DataContract(Name = "miletia-d${Version}.common.domain.json.manager.miletia", Namespace = "common.domain.json.manager.miletia")]
+    public class CommandJson
+    {
+        public int DependsOn { get; set; }
+        
+        public string Name { get; set; }
+
+        public Guid Guid { get; set; }
+
+        public bool IsEditable { get; set; }
+
+        public bool IsViewable { get; set; }
+
+        public bool IsNotLinkable { get; set; }
+
+        /// <summary>
+        /// BinaryCommand must not be null; non-editable commands report false for both editable
+        /// flags.
+        /// </summary>
+        public static CommandJson GetJson(CommandPoco command)
+        {
+            var editable = command.BinaryCommand as ICommandEditable;
+            var bc = command.BinaryCommand;
+
+            return new CommandJson()
+            {
+                DependsOn = bc.DependsOn,
+                // We must set a name to the command
+                Name = string.IsNullOrEmpty(bc.CommandName) ? Localization.Instance[bc.GetType().Name] : bc.CommandName,
+                Guid = bc.WebGuid,
+                IsEditable = editable != null && editable.IsEditable,
+                IsViewable = editable != null && editable.IsViewable,
+                IsNotLinkable = command.BinaryCommand.IsNotLinkable
+            };
+        }
+
+
+        
+    }
+}

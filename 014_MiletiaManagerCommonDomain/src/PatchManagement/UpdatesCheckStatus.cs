@@ -1,0 +1,12 @@
+namespace Miletia.Manager.Common.Domain.PatchManagement
+{
+    /// <summary>
+    /// Unknown is zero, so an unchecked device reads as Unknown.
+    /// </summary>
+    public enum UpdatesCheckStatus
+    {
+        Unknown = 0,
+        Failure = 1,
+        Success = 2
+    }
+}

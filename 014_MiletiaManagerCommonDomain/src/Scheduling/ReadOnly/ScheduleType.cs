@@ -1,0 +1,12 @@
+namespace Miletia.Manager.Common.Domain.Scheduling.ReadOnly
+{
+    /// <summary>
+    /// None is zero, so an unset schedule reads as None.
+    /// </summary>
+    public enum ScheduleType
+    {
+        None = 0,
+        Cron = 1,
+        Interval = 2
+    }
+}

@@ -1,0 +1,13 @@
+namespace Miletia.Manager.Common.Domain.Tasks
+{
+    /// <summary>
+    /// Unknown is zero, with results from Success to Error after it.
+    /// </summary>
+    public enum CommandResponseResultState
+    {
+        Unknown = 0,
+        Success = 1,
+        Warning = 2,
+        Error = 3
+    }
+}

@@ -1,0 +1,16 @@
+namespace Miletia.Manager.Common.Domain.Tasks
+{
+    /// <summary>
+    /// Unknown is zero, so an unset publisher reads as Unknown.
+    /// </summary>
+    public enum PublisherType
+    {
+        Unknown = 0,
+        User = 1,
+        AutomaticPolicy = 2,
+        MonitoringRule = 3,
+        RecurrentTask = 4,
+        Manager = 5,
+        VncInstaller = 6
+    }
+}

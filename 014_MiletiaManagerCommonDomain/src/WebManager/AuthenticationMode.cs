@@ -1,0 +1,11 @@
+namespace Miletia.Manager.Common.Domain.WebManager
+{
+    public enum AuthenticationMode
+    {
+        /// <summary>
+        /// Sql is zero and is the default mode.
+        /// </summary>
+        Sql = 0,
+        Ldap = 1
+    }
+}

@@ -1,0 +1,7 @@
+namespace Miletia.Common.Manager.Authentication
+{
+    public interface IAuthentication
+    {
+        AuthenticationUser IsValid(AuthenticationUser user);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Miletia.Common.Manager.UserDataCache
+{
+    public interface IUserDataCacheItem
+    {
+        int Id { get; set; }
+    }
+}

@@ -1,0 +1,27 @@
+using Miletia.Common.AutomaticPolicies;
+using Miletia.Manager.Common.Domain.Tasks;
+using System;
+
+namespace Miletia.Manager.AutomaticPolicies.TriggersData
+{
+    /// <summary>
+    /// Obsolete-task event; also marked as a task notification.
+    /// </summary>
+    [Serializable]
+    public class TaskObsoleteTriggerData : ITaskTriggerData, ITaskTriggerNotification
+    {
+        #region Public Properties
+
+        public int RecipeId { get; set; }
+        public bool Hidden { get; set; }
+
+        public TriggerType TriggerType
+        {
+            get { return TriggerType.TaskObsolete; }
+        }
+
+        public TaskPoco Task { get; set; }
+
+        #endregion
+    }
+}

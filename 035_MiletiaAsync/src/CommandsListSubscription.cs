@@ -1,0 +1,22 @@
+using Miletia.Async.EventArgs;
+using Miletia.Dao;
+using Miletia.Dao.Filter;
+using Miletia.Dao.Repository.Log;
+
+namespace Miletia.Async
+{
+    /// <summary>
+    /// Delayed subscription; note that it maps to the LogCommands event type, not a type named
+    /// CommandsList.
+    /// </summary>
+    internal class CommandsListSubscription : DelayedSubscription
+    {
+        /// <summary>
+        /// CommandsListSubscription ctor.
+        /// </summary>
+        public CommandsListSubscription()
+            : base(AsyncEventType.LogCommands)
+        {
+        }
+    }
+}

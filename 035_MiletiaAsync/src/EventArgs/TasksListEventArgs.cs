@@ -1,0 +1,26 @@
+using System;
+
+namespace Miletia.Async.EventArgs
+{
+    public class TasksListEventArgs : AsyncEventArgs
+    {
+        /// <summary>
+        /// Flags value, so one event can refresh several task kinds, e.g. OneShot | Cron = 5.
+        /// </summary>
+        public TaskType Type { get; set; }
+    }
+
+    [Flags]
+    public enum TaskType
+    {
+        None = 0,
+
+        OneShot = 1,
+
+        Interval = 2,
+
+        Cron = 4,
+
+        All = OneShot | Interval | Cron
+    }
+}

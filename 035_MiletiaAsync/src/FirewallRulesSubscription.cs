@@ -1,0 +1,18 @@
+using Miletia.Async.EventArgs;
+using Miletia.Dao;
+using Miletia.Dao.Filter;
+using Miletia.Dao.Repository.Security;
+
+namespace Miletia.Async
+{
+    /// <summary>
+    /// Delayed subscription with no entity id, so Equals and Key come from the base class.
+    /// </summary>
+    internal class FirewallRulesSubscription : DelayedSubscription
+    {
+        public FirewallRulesSubscription()
+            : base(AsyncEventType.FirewallRules)
+        {
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Miletia.Manager.Common.Utils
+{
+    public class AgentTaskResponse
+    {
+        public Guid AgentIdentifier;
+
+        public object Response;
+    }
+}

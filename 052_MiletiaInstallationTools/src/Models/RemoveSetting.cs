@@ -1,0 +1,6 @@
+namespace Miletia.InstallationTools.Models
+{
+	public class RemoveSetting : Setting
+	{
+	}
+}

@@ -1,0 +1,18 @@
+namespace Miletia.Dao.Mapping.Config.ReadOnly
+{
+    using FluentNHibernate.Mapping;
+    using Miletia.Manager.Common.Domain.Config.ReadOnly;
+
+    internal sealed class AgentEnrolledNetworkViewMap : AgentEnrolledBaseMap<AgentEnrolledNetworkViewPoco>
+    {
+        public AgentEnrolledNetworkViewMap()
+        {
+            Map(x => x.IpAddress);
+            Map(x => x.MacAddress);
+            // Restricts rows to agents with licence state Licence_Not, not removed and enrolled;
+            // enum values are inlined as integers, so renumbering those enums changes the filter.
+            Where($"Licence = {(int)DomainState.Licence_Not} AND Removed = 0 AND EnrollementState = {(int)EnrollementStatus.Enrolled}");
+
+        }
+    }
+}

@@ -1,0 +1,35 @@
+using FluentNHibernate.Mapping;
+using Miletia.Dao.Utils;
+using Miletia.Manager.Common.Domain.Monitoring;
+
+
+namespace Miletia.Dao.Mapping.Monitoring
+{
+  #region OnlineOfflinePeriodMap
+
+  internal sealed class OnlineOfflinePeriodMap : ClassMap<OnlineOfflinePeriodPoco>
+  {
+    private const string suffixe = "OnOffPeriod";
+
+    public OnlineOfflinePeriodMap()
+    {
+
+      Table("wp_OnOffPeriod");
+      Id(x => x.Id);
+
+      Map(x => x.StartTime).CustomDateTime();
+      Map(x => x.EndTime).CustomDateTime();
+      Map(x => x.StartDay);
+      Map(x => x.EndDay);
+
+      // One-to-one link to the rule, loaded lazily; saving a period never cascades to the rule.
+      HasOne(x => x.Rule).Cascade.None().LazyLoad();
+
+    }
+
+  }
+
+  #endregion
+
+
+}

@@ -1,0 +1,16 @@
+using Miletia.Manager.Common.Domain.ApiKeyService;
+
+namespace Miletia.Dao.Repository.ApiKeyService
+{
+    /// <summary>
+    /// Data access for API key service records keyed by int, with no queries beyond those inherited
+    /// from the base class.
+    /// </summary>
+    public class DaoApiKeyService : DaoBase<ApiKeyServicePoco, int>
+    {
+        public DaoApiKeyService(DaoTransaction transaction)
+            : base(transaction)
+        {
+        }
+    }
+}

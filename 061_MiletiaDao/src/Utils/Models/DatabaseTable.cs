@@ -1,0 +1,22 @@
+using Miletia.Dao.Mappers.Database;
+using Miletia.Manager.Common.Database;
+using Miletia.Manager.Common.Domain.ReportEngine;
+
+namespace Miletia.Dao.Utils.Models
+{
+    /// <summary>
+    /// Row count and space figures for one table.
+    /// </summary>
+    public class DatabaseTable
+    {
+        public string Name { get; set; }
+
+        public long RowsCount { get; set; }
+
+        public long TotalSpace { get; set; }
+
+        public long UsedSpace { get; set; }
+
+        public long UnusedSpace { get; set; }
+    }
+}

@@ -1,0 +1,4 @@
+namespace Miletia.Dao.Utils
+{
+    public delegate T RootGroupActionHandler<out T>();
+}

@@ -1,0 +1,118 @@
+using System;
+using FluentNHibernate.Conventions;
+using FluentNHibernate.Mapping;
+using NHibernate;
+using NHibernate.Criterion;
+using NHibernate.Transform;
+using NHibernate.Type;
+using Miletia.Manager.Common.Domain.ReportEngine;
+
+namespace Miletia.Dao.Utils
+{
+	/// <summary>
+	/// Mapping shortcuts for FluentNHibernate property and id parts; each returns the same part so
+	/// calls can be chained.
+	/// </summary>
+	public static class SchemaUtils
+	{
+		public static PropertyPart CustomDateTime(PropertyPart propertyPart)
+		{
+			return propertyPart.AsDateTime();
+		}
+
+		/// <summary>
+		/// Only the SQL Server 2008 dialect gets datetime2; every other dialect keeps the default
+		/// mapping, so the comparison must match the configured dialect name exactly.
+		/// </summary>
+		public static PropertyPart AsDateTime(this PropertyPart propertyPart)
+		{
+			if (DaoHelper.NhibernateDialect == "NHibernate.Dialect.MsSql2008Dialect")
+			{
+				return propertyPart.CustomType("datetime2");
+			}
+			return propertyPart;
+		}
+
+		public static PropertyPart AsUtcDateTime(this PropertyPart propertyPart)
+		{
+			return propertyPart.CustomType<UtcDateTimeUserType>();
+		}
+
+		public static PropertyPart AsTimeSpan(this PropertyPart propertyPart)
+		{
+			return propertyPart.CustomType<TimeSpanUserType>();
+		}
+
+		public static PropertyPart CustomGuid(PropertyPart propertyPart)
+		{
+			return propertyPart.CustomType<StringBackedGuidUserType>();
+		}
+
+		public static PropertyPart AsCustomGuid(this PropertyPart propertyPart)
+		{
+			return propertyPart.CustomType<StringBackedGuidUserType>();
+		}
+
+		public static IdentityPart AsCustomGuid(this IdentityPart identityPart)
+		{
+			return identityPart.CustomType<StringBackedGuidUserType>();
+		}
+
+		public static PropertyPart CustomInt(PropertyPart propertyPart)
+		{
+			return propertyPart.CustomType<int>();
+		}
+
+		public static PropertyPart AsCustomInt(this PropertyPart propertyPart)
+		{
+			return propertyPart.CustomType<int>();
+		}
+
+		public static PropertyPart CustomText(PropertyPart propertyPart)
+		{
+			return propertyPart.AsText();
+		}
+
+		public static PropertyPart CustomSerializable(PropertyPart propertyPart)
+		{
+			// Length int.MaxValue lets the serialized value use the largest column the dialect
+			// offers.
+			return propertyPart.CustomType("Serializable").Length(int.MaxValue);
+		}
+
+		public static PropertyPart AsJson<T>(this PropertyPart propertyPart)
+		{
+			return propertyPart.CustomType<JsonUserType<T>>();
+		}
+
+		public static PropertyPart AsEnum<T>(this PropertyPart propertyPart) where T : Enum
+		{
+			// The column is not nullable and defaults to the integer value of default(T), e.g. "0"
+			// for an enum whose first member is 0.
+			return propertyPart.CustomType<EnumUserType<T>>().Not.Nullable().Default(string.Format("{0}", Convert.ToInt32(default(T))));
+		}
+
+		public static PropertyPart AsNullableBool(this PropertyPart propertyPart)
+		{
+			return propertyPart.CustomType<NullableBooleanTypeConverter>();
+		}
+
+		public static PropertyPart AsNullableInt(this PropertyPart propertyPart)
+		{
+			return propertyPart.CustomType<NullableIntTypeConverter>();
+		}
+
+		/// <summary>
+		/// The default is written as 0 or 1, so AsBoolean(true) gives a column default of "1".
+		/// </summary>
+		public static PropertyPart AsBoolean(this PropertyPart propertyPart, bool defaultValue = false)
+		{
+			return propertyPart.CustomType<bool>().Not.Nullable().Default(string.Format("{0}", Convert.ToInt32(defaultValue)));
+		}
+
+		public static PropertyPart AsText(this PropertyPart propertyPart)
+		{
+			return propertyPart.CustomSqlType("Text");
+		}
+	}
+}

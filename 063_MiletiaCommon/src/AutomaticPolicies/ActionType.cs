@@ -1,0 +1,18 @@
+namespace Miletia.Common.AutomaticPolicies
+{
+    /// <summary>
+    /// Aciton Automatic Policies - Define each type of actions
+    /// </summary>
+    public enum ActionType
+    {
+        /// <summary>
+        /// Values are stored by number, so existing numbers must not change.
+        /// </summary>
+        Notification = 0,
+        MoveGroup = 1,
+        PlayTemplate = 2,
+        DeployRule = 3,
+        NotificationWithAttachment = 4,
+        RefreshInventoryAndConformity = 5
+    }
+}

@@ -1,0 +1,53 @@
+namespace Miletia.Common.Utils
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Linq;
+    public static class ArrayUtils
+    {
+        /// <summary>
+        /// Returns a new array without the first itemToSkip items. The input array is left
+        /// unchanged.
+        /// </summary>
+        public static T[] Skip<T>(T[] array, uint itemToSkip)
+        {
+            if(array == null)
+            {
+                throw new ArgumentNullException(nameof(array));
+            }
+            // The subtraction is done in unsigned or long arithmetic, so a skip count larger than
+            // the length gives an invalid size rather than an empty array.
+            var newArray = new T[array.Length - itemToSkip];
+            for (var i = itemToSkip ; i < array.Length; i++)
+            {
+                newArray[i - itemToSkip] = array[i];
+            }
+            return newArray;
+        }
+        
+        /// <summary>
+        /// Compares item by item with the default equality comparer.
+        /// </summary>
+        public static bool ArraysEqual<T>(T[] array1, T[] array2) 
+        {
+            // The same reference, including two nulls, counts as equal.
+            if (array1 == array2) 
+            {
+                return true;
+            }
+        
+            if (array1 == null || array2 == null) 
+            {
+                return false;
+            }
+        
+            if (array1.Length != array2.Length) 
+            {
+                return false;
+            }
+        
+            var comparer = EqualityComparer<T>.Default;
+            return !array1.Where((t, i) => !comparer.Equals(t, array2[i])).Any();
+        }
+    }
+}
