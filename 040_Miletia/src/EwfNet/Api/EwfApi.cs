@@ -48,8 +48,8 @@ namespace Miletia.EwfNet.Api
         [DllImport("ewfapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         public static extern char EwfMgrGetDriveLetterFromVolumeName(string lpVolumeName);
 
-        [DllImport("ewfapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        public static extern bool EwfMgrGetPeristentData(nint hDevice, out byte lpPersistentData, uint cbPersistentData);
+        [DllImport("ewfapi.dll", EntryPoint = "EwfMgrGetPersistentData", CharSet = CharSet.Unicode, SetLastError = true)]
+        public static extern bool EwfMgrGetPeristentData(nint hDevice, [Out] byte[] lpPersistentData, uint cbPersistentData);
 
         /// <summary>
         /// Returns a pointer to native memory that is read with Marshal.PtrToStructure as
@@ -67,8 +67,8 @@ namespace Miletia.EwfNet.Api
         [DllImport("ewfapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         public static extern bool EwfMgrSetLevel(nint hDevice, string lpDescription, int level, bool fDeleteLevel);
 
-        [DllImport("ewfapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        public static extern bool EwfMgrSetPeristentData(nint hDevice, byte lpPersistentData, uint cbPersistentData);
+        [DllImport("ewfapi.dll", EntryPoint = "EwfMgrSetPersistentData", CharSet = CharSet.Unicode, SetLastError = true)]
+        public static extern bool EwfMgrSetPeristentData(nint hDevice, ref byte lpPersistentData, uint cbPersistentData);
 
         [DllImport("ewfapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         public static extern nint EwfMgrGetOverlayStoreConfig(nint hDevice);
