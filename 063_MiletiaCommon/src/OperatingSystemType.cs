@@ -25,6 +25,12 @@ namespace Miletia.Common
         [Description("linux-chippc")]
         LinuxChipPc = 7,
         [Description("android")]
-        Android = 8
+        Android = 8,
+        [Description("windows")]
+        NT = Windows,
+        [Description("linux")]
+        LinuxEmbedded = Linux,
+        [Description("macos")]
+        Mac = MacOSX
     }
 }

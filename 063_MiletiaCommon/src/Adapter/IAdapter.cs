@@ -15,4 +15,11 @@ namespace Miletia.Common.Adapter
         IExecutor AgentService { get; }
         bool IsAvailable();
     }
+
+    /// <summary>
+    /// An adapter of agent commands, as loaded and keyed by its Guid.
+    /// </summary>
+    public interface IAdapter : IAdapter<ICommand<IModelCommand>>
+    {
+    }
 }

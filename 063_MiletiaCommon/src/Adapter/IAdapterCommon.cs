@@ -1,6 +1,5 @@
 using Miletia.Common.Agent;
 using Miletia.Common.Command;
-using Miletia.Common.Common.Enrollment;
 using Miletia.Common.Models;
 using System;
 using System.Runtime.InteropServices;

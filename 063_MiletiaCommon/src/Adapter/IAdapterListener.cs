@@ -1,6 +1,5 @@
 using Miletia.Common; 
 using Miletia.Common.Command;
-using Miletia.Common.Network;
 
 namespace Miletia.Common.Adapter
 {

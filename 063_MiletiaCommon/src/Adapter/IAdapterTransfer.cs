@@ -1,7 +1,5 @@
-using Miletia.Common.Common;
 using Miletia.Common.Command;
 using Miletia.Common.Models;
-using Miletia.Common.Network;
 
 namespace Miletia.Common.Adapter
 {

@@ -2,7 +2,6 @@ using System;
 using System.Security;
 using System.Security.Principal;
 using Miletia.Common.Logging;
-using Miletia.Common.Processus;
 using Miletia.Common.Models;
 using Miletia.Common.Agent;
 

@@ -1,7 +1,5 @@
 using Miletia.Common.Actions;
 using Miletia.Common.Logging;
-using Miletia.Common.Proxy;
-using Miletia.Common.Security;
 
 namespace Miletia.Common.Agent
 {

@@ -6,5 +6,5 @@ namespace Miletia.Common.Agent
     /// Serializable so the value can cross process or remoting boundaries.
     /// </summary>
     [Serializable]
-    public enum UninstallOptions { None, Silent, NotSilent }
+    public enum UninstallOptions { None, Silent, NotSilent, QuietUninstaller, Uninstaller, NoUninstaller }
 }

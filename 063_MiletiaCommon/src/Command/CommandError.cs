@@ -1,5 +1,4 @@
 using System.Xml.Serialization;
-using Miletia.Common.Enums;
 using Miletia.Common.Logging;
 using Miletia.Common.Models;
 using Miletia.Common.Utils;

@@ -1,6 +1,5 @@
 using System;
 using System.Xml.Serialization;
-using Miletia.Common.Exception.Pulse;
 using Miletia.Common.Models;
 using Miletia.Common.Notification;
 

@@ -3,7 +3,6 @@ using System.Xml.Serialization;
 using Miletia.Common.Command;
 using Miletia.Common.Models;
 using Miletia.Common.Notification;
-using Miletia.Server.Invoke;
 
 namespace Miletia.Common.Commands
 {

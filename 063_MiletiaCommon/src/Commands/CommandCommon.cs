@@ -2,8 +2,6 @@ using System;
 using System.Xml.Serialization;
 using Miletia.Common.Command;
 using Miletia.Common.Models;
-using Miletia.Common.Orchestration;
-using Miletia.Server.Invoke;
 
 namespace Miletia.Common.Commands
 {

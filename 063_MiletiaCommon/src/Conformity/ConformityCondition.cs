@@ -1,4 +1,3 @@
-using Miletia.Common.Execution;
 
 namespace Miletia.Common.Conformity
 {

@@ -183,4 +183,16 @@ namespace Miletia.Common.Models
             return value.ToString();
         }
     }
+
+    /// <summary>
+    /// Result of a monitoring rule alert.
+    /// </summary>
+    public interface IModelMonitoring : IModel
+    {
+        Guid MonitorRuleGuid { get; set; }
+
+        DateTime DateAlert { get; set; }
+
+        IList<MonitoringAlertResult> ConditionResults { get; set; }
+    }
 }

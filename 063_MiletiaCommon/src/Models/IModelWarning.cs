@@ -33,4 +33,11 @@ namespace Miletia.Common.Models
 
         #endregion
     }
+
+    /// <summary>
+    /// Result telling the command was not fully carried out.
+    /// </summary>
+    public interface IModelWarning : IModel
+    {
+    }
 }

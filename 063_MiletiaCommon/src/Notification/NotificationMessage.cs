@@ -1,5 +1,4 @@
 using System;
-using Miletia.Common.File;
 using Miletia.Common.Models;
 
 namespace Miletia.Common.Notification

@@ -4,13 +4,10 @@ using ICSharpCode.SharpZipLib.Zip;
 using Miletia.Common.Adapter;
 using Miletia.Common.Agent;
 using Miletia.Common.Command;
-using Miletia.Common.Extensions;
-using Miletia.Common.ListenerDelegate;
 using Miletia.Common.Logging;
 using Miletia.Common.Models;
 using Miletia.Common.Plugin;
 using Miletia.Engine.Pulse;
-using IMonitor = Miletia.Common.Monitoring.IMonitor;
 
 namespace Miletia.Common.Notification
 {

@@ -17,7 +17,7 @@ namespace Miletia.Common.Utils
                 string stringLine = Encoding.UTF8.GetString(line).Trim();
                 if (stringLine.Contains(separator))
                 {
-                    var splitedLine = stringLine.Split(separator);
+                    var splitedLine = stringLine.Split(new[] { separator }, System.StringSplitOptions.None);
                     // Only the first occurrence of a key is kept. Anything after a second
                     // separator is dropped.
                     if (!result.ContainsKey(splitedLine[0].Trim()))

@@ -52,7 +52,7 @@ namespace Miletia.Common.Serialization.JsonTypeConverters
             return standardTypeName;
         }
 
-        public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+        public override void WriteJson(JsonWriter writer, object value, Newtonsoft.Json.JsonSerializer serializer)
         {
             // value must be non-null and a List<T>. Anything else reaches the
             // NotSupportedException below.
@@ -98,12 +98,12 @@ namespace Miletia.Common.Serialization.JsonTypeConverters
                 // Open and closed forms are compared through the generic definition, so only
                 // List<> itself matches here.
                 bool isAssignableFromList = objectType.GetGenericTypeDefinition().IsAssignableFrom(typeof(List<>));
-                Logger.GetLogger<ListConverter>("MiletiaLogger").Debug(string.Format("genericType.IsAssignableFrom(typeof(List<>) : {0}", isAssignableFromList), null);
+                Logger.GetLogger<ListConverter>("MiletiaLogger").Debug(string.Format("genericType.IsAssignableFrom(typeof(List<>) : {0}", isAssignableFromList), (Exception)null);
 
                 if (isAssignableFromList)
                 {
                     Type[] genericArguments = objectType.GetGenericArguments();
-                    Logger.GetLogger<ListConverter>("MiletiaLogger").Debug(string.Format("genericArguments.Length == {0}", genericArguments.Length), null);
+                    Logger.GetLogger<ListConverter>("MiletiaLogger").Debug(string.Format("genericArguments.Length == {0}", genericArguments.Length), (Exception)null);
                     if (genericArguments.Length == 1)
                     {
                         listType = genericArguments[0];
@@ -113,13 +113,13 @@ namespace Miletia.Common.Serialization.JsonTypeConverters
 
             if (listType != null)
             {
-                Logger.GetLogger<ListConverter>("MiletiaLogger").Debug("GetListTypeArgument result : " + listType.Name + " | " + listType.FullName, null);
+                Logger.GetLogger<ListConverter>("MiletiaLogger").Debug("GetListTypeArgument result : " + listType.Name + " | " + listType.FullName, (Exception)null);
             }
             
             return listType;
         }
 
-        public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+        public override object ReadJson(JsonReader reader, Type objectType, object existingValue, Newtonsoft.Json.JsonSerializer serializer)
         {
             throw new NotImplementedException();
         }

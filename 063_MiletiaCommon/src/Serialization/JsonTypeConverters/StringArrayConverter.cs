@@ -18,7 +18,7 @@ namespace Miletia.Common.Serialization.JsonTypeConverters
         /// </summary>
         public override bool CanRead => false;
 
-        public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+        public override void WriteJson(JsonWriter writer, object value, Newtonsoft.Json.JsonSerializer serializer)
         {
             IList<JToken> values = new List<JToken>();
             // Items are serialized one at a time through the active serializer, so a null element
@@ -35,7 +35,7 @@ namespace Miletia.Common.Serialization.JsonTypeConverters
             jObject.WriteTo(writer);
         }
 
-        public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+        public override object ReadJson(JsonReader reader, Type objectType, object existingValue, Newtonsoft.Json.JsonSerializer serializer)
         {
             throw new NotImplementedException();
         }

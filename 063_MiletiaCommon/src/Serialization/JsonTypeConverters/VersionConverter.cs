@@ -13,7 +13,7 @@ namespace Miletia.Common.Serialization.JsonTypeConverters
     {
         public override bool CanRead => false;
 
-        public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+        public override void WriteJson(JsonWriter writer, object value, Newtonsoft.Json.JsonSerializer serializer)
         {
             JObject jObject = new JObject();
             jObject.Add(new JProperty("$type", "System.Version, mscorlib"));
@@ -21,7 +21,7 @@ namespace Miletia.Common.Serialization.JsonTypeConverters
             jObject.WriteTo(writer);
         }
 
-        public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+        public override object ReadJson(JsonReader reader, Type objectType, object existingValue, Newtonsoft.Json.JsonSerializer serializer)
         {
             Version result = null;
             try

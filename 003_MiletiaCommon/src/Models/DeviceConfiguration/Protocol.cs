@@ -1,0 +1,13 @@
+namespace Miletia.Common.Models.DeviceConfiguration
+{
+    /// <summary>
+    /// Proxy protocol.
+    /// </summary>
+    public enum Protocol
+    {
+        Http,
+        Https,
+        Ftp,
+        Socks
+    }
+}

@@ -1,0 +1,25 @@
+namespace Miletia.Common.Models.DeviceSecurity
+{
+    /// <summary>
+    /// Health of a Windows security provider, as given by WscGetSecurityProviderHealth (0 to 3),
+    /// with the states the agent adds and the short names the manager uses.
+    /// </summary>
+    public enum WSC_SECURITY_PROVIDER_HEALTH
+    {
+        INVALID = -1,
+        WSC_SECURITY_PROVIDER_HEALTH_GOOD = 0,
+        WSC_SECURITY_PROVIDER_HEALTH_NOTMONITORED = 1,
+        WSC_SECURITY_PROVIDER_HEALTH_POOR = 2,
+        WSC_SECURITY_PROVIDER_HEALTH_SNOOZE = 3,
+        WSC_SECURITY_PROVIDER_HEALTH_UNKNOWN = 4,
+        WSC_SECURITY_PROVIDER_HEALTH_ERROR = 5,
+        WSC_SECURITY_PROVIDER_HEALTH_NOT_MANAGED = 6,
+        WSC_SECURITY_PROVIDER_HEALTH_NOT_MONITORED = WSC_SECURITY_PROVIDER_HEALTH_NOTMONITORED,
+        GOOD = WSC_SECURITY_PROVIDER_HEALTH_GOOD,
+        POOR = WSC_SECURITY_PROVIDER_HEALTH_POOR,
+        NOT_MONITORED = WSC_SECURITY_PROVIDER_HEALTH_NOTMONITORED,
+        Enabled = WSC_SECURITY_PROVIDER_HEALTH_GOOD,
+        Disabled = WSC_SECURITY_PROVIDER_HEALTH_POOR,
+        NotMonitored = WSC_SECURITY_PROVIDER_HEALTH_NOTMONITORED
+    }
+}

@@ -1,0 +1,11 @@
+namespace Miletia.Common.Models.Imaging
+{
+    /// <summary>
+    /// Imaging operation over FTP.
+    /// </summary>
+    public enum ImageVxlMode
+    {
+        BACKUP,
+        RESTORE
+    }
+}

@@ -1,0 +1,9 @@
+namespace Miletia.Common.Api
+{
+    /// <summary>
+    /// Model exchanged with the REST API.
+    /// </summary>
+    public interface IApiModel
+    {
+    }
+}

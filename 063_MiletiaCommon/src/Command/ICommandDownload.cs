@@ -1,0 +1,11 @@
+using Miletia.Common.Models;
+
+namespace Miletia.Common.Command
+{
+    /// <summary>
+    /// Command downloading a file to the agent.
+    /// </summary>
+    public interface ICommandDownload<out T> : ICommand<T> where T : IModelTransfer
+    {
+    }
+}

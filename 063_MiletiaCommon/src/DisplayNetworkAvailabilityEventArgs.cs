@@ -1,0 +1,9 @@
+using System;
+
+namespace Miletia.Common
+{
+    public class DisplayNetworkAvailabilityEventArgs : EventArgs
+    {
+        public bool IsAvailable { get; set; }
+    }
+}

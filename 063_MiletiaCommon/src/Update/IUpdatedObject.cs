@@ -1,0 +1,9 @@
+namespace Miletia.Common.Update
+{
+    /// <summary>
+    /// Updated form of an updatable object.
+    /// </summary>
+    public interface IUpdatedObject
+    {
+    }
+}

@@ -1,0 +1,29 @@
+using System;
+
+namespace Miletia.Common.Utils
+{
+    /// <summary>
+    /// Exception whose message is a localized text, given by its key or by a message number
+    /// (key Model_0x followed by the number as 8 hex digits), formatted with MessageParams.
+    /// </summary>
+    [Serializable]
+    public class LocalizedException : Exception
+    {
+        public LocalizedException(string key, params object[] messageParams)
+            : base(Localization.Format(key, messageParams))
+        {
+            this.MessageParams = messageParams;
+        }
+
+        public LocalizedException(int messageNumber, params object[] messageParams)
+            : base(Localization.Format(string.Format("Model_0x{0:x8}", messageNumber), messageParams))
+        {
+            this.MessageNumber = messageNumber;
+            this.MessageParams = messageParams;
+        }
+
+        public int MessageNumber { get; }
+
+        public object[] MessageParams { get; }
+    }
+}
