@@ -47,7 +47,7 @@ namespace Miletia.Adapter.Windows.Notification
         /// </summary>
         /// <returns>The model.</returns>
         /// <param name="command">Command.</param>
-        public Common.Models.IModel Do(Common.Command.ICommand<Common.Models.IModelCommand> command)
+        public IModel Do(ICommand<IModelCommand> command)
         {
             // Every branch below assigns this, so null is never returned.
             IModel returnValue = null;

@@ -4,8 +4,6 @@ using Microsoft.Win32;
 using System.Runtime.InteropServices;
 using Miletia.Common.Agent;
 using Miletia.Common.Commands.DeviceConfiguration;
-using Miletia.Common.Extensions.Command;
-using Miletia.Adapter.Windows.ExtensionMethods;
 using Miletia.Common.Logging;
 using Miletia.Common.Models;
 using Miletia.Common.Models.DeviceConfiguration;

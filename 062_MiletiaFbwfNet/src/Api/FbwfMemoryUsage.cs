@@ -5,7 +5,7 @@ namespace Miletia.FbwfNet.Api {
     /// 32-bit memory figures written by FbwfGetMemoryUsage. Values above 4 GB cannot be represented
     /// here; use FbwfMemoryUsageEx for those.
     /// </summary>
-    internal struct FbwfMemoryUsage {
+    public struct FbwfMemoryUsage {
         [MarshalAs(UnmanagedType.U4)]
         public uint CurrentCacheThreshold;
 

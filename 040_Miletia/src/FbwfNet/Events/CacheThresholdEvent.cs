@@ -7,7 +7,7 @@ namespace Miletia.FbwfNet.Events
     /// Wraps a named manual-reset event and raises CacheThreshold from a background thread once the
     /// event is signaled.
     /// </summary>
-    internal class CacheThresholdEvent : IDisposable
+    public class CacheThresholdEvent : IDisposable
     {
         private readonly EventWaitHandle eventWait;
 
