@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using Quartz;
 using Miletia.Common.Logging;
 using Miletia.Common.Utils;
@@ -55,7 +56,7 @@ namespace Miletia.Engine.Scheduler
 
             // The job puts itself into the data map so that every new InternalJob created by
             // Quartz can find its way back to this object.
-            var map = new JobDataMap(new Dictionary<string, object> { [DATA_MAP_JOB_KEY] = this });
+            var map = new JobDataMap((IDictionary<string, object>)new Dictionary<string, object> { [DATA_MAP_JOB_KEY] = this });
             // The identity is the job name alone, so two jobs with the same name share one key and
             // clash when both are scheduled.
             Detail = JobBuilder.Create<InternalJob>()
@@ -67,7 +68,7 @@ namespace Miletia.Engine.Scheduler
         /// <summary>
         ///     Represents the Quartz IJob implementation
         /// </summary>
-        private class InternalJob : IInterruptableJob
+        private class InternalJob : IJob
         {
             /// <summary>
             ///     Locker
@@ -179,7 +180,7 @@ namespace Miletia.Engine.Scheduler
             /// The Quartz worker thread blocks until the job thread sets the reset event, so the
             /// single pool thread stays busy for the whole run.
             /// </summary>
-            void IJob.Execute(IJobExecutionContext context)
+            Task IJob.Execute(IJobExecutionContext context)
             {
                 try
                 {
@@ -191,10 +192,11 @@ namespace Miletia.Engine.Scheduler
                     }
 
                     // Build operand
-                    var operand = new JobInfo { FireTime = context.FireTimeUtc ?? DateTimeOffset.UtcNow, Job = (Job)context.JobDetail.JobDataMap.Get(DATA_MAP_JOB_KEY), ResetEvent = new System.Threading.ManualResetEvent(false) };
+                    var operand = new JobInfo { FireTime = context.FireTimeUtc, Job = (Job)context.JobDetail.JobDataMap.Get(DATA_MAP_JOB_KEY), ResetEvent = new System.Threading.ManualResetEvent(false) };
 
                     // Start thread to be able to interrupt it later if needed
                     _thread.Start(operand);
+                    context.CancellationToken.Register(Interrupt);
 
                     // Wait reset event to be able to continue
                     operand.ResetEvent.WaitOne();
@@ -204,13 +206,15 @@ namespace Miletia.Engine.Scheduler
                     // Log error
                     Logger.GetLogger(this).Error("An error raised while executing job", ex);
                 }
+
+                return Task.CompletedTask;
             }
 
             /// <summary>
             /// Thread.Abort throws a ThreadAbortException inside the running job, which Do turns
-            /// into a failure.
+            /// into a failure. Called when Quartz cancels the execution (IScheduler.Interrupt).
             /// </summary>
-            void IInterruptableJob.Interrupt()
+            private void Interrupt()
             {
                 _thread?.Abort();
             }

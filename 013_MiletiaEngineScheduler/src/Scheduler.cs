@@ -76,10 +76,10 @@ namespace Miletia.Engine.Scheduler
             // from the factory.
             if ((_scheduler == null) || _scheduler.IsShutdown)
             {
-                _scheduler = _factory.GetScheduler();
+                _scheduler = _factory.GetScheduler().GetAwaiter().GetResult();
             }
 
-            _scheduler.Start();
+            _scheduler.Start().GetAwaiter().GetResult();
 
             Logger.GetLogger(this).Info($"#=> The scheduler « {INSTANCE_NAME} » has been started");
         }
@@ -98,7 +98,7 @@ namespace Miletia.Engine.Scheduler
 
             // When the scheduler has not been started the result is false rather than an
             // exception.
-            return _scheduler?.GetJobDetail(job.Detail.Key) != null;
+            return _scheduler?.GetJobDetail(job.Detail.Key).GetAwaiter().GetResult() != null;
         }
 
         /// <summary>
@@ -130,7 +130,7 @@ namespace Miletia.Engine.Scheduler
 
             // Every schedule method needs Start to have been called first, because _scheduler is
             // null until then.
-            _scheduler.ScheduleJob(job.Detail, job_trigger);
+            _scheduler.ScheduleJob(job.Detail, job_trigger).GetAwaiter().GetResult();
 
             Logger.GetLogger(this).Info("#=> The job « " + job.Name + " » has been scheduled using the CRON trigger: " + trigger);
         }
@@ -161,7 +161,7 @@ namespace Miletia.Engine.Scheduler
 
             Logger.GetLogger(this).Debug($"#=> Schedules the job « {job.Name} » for running at: {job_trigger.StartTimeUtc.LocalDateTime:G}");
 
-            _scheduler.ScheduleJob(job.Detail, job_trigger);
+            _scheduler.ScheduleJob(job.Detail, job_trigger).GetAwaiter().GetResult();
 
             Logger.GetLogger(this).Info($"#=> The job « {job.Name} » has been scheduled for running at: {job_trigger.StartTimeUtc.LocalDateTime:G}");
         }
@@ -191,7 +191,7 @@ namespace Miletia.Engine.Scheduler
 
             Logger.GetLogger(this).Debug($"#=> Schedules the job « {job.Name} » using the interval trigger: {trigger}");
 
-            _scheduler.ScheduleJob(job.Detail, job_trigger);
+            _scheduler.ScheduleJob(job.Detail, job_trigger).GetAwaiter().GetResult();
 
             Logger.GetLogger(this).Info($"#=> The job « {job.Name} » has been scheduled using the interval trigger: {trigger}");
         }
@@ -314,7 +314,7 @@ namespace Miletia.Engine.Scheduler
             Logger.GetLogger(this).Debug($"#=> Stops the scheduler « {INSTANCE_NAME} »");
 
             // This throws NullReferenceException if Start has never been called.
-            _scheduler.Shutdown(waitForJobsToComplete);
+            _scheduler.Shutdown(waitForJobsToComplete).GetAwaiter().GetResult();
 
             Logger.GetLogger(this).Info($"#=> The scheduler « {INSTANCE_NAME} » has been stopped");
         }
@@ -323,7 +323,8 @@ namespace Miletia.Engine.Scheduler
         ///     Deletes a given job
         /// </summary>
         /// <param name="job">The job to delete</param>
-        public static void Delete<T>(T job)
+        /// <returns><c>true</c> if the job has been deleted, <c>false</c> if it did not exist</returns>
+        public static bool Delete<T>(T job)
             where T : Job
             => Instance.Delete(job);
 
@@ -331,7 +332,7 @@ namespace Miletia.Engine.Scheduler
         ///     Deletes a given job
         /// </summary>
         /// <param name="job">The job to delete</param>
-        private void Delete(Job job)
+        private bool Delete(Job job)
         {
             if (job == null)
             {
@@ -342,18 +343,19 @@ namespace Miletia.Engine.Scheduler
             if (!JobExists(job))
             {
                 // Deleting a job that does not exist does nothing.
-                return;
+                return false;
             }
 
             Logger.GetLogger(this).Debug("#=> Deletes the job « " + job.Name + " »");
 
             // Delete job
-            if (!_scheduler.DeleteJob(job.Detail.Key))
+            if (!_scheduler.DeleteJob(job.Detail.Key).GetAwaiter().GetResult())
             {
                 throw new SchedulerException("Unable to delete the job « " + job.Name + " »");
             }
 
             Logger.GetLogger(this).Info("#=> The job « " + job.Name + " » has been deleted");
+            return true;
         }
 
         /// <summary>
@@ -424,7 +426,7 @@ namespace Miletia.Engine.Scheduler
         private void Reschedule(Job job, ITrigger trigger)
         {
             // Get the current trigger of the job
-            var detail = _scheduler.GetTriggersOfJob(job.Detail.Key).SingleOrDefault();
+            var detail = _scheduler.GetTriggersOfJob(job.Detail.Key).GetAwaiter().GetResult().SingleOrDefault();
             // SingleOrDefault throws when the job has more than one trigger; a job with no trigger
             // gets the SchedulerException below.
             if (detail == null)
@@ -433,7 +435,7 @@ namespace Miletia.Engine.Scheduler
             }
 
             // Replace trigger
-            _scheduler.RescheduleJob(detail.Key, trigger);
+            _scheduler.RescheduleJob(detail.Key, trigger).GetAwaiter().GetResult();
         }
 
         /// <summary>
@@ -469,7 +471,7 @@ namespace Miletia.Engine.Scheduler
                                             .Build();
 
                 // Set trigger
-                _scheduler.ScheduleJob(job.Detail, trigger);
+                _scheduler.ScheduleJob(job.Detail, trigger).GetAwaiter().GetResult();
 
                 // Set actions once completed
                 job.OnComplete += (offset) =>
@@ -491,7 +493,7 @@ namespace Miletia.Engine.Scheduler
                 Logger.GetLogger(this).Info("#=> The job « " + job.Name + " » was found, triggers it now");
 
                 // Run job
-                _scheduler.TriggerJob(job.Detail.Key);
+                _scheduler.TriggerJob(job.Detail.Key).GetAwaiter().GetResult();
             }
 
             Logger.GetLogger(this).Info("#=> The job « " + job.Name + " » has been triggered");
@@ -501,7 +503,8 @@ namespace Miletia.Engine.Scheduler
         ///     Stops a given job
         /// </summary>
         /// <param name="job">The job to stop</param>
-        public static void Stop<T>(T job)
+        /// <returns><c>true</c> if a running instance of the job has been interrupted</returns>
+        public static bool Stop<T>(T job)
             where T : Job
             => Instance.Stop(job);
 
@@ -509,7 +512,7 @@ namespace Miletia.Engine.Scheduler
         ///     Stops a given job
         /// </summary>
         /// <param name="job">The job to stop</param>
-        private void Stop(Job job)
+        private bool Stop(Job job)
         {
             if (job == null)
             {
@@ -521,15 +524,16 @@ namespace Miletia.Engine.Scheduler
             {
                 // Stopping a job that does not exist does nothing; a job that exists but is not
                 // running is not affected.
-                return;
+                return false;
             }
 
             Logger.GetLogger(this).Info("#=> Stops the job « " + job.Name + " »");
 
             // Interrupt job
-            var deleted = _scheduler.Interrupt(job.Detail.Key);
+            var deleted = _scheduler.Interrupt(job.Detail.Key).GetAwaiter().GetResult();
 
             Logger.GetLogger(this).Info($"#=> The job « {job.Name} » has been stopped: {deleted}");
+            return deleted;
         }
     }
 }
