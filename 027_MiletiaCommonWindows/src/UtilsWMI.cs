@@ -26,6 +26,7 @@ using Miletia.Common.NativeModels;
 using Miletia.Common.Utils;
 using Miletia.Common.Windows.Models;
 using Miletia.Common.Windows.RegistryUtils;
+using Miletia.Adapter.Windows.Inventory.WMI.Enum;
 using MemoryType = Miletia.Common.Models.Inventory.MemoryType;
 
 namespace Miletia.Common.Windows
@@ -3690,7 +3691,7 @@ namespace Miletia.Common.Windows
                     {
                         if (rawValue is string enumNameValue)
                         {
-                            outValue = (T)Enum.Parse(typeof (T), enumNameValue);
+                            outValue = (T)System.Enum.Parse(typeof (T), enumNameValue);
                             return true;
                         }
                     }
@@ -3907,12 +3908,12 @@ namespace Miletia.Common.Windows
                 bool delayed;
                 // The delayed flag is read only on version 10.0 and later. Earlier systems always
                 // report plain Automatic.
-                if ((startMode == ServiceStartMode.Automatic
+                if ((startMode == ServiceStartMode.Auto
                     && Environment.OSVersion.Version >= new Version(10, 0)
                     && mbo.TryGetPropertyValue("DelayedAutoStart", out delayed, false))
                     && delayed)
                 {
-                    service.StartMode = $"{ServiceStartMode.AutomaticDelayed}";
+                    service.StartMode = $"{ServiceStartMode.DelayedAuto}";
                 }
                 else
                 {
@@ -3932,7 +3933,7 @@ namespace Miletia.Common.Windows
 
             if (mbo.TryGetPropertyValue("Started", out bool started, false))
             {
-                service.Started = $"{started}";
+                service.Started = started;
             }
 
             if (mbo.TryGetPropertyValue("ProcessId", out uint processId, 0u))
@@ -3973,9 +3974,9 @@ namespace Miletia.Common.Windows
                 var parameters = service.GetMethodParameters("ChangeStartMode");
                 switch (startMode)
                 {
-                    case ServiceStartMode.Automatic:
-                    case ServiceStartMode.AutomaticDelayed:
-                        // AutomaticDelayed is sent as plain "Automatic". This method never sets or
+                    case ServiceStartMode.Auto:
+                    case ServiceStartMode.DelayedAuto:
+                        // DelayedAuto is sent as plain "Automatic". This method never sets or
                         // clears the delayed flag.
                         parameters["StartMode"] = "Automatic";
                         break;
@@ -4032,10 +4033,10 @@ namespace Miletia.Common.Windows
                         object delayed = service["DelayedAutoStart"];
                         if (delayed is bool)
                         {
-                            return ((bool)delayed) ? ServiceStartMode.AutomaticDelayed : ServiceStartMode.Automatic;
+                            return ((bool)delayed) ? ServiceStartMode.DelayedAuto : ServiceStartMode.Auto;
                         }
 
-                        return ServiceStartMode.Automatic;
+                        return ServiceStartMode.Auto;
                     case "Manual":
                         return ServiceStartMode.Manual;
                     case "Disabled":

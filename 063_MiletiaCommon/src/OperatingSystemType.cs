@@ -31,6 +31,21 @@ namespace Miletia.Common
         [Description("linux")]
         LinuxEmbedded = Linux,
         [Description("macos")]
-        Mac = MacOSX
+        Mac = MacOSX,
+        // Names the server's OS family switch uses, one for each device type.
+        [Description("windows")]
+        Windows_7 = Windows,
+        [Description("windows-vxl")]
+        Windows_10 = WindowsVxl,
+        [Description("windows-chippc")]
+        Windows_XP = WindowsChipPc,
+        [Description("macos")]
+        Mac_OS = MacOSX,
+        [Description("linux")]
+        Ubuntu = Linux,
+        [Description("linux-vxl")]
+        Debian = LinuxVxl,
+        [Description("linux-chippc")]
+        Raspbian = LinuxChipPc
     }
 }

@@ -40,6 +40,14 @@ namespace Miletia.Common.AutomaticPolicies
         InventoryRefreshed = 26,
 
         /// <summary>
+        /// Older names, read when converting the obsolete notifications; same stored numbers.
+        /// </summary>
+        OnLoginGroup = AgentInGroup,
+        ChangeInGroup = AgentChanged,
+        OnHello = AgentHello,
+        DeviceEnrollment = AgentEnrolled,
+
+        /// <summary>
         /// Kept far from the other values so it never clashes with them.
         /// </summary>
         Welcome = 100

@@ -205,16 +205,14 @@ namespace Miletia.Common.Communication
             {
                 if (agentCertificate == null)
                 {
-                    agentCertificate = new X509Certificate();
-                    agentCertificate.Import(fullPathCertif);
+                    agentCertificate = new X509Certificate(fullPathCertif);
                 }
 
                 result = agentCertificate.Equals(certificate);
 
                 if (!result && File.Exists(fullPathCertifNew))
                 {
-                    var newCertificate = new X509Certificate();
-                    newCertificate.Import(fullPathCertifNew);
+                    var newCertificate = new X509Certificate(fullPathCertifNew);
 
                     if (newCertificate.Equals(certificate))
                     {

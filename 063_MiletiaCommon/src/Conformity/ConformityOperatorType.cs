@@ -18,6 +18,13 @@ namespace Miletia.Common.Conformity
         NotLike,
         Published,
         NotPublished,
-        NotHavingIncident
+        NotHavingIncident,
+        Notinlist,
+        UnSelected,
+
+        /// <summary>
+        /// Spelling variant, same value.
+        /// </summary>
+        Notequal = NotEqual
     }
 }

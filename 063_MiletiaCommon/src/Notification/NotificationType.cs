@@ -21,6 +21,26 @@ namespace Miletia.Common.Notification
        /// <summary>
        /// The message is displayed inside a popup alert
        /// </summary>
-       Alert = 2
+       Alert = 2,
+
+       // Kinds named by the adapters and the notification program.
+       Information = 3,
+       Warning = 4,
+       Reboot = 5,
+       YesOrNo = 6,
+       Popup = 7,
+       Vanished = 8,
+       Question = 9,
+       Message = 10,
+       JsonScript = 11,
+       Action = 12,
+       ActionAsk = 13,
+       ActionLock = 14,
+
+       /// <summary>
+       /// Other names of the kinds above, same values.
+       /// </summary>
+       Balloon = Bubble,
+       Info = Information
    }
 }

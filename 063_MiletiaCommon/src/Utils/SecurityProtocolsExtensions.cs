@@ -16,7 +16,7 @@ namespace Miletia.Common.Utils
 
         private static bool IsSupported(this SecurityProtocolType protocol)
         {
-            return Enum.IsDefined(typeof(SecurityProtocolType), protocol);
+            return System.Enum.IsDefined(typeof(SecurityProtocolType), protocol);
         }
 
         public static string GetDescription(this SecurityProtocolType protocol)
@@ -48,7 +48,7 @@ namespace Miletia.Common.Utils
         /// </summary>
         private static readonly Lazy<IEnumerable<SecurityProtocolType>> _lazy = new Lazy<IEnumerable<SecurityProtocolType>>(() =>
         {
-            var protocols = Enum.GetValues(typeof(SecurityProtocolType))
+            var protocols = System.Enum.GetValues(typeof(SecurityProtocolType))
                 .Cast<SecurityProtocolType>()
                 .Where(protocol => IsSupported(protocol))
                 .ToList();

@@ -43,6 +43,21 @@ namespace Miletia.Common.Monitoring.Triggers
         /// <summary>
         /// Not like operator
         /// </summary>
-        NotLike = 7
+        NotLike = 7,
+
+        /// <summary>
+        /// Other names of the operators above, same values.
+        /// </summary>
+        Equals = Equal,
+        Under = Less,
+        LowerThan = Less,
+        UnderEquals = LessEqual,
+        Upper = Greater,
+        GreaterThan = Greater,
+        UpperEquals = GreaterEqual,
+        Differs = Different,
+        StringContains = Different,
+        Finds = Like,
+        NotFinds = NotLike
     }
 }

@@ -57,6 +57,18 @@ namespace Miletia.Common.PatchManagement.WindowsUpdate
         /// <summary>
         /// The update is installed.
         /// </summary>
-        Installed = 5
+        Installed = 5,
+
+        // Names the agent's installer and the server use for the statuses above; same values.
+        InstallError = InstallationError,
+        InstallationFailed = InstallationError,
+        CloudErrorDeclined = InstallationError,
+        CloudErrorRetry = DownloadError,
+        NotInstalled_EulaNotAccepted = NeedEULA,
+        InternalError = Error,
+        InstallationNotAllowed = Error,
+        NotInstalled = Found,
+        NotInstalled_WillBeInstalled = InstallationAllowed,
+        Ready = Downloaded
     }
 }
