@@ -11,6 +11,10 @@ namespace Miletia.Manager.Common.Domain.Common
         OneWeek = 3,
         TwoWeeks = 4,
         OneMonth = 5,
-        ThreeMonths = 6
+        ThreeMonths = 6,
+        // Names the pulse mails use for the same windows.
+        TwoDay = TwoDays,
+        TwoWeek = TwoWeeks,
+        ThreeMonth = ThreeMonths
     }
 }

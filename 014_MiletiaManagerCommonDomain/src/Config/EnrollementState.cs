@@ -9,6 +9,31 @@ namespace Miletia.Manager.Common.Domain.Config
         Enrolled = 1,
         WaitUnenrollement = 2,
         WaitEnrollement = 3,
-        Unenrollable = 4
+        Unenrollable = 4,
+        // Names used by callers: the same states under other names keep their stored numbers,
+        // other states follow.
+        ENROLLED = Enrolled,
+        NotEnrolled = Unenrolled,
+        WaitingEnrollement = WaitEnrollement,
+        WaitingEnrollment = WaitEnrollement,
+        PendingUneslistment = WaitUnenrollement,
+        Aborted = 5,
+        Accepted = 6,
+        Dismissed = 7,
+        DuplicationInConflict = 8,
+        Enroll = 9,
+        EnrollementInProgress = 10,
+        EnrollmentDone = 11,
+        Failure = 12,
+        Flushed = 13,
+        ManagedNormal = 14,
+        New = 15,
+        NotConfigured = 16,
+        PendingEnrollementByUser = 17,
+        UnenrollementInProgress = 18,
+        Unknown = 19,
+        Valide = 20,
+        Wait = 21,
+        Waiting = 22
     }
 }

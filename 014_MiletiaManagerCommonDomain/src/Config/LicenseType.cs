@@ -6,6 +6,19 @@ namespace Miletia.Manager.Common.Domain.Config
     public enum LicenseType
     {
         Embedded = 0,
-        Manager
+        Manager,
+        // Names used by callers; they follow the stored ones.
+        Full = 2,
+        FULL = Full,
+        FullLicense = Full,
+        Agent = 3,
+        Free = 4,
+        LicenseUndefined = 5,
+        Permanent = 6,
+        Registered = 7,
+        TrialLimited = 8,
+        Unknown = 9,
+        Unlicenced = 10,
+        standard = 11
     }
 }

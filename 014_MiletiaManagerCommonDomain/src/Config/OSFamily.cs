@@ -9,6 +9,16 @@ namespace Miletia.Manager.Common.Domain.Config
         Windows = 1,
         Linux = 2,
         MacOS = 3,
-        Android = 4
+        Android = 4,
+        // Names used by callers for the same families keep their stored numbers; others follow.
+        Unknown = Unspecified,
+        WINDOWS = Windows,
+        OS_Windows = Windows,
+        LINUX = Linux,
+        OS_Linux = Linux,
+        Mac = MacOS,
+        OSX = MacOS,
+        SERVER = 5,
+        ThirdParty = 6
     }
 }

@@ -7,6 +7,9 @@ namespace Miletia.Manager.Common.Domain.PatchManagement
     {
         Unknown = 0,
         Failure = 1,
-        Success = 2
+        Success = 2,
+        // Names used by callers for the same states.
+        Failed = Failure,
+        Succeeded = Success
     }
 }

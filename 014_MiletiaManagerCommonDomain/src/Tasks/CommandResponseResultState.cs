@@ -8,6 +8,11 @@ namespace Miletia.Manager.Common.Domain.Tasks
         Unknown = 0,
         Success = 1,
         Warning = 2,
-        Error = 3
+        Error = 3,
+        // Names used by callers: the same results keep their numbers, the others follow.
+        OK = Success,
+        Failed = Error,
+        Pending = 4,
+        Running = 5
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.Serialization;
 using Miletia.Common.Roles;
-using Miletia.Common.User;
 using Miletia.Manager.Common.Domain.Common;
 using Miletia.Common.Enum;
 using Miletia.Manager.Common.Domain.Groups;

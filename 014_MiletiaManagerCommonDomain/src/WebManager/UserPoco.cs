@@ -5,7 +5,6 @@ using Miletia.Common.Utils;
 using Miletia.Manager.Common.Domain.WebApi;
 using Miletia.Manager.Common.Domain.Common;
 using Miletia.Common.Roles;
-using Miletia.Common.Authentication.Credentials;
 using Miletia.Common.Enum;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Groups;

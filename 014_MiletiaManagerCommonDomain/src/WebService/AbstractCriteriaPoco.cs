@@ -1,6 +1,4 @@
 using System.Runtime.Serialization;
-using Miletia.Common.Extensions;
-using Miletia.Common.Query.Command.Criteria;
 using Miletia.Manager.Common.Domain.Common;
 
 

@@ -1,4 +1,3 @@
-using Miletia.Common.Query.Command.Criterion.Definitions;
 
 namespace Miletia.Manager.Common.Domain.WebService
 {

@@ -1,5 +1,4 @@
 using System.Runtime.Serialization;
-using Miletia.Common.Query.Command.OrderBy;
 using Miletia.Manager.Common.Domain.Common;
 
 namespace Miletia.Manager.Common.Domain.WebService

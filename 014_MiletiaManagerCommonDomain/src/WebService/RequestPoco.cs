@@ -1,10 +1,5 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using Miletia.Common.Entity;
-using Miletia.Common.Query.Command.Criteria;
-using Miletia.Common.Query.Command.OrderBy;
-using Miletia.Common.Query.Command.OrderBy.Definitions;
-using Miletia.Common.Query.Command.Projections;
 using Miletia.Manager.Common.Domain.Common;
 
 namespace Miletia.Manager.Common.Domain.WebService

@@ -1,5 +1,4 @@
 using System.Runtime.Serialization;
-using Miletia.Common.Query.Command.Projections.Functions;
 
 namespace Miletia.Manager.Common.Domain.WebService
 {

@@ -1,5 +1,6 @@
 using System;
 using Miletia.Manager.Common.Domain;
+using Miletia.Manager.Common.Domain.Common;
 using Miletia.Manager.Common.Domain.Monitoring;
 
 namespace Miletia.Manager.Common.Event

@@ -14,6 +14,18 @@ namespace Miletia.Manager.Common.UISettings
     AgentCustomFieldPaging,
     IncidentPaging,
     UploadPaging,
-    DownloadPaging
+    DownloadPaging,
+    // Names used by callers: the same pagings keep their numbers, others follow.
+    Devices = DevicesListPaging,
+    TaskHistory = TaskHistoryPaging,
+    Tasks = TaskPaging,
+    Commands = CommandPaging,
+    Incidents = IncidentPaging,
+    Upload = UploadPaging,
+    Download = DownloadPaging,
+    Agents = 9,
+    Faf = 10,
+    TaskHistoryGlobal = 11,
+    monitoring = 12
   }
 }

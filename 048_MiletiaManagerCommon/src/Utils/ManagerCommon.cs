@@ -13,7 +13,6 @@ using System.Reflection;
 using System.Security.Cryptography;
 using Miletia.Common.Agent;
 using Miletia.Common.Command;
-using Miletia.Common.LibComponents;
 using Miletia.Common.Logging;
 using Miletia.Common.Models;
 using Miletia.Common.Models.DeviceSecurity;

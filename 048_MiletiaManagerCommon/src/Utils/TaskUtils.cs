@@ -1,6 +1,7 @@
 using System;
 using Miletia.Common.Utils;
 using Miletia.Manager.Common.Domain.Tasks;
+using TaskState = Miletia.Manager.Common.Domain.Tasks.TaskPoco.TaskResponseState;
 
 namespace Miletia.Manager.Common.Utils
 {

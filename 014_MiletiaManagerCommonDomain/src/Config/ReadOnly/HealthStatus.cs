@@ -8,6 +8,10 @@ namespace Miletia.Manager.Common.Domain.Config.ReadOnly
         Unknown = 0,
         Critical = 1,
         Warning = 2,
-        Good = 3
+        Good = 3,
+        // Colours used by callers for the same states; Blue follows.
+        Green = Good,
+        Orange = Warning,
+        Blue = 4
     }
 }

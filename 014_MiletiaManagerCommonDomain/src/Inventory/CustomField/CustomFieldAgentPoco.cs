@@ -1,7 +1,5 @@
 using System;
 using Miletia.Manager.Common.Domain.Config;
-using Miletia.Manager.Common.Domain.IssueObject;
-using Miletia.Manager.Common.Domain.Task;
 using Miletia.Manager.Common.Domain.Groups;
 using Miletia.Manager.Common.Domain.File;
 

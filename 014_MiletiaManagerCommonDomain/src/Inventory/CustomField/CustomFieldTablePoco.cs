@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using Miletia.Manager.Common.Domain.Common;
 using Miletia.Manager.Common.Domain.Config.ReadOnly;
 using Miletia.Manager.Common.Domain.Groups;
-using Miletia.Manager.Common.Domain.IssueObject;
-using Miletia.Manager.Common.Domain.Task;
 using Miletia.Manager.Common.Domain.File;
 using Miletia.Manager.Common.Domain.Config;
 

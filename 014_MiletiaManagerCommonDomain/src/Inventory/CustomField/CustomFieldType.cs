@@ -10,6 +10,21 @@ namespace Miletia.Manager.Common.Domain.Inventory.CustomField
         Text = 2,
         Number = 3,
         Bool = 4,
-        Email = 5
+        Email = 5,
+        // Names used by callers for the same types keep their stored numbers; User follows.
+        FileType = File,
+        CstmFldTypeFile = File,
+        CUSTOM_BLOB = File,
+        DateType = Date,
+        CUSTOM_DATE = Date,
+        TextType = Text,
+        CUSTOM_TEXT = Text,
+        CUSTOM_CHAR = Text,
+        NumberType = Number,
+        CUSTOM_INTEGER = Number,
+        Boolean = Bool,
+        BooleanType = Bool,
+        CUSTOM_BOOLEAN = Bool,
+        User = 6
     }
 }

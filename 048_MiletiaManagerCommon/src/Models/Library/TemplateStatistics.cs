@@ -1,5 +1,4 @@
 using Miletia.Common;
-using Miletia.Common.Repository;
 using Miletia.Manager.Common.Models.WebService;
 
 namespace Miletia.Manager.Common.Models.Library

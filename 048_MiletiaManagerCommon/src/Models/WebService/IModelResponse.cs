@@ -1,0 +1,9 @@
+namespace Miletia.Manager.Common.Models.WebService
+{
+    /// <summary>
+    /// A response returned by the web service.
+    /// </summary>
+    public interface IModelResponse
+    {
+    }
+}

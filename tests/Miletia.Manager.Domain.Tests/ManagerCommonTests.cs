@@ -1,0 +1,42 @@
+using System.Collections.Generic;
+using Miletia.Manager.Common.Domain.Config;
+using Miletia.Manager.Common.Domain.Groups;
+using Miletia.Manager.Common.Domain.WebManager;
+using Miletia.Manager.Common.Utils;
+using Xunit;
+
+namespace Miletia.Manager.Domain.Tests
+{
+    public class ManagerCommonTests
+    {
+        [Fact]
+        public void AgentsSharingMacAddressesUnderAnotherHostnameAreInConflict()
+        {
+            var reason = ManagerCommon.GuessDuplicationReason("host-b&00:11:22:33:44:55&66:77:88:99:AA:BB", "host-a&00:11:22:33:44:55&66:77:88:99:AA:BB", false);
+
+            Assert.Equal(DuplicationReason.MacAddress | DuplicationReason.HostName, reason);
+            Assert.True(ManagerCommon.IsConflictingReason(reason));
+        }
+
+        [Fact]
+        public void AgentsSharingNoIdentifierAreNotInConflict()
+        {
+            var reason = ManagerCommon.GuessDuplicationReason("host-b&00:11:22:33:44:55", "host-a&66:77:88:99:AA:BB", false);
+
+            Assert.Equal(DuplicationReason.MacAddresses | DuplicationReason.HostName, reason);
+            Assert.False(ManagerCommon.IsConflictingReason(reason));
+        }
+
+        [Fact]
+        public void UserIsGrantedOnlyGroupsUnderHisOwn()
+        {
+            var granted = new GroupManual { Id = 1, Name = "granted" };
+            var child = new GroupManual { Id = 2, Name = "child", Parent = granted };
+            var other = new GroupManual { Id = 3, Name = "other" };
+            var user = new UserPoco { GroupsGranted = new List<GroupManual> { granted } };
+
+            Assert.Equal(1, user.IsGranted(child));
+            Assert.Equal(-1, user.IsGranted(other));
+        }
+    }
+}
