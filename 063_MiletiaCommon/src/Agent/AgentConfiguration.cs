@@ -99,6 +99,15 @@ namespace Miletia.Common.Agent
         private const int FILE_TRANSFER_DIRECT_GLOBAL_SPEED_UPLOAD_LIMIT_DEFAULT = 0;
         private const int FILE_TRANSFER_DIRECT_GLOBAL_SPEED_DOWNLOAD_LIMIT_DEFAULT = 0;
         private const int FILE_TRANSFER_DIRECT_SPEED_UPLOAD_LIMIT_DEFAULT = 0;
+        private const string FILE_TRANSFER_DISTRIBUTED_ENABLED_KEY = "FileTransfer.Distributed.Enabled";
+        private const string FILE_TRANSFER_DISTRIBUTED_PORT_KEY = "FileTransfer.Distributed.Port";
+        private const string FILE_TRANSFER_DISTRIBUTED_GLOBAL_SPEED_UPLOAD_LIMIT_KEY = "FileTransfer.Distributed.Global.Speed.UploadLimit";
+        private const string FILE_TRANSFER_DISTRIBUTED_GLOBAL_SPEED_DOWNLOAD_LIMIT_KEY = "FileTransfer.Distributed.Global.Speed.DownloadLimit";
+        // The port the distributed engines name as theirs (their PORT constant).
+        private const int FILE_TRANSFER_DISTRIBUTED_PORT_DEFAULT = 8080;
+        private const string WEB_AGENT_PORT_KEY = "Miletia.WebAgent.Port";
+        // Next to the distributed engine's port, which it must not share.
+        private const int WEB_AGENT_PORT_DEFAULT = 8081;
         private const int FILE_TRANSFER_DIRECT_SPEED_DOWNLOAD_LIMIT_DEFAULT = 0;
         private const string MONITORING_SERVICES_RUNNING_EXCLUDE = "Monitoring.Services.Running.Exclude";
         private const string MONITORING_APPLICATIONS_RUNNING_EXCLUDE = "Monitoring.Applications.Running.Exclude";
@@ -155,6 +164,15 @@ namespace Miletia.Common.Agent
         public int FileTransferDirectGlobalSpeedDownloadLimit { get; private set; }
         public int FileTransferDirectSpeedUploadLimit { get; private set; }
         public int FileTransferDirectSpeedDownloadLimit { get; private set; }
+        public bool FileTransferDistributedEnabled { get; private set; }
+        public int FileTransferDistributedPort { get; private set; }
+        /// <summary>
+        /// KB/s; 0 is no limit.
+        /// </summary>
+        public int FileTransferDistributedGlobalSpeedUploadLimit { get; private set; }
+        public int FileTransferDistributedGlobalSpeedDownloadLimit { get; private set; }
+        public int WebAgentPort { get; private set; }
+        public Uri ManagerHandlerUrl => this.ManagerHandlerURL;
         public string MonitoringServicesRunningExcludes { get; private set; }
         public string MonitoringApplicationsRunningExcludes { get; private set; }
         public string MonitoringApplicationsInstalledExcludes { get; private set; }
@@ -263,6 +281,11 @@ namespace Miletia.Common.Agent
             this.FileTransferDirectSpeedUploadLimit = this.GetValue<int>(FILE_TRANSFER_DIRECT_SPEED_UPLOAD_LIMIT_KEY, FILE_TRANSFER_DIRECT_SPEED_UPLOAD_LIMIT_DEFAULT);
             this.FileTransferDirectGlobalSpeedDownloadLimit = this.GetValue<int>(FILE_TRANSFER_DIRECT_GLOBAL_SPEED_DOWNLOAD_LIMIT_KEY, FILE_TRANSFER_DIRECT_GLOBAL_SPEED_DOWNLOAD_LIMIT_DEFAULT);
             this.FileTransferDirectGlobalSpeedUploadLimit = this.GetValue<int>(FILE_TRANSFER_DIRECT_GLOBAL_SPEED_UPLOAD_LIMIT_KEY, FILE_TRANSFER_DIRECT_GLOBAL_SPEED_UPLOAD_LIMIT_DEFAULT);
+            this.FileTransferDistributedEnabled = this.GetValue<bool>(FILE_TRANSFER_DISTRIBUTED_ENABLED_KEY, false);
+            this.FileTransferDistributedPort = this.GetValue<int>(FILE_TRANSFER_DISTRIBUTED_PORT_KEY, FILE_TRANSFER_DISTRIBUTED_PORT_DEFAULT);
+            this.FileTransferDistributedGlobalSpeedUploadLimit = this.GetValue<int>(FILE_TRANSFER_DISTRIBUTED_GLOBAL_SPEED_UPLOAD_LIMIT_KEY, 0);
+            this.FileTransferDistributedGlobalSpeedDownloadLimit = this.GetValue<int>(FILE_TRANSFER_DISTRIBUTED_GLOBAL_SPEED_DOWNLOAD_LIMIT_KEY, 0);
+            this.WebAgentPort = this.GetValue<int>(WEB_AGENT_PORT_KEY, WEB_AGENT_PORT_DEFAULT);
             this.ProxyUrl = this.GetValue<string>(PROXY_URL, string.Empty);
             this.ProxyLogin = this.GetValue<string>(PROXY_LOGIN, string.Empty);
             this.ProxyPassword = this.GetValue<string>(PROXY_PASSWORD, string.Empty);

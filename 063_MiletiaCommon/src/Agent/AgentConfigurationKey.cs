@@ -61,6 +61,7 @@ namespace Miletia.Common.Agent
         PluginsFolder,
         SavedHash,
         RemoteID,
-        FirewallHash
+        FirewallHash,
+        UpdateAgentDownloadLocation
     }
 }

@@ -12,7 +12,8 @@ namespace Miletia.Common.Agent
     {
         None = 0,
         PatchManagement = 1,
-        All = PatchManagement
+        All = PatchManagement,
+        NONE = None
     }
 
     public delegate void ApiKeyChangedHandler();
@@ -92,6 +93,18 @@ namespace Miletia.Common.Agent
         /// Download speed
         /// </summary>
         int FileTransferDirectSpeedDownloadLimit { get; }
+        /// <summary>
+        /// Whether downloads may come from other agents (distributed transfer).
+        /// </summary>
+        bool FileTransferDistributedEnabled { get; }
+        /// <summary>
+        /// Port of the agent's local web listener.
+        /// </summary>
+        int WebAgentPort { get; }
+        /// <summary>
+        /// Same as ManagerHandlerURL.
+        /// </summary>
+        Uri ManagerHandlerUrl { get; }
         string MonitoringServicesRunningExcludes { get; }
         string MonitoringApplicationsRunningExcludes { get; }
         string MonitoringApplicationsInstalledExcludes { get; }

@@ -13,6 +13,15 @@ namespace Miletia.Common.AutomaticPolicies
         PlayTemplate = 2,
         DeployRule = 3,
         NotificationWithAttachment = 4,
-        RefreshInventoryAndConformity = 5
+        RefreshInventoryAndConformity = 5,
+
+        // Names the pages and the recipe queries use for the actions above; same values.
+        SendNotification = Notification,
+        MoveInGroup = MoveGroup,
+        GroupMembership = MoveGroup,
+        ExecuteTemplate = PlayTemplate,
+        Application = PlayTemplate,
+        FileDeployment = DeployRule,
+        RefreshInventory = RefreshInventoryAndConformity
     }
 }

@@ -10,6 +10,13 @@ namespace Miletia.Common.AutomaticPolicies
         /// </summary>
         Conformity = 0,
         InventoryData = 1,
-        MonitoringRule = 2
+        MonitoringRule = 2,
+        Group = 3,
+
+        // Names the policy engine, pages and recipe queries use for the conditions above; same values.
+        CONFIGURATION = Conformity,
+        Inventory = InventoryData,
+        MONITORING = MonitoringRule,
+        Rule = MonitoringRule
     }
 }

@@ -17,6 +17,25 @@ namespace Miletia.Common.AutomaticPolicies
         Incident = 6,
         NotIncident = 7,
         Any = 8,
-        Custom = 9
+        Custom = 9,
+        RULE_ADD = 10,
+        RULE_ADDED = 11,
+        RULE_REMOVE = 12,
+        RULE_REMOVED = 13,
+        NotIn = 14,
+
+        // Names the policy engine and pages use for the values above; same values.
+        CONFORM = Compliant,
+        CONFORMITY_COMPLIANT = Compliant,
+        NOT_CONFORM = NotCompliant,
+        CONFORMITY_NOTCOMPLIANT = NotCompliant,
+        IN_FAILURE = Incident,
+        MONITORING_INCIDENT = Incident,
+        NOT_IN_FAILURE = NotIncident,
+        MONITORING_NOTINCIDENT = NotIncident,
+        ASSIGNED = Published,
+        MONITORING_PUBLISHED = Published,
+        NOT_ASSIGNED = NotPublished,
+        MONITORING_NOTPUBLISHED = NotPublished
     }
 }

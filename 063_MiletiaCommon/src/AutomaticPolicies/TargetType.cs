@@ -15,6 +15,13 @@ namespace Miletia.Common.AutomaticPolicies
         Template = 4,
         MonitoringRule = 5,
         AutomaticPolicy = 6,
-        File = 7
+        File = 7,
+        SystInfoReport = 8,
+
+        // Names the notification engine uses for the targets above; same values.
+        IncidentManagement = Incident,
+        TaskTemplate = Template,
+        FileManager = File,
+        Recipe = AutomaticPolicy
     }
 }

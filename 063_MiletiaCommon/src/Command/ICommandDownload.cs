@@ -5,7 +5,7 @@ namespace Miletia.Common.Command
     /// <summary>
     /// Command downloading a file to the agent.
     /// </summary>
-    public interface ICommandDownload<out T> : ICommand<T> where T : IModelTransfer
+    public interface ICommandDownload<out T> : ICommandTransfer<T> where T : IModelTransfer
     {
     }
 }

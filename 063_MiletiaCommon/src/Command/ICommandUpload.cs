@@ -5,7 +5,7 @@ namespace Miletia.Common.Command
     /// <summary>
     /// Command uploading a file from the agent.
     /// </summary>
-    public interface ICommandUpload<out T> : ICommand<T> where T : IModelUpload
+    public interface ICommandUpload<out T> : ICommandTransfer<T> where T : IModelUpload
     {
     }
 }

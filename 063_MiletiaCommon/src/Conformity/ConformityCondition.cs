@@ -10,7 +10,11 @@ namespace Miletia.Common.Conformity
         Computer,
         Bios,
         MotherBoard,
-        Processor
+        Processor,
+        // Names the conformity engine and pages use; distinct values, since both list the members with Enum.GetValues.
+        BIOS = 4,
+        Motherboard = 5,
+        Processors = 6
     }
 
     /// <summary>
@@ -22,7 +26,13 @@ namespace Miletia.Common.Conformity
         MemoryCards,
         Disks,
         Partitions,
-        GraphicCards
+        GraphicCards,
+        // Names the conformity engine and pages use; distinct values (listed with Enum.GetValues).
+        Disk = 5,
+        Partition = 6,
+        Memory = 7,
+        Video = 8,
+        Graphics = 9
     }
 
     /// <summary>
@@ -34,7 +44,10 @@ namespace Miletia.Common.Conformity
         Mouse,
         Keyboard,
         Printer,
-        Sound
+        Sound,
+        // Names the conformity engine and pages use; distinct values (listed with Enum.GetValues).
+        Pointing = 5,
+        Pointer = 6
     }
 
     /// <summary>
@@ -46,7 +59,13 @@ namespace Miletia.Common.Conformity
         AgentVersion,
         Hostname,
         TimeZone,
-        Domain
+        Domain,
+        // Names the conformity engine and pages use; distinct values (listed with Enum.GetValues).
+        AgentDotNetVersion = 5,
+        DotNetFrameworkVersion = 6,
+        DeviceAgentVersion = 7,
+        MachineName = 8,
+        CurrentTimeZone = 9
     }
 
     /// <summary>
@@ -57,7 +76,13 @@ namespace Miletia.Common.Conformity
         ApplicationInstalled,
         Os,
         DeviceSecurity,
-        RebootRequired
+        RebootRequired,
+        // Names the conformity engine and pages use; distinct values (listed with Enum.GetValues).
+        ApplicationsInstalled = 4,
+        Application = 5,
+        OperatingSystem = 6,
+        SecurityProduct = 7,
+        Reboot = 8
     }
 
     /// <summary>
@@ -68,7 +93,14 @@ namespace Miletia.Common.Conformity
         Groups,
         Incidents,
         Tags,
-        CustomFields
+        CustomFields,
+        // Names the conformity engine and pages use; distinct values (listed with Enum.GetValues).
+        Group = 4,
+        MonitoringAndIncident = 5,
+        Monitoring = 6,
+        Tag = 7,
+        CustomTag = 8,
+        CustomField = 9
     }
     
     /// <summary>
@@ -82,6 +114,21 @@ namespace Miletia.Common.Conformity
         SoftwareAndOs,
         ManagerConfiguration,
         DeviceConfiguration,
-        PatchManagement
+        PatchManagement,
+
+        // Tab names the conformity engine and pages use; distinct values (listed with
+        // Enum.GetValues).
+        UI = 7,
+        Peripheral = 8,
+        SoftwareAndOS = 9,
+        PatchManagementInstalledUpdates = 10,
+        Devices = 11,
+        OsAndSoftware = 12,
+        OsAndSoftward = 13,
+        Peripherals = 14,
+        HardwareDIskAndCards = 15,
+        BaseHardware = 16,
+        HardDisksAndController = 17,
+        AgentConfiguration = 18
     }
 }

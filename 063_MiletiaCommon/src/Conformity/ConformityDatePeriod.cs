@@ -48,6 +48,15 @@ namespace Miletia.Common.Conformity
         /// <summary>
         /// Dont' use this period
         /// </summary>
-        None = 8
+        None = 8,
+
+        // Names the conformity engine uses for the periods above; same values.
+        Yesterday = OneDay,
+        TwoDaysAgo = TwoDays,
+        ThreeDaysAgo = ThreeDays,
+        SevenDaysAgo = OneWeek,
+        FourteenDaysAgo = TwoWeeks,
+        ThirtyDaysAgo = OneMonth,
+        OneYearAgo = OneYear
     }
 }

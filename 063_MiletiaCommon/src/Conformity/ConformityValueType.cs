@@ -22,6 +22,18 @@ namespace Miletia.Common.Conformity
         /// <summary>
         /// Takes value 3 implicitly.
         /// </summary>
-        None
+        None,
+
+        // Value types the conformity engine and pages use, numbered after None; kept distinct
+        // because the pages list the members with Enum.GetValues.
+        Activation = 4,
+        NoActivation = 5,
+        Both = 6,
+        AllItems = 7,
+        Enumeration = 8,
+        Each = 9,
+        One = 10,
+        String = 11,
+        Value = 12
     }
 }

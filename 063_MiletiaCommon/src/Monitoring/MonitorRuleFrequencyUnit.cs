@@ -32,7 +32,13 @@ namespace Miletia.Common.Monitoring
         /// <summary>
         /// Immediate
         /// </summary>
-        Now
+        Now,
+
+        // Plural names the manager uses; same values.
+        Seconds = Second,
+        Minutes = Minute,
+        Hours = Hour,
+        Days = Day
     }
 
 }

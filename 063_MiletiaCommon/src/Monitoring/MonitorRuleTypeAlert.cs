@@ -20,6 +20,26 @@ namespace Miletia.Common.Monitoring
         /// <summary>
         /// Health type
         /// </summary>
-        Health
+        Health,
+
+        // Types the list above lacks, numbered after Health.
+        Incident = 5,
+        Disk = 6,
+        Service = 7,
+        OFFLINE = 8,
+        Local = 9,
+        Remove = 10,
+        NonConformityAlert = 11,
+        PluginCommand = 12,
+        PluginScript = 13,
+        Basic = 14,
+        BasicMinMax = 15,
+        MinMax = 16,
+
+        // Names the manager uses for the types above; same values.
+        ALERT = Alert,
+        Perf = Performance,
+        SecurityFailure = Security,
+        HealthFailure = Health
     }
 }

@@ -21,7 +21,8 @@ namespace Miletia.Common.NativeModels
         Auto = 3,
         DelayedAuto = 4,
         Manual = 5,
-        Disabled = 6
+        Disabled = 6,
+        SERVICE_DEMAND_START = Manual
     }
 
     /// <summary>

@@ -12,6 +12,14 @@ namespace Miletia.Common.Notification
         Yes = 1,
         Ok = 2,
         NoResponse = 3,
-        Null = 4
+        Null = 4,
+        TrayNotFound = 5,
+        Success = 6,
+
+        // Names the tray and the dispatcher use for the answers above; same values.
+        Agreed = Yes,
+        Disagreed = No,
+        NotAnswer = NoResponse,
+        Close = NoResponse
     }
 }

@@ -41,6 +41,29 @@ namespace Miletia.Common.PatchManagement
             _messageNumber = number;
             _messageParameters = parameters;
         }
+
+        public PatchManagementException(PatchManagementError error, Exception innerException = null)
+            : this((uint)error, innerException)
+        {
+        }
+
+        public PatchManagementException(PatchManagementError error, object[] parameters, Exception innerException = null)
+            : this((uint)error, parameters, innerException)
+        {
+        }
+
+        public PatchManagementException(PatchManagementExceptionCodes code)
+            : this((uint)code)
+        {
+        }
+
+        /// <summary>
+        /// The parameter fills the code's localized message.
+        /// </summary>
+        public PatchManagementException(PatchManagementExceptionCodes code, string parameter)
+            : this((uint)code, new object[] { parameter })
+        {
+        }
     }
     
 }

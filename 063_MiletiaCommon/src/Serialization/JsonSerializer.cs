@@ -16,6 +16,14 @@ namespace Miletia.Common.Serialization
             TypeNameHandling = TypeNameHandling.All
         };
 
+        /// <summary>
+        /// The text encoding of the serialized bytes.
+        /// </summary>
+        public Encoding Encoding
+        {
+            get { return Encoding.UTF8; }
+        }
+
         public static ISerializer GetSerializer()
         {
             return new JsonSerializer();

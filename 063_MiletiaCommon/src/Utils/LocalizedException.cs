@@ -1,4 +1,5 @@
 using System;
+using Miletia.Common.Models;
 
 namespace Miletia.Common.Utils
 {
@@ -25,5 +26,21 @@ namespace Miletia.Common.Utils
         public int MessageNumber { get; }
 
         public object[] MessageParams { get; }
+
+        /// <summary>
+        /// The error as a model, for adapters that answer a command with it.
+        /// </summary>
+        public ModelError ModelError
+        {
+            get
+            {
+                return new ModelError
+                {
+                    MessageNumber = this.MessageNumber,
+                    Message = this.Message,
+                    MessageParams = this.MessageParams == null ? null : Array.ConvertAll(this.MessageParams, x => string.Format("{0}", x))
+                };
+            }
+        }
     }
 }

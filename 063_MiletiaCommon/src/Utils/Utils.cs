@@ -2942,5 +2942,44 @@ namespace Miletia.Common.Utils
                 return (int)(randomValue % range) + minValue;
             }
         }
+
+        /// <summary>
+        /// Checksum with MD5, the algorithm of the stored rule hashes.
+        /// </summary>
+        public static string Checksum<T>(this T target)
+        {
+            return Checksum(target, HashAlgorithmType.Md5);
+        }
+
+        /// <summary>
+        /// MD5 of the file's content, as lower-case hexadecimal.
+        /// </summary>
+        public static string GetMD5Hash(string filePath)
+        {
+            return GetThumbprint(new FileInfo(filePath), HashAlgorithmType.Md5);
+        }
+
+        /// <summary>
+        /// MD5 of the bytes, as lower-case hexadecimal.
+        /// </summary>
+        public static string GetMD5Hash(byte[] data)
+        {
+            using (var stream = new MemoryStream(data))
+            {
+                return stream.GetThumbprint(HashAlgorithmType.Md5);
+            }
+        }
+
+        /// <summary>
+        /// The object's binary serialization (the type must be serializable).
+        /// </summary>
+        public static byte[] ObjectToByteArray(object value)
+        {
+            using (var stream = new MemoryStream())
+            {
+                new BinaryFormatter().Serialize(stream, value);
+                return stream.ToArray();
+            }
+        }
     }
 }

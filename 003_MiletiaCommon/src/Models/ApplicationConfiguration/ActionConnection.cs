@@ -6,6 +6,7 @@ namespace Miletia.Common.Models.ApplicationConfiguration
     public enum ActionConnection
     {
         Add,
-        Delete
+        Delete,
+        Remove = Delete
     }
 }

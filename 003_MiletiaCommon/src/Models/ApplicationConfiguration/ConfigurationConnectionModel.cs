@@ -8,7 +8,7 @@ namespace Miletia.Common.Models.ApplicationConfiguration
     /// One remote connection of the connection launcher.
     /// </summary>
     [Serializable]
-    public class ConfigurationConnectionModel : IModelCommand
+    public class ConfigurationConnectionModel : IModelTransfer
     {
         public int MessageNumber { get; set; }
 
@@ -67,5 +67,24 @@ namespace Miletia.Common.Models.ApplicationConfiguration
         public bool EnablePreLaunch { get; set; }
 
         public List<FrontStoreItem> Stores { get; set; }
+
+        // The connection's resource file (IModelTransfer), sent with the profile.
+        public string Protocol { get; set; }
+
+        public string TargetPath { get; set; }
+
+        public string Path { get; set; }
+
+        public long Size { get; set; }
+
+        public string Hash { get; set; }
+
+        public int RessourceId { get; set; }
+
+        public Guid ResourceGuid { get; set; }
+
+        public bool UseP2P { get; set; }
+
+        public bool OverwriteFile { get; set; }
     }
 }

@@ -15,6 +15,8 @@ namespace Miletia.Common.Models.ApplicationConfiguration
         Winget,
         Portable,
         Msix,
-        WingetUpgrade
+        WingetUpgrade,
+        EXEOrCustom,
+        Guid
     }
 }

@@ -12,6 +12,15 @@ namespace Miletia.Common.Models.ApplicationConfiguration
         Bash = 4,
         VisualBasic = 5,
         WindowsBatch = 6,
-        Python = 7
+        Python = 7,
+        Uninstall = 8,
+        Unknown = 9,
+
+        // Names the adapters use for the types above; same values.
+        DosBatchScript = DosBatch,
+        WindowsBatchScript = WindowsBatch,
+        VBScript = VisualBasic,
+        CMD = Command,
+        ApplicationExe = ExecutableFile
     }
 }

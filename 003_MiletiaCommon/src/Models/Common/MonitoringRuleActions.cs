@@ -10,6 +10,19 @@ namespace Miletia.Common.Models.Common
         RemoveRule,
         GetRules,
         GenerateFakeData,
-        RemoveAllRules
+        RemoveAllRules,
+        Edit,
+        RemoveRuleCascade,
+        StopRulesAndRemove,
+
+        // Names the manager's adapters and publishers use for the actions above; same values.
+        Add = AddRule,
+        START = AddRule,
+        Remove = RemoveRule,
+        Delete = RemoveRule,
+        STOP = RemoveRule,
+        RUNCE = RemoveRuleCascade,
+        GetAll = GetRules,
+        GenerateExample = GenerateFakeData
     }
 }

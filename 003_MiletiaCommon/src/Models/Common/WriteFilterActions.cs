@@ -11,6 +11,10 @@ namespace Miletia.Common.Models.Common
         CurrentState,
         Disable,
         GetAllWriteFiltersInstalled,
-        Enable
+        Enable,
+
+        // Names the write filter adapters use to ask for the installed filters; same value.
+        GetAvailable = GetAllWriteFiltersInstalled,
+        GetWriteFilterInfo = GetAllWriteFiltersInstalled
     }
 }

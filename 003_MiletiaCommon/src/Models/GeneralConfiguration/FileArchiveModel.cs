@@ -16,5 +16,11 @@ namespace Miletia.Common.Models.GeneralConfiguration
         public bool Compress { get; set; }
 
         public bool GetLastModifiedFile { get; set; }
+
+        /// <summary>
+        /// False: TargetPath is one file or folder. True: TargetPath lists several items
+        /// separated by '|', which are zipped together.
+        /// </summary>
+        public bool MultipleItems { get; set; }
     }
 }

@@ -58,6 +58,35 @@ namespace Miletia.Common.Monitoring.Triggers
         Differs = Different,
         StringContains = Different,
         Finds = Like,
-        NotFinds = NotLike
+        NotFinds = NotLike,
+
+        /// <summary>
+        /// Names the manager's rules use, same values; the percent and wording forms compare a
+        /// value written with "%" or as text, which the triggers already handle.
+        /// </summary>
+        EQUAL = Equal,
+        LESS_THAN = Less,
+        LESS_THAN_EQUAL = LessEqual,
+        MORE_THAN = Greater,
+        MORE_THAN_EQUAL = GreaterEqual,
+        DIFFERENT = Different,
+        LIKE = Like,
+        NOTLIKE = NotLike,
+        PERCENT_LOWER = Less,
+        PERCENT_GREATER = Greater,
+        WORDING_DIFFERENT = Different,
+
+        /// <summary>
+        /// Names the incident summary uses: case variants of the operators above, and operators
+        /// the list lacks (numbered after NotLike).
+        /// </summary>
+        equals = Equal,
+        greater = Greater,
+        lesser = Less,
+        contains = Like,
+        isDefined = 8,
+        isFalse = 9,
+        isTrue = 10,
+        regex = 11
     }
 }

@@ -13,7 +13,19 @@ namespace Miletia.Common.Mqtt.PatchManagement
         RetrievingHistory,
         ProcessingHistory,
         SearchingWindowsUpdates,
-        ProcessingWindowsUpdates
+        ProcessingWindowsUpdates,
+
+        // Names the agent publishes for the statuses above; same values.
+        Off = Idle,
+        ListingUpdateHistory = RetrievingHistory,
+        ListingUpdateHistoryFinished = ProcessingHistory,
+        ListingUpdates = SearchingWindowsUpdates,
+        ListingUpdatesFinished = ProcessingWindowsUpdates,
+
+        /// <summary>
+        /// The agent is offline, so its search status is not known.
+        /// </summary>
+        Unknown
     }
 
     /// <summary>

@@ -69,6 +69,18 @@ namespace Miletia.Common.PatchManagement.WindowsUpdate
         InstallationNotAllowed = Error,
         NotInstalled = Found,
         NotInstalled_WillBeInstalled = InstallationAllowed,
-        Ready = Downloaded
+        Ready = Downloaded,
+        Failed = InstallationError,
+        EulaNotAccepted = NeedEULA,
+        Available = Found,
+        New = Found,
+        Waiting = InstallationAllowed,
+
+        // Server-side states the agent statuses above do not cover.
+        Blocked = 6,
+        Timeout = 7,
+        Pending = 8,
+        Booted = 9,
+        NotApplicable = 10
     }
 }

@@ -28,6 +28,7 @@ namespace Miletia.Common.PatchManagement.WindowsUpdate
         /// Updates apply to a classification of products (for example, critical updates, service packs, or definition updates).
         /// The (CategoryID) GUID for this category type is 5C9376AB-8CE6-464a-B136-22113DD69801.
         /// </summary>
-        UpdateClassification = 3
+        UpdateClassification = 3,
+        DriverClassification = 4
     }
 }

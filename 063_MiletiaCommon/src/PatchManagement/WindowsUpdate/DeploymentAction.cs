@@ -28,6 +28,12 @@ namespace Miletia.Common.PatchManagement.WindowsUpdate
         /// <summary>
         /// Allows the user to select whether to accept this update.
         /// </summary>        
-        OptionalInstallation = 4
+        OptionalInstallation = 4,
+
+        // Short names the manager's queries use; same values.
+        Install = Installation,
+        Uninstall = Uninstallation,
+        Remove = Uninstallation,
+        Optional = OptionalInstallation
     }
 }

@@ -36,6 +36,18 @@ namespace Miletia.Common.PatchManagement.WindowsUpdate
         /// This category is similar to Quality Update category but is more versatile and used in various online and offline installable packages. 
         /// Classification and update categories are orthogonal.
         /// </summary>
-        OtherUpdate = 4
+        OtherUpdate = 4,
+
+        // Names the agent's classifier and the server use for the categories above; same values.
+        Unknown = None,
+        Critical = QualityUpdate,
+        CriticalUpdate = QualityUpdate,
+        Driver = DriverUpdate,
+        DriversUpdate = DriverUpdate,
+        DriverDeployment = DriverUpdate,
+        Definition = DefinitionUpdate,
+        Optional = OtherUpdate,
+        CommonUpdate = OtherUpdate,
+        SecurityUpdate = OtherUpdate
     }
 }

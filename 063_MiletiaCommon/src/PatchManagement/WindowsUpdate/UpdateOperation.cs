@@ -20,6 +20,7 @@ namespace Miletia.Common.PatchManagement.WindowsUpdate
         /// <summary>
         /// Uninstall
         /// </summary>
-        Uninstallation = 2
+        Uninstallation = 2,
+        Install = Installation
     }
 }
