@@ -76,8 +76,10 @@ namespace Miletia.Tools.SetWallpaper
         public static int Main(string[] args)
         {
             // Hides the console window before any parsing or logging so it does not flash on
-            // screen; output written to the console still goes to the hidden window.
-            ShowWindow(GetConsoleWindow(), SW_HIDE);
+            // screen; output written to the console still goes to the hidden window. Only Windows
+            // has these user32/kernel32 entry points.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                ShowWindow(GetConsoleWindow(), SW_HIDE);
             try
             {
                 var parser = new Parser(settings =>

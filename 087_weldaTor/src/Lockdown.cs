@@ -452,6 +452,18 @@ namespace weldaTor
         private IList<string> GetUserLocalGroups(string userAccountName, string computerName)
         {
             var result = new List<string>();
+            // Outside Windows there is no WinNT provider: the local groups are the /etc/group
+            // lines ("name:x:gid:member,member") that list the account.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                foreach (string line in File.ReadAllLines("/etc/group"))
+                {
+                    var fields = line.Split(':');
+                    if (fields.Length > 3 && Array.IndexOf(fields[3].Split(','), userAccountName) >= 0)
+                        result.Add(fields[0]);
+                }
+                return result;
+            }
             // WinNT://Domain/User[Parameters]
             var de = new DirectoryEntry(
                 string.Format("WinNT://{0},Computer", computerName),
@@ -507,13 +519,13 @@ namespace weldaTor
 
         private void SetupLocalPolicy()
         {
-            var result = Registry.GetValue(Path.Combine(GetCurrentUserPath(), "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Group Policy\\History\\{35378EAC-683F-11D2-A89A-00C04FBBCFA2}\\0"), "DisplayName", null);
+            var result = Registry.GetValue(string.Format("{0}\\{1}", GetCurrentUserPath(), "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Group Policy\\History\\{35378EAC-683F-11D2-A89A-00C04FBBCFA2}\\0"), "DisplayName", null);
             // The History entry is created only when DisplayName is missing. An existing entry is
             // left untouched.
             if (result == null)
             {
                 LogsPlugin("Local GPO doesn't exist, create it");
-                var root = Path.Combine(GetCurrentUserPath(), "Software\\Microsoft\\Windows\\CurrentVersion\\Group Policy\\History\\{35378EAC-683F-11D2-A89A-00C04FBBCFA2}\\0");
+                var root = string.Format("{0}\\{1}", GetCurrentUserPath(), "Software\\Microsoft\\Windows\\CurrentVersion\\Group Policy\\History\\{35378EAC-683F-11D2-A89A-00C04FBBCFA2}\\0");
                 Registry.SetValue(root, "Options", "00000000", RegistryValueKind.DWord);
                 Registry.SetValue(root, "Version", "00010001", RegistryValueKind.DWord);
                 Registry.SetValue(root, "DSPath", "LocalGPO", RegistryValueKind.String);
@@ -525,7 +537,7 @@ namespace weldaTor
                 Registry.SetValue(root, "GPOLink", "00000001", RegistryValueKind.DWord);
                 Registry.SetValue(root, "lParam", "00000000", RegistryValueKind.DWord);
 
-                var result2 = Path.Combine(GetCurrentUserPath(), "Software\\Microsoft\\Windows\\CurrentVersion\\Group Policy\\Status\\GPExtensions\\{35378EAC-683F-11D2-A89A-00C04FBBCFA2}");
+                var result2 = string.Format("{0}\\{1}", GetCurrentUserPath(), "Software\\Microsoft\\Windows\\CurrentVersion\\Group Policy\\Status\\GPExtensions\\{35378EAC-683F-11D2-A89A-00C04FBBCFA2}");
                 Registry.SetValue(result2, "Status", "00000000", RegistryValueKind.DWord);
                 Registry.SetValue(result2, "RsopStatus", "00000000", RegistryValueKind.DWord);
                 Registry.SetValue(result2, "PrevSlowLink", "00000000", RegistryValueKind.DWord);
@@ -940,7 +952,7 @@ namespace weldaTor
                 // Only S-1-5-21 user SIDs are considered. The "_Classes" hives are skipped, and
                 // only a hive whose Volatile Environment USERNAME and USERDOMAIN match CurrentUser
                 // and CurrentDomain is selected.
-                if (user.StartsWith("S-1-5-21") && !user.EndsWith("_Classes"))
+                if (user.StartsWith("S-1-5-21", StringComparison.OrdinalIgnoreCase) && !user.EndsWith("_Classes"))
                 {
                     var userKey = Registry.Users.OpenSubKey(string.Format("{0}\\Volatile Environment", user));
                     if (userKey != null)
@@ -1019,7 +1031,7 @@ namespace weldaTor
         private string GetLockdownRulesFolder()
         {
             // The Rules folder sits next to the plugin DLL and is created on first use.
-            string root = Assembly.GetExecutingAssembly().Location.Replace("\\weldaTor.dll", string.Empty);
+            string root = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             string ruleFolder = string.Format("{0}{1}{2}", root, Path.DirectorySeparatorChar, "Rules");
             if (!Directory.Exists(ruleFolder))
             {
@@ -1127,11 +1139,11 @@ namespace weldaTor
         {
             // Logs are written two levels above Plugins\weldaTor, into bin\Log.weldaTor.xml.
             // Nothing is written while canWriteLogs is false.
-            string logsFolder = Assembly.GetExecutingAssembly().Location.Replace("\\Plugins\\weldaTor\\weldaTor.dll", string.Empty);
+            string logsFolder = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)));
             if (canWriteLogs)
             {
                 using (StreamWriter writer = new StreamWriter(
-                Path.Combine(logsFolder, "bin\\Log.weldaTor.xml"), true))
+                Path.Combine(logsFolder, "bin", "Log.weldaTor.xml"), true))
                 {
                     writer.WriteLine("{0} - {1}", DateTime.Now, message);
 

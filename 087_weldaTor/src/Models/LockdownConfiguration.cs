@@ -1,5 +1,4 @@
 using System.Globalization;
-using weldaTor.Models.Entities;
 using Microsoft.Win32;
 using System.Collections.Generic;
 using System;

@@ -1,0 +1,58 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using Xunit;
+
+namespace Miletia.Agent.Tools.Tests
+{
+	public class CommandLineTests
+	{
+		[Fact]
+		public void AgentRestarterRefusesExtraArgumentsAfterDetached()
+		{
+			Assert.Equal(1, ToolRunner.Run("AgentRestarter.exe", "/detached 1 2", out _));
+		}
+
+		[Fact]
+		public void AgentRestarterSnapshotMapsAChildToThisProcess()
+		{
+			Type snapshot = Assembly.LoadFrom(Path.Combine(ToolRunner.BinDirectory, "AgentRestarter.exe")).GetType("Miletia.Tools.AgentRestarter.ProcessSnapshot", true);
+			using (Process child = Process.Start(new ProcessStartInfo("sleep", "5") { UseShellExecute = false }))
+			{
+				var parents = (Dictionary<int, int>)snapshot.GetMethod("GetParents").Invoke(null, null);
+				Assert.Equal(Process.GetCurrentProcess().Id, parents[child.Id]);
+				child.Kill();
+			}
+		}
+
+		[Fact]
+		public void SetWallpaperWithoutVerbShowsHelpAndFails()
+		{
+			Assert.Equal(1, ToolRunner.Run("Miletia.Tools.SetWallpaper.exe", "", out _));
+		}
+
+		[Fact]
+		public void PosManagerPrintsTheDevicesAsJson()
+		{
+			string folder = ToolRunner.TempFolder();
+			string devices = Path.Combine(folder, "devices.xml");
+			File.WriteAllText(devices,
+				"<PosDevices>" +
+				"<Device name=\"Scanner1\" claimable=\"true\" health=\"Internal HCheck: OK\"><Statistics><UPOSStat><Equipment>" +
+				"<ManufacturerName>Acme</ManufacturerName><SerialNumber>SN-42</SerialNumber></Equipment></UPOSStat></Statistics></Device>" +
+				"<Device name=\"Drawer1\" claimable=\"false\" />" +
+				"</PosDevices>");
+
+			int exitCode = ToolRunner.Run("Miletia.PosManager.exe", "", out string output, environment: new Dictionary<string, string> { { "MILETIA_POS_DEVICES", devices } });
+
+			Assert.Equal(0, exitCode);
+			Assert.Contains("Scanner1", output);
+			Assert.Contains("SN-42", output);
+			Assert.Contains("Acme", output);
+			Assert.Contains("Internal HCheck: OK", output);
+			Assert.Contains("Drawer1", output);
+		}
+	}
+}
