@@ -1,7 +1,7 @@
 using Miletia.Common.Agent;
 using Miletia.Common.Command;
 using Miletia.Common.Models;
-using Miletia.PluginEngine.Command;
+using Miletia.Common.Commands.Plugin;
 using Miletia.PluginEngine.Core;
 
 namespace Miletia.PluginEngine

@@ -24,6 +24,10 @@ namespace Miletia.PluginEngine.Core
     {
         None = 0x00000000,
         Engine = 0x00000001,
-        Plugin = 0x00000002
+        Plugin = 0x00000002,
+        // Names the agent core switches on: a host failure is a plain error, a plugin's own
+        // failure is a detailed one that carries its Data.
+        Error = Engine,
+        DetailedError = Plugin
     }
 }

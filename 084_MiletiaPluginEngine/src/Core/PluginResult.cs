@@ -3,13 +3,9 @@ using System;
 namespace Miletia.PluginEngine.Core
 {
     [Serializable]
-    public class PluginResult
+    public class PluginResult : Miletia.Common.Plugin.PluginResult
     {
-        public bool Error { get; set; }
-
         public string Data { get; set; }
-
-        public string Message { get; set; }
 
         public ErrorType ErrorType { get; set; }
     }
