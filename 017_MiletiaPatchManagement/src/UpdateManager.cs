@@ -11,7 +11,7 @@ using Miletia.Common.Mqtt.PatchManagement;
 using Miletia.Common.PatchManagement;
 using Miletia.Common.PatchManagement.WindowsUpdate;
 using Miletia.Common.Utils;
-using Miletia.Common.Windows.Registry;
+using Miletia.Common.Windows.RegistryUtils;
 using Miletia.Web.Api.Models.PatchManagement.WindowsUpdate;
 using WUApiLib;
 using Microsoft.Win32;

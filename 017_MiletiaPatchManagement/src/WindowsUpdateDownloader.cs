@@ -1,6 +1,7 @@
 using Miletia.Common;
 using Miletia.Common.Logging;
 using Miletia.Common.PatchManagement;
+using Miletia.Common.PatchManagement.WindowsUpdate;
 using Miletia.Common.Utils;
 
 using System;
@@ -81,19 +82,19 @@ namespace Miletia.PatchManagement
                     IDownloadResult result = _updateDownloader.EndDownload(downloadJob);
                     switch (result.ResultCode)
                     {
-                        case OperationResultCode.orcSucceeded:
+                        case OperationResultCode.Succeeded:
                             _logger.Info("Downloading update succeed");
                             break;
 
-                        case OperationResultCode.orcSucceededWithErrors:
+                        case OperationResultCode.SucceededWithErrors:
                             _logger.Warn("Downloading update succeed with errors");
                             break;
 
-                        case OperationResultCode.orcFailed:
+                        case OperationResultCode.Failed:
                             _logger.Error("Downloading update failed");
                             break;
 
-                        case OperationResultCode.orcAborted:
+                        case OperationResultCode.Aborted:
                             _logger.Warn("Downloading update has been aborted");
                             break;
 

@@ -1,6 +1,7 @@
 using Miletia.Common;
 using Miletia.Common.Logging;
 using Miletia.Common.PatchManagement;
+using Miletia.Common.PatchManagement.WindowsUpdate;
 using Miletia.Common.Utils;
 
 using System;
@@ -57,19 +58,19 @@ namespace Miletia.PatchManagement
                     IInstallationResult result = _updateInstaller.EndInstall(installationJob);
                     switch (result.ResultCode)
                     {
-                        case OperationResultCode.orcSucceeded:
+                        case OperationResultCode.Succeeded:
                             _logger.Info("Installing updates succeed");
                             break;
 
-                        case OperationResultCode.orcSucceededWithErrors:
+                        case OperationResultCode.SucceededWithErrors:
                             _logger.Warn("Installing updates succeed with errors");
                             break;
 
-                        case OperationResultCode.orcFailed:
+                        case OperationResultCode.Failed:
                             _logger.Error("Installing updates failed");
                             break;
 
-                        case OperationResultCode.orcAborted:
+                        case OperationResultCode.Aborted:
                             _logger.Warn("Installing updates has been aborted");
                             break;
 

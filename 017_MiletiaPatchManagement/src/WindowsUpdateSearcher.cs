@@ -1,5 +1,6 @@
 using Miletia.Common.Logging;
 using Miletia.Common.PatchManagement;
+using Miletia.Common.PatchManagement.WindowsUpdate;
 using Miletia.Common.ThreadUtils;
 
 using System;
@@ -38,19 +39,19 @@ namespace Miletia.PatchManagement
             ISearchResult searchResult = _updateSearcher.Search(criterion);
             switch (searchResult.ResultCode)
             {
-                case OperationResultCode.orcSucceeded:
+                case OperationResultCode.Succeeded:
                     _logger.Info("Searching updates succeed");
                     break;
 
-                case OperationResultCode.orcSucceededWithErrors:
+                case OperationResultCode.SucceededWithErrors:
                     _logger.Warn("Searching updates succeed with errors");
                     break;
 
-                case OperationResultCode.orcFailed:
+                case OperationResultCode.Failed:
                     _logger.Error("Searching updates failed");
                     break;
 
-                case OperationResultCode.orcAborted:
+                case OperationResultCode.Aborted:
                     _logger.Warn("Searching updates has been aborted");
                     break;
 

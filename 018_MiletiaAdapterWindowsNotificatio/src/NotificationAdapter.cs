@@ -15,7 +15,7 @@ namespace Miletia.Adapter.Windows.Notification
     /// </summary>
     [Guid("EA3A7BAD-1121-479D-9780-E8A6323ED140")]
     [CompatiblePlatforms(PlatformID.Win32NT, PlatformID.Win32S, PlatformID.Win32Windows)]
-    public class NotificationAdapter : IAdapter<ICommand<IModelCommand>>
+    public class NotificationAdapter : IAdapter, IAdapter<ICommand<IModelCommand>>
     {
         /// <summary>
         /// Gets the agent service.

@@ -24,7 +24,7 @@ namespace Miletia.Adapter.Windows.Inventory
 		<remarks>The Guid identifies this Adapter.</remarks> */
 	[Guid("F815858B-680D-4307-A13F-0A0EEA338BB9")]
 	[CompatiblePlatforms(PlatformID.Win32NT, PlatformID.Win32S, PlatformID.Win32Windows)]
-	public class InventoryAdapter : IAdapterInventory, IAdapter, IAdapter<Command.ICommand<IModelCommand>>
+	public partial class InventoryAdapter : IAdapterInventory, IAdapter, IAdapter<Command.ICommand<IModelCommand>>
 	{
 		/// <summary>The agent service used to execute commands.</summary>
 		public IExecutor AgentService { get; private set; }

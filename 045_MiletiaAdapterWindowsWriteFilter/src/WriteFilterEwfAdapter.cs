@@ -26,7 +26,7 @@ namespace Miletia.Adapter.Windows.WriteFilter
 {
     [Guid("4E66C267-CC42-41F9-8980-C79B8E0E59DA")]
     [CompatiblePlatforms(PlatformID.Win32NT, PlatformID.Win32S, PlatformID.Win32Windows)]
-    public class WriteFilterEwfAdapter : IAdapterWriteFilter
+    public class WriteFilterEwfAdapter : IAdapterWriteFilter, IAdapterConfiguration
     {
         #region Local Fields
         /// <summary>

@@ -26,7 +26,7 @@ namespace Miletia.Adapter.Windows.WriteFilter
 {
     [CompatiblePlatforms(PlatformID.Win32NT, PlatformID.Win32S, PlatformID.Win32Windows)]
     [Guid("98E1572C-39BB-401C-8771-6D5CE366FF31")]
-    public class WriteFilterFbwfAdapter : IAdapterWriteFilter
+    public class WriteFilterFbwfAdapter : IAdapterWriteFilter, IAdapterConfiguration
     {
         private static CacheThresholdEvent warningNotification;
         private static CacheThresholdEvent criticalNotification;

@@ -7,7 +7,6 @@ using Miletia.Common.Command;
 using Miletia.Common.Logging;
 using Miletia.Common.Models.GeneralConfiguration;
 using Miletia.Common.Models.Common;
-using Miletia.Common.Models.Fbwf;
 using Miletia.Common.Models.WriteFilter;
 using Miletia.Common.Models;
 using Miletia.Common.Notification;
@@ -31,7 +30,7 @@ namespace Miletia.Adapter.Windows.WriteFilter
     /// </summary>
     [Guid("8897D9E1-CD5F-43DF-AAB1-F8103690080A")]
     [Miletia.Common.Utils.CompatiblePlatforms(new PlatformID[] { PlatformID.Win32NT, PlatformID.Win32S, PlatformID.Win32Windows })]
-    public class WriteFilterUwfAdapter : IAdapterWriteFilter
+    public class WriteFilterUwfAdapter : IAdapterWriteFilter, IAdapterConfiguration
     {
         private readonly IUwfConnector uwfConnector = null;
 

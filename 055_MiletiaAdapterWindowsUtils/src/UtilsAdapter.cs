@@ -23,7 +23,7 @@ namespace Miletia.Adapter.Windows.Utils
 	/// </summary>
 	[Guid("0a113aec-539a-4abd-8c72-926208f7408e")]
 	[CompatiblePlatforms(PlatformID.Win32NT, PlatformID.Win32S, PlatformID.Win32Windows)]
-	public class UtilsAdapter : IAdapterUtils, IAdapter, IAdapter<ICommand<IModelCommand>>
+	public partial class UtilsAdapter : IAdapterUtils, IAdapter, IAdapter<ICommand<IModelCommand>>
 	{
 		#region Events
 
@@ -163,8 +163,8 @@ namespace Miletia.Adapter.Windows.Utils
 			var hashableAdapters = networkSearcher.GetHashableAdapters();
 			if (hashableAdapters != null)
 			{
-				// The array matches the adapter count exactly, and the REMOVABLE flag is added
-				// with OR on top of HARDWARE or NETWORK.
+				// The array matches the adapter count exactly, and the Removable flag is added
+				// with OR on top of Hardware or Software.
 				identity.NetworkCards = new NetworkCard[hashableAdapters.Length];
 				var i = 0;
 				foreach (var hashableAdapter in hashableAdapters)
@@ -175,10 +175,10 @@ namespace Miletia.Adapter.Windows.Utils
 						IPv4Address = hashableAdapter.IPv4Address,
 						IPv6Address = hashableAdapter.IPv6Address,
 						MacAddress = hashableAdapter.MACAddress,
-						AdapterType = (hashableAdapter.HardwareAdapter ? NetworkCard.Type.HARDWARE : NetworkCard.Type.NETWORK)
+						AdapterType = (hashableAdapter.HardwareAdapter ? NetworkCard.Type.Hardware : NetworkCard.Type.Software)
 					};
 					if (hashableAdapter.RemovableAdapter)
-						nc.AdapterType = nc.AdapterType | NetworkCard.Type.REMOVABLE;
+						nc.AdapterType = nc.AdapterType | NetworkCard.Type.Removable;
 					identity.NetworkCards[i++] = nc;
 				}
 			}
@@ -745,7 +745,7 @@ namespace Miletia.Adapter.Windows.Utils
 		/// <inheritdoc />
 		public string GetFrameworkVersion()
 		{
-			var utilsWindows = new UtilsWin();
+			var utilsWindows = new Miletia.Common.Manager.Windows.Utils();
 			return utilsWindows.GetFrameworkVersion();
 		}
 	}

@@ -13,7 +13,6 @@ using Miletia.Common.Models;
 using Miletia.Common.Models.GeneralConfiguration;
 using Miletia.Common.Logging;
 using Miletia.Common.Adapter;
-using Miletia.Common.Command.Event;
 using Miletia.Common.Utils;
 using Miletia.Common.Agent;
 using Miletia.Common.Models.ApplicationConfiguration;
@@ -137,9 +136,9 @@ namespace Miletia.Adapter.Windows.GeneralConfiguration
             if (needNotification)
             {
                 Logger.GetLogger(this).Debug("A notification will be displayed about the reboot command");
-                commandPower.Notification = new Common.Notification.NotificationMessage();
+                commandPower.Notification = new Miletia.Common.Notification.NotificationMessage();
                 commandPower.Notification.Title = Localization.Instance["Agent_Notification_TitleContent"];
-                commandPower.Notification.Type = Common.Notification.NotificationType.Information;
+                commandPower.Notification.Type = Miletia.Common.Notification.NotificationType.Information;
                 commandPower.Notification.DisplayTime = 60;
                 commandPower.Notification.Message = Localization.Instance["Agent_Notification_MessageContentReboot"];
             }
@@ -539,8 +538,8 @@ namespace Miletia.Adapter.Windows.GeneralConfiguration
                 return model;
             }
 
-            var deviceDriveSpaceMessageParam = Common.Utils.Utils.FormatSize((decimal)deviceDriveSpace);
-            var requiredDriveSpaceMessageParam = Common.Utils.Utils.FormatSize((decimal)requiredDriveSpace);
+            var deviceDriveSpaceMessageParam = Miletia.Common.Utils.Utils.FormatSize((decimal)deviceDriveSpace);
+            var requiredDriveSpaceMessageParam = Miletia.Common.Utils.Utils.FormatSize((decimal)requiredDriveSpace);
 
             return new ModelError
             {
@@ -580,8 +579,8 @@ namespace Miletia.Adapter.Windows.GeneralConfiguration
                 return model;
             }
 
-            var deviceDriveFreeSpaceMessageParam = Common.Utils.Utils.FormatSize((decimal)deviceDriveFreeSpace);
-            var requiredDriveFreeSpaceMessageParam = Common.Utils.Utils.FormatSize(requiredDriveFreeSpace);
+            var deviceDriveFreeSpaceMessageParam = Miletia.Common.Utils.Utils.FormatSize((decimal)deviceDriveFreeSpace);
+            var requiredDriveFreeSpaceMessageParam = Miletia.Common.Utils.Utils.FormatSize(requiredDriveFreeSpace);
 
             return new ModelError
             {
@@ -621,8 +620,8 @@ namespace Miletia.Adapter.Windows.GeneralConfiguration
                 return model;
             }
 
-            var deviceRamSpaceMessageParam = Common.Utils.Utils.FormatSize((decimal)deviceRamSpace);
-            var requiredRamSpaceMessageParam = Common.Utils.Utils.FormatSize(requiredRamSpace);
+            var deviceRamSpaceMessageParam = Miletia.Common.Utils.Utils.FormatSize((decimal)deviceRamSpace);
+            var requiredRamSpaceMessageParam = Miletia.Common.Utils.Utils.FormatSize(requiredRamSpace);
 
             return new ModelError
             {
@@ -872,7 +871,7 @@ namespace Miletia.Adapter.Windows.GeneralConfiguration
             if (string.IsNullOrEmpty(model.RepeaterId))
                 throw new LocalizedException(6295579);
 
-            var port = Common.Utils.Utils.FreeTcpPort();
+            var port = Miletia.Common.Utils.Utils.FreeTcpPort();
             vncManager.CheckRemoteConnection(model.Host, model.Port);
             vncManager.StartAgentConnector(model.ManagerName, model.Port, model.RepeaterId, model.Host, port);
             vncManager.ConfigureProViewerService(model.RepeaterId, model.ManagerIp, port);
@@ -907,7 +906,7 @@ namespace Miletia.Adapter.Windows.GeneralConfiguration
                             Model = new LaunchCmdModel
                             {
                                 Parameters = "on",
-                                Path = $"{Common.OemConfiguration.ProductName}.ScreenManager.exe"
+                                Path = $"{Miletia.Common.OemConfiguration.ProductName}.ScreenManager.exe"
                             }
                         }).ResponseValue;
                         break;
@@ -917,13 +916,13 @@ namespace Miletia.Adapter.Windows.GeneralConfiguration
                             Model = new LaunchCmdModel
                             {
                                 Parameters = "off",
-                                Path = $"{Common.OemConfiguration.ProductName}.ScreenManager.exe"
+                                Path = $"{Miletia.Common.OemConfiguration.ProductName}.ScreenManager.exe"
                             }
                         }).ResponseValue;
 						break;
 
                     default:
-                        Task.Run(() => DelayedPowerAction(model));
+                        System.Threading.Tasks.Task.Run(() => DelayedPowerAction(model));
 						result = model;
 						break;
                 }
@@ -1225,7 +1224,7 @@ namespace Miletia.Adapter.Windows.GeneralConfiguration
                     string zipFile = null;
                     try
                     {
-                        var package = new Package($@"{Common.OemConfiguration.ProductName}_{DateTime.UtcNow:yyyy-dd-M-HH-mm-ss}");
+                        var package = new Package($@"{Miletia.Common.OemConfiguration.ProductName}_{DateTime.UtcNow:yyyy-dd-M-HH-mm-ss}");
                         foreach (var item in tab)
                         {
                             var info = item.Trim();
@@ -1332,7 +1331,7 @@ namespace Miletia.Adapter.Windows.GeneralConfiguration
 						}
                         else if (deployFile.TargetPath == "#managerCertificate#")
 						{
-	                        targetPath = Common.Utils.Utils.SetCurrentDirectoryFromAssembly();
+	                        targetPath = Miletia.Common.Utils.Utils.SetCurrentDirectoryFromAssembly();
 						}
 						else
 						{
@@ -1483,13 +1482,13 @@ namespace Miletia.Adapter.Windows.GeneralConfiguration
         {
             var result = new List<ICommand<IModelCommand>>();
 
-            var remoteServicesCommand = Common.Utils.Utils.ProcessCommand<RemoteServicesCommand, RemoteServicesModel>(this);
+            var remoteServicesCommand = Miletia.Common.Utils.Utils.ProcessCommand<RemoteServicesCommand, RemoteServicesModel>(this);
             if (remoteServicesCommand != null)
             {
                 result.Add(remoteServicesCommand);
             }
 
-            var adInformationCommand = Common.Utils.Utils.ProcessCommand<ActiveDirectoryInformationCommand, ActiveDirectoryInformationModel>(this);
+            var adInformationCommand = Miletia.Common.Utils.Utils.ProcessCommand<ActiveDirectoryInformationCommand, ActiveDirectoryInformationModel>(this);
             if (adInformationCommand != null)
             {
                 result.Add(adInformationCommand);

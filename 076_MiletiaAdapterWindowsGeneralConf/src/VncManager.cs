@@ -12,7 +12,6 @@ namespace Miletia.Adapter.Windows.GeneralConfiguration
     using Miletia.Common;
     using Miletia.Common.Logging;
     using Miletia.Common.Utils;
-    using Miletia.Common.Utils.Extensions;
     using Miletia.Common.Windows;
 
     /// <summary>

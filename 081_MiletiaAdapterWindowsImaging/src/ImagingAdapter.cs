@@ -19,7 +19,7 @@ using Miletia.Common.Models.Imaging;
 namespace Miletia.Adapter.Windows.Imaging
 {
     [Guid("f39d94ac-9a8f-3584-96b3-81c86804abff")]
-    public abstract class ImagingAdapter : IAdapter<ICommand<IModelCommand>>
+    public abstract partial class ImagingAdapter : IAdapter, IAdapter<ICommand<IModelCommand>>
     {
         protected const string CONFIGURATION_FILE_NAME = "imaging.xml";  //Configuration file for wpimg used to share data beetween service and wpimg (gather data from INF file and save data inside)
         protected const string CONFIGURATION_FILE_NAME_TEMPLATE = "imaging_template.xml";  //Configuration file template to initialize for wpimg (get data from service and put data inside the file)

@@ -11,7 +11,6 @@ using Miletia.Common.Communication;
 using Miletia.Common.Logging;
 using Miletia.Common.Models;
 using Miletia.Common.Models.Imaging;
-using Miletia.Common.Models.Services;
 using Miletia.Common.Utils;
 
 // ReSharper disable once CheckNamespace
@@ -19,7 +18,7 @@ namespace Miletia.Adapter.Windows.Imaging
 {
     [Guid("9364F4E4-F71C-46D5-B98A-A8221D198F1D")]
     [CompatiblePlatforms(PlatformID.Win32NT, PlatformID.Win32S, PlatformID.Win32Windows)]
-    public class ImagingVxlAdapter : IAdapter<ICommand<IModelCommand>>
+    public partial class ImagingVxlAdapter : IAdapter, IAdapter<ICommand<IModelCommand>>
     {
         public IExecutor AgentService { get; private set; }
 

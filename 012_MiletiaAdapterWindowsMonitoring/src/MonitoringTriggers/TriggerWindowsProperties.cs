@@ -31,9 +31,9 @@ namespace Miletia.Adapter.Windows.Monitoring.MonitoringTriggers
 
             this.Add(WindowsSystem.WinLogEvent.LogEvent, typeof(WinLogEventTrigger));
 
-            // CommandResult is defined in the base System class, so the same mapping covers the
+            // Gen.Result is defined in the base System class, so the same mapping covers the
             // inherited property name.
-            this.Add(WindowsSystem.GeneralResult.CommandResult, typeof(ShellTrigger));
+            this.Add(WindowsSystem.Gen.Result, typeof(ShellTrigger));
         }
 
         /// <summary>

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using Miletia.Common.PatchManagement.WindowsUpdate;
 
 namespace WUApiLib
 {
@@ -25,33 +26,6 @@ namespace WUApiLib
     /// embedded elsewhere. Members are listed out of numeric order, so only the explicit numbers
     /// count.
     /// </summary>
-    [TypeIdentifier("b596cc9f-56e5-419e-a622-e01bb457431e", "WUApiLib.AutoDownloadMode")]
-    public enum AutoDownloadMode
-    {
-        adAlwaysAutoDownload = 2,
-        adLetWindowsUpdateDecide = 0,
-        adNeverAutoDownload = 1
-    }
-
-    [TypeIdentifier("b596cc9f-56e5-419e-a622-e01bb457431e", "WUApiLib.AutoSelectionMode")]
-    public enum AutoSelectionMode
-    {
-        asAlwaysAutoSelect = 3,
-        asAutoSelectIfDownloaded = 1,
-        asLetWindowsUpdateDecide = 0,
-        asNeverAutoSelect = 2
-    }
-
-    [TypeIdentifier("b596cc9f-56e5-419e-a622-e01bb457431e", "WUApiLib.DeploymentAction")]
-    public enum DeploymentAction
-    {
-        daDetection = 3,
-        daInstallation = 1,
-        daNone = 0,
-        daOptionalInstallation = 4,
-        daUninstallation = 2
-    }
-
     [TypeIdentifier("b596cc9f-56e5-419e-a622-e01bb457431e", "WUApiLib.DownloadPhase")]
     public enum DownloadPhase
     {

@@ -80,10 +80,10 @@ namespace Miletia.Adapter.Windows.GeneralConfiguration.Miscellaneous
             if (proViewerService != null)
             {
                 var startMode = UtilsWMI.GetServiceStartMode(proViewerService.ServiceName);
-                if (startMode != Common.NativeModels.ServiceStartMode.SERVICE_DEMAND_START)
+                if (startMode != Miletia.Common.NativeModels.ServiceStartMode.SERVICE_DEMAND_START)
                 {
                     _logger.Info($"Change the proViewer service start mode from {startMode} to Manual");
-                    UtilsWMI.ChangeServiceStartMode(proViewerService.ServiceName, Common.NativeModels.ServiceStartMode.SERVICE_DEMAND_START);
+                    UtilsWMI.ChangeServiceStartMode(proViewerService.ServiceName, Miletia.Common.NativeModels.ServiceStartMode.SERVICE_DEMAND_START);
                 }
 
                 // Logs only on the first load, not on each reload.
@@ -223,10 +223,10 @@ namespace Miletia.Adapter.Windows.GeneralConfiguration.Miscellaneous
                 return;
             }
 
-            if (UtilsWMI.GetServiceStartMode(_service.ServiceName) != Common.NativeModels.ServiceStartMode.SERVICE_DEMAND_START)
+            if (UtilsWMI.GetServiceStartMode(_service.ServiceName) != Miletia.Common.NativeModels.ServiceStartMode.SERVICE_DEMAND_START)
             {
                 _logger.Warn("The proViewer service is not configured to be started manually, reset its start mode to manual");
-                UtilsWMI.ChangeServiceStartMode(_service.ServiceName, Common.NativeModels.ServiceStartMode.SERVICE_DEMAND_START);
+                UtilsWMI.ChangeServiceStartMode(_service.ServiceName, Miletia.Common.NativeModels.ServiceStartMode.SERVICE_DEMAND_START);
             }
 
             UtilsWin.StartService(_service);

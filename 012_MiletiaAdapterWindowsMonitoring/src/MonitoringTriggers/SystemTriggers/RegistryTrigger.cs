@@ -3,7 +3,6 @@ using System.Management;
 using Microsoft.Win32;
 using Miletia.Adapter.Common.MonitorEngine;
 using Miletia.Common.Agent;
-using Miletia.Common.Commands.Processes;
 using Miletia.Common.Commands.WriteFilter;
 using Miletia.Common.Models;
 using Miletia.Common.Monitoring;
@@ -167,6 +166,18 @@ namespace Miletia.Adapter.Windows.Monitoring.MonitoringTriggers.SystemTriggers
                         break;
                 }
             }
+        }
+
+        /// <summary>
+        /// Replaces the watcher by one on the given WMI event query (the registry events are in
+        /// root\default), whose events re-read the data.
+        /// </summary>
+        private void SetWatcherFromRequest(string query)
+        {
+            StopTrigger();
+            watcher = new ManagementEventWatcher(new ManagementScope(@"root\default"), new EventQuery(query));
+            watcher.EventArrived += watcher_Event;
+            watcher.Start();
         }
 
         private void watcher_Event(object sender, EventArgs e)

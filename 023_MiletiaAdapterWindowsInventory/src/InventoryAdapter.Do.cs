@@ -1,0 +1,46 @@
+using Miletia.Common.Commands.Inventory;
+using Miletia.Common.Logging;
+using Miletia.Common.Models;
+using Miletia.Common.Models.Inventory;
+using Command = Miletia.Common.Command;
+
+namespace Miletia.Adapter.Windows.Inventory
+{
+	/** <summary>Command entry of InventoryAdapter: each inventory command is answered by the
+		matching private function.</summary> */
+	public partial class InventoryAdapter
+	{
+		public IModel Do(Command.ICommand<IModelCommand> command)
+		{
+			if (command == null)
+			{
+				Logger.GetLogger(this).Error("The command passed in parameters is null");
+				return new ModelError { MessageNumber = 3145730, Message = "The command passed in parameters is null" };
+			}
+			if (command is HardwareInformationCommand)
+				return GetHardwareInformation(command.Model as HardwareInformationModel);
+			if (command is SystemInformationsCommand)
+				return SystemInformations();
+			if (command is DiskDriveInformationsCommand)
+				return DiskDriveInformations();
+			if (command is GetPartitionCommand)
+				return (IModel)GetPartition();
+			if (command is InstalledSoftwareInformationsCommand)
+				return (IModel)InstalledSoftwareInformations();
+			if (command is MemoryInformationsCommand)
+				return MemoryInformations();
+			if (command is NetworksInformationLightCommand)
+				return NetworksInformationLight();
+			if (command is NetworkInformationsCommand)
+				return NetworkInformations();
+			if (command is OperatingSystemInformationsCommand)
+				return GetOperatingSystemInformations();
+			if (command is ProcessorInformationsCommand)
+				return ProcessorInformations();
+			if (command is GetInfoCommand)
+				return (IModel)GetPosPeripherals();
+			Logger.GetLogger(this).Error("The command passed in parameters is not supported by InventoryAdapter");
+			return new ModelError { MessageNumber = 3145729, Message = "The command passed in parameters is not supported by InventoryAdapter" };
+		}
+	}
+}
