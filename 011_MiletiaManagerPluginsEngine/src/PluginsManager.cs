@@ -90,7 +90,7 @@ namespace Miletia.Manager.PluginsEngine
             }
             catch ( Exception ex )
             {
-                this.GetLogger().Error( ex );
+                Logger.GetLogger( this ).Error( ex );
             }
         }
 
@@ -133,7 +133,7 @@ namespace Miletia.Manager.PluginsEngine
         private void LoadPlugin(DirectoryInfo pluginDirectory)
         {
             var wrapper = new PluginWrapper();
-            this.GetLogger().Debug( "New plugin directory found : {0} - Load it !", pluginDirectory.Name );
+            Logger.GetLogger( this ).Debug( "New plugin directory found : {0} - Load it !", pluginDirectory.Name );
             var assemblyFiles = pluginDirectory.GetFiles( "*.dll" );
             foreach ( FileInfo assemblyFile in assemblyFiles )
             {
@@ -143,7 +143,7 @@ namespace Miletia.Manager.PluginsEngine
                     // Loading by name rather than by path relies on OnResolveAssembly and the
                     // probing paths to locate the file.
                     Assembly assembly = AppDomain.CurrentDomain.Load( assemblyName );
-                    this.GetLogger().Debug( "Assembly loaded : {0} ({1})", assembly, assemblyFile.FullName );
+                    Logger.GetLogger( this ).Debug( "Assembly loaded : {0} ({1})", assembly, assemblyFile.FullName );
                     // Added before inspection so that later libraries can resolve against this one
                     // even if this one throws below.
                     loadedAssemblies.Add( assembly );
@@ -173,7 +173,7 @@ namespace Miletia.Manager.PluginsEngine
                 }
                 catch ( Exception ex )
                 {
-                    this.GetLogger().Error( ex );
+                    Logger.GetLogger( this ).Error( ex );
                 }
             }
 
@@ -217,7 +217,7 @@ namespace Miletia.Manager.PluginsEngine
             // unreachable until this has run.
             wrapper.Identifier = pluginPoco.PluginIdentifier;
 
-            this.GetLogger().Info( "A new plugin was add to the manager : {0}", wrapper.Plugin.PluginName );
+            Logger.GetLogger( this ).Info( "A new plugin was add to the manager : {0}", wrapper.Plugin.PluginName );
         }
 
         /// <summary>
@@ -229,7 +229,7 @@ namespace Miletia.Manager.PluginsEngine
             {
                 pluginPoco.Enabled = false;
                 pluginPoco.Installed = false;
-                this.GetLogger().Debug( "Mark plugin {0} as uninstalled", pluginPoco.PluginName );
+                Logger.GetLogger( this ).Debug( "Mark plugin {0} as uninstalled", pluginPoco.PluginName );
             }
         }
 
@@ -297,7 +297,7 @@ namespace Miletia.Manager.PluginsEngine
                     }
                     catch ( NotImplementedException )
                     {
-                        this.GetLogger().Debug( "Plugin {0} doesn't implements GetCommandsToPlugWithInventory", plugin.PluginName );
+                        Logger.GetLogger( this ).Debug( "Plugin {0} doesn't implements GetCommandsToPlugWithInventory", plugin.PluginName );
                     }
                 }
             }
