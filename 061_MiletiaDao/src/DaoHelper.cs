@@ -229,7 +229,7 @@ namespace Miletia.Dao
                 nhConfig.SetProperty("cache.use_sliding_expiration", "true");
 
                 // Register functions
-                nhConfig.RegisterPublicApiFunctions();
+                DialectExtensions.RegisterPublicApiFunctions(nhConfig);
 
                 // Create a fluent configuration.
                 fluentConfiguration = FluentNHibernate.Cfg.Fluently.Configure(nhConfig);

@@ -1,7 +1,6 @@
 using System;
 using Miletia.Common.Logging;
 using Miletia.Dao.Repository;
-using Miletia.Dao.Repository.Helpers;
 using Miletia.Dao.Repository.WebManager;
 
 namespace Miletia.Dao

@@ -7,8 +7,9 @@ namespace Miletia.Manager.Common.Domain.Config
     {
         Embedded = 0,
         Manager,
-        // Names used by callers; they follow the stored ones.
-        Full = 2,
+        // Names used by callers; they follow the stored ones. A licensed agent is stored as 0
+        // (reporting and device-list filters read Licence = 0).
+        Full = Embedded,
         FULL = Full,
         FullLicense = Full,
         Agent = 3,
@@ -19,6 +20,7 @@ namespace Miletia.Manager.Common.Domain.Config
         TrialLimited = 8,
         Unknown = 9,
         Unlicenced = 10,
-        standard = 11
+        standard = 11,
+        NotAnObstacle = 12
     }
 }

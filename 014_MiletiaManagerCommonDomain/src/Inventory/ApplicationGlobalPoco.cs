@@ -23,6 +23,6 @@ namespace Miletia.Manager.Common.Domain.Inventory
 
         public virtual WingetUpdateStatus WingetAvailableUpdate { get; set; }
 
-        public virtual IList<AgentGroupViewPoco> Agents { get; set; }
+        public virtual IList<AgentEnrolledViewPoco> Agents { get; set; }
     }
 }

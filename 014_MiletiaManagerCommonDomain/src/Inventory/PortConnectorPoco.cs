@@ -7,11 +7,16 @@ namespace Miletia.Manager.Common.Domain.Inventory
     /// Port connector reported by a device.
     /// </summary>
     [Serializable]
-    public class PortConnectorPoco : HardwareEntity
+    public class PortConnectorPoco : HardwareEntity, IEquatable<PortConnectorPoco>
     {
         public virtual string Type { get; set; }
 
         public virtual string Interface { get; set; }
+
+        public virtual bool Equals(PortConnectorPoco other)
+        {
+            return Equals((object)other);
+        }
 
         public override bool Equals(object obj)
         {

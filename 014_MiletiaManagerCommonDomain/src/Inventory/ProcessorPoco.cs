@@ -7,13 +7,18 @@ namespace Miletia.Manager.Common.Domain.Inventory
     /// Processor reported by a device; Frequency in MHz, Cores the count reported.
     /// </summary>
     [Serializable]
-    public class ProcessorPoco : HardwareEntity
+    public class ProcessorPoco : HardwareEntity, IEquatable<ProcessorPoco>
     {
         public virtual int Frequency { get; set; }
 
         public virtual short Cores { get; set; }
 
         public virtual string Architecture { get; set; }
+
+        public virtual bool Equals(ProcessorPoco other)
+        {
+            return Equals((object)other);
+        }
 
         public override bool Equals(object obj)
         {

@@ -13,6 +13,7 @@ namespace Miletia.Manager.Common.Domain.Tasks
         OK = Success,
         Failed = Error,
         Pending = 4,
-        Running = 5
+        Running = 5,
+        NoResult = 6
     }
 }

@@ -11,6 +11,8 @@ namespace Miletia.Manager.Common.Domain.Tasks
         MonitoringRule = 3,
         RecurrentTask = 4,
         Manager = 5,
-        VncInstaller = 6
+        VncInstaller = 6,
+        // Incidents of maintenance (monitoring) rules publish their tasks as the rule.
+        MaintenanceRules = MonitoringRule
     }
 }

@@ -75,6 +75,8 @@ namespace Miletia.Manager.Common.Domain.Tasks
             Created = 46,
             ForwardingWait = 47,
             Processed = 48,
+            CompleteWithWarnings = 49,
+            Datanull = 50,
             RUNNING = Running,
             WAITING = Waiting,
             INPROGRESS = InProgress,

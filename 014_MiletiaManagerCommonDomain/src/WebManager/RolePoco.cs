@@ -17,6 +17,11 @@ namespace Miletia.Manager.Common.Domain.WebManager
         public virtual string Name { get; set; }
 
         /// <summary>
+        /// Type du rôle
+        /// </summary>
+        public virtual RoleType RoleEnum { get; set; }
+
+        /// <summary>
         /// Ensemble des profils associés au rôle
         /// </summary>
         public virtual IList<UserProfilePoco> Profiles { get; set; }

@@ -6,6 +6,9 @@ namespace Miletia.Manager.Common.Domain.WebService
     public enum SqlFunctionType
     {
         Function,
-        Subquery
+        Subquery,
+        StaticMethod,
+        Standard,
+        Device
     }
 }

@@ -14,7 +14,7 @@ namespace Miletia.Dao.Adapter
     /// Instances created here are prototypes used only for their type and MinVersion; each request
     /// gets a fresh instance.
     /// </summary>
-    private static readonly Common.Logging.ILogger _logger = Logger.GetLogger(typeof(AdapterFactory), "Inventory");
+    private static readonly Miletia.Common.Logging.ILogger _logger = Logger.GetLogger(typeof(AdapterFactory), "Inventory");
 
     private static readonly IList<IManagerAdapter> adapters = LoadAdaptersFromAssembly();
 

@@ -104,7 +104,7 @@ namespace Miletia.Dao.Adapter
         /// <returns>
         /// True if no error. False otherwise.
         /// </returns>
-        public bool Load<T>(Manager.Common.Domain.Common.Entity poco, T dto) where T : class
+        public bool Load<T>(Miletia.Manager.Common.Domain.Common.Entity poco, T dto) where T : class
         {
             // A null entity or model is reported as a failed load rather than thrown, so callers
             // only ever see a boolean.
@@ -333,7 +333,7 @@ namespace Miletia.Dao.Adapter
             }
             else if (poco is InventoryPoco)
             {
-                result = Extract<Manager.Common.Inventory.Inventory>(poco);
+                result = Extract<Miletia.Manager.Common.Inventory.Inventory>(poco);
             }
             else if (poco is ApplicationInstalledPoco)
             {
@@ -373,7 +373,7 @@ namespace Miletia.Dao.Adapter
             }
             else if (poco is ComputerPoco)
             {
-                result = Extract<Manager.Common.Inventory.Computer>(poco);
+                result = Extract<Miletia.Manager.Common.Inventory.Computer>(poco);
             }
             else if (poco is DeviceKeyboardPoco)
             {

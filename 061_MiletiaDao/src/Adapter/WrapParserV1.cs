@@ -6,8 +6,6 @@ using Miletia.Common.Models.Common;
 using Miletia.Manager.Common.Domain.Common;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Inventory;
-using Miletia.Common.Models.Agent;
-using Miletia.Common.Tools;
 using Miletia.Manager.Common.Domain.Inventory.Card;
 using Miletia.Manager.Common.Domain.Inventory.Device;
 using Miletia.Manager.Common.Domain.Inventory.Drive;
@@ -15,16 +13,9 @@ using Miletia.Common.Serialization;
 using Miletia.Common.Models.Inventory;
 using Miletia.Manager.Common.Domain.Inventory.System;
 using Miletia.Common.Models.Monitor;
-using Miletia.Common.Models.ControllerManagement;
-using Miletia.Common.Models.FileManagement;
 using Miletia.Common.Models.DeviceConfiguration;
-using Miletia.Common.Models.Packages;
-using Miletia.Common.Models.RemoteControl;
 using Miletia.Common.Models.ProfilManagement;
-using Miletia.Common.Models.ProcessControl;
 using Miletia.Common.Command;
-using Miletia.Common.Models.AdServer;
-using Miletia.Common.Models.AdServer.DataExchange;
 using Miletia.Common.Agent;
 
 namespace Miletia.Dao.Adapter

@@ -1,4 +1,6 @@
 using System;
+using System.Threading;
+using System.Threading.Tasks;
 using NHibernate;
 using NHibernate.Event;
 using Miletia.Manager.Common.Domain.Config;
@@ -26,6 +28,11 @@ namespace Miletia.Dao.EventListeners
         return MonitorOnlineOfflineState(@event, lastPulse);
 
       return false;
+    }
+
+    public Task<bool> OnPreUpdateAsync(PreUpdateEvent @event, CancellationToken cancellationToken)
+    {
+      return Task.FromResult(OnPreUpdate(@event));
     }
 
     private bool MonitorOnlineOfflineState(PreUpdateEvent @event, LastPulsePoco lastPulse)

@@ -62,7 +62,7 @@ namespace Miletia.Dao.Purge
                     case PurgetaskState.Hidden:
                         iHidden = 1;
                         break;
-                    case PurgetaskState.Finished:
+                    case PurgetaskState.Completed:
                         iFinished = 4;
                         break;
                     case PurgetaskState.Unpersisted:
@@ -146,7 +146,7 @@ namespace Miletia.Dao.Purge
             {
                 switch (state)
                 {
-                    case PurgeIncidentState.Performance:
+                    case PurgeIncidentState.Perf:
                         iPerformance = 1;
                         break;
                     case PurgeIncidentState.Low:

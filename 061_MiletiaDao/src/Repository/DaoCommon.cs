@@ -97,7 +97,7 @@ namespace Miletia.Dao.Repository
                 .Add(where).List<T>();
         }
 
-        public IList<T> GetAll(RequestLimit limit, out int count, string sidx = null, string sord = null, Manager.Common.Domain.WebManager.JsonFilter filter = null)
+        public IList<T> GetAll(RequestLimit limit, out int count, string sidx = null, string sord = null, Miletia.Manager.Common.Domain.WebManager.JsonFilter filter = null)
         {
             IList<T> list;
             var query = session.QueryOver<T>();
@@ -220,7 +220,7 @@ namespace Miletia.Dao.Repository
         }
     }
 
-    public abstract class DaoBase<T, IdT> : DaoCommon<T, IdT>, IDao where T : Manager.Common.Domain.Common.Entity
+    public abstract class DaoBase<T, IdT> : DaoCommon<T, IdT>, IDao where T : Miletia.Manager.Common.Domain.Common.Entity
     {
         #region Fields Utils
 
@@ -248,7 +248,7 @@ namespace Miletia.Dao.Repository
             return typeof(T);
         }
 
-        protected ICriteria InitBreadcrumbQuery<U>(System.Linq.Expressions.Expression<Func<U>> alias, Manager.Common.Domain.WebManager.UserPoco user, int? breadcrumbGroup, Guid breadcrumbDevice) where U : Manager.Common.Domain.Config.ReadOnly.AgentGroupBasePoco
+        protected ICriteria InitBreadcrumbQuery<U>(System.Linq.Expressions.Expression<Func<U>> alias, Miletia.Manager.Common.Domain.WebManager.UserPoco user, int? breadcrumbGroup, Guid breadcrumbDevice) where U : Miletia.Manager.Common.Domain.Config.ReadOnly.AgentGroupBasePoco
         {
             var criteria = session.CreateCriteria(alias).ApplyUserScope(alias, user).ApplyBreadcrumb(alias, breadcrumbGroup, breadcrumbDevice);
             return criteria;
@@ -258,8 +258,8 @@ namespace Miletia.Dao.Repository
         /// Filters, counts distinct rows, pages and sorts, then loads the full entities by id in a
         /// second query.
         /// </summary>
-        protected IList<T2> FinalizeQuery<T2>(IQueryOver<T2, T2> query, Manager.Common.Domain.WebManager.JsonFilter filters,
-            out int count, RequestLimit limit, string sidx = null, string sord = null, Manager.Common.Domain.Common.Entity entityForProjection = null) where T2 : Manager.Common.Domain.Common.Entity
+        protected IList<T2> FinalizeQuery<T2>(IQueryOver<T2, T2> query, Miletia.Manager.Common.Domain.WebManager.JsonFilter filters,
+            out int count, RequestLimit limit, string sidx = null, string sord = null, Miletia.Manager.Common.Domain.Common.Entity entityForProjection = null) where T2 : Miletia.Manager.Common.Domain.Common.Entity
         {
             IList<T2> list = null;
 

@@ -17,7 +17,7 @@ namespace Miletia.Dao.Utils
         /// when no group is given. If the group is null and the device id is Guid.Empty, no
         /// restriction is added.
         /// </summary>
-        internal static void AddSubQueryFilter<T>(NHibernate.IQueryOver<T, T> query, AgentGroupViewPoco AgentGroupView, Guid deviceIdentifier, int? group = null)
+        internal static void AddSubQueryFilter<T>(this NHibernate.IQueryOver<T, T> query, AgentGroupViewPoco AgentGroupView, Guid deviceIdentifier, int? group = null)
         {
             // Group 0 marks records that have no group.
             if (group == 0)
@@ -42,7 +42,7 @@ namespace Miletia.Dao.Utils
         /// This works the same way as the view overload, but reads levels from group aliases that
         /// the caller has joined.
         /// </summary>
-        internal static void AddSubQueryFilter<T>(NHibernate.IQueryOver<T, T> query, AgentPoco agent, Guid deviceIdentifier, int? group = null)
+        internal static void AddSubQueryFilter<T>(this NHibernate.IQueryOver<T, T> query, AgentPoco agent, Guid deviceIdentifier, int? group = null)
         {
             if (group == 0)
             {

@@ -1,3 +1,4 @@
+using Miletia.Manager.Common.Models.WebService;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -79,7 +80,7 @@ namespace Miletia.Dao.Utils
             {
                 // Each new criterion is ANDed onto the existing tree, building a left-nested
                 // chain.
-                request.Criteria = new CriteriaPoco { Left = request.Criteria, LogicalOperator = LogicalOperator.And, Right = criterion };
+                request.Criteria = new CriteriaPoco { Left = request.Criteria, LogicalOperator = (int)CriteriaOperator.And, Right = criterion };
             }
             return request;
         }

@@ -6,6 +6,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using System;
 using System.Data;
+using System.Data.Common;
+using NHibernate.Engine;
 using NHibernate.Dialect;
 using Miletia.Dao.Dialect;
 
@@ -26,7 +28,7 @@ namespace Miletia.Dao.Utils
             return x.GetHashCode();
         }
 
-        public object NullSafeGet(IDataReader rs, string[] names, object owner)
+        public object NullSafeGet(DbDataReader rs, string[] names, ISessionImplementor session, object owner)
         {
             // Database NULL, or any value that is not a DateTime, is read as DateTime.MinValue
             // marked as UTC, not as null.
@@ -49,7 +51,7 @@ namespace Miletia.Dao.Utils
             return DateTime.SpecifyKind(DateTime.MinValue, DateTimeKind.Utc);
         }
 
-        public void NullSafeSet(IDbCommand cmd, object value, int index)
+        public void NullSafeSet(DbCommand cmd, object value, int index, ISessionImplementor session)
         {
             // Values that are not DateTime, including null, are written as database NULL.
             object newVal = DBNull.Value;
@@ -160,7 +162,7 @@ namespace Miletia.Dao.Utils
             return x.GetHashCode();
         }
 
-        public object NullSafeGet(IDataReader rs, string[] names, object owner)
+        public object NullSafeGet(DbDataReader rs, string[] names, ISessionImplementor session, object owner)
         {
             var obj = rs[names[0]];
             try
@@ -175,7 +177,7 @@ namespace Miletia.Dao.Utils
             }
         }
 
-        public void NullSafeSet(IDbCommand cmd, object value, int index)
+        public void NullSafeSet(DbCommand cmd, object value, int index, ISessionImplementor session)
         {
             object val;
             if (value is T)
@@ -280,7 +282,7 @@ namespace Miletia.Dao.Utils
             get { return typeof(T); }
         }
 
-        public virtual object NullSafeGet(IDataReader rs, string[] names, object owner)
+        public virtual object NullSafeGet(DbDataReader rs, string[] names, ISessionImplementor session, object owner)
         {
             var objValue = rs[names[0]];
             // The raw value is cast straight to T; a column type that does not match T throws
@@ -288,7 +290,7 @@ namespace Miletia.Dao.Utils
             return objValue != DBNull.Value ? (object)(T)rs[names[0]] : null;
         }
 
-        public virtual void NullSafeSet(IDbCommand cmd, object value, int index)
+        public virtual void NullSafeSet(DbCommand cmd, object value, int index, ISessionImplementor session)
         {
             var parameter = (IDataParameter)cmd.Parameters[index];
             parameter.DbType = sqlTypes[0].DbType;
@@ -353,13 +355,13 @@ namespace Miletia.Dao.Utils
     [Serializable]
     class NullableEnumTypeConverter<T> : NullableInt32TypeConverter where T : Enum
     {
-        public override object NullSafeGet(IDataReader rs, string[] names, object owner)
+        public override object NullSafeGet(DbDataReader rs, string[] names, ISessionImplementor session, object owner)
         {
             var objValue = rs[names[0]];
             return objValue != DBNull.Value ? (object)(T)rs[names[0]] : null;
         }
 
-        public override void NullSafeSet(IDbCommand cmd, object value, int index)
+        public override void NullSafeSet(DbCommand cmd, object value, int index, ISessionImplementor session)
         {
             var parameter = (IDataParameter)cmd.Parameters[index];
             parameter.DbType = sqlTypes[0].DbType;
@@ -370,25 +372,28 @@ namespace Miletia.Dao.Utils
     [Serializable]
     class NullableUTCDateTimeTypeConverter : NullableTypeConverter<DateTime?>
     {
+        /// <summary>
+        /// DateTime2 exists only on SQL Server 2008, as in UtcDateTimeUserType; other dialects get
+        /// DateTime.
+        /// </summary>
         public NullableUTCDateTimeTypeConverter()
-            : base(DbType.DateTime2)
+            : base(DaoHelper.NhibernateDialect == "NHibernate.Dialect.MsSql2008Dialect" ? DbType.DateTime2 : DbType.DateTime)
         {
         }
 
-        public override object NullSafeGet(IDataReader rs, string[] names, object owner)
+        public override object NullSafeGet(DbDataReader rs, string[] names, ISessionImplementor session, object owner)
         {
             var objValue = rs[names[0]];
             // Stored values are taken to be UTC and are only re-tagged as such.
             return objValue != DBNull.Value ? DateTime.SpecifyKind((DateTime)rs[names[0]], DateTimeKind.Utc) : (DateTime?)null;
         }
 
-        public override void NullSafeSet(IDbCommand cmd, object value, int index)
+        public override void NullSafeSet(DbCommand cmd, object value, int index, ISessionImplementor session)
         {
             var parameter = (IDataParameter)cmd.Parameters[index];
             parameter.DbType = sqlTypes[0].DbType;
 
-            // Non-DateTime input, including null, becomes NULL; the DbType is still set to
-            // DateTime2 first.
+            // Non-DateTime input, including null, becomes NULL; the DbType is still set first.
             if (!(value is DateTime)) {
                 parameter.Value = DBNull.Value;
                 return;

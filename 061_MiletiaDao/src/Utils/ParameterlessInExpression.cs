@@ -37,9 +37,8 @@ namespace Miletia.Dao.Utils
         /// </summary>
         /// <param name="criteria">The criteria.</param>
         /// <param name="criteriaQuery">The criteria query.</param>
-        /// <param name="enabledFilters">The enabled filters.</param>
-        /// <returns>The string with the SQL condition</returns>
-        public override SqlString ToSqlString(ICriteria criteria, ICriteriaQuery criteriaQuery, IDictionary<string, IFilter> enabledFilters)
+                /// <returns>The string with the SQL condition</returns>
+        public override SqlString ToSqlString(ICriteria criteria, ICriteriaQuery criteriaQuery)
         {
             // An empty IN list is not valid SQL, so a condition that is always false is emitted
             // instead.
@@ -49,7 +48,7 @@ namespace Miletia.Dao.Utils
             }
 
             var sqlBuilder = new SqlStringBuilder();
-            SqlString[] columnNames = CriterionUtil.GetColumnNames(null, _projection, criteriaQuery, criteria, enabledFilters);
+            SqlString[] columnNames = CriterionUtil.GetColumnNames(null, _projection, criteriaQuery, criteria);
 
             for (int i = 0; i < columnNames.Length; i++)
             {

@@ -12,6 +12,7 @@ using NHibernate.Engine;
 using NHibernate.Loader;
 using NHibernate.Criterion.Lambda;
 using System.Linq.Expressions;
+using Expression = System.Linq.Expressions.Expression;
 using Miletia.Manager.Common.Utils;
 using System.Reflection;
 using Miletia.Dao.Repository;
@@ -65,6 +66,14 @@ namespace Miletia.Dao.Utils
             }
 
             return sql;
+        }
+
+        /// <summary>
+        /// Adds an ascending order on the property after the orders already set.
+        /// </summary>
+        public static IQueryOver<T, V> ThenBy<T, V>(this IQueryOver<T, V> query, string property)
+        {
+            return query.OrderBy(property, true);
         }
 
         public static IQueryOver<T, V> OrderBy<T, V>(this IQueryOver<T, V> query, string property, bool asc, bool useMinFunction = false, bool needJoin = true)
@@ -253,7 +262,7 @@ namespace Miletia.Dao.Utils
                             ExpressionCondition condition = ExpressionCondition.Equal;
 
                             object property = null;
-                            ManagerCommon.TryGetExpression(typeof(T), rule.field, ref property);
+                            ManagerCommon.TryGetExpression(typeof(T), rule.field, out property);
 
                             Expression exp = property as Expression;
 
@@ -540,7 +549,7 @@ namespace Miletia.Dao.Utils
             Expression exp;
             object o = null;
 
-            ManagerCommon.TryGetExpression(typeof(T), property, ref o);
+            ManagerCommon.TryGetExpression(typeof(T), property, out o);
             // A failed lookup hands back the exception in place of the expression; it is logged
             // and null is returned, which then fails when the sort lambda is built.
             if (o is Exception)
@@ -736,7 +745,7 @@ namespace Miletia.Dao.Utils
             ConstantExpression constExpressionSourceTaget = null;
             object constantValue = null;
 
-            if (ManagerCommon.TryCast(propertyType, value, ref constantValue, null))
+            if (ManagerCommon.TryCast(propertyType, value, out constantValue, null))
             {
                 constExpressionSourceTaget = Expression.Constant(constantValue, propertyType);
             }

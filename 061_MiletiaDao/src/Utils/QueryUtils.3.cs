@@ -5,41 +5,23 @@ using System.Linq;
 using System.Linq.Expressions;
 using Miletia.Common.Agent;
 using Miletia.Common.Utils;
-using Miletia.Common.Web.Admin.Dtos;
-using Miletia.Dao.Entities;
 using Miletia.Dao.Mapping;
-using Miletia.Dao.Projections;
-using Miletia.Dao.Transformers;
-using Miletia.Manager.Common.Bridges.Query.Criteria;
-using Miletia.Manager.Common.Configuration;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Config.ReadOnly;
 using Miletia.Manager.Common.Domain.Groups;
-using Miletia.Manager.Common.Domain.Misc;
-using Miletia.Manager.Common.Domain.PatchManagement.WindowsPatchState;
 using Miletia.Manager.Common.Domain.PatchManagement.WindowsUpdate;
-using Miletia.Manager.Common.Domain.Permissions;
-using Miletia.Manager.Common.Domain.Permissions.Roles;
-using Miletia.Manager.Common.Domain.Tags;
 using Miletia.Manager.Common.Domain.Tasks;
-using Miletia.Manager.Common.Domain.Tasks.AgentInformation;
 using Miletia.Manager.Common.Domain.Tasks.ReadOnly;
-using Miletia.Manager.Common.Domain.Tasks.TaskExtraInformations;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Impl;
 using NHibernate.SqlCommand;
 using NHibernate.Transform;
 using NHibernate.Type;
-using static Miletia.Manager.Common.Domain.Maintenance.Option;
-using Miletia.Manager.Common.Bridges.Query;
-using Miletia.Web.Api.Models.Tasks.Dtos;
 using System.Data;
 using Miletia.Manager.Common.Domain.Inventory;
 using Miletia.Manager.Common.Domain.Common;
 using NHibernate.Multi;
-using Miletia.Manager.Common.Domain.Misc.Login;
-using Miletia.Dao.Criteria;
 
 namespace Miletia.Dao.Utils
 {
@@ -67,7 +49,7 @@ namespace Miletia.Dao.Utils
             // An unset end date is matched as DateTime.MinValue rather than as SQL NULL, so this
             // only finds rows whose column holds that value.
             var isDateEndNotNullRestriction = Restrictions.Eq(GetPropertyProjection<TaskViewPoco, DateTime>(taskAlias, x => x.DateEnd), DateTime.MinValue);
-            var isReadyOrCancel = Restrictions.Disjunction().Add(Restrictions.Eq(taskResponseStateProjection, TaskPoco.TaskResponseState.Ready)).Add(Restrictions.Eq(taskResponseStateProjection, TaskPoco.TaskResponseState.Cancel));
+            var isReadyOrCancel = Restrictions.Disjunction().Add(Restrictions.Eq(taskResponseStateProjection, TaskPoco.TaskResponseState.Ready)).Add(Restrictions.Eq(taskResponseStateProjection, TaskPoco.TaskResponseState.CANCELED));
             var isWaitingOrProgressing = Restrictions.Disjunction().Add(Restrictions.Eq(taskResponseStateProjection, TaskPoco.TaskResponseState.Progressing)).Add(Restrictions.Eq(taskResponseStateProjection, TaskPoco.TaskResponseState.Scheduled));
 
             // A task is kept when any one branch holds: waiting and due within the next hour;
@@ -186,7 +168,7 @@ namespace Miletia.Dao.Utils
             return DetachedCriteria.For<T>(alias.GetBodyMemberName());
         }
 
-        public static DetachedCriteria CreateQuery<T>(Expression<Func<T>> alias) where T : class
+        public static DetachedCriteria CreateQuery<T>(this Expression<Func<T>> alias) where T : class
         {
             return DetachedCriteria.For<T>(alias.GetBodyMemberName());
         }

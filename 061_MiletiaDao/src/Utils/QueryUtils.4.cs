@@ -5,6 +5,7 @@ using NHibernate.Criterion.Lambda;
 using System;
 using System.Linq;
 using System.Linq.Expressions;
+using Expression = System.Linq.Expressions.Expression;
 using System.Reflection;
 using Miletia.Common.Logging;
 using Miletia.Dao.Grids;
@@ -281,7 +282,7 @@ namespace Miletia.Dao.Utils
 
                         IQueryOverOrderBuilder<T, TU> builder = query.OrderByAlias(expression);
                         // Any SortOrder other than Asc sorts descending.
-                        return sortOrder == SortOrder.Asc ? builder.Asc : builder.Desc;
+                        return sortOrder == SortOrder.Ascending ? builder.Asc : builder.Desc;
                     }
                 }
                 catch (Exception exception)

@@ -421,7 +421,7 @@ namespace Miletia.Dao.Utils
             // The builder maps a grid field name to a projection; a null result falls back to a
             // plain property of that name.
             var projection = projectionBuilder != null ? projectionBuilder(rule.Field) : null;
-            IProjection seed = projection ?? Projections.Property(rule.Field);
+            IProjection seed = (IProjection)projection ?? Projections.Property(rule.Field);
 
             var typedProjection = seed as TypedProjection;
             // The field type is only known for a TypedProjection, and it drives how the text value
@@ -707,12 +707,12 @@ namespace Miletia.Dao.Utils
 
         private static Expression<Func<object>> GetProperty<T, TU>(this Expression<Func<T>> alias, Expression<Func<T, TU>> property) where T : Entity
         {
-            return GetPropertyExpression(alias, property).ConvertExpression<TU, object>();
+            return Miletia.Common.Utils.Utils.ConvertExpression<TU, object>(GetPropertyExpression(alias, property));
         }
 
         public static IProjection GetPropertyProjection<T>(this Expression<Func<T>> property)
         {
-            return Projections.Property(property.ConvertExpression<T, object>());
+            return Projections.Property(Miletia.Common.Utils.Utils.ConvertExpression<T, object>(property));
         }
 
         public static IProjection GetPropertyProjection<T, U>(this Expression<Func<T>> alias, Expression<Func<T, U>> property) where T : Entity

@@ -7,35 +7,14 @@ using NHibernate.Criterion;
 using NHibernate.Dialect.Function;
 using NHibernate.Transform;
 using NHibernate.Type;
-using Miletia.Base.Utils;
 using Miletia.Dao.Utils.Models;
 using Miletia.Manager.Common.Domain;
-using Miletia.Manager.Common.Domain.Association;
 using Miletia.Manager.Common.Domain.Common;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Config.ReadOnly;
-using Miletia.Manager.Common.Domain.Config.Remediation;
-using Miletia.Manager.Common.Domain.Enumerations;
 using Miletia.Manager.Common.Domain.Groups;
-using Miletia.Manager.Common.Domain.Logical;
-using Miletia.Manager.Common.Domain.Logical.Results;
-using Miletia.Manager.Common.Domain.Panels;
-using Miletia.Manager.Common.Domain.Panels.Grid;
-using Miletia.Manager.Common.Domain.Reporting;
-using Miletia.Manager.Common.Domain.Resources;
-using Miletia.Manager.Common.Domain.Software;
-using Miletia.Manager.Common.Domain.Software.Catalog;
-using Miletia.Manager.Common.Domain.Software.Usage;
 using Miletia.Manager.Common.Domain.WebManager;
 using Miletia.Manager.Common.Utils;
-using Miletia.Manager.Common.Utils.Extensions;
-using Miletia.Manager.Plugins.ElasticSearch;
-using Miletia.Manager.Plugins.EntryPoint;
-using Miletia.Manager.Plugins.EntryPoint.Model;
-using Miletia.Manager.Scripts;
-using Miletia.Web.Api.Models.WebManager.Models.Software.Usage;
-using Miletia.Web.Server.Administration.Domain.Model.Utils.Response;
-using Status = Miletia.Manager.Common.Domain.Config.Status;
 
 namespace Miletia.Dao.Utils
 {
@@ -188,7 +167,7 @@ namespace Miletia.Dao.Utils
 
 			// A blank sort index adds no order. Otherwise the builder may map the index to a
 			// projection; if it returns null, the index is taken as a plain property name.
-			IProjection order = string.IsNullOrWhiteSpace( sidx ) ? null : projectionBuilder?.Invoke( sidx ) ?? Projections.Property( sidx );
+			IProjection order = string.IsNullOrWhiteSpace( sidx ) ? null : (IProjection)projectionBuilder?.Invoke( sidx ) ?? Projections.Property( sidx );
 			if ( order != null )
 				query.AddOrder( ascending ? Order.Asc( order ) : Order.Desc( order ) );
 

@@ -20,7 +20,7 @@ using NHibernate.Transform;
 
 namespace Miletia.Dao.Utils
 {
-    public static class QueryUtils
+    public static partial class QueryUtils
     {
         public static IProjection CreateConcatProjection(params IProjection[] projections)
         {
@@ -110,7 +110,7 @@ namespace Miletia.Dao.Utils
                 // MySQL gets NOW(); every other dialect gets sysdatetime(). Parentheses are always
                 // written because neither function can be called bare.
                 return Projections.SqlFunction(
-                     new NoArgSQLFunction(DialectExtensions.IsMySqlDialect ? "NOW" : "sysdatetime", NHibernateUtil.LocalDateTime, useParenthesesWhenNoArgs: true),
+                     new NoArgSQLFunction(DialectExtensions.IsMySqlDialect ? "NOW" : "sysdatetime", NHibernateUtil.LocalDateTime, hasParenthesesIfNoArguments: true),
                      NHibernateUtil.LocalDateTime);
             }
         }
@@ -121,7 +121,7 @@ namespace Miletia.Dao.Utils
             {
                // The UTC counterpart: UTC_TIMESTAMP() on MySQL, sysutcdatetime() elsewhere.
                return Projections.SqlFunction(
-                    new NoArgSQLFunction(DialectExtensions.IsMySqlDialect ? "UTC_TIMESTAMP" : "sysutcdatetime", NHibernateUtil.UtcDateTime, useParenthesesWhenNoArgs: true),
+                    new NoArgSQLFunction(DialectExtensions.IsMySqlDialect ? "UTC_TIMESTAMP" : "sysutcdatetime", NHibernateUtil.UtcDateTime, hasParenthesesIfNoArguments: true),
                     NHibernateUtil.UtcDateTime);
 
             }

@@ -5,7 +5,6 @@ using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Transform;
 using NHibernate.Type;
-using Miletia.Manager.Common.Domain.ReportEngine;
 
 namespace Miletia.Dao.Utils
 {
@@ -15,7 +14,7 @@ namespace Miletia.Dao.Utils
 	/// </summary>
 	public static class SchemaUtils
 	{
-		public static PropertyPart CustomDateTime(PropertyPart propertyPart)
+		public static PropertyPart CustomDateTime(this PropertyPart propertyPart)
 		{
 			return propertyPart.AsDateTime();
 		}
@@ -43,7 +42,7 @@ namespace Miletia.Dao.Utils
 			return propertyPart.CustomType<TimeSpanUserType>();
 		}
 
-		public static PropertyPart CustomGuid(PropertyPart propertyPart)
+		public static PropertyPart CustomGuid(this PropertyPart propertyPart)
 		{
 			return propertyPart.CustomType<StringBackedGuidUserType>();
 		}
@@ -58,7 +57,7 @@ namespace Miletia.Dao.Utils
 			return identityPart.CustomType<StringBackedGuidUserType>();
 		}
 
-		public static PropertyPart CustomInt(PropertyPart propertyPart)
+		public static PropertyPart CustomInt(this PropertyPart propertyPart)
 		{
 			return propertyPart.CustomType<int>();
 		}
@@ -68,12 +67,12 @@ namespace Miletia.Dao.Utils
 			return propertyPart.CustomType<int>();
 		}
 
-		public static PropertyPart CustomText(PropertyPart propertyPart)
+		public static PropertyPart CustomText(this PropertyPart propertyPart)
 		{
 			return propertyPart.AsText();
 		}
 
-		public static PropertyPart CustomSerializable(PropertyPart propertyPart)
+		public static PropertyPart CustomSerializable(this PropertyPart propertyPart)
 		{
 			// Length int.MaxValue lets the serialized value use the largest column the dialect
 			// offers.

@@ -1,12 +1,13 @@
 using System;
 using System.Data;
+using System.Data.Common;
+using NHibernate.Engine;
 using System.Text;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.SqlTypes;
 using NHibernate.Type;
 using NHibernate.UserTypes;
-using Miletia.Manager.Common.Domain.ReportEngine;
 
 namespace Miletia.Dao.Utils
 {
@@ -58,17 +59,17 @@ namespace Miletia.Dao.Utils
 
 		public bool IsMutable { get { return false; } }
 
-		public void NullSafeSet(IDbCommand cmd, object value, int index)
+		public void NullSafeSet(DbCommand cmd, object value, int index, ISessionImplementor session)
 		{
 			// value.ToString() runs before the null check inside NullSafeSet, so a null value
 			// reaches this line first.
-			NHibernateUtil.String.NullSafeSet(cmd, value.ToString(), index);
+			NHibernateUtil.String.NullSafeSet(cmd, value.ToString(), index, session);
 		}
 
-		public object NullSafeGet(IDataReader rs, string[] names, object owner)
+		public object NullSafeGet(DbDataReader rs, string[] names, ISessionImplementor session, object owner)
 		{
 			// The column text must parse as a Guid.
-			return new Guid(NHibernateUtil.String.NullSafeGet(rs, names[0]).ToString());
+			return new Guid(NHibernateUtil.String.NullSafeGet(rs, names[0], session).ToString());
 		}
 	}
 }

@@ -14,6 +14,10 @@ namespace Miletia.Common.Monitoring
         /// </summary>
         Performance,
         /// <summary>
+        /// Monitoring type
+        /// </summary>
+        Monitoring = 2,
+        /// <summary>
         /// Security type
         /// </summary>
         Security = 3,

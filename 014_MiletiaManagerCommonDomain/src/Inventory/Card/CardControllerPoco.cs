@@ -7,7 +7,7 @@ namespace Miletia.Manager.Common.Domain.Inventory.Card
     /// Controller card reported by a device; equal when the hardware fields and the four strings match.
     /// </summary>
     [Serializable]
-    public class CardControllerPoco : HardwareEntity
+    public class CardControllerPoco : HardwareEntity, IEquatable<CardControllerPoco>
     {
         public virtual string Caption { get; set; }
 
@@ -16,6 +16,11 @@ namespace Miletia.Manager.Common.Domain.Inventory.Card
         public virtual string HardwareVersion { get; set; }
 
         public virtual string Type { get; set; }
+
+        public virtual bool Equals(CardControllerPoco other)
+        {
+            return Equals((object)other);
+        }
 
         public override bool Equals(object obj)
         {

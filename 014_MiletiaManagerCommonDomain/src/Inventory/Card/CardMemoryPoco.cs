@@ -7,7 +7,7 @@ namespace Miletia.Manager.Common.Domain.Inventory.Card
     /// Memory module reported by a device; Size is in bytes.
     /// </summary>
     [Serializable]
-    public class CardMemoryPoco : HardwareEntity
+    public class CardMemoryPoco : HardwareEntity, IEquatable<CardMemoryPoco>
     {
         public virtual long Size { get; set; }
 
@@ -22,6 +22,11 @@ namespace Miletia.Manager.Common.Domain.Inventory.Card
         public virtual string SlotNumber { get; set; }
 
         public virtual string Info { get; set; }
+
+        public virtual bool Equals(CardMemoryPoco other)
+        {
+            return Equals((object)other);
+        }
 
         public override bool Equals(object obj)
         {

@@ -7,11 +7,16 @@ namespace Miletia.Manager.Common.Domain.Inventory.Card
     /// Sound card reported by a device.
     /// </summary>
     [Serializable]
-    public class CardSoundPoco : HardwareEntity
+    public class CardSoundPoco : HardwareEntity, IEquatable<CardSoundPoco>
     {
         public virtual string Description { get; set; }
 
         public virtual string State { get; set; }
+
+        public virtual bool Equals(CardSoundPoco other)
+        {
+            return Equals((object)other);
+        }
 
         public override bool Equals(object obj)
         {

@@ -7,7 +7,7 @@ namespace Miletia.Manager.Common.Domain.Inventory.Card
     /// Video card reported by a device; MemoryQuantity is in bytes.
     /// </summary>
     [Serializable]
-    public class CardVideoPoco : HardwareEntity
+    public class CardVideoPoco : HardwareEntity, IEquatable<CardVideoPoco>
     {
         public virtual string Chipset { get; set; }
 
@@ -16,6 +16,11 @@ namespace Miletia.Manager.Common.Domain.Inventory.Card
         public virtual string Resolution { get; set; }
 
         public virtual string Description { get; set; }
+
+        public virtual bool Equals(CardVideoPoco other)
+        {
+            return Equals((object)other);
+        }
 
         public override bool Equals(object obj)
         {

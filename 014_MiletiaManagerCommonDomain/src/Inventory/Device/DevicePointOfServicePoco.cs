@@ -8,7 +8,7 @@ namespace Miletia.Manager.Common.Domain.Inventory.Device
     /// Point-of-service peripheral reported by a device.
     /// </summary>
     [Serializable]
-    public class DevicePointOfServicePoco : HardwareEntity
+    public class DevicePointOfServicePoco : HardwareEntity, IEquatable<DevicePointOfServicePoco>
     {
         public virtual string DeviceCategory { get; set; }
 
@@ -29,6 +29,11 @@ namespace Miletia.Manager.Common.Domain.Inventory.Device
         public virtual PosErrorType ErrorType { get; set; }
 
         public virtual ConnectionState State { get; set; }
+
+        public virtual bool Equals(DevicePointOfServicePoco other)
+        {
+            return Equals((object)other);
+        }
 
         public override bool Equals(object obj)
         {

@@ -7,7 +7,7 @@ namespace Miletia.Manager.Common.Domain.Inventory.Drive
     /// CD-ROM drive reported by a device; Size is kept as reported.
     /// </summary>
     [Serializable]
-    public class DriveCdromPoco : HardwareEntity
+    public class DriveCdromPoco : HardwareEntity, IEquatable<DriveCdromPoco>
     {
         public virtual string Caption { get; set; }
 
@@ -18,6 +18,11 @@ namespace Miletia.Manager.Common.Domain.Inventory.Drive
         public virtual string MediaType { get; set; }
 
         public virtual int Size { get; set; }
+
+        public virtual bool Equals(DriveCdromPoco other)
+        {
+            return Equals((object)other);
+        }
 
         public override bool Equals(object obj)
         {

@@ -4,12 +4,14 @@ using Miletia.Manager.Common.Domain.Common;
 namespace Miletia.Manager.Common.Domain.Inventory.Drive
 {
     /// <summary>
-    /// Disk drive reported by a device; Size is in bytes, Index is null when the agent does not send it.
+    /// Disk drive reported by a device; Size and Free are in bytes, Index is null when the agent does not send it.
     /// </summary>
     [Serializable]
-    public class DriveDiskPoco : HardwareEntity
+    public class DriveDiskPoco : HardwareEntity, IEquatable<DriveDiskPoco>
     {
         public virtual long Size { get; set; }
+
+        public virtual long Free { get; set; }
 
         public virtual string Name { get; set; }
 
@@ -25,9 +27,14 @@ namespace Miletia.Manager.Common.Domain.Inventory.Drive
 
         public virtual string InterfaceType { get; set; }
 
+        public virtual bool Equals(DriveDiskPoco other)
+        {
+            return Equals((object)other);
+        }
+
         public override bool Equals(object obj)
         {
-            return base.Equals(obj) && obj is DriveDiskPoco other && Size == other.Size && Name == other.Name
+            return base.Equals(obj) && obj is DriveDiskPoco other && Size == other.Size && Free == other.Free && Name == other.Name
                    && Description == other.Description && Type == other.Type && Version == other.Version
                    && Status == other.Status && Index == other.Index && InterfaceType == other.InterfaceType;
         }

@@ -8,7 +8,7 @@ namespace Miletia.Manager.Common.Domain.Inventory.Drive
     /// Partition reported by a device; Size and Free are in bytes, the indexes are null when unknown.
     /// </summary>
     [Serializable]
-    public class DrivePartitionPoco : HardwareEntity
+    public class DrivePartitionPoco : HardwareEntity, IEquatable<DrivePartitionPoco>
     {
         public virtual string Letter { get; set; }
 
@@ -29,6 +29,11 @@ namespace Miletia.Manager.Common.Domain.Inventory.Drive
         public virtual int? Index { get; set; }
 
         public virtual bool? SystemPartition { get; set; }
+
+        public virtual bool Equals(DrivePartitionPoco other)
+        {
+            return Equals((object)other);
+        }
 
         public override bool Equals(object obj)
         {

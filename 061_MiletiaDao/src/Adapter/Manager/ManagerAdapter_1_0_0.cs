@@ -14,21 +14,12 @@ using Miletia.Common.Models;
 using Miletia.Common.Models.ApplicationConfiguration;
 using Miletia.Common.Models.Common;
 using Miletia.Common.Models.Inventory;
-using Miletia.Common.Models.Layout;
 using Miletia.Common.Models.Monitor;
-using Miletia.Common.Models.Publication;
-using Miletia.Common.Models.Students;
 using Miletia.Common.Utils;
 using Miletia.Common.Models.DeviceConfiguration;
 using Miletia.Common.Models.DeviceSecurity;
 using Miletia.Common.Models.UserExperience;
 using Miletia.Common.Models.WriteFilter;
-using Miletia.Dao.Engine;
-using Miletia.Dao.Engine.Model;
-using Miletia.Dao.Engine.Model.Common;
-using Miletia.Dao.Engine.Model.Domaine.Workstation;
-using Miletia.Dao.Engine.Model.Profile;
-using Miletia.Dao.Engine.Repository;
 using Miletia.Dao.Repository.File;
 using Miletia.Manager.Common;
 using Miletia.Manager.Common.Domain.Common;
@@ -42,7 +33,6 @@ using Miletia.Manager.Common.Domain.Inventory.System;
 using Miletia.Manager.Common.Domain.Tasks;
 using Miletia.Manager.Common.Event;
 using Miletia.Web.Manager;
-using CdcKind = Miletia.Manager.Common.Domain.Common.CdcKind;
 
 namespace Miletia.Dao.Adapter.Manager
 {
@@ -1450,7 +1440,7 @@ namespace Miletia.Dao.Adapter.Manager
                 appProfilPoco.Login = appDto.Login;
                 appProfilPoco.Name = appDto.Name;
                 appProfilPoco.OldShell = appDto.OldShell;
-                appProfilPoco.Password = Utils.EncryptString(appDto.Password);
+                appProfilPoco.Password = Miletia.Common.Utils.Utils.EncryptString(appDto.Password);
                 appProfilPoco.PathExe = appDto.PathExe;
                 appProfilPoco.Port = appDto.Port;
                 appProfilPoco.ReplaceShell = appDto.ReplaceShell;
@@ -1532,7 +1522,7 @@ namespace Miletia.Dao.Adapter.Manager
                 result.Login = appProfilPoco.Login;
                 result.Name = appProfilPoco.Name;
                 result.OldShell = appProfilPoco.OldShell;
-                result.Password = Utils.DecryptString(appProfilPoco.Password);
+                result.Password = Miletia.Common.Utils.Utils.DecryptString(appProfilPoco.Password);
                 result.PathExe = appProfilPoco.PathExe;
                 result.Port = appProfilPoco.Port;
                 result.ReplaceShell = appProfilPoco.ReplaceShell;
@@ -3341,7 +3331,7 @@ namespace Miletia.Dao.Adapter.Manager
                 poco.Description = dto.Description;
                 poco.Name = dto.Name;
                 poco.Path = dto.Path;
-                poco.Started = dto.Started;
+                poco.Started = dto.Started.ToString();
                 poco.StartMode = dto.StartMode;
                 poco.TechnicalName = dto.TechnicalName;
             }
@@ -3373,7 +3363,7 @@ namespace Miletia.Dao.Adapter.Manager
                 result.Description = poco.Description;
                 result.Name = poco.Name;
                 result.Path = poco.Path;
-                result.Started = poco.Started;
+                result.Started = bool.TryParse(poco.Started, out var started) && started;
                 result.StartMode = poco.StartMode;
                 result.TechnicalName = poco.TechnicalName;
             }
@@ -3805,7 +3795,7 @@ namespace Miletia.Dao.Adapter.Manager
                                 // load thumb print in client
                                 if (string.IsNullOrEmpty(resourceDto.Hash))
                                 {
-                                    resourceDto.Hash = Utils.GetThumbprint(fileExists, HashAlgorithmType.Md5);
+                                    resourceDto.Hash = Miletia.Common.Utils.Utils.GetThumbprint(fileExists, HashAlgorithmType.Md5);
                                 }
 
                                 // load size in client
@@ -3857,9 +3847,8 @@ namespace Miletia.Dao.Adapter.Manager
                     resourceDto.ResourceGuid = fileBasePoco.Guid;
                     resourceDto.RessourceId = fileBasePoco.Id;
                     resourceDto.Size = fileBasePoco.Size;
-                    // Must run after the GUID, size and hash are set, because the download check
-                    // works on the model's resource fields.
-                    TodoFileTransfer.CheckModelDownload(resourceDto);
+                    // The download path needs the agent and the task: whoever sends the model sets it
+                    // (FileTransferUtils.CheckModelDownload(model, agentId, taskId) in 033).
                 }                
             }
 

@@ -1,11 +1,7 @@
 using System;
 using Miletia.Common;
 using Miletia.Common.Agent;
-using Miletia.Common.Models.AntiViralConfiguration;
-using Miletia.Common.Models.ClientConfiguration;
 using Miletia.Common.Models.Common;
-using Miletia.Common.Models.FilterConfiguration;
-using Miletia.Common.Models.FilterConfiguration.PhishingConfiguration;
 using Miletia.Common.Models.GeneralConfiguration;
 using Miletia.Manager.Common.Domain.Config;
 using AgentPoco = Miletia.Manager.Common.Domain.Config.AgentPoco;

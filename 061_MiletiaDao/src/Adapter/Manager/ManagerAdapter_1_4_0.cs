@@ -4,7 +4,6 @@ using System.Linq;
 using Miletia.Common.Command;
 using Miletia.Common.Commands;
 using Miletia.Common.Models;
-using Miletia.Common.Models.Agent;
 using Miletia.Common.Models.Common;
 using Miletia.Common.Monitoring;
 using Miletia.Common.Monitoring.Triggers;
@@ -21,7 +20,6 @@ using Miletia.Manager.Common.Domain.Monitoring;
 using Miletia.Manager.Common.Domain.Tasks;
 using Miletia.Manager.Common.Inventory;
 using Miletia.Manager.Common.Utils;
-using File = Miletia.Manager.Common.File.File;
 using FileBase = Miletia.Manager.Common.File.FileBase;
 using OperatingSystem = Miletia.Manager.Common.Inventory.OperatingSystem;
 

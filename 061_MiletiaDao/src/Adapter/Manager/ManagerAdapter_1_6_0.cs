@@ -1,6 +1,5 @@
 using Miletia.Common;
 using Miletia.Common.Agent;
-using Miletia.Common.Models.AgentManagement;
 using Miletia.Common.Models.Common;
 using Miletia.Common.Models.DeviceConfiguration;
 using Miletia.Common.Models.Inventory;
@@ -9,17 +8,9 @@ using Miletia.Manager.Common;
 using Miletia.Manager.Common.Domain.Common;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Inventory.Drive;
-using Miletia.Manager.Common.Domain.Inventory.Software;
 using Miletia.Manager.Common.Domain.Inventory.System;
-using Miletia.Manager.Common.Domain.Inventory.SystemSecurity.Firewall;
 using Miletia.Web.Api.Models;
-using Miletia.Web.Parsing;
 using Miletia.Web.Server.Administration;
-using Miletia.Web.Server.Administration.Helper;
-using Miletia.Web.Server.Administration.Wrap;
-using Miletia.Web.Server.Administration.Wrap.V1;
-using static Miletia.Manager.Common.CheckHelper;
-using static Miletia.Web.Server.Administration.CheckHelper;
 
 namespace Miletia.Dao.Adapter.Manager
 {
@@ -90,18 +81,17 @@ namespace Miletia.Dao.Adapter.Manager
         }
 
         /// <summary>
-        /// Proxy settings are stored through the enterprise overload, since the proxy model is
-        /// passed as its enterprise base type. The null check below decides the final result,
-        /// whatever the first call returned.
+        /// Proxy settings are stored through the base proxy overload. The null check below decides
+        /// the final result, whatever the first call returned.
         /// </summary>
         protected virtual bool LoadEntity(AgentPoco agentPoco, ConfigurationProxyModel proxyDto)
         {
             bool res = false;
-            res = base.LoadEntity(agentPoco, (ConfigurationEnterpriseModel)proxyDto);
+            res = base.LoadEntity(agentPoco, proxyDto);
 
             if (agentPoco != null && proxyDto != null)
             {
-                base.LoadEntity(agentPoco, (ConfigurationEnterpriseModel)proxyDto);
+                base.LoadEntity(agentPoco, proxyDto);
                 res = true;
             }
             else

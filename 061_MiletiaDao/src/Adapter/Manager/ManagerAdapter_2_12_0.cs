@@ -5,26 +5,13 @@ using Miletia.Manager.Common.Domain.Inventory.System;
 using Miletia.Common.Models;
 using Miletia.Common.Models.Common;
 using Miletia.Manager.Common.Domain;
-using Miletia.Manager.Common.Domain.Processes;
 using Miletia.Common.Models.Inventory;
 using System.Web.Script.Serialization;
 using Miletia.Common.Models.WriteFilter;
 using Miletia.Common;
-using Miletia.Manager.Common.Domain.Network;
 using Miletia.Common.Models.ApplicationConfiguration;
 using Miletia.Common.Agent;
-using Miletia.Common.Models.ApplicationState;
-using Miletia.Common.Models.ApplicationSecurity;
-using Miletia.Manager.Common.Commands;
-using Miletia.Common.Models.DiskState;
-using Miletia.Common.Models.Update;
-using Miletia.Common.Models.ReferenceDocument;
-using Miletia.Common.Models.HardwareState;
-using Miletia.Common.ServersApi;
-using Miletia.Common.Models.ControlPanel;
-using Miletia.Manager.Common.Domain.Plugins;
 using System.IO;
-using Miletia.Common.Common.Tools;
 
 namespace Miletia.Dao.Adapter.Manager
 {
@@ -170,7 +157,7 @@ namespace Miletia.Dao.Adapter.Manager
                 success = base.LoadEntity(poco, dto);
 
                 //load architecture information
-                poco.Architecture = (dto.Is64Bits ? OsArchitecture.x64 : OsArchitecture.x32);
+                poco.Architecture = (dto.Is64Bits ? OsArchitecture._64_Bit : OsArchitecture._32_Bit);
             }
             else
             {
@@ -198,7 +185,7 @@ namespace Miletia.Dao.Adapter.Manager
 
 
                 // Any architecture other than x64 is reported as not 64-bit.
-                result.Is64Bits = (poco.Architecture == OsArchitecture.x64);
+                result.Is64Bits = (poco.Architecture == OsArchitecture._64_Bit);
             }
 
             return success;

@@ -1,8 +1,7 @@
+using Miletia.Common.Models.GeneralConfiguration.Miscellaneous;
 using System;
 using System.Linq;
 using Miletia.Common;
-using Miletia.Common.Models.GeneralConfiguration.Miscellaneous;
-using Miletia.Dao.Repository.Agent;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.RemoteServices;
 using MyGeneralConfiguration = Miletia.Common.Models.GeneralConfiguration;

@@ -4,25 +4,12 @@ using Miletia.Manager.Common.Domain.Inventory;
 using Miletia.Manager.Common.Domain.Inventory.System;
 using Miletia.Common.Models;
 using Miletia.Manager.Common.Domain;
-using Miletia.Manager.Common.Domain.Processes;
 using Miletia.Common.Models.Inventory;
 using System.Web.Script.Serialization;
 using Miletia.Common.Models.WriteFilter;
 using Miletia.Common;
-using Miletia.Manager.Common.Domain.Network;
 using Miletia.Common.Models.ApplicationConfiguration;
 using Miletia.Common.Agent;
-using Miletia.Common.Models.ApplicationState;
-using Miletia.Common.Models.ApplicationSecurity;
-using Miletia.Manager.Common.Commands;
-using Miletia.Common.Models.DiskState;
-using Miletia.Common.Models.Update;
-using Miletia.Common.Models.ReferenceDocument;
-using Miletia.Common.Models.HardwareState;
-using Miletia.Common.ServersApi;
-using Miletia.Common.Models.ControlPanel;
-using Miletia.Manager.Common.Domain.Plugins;
-using Miletia.Common.Common.Tools;
 
 namespace Miletia.Dao.Adapter.Manager
 {

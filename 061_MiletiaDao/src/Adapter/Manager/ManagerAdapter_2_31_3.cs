@@ -2,7 +2,6 @@ using System;
 using Miletia.Common.Logging;
 using Miletia.Common.Models.DeviceSecurity;
 using Miletia.Dao.Repository;
-using Miletia.Dao.Repository.Agent;
 using Miletia.Dao.Repository.Inventory;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Config.ReadOnly;

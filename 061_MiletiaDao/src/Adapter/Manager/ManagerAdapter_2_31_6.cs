@@ -1,7 +1,5 @@
 using System;
-using Miletia.Common.Helpers;
 using Miletia.Common.Models.DeviceConfiguration;
-using Miletia.Dao.Repository.Agent;
 using Miletia.Manager.Common.Domain.Config;
 
 namespace Miletia.Dao.Adapter.Manager

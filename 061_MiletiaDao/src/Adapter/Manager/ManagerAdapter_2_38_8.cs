@@ -1,6 +1,5 @@
 using System;
 using Miletia.Common.Models.Inventory;
-using Miletia.Logging;
 using Miletia.Manager.Common.Domain.Inventory.System;
 
 namespace Miletia.Dao.Adapter.Manager

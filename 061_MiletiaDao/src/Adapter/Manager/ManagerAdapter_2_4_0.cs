@@ -1,27 +1,16 @@
 using System;
 using Miletia.Common.Agent;
 using Miletia.Common.Commands;
-using Miletia.Common.Informations;
 using Miletia.Common.Models;
 using Miletia.Common.Models.DeviceSecurity;
 using Miletia.Common.Models.Inventory;
-using Miletia.Common.Models.Plugins;
-using Miletia.Inventory;
-using Miletia.Manager.Common.Admin;
-using Miletia.Manager.Common.Commands;
-using Miletia.Manager.Common.Device;
-using Miletia.Manager.Common.Domain.Administration;
 using Miletia.Manager.Common.Domain.Common;
 using Miletia.Manager.Common.Domain.Config;
-using Miletia.Manager.Common.Domain.DeviceGroups;
 using Miletia.Manager.Common.Domain.Inventory;
 using Miletia.Manager.Common.Domain.Inventory.Card;
 using Miletia.Manager.Common.Domain.Inventory.Drive;
-using Miletia.Manager.Common.Domain.Logs;
-using Miletia.Manager.Common.Domain.Tree;
 using Miletia.Manager.Common.Inventory;
 using Miletia.Manager.Common.Models;
-using Miletia.Manager.Common.Tree;
 
 namespace Miletia.Dao.Adapter.Manager
 {

@@ -102,7 +102,7 @@ namespace Miletia.Dao.Mapping.Config
             Map(x => x.Domain);
             // The column rejects NULL, so the flags value has to be set even when no feature is
             // available.
-            Map(x => x.AvailableFeatures).CustomType<Common.Agent.AgentFeatures>().Not.Nullable();
+            Map(x => x.AvailableFeatures).CustomType<Miletia.Common.Agent.AgentFeatures>().Not.Nullable();
             Map(x => x.RebootRequired);
             Map(x => x.OsLanguage);
             Map(x => x.SystemDateTime).CustomDateTime();

@@ -1,7 +1,7 @@
 namespace Miletia.Dao.Mapping.Config
 {
     using FluentNHibernate.Mapping;
-    using Manager.Common.Domain.Config;
+    using Miletia.Manager.Common.Domain.Config;
 
     internal sealed class GroupTagMap : ClassMap<GroupTagPoco>
     {

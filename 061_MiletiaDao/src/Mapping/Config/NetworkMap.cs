@@ -1,7 +1,7 @@
 namespace Miletia.Dao.Mapping.Config
 {
     using FluentNHibernate.Mapping;
-    using Manager.Common.Domain.Config;
+    using Miletia.Manager.Common.Domain.Config;
 
     /// <summary>
     /// Maps NetworkPoco to the wp_network table, one row per adapter setting; column names follow

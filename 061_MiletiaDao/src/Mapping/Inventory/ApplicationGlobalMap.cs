@@ -3,7 +3,6 @@ using Miletia.Dao.Mapping.Config.ReadOnly;
 using Miletia.Dao.Utils;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Inventory;
-using Miletia.Manager.Common.Domain.Policies.ReadOnly;
 using Miletia.Manager.Common.Domain.Tasks.ReadOnly;
 
 namespace Miletia.Dao.Mapping.Inventory

@@ -10,7 +10,7 @@ namespace Miletia.Dao.Mapping.RemoteServices
     {
         public VncMap()
         {
-            DiscriminatorValue(RemoteServiceType.Vnc);
+            DiscriminatorValue(RemoteServiceType.VNC);
 
             Map(x => x.Port);
             Map(x => x.ServiceInstalled);

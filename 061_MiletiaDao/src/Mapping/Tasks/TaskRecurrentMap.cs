@@ -2,7 +2,6 @@ using System.Linq.Expressions;
 using FluentNHibernate.Mapping;
 using Miletia.Manager.Common.Domain.Tasks;
 using Miletia.Dao.Utils;
-using Miletia.Dao.Mapping.Helpers;
 
 namespace Miletia.Dao.Mapping.Tasks
 {

@@ -25,7 +25,7 @@ namespace Miletia.Dao.Mapping.WebManager
             SchemaUtils.CustomDateTime(Map((x) => x.CreationDate));
             // Defaults to Guid.Empty in the schema, so rows without an identifier hold the
             // all-zero guid rather than null.
-            SchemaUtils.CustomGuid(Map((x) => x.AgentIdentifier)).Default(string.Format("{0}", Guid.Empty));
+            SchemaUtils.CustomGuid(Map((x) => x.AgentIdentifier)).Default(string.Format("'{0}'", Guid.Empty));
 
             Map((x) => x.IpAddress);
             Map((x) => x.Hostname);

@@ -15,6 +15,7 @@ namespace Miletia.Dao.Mapping.WebManager
             Table("wp_secu_roles");
             Id(x => x.Id);
             Map(x => x.Name);
+            Map(x => x.RoleEnum);
 
             // Inverse side of the profile-role link; changes to Profiles alone are not saved.
             HasManyToMany(x => x.Profiles)

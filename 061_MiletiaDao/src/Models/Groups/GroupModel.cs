@@ -1,6 +1,5 @@
 using System;
 using Newtonsoft.Json;
-using Miletia.Manager.Common.Domain.Bss;
 using Miletia.Manager.Common.Domain.Groups;
 
 

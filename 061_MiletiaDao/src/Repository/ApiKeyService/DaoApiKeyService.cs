@@ -1,4 +1,4 @@
-using Miletia.Manager.Common.Domain.ApiKeyService;
+using Miletia.Manager.Common.Domain.WebApi;
 
 namespace Miletia.Dao.Repository.ApiKeyService
 {
@@ -6,7 +6,7 @@ namespace Miletia.Dao.Repository.ApiKeyService
     /// Data access for API key service records keyed by int, with no queries beyond those inherited
     /// from the base class.
     /// </summary>
-    public class DaoApiKeyService : DaoBase<ApiKeyServicePoco, int>
+    public class DaoApiKeyService : DaoBase<ApiKeyPoco, int>
     {
         public DaoApiKeyService(DaoTransaction transaction)
             : base(transaction)

@@ -1,3 +1,4 @@
+using Miletia.Dao.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,7 +10,6 @@ using Miletia.Common.Logging;
 using Miletia.Common.PatchManagement.WindowsUpdate;
 using Miletia.Dao.Grids;
 using Miletia.Dao.Models.Breadcrumb;
-using Miletia.Dao.Models.Patches;
 using Miletia.Dao.Utils;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Config.ReadOnly;
@@ -105,7 +105,7 @@ namespace Miletia.Dao.Repository.Common
                  .Add(Projections.Property(() => entity.IpAddress).WithAlias(() => model.IpAddress))
                 )
                 .SetResultTransformer(Transformers.AliasToBean<DeviceInfo>())
-                .List(() => entity, session, out totalRows, gridParameters, projector, null);
+                .List<AgentEnrolledNetworkViewPoco, DeviceInfo>(() => entity, session, out totalRows, gridParameters, projector, null);
         }
 
         public IList<object[]> CountOperatingSystemsInGroups(GroupManual[] groups, bool includeUnassigned, bool excludeAndroidAgents)

@@ -6,23 +6,14 @@ using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Transform;
 using Miletia.Common;
-using Miletia.Common.Extensions;
 using Miletia.Common.Logging;
-using Miletia.Common.ManagementJobs;
 using Miletia.Common.PatchManagement.WindowsUpdate;
-using Miletia.Common.PackageManagement;
-using Miletia.Common.ThirdPartyUpdates;
-using Miletia.Common.ThirdPartyUpdates.Catalog;
-using Miletia.Dao.Repository.Common.Hydrators;
 using Miletia.Dao.Utils;
 using Miletia.Manager.Common.Domain.Common;
 using Miletia.Manager.Common.Domain.Config;
-using Miletia.Manager.Common.Domain.Config.IncidentIntelligence;
 using Miletia.Manager.Common.Domain.Config.ReadOnly;
 using Miletia.Manager.Common.Domain.Groups;
-using Miletia.Manager.Common.Domain.PatchManagement.FortyDaysOfPatching;
 using Miletia.Manager.Common.Domain.PatchManagement.WindowsUpdate;
-using Miletia.Manager.Common.Domain.PackageManagement;
 using Miletia.Manager.Common.Domain.WebManager;
 
 namespace Miletia.Dao.Repository.Common
@@ -208,8 +199,8 @@ namespace Miletia.Dao.Repository.Common
                         Projections.Cast(NHibernateUtil.Enum(typeof(OnOffStatus)), QueryUtils.CreateAdditionProjection(Projections.Property(() => onOffQuickReport.AgentConnectionState), Projections.Constant(2))),
                         Projections.Conditional(
                             Restrictions.Eq(Projections.Property(() => onOffQuickReport.InIncident), true),
-                            Projections.Cast(NHibernateUtil.Enum(typeof(OnOffStatus)), Projections.Constant(OnOffStatus.EnrolledOffline)),
-                            Projections.Cast(NHibernateUtil.Enum(typeof(OnOffStatus)), Projections.Constant(OnOffStatus.EnrolledOnline)))
+                            Projections.Cast(NHibernateUtil.Enum(typeof(OnOffStatus)), Projections.Constant(OnOffStatus.Offline)),
+                            Projections.Cast(NHibernateUtil.Enum(typeof(OnOffStatus)), Projections.Constant(OnOffStatus.Online)))
                     )
                 );
 

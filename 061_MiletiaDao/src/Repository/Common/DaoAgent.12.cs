@@ -29,7 +29,7 @@ namespace Miletia.Dao.Repository.Common
             // Uses UTC, so LastInventory must be stored in UTC for the comparison to hold.
             var outdatedInventoryDate = DateTime.UtcNow - inventoryFrequencyDiff;
             return session.QueryOver<AgentPoco>()
-                          .Where(x => !x.Removed && x.EnrollementState == AgentEnrollementState.Accepted && x.Licence == AgentLicence.Assigned)
+                          .Where(x => !x.Removed && x.EnrollementState == EnrollementState.Accepted && x.Licence == LicenseType.Full)
                           .And(x => x.LastInventory < outdatedInventoryDate)
                           .OrderBy(x => x.LastInventory)
                           .Desc

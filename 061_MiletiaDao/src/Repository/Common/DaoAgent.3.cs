@@ -3,18 +3,14 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using Miletia.Common.Logging;
-using Miletia.Dao.NHibernate;
 using Miletia.Dao.Utils;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Groups;
 using Miletia.Manager.Common.Domain.Inventory;
-using Miletia.Manager.Common.Domain.Inventory.ApplicationSpecific;
 using Miletia.Manager.Common.Domain.Inventory.System;
-using Miletia.Manager.Common.Domain.UI;
 using Miletia.Manager.Common.Domain.WebManager;
 using NHibernate.Criterion;
 using NHibernate.Transform;
-using Environment = Miletia.Manager.Common.Domain.Inventory.ApplicationSpecific.Environment;
 
 namespace Miletia.Dao.Repository.Common
 {

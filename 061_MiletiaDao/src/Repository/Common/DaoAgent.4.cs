@@ -8,8 +8,6 @@ using System;
 using System.Data;
 using NHibernate.Transform;
 using System.Net;
-using Miletia.Common.Util.String;
-using Miletia.Common.Domain;
 
 
 namespace Miletia.Dao.Repository.Common

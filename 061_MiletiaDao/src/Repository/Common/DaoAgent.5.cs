@@ -8,7 +8,6 @@ using Miletia.Common.Logging;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Inventory.Device;
 using Miletia.Manager.Common.Domain.Inventory.Card;
-using Miletia.Common.Resources;
 using Miletia.Dao.Utils;
 using Miletia.Manager.Common.Utils;
 using Agent = Miletia.Common.Agent;
@@ -16,11 +15,9 @@ using Miletia.Common.Agent;
 
 namespace Miletia.Dao.Repository.Common
 {
-    using Manager.Common.Domain;
-    using Manager.Common.Domain.Inventory;
-    using Manager.Common.Domain.Config.Enum;
-    using Manager.Common.Domain.Config;
-    using Manager.Common.Domain.Supervision;
+    using Miletia.Manager.Common.Domain;
+    using Miletia.Manager.Common.Domain.Inventory;
+    using Miletia.Manager.Common.Domain.Config;
     using NHibernate.Criterion;
 
     public partial class DaoAgent : DaoBase<AgentPoco, int>
@@ -206,7 +203,7 @@ namespace Miletia.Dao.Repository.Common
                 if (agents.Count == 1 && agents[0].DuplicationReason == DuplicationReason.None)
                 {
                     AgentPoco fondAgent = agents[0];
-                    DuplicationReason tmpReason = ManagerCommon.GuessDuplicationReason(agentIdentity.GeneratedHash, fondAgent.GeneratedHash);
+                    DuplicationReason tmpReason = ManagerCommon.GuessDuplicationReason(agentIdentity.GeneratedHash, fondAgent.GeneratedHash, false);
                     if (!tmpReason.HasFlag(DuplicationReason.HostNameDoesNotMatch))
                     {
                         if (tmpReason.HasFlag(DuplicationReason.AgentDuplicate) || tmpReason.HasFlag(DuplicationReason.ClientIntegrityDuplicate))
@@ -244,7 +241,7 @@ namespace Miletia.Dao.Repository.Common
                         if (agent != null)
                         {
                             Logger.GetLogger(this).Debug("Agent found : {0}", agent.AgentIdentifier);
-                            DuplicationReason conflicts = ManagerCommon.GuessDuplicationReason(generatedHash, agent.GeneratedHash);
+                            DuplicationReason conflicts = ManagerCommon.GuessDuplicationReason(generatedHash, agent.GeneratedHash, false);
                             if (ManagerCommon.IsConflictingReason(conflicts))
                             {
                                 agentsToInspect.Add(agent, conflicts);

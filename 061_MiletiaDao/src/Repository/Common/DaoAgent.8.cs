@@ -69,7 +69,7 @@ namespace Miletia.Dao.Repository.Common
         /// </summary>
         public IList<string> GetAllDistinctRulesName()
         {
-            return session.QueryOver<MonitoringRule>().Select(Projections.Distinct(Projections.Property<MonitoringRule>(x => x.Name))).Where(x => x.TypeAlert == Manager.Common.Domain.Monitoring.AlertType.Monitoring && !x.Removed).List<string>();
+            return session.QueryOver<MonitoringRule>().Select(Projections.Distinct(Projections.Property<MonitoringRule>(x => x.Name))).Where(x => x.TypeAlert == Miletia.Common.Monitoring.MonitorRuleTypeAlert.Monitoring && !x.Removed).List<string>();
         }
 
         /// <summary>
@@ -114,7 +114,7 @@ namespace Miletia.Dao.Repository.Common
                 IList<AgentPoco> agents = FindBySavedHash(saved.GeneratedHash);
                 foreach (AgentPoco discover in agents)
                 {
-                    DuplicationReason reason = Manager.Common.Utils.ManagerCommon.GuessDuplicationReason(discover.GeneratedHash, agent.GeneratedHash, false);
+                    DuplicationReason reason = Miletia.Manager.Common.Utils.ManagerCommon.GuessDuplicationReason(discover.GeneratedHash, agent.GeneratedHash, false);
                     // Agents judged identical keep their old SavedHash. Only agents that differ
                     // are re-pointed to this agent and store the reason.
                     if (!reason.HasFlag(DuplicationReason.Identical))
@@ -208,7 +208,7 @@ namespace Miletia.Dao.Repository.Common
                     string[] m = macAddress.Split(':');
                     // new Guid throws FormatException unless the MAC has six two-digit hex octets,
                     // since the result must be exactly 32 hex digits.
-                    Guid inversedMac = new System.Guid(string.Concat("0000000000000000", string.Concat(m.Reverse()), "0000"));
+                    Guid inversedMac = new System.Guid(string.Concat("0000000000000000", string.Concat(Enumerable.Reverse(m)), "0000"));
                     // Guid.ToString() yields the lowercase hyphenated form, so the comparison is
                     // against that text.
                     ICriterion like = Restrictions.InsensitiveLike(agentIdentifier, inversedMac.ToString());

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using NHibernate.Criterion;
 using Miletia.Dao.Models;
-using Miletia.Manager.Common.Utils.Extensions;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Inventory.System;
 using Miletia.Manager.Common.Domain.RemoteServices;
@@ -253,7 +252,7 @@ namespace Miletia.Dao.Repository.Common
             ICriterion isNullCriterion = Restrictions.IsNull(enrollmentStateProjection);
             // A null state does not satisfy Not(Eq), so the IsNull branch is needed to keep agents
             // that have no state yet.
-            ICriterion notEnrolledCriterion = Restrictions.Not(Restrictions.Eq(enrollmentStateProjection, (int)EnrollmentState.Enrolled));
+            ICriterion notEnrolledCriterion = Restrictions.Not(Restrictions.Eq(enrollmentStateProjection, (int)EnrollementState.Enrolled));
 
             // at first, exclude enrolled and removed agents
             query = query.Where(Restrictions.Or(isNullCriterion, notEnrolledCriterion)).AndNot(x => x.Removed);
@@ -270,14 +269,14 @@ namespace Miletia.Dao.Repository.Common
                     {
                         ICriterion isFailure = Restrictions.Eq(GetProjection(query, "Failure", ref tablesJoined), 0);
                         ICriterion isUnenrolled = Restrictions.Eq(GetProjection(query, "Unenrolled", ref tablesJoined), 1);
-                        ICriterion isNotEnrolled = Restrictions.Eq(enrollmentStateProjection, (int)EnrollmentState.NotEnrolled);
+                        ICriterion isNotEnrolled = Restrictions.Eq(enrollmentStateProjection, (int)EnrollementState.NotEnrolled);
                         filter = Restrictions.And(Restrictions.And(notEnrolledCriterion, isFailure), Restrictions.And(isUnenrolled, isNotEnrolled));
                     }
                     else if (valueFilter.field == "EnrollmentState" && valueFilter.data == "0")
                     {
                         ICriterion isFailure = Restrictions.Eq(GetProjection(query, "Failure", ref tablesJoined), 0);
                         ICriterion isNotUnenrolled = Restrictions.Eq(GetProjection(query, "Unenrolled", ref tablesJoined), 0);
-                        ICriterion isNotEnrolled = Restrictions.Eq(enrollmentStateProjection, (int)EnrollmentState.NotEnrolled);
+                        ICriterion isNotEnrolled = Restrictions.Eq(enrollmentStateProjection, (int)EnrollementState.NotEnrolled);
                         filter = Restrictions.And(Restrictions.And(notEnrolledCriterion, isFailure), Restrictions.And(isNotUnenrolled, isNotEnrolled));
                     }
                     else if (valueFilter.field == "EnrollmentState" && valueFilter.data == "4")
@@ -344,7 +343,7 @@ namespace Miletia.Dao.Repository.Common
 
             return session.QueryOver<AgentPoco>(() => agent)
                 .Where(x => x.IsLegacy)
-                .Where(x => x.EnrollementState == EnrollmentState.WaitingForEnrollmentAccept)
+                .Where(x => x.EnrollementState == EnrollementState.WaitEnrollement)
                 .WhereIn(x => x.AgentIdentifier, agentIdentifiers);
         }
 
@@ -367,8 +366,8 @@ namespace Miletia.Dao.Repository.Common
             IProjection stateProj = GetProjection(query, "EnrollmentState", ref tablesJoined);
 
             ICriterion notEnrolledCriterion = Restrictions.IsNull(stateProj);
-            ICriterion pendingEnrollmentCriterion = Restrictions.Eq(stateProj, (int)EnrollmentState.NotEnrolled);
-            ICriterion pendingUnenrollmentCriterion = Restrictions.Eq(stateProj, (int)EnrollmentState.WaitingForUnenrollmentAccept);
+            ICriterion pendingEnrollmentCriterion = Restrictions.Eq(stateProj, (int)EnrollementState.NotEnrolled);
+            ICriterion pendingUnenrollmentCriterion = Restrictions.Eq(stateProj, (int)EnrollementState.WaitUnenrollement);
             ICriterion pendingCriterion = Restrictions.Or(pendingEnrollmentCriterion, pendingUnenrollmentCriterion);
 
             ICriterion criterion = Restrictions.Or(notEnrolledCriterion, pendingCriterion);
@@ -416,7 +415,7 @@ namespace Miletia.Dao.Repository.Common
             return session.QueryOver<AgentPoco>(() => agent)
                 .Where(x => x.IsLegacy)
                 .Where(x => x.IsLocalServer)
-                .Where(x => x.EnrollementState == EnrollmentState.NotEnrolled)
+                .Where(x => x.EnrollementState == EnrollementState.NotEnrolled)
                 .WhereIn(x => x.AgentIdentifier, agentIdentifiers);
         }
 
@@ -435,7 +434,7 @@ namespace Miletia.Dao.Repository.Common
             return session.QueryOver<AgentPoco>(() => agent)
                 .Where(x => x.IsLegacy)
                 .WhereNot(x => x.IsLocalServer)
-                .Where(x => x.EnrollementState == EnrollmentState.NotEnrolled)
+                .Where(x => x.EnrollementState == EnrollementState.NotEnrolled)
                 .WhereIn(x => x.AgentIdentifier, agentIdentifiers);
         }
 
@@ -453,8 +452,8 @@ namespace Miletia.Dao.Repository.Common
         {
             var list = session.QueryOver<AgentPoco>()
                 .Where(x => x.IsLegacy)
-                .And(x => x.Licence == LicenceType.NotAnObstacle)
-                .And(x => x.EnrollementState == EnrollmentState.WaitingForEnrollmentAccept)
+                .And(x => x.Licence == LicenseType.NotAnObstacle)
+                .And(x => x.EnrollementState == EnrollementState.WaitEnrollement)
                 .List();
 
             if(list.Count > 0)

@@ -1,3 +1,4 @@
+using Miletia.Manager.Common.Domain.Conformity.ReadOnly;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -34,7 +35,7 @@ namespace Miletia.Dao.Repository.Common
             {
                 return session.QueryOver<AgentPoco>()
                     .Where(x => x.IsLegacy)
-                    .And(x => x.Licence == LicenceType.Free)
+                    .And(x => x.Licence == LicenseType.Free)
                     .And(x => x.EnrollementState != EnrollementState.ENROLLED)
                     .AndNot(x => x.Removed)
                     .RowCount() > 0;
@@ -69,7 +70,7 @@ namespace Miletia.Dao.Repository.Common
             return session.QueryOver<AgentIdentifierLightPoco>()
                     .Where(x => !x.Removed)
                     .And(x => x.EnrollementState == EnrollementState.ENROLLED)
-                    .And(x => x.Licence == LicenceType.Free)
+                    .And(x => x.Licence == LicenseType.Free)
                     .And(x => x.DeviceAgentVersion != fileVersion)
                     .And(familyFilter)
                     .OrderBy(x => x.DeviceAgentVersion).Asc

@@ -39,8 +39,8 @@ namespace Miletia.Dao.Repository.Common
             var ret = new List<CustomFieldTablePoco>();
             // Only fields that are not removed, have an installed licence and are enabled reach
             // the grid, whatever the user's scope.
-            var rootQuery = session.QueryOver<CustomFieldTablePoco>().Where(x => !x.Removed && x.Licence == CustomFieldLicenceStatus.Installed
-                                                                                 && x.EnrollementState == CustomFieldEnrollementState.Enabled);
+            var rootQuery = session.QueryOver<CustomFieldTablePoco>().Where(x => !x.Removed && x.Licence == LicenseType.Full
+                                                                                 && x.EnrollementState == EnrollementState.Enrolled);
 
             QueryOver<CustomFieldTablePoco, CustomFieldTablePoco> scopeQuery = null;
 

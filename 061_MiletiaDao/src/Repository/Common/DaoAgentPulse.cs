@@ -1,7 +1,6 @@
 namespace Miletia.Dao.Repository.Common
 {
     using Miletia.Manager.Common.Domain.Config;
-    using Miletia.Manager.Common.Util;
     using Miletia.Dao.Utils;
     using NHibernate.Criterion;
     using System;
@@ -10,12 +9,9 @@ namespace Miletia.Dao.Repository.Common
     using System.Data.Common;
     using NHibernate;
     using System.Linq;
-    using Miletia.Manager.Common.Domain.Vnc;
     using Miletia.Manager.Common.Domain;
     using Miletia.Manager.Common.Domain.Config.ReadOnly;
-    using Miletia.Manager.Common.Models.Config;
     using System.Collections;
-    using Miletia.Manager.Common.Domain.Config.Write;
 
     public class DaoAgentPulse : DaoBase<AgentPulsePoco, int>
     {

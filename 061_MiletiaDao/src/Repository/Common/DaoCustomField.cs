@@ -8,7 +8,6 @@ using NHibernate.SqlCommand;
 using NHibernate.Transform;
 using Miletia.Dao.Grids;
 using Miletia.Dao.Models.CustomFields;
-using Miletia.Dao.Models.Filter;
 using Miletia.Dao.Utils;
 using Miletia.Manager.Common.Domain.Common;
 using Miletia.Manager.Common.Domain.Config;
@@ -217,7 +216,7 @@ namespace Miletia.Dao.Repository.Common
 
             // Fields granted to the root group or to any group in the hierarchy; a field granted
             // to several matching groups can appear more than once.
-            return QueryUtils.List(
+            return QueryUtils.List<CustomFieldPoco, CustomFieldModel>(
                     QueryUtils.CreateCriteria<GroupManual>(
                             QueryUtils
                                 .CreateQuery<CustomFieldPoco>(() => entity)

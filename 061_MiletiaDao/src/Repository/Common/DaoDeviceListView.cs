@@ -40,7 +40,7 @@ namespace Miletia.Dao.Repository.Common
             IQueryOver<DeviceListViewPoco, DeviceListViewPoco> query = InitQuery()
                                                                             .WhereRestrictionOn(a => a.AgentIdentifier).IsIn(agentIdentifiers as ICollection);
             // FinalizeQuery applies the paging, sorting and filter and sets count.
-            return FinalizeQuery(query, limit, out count, sidx, sord, filter);
+            return FinalizeQuery(query, filter, out count, limit, sidx, sord);
         }
         public IList<DeviceListViewPoco> GetAllSelected(IEnumerable<Guid> agentIdentifiers)
         {
@@ -53,7 +53,7 @@ namespace Miletia.Dao.Repository.Common
             // Enrolled means the enrollment state is Accepted; the Licence test repeats the one in
             // InitQuery.
             IQueryOver<DeviceListViewPoco, DeviceListViewPoco> query = InitQuery().And(a => a.EnrollementState == EnrollementState.Accepted && a.Licence == 0);
-            return FinalizeQuery(query, limit, out count, sidx, sord, filter);
+            return FinalizeQuery(query, filter, out count, limit, sidx, sord);
         }
         public IList<DeviceListViewPoco> GetAllEnrolled()
         {
@@ -95,7 +95,7 @@ namespace Miletia.Dao.Repository.Common
                             // The stored property of the GroupAuto replaces the one on the filter
                             // before it is turned into a query rule.
                             groupFilter.Property = groupAuto.Property;
-                            QueryUtils.QueryFromRequest(query, new JsonFilter.JsonValueFilter(groupFilter).Filter);
+                            QueryUtils.QueryFromRequest(query, JsonFilter.GetJsonFilter(groupFilter));
                         }
                         else
                         {
@@ -114,7 +114,7 @@ namespace Miletia.Dao.Repository.Common
                     if (group == null)
                         group = daoGroupAuto.GetRootGroup((groupFilter.Parent as IGroupDynamic));
 
-                    QueryUtils.QueryFromRequest(query, new JsonFilter.JsonValueFilter(groupFilter).Filter);
+                    QueryUtils.QueryFromRequest(query, JsonFilter.GetJsonFilter(groupFilter));
                 }
                 if (group is GroupManual)
                 {
@@ -124,7 +124,7 @@ namespace Miletia.Dao.Repository.Common
                     query.AndRestrictionOn(a => a.Group).IsIn(daoGroupManual.GetAllFromGroup(group as GroupManual) as ICollection);                    
                 }
             }
-            return FinalizeQuery(query, limit, out count, sidx, sord, filter);
+            return FinalizeQuery(query, filter, out count, limit, sidx, sord);
         }
         /// <summary>
         /// Unpaged variant; with GroupFilters it can run several queries and concatenate their
@@ -286,12 +286,12 @@ namespace Miletia.Dao.Repository.Common
                 }
             }
 
-            return CountDistinct(query);
+            return query.CountDistinct();
         }
         public IList<DeviceListViewPoco> GetAllDiscovered(RequestLimit limit, out int count, string sidx = null, string sord = null, JsonFilter filter = null)
         {
             IQueryOver<DeviceListViewPoco, DeviceListViewPoco> query = InitQuery();
-            return FinalizeQuery(query, limit, out count, sidx, sord, filter);
+            return FinalizeQuery(query, filter, out count, limit, sidx, sord);
         }
         /// <summary>
         /// Returns one group id per enrolled device with a group, so ids repeat when a group holds

@@ -5,12 +5,6 @@ namespace Miletia.Dao.Repository.Common
 
     using System.Collections.Generic;
     using NHibernate.Criterion;
-    using Miletia.Manager.Common.Util;
-    using Miletia.Manager.Common.Domain.Inventory.Memory;
-    using Miletia.Manager.Common.Domain.Inventory.StorageUnit;
-    using Miletia.Manager.Common.Domain.Inventory.Processor;
-    using Miletia.Manager.Common.Domain.Inventory.License;
-    using Miletia.Manager.Common.Domain.Inventory.Registry;
     using Miletia.Manager.Common.Domain.Inventory.System;
     using Miletia.Manager.Common.Models.Autocomplete;
 

@@ -5,29 +5,16 @@ namespace Miletia.Dao.Repository.Common
     using Miletia.Manager.Common.Domain.Config;
     using Miletia.Dao.Utils;
     using Miletia.Common.Logging;
-    using Miletia.Manager.Common.Domain.Vnc;
     using System;
     using Miletia.Manager.Common.Domain;
-    using Miletia.Manager.Util.Pulse;
     using System.Collections.Generic;
     using NHibernate.Linq;
     using System.Linq;
     using Miletia.Manager.Common.Domain.Config.ReadOnly;
     using NHibernate.Transform;
-    using Miletia.Manager.RemoteServices;
     using Miletia.Manager.Common.Domain.RemoteServices;
     using Miletia.Manager.Common.Domain.RemoteServices.ReadOnly;
-    using Miletia.Manager.Version;
-    using Miletia.Manager.Common.Models.Config;
-    using Miletia.Manager.Common.Utils.Version;
     using System.Collections;
-    using Miletia.Manager.Common.Models.Statistics.DTO;
-    using Miletia.Manager.Common.Models.Config.Components;
-    using Miletia.Manager.Common.Domain.Config.Write;
-    using Miletia.Manager.Common.Models.AgentFilter;
-    using Miletia.Manager.Common.Models.FilterSettings;
-    using Miletia.Manager.Common.Utils.Date;
-    using Miletia.Manager.Common.Models.Extensions;
 
     public class DaoLastPulse : DaoCommon<LastPulsePoco, int>, IDao
     {
@@ -93,7 +80,7 @@ namespace Miletia.Dao.Repository.Common
                     where !lp.MqttConnected
                           && lp.IsOnline
                           && a.EnrollementState == EnrollementState.ENROLLED
-                          && a.Licence == Licence.FREE
+                          && a.Licence == LicenseType.Full
                     select lp)
                 .Count();
         }
@@ -105,7 +92,7 @@ namespace Miletia.Dao.Repository.Common
 
             // The type is stored as text, so the enum is compared by its string name.
             ICriterion agentTypeCriterion = Restrictions.Eq(Projections.Property(() => detailsPoco.Type),
-                                                            RemoteServiceType.PRO_VIEWER.ToString());
+                                                            RemoteServiceType.ProViewer.ToString());
 
             ICriterion removeDeprecationOrVersionCriterion = Restrictions.Conjunction()
                 .Add(agentTypeCriterion)

@@ -7,7 +7,6 @@ namespace Miletia.Dao.Repository.Common
     using Miletia.Dao.Utils;
     using NHibernate.Criterion;
     using Miletia.Common.Logging;
-    using Miletia.Manager.Version;
     using Miletia.Manager.Common.Domain.Common;
 
     public class DaoPlugin : DaoBase<PluginPoco, int>

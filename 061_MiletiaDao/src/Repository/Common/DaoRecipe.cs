@@ -36,7 +36,7 @@ namespace Miletia.Dao.Repository.Common
             return session.QueryOver<RecipePoco>()
                           .Where(x => x.Enable)
                           .JoinAlias(x => x.TriggerSetting, () => trigActSettingsPoco)
-                          .And(() => trigActSettingsPoco.Type == TypeScenarioEnum.Trigger)
+                          .And(() => trigActSettingsPoco.Type == TypeSetting.Trigger)
                           .And(() => trigActSettingsPoco.TypeTrigActSetting == (int)triggerType)
                           .List<RecipePoco>();
         }
@@ -104,7 +104,7 @@ namespace Miletia.Dao.Repository.Common
             // Unlike GetAllEnableWithTriggerType, disabled recipes are included here.
             return session.QueryOver<RecipePoco>()
                           .JoinAlias(x => x.TriggerSetting, () => trigActSettingsPoco)
-                          .And(() => trigActSettingsPoco.Type == TypeScenarioEnum.Trigger)
+                          .And(() => trigActSettingsPoco.Type == TypeSetting.Trigger)
                           .And(() => trigActSettingsPoco.TypeTrigActSetting == (int)triggerType)
                           .List<RecipePoco>();
         }
@@ -120,7 +120,7 @@ namespace Miletia.Dao.Repository.Common
             // The inner join also leaves out recipes with no trigger setting.
             return session.QueryOver<RecipePoco>()
                           .JoinAlias(x => x.TriggerSetting, () => trigActSettingsPoco)
-                          .And(() => trigActSettingsPoco.Type == TypeScenarioEnum.Trigger)
+                          .And(() => trigActSettingsPoco.Type == TypeSetting.Trigger)
                           .And(() => trigActSettingsPoco.TypeTrigActSetting != (int)TriggerType.Conformity)
                           .And(() => trigActSettingsPoco.TypeTrigActSetting != (int)TriggerType.Schedule)
                           .And(x => !x.Hidden)
@@ -139,7 +139,7 @@ namespace Miletia.Dao.Repository.Common
             // duplicates.
             return session.QueryOver<RecipePoco>()
                           .JoinQueryOver(x => x.ActionsSetting, () => trigActSettingsPoco)
-                          .And(() => trigActSettingsPoco.Type == TypeScenarioEnum.Action)
+                          .And(() => trigActSettingsPoco.Type == TypeSetting.Action)
                           .And(() => trigActSettingsPoco.TypeTrigActSetting == (int)ActionType.Application)
                           .TransformUsing(Transformers.DistinctRootEntity)
                           .List<RecipePoco>();
@@ -154,7 +154,7 @@ namespace Miletia.Dao.Repository.Common
             TrigActSettingsPoco trigActSettingsPoco = null;
             return session.QueryOver<RecipePoco>()
                           .JoinQueryOver(x => x.ConditionSetting, () => trigActSettingsPoco)
-                          .And(() => trigActSettingsPoco.Type == TypeScenarioEnum.Condition)
+                          .And(() => trigActSettingsPoco.Type == TypeSetting.Condition)
                           .And(() => trigActSettingsPoco.TypeTrigActSetting == (int)ConditionType.Conformity)
                           .TransformUsing(Transformers.DistinctRootEntity)
                           .List<RecipePoco>();
@@ -172,7 +172,7 @@ namespace Miletia.Dao.Repository.Common
             // template id, not the recipe id.
             return session.QueryOver<RecipePoco>()
                           .JoinQueryOver(x => x.ConditionSetting, () => trigActSettingsPoco)
-                          .And(() => trigActSettingsPoco.Type == TypeScenarioEnum.Condition)
+                          .And(() => trigActSettingsPoco.Type == TypeSetting.Condition)
                           .And(() => trigActSettingsPoco.TypeTrigActSetting == (int)ConditionType.Conformity)
                           .And(() => trigActSettingsPoco.TemplateId == id)
                           .TransformUsing(Transformers.DistinctRootEntity)
@@ -194,8 +194,8 @@ namespace Miletia.Dao.Repository.Common
             return session.QueryOver<RecipePoco>()
                           .JoinAlias(x => x.ActionsSetting, () => trigActSettingsPoco)
                           .Left.JoinAlias(x => x.ConditionSetting, () => trigConditionSettingsPoco)
-                          .Where(() => (trigActSettingsPoco.Type == TypeScenarioEnum.Action && trigActSettingsPoco.TypeTrigActSetting == (int)ActionType.FileDeployment && trigActSettingsPoco.TemplateId == id)
-                                || (trigConditionSettingsPoco.Type == TypeScenarioEnum.Condition && trigConditionSettingsPoco.TypeTrigActSetting == (int)ConditionType.Rule && trigConditionSettingsPoco.TemplateId == id))
+                          .Where(() => (trigActSettingsPoco.Type == TypeSetting.Action && trigActSettingsPoco.TypeTrigActSetting == (int)ActionType.FileDeployment && trigActSettingsPoco.TemplateId == id)
+                                || (trigConditionSettingsPoco.Type == TypeSetting.Condition && trigConditionSettingsPoco.TypeTrigActSetting == (int)ConditionType.Rule && trigConditionSettingsPoco.TemplateId == id))
                           .TransformUsing(Transformers.DistinctRootEntity)
                           .List<RecipePoco>();
         }
@@ -211,7 +211,7 @@ namespace Miletia.Dao.Repository.Common
             // Here id is the application template id on Application actions.
             return session.QueryOver<RecipePoco>()
                           .JoinQueryOver(x => x.ActionsSetting, () => trigActSettingsPoco)
-                          .And(() => trigActSettingsPoco.Type == TypeScenarioEnum.Action)
+                          .And(() => trigActSettingsPoco.Type == TypeSetting.Action)
                           .And(() => trigActSettingsPoco.TypeTrigActSetting == (int)ActionType.Application)
                           .And(() => trigActSettingsPoco.TemplateId == id)
                           .TransformUsing(Transformers.DistinctRootEntity)
@@ -229,7 +229,7 @@ namespace Miletia.Dao.Repository.Common
             // Here id is matched against TemplateId on GroupMembership actions.
             return session.QueryOver<RecipePoco>()
                           .JoinQueryOver(x => x.ActionsSetting, () => trigActSettingsPoco)
-                          .And(() => trigActSettingsPoco.Type == TypeScenarioEnum.Action)
+                          .And(() => trigActSettingsPoco.Type == TypeSetting.Action)
                           .And(() => trigActSettingsPoco.TypeTrigActSetting == (int)ActionType.GroupMembership)
                           .And(() => trigActSettingsPoco.TemplateId == id)
                           .TransformUsing(Transformers.DistinctRootEntity)
@@ -253,8 +253,8 @@ namespace Miletia.Dao.Repository.Common
             return session.QueryOver<RecipePoco>()
                           .JoinAlias(x => x.ActionsSetting, () => trigActSettingsPoco)
                           .Left.JoinAlias(x => x.ConditionSetting, () => trigConditionSettingsPoco)
-                          .Where(() => trigActSettingsPoco.Type == TypeScenarioEnum.Action
-                                    || trigConditionSettingsPoco.Type == TypeScenarioEnum.Condition)
+                          .Where(() => trigActSettingsPoco.Type == TypeSetting.Action
+                                    || trigConditionSettingsPoco.Type == TypeSetting.Condition)
                           .And(() => trigActSettingsPoco.TypeTrigActSetting == (int)ActionType.FileDeployment
                                     || trigConditionSettingsPoco.TypeTrigActSetting == (int)ConditionType.Rule)
                           .TransformUsing(Transformers.DistinctRootEntity)
@@ -270,7 +270,7 @@ namespace Miletia.Dao.Repository.Common
             TrigActSettingsPoco trigActSettingsPoco = null;
             return session.QueryOver<RecipePoco>()
                           .JoinQueryOver(x => x.ActionsSetting, () => trigActSettingsPoco)
-                          .And(() => trigActSettingsPoco.Type == TypeScenarioEnum.Action)
+                          .And(() => trigActSettingsPoco.Type == TypeSetting.Action)
                           .And(() => trigActSettingsPoco.TypeTrigActSetting == (int)ActionType.GroupMembership)
                           .TransformUsing(Transformers.DistinctRootEntity)
                           .List<RecipePoco>();
@@ -287,7 +287,7 @@ namespace Miletia.Dao.Repository.Common
             // effect unless the mapping yields several rows per recipe.
             return session.QueryOver<RecipePoco>()
                           .JoinAlias(x => x.TriggerSetting, () => trigActSettingsPoco)
-                          .And(() => trigActSettingsPoco.Type == TypeScenarioEnum.Trigger)
+                          .And(() => trigActSettingsPoco.Type == TypeSetting.Trigger)
                           .And(() => trigActSettingsPoco.TypeTrigActSetting == (int)TriggerType.Group)
                           .TransformUsing(Transformers.DistinctRootEntity)
                           .List<RecipePoco>();
@@ -303,7 +303,7 @@ namespace Miletia.Dao.Repository.Common
 
             return session.QueryOver<RecipePoco>()
                           .JoinAlias(x => x.ConditionSetting, () => ConditionSetting)
-                          .And(() => ConditionSetting.Type == TypeScenarioEnum.Condition)
+                          .And(() => ConditionSetting.Type == TypeSetting.Condition)
                           .And(() => ConditionSetting.TypeTrigActSetting == (int)ConditionType.Group)
                           .List<RecipePoco>();
         }
@@ -318,7 +318,7 @@ namespace Miletia.Dao.Repository.Common
 
             return session.QueryOver<RecipePoco>()
                           .JoinAlias(x => x.ConditionSetting, () => ConditionSetting)
-                          .And(() => ConditionSetting.Type == TypeScenarioEnum.Condition)
+                          .And(() => ConditionSetting.Type == TypeSetting.Condition)
                           .And(() => ConditionSetting.TypeTrigActSetting == (int)ConditionType.Conformity)
                           .And(() => ConditionSetting.TemplateId == templateId)
                           .List<RecipePoco>();
@@ -337,7 +337,7 @@ namespace Miletia.Dao.Repository.Common
             // result is a list because several recipes may share a trigger type and name.
             return session.QueryOver<RecipePoco>()
                         .JoinAlias(x => x.TriggerSetting, () => trigActSettingsPoco)
-                        .And(() => trigActSettingsPoco.Type == TypeScenarioEnum.Trigger)
+                        .And(() => trigActSettingsPoco.Type == TypeSetting.Trigger)
                         .And(() => trigActSettingsPoco.TypeTrigActSetting == (int)triggerType)
                         .And(x => x.Name == recipeName)
                         .List<RecipePoco>();

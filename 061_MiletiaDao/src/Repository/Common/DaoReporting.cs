@@ -1,5 +1,4 @@
 using System.Linq;
-using Miletia.Dao.Repository.Base;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.WebManager;
 

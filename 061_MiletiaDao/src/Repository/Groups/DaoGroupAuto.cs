@@ -1,3 +1,4 @@
+using Miletia.Manager.Common.Models.WebService;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -5,7 +6,6 @@ using NHibernate.Criterion;
 using Miletia.Common.Logging;
 using Miletia.Manager.Common.Domain.Groups;
 using Miletia.Manager.Common.Domain.Inventory.System;
-using Miletia.Manager.Common.Domain.Inventory.Software;
 using Miletia.Manager.Common.Domain.Inventory;
 using Miletia.Manager.Common.Domain.WebManager;
 using Miletia.Dao.Repository.WebService;
@@ -119,16 +119,16 @@ namespace Miletia.Dao.Repository.Groups
             request.Projections = new List<ProjectionPoco> { new ProjectionPoco { Field = "count(Agent.AgentIdentifier)" } };
             request.Groups = new List<GroupByPoco> { new GroupByPoco { Field = group.Property } };
 
-            RequestUtils.AddCriterion(request, new CriterionPoco { Field = "Agent.EnrollementState", Operator = Operator.Equals, Value = "Enrolled" });
-            RequestUtils.AddCriterion(request, new CriterionPoco { Field = "Agent.Removed", Operator = Operator.Equals, Value = "false" });
+            RequestUtils.AddCriterion(request, new CriterionPoco { Field = "Agent.EnrollementState", Operator = (int)CriterionOperator.Equals, Value = "Enrolled" });
+            RequestUtils.AddCriterion(request, new CriterionPoco { Field = "Agent.Removed", Operator = (int)CriterionOperator.Equals, Value = "false" });
             // Excludes the all-f agent identifier from the counts.
-            RequestUtils.AddCriterion(request, new CriterionPoco { Field = "Agent.AgentIdentifier", Operator = Operator.Equals, Inverse = true, Value = "ffffffff-ffff-ffff-ffff-ffffffffffff" });
+            RequestUtils.AddCriterion(request, new CriterionPoco { Field = "Agent.AgentIdentifier", Operator = (int)CriterionOperator.Equals, Inverse = true, Value = "ffffffff-ffff-ffff-ffff-ffffffffffff" });
 
             if (filter != null)
             {
                 foreach (JsonFilter.JsonValueFilter rule in filter.rules)
                 {
-                    RequestUtils.AddCriterion(request, new CriterionPoco { Field = rule.field, Operator = Operator.Equals, Value = rule.data});
+                    RequestUtils.AddCriterion(request, new CriterionPoco { Field = rule.field, Operator = (int)CriterionOperator.Equals, Value = rule.data});
                 }
             }
 
@@ -156,7 +156,7 @@ namespace Miletia.Dao.Repository.Groups
             if (parent is GroupManual)
             {
                 // Restricts the counts to agents under that manual ancestor at its level.
-                RequestUtils.AddCriterion(request, new CriterionPoco { Field = String.Format("Agent.GroupLevel{0}.Id", level), Operator = Operator.Equals, Value = String.Format("{0}", parent.Id) });
+                RequestUtils.AddCriterion(request, new CriterionPoco { Field = String.Format("Agent.GroupLevel{0}.Id", level), Operator = (int)CriterionOperator.Equals, Value = String.Format("{0}", parent.Id) });
             }
 
             var factory = new DaoFactory();

@@ -3,7 +3,6 @@ using NHibernate.Criterion;
 using Miletia.Common.Logging;
 using Miletia.Manager.Common.Domain.Groups;
 using Miletia.Manager.Common.Domain.Inventory.System;
-using Miletia.Manager.Common.Domain.Inventory.Software;
 using Miletia.Manager.Common.Domain.Inventory;
 using Miletia.Manager.Common.Domain.WebManager;
 using Miletia.Dao.Repository.WebService;

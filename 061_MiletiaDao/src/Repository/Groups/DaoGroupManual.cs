@@ -7,20 +7,14 @@ using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.SqlCommand;
 using NHibernate.Transform;
-using Miletia.Common.RESTApi;
-using Miletia.Common.Services;
 using Miletia.Dao.Exceptions;
 using Miletia.Dao.Grids;
-using Miletia.Dao.Grids.Filters;
-using Miletia.Dao.Models.Deployment;
 using Miletia.Dao.Models.Groups;
-using Miletia.Dao.Models.Scripts;
 using Miletia.Dao.Utils;
 using Miletia.Manager.Common.Domain.Common;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Config.ReadOnly;
 using Miletia.Manager.Common.Domain.Groups;
-using Miletia.Manager.Common.Domain.Updates;
 using Miletia.Manager.Common.Domain.WebManager;
 using Miletia.Manager.Common.Utils;
 using Group = Miletia.Manager.Common.Domain.Groups.Group;
@@ -57,7 +51,7 @@ namespace Miletia.Dao.Repository.Groups
         }
         private IProjection GroupTypeProjection
         {
-            get { return Projections.Conditional(Restrictions.Eq("class", typeof(GroupActiveDirectory)), Projections.Constant((int)GroupType.AllGroups), Projections.Constant((int)GroupType.Group)); }
+            get { return Projections.Conditional(Restrictions.Eq("class", typeof(GroupActiveDirectory)), Projections.Constant((int)GroupType.AllGroups), Projections.Constant((int)GroupType.Static)); }
         }
         public IList<GroupManual> GetAll()
         {
@@ -495,7 +489,7 @@ namespace Miletia.Dao.Repository.Groups
             if (!ManagerCommon.CanAccessToGroup(user, null))
             {
                 string error = string.Format(Localization.Instance["Breadcrumb_UnassignedNotAllowed"], user.Login);
-                log.Error(error);
+                ado.Error(error);
                 throw new UnauthorizedGroupException();
             }
             AgentEnrolledViewPoco entityAlias = null;
@@ -535,7 +529,7 @@ namespace Miletia.Dao.Repository.Groups
             if (!group.IsRootGroup && !useAllGroups && !ManagerCommon.CanAccessToGroup(user, group))
             {
                 string error = string.Format(Localization.Instance["Breadcrumb_GroupNotAllowed"], user.Login, group.Id);
-                log.Error(error);
+                ado.Error(error);
                 throw new UnauthorizedGroupException();
             }
 
@@ -557,7 +551,7 @@ namespace Miletia.Dao.Repository.Groups
 
             // Directory-synced groups are reported with type AllGroups, and all other groups with
             // type Group.
-            IProjection entityTypeProjection = Projections.Conditional(Restrictions.Eq("class", typeof(GroupActiveDirectory)), Projections.Constant((int)GroupType.AllGroups), Projections.Constant((int)GroupType.Group));
+            IProjection entityTypeProjection = Projections.Conditional(Restrictions.Eq("class", typeof(GroupActiveDirectory)), Projections.Constant((int)GroupType.AllGroups), Projections.Constant((int)GroupType.Static));
 
             GroupModel result = QueryUtils.CreateQuery<GroupManual>(() => entityAlias)
                 .Add(Restrictions.Eq(Projections.Property(() => entityAlias.Id), group.Id))

@@ -5,10 +5,10 @@ namespace Miletia.Dao.Repository.Identity
     using System.Linq;
     using Miletia.Common.Agent;
     using Miletia.Common.Logging;
-    using Manager.Common.Utils;
-    using Manager.Common.Domain.Config;
-    using Manager.Common.Domain.Identity;
-    using Manager.Common.Domain.WebManager;
+    using Miletia.Manager.Common.Utils;
+    using Miletia.Manager.Common.Domain.Config;
+    using Miletia.Manager.Common.Domain.Identity;
+    using Miletia.Manager.Common.Domain.WebManager;
     using Models;
     using Models.Licenses;
     using NHibernate;
@@ -16,7 +16,7 @@ namespace Miletia.Dao.Repository.Identity
     using NHibernate.Transform;
     using Utils;
     using System.Reflection;
-    using Manager.Common.Domain.Config.ReadOnly;
+    using Miletia.Manager.Common.Domain.Config.ReadOnly;
 
     public class DaoAgentIdentity : DaoBase<AgentIdentityPoco, int>
     {

@@ -15,7 +15,7 @@ namespace Miletia.Dao.Repository.Monitoring
         ///  An already create !!!<see cref="DaoTransaction"/> on which the DAO can work.
         /// </param>
         /// <param name="logger">logger to use for all logging purpose.</param>
-        public DaoConditionTrigger(DaoTransaction transaction, Common.Logging.ILogger logger)
+        public DaoConditionTrigger(DaoTransaction transaction, Miletia.Common.Logging.ILogger logger)
             :base(transaction,logger )
         {
         }

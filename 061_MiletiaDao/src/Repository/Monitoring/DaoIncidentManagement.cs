@@ -1,5 +1,5 @@
-using Miletia.Common.Logging;
 using Miletia.Dao.Models.Monitoring;
+using Miletia.Common.Logging;
 using Miletia.Dao.Utils;
 using Miletia.Dao.Utils.Models;
 using Miletia.Manager.Common.Domain.Config;
@@ -17,7 +17,6 @@ using NHibernate.Criterion.Lambda;
 using NHibernate.Transform;
 using System.Linq;
 using IQuery = NHibernate.IQuery;
-using Miletia.Manager.Common.Domain.Plugins.Monitoring;
 
 namespace Miletia.Dao.Repository.Monitoring
 {
@@ -131,7 +130,7 @@ namespace Miletia.Dao.Repository.Monitoring
 
                 // (page - 1) * pageSize is int arithmetic and can overflow for very large inputs.
                 // Example: page 2, pageSize 25 skips 25 rows.
-                queryOver = queryOver.Skip((page - 1) * pageSize).Take(pageSize);
+                queryOver.Skip((page - 1) * pageSize).Take(pageSize);
             }
 
 
@@ -141,7 +140,7 @@ namespace Miletia.Dao.Repository.Monitoring
         public virtual IList<IncidentManagementPoco> GetAllActive()
         {
             return session.QueryOver<IncidentManagementPoco>()
-                .Where(t => t.Status == IncidentManagementStatus.Active)
+                .Where(t => t.Status == IncidentManagementStatus.Open)
                 .List();
         }
 
@@ -149,7 +148,7 @@ namespace Miletia.Dao.Repository.Monitoring
         {
             var queryOver = session.QueryOver<IncidentManagementPoco>()
                     .Where(x => x.Agent == agent)
-                .And(t => t.Status == IncidentManagementStatus.Active)
+                .And(t => t.Status == IncidentManagementStatus.Open)
             ;
 
             return queryOver.List<IncidentManagementPoco>();
@@ -163,7 +162,7 @@ namespace Miletia.Dao.Repository.Monitoring
             // either ended after or are still active
             IQueryOver<IncidentManagementPoco, IncidentManagementPoco> query = session.QueryOver<IncidentManagementPoco>()
                 .Where(t => t.StartDate <= endDate)
-                .And(t => t.EndDate > endDate || t.Status == IncidentManagementStatus.Active);
+                .And(t => t.EndDate > endDate || t.Status == IncidentManagementStatus.Open);
 
             // Super admins see every group, so the agent join and scope filter are added only for
             // other users.
@@ -367,7 +366,7 @@ namespace Miletia.Dao.Repository.Monitoring
             // SingleOrDefault throws if more than one active incident exists for the agent and
             // rule. Callers rely on there being at most one.
             return session.QueryOver<IncidentManagementPoco>()
-                .Where(t => t.Status == IncidentManagementStatus.Active)
+                .Where(t => t.Status == IncidentManagementStatus.Open)
                 .And(t => t.Agent == agent)
                 .And(t => t.MonitoringRule.Id == monitoringRulePocoId)
                 .SingleOrDefault();
@@ -376,7 +375,7 @@ namespace Miletia.Dao.Repository.Monitoring
         public IncidentManagementPoco GetActiveForAgentAndRule(AgentPoco agent, MonitoringRulePoco monitoringRulePoco)
         {
             return session.QueryOver<IncidentManagementPoco>()
-                .Where(t => t.Status == IncidentManagementStatus.Active)
+                .Where(t => t.Status == IncidentManagementStatus.Open)
                 .And(t => t.Agent == agent)
                 .And(t => t.MonitoringRule == monitoringRulePoco)
                 .SingleOrDefault();

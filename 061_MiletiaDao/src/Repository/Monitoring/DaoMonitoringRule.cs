@@ -24,7 +24,7 @@ namespace Miletia.Dao.Repository.Monitoring
         ///     on which the DAO can work.
         /// </param>
         /// <param name="logger">logger to use for all logging purpose.</param>
-        public DaoMonitoringRule(DaoTransaction transaction, Common.Logging.ILogger logger)
+        public DaoMonitoringRule(DaoTransaction transaction, Miletia.Common.Logging.ILogger logger)
             : base(transaction, logger)
         { }
 
@@ -88,7 +88,7 @@ namespace Miletia.Dao.Repository.Monitoring
             catch (Exception ex)
             {
                 // The exception is logged and swallowed; the method then returns null.
-                Common.Logging.Logger.GetLogger(this, null).Error(ex);
+                Miletia.Common.Logging.Logger.GetLogger(this, null).Error(ex);
             }
 
             return lstMonitoringRule;
@@ -293,7 +293,7 @@ namespace Miletia.Dao.Repository.Monitoring
             catch (Exception ex)
             {
                 // The error is logged and null is returned instead of throwing.
-                Common.Logging.Logger.GetLogger(this, null).Error("Error during retrieving monitoring rules !", ex);
+                Miletia.Common.Logging.Logger.GetLogger(this, null).Error("Error during retrieving monitoring rules !", ex);
             }
 
             return monitoringRules;

@@ -10,7 +10,6 @@ using Miletia.Manager.Common.Domain.Monitoring;
 using Miletia.Manager.Common.Domain.WebManager;
 using System;
 using Miletia.Manager.Common.Domain.Monitoring.ReadOnly;
-using Miletia.Manager.Common.Domain.Supervision.ReadOnly;
 using Miletia.Common.Logging;
 using Miletia.Manager.Common.Domain.Config;
 
@@ -68,7 +67,7 @@ namespace Miletia.Dao.Repository.Monitoring
             var projectionBuilder = new ProjectionBuilder(field => QueryUtils.FindProperty(() => monitoringAlertEntity, field));
 
             //The date of the incident are inclusive 
-            var startDateCriterion = Restrictions.Ge(Projections.Property(() => monitoringAlertEntity.DateAlert),incidentManagement.StartDate);
+            ICriterion startDateCriterion = Restrictions.Ge(Projections.Property(() => monitoringAlertEntity.DateAlert),incidentManagement.StartDate);
             // DateTime.MinValue marks an incident that is still open, so only the start bound
             // applies. Otherwise both bounds are inclusive, as Between includes its ends.
             if (incidentManagement.EndDate != DateTime.MinValue)

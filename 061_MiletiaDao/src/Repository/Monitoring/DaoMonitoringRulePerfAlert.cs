@@ -1,3 +1,4 @@
+using Miletia.Common.Monitoring;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -112,7 +113,7 @@ namespace Miletia.Dao.Repository.Monitoring
 			{
 				var message = string.Format("Error during deleting performance alert for the monitoring rule with id : {0} !", monitoringRuleId);
 
-				this.logger.Error(message, e);
+				this.ado.Error(message, e);
 
 				// On any failure both counts read zero, so callers cannot tell "nothing to delete"
 				// from an error.
@@ -134,7 +135,7 @@ namespace Miletia.Dao.Repository.Monitoring
 			var counts = this.session.QueryOver<MonitoringPerfAlertPoco>()
 				.WhereNot(x => x.Ack)
 				.JoinAlias(b => b.MonitoringRule, () => rule)
-				.Where(() => rule.TypeAlert == MonitoringRuleTypeAlert.Perf)
+				.Where(() => rule.TypeAlert == MonitorRuleTypeAlert.Performance)
 				.SelectList(
 					list =>
 						list.SelectGroup(() => rule.AlertLevel)

@@ -14,7 +14,7 @@ namespace Miletia.Dao.Repository.Monitoring
     public virtual IList<IncidentOnOffPoco> GetAllOpen()
     {
       return session.QueryOver<IncidentOnOffPoco>()
-        .Where(i=>i.Status == IncidentManagementStatus.Open)
+        .Where(i=>i.Status == IncidentOnOffStatus.Open)
         .List();
     }
 
@@ -28,7 +28,7 @@ namespace Miletia.Dao.Repository.Monitoring
 
       return
         session.QueryOver<IncidentOnOffPoco>()
-          .Where(i => i.Status == IncidentManagementStatus.Open)
+          .Where(i => i.Status == IncidentOnOffStatus.Open)
           .JoinAlias(i => i.Agent, () => agent)
           .AddAgentEnrolledRestriction(agent)
           .Select(Projections.CountDistinct(() => agent.AgentIdentifier))
@@ -45,7 +45,7 @@ namespace Miletia.Dao.Repository.Monitoring
     public virtual IList<IncidentOnOffPoco> GetAllOpenByAgent(AgentPoco agent)
     {
       return session.QueryOver<IncidentOnOffPoco>()
-        .Where(i => i.Agent == agent && i.Status == IncidentManagementStatus.Open)
+        .Where(i => i.Agent == agent && i.Status == IncidentOnOffStatus.Open)
         .List();
     }
 
@@ -55,14 +55,14 @@ namespace Miletia.Dao.Repository.Monitoring
     public virtual IList<IncidentOnOffPoco> GetAllOpenByRule(int ruleId)
     {
       return session.QueryOver<IncidentOnOffPoco>()
-        .Where(i => i.OnOffRule.Id == ruleId && i.Status == IncidentManagementStatus.Open)
+        .Where(i => i.OnOffRule.Id == ruleId && i.Status == IncidentOnOffStatus.Open)
         .List();
     }
 
     public virtual IList<IncidentOnOffPoco> GetAllOpenByAgentAndRule(int ruleId, AgentPoco agent)
     {
       return session.QueryOver<IncidentOnOffPoco>()
-        .Where(i => i.Agent == agent && i.OnOffRule.Id == ruleId && i.Status == IncidentManagementStatus.Open)
+        .Where(i => i.Agent == agent && i.OnOffRule.Id == ruleId && i.Status == IncidentOnOffStatus.Open)
         .List();
     }
 
@@ -72,7 +72,7 @@ namespace Miletia.Dao.Repository.Monitoring
     public virtual IList<IncidentOnOffPoco> GetAllOldClosed()
     {
       return session.QueryOver<IncidentOnOffPoco>()
-        .Where(i => i.Status == IncidentManagementStatus.Closed && i.EndDate < DateTime.UtcNow.AddDays(-30))
+        .Where(i => i.Status == IncidentOnOffStatus.Closed && i.EndDate < DateTime.UtcNow.AddDays(-30))
         .List();
     }
 

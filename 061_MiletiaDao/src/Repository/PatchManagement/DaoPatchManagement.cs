@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Miletia.Common.Agent;
 using Miletia.Common.PatchManagement.WindowsUpdate;
-using Miletia.Common.Types.Checks.Server;
 using Miletia.Dao.Grids;
 using Miletia.Dao.Models.PatchManagement.WindowsUpdate;
 using Miletia.Dao.Utils;

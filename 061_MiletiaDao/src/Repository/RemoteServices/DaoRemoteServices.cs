@@ -9,7 +9,6 @@ using Miletia.Manager.Common.Domain.RemoteServices;
 using Miletia.Manager.Common.Domain.RemoteServices.ReadOnly;
 using Miletia.Manager.Common.Domain.WebManager;
 using Miletia.Dao.Grids;
-using Miletia.Dao.Grids.Remote;
 using Miletia.Dao.Utils;
 using System;
 

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using NHibernate;
 using NHibernate.Criterion;
-using Miletia.Manager.Common.Domain.Presets;
 using Miletia.Manager.Common.Domain.Scheduling;
-using Miletia.Manager.Common.Paging;
 
 namespace Miletia.Dao.Repository.Scheduling
 {
@@ -103,9 +101,9 @@ namespace Miletia.Dao.Repository.Scheduling
             var query = q;
 
             if (start != 0)
-                query = query.Skip(start);
+                query.Skip(start);
             if (size != 0)
-                query = query.Take(size);
+                query.Take(size);
 
             return query.List();
         }
@@ -194,9 +192,9 @@ namespace Miletia.Dao.Repository.Scheduling
             var query = q;
 
             if (start != 0)
-                query = query.Skip(start);
+                query.Skip(start);
             if (size != 0)
-                query = query.Take(size);
+                query.Take(size);
 
             return query.List();
         }

@@ -7,10 +7,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Miletia.Common.Enums;
 using Miletia.Dao.Grids;
 using Miletia.Dao.Utils;
-using Miletia.Dao.Extensions;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Tasks;
 using Miletia.Manager.Common.Domain.Tasks.ReadOnly;
@@ -155,7 +153,7 @@ namespace Miletia.Dao.Repository.Tasks
 		/// <returns>
 		/// The Tasks.
 		/// </returns>
-		public IList<TaskPoco> GetAllWithCommand<T>(AgentPoco agent, TaskPoco.TaskResponseState? status = null) where T: Common.Commands.Command
+		public IList<TaskPoco> GetAllWithCommand<T>(AgentPoco agent, TaskPoco.TaskResponseState? status = null) where T: Miletia.Common.Commands.Command
 		{
 			TaskAssignedPoco taskAssigned = null;
 			TaskPoco task = null;
@@ -177,7 +175,7 @@ namespace Miletia.Dao.Repository.Tasks
 		/// <summary>
 		/// Count all Tasks with the same command and based on the Status option of that command
 		/// </summary>
-		public int CountAllWithCommand<T>(AgentPoco agent, TaskPoco.TaskResponseState? status) where T : Common.Commands.Command
+		public int CountAllWithCommand<T>(AgentPoco agent, TaskPoco.TaskResponseState? status) where T : Miletia.Common.Commands.Command
 		{
 			TaskAssignedPoco taskAssigned = null;
 			TaskPoco task = null;
@@ -216,11 +214,11 @@ namespace Miletia.Dao.Repository.Tasks
 			// RequestLimit.MinimumValue or below means no offset. A default RequestLimit therefore
 			// returns every matching row.
 			if (limit.StartResult > RequestLimit.MinimumValue)
-				tasksAssignedQuery = tasksAssignedQuery.Skip(limit.StartResult);
+				tasksAssignedQuery.Skip(limit.StartResult);
 
 			// RequestLimit.MinimumValue or below means no row cap.
 			if (limit.NumberResults > RequestLimit.MinimumValue)
-				tasksAssignedQuery = tasksAssignedQuery.Take(limit.NumberResults);
+				tasksAssignedQuery.Take(limit.NumberResults);
 
 			return tasksAssignedQuery.List();
 		}
@@ -258,10 +256,10 @@ namespace Miletia.Dao.Repository.Tasks
 			// Same paging rule as above: values at or below RequestLimit.MinimumValue skip nothing
 			// and cap nothing.
 			if (limit.StartResult > RequestLimit.MinimumValue)
-				query = query.Skip(limit.StartResult);
+				query.Skip(limit.StartResult);
 
 			if (limit.NumberResults > RequestLimit.MinimumValue)
-				query = query.Take(limit.NumberResults);
+				query.Take(limit.NumberResults);
 
 			// RowCount sends an extra count query to the database just for this log line.
 			Logger.GetLogger( this ).Debug( "Gets all Task. Return '{0}' Task.", query.RowCount() );

@@ -3,24 +3,10 @@ using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Transform;
 using Miletia.Common.Logging;
-using Miletia.Dao.Repository.Devices;
-using Miletia.Dao.Repository.Users;
 using Miletia.Dao.Utils;
-using Miletia.Manager.Common.Configuration;
 using Miletia.Manager.Common.Domain;
-using Miletia.Manager.Common.Domain.Alarms;
-using Miletia.Manager.Common.Domain.Alarms.Filters.PeriodFilters;
-using Miletia.Manager.Common.Domain.Users;
-using Miletia.Manager.Common.Encoding;
-using Miletia.Manager.Common.Localization;
-using Miletia.Manager.Common.Paging;
 using Miletia.Manager.Common.Domain.Tasks;
-using Miletia.Manager.Common.Extensions;
-using Miletia.Manager.Common.Enums;
-using Miletia.Manager.Common.Exceptions;
-using Miletia.Manager.Common.Domain.Devices;
 using Miletia.Manager.Common.Domain.Scheduling;
-using Miletia.Manager.Common.Database;
 using Miletia.Common;
 
 namespace Miletia.Dao.Repository.Tasks

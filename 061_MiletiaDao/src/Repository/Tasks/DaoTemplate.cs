@@ -4,7 +4,6 @@ using NHibernate.Criterion.Lambda;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Miletia.Common.Interfaces;
 using Miletia.Common.Logging;
 using Miletia.Dao.Utils;
 using Miletia.Manager.Common.Domain.Groups;

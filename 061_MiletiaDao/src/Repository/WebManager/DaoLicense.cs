@@ -38,16 +38,16 @@ namespace Miletia.Dao.Repository.WebManager
       return result;
     }
 
-    public IList<Manager.Common.Domain.WebManager.LicensePoco> GetLegacyLicensesToDelete()
+    public IList<Miletia.Manager.Common.Domain.WebManager.LicensePoco> GetLegacyLicensesToDelete()
     {
-      return this.session.QueryOver<Manager.Common.Domain.WebManager.LicensePoco>().List().Where(x => !this.IsBase64String(x.Key)).OrderBy(x => x.CreateDate).Where(x=>x.Key=="4250820711").ToList();
+      return this.session.QueryOver<Miletia.Manager.Common.Domain.WebManager.LicensePoco>().List().Where(x => !this.IsBase64String(x.Key)).OrderBy(x => x.CreateDate).Where(x=>x.Key=="4250820711").ToList();
     }
 
     public void GetLicenses(out LicensePoco[] hashedLicenses)
     {
       // Loads every license and filters in memory, because the Base64 test cannot be translated to
       // SQL.
-      var licenses = this.session.QueryOver<Manager.Common.Domain.WebManager.LicensePoco>().List();
+      var licenses = this.session.QueryOver<Miletia.Manager.Common.Domain.WebManager.LicensePoco>().List();
       hashedLicenses = licenses.Where(x => IsBase64String(x.Key)).ToArray();
     }
 
@@ -55,7 +55,7 @@ namespace Miletia.Dao.Repository.WebManager
     {
       // Each record lands in exactly one of the two arrays, since the same predicate is applied
       // once negated and once as is.
-      var licenses = this.session.QueryOver<Manager.Common.Domain.WebManager.LicensePoco>().List();
+      var licenses = this.session.QueryOver<Miletia.Manager.Common.Domain.WebManager.LicensePoco>().List();
       legacyLicenses = licenses.Where(x => !IsBase64String(x.Key)).ToArray();
       hashedLicenses = licenses.Where(x => IsBase64String(x.Key)).ToArray();
 

@@ -7,7 +7,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml;
-using Miletia.Common.Core;
 using Miletia.Common.Logging;
 using Miletia.Common.Utils;
 using Miletia.Dao.Utils;
@@ -354,7 +353,7 @@ namespace Miletia.Dao.Repository.WebManager
       else
       {
         //if the return value is not set then the parsing method returned false
-        ManagerCommon.TryCast(type, config, ref value, null);
+        ManagerCommon.TryCast(type, config, out value, null);
       }
       // The TryCast helper leaves value null when it fails, so this type test decides the result.
       return value is T;
@@ -387,7 +386,7 @@ namespace Miletia.Dao.Repository.WebManager
       // A DateTime is stored as a JSON string in the RFC 3339 form. Every other type uses its
       // default text form.
       if (typeof(T) == typeof(DateTime))
-        value = JsonConvert.SerializeObject(config, Newtonsoft.Json.Formatting.None, Converters.Rfc3339DateTime);
+        value = JsonConvert.SerializeObject(config, Newtonsoft.Json.Formatting.None, new Miletia.Common.JsonConverters.Rfc3339DateTimeConverter());
       else
         value = $"{config}";
 
@@ -479,12 +478,12 @@ namespace Miletia.Dao.Repository.WebManager
       throw new NotSupportedException("Use DaoManagerConfiguration.CurrentConfiguration[\"" + configurationKey + "\"] instead !");
     }
 
-    public override void SaveOrUpdate(Manager.Common.Domain.WebManager.ManagerConfiguration entity)
+    public override void SaveOrUpdate(Miletia.Manager.Common.Domain.WebManager.ManagerConfiguration entity)
     {
       throw new NotSupportedException("Use SaveCurrentConfiguration() instead !");
     }
 
-    public override bool Delete(Manager.Common.Domain.WebManager.ManagerConfiguration entity)
+    public override bool Delete(Miletia.Manager.Common.Domain.WebManager.ManagerConfiguration entity)
     {
       throw new NotImplementedException("Use DaoManagerConfiguration.CurrentConfiguration.Remove(key); and after SaveCurrentConfiguration() !");
 

@@ -1,3 +1,4 @@
+using Miletia.Manager.Common.Domain.Tasks;
 using System;
 using System.Collections.Generic;
 using NHibernate;
@@ -6,7 +7,6 @@ using Miletia.Common.AutomaticPolicies;
 using Miletia.Common.Logging;
 using Miletia.Manager.Common.Domain.WebManager;
 using Miletia.Manager.Common.Domain.AutomaticPolicies;
-using Miletia.Manager.Common.Enums;
 using NHibernate.Transform;
 
 namespace Miletia.Dao.Repository.WebManager

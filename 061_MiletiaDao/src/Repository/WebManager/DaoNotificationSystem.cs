@@ -3,7 +3,6 @@ using NHibernate.Criterion;
 using NHibernate.Transform;
 using System;
 using Miletia.Manager.Common.Domain.WebManager;
-using WebManager = Miletia.Manager.Common.Domain.WebManager.Messages;
 
 namespace Miletia.Dao.Repository.WebManager
 {

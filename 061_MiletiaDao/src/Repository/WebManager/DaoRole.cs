@@ -7,7 +7,7 @@ namespace Miletia.Dao.Repository.WebManager
   /// <summary>
   /// Repository for roles.
   /// </summary>
-  public class DaoRole : DaoBase<Manager.Common.Domain.WebManager.RolePoco, int>
+  public class DaoRole : DaoBase<Miletia.Manager.Common.Domain.WebManager.RolePoco, int>
   {
     public DaoRole(DaoTransaction transaction) : base(transaction)
     { }

@@ -52,7 +52,7 @@ namespace Miletia.Dao.Repository.WebManager
         {
             IQueryOver<UserPoco, UserPoco> criteria = session.QueryOver<UserPoco>()
                 .Where(u => u.Login == username);
-            criteria.JoinQueryOver(u => u.Roles)
+            criteria.JoinQueryOver<RolePoco>(u => u.Roles)
                 .Where(r => r.Name == roleName);
 
             int count = criteria.RowCount();
@@ -63,7 +63,7 @@ namespace Miletia.Dao.Repository.WebManager
         {
             IQueryOver<UserPoco, UserPoco> criteria = session.QueryOver<UserPoco>()
                 .Where(u => u.Login.Contains(usernameToMatch));
-            criteria.JoinQueryOver(u => u.Roles)
+            criteria.JoinQueryOver<RolePoco>(u => u.Roles)
                 .Where(r => r.Name == roleName);
             return criteria.List();
         }

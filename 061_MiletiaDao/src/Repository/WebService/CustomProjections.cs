@@ -94,7 +94,7 @@ namespace Miletia.Dao.Repository.WebService
 
         private void RegisterNumberAlerts()
         {
-            AddProjection(RequestEntity.IncidentManagement, "NumberAlerts", this.CountNumberAlerts);
+            AddProjection(RequestEntity.Incident, "NumberAlerts", this.CountNumberAlerts);
         }
     }
 }

@@ -13,6 +13,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq.Expressions;
+using Expression = System.Linq.Expressions.Expression;
 using System.Linq;
 using System.Reflection;
 using Miletia.Common.Logging;
@@ -20,7 +21,6 @@ using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Models.WebService;
 using Miletia.Manager.Common.Domain;
 using Miletia.Manager.Common.Domain.Monitoring;
-using Miletia.Manager.Common.Utils.Database;
 using Miletia.Manager.PluginsEngine;
 using FluentNHibernate;
 
@@ -89,7 +89,7 @@ namespace Miletia.Dao.Repository.WebService
 
                 switch (requestEntityEnum)
                 {
-                    case RequestEntity.AgentPulse:
+                    case RequestEntity.Agent:
                         AgentPulsePoco agentPoco = null;
                         var agentPulseRequest = session.QueryOver(() => agentPoco);
                         objectResult = ExecuteQuery(agentPulseRequest, request, ref errors, requestLimit);
@@ -105,7 +105,7 @@ namespace Miletia.Dao.Repository.WebService
                             requestLimit.CountRows = requestRequest.RowCount();
                         break;
 
-                    case RequestEntity.IncidentManagement:
+                    case RequestEntity.Incident:
                         IncidentManagementPoco incidentManagementPoco = null;
                         var incidentManagementRequest = session.QueryOver(() => incidentManagementPoco);
                         objectResult = ExecuteQuery(incidentManagementRequest, request, ref errors, requestLimit);
@@ -293,7 +293,7 @@ namespace Miletia.Dao.Repository.WebService
                             QueryUtils.JoinAlias(query, projection.Field);
 
                             object expressionObject = null;
-                            if (ManagerCommon.TryGetExpression(typeof(T), projection.Field, ref expressionObject)
+                            if (ManagerCommon.TryGetExpression(typeof(T), projection.Field, out expressionObject)
                                 && expressionObject is Expression)
                             {
                                 var expressionPropertyForProjection = Expression.Lambda<Func<object>>(Expression.Convert(expressionObject as Expression, typeof(object))); // Create a function for the NHibernate project builder
@@ -354,7 +354,7 @@ namespace Miletia.Dao.Repository.WebService
                                     QueryUtils.JoinAlias(query, group.Field);
 
                                     object expressionObject = null;
-                                    if (ManagerCommon.TryGetExpression(typeof(T), group.Field, ref expressionObject)
+                                    if (ManagerCommon.TryGetExpression(typeof(T), group.Field, out expressionObject)
                                        && expressionObject is Expression)
                                     {
                                         var expressionPropertyForProjection = Expression.Lambda<Func<object>>(Expression.Convert(expressionObject as Expression, typeof(object)));
@@ -392,7 +392,7 @@ namespace Miletia.Dao.Repository.WebService
             // comma-separated arguments, success is false, so distinct and count add nothing and
             // record no error.
             var success = sqlFunction.Projections.Split(',').Length == 1
-                && ManagerCommon.TryGetExpression(typeof(T), sqlFunction.Projections, ref expressionObject);
+                && ManagerCommon.TryGetExpression(typeof(T), sqlFunction.Projections, out expressionObject);
 
             switch (sqlFunction.FunctionName)
             {
@@ -570,7 +570,7 @@ namespace Miletia.Dao.Repository.WebService
                     else
                     {
                         object expressionObject = null;
-                        if (ManagerCommon.TryGetExpression(typeof(T), criterionFilter.Field, ref expressionObject)
+                        if (ManagerCommon.TryGetExpression(typeof(T), criterionFilter.Field, out expressionObject)
                         && expressionObject is Expression)
                         {
                             var expression = expressionObject as Expression;

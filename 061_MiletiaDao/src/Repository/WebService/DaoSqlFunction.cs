@@ -43,8 +43,8 @@ namespace Miletia.Dao.Repository.WebService
             // The name is lower-cased for both the registry check and the projection, so
             // mixed-case names map to one registration, and the first registered SQL code stays
             // even if the stored code changes later.
-            if (!sqlFunction.FunctionName.ToLower().IsRegistered())
-                sqlFunction.FunctionName.ToLower().RegisterFunction(type, sqlFunction.SqlCode);
+            if (!DialectExtensions.IsRegistered(sqlFunction.FunctionName.ToLower()))
+                DialectExtensions.RegisterFunction(sqlFunction.FunctionName.ToLower(), type, sqlFunction.SqlCode);
 
             return new SqlFunctionProjection(sqlFunction.FunctionName.ToLower(), NHibernateUtil.GuessType(sqlFunction.ReturnType), fields);
         }

@@ -1,7 +1,4 @@
 using System;
-using Miletia.Dao.Mappers.Database;
-using Miletia.Manager.Common.Database;
-using Miletia.Manager.Common.Domain.ReportEngine;
 
 namespace Miletia.Dao.Utils.Models
 {

@@ -1,8 +1,3 @@
-using Miletia.Dao.Mappers.Database;
-using Miletia.Manager.Common.Database;
-using Miletia.Manager.Common.Domain.ReportEngine;
-using Miletia.Dao.Extensions;
-using Miletia.Manager.Common.Dao;
 
 namespace Miletia.Dao.Utils.Models
 {

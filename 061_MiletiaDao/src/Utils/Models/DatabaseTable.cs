@@ -1,6 +1,3 @@
-using Miletia.Dao.Mappers.Database;
-using Miletia.Manager.Common.Database;
-using Miletia.Manager.Common.Domain.ReportEngine;
 
 namespace Miletia.Dao.Utils.Models
 {

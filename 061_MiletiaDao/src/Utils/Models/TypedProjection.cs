@@ -41,14 +41,14 @@ namespace Miletia.Dao.Utils.Models
             Type = type;
         }
 
-        public SqlString ToSqlString(ICriteria criteria, int position, ICriteriaQuery criteriaQuery, IDictionary<string, IFilter> enabledFilters)
+        public SqlString ToSqlString(ICriteria criteria, int position, ICriteriaQuery criteriaQuery)
         {
-            return _projection.ToSqlString(criteria, position, criteriaQuery, enabledFilters);
+            return _projection.ToSqlString(criteria, position, criteriaQuery);
         }
 
-        public SqlString ToGroupSqlString(ICriteria criteria, ICriteriaQuery criteriaQuery, IDictionary<string, IFilter> enabledFilters)
+        public SqlString ToGroupSqlString(ICriteria criteria, ICriteriaQuery criteriaQuery)
         {
-            return _projection.ToGroupSqlString(criteria, criteriaQuery, enabledFilters);
+            return _projection.ToGroupSqlString(criteria, criteriaQuery);
         }
 
         public IType[] GetTypes(ICriteria criteria, ICriteriaQuery criteriaQuery)

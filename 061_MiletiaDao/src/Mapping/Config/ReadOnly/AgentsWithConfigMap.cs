@@ -1,3 +1,5 @@
+using Miletia.Manager.Common.Domain.Monitoring;
+using Miletia.Manager.Common.Domain.Config;
 using FluentNHibernate.Conventions;
 using FluentNHibernate.Mapping;
 using NHibernate;
@@ -8,14 +10,10 @@ using Miletia.Dao.Utils;
 using Miletia.Manager.Common.Domain.Common;
 using Miletia.Manager.Common.Domain.Config.ReadOnly;
 using Miletia.Manager.Common.Domain.Inventory;
-using Miletia.Manager.Common.Domain.Inventory.Hardware;
 using Miletia.Manager.Common.Domain.Inventory.ReadOnly;
-using Miletia.Manager.Common.Domain.Inventory.Software;
 using Miletia.Manager.Common.Domain.PatchManagement.WindowsUpdate;
 using Miletia.Manager.Common.Domain.Tasks;
 using Miletia.Manager.Common.Domain.Tasks.ReadOnly;
-using Miletia.Web.Api.ApiModels.Common;
-using Miletia.Web.Api.ApiModels.Config.ReadOnly;
 
 namespace Miletia.Dao.Mapping.Config.ReadOnly
 {
@@ -33,7 +31,7 @@ namespace Miletia.Dao.Mapping.Config.ReadOnly
             // against the mapping.
             Where(
                 String.Format("Licence = {0} AND Removed = 0 AND EnrollementState = {1}",
-                    ((int)LicenceType.Net).ToString(),
+                    ((int)LicenseType.Full).ToString(),
                     ((int)EnrollementState.Enrolled).ToString()
                 ));
             Map(x => x.IpAddress);
@@ -62,7 +60,7 @@ namespace Miletia.Dao.Mapping.Config.ReadOnly
             // Yields 1 when at least one on/off incident for this agent has status InProgress,
             // otherwise 0; Id is the outer agent row's column.
             Map(t => t.InIncident)
-                .Formula($@"(SELECT CASE count(*) WHEN 0 THEN 0 ELSE 1 END FROM wp_Incident_OnOff i_ WHERE i_.Agent_Id = Id AND i_.Status = {((int)IncidentStatusType.InProgress).ToString()})")
+                .Formula($@"(SELECT CASE count(*) WHEN 0 THEN 0 ELSE 1 END FROM wp_Incident_OnOff i_ WHERE i_.Agent_Id = Id AND i_.Status = {((int)IncidentOnOffStatus.Open).ToString()})")
                 .Default("0");
         }
     }
@@ -77,7 +75,7 @@ namespace Miletia.Dao.Mapping.Config.ReadOnly
         {
             Where(
                 String.Format("Licence = {0} AND Removed = 0 AND EnrollementState = {1}",
-                    ((int)LicenceType.Net).ToString(),
+                    ((int)LicenseType.Full).ToString(),
                     ((int)EnrollementState.Enrolled).ToString()
                 ));
             HasMany(x => x.Updates)
@@ -96,7 +94,7 @@ namespace Miletia.Dao.Mapping.Config.ReadOnly
         {
             Where(
                 String.Format("Licence = {0} AND Removed = 0 AND EnrollementState = {1}",
-                    ((int)LicenceType.Net).ToString(),
+                    ((int)LicenseType.Full).ToString(),
                     ((int)EnrollementState.Enrolled).ToString()
                 ));
             HasManyToMany(x => x.Tasks)
@@ -115,7 +113,7 @@ namespace Miletia.Dao.Mapping.Config.ReadOnly
         {
             Where(
                 String.Format("Licence = {0} AND Removed = 0 AND EnrollementState = {1}",
-                    ((int)LicenceType.Net).ToString(),
+                    ((int)LicenseType.Full).ToString(),
                     ((int)EnrollementState.Enrolled).ToString()
                 ));
                 // A correlated subquery per agent; it gives null when the agent has no inventory
@@ -135,7 +133,7 @@ namespace Miletia.Dao.Mapping.Config.ReadOnly
         {
             Where(
                 String.Format("Licence = {0} AND Removed = 0 AND EnrollementState = {1}",
-                    ((int)LicenceType.Net).ToString(),
+                    ((int)LicenseType.Full).ToString(),
                     ((int)EnrollementState.Enrolled).ToString()
                 ));
 
@@ -154,7 +152,7 @@ namespace Miletia.Dao.Mapping.Config.ReadOnly
                     .Default($"{AgentConnectionState.Offline}");
             });
             Map(t => t.InIncident)
-                .Formula($@"(SELECT CASE count(*) WHEN 0 THEN 0 ELSE 1 END FROM wp_Incident_OnOff i_ WHERE i_.Agent_Id = Id AND i_.Status = {((int)IncidentStatusType.InProgress).ToString()})")
+                .Formula($@"(SELECT CASE count(*) WHEN 0 THEN 0 ELSE 1 END FROM wp_Incident_OnOff i_ WHERE i_.Agent_Id = Id AND i_.Status = {((int)IncidentOnOffStatus.Open).ToString()})")
                 .Default("0");
         }
     }
@@ -290,7 +288,7 @@ namespace Miletia.Dao.Mapping.Config.ReadOnly
         {
             Where(
                 String.Format("Licence = {0} AND Removed = 0 AND EnrollementState = {1}",
-                    ((int)LicenceType.Net).ToString(),
+                    ((int)LicenseType.Full).ToString(),
                     ((int)EnrollementState.Enrolled).ToString()
                 ));
 

@@ -1,5 +1,6 @@
 namespace Miletia.Dao.Mapping.Config.ReadOnly
 {
+    using Miletia.Manager.Common.Domain.Config;
     using Miletia.Dao.Utils;
     using Miletia.Manager.Common.Domain.Config.ReadOnly;
 
@@ -8,7 +9,7 @@ namespace Miletia.Dao.Mapping.Config.ReadOnly
         public DeviceHealthDashboardMap()
         {
             // Health ratings apply only to the same licensed, enrolled, non-removed agents.
-            this.Where($"Licence = {(int)DomainState.Licence_Not} AND Removed = 0 AND EnrollementState = {(int)EnrollementStatus.Enrolled}");
+            this.Where($"Licence = {(int)LicenseType.Full} AND Removed = 0 AND EnrollementState = {(int)EnrollementState.Enrolled}");
 
             // Used space or load above 80 rates Orange, below 50 Green, and 50 to 80 inclusive
             // Blue.

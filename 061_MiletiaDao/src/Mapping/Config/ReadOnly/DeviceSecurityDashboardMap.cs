@@ -1,5 +1,6 @@
 namespace Miletia.Dao.Mapping.Config.ReadOnly
 {
+    using Miletia.Manager.Common.Domain.Config;
     using FluentNHibernate.Mapping;
     using Miletia.Dao.Utils;
     using Miletia.Manager.Common.Domain.Config.ReadOnly;
@@ -10,7 +11,7 @@ namespace Miletia.Dao.Mapping.Config.ReadOnly
         {
             // Same row filter as the enrolled network view; both must change together to list the
             // same agents.
-            this.Where($"Licence = {(int)DomainState.Licence_Not} AND Removed = 0 AND EnrollementState = {(int)EnrollementStatus.Enrolled}");
+            this.Where($"Licence = {(int)LicenseType.Full} AND Removed = 0 AND EnrollementState = {(int)EnrollementState.Enrolled}");
 
             // Raw check value 0 becomes Unknown, 1 Healthy, 2 NeedsAttention, and any other value
             // NoData. A device with no matching wp_device_security row gets NULL from the subquery

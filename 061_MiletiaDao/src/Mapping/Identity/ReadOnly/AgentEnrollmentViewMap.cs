@@ -21,9 +21,9 @@ namespace Miletia.Dao.Mapping.Identity.ReadOnly
             Map(x => x.AgentIdentifier).Unique();
             
             References(x => x.Computer).Column("Computer_Id").Cascade.None();
-            // Tag is joined on AgentIdentifier instead of a key column; ForeignKey("none") stops
+            // Tag is joined on AgentIdentifier instead of a key column (read only, as Map(AgentIdentifier) writes it); ForeignKey("none") stops
             // schema generation from adding a constraint, and a missing tag leaves Tag null.
-            References(x => x.Tag).Nullable().Column("AgentIdentifier").ForeignKey("none").PropertyRef("AgentIdentifier").Cascade.None();
+            References(x => x.Tag).Nullable().Column("AgentIdentifier").ForeignKey("none").PropertyRef("AgentIdentifier").Cascade.None().ReadOnly();
             
             Id(x => x.Id);
             Map(x => x.Hostname);

@@ -1,4 +1,3 @@
-using Miletia.Manager.Common.Domain.Authority;
 using FluentNHibernate.Mapping;
 using Miletia.Manager.Common.Domain.Inventory.CustomField;
 

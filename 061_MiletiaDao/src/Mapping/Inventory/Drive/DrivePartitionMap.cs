@@ -51,6 +51,7 @@ namespace Miletia.Dao.Mapping.Inventory.Drive
         {
             Table("wp_drive_disk");
             Map(p => p.Size);
+            Map(p => p.Free);
             Map(p => p.Name);
             Map(p => p.Description);
             Map(p => p.Type).Column("DiskType");

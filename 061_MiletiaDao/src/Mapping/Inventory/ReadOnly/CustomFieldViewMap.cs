@@ -18,11 +18,11 @@ namespace Miletia.Dao.Mapping.Inventory.ReadOnly
             // Only devices with a production licence, not removed and enrolled are loaded. The
             // enum values are written into the SQL as integers, so renumbering either enum changes
             // which rows match.
-            Where($"Licence = {(int)LicenceState.Produce} AND Removed = 0 AND EnrollementState = {(int)EnrollmentState.Enrolled}");
+            Where($"Licence = {(int)LicenseType.Full} AND Removed = 0 AND EnrollementState = {(int)EnrollementState.Enrolled}");
 
             // Reaches fields through the same join table that CustomFieldMap uses for
             // GroupsGranted. The Where keeps only grants to the group whose Name equals
-            // Constant.GroupEverythingTableId, and Fetch.Join loads the fields together with each
+            // GroupManual.ROOT_GROUP (the all-devices group), and Fetch.Join loads the fields together with each
             // device.
             HasManyToMany(x => x.CustomFields)
                 .Table("wp_custom_field_groups_granted")
@@ -39,7 +39,7 @@ namespace Miletia.Dao.Mapping.Inventory.ReadOnly
                 .PropertyRef("GroupLevel6")
                 .ParentKeyColumns.Add("group_manual_id")
                 .PropertyRef("GroupLevel7")
-                .Where($"group_manual_id  IN (SELECT rg.Id FROM wp_group_manual rg WHERE rg.Name = '{Constant.GroupEverythingTableId}')")
+                .Where($"group_manual_id  IN (SELECT rg.Id FROM wp_group_manual rg WHERE rg.Name = '{GroupManual.ROOT_GROUP}')")
                 .ChildKeyColumns.Add("custom_field_id")
                 .ChildPropertyRef("Id")
                 .Fetch.Join();

@@ -1,6 +1,6 @@
+using Miletia.Manager.Common.Domain.Config;
 using FluentNHibernate.Mapping;
 using Miletia.Dao.Mapping.Config.ReadOnly;
-using Miletia.Manager.Common.Config;
 using Miletia.Manager.Common.Domain.Monitoring.ReadOnly;
 
 namespace Miletia.Dao.Mapping.Monitoring.ReadOnly
@@ -14,7 +14,7 @@ namespace Miletia.Dao.Mapping.Monitoring.ReadOnly
         public IncidentDashboardMap()
         {
             // Reporting must NEVER show Agent from IOT license
-            Where($"Licence = {(int) MiletiaLicenceEnum.Business} AND Removed = 0 AND EnrollementState = {(int) AgentEnrollmentStateEnum.Enrolled}");
+            Where($"Licence = {(int) LicenseType.Full} AND Removed = 0 AND EnrollementState = {(int) EnrollementState.Enrolled}");
 
             // Cascade.None keeps this view from writing or deleting incidents.
             HasMany(x => x.Incidents)

@@ -1,7 +1,7 @@
+using Miletia.Manager.Common.Domain.Config;
 using FluentNHibernate.Mapping;
 using Miletia.Dao.Mapping.Config.ReadOnly;
 using Miletia.Dao.Mapping.Inventory;
-using Miletia.Manager.Common.Config;
 using Miletia.Manager.Common.Domain.Monitoring.ReadOnly;
 
 namespace Miletia.Dao.Mapping.Monitoring.ReadOnly
@@ -20,7 +20,7 @@ namespace Miletia.Dao.Mapping.Monitoring.ReadOnly
                 .Cascade.None();
 
             // Reporting must NEVER show Agent from IOT license
-            Where($"Licence = {(int) MiletiaLicenceEnum.Business} AND Removed = 0 AND EnrollementState = {(int) AgentEnrollmentStateEnum.Enrolled}");
+            Where($"Licence = {(int) LicenseType.Full} AND Removed = 0 AND EnrollementState = {(int) EnrollementState.Enrolled}");
         }
     }
 }

@@ -1,3 +1,4 @@
+using Miletia.Dao.Utils;
 using System;
 using FluentNHibernate.Mapping;
 using Newtonsoft.Json;

@@ -1,3 +1,4 @@
+using Miletia.Dao.Utils;
 using FluentNHibernate.Mapping;
 using Miletia.Manager.Common.Domain.PatchManagement.WindowsUpdate;
 using Miletia.Web.Api.Models.PatchManagement.WindowsUpdate;

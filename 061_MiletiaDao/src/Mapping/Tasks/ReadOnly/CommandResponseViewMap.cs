@@ -28,8 +28,8 @@ namespace Miletia.Dao.Mapping.Tasks.ReadOnly
             Map(x => x.Ack).Index("command_response_ack_index");
             // Task_Id and Agent_Id appear both as raw values and as references below, so the ids
             // can be read without loading the entities.
-            Map(x => x.Task_Id).Index("command_response_task_index");
-            Map(x => x.Agent_Id).Index("command_response_agent_index");
+            Map(x => x.Task_Id).Index("command_response_task_index").ReadOnly();
+            Map(x => x.Agent_Id).Index("command_response_agent_index").ReadOnly();
             SchemaUtils.CustomSerializable(Map(x => x.ResponseValue));
             SchemaUtils.AsJson<CommandResponseResult>(Map(x=>x.Result));
 

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Miletia.Common.Logging;
 using Miletia.Dao;
 using Miletia.Dao.Repository;
-using Miletia.Dao.Repository.Config;
 using Miletia.Dao.Repository.Inventory;
 using Miletia.Manager.Common.Domain.Config.ReadOnly;
 using Miletia.Manager.Common.Domain.Inventory;

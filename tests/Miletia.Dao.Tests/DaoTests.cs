@@ -1,0 +1,108 @@
+using System;
+using System.Linq;
+using Miletia.Dao.Grids;
+using Miletia.Dao.Repository.Common;
+using Miletia.Dao.Repository.Groups;
+using Miletia.Dao.Repository.Tasks;
+using Miletia.Dao.Utils;
+using Miletia.Manager.Common.Domain.Config;
+using Miletia.Manager.Common.Domain.Groups;
+using Miletia.Manager.Common.Domain.Tasks;
+using Miletia.Manager.Common.Domain.WebManager;
+using Xunit;
+
+namespace Miletia.Dao.Tests
+{
+    [Collection("Database")]
+    public class DaoTests
+    {
+        private readonly DatabaseFixture _database;
+
+        public DaoTests(DatabaseFixture database)
+        {
+            _database = database;
+        }
+
+        [Fact]
+        public void InitializeHelperCreatesTheSchemaOnAnEmptyDatabase()
+        {
+            Assert.Equal(3, _database.Scalar("SELECT COUNT(*) FROM information_schema.tables WHERE table_schema = DATABASE() AND table_name IN ('wp_agent', 'wp_group', 'wp_task')"));
+        }
+
+        [Fact]
+        public void AgentGroupAndTaskSavedThroughRepositoriesReadBack()
+        {
+            var identifier = Guid.NewGuid();
+            int groupId, taskId;
+            using (var context = DaoContext.Create())
+            {
+                var group = new GroupManual { Name = "Lab" };
+                context.Create<DaoGroupManual>().Save(group);
+                context.Create<DaoAgent>().Save(new AgentPoco(identifier) { MachineName = "pc-1", Group = group });
+                var task = new TaskPoco { Name = "Inventory" };
+                context.Create<DaoTask>().Save(task);
+                groupId = group.Id;
+                taskId = task.Id;
+            }
+
+            using (var context = DaoContext.Create(true))
+            {
+                var agent = context.Create<DaoAgent>().Get(identifier);
+                Assert.Equal("pc-1", agent.MachineName);
+                Assert.Equal(groupId, agent.Group.Id);
+                Assert.Equal("Lab", context.Create<DaoGroupManual>().Get(groupId).Name);
+                Assert.Equal("Inventory", context.Create<DaoTask>().Get(taskId).Name);
+            }
+        }
+
+        [Fact]
+        public void GridPageReturnsTheSliceAndTheTotal()
+        {
+            var culture = "t" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            using (var context = DaoContext.Create())
+            {
+                foreach (var key in new[] { "e", "b", "d", "a", "c" })
+                {
+                    context.Transaction.Session.Save(new LocalizationPoco { Culture = culture, ItemKey = key, ItemValue = key });
+                }
+            }
+
+            using (var context = DaoContext.Create(true))
+            {
+                LocalizationPoco alias = null;
+                var query = QueryUtils.CreateQuery(() => alias).Add(NHibernate.Criterion.Restrictions.Eq("Culture", culture));
+                var page = query.List(() => alias, context.Transaction.Session, out int total,
+                    new GridParameters { Offset = 1, Size = 2, SortProperty = "ItemKey", SortOrder = "asc" });
+
+                Assert.Equal(5, total);
+                Assert.Equal(new[] { "b", "c" }, page.Select(x => x.ItemKey));
+            }
+        }
+
+        [Fact]
+        public void PreUpdateListenerReportsAnOnlineChange()
+        {
+            int agentId;
+            using (var context = DaoContext.Create())
+            {
+                // The listener skips agent 1 (the manager), so the pulse belongs to a second agent.
+                var daoAgent = context.Create<DaoAgent>();
+                daoAgent.Save(new AgentPoco(Guid.NewGuid()) { MachineName = "manager" });
+                var agent = new AgentPoco(Guid.NewGuid()) { MachineName = "pc-2" };
+                daoAgent.Save(agent);
+                context.Transaction.Session.Save(new LastPulsePoco(agent) { LastPulse = DateTime.UtcNow });
+                agentId = agent.Id;
+            }
+            _database.MonitoringEngine.Calls.Clear();
+
+            using (var context = DaoContext.Create())
+            {
+                context.Transaction.Session.Get<LastPulsePoco>(agentId).IsOnline = true;
+            }
+
+            var call = Assert.Single(_database.MonitoringEngine.Calls);
+            Assert.Equal("IsOnlineChanged", call[0]);
+            Assert.Equal(true, call[2]);
+        }
+    }
+}
