@@ -61,14 +61,14 @@ namespace Miletia.Common.Manager
 			{
 				case FieldType.File:
 					return Localization.Instance["GeneralConfiguration_Deploy_File"];
-				case FieldType.DateTime:
+				case FieldType.Date:
 					return Localization.Instance["Common_Date"];
-				case FieldType.String:
+				case FieldType.Text:
 					return Localization.Instance["Common_Text"];
 				case FieldType.Number:
 					return Localization.Instance["Common_Numeric"];
-				case FieldType.TrueFalse:
-					// TrueFalse has no single label, so it is joined from two entries, e.g.
+				case FieldType.Bool:
+					// Bool has no single label, so it is joined from two entries, e.g.
 					// "True/False".
 					return Localization.Instance["Common_True"] + "/" + Localization.Instance["Common_False"];
 				case FieldType.Email:

@@ -91,7 +91,7 @@ namespace Miletia.Common.Manager
 				tree.Detail.Icon = "tree-all-devices";
 				tree.Attributes.Add("rel", "alldevices");
 			}
-			else if (group.Type == GroupType.Manual)
+			else if (group.Type == GroupType.Static)
 			{
 				classType += "tree-static-group";
 				tree.Attributes.Add("rel", disabled ? "disabled" : "group");

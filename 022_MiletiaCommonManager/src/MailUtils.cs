@@ -13,7 +13,6 @@ using Miletia.BaseConfiguration;
 using Miletia.BaseConfiguration.Models;
 using Miletia.Common.Logging;
 using Miletia.Common.Models;
-using Miletia.Common.OemConfiguration;
 using Miletia.Common.Utils;
 using Miletia.Dao;
 
@@ -23,7 +22,7 @@ namespace Miletia.Common.Manager
 	{
 		private static readonly ILogger _logger = Logger.GetLogger(typeof(MailUtils));
 
-		private const string MAILS_TEMPLATE_FOLDER = @"\Content\themes\{0}\MailsTemplate\";
+		private const string MAILS_TEMPLATE_FOLDER = "~/Content/themes/{0}/MailsTemplate/";
 
 		/// <summary>
 		/// The display name falls back to the product name; a missing sender address is an error,
@@ -429,6 +428,9 @@ namespace Miletia.Common.Manager
 			// Makes sure TLS 1.2 is enabled before connecting.
 			Utils.Utils.EnsureSecurityProtocol(SecurityProtocolType.Tls12);
 
+			// Without a login the mail goes without explicit credentials; Mono's client refuses
+			// default (Windows) credentials, so they are only asked for on .NET Framework.
+			var anonymous = string.IsNullOrWhiteSpace(smtpConfig.Login) && string.IsNullOrWhiteSpace(smtpConfig.EncryptedPassword);
 			var smtp = new SmtpClient
 				{
 					Host = smtpConfig.Host,
@@ -436,10 +438,10 @@ namespace Miletia.Common.Manager
 					Timeout = (int)smtpConfig.Timeout,
 					DeliveryMethod = SmtpDeliveryMethod.Network,
 					EnableSsl = smtpConfig.UseSsl,
-					UseDefaultCredentials = string.IsNullOrWhiteSpace(smtpConfig.Login) && string.IsNullOrWhiteSpace(smtpConfig.EncryptedPassword)
+					UseDefaultCredentials = anonymous && Type.GetType("Mono.Runtime") == null
 				};
 
-			if (!smtp.UseDefaultCredentials)
+			if (!anonymous)
 			{
 				string smtpPassword;
 				if (!Utils.Utils.TryDecryptPassword(smtpConfig.EncryptedPassword, out smtpPassword))

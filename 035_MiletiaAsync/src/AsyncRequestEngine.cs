@@ -10,7 +10,6 @@ using Miletia.Dao;
 using Miletia.Dao.Repository.WebManager;
 using Miletia.Manager.Common;
 using Miletia.Manager.Common.Domain.Config;
-using Miletia.Manager.Common.Exception;
 using Miletia.Manager.Common.Utils;
 using SignalR.Hubs;
 

@@ -1,9 +1,6 @@
 using System;
 using Miletia.Async.EventArgs;
 using Miletia.Dao;
-using Miletia.Manager.Common.Domain.Models.Enums;
-using Miletia.Dao.Repository.Devices;
-using ConformityEntityType = Miletia.Async.EventArgs.ConformityEventArgs.EntityType;
 
 namespace Miletia.Async
 {

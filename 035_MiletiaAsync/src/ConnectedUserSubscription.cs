@@ -3,7 +3,6 @@ using Newtonsoft.Json.Linq;
 using Miletia.Async.EventArgs;
 using Miletia.Common.Utils;
 using Miletia.Dao;
-using Miletia.Manager.Common.Domain.Models.Enums;
 using Miletia.Dao.Repository.Common;
 
 namespace Miletia.Async

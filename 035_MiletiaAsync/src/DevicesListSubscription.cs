@@ -1,8 +1,5 @@
 using Miletia.Async.EventArgs;
 using Miletia.Dao;
-using Miletia.Dao.Filter;
-using Miletia.Dao.Repository.Devices;
-using Miletia.Manager.Common.Dao.Filter;
 
 namespace Miletia.Async
 {

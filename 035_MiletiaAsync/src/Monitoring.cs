@@ -1,11 +1,6 @@
 using Miletia.Async.EventArgs;
 using Miletia.Common.Logging;
 using Miletia.Dao;
-using Miletia.Dao.Filter;
-using Miletia.Dao.Repository.Settings.Monitoring;
-using Miletia.Manager.Schedulers;
-using Miletia.Manager.Schedulers.Tasks;
-using Miletia.Manager.Settings;
 
 namespace Miletia.Async
 {

@@ -2,7 +2,6 @@ using System;
 using Newtonsoft.Json.Linq;
 using Miletia.Async.EventArgs;
 using Miletia.Dao;
-using Miletia.Dao.Filter;
 using Miletia.Dao.Repository.Groups;
 
 namespace Miletia.Async

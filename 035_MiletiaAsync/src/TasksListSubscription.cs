@@ -1,6 +1,5 @@
 using Miletia.Async.EventArgs;
 using Miletia.Dao;
-using Miletia.Dao.Filter;
 using Miletia.Dao.Repository.Common;
 
 namespace Miletia.Async

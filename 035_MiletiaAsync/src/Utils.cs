@@ -41,7 +41,7 @@ namespace Miletia.Async
                 // null, not an empty id.
                 if (cookie != null && !String.IsNullOrWhiteSpace(cookie.Value))
                 {
-                    Logger.LogDebug<AsyncRequestEngine>(_logger, "GetSessionId", "session cookie found");
+                    Logger.LogDebug(_logger, "GetSessionId", "session cookie found");
                     return cookie.Value;
                 }
             }

@@ -609,7 +609,7 @@ namespace Miletia.BaseConfiguration
             // The fallback false matches the seeded default "false". Keep the two equal when
             // changing either.
             var result = false;
-            DaoManagerConfiguration.GetConfig(ConfigurationManager.ALLOW_ONE_MAC_DIFF, ref result, value => false);
+            DaoManagerConfiguration.GetConfig(ConfigurationManager.ALLOW_ONE_MAC_DIFF, out result, value => false);
             Logger.GetLogger().Debug("OneMacDiffIsAllowed ? => {0}", result);
             return result;
         }
@@ -625,7 +625,7 @@ namespace Miletia.BaseConfiguration
         {
             // The fallback false matches the seeded SAAS_SERVER default "false".
             var result = false;
-            DaoManagerConfiguration.GetConfig(ConfigurationManager.SAAS_SERVER, ref result, value => false);
+            DaoManagerConfiguration.GetConfig(ConfigurationManager.SAAS_SERVER, out result, value => false);
             Logger.GetLogger().Debug("IsSaasServer ? => {0}", result);
             return result;
         }
@@ -651,7 +651,7 @@ namespace Miletia.BaseConfiguration
             // The fallback true matches the seeded default "True", so 2FA stays required unless
             // the setting reads as false.
             var result = false;
-            DaoManagerConfiguration.GetConfig(ConfigurationManager.TFA_REQUIRED, ref result, value => true);
+            DaoManagerConfiguration.GetConfig(ConfigurationManager.TFA_REQUIRED, out result, value => true);
             Logger.GetLogger().Debug("Is2FaRequired ? => {0}", result);
             return result;
         }
@@ -723,7 +723,7 @@ namespace Miletia.BaseConfiguration
             if (version != null && version.CompareTo(new Version(2, 6, 1, 0)) >= 0)
             {
                 // Stored frequency is used
-                DaoManagerConfiguration.GetConfig(PULSE_FREQUENCY, ref result, value => 300);
+                DaoManagerConfiguration.GetConfig(PULSE_FREQUENCY, out result, value => 300);
             }
             return result;
         }
@@ -745,7 +745,7 @@ namespace Miletia.BaseConfiguration
             if (Version.TryParse(deviceAgentVersion, out version) && version != null && version.CompareTo(new Version(2, 6, 1, 0)) >= 0)
             {
                 // Stored frequency is used
-                DaoManagerConfiguration.GetConfig(PULSE_FREQUENCY_WITH_MQTT, ref result, value => 14400);
+                DaoManagerConfiguration.GetConfig(PULSE_FREQUENCY_WITH_MQTT, out result, value => 14400);
             }
             return result;
         }
@@ -761,7 +761,7 @@ namespace Miletia.BaseConfiguration
             // No version check applies here; every caller gets the stored value or the fallback
             // 120 s, which matches the seeded default.
             var result = default(int);
-            DaoManagerConfiguration.GetConfig(ConfigurationManager.PULSE_FREQUENCY_UNENROLLED, ref result, value => 120);
+            DaoManagerConfiguration.GetConfig(ConfigurationManager.PULSE_FREQUENCY_UNENROLLED, out result, value => 120);
             return result;
         }
 

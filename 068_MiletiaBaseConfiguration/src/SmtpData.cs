@@ -56,6 +56,9 @@ namespace Miletia.BaseConfiguration
                 // enabled, and affects every connection in the process.
                 ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
 
+                // Without a login the mail goes without explicit credentials; Mono's client refuses
+                // default (Windows) credentials, so they are only asked for on .NET Framework.
+                var anonymous = string.IsNullOrWhiteSpace(loginSmtp) && string.IsNullOrWhiteSpace(passwordSmtp);
                 var smtpClient = new SmtpClient
                 {
                     Host = host,
@@ -63,10 +66,10 @@ namespace Miletia.BaseConfiguration
                     Timeout = timeout,
                     DeliveryMethod = SmtpDeliveryMethod.Network,
                     EnableSsl = ssl.HasValue && ssl.Value,
-                    UseDefaultCredentials = string.IsNullOrWhiteSpace(loginSmtp) && string.IsNullOrWhiteSpace(passwordSmtp)
+                    UseDefaultCredentials = anonymous && Type.GetType("Mono.Runtime") == null
                 };
 
-                if (!smtpClient.UseDefaultCredentials)
+                if (!anonymous)
                 {
                     if (string.IsNullOrWhiteSpace(passwordSmtp))
                         passwordSmtp = Utils.DecryptPassWord(ConfigurationBase.GetConfig("MAIL.SMTP.PASSWORD"));

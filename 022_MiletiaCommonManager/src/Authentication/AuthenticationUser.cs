@@ -1,9 +1,7 @@
 using System.Resources;
 using Miletia.AccountEngine;
-using Miletia.Common.OemConfiguration;
 using Miletia.Dao;
 using Miletia.Dao.Repository.WebManager;
-using Miletia.Manager.Common.Domain.RichMenu;
 using Miletia.Manager.Common.Domain.WebManager;
 
 namespace Miletia.Common.Manager.Authentication

@@ -1,6 +1,5 @@
 using Miletia.AccountEngine;
 using Miletia.Dao;
-using Miletia.Dao.DaoLogged;
 using Miletia.Dao.Repository.Groups;
 using Miletia.Dao.Repository.WebManager;
 using Miletia.Dao.Wrapper;
@@ -192,11 +191,11 @@ namespace Miletia.Common.Manager.Authentication
 
             switch (userOrigin)
             {
-                case UserPoco.UserOrigin.UNKNOWN:
-                case UserPoco.UserOrigin.LDAP:
+                case UserPoco.UserOrigin.None:
+                case UserPoco.UserOrigin.AD:
                     authenticationUser = IsLdapUserValid(user);
                     break;
-                case UserPoco.UserOrigin.MANUAL:
+                case UserPoco.UserOrigin.Local:
                     authenticationUser = new SqlAuthentication().IsValid(user);
                     break;
                 default:
@@ -278,7 +277,7 @@ namespace Miletia.Common.Manager.Authentication
                 Lastname = directoryEntry.Properties["sn"]?.Value as string,
                 Firstname = directoryEntry.Properties["givenName"]?.Value as string,
                 Email = directoryEntry.Properties["mail"]?.Value as string,
-                Origin = UserPoco.UserOrigin.LDAP,
+                Origin = UserPoco.UserOrigin.AD,
                 IsActivate = isActivated,
                 Profile = userProfile,
                 HasUnassigned = hasUnassigned,

@@ -1,6 +1,7 @@
 using Miletia.AccountEngine;
 using Miletia.Common.Logging;
 using Miletia.Dao;
+using Miletia.Dao.Repository.WebManager;
 using Miletia.Manager.Common.Domain.WebManager;
 
 namespace Miletia.Common.Manager.Authentication

@@ -1,19 +1,14 @@
 using System;
 using Miletia.Common.Logging;
 using Miletia.Common.PulseEngine;
-using Miletia.Manager.Common.Utils.Response;
 using Miletia.Dao;
 using Miletia.Dao.Repository.Common;
 using Miletia.Dao.Repository.Conformity;
 using Miletia.Dao.Repository.Inventory;
 using Miletia.Dao.Repository.Monitoring;
 using Miletia.Dao.Repository.Tasks;
-using Miletia.Dao.Repository.Trigger;
 using Miletia.Dao.Repository.WebManager;
-using Miletia.Common.Manager.Common;
-using Miletia.Dao.Repository.UpgradeAction;
 using Miletia.Manager.Common.Domain.WebManager;
-using Miletia.Threading.Task.Manager;
 using Miletia.Async;
 
 namespace Miletia.Common.Manager.Pulse

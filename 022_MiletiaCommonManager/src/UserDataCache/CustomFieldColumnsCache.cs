@@ -1,6 +1,7 @@
 using System.Linq;
 using Miletia.Manager.Common.Domain.Inventory.CustomField;
 using Miletia.Dao;
+using Miletia.Manager.Common;
 using Miletia.Dao.Repository.Common;
 using Miletia.Dao.Repository.WebManager;
 using Miletia.Common.Manager.CustomField;

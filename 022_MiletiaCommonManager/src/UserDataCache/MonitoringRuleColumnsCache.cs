@@ -1,6 +1,7 @@
 using System.Linq;
 using Miletia.Manager.Common.Domain.Monitoring;
 using Miletia.Dao;
+using Miletia.Manager.Common;
 using Miletia.Dao.Repository.Monitoring;
 using Miletia.Dao.Repository.WebManager;
 using Miletia.Common.Logging;

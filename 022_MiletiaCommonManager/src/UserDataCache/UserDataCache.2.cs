@@ -94,7 +94,7 @@ namespace Miletia.Common.Manager.UserDataCache
             // The engine is notified only after the lock is released.
             if (_asyncEngine != null)
             {
-                _asyncEngine.RefresUserColumnsCache();
+                _asyncEngine.RefreshUserColumnsCache();
             }
         }
     }

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using Miletia.Async;
-using Miletia.Async.Request;
-using Miletia.Async.Request.RequestGenerator;
 using Miletia.Manager.Common;
 using Miletia.Common.Utils;
 using Miletia.Common.Logging;

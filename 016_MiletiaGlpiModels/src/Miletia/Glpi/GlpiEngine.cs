@@ -713,13 +713,13 @@ namespace Miletia.Glpi
             //ticket priority is between 1 (low) to 6 (major) on glpi, on manager we have 3 levels of alert
             switch (incident.MonitoringRule.AlertLevel)
             {
-                case MonitorRuleAlertLevel.Critical:
+                case MonitorRuleAlertLevel.High:
                     result = 5;
                     break;
-                case MonitorRuleAlertLevel.Warning:
+                case MonitorRuleAlertLevel.Normal:
                     result = 3;
                     break;
-                case MonitorRuleAlertLevel.Information:
+                case MonitorRuleAlertLevel.Low:
                     result = 2;
                     break;
                 default:

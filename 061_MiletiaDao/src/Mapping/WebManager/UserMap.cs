@@ -25,8 +25,11 @@ namespace Miletia.Dao.Mapping.WebManager
 			Map(x => x.Firstname);
 			Map(x => x.Lastname);
             // Computed on read from Firstname and Lastname, never written; "jean" and "dupont"
-            // read as "Jean DUPONT". The + concatenation and LEN are SQL Server syntax.
-            Map(x => x.Fullname).Formula("UPPER(LEFT(Firstname,1))+LOWER(SUBSTRING(Firstname,2,LEN(Firstname))) + ' ' + UPPER(Lastname)");
+            // read as "Jean DUPONT". The + concatenation and LEN are SQL Server syntax; MySQL
+            // joins with CONCAT.
+            Map(x => x.Fullname).Formula(DaoHelper.NhibernateDialect == "NHibernate.Dialect.MySQL5Dialect"
+                ? "CONCAT(UPPER(LEFT(Firstname,1)), LOWER(SUBSTRING(Firstname,2)), ' ', UPPER(Lastname))"
+                : "UPPER(LEFT(Firstname,1))+LOWER(SUBSTRING(Firstname,2,LEN(Firstname))) + ' ' + UPPER(Lastname)");
             Map(x => x.Email);
             Map(x => x.Origin);
             SchemaUtils.CustomDateTime(Map(x => x.CreateDate));

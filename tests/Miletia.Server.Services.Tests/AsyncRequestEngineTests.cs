@@ -1,0 +1,44 @@
+using System;
+using System.Security.Principal;
+using System.Web;
+using Miletia.Async;
+using Newtonsoft.Json.Linq;
+using SignalR.Hubs;
+using Xunit;
+
+namespace Miletia.Server.Services.Tests
+{
+    public class AsyncRequestEngineTests
+    {
+        private static HttpCookieCollection Session(string id)
+        {
+            return new HttpCookieCollection { new HttpCookie("ASP.NET_SessionId", id) };
+        }
+
+        [Fact]
+        public void RefreshReachesTheSubscribedSessionOnly()
+        {
+            var dispatcher = new HubDispatcher();
+            var user = new GenericPrincipal(new GenericIdentity("alice"), new string[0]);
+            var subscribed = dispatcher.Connect("AsyncRequestHub", Session("session-a"), user);
+            var other = dispatcher.Connect("AsyncRequestHub", Session("session-b"), user);
+
+            Assert.Equal(true, dispatcher.Invoke(subscribed, "SubscribeDevicesList", new JArray()));
+            AsyncRequestEngine.Instance.RefreshDevicesList();
+
+            Assert.Contains(dispatcher.Poll(subscribed, TimeSpan.FromSeconds(5)), m => m.Method == "refreshDevicesList");
+            Assert.DoesNotContain(dispatcher.Poll(other, TimeSpan.FromSeconds(1)), m => m.Method == "refreshDevicesList");
+        }
+
+        [Fact]
+        public void UnauthenticatedConnectionIsToldToLeave()
+        {
+            var dispatcher = new HubDispatcher();
+            var anonymous = new GenericPrincipal(new GenericIdentity(string.Empty), new string[0]);
+
+            var connection = dispatcher.Connect("AsyncRequestHub", Session("session-c"), anonymous);
+
+            Assert.Contains(dispatcher.Poll(connection, TimeSpan.FromSeconds(1)), m => m.Method == "leave" && (string)m.Args[0] == connection);
+        }
+    }
+}
