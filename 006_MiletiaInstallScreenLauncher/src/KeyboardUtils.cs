@@ -78,11 +78,14 @@ namespace Miletia.InstallScreen.Launcher
 
         public void ReleaseKeyboardHook()
         {
+            // Low-level hooks exist only on Windows; elsewhere there is nothing to release.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
             UnhookWindowsHookEx(hook);
         }
 
         public void KeyboardHook()
         {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
             using (var curProcess = Process.GetCurrentProcess())
             using (var curModule = curProcess.MainModule)
             {

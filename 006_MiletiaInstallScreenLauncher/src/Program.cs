@@ -120,7 +120,7 @@ namespace Miletia.InstallScreen.Launcher
         }
 
         /// <summary>
-        /// This copies the exe, its config, CommandLine.dll and three Miletia DLLs into
+        /// This copies the exe, its config, CommandLine.dll and two Miletia DLLs into
         /// ApplicationData\ProductName, deleting each old copy first. All copies finish before
         /// Process.Start, so the copy starts next to its libraries. Any I/O error is logged as
         /// fatal and rethrown.
@@ -141,8 +141,8 @@ namespace Miletia.InstallScreen.Launcher
 
                 var folderPathlogs = Path.Combine( FolderPathAppData,OemConfiguration.ProductName);
 
-                var configFilePath = Path.Combine(AssemblyCurrentDirectory, OemConfiguration.InstallScreenLauncherName +".exe.config");
-                var configFilePathShadowPath = Path.Combine(folderPathlogs, OemConfiguration.InstallScreenLauncherName +".exe.config");
+                var configFilePath = AssemblyOriginalFullPath + ".config";
+                var configFilePathShadowPath = shadowFileInfo.FullName + ".config";
                 if (File.Exists(configFilePathShadowPath))
                     File.Delete(configFilePathShadowPath);
                 File.Copy(configFilePath, configFilePathShadowPath);
@@ -166,12 +166,6 @@ namespace Miletia.InstallScreen.Launcher
                 if (File.Exists(miletiaCommonWDllPathShadow))
                     File.Delete(miletiaCommonWDllPathShadow);
                 File.Copy(miletiaCommonWDllPath, miletiaCommonWDllPathShadow);
-
-                var miletiaCommonLDllPath = Path.Combine(AssemblyCurrentDirectory, "Miletia.Common.OemConfiguration.dll");
-                var miletiaCommonLDllPathShadow = Path.Combine(folderPathlogs, "Miletia.Common.OemConfiguration.dll");
-                if (File.Exists(miletiaCommonLDllPathShadow))
-                    File.Delete(miletiaCommonLDllPathShadow);
-                File.Copy(miletiaCommonLDllPath, miletiaCommonLDllPathShadow);
 
                 // Example: -p "C:\App" -i 1234 -s. The child then skips PID 1234 when it looks for
                 // duplicates.

@@ -488,6 +488,12 @@ namespace Miletia.Notification.Windows
         private static ServiceController GetService()
 		{
             ServiceController controller = null;
+			// Only Windows has a service control manager; elsewhere the agent is found by its
+			// process alone (see IsServiceStarted).
+			if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+			{
+				return null;
+			}
             foreach (ServiceController service in ServiceController.GetServices())
 			{
                 if (service.ServiceName == OemConfiguration.AgentServiceName)

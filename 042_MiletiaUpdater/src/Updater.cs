@@ -87,7 +87,7 @@ namespace Miletia.Updater
       {
         string fileNameWithExt = file.Substring(startFileName + 1);
         download.Model.Name = fileNameWithExt;
-        download.Model.TargetPath = string.Format("{0}\\{1}", Environment.CurrentDirectory, fileNameWithExt);
+        download.Model.TargetPath = Path.Combine(Environment.CurrentDirectory, fileNameWithExt);
       }
       IModelTransfer downfile = this.adapterCommon.Do(download) as IModelTransfer;
       if (downfile != null && File.Exists(downfile.TargetPath))

@@ -24,6 +24,38 @@ namespace Miletia.Updater
         /// <summary>
         /// Failed to launch a process.
         /// </summary>
-        NoLaunch = 4
+        NoLaunch = 4,
+        /// <summary>
+        /// No outcome recorded yet; never returned, it is turned into Failed.
+        /// </summary>
+        Unknown = -1,
+        /// <summary>
+        /// The update failed for a reason that has no code of its own.
+        /// </summary>
+        Failed = 5,
+        /// <summary>
+        /// The command line could not be parsed.
+        /// </summary>
+        ArgumentError = 6,
+        /// <summary>
+        /// The installer could not be downloaded.
+        /// </summary>
+        DownloadFailed = 7,
+        /// <summary>
+        /// The downloaded file is not an .exe installer.
+        /// </summary>
+        ExeNotFound = 8,
+        /// <summary>
+        /// The installer has the version of the installed agent.
+        /// </summary>
+        SameVersion = 9,
+        /// <summary>
+        /// The installer is older than the installed agent.
+        /// </summary>
+        DowngradeVersionNotAllowed = 10,
+        /// <summary>
+        /// The installer could not be started.
+        /// </summary>
+        LaunchFailed = 11
     }
 }

@@ -33,19 +33,19 @@ using Miletia.Common.Models.ProfilManagement;
 using Miletia.Common.Models.Plugin;
 using Miletia.Common.Models.WriteFilter;
 using Miletia.Common.Plugin;
-using Miletia.Common.Transfer;
 using Miletia.Common.Utils;
 using Miletia.Engine.Pulse;
 using Miletia.Common.Serialization;
 using Miletia.Common;
 using Miletia.Common.Communication;
 using DnsClient;
+using ArrayUtils = Miletia.Adapter.Common.Utils.ArrayUtils;
 
 namespace Miletia.Adapter.Common
 {
     [Guid("16314C2A-BC5B-4834-B5F8-0DC2123FEC66")]
     [CompatiblePlatforms(new[] { PlatformID.Unix, PlatformID.MacOSX, PlatformID.WinCE, PlatformID.Xbox, PlatformID.Win32NT, PlatformID.Win32S, PlatformID.Win32Windows })]
-    public partial class AdapterCommon : IAdapterCommon
+    public partial class AdapterCommon : IAdapterCommon, IAdapterTransfer
     {
 
         #region Vars
@@ -487,10 +487,10 @@ namespace Miletia.Adapter.Common
             if (command.Model != null)
             {
                 FileTransferConfigurationModel fileTransferConfigurationModel = command.Model;
-                this.AgentService.AgentConfiguration.UpdateConfiguration(AgentConfigurationKey.FileTransferDirectGlobalSpeedDownloadLimit, fileTransferConfigurationModel.DirectGlobalSpeedDownloadLimit);
-                this.AgentService.AgentConfiguration.UpdateConfiguration(AgentConfigurationKey.FileTransferDirectGlobalSpeedUploadLimit, fileTransferConfigurationModel.DirectGlobalSpeedUploadLimit);
-                this.AgentService.AgentConfiguration.UpdateConfiguration(AgentConfigurationKey.FileTransferDirectSpeedDownloadLimit, fileTransferConfigurationModel.DirectSpeedDownloadLimit);
-                this.AgentService.AgentConfiguration.UpdateConfiguration(AgentConfigurationKey.FileTransferDirectSpeedUploadLimit, fileTransferConfigurationModel.DirectSpeedUploadLimit);
+                this.AgentService.AgentConfiguration.UpdateConfiguration(AgentConfigurationKey.FileTransferDirectGlobalDownloadSpeed, fileTransferConfigurationModel.DirectGlobalSpeedDownloadLimit);
+                this.AgentService.AgentConfiguration.UpdateConfiguration(AgentConfigurationKey.FileTransferDirectGlobalUploadSpeed, fileTransferConfigurationModel.DirectGlobalSpeedUploadLimit);
+                this.AgentService.AgentConfiguration.UpdateConfiguration(AgentConfigurationKey.FileTransferDirectDownloadSpeed, fileTransferConfigurationModel.DirectSpeedDownloadLimit);
+                this.AgentService.AgentConfiguration.UpdateConfiguration(AgentConfigurationKey.FileTransferDirectUploadSpeed, fileTransferConfigurationModel.DirectSpeedUploadLimit);
             }
             else
             {
@@ -686,13 +686,13 @@ namespace Miletia.Adapter.Common
             IModel result;
             switch (command.Model.Action)
             {
-                case WriteFilterActions.Get:
+                case WriteFilterActions.CurrentState:
                     result = this.GetCurrentState();
                     break;
                 case WriteFilterActions.Disable:
                     result = this.DisableWriteFilter();
                     break;
-                case WriteFilterActions.List:
+                case WriteFilterActions.GetAllWriteFiltersInstalled:
                     result = this.GetWriteFilters();
                     break;
                 case WriteFilterActions.Enable:
@@ -1030,7 +1030,6 @@ namespace Miletia.Adapter.Common
 
                             Logger.GetLogger(this).Info("Update manager address with value from DNS Name : {0}", dnsManagerUrl);
 
-                            Communication.ResetCommunicationProvider();
                             this.AgentService.RefreshManagerCommunication();
                         }
                     }
@@ -1439,7 +1438,7 @@ namespace Miletia.Adapter.Common
         {
             Logger.GetLogger(this).Info("Get writefilter info");
             WriteFilterCommand commandGetWf = new WriteFilterCommand();
-            commandGetWf.Model = new WriteFilterModel { Action = WriteFilterActions.Get };
+            commandGetWf.Model = new WriteFilterModel { Action = WriteFilterActions.CurrentState };
             IModel result = this.ManageWriteFilter(commandGetWf);
 
             if (result == null)

@@ -21,7 +21,7 @@ using Miletia.Common.Models.Imaging;
 using Miletia.Common.Models.ProfilManagement;
 using Miletia.Common.Notification;
 using Miletia.Common.Serialization;
-using Miletia.Common.Update;
+using Miletia.Updater;
 using Miletia.Common.Utils;
 
 namespace Miletia.Adapter.Common
@@ -53,7 +53,7 @@ namespace Miletia.Adapter.Common
                 if (_agentService != null)
                 {
                     pulseService.PulseEngine.Stop();
-                    while (_startup && pulseService.CommandInQueue > 0 && _agentService.Status == AgentStatus.Running)
+                    while (_startup && pulseService.CommandInQueue > 0 && _agentService.Status == AgentStatus.Started)
                     {
                         Thread.Sleep(1000);
                     }
@@ -196,7 +196,7 @@ namespace Miletia.Adapter.Common
             this.StopPulseEngine();
 
             // if WF not active OR UWF//
-            if (_agentService != null && _agentService.Status == AgentStatus.Running)
+            if (_agentService != null && _agentService.Status == AgentStatus.Started)
             {
                 Logger.GetLogger(this).Debug("Agent update available");
                 if (_agentService != null && (!_agentService.AgentInfo.WriteFilterState || _agentService.AgentInfo.WriteFilterType == "UWF"))

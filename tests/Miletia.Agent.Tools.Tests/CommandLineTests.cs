@@ -54,5 +54,11 @@ namespace Miletia.Agent.Tools.Tests
 			Assert.Contains("Internal HCheck: OK", output);
 			Assert.Contains("Drawer1", output);
 		}
+
+		[Fact]
+		public void InstallScreenLauncherRejectsAnUnknownOption()
+		{
+			Assert.Equal(1, ToolRunner.Run("Miletia.InstallScreen.Launcher.exe", "--unknown", out _));
+		}
 	}
 }

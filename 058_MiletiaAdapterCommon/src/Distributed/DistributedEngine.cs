@@ -7,6 +7,7 @@ using System.Web;
 using Miletia.Adapter.Common.Utils;
 using Miletia.Common;
 using Miletia.Common.Agent;
+using Miletia.Common.FileTransfer;
 using Miletia.Common.Logging;
 using Miletia.Common.Models;
 using Miletia.Common.Models.Common;
@@ -122,7 +123,7 @@ namespace Miletia.Adapter.Common.Distributed
 
                     Logger.GetLogger(this).Debug("DistributedEngine - UpdateConfiguration");
 
-                    UpdateConfiguration(agentService.AgentConfiguration);
+                    UpdateConfiguration((AgentConfiguration)agentService.AgentConfiguration);
 
                     Logger.GetLogger(this).Debug("DistributedEngine - CleanDistributedFileMetadata");
 

@@ -71,7 +71,7 @@ namespace Miletia.Adapter.Common.Download
                     {
                         // TLS 1.2 is ensured before any request is made, so every downloader below
                         // runs with it enabled.
-                        Utils.Utils.EnsureSecurityProtocol(SecurityProtocolType.Tls12);
+                        Miletia.Common.Utils.Utils.EnsureSecurityProtocol(SecurityProtocolType.Tls12);
                         // This handler is added for the duration of the download and removed again
                         // after it, so calls do not keep stacking handlers on the process-wide
                         // ServicePointManager.
@@ -86,7 +86,7 @@ namespace Miletia.Adapter.Common.Download
                         // exists, a hash is given, and the target's SHA-256 equals that hash.
                         // Without OverwriteFile the file is always downloaded. The hash is only
                         // computed when the file exists and a hash is given.
-                        if (!model.OverwriteFile || !(currentFileNonTemp.Exists && !string.IsNullOrEmpty(model.Hash)) || currentFileNonTemp.GetThumbprint(HashAlgorithmType.SHA256) != model.Hash)
+                        if (!model.OverwriteFile || !(currentFileNonTemp.Exists && !string.IsNullOrEmpty(model.Hash)) || Miletia.Common.Utils.Utils.GetThumbprint(currentFileNonTemp, HashAlgorithmType.SHA256) != model.Hash)
                         {
                             // Si le fichier n'est pas présent on le télécharge
                             PrepareDownload(model, currentFileNonTemp);
@@ -375,13 +375,13 @@ namespace Miletia.Adapter.Common.Download
                 } while (read > 0);
             }
 
-            Logger.GetLogger(this).Info("Downloaded chunk size: " + Utils.Utils.FormatSize(downloadedStream.Length));
+            Logger.GetLogger(this).Info("Downloaded chunk size: " + Miletia.Common.Utils.Utils.FormatSize(downloadedStream.Length));
 
             // Each chunk is checked on its own. A mismatch throws, and the resumable caller counts
             // that as a failed block and retries it.
             if (!string.IsNullOrWhiteSpace(remoteThumbprint))
             {
-                var localThumbprint = Utils.Utils.GetThumbprint(downloadedStream, HashAlgorithmType.SHA256);
+                var localThumbprint = Miletia.Common.Utils.Utils.GetThumbprint(downloadedStream, HashAlgorithmType.SHA256);
                 // This is an exact, case-sensitive comparison, so the server's thumbprint must use
                 // the same hex casing that GetThumbprint produces.
                 if (localThumbprint != remoteThumbprint)

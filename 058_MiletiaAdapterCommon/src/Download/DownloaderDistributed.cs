@@ -4,7 +4,6 @@ using System.IO;
 using System.Threading;
 using Miletia.Common;
 using Miletia.Common.Agent;
-using Miletia.Common.Command.Common;
 using Miletia.Common.Commands.Common;
 using Miletia.Common.Logging;
 using Miletia.Common.Models;

@@ -137,14 +137,14 @@ namespace Miletia.Adapter.Common.Download
                     webClient.DownloadFile(new Uri(path), model.TargetPath);
                     stopwatch.Stop();
                     FileInfo targetFile = new FileInfo(model.TargetPath);
-                    var size = Utils.Utils.FormatSize(targetFile.Length);
-                    var speed = Utils.Utils.FormatSpeed(targetFile.Length, stopwatch.Elapsed.TotalSeconds);
+                    var size = Miletia.Common.Utils.Utils.FormatSize(targetFile.Length);
+                    var speed = Miletia.Common.Utils.Utils.FormatSpeed(targetFile.Length, stopwatch.Elapsed.TotalSeconds);
                     Logger.GetLogger(this).Info("{0} successfully downloaded in {1:F3} seconds ({2})", size, stopwatch.Elapsed.TotalSeconds, speed);
 
                     // Integrity check
                     if (!string.IsNullOrWhiteSpace(model.Hash))
                     {
-                        var computedHash = Utils.Utils.GetThumbprint(targetFile, HashAlgorithmType.SHA256);
+                        var computedHash = Miletia.Common.Utils.Utils.GetThumbprint(targetFile, HashAlgorithmType.SHA256);
                         // Hex case is ignored here. On a mismatch the file is deleted and the
                         // expected and computed hashes go into the error.
                         if (!string.Equals(computedHash, model.Hash, StringComparison.OrdinalIgnoreCase))
@@ -359,12 +359,12 @@ namespace Miletia.Adapter.Common.Download
                     return GetLastSegment(Uri.UnescapeDataString(parsed.FileName.Trim('"')));
             }
             // For example, "filename*=UTF-8''My%20App.msi" gives "My App.msi".
-            Match match = Utils.Utils.MatchRegex(contentDisposition, "filename\\*=(?:UTF-8'')?\"?([^;\"]+)\"?", RegexOptions.IgnoreCase);
+            Match match = Miletia.Common.Utils.Utils.MatchRegex(contentDisposition, "filename\\*=(?:UTF-8'')?\"?([^;\"]+)\"?", RegexOptions.IgnoreCase);
             if (match != null && match.Success)
             {
                 return GetLastSegment(Uri.UnescapeDataString(match.Groups[1].Value));
             }
-            match = Utils.Utils.MatchRegex(contentDisposition, "filename=\"?([^;\"]+)\"?", RegexOptions.IgnoreCase);
+            match = Miletia.Common.Utils.Utils.MatchRegex(contentDisposition, "filename=\"?([^;\"]+)\"?", RegexOptions.IgnoreCase);
             if (match == null || !match.Success) return null;
             return GetLastSegment(Uri.UnescapeDataString(match.Groups[1].Value));
         }

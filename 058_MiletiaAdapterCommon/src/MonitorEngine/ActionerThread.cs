@@ -199,17 +199,17 @@ namespace Miletia.Adapter.Common.MonitorEngine
                 valueCurrentDouble = doubleB;
             }
 
-            // EQUALS, DIFFERENT, CONTAINS and NOTCONTAINS are handled here; the ordering operators
+            // Equal, Different, Like and NotLike are handled here; the ordering operators
             // below apply only when both sides are numeric.
             switch (conditionTrigger.OperatorTrigger)
             {
-                case OperatorTrigger.CONTAINS:
+                case OperatorTrigger.Like:
                     if (Sanitize(triggerStr).Contains(Sanitize(expectedStr))) cptGoodCondition++;
                     break;
-                case OperatorTrigger.NOTCONTAINS:
+                case OperatorTrigger.NotLike:
                     if (!Sanitize(triggerStr).Contains(Sanitize(expectedStr))) cptGoodCondition++;
                     break;
-                case OperatorTrigger.EQUALS:
+                case OperatorTrigger.Equal:
                     //Numeric values are compared in the same base unit, otherwise the sanitized strings are compared
                     if (numericComparable && valueDouble.Equals(valueCurrentDouble))
                     {
@@ -222,7 +222,7 @@ namespace Miletia.Adapter.Common.MonitorEngine
 
                     break;
                
-                case OperatorTrigger.DIFFERENT:
+                case OperatorTrigger.Different:
                     //Many information from user could be hard to sanitize because of an unkonwn structure, only [string to string] AND [numeric with same base unit or without unit] will be evaluate
                     if (numericComparable)
                     {
@@ -242,16 +242,16 @@ namespace Miletia.Adapter.Common.MonitorEngine
             {
                 switch (conditionTrigger.OperatorTrigger)
                 {
-                    case OperatorTrigger.GREATER:
+                    case OperatorTrigger.Greater:
                         if (valueDouble > valueCurrentDouble) cptGoodCondition++;
                         break;
-                    case OperatorTrigger.GREATEROREQUALS:
+                    case OperatorTrigger.GreaterEqual:
                         if (valueDouble >= valueCurrentDouble) cptGoodCondition++;
                         break;
-                    case OperatorTrigger.LOWER:
+                    case OperatorTrigger.Less:
                         if (valueDouble < valueCurrentDouble) cptGoodCondition++;
                         break;
-                    case OperatorTrigger.LOWEROREQUALS:
+                    case OperatorTrigger.LessEqual:
                         if (valueDouble <= valueCurrentDouble) cptGoodCondition++;
                         break;
                 }

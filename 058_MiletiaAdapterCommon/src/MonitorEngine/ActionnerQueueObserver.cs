@@ -151,7 +151,7 @@ namespace Miletia.Adapter.Common.MonitorEngine
                         var monitoringCommand = new MonitoringRuleCommand();
                         monitoringCommand.Model = new MonitoringRuleModel()
                         {
-                            Actions = MonitoringRuleActions.Remove,
+                            Actions = MonitoringRuleActions.RemoveRule,
                             MonitorRules = new List<MonitorRule>() { actionerThread.Value.MonitorRule }
                         };
 

@@ -41,6 +41,21 @@ namespace Miletia.Adapter.Common.Monitoring
             return true;
         }
 
+        /// <summary>
+        /// Execute les commandes de monitoring
+        /// </summary>
+        public IModel Do(ICommand<IModelCommand> command)
+        {
+            if (command is MonitoringRuleCommand monitoringRuleCommand)
+            {
+                return this.MonitoringRule(monitoringRuleCommand);
+            }
+
+            string message = string.Format("The command passed in parameters is not supported by MonitoringAdapter, {0}", command?.GetType().FullName);
+            Logger.GetLogger(this).Error(message);
+            return new ModelError { MessageNumber = 1, Message = message, MessageParams = new[] { message } };
+        }
+
 
         /// <summary>
         /// Execute les commandes de règles de monitoring
@@ -110,7 +125,7 @@ namespace Miletia.Adapter.Common.Monitoring
                             result = new ModelError { MessageNumber = 106081, Message = "Error during the remove of Monitoring Rule" };
                         }
                         break;
-                    case MonitoringRuleActions.RefreshRules:
+                    case MonitoringRuleActions.GetRules:
                         // Each file in the rules folder is read back so the caller gets the Guid
                         // and Md5Hash of every rule kept on disk, without the rule bodies.
                         var rulesFiles = new DirectoryInfo(AgentService.AgentConfiguration.MiletiaMonitoringRulesFolder).GetFiles();
@@ -149,7 +164,7 @@ namespace Miletia.Adapter.Common.Monitoring
                         }
 
                         break;
-                    case MonitoringRuleActions.StressTest:
+                    case MonitoringRuleActions.GenerateFakeData:
                         result = GenerateFakeData();
                         break;
                     case MonitoringRuleActions.RemoveAllRules:
@@ -292,10 +307,10 @@ namespace Miletia.Adapter.Common.Monitoring
         {
             var commands = new List<ICommand<IModelCommand>>();
 
-            var monitoringRuleCommand = new MonitoringRuleCommand { Model = new MonitoringRuleModel { Actions = MonitoringRuleActions.RefreshRules } };
+            var monitoringRuleCommand = new MonitoringRuleCommand { Model = new MonitoringRuleModel { Actions = MonitoringRuleActions.GetRules } };
             // A refresh is run once to build the configuration; the command is listed only when it
             // returns a result.
-            var resultMonitor = Utils.ProcessCommand(this, monitoringRuleCommand);
+            var resultMonitor = Miletia.Common.Utils.Utils.ProcessCommand<MonitoringRuleCommand, MonitoringRuleModel>(this, monitoringRuleCommand);
 
             if (resultMonitor != null)
             {

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Miletia.Common;
+using Miletia.Common.Agent;
 using Miletia.Common.Logging;
 
 namespace Miletia.Adapter.Common.Utils

@@ -74,7 +74,7 @@ namespace Miletia.Adapter.Common.Utils
                     tags.TagAuto3 = ExecuteTagAutoCommand(tags.TagAuto3Cmd, agentService);
                     tags.TagAuto4 = ExecuteTagAutoCommand(tags.TagAuto4Cmd, agentService);
                     tags.TagAuto5 = ExecuteTagAutoCommand(tags.TagAuto5Cmd, agentService);
-                    agentService.AgentConfiguration.UpdateConfiguration(AgentConfigurationKey.CustomTags, tags);
+                    agentService.AgentConfiguration.UpdateConfiguration(AgentConfigurationKey.Tags, tags);
                 }
             }
 

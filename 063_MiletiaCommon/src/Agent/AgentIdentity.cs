@@ -58,6 +58,8 @@ namespace Miletia.Common.Agent
 
         public string Revision { get; set; }
 
+        public AgentType AgentType { get; set; }
+
         /// <summary>
         /// The parameterless constructor starts with no network cards, revision "rev-1" and an
         /// empty Computer.
@@ -74,6 +76,11 @@ namespace Miletia.Common.Agent
         public AgentIdentity(int revision) : this()
         {
             this.Revision = string.Format("rev-{0}", revision);
+        }
+
+        public AgentIdentity(AgentType agentType) : this()
+        {
+            this.AgentType = agentType;
         }
 
         public override int GetHashCode()

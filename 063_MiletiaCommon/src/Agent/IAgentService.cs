@@ -42,6 +42,7 @@ namespace Miletia.Common.Agent
         event ApiKeyChangedHandler ApiKeyChanged;
         event ApiKeyInitializedHandler ApiKeyInitialized;
         event MqttConnectedHandler MqttConnected;
+        void UpdateMqttAuthority(string mqttAuthority);
         /// <summary>
         /// Polls the API every checkFrequency until it answers or timeout ends; a default timeout
         /// is TimeSpan.Zero.

@@ -3,7 +3,7 @@ namespace Miletia.Common.AutomaticPolicies
     /// <summary>
     /// Settings for a policy action that plays a template.
     /// </summary>
-    public interface ITemplateActionSettings
+    public interface ITemplateActionSettings : ISettings
     {
         /// <summary>
         /// Gets or sets the template whose must be played

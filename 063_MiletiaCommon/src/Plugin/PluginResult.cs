@@ -1,8 +1,11 @@
+using System;
+
 namespace Miletia.Common.Plugin
 {
     /// <summary>
     /// Réponse d exécution d'un plugin
     /// </summary>
+    [Serializable]
     public class PluginResult
     {
         /// <summary>

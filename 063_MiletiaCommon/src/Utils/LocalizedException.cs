@@ -13,6 +13,7 @@ namespace Miletia.Common.Utils
         public LocalizedException(string key, params object[] messageParams)
             : base(Localization.Format(key, messageParams))
         {
+            this.LocalizationKey = key;
             this.MessageParams = messageParams;
         }
 
@@ -20,10 +21,15 @@ namespace Miletia.Common.Utils
             : base(Localization.Format(string.Format("Model_0x{0:x8}", messageNumber), messageParams))
         {
             this.MessageNumber = messageNumber;
+            this.LocalizationKey = string.Format("Model_0x{0:x8}", messageNumber);
             this.MessageParams = messageParams;
         }
 
         public int MessageNumber { get; }
+
+        public string LocalizationKey { get; }
+
+        public System.Net.HttpStatusCode StatusCode { get; set; } = System.Net.HttpStatusCode.InternalServerError;
 
         public object[] MessageParams { get; }
 

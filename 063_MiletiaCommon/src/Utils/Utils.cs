@@ -2486,12 +2486,12 @@ namespace Miletia.Common.Utils
             return result.ToArray();
         }
 
-        public static Match MatchRegex(string input, string pattern, RegexOptions options = RegexOptions.None)
+        public static Match MatchRegex(this string input, string pattern, RegexOptions options = RegexOptions.None)
         {
             return Regex.Match(input, pattern, options, TimeSpan.FromMilliseconds(100));
         }
 
-        public static bool IsMatchingRegex(string input, string pattern, RegexOptions options = RegexOptions.None)
+        public static bool IsMatchingRegex(this string input, string pattern, RegexOptions options = RegexOptions.None)
         {
             return Regex.IsMatch(input, pattern, options, TimeSpan.FromMilliseconds(100));
         }

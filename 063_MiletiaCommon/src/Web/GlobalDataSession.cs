@@ -11,7 +11,7 @@ namespace Miletia.Common.Web
     {
         private readonly List<Guid> selectedAgents = new List<Guid>();
 
-        public ICollection<Guid> SelectedAgents
+        public IList<Guid> SelectedAgents
         {
             get { return selectedAgents; }
         }

@@ -15,5 +15,7 @@ namespace Miletia.Common.Models.Common
         public String Message { get; set; }
 
         public int PulseFrequency { get; set; }
+
+        public string MqttAuthority { get; set; }
     }
 }

@@ -29,5 +29,13 @@ namespace Miletia.Common.Models.Inventory
         /// Speed is kept as text with no fixed unit.
         /// </summary>
         public string Speed { get; set; }
+
+        public bool IsPhysicalInterface { get; set; }
+
+        public bool IsHashCompatible { get; set; }
+
+        public bool RemovableInterface { get; set; }
+
+        public bool IsVirtualInterface { get; set; }
     }
 }
