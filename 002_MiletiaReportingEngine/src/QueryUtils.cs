@@ -149,7 +149,7 @@ namespace Miletia.ReportingEngine
                 }
                 else
                 {
-                    abstractCriteriaPoco = new CriteriaPoco { Left = abstractCriteriaPoco, LogicalOperator = LogicalOperator.And, Right = CreateCriterion(criterion, ref errors) };
+                    abstractCriteriaPoco = new CriteriaPoco { Left = abstractCriteriaPoco, LogicalOperator = (int)CriteriaOperator.And, Right = CreateCriterion(criterion, ref errors) };
                 }
             }
             return abstractCriteriaPoco;

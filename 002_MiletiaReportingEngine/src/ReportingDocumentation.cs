@@ -58,9 +58,9 @@ namespace Miletia.ReportingEngine
             foreach (string supportedRequestEntity in Enum.GetNames(typeof (RequestEntity)))
             {
                 RequestEntity requestEntity = (RequestEntity) Enum.Parse(typeof (RequestEntity), supportedRequestEntity);
-                // PluginData stands for every enabled plugin, and their root entity types are
+                // Plugin stands for every enabled plugin, and their root entity types are
                 // added in its place.
-                if (requestEntity != RequestEntity.PluginData)
+                if (requestEntity != RequestEntity.Plugin)
                 {
                     entitiesType.Add(EntityUtils.GetType(requestEntity));
                 }

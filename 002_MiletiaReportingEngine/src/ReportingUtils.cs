@@ -8,7 +8,6 @@ using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Models.WebService;
 using Miletia.Manager.Common.Utils;
 using Miletia.Manager.PluginsEngine;
-using Miletia.Manager.PluginsEngine.Plugins;
 
 namespace Miletia.ReportingEngine
 {
@@ -91,7 +90,7 @@ namespace Miletia.ReportingEngine
                         PropertyInfo agentProperty = pluginDao.GetRootEntityType().GetProperty("Agent");
                         if (agentProperty != null && agentProperty.PropertyType == typeof (AgentPoco))
                         {
-                            Criterion pluginCriterion = new Criterion {Field = "Entity", Operator = CriterionOperator.Equal, Value = fullPluginName};
+                            Criterion pluginCriterion = new Criterion {Field = "Entity", Operator = CriterionOperator.Equals, Value = fullPluginName};
                             abstractCriteria = abstractCriteria == null ? pluginCriterion : AddCriterion(abstractCriteria, pluginCriterion, CriteriaOperator.Or);
                         }
                     }

@@ -22,6 +22,7 @@ using Miletia.Manager.Common;
 using Miletia.Manager.Common.Domain.Common;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Conformity;
+using Miletia.Manager.Common.Domain.Conformity.ReadOnly;
 using Miletia.Manager.Common.Domain.Groups;
 using Miletia.Manager.Common.Domain.Monitoring;
 using Miletia.Manager.Common.Utils;
@@ -109,8 +110,8 @@ namespace Miletia.Manager.Conformity
 
                 foreach (var template in templates)
                 {
-                    var agents = daoAgent.GetEnrolledInScope(template);
-                    var agentsToExcludeFromScope = daoAgent.GetNotEnrolledInScope(template);
+                    var agents = daoAgent.GetEnrolledInScope(template, false);
+                    var agentsToExcludeFromScope = daoAgent.GetNotEnrolledInScope(template, false);
 
                     // Agents that are in scope but not enrolled are gathered over all templates
                     // and later passed as the removal list.

@@ -27,6 +27,14 @@ namespace Miletia.AndroidDevicesManagement
         public const string PUB_SUB_API_BASE_URL = "https://pubsub.googleapis.com/v1";
 
         /// <summary>
+        /// Base urls the connectors call: appSettings "Android.ManagementApiBaseUrl" and
+        /// "Android.PubSubApiBaseUrl" replace the constants above when set.
+        /// </summary>
+        internal static string ManagementApiBaseUrl => System.Configuration.ConfigurationManager.AppSettings["Android.ManagementApiBaseUrl"] ?? ANDROID_MANAGEMENT_API_BASE_URL;
+
+        internal static string PubSubApiBaseUrl => System.Configuration.ConfigurationManager.AppSettings["Android.PubSubApiBaseUrl"] ?? PUB_SUB_API_BASE_URL;
+
+        /// <summary>
         /// Android enabled feature key.
         /// </summary>
         public const string DBCONFIG_ENABLED_FEATURE = "Android.IsEnabled";

@@ -62,6 +62,8 @@ using Miletia.Web.Server.Administration;
 using Group = Miletia.Manager.Common.Domain.Groups.Group;
 using EnterpriseType = Miletia.AndroidDevicesManagement.gapi.models.enterprises.EnterpriseType;
 using Status = Miletia.AndroidDevicesManagement.gapi.models.operations.Status;
+using Task = System.Threading.Tasks.Task;
+using Utils = Miletia.Common.Utils.Utils;
 
 namespace Miletia.AndroidDevicesManagement
 {
@@ -280,7 +282,7 @@ namespace Miletia.AndroidDevicesManagement
             var enterprisesCount = daoAndroidEnterprise.CountAllEnterprises();
             // An end-user (REX) installation may hold only one enterprise. Every other
             // installation type may always register another.
-            return installationType != InstallationType.REX || enterprisesCount == 0;
+            return installationType != InstallationType.EndUser || enterprisesCount == 0;
         }
 
         #endregion IEngine implementation
@@ -304,7 +306,7 @@ namespace Miletia.AndroidDevicesManagement
         /// </summary>
         public bool IsEndUserInstallation
         {
-            get { return _installationType == InstallationType.REX; }
+            get { return _installationType == InstallationType.EndUser; }
         }
 
         public event AndroidDeviceCommandCompletedHandler CommandCompleted;
@@ -584,7 +586,7 @@ namespace Miletia.AndroidDevicesManagement
                 };
                 // In REX, a new enterprise is bound to the root group at once, so it can be used
                 // without choosing a group.
-                if (_installationType == InstallationType.REX)
+                if (_installationType == InstallationType.EndUser)
                 {
                     var daoGroupManual = _daoAndroidFactory.CreateDaoGroupManual(daoTransaction);
                     androidEnterprisePoco.Group = daoGroupManual.GetRootGroup();
@@ -1185,7 +1187,7 @@ namespace Miletia.AndroidDevicesManagement
             var group = androidEnterprisePoco.Group;
             // An unspecified type from the API falls back to the stored type, so the model never
             // shows Unspecified when the database knows better.
-            var enterpriseType = enterprise.EnterpriseType != EnterpriseType.EnterpriseTypeUnspecified
+            var enterpriseType = enterprise.EnterpriseType != gapi.models.enterprises.EnterpriseType.Unspecified
                 ? (Dao.Pocos.EnterpriseType)enterprise.EnterpriseType
                 : androidEnterprisePoco.Type;
             var androidEnterpriseModel = new AndroidEnterpriseModel
@@ -2257,7 +2259,7 @@ namespace Miletia.AndroidDevicesManagement
             if (agentPoco.Group == null || !androidDevicePoco.AndroidEnterprise.Group.GroupIsParentOf(agentPoco.Group))
             {
                 // If the administrator is a site manager, it will not be able to access devices it does not manage.
-                if (_installationType != InstallationType.REX)
+                if (_installationType != InstallationType.EndUser)
                 {
                     agentPoco.Group = androidDevicePoco.AndroidEnterprise.Group;
                 }

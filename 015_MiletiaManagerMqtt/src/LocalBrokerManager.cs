@@ -12,6 +12,7 @@ using Miletia.Common.Logging;
 using Miletia.Common.ThreadUtils;
 using Miletia.Common.Utils;
 using Miletia.Web.Server.Administration;
+using Utils = Miletia.Common.Utils.Utils;
 
 namespace Miletia.ManagerMqtt
 {

@@ -17,19 +17,16 @@ using Miletia.Common.Logging;
 using Miletia.Common.Manager;
 using Miletia.Common.Mqtt;
 using Miletia.Common.Mqtt.PatchManagement;
-using Miletia.Common.OemConfiguration;
-using Miletia.Common.ToolsPath;
 using Miletia.Common.Utils;
 using Miletia.Common.ThreadUtils;
-using Miletia.Common.ThreadUtils.Eventing;
 using Miletia.Manager.Common;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.PatchManagement.WindowsUpdate;
 using Miletia.Manager.Engines.PatchManagement;
 using System.Text.RegularExpressions;
 using Miletia.Common.PatchManagement.WindowsUpdate;
-using Miletia.Manager.Common.Exceptions;
 using Miletia.Web.Server.Administration;
+using Utils = Miletia.Common.Utils.Utils;
 using Miletia.BaseConfiguration;
 using System.Linq;
 using System.Collections.Concurrent;
@@ -1211,7 +1208,7 @@ namespace Miletia.ManagerMqtt
             var saveLongPulse = false;
             // GetConfig returns false when the key is missing. The default is then persisted by
             // the next action, so later reads find a stored value.
-            yield return () => saveLongPulse = !DaoManagerConfiguration.GetConfig("pulse_frequency_mqtt", ref longPulse, value => 3600 * 4);
+            yield return () => saveLongPulse = !DaoManagerConfiguration.GetConfig("pulse_frequency_mqtt", out longPulse, value => 3600 * 4);
             yield return () => { if (saveLongPulse) { DaoManagerConfiguration.SaveConfig("pulse_frequency_mqtt", longPulse); } };
             // A short pulse requested while disconnected is stored in DoUpdateShortPulse and
             // replayed here. Without a request, 120 seconds is published.
@@ -1278,8 +1275,8 @@ namespace Miletia.ManagerMqtt
             int port = default;
             if (_clientMqtt != null && _clientMqtt.IsConnected)
             {
-                DaoManagerConfiguration.GetConfig("FileTransfer.P2P.Status", ref status, (value) => false);
-                DaoManagerConfiguration.GetConfig("FileTransfer.P2P.Port", ref port, (value) => 13500);
+                DaoManagerConfiguration.GetConfig("FileTransfer.P2P.Status", out status, (value) => false);
+                DaoManagerConfiguration.GetConfig("FileTransfer.P2P.Port", out port, (value) => 13500);
 
                 Publish(@"Settings/P2P_Config", $"{status};{port}", true);
             }

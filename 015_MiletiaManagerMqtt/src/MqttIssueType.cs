@@ -21,6 +21,9 @@ namespace Miletia.ManagerMqtt {
       PasswordRequired,
       ClientNotAuthorized,
       VCRedistributableNotInstalled,
-      IdentityConfigurationInvalid
+      IdentityConfigurationInvalid,
+      LocalBrokerMalware,
+      // Name used by LocalBrokerManager for the same issue.
+      VisualCppRedistributableNotInstalled = VCRedistributableNotInstalled
    }
 }

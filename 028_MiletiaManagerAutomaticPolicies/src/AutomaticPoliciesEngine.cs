@@ -10,7 +10,6 @@ using Miletia.Dao.Repository.Common;
 using Miletia.Dao.Repository.Groups;
 using Miletia.Dao.Repository.Monitoring;
 using Miletia.Manager.AutomaticPolicies.Conditions;
-using Miletia.Manager.AutomaticPolicies.Actions;
 using Miletia.Manager.AutomaticPolicies.Tools;
 using Miletia.Manager.AutomaticPolicies.Trigger;
 using Miletia.Manager.AutomaticPolicies.TriggersData;

@@ -10,6 +10,7 @@ using System.Text;
 using Newtonsoft.Json;
 using Miletia.Common.Logging;
 using Miletia.Common.Utils;
+using Miletia.Common.Utils.Converters;
 using Miletia.Dao;
 using Miletia.Dao.Repository.WebManager;
 using Miletia.LicenseEngine.Models;

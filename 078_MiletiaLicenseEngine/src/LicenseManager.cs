@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Threading;
-using Instant.Common.Properties;
 using Newtonsoft.Json;
 using Miletia.AccountEngine;
 using Miletia.BaseConfiguration;

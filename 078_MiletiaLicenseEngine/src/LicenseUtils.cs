@@ -14,7 +14,6 @@ using Miletia.Dao.Models.Licenses;
 using Miletia.Dao.Repository.Identity;
 using Miletia.LicenseEngine.Models;
 using Miletia.Manager.Common.Domain.WebManager;
-using Instant.Common.Properties;
 
 namespace Miletia.LicenseEngine
 {

@@ -27,17 +27,25 @@ namespace Miletia.ReportingEngine.Builders
         public IDictionary<string, Property> Properties;
         public string PropertyType;
 
-        public Property(Type type, bool devicesListProperty, string localizationKey = null)
+        public Property(Type type, bool standarRefusal, string propNameTranslationKey = null)
         {
             PropertyType = type != null ? type.FullName : null;
-            DevicesList = devicesListProperty;
-            LocalizationKey = localizationKey;
+            DevicesList = standarRefusal;
+            LocalizationKey = propNameTranslationKey;
             IsDateTime = (type == typeof(DateTime) || type == typeof(DateTime?));
             // Only dates and int, nullable int and Int64 can be interval filters by default; other
             // types must set it explicitly.
             CanBeIntervalFilter = IsDateTime || (type == typeof(int) || type == typeof(int?) || type == typeof(Int64));
             NeedJoin = true;
             DevicesListFilter = true;
+        }
+
+        /// <summary>
+        /// Header property of an inventory collection: it has no type of its own.
+        /// </summary>
+        public Property(bool isObligatory, string resourcesKeyIfHeader)
+            : this(null, isObligatory, resourcesKeyIfHeader)
+        {
         }
 
         public bool IsInsideCollection()

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Linq.Expressions;
+using Expression = System.Linq.Expressions.Expression;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using NHibernate;
@@ -22,15 +23,13 @@ using Miletia.Dao.Utils;
 using Miletia.Manager.Common;
 using Miletia.Manager.Common.Domain.Common;
 using Miletia.Manager.Common.Domain.Inventory;
-using Miletia.Manager.Common.Domain.License;
-using Miletia.Manager.Common.Domain.Patch;
-using Miletia.Manager.Common.Domain.Update;
-using Miletia.Manager.Common.Domain.Version;
 using Miletia.ReportingEngine.Query;
 using Miletia.ReportingEngine.Query.Filters;
 
 namespace Miletia.ReportingEngine.Builders
 {
+    using QueryUtils = Miletia.Dao.Utils.QueryUtils;
+
     public abstract class QueryBuilder<E> : QueryBuilder, IQueryBuilder where E : Miletia.Manager.Common.Domain.Common.Entity
     {
         private class ScalarFunction
@@ -311,12 +310,12 @@ namespace Miletia.ReportingEngine.Builders
                             if (projection.Aliases != null && projection.Aliases.Length > 0 && projection.Aliases[0] != null)
                             {
                                 var alias = projection.Aliases[0];
-                                SortOrder sensAlias = SortOrder.Asc;
+                                SortOrder sensAlias = SortOrder.Ascending;
 
                                 switch (orders[i].OrderType)
                                 {
-                                    case QueryOrder.Type.Ascending: sensAlias = SortOrder.Asc; break;
-                                    case QueryOrder.Type.Descending: sensAlias = SortOrder.Desc; break;
+                                    case QueryOrder.Type.Ascending: sensAlias = SortOrder.Ascending; break;
+                                    case QueryOrder.Type.Descending: sensAlias = SortOrder.Descending; break;
                                 }
 
                                 // The first order starts the ORDER BY clause and later orders are

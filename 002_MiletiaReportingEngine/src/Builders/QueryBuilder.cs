@@ -3,6 +3,7 @@ namespace Miletia.ReportingEngine.Builders
     using System;
     using System.Collections.Generic;
     using System.Linq.Expressions;
+    using Expression = System.Linq.Expressions.Expression;
     using global::Miletia.Manager.Common.Domain.Common;
     using global::Miletia.ReportingEngine.Query;
     using global::Miletia.ReportingEngine.Query.Filters;

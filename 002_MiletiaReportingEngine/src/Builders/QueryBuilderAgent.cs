@@ -3,6 +3,7 @@ using NHibernate.Criterion;
 using NHibernate.SqlCommand;
 using Miletia.Common;
 using Miletia.Common.Manager;
+using Miletia.Common.Mqtt.PatchManagement;
 using Miletia.Dao.Dialect;
 using Miletia.Dao.Models.PatchManagement;
 using Miletia.Manager.Common;
@@ -1324,7 +1325,7 @@ namespace Miletia.ReportingEngine.Builders
                 : this.CreateSqlFunction<bool?>("WindowsUpdateServiceDisabled", string.Format(WindowsUpdateServiceDisabled, "@AgentId"), "@AgentId varchar(max)");
 
             // The flag is NULL when the agent has no wp_pm_agent_info row, which is the
-            // ServiceNotAvailable case.
+            // NeedInventory case.
             var windowsUpdateServiceDisabled = this.CreateSqlFunction<bool?>(sqlFunction, parameters);
 
             // The Cast gives the nested conditional the PatchManagementStatus type, so the column
@@ -1333,13 +1334,13 @@ namespace Miletia.ReportingEngine.Builders
                 Projections.Conditional(GetIsWindowsOS<T>(),
                     Projections.Conditional(enabledCriterion,
                         Projections.Conditional(Restrictions.IsNull(windowsUpdateServiceDisabled),
-                            Projections.Constant(PatchManagementStatus.ServiceNotAvailable),
+                            Projections.Constant(PatchManagementStatus.NeedInventory),
                             Projections.Conditional(
                                 Restrictions.Eq(windowsUpdateServiceDisabled, true),
-                                Projections.Constant(PatchManagementStatus.ServiceIsDisabled),
-                                Projections.Constant(PatchManagementStatus.OK))),
-                        Projections.Constant(PatchManagementStatus.AgentNotMinimalRequired)),
-                    Projections.Constant(PatchManagementStatus.OSIsNotWindows)));
+                                Projections.Constant(PatchManagementStatus.WindowsUpdateServiceDisabled),
+                                Projections.Constant(PatchManagementStatus.Available))),
+                        Projections.Constant(PatchManagementStatus.OutdatedAgent)),
+                    Projections.Constant(PatchManagementStatus.IncompatibleAgent)));
         }
 
         /// <summary>

@@ -9,6 +9,8 @@ using Miletia.Common;
 
 namespace Miletia.ReportingEngine.Builders
 {
+    using QueryUtils = Miletia.Dao.Utils.QueryUtils;
+
 	public class QueryBuilderAndroid : QueryBuilder<AgentPoco>
 	{
 		public QueryBuilderAndroid(ISession session) : base(session)

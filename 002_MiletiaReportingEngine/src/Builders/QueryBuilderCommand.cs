@@ -1,17 +1,12 @@
 using Miletia.Manager.Common.Domain.Inventory.CustomField;
-using Miletia.Manager.Common.Domain.Common.Utils;
 using Miletia.Manager.Common.Domain.Config;
-using Miletia.Manager.Common.Domain.Configuration;
-using Miletia.Manager.Common.Domain.Status;
 using Miletia.Manager.Common.Domain.Tasks;
-using Miletia.Manager.Common.Domain.Security.Users;
 using NHibernate;
 using NHibernate.Criterion;
 using System.Linq;
 using System.Linq.Expressions;
 using Utils = Miletia.Dao.Utils;
 using Miletia.Manager.Common.Domain.Common;
-using Miletia.Manager.Common.Domain.Common.Config;
 
 namespace Miletia.ReportingEngine.Builders
 {

@@ -1,13 +1,9 @@
 using Miletia.Dao.Utils;
 using Miletia.Manager.Common.Domain.Common;
-using Miletia.Manager.Common.Domain.Common.Config;
 using Miletia.Manager.Common.Domain.Config;
-using Miletia.Manager.Common.Domain.Configuration;
 using Miletia.Manager.Common.Domain.Groups;
 using Miletia.Manager.Common.Domain.Inventory;
 using Miletia.Manager.Common.Domain.Inventory.CustomField;
-using Miletia.Manager.Common.Domain.Security;
-using Miletia.Manager.Common.Domain.Status;
 using Miletia.Manager.Common.Domain.Tasks;
 using NHibernate;
 using NHibernate.Criterion;
@@ -83,7 +79,7 @@ namespace Miletia.ReportingEngine.Builders
             ICriterion unassignedGroup = hasUnassigned ? Restrictions.IsNull(Projections.Property(() => agent.Group)) : null;
             if (groupsId != null)
             {
-                ICriterion groups = QueryUtils.In(() => group.Id, groupsId);
+                ICriterion groups = Miletia.Dao.Utils.QueryUtils.In(() => group.Id, groupsId);
                 unassignedGroup = unassignedGroup != null ? Restrictions.Or(groups, unassignedGroup) : groups;
             }
 

@@ -1,8 +1,8 @@
 using Miletia.Manager.Common.Domain.Common;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Inventory.CustomField;
-using Miletia.Manager.Common.Domain.Inventory.DeviceInfo;
 using Miletia.Common.Manager.UserDataCache;
+using Miletia.Common.Manager.CustomField;
 using NHibernate;
 using NHibernate.Criterion;
 using System;
@@ -93,8 +93,7 @@ namespace Miletia.ReportingEngine.Builders
 		{
 			switch (data.CustomFieldType)
 			{
-				case CustomFieldType.CUSTOM_CHAR:
-				case CustomFieldType.CUSTOM_TEXT:
+				case CustomFieldType.CUSTOM_TEXT: // also CUSTOM_CHAR: same stored value
 					return new Property(typeof(string), true, data.CustomFieldName);
 				case CustomFieldType.CUSTOM_BLOB: return new Property(typeof(string), true, data.CustomFieldName);
 				// Only integer fields allow interval filters. Date fields are exposed as strings,

@@ -85,7 +85,7 @@ namespace Miletia.ReportingEngine.Old
             AbstractCriteria entityCriteria = entityOnly && entity == "Agent" ? null : ReportingUtils.GetPluginEntityCriteria(daoFactory, daoTransaction, entity);
             // When plugin criteria exist the name criterion matches "Agent" instead of the given
             // entity, so requests saved on agents are also listed.
-            Criterion entityNameCriterion = new Criterion { Field = "Entity", Operator = CriterionOperator.Equal, Value = entityCriteria == null ? entity : "Agent" };
+            Criterion entityNameCriterion = new Criterion { Field = "Entity", Operator = CriterionOperator.Equals, Value = entityCriteria == null ? entity : "Agent" };
             if (entityCriteria != null && !entityOnly)
             {
                 // OR-ed in so that both plugin requests and agent requests match; with entityOnly
@@ -308,7 +308,7 @@ namespace Miletia.ReportingEngine.Old
                                                         {
                                                             Field = "Agent.Removed",
                                                             Value = "false",
-                                                            Operator = CriterionOperator.Equal
+                                                            Operator = (int)CriterionOperator.Equals
                                                         };
                     if (requestPoco.Criteria == null)
                     {
@@ -319,7 +319,7 @@ namespace Miletia.ReportingEngine.Old
                         requestPoco.Criteria = new CriteriaPoco
                                                    {
                                                        Left = requestPoco.Criteria,
-                                                       LogicalOperator = LogicalOperator.And,
+                                                       LogicalOperator = (int)CriteriaOperator.And,
                                                        Right = criteria
                                                    };
                     }
@@ -335,12 +335,12 @@ namespace Miletia.ReportingEngine.Old
                                                         {
                                                             Field = "Agent.AgentIdentifier",
                                                             Value = selectedAgent.ToString(),
-                                                            Operator = CriterionOperator.Equal
+                                                            Operator = (int)CriterionOperator.Equals
                                                         };
                         // Agent ids are chained with OR. Example: ids A, B, C give ((A OR B) OR
                         // C).
                         agentCriteria = agentCriteria != null
-                                            ? new CriteriaPoco { Left = agentCriteria, LogicalOperator = LogicalOperator.Or, Right = temp }
+                                            ? new CriteriaPoco { Left = agentCriteria, LogicalOperator = (int)CriteriaOperator.Or, Right = temp }
                                             : temp;
                     }
 
@@ -349,7 +349,7 @@ namespace Miletia.ReportingEngine.Old
                         requestPoco.Criteria = new CriteriaPoco
                                                    {
                                                        Left = requestPoco.Criteria,
-                                                       LogicalOperator = LogicalOperator.And,
+                                                       LogicalOperator = (int)CriteriaOperator.And,
                                                        Right = agentCriteria
                                                    };
                     }
@@ -360,12 +360,12 @@ namespace Miletia.ReportingEngine.Old
                         requestPoco.Criteria = new CriteriaPoco
                                                    {
                                                        Left = requestPoco.Criteria,
-                                                       LogicalOperator = LogicalOperator.And,
+                                                       LogicalOperator = (int)CriteriaOperator.And,
                                                        Right = new CriterionPoco
                                                                    {
                                                                        Field = "Agent.AgentIdentifier",
                                                                        Value = null,
-                                                                       Operator = CriterionOperator.Equal
+                                                                       Operator = (int)CriterionOperator.Equals
                                                                    }
                                                    };
                     }

@@ -26,12 +26,12 @@ namespace Miletia.AndroidDevicesManagement.gapi
         private static readonly String TopicNamePattern = "^projects/[^/]+/topics/(?<topicId>.+)$";
         private static readonly String DeviceNamePattern = "^enterprises/[^/]+/devices/(?<deviceId>.+)$";
 
-        public static bool IsValidEnterpriseName(String name)
+        public static bool IsValidEnterpriseName(this String name)
         {
             return !String.IsNullOrWhiteSpace(name) && name.IsMatchingRegex(EnterpriseNamePattern);
         }
 
-        public static String ExtractEnterpriseId(String name)
+        public static String ExtractEnterpriseId(this String name)
         {
             String enterpriseId;
             // Regex.Match throws ArgumentNullException on a null name, unlike the IsValid check,
@@ -47,12 +47,12 @@ namespace Miletia.AndroidDevicesManagement.gapi
             return enterpriseId;
         }
 
-        public static bool IsValidPolicyName(String name)
+        public static bool IsValidPolicyName(this String name)
         {
             return !String.IsNullOrWhiteSpace(name) && name.IsMatchingRegex(PolicyNamePattern);
         }
 
-        public static String ExtractPolicyId(String name)
+        public static String ExtractPolicyId(this String name)
         {
             String policyId;
             var match = Regex.Match(name, PolicyNamePattern);
@@ -64,12 +64,12 @@ namespace Miletia.AndroidDevicesManagement.gapi
             return policyId;
         }
 
-        public static bool IsValidEnrollmentTokenName(String name)
+        public static bool IsValidEnrollmentTokenName(this String name)
         {
             return !String.IsNullOrWhiteSpace(name) && name.IsMatchingRegex(EnrollmentTokenNamePattern);
         }
 
-        public static String ExtractEnrollmentTokenId(String name)
+        public static String ExtractEnrollmentTokenId(this String name)
         {
             String enrollmentTokenId;
             var match = Regex.Match(name, EnrollmentTokenNamePattern);
@@ -81,12 +81,12 @@ namespace Miletia.AndroidDevicesManagement.gapi
             return enrollmentTokenId;
         }
 
-        public static bool IsValidTopicName(String name)
+        public static bool IsValidTopicName(this String name)
         {
             return !String.IsNullOrWhiteSpace(name) && name.IsMatchingRegex(TopicNamePattern);
         }
 
-        public static String ExtractTopicId(String name)
+        public static String ExtractTopicId(this String name)
         {
             String topicId;
             var match = Regex.Match(name, TopicNamePattern);
@@ -99,12 +99,12 @@ namespace Miletia.AndroidDevicesManagement.gapi
             return topicId;
         }
 
-        public static bool IsValidDeviceName(String name)
+        public static bool IsValidDeviceName(this String name)
         {
             return !String.IsNullOrWhiteSpace(name) && name.IsMatchingRegex(DeviceNamePattern);
         }
 
-        public static String ExtractDeviceId(String name)
+        public static String ExtractDeviceId(this String name)
         {
             String deviceId;
             var match = Regex.Match(name, DeviceNamePattern);

@@ -8,6 +8,12 @@ namespace Miletia.Manager.Common.Domain.Monitoring
         DeviceStateChange = 1,
         DeviceGroupChange = 2,
         Period = 3,
-        RuleEdition = 4
+        RuleEdition = 4,
+        // Names of the on/off incident mail (028): an incident opened or closed by the device
+        // changing state ("responding" again or not), or at a period boundary while the device
+        // was still not responding.
+        DeviceResponding = DeviceStateChange,
+        DeviceNotResponding = Period,
+        DeviceGroupChanged = DeviceGroupChange
     }
 }

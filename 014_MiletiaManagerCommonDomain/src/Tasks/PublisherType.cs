@@ -13,6 +13,11 @@ namespace Miletia.Manager.Common.Domain.Tasks
         Manager = 5,
         VncInstaller = 6,
         // Incidents of maintenance (monitoring) rules publish their tasks as the rule.
-        MaintenanceRules = MonitoringRule
+        MaintenanceRules = MonitoringRule,
+        // Names of the notification engine (028): a recipe is an automatic policy, the product
+        // itself publishes as the manager.
+        Recipe = AutomaticPolicy,
+        Recurrent = RecurrentTask,
+        Miletia = Manager
     }
 }

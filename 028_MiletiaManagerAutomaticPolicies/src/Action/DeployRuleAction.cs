@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Miletia.Common.AutomaticPolicies;
-using Miletia.Common.Localization;
 using Miletia.Common.Logging;
 using Miletia.Common.Models;
 using Miletia.Common.Update;

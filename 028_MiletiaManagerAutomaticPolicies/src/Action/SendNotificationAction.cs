@@ -12,18 +12,14 @@ using Miletia.Manager.AutomaticPolicies.TriggersData;
 using Miletia.Manager.Common.Domain.AutomaticPolicies;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Tasks;
-using Miletia.Manager.Dao.History;
 using Miletia.Manager.AutomaticPolicies.Tools;
-using Miletia.Common.OemConfiguration;
+using OemConfiguration = Miletia.Common.OemConfiguration;
 using System.Web;
 using Miletia.Dao;
-using Miletia.Manager.Common.Domain.Incidents;
 using Miletia.Manager.Common.Domain.Scheduling;
-using Miletia.Manager.Common.Domain.Triggers.Alert;
 using Miletia.Manager.Common.Domain.Groups;
 using Miletia.Manager.Common.Domain.ViewModels.MonitoringViewModels;
 using Miletia.Glpi;
-using Miletia.Manager.Conformity.Serialization;
 
 namespace Miletia.Manager.AutomaticPolicies.Action
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Miletia.Common.AutomaticPolicies;
-using Miletia.Dao.Utils.QueryUtils;
+using static Miletia.Dao.Utils.QueryUtils;
 using Miletia.Manager.AutomaticPolicies.Action;
 using Miletia.Manager.AutomaticPolicies.Trigger;
 using Miletia.Manager.Common.Domain.AutomaticPolicies;

@@ -22,7 +22,6 @@ using Miletia.Dao.Repository.Common;
 using Miletia.Common.Commands.GeneralConfiguration;
 using Miletia.Manager.AutomaticPolicies.TriggersData;
 using Miletia.Manager.Common.Domain.Inventory.CustomField;
-using Miletia.Common.Domain;
 using Miletia.Manager.Common.Domain.File;
 
 namespace Miletia.Manager.AutomaticPolicies.Tools

@@ -4,7 +4,6 @@ using Miletia.Manager.AutomaticPolicies.TriggersData;
 using Miletia.Manager.Common.Domain.Monitoring;
 using Miletia.Dao;
 using Miletia.Manager.Common.Domain.Common;
-using Miletia.Manager.Common.Domain.Monitoring.IncidentCategories;
 
 namespace Miletia.Manager.AutomaticPolicies.Trigger
 {

@@ -1,7 +1,6 @@
 using System;
 using Miletia.Common.AutomaticPolicies;
 using Miletia.Manager.AutomaticPolicies.TriggersData;
-using Miletia.Manager.Common.Domain.Templates;
 using Miletia.Dao;
 
 namespace Miletia.Manager.AutomaticPolicies.Trigger

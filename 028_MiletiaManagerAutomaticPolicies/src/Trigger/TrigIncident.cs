@@ -5,7 +5,6 @@ using Miletia.Manager.Common.Domain.Monitoring;
 using Miletia.Common.Update;
 using Miletia.Dao;
 using Miletia.Manager.Common.Domain.Common;
-using Miletia.Manager.Common.Domain.Monitoring.IncidentCategories;
 
 namespace Miletia.Manager.AutomaticPolicies.Trigger
 {

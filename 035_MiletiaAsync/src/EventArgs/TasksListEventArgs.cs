@@ -21,6 +21,11 @@ namespace Miletia.Async.EventArgs
 
         Cron = 4,
 
-        All = OneShot | Interval | Cron
+        All = OneShot | Interval | Cron,
+
+        /// <summary>
+        /// Commands sent to devices (Android engine, 010).
+        /// </summary>
+        COMMAND = 8
     }
 }

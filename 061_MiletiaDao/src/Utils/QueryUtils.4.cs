@@ -249,6 +249,24 @@ namespace Miletia.Dao.Utils
         }
 
         /// <summary>
+        /// Sorts by the alias of a projection of the query (NHibernate resolves an order name
+        /// against the projection aliases first).
+        /// </summary>
+        public static IQueryOver<T, TU> OrderByAlias<T, TU>(this IQueryOver<T, TU> query, string @alias, SortOrder sortOrder)
+        {
+            query.UnderlyingCriteria.AddOrder(new Order(@alias, sortOrder == SortOrder.Ascending));
+            return query;
+        }
+
+        /// <summary>
+        /// Appends a sort on a projection alias after the orders already set.
+        /// </summary>
+        public static IQueryOver<T, TU> ThenByAlias<T, TU>(this IQueryOver<T, TU> query, string @alias, SortOrder sortOrder)
+        {
+            return query.OrderByAlias(@alias, sortOrder);
+        }
+
+        /// <summary>
         /// Sorts by a property of TV named at run time, using the same string as the query alias of
         /// TV. Callers must have registered that alias on the query.
         /// </summary>

@@ -173,7 +173,28 @@ namespace Miletia.Dao.Utils
 
             Contains,
 
-            BeginWith
+            BeginWith,
+
+            NotContains,
+
+            Match,
+
+            // Names used by the automatic policies and their editor for the members above
+            EqualTo = Equal,
+
+            NotEqualTo = NotEqual,
+
+            Less = LessThan,
+
+            Start = StartWith,
+
+            End = EndWith,
+
+            NotStarted = NotStartWith,
+
+            NotEnded = NotEndWith,
+
+            DoesNotContain = NotContains
         }
     }
 

@@ -17,7 +17,10 @@ namespace Miletia.Manager.Engines.Metrics
 {
     public class MetricsService
     {
-        private const string API_ENDPOINT = "https://metrics.telemetry.example";
+        /// <summary>
+        /// appSettings "MetricsApiUrl" replaces the placeholder endpoint when set.
+        /// </summary>
+        private static string API_ENDPOINT => System.Configuration.ConfigurationManager.AppSettings["MetricsApiUrl"] ?? "https://metrics.telemetry.example";
         private const string METRICS_SENDER = "metrics-{0}@telemetry.example";
         private const string METRICS_RECIPIENT = "metrics@telemetry.example";
 
@@ -145,16 +148,18 @@ namespace Miletia.Manager.Engines.Metrics
                     smtpClient.DeliveryMethod = SmtpDeliveryMethod.Network;
                     // Default credentials are used only when both login and password are blank; if
                     // either one is set, the password must decrypt or the send fails.
-                    smtpClient.UseDefaultCredentials = string.IsNullOrWhiteSpace(_smtpConfiguration.Login) && string.IsNullOrWhiteSpace(_smtpConfiguration.EncryptedPassword);
+                    var anonymous = string.IsNullOrWhiteSpace(_smtpConfiguration.Login) && string.IsNullOrWhiteSpace(_smtpConfiguration.EncryptedPassword);
+                    // Mono's SmtpClient throws on default credentials: there it sends without any.
+                    smtpClient.UseDefaultCredentials = anonymous && Type.GetType("Mono.Runtime") == null;
                     smtpClient.EnableSsl = _smtpConfiguration.UseSsl;
 
-                    if (!smtpClient.UseDefaultCredentials)
+                    if (!anonymous)
                     {
                         string password = null;
 
                         // A decryption failure throws a LocalizedException, which the catch below
                         // turns into a logged error and a false result.
-                        if (!Utils.TryDecryptPassword(_smtpConfiguration.EncryptedPassword, ref password))
+                        if (!Utils.TryDecryptPassword(_smtpConfiguration.EncryptedPassword, out password))
                         {
                             throw new LocalizedException(22020118);
                         }

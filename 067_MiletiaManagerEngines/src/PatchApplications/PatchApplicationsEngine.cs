@@ -10,7 +10,6 @@ using Miletia.Common.Logging;
 using Miletia.Dao;
 using Miletia.Dao.Repository.Inventory;
 using Miletia.Manager.Common.Domain.Inventory;
-using Miletia.Web.Api.Models.Common;
 using Miletia.Web.Manager;
 
 namespace Miletia.Manager.Engines.PatchApplications
@@ -198,7 +197,7 @@ namespace Miletia.Manager.Engines.PatchApplications
             // version.
             if (string.IsNullOrWhiteSpace(application.WingetAvailablePackageName))
             {
-                application.WingetAvailableUpdate = WingetUpdateStatus.Unknown;
+                application.WingetAvailableUpdate = WingetUpdateStatus.NoPackageFound;
             }
             return application;
         }
@@ -224,9 +223,9 @@ namespace Miletia.Manager.Engines.PatchApplications
             {
                 // Only applications whose status changes are written, so repeated runs cause no
                 // needless updates.
-                if (!IsVersionNormalized(application.Version) && application.WingetAvailableUpdate != WingetUpdateStatus.Unknown)
+                if (!IsVersionNormalized(application.Version) && application.WingetAvailableUpdate != WingetUpdateStatus.NoPackageFound)
                 {
-                    application.WingetAvailableUpdate = WingetUpdateStatus.Unknown;
+                    application.WingetAvailableUpdate = WingetUpdateStatus.NoPackageFound;
                     daoInventoryMulti.Update(application);
                 }
             }
@@ -292,14 +291,14 @@ namespace Miletia.Manager.Engines.PatchApplications
                 // This is true only when a status other than Unknown exists but there is no
                 // package name; only that state is reset to Unknown on a miss.
                 var wasAssociated = string.IsNullOrWhiteSpace(application.WingetAvailablePackageName)
-                                    && application.WingetAvailableUpdate != WingetUpdateStatus.Unknown;
+                                    && application.WingetAvailableUpdate != WingetUpdateStatus.NoPackageFound;
 
                 if (string.IsNullOrWhiteSpace(application.Publisher)
                     || string.IsNullOrWhiteSpace(application.Name))
                 {
                     if (wasAssociated)
                     {
-                        application.WingetAvailableUpdate = WingetUpdateStatus.Unknown;
+                        application.WingetAvailableUpdate = WingetUpdateStatus.NoPackageFound;
                         daoInventoryMulti.Update(application);
                     }
                     continue;
@@ -313,7 +312,7 @@ namespace Miletia.Manager.Engines.PatchApplications
                 {
                     if (wasAssociated)
                     {
-                        application.WingetAvailableUpdate = WingetUpdateStatus.Unknown;
+                        application.WingetAvailableUpdate = WingetUpdateStatus.NoPackageFound;
                         daoInventoryMulti.Update(application);
                     }
                     continue;
@@ -325,7 +324,7 @@ namespace Miletia.Manager.Engines.PatchApplications
                 // A match with no identifier is still saved, but as Unknown.
                 if (string.IsNullOrWhiteSpace(application.WingetAvailablePackageName))
                 {
-                    application.WingetAvailableUpdate = WingetUpdateStatus.Unknown;
+                    application.WingetAvailableUpdate = WingetUpdateStatus.NoPackageFound;
                 }
 
                 daoInventoryMulti.Update(application);
@@ -369,7 +368,7 @@ namespace Miletia.Manager.Engines.PatchApplications
         {
             if (string.IsNullOrWhiteSpace(availableVersion) || string.IsNullOrWhiteSpace(currentVersion))
             {
-                return WingetUpdateStatus.Unknown;
+                return WingetUpdateStatus.NoPackageFound;
             }
 
             try
@@ -378,14 +377,14 @@ namespace Miletia.Manager.Engines.PatchApplications
                 // throws, and the ordinal fallback then compares text, so "10" sorts below "9".
                 var available = new Version(availableVersion);
                 var current = new Version(currentVersion);
-                return available > current ? WingetUpdateStatus.UpdateAvailable : WingetUpdateStatus.NoUpdate;
+                return available > current ? WingetUpdateStatus.UpdateAvailable : WingetUpdateStatus.UpToDate;
             }
             catch
             {
                 // Fall back to an ordinal comparison when the versions cannot be parsed
                 return string.Compare(availableVersion, currentVersion, StringComparison.Ordinal) > 0
                     ? WingetUpdateStatus.UpdateAvailable
-                    : WingetUpdateStatus.NoUpdate;
+                    : WingetUpdateStatus.UpToDate;
             }
         }
 

@@ -14,7 +14,6 @@ using Miletia.Common.Utils;
 using Miletia.Dao;
 using Miletia.Dao.Repository;
 using Miletia.Dao.Repository.Common;
-using Miletia.Dao.Repository.Inventory.System;
 using Miletia.Dao.Repository.PatchManagement;
 using Miletia.Manager.Common.Domain.Common;
 using Miletia.Manager.Common.Domain.Config;
@@ -70,15 +69,15 @@ namespace Miletia.Manager.Engines.PatchManagement
             // Retries back off from 5 seconds up to at most 1 minute between failed attempts. Each
             // failure is logged with its attempt number.
             _queueWorker = new PatchManagementQueueWorker(
-                dequeueNext: DequeueNext,
+                processNext: DequeueNext,
                 onFailure: (exception, attempt, delay) =>
                 {
                     _logger.Error(
                         $"Patch Management queue failed; attempt={attempt}, retry in {delay.TotalSeconds}s",
                         exception);
                 },
-                initialDelay: TimeSpan.FromSeconds(5),
-                maximumDelay: TimeSpan.FromMinutes(1));
+                initialRetryDelay: TimeSpan.FromSeconds(5),
+                maximumRetryDelay: TimeSpan.FromMinutes(1));
 
             // Signals once at construction so items left in the queue from earlier runs are
             // processed without waiting for a new report.
@@ -197,7 +196,7 @@ namespace Miletia.Manager.Engines.PatchManagement
                 DaoPatchManagement daoPatchManagement = 
                     _daoFactory.Create<DaoPatchManagement>(transaction);
 
-                transaction.Begin(readOnly: false);
+                transaction.Begin();
                 if (!transaction.IsActive)
                 {
                     throw new PatchManagementException("Unable to begin queue transaction");

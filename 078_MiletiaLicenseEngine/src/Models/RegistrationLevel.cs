@@ -11,6 +11,9 @@ namespace Miletia.LicenseEngine.Models
     /// </summary>
     public enum RegistrationLevel
     {
+        /// <summary>A licence or trial whose end date has passed (below every valid level).</summary>
+        Expired = -1,
+
         [Obsolete("No more used")]
         Free,
 
@@ -19,6 +22,7 @@ namespace Miletia.LicenseEngine.Models
 
         [Obsolete("No more used")]
         Premium,
-        Registered
+        Registered,
+        Physical
     }
 }

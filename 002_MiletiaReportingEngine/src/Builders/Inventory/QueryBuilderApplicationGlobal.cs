@@ -6,6 +6,7 @@ namespace Miletia.ReportingEngine.Builders.Inventory
     using Miletia.Manager.Common.Domain.Inventory;
     using NHibernate;
     using NHibernate.Criterion;
+    using Property = Miletia.ReportingEngine.Builders.Property;
 
     /// <summary>
     /// Query builder for installed-application reports rooted at ApplicationGlobalPoco; counts and

@@ -2,7 +2,6 @@ using NHibernate;
 using NHibernate.Criterion;
 using System;
 using System.Linq.Expressions;
-using Miletia.Foundation.Core;
 using Miletia.Manager.Common.Domain.Inventory;
 using Miletia.Manager.Common.Domain.Inventory.System;
 
@@ -36,7 +35,7 @@ namespace Miletia.ReportingEngine.Builders.Inventory
         /// No filter and report item 0 are passed to the base, so this builder is built for use as
         /// a sub-builder rather than for a standalone report item.
         /// </summary>
-        public QueryBuilderApplicationInstalled(ISession session) : base(session, filter: null, reportItemId: 0)
+        public QueryBuilderApplicationInstalled(ISession session) : base(session, null, 0)
         {
         }
 

@@ -3,7 +3,6 @@ using System.Linq.Expressions;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Type;
-using Miletia.Foundation.Core;
 using Miletia.Manager.Common.Domain.Inventory;
 
 namespace Miletia.ReportingEngine.Builders.Inventory
@@ -13,7 +12,7 @@ namespace Miletia.ReportingEngine.Builders.Inventory
     /// </summary>
     public class QueryBuilderBios : QueryBuilder<BiosPoco>
     {
-        public QueryBuilderBios(ISession session) : base(session, filter: null, reportItemId: 0)
+        public QueryBuilderBios(ISession session) : base(session, null, 0)
         {
         }
 

@@ -1,7 +1,6 @@
 using NHibernate;
 using NHibernate.Criterion;
 using System.Linq.Expressions;
-using Miletia.Foundation.Core;
 using Miletia.Manager.Common.Domain.Inventory;
 using Miletia.Manager.Common.Domain.Inventory.Drive;
 
@@ -12,7 +11,7 @@ namespace Miletia.ReportingEngine.Builders.Inventory
     /// </summary>
     public class QueryBuilderCdrom : QueryBuilder<DriveCdromPoco>
     {
-        public QueryBuilderCdrom(ISession session) : base(session, filter: null, reportItemId: 0)
+        public QueryBuilderCdrom(ISession session) : base(session, null, 0)
         {
         }
 

@@ -2,6 +2,7 @@ namespace Miletia.ReportingEngine.Builders.Inventory
 {
     using NHibernate;
     using NHibernate.Criterion;
+    using Property = Miletia.ReportingEngine.Builders.Property;
     using Miletia.Manager.Common.Domain.Inventory.System;
 
     /// <summary>

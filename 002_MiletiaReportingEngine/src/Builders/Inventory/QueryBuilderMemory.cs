@@ -5,7 +5,6 @@ using NHibernate.Criterion;
 using Miletia.Dao.Dialect;
 using Miletia.Manager.Common.Domain.Inventory;
 using Miletia.Manager.Common.Domain.Inventory.Card;
-using Miletia.Manager.Reporting.Common.Domain;
 
 namespace Miletia.ReportingEngine.Builders.Inventory
 {

@@ -1,7 +1,6 @@
 using NHibernate;
 using NHibernate.Criterion;
 using System.Linq.Expressions;
-using Miletia.Foundation.Core;
 using Miletia.Manager.Common.Domain.Inventory;
 using Miletia.Manager.Common.Domain.Inventory.Card;
 
@@ -13,7 +12,7 @@ namespace Miletia.ReportingEngine.Builders.Inventory
     public class QueryBuilderVideo : QueryBuilder<CardVideoPoco>
     {
 
-        public QueryBuilderVideo(ISession session) : base(session, filter: null, reportItemId: 0)
+        public QueryBuilderVideo(ISession session) : base(session, null, 0)
         {
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.SqlCommand;
 using NHibernate.Type;
@@ -27,7 +28,7 @@ namespace Miletia.AndroidDevicesManagement.Dao.Repository
             var result =
                 session.QueryOver<AndroidDevicePoco>(() => androidDevicePoco)
                     .Where(Restrictions.Eq(Projections.Property(() => androidDevicePoco.Name), deviceName));
-            return result.UniqueResult<AndroidDevicePoco>();
+            return result.SingleOrDefault<AndroidDevicePoco>();
         }
 
         /// <summary>

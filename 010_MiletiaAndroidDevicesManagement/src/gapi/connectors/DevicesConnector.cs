@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using System;
-using Miletia.AndroidDevicesManagement.gapi.models.common;
 using Miletia.AndroidDevicesManagement.gapi.models.devices;
 using Miletia.AndroidDevicesManagement.gapi.models.operations;
 using Miletia.AndroidDevicesManagement.gapi.models.commands;
@@ -22,7 +21,7 @@ namespace Miletia.AndroidDevicesManagement.gapi.connectors
 	internal class DevicesConnector
 		: Connector
 	{
-		private const string BASE_URL = "https://androidmanagement.googleapis.com/v1";
+		private static string BASE_URL => AndroidConstants.ManagementApiBaseUrl;
 
 		private readonly ILogger _logger;
 

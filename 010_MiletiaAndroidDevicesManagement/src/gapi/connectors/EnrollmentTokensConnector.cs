@@ -19,7 +19,7 @@ namespace Miletia.AndroidDevicesManagement.gapi.connectors
 	internal class EnrollmentTokensConnector
 		: Connector
 	{
-		private const string BASE_URL = "https://androidmanagement.googleapis.com/v1";
+		private static string BASE_URL => AndroidConstants.ManagementApiBaseUrl;
 
 		private readonly ILogger _logger;
 

@@ -20,7 +20,7 @@ namespace Miletia.AndroidDevicesManagement.gapi.connectors
     {
         #region Constants
 
-        private const string BASE_URL = "https://androidmanagement.googleapis.com/v1";
+        private static string BASE_URL => AndroidConstants.ManagementApiBaseUrl;
 
         #endregion
 

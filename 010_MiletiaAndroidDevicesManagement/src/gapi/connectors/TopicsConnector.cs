@@ -16,7 +16,7 @@ namespace Miletia.AndroidDevicesManagement.gapi.connectors
     {
         #region Constants
 
-        private const string BASE_URL = "https://pubsub.googleapis.com/v1";
+        private static string BASE_URL => AndroidConstants.PubSubApiBaseUrl;
 
         #endregion
 

@@ -33,5 +33,25 @@ namespace Miletia.Manager.Common.Domain.PatchManagement.WindowsUpdate
         public virtual string ErrorCode { get; set; }
 
         public virtual string ErrorMessage { get; set; }
+
+        public virtual ServerSelection ServerSelection { get; set; }
+
+        public virtual Guid ServiceId { get; set; }
+
+        public virtual UpdateCategory Category { get; set; }
+
+        /// <summary>
+        /// Protected constructor
+        /// </summary>
+        protected UpdateHistoryEntryPoco()
+        {
+        }
+
+        public UpdateHistoryEntryPoco(AgentPoco agent, string thumbprint, Guid updateIdentifier)
+        {
+            this.Agent = agent;
+            this.Thumbprint = thumbprint;
+            this.UpdateIdentifier = updateIdentifier;
+        }
     }
 }

@@ -37,7 +37,12 @@ namespace Miletia.Manager.Common.Models.WebService
     [EnumMember]
     GreaterThan ,
     [EnumMember]
-    Not
+    Not,
+    /// <summary>
+    /// Wrapper "In(op(value))" of the reporting query string: its inner criterion is inverted.
+    /// </summary>
+    [EnumMember]
+    In
   }
 
   [DataContract(Namespace = "http://www.vendor.example/ws")]

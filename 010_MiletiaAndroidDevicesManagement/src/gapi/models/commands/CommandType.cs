@@ -1,26 +1,27 @@
 using System.Runtime.Serialization;
-using Miletia.AndroidDevicesManagement.Dao.Pocos;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
 
 namespace Miletia.AndroidDevicesManagement.gapi.models.commands
 {
     /// <summary>
     /// The operations table stores this enum, so renaming or renumbering members changes how
-    /// existing rows read back. There is no StringEnumConverter attribute, so Newtonsoft writes
-    /// these as numbers unless the serializer adds one.
+    /// existing rows read back. On the wire the EnumMember texts are written (StringEnumConverter).
     /// </summary>
+    [JsonConverter(typeof(StringEnumConverter))]
     public enum CommandType
     {
         /// <summary>
-        /// This member has no EnumMember text. It is the value of an unset field and names no
-        /// command.
+        /// The value of an unset field; it names no command.
         /// </summary>
+        [EnumMember(Value = "COMMAND_TYPE_UNSPECIFIED")]
         Unspecified = 0,
 
-        [EnumMember(Value = Devices.Commands.COMMAND_LOCK)]
+        [EnumMember(Value = "LOCK")]
         Lock = 1,
-        [EnumMember(Value = Devices.Commands.COMMAND_RESET_PASSWORD)]
+        [EnumMember(Value = "RESET_PASSWORD")]
         ResetPassword = 2,
-        [EnumMember(Value = Devices.Commands.COMMAND_REBOOT)]
+        [EnumMember(Value = "REBOOT")]
         Reboot = 3,
 
         /// <summary>
@@ -32,19 +33,22 @@ namespace Miletia.AndroidDevicesManagement.gapi.models.commands
         /// Avoid sending other commands, such as LOCK, while the device is wiping;
         /// otherwise the device might end up in an unpredictable state.
         /// </remarks>
-        [EnumMember(Value = Devices.Commands.COMMAND_WIPE)]
+        [EnumMember(Value = "WIPE")]
         Wipe = 4,
 
-        [EnumMember(Value = Devices.Commands.COMMAND_STOP_LOST_MODE)]
+        [EnumMember(Value = "STOP_LOST_MODE")]
         StopLostMode = 5,
-        [EnumMember(Value = Devices.Commands.COMMAND_START_LOST_MODE)]
+        [EnumMember(Value = "START_LOST_MODE")]
         StartLostMode = 6,
 
         /// <summary>
         /// Clears the data of the specified app.
         /// </summary>
         /// <remarks>Allowed from Android API 28 and above.</remarks>
-        [EnumMember(Value = Devices.Commands.COMMAND_CLEAR_APP_DATA)]
-        ClearAppData = 7
+        [EnumMember(Value = "CLEAR_APP_DATA")]
+        ClearAppData = 7,
+
+        [EnumMember(Value = "RELINQUISH_OWNERSHIP")]
+        RelinquishOwnership = 8
     }
 }

@@ -12,7 +12,7 @@ namespace Miletia.AndroidDevicesManagement.gapi.models.policies
         /// </summary>
         /// <param name="permission">The permission</param>
         /// <returns> the corresponding <see cref="PermissionCategory"/></returns>
-        public static PermissionCategory GetCategory(string permission)
+        public static PermissionCategory GetCategory(this string permission)
         {
             // Matching is exact, ordinal and case-sensitive on the full permission string. Leading
             // or trailing whitespace, different casing or a shortened name ("CAMERA" instead of

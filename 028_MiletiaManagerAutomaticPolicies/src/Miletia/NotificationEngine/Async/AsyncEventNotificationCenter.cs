@@ -1,27 +1,20 @@
+using Miletia.Async;
 using Miletia.Async.Events;
 using Miletia.Async.Tasks;
 using Miletia.Async.Hubs;
-using Miletia.Common.Tasks;
 using System.Web;
-using Miletia.Common.Entities.Config;
-using Miletia.Common.XMLEntities;
-using Miletia.Common.Entities;
-using Miletia.Common.UserProfiles;
 using Miletia.Manager.Commands;
-using Miletia.Async.Events.Management;
-using Miletia.Manager.Services;
-using Miletia.Common.Session;
 
 namespace Miletia.NotificationEngine.Async
 {
     /// <summary>
-    /// Instant event tied to NOTIFICATION_CENTER; the type passed to the base must match the one
+    /// Instant event tied to NotificationCenter; the type passed to the base must match the one
     /// reported by AsyncTaskNotificationCenter.Type.
     /// </summary>
     public class AsyncEventNotificationCenter : AsyncEventInstant
 	{
         public AsyncEventNotificationCenter()
-			:base(AsyncEventType.NOTIFICATION_CENTER)
+			:base(AsyncEventType.NotificationCenter)
 		{}
 
         /// <summary>

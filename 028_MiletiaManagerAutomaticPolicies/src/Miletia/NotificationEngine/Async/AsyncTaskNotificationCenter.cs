@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
+using Miletia.Async;
 using Miletia.Async.Tasks;
 
-using Miletia.Common.Tasks;
 
 namespace Miletia.NotificationEngine.Async
 {
@@ -13,7 +13,7 @@ namespace Miletia.NotificationEngine.Async
         /// </summary>
         public override AsyncEventType Type
         {
-            get { return AsyncEventType.NOTIFICATION_CENTER; }
+            get { return AsyncEventType.NotificationCenter; }
         }
 
         /// <summary>

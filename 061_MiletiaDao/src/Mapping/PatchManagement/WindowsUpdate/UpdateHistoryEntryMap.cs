@@ -26,6 +26,9 @@ namespace Miletia.Dao.Mapping.PatchManagement.WindowsUpdate
             Map(x => x.ResultCode);
             Map(x => x.ErrorCode);
             Map(x => x.ErrorMessage);
+            Map(x => x.ServerSelection);
+            Map(x => x.ServiceId);
+            Map(x => x.Category);
         }
     }
 }
