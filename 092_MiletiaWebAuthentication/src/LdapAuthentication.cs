@@ -143,7 +143,7 @@ namespace Miletia.Web.Authentication
             var isValid = daoUser.IsValidLogin(user.Username, user.Password);
    
             authenticationUser.IsAuthenticated = false;
-            if (userOrigin == UserPoco.UserOrigin.MileTia && isValid)
+            if (userOrigin == UserPoco.UserOrigin.Local && isValid)
             {
                 var isActivated = daoUser.IsActivated(user.Username, AccountManager.Sha256Encrypt(user.Password));
                 if (isActivated == false)
@@ -190,11 +190,11 @@ namespace Miletia.Web.Authentication
 
             switch (userOrigin)
             {
-                case UserPoco.UserOrigin.UnknownLdap:
-                case UserPoco.UserOrigin.Ldap:
+                case UserPoco.UserOrigin.None:
+                case UserPoco.UserOrigin.AD:
                     authenticationUser = IsLdapUserValid(user);
                     break;
-                case UserPoco.UserOrigin.MileTia:
+                case UserPoco.UserOrigin.Local:
                     authenticationUser = IsLocalUserValid(user);
                     break;
                 default:
@@ -276,7 +276,7 @@ namespace Miletia.Web.Authentication
                         Lastname = $"{entry.Properties["sn"].Value}",
                         Firstname = $"{entry.Properties["givenName"].Value}",
                         Email = $"{entry.Properties["mail"].Value}",
-                        Origin = UserPoco.UserOrigin.Ldap,
+                        Origin = UserPoco.UserOrigin.AD,
                         IsActivate = isActivated,
                         Profile = pocoProfile,
                         HasUnassigned = isTvOtherAgent,

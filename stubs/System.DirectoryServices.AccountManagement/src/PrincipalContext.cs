@@ -48,6 +48,11 @@ namespace System.DirectoryServices.AccountManagement
         }
     }
 
+    public class Principal
+    {
+        public string Name { get; set; }
+    }
+
     public class UserPrincipal
     {
         public string SamAccountName { get; set; }
@@ -60,6 +65,12 @@ namespace System.DirectoryServices.AccountManagement
         public object GetUnderlyingObject()
         {
             return null;
+        }
+
+        // No directory is reachable, so a user belongs to no group.
+        public System.Collections.Generic.IEnumerable<Principal> GetGroups(PrincipalContext context)
+        {
+            return new Principal[0];
         }
     }
 }
