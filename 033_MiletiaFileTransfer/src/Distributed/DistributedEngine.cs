@@ -112,7 +112,7 @@ namespace Miletia.FileTransfer.Distributed
                     Url = managerUrl;
 
                     Logger.GetLogger(this).Debug("DistributedEngine - UpdateConfiguration");
-                    UpdateConfiguration(agentService.AgentConfiguration);
+                    UpdateConfiguration((AgentConfiguration)agentService.AgentConfiguration);
 
                     Logger.GetLogger(this).Debug("DistributedEngine - CleanDistributedFileMetadata");
                     // Startup deletes every .dfm file left in the download folder. A delete

@@ -32,6 +32,8 @@ namespace Miletia.FileTransfer.Upload
             return true;
         }
 
+        public IModel Do(UploadCommand command) => Do(command?.Model);
+
         /// <summary>
         /// Use the uploader for the model
         /// </summary>

@@ -29,6 +29,8 @@ namespace Miletia.FileTransfer.Upload
             return true;
         }
 
+        public IModel Do(UploadCommand command) => Do(command?.Model);
+
         /// <summary>
         /// Do upload process
         /// </summary>

@@ -64,5 +64,16 @@ namespace Miletia.Common.Models
         }
 
         #endregion
+
+        /// <summary>
+        /// Message numbers of the transfer errors, as the downloaders and dispatchers send them.
+        /// </summary>
+        public enum ErrorEnum
+        {
+            AdapterProtocolError = 1052673,
+            AdapterModelError = 1052674,
+            CommandModelError = 0x102001,
+            CommandCommandError = 0x102002
+        }
     }
 }
