@@ -188,7 +188,7 @@ namespace Miletia.Agent.Core
             {
                 // Iterates over a clone because entries are removed from the dictionary while
                 // looping.
-                foreach (KeyValuePair<DateTime, CommandResponse> pair in Utils.Clone(responsesQueueMonitoring))
+                foreach (KeyValuePair<DateTime, CommandResponse> pair in Miletia.Common.Utils.Utils.Clone(responsesQueueMonitoring))
                 {
                     bool? monitoringCanceled = service.Manager.ManagerCommunication.SendResponseMonitoring(pair.Value);
                     if (!monitoringCanceled.HasValue || monitoringCanceled.Value)

@@ -7,7 +7,7 @@ using Miletia.Common.Commands.DeviceConfiguration;
 using Miletia.Common.Commands.Imaging;
 using Miletia.Common.Command;
 using Miletia.Common.Commands.ProfilManagement;
-using Miletia.Common.FTP;
+using Miletia.Common.Ftp;
 using Miletia.Common.Models;
 using Miletia.Common.Models.Common;
 using Miletia.Common.Models.DeviceConfiguration;
@@ -197,15 +197,15 @@ namespace Miletia.Agent.Core
             {
                 if (ftpUpdateHelper.ImagingUpdateAvailable)
                 {
-                    response = Imaging(model, ftpUpdateHelper.ImagingPath);
+                    response = Imaging(model, ftpUpdateHelper.imagingPath);
                 }
                 else if (ftpUpdateHelper.ProfilUpdateAvailable)
                 {
-                    response = ImportProfil(model, ftpUpdateHelper.ProfilPath);
+                    response = ImportProfil(model, ftpUpdateHelper.profilPath);
                 }
                 else if (ftpUpdateHelper.AgentUpdateAvailable)
                 {
-                    response = Update(model, ftpUpdateHelper.AgentPath);
+                    response = Update(model, ftpUpdateHelper.agentPath);
                 }
                 else
                 {
@@ -240,9 +240,9 @@ namespace Miletia.Agent.Core
                 }
                 else if (model != null)
                 {
-                    var uri = AgentService.AgentConfiguration.ManagerHandlerUrl;
+                    var uri = AgentService.AgentConfiguration.ManagerHandlerURL;
                     model.FullPath = $"{uri.Scheme}://{uri.Host}:{uri.Port}/{model.FullPath}";
-                    var ftpUpdateHelper = new FtpUpdateHelper { AgentUpdateAvailable = true, AgentPath = model.FullPath };
+                    var ftpUpdateHelper = new FtpUpdateHelper { AgentUpdateAvailable = true, agentPath = model.FullPath };
                     response = new FtpUpdateModel { CheckUpdate = ftpUpdateHelper };
                 }
 

@@ -22,14 +22,14 @@ namespace Miletia.Agent.MacOS
             // service was started from.
             Directory.SetCurrentDirectory(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location));
             XmlConfigurator.Configure(LogManager.GetRepository(Assembly.GetEntryAssembly()), new FileInfo("log4net.config"));
-            Logger.GetLogger(typeof(Launcher), "MiletiaLogger").Info("ServiceBase.Run", null);
+            Logger.GetLogger(typeof(Launcher), "MiletiaLogger").Info("ServiceBase.Run");
             // The handler is attached before the agent is built, so failures during Init or start
             // are logged too.
             AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(Program_UnhandledException);
-            IAgentService agentService = AgentServiceMacOs.GetAgentService();
+            var agentService = (Miletia.Agent.Core.AgentService)AgentServiceMacOs.GetAgentService();
             agentService.Init();
             agentService.StartAgentService();
-            Logger.GetLogger(typeof(Launcher), "MiletiaLogger").Info("End Service", null);
+            Logger.GetLogger(typeof(Launcher), "MiletiaLogger").Info("End Service");
             // The agent keeps running on its own threads; sleeping forever stops Main from
             // returning and the process from exiting.
             Thread.Sleep(-1);

@@ -3,15 +3,11 @@ using Miletia.Agent.Unix.Adapters;
 using Miletia.Common;
 using Miletia.Common.Agent;
 using Miletia.Common.Commands;
-using Miletia.Common.Entities;
 
 using Miletia.Agent.Core;
-using Miletia.Agent.Core.Models;
 using Miletia.Toolkit;
-using Miletia.Common.Interfaces.Commands;
 using Miletia.Agent.Core.Adapters;
 using System.Net.NetworkInformation;
-using Miletia.Agent.Unix.Models;
 using System.Configuration.Assemblies;
 
 namespace Miletia.Agent.Unix

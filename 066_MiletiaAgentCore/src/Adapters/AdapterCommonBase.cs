@@ -22,11 +22,12 @@ using Miletia.Common.Models.Inventory;
 using Miletia.Common.Models.ProfilManagement;
 using Miletia.PluginEngine;
 using Miletia.PluginEngine.Core;
-using Miletia.PluginEngine.Model;
+using Miletia.Common.Models.Plugin;
 using Miletia.Toolkit.Logging;
 using Miletia.FileTransfer.Distributed;
 using Miletia.FileTransfer.Upload;
 using Miletia.Common.Utils;
+using ArrayUtils = Miletia.Adapter.Common.Utils.ArrayUtils;
 
 namespace Miletia.Agent.Core.Adapters
 {
@@ -223,7 +224,7 @@ namespace Miletia.Agent.Core.Adapters
             // With no path given, the URL is built from the manager's scheme, host and port plus
             // the resource id.
             if (string.IsNullOrEmpty(command.Model.Path)) {
-                var managerUrl = this.AgentService.AgentConfiguration.ManagerHandlerUrl;
+                var managerUrl = this.AgentService.AgentConfiguration.ManagerHandlerURL;
                 command.Model.Path = String.Format("{0}://{1}:{2}/download/{3}",
                     managerUrl.Scheme, managerUrl.Host, managerUrl.Port, model.RessourceId);
             }
@@ -275,7 +276,7 @@ namespace Miletia.Agent.Core.Adapters
             IModel result = model;
             UploadCommand command = new UploadCommand { Model = Cast<UploadModel>(model) };
             if (string.IsNullOrEmpty(command.Model.Path)) {
-                var managerUrl = this.AgentService.AgentConfiguration.ManagerHandlerUrl;
+                var managerUrl = this.AgentService.AgentConfiguration.ManagerHandlerURL;
                 // The resumable upload URL carries the requesting command and the agent identifier
                 // as query parameters.
                 command.Model.Path = String.Format("{0}://{1}:{2}/upload/?resumable=1&commandguid={3}&agentguid={4}",
@@ -380,7 +381,7 @@ namespace Miletia.Agent.Core.Adapters
         /// <param name="agentConfiguration">The agent configuration</param>
         /// <returns>The agent and the informations needed to communicate with the manager</returns>
         /// <remarks></remarks>
-        public AgentIdentity GenerateIdentity(AgentConfiguration agentConfiguration) {
+        public AgentIdentity GenerateIdentity(IAgentConfiguration agentConfiguration) {
             Logger.GetLogger(this, "MiletiaLogger").Info("Generate identity for current agent");
             GenerateIdentityCommand generateIdentityCommand = new GenerateIdentityCommand();
             IModel generateIdentityModel = AgentService.ExecuteCommand(generateIdentityCommand).ResponseValue;
@@ -507,12 +508,12 @@ namespace Miletia.Agent.Core.Adapters
         /// the port and a slash.
         /// </summary>
         private string ManagerUrl() {
-            string url = this.AgentService.AgentConfiguration.ManagerHandlerUrl.ToString().Replace("/" + this.AgentService.AgentConfiguration.ManagerHandlerPath, "");
+            string url = this.AgentService.AgentConfiguration.ManagerHandlerURL.ToString().Replace("/" + this.AgentService.AgentConfiguration.ManagerHandlerPath, "");
             int length = url.Length;
             if (url.EndsWith("/")) {
                 url = url.Remove(length - 1, 1);
             }
-            url = string.Format("{0}:{1}/", url, this.AgentService.AgentConfiguration.ManagerHandlerUrl.Port);
+            url = string.Format("{0}:{1}/", url, this.AgentService.AgentConfiguration.ManagerHandlerURL.Port);
             return url;
         }
 
@@ -524,7 +525,7 @@ namespace Miletia.Agent.Core.Adapters
                 // replaces the current pending certificate.
                 string destPath = Path.Combine(Environment.CurrentDirectory, "miletia_certificate.new.cer" + Guid.NewGuid().ToString());
                 File.Delete(destPath);
-                var url = AgentService.AgentConfiguration.ManagerHandlerUrl;
+                var url = AgentService.AgentConfiguration.ManagerHandlerURL;
                 var hostUrl = string.Format("{0}://{1}:{2}/", url.Scheme, url.Host, url.Port);
                 EnlistmentHttp enlistmentConnexion = new EnlistmentHttp(this.AgentService as IAgentService, hostUrl, NetworkTools.GetWebProxy(AgentService.AgentConfiguration));
                 if ((model != null) && (enlistmentConnexion.GetCertificat(model.CertificateSerialNumber, destPath))) {
@@ -689,16 +690,55 @@ namespace Miletia.Agent.Core.Adapters
         /// Get the system uptime of the system
         /// </summary>
         /// <param name="model">The (empty) current model</param>
-        /// <returns>DateTime of the last boot</returns>
+        /// <returns>The time since the last boot</returns>
         /// <remarks></remarks>
         public IModel GetSystemUpTime(IModelCommand model) {
             UptimeModel uptime = model as UptimeModel ?? new UptimeModel();
             // Stopwatch timestamps are treated as time since boot. Dividing by Frequency gives
-            // seconds, and subtracting that from now gives the local boot time.
+            // seconds, the uptime the model holds.
             TimeSpan ts = TimeSpan.FromSeconds(Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency);
-            uptime.Uptime = DateTime.Now - ts;
+            uptime.Uptime = ts;
             return uptime;
         }
+        #endregion
+
+        #region IAdapter members
+
+        public bool IsAvailable() {
+            return true;
+        }
+
+        /// <summary>
+        /// Runs the management command the model stands for; other commands get an error.
+        /// </summary>
+        public IModel Do(ICommand<IModelCommand> command) {
+            switch (command?.Model) {
+                case SettingsModel _: return UpdateSettings(command.Model);
+                case GenerateInventoryModel _: return GenerateInventory(command.Model);
+                case IdentityModel _: return GenerateIdentity(command.Model);
+                case UploadModel _: return UploadCommand(command.Model);
+                case ChangeCertificateModel _: return ChangeCertificate(command.Model);
+                case EndPersistantModeModel _: return EndPersistantMode(command.Model);
+                case PluginInformationsModel _: return GetPluginInventory(command.Model);
+                case Miletia.Common.Models.Plugin.PluginModel _: return RunExtension(command.Model);
+                case UptimeModel _: return GetSystemUpTime(command.Model);
+                default:
+                    return command is GenerateIdentityCommand ? GenerateIdentity(command.Model)
+                        : new ModelError { MessageNumber = 1060865, Message = "The command passed in parameters is not supported by AdapterCommon, " + command?.GetType().FullName };
+            }
+        }
+
+        public void PreparePersistance() {
+        }
+
+        public IModel GetWriteFilterInfo() {
+            return new ModelNotExecuted { MessageNumber = 1060877, Message = "No write filter on this platform." };
+        }
+
+        public void PluginAction(string action, string parameters) {
+            this.ExecutePluginAction(action, new object[] { parameters });
+        }
+
         #endregion
     }
 }

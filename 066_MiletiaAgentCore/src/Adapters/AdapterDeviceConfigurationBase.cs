@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Miletia.Agent.Core.Utils;
 using Miletia.Common.Adapter;
-using Miletia.Common.Exception;
 using Miletia.Common.Models;
 using Miletia.Common.Models.DeviceConfiguration;
 using Miletia.Toolkit.Logging;
@@ -70,12 +69,12 @@ namespace Miletia.Agent.Core.Adapters
 
         private IModel UpdateFtpConfiguration(FtpUpdateModel model)
         {
-            AgentService.AgentConfiguration.UpdateConfiguration(Common.Agent.AgentConfigurationKey.AgentFtpAddress, model.Address);
-            AgentService.AgentConfiguration.UpdateConfiguration(Common.Agent.AgentConfigurationKey.AgentFtpPort, model.Port);
-            AgentService.AgentConfiguration.UpdateConfiguration(Common.Agent.AgentConfigurationKey.AgentFtpLogin, model.Login);
-            AgentService.AgentConfiguration.UpdateConfiguration(Common.Agent.AgentConfigurationKey.AgentFtpPassword, model.Password);
-            AgentService.AgentConfiguration.UpdateConfiguration(Common.Agent.AgentConfigurationKey.AgentFtpPath, model.Path);
-            AgentService.AgentConfiguration.UpdateConfiguration(Common.Agent.AgentConfigurationKey.AgentFtpUpdateAutoEnabled,
+            AgentService.AgentConfiguration.UpdateConfiguration(Common.Agent.AgentConfigurationKey.FtpAddress, model.Address);
+            AgentService.AgentConfiguration.UpdateConfiguration(Common.Agent.AgentConfigurationKey.FtpPort, model.Port);
+            AgentService.AgentConfiguration.UpdateConfiguration(Common.Agent.AgentConfigurationKey.FtpLogin, model.Login);
+            AgentService.AgentConfiguration.UpdateConfiguration(Common.Agent.AgentConfigurationKey.FtpPassword, model.Password);
+            AgentService.AgentConfiguration.UpdateConfiguration(Common.Agent.AgentConfigurationKey.FtpPath, model.Path);
+            AgentService.AgentConfiguration.UpdateConfiguration(Common.Agent.AgentConfigurationKey.FtpUpdateAutoEnabled,
                 model.FtpUpdateAutoEnabled);
 
             return model;
@@ -93,7 +92,7 @@ namespace Miletia.Agent.Core.Adapters
         private IModel ForceUpdate(FtpUpdateModel ftpModel)
         {
             IModel result = null;
-            var helper = new Common.FTP.FtpUpdateHelper();
+            var helper = new Common.Ftp.FtpUpdateHelper();
             if (helper.CheckUpdate(AgentService.AgentInfo, ftpModel.Path, AgentService.AgentConfiguration.FtpFileInfo))
             {
                 ftpModel.CheckUpdate = helper;
@@ -119,5 +118,17 @@ namespace Miletia.Agent.Core.Adapters
         }
 
         protected abstract UpdateEngine GetUpdateEngine();
+
+        public bool IsAvailable()
+        {
+            return true;
+        }
+
+        public IModel Do(Common.Command.ICommand<IModelCommand> command)
+        {
+            return command?.Model is FtpUpdateModel
+                ? ConfigurationFtpUpdate(command.Model)
+                : new ModelError { MessageNumber = 1060865, Message = "The command is not supported by the device configuration adapter, " + command?.GetType().FullName };
+        }
     }
 }

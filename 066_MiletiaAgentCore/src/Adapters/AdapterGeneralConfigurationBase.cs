@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Net.NetworkInformation;
-using Miletia.Common.Constants;
-using Miletia.Common.Exception;
 using Miletia.Common.Models;
 using Miletia.Common.Adapter;
 using System.Collections.Generic;
@@ -225,6 +223,25 @@ namespace Miletia.Agent.Core.Adapters
             }
             Logger.GetLogger(this).Debug($"Check if port {port} is listening: {result}");
             return result;
+        }
+
+        public bool IsAvailable()
+        {
+            return true;
+        }
+
+        public IModel Do(Common.Command.ICommand<IModelCommand> command)
+        {
+            switch (command?.Model)
+            {
+                case FileArchiveModel _: return FileArchive(command.Model);
+                case FileDeployModel _: return FileDeploy(command.Model);
+                case RemoteAssistanceModel _: return RemoteServices(command.Model);
+                default:
+                    return command != null && command.GetType().Name == "VncProxyCommand"
+                        ? VncProxy(command.Model)
+                        : new ModelError { MessageNumber = 1060865, Message = "The command is not supported by the general configuration adapter, " + command?.GetType().FullName };
+            }
         }
     }
 }

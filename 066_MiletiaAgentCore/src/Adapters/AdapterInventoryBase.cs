@@ -372,5 +372,43 @@ namespace Miletia.Agent.Core.Adapters
             return partitions;
         }
 
+
+        public bool IsAvailable()
+        {
+            return true;
+        }
+
+        /// <summary>
+        /// The commands that make up a full inventory.
+        /// </summary>
+        public IList<ICommand<IModelCommand>> GetInventory()
+        {
+            return new List<ICommand<IModelCommand>>
+            {
+                new HardwareInformationCommand(), new SystemInformationsCommand(), new DiskDriveInformationsCommand(),
+                new MemoryInformationsCommand(), new NetworkInformationsCommand(), new OperatingSystemInformationsCommand(),
+                new ProcessorInformationsCommand(), new InstalledSoftwareInformationsCommand(), new QuickFixEngineeringInformationsCommand()
+            };
+        }
+
+        public IModel Do(ICommand<IModelCommand> command)
+        {
+            switch (command)
+            {
+                case HardwareInformationCommand _: return GetHardwareInformation(command.Model);
+                case SystemInformationsCommand _: return SystemInformations(command.Model);
+                case DiskDriveInformationsCommand _: return DiskDriveInformations(command.Model);
+                case MemoryInformationsCommand _: return MemoryInformations(command.Model);
+                case NetworksInformationLightCommand _: return NetworkInformationLight(command.Model);
+                case GetPartitionCommand _: return GetPartition(command.Model);
+                case InstalledSoftwareInformationsCommand _: return InstalledSoftwareInformations(command.Model);
+                case NetworkInformationsCommand _: return NetworkInformations(command.Model);
+                case OperatingSystemInformationsCommand _: return OperatingSystemInformations(command.Model);
+                case ProcessorInformationsCommand _: return ProcessorInformations(command.Model);
+                case QuickFixEngineeringInformationsCommand _: return QuickFixEngineeringInformations(command.Model);
+                default:
+                    return new ModelError { MessageNumber = 1060865, Message = "The command is not supported by the inventory adapter, " + command?.GetType().FullName };
+            }
+        }
     }
 }

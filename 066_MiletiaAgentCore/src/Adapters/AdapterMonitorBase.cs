@@ -170,5 +170,17 @@ namespace Miletia.Agent.Core.Adapters
         /// is set.
         /// </summary>
         protected abstract void DumpSystemLogs(Package package);
+
+        public bool IsAvailable()
+        {
+            return true;
+        }
+
+        public IModel Do(ICommand<IModelCommand> command)
+        {
+            return command?.Model is DumpModel
+                ? Dump(command.Model)
+                : new ModelError { MessageNumber = 1060865, Message = "The command is not supported by the monitor adapter, " + command?.GetType().FullName };
+        }
     }
 }

@@ -114,6 +114,21 @@ namespace Miletia.Agent.Core.Adapters
             return exportModel;
         }
 
+        public bool IsAvailable()
+        {
+            return true;
+        }
+
+        public IModel Do(ICommand<IModelCommand> command)
+        {
+            switch (command?.Model)
+            {
+                case ExportConfigurationModel _: return ExportConfiguration(command.Model);
+                case ExportInventoryModel _: return ExportInventory(command.Model);
+                default:
+                    return new ModelError { MessageNumber = 1060865, Message = "The command is not supported by the profile management adapter, " + command?.GetType().FullName };
+            }
+        }
     }
 
 }

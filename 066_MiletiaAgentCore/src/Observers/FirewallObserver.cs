@@ -82,7 +82,7 @@ namespace Miletia.Agent.Core.Observers
                 var serialize = JsonConvert.SerializeObject(_modelToProcess.Rules);
                 // The hash of the serialized rules is compared with the last hash that was sent,
                 // so unchanged rules are never sent again.
-                var incomingFirewallRulesHash = Utils.Checksum(serialize, HashAlgorithmType.Sha256);
+                var incomingFirewallRulesHash = Miletia.Common.Utils.Utils.Checksum(serialize, HashAlgorithmType.Sha256);
 
                 if (agentService.AgentConfiguration.FirewallHash == incomingFirewallRulesHash)
                 {
@@ -90,7 +90,7 @@ namespace Miletia.Agent.Core.Observers
                     return;
                 }
 
-                IApiRequestHelper apiHelper = Utils.GetApiRequestHelper(agentService);
+                IApiRequestHelper apiHelper = Miletia.Common.Utils.Utils.GetApiRequestHelper(agentService);
                 // Wait 5 minutes in case the network / api is not available
                 if (!agentService.WaitApiAvailable(apiHelper, TimeSpan.FromMinutes(5)))
                 {
@@ -112,7 +112,7 @@ namespace Miletia.Agent.Core.Observers
                 _logger.Info($"{_modelToProcess.Rules.Count} firewall rules has been sent to manager");
                 // The hash is only saved after a successful send, so failed sends are retried on
                 // the next tick.
-                agentService.AgentConfiguration.UpdateConfiguration(AgentConfigurationKey.FIREWALL_HASH, incomingFirewallRulesHash);
+                agentService.AgentConfiguration.UpdateConfiguration(AgentConfigurationKey.FirewallHash, incomingFirewallRulesHash);
             }
             catch (Exception e)
             {

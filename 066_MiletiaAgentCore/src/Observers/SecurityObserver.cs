@@ -4,6 +4,7 @@ using Miletia.Common.Adapter;
 using Miletia.Common.Agent;
 using Miletia.Common.Commands.DeviceSecurity;
 using Miletia.Common.Logging;
+using Miletia.Common.Models;
 using Miletia.Common.Models.DeviceSecurity;
 using Miletia.Engine.Pulse;
 

@@ -1,10 +1,6 @@
 using Miletia.Agent.Core.Adapters;
-using Miletia.Agent.Core.RemoteServices.JsonRpc;
-using Miletia.Agent.Core.RemoteServices.JsonRpc.Commands;
 using Miletia.Common.Agent;
-using Miletia.Common.Constants;
 using Miletia.Common.Models;
-using Miletia.Common.Models.Commands;
 using Miletia.Common.Models.GeneralConfiguration;
 using Miletia.Common.Plugin;
 using Miletia.Common.Utils;

@@ -1,9 +1,6 @@
 using System.Security.Cryptography.X509Certificates;
-using Miletia.Agent.Core.RemoteServices.JsonRpc.Models;
 using Miletia.Common.Agent;
 using Miletia.Common.Cryptography;
-using Miletia.Common.Generic;
-using Miletia.Common.Http;
 using Miletia.Common.Models.GeneralConfiguration;
 
 namespace Miletia.Agent.Core.PulseEngine

@@ -49,7 +49,7 @@ namespace Miletia.Agent.Core.Service
             _notificationTrayStartup = new NotificationTrayStartup(
                 () =>
                 {
-                    Utils.SetThreadName("Miletia.Service.StartNotificationTray");
+                    Miletia.Common.Utils.Utils.SetThreadName("Miletia.Service.StartNotificationTray");
                     return UtilsWin.TryStartNotificationTray();
                 },
                 exception => _logger.Error("An error occurs while trying to start notification tray", exception),
@@ -66,7 +66,7 @@ namespace Miletia.Agent.Core.Service
         protected override void OnStart(string[] args)
         {
             Stopwatch sw = Stopwatch.StartNew();
-            Utils.SetThreadName("Miletia.Service.OnStart");
+            Miletia.Common.Utils.Utils.SetThreadName("Miletia.Service.OnStart");
 
             try
             {
@@ -98,7 +98,7 @@ namespace Miletia.Agent.Core.Service
                 _logger.Fatal("An error occurs while processing OnStart event", ex);
                 // A failed start still stops whatever was created, and the rethrow reports the
                 // failure to the SCM.
-                StopAgentService(AgentStopReason.Exception);
+                StopAgentService(AgentStopReason.ServiceStartError);
                 throw;
             }
             finally
@@ -124,7 +124,7 @@ namespace Miletia.Agent.Core.Service
                 UtilsFtpUpdate.KillPreviousUpdate(OemConfiguration.UpdateAchieverName, false);
                 if (!string.IsNullOrWhiteSpace(updaterPath))
                 {
-                    UpdateEngine.RemoveUpdaterFromBinFolder(updaterPath);
+                    Miletia.Adapter.Common.UpdateEngine.RemoveUpdaterFromBinFolder(updaterPath);
                 }
             }
             catch (Exception ex)
@@ -136,13 +136,13 @@ namespace Miletia.Agent.Core.Service
         protected override void OnStop()
         {
             Stopwatch sw = Stopwatch.StartNew();
-            Utils.SetThreadName("Miletia.Service.OnStop");
+            Miletia.Common.Utils.Utils.SetThreadName("Miletia.Service.OnStop");
             var exitCode = 0;
 
             try
             {
                 _logger.Info("OnStop event raised");
-                StopAgentService(AgentStopReason.Stopped);
+                StopAgentService(AgentStopReason.ServiceStop);
             }
             catch (Exception ex)
             {
@@ -162,7 +162,7 @@ namespace Miletia.Agent.Core.Service
         protected override bool OnPowerEvent(PowerBroadcastStatus powerStatus)
         {
             Stopwatch sw = Stopwatch.StartNew();
-            Utils.SetThreadName($"Miletia.Service.On{powerStatus}");
+            Miletia.Common.Utils.Utils.SetThreadName($"Miletia.Service.On{powerStatus}");
 
             try
             {
@@ -225,7 +225,7 @@ namespace Miletia.Agent.Core.Service
             // the stop to finish.
             ThreadPool.QueueUserWorkItem(_ =>
             {
-                Utils.SetThreadName("OnNetworkAvailable_Event");
+                Miletia.Common.Utils.Utils.SetThreadName("OnNetworkAvailable_Event");
                 ResumeService();
             });
         }
@@ -236,7 +236,7 @@ namespace Miletia.Agent.Core.Service
             // only logged here and never reach the SCM.
             ThreadPool.QueueUserWorkItem(_ =>
             {
-                Utils.SetThreadName("Miletia.Service.Start");
+                Miletia.Common.Utils.Utils.SetThreadName("Miletia.Service.Start");
 
                 try
                 {
@@ -336,7 +336,7 @@ namespace Miletia.Agent.Core.Service
 
         private void NetworkCheckTimerCallback()
         {
-            Utils.SetThreadName("Miletia.Service.OnCheckNetworkAvailability");
+            Miletia.Common.Utils.Utils.SetThreadName("Miletia.Service.OnCheckNetworkAvailability");
 
             try
             {
@@ -347,7 +347,7 @@ namespace Miletia.Agent.Core.Service
                     UnbindNetworkAvailabilityEvent();
                     ThreadPool.QueueUserWorkItem(_ =>
                     {
-                        Utils.SetThreadName("OnNetworkCheck_Event");
+                        Miletia.Common.Utils.Utils.SetThreadName("OnNetworkCheck_Event");
                         ResumeService();
                     });
                 }
@@ -365,7 +365,7 @@ namespace Miletia.Agent.Core.Service
         protected override void OnSessionChange(SessionChangeDescription changeDescription)
         {
             Stopwatch sw = Stopwatch.StartNew();
-            Utils.SetThreadName($"Miletia.Service.On{changeDescription.Reason}");
+            Miletia.Common.Utils.Utils.SetThreadName($"Miletia.Service.On{changeDescription.Reason}");
 
             try
             {
@@ -411,7 +411,7 @@ namespace Miletia.Agent.Core.Service
         protected override void OnShutdown()
         {
             Stopwatch sw = Stopwatch.StartNew();
-            Utils.SetThreadName("Miletia.Service.OnShutdown");
+            Miletia.Common.Utils.Utils.SetThreadName("Miletia.Service.OnShutdown");
 
             try
             {

@@ -4,7 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using Miletia.Common.FTP;
+using Miletia.Common.Ftp;
 using Miletia.Common.Models;
 using Miletia.Common.Models.DeviceConfiguration;
 using Miletia.Toolkit.Logging;

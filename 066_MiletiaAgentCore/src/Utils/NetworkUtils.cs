@@ -72,7 +72,7 @@ namespace Miletia.Agent.Core.Utils
         /// </summary>
         /// <param name="ipAddress"></param>
         /// <returns></returns>
-        public static bool IsIPv4(string ipAddress)
+        public static bool IsIPv4(this string ipAddress)
         {
             string regex = @"\b(25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.(25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.(25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\.(25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)\b";
             var regexIP = new Regex(regex);

@@ -136,7 +136,7 @@ namespace Miletia.Agent.MacOS.Adapters
                     {
                         var card = new NetworkCard
                         {
-                            MacAddress = NetworkTools.MacAddress(physicalAddress),
+                            MacAddress = NetworkTools.MacAddress(ni.GetPhysicalAddress()),
                             Name = ni.Name
                         };
 

@@ -1,16 +1,22 @@
+using Miletia.Agent.Core;
 using Miletia.Agent.Unix.Adapters;
 using Miletia.Common.Agent;
 
 namespace Miletia.Agent.MacOS.Adapters
 {
     /// <summary>
-    /// Adds nothing to the Unix device configuration; macOS uses its behaviour as is.
+    /// The Unix device configuration, with the macOS update engine.
     /// </summary>
     public class AdapterDeviceConfigurationMacOs : AdapterDeviceConfigurationUnix
     {
         public AdapterDeviceConfigurationMacOs(IExecutor executor)
             : base(executor)
         {
+        }
+
+        protected override UpdateEngine GetUpdateEngine()
+        {
+            return new UpdateEngineMacOs((IAgentService)AgentService);
         }
     }
 }

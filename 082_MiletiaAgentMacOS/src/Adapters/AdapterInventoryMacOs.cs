@@ -68,7 +68,7 @@ namespace Miletia.Agent.MacOS.Adapters
         {
           Hostname = Dns.GetHostName(),
           SettingId = networkInterface.Id,
-          MacAddress = string.Join<string>(':', ((IEnumerable<byte>) physicalAddress.GetAddressBytes()).Select<byte, string>((Func<byte, string>) (x => x.ToString("X2")))),
+          MacAddress = string.Join<string>(":", ((IEnumerable<byte>) physicalAddress.GetAddressBytes()).Select<byte, string>((Func<byte, string>) (x => x.ToString("X2")))),
           AdapterName = networkInterface.Description,
           IpStatus = networkInterface.OperationalStatus.ToString(),
           IsPhysicalInterface = stringList1.Contains(networkInterface.Description),

@@ -9,13 +9,20 @@ using Miletia.Common.Utils;
 namespace Miletia.Agent.MacOS.Adapters
 {
   /// <summary>
-  /// The base Unix monitor adapter runs unchanged on this platform.
+  /// The base Unix monitor adapter, adding the macOS system log to dumps.
   /// </summary>
   public class AdapterMonitorMacOs : AdapterMonitorUnix
   {
     public AdapterMonitorMacOs(IExecutor executor)
       : base(executor)
     {
+    }
+
+    protected override void DumpSystemLogs(Package package)
+    {
+      var systemLog = new System.IO.FileInfo("/var/log/system.log");
+      if (systemLog.Exists)
+        package.Add(systemLog);
     }
   }
 }

@@ -1,10 +1,6 @@
 using Miletia.Agent.Core.Adapters;
-using Miletia.Agent.Core.Commands;
 using Miletia.Common.Agent;
 using Miletia.Common.Commands;
-using Miletia.Common.Entities;
-using Miletia.Common.Interfaces.Commands;
-using Miletia.Agent.Core.Models;
 using Miletia.Toolkit;
 
 namespace Miletia.Agent.Unix.Adapters

@@ -3,8 +3,6 @@ using Miletia.Common.Agent;
 using Miletia.Common.Commands;
 using Miletia.Toolkit;
 using System.Management;
-using Miletia.Common.Interfaces.Commands;
-using Miletia.Agent.Core.Models;
 
 namespace Miletia.Agent.Unix.Adapters
 {

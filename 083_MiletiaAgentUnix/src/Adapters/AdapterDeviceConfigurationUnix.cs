@@ -1,7 +1,6 @@
 using Miletia.Agent.Core;
 using Miletia.Agent.Core.Adapters;
 using Miletia.Common;
-using Miletia.Common.Entities;
 using System.Management;
 using Miletia.Common.Agent;
 using System.IO.Compression;

@@ -2,12 +2,9 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 
 using Miletia.Agent.Core.Adapters;
-using Miletia.Agent.Core.Commands;
 using Miletia.Agent.Unix;
 using Miletia.Common.Agent;
 using Miletia.Common.Commands;
-using Miletia.Common.Entities;
-using Miletia.Common.Interfaces.Commands;
 using System.Management;
 
 namespace Miletia.Agent.Unix.Adapters

@@ -4,7 +4,6 @@ using Miletia.Agent.Core.Adapters;
 using Miletia.Common;
 using Miletia.Common.Agent;
 using Miletia.Common.Commands;
-using Miletia.Common.Entities;
 
 
 namespace Miletia.Agent.Unix.Adapters

@@ -1,0 +1,117 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Miletia.Common.Serialization;
+
+namespace Miletia.Agents.Tests
+{
+    /// <summary>
+    /// Stands for the manager: an HTTPS listener on 127.0.0.1 answering Handler.ashx calls with
+    /// what Answer returns (an int answers with that HTTP status).
+    /// </summary>
+    internal sealed class FakeManager : IDisposable
+    {
+        private readonly HttpListener listener = new HttpListener();
+        private readonly List<KeyValuePair<string, object>> requests = new List<KeyValuePair<string, object>>();
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "fake-manager-" + Guid.NewGuid());
+        private readonly string listenerCertificate;
+
+        public FakeManager(Func<string, object, object> answer)
+        {
+            Port = FreePort();
+            Directory.CreateDirectory(folder);
+            CertificatePath = Path.Combine(folder, "cert.cer");
+            Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 2 -subj /CN=127.0.0.1");
+            Run("openssl", "x509 -in cert.pem -outform DER -out cert.cer");
+            Run("openssl", "rsa -in key.pem -outform PVK -pvk-none -out key.pvk");
+            // Mono's HttpListener takes the certificate of an https port from these two files.
+            var monoCertificates = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "httplistener");
+            Directory.CreateDirectory(monoCertificates);
+            listenerCertificate = Path.Combine(monoCertificates, Port + ".cer");
+            File.Copy(CertificatePath, listenerCertificate, true);
+            File.Copy(Path.Combine(folder, "key.pvk"), Path.ChangeExtension(listenerCertificate, ".pvk"), true);
+
+            listener.Prefixes.Add($"https://127.0.0.1:{Port}/");
+            listener.Start();
+            new Thread(() => Serve(answer)) { IsBackground = true }.Start();
+        }
+
+        public int Port { get; }
+
+        public string Url => $"https://127.0.0.1:{Port}";
+
+        public string CertificatePath { get; }
+
+        public object[] Received(string method)
+        {
+            lock (requests)
+            {
+                return requests.Where(r => r.Key == method).Select(r => r.Value).ToArray();
+            }
+        }
+
+        public void Dispose()
+        {
+            listener.Close();
+            File.Delete(listenerCertificate);
+            File.Delete(Path.ChangeExtension(listenerCertificate, ".pvk"));
+            Directory.Delete(folder, true);
+        }
+
+        private void Serve(Func<string, object, object> answer)
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try
+                {
+                    context = listener.GetContext();
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+                var method = context.Request.Url.Segments.Last().Trim('/');
+                var payload = (Serializer.GetSerializer().DeSerialize(context.Request.InputStream) as Wrapper)?.Object;
+                var result = answer(method, payload);
+                if (result is int status)
+                {
+                    context.Response.StatusCode = status;
+                }
+                else
+                {
+                    lock (requests)
+                    {
+                        requests.Add(new KeyValuePair<string, object>(method, payload));
+                    }
+                    var data = Serializer.GetSerializer().Serialize(new Wrapper(result));
+                    context.Response.OutputStream.Write(data, 0, data.Length);
+                }
+                context.Response.Close();
+            }
+        }
+
+        private void Run(string file, string arguments)
+        {
+            using (var process = Process.Start(new ProcessStartInfo(file, arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardError = true }))
+            {
+                process.StandardError.ReadToEnd();
+                process.WaitForExit();
+            }
+        }
+
+        private static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+    }
+}

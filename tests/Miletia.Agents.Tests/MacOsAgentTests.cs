@@ -1,0 +1,63 @@
+using System;
+using System.IO;
+using System.Linq;
+using Miletia.Agent.Core;
+using Miletia.Agent.Core.Adapters;
+using Miletia.Agent.MacOS;
+using Miletia.Common.Actions;
+using Miletia.Common.Agent;
+using Miletia.Common.Commands.Inventory;
+using Miletia.Common.Models.Inventory;
+using Xunit;
+
+namespace Miletia.Agents.Tests
+{
+    public class MacOsAgentTests
+    {
+        private static readonly string MacTools = Path.Combine(AgentFolder.RepositoryRoot, "stubs", "macOS");
+
+        [Fact]
+        public void InventoryParsesSystemProfilerOutputIntoCpuModelAndDisks()
+        {
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", MacTools + ":" + path);
+            ProcessorModel processor;
+            IdentityModel identity;
+            try
+            {
+                var agent = (AgentService)AgentServiceMacOs.GetAgentService();
+                processor = (ProcessorModel)agent.ExecuteCommand(new ProcessorInformationsCommand()).ResponseValue;
+                identity = (IdentityModel)((AdapterCommonBase)agent.AdapterCommon).GenerateIdentity((Miletia.Common.Models.IModelCommand)null);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+
+            var cpuName = File.ReadLines("/proc/cpuinfo").First(l => l.StartsWith("model name")).Split(':')[1].Trim();
+            Assert.Equal(cpuName, processor.Name);
+            Assert.Equal(cpuName, processor.Type);
+            Assert.Equal(Environment.ProcessorCount.ToString(), processor.Number);
+            Assert.False(string.IsNullOrWhiteSpace(identity.Computer.Model));
+            Assert.NotEmpty(identity.DiskDrives);
+            Assert.All(identity.DiskDrives, disk => Assert.False(string.IsNullOrEmpty(disk.Model)));
+        }
+
+        [Fact]
+        public void LauncherStartsTheAgentWhichSaysHelloWithItsMacIdentity()
+        {
+            using (var manager = new FakeManager((method, payload) =>
+                method == "hello" ? new HelloResult { AgentIdentifier = Guid.NewGuid(), PulseFrequency = 30 } : (object)true))
+            using (var agent = new AgentFolder("082_MiletiaAgentMacOS", manager))
+            {
+                agent.Start("mono", "Miletia.Agent.MacOS.exe", MacTools);
+
+                Assert.True(AgentFolder.WaitFor(() => manager.Received("hello").Length > 0, 60));
+                var identity = ((AgentInfo)manager.Received("hello")[0]).AgentIdentity;
+                Assert.Equal(Environment.MachineName, identity.Hostname);
+                Assert.NotEmpty(identity.DiskDrives);
+                Assert.True(AgentFolder.WaitFor(() => manager.Received("gettasksqueue").Length > 0, 30));
+            }
+        }
+    }
+}
