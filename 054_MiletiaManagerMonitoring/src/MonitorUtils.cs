@@ -7,8 +7,6 @@ using Miletia.Common.Models.Common;
 using Miletia.Common.Monitoring;
 using Miletia.Common.Monitoring.Triggers;
 using Miletia.Common.Utils;
-using Miletia.Common.Utils.Tasks;
-using Miletia.Common.Utils.Utils;
 using Miletia.Dao;
 using Miletia.Dao.Repository.Monitoring;
 using Miletia.Dao.Repository.Tasks;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Miletia.Adapter.Common.MonitorEngine;
 using Miletia.Common.Monitoring;
-using Miletia.Common.Monitoring.Conditions.Agent;
 using Miletia.Common.Monitoring.Triggers;
 using Miletia.Common.Utils;
 using Miletia.Dao;
@@ -18,21 +17,16 @@ using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Groups;
 using Miletia.Manager.Common.Domain.Monitoring;
 using Miletia.Manager.Common.Domain.Tasks;
-using Miletia.Manager.Common.Domain.SharedQueries;
 using Miletia.Manager.Common.Domain.WebManager;
 using Miletia.Manager.Common.Utils;
-using Miletia.Scheduling;
 using Miletia.Web.Manager.Extension;
 using Miletia.Common.Command;
-using Miletia.Common.Utils.Strings;
 using Miletia.Manager.Commands;
 using Miletia.Common.Models;
 using Miletia.Common.Models.Common;
 using Miletia.Common.Commands.Monitoring;
 using Miletia.Common.Commands;
 using Miletia.SchedulingEngine;
-using Miletia.Manager.Commands.Executors.Monitroing.Triggers;
-using Miletia.Common.Cache;
 
 namespace Miletia.Manager.Monitoring
 {

@@ -161,16 +161,16 @@ namespace Miletia.Manager.Monitoring
                 // An operator outside both groups leaves DataType at its default, which is line.
                 switch (result.ConditionTrigger.Operator)
                 {
-                    case Common.Monitoring.Triggers.OperatorTrigger.equals:
-                    case Common.Monitoring.Triggers.OperatorTrigger.isDefined:
-                    case Common.Monitoring.Triggers.OperatorTrigger.isFalse:
-                    case Common.Monitoring.Triggers.OperatorTrigger.isTrue:
+                    case Miletia.Common.Monitoring.Triggers.OperatorTrigger.equals:
+                    case Miletia.Common.Monitoring.Triggers.OperatorTrigger.isDefined:
+                    case Miletia.Common.Monitoring.Triggers.OperatorTrigger.isFalse:
+                    case Miletia.Common.Monitoring.Triggers.OperatorTrigger.isTrue:
                         summaryTrigger.DataType = AlertSummaryDataType.lineTruefalse;
                         break;
-                    case Common.Monitoring.Triggers.OperatorTrigger.greater:
-                    case Common.Monitoring.Triggers.OperatorTrigger.lesser:
-                    case Common.Monitoring.Triggers.OperatorTrigger.contains:
-                    case Common.Monitoring.Triggers.OperatorTrigger.regex:
+                    case Miletia.Common.Monitoring.Triggers.OperatorTrigger.greater:
+                    case Miletia.Common.Monitoring.Triggers.OperatorTrigger.lesser:
+                    case Miletia.Common.Monitoring.Triggers.OperatorTrigger.contains:
+                    case Miletia.Common.Monitoring.Triggers.OperatorTrigger.regex:
                         summaryTrigger.DataType = AlertSummaryDataType.line;
                         break;
                     default:
@@ -246,9 +246,9 @@ namespace Miletia.Manager.Monitoring
             string result = string.Empty;
 
             // Any result that is not a list of ResultValue yields an empty string.
-            if (AlertResultPoco.Result.Result is List<Common.Monitoring.ResultValue> resultValueAlert)
+            if (AlertResultPoco.Result.Result is List<Miletia.Common.Monitoring.ResultValue> resultValueAlert)
             {
-                foreach (Common.Monitoring.ResultValue resultalert in resultValueAlert)
+                foreach (Miletia.Common.Monitoring.ResultValue resultalert in resultValueAlert)
                 {
                     // Each pass overwrites, so only the last value survives; e.g. values 3, 7, 12
                     // give "12".

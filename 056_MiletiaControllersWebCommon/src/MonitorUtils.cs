@@ -55,7 +55,7 @@ namespace Miletia.Controllers.Web.Common
                 };
 
                 // Only tasks still Waiting or WaitingExecution are filtered in. The caller's
-                // broader AllWaiting query may return other states.
+                // query reads tasks in every state.
                 Func<TaskPoco, bool> statesTaskMonitoringRuleAllowed = task =>
                                                                        task.State == TaskPoco.TaskResponseState.Waiting || task.State == TaskPoco.TaskResponseState.WaitingExecution;
 
@@ -89,7 +89,7 @@ namespace Miletia.Controllers.Web.Common
             var daoTask = daoFactory.CreateDaoTask(daoTransaction);
             var daoTaskManager = daoFactory.CreateDaoTaskManager(daoTransaction);
 
-            var waitingTasks = daoTaskManager.GetAllWithCommand<MonitoringRuleCommand>(agent, TaskPoco.TaskResponseState.AllWaiting);
+            var waitingTasks = daoTaskManager.GetAllWithCommand<MonitoringRuleCommand>(agent);
 
             var waitingTasksMonitoringRule = FilterTasksMonitoringRule(waitingTasks, type);
 
@@ -273,13 +273,13 @@ namespace Miletia.Controllers.Web.Common
             taskMonitoringRule.Commands.Add(command);
             // Hidden is set on these automatically generated tasks, in both publish paths.
             taskMonitoringRule.Hidden = true;
-            new PublisherEngine.Publisher(daoTransaction)
+            new Miletia.SchedulingEngine.Publisher(daoFactory, daoTransaction)
                 {
                     PublisherType =
                         Miletia.Manager.Common.Domain.Tasks.PublisherType
                         .AutomaticPolicy,
                     PublisherId = 0
-                }.PublishTaskWeb(taskMonitoringRule, agentPocos);            
+                }.PublishTask(taskMonitoringRule, agentPocos);            
         }
 
         /// <summary>
@@ -329,7 +329,7 @@ namespace Miletia.Controllers.Web.Common
             var daoMonitoringRule = daoFactory.CreateDaoMonitoringRule(daoTransaction);
             var daoMonitoringRuleAssigned = daoFactory.CreateDaoMonitoringRuleAssigned(daoTransaction);
             var monitoringRulePoco = daoMonitoringRule.Get(WebUtils.ConvertToGuid(ruleGuid));                        
-            var monitoringRulesAssignedPoco = daoMonitoringRuleAssigned.GetAllFromRule(monitoringRulePoco);
+            var monitoringRulesAssignedPoco = daoMonitoringRuleAssigned.GetAllNotRemovedFromRule(monitoringRulePoco);
             var agents = monitoringRulesAssignedPoco.Select(x => x.Agent).ToList();
 
             // When no agent is assigned, nothing is published and the rule record is left as it
@@ -378,13 +378,13 @@ namespace Miletia.Controllers.Web.Common
             }
             taskMonitoringRule.Commands.Add(command);
             taskMonitoringRule.Hidden = true;
-            new PublisherEngine.Publisher(daoTransaction)
+            new Miletia.SchedulingEngine.Publisher(daoFactory, daoTransaction)
             {
                 PublisherType =
                     Miletia.Manager.Common.Domain.Tasks.PublisherType
                     .AutomaticPolicy,
                 PublisherId = 0
-            }.PublishTaskWeb(taskMonitoringRule, agentPocos);
+            }.PublishTask(taskMonitoringRule, agentPocos);
         }
     }
 }

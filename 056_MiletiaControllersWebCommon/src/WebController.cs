@@ -937,7 +937,7 @@ namespace Miletia.Controllers.Web.Common
                     // uncommitted file.
                     dao.Transaction.TransactionCommitted += () =>
                     {
-                        _asyncEngine.RefreshAutoUpdateSettings(AutomaticUpdateType.Update);
+                        _asyncEngine.RefreshAutoUpdateSettings(AutomaticUpdateType.All);
                     };
                 }
                 daoFileEngine.Update(fileEngine);
@@ -1651,7 +1651,7 @@ namespace Miletia.Controllers.Web.Common
             DaoGroupManual daoGroup = this.daoFactory.CreateDaoGroupManual(this.Transaction);
             try
             {
-                callbackResult = QueryUtils.Do(daoGroup, LoggedUser, groupId, callback);
+                callbackResult = Miletia.Dao.Utils.QueryUtils.Do(daoGroup, LoggedUser, groupId, callback);
             }
             catch (GroupNotFoundException)
             {
@@ -1675,7 +1675,7 @@ namespace Miletia.Controllers.Web.Common
             }
 
             DaoGroupManual daoGroup = this.daoFactory.CreateDaoGroupManual(this.Transaction);
-            T callbackResult = QueryUtils.Do(daoGroup, LoggedUser, groupId, callback);
+            T callbackResult = Miletia.Dao.Utils.QueryUtils.Do(daoGroup, LoggedUser, groupId, callback);
             return callbackResult;
         }
 
@@ -1689,7 +1689,7 @@ namespace Miletia.Controllers.Web.Common
         {
             if (ExcludeAndroidAgents)
             {
-                queryBuilder.AddFilter<AgentPoco>(x => x.OSFamily != OSManager.Android);
+                queryBuilder.AddFilter(x => x.OSFamily != OSFamily.Android);
             }
         }
 
@@ -1744,7 +1744,7 @@ namespace Miletia.Controllers.Web.Common
                 Password = password.Trim()
             };
 
-            AuthenticationResult result = Authenticator.Authenticate(user);
+            AuthenticationUser result = Authenticator.Authenticate(user);
             if (!result.IsAuthenticated)
                 throw new AuthenticationException();
 

@@ -29,7 +29,7 @@ namespace Miletia.Controllers.Web.Common
         /// <summary>
         /// Returns Guid.Empty when no device can be identified.
         /// </summary>
-        public static Guid GetDeviceGuid(HttpRequestBase httpRequest, DaoTransaction daoTransaction)
+        public static Guid GetDeviceGuid(this HttpRequestBase httpRequest, DaoTransaction daoTransaction)
         {
             var result = Guid.Empty;
 
@@ -99,7 +99,7 @@ namespace Miletia.Controllers.Web.Common
         /// <summary>
         /// Returns Guid.Empty for null, empty or unparsable input.
         /// </summary>
-        public static Guid ConvertToGuid(string guid)
+        public static Guid ConvertToGuid(this string guid)
         {
             var result = Guid.Empty;
             if (!string.IsNullOrEmpty(guid))
@@ -115,7 +115,7 @@ namespace Miletia.Controllers.Web.Common
         /// Returns false when the request is null or has no referrer; both cases are logged as
         /// errors.
         /// </summary>
-        public static bool IsSingleView(HttpRequestBase request)
+        public static bool IsSingleView(this HttpRequestBase request)
         {
             var result = false;
 

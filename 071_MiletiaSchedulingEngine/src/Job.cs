@@ -30,7 +30,7 @@ namespace Miletia.SchedulingEngine
         protected Job(ILogger logger)
         {
             _logger = logger ?? Logger.GetLogger(this, null);
-            var jobMap = new JobDataMap(new Dictionary<string, object>(1) { { DATA_MAP_JOB_KEY, this } });
+            var jobMap = new JobDataMap((IDictionary<string, object>)new Dictionary<string, object>(1) { { DATA_MAP_JOB_KEY, this } });
             Detail = JobBuilder.Create<InternalJob>().UsingJobData(jobMap).Build();
         }
 

@@ -76,6 +76,7 @@ namespace Miletia.SchedulingEngine
                 // Launch of the notifications triggers
                 Publisher.CreateAndPerformTaskDataTrigger(
                     task: task,
+                    taskAssigned: null,
                     triggerType: TriggerType.OnTaskMarkAsObsolete,
                     transaction: transaction);
 
@@ -150,6 +151,7 @@ namespace Miletia.SchedulingEngine
                 // Launch of the notifications triggers
                 Publisher.CreateAndPerformTaskDataTrigger(
                     task: task,
+                    taskAssigned: null,
                     triggerType: TriggerType.OnTaskMarkAsPublish,
                     transaction: transaction);
 

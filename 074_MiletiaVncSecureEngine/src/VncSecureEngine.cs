@@ -28,6 +28,7 @@ using Miletia.Manager.Common.Domain.Tasks;
 using Miletia.Manager.Common.Domain.WebManager;
 using Miletia.SchedulingEngine;
 using Miletia.Web.Server.Administration;
+using Utils = Miletia.Common.Utils.Utils;
 
 namespace Miletia.VncSecureEngine
 {
@@ -225,7 +226,7 @@ namespace Miletia.VncSecureEngine
                             Logger.GetLogger(this).Debug("Read response from Viewer, must send connection ID");
                             // FIX Not sure, but some messages stay in buffer cause of the missing null byte
                             bytes =
-                                bytes.Reverse().SkipWhile(x => x == 0).Reverse()
+                                bytes.AsEnumerable().Reverse().SkipWhile(x => x == 0).Reverse()
                                     .ToArray();
                             var repeaterId = Utils.ExtractRepeaterId(bytes);
                             lock (_connectionsLocker)

@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Web;
 using Miletia.Common.Logging;
+using Miletia.Async;
 using Miletia.Async.Events;
 using Miletia.Async.Tasks;
 using Miletia.Manager.Common;

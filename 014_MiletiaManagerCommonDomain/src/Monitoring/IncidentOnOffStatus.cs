@@ -6,6 +6,7 @@ namespace Miletia.Manager.Common.Domain.Monitoring
     public enum IncidentOnOffStatus
     {
         Closed = 1,
-        Open = 2
+        Open = 2,
+        Opened = Open
     }
 }

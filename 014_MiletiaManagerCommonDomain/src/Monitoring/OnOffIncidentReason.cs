@@ -14,6 +14,10 @@ namespace Miletia.Manager.Common.Domain.Monitoring
         // was still not responding.
         DeviceResponding = DeviceStateChange,
         DeviceNotResponding = Period,
-        DeviceGroupChanged = DeviceGroupChange
+        DeviceGroupChanged = DeviceGroupChange,
+        // Names of the on/off monitoring engine (050).
+        DeviceStatusChanged = DeviceStateChange,
+        RuleModified = RuleEdition,
+        ExceptionPeriod = Period
     }
 }

@@ -18,6 +18,15 @@ namespace Miletia.Manager.Common.Domain.Tasks
         // itself publishes as the manager.
         Recipe = AutomaticPolicy,
         Recurrent = RecurrentTask,
-        Miletia = Manager
+        Miletia = Manager,
+        // Names of the scheduling engine (071) and its callers: a policy is an automatic policy,
+        // the VNC engine (074) publishes as the VNC installer, the monitoring extension (054)
+        // publishes as a monitoring rule and hidden client tasks as the user.
+        Policy = AutomaticPolicy,
+        Vnc = VncInstaller,
+        ControlSystem = MonitoringRule,
+        Client = User,
+        GroupJob = 7,
+        RecipeScheduling = 8
     }
 }

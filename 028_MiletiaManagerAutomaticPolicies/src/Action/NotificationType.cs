@@ -10,6 +10,8 @@ namespace Miletia.Manager.AutomaticPolicies.Action
         Mail,
         ManagerNotification,
         SMS,
-        GLPI
+        GLPI,
+        // The on/off incident notification (050) is sent as a mail.
+        OnOff = Mail
     }
 }

@@ -26,6 +26,13 @@ namespace Miletia.Async.EventArgs
         /// <summary>
         /// Commands sent to devices (Android engine, 010).
         /// </summary>
-        COMMAND = 8
+        COMMAND = 8,
+
+        /// <summary>
+        /// Published tasks and current tasks lists (scheduling engine, 071).
+        /// </summary>
+        Published = 16,
+
+        Current = 32
     }
 }

@@ -84,7 +84,7 @@ namespace Miletia.SchedulingEngine.Jobs
             // The live object is stored in the data map, which requires an in-memory Quartz store
             // that keeps the object itself.
             var values = new Dictionary<string, object> {{"job", this}};
-            var dataMap = new JobDataMap(values);
+            var dataMap = new JobDataMap((IDictionary<string, object>)values);
 
             var job = JobBuilder.Create<InternalJob>()
                 .WithIdentity(_identifier.ToString())

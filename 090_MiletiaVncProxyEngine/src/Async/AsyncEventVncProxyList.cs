@@ -1,3 +1,4 @@
+using Miletia.Async;
 using Miletia.Async.Events;
 using Miletia.Async.Hubs;
 using Miletia.Async.Tasks;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Miletia.Async;
 using Miletia.Async.Tasks;
 
 namespace Miletia.VncProxyEngine.Async

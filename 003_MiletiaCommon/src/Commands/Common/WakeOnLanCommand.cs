@@ -17,5 +17,7 @@ namespace Miletia.Common.Commands.Common
         public override Guid AdapterGuid => typeof(IAdapterCommon).GUID;
         public override Guid ControllerGuid => new Guid("A50CBD4A-C3A4-4A05-88C5-109B89A6873E");
         public override Guid CommandGuid => typeof(WakeOnLanCommand).GUID;
+        /// <summary>True when the publisher added this command itself (wake-up before a task).</summary>
+        public bool AddedByPublisher { get; set; }
     }
 }

@@ -1,0 +1,6 @@
+using Miletia.Manager.Common.Domain.Config;
+
+namespace Miletia.SchedulingEngine
+{
+    public delegate void AndroidDeviceTaskPublishedHandler(AgentPoco agent);
+}

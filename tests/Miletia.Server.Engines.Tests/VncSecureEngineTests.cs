@@ -1,0 +1,80 @@
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Text;
+using Miletia.VncSecureEngine;
+using WebSocketSharp;
+using Xunit;
+
+namespace Miletia.Server.Engines.Tests
+{
+    [Collection("Engines database")]
+    public class VncSecureEngineTests
+    {
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private static void Write(SslStream stream, byte[] bytes)
+        {
+            stream.Write(bytes, 0, bytes.Length);
+            stream.Flush();
+        }
+
+        [Fact]
+        public void RelayPairsAnAgentTlsConnectionWithAWebSocketViewerBothWays()
+        {
+            int agentPort = FreePort(), viewerPort = FreePort();
+            var engine = Miletia.VncSecureEngine.VncSecureEngine.Instance;
+            engine.StartEngine(agentPort, viewerPort);
+
+            using (var agent = new TcpClient("127.0.0.1", agentPort))
+            using (var agentStream = new SslStream(agent.GetStream(), false, (s, c, ch, e) => true))
+            {
+                agentStream.AuthenticateAsClient("localhost", null, SslProtocols.Tls12, false);
+                var id = Encoding.ASCII.GetBytes("ID:AB12CD34");
+                Write(agentStream, new[] { (byte)id.Length }.Concat(id).ToArray());
+                Write(agentStream, Encoding.ASCII.GetBytes("RFB 003.008\n"));
+                Assert.True(EngineDatabase.WaitFor(() => engine.GetConnection("AB12CD34")?.RfbProtocol != null));
+
+                var received = new BlockingCollection<string>();
+                using (var viewer = new WebSocket($"wss://localhost:{viewerPort}/", "binary"))
+                {
+                    viewer.SslConfiguration.ServerCertificateValidationCallback = (s, c, ch, e) => true;
+                    viewer.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
+                    viewer.OnMessage += (s, e) => received.Add(Encoding.ASCII.GetString(e.RawData));
+                    viewer.Connect();
+
+                    Assert.True(received.TryTake(out var greeting, 10000));
+                    Assert.Equal("RFB 000.000\n", greeting);
+                    // The engine sends its greeting before it starts reading the viewer.
+                    System.Threading.Thread.Sleep(500);
+                    viewer.Send(Encoding.ASCII.GetBytes("ID:AB12CD34"));
+                    Assert.True(received.TryTake(out var protocol, 10000));
+                    Assert.Equal("RFB 003.008\n", protocol);
+
+                    viewer.Send(Encoding.ASCII.GetBytes("to-agent"));
+                    var buffer = new byte[8];
+                    var read = 0;
+                    while (read < buffer.Length)
+                    {
+                        read += agentStream.Read(buffer, read, buffer.Length - read);
+                    }
+                    Assert.Equal("to-agent", Encoding.ASCII.GetString(buffer));
+
+                    Write(agentStream, Encoding.ASCII.GetBytes("to-viewer"));
+                    Assert.True(received.TryTake(out var fromAgent, 10000));
+                    Assert.Equal("to-viewer", fromAgent);
+                }
+            }
+        }
+    }
+}
