@@ -7,6 +7,8 @@ namespace Miletia.ReportingEngine
     {
         CSV,
         JSON,
-        XML
+        XML,
+        // Checked by the web manager's task export (073); no export here produces it.
+        Html
     }
 }

@@ -113,7 +113,7 @@ namespace Miletia.Common.Manager
         /// <param name="task">The task.</param>
         /// <param name="configuration">The configuration.</param>
         /// <returns></returns>
-        public static string GetTaskScheduledName(ScheduledTaskPoco task, SchedulingConfiguration configuration)
+        public static string GetTaskScheduledName(this ScheduledTaskPoco task, SchedulingConfiguration configuration)
         {
             // The task name is used only when the configuration has no template; a template name
             // always wins, even over a named task.

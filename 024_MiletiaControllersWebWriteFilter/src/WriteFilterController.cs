@@ -9,9 +9,6 @@ namespace Miletia.Controllers.Web.WriteFilter.Controllers
     using Miletia.Common;
     using Miletia.Common.Command;
     using Miletia.Common.Commands.Common;
-    using Miletia.Common.Comparers.Task;
-    using Miletia.Common.Controllers.Constants;
-    using Miletia.Common.Controllers.Controller;
     using Miletia.Common.Models;
     using Miletia.Common.Models.Common;
     using Miletia.Common.Models.WriteFilter;
@@ -20,19 +17,11 @@ namespace Miletia.Controllers.Web.WriteFilter.Controllers
     using Miletia.Dao;
     using Miletia.Dao.Adapter;
     using Miletia.Dao.Repository.Monitoring;
-    using Miletia.Manager.Common.Domain.Authentication;
     using Miletia.Manager.Common.Domain.Common;
     using Miletia.Manager.Common.Domain.Config;
     using Miletia.Manager.Common.Domain.Monitoring;
     using Miletia.Manager.Common.Domain.Tasks;
     using Monitoring = Miletia.Manager.Monitoring;
-    using Miletia.Manager.Monitoring.Rules;
-    using Miletia.Controllers.Web.Common.Resources;
-    using Miletia.Dao.Repository.Config;
-    using Miletia.Dao.Repository.Schedule;
-    using Miletia.Manager.Common.Domain.Profile;
-    using Miletia.Dao.Repository.Authentication;
-    using Miletia.Utils.Environment;
     using Miletia.Controllers.Web.Common;
 
 

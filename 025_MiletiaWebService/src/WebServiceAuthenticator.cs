@@ -6,7 +6,6 @@ using System.Globalization;
 using System.Net;
 
 using Miletia.Common.Manager.Authentication;
-using Miletia.Common.Manager.Configuration;
 
 using System.ServiceModel.Web;
 using System.ServiceModel.Security;

@@ -12,7 +12,6 @@ using Miletia.Common.Models;
 using Miletia.Dao;
 using Miletia.Dao.Adapter;
 using Miletia.Manager.Common.Domain.Config;
-using Miletia.Manager.Common.Domain.Contracts;
 using Miletia.Manager.Common.Domain.File;
 using Miletia.Manager.Common.Domain.Tasks;
 using Newtonsoft.Json;

@@ -35,5 +35,6 @@ namespace Miletia.Async
         Android,
         Conformity,
         Automations,
+        RequestVncProxyList,
     }
 }

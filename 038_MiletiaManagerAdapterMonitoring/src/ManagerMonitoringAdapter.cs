@@ -33,7 +33,7 @@ namespace Miletia.Manager.Adapter.Monitoring
         // Every path returns a model, never an exception. Any failure is logged and turned into a
         // ModelError with its own message number. A MonitoringRuleModel result is returned as a
         // deep copy, with trigger instances stripped out.
-        private IModel MonitoringRule(MonitoringRuleCommand monitoringRuleCommand)
+        protected override IModel MonitoringRule(MonitoringRuleCommand monitoringRuleCommand)
         {
             IModel model;
 

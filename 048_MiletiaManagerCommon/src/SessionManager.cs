@@ -96,6 +96,12 @@ namespace Miletia.Manager.Common
             }
         }
 
+        /// <summary>
+        /// Raised with the user name and the session identifier after a session is added or removed.
+        /// </summary>
+        public event Action<string, string> UserSessionAdded;
+        public event Action<string, string> UserSessionRemoved;
+
         #endregion
 
         #region Méthodes
@@ -136,6 +142,7 @@ namespace Miletia.Manager.Common
                     };
                     this._sessions.Add(s);
 
+                    this.UserSessionAdded?.Invoke(username, sessionId);
                     return true;
                 }
 
@@ -180,6 +187,11 @@ namespace Miletia.Manager.Common
                         Logger.GetLogger(this).Warn("A user with a different session ID is stored in the session manager.");
                     }
                 }
+            }
+
+            if (result)
+            {
+                this.UserSessionRemoved?.Invoke(username, sessionId);
             }
 
             return result;
@@ -248,6 +260,22 @@ namespace Miletia.Manager.Common
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// Sessions of a user.
+        /// </summary>
+        public string[] GetSessions(string username)
+        {
+            lock (_locker)
+            {
+                return this._sessions.Where(x => x.User == username).Select(x => x.SessionId).ToArray();
+            }
+        }
+
+        public int CountSessions(string username)
+        {
+            return this.GetSessions(username).Length;
         }
 
         /// <summary>

@@ -107,6 +107,7 @@ namespace Miletia.Controllers.Web.Common
         protected enum AttachPluginCommandType
         {
             Inventory,
+            Create = Inventory,
         }
 
 

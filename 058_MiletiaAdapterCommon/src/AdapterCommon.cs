@@ -1030,6 +1030,7 @@ namespace Miletia.Adapter.Common
 
                             Logger.GetLogger(this).Info("Update manager address with value from DNS Name : {0}", dnsManagerUrl);
 
+                            Communication.ResetCommunicationProvider();
                             this.AgentService.RefreshManagerCommunication();
                         }
                     }

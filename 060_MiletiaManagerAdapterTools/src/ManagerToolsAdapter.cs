@@ -16,6 +16,7 @@ using Miletia.Dao.Adapter;
 using Miletia.Dao.Repository.Common;
 using Miletia.Dao.Repository.Groups;
 using Miletia.Dao.Repository.Monitoring;
+using Miletia.Dao.Repository.Tasks;
 using Miletia.Manager.AutomaticPolicies;
 using Miletia.Manager.AutomaticPolicies.TriggersData;
 using Miletia.Manager.Common.Domain.Config;
@@ -35,7 +36,6 @@ using Miletia.Common.Models;
 using Miletia.Common.Models.Common;
 using WongaCommon = Miletia.Common.Commands.Monitoring;
 using Miletia.SchedulingEngine;
-using Miletia.Common.Commands.AutomaticPolicies;
 
 namespace Miletia.Manager.Adapter.Tools
 {
@@ -249,7 +249,7 @@ namespace Miletia.Manager.Adapter.Tools
                         // Agents outside the rule's scope are dropped before the assignment check,
                         // so they are never sent either an add or a delete.
                         foreach (var agent in agentsPoco.Where(x =>
-                            x.IsAgentInScope(ruleDb, daoGroup)))
+                            ScopeUtils.IsAgentInScope(x, ruleDb, daoGroup)))
                         {
                             if (command.Model.RemoveCommand && daoMonitoringRuleAssigned.CheckIfAgentHasRule(agent,
                                 command.Model.RuleId))

@@ -46,6 +46,17 @@ namespace Miletia.Common
         [Description("linux-vxl")]
         Debian = LinuxVxl,
         [Description("linux-chippc")]
-        Raspbian = LinuxChipPc
+        Raspbian = LinuxChipPc,
+        // Names the web manager's database upgrade (073) gives the device types of each family.
+        [Description("windows")]
+        Windows2000 = Windows,
+        [Description("windows-vxl")]
+        WindowsXP = WindowsVxl,
+        [Description("windows-chippc")]
+        Windows2003 = WindowsChipPc,
+        [Description("linux-vxl")]
+        Solaris = LinuxVxl,
+        [Description("linux-chippc")]
+        Aix = LinuxChipPc
     }
 }

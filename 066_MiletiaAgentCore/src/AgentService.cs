@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.ServiceProcess;
 using System.Text;
@@ -292,6 +293,25 @@ namespace Miletia.Agent.Core
         }
 
         /// <summary>
+        /// The identity from the host name, the network cards and the machine id (/etc/machine-id).
+        /// </summary>
+        private AgentIdentity RuntimeIdentity()
+        {
+            var machineId = File.Exists("/etc/machine-id") ? File.ReadAllText("/etc/machine-id").Trim() : null;
+            return new AgentIdentity(2)
+            {
+                AgentIdentifier = configuration.RemoteID,
+                Hostname = Environment.MachineName,
+                SecurityIdentifier = Guid.TryParse(machineId, out var securityIdentifier) ? securityIdentifier : Guid.Empty,
+                NetworkCards = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
+                    .Where(x => x.NetworkInterfaceType != System.Net.NetworkInformation.NetworkInterfaceType.Loopback)
+                    .Select(x => new NetworkCard { Name = x.Name, MacAddress = x.GetPhysicalAddress().ToString(), AdapterType = NetworkCard.Type.Hardware })
+                    .ToArray(),
+                AgentVersion = GetType().Assembly.GetName().Version
+            };
+        }
+
+        /// <summary>
         /// Says hello with the agent facts and identity, then applies what the manager answers.
         /// </summary>
         public bool RefreshServer(bool doInventory = false)
@@ -303,10 +323,18 @@ namespace Miletia.Agent.Core
             }
             catch (Exception ex)
             {
-                // No identity adapter on this platform: the hello goes without the hardware identity.
+                // No identity adapter on this platform (the Windows one reads WMI): the identity is
+                // made of what the runtime gives, so the manager can still find the agent.
                 logger.Warn("Unable to generate the agent identity: " + ex.Message);
+                AgentInfo.AgentIdentity = RuntimeIdentity();
             }
             var hello = Manager.ManagerCommunication.Hello(AgentInfo) as HelloResult;
+            var managerUrl = configuration.ManagerHandlerURL;
+            if (hello != null && hello.ForceAddAgent && EnlistAgent(managerUrl.Host, managerUrl.Port))
+            {
+                // A manager that does not know the agent asks it to enrol (addagent) first.
+                hello = Manager.ManagerCommunication.Hello(AgentInfo) as HelloResult;
+            }
             IsHelloSucceeded = hello != null && hello.AgentIdentifier != Guid.Empty;
             if (!IsHelloSucceeded)
             {

@@ -53,7 +53,7 @@ namespace Miletia.Agent.Core
         private object Send(string method, object payload)
         {
             var serializer = Serializer.GetSerializer();
-            var data = serializer.Serialize(new Wrapper(payload) { AgentIdentifier = service?.AgentIdentifier ?? Guid.Empty });
+            var data = serializer.Serialize(new ExtendedWrapper(service?.AgentInfo?.AgentIdentity, payload) { Revision = "rev-2", AgentIdentifier = service?.AgentIdentifier ?? Guid.Empty });
             ServicePointManager.ServerCertificateValidationCallback += TransportHttp.ValidateRemoteCertificate;
             try
             {

@@ -15,7 +15,8 @@ namespace Miletia.Agent.Core
 {
     /// <summary>
     /// The agent's side of the conversation with the manager handler (Handler.ashx): each call
-    /// posts a serialized Wrapper carrying the agent identifier and reads back the wrapped answer.
+    /// posts a serialized ExtendedWrapper carrying the agent identifier and identity (by which the
+    /// manager finds the agent) and reads back the wrapped answer.
     /// </summary>
     public class HttpCommunication : ICommunication
     {
@@ -73,7 +74,7 @@ namespace Miletia.Agent.Core
         {
             responded = false;
             var serializer = Serializer.GetSerializer();
-            var data = serializer.Serialize(new Wrapper(2, payload) { AgentIdentifier = service.AgentIdentifier });
+            var data = serializer.Serialize(new ExtendedWrapper(service.AgentInfo?.AgentIdentity, payload) { Revision = "rev-2", AgentIdentifier = service.AgentIdentifier });
             ServicePointManager.ServerCertificateValidationCallback += TransportHttp.ValidateRemoteCertificate;
             try
             {

@@ -23,7 +23,9 @@ namespace Miletia.BaseConfiguration
         Daily,
         Weekly,
         Monthly,
-        Yearly
+        Yearly,
+        // Name of the web manager's options (073).
+        None = Never
     }
 
     /// <summary>

@@ -287,7 +287,7 @@ namespace Miletia.VncProxyEngine
         /// </summary>
         public void UpdateAllVncProxyListView()
         {
-            this.UpdateAllVncProxyListView(SessionManager.Instance.Usernames);
+            this.UpdateAllVncProxyListView(SessionManager.Instance.Users);
         }
 
         /// <summary>

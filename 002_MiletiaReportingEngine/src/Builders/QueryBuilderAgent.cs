@@ -140,6 +140,11 @@ namespace Miletia.ReportingEngine.Builders
         /// </summary>
         private const string TotalAvailableUpdates = "SELECT CASE WHEN pm_agent_info.LastUpdatesCheckError IS NULL THEN SoftwareRecommended + SoftwareOptional + DriverRecommended + DriverOptional ELSE -1 END FROM wp_pm_agent_info pm_agent_info OUTER APPLY OPENJSON(pm_agent_info.AvailableUpdates) WITH (SoftwareRecommended int '$.SoftwareRecommended', SoftwareOptional int '$.SoftwareOptional', DriverRecommended int '$.DriverRecommended', DriverOptional int '$.DriverOptional') WHERE pm_agent_info.AgentId = {0}";
         /// <summary>
+        /// TotalAvailableUpdates for MySQL, which has no OPENJSON: the same counters read with
+        /// JSON_EXTRACT (NULL when the JSON or a counter is missing).
+        /// </summary>
+        private const string TotalAvailableUpdatesMySql = "SELECT CASE WHEN pm_agent_info.LastUpdatesCheckError IS NULL THEN CAST(JSON_EXTRACT(pm_agent_info.AvailableUpdates, '$.SoftwareRecommended') AS SIGNED) + CAST(JSON_EXTRACT(pm_agent_info.AvailableUpdates, '$.SoftwareOptional') AS SIGNED) + CAST(JSON_EXTRACT(pm_agent_info.AvailableUpdates, '$.DriverRecommended') AS SIGNED) + CAST(JSON_EXTRACT(pm_agent_info.AvailableUpdates, '$.DriverOptional') AS SIGNED) ELSE -1 END FROM wp_pm_agent_info pm_agent_info WHERE pm_agent_info.AgentId = {0}";
+        /// <summary>
         /// CROSS APPLY means that when AvailableUpdates is NULL or yields nothing, there is no row
         /// and the column is NULL. The same holds for the other three partial sums below. A missing
         /// counter in the JSON also makes the sum NULL.
@@ -713,10 +718,12 @@ namespace Miletia.ReportingEngine.Builders
                 parameters = new IProjection[] { Projections.Property(() => agent.Id) };
             }
 
-            // This column always goes through CreateSqlFunction with @AgentId, whatever the
-            // dialect. It uses the ProViewer-or-VNC fallback query rather than the plain
-            // ProViewerAvailable one.
-            var sqlFunction = CreateSqlFunction(
+            // It uses the ProViewer-or-VNC fallback query rather than the plain
+            // ProViewerAvailable one; on MySQL inline, as the other columns (the stored function
+            // reads SQL Server's catalog).
+            var sqlFunction = DialectExtensions.IsMySqlDialect
+                ? $"({string.Format(ProViewerAvailableRetroCompatibility, "?1")})"
+                : CreateSqlFunction(
                     "ProViewerAvailable",
                     typeof(bool),
                     string.Format(ProViewerAvailableRetroCompatibility, "@AgentId"),
@@ -1198,7 +1205,7 @@ namespace Miletia.ReportingEngine.Builders
                 parameters = new IProjection[] { Projections.Property(() => agent.Id) };
 
             var sqlFunction = DialectExtensions.IsMySqlDialect
-                ? $"({string.Format(TotalAvailableUpdates, "?1")})"
+                ? $"({string.Format(TotalAvailableUpdatesMySql, "?1")})"
                 : this.CreateSqlFunction<int?>("TotalAvailableUpdates", string.Format(TotalAvailableUpdates, "@AgentId"), "@AgentId varchar(max)");
 
             // May be -1 (error recorded), NULL (no JSON or missing counters), or the sum of the

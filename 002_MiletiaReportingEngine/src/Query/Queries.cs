@@ -100,7 +100,12 @@ namespace Miletia.ReportingEngine.Query
         public enum Type
         {
             Ascending,
-            Descending
+            Descending,
+            // Names of the web manager's grids (073).
+            Asc = Ascending,
+            ASC = Ascending,
+            Desc = Descending,
+            DESC = Descending
         }
 
         public string Property { get; set; }

@@ -8,14 +8,11 @@ using Miletia.Common.Actions;
 using Miletia.Common.Agent;
 using Miletia.Common.Command;
 using Miletia.Common.Communication;
-using Miletia.Common.Compression;
 using Miletia.Common.Logging;
 using Miletia.Common.Models.Common;
 using Miletia.Common.Models.Plugin;
 using Miletia.Common.Models.ProfilManagement;
-using Miletia.Common.Plugins;
 using Miletia.Common.Utils;
-using Miletia.Common.Utils.ErrorHandling;
 using Miletia.Common.Web;
 using Miletia.Common.Commands.Common;
 using Miletia.Common.Commands.Plugin;
@@ -27,21 +24,16 @@ using Miletia.Dao.Repository.Tasks;
 using Miletia.Dao.Repository.WebManager;
 using Miletia.Dao.Wrapper;
 using Miletia.FileTransfer;
-using Miletia.License;
 using Miletia.LicenseEngine;
 using Miletia.Manager.AutomaticPolicies;
 using Miletia.Manager.AutomaticPolicies.TriggersData;
 using Miletia.Manager.Common.Domain.Common;
-using Miletia.Manager.Common.Domain.Common.Agent;
-using Miletia.Manager.Common.Domain.Commands;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Identity;
 using Miletia.Manager.Common.Domain.Tasks;
 using Miletia.Manager.Common.Domain.WebApi;
 using Miletia.Manager.Common.Event;
 using Miletia.Manager.Common.Utils;
-using Miletia.Manager.MQTT;
-using Miletia.Manager.MQTT.Utils;
 using Miletia.Manager.PluginsEngine;
 using Miletia.Manager.Queue;
 using Miletia.ManagerMqtt;
@@ -83,7 +75,7 @@ namespace Miletia.Manager.Engine
             managerMonitorEvent = new WrapperManagerMonitorEvent();
             enlistmentManager = new EnlistmentManager(globalCommon);
             _licenseManager = globalCommon?.GetEngine<LicenseManager>();
-            _vncSecureEngine = VncSecureEngine.Instance;
+            _vncSecureEngine = VncSecureEngine.VncSecureEngine.Instance;
             _asyncEngine = AsyncRequestEngine.Instance;
         }
         
@@ -117,7 +109,7 @@ namespace Miletia.Manager.Engine
                         lastPulse.IsOnline = false;
                         daoLastPulse.Update(lastPulse);
                     }
-                    result = _vncSecureEngine.StopConnection(daoContext, agent, stopInitiatedByTool: false);
+                    result = _vncSecureEngine.StopConnection(daoContext, agent, force: false);
                 }
             }
             return result;
@@ -165,9 +157,9 @@ namespace Miletia.Manager.Engine
             }
 
             bool p2pStatus = false;
-            DaoManagerConfiguration.GetConfig<bool>("FileTransfer.P2P.Status", ref p2pStatus, value => false);
+            DaoManagerConfiguration.GetConfig<bool>("FileTransfer.P2P.Status", out p2pStatus, value => false);
             int p2pPort = 0;
-            DaoManagerConfiguration.GetConfig<int>("FileTransfer.P2P.Port", ref p2pPort, value => 13500);
+            DaoManagerConfiguration.GetConfig<int>("FileTransfer.P2P.Port", out p2pPort, value => 13500);
 
             var result = new HelloResult
             {
@@ -320,9 +312,9 @@ namespace Miletia.Manager.Engine
         public virtual HelloResult AgentSayHello(DaoTransaction transaction, Guid agentIdentifier, AgentInfo agentInfo, IList<object> objects)
         {
             bool p2pStatus = false;
-            DaoManagerConfiguration.GetConfig<bool>("FileTransfer.P2P.Status", ref p2pStatus, value => false);
+            DaoManagerConfiguration.GetConfig<bool>("FileTransfer.P2P.Status", out p2pStatus, value => false);
             int p2pPort = 0;
-            DaoManagerConfiguration.GetConfig<int>("FileTransfer.P2P.Port", ref p2pPort, value => 13500);
+            DaoManagerConfiguration.GetConfig<int>("FileTransfer.P2P.Port", out p2pPort, value => 13500);
 
             var result = new HelloResult
             {
@@ -398,7 +390,7 @@ namespace Miletia.Manager.Engine
 
                             // We check if there is an agent with the same generated hash
                             DuplicationReason conflictingReason = default;
-                            var conflictingAgent = daoAgent.GetConflictingAgent(agentIdentity.GeneratedHash, ref conflictingReason, agentInfo.MachineName);
+                            var conflictingAgent = daoAgent.GetConflictingAgent(agentIdentity.GeneratedHash, out conflictingReason, agentInfo.MachineName);
                             if (conflictingAgent != null)
                             {
                                 _logger.Debug("Conflicting agent found : {0}", conflictingAgent.AgentIdentifier);
@@ -493,7 +485,7 @@ namespace Miletia.Manager.Engine
             {
                 int pulseFrequency = 0;
                 // agentPulse is automatic ?
-                if (!DaoManagerConfiguration.GetConfig<int>("pulse_frequency", ref pulseFrequency, value => 300))
+                if (!DaoManagerConfiguration.GetConfig<int>("pulse_frequency", out pulseFrequency, value => 300))
                 {
                     _logger.Error("Hello, PULSE_FREQUENCY is not an integer, Agent pulse calculation is starting");
                     // Non, alors on met à jour, (la config est désormais à jour suite à l'appel à daoFactory.CreateDaoManagerConfiguration(transaction).SaveCurrentConfiguration();

@@ -19,6 +19,7 @@ using Miletia.Dao.Repository.WebManager;
 using Miletia.Dao.Repository.Common;
 using Miletia.Dao.Repository.Tasks;
 using Miletia.Web.Server.Administration;
+using Utils = Miletia.Common.Utils.Utils;
 using Miletia.Dao.Wrapper;
 using Miletia.Dao.Repository.Identity;
 using Miletia.Manager.Common.Domain.Identity;

@@ -1,10 +1,8 @@
 using NHibernate;
 using Miletia.Async;
-using Miletia.AutomaticPolicies;
 using Miletia.Common.AutomaticPolicies;
 using Miletia.Common.Command;
 using Miletia.Common.Conformity;
-using Miletia.Common.Exceptions;
 using Miletia.Common.Logging;
 using Miletia.Common.Monitoring;
 using Miletia.Common.Utils;
@@ -21,13 +19,11 @@ using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Monitoring;
 using Miletia.Manager.Common.Event;
 using Miletia.Manager.Conformity;
-using Miletia.Manager.Conformity.Trigger;
 using Miletia.Manager.Engine.Interceptors;
 using Miletia.Manager.Monitoring;
 using Miletia.SchedulingEngine;
 using System;
 using System.Collections.Generic;
-using Miletia.Common.Monitoring.DeviceHealth;
 using Miletia.Common.Models;
 using Miletia.Common.Models.DeviceSecurity;
 

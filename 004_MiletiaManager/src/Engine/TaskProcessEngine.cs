@@ -26,7 +26,7 @@ using Miletia.Common.Models.DeviceSecurity;
 using Miletia.Common.Models.GeneralConfiguration;
 using Miletia.Common.Models.Inventory;
 using Miletia.Common.Monitoring;
-using Miletia.Common.Serialization.Wrapper;
+using static Miletia.Common.Serialization.Wrapper;
 using Miletia.Common.ThreadUtils;
 using Miletia.Common.Utils;
 using Miletia.Common.Web;
@@ -58,8 +58,6 @@ using Miletia.Manager.Conformity;
 using Miletia.Manager.Engine;
 using Miletia.Manager.Engine.Interceptors;
 using Miletia.Manager.Engines.PatchManagement;
-using Miletia.Manager.Plugins;
-using Miletia.Manager.Plugins.Contract;
 using Miletia.Manager.PluginsEngine;
 using Miletia.Manager.Queue;
 using Miletia.ManagerMqtt;
@@ -70,7 +68,6 @@ using Miletia.AndroidDevicesManagement;
 using Miletia.AndroidDevicesManagement.Manager.Commands;
 using Miletia.AndroidDevicesManagement.Manager.Models;
 using Miletia.VncSecureEngine;
-using Miletia.VncSecureEngine.Dao;
 
 namespace Miletia.Manager.Engine
 {
@@ -837,7 +834,7 @@ namespace Miletia.Manager.Engine
             }
 
             DaoCommandResponse daoCommandResponsePoco = daoFactory.CreateDaoCommandResponse(transaction);
-            CommandResponsePoco commandResponsePoco = daoCommandResponsePoco.Get(agent, commandPoco);
+            CommandResponsePoco commandResponsePoco = daoCommandResponsePoco.Get(agent, commandPoco.Guid);
             // Responses already in a final state are not overwritten. A late or duplicate answer
             // only saves the agent.
             if (commandResponsePoco != null && !commandResponsePoco.ResponseState.IsFinalState())

@@ -23,6 +23,12 @@ namespace Miletia.Manager.Queue
         /// <summary>
         /// Non installé ou inconnu
         /// </summary>
-        NotInstalled = 4
+        NotInstalled = 4,
+
+        // Names of the web manager's agent update actions (073): a failed update, an update not
+        // installed yet, an agent up to date.
+        Failed = UpdateFailed,
+        InProgress = NotUpToDate,
+        Ready = UpToDate
     }
 }

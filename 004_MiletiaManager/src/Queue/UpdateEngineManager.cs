@@ -8,8 +8,6 @@ using Miletia.Dao;
 using Miletia.Dao.Repository.File;
 using Miletia.Manager.Common.Domain.Common;
 using Miletia.Manager.Common.Domain.Config;
-using Miletia.Manager.Common.Domain.Entities.AutoInventory;
-using Miletia.Manager.Common.Domain.Task;
 using Miletia.Manager.Common.Models;
 using Miletia.Manager.Common.Utils;
 using Miletia.ManagerMqtt;

@@ -15,6 +15,7 @@ using Miletia.Common.Commands.Common;
 using Miletia.Common.Commands.GeneralConfiguration;
 using Miletia.Common.Logging;
 using Miletia.Common.Manager.CustomTaskEngine;
+using Miletia.Common.Models;
 using Miletia.Common.Models.ApplicationConfiguration;
 using Miletia.Common.Models.Common;
 using Miletia.Common.Models.GeneralConfiguration;
@@ -508,7 +509,7 @@ namespace Miletia.Manager.Queue
             {
                 try
                 {
-                    using (var context = DaoContext.Create(shared: false))
+                    using (var context = DaoContext.Create(false))
                     {
                         // Works on a snapshot because TerminateProcess removes elements from the
                         // queue during the loop.
@@ -743,7 +744,7 @@ namespace Miletia.Manager.Queue
             }
 
             var daoTransaction = daoFactory.CreateDaoTransaction();
-            daoTransaction.Begin(shared: false);
+            daoTransaction.Begin(false);
             try
             {
                 var daoFileEngine = daoFactory.CreateDaoFileEngine(daoTransaction);

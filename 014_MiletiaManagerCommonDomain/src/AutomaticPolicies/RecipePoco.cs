@@ -35,5 +35,14 @@ namespace Miletia.Manager.Common.Domain.AutomaticPolicies
             // property.
             protected set { }
         }
+
+        /// <summary>
+        /// A user's rights on a recipe, numbered as ManagerCommon.IsGranted gives them.
+        /// </summary>
+        public enum PrivilegesState
+        {
+            Refuse = -1,
+            Confirm = 1
+        }
     }
 }

@@ -22,18 +22,21 @@ namespace Miletia.Manager.Common.Domain.Config
         Dismissed = 7,
         DuplicationInConflict = 8,
         Enroll = 9,
-        EnrollementInProgress = 10,
         EnrollmentDone = 11,
         Failure = 12,
         Flushed = 13,
         ManagedNormal = 14,
-        New = 15,
         NotConfigured = 16,
         PendingEnrollementByUser = 17,
         UnenrollementInProgress = 18,
         Unknown = 19,
         Valide = 20,
         Wait = 21,
-        Waiting = 22
+        // The enrolment engine (004) sets an agent "in progress" and enrols it from WaitingEnrollment
+        // at the same hello; the licence count (061) and the task queue read it as Waiting.
+        // An agent refused for lack of seats is Unenrolled and tried again as New.
+        EnrollementInProgress = WaitEnrollement,
+        Waiting = WaitEnrollement,
+        New = Unenrolled
     }
 }

@@ -7,20 +7,21 @@ namespace Miletia.Manager.Common.Domain.Config
     {
         Embedded = 0,
         Manager,
-        // Names used by callers; they follow the stored ones. A licensed agent is stored as 0
-        // (reporting and device-list filters read Licence = 0).
+        // Names used by callers for the two stored kinds: an agent device is stored as 0
+        // (reporting and device-list filters read Licence = 0, conformity refuses "the manager"
+        // for Licence != Agent), the manager's own device as 1.
         Full = Embedded,
         FULL = Full,
         FullLicense = Full,
-        Agent = 3,
-        Free = 4,
-        LicenseUndefined = 5,
-        Permanent = 6,
-        Registered = 7,
-        TrialLimited = 8,
-        Unknown = 9,
-        Unlicenced = 10,
-        standard = 11,
-        NotAnObstacle = 12
+        Agent = Full,
+        Free = Full,
+        LicenseUndefined = Full,
+        Permanent = Full,
+        TrialLimited = Full,
+        Unlicenced = Full,
+        NotAnObstacle = Full,
+        Registered = Manager,
+        standard = Manager,
+        Unknown = Manager
     }
 }

@@ -19,6 +19,8 @@ namespace Miletia.Manager.Common.Domain.Config
         Mac = MacOS,
         OSX = MacOS,
         SERVER = 5,
-        ThirdParty = 6
+        ThirdParty = 6,
+        // Name the web manager's database upgrade (073) uses for an unset family.
+        None = Unspecified
     }
 }

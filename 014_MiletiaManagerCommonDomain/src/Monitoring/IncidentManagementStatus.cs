@@ -7,6 +7,10 @@ namespace Miletia.Manager.Common.Domain.Monitoring
     {
         Unknown = 0,
         Closed = 1,
-        Open = 2
+        Open = 2,
+        // A new incident (004 TaskMonitoringEngine) is an open one.
+        New = Open,
+        // The web manager's dashboard (073) names it Opened.
+        Opened = Open
     }
 }

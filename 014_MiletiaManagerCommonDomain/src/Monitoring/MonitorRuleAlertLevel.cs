@@ -7,6 +7,14 @@ namespace Miletia.Manager.Common.Domain.Monitoring
     {
         High,
         Normal,
-        Low
+        Low,
+        Highest = High,
+        Lowest = Low,
+        // Names the web manager's default rules and database cleaner use
+        ALERT = High,
+        NORMAL = Normal,
+        HighLevel = High,
+        MediumLevel = Normal,
+        LowLevel = Low
     }
 }

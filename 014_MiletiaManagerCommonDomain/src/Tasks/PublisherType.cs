@@ -26,7 +26,32 @@ namespace Miletia.Manager.Common.Domain.Tasks
         Vnc = VncInstaller,
         ControlSystem = MonitoringRule,
         Client = User,
+        // Names of the task engine (004): monitoring tasks publish as the rule, its own
+        // internal tasks as the manager.
+        Monitoring = MonitoringRule,
+        Internal = Manager,
         GroupJob = 7,
-        RecipeScheduling = 8
+        RecipeScheduling = 8,
+        // Tasks the dispatcher (080) publishes on the server's own device.
+        ActiveDirectory = 9,
+        // Names of the web manager (073): the library's upper-case names, the agent uninstall
+        // published by the product itself, and tasks a user publishes from the web application.
+        AUTOMATIC_POLICY = AutomaticPolicy,
+        MONITORING_RULE = MonitoringRule,
+        CONFIGURATION_TASK_RECURRENT = RecurrentTask,
+        USER = User,
+        Uninstall = Manager,
+        WebApplication = User,
+        // Names of the web manager's task history (073): a scenario is an automatic policy, no
+        // publisher is unknown; tasks of the web interface itself and of the manual trigger of
+        // assets have their own numbers.
+        Scenario = AutomaticPolicy,
+        NotSet = Unknown,
+        Webui = 9,
+        ManualTriggerAssets = 10,
+        // Names of the web manager's core (073): what the product decides itself (a recurrent task
+        // made obsolete) and the handler's test publications from a web action.
+        System = Manager,
+        WebAction = User
     }
 }

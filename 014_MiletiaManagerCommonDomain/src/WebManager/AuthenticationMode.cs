@@ -6,6 +6,8 @@ namespace Miletia.Manager.Common.Domain.WebManager
         /// Sql is zero and is the default mode.
         /// </summary>
         Sql = 0,
-        Ldap = 1
+        Ldap = 1,
+        // The web manager (073) names the directory mode AD.
+        AD = Ldap
     }
 }

@@ -3,18 +3,11 @@ using System.ServiceModel.Web;
 using System.IO;
 
 using Miletia.Manager.Common.Models;
-using Miletia.Manager.Common.Models.Entity;
-using Miletia.Manager.Common.Models.Entity.Config;
-using Miletia.Manager.Common.Models.Entity.Execution;
-using Miletia.Manager.Common.Models.Entity.Health;
 using Miletia.Manager.Common.Models.WebService;
 
 using Miletia.Manager.Common.Domain.Config;
-using Miletia.Manager.Common.Domain.Health;
-using Miletia.Manager.Common.Domain.Execution;
 using Miletia.Manager.Common.Domain.WebService;
 using System;
-using Miletia.Manager.Common.Domain.Updating;
 
 namespace Miletia.Web.Service.Rest
 {
@@ -24,6 +17,7 @@ namespace Miletia.Web.Service.Rest
     [ServiceContract(Namespace = "http://www.vendor.example/ws", Name = "RestWebService")]
     public interface IRestWebService
     {
+        [OperationContract]
         [WebGet(UriTemplate = "export.{format}?template={templateName}")]
         Stream GetDatasFromTemplate(string templateName,string format);
         /// <summary>
@@ -32,6 +26,7 @@ namespace Miletia.Web.Service.Rest
         /// <param name="entity"></param>
         /// <param name="format"></param>
         /// <returns></returns>
+        [OperationContract]
         [WebGet(UriTemplate = "{entity}s.{format}")]
         Stream GetEntity(string entity, string format);
 
@@ -42,6 +37,7 @@ namespace Miletia.Web.Service.Rest
         /// <param name="plugin"></param>
         /// <param name="format"></param>
         /// <returns></returns>
+        [OperationContract]
         [WebGet(UriTemplate = "{entity}-{plugin}.{format}")]
         Stream GetPluginEntity(string entity,string plugin, string format);
     }

@@ -4,25 +4,16 @@ using System.Text;
 using System.IO;
 
 using Miletia.Manager.Common.Models;
-using Miletia.Manager.Common.Models.Entity;
-using Miletia.Manager.Common.Models.Entity.Config;
-using Miletia.Manager.Common.Models.Entity.Execution;
-using Miletia.Manager.Common.Models.Entity.Health;
 using Miletia.Manager.Common.Models.WebService;
 using Miletia.Manager.Common.Utils;
 
 using Miletia.Manager.Common.Domain.Config;
-using Miletia.Manager.Common.Domain.Health;
-using Miletia.Manager.Common.Domain.Execution;
 using Miletia.Manager.Common.Domain.WebService;
-using Miletia.Manager.Common.Domain.Executing;
 
 using System.ServiceModel.Web;
 using System.ServiceModel;
 using Miletia.ReportingEngine.Old;
 using Miletia.Web.Service.Rest;
-using Miletia.Manager.Common.Utils.Toolkit;
-using Miletia.Manager.Common.Configuration;
 using System.Collections;
 using Miletia.Manager.PluginsEngine;
 
@@ -33,9 +24,8 @@ using Miletia.Dao;
 using Miletia.Dao.Repository;
 using Miletia.Dao.Repository.Common;
 using Miletia.Dao.Repository.WebService;
-using Miletia.Dao.Repository.Config;
-using Miletia.Manager.Common.Domain.Shared.Planned;
-using Miletia.Dao.Repository.Shared;
+
+using ExportType = Miletia.Manager.Common.Models.WebService.ExportType;
 
 namespace Miletia.Web.Service.Rest
 {

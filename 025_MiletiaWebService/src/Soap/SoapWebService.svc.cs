@@ -15,8 +15,8 @@ using System.Web;
 using Miletia.Manager.PluginsEngine;
 using Miletia.Common.Logging;
 using Miletia.ReportingEngine;
-using Miletia.Manager.Common.Models.Entity.Config;
-using Miletia.Dao.Repository.Config;
+
+using ExportType = Miletia.Manager.Common.Models.WebService.ExportType;
 
 namespace Miletia.Web.Service.Soap
 {
@@ -30,7 +30,7 @@ namespace Miletia.Web.Service.Soap
         private const string ContentType = "text/xml; charset=utf-8";
 
         #region ISoapWebService Membres
-        public ModelResponse GetDatas(RequestModel requestModel,ExportType exportType = ExportType.Xml)
+        public ModelResponse GetDatas(RequestModel requestModel,ExportType exportType = ExportType.XML)
         {
             ModelResponse response = null;
             WebOperationContext context = WebOperationContext.Current;
@@ -69,7 +69,7 @@ namespace Miletia.Web.Service.Soap
             return response;
         }
 
-        public ModelResponse GetDatasFromTemplate(string templateName,ExportType exportType = ExportType.Xml)
+        public ModelResponse GetDatasFromTemplate(string templateName,ExportType exportType = ExportType.XML)
         {
             ModelResponse response = null;
             WebOperationContext context = WebOperationContext.Current;

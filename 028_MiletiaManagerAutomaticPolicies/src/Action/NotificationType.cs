@@ -12,6 +12,8 @@ namespace Miletia.Manager.AutomaticPolicies.Action
         SMS,
         GLPI,
         // The on/off incident notification (050) is sent as a mail.
-        OnOff = Mail
+        OnOff = Mail,
+        // The web manager's upgrade (073) names the console notification about an agent so.
+        AGENT = ManagerNotification
     }
 }

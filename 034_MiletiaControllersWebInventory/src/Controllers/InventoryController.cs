@@ -11,11 +11,9 @@ using Miletia.Common.Manager;
 using Miletia.Common.Models;
 using Miletia.Common.Models.Common;
 using Miletia.Common.Models.Inventory;
-using Miletia.Common.Service;
 using Miletia.Common.Utils;
 using Miletia.Controllers.Web.Common;
 using Miletia.Dao.Adapter;
-using Miletia.Dao.SharpRepository.Transaction;
 using Miletia.Manager.Common.Domain.Common;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Inventory;
@@ -910,9 +908,9 @@ namespace Miletia.Controllers.Web.Inventory.Controllers
             };
 
             // The protection column is hidden on non-Windows agents, or when every partition
-            // reports Disabled. This method is only called when partitions were extracted, so
+            // reports Off. This method is only called when partitions were extracted, so
             // agent.Inventory and Partitions are non-null here.
-            bool hidden = !agent.IsWindows || agent.Inventory.Partitions.All(x => x.ProtectionStatus == DriveProtectionStatus.Disabled);
+            bool hidden = !agent.IsWindows || agent.Inventory.Partitions.All(x => x.ProtectionStatus == ProtectionStatus.Off);
             // The disk name column is shown as soon as any partition has a disk index. This
             // matches ExtractPartitions, which only fills DiskName for partitions that have an
             // index.

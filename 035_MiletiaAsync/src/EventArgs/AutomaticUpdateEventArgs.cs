@@ -25,6 +25,12 @@ namespace Miletia.Async.EventArgs
         /// All covers every defined bit, so a new update kind must also be added here to be
         /// included.
         /// </summary>
-        All = WindowsAgent | LinuxAgent | WindowsVnc
+        All = WindowsAgent | LinuxAgent | WindowsVnc,
+
+        /// <summary>
+        /// Name used by the VNC downloader (004).
+        /// </summary>
+        VncDownloadSetVNC = WindowsVnc,
+        VncUpdate = WindowsVnc
     }
 }

@@ -27,12 +27,33 @@ namespace Miletia.Async.EventArgs
         /// Commands sent to devices (Android engine, 010).
         /// </summary>
         COMMAND = 8,
+        Command = COMMAND,
 
         /// <summary>
         /// Published tasks and current tasks lists (scheduling engine, 071).
         /// </summary>
         Published = 16,
 
-        Current = 32
+        Current = 32,
+
+        /// <summary>
+        /// Tasks taken or answered by agents (004): the current tasks list.
+        /// </summary>
+        Agents = Current,
+
+        /// <summary>
+        /// Tasks the server ran on its own device (dispatcher, 080): the current tasks list.
+        /// </summary>
+        RemoteCommand = Current,
+
+        /// <summary>
+        /// Names of the web manager (073): scheduled tasks are the interval and CRON
+        /// configurations, recurrent tasks the interval ones; a change of the hidden-tasks
+        /// setting refreshes the published and current lists.
+        /// </summary>
+        Scheduled = Interval | Cron,
+        SCHEDULE = Scheduled,
+        RecurrentTask = Interval,
+        Domaine = Published | Current
     }
 }

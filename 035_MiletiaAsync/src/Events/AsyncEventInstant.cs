@@ -15,6 +15,14 @@ namespace Miletia.Async.Events
         public AsyncEventType Type { get; }
 
         public abstract AsyncEventInstantCallback GetCallback(AsyncRequestHub hub);
+
+        /// <summary>
+        /// Pushes the task of e to the browser session it names.
+        /// </summary>
+        public void DoUpdate(bool instant, AsyncRequestSessionEventArgs e)
+        {
+            AsyncRequestEngine.Instance.RefreshVncProxy(e.SessionId, e.Task);
+        }
     }
 
     /// <summary>

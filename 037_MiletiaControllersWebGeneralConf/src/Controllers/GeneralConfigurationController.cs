@@ -8,16 +8,16 @@ using System.Web.UI;
 using NHibernate;
 using Miletia.AccountEngine;
 using Miletia.Common;
+using Miletia.Common.Agent;
 using Miletia.Common.Command;
 using Miletia.Common.Commands.Common;
 using Miletia.Common.Commands.GeneralConfiguration;
-using Miletia.Common.Enums.Agent;
 using Miletia.Common.Logging;
 using Miletia.Common.Manager;
+using Miletia.Common.Models;
 using Miletia.Common.Models.Common;
 using Miletia.Common.Models.GeneralConfiguration;
 using Miletia.Common.Models.GeneralConfiguration.Miscellaneous;
-using Miletia.Common.Models.TeamViewer;
 using Miletia.Common.Notification;
 using Miletia.Common.Utils;
 using Miletia.Controllers.Web.Common;
@@ -599,11 +599,11 @@ namespace Miletia.Controllers.Web.GeneralConfiguration.Controllers
                 {
                     AgentIdentifier = agent.AgentIdentifier,
                     IsOnline = lastPulse.IsOnline,
-                    RemoteDesktopAvailable = remoteServicesModel?.RemoteDesktop?.FeatureAvailable.GetValueOrDefault() ?? false,
-                    SecureShellAvailable = remoteServicesModel?.SecureShell?.FeatureAvailable.GetValueOrDefault() ?? false,
-                    TeamViewerAvailable = remoteServicesModel?.TeamViewer?.FeatureAvailable.GetValueOrDefault() ?? false,
-                    VNCAvailable = remoteServicesModel?.VNC?.FeatureAvailable.GetValueOrDefault() ?? false,
-                    ProViewerAvailable = remoteServicesModel?.ProViewer?.FeatureAvailable.GetValueOrDefault() ?? false,
+                    RemoteDesktopAvailable = remoteServicesModel?.RemoteDesktop?.FeatureAvailable ?? false,
+                    SecureShellAvailable = remoteServicesModel?.SecureShell?.FeatureAvailable ?? false,
+                    TeamViewerAvailable = remoteServicesModel?.TeamViewer?.FeatureAvailable ?? false,
+                    VNCAvailable = remoteServicesModel?.VNC?.FeatureAvailable ?? false,
+                    ProViewerAvailable = remoteServicesModel?.ProViewer?.FeatureAvailable ?? false,
                     PortsSet = vncServerPort > 0,
                     UserCanUseProviewer =
                         AccountManager.IsInRole(User,

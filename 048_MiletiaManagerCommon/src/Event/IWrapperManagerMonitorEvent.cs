@@ -12,7 +12,10 @@ namespace Miletia.Manager.Common.Event
     AgentGroupChanged,
     AgentSayHello,
     AgentInventory,
-    AlertReceived
+    AlertReceived,
+    // Names used by 004 AgentProcessEngine.
+    Hello = AgentSayHello,
+    Enrolled = AgentEnrolled
   }
   
   public interface IWrapperManagerMonitorEvent

@@ -13,27 +13,39 @@ namespace Miletia.Manager.Common.Grid
   public enum JQGridSortOrder
   {
     Asc,
-    Desc
+    Desc,
+    ASC = Asc
   }
 
   public enum GridAlign
   {
     Left,
     Right,
-    Center
+    Center,
+    left = Left,
+    center = Center,
+    LEFT = Left,
+    RIGHT = Right
   }
 
   public enum JQGridDataType
   {
     Local,
-    JSon
+    JSon,
+    JsonString,
+    Json = JSon,
+    JSON = JSon,
+    xml = 3
   }
 
   public enum GridSortType
   {
     Text,
     Float,
-    Int
+    Int,
+    str = Text,
+    STRING = Text,
+    Default = Text
   }
   
   /// <summary>
@@ -73,7 +85,24 @@ namespace Miletia.Manager.Common.Grid
     /// member above this line shifts only the values before it.
     /// </summary>
     InventoryListCountFormatter = 30,
-    CustomFieldAgentListFormatter
+    CustomFieldAgentListFormatter,
+    BooleanEnabled,
+    Default,
+    // Names the inventory controller uses.
+    ShortDate = inventoryFormatDate,
+    BooleanYesNo = booleanFormatter,
+    Date = date,
+    RuleSeverity = alertLevelFormatter,
+    FormatterPluginstate = agentPluginStateFormatter,
+    AllowUnkown = bitlockerFormatter,
+    DiskTypeKeys = diskTypeFormatter,
+    JsonKeys = smartStatusFormatter,
+    // Names the library and reporting controllers use.
+    fileState = downloadsStateFormatter,
+    size = sizeFormatter,
+    CUSTOMFIELDTYPE = CustomFieldTypeFormatter,
+    YMD_DATE = date,
+    hyperlink = 34
   }
 
   /// <summary>

@@ -155,7 +155,7 @@ namespace Miletia.Manager.Common.Utils
         /// </summary>
         /// <param name="template"></param>
         /// <returns></returns>
-        public static TaskPoco GetTaskFromTemplate(TemplatePoco template)
+        public static TaskPoco GetTaskFromTemplate(this TemplatePoco template)
         {
             var task = new TaskPoco();
             task.Name = template.Name;
@@ -1050,7 +1050,7 @@ namespace Miletia.Manager.Common.Utils
         /// <param name="result"></param>
         /// <param name="newLinePattern"></param>
         /// <returns></returns>
-        public static string GetModelMessage(ShellCommandResponse result, string newLinePattern = "<br/>")
+        public static string GetModelMessage(this ShellCommandResponse result, string newLinePattern = "<br/>")
         {
             var truncated = false;
             return GetModelMessage(result, out truncated, false, newLinePattern);

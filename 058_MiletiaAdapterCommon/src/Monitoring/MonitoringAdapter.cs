@@ -60,7 +60,7 @@ namespace Miletia.Adapter.Common.Monitoring
         /// <summary>
         /// Execute les commandes de règles de monitoring
         /// </summary>
-        protected IModel MonitoringRule(MonitoringRuleCommand monitoringRuleCommand)
+        protected virtual IModel MonitoringRule(MonitoringRuleCommand monitoringRuleCommand)
         {
             IModel result;
             try

@@ -5,6 +5,8 @@ namespace Miletia.Dao.Grids
     /// </summary>
     public enum SortOrder
     {
-        Ascending, Descending
+        Ascending, Descending,
+        ASC = Ascending,
+        DESC = Descending
     }
 }

@@ -29,5 +29,9 @@ namespace Miletia.Dao.Models
         public string Tag3 { get; set; }
         public string Tag4 { get; set; }
         public string Tag5 { get; set; }
+
+        // Filled by the web manager's enrollment views, not by the projection.
+        public string[] Groups { get; set; }
+        public bool Selected { get; set; }
     }
 }

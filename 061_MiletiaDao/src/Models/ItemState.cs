@@ -19,5 +19,7 @@ namespace Miletia.Dao.Models
         Closed,
         [EnumMember(Value = "open")]
         Open,
+        // The web manager (073) names an open tree node expanded; it is written as "open".
+        expanded = Open,
     }
 }

@@ -21,7 +21,7 @@ namespace Miletia.Common.Agent
         /// <summary>
         /// Returns the Description of the enum member, or the member name when there is none.
         /// </summary>
-        public static string GetDescription(OperatingSystemType os)
+        public static string GetDescription(this OperatingSystemType os)
         {
             var type = os.GetType();
             // An undefined numeric value finds no member, so the number itself is returned as

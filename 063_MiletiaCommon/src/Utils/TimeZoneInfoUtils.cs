@@ -29,7 +29,7 @@ namespace Miletia.Common.Utils
     {
         private static readonly ILogger _logger = Logger.GetLogger("TimeZoneInfoBuilder");
 
-        public static TimeZoneInfo FindTimezone(string name)
+        public static TimeZoneInfo FindTimezone(this string name)
         {
             // Null or blank input gives the machine's local zone rather than an error.
             if (string.IsNullOrWhiteSpace(name)) return TimeZoneInfo.Local;

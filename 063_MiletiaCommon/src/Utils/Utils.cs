@@ -1336,7 +1336,7 @@ namespace Miletia.Common.Utils
         /// </summary>
         /// <param name="datetime">The date time.</param>
         /// <returns></returns>
-        public static DateTime GetPreciseDate(DateTime datetime)
+        public static DateTime GetPreciseDate(this DateTime datetime)
         {
             DateTime result = new DateTime(datetime.Date.Ticks, DateTimeKind.Utc)
                 .AddHours(datetime.Hour)

@@ -5,7 +5,6 @@ using Miletia.Common.Logging;
 using Miletia.Dao.Models.Conformity;
 using Miletia.Dao.Repository.Conformity;
 using Miletia.Manager.Common.Domain.Conformity;
-using Miletia.Manager.Common.Domain.Constants;
 using Miletia.Manager.Common.Utils;
 using Miletia.Web.Api.Interfaces;
 using Miletia.Web.Api.Miscellaneous;

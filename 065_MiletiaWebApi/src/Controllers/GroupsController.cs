@@ -3,19 +3,15 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Web;
-using Miletia.AndroidDevicesManagement.Common.Models.Enums.StatisticsFilters;
 using Miletia.Common;
 using Miletia.Common.Api;
 using Miletia.Common.Logging;
 using Miletia.Common.Manager;
 using Miletia.Common.PatchManagement.WindowsUpdate;
 using Miletia.Common.Utils;
-using Miletia.Common.Web.Utils;
 using Miletia.Dao.Models;
-using Miletia.Dao.Models.Common;
 using Miletia.Dao.Models.CustomFields;
 using Miletia.Dao.Models.Groups;
-using Miletia.Dao.Models.TemporaryPackages;
 using Miletia.Dao.Repository.Common;
 using Miletia.Dao.Repository.Groups;
 using Miletia.Dao.Repository.PatchManagement;
@@ -25,11 +21,9 @@ using Miletia.Manager.Common.Domain.Common;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Groups;
 using Miletia.Manager.Common.Domain.PatchManagement;
-using Miletia.Manager.Common.Domain.Statistics;
 using Miletia.Manager.Common.Models;
 using Miletia.Manager.Common.Models.Chart;
 using Miletia.Manager.Common.Utils;
-using Miletia.Reporting.Csv;
 using Miletia.Web.Api.Miscellaneous;
 using Miletia.Web.Api.Models;
 using Miletia.Web.Api.Models.Groups;
@@ -183,7 +177,7 @@ namespace Miletia.Web.Api.Controllers
 
 			foreach (var group in _daoGroupManual.GetRootChildren(scope, true).OrderBy(x => x.Name).ToArray())
 			{
-				var groupTree = group.ConvertToTree(_rootGroup, current, includeParent: true);
+				var groupTree = group.ConvertToTree(_rootGroup, current, isRoot: true);
 				// Only branches on the path to `current` are expanded. Other top-level groups stay
 				// collapsed without children.
 				if (ancestors.Contains(group.Id))
@@ -198,7 +192,7 @@ namespace Miletia.Web.Api.Controllers
 			if (_user.HasUnassigned)
 			{
 				var unassigned = _daoGroupManual.GetUnassignedGroup(_user)
-					.ConvertToTree(_rootGroup, current, includeParent: false);
+					.ConvertToTree(_rootGroup, current, isRoot: false);
 				groups.Add(unassigned);
 			}
 
@@ -449,13 +443,13 @@ namespace Miletia.Web.Api.Controllers
 			var apiDispatcher = new GroupApiDispatcher<IList<PatchManagementHistoryEntry>>(_daoGroupManual, _user)
 			{
 				UnassignedGroupAction = () =>
-					daoPatchManagement.GetRecentUpdatesSummary(groupId: 0, minLastOperationDate: minDate,
-						dayBoundaries: boundaries),
+					daoPatchManagement.GetRecentUpdatesSummary(0, minDate,
+						boundaries),
 				RootGroupAction = () =>
-					daoPatchManagement.GetRecentUpdatesSummary(minLastOperationDate: minDate,
-						dayBoundaries: boundaries),
+					daoPatchManagement.GetRecentUpdatesSummary(null, minDate,
+						boundaries),
 				SingleGroupAction = group =>
-					daoPatchManagement.GetRecentUpdatesSummary(group.Id, minDate, dayBoundaries: boundaries)
+					daoPatchManagement.GetRecentUpdatesSummary(group.Id, minDate, boundaries)
 			};
 
 			// If the dispatch fails without an ApiResult, execution continues and the chart is

@@ -13,6 +13,7 @@ using Miletia.Manager.Common.Domain.PatchManagement.WindowsUpdate;
 using Miletia.Manager.Engines.PatchManagement;
 using Miletia.Common.Api;
 using Miletia.Common.PatchManagement.WindowsUpdate;
+using Miletia.Common.Mqtt.PatchManagement;
 using Miletia.Dao;
 using Miletia.Dao.Grids;
 using Miletia.Dao.Models.PatchManagement.WindowsUpdate;

@@ -5,16 +5,9 @@ using System.Web.Mvc;
 using System.Web.UI;
 using Newtonsoft.Json;
 using Miletia.Common;
-using Miletia.Common.Exceptions;
 using Miletia.Common.Models.ApplicationConfiguration;
-using Miletia.Common.Web.Extenders.Authorization;
 using Miletia.Controllers.Web.Common;
-using Miletia.FileTransfer.Interfaces;
-using Miletia.FileTransfer.Services;
-using Miletia.Manager.Common.Businesses;
 using Miletia.Manager.Common.Domain;
-using Miletia.Manager.Common.Managers;
-using Miletia.Manager.Dao;
 
 namespace Miletia.Controllers.Web.ApplicationConfiguration.Controllers
 {

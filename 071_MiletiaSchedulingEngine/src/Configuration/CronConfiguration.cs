@@ -53,6 +53,26 @@ namespace Miletia.SchedulingEngine.Configuration
         }
 
         /// <summary>
+        /// The expression as users write it: the seconds field IsValidExpression adds (0) is
+        /// dropped and an open day field '?' reads '*' again.
+        /// </summary>
+        public static string GetShortExpression(string cronExpression)
+        {
+            if (string.IsNullOrWhiteSpace(cronExpression))
+            {
+                return cronExpression;
+            }
+
+            var fields = cronExpression.Split(new[] {' ', '\t'}, StringSplitOptions.RemoveEmptyEntries).ToList();
+            if (fields.Count == 6 && fields[0] == "0")
+            {
+                fields.RemoveAt(0);
+            }
+
+            return string.Join(" ", fields.Select(x => x == "?" ? "*" : x));
+        }
+
+        /// <summary>
         /// The first occurrence on or after start. False with no date when there is none, false
         /// with the date when it falls after the stop date (MinValue: no stop date).
         /// </summary>

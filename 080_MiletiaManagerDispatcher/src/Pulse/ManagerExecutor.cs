@@ -9,7 +9,6 @@ using Miletia.Common.Agent;
 using Miletia.Common.Command;
 using Miletia.Common.Logging;
 using Miletia.Common.Models;
-using Miletia.Common.Models.Maintenance;
 using Miletia.Common.Monitoring;
 using Miletia.Common.Notification;
 using Miletia.Common.Plugin;

@@ -5,7 +5,6 @@ using Miletia.Common.Agent;
 using Miletia.Common.Command;
 using Miletia.Common.Logging;
 using Miletia.Common.Models;
-using Miletia.Common.Models.Maintenance;
 using Miletia.Common.Notification;
 using Miletia.Common.Plugin;
 using Miletia.Dao;
@@ -44,14 +43,14 @@ namespace Miletia.Manager.Dispatcher.Pulse
         public virtual bool GetTasksQueue()
         {
             bool @return = false;
-            // Fetches up to 30 queued tasks for the server's own device entry, monitoring tasks
-            // included.
-            IList<Common.Command.Task> tasks = new TaskProcessEngine().TaskGetQueue(this.transaction,
+            // Fetches the queued tasks of the server's own device entry, marked as the manager so
+            // their responses are persisted.
+            IList<Miletia.Common.Command.Task> tasks = new TaskProcessEngine().TaskGetQueue(this.transaction,
                 DispatcherExtension.MANAGER_GUID,
                 30,
                 false,
                 false,
-                includeMonitor: true);
+                isManager: true);
             if (tasks.Count > 0)
             {
                 // Nothing is queued or run when none of the fetched tasks holds a command, and the
@@ -66,11 +65,11 @@ namespace Miletia.Manager.Dispatcher.Pulse
             return @return;
         }
 
-        private void AddRetrievedCommands(IEnumerable<Common.Command.Task> tasks)
+        private void AddRetrievedCommands(IEnumerable<Miletia.Common.Command.Task> tasks)
         {
             lock (lockTodo)
             {
-                foreach (Common.Command.Task task in tasks)
+                foreach (Miletia.Common.Command.Task task in tasks)
                 {
                     Logger.GetLogger(this).Debug("This Task contain {0} commands", task.Commands.Count);
 

@@ -18,7 +18,12 @@ namespace Miletia.Common.Models.DeviceSecurity
             /// <summary>
             /// pass > mac
             /// </summary>
-            MacAddressBefore = 2
+            MacAddressBefore = 2,
+
+            // Names the web controllers use.
+            None = Normal,
+            Front = MacAddressAfter,
+            Prefixed = MacAddressAfter
         }
 
         public Int32 MessageNumber { get; set; }

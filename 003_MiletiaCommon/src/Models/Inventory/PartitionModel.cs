@@ -14,6 +14,8 @@ namespace Miletia.Common.Models.Inventory
 
         public int? DiskIndex { get; set; }
 
+        public string DiskName { get; set; }
+
         public int? Index { get; set; }
 
         public string Letter { get; set; }

@@ -9,7 +9,6 @@ namespace Miletia.Manager.Engine.AgentAutomaticUpdate
     using Miletia.Dao;
     using Miletia.Dao.Repository.Common;
     using Miletia.Dao.Repository.File;
-    using Miletia.Dao.Repository.Manager.Engine;
     using Miletia.Dao.Repository.WebManager;
     using Miletia.Manager.Common.Domain.Common;
     using Miletia.Manager.Common.Domain.Config;

@@ -1,9 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using Miletia.AutomaticPolicies;
-using Miletia.AutomaticPolicies.TriggerImpl.WindowsUpdates;
 using Miletia.Common.AutomaticPolicies;
-using Miletia.Common.DangerousMode;
 using Miletia.Common.Logging;
 using Miletia.Dao;
 using Miletia.Dao.Interceptors;
@@ -13,7 +10,6 @@ using Miletia.Manager.AutomaticPolicies.Trigger;
 using Miletia.Manager.AutomaticPolicies.TriggersData;
 using Miletia.Manager.Common.Domain.AutomaticPolicies;
 using Miletia.Manager.Common.Domain.Config;
-using Miletia.Manager.Common.Domain.DangerousMode;
 using Miletia.Manager.Common.Domain.Monitoring;
 using Miletia.Manager.Common.Domain.Tasks;
 using Miletia.Manager.Conformity;

@@ -48,6 +48,8 @@ namespace Miletia.AndroidDevicesManagement.Dao.Pocos
         /// <summary>
         /// Enterprise was deleted.
         /// </summary>
-        Deleted = 8
+        Deleted = 8,
+        // The web manager (073) names a ready enterprise active.
+        ENTERPRISE_ACTIVE = Ready
     }
 }

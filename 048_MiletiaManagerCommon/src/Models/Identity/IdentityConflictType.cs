@@ -18,6 +18,10 @@ namespace Miletia.Manager.Common.Models.Identity
     Hostname          = 0x4,
     Motherboard       = 0x8,
     Bios              = 0x10,
-    DiskDrives        = 0x20
+    DiskDrives        = 0x20,
+    // Names the agent identifier search uses: the disks, the machine name, and both SID and hostname
+    Drives            = DiskDrives,
+    Machine           = Hostname,
+    SecurityIdentifierHostname = SecurityIdentifier | Hostname
   }
 }

@@ -19,7 +19,11 @@ namespace Miletia.Manager.Common.Models.WebService
     [EnumMember]
     Incident,
     [EnumMember]
-    Plugin
+    Plugin,
+    /// <summary>
+    /// The web service's name for agents (devices.json); no EnumMember, so the wire contract is unchanged.
+    /// </summary>
+    Device = Agent
   }
 
   /// <summary>
@@ -42,7 +46,12 @@ namespace Miletia.Manager.Common.Models.WebService
     /// Wrapper "In(op(value))" of the reporting query string: its inner criterion is inverted.
     /// </summary>
     [EnumMember]
-    In
+    In,
+    /// <summary>
+    /// The field holds no value; the criterion carries no value to check.
+    /// </summary>
+    [EnumMember]
+    IsNull
   }
 
   [DataContract(Namespace = "http://www.vendor.example/ws")]

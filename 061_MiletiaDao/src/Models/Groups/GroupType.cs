@@ -13,6 +13,8 @@ namespace Miletia.Dao.Models.Groups
         AllGroups,
         AllDevices,
         Static,
-        ActiveDirectory
+        ActiveDirectory,
+        Organization = AllDevices,
+        Group = Static
     }
 }

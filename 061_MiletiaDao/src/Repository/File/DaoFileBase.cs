@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Miletia.Manager.Common.Domain.File;
 
@@ -17,6 +18,14 @@ namespace Miletia.Dao.Repository.File
         public virtual T GetById(int id)
         {
             return session.Get<T>(id);
+        }
+
+        /// <summary>
+        /// The file name of the file with this id; null when there is none (e.g. id 0, no script).
+        /// </summary>
+        public virtual string GetFileNameById(int id)
+        {
+            return GetById(id)?.Filename;
         }
 
         /// <summary>
@@ -69,6 +78,14 @@ namespace Miletia.Dao.Repository.File
     {
         public DaoFileBase(DaoTransaction transaction) : base(transaction)
         {
+        }
+
+        /// <summary>
+        /// The files that have no checksum yet.
+        /// </summary>
+        public IList<FileBasePoco> GetAllWithoutChecksum()
+        {
+            return session.QueryOver<FileBasePoco>().Where(x => x.Checksum == null).List();
         }
     }
 }

@@ -6,7 +6,7 @@ using Miletia.Manager.Common.Domain.Scheduling;
 
 namespace Miletia.Dao.Repository.Scheduling
 {
-    public class DaoSchedulingConfiguration : DaoBase<SchedulingConfiguration, int>
+    public class DaoSchedulingConfiguration : DaoBase<SchedulingConfiguration, int>, IDaoSchedulingConfiguration
     {
         /// <summary>
         /// Constructor

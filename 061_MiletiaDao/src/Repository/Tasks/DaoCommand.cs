@@ -31,10 +31,13 @@ namespace Miletia.Dao.Repository.Tasks
             return session.QueryOver<CommandPoco>().Where(x => x.Guid == guid).Take(1).SingleOrDefault();
         }
 
-        public IList<ICommand<IModelCommand>> GetAllBinaryCommandsForTask(int taskId)
+        /// <summary>
+        /// The commands of a task in their order; the caller reads each BinaryCommand, which may
+        /// fail to deserialize.
+        /// </summary>
+        public IList<CommandPoco> GetAllBinaryCommandsForTask(int taskId)
         {
-            return session.QueryOver<CommandPoco>().Where(x => x.Task.Id == taskId).OrderBy(x => x.Id).Asc.List()
-                .Select(x => x.BinaryCommand).ToList();
+            return session.QueryOver<CommandPoco>().Where(x => x.Task.Id == taskId).OrderBy(x => x.Id).Asc.List();
         }
 
         /// <summary>

@@ -238,6 +238,75 @@ namespace Miletia.Dao.Repository.Tasks
                 .SetProjection(Projections.Property(() => assigned.Task_Id));
         }
 
+        /// <summary>
+        /// Remote control sessions (tasks carrying a VNC proxy command), one row per device:
+        /// scheduled date, end date, publishing user, IP address, host name, group name, group
+        /// path and task state. A user limits the rows to the tasks that user published; group 0
+        /// is the unassigned devices; a device identifier wins over the group.
+        /// </summary>
+        public IList<object> GetRemoteControl(UserPoco user, DateTime? start, DateTime? end, int? groupId, Guid agentIdentifier, bool excludeAndroidAgents)
+        {
+            string commandType = typeof(Miletia.Common.Commands.GeneralConfiguration.VncProxyCommand).ToString();
+            var query = session.Query<TaskAssignedPoco>()
+                .Where(x => !x.Agent.Removed && x.Task.Commands.Any(c => c.CommandType == commandType));
+            if (user != null)
+            {
+                query = query.Where(x => x.Task.PublisherType == PublisherType.User && x.Task.PublisherId == user.Id);
+            }
+            if (start.HasValue)
+            {
+                query = query.Where(x => x.Task.DateScheduled >= start.Value);
+            }
+            if (end.HasValue)
+            {
+                query = query.Where(x => x.Task.DateScheduled <= end.Value);
+            }
+            if (excludeAndroidAgents)
+            {
+                query = query.Where(x => x.Agent.OSFamily != OSFamily.Android);
+            }
+            if (agentIdentifier != Guid.Empty)
+            {
+                query = query.Where(x => x.Agent.AgentIdentifier == agentIdentifier);
+            }
+            else if (groupId == 0)
+            {
+                query = query.Where(x => x.Agent.Group == null);
+            }
+            else if (groupId.HasValue)
+            {
+                query = query.Where(x => x.Agent.Group.Id == groupId.Value);
+            }
+
+            var users = new Dictionary<int, string>();
+            return query.OrderByDescending(x => x.Task.DateScheduled).ToList().Select(x =>
+            {
+                if (!users.TryGetValue(x.Task.PublisherId, out string login))
+                {
+                    login = x.Task.PublisherType == PublisherType.User ? session.Get<UserPoco>(x.Task.PublisherId)?.Login : null;
+                    users[x.Task.PublisherId] = login;
+                }
+
+                var path = new List<string>();
+                for (var group = x.Agent.Group; group != null; group = group.Parent)
+                {
+                    path.Insert(0, group.Name);
+                }
+
+                return (object)new object[]
+                {
+                    DateTime.SpecifyKind(x.Task.DateScheduled, DateTimeKind.Utc),
+                    DateTime.SpecifyKind(x.Task.DateStop, DateTimeKind.Utc),
+                    login,
+                    x.Agent.IpAddress,
+                    x.Agent.MachineName,
+                    x.Agent.Group?.Name,
+                    string.Join(" > ", path),
+                    x.Task.State.ToString()
+                };
+            }).ToList();
+        }
+
         public void DeleteWithChilds(TaskPoco task, DaoTransaction daoTransaction)
         {
             DeleteTask(task.Id, out _, out _);

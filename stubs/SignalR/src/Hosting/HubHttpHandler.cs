@@ -63,11 +63,19 @@ namespace SignalR.Hosting
         }
 
         /// <summary>
+        /// Keeps the hubs' route out of the URLs the application generates for its own actions.
+        /// </summary>
+        private class IncomingOnlyConstraint : IRouteConstraint
+        {
+            public bool Match(HttpContextBase httpContext, Route route, string parameterName, RouteValueDictionary values, RouteDirection routeDirection) => routeDirection == RouteDirection.IncomingRequest;
+        }
+
+        /// <summary>
         /// Maps the hubs' end point under <paramref name="url"/>.
         /// </summary>
         public static void MapHubs(this RouteCollection routes, string url = "signalr")
         {
-            routes.Add(new Route(url + "/{action}", new HubRouteHandler()));
+            routes.Add(new Route(url + "/{action}", null, new RouteValueDictionary { { "action", new IncomingOnlyConstraint() } }, new HubRouteHandler()));
         }
     }
 }

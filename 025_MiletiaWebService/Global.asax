@@ -1,0 +1,1 @@
+<%@ Application Inherits="Miletia.Web.Service.Global" Language="C#" %>
