@@ -1209,15 +1209,15 @@ namespace Miletia.Controllers.Web.Common
 
             if (requiresDefaultPasswordChange)
             {
-                context.HttpContext.Response.RedirectToRoute("ChangeDefaultPassword");
+                RedirectToRoute(context, "ChangeDefaultPassword");
             }
             else if (requiresTwoFactorConfiguration)
             {
-                context.HttpContext.Response.RedirectToRoute("Configure2Fa");
+                RedirectToRoute(context, "Configure2Fa");
             }
             else if (!isChangePasswordOrTwoFaConfigAction && isLicenseAllowingAction)
             {
-                context.HttpContext.Response.RedirectToRoute("Registration");
+                RedirectToRoute(context, "Registration");
             }
             else if (isErrorAction)
             {
@@ -1227,6 +1227,15 @@ namespace Miletia.Controllers.Web.Common
             {
                 this.ExecuteActionPreprocessing(context);
             }
+        }
+
+        /// <summary>
+        /// Redirects to the named route's URL (Response.RedirectToRoute, which Mono's
+        /// HttpResponseWrapper does not implement).
+        /// </summary>
+        private static void RedirectToRoute(ActionExecutingContext context, string routeName)
+        {
+            context.HttpContext.Response.Redirect(RouteTable.Routes.GetVirtualPath(context.RequestContext, routeName, new RouteValueDictionary()).VirtualPath, false);
         }
 
         /// <summary>

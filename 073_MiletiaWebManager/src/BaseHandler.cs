@@ -76,7 +76,7 @@ namespace Miletia.Web.Manager
         public virtual void ProcessRequest(HttpContext context)
         {
             // Set the name of the current thread
-            Utils.SetThreadName("Handler - ProcessRequest : " + context.Request.PathInfo);
+            Miletia.Common.Utils.Utils.SetThreadName("Handler - ProcessRequest : " + context.Request.PathInfo);
 
             // Ensure that the requester is allowed to use the handler
             if (!HandlerUtils.CanProcessRequest(context))
@@ -86,7 +86,7 @@ namespace Miletia.Web.Manager
             }
 
             // Create the serializer regarding the request content type
-            _serializer = Serializer.GetSerializer(context.Request.ContentType);
+            _serializer = Miletia.Common.Serialization.Serializer.GetSerializer(context.Request.ContentType);
 
             // De-serialize request body
             var wrapper = _serializer.DeSerialize(context.Request.InputStream) as Wrapper;

@@ -1,7 +1,7 @@
 namespace Miletia.Web.Manager
 {
 	using System.Collections.Generic;
-	using Common.Domain.Tasks;
+	using Miletia.Manager.Common.Domain.Tasks;
 	using Common.Web;
 
 	public class GlobalDataManager : GlobalData

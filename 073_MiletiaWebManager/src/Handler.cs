@@ -9,7 +9,7 @@ namespace Miletia.Web.Manager
 	using Common.Actions;
 	using Common.Logging;
 	using Common.Serialization;
-	using Common.Serialization.Wrapper;
+	using static Common.Serialization.Wrapper;
 	using Dao;
 
 	public class Handler : BaseHandler

@@ -10,7 +10,9 @@ namespace WUApiLib
     /// <summary>
     /// This is an embedded interop type. With ComImport and TypeIdentifier, the runtime matches it
     /// by Guid to the same interface embedded in other assemblies. The Guid and every DispId must
-    /// stay as the type library defines them. Gaps in the DispIds are members not declared here.
+    /// stay as the type library defines them. Gaps in the DispIds are members not declared here;
+    /// an interface with such gaps, or with members out of the type library's order, is
+    /// IDispatch-only, so its calls go by DispId and not by vtable slot.
     /// </summary>
     [ComImport, Guid("E7A4D634-7942-4DD9-A111-82228BA33901"), TypeIdentifier]
     public interface IAutomaticUpdatesResults
@@ -34,7 +36,7 @@ namespace WUApiLib
         dphVerifying = 3
     }
 
-    [ComImport, Guid("81DDC1B8-9D35-47A6-B471-5B80F519223B"), DefaultMember("Name"), TypeIdentifier]
+    [ComImport, Guid("81DDC1B8-9D35-47A6-B471-5B80F519223B"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch), DefaultMember("Name"), TypeIdentifier]
     public interface ICategory
     {
         /// <summary>
@@ -58,7 +60,7 @@ namespace WUApiLib
             get; }
     }
 
-    [ComImport, Guid("3A56BFB8-576C-43F7-9335-FE4838FD7E37"), DefaultMember("Item"), TypeIdentifier]
+    [ComImport, Guid("3A56BFB8-576C-43F7-9335-FE4838FD7E37"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch), DefaultMember("Item"), TypeIdentifier]
     public interface ICategoryCollection : IEnumerable
     {
         /// <summary>
@@ -85,7 +87,7 @@ namespace WUApiLib
             [In, MarshalAs(UnmanagedType.Interface)] IDownloadCompletedCallbackArgs callbackArgs);
     }
 
-    [ComImport, Guid("C574DE85-7358-43F6-AAE8-8697E62D8BA7"), TypeIdentifier]
+    [ComImport, Guid("C574DE85-7358-43F6-AAE8-8697E62D8BA7"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch), TypeIdentifier]
     public interface IDownloadJob
     {
         [DispId(0x60020001)]
@@ -106,7 +108,7 @@ namespace WUApiLib
         void RequestAbort();
     }
 
-    [ComImport, Guid("D31A5BAC-F719-4178-9DBB-5E2CB47FD18A"), TypeIdentifier]
+    [ComImport, Guid("D31A5BAC-F719-4178-9DBB-5E2CB47FD18A"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch), TypeIdentifier]
     public interface IDownloadProgress
     {
         /// <summary>
@@ -218,7 +220,7 @@ namespace WUApiLib
             [In, MarshalAs(UnmanagedType.Interface)] IInstallationCompletedCallbackArgs callbackArgs);
     }
 
-    [ComImport, Guid("5C209F0B-BAD5-432A-9556-4699BED2638A"), TypeIdentifier]
+    [ComImport, Guid("5C209F0B-BAD5-432A-9556-4699BED2638A"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch), TypeIdentifier]
     public interface IInstallationJob
     {
         [DispId(0x60020001)]
@@ -269,7 +271,7 @@ namespace WUApiLib
             get; }
     }
 
-    [ComImport, Guid("A43C56D6-7451-48D4-AF96-B6CD2D0D9B7A"), TypeIdentifier]
+    [ComImport, Guid("A43C56D6-7451-48D4-AF96-B6CD2D0D9B7A"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch), TypeIdentifier]
     public interface IInstallationResult
     {
         [DispId(0x60020001)]
@@ -285,7 +287,7 @@ namespace WUApiLib
     /// ResultCode is at 0x60020001 and Updates at 0x60020003; the member between them is not
     /// declared.
     /// </summary>
-    [ComImport, Guid("D40CFF62-E08C-4498-941A-01E25F0FD33C"), TypeIdentifier]
+    [ComImport, Guid("D40CFF62-E08C-4498-941A-01E25F0FD33C"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch), TypeIdentifier]
     public interface ISearchResult
     {
         [DispId(0x60020001)]

@@ -4,6 +4,7 @@ using System.IO;
 using System.Web;
 using System.Xml;
 using Miletia.Common;
+using Miletia.Common.Agent;
 using Miletia.Common.Logging;
 using Miletia.Common.Utils;
 using Miletia.Manager.Common.Domain.Config;

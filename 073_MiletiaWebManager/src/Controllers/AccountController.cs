@@ -19,12 +19,11 @@ using Miletia.Dao;
 using Miletia.Dao.Repository.Common;
 using Miletia.Dao.Repository.Groups;
 using Miletia.Dao.Repository.WebManager;
+using Miletia.Manager.Common;
 using Miletia.Manager.Common.Domain.Groups;
 using Miletia.Manager.Common.Domain.WebApi;
 using Miletia.Manager.Common.Domain.WebManager;
-using Miletia.Manager.Common.Manager;
 using Miletia.Manager.Common.Utils;
-using Miletia.Manager.Common.Utils.Extensions;
 using Miletia.Web.Manager.Engine;
 using Miletia.Web.Manager.Models;
 using Miletia.Web.Manager.Models.Account;
@@ -258,7 +257,8 @@ namespace Miletia.Web.Manager.Controllers
                 formsCookie.Domain = "";
                 formsCookie.HttpOnly = true;
                 formsCookie.Secure = true;
-                formsCookie.SameSite = SameSiteMode.Strict;
+                // Mono's System.Web has no HttpCookie.SameSite: the attribute rides on the path.
+                formsCookie.Path = "/; SameSite=Strict";
                 Response.SetCookie(formsCookie);
             }
         }
@@ -675,6 +675,42 @@ namespace Miletia.Web.Manager.Controllers
         }
 
         /// <summary>
+        /// Return the page shown when a request was refused as malformed (HTTP 400)
+        /// </summary>
+        /// <returns>the BadRequest view</returns>
+        [AcceptVerbs(HttpVerbs.Get)]
+        [AllowAnonymous]
+        [AllowNotRegistered]
+        public ActionResult BadRequest()
+        {
+            return PartialView();
+        }
+
+        /// <summary>
+        /// Return the page shown when the user may not access an entity (HTTP 403)
+        /// </summary>
+        /// <returns>the Forbidden view</returns>
+        [AcceptVerbs(HttpVerbs.Get)]
+        [AllowAnonymous]
+        [AllowNotRegistered]
+        public ActionResult Forbidden()
+        {
+            return PartialView();
+        }
+
+        /// <summary>
+        /// Return the page shown when the requested entity does not exist (HTTP 404)
+        /// </summary>
+        /// <returns>the NotFound view</returns>
+        [AcceptVerbs(HttpVerbs.Get)]
+        [AllowAnonymous]
+        [AllowNotRegistered]
+        public ActionResult NotFound()
+        {
+            return PartialView();
+        }
+
+        /// <summary>
         /// Method Ajax to get the data about the users
         /// </summary>
         /// <returns>list of user information associated with everyone users</returns>
@@ -993,7 +1029,7 @@ namespace Miletia.Web.Manager.Controllers
             var user = LoggedUser;
             if (user == null)
                 return new JsonNetResult(false, Formatting.None);
-            return new JsonNetResult(user.Origin == UserPoco.UserOrigin.LOCAL_USER && string.IsNullOrWhiteSpace(user.Email), Formatting.None);
+            return new JsonNetResult(user.Origin == UserPoco.UserOrigin.Local && string.IsNullOrWhiteSpace(user.Email), Formatting.None);
         }
 
         /// <summary>
@@ -1152,7 +1188,7 @@ namespace Miletia.Web.Manager.Controllers
                                       Password = password.Sha256Encrypt(),
                                       Profile = profile, Roles = new List<RolePoco>(profile.Roles),
                                       IsActivate = active,
-                                      Origin = UserPoco.UserOrigin.LOCAL_USER,
+                                      Origin = UserPoco.UserOrigin.Local,
                                       TwoFAEnabled = tfa && !ConfigurationManager.Is2FaRequired(),
                                       SecretKey = secretKey
             };
@@ -1257,7 +1293,7 @@ namespace Miletia.Web.Manager.Controllers
             if (user == null)
                 throw new ArgumentNullException(nameof(user));
 
-            if (user.Origin == UserPoco.UserOrigin.LOCAL_USER)
+            if (user.Origin == UserPoco.UserOrigin.Local)
             {
                 if (string.IsNullOrWhiteSpace(firstname))
                     throw new ArgumentNullException(nameof(firstname));

@@ -13,7 +13,6 @@ using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.File;
 using Miletia.Dao;
 using Miletia.Dao.Repository.File;
-using Miletia.Manager.Common.Domain.Login;
 using Miletia.Manager.Queue;
 using Miletia.Async.EventArgs;
 

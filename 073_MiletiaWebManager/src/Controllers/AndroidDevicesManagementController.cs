@@ -25,7 +25,6 @@ using Miletia.Dao.Repository;
 using Miletia.Dao.Repository.Groups;
 using Miletia.Manager.Common.Domain.Groups;
 using Miletia.Manager.Common.Domain.Tasks;
-using Miletia.Manager.Common.Domain.Users;
 using Miletia.Manager.Common.Utils;
 using Miletia.Web.Manager.Models;
 using Miletia.Common.Commands;
@@ -92,7 +91,7 @@ namespace Miletia.Web.Manager.Controllers
             AndroidEnterpriseModel enterprise;
             try
             {
-                enterprise = _androidEngine.GetEnterpriseForUi(Transaction, enterpriseId, withFamilyCheck: false);
+                enterprise = _androidEngine.GetEnterpriseForUi(Transaction, enterpriseId);
             }
             catch (NHibernate.ObjectNotFoundException)
             {
@@ -178,7 +177,7 @@ namespace Miletia.Web.Manager.Controllers
         [AuthorizeAttribute(Roles = "android_administrate,android_manage"), ActionName("SetCurrentEnterprise"), HttpPost]
         public ActionResult SetCurrentEnterprise(Guid enterpriseId)
         {
-            var enterprise = _androidEngine.GetEnterpriseForUi(Transaction, enterpriseId, withFamilyCheck: false);
+            var enterprise = _androidEngine.GetEnterpriseForUi(Transaction, enterpriseId);
             return SetCurrentEnterprise(enterprise);
         }
 
@@ -217,7 +216,7 @@ namespace Miletia.Web.Manager.Controllers
             var daoGroup = daoFactory.CreateDaoGroupManual(Transaction);
             var rootGroup = daoGroup.GetRootGroup();
             
-            var tree = GroupsUtils.ConvertToTree(daoGroup.GetGroup(LoggedUser, rootGroup, isFullTree: !_androidEngine.IsEndUserInstallation), rootGroup, null, false, false, false, false);
+            var tree = daoGroup.GetGroup(LoggedUser, rootGroup).ConvertToTree(rootGroup, null, false, false, false, false);
             tree.State = ItemState.expanded;
 
             var children = new List<TreeItem>();
@@ -228,10 +227,10 @@ namespace Miletia.Web.Manager.Controllers
                 allowedGroups = LoggedUser.GroupsGranted.Select(x => x.Id).ToArray();
             }
 
-            foreach (var group in daoGroup.GetRootChildren(allowedGroups, hideDummyGroup: false))
+            foreach (var group in daoGroup.GetRootChildren(allowedGroups))
             {
                 var canAccess = !(groupId.HasValue && groupId.Value == group.Id) && used.Contains(group.Id);
-                var child = GroupsUtils.ConvertToTree(group, rootGroup, null, true, false, true, canAccess);
+                var child = group.ConvertToTree(rootGroup, null, true, false, true, canAccess);
                 children.Add(child);
             }
 
@@ -411,7 +410,7 @@ namespace Miletia.Web.Manager.Controllers
 
             if (string.IsNullOrEmpty(packageName))
             {
-                return new HttpStatusCodeResult(HttpStatusCode.BadRequest, "Package name is required.");
+                return new HttpStatusCodeResult((int)HttpStatusCode.BadRequest, "Package name is required.");
             }
 
             return Do(() =>
@@ -483,7 +482,7 @@ namespace Miletia.Web.Manager.Controllers
         public ActionResult GetEnterprise(Guid enterpriseId)
         {
             Transaction.IsReadOnly = true;
-            return Do(() => new JsonNetResult(_androidEngine.GetEnterpriseForUi(Transaction, enterpriseId, withFamilyCheck: true)));
+            return Do(() => new JsonNetResult(_androidEngine.GetEnterpriseForUi(Transaction, enterpriseId)));
         }
 
         private ActionResult Do<T>(Func<T> action) where T : ActionResult
@@ -508,7 +507,7 @@ namespace Miletia.Web.Manager.Controllers
             catch (Exception ex)
             {
                 _logger.Error(ex);
-                return new HttpStatusCodeResult(HttpStatusCode.InternalServerError);
+                return new HttpStatusCodeResult((int)HttpStatusCode.InternalServerError);
             }
         }
 
@@ -517,7 +516,7 @@ namespace Miletia.Web.Manager.Controllers
             try
             {
                 action();
-                return new HttpStatusCodeResult(HttpStatusCode.NoContent);
+                return new HttpStatusCodeResult((int)HttpStatusCode.NoContent);
             }
             catch (AndroidDevicesManagementException ex)
             {
@@ -535,7 +534,7 @@ namespace Miletia.Web.Manager.Controllers
             catch (Exception ex)
             {
                 _logger.Error(ex);
-                return new HttpStatusCodeResult(HttpStatusCode.InternalServerError);
+                return new HttpStatusCodeResult((int)HttpStatusCode.InternalServerError);
             }
         }
 
@@ -664,7 +663,7 @@ namespace Miletia.Web.Manager.Controllers
 
                 if (agentIdentifier.HasValue)
                 {
-                    PublishCommand(command, new[] { agentIdentifier.Value }, groupPublication: false);
+                    PublishCommand(command, new[] { agentIdentifier.Value });
                 }
                 else
                 {
@@ -690,7 +689,7 @@ namespace Miletia.Web.Manager.Controllers
 
             return Do(() =>
             {
-                var enterprise = _androidEngine.GetEnterpriseForUi(Transaction, DataSession.AndroidEnterprise.Value, withFamilyCheck: false);
+                var enterprise = _androidEngine.GetEnterpriseForUi(Transaction, DataSession.AndroidEnterprise.Value);
 
                 if (enterprise.GroupId.HasValue)
                 {
@@ -775,7 +774,7 @@ namespace Miletia.Web.Manager.Controllers
         {
             if (string.IsNullOrEmpty(packageName))
             {
-                return new HttpStatusCodeResult(HttpStatusCode.BadRequest, "Package name is required.");
+                return new HttpStatusCodeResult((int)HttpStatusCode.BadRequest, "Package name is required.");
             }
 
             return Do(() =>
@@ -795,7 +794,7 @@ namespace Miletia.Web.Manager.Controllers
 
             if (string.IsNullOrEmpty(packageNames))
             {
-                return new HttpStatusCodeResult(HttpStatusCode.BadRequest, "Package names are required.");
+                return new HttpStatusCodeResult((int)HttpStatusCode.BadRequest, "Package names are required.");
             }
 
             return Do(() =>
@@ -833,7 +832,7 @@ namespace Miletia.Web.Manager.Controllers
 
             if (string.IsNullOrEmpty(packageName))
             {
-                return new HttpStatusCodeResult(HttpStatusCode.BadRequest, "Package name is required.");
+                return new HttpStatusCodeResult((int)HttpStatusCode.BadRequest, "Package name is required.");
             }
 
             return Do(() =>
@@ -864,12 +863,12 @@ namespace Miletia.Web.Manager.Controllers
                     _androidEngine.ProcessNotification(Transaction, subscription, data);
                 }
 
-                return new HttpStatusCodeResult(HttpStatusCode.OK);
+                return new HttpStatusCodeResult((int)HttpStatusCode.OK);
             }
             catch (Exception ex)
             {
                 _logger.Error(ex.Message);
-                return new HttpStatusCodeResult(HttpStatusCode.InternalServerError);
+                return new HttpStatusCodeResult((int)HttpStatusCode.InternalServerError);
             }
         }
 
@@ -958,7 +957,7 @@ namespace Miletia.Web.Manager.Controllers
                     Model = new LockAndroidModel(),
                 };
 
-                PublishCommand(command, new[] { agentIdentifier }, groupPublication: false);
+                PublishCommand(command, new[] { agentIdentifier });
                 return new HttpStatusCodeResult(200);
             });
         }
@@ -976,7 +975,7 @@ namespace Miletia.Web.Manager.Controllers
                     Model = new RebootAndroidModel(),
                 };
 
-                PublishCommand(command, new[] { agentIdentifier }, groupPublication: false);
+                PublishCommand(command, new[] { agentIdentifier });
                 return new HttpStatusCodeResult(200);
             });
         }
@@ -994,7 +993,7 @@ namespace Miletia.Web.Manager.Controllers
                     Model = new StopLostModeAndroidModel(),
                 };
 
-                PublishCommand(command, new[] { agentIdentifier }, groupPublication: false);
+                PublishCommand(command, new[] { agentIdentifier });
                 return new HttpStatusCodeResult(200);
             });
         }
@@ -1012,7 +1011,7 @@ namespace Miletia.Web.Manager.Controllers
                     Model = new RelinquishOwnershipAndroidModel(),
                 };
 
-                PublishCommand(command, new[] { agentIdentifier }, groupPublication: false);
+                PublishCommand(command, new[] { agentIdentifier });
                 return new HttpStatusCodeResult(200);
             });
         }

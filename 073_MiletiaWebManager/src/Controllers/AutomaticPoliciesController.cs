@@ -13,13 +13,12 @@ using Miletia.AccountEngine;
 using Miletia.AndroidDevicesManagement;
 using Miletia.Common;
 using Miletia.Common.AutomaticPolicies;
+using Miletia.Common.Conformity;
 using Miletia.Common.Logging;
 using Miletia.Common.Manager;
 using Miletia.Common.Utils;
 using Miletia.Controllers.Web.Common;
 using Miletia.Dao;
-using Miletia.Dao.Criterions;
-using Miletia.Dao.Criterions.Common;
 using Miletia.Dao.Interceptors;
 using Miletia.Dao.Repository;
 using Miletia.Dao.Repository.Common;
@@ -41,8 +40,6 @@ using Miletia.Manager.Common.Models;
 using Miletia.Manager.Common.Utils;
 using Miletia.Manager.Common.Wizard;
 using Miletia.Manager.Engine.Interceptors;
-using Miletia.Manager.MQTT;
-using Miletia.Reporting;
 using Miletia.Web.Manager.ControllersUtils;
 using Miletia.Web.Manager.Models.Conformity;
 namespace Miletia.Web.Manager.Controllers
@@ -372,7 +369,7 @@ namespace Miletia.Web.Manager.Controllers
                     AutomaticPolicyConditionInventory actionInventory = conditionSettings.Settings as AutomaticPolicyConditionInventory;
                     if (actionInventory.conformityProperty != null)
                     {
-                        if (actionInventory.conformityProperty.PropertyType == ((int)ConformityType.State).ToString() && actionInventory.conformityProperty.Property == customFieldId.ToString())
+                        if (actionInventory.conformityProperty.PropertyType == ((int)ConformityPropertyType.CustomField).ToString() && actionInventory.conformityProperty.Property == customFieldId.ToString())
                         {
                             poco.Add(conditionSettings);
                             daoConditions.Delete(conditionSettings);
@@ -751,7 +748,7 @@ namespace Miletia.Web.Manager.Controllers
 
                         bool Warn = false;
 
-                        jsonCondition = AutomaticPolicyControllerUtils.EditionGetConditionsData(recipePoco, context, LoggedUser, out Warn);
+                        jsonCondition = AutomaticPolicyControllerUtils.EditionGetConditionsData(recipePoco, context, LoggedUser, ref Warn);
 
                         jsonAction = AutomaticPolicyControllerUtils.EditionGetActionsData(recipePoco, context, LoggedUser);
 
@@ -1098,7 +1095,7 @@ namespace Miletia.Web.Manager.Controllers
 
             wizard.Page.Description = "Automatic_Policy_Trigger_Inventory_Change_Scope_Title";
 
-            foreach (TriggerType type in Enum.GetValues(typeof(TriggerType)))
+            foreach (TriggerType type in Enum.GetValues(typeof(TriggerType)).Cast<TriggerType>().Distinct())
             {
                 WizardPage page = null;
 
@@ -1172,7 +1169,7 @@ namespace Miletia.Web.Manager.Controllers
 
             wizard.Page.Description = "Automatic_Policy_Trigger_Inventory_Change_Scope_Title";
 
-            foreach (TriggerType type in Enum.GetValues(typeof(TriggerType)))
+            foreach (TriggerType type in Enum.GetValues(typeof(TriggerType)).Cast<TriggerType>().Distinct())
             {
                 WizardPage page = null;
 
@@ -1251,7 +1248,7 @@ namespace Miletia.Web.Manager.Controllers
 
             wizard.Page.Description = "Automatic_Policy_Action_Choose";
 
-            foreach (ActionType type in Enum.GetValues(typeof(ActionType)))
+            foreach (ActionType type in Enum.GetValues(typeof(ActionType)).Cast<ActionType>().Distinct())
             {
                 string select = string.Empty;
 
@@ -1361,7 +1358,7 @@ namespace Miletia.Web.Manager.Controllers
 
             wizard.Page.Description = "Automatic_Policy_Condition_Choose_Condition";
 
-            foreach (ConditionType type in Enum.GetValues(typeof(ConditionType)))
+            foreach (ConditionType type in Enum.GetValues(typeof(ConditionType)).Cast<ConditionType>().Distinct())
             {
                 var select = string.Empty;
 

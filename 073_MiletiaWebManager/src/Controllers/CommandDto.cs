@@ -1,13 +1,9 @@
 using System;
 using System.Threading.Tasks;
 using Miletia.Common.Command;
-using Miletia.Dao.Repository.CommonManager;
-using Miletia.Dao.Repository.MonitoringManager;
-using Miletia.Manager.Common.Domain.Common.CustomFields;
 using Miletia.Manager.Common.Domain.Monitoring;
 using Miletia.Manager.Common.Domain.Tasks;
 using static Miletia.Manager.Common.Domain.Tasks.TaskPoco;
-using Miletia.Manager.Common.Domain.Devices;
 
 namespace Miletia.Web.Manager.Controllers
 {

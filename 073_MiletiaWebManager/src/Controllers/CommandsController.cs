@@ -9,7 +9,6 @@ using Miletia.Common.Commands.DeviceConfiguration;
 using Miletia.Common.Logging;
 using Miletia.Common.Models.DeviceConfiguration;
 using Miletia.Common.Utils;
-using Miletia.Common.Web.Utilities;
 using Miletia.Controllers.Web.Common;
 using Miletia.Dao.Grids;
 using Miletia.Dao.Repository.File;
@@ -24,7 +23,6 @@ using Miletia.ReportingEngine.Grid;
 using Miletia.ReportingEngine.Query;
 using Miletia.ReportingEngine.Query.Filters;
 using Miletia.Manager.PluginsEngine;
-using Miletia.Manager.PluginsEngine.Fields;
 
 namespace Miletia.Web.Manager.Controllers
 {

@@ -11,6 +11,7 @@ using Miletia.Common;
 using Miletia.Common.Conformity;
 using Miletia.Common.Logging;
 using Miletia.Common.Manager;
+using Miletia.Common.ThreadUtils;
 using Miletia.Common.Utils;
 using Miletia.Controllers.Web.Common;
 using Miletia.Dao;
@@ -21,6 +22,7 @@ using Miletia.Dao.Repository.Groups;
 using Miletia.Manager.Common.Conformity;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Conformity;
+using Miletia.Manager.Common.Domain.Conformity.ReadOnly;
 using Miletia.Manager.Common.Domain.Groups;
 using Miletia.Manager.Common.Domain.Inventory;
 using Miletia.Manager.Common.Domain.Inventory.Card;
@@ -37,6 +39,7 @@ using Miletia.Manager.Conformity;
 using Miletia.Manager.Conformity.Models;
 using Miletia.ReportingEngine;
 using Miletia.ReportingEngine.Builders;
+using Miletia.Web.Manager.Models.Conformity;
 
 namespace Miletia.Web.Manager.Controllers
 {
@@ -901,7 +904,7 @@ namespace Miletia.Web.Manager.Controllers
                     // An empty new scope clears the grant. After commit, the template's stored
                     // results are removed on a separate thread.
                     template.GroupsGranted?.Clear();
-                    Transaction.TransactionCommitted += () => ThreadUtils.ThreadManager.CreateThread<int[]>(_conformityEngine.RemoveTemplates, "ComplianceComputing_RemoveTemplateResults", true).Start(new int[] { template.Id }, true);
+                    Transaction.TransactionCommitted += () => ThreadManager.CreateThread<int[]>(_conformityEngine.RemoveTemplates, "ComplianceComputing_RemoveTemplateResults", true).Start(new int[] { template.Id }, true);
                 }
                 return Json(new { id = id, GroupsGranted = template.GroupsGranted.Select(group => new { id = group.Id, desc = group.Name == AllGroupsName ? Localization.Instance["GroupsController_all_groups"] : group.Name }) });
             }
@@ -943,10 +946,10 @@ namespace Miletia.Web.Manager.Controllers
                 allAgentsToBeRemoved = groups.Except(oldGroups).ToList();
             }
 
-            var agentsToAdd = daoAgent.GetEnrolledInGroups(allAgentsToBeRemoved);
-            var agentsNotEnrollAndInGroup = daoAgent.GetNotEnrolledInGroups(allAgentsToBeRemoved);
-            var agentsEnrolledInRemovedGroups = daoAgent.GetEnrolledInGroups(agentsToBeRemoved);
-            var agentsNotEnrollInRemovedGroups = daoAgent.GetNotEnrolledInGroups(agentsToBeRemoved);
+            var agentsToAdd = daoAgent.GetEnrolledInGroups(allAgentsToBeRemoved, false, ExcludeAndroidAgents);
+            var agentsNotEnrollAndInGroup = daoAgent.GetNotEnrolledInGroups(allAgentsToBeRemoved, false, ExcludeAndroidAgents);
+            var agentsEnrolledInRemovedGroups = daoAgent.GetEnrolledInGroups(agentsToBeRemoved, false, ExcludeAndroidAgents);
+            var agentsNotEnrollInRemovedGroups = daoAgent.GetNotEnrolledInGroups(agentsToBeRemoved, false, ExcludeAndroidAgents);
             // Agents found again in added groups are taken out of the removal list, so a device in
             // both an old and a new group keeps its state.
             var agentsToRemove = agentsEnrolledInRemovedGroups
@@ -1187,8 +1190,9 @@ namespace Miletia.Web.Manager.Controllers
                         templatePropertyTab.Category = TypeOfConformityPropertyTab.PatchManagement;
                         break;
                 }
-                // Every enum value adds a tab. A value with no case would add null.
-                conformityViewList.ListOfTabs.Add(templatePropertyTab);
+                // Only the tabs with a case above are shown; the enum holds other tab names too.
+                if (templatePropertyTab != null)
+                    conformityViewList.ListOfTabs.Add(templatePropertyTab);
             }
             return conformityViewList;
         }

@@ -9,7 +9,6 @@ using Miletia.Dao.Repository.Common;
 using Miletia.Dao.Repository.Conformity;
 using Miletia.Dao.Repository.Groups;
 using Miletia.Dao.Repository.Monitoring;
-using Miletia.Dao.Repository.Settings;
 using Miletia.Dao.Repository.Tasks;
 using Miletia.Manager.Common.Domain.Common;
 using Miletia.Manager.Common.Domain.Conformity;
@@ -19,7 +18,6 @@ using Miletia.Manager.Common.Domain.Groups;
 using Miletia.Manager.Common.Domain.Monitoring;
 using Miletia.Manager.Common.Domain.Tasks;
 using Miletia.Manager.Conformity;
-using Miletia.Web.Manager.Models.Dashboard;
 
 namespace Miletia.Web.Manager.Controllers
 {

@@ -11,25 +11,15 @@ using Newtonsoft.Json.Converters;
 using NHibernate.Criterion;
 using Miletia.AccountEngine;
 using Miletia.AndroidDevicesManagement;
-using Miletia.AndroidDevicesManagement.Impl;
 using Miletia.BaseConfiguration;
-using Miletia.Common.AddOnsConfiguration;
-using Miletia.Common.Async;
-using Miletia.Common.Authentication;
-using Miletia.Common.Enums;
-using Miletia.Common.Exceptions;
-using Miletia.Common.Extensions;
-using Miletia.Common.Localization;
 using Miletia.Common.Logging;
 using Miletia.Common.Manager;
 using Miletia.Common.Manager.CustomField;
-using Miletia.Common.Manager.License;
 using Miletia.Common.Manager.UserDataCache;
 using Miletia.Common.Models;
-using Miletia.Common.Models.CustomField;
 using Miletia.Common.Models.DeviceSecurity;
 using Miletia.Common.Models.Inventory;
-using Miletia.Common.Models.WebService;
+using Miletia.Common.Monitoring;
 using Miletia.Common.Utils;
 using Miletia.Common.Web;
 using Miletia.Controllers.Web;
@@ -43,37 +33,23 @@ using Miletia.Manager.AutomaticPolicies.TriggersData;
 using Miletia.Manager.Common;
 using Miletia.Manager.Common.AdvancedSelect;
 using Miletia.Manager.Common.Event;
-using Miletia.Manager.Common.Impl;
 using Miletia.Manager.Common.Models;
 using Miletia.Manager.Common.Models.WebService;
 using Miletia.Manager.Common.Utils;
 using Miletia.Manager.Conformity;
-using Miletia.Common.CoreConfiguration;
 using Miletia.Manager.Dispatcher;
 using Miletia.Manager.Engine;
 using Miletia.Manager.Common.Domain.Common;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Groups;
 using Miletia.Manager.Common.Domain.Inventory;
-using Miletia.Manager.Common.Domain.Inventory.Bios;
-using Miletia.Manager.Common.Domain.Inventory.Computer;
-using Miletia.Manager.Common.Domain.Inventory.DeviceAgent;
-using Miletia.Manager.Common.Domain.Inventory.OperatingSystem;
-using Miletia.Manager.Common.Domain.Inventory.Peripheral;
 using Miletia.Manager.Common.Domain.Inventory.System;
 using Miletia.Manager.Common.Domain.Monitoring;
 using Miletia.Manager.Common.Domain.PatchManagement;
 using Miletia.Manager.Common.Domain.Tasks;
 using Miletia.Manager.Common.Domain.WebManager;
 using Miletia.Manager.Common.Domain.WebService;
-using Miletia.Manager.Common.Exceptions;
-using Miletia.Manager.Common.Permission;
-using Miletia.Manager.Common.Permission.Services;
 using Miletia.Manager.Common.UISettings;
-using Miletia.Manager.Common.Utils.Checksum;
-using Miletia.Manager.Common.Utils.InventoryCustomField;
-using Miletia.Manager.Common.Utils.MachineName;
-using Miletia.Manager.Common.Utils.Plans;
 using Miletia.Manager.PluginsEngine;
 using Miletia.ReportingEngine;
 using Miletia.ReportingEngine.Builders;
@@ -197,11 +173,11 @@ namespace Miletia.Web.Manager.Controllers
                     var previousGroup = agent.Group; // needed for event
                     if (groupId == 0)
                     {
-                        GroupsUtils.ClearGroups(agent);
+                        agent.ClearGroups();
                     }
                     else
                     {
-                        GroupsUtils.LoadGroups(agent, groupsToUpdate);
+                        agent.LoadGroups(groupsToUpdate);
                     }
                     
                     AgentGroupChangedEvent.AgentGroupChange(this, agent, previousGroup);
@@ -313,13 +289,13 @@ namespace Miletia.Web.Manager.Controllers
                     new()
                     {
                         Field = "Viewable",
-                        Operator = CriterionOperator.Equal,
+                        Operator = CriterionOperator.Equals,
                         Value = "true"
                     },
                     new()
                     {
                         Field = "Criteria",
-                        Operator = CriterionOperator.Equal,
+                        Operator = CriterionOperator.Equals,
                         Value = null
                     }
                 };
@@ -341,7 +317,7 @@ namespace Miletia.Web.Manager.Controllers
                           {
                               Field = "Criteria",
                               Inverse = true,
-                              Operator = CriterionOperator.Equal,
+                              Operator = CriterionOperator.Equals,
                               Value = null
                           }
                       };
@@ -502,7 +478,7 @@ namespace Miletia.Web.Manager.Controllers
             else if (groupId == -2)
             {
                 var selectedAgent = GetCurrentAgentInfos();
-                queryBuilder.AddFilter("AgentIdentifier", selectedAgent.ToArray());
+                queryBuilder.AddFilter<AgentPoco, Guid>("AgentIdentifier", selectedAgent.ToArray());
             }
             else
             {
@@ -510,7 +486,7 @@ namespace Miletia.Web.Manager.Controllers
                 queryBuilder.AddFilter(groupFilter);
             }
 
-            GroupFilter[] groupFilters = groupAdapter.ExtractGroupFilters(propvalues);
+            var groupFilters = groupAdapter.ExtractGroupFilters(propvalues);
             if (groupFilters != null)
             {
                 IQueryFilter queryFilter = groupAdapter.ExtractQueryFilter(groupDao, groupFilters);
@@ -666,7 +642,7 @@ namespace Miletia.Web.Manager.Controllers
                 queryBuilder.AddFilter(new QueryValueFilter { Property = "Agent.AgentIdentifier", Value = agentIdentifier });
                 queryBuilder.AddFilter(new QueryValueFilter { Property = "MonitoringRule.Removed", Value = 0 });
                 queryBuilder.AddFilter(new QueryValueFilter { Property = "Removed", Value = 0 });
-                queryBuilder.AddFilter(new QueryValueFilter { Property = "MonitoringRule.Type", Value = (int)MonitoringTriggerType.AppEvent, Inverse = true });
+                queryBuilder.AddFilter(new QueryValueFilter { Property = "MonitoringRule.Type", Value = (int)MonitorRuleTypeAlert.AppEvent, Inverse = true });
 
                 data = queryBuilder.GetData<object>();
             }
@@ -1604,7 +1580,7 @@ namespace Miletia.Web.Manager.Controllers
                                 Projections.Property<MonitoringRulePoco>(x => x.Name));
                         values = daoMonitoringRule
                                  .Get<string>(query => query.Select(projectionMonitoring)
-                                                    .Where(x => !x.Removed && x.TypeAlert != MonitoringTriggerType.AppEvent));
+                                                    .Where(x => !x.Removed && x.TypeAlert != MonitorRuleTypeAlert.AppEvent));
                         break;
                     case "QueryAgent_EnrollementState":
                         foreach (EnrollementState state in Enum.GetValues(typeof(EnrollementState)))

@@ -4,16 +4,11 @@ using System.Linq;
 using System.Web.Mvc;
 using Newtonsoft.Json;
 using NHibernate;
-using Miletia.AccountEngine.Exceptions;
 using Miletia.Common.Commands.DeviceConfiguration;
 using Miletia.Common.Manager;
 using Miletia.Common.Models.DeviceConfiguration;
-using Miletia.Common.MsWindows.Model;
-using Miletia.Common.Obfuscation;
 using Miletia.Common.Utils;
 using Miletia.Controllers.Web.Common;
-using Miletia.Dao.Exception;
-using Miletia.Dao.Factory;
 using Miletia.Dao.Repository;
 using Miletia.Dao.Repository.File;
 using Miletia.Dao.Repository.Groups;
@@ -32,14 +27,9 @@ using Miletia.Manager.Common.Domain.Scheduling;
 using Miletia.Manager.Common.Domain.Tasks;
 using Miletia.Manager.Common.Domain.WebManager;
 using Miletia.Manager.Common.Utils;
-using Miletia.Scheduling;
 using Miletia.SchedulingEngine;
 using Miletia.SchedulingEngine.Configuration;
-using Miletia.Web.Manager.Commands;
 using Miletia.Web.Manager.Models.Library;
-using Miletia.Web.Manager.Utils;
-using Miletia.Web.Manager.Utils.QRCode;
-using Gui = Miletia.Common.Enums.Gui;
 
 namespace Miletia.Web.Manager.Controllers
 {
@@ -154,7 +144,7 @@ namespace Miletia.Web.Manager.Controllers
                 }
                 // Favorites are cleared for every user before removal so that no follower list
                 // points at a removed template.
-                IList<UserPoco> allUsersWithFavorites = _daoUser.GetAllWithFavorite(template);
+                ICollection<UserPoco> allUsersWithFavorites = _daoUser.GetAllWithFavorite(template);
                 foreach (UserPoco user in allUsersWithFavorites) {
                     user.FavoritesTemplates.Remove(template);
                 }

@@ -7,132 +7,55 @@ using System.Web.Security;
 using Miletia.Async;
 using Miletia.Common.Logging;
 using Miletia.Common.Manager;
-using Miletia.Common.Manager.Config;
 using Miletia.Common.Utils;
 using Miletia.Controllers.Web.Common;
 using Miletia.Dao;
 using Miletia.Dao.Repository;
 using Miletia.Dao.Repository.Common;
 using Miletia.Dao.Repository.File;
-using Miletia.Dao.Repository.Library;
 using Miletia.Dao.Repository.Monitoring;
-using Miletia.Dao.Repository.Plugins;
 using Miletia.Dao.Repository.Scheduling;
 using Miletia.Engine.Pulse;
-using Miletia.License;
-using Miletia.Manager.AndroidDevicesManagement.Client;
-using Miletia.Manager.AndroidDevicesManagement.Configuration;
 using Miletia.Manager.AutomaticPolicies;
 using Miletia.Manager.Common.Domain;
 using Miletia.Manager.Common.Domain.Common;
-using Miletia.Manager.Common.Domain.Library;
 using Miletia.Manager.Common.Domain.Monitoring;
-using Miletia.Manager.Common.Domain.Plugins;
 using Miletia.Manager.Common.Domain.Scheduling;
 using Miletia.Manager.Common.Domain.Tasks;
 using Miletia.Manager.Common.Grid;
 using Miletia.Manager.Commands;
-using Miletia.Manager.Dao;
-using Miletia.Manager.Engine.MonitoringRule;
 using Miletia.Manager.Engines;
-using Miletia.Manager.Glpi.Config;
 using Miletia.Manager.Monitoring;
-using Miletia.Manager.MQTT.Config;
-using Miletia.Scheduling.Commands;
 using Miletia.Manager.Common;
 using Miletia.Manager.Common.Domain.Common;
 using Miletia.Manager.Common.Domain.Tasks;
-using MiletiaManagement.Common.Utils;
 using Miletia.SchedulingEngine.Configuration;
 using Miletia.Web.Manager.Models.Library;
 using Miletia.Web.Server.Administration;
 using Newtonsoft.Json;
-using Miletia.Reporting;
-using Miletia.VncSecureEngine.Messages;
 using Miletia.FileTransfer;
 using Miletia.Adapter.Common;
 using Miletia.Common.Web;
 using NHibernate.Linq;
-using Miletia.Common.Exceptions;
 using Miletia.Common.Plugin;
-using Miletia.Web.Manager.Utils;
-using Miletia.Common.Utils.Action;
-using Miletia.Dao.Repository.SoftwareCore;
-using Miletia.Manager.Common.Domain.Software;
-using Miletia.Manager.Plugins;
-using Miletia.Common.Const;
 using System.Web;
-using Miletia.MonitoringEngine.Messages;
-using Miletia.Manager.Engine.Page;
-using Miletia.Manager.Common.Domain.Page;
 using NHibernate.Transform;
-using Miletia.Dao.Extension;
-using Miletia.Common.Web.RemoteActions;
 using OpenMcdf;
-using Miletia.Controllers.Web.Common.Download.Base;
-using Miletia.Controllers.Web.Common.Download;
-using Miletia.Executables.Base.Dto;
-using Miletia.Manager.Dao.Manager;
 using Miletia.Manager.Common.Domain.File;
-using Miletia.MQTT.Web;
-using Miletia.Manager.Common.Domain.Common.Filters;
-using Miletia.Manager.Web.Policy.Checking.Mapper.Query;
-using Miletia.Manager.Web.Policy.Grid;
-using Miletia.Manager.Security;
-using Miletia.Manager.Common.Domain.MiletiaAppControl;
 using ICSharpCode.SharpZipLib.Zip;
 using NHibernate.Mapping;
-using Miletia.Manager.Dao.Repository.Grid;
-using Google.Authenticator;
 using System.Runtime.CompilerServices;
 using Miletia.Common.Windows;
-using Miletia.Manager.Common.Domain.Function;
 using Miletia.Manager.Engine;
-using Miletia.Manager.Common.Domain.Function.Optimization;
-using Miletia.Manager.Dao.Repository.Function.Optimization;
-using Miletia.Common.Utils.CodeStyle;
-using Hermes.Protocols;
-using Miletia.Manager.Common.Domain.File.Content;
 using System.DirectoryServices;
-using Miletia.Web.Manager.Controller.License;
-using Miletia.Manager.Web.Common.Requests;
-using Miletia.Manager.Common.Domain.Tasks.Automatic.Action;
 using System.Net.NetworkInformation;
-using Miletia.Common.Config.Global;
-using Miletia.Common.Config.Global.Application;
-using Miletia.Common.Monitoring.Config;
 using Google.Apis.Requests;
 using Google.Apis.Http;
-using Miletia.Common.Adapter.Common;
-using Miletia.Dao.Repository.Configuration;
-using Miletia.Common.Reporting.Data;
-using Miletia.Manager.Common.Domain.Application;
-using Miletia.Dao.Repository.Application;
 using System.Threading;
-using Miletia.Manager.Common.FilterTemplate;
-using MiletiaManagement.Common.Manager;
-using Miletia.Dao.Repository.UnifyPolicy;
-using Miletia.Manager.Common.Domain.Policy.Item;
-using Miletia.Common.Policy.Base.Enum;
 using NHibernate;
-using Miletia.Manager.Common.Domain.UnifyPolicy;
-using Miletia.Manager.Common.Domain.Policy;
-using Miletia.Dao.Base.Repository;
-using Miletia.Manager.Web.Common.Constants;
 using Miletia.Web.Manager;
-using Miletia.Manager.Common.Domain.MiletiaFilter;
 using NLog;
 using Miletia.Manager.Common.Utils;
-using InternalError = Miletia.Common.Logging.InternalError;
-using Miletia.Common.Exceptions.File;
-using Miletia.Common.Exceptions.File.Msi;
-using Miletia.Common.File.Msi;
-using Miletia.Common.Utils.Command;
-using Miletia.Dao.Repository.Application.Webhook;
-using Miletia.Manager.Common.Domain.Webhook;
-using Miletia.Manager.Common.Domain.Webhook.Action;
-using Miletia.Manager.Common.Domain.Webhook.Action.Http;
-using ExecutionContext = Miletia.Common.Web.ExecutionContext;
 
 namespace Miletia.Web.Manager.Controllers
 {
@@ -173,7 +96,7 @@ namespace Miletia.Web.Manager.Controllers
             // The task engine reloads its list only after the transaction commits, so it reads the
             // STOPPED states and not the old ones. When nothing was disabled, the early return
             // above skips this reload.
-            daoTransaction.TransactionCommitted += () => _asyncEngine.RefreshTasksList(TaskType.SCHEDULE);
+            daoTransaction.TransactionCommitted += () => _asyncEngine.RefreshTasksList(Miletia.Async.EventArgs.TaskType.SCHEDULE);
             
             return true;
         }
@@ -247,7 +170,7 @@ namespace Miletia.Web.Manager.Controllers
 
             // The "monitored" count covers only agents that have an OFFLINE alert rule, set
             // against all enrolled agents the user can see.
-            int nbOfDeviceIncludedWithRule = daoMonitoringRuleAssigned.CountAgents(LoggedUser, MonitorRuleTypeAlert.OFFLINE);
+            int nbOfDeviceIncludedWithRule = daoMonitoringRuleAssigned.CountAgents(LoggedUser, Miletia.Common.Monitoring.MonitorRuleTypeAlert.OFFLINE);
             int totalDeviceEnrolled = daoAgent.CountAllEnrolled(LoggedUser);
             ViewData["rulesEnabled"] = list.Count(x => x.enabled);
             ViewData["countDevicesMonitor"] = $"{nbOfDeviceIncludedWithRule} / {totalDeviceEnrolled}";
@@ -358,7 +281,7 @@ namespace Miletia.Web.Manager.Controllers
             var daoRule = daoFactory.CreateDaoMonitoringRule(Transaction);
             // The result starts as NotAvailable, so an id with no matching rule lands there. An id
             // of 0 means a new rule and opens the editor without a scope check.
-            var response = RedirectToAction("NotAvailable");
+            ActionResult response = RedirectToAction("NotAvailable");
             if (ruleId != 0)
             {
                 var monitorRulePoco = daoRule.Get(ruleId);
@@ -366,7 +289,7 @@ namespace Miletia.Web.Manager.Controllers
                 {
                     // An existing rule opens only if the current user is granted it. Otherwise the
                     // user is sent to NotInScope.
-                    if (ManagerCommon.IsGranted(daoFactory.CreateDaoUser(Transaction).GetByName(User.Identity.Name), monitorRulePoco, true) == AuthorizationResult.GRANTED)
+                    if (ManagerCommon.IsGranted(daoFactory.CreateDaoUser(Transaction).GetByName(User.Identity.Name), monitorRulePoco, true) == 1)
                     {
                         response = PartialView();
                     }
@@ -417,7 +340,7 @@ namespace Miletia.Web.Manager.Controllers
             grid.Options.MultiSelect = true;
             grid.RowList = new[] { 25, 50, 75 };
             grid.Options.ViewRecords = true;
-            grid.Options.Mtype = JQGridMType.Post;
+            grid.Options.Mtype = JQGridMType.POST;
             // The default sort is newest file first.
             grid.Options.SortName = "DateCreated";
             grid.Options.SortOrder = JQGridSortOrder.Desc;

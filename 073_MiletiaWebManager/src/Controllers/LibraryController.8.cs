@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Web.Mvc;
 using Miletia.Common.AutomaticPolicies;
-using Miletia.Common.AutomaticPolicies.ActionSettings;
 using Miletia.Common.Commands.Monitoring;
 using Miletia.Common.Monitoring;
 using Miletia.Common.Monitoring.Triggers;
@@ -34,7 +33,6 @@ using Miletia.Web.Manager.Models.Library;
 using Miletia.Common.Utils;
 using Miletia.SchedulingEngine;
 using NHibernate;
-using Miletia.Manager.Common.Domain.Plugins;
 
 namespace Miletia.Web.Manager.Controllers
 {

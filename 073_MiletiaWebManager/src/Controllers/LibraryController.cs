@@ -17,26 +17,17 @@ using Miletia.Dao.Repository.File;
 using Miletia.Dao.Repository.Groups;
 using Miletia.Dao.Repository.Monitoring;
 using Miletia.Dao.Repository.Scheduling;
-using Miletia.Dao.Repository.Security;
 using Miletia.Dao.Repository.Tasks;
-using Miletia.FileTransferEngine.Dao;
-using Miletia.Manager.ApiContract;
 using Miletia.Manager.Common.Domain.Common;
 using Miletia.Manager.Common.Domain.File;
 using Miletia.Manager.Common.Domain.Groups;
 using Miletia.Manager.Common.Domain.Monitoring;
-using Miletia.Manager.Common.Domain.Repository;
 using Miletia.Manager.Common.Domain.Scheduling;
-using Miletia.Manager.Common.Domain.Security;
 using Miletia.Manager.Common.Domain.Tasks;
-using Miletia.Manager.Plugins.Common;
-using Miletia.Scheduling.Events;
-using Miletia.Scheduling.Events.EMS;
 using Miletia.SchedulingEngine;
 using Miletia.SchedulingEngine.Configuration;
 using Miletia.Web.Manager.Extension;
 using Miletia.Web.Manager.Models.Library;
-using Miletia.Web.Manager.Resources;
 using EntityType = Miletia.Manager.Common.Domain.Scheduling.EntityType;
 
 namespace Miletia.Web.Manager.Controllers

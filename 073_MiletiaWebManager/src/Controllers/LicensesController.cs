@@ -1277,7 +1277,7 @@ namespace Miletia.Web.Manager.Controllers
             {
                 // The stored times are marked as UTC so that they serialize with the right offset.
                 item.FirstView = DateTime.SpecifyKind(item.FirstView, DateTimeKind.Utc);
-                item.LastView = DateTime.SpecifyKind(item.LastView, DateTimeKind.Utc);
+                item.LastView = item.LastView.HasValue ? DateTime.SpecifyKind(item.LastView.Value, DateTimeKind.Utc) : item.LastView;
                 item.Selected = this.DataSession.DevicesOverviewSelection.Contains(item.AgentIdentifier);
             }
 
@@ -1335,7 +1335,7 @@ namespace Miletia.Web.Manager.Controllers
                 foreach (var item in agents)
                 {
                     item.FirstView = DateTime.SpecifyKind(item.FirstView, DateTimeKind.Utc);
-                    item.LastView = DateTime.SpecifyKind(item.LastView, DateTimeKind.Utc);
+                    item.LastView = item.LastView.HasValue ? DateTime.SpecifyKind(item.LastView.Value, DateTimeKind.Utc) : item.LastView;
                     item.Selected = this.DataSession.DevicesOverviewSelection.Contains(item.AgentIdentifier);
                 }
                 
@@ -1676,7 +1676,7 @@ namespace Miletia.Web.Manager.Controllers
                     }
 
                     // add filter from column header filters
-                    var normalFilters = Newtonsoft.Json.JsonConvert.DeserializeObject<GroupFilter[]>(filters ?? "[]").Where(x => x.GroupId != 0 && x.Property != null).ToArray();
+                    var normalFilters = Newtonsoft.Json.JsonConvert.DeserializeObject<Miletia.ReportingEngine.Groups.GroupFilter[]>(filters ?? "[]").Where(x => x.GroupId != 0 && x.Property != null).ToArray();
                     if (normalFilters.Length > 0)
                     {
                         var queryF = groupAdapter.ExtractQueryFilter(daoGroup, normalFilters);

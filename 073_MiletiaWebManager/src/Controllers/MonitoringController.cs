@@ -391,7 +391,7 @@ namespace Miletia.Web.Manager.Controllers
 			{
 				throw new ObjectNotFoundException(incidentId, typeof(IncidentManagementPoco));
 			}
-			MonitoringRulesModel data = (incidentManagementPoco.MonitoringRule != null) ? UtilsMonitoringAdvanced.CreateMonitoringRuleModelFromRule(incidentManagementPoco.MonitoringRule, HttpContext.Current.Request.UserLanguages) : null;
+			MonitoringRulesModel data = (incidentManagementPoco.MonitoringRule != null) ? UtilsMonitoringAdvanced.CreateMonitoringRuleModelFromRule(incidentManagementPoco.MonitoringRule, System.Web.HttpContext.Current.Request.UserLanguages) : null;
 			return Json(data, JsonRequestBehavior.AllowGet);
 		}
 
@@ -424,7 +424,7 @@ namespace Miletia.Web.Manager.Controllers
 				AckIncidentAndAlerts(daoIncidentManagement, daoMonitoringRuleAlert, incident);
 			}
 			base.Transaction.TransactionCommitted += _asyncEngine.RefreshMonitoringAlertCounter;
-			return new HttpStatusCodeResult(HttpStatusCode.OK);
+			return new HttpStatusCodeResult((int)HttpStatusCode.OK);
 		}
 
 		[ValidateAntiForgeryToken]
@@ -438,19 +438,19 @@ namespace Miletia.Web.Manager.Controllers
 			IncidentManagementPoco incidentManagementPoco = daoIncidentManagement.Get(incidentId);
 			if (incidentManagementPoco == null)
 			{
-				return new HttpStatusCodeResult(HttpStatusCode.NotFound);
+				return new HttpStatusCodeResult((int)HttpStatusCode.NotFound);
 			}
 			if (incidentManagementPoco.Ack)
 			{
-				return new HttpStatusCodeResult(HttpStatusCode.Conflict, "Incident is already acknowledged");
+				return new HttpStatusCodeResult((int)HttpStatusCode.Conflict, "Incident is already acknowledged");
 			}
 			if (incidentManagementPoco.Status != IncidentManagementStatus.Closed)
 			{
-				return new HttpStatusCodeResult(HttpStatusCode.Conflict, "Incident is not closed");
+				return new HttpStatusCodeResult((int)HttpStatusCode.Conflict, "Incident is not closed");
 			}
 			AckIncidentAndAlerts(daoIncidentManagement, daoMonitoringRuleAlert, incidentManagementPoco);
 			base.Transaction.TransactionCommitted += _asyncEngine.RefreshMonitoringAlertCounter;
-			return new HttpStatusCodeResult(HttpStatusCode.OK);
+			return new HttpStatusCodeResult((int)HttpStatusCode.OK);
 		}
 
 		[ValidateAntiForgeryToken]
@@ -459,7 +459,7 @@ namespace Miletia.Web.Manager.Controllers
 		[Authorize(Roles = "monitoring_right_manage,monitoring_right_view")]
 		public void CloseIncident(int incidentId)
 		{
-			base.Transaction.Begin(defaultReadOnly: true);
+			base.Transaction.Begin(needInterceptor: true);
 			DaoIncidentManagement daoIncidentManagement = daoFactory.CreateDaoIncidentManagement(base.Transaction);
 			DaoMonitoringRuleAlert daoMonitoringRuleAlert = daoFactory.CreateDaoMonitoringRuleAlert(base.Transaction);
 			IncidentManagementPoco incidentManagementPoco = daoIncidentManagement.Get(incidentId);
@@ -738,8 +738,8 @@ namespace Miletia.Web.Manager.Controllers
 			IList<int> list3 = new List<int>();
 			if (rules.Any())
 			{
-				list2 = daoAgent.GetAllGroups(allGroups: true);
-				list3 = daoAgent.GetAllGroups(allGroups: false);
+				list2 = daoAgent.GetAllGroups(excludeAndroidAgents: true);
+				list3 = daoAgent.GetAllGroups(excludeAndroidAgents: false);
 			}
 			foreach (OnlineOfflineRulePoco rule in rules)
 			{
@@ -752,8 +752,8 @@ namespace Miletia.Web.Manager.Controllers
 					num2 = list3.Count;
 					if (base.LoggedUser.HasUnassigned || ManagerCommon.IsSuperAdmin(base.LoggedUser))
 					{
-						num += daoAgent.CountUnassignedGroup(allGroups: true);
-						num2 += daoAgent.CountUnassignedGroup(allGroups: false);
+						num += daoAgent.CountUnassignedGroup(excludeAndroidAgents: true);
+						num2 += daoAgent.CountUnassignedGroup(excludeAndroidAgents: false);
 					}
 				}
 				else

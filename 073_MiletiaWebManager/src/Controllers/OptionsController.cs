@@ -19,20 +19,16 @@ using Miletia.AccountEngine;
 using Miletia.AndroidDevicesManagement;
 using Miletia.BaseConfiguration;
 using Miletia.BaseConfiguration.Models;
-using Miletia.Common.Exceptions;
 using Miletia.Common.Logging;
 using Miletia.Common.Manager;
 using Miletia.Common.Manager.Authentication;
 using Miletia.Common.Manager.CustomTask;
 using Miletia.Common.Models;
-using Miletia.Common.OemConfiguration;
+using static Miletia.Common.OemConfiguration;
 using Miletia.Common.Utils;
 using Miletia.Common.Windows;
 using Miletia.Dao;
-using Miletia.Dao.Engine;
-using Miletia.Dao.Implementation.Criterion;
 using Miletia.Dao.Models.Licenses;
-using Miletia.Dao.Objects;
 using Miletia.Dao.Repository.Common;
 using Miletia.Dao.Repository.WebManager;
 using Miletia.Dao.Utils;
@@ -48,35 +44,21 @@ using Miletia.Manager.Common.Domain.Common;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Groups;
 using Miletia.Manager.Common.Domain.WebManager;
-using Miletia.Manager.Common.Services.OptionsControllerService;
 using Miletia.Manager.Common.Utils;
 using Miletia.Manager.Conformity.Models;
 using Miletia.Manager.Engine;
-using Miletia.Manager.Engine.AndroidCertificatesFilesEngine;
 using Miletia.Manager.Engine.AutoInventoryEngine;
-using Miletia.Manager.MQTT;
 using Miletia.Manager.Queue;
-using Miletia.Manager.Reporting;
 using Miletia.ManagerMqtt;
-using Miletia.Reporting;
-using Miletia.Scheduling;
 using Miletia.VncSecureEngine;
 using Miletia.Web.Manager.Models;
 using Miletia.Web.Manager.Models.Options;
+using Miletia.Web.Manager.Models.Account;
 using Miletia.Web.Server.Administration;
 
-using Miletia.Manager.Common.Domain.Reporting;
 using Miletia.Web.Manager.Pulse;
-using Miletia.Common.Manager.Models;
-using Miletia.Common.Models.TaskModels;
-using Miletia.Manager.Common.Domain.Alert;
 using Miletia.Manager.Engines;
-using Miletia.Dao.Utils.Statements;
 using Miletia.Manager.Common.Domain.Tasks;
-using Miletia.License.Licenses;
-using Miletia.Manager.Queue.QuarentineEngine;
-using Google.Authenticator;
-using Miletia.Manager.Common.Domain.Query;
 
 namespace Miletia.Web.Manager.Controllers
 {
@@ -431,7 +413,7 @@ namespace Miletia.Web.Manager.Controllers
 				DaoManagerConfiguration.SetConfig("AUTOINVENTORY.ENABLE", enable.GetValueOrDefault());
 				DaoManagerConfiguration.SetConfig("AUTOINVENTORY.FREQUENCY", automInvFrequency.ToString());
 
-				AutoInventoryEngine.Instance.SwitchEnabledState(enable.GetValueOrDefault());
+				AutoInventoryEngine.Instance.SwitchEnabledState(enable.GetValueOrDefault(), OSFamily.Unspecified);
 				result = new KeyValuePair<bool, string>(true, Localization.Instance["Settings_save_succes"]);
 			}
 			catch (Exception ex)
@@ -1409,7 +1391,7 @@ namespace Miletia.Web.Manager.Controllers
 					Timeout = timeoutInInteger * 1000,
 					Sender = from.Trim()
 				};
-				MailUtils.SendMail(mailToSend, smtpConfig);
+				Miletia.Common.Manager.MailUtils.SendMail(mailToSend, smtpConfig);
 				// The client compares against the text "true". Any other text is shown as an
 				// error.
 				return "true";
@@ -1462,7 +1444,7 @@ namespace Miletia.Web.Manager.Controllers
 		public JsonResult SetCustomizationTags(string tag1, string tag2, string tag3, string tag4, string tag5,
 		                                       string tagauto1, string tagauto2, string tagauto3, string tagauto4, string tagauto5)
 		{
-			Utils.SetThreadName("Request_SetCustomizationTags");
+			Miletia.Common.Utils.Utils.SetThreadName("Request_SetCustomizationTags");
 			var daoLocalization = this.daoFactory.CreateDaoLocalization(this.Transaction);
 			bool updated = false;
 
@@ -1558,7 +1540,7 @@ namespace Miletia.Web.Manager.Controllers
 				throw new ArgumentNullException("tagKey");
 			}
 
-			var item = daoLocalization.GetByKey(tagKey);
+			var item = daoLocalization.GetByKey(tagKey, null);
 			if (item == null)
 			{
 				item = new LocalizationPoco()
@@ -1587,7 +1569,7 @@ namespace Miletia.Web.Manager.Controllers
 		private void SetCustomizationTag(DaoLocalization daoLocalization, string tagView, string tagKey)
 		{
 			string tagValue = "";
-			var tag = daoLocalization.GetByKey(tagKey);
+			var tag = daoLocalization.GetByKey(tagKey, null);
 			if (tag != null)
 			{
 				tagValue = tag.ItemValue;
@@ -1729,7 +1711,7 @@ namespace Miletia.Web.Manager.Controllers
 			this.daoFactory.CreateDaoManagerConfiguration(this.Transaction).LoadOrReloadConfiguration(); // Make sure db configurations are loaded
 
 			// A missing or unparseable time falls back to midnight.
-			var cleanTime = DaoManagerConfiguration.GetConfig("clean_time", TimeSpan.Zero, value => TimeSpan.Zero, @"h\:mm");
+			DaoManagerConfiguration.GetConfig("clean_time", out TimeSpan cleanTime, value => TimeSpan.Zero, @"h\:mm");
 			DaoManagerConfiguration.GetConfig("clean_notification_max_days", out int cleanNotificationMaxDays);
 
 			DaoManagerConfiguration.GetConfig("clean_monitoring", out bool cleanMonitoring, false);

@@ -11,13 +11,7 @@ using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Tasks;
 using Miletia.Web.Manager.Models;
 using Miletia.Manager.Common.Domain.Inventory;
-using Miletia.Common.Identity;
-using Miletia.Common.Config;
-using Miletia.Common.MasterDataConstants.Web;
 using Miletia.Dao.Repository.Common;
-using Miletia.Manager.Common.Domain.Container;
-using Miletia.Manager.Common.Domain.Plugins;
-using Miletia.Manager.Common.Domain.Workflow;
 
 namespace Miletia.Web.Manager.Controllers
 {
@@ -96,6 +90,21 @@ namespace Miletia.Web.Manager.Controllers
 		public void EndPersistanceModule(EndPersistantModeCommand command)
 		{
 			AddCommand(command, false, false);
+		}
+
+		/// <summary>
+		/// The maintenance (persistence) start and end commands are edited in the module view.
+		/// </summary>
+		[NonAction]
+		public string GetView(Miletia.Common.Command.ICommand command)
+		{
+			switch (command.CommandGuid.ToString().ToUpper())
+			{
+				case "AD02903A-D460-4672-A19B-7BA6BDB0049C":
+				case "86768F49-7F34-4492-955E-C71B7DDDFE59":
+					return "/Persistance/PersistanceModule";
+			}
+			return string.Empty;
 		}
 
 		/// <summary>

@@ -7,13 +7,12 @@ using Miletia.Controllers.Web.Common;
 using Miletia.Dao;
 using Miletia.Dao.Repository.Common;
 using Miletia.Manager.Common.Domain.Config;
-using Miletia.Web.Manager.Helpers;
 using Miletia.Manager.Common;
 using System.Globalization;
 using Microsoft.Security.Application;
+using Encoder = Microsoft.Security.Application.Encoder;
 using Miletia.Dao.Repository;
 using Miletia.Manager.PluginsEngine;
-using Miletia.Dao.Repository.Web.Manager;
 
 
 namespace Miletia.Web.Manager.Controllers

@@ -2,9 +2,6 @@ namespace Miletia.Web.Manager.Controllers
 {
     using Miletia.Manager.Common.Grid;
     using Miletia.Manager.Common.Models.WebService;
-    using Miletia.Manager.Common.Remoting;
-    using Miletia.Manager.Dao;
-    using Miletia.Web.Manager.Utils;
     using Miletia.Common.Utils;
     using Miletia.Manager.Common;
     using Miletia.Manager.Common.Domain.Common;
@@ -13,7 +10,6 @@ namespace Miletia.Web.Manager.Controllers
     using Miletia.Manager.Common.Domain.WebManager;
     using Miletia.Manager.Common.Domain.WebService;
     using Miletia.Manager.Common.Utils;
-    using Miletia.Manager.Conformity.Domain;
     using Miletia.Dao.Adapter.WebService;
     using Miletia.Dao.Grids;
     using Miletia.Dao.Repository;
@@ -24,11 +20,7 @@ namespace Miletia.Web.Manager.Controllers
     using Miletia.Dao.Repository.PatchManagement.Models;
     using Miletia.Dao.Repository.Tasks;
     using Miletia.Dao.Repository.WebService;
-    using Miletia.Dao.Transactions;
     using Miletia.Dao.Utils;
-    using Miletia.Dao.Utils.SaasUpdate;
-    using Miletia.Reporting.DataMigration;
-    using Miletia.Reporting.Transform.Model;
     using Miletia.ReportingEngine;
     using Miletia.ReportingEngine.Query;
     using NHibernate.Linq;
@@ -43,15 +35,10 @@ namespace Miletia.Web.Manager.Controllers
     using System.Web.Script.Serialization;
     using System.Web.Security;
     using Miletia.Controllers.Web.Common;
-    using Miletia.Web.Manager.Extension.Reporting;
     using System.Globalization;
     using Miletia.ReportingEngine.Old;
     using System.Diagnostics.CodeAnalysis;
     using Miletia.BaseConfiguration;
-    using Miletia.Manager.Plugins.Interfaces;
-    using Miletia.Reporting.DataMigration.Dao;
-    using Miletia.Reporting.Transform.Domain;
-    using Miletia.Web.Server.Administration.Common;
     using Old = Miletia.ReportingEngine.Old;
     using ExportType = Miletia.ReportingEngine.ExportType;
     using GridParameters = Miletia.Dao.Grids.GridParameters;
@@ -820,7 +807,7 @@ namespace Miletia.Web.Manager.Controllers
                 var poco = criteria as CriterionPoco;
 
                 var currentOperator = (CriterionOperator) poco.Operator;
-                var currentValue = poco.Value;
+                object currentValue = poco.Value;
                 var itIsDateTimeValue = false;
                 // IsNull criteria have no value to check and are passed through as they are.
                 if (currentOperator != CriterionOperator.IsNull)
@@ -862,7 +849,7 @@ namespace Miletia.Web.Manager.Controllers
                 var arrays = (string[])propvalues;
                 var dictionary = jsSerializer.Deserialize<Dictionary<string, string>>(arrays[0]);
                 IList<string> messages = new List<string>();
-                request = QueryUtils.ExtractQuery(daoFactory, Transaction, dictionary, out messages);
+                request = Miletia.ReportingEngine.QueryUtils.ExtractQuery(daoFactory, Transaction, dictionary, ref messages);
                 if (request != null)
                 {
                     //Forces the request to contains a unique id
@@ -1204,6 +1191,30 @@ namespace Miletia.Web.Manager.Controllers
                 ReadyExports.Remove(name);
             }            
             return actionResult;
+        }
+
+        /// <summary>
+        /// One grid page of saved requests (layouts or filters): the request runs with a row limit
+        /// and the answer carries the page, the page count and the row count the query reported.
+        /// An error answer of the engine is sent back as it is.
+        /// </summary>
+        private JsonResult GetData(RequestPoco request, int page, int rows)
+        {
+            var limit = new RequestLimit { StartResult = rows * (page - 1), NumberResults = rows };
+            var result = Old.Reporting.GetDatas(request, Transaction, limit);
+            if (!(result is ValidResponse))
+            {
+                return Json(result, JsonRequestBehavior.AllowGet);
+            }
+
+            var gridModel = new JsonGrid
+            {
+                page = page.ToString(CultureInfo.InvariantCulture),
+                records = limit.CountRows.ToString(CultureInfo.InvariantCulture),
+                total = rows > 0 ? (limit.CountRows + rows - 1) / rows : 0,
+                rows = (System.Collections.IEnumerable)((ValidResponse)result).Data
+            };
+            return Json(gridModel, JsonRequestBehavior.AllowGet);
         }
 
         private FileStreamResult GenerateFile(RequestPoco request, string format)
@@ -1585,7 +1596,7 @@ namespace Miletia.Web.Manager.Controllers
             grid.RowList = new int[] { 25, 50, 75 };
             grid.Options.MultiSelect = false;
             grid.Options.ViewRecords = true;
-            grid.Options.Mtype = JQGridMType.Get;
+            grid.Options.Mtype = JQGridMType.GET;
             grid.Options.SortName = "Name";
             grid.Options.SortOrder = JQGridSortOrder.Asc;
 

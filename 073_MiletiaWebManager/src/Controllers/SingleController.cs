@@ -9,11 +9,8 @@ using Miletia.Dao;
 using Miletia.Web.Manager.Configuration;
 using Miletia.Web.Manager.Models;
 using System.Web.Script.Serialization;
-using Miletia.Manager.Common.Domain.Plugins;
 using Miletia.Dao.Repository.Common;
-using Miletia.Manager.Common.Domain.Tickets;
 using Miletia.Common.Utils;
-using Miletia.Manager.MQTT.Common.Constants;
 
 namespace Miletia.Web.Manager.Controllers
 {

@@ -20,7 +20,6 @@
     using Miletia.Dao;
     using Miletia.Dao.Grids;
     using Miletia.Dao.Repository;
-    using Miletia.Dao.Repository.Config;
     using Miletia.Dao.Repository.Groups;
     using Miletia.Dao.Repository.Tasks;
     using Miletia.Dao.Repository.WebManager;
@@ -43,8 +42,6 @@
     using Miletia.SchedulingEngine.Models;
     using Miletia.Manager.PluginsEngine;
     using System.Collections;
-    using Miletia.Common.Models.Monitoring;
-    using Miletia.Common.Command.Monitoring;
     using GroupFilter = Miletia.ReportingEngine.Groups.GroupFilter;
     using DomainGroupFilter = Miletia.Manager.Common.Domain.Groups.GroupFilter;
 
@@ -277,11 +274,11 @@ namespace Miletia.Web.Manager.Controllers
         {
             var gridAdapter = new GridAdapter();
             var reportManager = new QueryBuilderCommandResponse(Transaction.Session, reportingQuery);
-            LimitQueryToUserScope(reportManager, LoggedUser, includeUnassigned: false);
+            LimitQueryToUserScope(reportManager, LoggedUser, false);
 
             if (_quickExportLight)
             {
-                reportManager.ExecuteInternalMethod(new Action<IQueryOver<CommandResponsePoco, CommandResponsePoco>>(QueryUtils.KeepOnlyTasksLightExport<CommandResponsePoco>));
+                reportManager.ExecuteInternalMethod(new Action<IQueryOver<CommandResponsePoco, CommandResponsePoco>>(Miletia.Dao.Utils.QueryUtils.KeepOnlyTasksLightExport<CommandResponsePoco>));
                 AgentPoco agent = null;
                 reportManager.ExecuteInternalMethod(query =>
                     {

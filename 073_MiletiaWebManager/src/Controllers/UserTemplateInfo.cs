@@ -1,11 +1,10 @@
 namespace Miletia.Web.Manager.Controllers
 {
     using System;
-    using Miletia.Common.OemConfiguration;
+    using static Miletia.Common.OemConfiguration;
     using Miletia.Controllers.Web.Common;
     using Miletia.Manager.Common.Domain.Tasks;
     using Miletia.Manager.Dispatcher;
-    using Resources = Miletia.Web.Manager.Resources;
 
     /// <summary>
     /// Model data for template information

@@ -9,19 +9,16 @@ using Miletia.AccountEngine;
 using Miletia.Common;
 using Miletia.Common.AutomaticPolicies;
 using Miletia.Common.Conformity;
-using Miletia.Common.GlpiPulse;
 using Miletia.Common.Logging;
 using Miletia.Common.Manager;
 using Miletia.Common.Utils;
 using Miletia.Dao;
-using Miletia.Dao.Repository.AutomaticPolicies;
 using Miletia.Dao.Repository.Groups;
 using Miletia.Dao.Repository.Monitoring;
 using Miletia.Dao.Repository.Tasks;
 using Miletia.Dao.Repository.WebManager;
 using Miletia.Dao.Repository.Conformity;
-using Miletia.Dao.Task;
-using Miletia.Dao.Utils.QueryUtils;
+using static Miletia.Dao.Utils.QueryUtils;
 using Miletia.Manager.AutomaticPolicies.Action;
 using Miletia.Manager.AutomaticPolicies.Conditions;
 using Miletia.Manager.AutomaticPolicies.Trigger;
@@ -29,6 +26,8 @@ using Miletia.Manager.Common;
 using Miletia.Manager.Common.Conformity;
 using Miletia.Manager.Common.Domain.AutomaticPolicies;
 using Miletia.Manager.Common.Domain.Config;
+using Miletia.Manager.Common.Domain.Conformity;
+using Miletia.Manager.Common.Domain.Monitoring;
 using Miletia.Manager.Common.Domain.Groups;
 using Miletia.Manager.Common.Domain.Tasks;
 using Miletia.Manager.Common.Models;
@@ -1867,7 +1866,7 @@ namespace Miletia.Web.Manager.ControllersUtils
             // The target group's static level plus the number of custom levels may not exceed 7.
             // Example: a level-3 group with 5 custom levels gives 8 and is rejected; with 4 levels
             // it gives 7 and is accepted.
-            if (GroupsUtils.GetStaticGroupLevel(groupToMove) + nbOfGroups > 7)
+            if (groupToMove.GetStaticGroupLevel() + nbOfGroups > 7)
             {
                 throw new LocalizedException("action_moveToGroup_Depth_Validator");
             }

@@ -12,7 +12,6 @@ using Miletia.Dao;
 using Miletia.Async;
 using Miletia.Dao.Repository.Common;
 using Miletia.Dao.Repository.Identity;
-using Miletia.Extensions;
 using Miletia.Manager.Common;
 using Miletia.Manager.Common.Domain.Common;
 using Miletia.Manager.Common.Domain.Config;
@@ -21,8 +20,6 @@ using Miletia.Manager.Common.Utils;
 using Miletia.Manager.Common.Models.Identity;
 using Miletia.BaseConfiguration;
 using NHibernate;
-using Miletia.Manager.Common.Domain.Transport.Status;
-using Miletia.Dao.Repository.Config;
 using System.Threading.Tasks;
 
 namespace Miletia.Web.Manager.Engine

@@ -5,9 +5,7 @@ using Miletia.BaseConfiguration;
 using Miletia.Common.AutomaticPolicies;
 using Miletia.Common.Logging;
 using Miletia.Dao;
-using Miletia.Engine.Commands;
 using Miletia.Manager.Common.Domain.WebManager;
-using Miletia.Web.Manager.Commands;
 using Miletia.Web.Manager.Pulse;
 using WebManager = Miletia.Dao.Repository.WebManager;
 using WebService = Miletia.Dao.Repository.WebService;
@@ -41,7 +39,7 @@ namespace Miletia.Web.Manager.Engine
                 // written.
                 InitializeConfiguration(daoContext);
                 InitializeReporting(daoContext);
-                Miletia.Web.Manager.Pulse.DatabaseManager.Update(daoContext.DaoFactory, daoContext.Transaction);
+                Miletia.Web.Manager.Engine.DatabaseManager.Update(daoContext.DaoFactory, daoContext.Transaction);
                 CheckAndInitializeUsers(daoContext);
                 CreateWelcomeNotification(daoContext);
             }

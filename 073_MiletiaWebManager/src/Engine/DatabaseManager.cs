@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Miletia.Common.AutomaticPolicies;
-using Miletia.Common.Domain;
 using Miletia.Common.Logging;
 using Miletia.Common.Utils;
 using Miletia.Dao;
@@ -17,7 +16,6 @@ using Miletia.Manager.Common.Domain;
 using Miletia.Manager.Common.Domain.AutomaticPolicies;
 using Miletia.Manager.Common.Domain.Common;
 using Miletia.Manager.Common.Domain.Config;
-using Miletia.Manager.Common.Domain.Config.Inventory;
 using Miletia.Manager.Common.Domain.File;
 using Miletia.Manager.Common.Domain.Groups;
 using Miletia.Manager.Common.Domain.PatchManagement;
@@ -27,6 +25,8 @@ using Miletia.Dao.Utils;
 using NHibernate;
 using NHibernate.Type;
 using ReportingQuery = Miletia.ReportingEngine.Query.ReportingQuery;
+using AgentOSFamilyType = Miletia.Manager.Common.Domain.Config.OSFamily;
+using AgentOSType = Miletia.Common.OperatingSystemType;
 using Miletia.Dao.Repository;
 using Miletia.Dao.Repository.File;
 using Miletia.Dao.Repository.PatchManagement;
@@ -422,7 +422,9 @@ namespace Miletia.Web.Manager.Engine
         /// </summary>
         private static void UpdatePatchManagement(DaoFactory daoFactory, DaoTransaction daoTransaction)
         {
-            CheckFingerprintColumnExists(daoTransaction);
+            // The check is T-SQL: only a SQL Server database can hold the old column.
+            if (DaoHelper.NhibernateDialect == "NHibernate.Dialect.MsSql2008Dialect")
+                CheckFingerprintColumnExists(daoTransaction);
             DaoPatchManagement daoPM = daoFactory.Create<DaoPatchManagement>(daoTransaction);
             foreach(AgentUpdatePoco agentUpdate in daoPM.GetUpdatesClassificationsForMigration())
             {

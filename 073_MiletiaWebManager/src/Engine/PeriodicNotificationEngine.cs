@@ -77,7 +77,7 @@ namespace Miletia.Web.Manager.Engine
                 // For scheduled method, use english culture for parsing date
                 Thread.CurrentThread.CurrentCulture = _culture;
 
-                Utils.SetThreadName("Send certificate expiration notification");
+                Miletia.Common.Utils.Utils.SetThreadName("Send certificate expiration notification");
 
                 DateTime dateExpiration = GetCertificateExpirationDate();
                 // Alerts only when expiry is within three months, e.g. on 10 January any

@@ -1,5 +1,4 @@
 using Miletia.Dao.Repository.WebManager;
-using Miletia.Manager.Plugins.Providers.UserManagement;
 using Miletia.Web.Authentication;
 
 namespace Miletia.Web.Manager.Engine

@@ -7,12 +7,9 @@ using Miletia.Common.Command;
 using Miletia.Common.Logging;
 using Miletia.Common.Models;
 using Miletia.Common.Serialization;
-using Miletia.Common.Windows.Utils;
 using Miletia.Dao;
 using Miletia.Manager.Common.Utils;
 using Miletia.Manager.Engine;
-using Miletia.Manager.Plugins;
-using Miletia.Web.Manager.Code.Utils;
 
 namespace Miletia.Web.Manager.Handlers
 {
@@ -81,7 +78,7 @@ namespace Miletia.Web.Manager.Handlers
          }
          else
          {
-            var launchCmdModel  =  commandResponse.ResponseValue as ApplicationConfiguration.LaunchCmdModel;
+            var launchCmdModel  =  commandResponse.ResponseValue as Common.Models.ApplicationConfiguration.LaunchCmdModel;
             if( launchCmdModel != null )
             {
                Logger.GetLogger( this ).Info( "Result : {0}", launchCmdModel.Message );
@@ -115,7 +112,7 @@ namespace Miletia.Web.Manager.Handlers
             }
 
             agentTasks = taskProcessEngine.TaskGetQueue(_daoContext.Transaction, wrapper.AgentIdentifier, 30,
-               askForCommands, null, supportAgentConnection: false);
+               askForCommands, null, isManager: false);
          }
          else if (wrapper.Revision == "rev-2")
          {
@@ -144,7 +141,7 @@ namespace Miletia.Web.Manager.Handlers
             {
                throw new Exception( "A GetTasksQueue request must send if agent is processing commands !" );
             }
-            agentTasks = taskProcessEngine.TaskGetQueue( _daoContext.Transaction, wrapper.AgentIdentifier, agentPulseInterval, askForCommands, onlyProcessNone, supportAgentConnection: false );
+            agentTasks = taskProcessEngine.TaskGetQueue( _daoContext.Transaction, wrapper.AgentIdentifier, agentPulseInterval, askForCommands, onlyProcessNone, isManager: false );
          }
          else
          {
@@ -205,7 +202,7 @@ namespace Miletia.Web.Manager.Handlers
 
          Logger.GetLogger( this ).Info("Execute Handler method TaskReceiptResponse");
          bool resultEngine;
-         var deviceStatus = wrapper.Object as DeviceSecurity.DeviceStatus;
+         var deviceStatus = wrapper.Object as Common.Models.DeviceStatus;
 
          if( deviceStatus != null )
          {

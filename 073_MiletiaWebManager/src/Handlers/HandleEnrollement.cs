@@ -138,7 +138,7 @@ namespace Miletia.Web.Manager.Handlers
             }
 
             // Enlist the new agent
-            if( manager.EnlistAgent( agentInfo, _daoContext.Transaction, unitTestsMode: false ))
+            if( manager.EnlistAgent( agentInfo, _daoContext.Transaction, autoAddAgent: false ))
             {
                result   =  manager.GetEnlistmentObject();
             }

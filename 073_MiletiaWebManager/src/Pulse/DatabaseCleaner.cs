@@ -19,6 +19,8 @@ using Miletia.Manager.Common.Domain.File;
 using Miletia.Manager.Common.Domain.Monitoring;
 using Miletia.Manager.Common.Domain.Tasks;
 using Miletia.Web.Manager.Models;
+using AlertLevel = Miletia.Manager.Common.Domain.Monitoring.MonitorRuleAlertLevel;
+using TaskState = Miletia.Manager.Common.Domain.Tasks.TaskPoco.TaskResponseState;
 
 namespace Miletia.Web.Manager.Pulse
 {

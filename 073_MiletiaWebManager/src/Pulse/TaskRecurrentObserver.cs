@@ -6,6 +6,8 @@ namespace Miletia.Web.Manager.Pulse
     using System.Diagnostics.CodeAnalysis;
     using System.Linq;
     using NHibernate;
+    using Miletia.Async;
+    using Miletia.Async.EventArgs;
     using Miletia.Async.Events;
     using Miletia.Async.Tasks;
     using Miletia.Common.AutomaticPolicies;
@@ -18,6 +20,7 @@ namespace Miletia.Web.Manager.Pulse
     using Miletia.Manager.Common.Domain.Config;
     using Miletia.Manager.Common.Domain.Tasks;
     using Miletia.Manager.Common.Utils;
+    using Miletia.SchedulingEngine;
 
     /// <summary>
     /// Timer task daemon for recurrents (Web)
@@ -120,15 +123,8 @@ namespace Miletia.Web.Manager.Pulse
 
             if (updateTaskList)
             {
-                // These three comet channels cover the task lists that clients refresh whenever
-                // any active recurrent was examined.
-                EventManager.Update(
-                    new List<AsyncEventType>
-                        {
-                                AsyncEventType.CastTaskCometEvent,
-                                AsyncEventType.HomeTaskCometEvent,
-                                AsyncEventType.DiffusionTaskCometEvent
-                        }.ToArray());
+                // The task lists that clients refresh whenever any active recurrent was examined.
+                AsyncRequestEngine.Instance.RefreshTasksList();
                 mustBeNotified = true;
             }
 
@@ -226,7 +222,7 @@ namespace Miletia.Web.Manager.Pulse
                 && task.DateEnd != DateTime.MinValue) == false)
             {
                 task.State = TaskPoco.TaskResponseState.Obsolete;
-                PublisherEngine.Publisher.CreateAndPerformTaskDataTrigger(
+                Publisher.CreateAndPerformTaskDataTrigger(
                     task,
                     null,
                     this.transaction,
@@ -294,7 +290,7 @@ namespace Miletia.Web.Manager.Pulse
                 taskCreated = this.CheckErrorAndPublish(configuration, nextTask, previousTask, agents);
                 if (taskCreated)
                 {
-                    EventManager.Update(new[] { AsyncEventType.NotificationTaskCometEvent });
+                    AsyncRequestEngine.Instance.RefreshTasksList(TaskType.Current);
                 }
             }
 
@@ -324,10 +320,9 @@ namespace Miletia.Web.Manager.Pulse
                 else
                 {
                     configuration.NextTask.Hidden = false;
-                    PublisherEngine.Publisher publisher = new PublisherEngine.Publisher(this.transaction, null, null);
+                    Publisher publisher = new Publisher(this.factory, this.transaction);
                     publisher.PublisherType = PublisherType.RecurrentTask;
                     publisher.PublisherId = configuration.Id;
-                    publisher.SetDaoFactory(this.factory);
                     TemplatePoco template = configuration.NextTask.TemplateSource;
                     if (template != null)
                     {
@@ -338,11 +333,12 @@ namespace Miletia.Web.Manager.Pulse
                         template.LastPublisherId = configuration.Id;
                     }
 
-                    taskCreated = publisher.PublishTaskWeb(configuration.NextTask, agents, false);
+                    publisher.PublishTask(configuration.NextTask, agents);
+                    taskCreated = true;
 
                     if (taskCreated && template != null)
                     {
-                        EventManager.Events[AsyncEventType.UpdateTemplatesEvent].DoUpdate(true, null);
+                        AsyncRequestEngine.Instance.RefreshTemplatesList();
                     }
                 }
             }

@@ -114,5 +114,11 @@ namespace Miletia.Web.Manager.Configuration.AutomaticPolicies {
 
 		#endregion Tools methods
 
+		#region Variables
+
+		private DaoFactory daoFactory;
+
+		private DaoTransaction daoTransaction;
+		#endregion Variables
 	}
 }

@@ -11,6 +11,8 @@ namespace Miletia.Web.Manager.Models.Miletia
 		None = 0,
 		OnlyLegacy = 1,
 		OnlyHeritage = 2,
-		All = OnlyLegacy | OnlyHeritage
+		All = OnlyLegacy | OnlyHeritage,
+		// Name the agent moderator uses for None
+		Disabled = None
 	}
 }

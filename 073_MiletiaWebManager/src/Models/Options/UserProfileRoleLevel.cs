@@ -7,6 +7,7 @@ namespace Miletia.Web.Manager.Models.Options {
 		NoRight = 0,
 		ViewRight = 1,
 		FullRight = 2,
-		FullRightDegraded = 3
+		FullRightDegraded = 3,
+		None = NoRight
 	}
 }

@@ -1,4 +1,4 @@
-using Miletia.Web.Manager.ControllersUtils.AutomaticPolicyControllerUtils;
+using static Miletia.Web.Manager.ControllersUtils.AutomaticPolicyControllerUtils;
 using System.Collections.Generic;
 
 namespace Miletia.Manager.Common.Models

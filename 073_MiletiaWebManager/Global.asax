@@ -1,0 +1,1 @@
+<%@ Application Inherits="Miletia.Web.Manager.Global" Language="C#" %>

@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" Class="Miletia.Web.Manager.Handler" %>

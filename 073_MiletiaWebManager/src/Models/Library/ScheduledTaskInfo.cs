@@ -1,0 +1,7 @@
+namespace Miletia.Web.Manager.Models.Library
+{
+    public class ScheduledTaskInfo : TaskInfoBase
+    {
+        public string CronExpression { get; set; }
+    }
+}

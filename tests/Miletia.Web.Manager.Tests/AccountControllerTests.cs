@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+using System.Security.Principal;
+using System.Web.Mvc;
+using Miletia.AccountEngine;
+using Miletia.Controllers.Web.Common;
+using Miletia.Dao;
+using Miletia.Dao.Repository.Common;
+using Miletia.Dao.Repository.Groups;
+using Miletia.Dao.Repository.Monitoring;
+using Miletia.Dao.Repository.WebManager;
+using Miletia.Manager.Common;
+using Miletia.Manager.Common.Domain.Groups;
+using Miletia.Manager.Common.Domain.WebManager;
+using Miletia.Manager.Common.Utils;
+using Miletia.Web.Manager.Controllers;
+using Miletia.Web.Manager.Models.Account;
+using Xunit;
+
+namespace Miletia.Web.Manager.Tests
+{
+    /// <summary>
+    /// The sign-in of the web manager: Account/Login posted as the login page posts it.
+    /// </summary>
+    [Collection("WebManager")]
+    public class AccountControllerTests
+    {
+        private readonly WebManagerFixture _manager;
+
+        public AccountControllerTests(WebManagerFixture manager)
+        {
+            _manager = manager;
+            // The web server of the configuration, read as the web manager reads it at start
+            // (outside a host, System.Web's configuration stops finding the section later on).
+            Miletia.Web.Server.Administration.ServerAdministration.GetServerAdministration();
+            // Two-factor authentication is required by default; these users have none.
+            _manager.SetConfig("2fa_required", "false");
+        }
+
+        /// <summary>
+        /// Stores an active local user of the superadmin profile (the default roles, profile and
+        /// root group are created as the manager creates them at start).
+        /// </summary>
+        public static void StoreUser(string login, string password)
+        {
+            using (var context = DaoContext.Create())
+            {
+                var daoUser = context.Create<DaoUser>();
+                var daoUserProfile = context.Create<DaoUserProfile>();
+                var daoGroup = context.Create<DaoGroupManual>();
+                new AccountManager(daoUser, context.Create<DaoRole>(), daoUserProfile, context.Create<DaoMonitoringRule>(), context.Create<DaoRecipe>(), daoGroup)
+                    .CheckAndInitialize(context.Transaction);
+                daoUser.Save(new UserPoco
+                {
+                    Login = login,
+                    Firstname = login,
+                    Lastname = login,
+                    Fullname = login,
+                    Password = AccountManager.Sha256Encrypt(password),
+                    Origin = UserPoco.UserOrigin.Local,
+                    IsActivate = true,
+                    CreateDate = DateTime.Now,
+                    LastLogin = DateTime.Now,
+                    HasUnassigned = true,
+                    Profile = daoUserProfile.GetByName(ManagerCommon.PROFILE_ADMIN),
+                    GroupsGranted = new List<GroupManual> { daoGroup.GetRootGroup() }
+                });
+            }
+        }
+
+        public static ActionResult Login(WebManagerFixture manager, string username, string password, string sessionId)
+        {
+            return MvcCall.Invoke<AccountController>(manager.Application, "Login", "POST", null, sessionId,
+                "username", username, "password", password, "returnUrl", "/#/Dashboard");
+        }
+
+        private static string Refusal(ActionResult result)
+        {
+            return Assert.IsType<ExceptionResult>(Assert.IsType<JsonResult>(result).Data).LocalizationKey;
+        }
+
+        [Fact]
+        public void StoredUserSignsInWithItsPassword()
+        {
+            StoreUser("ctrl1-alice", "Alice-pass-1");
+            var sessionId = Guid.NewGuid().ToString("N");
+
+            var result = Assert.IsType<LoginResult>(Assert.IsType<JsonResult>(Login(_manager, "ctrl1-alice", "Alice-pass-1", sessionId)).Data);
+
+            Assert.True(result.Success);
+            Assert.False(result.NeedPinCode);
+            Assert.Equal("/#/Dashboard", result.ReturnUrl);
+            // The session of the browser is now the user's one live session.
+            Assert.Equal(sessionId, SessionManager.Instance.GetSessionId("ctrl1-alice"));
+        }
+
+        [Fact]
+        public void WrongPasswordIsRefused()
+        {
+            StoreUser("ctrl1-bob", "Bob-pass-1");
+
+            Assert.Equal("Authentication_Sql_NotValid", Refusal(Login(_manager, "ctrl1-bob", "not-his", Guid.NewGuid().ToString("N"))));
+            Assert.Null(SessionManager.Instance.GetSessionId("ctrl1-bob"));
+        }
+
+        [Fact]
+        public void AccountIsLockedAfterTheCountOfFailures()
+        {
+            StoreUser("ctrl1-carol", "Carol-pass-1");
+            var sessionId = Guid.NewGuid().ToString("N");
+
+            // bruteforce_counter is not set: the engine allows 3 attempts.
+            Assert.Equal("Authentication_Sql_NotValid", Refusal(Login(_manager, "ctrl1-carol", "wrong-1", sessionId)));
+            Assert.Equal("Authentication_Sql_NotValid", Refusal(Login(_manager, "ctrl1-carol", "wrong-2", sessionId)));
+            Assert.Equal("Account_LoginLocked", Refusal(Login(_manager, "ctrl1-carol", "wrong-3", sessionId)));
+
+            // Locked: even the right password is refused now.
+            Assert.Equal("Account_LoginLocked", Refusal(Login(_manager, "ctrl1-carol", "Carol-pass-1", sessionId)));
+            Assert.Null(SessionManager.Instance.GetSessionId("ctrl1-carol"));
+        }
+    }
+}

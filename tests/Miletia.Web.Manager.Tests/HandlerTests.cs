@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Miletia.Common.Actions;
+using Miletia.Common.Agent;
+using Miletia.Common.Commands.Common;
+using Miletia.Common.Models.Common;
+using Miletia.Common.Serialization;
+using Miletia.Dao;
+using Miletia.Dao.Repository.Common;
+using Miletia.Manager.Common.Domain.Config;
+using Miletia.Manager.Common.Domain.Tasks;
+using Miletia.SchedulingEngine;
+using Xunit;
+using Task = Miletia.Common.Command.Task;
+
+namespace Miletia.Web.Manager.Tests
+{
+    /// <summary>
+    /// The agent protocol of /Handler.ashx, called as ASP.NET calls the handler, with the rev-1
+    /// wrappers of an agent known by its security identifier.
+    /// </summary>
+    [Collection("WebManager")]
+    public class HandlerTests
+    {
+        private readonly WebManagerFixture _manager;
+
+        public HandlerTests(WebManagerFixture manager)
+        {
+            _manager = manager;
+        }
+
+        private static object Send(string command, Guid securityIdentifier, params object[] packets)
+        {
+            var packet = new Wrapper.WrapperMulti();
+            packet.AddRange(packets);
+            return HandlerRequest.Send(new Handler(), "Handler.ashx", command, new Wrapper(packet) { AgentIdentifier = securityIdentifier }, out _);
+        }
+
+        [Fact]
+        public void NewAgentSaysHelloGetsItsQueuedTaskAndSaysGoodbye()
+        {
+            _manager.SetConfig("enroll_auto", "true");
+            var sid = Guid.NewGuid();
+            var agentInfo = new AgentInfo
+            {
+                AgentIdentifier = sid,
+                MachineName = "pc-handler",
+                IpAddress = "10.1.2.3",
+                MacAddress = "00:15:5D:01:02:03",
+                DeviceAgentVersion = "2.30.0.0",
+                OperatingSystemType = Miletia.Common.OperatingSystemType.Windows
+            };
+
+            var hello = Send("hello", sid, agentInfo) as HelloResult;
+
+            Assert.NotNull(hello);
+            Assert.True(hello.IsSucceed);
+            // Stored, and taken for enrolment since the trial licence has seats left.
+            Assert.Equal((long)EnrollementState.EnrollementInProgress, _manager.Scalar("SELECT EnrollementState FROM wp_agent WHERE MachineName = 'pc-handler'"));
+
+            var sleep = new SleepCommand { Model = new SleepModel { Duration = 1 }, WebGuid = Guid.NewGuid() };
+            using (var context = DaoContext.Create())
+            {
+                var agent = context.Create<DaoAgent>().GetAll().Single(x => x.MachineName == "pc-handler");
+                var task = new TaskPoco { Name = "Sleep" };
+                task.Commands.Add(new CommandPoco { BinaryCommand = sleep, CommandType = typeof(SleepCommand).ToString(), Guid = sleep.WebGuid });
+                new Publisher(context) { PublisherType = PublisherType.User }.PublishTask(task, agent);
+            }
+
+            // The last packet tells whether the agent is still busy with earlier commands.
+            var queue = Send("gettasksqueue", sid, false) as IList<Task>;
+
+            Assert.NotNull(queue);
+            Assert.Single(queue.SelectMany(x => x.Commands), x => x.WebGuid == sleep.WebGuid);
+            Assert.Equal((long)EnrollementState.Enrolled, _manager.Scalar("SELECT EnrollementState FROM wp_agent WHERE MachineName = 'pc-handler'"));
+
+            Assert.Equal(1, _manager.Scalar("SELECT p.IsOnline FROM wp_lastpulse p JOIN wp_agent a ON a.Id = p.agent_Id WHERE a.MachineName = 'pc-handler'"));
+            // The agent stops: it is shown offline.
+            Send("goodbye", sid, AgentStopReason.ServiceStop);
+            Assert.Equal(0, _manager.Scalar("SELECT p.IsOnline FROM wp_lastpulse p JOIN wp_agent a ON a.Id = p.agent_Id WHERE a.MachineName = 'pc-handler'"));
+        }
+
+        [Fact]
+        public void UnknownAgentIsToldToRestartOnlyWhenNotBusy()
+        {
+            // rev-2 packet of an agent the manager has no identity for: [pulse, busy with commands].
+            var idle = HandlerRequest.Send(new Handler(), "Handler.ashx", "gettasksqueue", new Wrapper(2, new object[] { 30, false }) { AgentIdentifier = Guid.NewGuid() }, out _) as IList<Task>;
+            var busy = HandlerRequest.Send(new Handler(), "Handler.ashx", "gettasksqueue", new Wrapper(2, new object[] { 30, true }) { AgentIdentifier = Guid.NewGuid() }, out _);
+
+            Assert.Equal("Restart Agent", Assert.Single(idle).TaskName);
+            Assert.Null(busy);
+        }
+    }
+}

@@ -1,0 +1,86 @@
+using System;
+using System.Collections.Generic;
+using System.Security.Principal;
+using System.Threading;
+using System.Web.Mvc;
+using Miletia.Common.Commands.Common;
+using Miletia.Common.Models.Common;
+using Miletia.Controllers.Web.Common.Data;
+using Miletia.Dao;
+using Miletia.Dao.Repository.Common;
+using Miletia.Dao.Repository.Groups;
+using Miletia.Manager.Common.Domain.Config;
+using Miletia.Manager.Common.Domain.Tasks;
+using Miletia.SchedulingEngine;
+using Miletia.Web.Manager.Controllers;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace Miletia.Web.Manager.Tests
+{
+    /// <summary>
+    /// The publish dialog of a signed-in user sends the task being built to the devices selected.
+    /// </summary>
+    [Collection("WebManager")]
+    public class TasksControllerTests
+    {
+        private static readonly Lazy<bool> SchedulerStarted = new Lazy<bool>(() =>
+        {
+            ((IDaoExtension)Scheduler.CreateInstance()).Start();
+            return true;
+        });
+
+        private readonly WebManagerFixture _manager;
+
+        public TasksControllerTests(WebManagerFixture manager)
+        {
+            _manager = manager;
+            _manager.SetConfig("2fa_required", "false");
+        }
+
+        /// <summary>
+        /// Signs the stored user in and gives the browser's session id, the user and its data
+        /// session (the current task and the device selection).
+        /// </summary>
+        public static DataSession SignIn(WebManagerFixture manager, string login, out string sessionId)
+        {
+            AccountControllerTests.StoreUser(login, login + "-Pass-1");
+            sessionId = Guid.NewGuid().ToString("N");
+            AccountControllerTests.Login(manager, login, login + "-Pass-1", sessionId);
+            var data = new DataSession();
+            manager.Application.Application["DATA_" + login] = data;
+            return data;
+        }
+
+        [Fact]
+        public void TaskPublishedOnTheSelectedDeviceReachesItsQueue()
+        {
+            // The application's start runs the scheduling engine the publisher plans tasks with.
+            _ = SchedulerStarted.Value;
+            var agent = new AgentPoco(Guid.NewGuid()) { MachineName = "pc-publish", EnrollementState = EnrollementState.Enrolled };
+            using (var context = DaoContext.Create())
+            {
+                agent.Group = context.Create<DaoGroupManual>().GetRootGroup();
+                context.Create<DaoAgent>().Save(agent);
+            }
+
+            var data = SignIn(_manager, "ctrl2-tasks", out var sessionId);
+            data.SelectedAgents.Add(agent.AgentIdentifier);
+            var command = new StartPersistantModeCommand { Model = new StartPersistantModeModel() };
+            data.CurrentTaskWeb = new TaskPoco { Commands = new List<CommandPoco> { new CommandPoco { BinaryCommand = command, CommandType = command.GetType().ToString(), Guid = Guid.NewGuid() } } };
+            var taskInfo = JsonConvert.SerializeObject(new { TaskName = "ctrl2-published", TaskType = 0, TaskStopDate = DateTime.UtcNow.AddDays(1) });
+
+            var result = MvcCall.Invoke(_manager.Application, new TasksController(), "Tasks", "PublishOnSelectedDevices", "POST",
+                new GenericPrincipal(new GenericIdentity("ctrl2-tasks", "Forms"), new[] { "multiView_right" }), sessionId, "taskInfo", taskInfo);
+
+            Assert.True(((Tuple<bool, bool, bool, Guid>)Assert.IsType<JsonResult>(result).Data).Item1);
+            // The publication runs on its own thread: the device's queue gets the task shortly.
+            const string queued = "SELECT COUNT(*) FROM wp_task_assigned ta JOIN wp_task t ON t.Id = ta.Task_Id JOIN wp_agent a ON a.Id = ta.Agent_Id WHERE a.MachineName = 'pc-publish' AND t.Name = 'ctrl2-published'";
+            for (int i = 0; i < 100 && _manager.Scalar(queued) == 0; i++)
+            {
+                Thread.Sleep(200);
+            }
+            Assert.Equal(1, _manager.Scalar(queued));
+        }
+    }
+}
