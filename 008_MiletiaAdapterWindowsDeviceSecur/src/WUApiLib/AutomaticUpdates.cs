@@ -9,6 +9,8 @@ namespace WUApiLib
     [ComImport, Guid("673425BF-C082-4C7C-BDFD-569464B8E0CE"), InterfaceType(ComInterfaceType.InterfaceIsDual)]
     public interface IAutomaticUpdates
     {
+        void DetectNow();
+
         void Pause();
 
         void Resume();

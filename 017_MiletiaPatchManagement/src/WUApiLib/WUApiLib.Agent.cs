@@ -441,7 +441,11 @@ namespace WUApiLib
     {
     }
 
-    [ComImport, Guid("ADE87BF7-7B56-4275-8FAB-B9B0E591844B"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch), TypeIdentifier]
+    /// <summary>
+    /// Without TypeIdentifier, unlike the others: the compiler hides a type that carries it from
+    /// other assemblies, and the Windows adapter (Miletia.Adapter.Windows.Common) names this one.
+    /// </summary>
+    [ComImport, Guid("ADE87BF7-7B56-4275-8FAB-B9B0E591844B"), InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface ISystemInformation
     {
         [DispId(0x60020002)]
@@ -453,7 +457,7 @@ namespace WUApiLib
     /// The SystemInformation coclass (CLSID C01B9BA0-BEA7-41BA-B604-D0A36F469133), which the
     /// Windows adapter creates from its CLSID and casts to this interface.
     /// </summary>
-    [ComImport, Guid("ADE87BF7-7B56-4275-8FAB-B9B0E591844B"), CoClass(typeof(SystemInformationClass)), TypeIdentifier]
+    [ComImport, Guid("ADE87BF7-7B56-4275-8FAB-B9B0E591844B"), CoClass(typeof(SystemInformationClass))]
     public interface SystemInformation : ISystemInformation
     {
     }
