@@ -1589,7 +1589,7 @@ namespace Miletia.Manager.Conformity
 
                         break;
                     case TypeOfConformityPropertyTab.UI:
-                        foreach (var typeOfCardAndDisk in Enum.GetValues(typeof(TypeOfCardsAndDisksProperty)))
+                        foreach (var typeOfCardAndDisk in Enum.GetValues(typeof(TypeOfCardsAndDisksProperty)).Cast<TypeOfCardsAndDisksProperty>().Distinct())
                         {
                             ConformityCreationWebDialog dialogData = new ConformityCreationWebDialog();
                             dialogData.DialogType = (TypeOfConformityPropertyTab)typeOfProperty;
@@ -1602,7 +1602,7 @@ namespace Miletia.Manager.Conformity
 
                         break;
                     case TypeOfConformityPropertyTab.Devices:
-                        foreach (var typeOfDevices in Enum.GetValues(typeof(TypeOfDevicesProperty)))
+                        foreach (var typeOfDevices in Enum.GetValues(typeof(TypeOfDevicesProperty)).Cast<TypeOfDevicesProperty>().Distinct())
                         {
                             ConformityCreationWebDialog dialogData = new ConformityCreationWebDialog();
                             dialogData.DialogType = (TypeOfConformityPropertyTab)typeOfProperty;

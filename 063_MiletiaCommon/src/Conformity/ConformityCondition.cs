@@ -27,12 +27,12 @@ namespace Miletia.Common.Conformity
         Disks,
         Partitions,
         GraphicCards,
-        // Names the conformity engine and pages use; distinct values (listed with Enum.GetValues).
-        Disk = 5,
-        Partition = 6,
-        Memory = 7,
-        Video = 8,
-        Graphics = 9
+        // Names the conformity engine and pages use for the same kinds (their lists take distinct values).
+        Disk = Disks,
+        Partition = Partitions,
+        Memory = MemoryCards,
+        Video = GraphicCards,
+        Graphics = GraphicCards
     }
 
     /// <summary>
@@ -60,12 +60,12 @@ namespace Miletia.Common.Conformity
         Hostname,
         TimeZone,
         Domain,
-        // Names the conformity engine and pages use; distinct values (listed with Enum.GetValues).
-        AgentDotNetVersion = 5,
-        DotNetFrameworkVersion = 6,
-        DeviceAgentVersion = 7,
-        MachineName = 8,
-        CurrentTimeZone = 9
+        // Names the conformity engine and pages use for the same facts (their lists take distinct values).
+        AgentDotNetVersion = DotNetVersion,
+        DotNetFrameworkVersion = DotNetVersion,
+        DeviceAgentVersion = AgentVersion,
+        MachineName = Hostname,
+        CurrentTimeZone = TimeZone
     }
 
     /// <summary>

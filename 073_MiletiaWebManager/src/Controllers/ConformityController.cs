@@ -1254,7 +1254,7 @@ namespace Miletia.Web.Manager.Controllers
             tab.ListOfProperties = new List<ConformityPropertyCategory>();
             tab.Name = Localization.Instance["Conformity_DeviceConfiguration"];
 
-            foreach (TypeOfDevicesProperty item in Enum.GetValues(typeof(TypeOfDevicesProperty)))
+            foreach (TypeOfDevicesProperty item in Enum.GetValues(typeof(TypeOfDevicesProperty)).Cast<TypeOfDevicesProperty>().Distinct())
             {
                 switch (item)
                 {
@@ -1310,7 +1310,7 @@ namespace Miletia.Web.Manager.Controllers
             tab.ListOfProperties = new List<ConformityPropertyCategory>();
             tab.Name = Localization.Instance["Conformity_HardwareDIskAndCards"];
 
-            foreach (TypeOfCardsAndDisksProperty item in Enum.GetValues(typeof(TypeOfCardsAndDisksProperty)))
+            foreach (TypeOfCardsAndDisksProperty item in Enum.GetValues(typeof(TypeOfCardsAndDisksProperty)).Cast<TypeOfCardsAndDisksProperty>().Distinct())
             {
                 switch (item)
                 {
