@@ -33,7 +33,7 @@ namespace Miletia.Manager.Common.Domain.Tasks
         GroupJob = 7,
         RecipeScheduling = 8,
         // Tasks the dispatcher (080) publishes on the server's own device.
-        ActiveDirectory = 9,
+        ActiveDirectory = 11,
         // Names of the web manager (073): the library's upper-case names, the agent uninstall
         // published by the product itself, and tasks a user publishes from the web application.
         AUTOMATIC_POLICY = AutomaticPolicy,
