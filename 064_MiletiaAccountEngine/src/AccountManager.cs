@@ -310,6 +310,9 @@ namespace Miletia.AccountEngine
 			{
 				grantable.GroupsGranted = new List<GroupManual> { rootGroup };
 			}
+			// The granted roles and groups are written now: on a new database the caller's
+			// transaction is no longer active by then, so its commit would not flush them.
+			transaction.Session.Flush();
 		}
 
 		private static void AddMissing<T>(IList<T> target, IEnumerable<T> items)

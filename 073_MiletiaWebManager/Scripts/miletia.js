@@ -93,7 +93,7 @@ var miletia = (function () {
                 var cells = row.cell || (named ? names.map(function (name) { return name ? row[name] : ''; }) : Object.keys(row).map(function (key) { return row[key]; }));
                 if (id !== undefined) tr.setAttribute('data-id', id);
                 cells.forEach(function (value, i) {
-                    var cell = tr.insertCell(), content = value == null ? '' : typeof value === 'object' ? JSON.stringify(value) : String(value);
+                    var cell = tr.insertCell(), content = value == null ? '' : typeof value === 'object' ? JSON.stringify(value) : date(String(value));
                     if (link && i === 0) {
                         var a = cell.appendChild(document.createElement('a'));
                         a.href = link.replace(/\{(\w+)\}/g, function (all, key) { return encodeURIComponent(key === 'id' ? id : row[key]); });
@@ -116,6 +116,12 @@ var miletia = (function () {
                 cell.appendChild(document.createTextNode(' ' + data.page + ' / ' + data.total + ' (' + data.records + ')'));
             }
         });
+    }
+
+    // JSON dates of the actions ("/Date(ms)/") as local dates; unset dates (before 1900, e.g. DateTime.MinValue) as empty.
+    function date(text) {
+        var match = /^\/Date\((-?\d+)\)\/$/.exec(text);
+        return !match ? text : +match[1] < -2208988800000 ? '' : new Date(+match[1]).toLocaleString();
     }
 
     // Reloads the lists in the element (the document when none).

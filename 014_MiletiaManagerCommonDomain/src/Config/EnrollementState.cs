@@ -21,22 +21,23 @@ namespace Miletia.Manager.Common.Domain.Config
         Accepted = 6,
         Dismissed = 7,
         DuplicationInConflict = 8,
-        Enroll = 9,
+        Enroll = Enrolled,
         EnrollmentDone = 11,
         Failure = 12,
         Flushed = 13,
         ManagedNormal = 14,
         NotConfigured = 16,
-        PendingEnrollementByUser = 17,
         UnenrollementInProgress = 18,
         Unknown = 19,
         Valide = 20,
-        Wait = 21,
+        Wait = WaitEnrollement,
         // The enrolment engine (004) sets an agent "in progress" and enrols it from WaitingEnrollment
         // at the same hello; the licence count (061) and the task queue read it as Waiting.
         // An agent refused for lack of seats is Unenrolled and tried again as New.
         EnrollementInProgress = WaitEnrollement,
         Waiting = WaitEnrollement,
+        // A device the user chose to enrol waits for its next hello, as WaitingEnrollment.
+        PendingEnrollementByUser = WaitEnrollement,
         New = Unenrolled
     }
 }
