@@ -122,6 +122,11 @@ namespace Miletia.ReportingEngine.Builders
         /// the JSON yields nothing, so the column is NULL for that agent.
         /// </summary>
         private const string CurrentUser = "SELECT Username FROM wp_agent_pulse agent_pulse LEFT OUTER JOIN wp_agent agentLP ON agent_pulse.Agent_Id = agentLP.Id LEFT OUTER JOIN wp_lastpulse lastpulse ON agent_pulse.Agent_Id = lastpulse.Agent_Id CROSS APPLY OPENJSON(lastpulse.CurrentUser) WITH (Username varchar(max) '$.Username') WHERE agentLP.Id = {0}";
+        /// <summary>
+        /// CurrentUser for MySQL, which has no OPENJSON: Username read with JSON_EXTRACT (NULL when
+        /// the JSON is missing).
+        /// </summary>
+        private const string CurrentUserMySql = "SELECT JSON_UNQUOTE(JSON_EXTRACT(lastpulse.CurrentUser, '$.Username')) FROM wp_agent_pulse agent_pulse LEFT OUTER JOIN wp_agent agentLP ON agent_pulse.Agent_Id = agentLP.Id LEFT OUTER JOIN wp_lastpulse lastpulse ON agent_pulse.Agent_Id = lastpulse.Agent_Id WHERE agentLP.Id = {0}";
 		/// <summary>
 		/// Returns the raw CurrentUser JSON. GetCurrentUserInfoProjection maps it to
 		/// Common.Mqtt.UserInfo rather than to a string.
@@ -153,6 +158,14 @@ namespace Miletia.ReportingEngine.Builders
         private const string OptionalUpdatesAvailable = "SELECT SoftwareOptional + DriverOptional FROM wp_pm_agent_info pm_agent_info CROSS APPLY OPENJSON(pm_agent_info.AvailableUpdates) WITH (SoftwareOptional int '$.SoftwareOptional', DriverOptional int '$.DriverOptional') WHERE pm_agent_info.AgentId = {0}";
         private const string SoftwareUpdatesAvailable = "SELECT SoftwareRecommended + SoftwareOptional FROM wp_pm_agent_info pm_agent_info CROSS APPLY OPENJSON(pm_agent_info.AvailableUpdates) WITH (SoftwareRecommended int '$.SoftwareRecommended', SoftwareOptional int '$.SoftwareOptional') WHERE pm_agent_info.AgentId = {0}";
         private const string DriverUpdatesAvailable = "SELECT DriverRecommended + DriverOptional FROM wp_pm_agent_info pm_agent_info CROSS APPLY OPENJSON(pm_agent_info.AvailableUpdates) WITH (DriverRecommended int '$.DriverRecommended', DriverOptional int '$.DriverOptional') WHERE pm_agent_info.AgentId = {0}";
+        /// <summary>
+        /// The four partial sums for MySQL, read with JSON_EXTRACT as TotalAvailableUpdatesMySql
+        /// reads them (NULL when the JSON or a counter is missing).
+        /// </summary>
+        private const string RecommendedUpdatesAvailableMySql = "SELECT CAST(JSON_EXTRACT(pm_agent_info.AvailableUpdates, '$.SoftwareRecommended') AS SIGNED) + CAST(JSON_EXTRACT(pm_agent_info.AvailableUpdates, '$.DriverRecommended') AS SIGNED) FROM wp_pm_agent_info pm_agent_info WHERE pm_agent_info.AgentId = {0}";
+        private const string OptionalUpdatesAvailableMySql = "SELECT CAST(JSON_EXTRACT(pm_agent_info.AvailableUpdates, '$.SoftwareOptional') AS SIGNED) + CAST(JSON_EXTRACT(pm_agent_info.AvailableUpdates, '$.DriverOptional') AS SIGNED) FROM wp_pm_agent_info pm_agent_info WHERE pm_agent_info.AgentId = {0}";
+        private const string SoftwareUpdatesAvailableMySql = "SELECT CAST(JSON_EXTRACT(pm_agent_info.AvailableUpdates, '$.SoftwareRecommended') AS SIGNED) + CAST(JSON_EXTRACT(pm_agent_info.AvailableUpdates, '$.SoftwareOptional') AS SIGNED) FROM wp_pm_agent_info pm_agent_info WHERE pm_agent_info.AgentId = {0}";
+        private const string DriverUpdatesAvailableMySql = "SELECT CAST(JSON_EXTRACT(pm_agent_info.AvailableUpdates, '$.DriverRecommended') AS SIGNED) + CAST(JSON_EXTRACT(pm_agent_info.AvailableUpdates, '$.DriverOptional') AS SIGNED) FROM wp_pm_agent_info pm_agent_info WHERE pm_agent_info.AgentId = {0}";
         private const string WindowsUpdateServiceDisabled = "SELECT pm_agent_info.WindowsUpdateServiceDisabled FROM wp_pm_agent_info pm_agent_info WHERE pm_agent_info.AgentId = {0}";
 
         /// <summary>
@@ -956,7 +969,7 @@ namespace Miletia.ReportingEngine.Builders
                 parameters = new IProjection[] { Projections.Property(() => agent.Id) };
 
             var sqlFunction = DialectExtensions.IsMySqlDialect
-                ? $"({string.Format(CurrentUser, "?1")})"
+                ? $"({string.Format(CurrentUserMySql, "?1")})"
                 : this.CreateSqlFunction<string>("CurrentUser", string.Format(CurrentUser, "@AgentId"), "@AgentId varchar(max)");
 
             return CreateSqlFunction(sqlFunction, typeof(string), parameters);
@@ -1242,7 +1255,7 @@ namespace Miletia.ReportingEngine.Builders
                 parameters = new IProjection[] { Projections.Property(() => agent.Id) };
 
             var sqlFunction = DialectExtensions.IsMySqlDialect
-                ? $"({string.Format(RecommendedUpdatesAvailable, "?1")})"
+                ? $"({string.Format(RecommendedUpdatesAvailableMySql, "?1")})"
                 : this.CreateSqlFunction<int?>("RecommendedUpdatesAvailable", string.Format(RecommendedUpdatesAvailable, "@AgentId"), "@AgentId varchar(max)");
 
             return this.CreateSqlFunction<int?>(sqlFunction, parameters);
@@ -1259,7 +1272,7 @@ namespace Miletia.ReportingEngine.Builders
                 parameters = new IProjection[] { Projections.Property(() => agent.Id) };
 
             var sqlFunction = DialectExtensions.IsMySqlDialect
-                ? $"({string.Format(SoftwareUpdatesAvailable, "?1")})"
+                ? $"({string.Format(SoftwareUpdatesAvailableMySql, "?1")})"
                 : this.CreateSqlFunction<int?>("SoftwareUpdatesAvailable", string.Format(SoftwareUpdatesAvailable, "@AgentId"), "@AgentId varchar(max)");
 
             return this.CreateSqlFunction<int?>(sqlFunction, parameters);
@@ -1276,7 +1289,7 @@ namespace Miletia.ReportingEngine.Builders
                 parameters = new IProjection[] { Projections.Property(() => agent.Id) };
 
             var sqlFunction = DialectExtensions.IsMySqlDialect
-                ? $"({string.Format(DriverUpdatesAvailable, "?1")})"
+                ? $"({string.Format(DriverUpdatesAvailableMySql, "?1")})"
                 : this.CreateSqlFunction<int?>("DriverUpdatesAvailable", string.Format(DriverUpdatesAvailable, "@AgentId"), "@AgentId varchar(max)");
 
             return this.CreateSqlFunction<int?>(sqlFunction, parameters);
@@ -1293,7 +1306,7 @@ namespace Miletia.ReportingEngine.Builders
                 parameters = new IProjection[] { Projections.Property(() => agent.Id) };
 
             var sqlFunction = DialectExtensions.IsMySqlDialect
-                ? $"({string.Format(OptionalUpdatesAvailable, "?1")})"
+                ? $"({string.Format(OptionalUpdatesAvailableMySql, "?1")})"
                 : this.CreateSqlFunction<int?>("OptionalUpdatesAvailable", string.Format(OptionalUpdatesAvailable, "@AgentId"), "@AgentId varchar(max)");
 
             return this.CreateSqlFunction<int?>(sqlFunction, parameters);

@@ -5,6 +5,7 @@ using NHibernate.Criterion;
 using Miletia.Common;
 using Miletia.Common.Manager.MonitoringRule;
 using Miletia.Common.Manager.UserDataCache;
+using Miletia.Dao.Dialect;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Monitoring;
 
@@ -31,6 +32,11 @@ namespace Miletia.ReportingEngine.Builders
                                                     "left outer join [wp_incident_management] incident on rules.Id = incident.MonitoringRule_Id and incident.Agent_Id = ruleassigned.Agent_Id or incident.Agent_Id is null " +
                                                     "where rules.id = {1} and incident.Agent_Id is null " +
                                                     "or incident.Id = (SELECT max(Id) FROM [wp_incident_management] where Agent_Id = {0} and MonitoringRule_Id = {1})";
+
+        /// <summary>
+        /// monitoringRuleValue for MySQL, which quotes no name in brackets.
+        /// </summary>
+        private static readonly string monitoringRuleValueMySql = monitoringRuleValue.Replace("[", string.Empty).Replace("]", string.Empty);
 
         private Dictionary<string, IProjection> ExtendedProjections = new Dictionary<string, IProjection>();
 
@@ -102,7 +108,10 @@ namespace Miletia.ReportingEngine.Builders
 
             // The rule id is formatted directly into the SQL text, while the agent id stays as the
             // @AgentId parameter of the created function.
-            string monitoringRule = CreateSqlFunction<string>(monitoringName, string.Format(monitoringRuleValue, "@AgentId", monitoringRuleId),
+            // On MySQL the SELECT is inlined as a scalar subquery, as the agent builder's columns are.
+            string monitoringRule = DialectExtensions.IsMySqlDialect
+                ? $"({string.Format(monitoringRuleValueMySql, "?1", monitoringRuleId)})"
+                : CreateSqlFunction<string>(monitoringName, string.Format(monitoringRuleValue, "@AgentId", monitoringRuleId),
                                                               "@AgentId varchar(max)");
             return CreateSqlFunction<string>(monitoringRule, projectionAgentId);
         }

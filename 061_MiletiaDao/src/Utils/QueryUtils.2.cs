@@ -525,7 +525,13 @@ namespace Miletia.Dao.Utils
 
                     if (needJoin)
                     {
-                        query.Left.JoinAlias(path, aliasExp);
+                        // NHibernate 5 keys a join by the alias its path starts from and walks a
+                        // deeper association from its parent's alias: "A.B.C" is joined as "B.C".
+                        var segments = property.Split('.');
+                        if (segments.Length > 2)
+                            query.UnderlyingCriteria.CreateAlias(segments[segments.Length - 2] + "." + segments[segments.Length - 1], segments[segments.Length - 1], NHibernate.SqlCommand.JoinType.LeftOuterJoin);
+                        else
+                            query.Left.JoinAlias(path, aliasExp);
                     }
                 }
             }

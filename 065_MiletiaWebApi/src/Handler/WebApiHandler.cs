@@ -234,6 +234,8 @@ namespace Miletia.Web.Api.Handler
 		private static void Write(HttpContext context, IApiResult result)
 		{
 			context.Response.StatusCode = (int)result.StatusCode;
+			// An API caller gets its 401, not the forms sign-in page.
+			context.Response.SuppressFormsAuthenticationRedirect = true;
 			if (result.StatusDescription != null)
 			{
 				context.Response.StatusDescription = result.StatusDescription;

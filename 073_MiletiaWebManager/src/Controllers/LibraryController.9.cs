@@ -128,9 +128,9 @@ namespace Miletia.Web.Manager.Controllers {
 		[HttpPost, ValidateAntiForgeryToken, Authorize(Roles = "resources_right")]
 		public JsonResult GetCustomFieldTypes() {
 			IList<object> fieldList = new List<object>();
-			// Each enum member is sent with its integer value as a string, for the client to send
-			// back as the field type.
-			foreach (CustomFieldType fieldType in Enum.GetValues(typeof(CustomFieldType))) {
+			// Each enum value (once, whatever names it has) is sent with its integer value as a
+			// string, for the client to send back as the field type.
+			foreach (CustomFieldType fieldType in Enum.GetValues(typeof(CustomFieldType)).Cast<CustomFieldType>().Distinct()) {
 				string typeText = CustomFieldsControllerUtils.GetCustomFieldTypeText(fieldType);
 				// ReSharper disable once UseObjectOrCollectionInitializer
 				fieldList.Add(new {

@@ -11,7 +11,8 @@ namespace Miletia.Manager.Common.Domain.Inventory.CustomField
         Number = 3,
         Bool = 4,
         Email = 5,
-        // Names used by callers for the same types keep their stored numbers; User follows.
+        // Names used by callers for the same types keep their stored numbers. User: the fields
+        // whose values notifications mail to (028 SendNotificationTools), the Email type.
         FileType = File,
         CstmFldTypeFile = File,
         CUSTOM_BLOB = File,
@@ -25,6 +26,6 @@ namespace Miletia.Manager.Common.Domain.Inventory.CustomField
         Boolean = Bool,
         BooleanType = Bool,
         CUSTOM_BOOLEAN = Bool,
-        User = 6
+        User = Email
     }
 }

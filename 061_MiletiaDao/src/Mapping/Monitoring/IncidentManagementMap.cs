@@ -34,7 +34,10 @@ namespace Miletia.Dao.Mapping.Monitoring
       // Duration is computed by the database in seconds, never written. Example: start 10:00:00,
       // end 10:05:00 gives 300; while EndDate is not after StartDate it counts up to the current
       // UTC time.
-      Map(x => x.Duration).AsTimeSpan().Formula(@"(CASE WHEN EndDate > StartDate THEN datediff(""SECOND"", StartDate, EndDate) ELSE datediff(""SECOND"", StartDate, SYSUTCDATETIME()) END)");
+      // MySQL has no SQL Server datediff/SYSUTCDATETIME: there TIMESTAMPDIFF counts the seconds.
+      Map(x => x.Duration).AsTimeSpan().Formula(DaoHelper.NhibernateDialect == "NHibernate.Dialect.MySQL5Dialect"
+          ? "(CASE WHEN EndDate > StartDate THEN TIMESTAMPDIFF(SECOND, StartDate, EndDate) ELSE TIMESTAMPDIFF(SECOND, StartDate, UTC_TIMESTAMP()) END)"
+          : @"(CASE WHEN EndDate > StartDate THEN datediff(""SECOND"", StartDate, EndDate) ELSE datediff(""SECOND"", StartDate, SYSUTCDATETIME()) END)");
 
       // Saving an incident cascades every operation, including delete, to its monitoring rule.
       References(x => x.MonitoringRule)

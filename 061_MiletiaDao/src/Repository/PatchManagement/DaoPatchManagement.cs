@@ -417,7 +417,10 @@ namespace Miletia.Dao.Repository.PatchManagement
 				.Add(Restrictions.EqProperty(Projections.Property("update2.Identifier"), Projections.Property("update.Identifier")));
 			// Taken is true only when every agent in the group needing the update has taken it.
 			// This compares the group's distinct agent count with the count from the subquery.
-			var projectionIsTaken = Projections.Cast(NHibernateUtil.Boolean, Projections.Conditional(Restrictions.EqProperty(Projections.CountDistinct<AgentUpdatePoco>(x => x.Agent), Projections.SubQuery(subQuery)), Projections.Constant(1), Projections.Constant(0)));
+			// MySQL's CAST has no boolean type: there the same test picks a boolean true or false.
+			IProjection projectionIsTaken = Dialect.DialectExtensions.IsMySqlDialect
+				? Projections.Conditional(Restrictions.EqProperty(Projections.CountDistinct<AgentUpdatePoco>(x => x.Agent), Projections.SubQuery(subQuery)), DaoHelper.True, DaoHelper.False)
+				: Projections.Cast(NHibernateUtil.Boolean, Projections.Conditional(Restrictions.EqProperty(Projections.CountDistinct<AgentUpdatePoco>(x => x.Agent), Projections.SubQuery(subQuery)), Projections.Constant(1), Projections.Constant(0)));
 			var deploymentActionProjection = Projections.Property("update.DeploymentAction");
 			var criterionDeploymentActionInstall = Restrictions.Eq(deploymentActionProjection, DeploymentAction.Install);
 			var criterionDeploymentActionUninstall = Restrictions.Eq(deploymentActionProjection, DeploymentAction.Uninstall);
