@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Miletia.Common.Command;
 using Miletia.Common.Commands.Common;
+using Miletia.Common.Models;
 using Miletia.Common.Models.Common;
 using Miletia.Dao;
 using Miletia.Dao.Repository.Common;
@@ -53,25 +54,69 @@ namespace Miletia.Manager.Tests
             }
             using (var context = DaoContext.Create(true))
             {
-                Assert.True(Response(context, agentIdentifier, sleep.WebGuid).Persisted);
+                var acknowledged = Response(context, agentIdentifier, sleep.WebGuid);
+                Assert.True(acknowledged.Persisted && acknowledged.Ack);
             }
 
             var response = new CommandResponse { WebGuid = sleep.WebGuid, Date = DateTime.Now, ResponseValue = new SleepModel { Duration = 1 } };
             Assert.True(AgentTaskResponseEngine.Instance.Add(new AgentTaskResponse { AgentIdentifier = agentIdentifier, Response = response }));
             taskProcessEngine.StartTaskResponseThread();
 
-            Assert.True(ManagerDatabase.WaitFor(() =>
-            {
-                using (var context = DaoContext.Create(true))
-                {
-                    return Response(context, agentIdentifier, sleep.WebGuid).ResponseState == ResponseState.CommandResponse;
-                }
-            }));
+            Assert.True(ManagerDatabase.WaitFor(() => TaskState(taskId) == TaskPoco.TaskResponseState.Completed));
             using (var context = DaoContext.Create(true))
             {
                 var stored = Response(context, agentIdentifier, sleep.WebGuid);
+                Assert.Equal(ResponseState.CommandResponse, stored.ResponseState);
                 Assert.NotNull(stored.Result);
-                Assert.Equal(TaskPoco.TaskResponseState.Completed, context.Create<DaoTask>().Get(taskId).State);
+                // The command has ended for the agent.
+                Assert.False(stored.TaskAssigned.Running);
+            }
+        }
+
+        [Fact]
+        public void ErrorResponsesFailTheTaskOnceEveryAgentHasAnswered()
+        {
+            var sleep = new SleepCommand { Model = new SleepModel { Duration = 1 }, WebGuid = Guid.NewGuid() };
+            var agents = new[] { Guid.NewGuid(), Guid.NewGuid() };
+            int taskId;
+            using (var context = DaoContext.Create())
+            {
+                var targets = agents.Select(x => new AgentPoco(x) { MachineName = "failing-" + x.ToString("N").Substring(0, 8), DeviceAgentVersion = "2.30.0.0", EnrollementState = EnrollementState.Enrolled }).ToList();
+                targets.ForEach(x => context.Create<DaoAgent>().Save(x));
+                var task = new TaskPoco { Name = "Sleep" };
+                task.Commands.Add(new CommandPoco { BinaryCommand = sleep, CommandType = typeof(SleepCommand).ToString(), Guid = sleep.WebGuid });
+                new Publisher(context) { PublisherType = PublisherType.User }.PublishTask(task, targets);
+                taskId = task.Id;
+            }
+            var taskProcessEngine = new TaskProcessEngine();
+            foreach (var agent in agents)
+            {
+                using (var context = DaoContext.Create())
+                {
+                    Assert.Contains(taskProcessEngine.TaskGetQueue(context.Transaction, agent, 30, false, null).SelectMany(x => x.Commands), x => x.WebGuid == sleep.WebGuid);
+                }
+            }
+
+            // The first agent fails; the second has taken the command and not answered yet.
+            var error = new CommandResponse { WebGuid = sleep.WebGuid, Date = DateTime.Now, ResponseValue = new ModelError { MessageNumber = 1 } };
+            Assert.True(AgentTaskResponseEngine.Instance.Add(new AgentTaskResponse { AgentIdentifier = agents[0], Response = error }));
+            taskProcessEngine.StartTaskResponseThread();
+            Assert.True(ManagerDatabase.WaitFor(() => TaskState(taskId) == TaskPoco.TaskResponseState.Processing));
+
+            Assert.True(AgentTaskResponseEngine.Instance.Add(new AgentTaskResponse { AgentIdentifier = agents[1], Response = error }));
+            taskProcessEngine.StartTaskResponseThread();
+            Assert.True(ManagerDatabase.WaitFor(() => TaskState(taskId) == TaskPoco.TaskResponseState.Failed));
+            using (var context = DaoContext.Create(true))
+            {
+                Assert.All(agents, x => Assert.True(Response(context, x, sleep.WebGuid).ResponseState.IsErrorState()));
+            }
+        }
+
+        private static TaskPoco.TaskResponseState TaskState(int taskId)
+        {
+            using (var context = DaoContext.Create(true))
+            {
+                return context.Create<DaoTask>().Get(taskId).State;
             }
         }
 

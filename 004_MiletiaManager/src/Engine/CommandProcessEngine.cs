@@ -73,6 +73,7 @@ namespace Miletia.Manager.Engine
                             var writeFilterState = agent.WriteFilterState && agent.WriteFilterType == "EWF";
 
                             response.Persisted = isNotPersistantMode || writeFilterState;
+                            response.Ack = true;
                         }
                     }
                 }
