@@ -90,6 +90,11 @@ namespace Miletia.Server.Engines.Tests
                 }
             }));
             scheduler.StopConfiguration(configuration);
+            // The engine has no stop of its own; its Quartz threads would keep the test domain from unloading.
+            foreach (var quartz in new Quartz.Impl.StdSchedulerFactory().GetAllSchedulers().Result)
+            {
+                quartz.Shutdown(false).Wait();
+            }
         }
     }
 }
