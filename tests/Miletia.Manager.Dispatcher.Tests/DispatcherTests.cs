@@ -21,6 +21,7 @@ using Miletia.Manager.Common.Domain.Tasks;
 using Miletia.Manager.Common.Event;
 using Miletia.Manager.Dispatcher.Pulse;
 using Miletia.SchedulingEngine;
+using Miletia.Tests;
 using Xunit;
 using Task = Miletia.Common.Command.Task;
 
@@ -72,7 +73,7 @@ namespace Miletia.Manager.Dispatcher.Tests
 
             // The server's response is stored, and the command it carried waits in the target's
             // queue.
-            Assert.True(DispatcherFixture.WaitFor(() =>
+            Assert.True(TestDatabase.WaitFor(() =>
             {
                 using (var context = DaoContext.Create(true))
                 {

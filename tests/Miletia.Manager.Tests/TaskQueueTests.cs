@@ -14,6 +14,7 @@ using Miletia.Manager.Common.Utils;
 using Miletia.Manager.Engine;
 using Miletia.Manager.Queue;
 using Miletia.SchedulingEngine;
+using Miletia.Tests;
 using Xunit;
 
 namespace Miletia.Manager.Tests
@@ -62,7 +63,7 @@ namespace Miletia.Manager.Tests
             Assert.True(AgentTaskResponseEngine.Instance.Add(new AgentTaskResponse { AgentIdentifier = agentIdentifier, Response = response }));
             taskProcessEngine.StartTaskResponseThread();
 
-            Assert.True(ManagerDatabase.WaitFor(() => TaskState(taskId) == TaskPoco.TaskResponseState.Completed));
+            Assert.True(TestDatabase.WaitFor(() => TaskState(taskId) == TaskPoco.TaskResponseState.Completed));
             using (var context = DaoContext.Create(true))
             {
                 var stored = Response(context, agentIdentifier, sleep.WebGuid);
@@ -101,11 +102,11 @@ namespace Miletia.Manager.Tests
             var error = new CommandResponse { WebGuid = sleep.WebGuid, Date = DateTime.Now, ResponseValue = new ModelError { MessageNumber = 1 } };
             Assert.True(AgentTaskResponseEngine.Instance.Add(new AgentTaskResponse { AgentIdentifier = agents[0], Response = error }));
             taskProcessEngine.StartTaskResponseThread();
-            Assert.True(ManagerDatabase.WaitFor(() => TaskState(taskId) == TaskPoco.TaskResponseState.Processing));
+            Assert.True(TestDatabase.WaitFor(() => TaskState(taskId) == TaskPoco.TaskResponseState.Processing));
 
             Assert.True(AgentTaskResponseEngine.Instance.Add(new AgentTaskResponse { AgentIdentifier = agents[1], Response = error }));
             taskProcessEngine.StartTaskResponseThread();
-            Assert.True(ManagerDatabase.WaitFor(() => TaskState(taskId) == TaskPoco.TaskResponseState.Failed));
+            Assert.True(TestDatabase.WaitFor(() => TaskState(taskId) == TaskPoco.TaskResponseState.Failed));
             using (var context = DaoContext.Create(true))
             {
                 Assert.All(agents, x => Assert.True(Response(context, x, sleep.WebGuid).ResponseState.IsErrorState()));

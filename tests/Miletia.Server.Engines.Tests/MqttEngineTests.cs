@@ -5,6 +5,7 @@ using Miletia.Dao;
 using Miletia.Dao.Repository.Common;
 using Miletia.ManagerMqtt;
 using Miletia.Manager.Common.Domain.Config;
+using Miletia.Tests;
 using MQTTnet;
 using MQTTnet.Client;
 using Xunit;
@@ -17,7 +18,7 @@ namespace Miletia.Server.Engines.Tests
         [Fact]
         public void EngineConnectsOverTlsPublishesPulseRetainedAndRecordsAnAgentState()
         {
-            var broker = EngineDatabase.ReadEnv(Environment.GetEnvironmentVariable("MQTT_DIR") ?? "/tmp/mosquitto-ci", "MQTT_HOST", "MQTT_PORT");
+            var broker = TestDatabase.ReadEnv(Environment.GetEnvironmentVariable("MQTT_DIR") ?? "/tmp/mosquitto-ci", "MQTT_HOST", "MQTT_PORT");
             var agentIdentifier = Guid.NewGuid();
             using (var context = DaoContext.Create())
             {
@@ -42,7 +43,7 @@ namespace Miletia.Server.Engines.Tests
                     .WithTcpServer(broker["MQTT_HOST"], int.Parse(broker["MQTT_PORT"])).Build()).Wait();
 
                 // The pulse is retained: a client subscribing after the engine connected still gets it.
-                Assert.True(EngineDatabase.WaitFor(() =>
+                Assert.True(TestDatabase.WaitFor(() =>
                 {
                     client.SubscribeAsync(new MqttClientSubscribeOptionsBuilder().WithTopicFilter(root + "/Settings/ShortPulse").Build()).Wait();
                     return received.TryTake(out var pulse, 2000) && Encoding.UTF8.GetString(pulse.Payload) == "\"00:02:00\"";
@@ -51,7 +52,7 @@ namespace Miletia.Server.Engines.Tests
                 client.PublishAsync(new MqttApplicationMessageBuilder().WithTopic(root + "/devices/" + agentIdentifier + "/MqttState").WithPayload("true").Build()).Wait();
             }
 
-            Assert.True(EngineDatabase.WaitFor(() =>
+            Assert.True(TestDatabase.WaitFor(() =>
             {
                 using (var context = DaoContext.Create(true))
                 {

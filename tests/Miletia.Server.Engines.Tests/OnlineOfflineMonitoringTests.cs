@@ -9,6 +9,7 @@ using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Groups;
 using Miletia.Manager.Common.Domain.Monitoring;
 using Miletia.MonitoringEngine;
+using Miletia.Tests;
 using Xunit;
 
 namespace Miletia.Server.Engines.Tests
@@ -45,7 +46,7 @@ namespace Miletia.Server.Engines.Tests
             }
 
             OnlineOfflineMonitoringEngine.Instance.Process("IsOnlineChanged", lastPulse, false, false);
-            Assert.True(EngineDatabase.WaitFor(() => OpenIncidents(agent) == 1));
+            Assert.True(TestDatabase.WaitFor(() => OpenIncidents(agent) == 1));
 
             using (var context = DaoContext.Create())
             {
@@ -56,7 +57,7 @@ namespace Miletia.Server.Engines.Tests
             }
 
             OnlineOfflineMonitoringEngine.Instance.Process("IsOnlineChanged", lastPulse, true, true);
-            Assert.True(EngineDatabase.WaitFor(() => OpenIncidents(agent) == 0));
+            Assert.True(TestDatabase.WaitFor(() => OpenIncidents(agent) == 0));
         }
     }
 }

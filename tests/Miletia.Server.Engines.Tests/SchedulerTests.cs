@@ -13,6 +13,7 @@ using Miletia.Manager.Common.Domain.Groups;
 using Miletia.Manager.Common.Domain.Scheduling;
 using Miletia.Manager.Common.Domain.Tasks;
 using Miletia.SchedulingEngine;
+using Miletia.Tests;
 using Xunit;
 
 namespace Miletia.Server.Engines.Tests
@@ -44,7 +45,7 @@ namespace Miletia.Server.Engines.Tests
             var scheduler = Scheduler.CreateInstance();
             ((IDaoExtension)scheduler).Start();
 
-            Assert.True(EngineDatabase.WaitFor(() =>
+            Assert.True(TestDatabase.WaitFor(() =>
             {
                 using (var context = DaoContext.Create(true))
                 {
@@ -81,7 +82,7 @@ namespace Miletia.Server.Engines.Tests
 
             Assert.True(scheduler.StartConfiguration(configuration));
 
-            Assert.True(EngineDatabase.WaitFor(() =>
+            Assert.True(TestDatabase.WaitFor(() =>
             {
                 using (var context = DaoContext.Create(true))
                 {

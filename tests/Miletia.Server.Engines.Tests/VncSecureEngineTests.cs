@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Text;
 using Miletia.VncSecureEngine;
+using Miletia.Tests;
 using WebSocketSharp;
 using Xunit;
 
@@ -43,7 +44,7 @@ namespace Miletia.Server.Engines.Tests
                 var id = Encoding.ASCII.GetBytes("ID:AB12CD34");
                 Write(agentStream, new[] { (byte)id.Length }.Concat(id).ToArray());
                 Write(agentStream, Encoding.ASCII.GetBytes("RFB 003.008\n"));
-                Assert.True(EngineDatabase.WaitFor(() => engine.GetConnection("AB12CD34")?.RfbProtocol != null));
+                Assert.True(TestDatabase.WaitFor(() => engine.GetConnection("AB12CD34")?.RfbProtocol != null));
 
                 var received = new BlockingCollection<string>();
                 using (var viewer = new WebSocket($"wss://localhost:{viewerPort}/", "binary"))

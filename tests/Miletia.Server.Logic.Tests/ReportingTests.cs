@@ -10,7 +10,7 @@ using Miletia.ReportingEngine;
 using Miletia.ReportingEngine.Builders;
 using Miletia.ReportingEngine.Query;
 using Miletia.ReportingEngine.Query.Filters;
-using MySqlConnector;
+using Miletia.Tests;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -58,33 +58,7 @@ namespace Miletia.Server.Logic.Tests
     {
         private static readonly Lazy<bool> Initialized = new Lazy<bool>(() =>
         {
-            var settings = new Dictionary<string, string>();
-            var file = Path.Combine(Environment.GetEnvironmentVariable("DB_DIR") ?? "/tmp/mariadb-ci", "env");
-            if (File.Exists(file))
-            {
-                foreach (var pair in File.ReadAllText(file).Replace("export", string.Empty).Split(new[] { ' ', '\n' }, StringSplitOptions.RemoveEmptyEntries))
-                {
-                    var parts = pair.Split(new[] { '=' }, 2);
-                    settings[parts[0]] = parts[1];
-                }
-            }
-            string Setting(string key) => Environment.GetEnvironmentVariable(key) ?? (settings.ContainsKey(key) ? settings[key] : null);
-            var server = $"Server={Setting("DB_HOST")};Port={Setting("DB_PORT")};User ID={Setting("DB_USER")};Password={Setting("DB_PASSWORD")}";
-            var database = Setting("DB_NAME") + "_logic";
-            using (var connection = new MySqlConnection(server))
-            {
-                connection.Open();
-                using (var command = new MySqlCommand($"DROP DATABASE IF EXISTS `{database}`; CREATE DATABASE `{database}`", connection))
-                {
-                    command.ExecuteNonQuery();
-                }
-            }
-            var config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hibernate.cfg.xml");
-            var text = File.ReadAllText(config);
-            var from = text.IndexOf("Server=", StringComparison.Ordinal);
-            var to = text.IndexOf("</property>", from, StringComparison.Ordinal);
-            text = text.Substring(0, from) + $"{server};Database={database};GuidFormat=Binary16" + text.Substring(to);
-            File.WriteAllText(config, text.Contains("default_catalog") ? text : text.Replace("</session-factory>", $"<property name=\"default_catalog\">{database}</property></session-factory>"));
+            TestDatabase.Create(TestDatabase.Name("logic"));
             DaoHelper.InitializeHelper();
             return true;
         });

@@ -10,7 +10,7 @@ using Miletia.Dao.Repository.Common;
 using Miletia.Dao.Repository.WebManager;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.WebManager;
-using MySqlConnector;
+using Miletia.Tests;
 using Xunit;
 
 namespace Miletia.Web.Service.Tests
@@ -25,7 +25,7 @@ namespace Miletia.Web.Service.Tests
         public const string Login = "reporter";
         public const string Password = "Report-2026";
 
-        private readonly string database = "miletia_ws_" + DateTime.UtcNow.ToString("yyyyMMddHHmmss") + "_" + Guid.NewGuid().ToString("N").Substring(0, 6);
+        private readonly string database = TestDatabase.UniqueName("miletia_ws_");
         private readonly string runDirectory = Path.Combine(Path.GetTempPath(), "miletia-ws-tests-" + Guid.NewGuid().ToString("N"));
 
         public string[] Agents { get; } = { "ws-pc-1", "ws-pc-2" };
@@ -34,18 +34,7 @@ namespace Miletia.Web.Service.Tests
 
         public WebServiceFixture()
         {
-            Execute(ConnectionString(""), "CREATE DATABASE `" + database + "`");
-            var config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hibernate.cfg.xml");
-            var text = File.ReadAllText(config);
-            var start = text.IndexOf("Server=", StringComparison.Ordinal);
-            var end = text.IndexOf("</property>", start, StringComparison.Ordinal);
-            text = text.Substring(0, start) + ConnectionString(database) + text.Substring(end);
-            var catalog = text.IndexOf("<property name=\"default_catalog\">", StringComparison.Ordinal);
-            if (catalog >= 0)
-            {
-                text = text.Remove(catalog, text.IndexOf("</property>", catalog, StringComparison.Ordinal) + "</property>".Length - catalog);
-            }
-            File.WriteAllText(config, text.Replace("</session-factory>", "<property name=\"default_catalog\">" + database + "</property></session-factory>"));
+            TestDatabase.Create(database);
             DaoHelper.InitializeHelper();
 
             using (var context = DaoContext.Create())
@@ -110,28 +99,11 @@ namespace Miletia.Web.Service.Tests
             return File.ReadAllText(log);
         }
 
-        private static string Env(string name, string fallback) => Environment.GetEnvironmentVariable(name) ?? fallback;
-
-        private static string ConnectionString(string database) =>
-            $"Server={Env("DB_HOST", "127.0.0.1")};Port={Env("DB_PORT", "3306")};Database={database};User ID={Env("DB_USER", "miletia")};Password={Env("DB_PASSWORD", "miletia-ci")};GuidFormat=Binary16";
-
-        private static void Execute(string connectionString, string sql)
-        {
-            using (var connection = new MySqlConnection(connectionString))
-            {
-                connection.Open();
-                using (var command = new MySqlCommand(sql, connection))
-                {
-                    command.ExecuteNonQuery();
-                }
-            }
-        }
-
         public void Dispose()
         {
             StartWebService("stop");
             DaoHelper.CurrentHelper?.SessionFactory.Close();
-            Execute(ConnectionString(""), "DROP DATABASE IF EXISTS `" + database + "`");
+            TestDatabase.Drop(database);
             Directory.Delete(runDirectory, true);
         }
     }
