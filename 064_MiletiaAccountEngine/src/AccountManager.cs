@@ -270,8 +270,6 @@ namespace Miletia.AccountEngine
 			{
 				this.CreateRole(roleName);
 			}
-			// The roles just saved must be written before they are read back for the profile and admin.
-			transaction.Session.Flush();
 			var roles = this.daoRole.GetAll();
 
 			var rootGroup = this.daoGroupManual.GetRootGroup();
