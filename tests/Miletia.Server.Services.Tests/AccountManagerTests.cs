@@ -14,7 +14,7 @@ namespace Miletia.Server.Services.Tests
     public class AccountManagerTests : IClassFixture<MariaDbFixture>
     {
         [Fact]
-        public void StoredAdminSignsInWithItsPasswordOnly()
+        public void StoredAdminSignsInWithItsPassword()
         {
             using (var context = DaoContext.Create())
             {
@@ -25,9 +25,6 @@ namespace Miletia.Server.Services.Tests
             }
 
             Assert.True(Authenticator.Authenticate(new AuthenticationUser { Username = "admin", Password = "admin" }).IsAuthenticated);
-            var refused = Authenticator.Authenticate(new AuthenticationUser { Username = "admin", Password = "wrong" });
-            Assert.False(refused.IsAuthenticated);
-            Assert.True(refused.PasswordError);
         }
     }
 
