@@ -21,7 +21,14 @@ namespace Miletia.Agents.Tests
         private readonly string folder = Path.Combine(Path.GetTempPath(), "fake-manager-" + Guid.NewGuid());
         private readonly string listenerCertificate;
 
-        public FakeManager(Func<string, object, object> answer)
+        public FakeManager(Func<string, object, object> answer) : this((Func<string, Wrapper, object>)((method, wrapper) => answer(method, wrapper?.Object)))
+        {
+        }
+
+        /// <summary>
+        /// Answers with what answer returns for the whole wrapper the agent sent.
+        /// </summary>
+        public FakeManager(Func<string, Wrapper, object> answer)
         {
             Port = FreePort();
             Directory.CreateDirectory(folder);
@@ -63,7 +70,7 @@ namespace Miletia.Agents.Tests
             Directory.Delete(folder, true);
         }
 
-        private void Serve(Func<string, object, object> answer)
+        private void Serve(Func<string, Wrapper, object> answer)
         {
             while (listener.IsListening)
             {
@@ -77,8 +84,9 @@ namespace Miletia.Agents.Tests
                     return;
                 }
                 var method = context.Request.Url.Segments.Last().Trim('/');
-                var payload = (Serializer.GetSerializer().DeSerialize(context.Request.InputStream) as Wrapper)?.Object;
-                var result = answer(method, payload);
+                var wrapper = Serializer.GetSerializer().DeSerialize(context.Request.InputStream) as Wrapper;
+                var payload = wrapper?.Object;
+                var result = answer(method, wrapper);
                 if (result is int status)
                 {
                     context.Response.StatusCode = status;

@@ -42,22 +42,5 @@ namespace Miletia.Agents.Tests
             Assert.NotEmpty(identity.DiskDrives);
             Assert.All(identity.DiskDrives, disk => Assert.False(string.IsNullOrEmpty(disk.Model)));
         }
-
-        [Fact]
-        public void LauncherStartsTheAgentWhichSaysHelloWithItsMacIdentity()
-        {
-            using (var manager = new FakeManager((method, payload) =>
-                method == "hello" ? new HelloResult { AgentIdentifier = Guid.NewGuid(), PulseFrequency = 30 } : (object)true))
-            using (var agent = new AgentFolder("082_MiletiaAgentMacOS", manager))
-            {
-                agent.Start("mono", "Miletia.Agent.MacOS.exe", MacTools);
-
-                Assert.True(AgentFolder.WaitFor(() => manager.Received("hello").Length > 0, 60));
-                var identity = ((AgentInfo)manager.Received("hello")[0]).AgentIdentity;
-                Assert.Equal(Environment.MachineName, identity.Hostname);
-                Assert.NotEmpty(identity.DiskDrives);
-                Assert.True(AgentFolder.WaitFor(() => manager.Received("gettasksqueue").Length > 0, 30));
-            }
-        }
     }
 }

@@ -78,7 +78,7 @@ namespace Miletia.Common.Agent
             this.Revision = string.Format("rev-{0}", revision);
         }
 
-        public AgentIdentity(AgentType agentType) : this()
+        public AgentIdentity(AgentType agentType) : this(2)
         {
             this.AgentType = agentType;
         }
