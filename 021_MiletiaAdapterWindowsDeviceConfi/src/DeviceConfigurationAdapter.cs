@@ -13,12 +13,14 @@ using Miletia.Common.Utils;
 namespace Miletia.Adapter.Windows.DeviceConfiguration
 {
     /// <summary>
-    /// Device configuration adapter for Windows: display modes and the FTP update settings.
-    /// Versions of Windows with their own display handling derive from it.
+    /// Device configuration adapter for Windows: display modes, the FTP update settings, the
+    /// machine's settings (DeviceConfigurationAdapter.Machine.cs) and the users' settings
+    /// (DeviceConfigurationAdapter.Users.cs). Versions of Windows with their own display handling
+    /// derive from it.
     /// </summary>
     [Guid("A66D711F-7AAB-49D6-874D-6BD1B834D8F2")]
     [CompatiblePlatforms(PlatformID.Win32NT, PlatformID.Win32S, PlatformID.Win32Windows)]
-    public class DeviceConfigurationAdapter : IAdapterDeviceConfiguration
+    public partial class DeviceConfigurationAdapter : IAdapterDeviceConfiguration
     {
         public IExecutor AgentService { get; private set; }
 
@@ -43,6 +45,36 @@ namespace Miletia.Adapter.Windows.DeviceConfiguration
                 return ConfigurationDisplay((ConfigurationDisplayCommand)command);
             if (command is ConfigurationFtpUpdateCommand || command is InitFtpUpdateConfigurationCommand)
                 return ConfigurationFtpUpdate(command.Model);
+            try
+            {
+                // Most handlers answer the current settings for a command without a model, as the Init
+                // commands do.
+                switch (command)
+                {
+                    case ConfigurationNetworkCommand network: return ConfigurationNetwork(network.Model);
+                    case InitConfigurationNetworkCommand _: return GetNetworkInterfaces();
+                    case ConfigurationHostnameCommand hostname: return ConfigurationHostname(hostname.Model);
+                    case ConfigurationDomainCommand domain: return ConfigurationDomain(domain.Model);
+                    case ConfigurationEnvironmentVariablesCommand variable: return ConfigurationEnvironmentVariable(variable.Model);
+                    case ConfigurationTimeZoneCommand timeZone: return ConfigurationTimeZone(timeZone.Model);
+                    case ConfigurationSystemTimeCommand systemTime: return ConfigurationSystemTime(systemTime.Model);
+                    case ConfigurationNTPCommand ntp: return ConfigurationNtp(ntp.Model);
+                    case ConfigurationPrinterCommand printer: return ConfigurationPrinter(printer.Model);
+                    case ConfigurationTagInventoryCommand tags: return ConfigurationTagInventory(tags.Model);
+                    case InitConfigurationTagInventoryCommand _: return ConfigurationTagInventory(null);
+                    // The command carries nothing to run: its model is the result of the configuration script.
+                    case ConfigurationScriptCommand script: return script.Model ?? new ConfigurationScriptModel();
+                    case ConfigurationProxyCommand proxy: return ConfigurationUsers(proxy, proxy.Model, SetProxy, GetProxy);
+                    case ConfigurationMouseCommand mouse: return ConfigurationUsers(mouse, mouse.Model, SetMouse, GetMouse);
+                    case InitConfigMouseCommand _: return GetUser(GetMouse);
+                    case ConfigurationKeyboardCommand keyboard: return ConfigurationUsers(keyboard, keyboard.Model, SetKeyboard, GetKeyboard);
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.GetLogger(this).Error("Error during " + command.GetType().Name, ex);
+                return new ModelError { MessageNumber = 0x402003, Message = "Error during " + command.GetType().Name + ": " + ex.Message, MessageParams = new[] { command.GetType().Name, ex.Message } };
+            }
             Logger.GetLogger(this).Error("The command passed in parameters is not supported by DeviceConfigurationAdapter");
             return new ModelError { MessageNumber = 4202497, Message = "The command passed in parameters is not supported by DeviceConfigurationAdapter" };
         }
