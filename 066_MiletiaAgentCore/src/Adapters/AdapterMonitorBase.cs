@@ -176,7 +176,7 @@ namespace Miletia.Agent.Core.Adapters
             return true;
         }
 
-        public IModel Do(ICommand<IModelCommand> command)
+        public virtual IModel Do(ICommand<IModelCommand> command)
         {
             return command?.Model is DumpModel
                 ? Dump(command.Model)

@@ -517,7 +517,14 @@ namespace Miletia.Agent.Core.Service
             // Each start replaces the agent reference. The old instance was released by
             // StopAgentService.
             _agentService = AgentService.CreateInstance(agentConfig);
+            // The Windows agent's monitor adapter, and its security, health and firewall observers on
+            // the agent pulse once it runs.
+            var agent = (AgentService)_agentService;
+            agent.AdapterMonitor = new Adapters.AdapterMonitorWindows(agent);
             _agentService.StartAgentService(); // unable to handle execution time (on Windows, the service needs at least to respond)
+            agent.AgentPulseEngine.Attach(new Observers.SecurityObserver(agent, agent.AdapterCommon));
+            agent.AgentPulseEngine.Attach(new Observers.HealthObserver(agent, agent.AdapterCommon));
+            agent.AgentPulseEngine.Attach(new Observers.FirewallObserver(agent));
 
             // The tray start is queued ahead of SetReady, so it runs after any session events that
             // came in before the agent was ready.
