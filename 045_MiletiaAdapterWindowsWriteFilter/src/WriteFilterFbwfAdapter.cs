@@ -54,6 +54,9 @@ namespace Miletia.Adapter.Windows.WriteFilter
                 // WriteFilterFBWFCommand reaches ManageFbwf as null.
                 if (command.GetType().GUID.ToString().ToUpper() == "AB61BEAF-4812-4C59-90A2-C539B42672BD")
                     return ManageFbwf(command as WriteFilterFBWFCommand);
+                // The information of every write filter is gathered by the common adapter.
+                if (command.GetType().GUID.ToString().ToUpper() == WriteFilterInfoCommand.GUID)
+                    return Miletia.Adapter.Common.AdapterFactory.GetInstance().GetAdapterCommon(AgentService).Do(command);
                 Logger.GetLogger(this).Error("The command passed in parameters is not supported by WriteFilterFbwfAdapter");
                 return new ModelError
                            {
