@@ -1,7 +1,10 @@
+using System.Collections.Generic;
+using System.Linq;
 using Miletia.Common.Commands.Inventory;
 using Miletia.Common.Logging;
 using Miletia.Common.Models;
 using Miletia.Common.Models.Inventory;
+using Miletia.Common.Windows;
 using Command = Miletia.Common.Command;
 
 namespace Miletia.Adapter.Windows.Inventory
@@ -39,8 +42,24 @@ namespace Miletia.Adapter.Windows.Inventory
 				return ProcessorInformations();
 			if (command is GetInfoCommand)
 				return (IModel)GetPosPeripherals();
+			if (command is QuickFixEngineeringInformationsCommand)
+				return QuickFixEngineeringInformations();
 			Logger.GetLogger(this).Error("The command passed in parameters is not supported by InventoryAdapter");
 			return new ModelError { MessageNumber = 3145729, Message = "The command passed in parameters is not supported by InventoryAdapter" };
+		}
+
+		/// <summary>The updates installed on the system (Win32_QuickFixEngineering).</summary>
+		private IModelList<QfeModel> QuickFixEngineeringInformations()
+		{
+			var updates = UtilsWMI.GetWmiObject("Win32_QuickFixEngineering") ?? new List<Dictionary<string, string>>();
+			return new ModelList<QfeModel>(updates.Select(x => new QfeModel
+			{
+				HotFixId = x["HotFixID"],
+				Name = x["Caption"],
+				Description = x["Description"],
+				InstalledBy = x["InstalledBy"],
+				InstalledOn = x["InstalledOn"]
+			}));
 		}
 	}
 }

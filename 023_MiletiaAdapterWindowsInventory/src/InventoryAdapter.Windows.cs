@@ -106,7 +106,12 @@ namespace Miletia.Adapter.Windows.Inventory
 		
 		private SystemInformationsModel SystemInformations()
 		{
-			return UtilsWMI.GetSystemInformations();
+			var systemInformations = UtilsWMI.GetSystemInformations();
+			if (systemInformations != null)
+			{
+				systemInformations.QfeModels = QuickFixEngineeringInformations();
+			}
+			return systemInformations;
 		}	
 			
 		/// <summary>
