@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.ServiceProcess;
 using System.Text;
@@ -30,6 +31,7 @@ using Miletia.Common.Commands.ProfilManagement;
 using Miletia.Common.Logging;
 using Miletia.Common.Models;
 using Miletia.Common.Monitoring;
+using Miletia.Common.P2P;
 using Miletia.Common.Plugin;
 using Miletia.Common.Utils;
 using Miletia.Engine.Pulse;
@@ -258,6 +260,7 @@ namespace Miletia.Agent.Core
                     Manager.ManagerCommunication.Goodbye(reason);
                 }
                 mqttClient?.DisconnectAsync().Wait(TimeSpan.FromSeconds(5));
+                P2PEngine.Instance?.Stop();
             }
             finally
             {
@@ -349,6 +352,7 @@ namespace Miletia.Agent.Core
                 pulseEngine?.UpdatePulseFrequency();
             }
             JwtSecret = hello.JwtSecret;
+            ApplyP2PConfig(hello.P2PConfig);
             if (!string.IsNullOrEmpty(hello.ApiKey) && hello.ApiKey != ApiKey)
             {
                 var first = string.IsNullOrEmpty(ApiKey);
@@ -366,6 +370,33 @@ namespace Miletia.Agent.Core
             }
             ResponseEngine.GetInstance(this).SendResponse();
             return true;
+        }
+
+        /// <summary>
+        /// Takes the manager's P2P settings ("status;port") and starts the P2P engine on that port, on
+        /// this agent's address and network, or stops it when P2P is off.
+        /// </summary>
+        private void ApplyP2PConfig(string p2pConfig)
+        {
+            var p2p = (p2pConfig ?? string.Empty).Split(';');
+            var status = bool.TryParse(p2p[0], out var on) && on;
+            var port = p2p.Length > 1 && int.TryParse(p2p[1], out var given) ? given : configuration.P2pPort;
+            if (!status || port != configuration.P2pPort)
+            {
+                P2PEngine.Instance?.Stop();
+            }
+            configuration.P2pStatus = status;
+            configuration.P2pPort = port;
+            if (status && P2PEngine.Instance == null)
+            {
+                TryRun("P2P engine", () =>
+                {
+                    var address = IPAddress.TryParse(Address, out var own) ? own : IPAddress.Any;
+                    var mask = IPAddress.TryParse(AddressMask, out var netmask) ? netmask.GetAddressBytes() : new byte[4];
+                    var broadcast = new IPAddress(address.GetAddressBytes().Select((x, i) => (byte)(x | ~mask[i])).ToArray());
+                    new P2PEngine(port, configuration.LocalFolderPath, address, broadcast).Start();
+                });
+            }
         }
 
         public void SendAgentInfo()
