@@ -865,7 +865,7 @@ namespace Miletia.Dao.Adapter.Manager
             return ret;
         }
 
-        protected virtual bool Boolean(AgentPoco agentPoco, DeviceAccountModel userDto)
+        protected virtual bool LoadEntity(AgentPoco agentPoco, DeviceAccountModel userDto)
         {
             bool ret = true;
             if (agentPoco != null && userDto != null)
