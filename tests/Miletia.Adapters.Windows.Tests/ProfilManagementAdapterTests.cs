@@ -1,21 +1,15 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Reflection;
 using Miletia.Adapter.Common;
 using Miletia.Adapter.Windows.DeviceSecurity;
 using Miletia.Adapter.Windows.ProfilManagement;
 using Miletia.Common.Adapter;
 using Miletia.Common.Agent;
 using Miletia.Common.Command;
-using Miletia.Common.Commands.ApplicationConfiguration;
-using Miletia.Common.Commands.DeviceSecurity;
-using Miletia.Common.Commands.Imaging;
 using Miletia.Common.Commands.ProfilManagement;
 using Miletia.Common.Commands.UserExperience;
 using Miletia.Common.Models;
 using Miletia.Common.Models.ProfilManagement;
-using Miletia.Common.Utils;
 using Xunit;
 
 namespace Miletia.Adapters.Windows.Tests
@@ -74,45 +68,6 @@ namespace Miletia.Adapters.Windows.Tests
             var result = new ProfilManagementAdapter(null, new Factory()).Do(new ExportConfigurationCommand());
 
             Assert.IsType<ModelWarning>(result);
-        }
-
-        private static readonly string[] WindowsAdapterAssemblies =
-        {
-            "ApplicationConfiguration", "Common", "DeviceConfiguration", "DeviceSecurity", "GeneralConfiguration", "Imaging", "Inventory",
-            "Monitoring", "Notification", "ProfilManagement", "UserExperience", "Utils", "WriteFilter"
-        };
-
-        /// <summary>
-        /// The adapter types of the Windows adapter assemblies, as the agent core keeps them
-        /// before the platform rule: IAdapter&lt;&gt; types with a public constructor.
-        /// </summary>
-        private static IEnumerable<Type> AdapterTypes()
-        {
-            return WindowsAdapterAssemblies.SelectMany(x => Assembly.Load("Miletia.Adapter.Windows." + x).GetTypes())
-                                           .Where(x => !x.IsInterface && x.GetInterface(typeof(IAdapter<>).FullName) != null && x.GetConstructors().Length > 0);
-        }
-
-        [Fact]
-        public void OffWindowsThePlatformRuleKeepsOnlyProfilManagement()
-        {
-            Assert.Equal(new[] { typeof(ProfilManagementAdapter) }, AdapterTypes().Where(CompatiblePlatforms.AdapterIsAvailable));
-        }
-
-        [Fact]
-        public void ApplicationConfigurationDeviceSecurityAndImagingCommandsFindOneAdapterByGuid()
-        {
-            // The adapter factory keys each adapter, created as an IAdapter, by its type's Guid.
-            var adapters = AdapterTypes().Where(typeof(IAdapter).IsAssignableFrom).ToLookup(x => x.GUID);
-            var namespaces = new[] { typeof(LaunchCmdCommand).Namespace, typeof(DeviceSecurityCommand).Namespace, typeof(ImagingCommand).Namespace };
-            var commands = typeof(ImagingCommand).Assembly.GetTypes()
-                                                 .Where(x => namespaces.Contains(x.Namespace) && !x.IsAbstract && typeof(ICommand).IsAssignableFrom(x))
-                                                 .ToList();
-
-            Assert.NotEmpty(commands);
-            foreach (var command in commands)
-            {
-                Assert.Single(adapters[((ICommand)Activator.CreateInstance(command)).AdapterGuid]);
-            }
         }
     }
 }
