@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using log4net;
+using log4net.Config;
 using Miletia.Common;
 using Miletia.InstallScreen.Launcher.AssemblyUtils;
 using CommandLine;
@@ -45,6 +47,8 @@ namespace Miletia.InstallScreen.Launcher
         [STAThread]
         public static int Main(string[] args)
         {
+            // log4net.config beside the program
+            XmlConfigurator.Configure(LogManager.GetRepository(Assembly.GetEntryAssembly()), new FileInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log4net.config")));
             // With no arguments the process acts as the launcher: it copies itself, starts the
             // copy and exits with 0.
             if (args.Length == 0)

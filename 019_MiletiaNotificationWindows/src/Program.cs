@@ -13,6 +13,8 @@ using System.Security;
 using System.Security.Permissions;
 using System.Threading;
 using System.Diagnostics;
+using log4net;
+using log4net.Config;
 
 using Microsoft.Win32;
 
@@ -39,6 +41,8 @@ namespace Miletia.Notification.Windows
 		[STAThread]
 		private static void Main()
 		{
+			// log4net.config beside the program
+			XmlConfigurator.Configure(LogManager.GetRepository(Assembly.GetEntryAssembly()), new FileInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log4net.config")));
 			//Attached console, in case we are in Debug mode ...
 			WinApiUtils.AttachConsole();
 			string path = Path.GetDirectoryName(Application.ExecutablePath);

@@ -8,6 +8,9 @@ using System.Runtime.Remoting.Channels.Ipc;
 using System.Runtime.Serialization.Formatters;
 using System.Security.Principal;
 using System.Threading;
+using System.Reflection;
+using log4net;
+using log4net.Config;
 using Miletia.Common;
 using Miletia.Common.ConnectionLauncher;
 using Miletia.Common.Logging;
@@ -19,6 +22,8 @@ namespace Miletia.ConnectionLauncher
   {
     private static void Main(string[] args)
     {
+      // log4net.config beside the program
+      XmlConfigurator.Configure(LogManager.GetRepository(Assembly.GetEntryAssembly()), new FileInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log4net.config")));
       try
       {
         Logger.GetLogger(typeof (Program)).Info("Start Connection Launcher");
