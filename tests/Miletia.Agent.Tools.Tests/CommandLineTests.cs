@@ -12,7 +12,7 @@ namespace Miletia.Agent.Tools.Tests
 		[Fact]
 		public void AgentRestarterRefusesExtraArgumentsAfterDetached()
 		{
-			Assert.Equal(1, ToolRunner.Run("AgentRestarter.exe", "/detached 1 2", out _));
+			Assert.Equal(1, ToolRunner.Run(Path.Combine(ToolRunner.BinDirectory, "AgentRestarter.exe"), "/detached 1 2", out _));
 		}
 
 		[Fact]
@@ -30,7 +30,7 @@ namespace Miletia.Agent.Tools.Tests
 		[Fact]
 		public void SetWallpaperWithoutVerbShowsHelpAndFails()
 		{
-			Assert.Equal(1, ToolRunner.Run("Miletia.Tools.SetWallpaper.exe", "", out _));
+			Assert.Equal(1, ToolRunner.Run("XcaliburW.Tools.SetWallpaper.exe", "", out _));
 		}
 
 		[Fact]
@@ -45,7 +45,7 @@ namespace Miletia.Agent.Tools.Tests
 				"<Device name=\"Drawer1\" claimable=\"false\" />" +
 				"</PosDevices>");
 
-			int exitCode = ToolRunner.Run("Miletia.PosManager.exe", "", out string output, environment: new Dictionary<string, string> { { "MILETIA_POS_DEVICES", devices } });
+			int exitCode = ToolRunner.Run("XcaliburW.PosManager.exe", "", out string output, environment: new Dictionary<string, string> { { "MILETIA_POS_DEVICES", devices } });
 
 			Assert.Equal(0, exitCode);
 			Assert.Contains("Scanner1", output);
@@ -58,7 +58,7 @@ namespace Miletia.Agent.Tools.Tests
 		[Fact]
 		public void InstallScreenLauncherRejectsAnUnknownOption()
 		{
-			Assert.Equal(1, ToolRunner.Run("Miletia.InstallScreen.Launcher.exe", "--unknown", out _));
+			Assert.Equal(1, ToolRunner.Run("XcaliburW.InstallScreen.Launcher.exe", "--unknown", out _));
 		}
 	}
 }

@@ -43,7 +43,7 @@ namespace Miletia.Agent.Tools.Tests
 			{
 				try
 				{
-					Assert.Equal(0, ToolRunner.Run("Miletia.ConnectionLauncher.exe", "/name=Desk1 /type=1", out _, timeoutMs: 30000));
+					Assert.Equal(0, ToolRunner.Run("XcaliburW.ConnectionLauncher.exe", "/name=Desk1 /type=1", out _, timeoutMs: 30000));
 				}
 				finally
 				{

@@ -6,19 +6,30 @@ using System.IO;
 namespace Miletia.Agent.Tools.Tests
 {
 	/// <summary>
-	/// Runs a tool of the build under Mono, as the README starts it.
+	/// Runs a tool of the build under Mono, as the README starts it: from the agent's folder unless a path is given.
 	/// </summary>
 	internal static class ToolRunner
 	{
 		public static string BinDirectory => AppDomain.CurrentDomain.BaseDirectory;
 
+		public static string AgentDirectory
+		{
+			get
+			{
+				DirectoryInfo directory = new DirectoryInfo(BinDirectory);
+				while (!Directory.Exists(Path.Combine(directory.FullName, "066_MiletiaAgentCore")))
+					directory = directory.Parent;
+				return Path.Combine(directory.FullName, "066_MiletiaAgentCore", "bin", "Debug");
+			}
+		}
+
 		public static int Run(string exe, string arguments, out string output, string workingDirectory = null, IDictionary<string, string> environment = null, int timeoutMs = 60000)
 		{
-			ProcessStartInfo info = new ProcessStartInfo("mono", $"\"{(Path.IsPathRooted(exe) ? exe : Path.Combine(BinDirectory, exe))}\" {arguments}")
+			ProcessStartInfo info = new ProcessStartInfo("mono", $"\"{(Path.IsPathRooted(exe) ? exe : Path.Combine(AgentDirectory, exe))}\" {arguments}")
 			{
 				UseShellExecute = false,
 				RedirectStandardOutput = true,
-				WorkingDirectory = workingDirectory ?? BinDirectory
+				WorkingDirectory = workingDirectory ?? AgentDirectory
 			};
 			if (environment != null)
 				foreach (KeyValuePair<string, string> pair in environment)

@@ -24,11 +24,10 @@ namespace Miletia.Agent.Tools.Tests
 		[Fact]
 		public void DownloadsTheInstallerAndRefusesOneOlderThanTheAgent()
 		{
-			// The updater is run from its own copy of the build, beside an agent of version 2.0.
+			// The updater is run from its own copy of the agent's folder, beside an agent of version 2.0.
 			string app = ToolRunner.TempFolder();
-			foreach (string file in Directory.GetFiles(ToolRunner.BinDirectory))
-				if (file.EndsWith(".dll") || file.EndsWith(".exe") || file.EndsWith(".config"))
-					File.Copy(file, Path.Combine(app, Path.GetFileName(file)));
+			foreach (string file in Directory.GetFiles(ToolRunner.AgentDirectory))
+				File.Copy(file, Path.Combine(app, Path.GetFileName(file)));
 			CompileExe(Path.Combine(app, OemConfiguration.AgentName + ".exe"), "2.0.0.0");
 			string installer = Path.Combine(ToolRunner.TempFolder(), "setup.exe");
 			CompileExe(installer, "1.0.0.0");
@@ -50,7 +49,7 @@ namespace Miletia.Agent.Tools.Tests
 			});
 			try
 			{
-				int exitCode = ToolRunner.Run(Path.Combine(app, "Miletia.Updater.exe"), $"-f http://127.0.0.1:{port}/updates/setup.exe -s", out _, app);
+				int exitCode = ToolRunner.Run(Path.Combine(app, OemConfiguration.UpdaterName + ".exe"), $"-f http://127.0.0.1:{port}/updates/setup.exe -s", out _, app);
 				Assert.Equal((int)Miletia.Updater.UpdaterExitCode.DowngradeVersionNotAllowed, exitCode);
 				Assert.Equal(File.ReadAllBytes(installer), File.ReadAllBytes(Path.Combine(app, "setup.exe")));
 			}

@@ -6,7 +6,7 @@ using System.Threading;
 namespace Miletia.Agents.Tests
 {
     /// <summary>
-    /// A copy of an agent's build output pointed at a fake manager, and the agent process run from it.
+    /// A copy of an agent's build output folder (all of it) pointed at a fake manager, and the agent process run from it.
     /// </summary>
     internal sealed class AgentFolder : IDisposable
     {
@@ -16,10 +16,11 @@ namespace Miletia.Agents.Tests
         {
             Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "agent-" + Guid.NewGuid());
             var output = System.IO.Path.Combine(RepositoryRoot, part, "bin", "Debug");
-            foreach (var file in Directory.GetFiles(output))
+            foreach (var file in Directory.GetFiles(output, "*", SearchOption.AllDirectories))
             {
-                Directory.CreateDirectory(Path);
-                File.Copy(file, System.IO.Path.Combine(Path, System.IO.Path.GetFileName(file)));
+                var target = System.IO.Path.Combine(Path, file.Substring(output.Length + 1));
+                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(target));
+                File.Copy(file, target);
             }
             File.Copy(manager.CertificatePath, System.IO.Path.Combine(Path, "miletia_certificate.cer"));
             var config = System.IO.Path.Combine(Path, "Miletia.config");

@@ -36,10 +36,15 @@ namespace Miletia.Agents.Tests
             using (var agent = new AgentFolder("066_MiletiaAgentCore", manager))
             {
                 var kept = Path.Combine(agent.Path, "ResponsesNotSended");
-                agent.Start("mono-service", $"--debug -l:{agent.Path}/agent.lock -d:{agent.Path} Miletia.Agent.Core.exe");
+                var started = DateTime.UtcNow;
+                agent.Start("mono-service", $"--debug -l:{agent.Path}/agent.lock -d:{agent.Path} XcaliburW.Agent.Windows.exe");
 
                 Assert.True(AgentFolder.WaitFor(() => manager.Received("hello").Length > 0, 60));
                 Assert.Equal(Environment.MachineName, ((AgentInfo)manager.Received("hello")[0]).MachineName);
+                // The build's version, which the manager needs (2.25 and later) to hand out MQTT credentials.
+                Assert.True(new Version(((AgentInfo)manager.Received("hello")[0]).DeviceAgentVersion) >= new Version(2, 25));
+                // Its log4net.config writes its log beside it.
+                Assert.True(File.GetLastWriteTimeUtc(Path.Combine(agent.Path, "logs", "XcaliburW.Agent.Windows.exe.log")) > started);
                 Assert.True(AgentFolder.WaitFor(() => Directory.Exists(kept) && Directory.GetFiles(kept).Length == 1, 30));
                 Assert.Equal(new[] { task.WebGuid }, manager.Received("ackcommands").Cast<IList<Guid>>().Single());
 

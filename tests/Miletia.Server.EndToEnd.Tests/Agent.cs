@@ -5,8 +5,8 @@ using System.IO;
 namespace Miletia.Server.EndToEnd.Tests
 {
     /// <summary>
-    /// A copy of the Windows agent's build output set up as the README says (Communication.Url and the
-    /// server's certificate), run by mono-service.
+    /// A copy of the Windows agent's build output folder set up as the README says (Communication.Url
+    /// and the server's certificate), run by mono-service.
     /// </summary>
     internal sealed class Agent : IDisposable
     {
@@ -15,10 +15,12 @@ namespace Miletia.Server.EndToEnd.Tests
 
         public Agent(WebManager manager)
         {
-            Directory.CreateDirectory(path);
-            foreach (var file in Directory.GetFiles(Path.Combine(WebManager.RepositoryRoot, "066_MiletiaAgentCore", "bin", "Debug")))
+            var output = Path.Combine(WebManager.RepositoryRoot, "066_MiletiaAgentCore", "bin", "Debug");
+            foreach (var file in Directory.GetFiles(output, "*", SearchOption.AllDirectories))
             {
-                File.Copy(file, Path.Combine(path, Path.GetFileName(file)));
+                var target = Path.Combine(path, file.Substring(output.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
             }
             File.Copy(manager.CertificatePath, Path.Combine(path, "miletia_certificate.cer"));
             var config = Path.Combine(path, "Miletia.config");
@@ -27,7 +29,7 @@ namespace Miletia.Server.EndToEnd.Tests
 
         public void Start()
         {
-            process = Process.Start(new ProcessStartInfo("mono-service", $"--debug -l:{path}/agent.lock -d:{path} Miletia.Agent.Core.exe")
+            process = Process.Start(new ProcessStartInfo("mono-service", $"--debug -l:{path}/agent.lock -d:{path} XcaliburW.Agent.Windows.exe")
             {
                 WorkingDirectory = path,
                 UseShellExecute = false
