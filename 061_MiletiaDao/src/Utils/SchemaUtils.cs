@@ -14,6 +14,11 @@ namespace Miletia.Dao.Utils
 	/// </summary>
 	public static class SchemaUtils
 	{
+		/// <summary>
+		/// The length of a JSON column, see AsJson.
+		/// </summary>
+		public const int JsonLength = 16777215;
+
 		public static PropertyPart CustomDateTime(this PropertyPart propertyPart)
 		{
 			return propertyPart.AsDateTime();
@@ -81,7 +86,10 @@ namespace Miletia.Dao.Utils
 
 		public static PropertyPart AsJson<T>(this PropertyPart propertyPart)
 		{
-			return propertyPart.CustomType<JsonUserType<T>>();
+			// The JSON gets a long text column (MEDIUMTEXT on MySQL, nvarchar(max) on SQL Server)
+			// rather than the default 255 characters: NHibernate's MySQL dialect names no string
+			// type above 16777215 characters and falls back to VARCHAR(255) for int.MaxValue.
+			return propertyPart.CustomType<JsonUserType<T>>().Length(JsonLength);
 		}
 
 		public static PropertyPart AsEnum<T>(this PropertyPart propertyPart) where T : Enum
