@@ -6,6 +6,7 @@ using Miletia.Common.AutomaticPolicies;
 using Miletia.Common.Logging;
 using Miletia.Common.Utils;
 using Miletia.Dao;
+using Miletia.Dao.Dialect;
 using Miletia.Dao.Repository.Common;
 using Miletia.Dao.Repository.Groups;
 using Miletia.Dao.Repository.WebManager;
@@ -107,6 +108,8 @@ namespace Miletia.Web.Manager.Engine
 
             CreateIndexes(daoTransaction);
 
+            WidenJsonColumns(daoTransaction);
+
             // Can throw from CheckFingerprintColumnExists; unlike most steps this exception is not
             // caught, so later steps do not run.
             UpdatePatchManagement(daoFactory, daoTransaction);
@@ -184,6 +187,8 @@ namespace Miletia.Web.Manager.Engine
 
                 // Ack incidents
                 string sqlAckIncidents = "UPDATE [dbo].[wp_incident_management] SET [Ack] = 1 WHERE [Ack] = 0 AND [Status] = 1 AND [EndDate] < :date";
+                if (DialectExtensions.IsMySqlDialect)
+                    sqlAckIncidents = "UPDATE wp_incident_management SET Ack = 1 WHERE Ack = 0 AND Status = 1 AND EndDate < :date";
                 int updatedOldIncidentsCount = daoTransaction.Session
                     .CreateSQLQuery(sqlAckIncidents)
                     .SetParameter("date", limit)
@@ -203,6 +208,17 @@ namespace Miletia.Web.Manager.Engine
                           AND [wp_monitoring_rule_alert].[MonitoringRule_Id] = i.[MonitoringRule_Id]
                           AND [wp_monitoring_rule_alert].[Agent_Id] = i.[Agent_Id]
                           AND [wp_monitoring_rule_alert].[DateAlert] BETWEEN i.[StartDate] AND i.[EndDate]
+                    )";
+                if (DialectExtensions.IsMySqlDialect)
+                    sqlAckMonitoringAlert = @"
+                    UPDATE wp_monitoring_rule_alert a
+                    SET a.Ack = 1
+                    WHERE a.Ack = 0 AND EXISTS (
+                        SELECT 1 FROM wp_incident_management i
+                        WHERE i.Ack = 1 AND i.Status = 1
+                          AND a.MonitoringRule_Id = i.MonitoringRule_Id
+                          AND a.Agent_Id = i.Agent_Id
+                          AND a.DateAlert BETWEEN i.StartDate AND i.EndDate
                     )";
 
                 int updatedOldMonitoringAlertCount = QueryUtils.ExecuteRawSql(daoTransaction.Session, sqlAckMonitoringAlert);
@@ -327,6 +343,8 @@ namespace Miletia.Web.Manager.Engine
                 // Older alerts have no local date; copying DateAlert gives them one. Rows that
                 // already have a value are untouched.
                 string sqlUpdateLocalDateAlertNull = "UPDATE [dbo].[wp_monitoring_rule_alert] SET [LocalDateAlert] = [DateAlert] WHERE [LocalDateAlert] IS NULL";
+                if (DialectExtensions.IsMySqlDialect)
+                    sqlUpdateLocalDateAlertNull = "UPDATE wp_monitoring_rule_alert SET LocalDateAlert = DateAlert WHERE LocalDateAlert IS NULL";
                 daoTransaction.Session.CreateSQLQuery(sqlUpdateLocalDateAlertNull).ExecuteUpdate();
             }
             catch (Exception exception)
@@ -345,7 +363,10 @@ namespace Miletia.Web.Manager.Engine
             try
             {
                 string sqlUpdateWindowsAgent = string.Format("UPDATE [dbo].[wp_agent] SET [OperatingSystemFamily] = {0} WHERE [OperatingSystemFamily] = {1} AND [OperatingSystemType] IN ({2}, {3}, {4})", (int)AgentOSFamilyType.Windows, (int)AgentOSFamilyType.None, (int)AgentOSType.Windows2000, (int)AgentOSType.WindowsXP, (int)AgentOSType.Windows2003);
-                daoTransaction.Session.CreateSQLQuery(sqlUpdateWindowsAgent).ExecuteUpdate();
+                if (DialectExtensions.IsMySqlDialect)
+                    UpdateAgentOSFamilyMySql(daoTransaction, AgentOSFamilyType.Windows, AgentOSType.Windows2000, AgentOSType.WindowsXP, AgentOSType.Windows2003);
+                else
+                    daoTransaction.Session.CreateSQLQuery(sqlUpdateWindowsAgent).ExecuteUpdate();
             }
             catch (Exception exception)
             {
@@ -356,7 +377,10 @@ namespace Miletia.Web.Manager.Engine
             try
             {
                 string sqlUpdateLinuxAgent = string.Format("UPDATE [dbo].[wp_agent] SET [OperatingSystemFamily] = {0} WHERE [OperatingSystemFamily] = {1} AND [OperatingSystemType] IN ({2}, {3}, {4})", (int)AgentOSFamilyType.Linux, (int)AgentOSFamilyType.None, (int)AgentOSType.Linux, (int)AgentOSType.Solaris, (int)AgentOSType.Aix);
-                daoTransaction.Session.CreateSQLQuery(sqlUpdateLinuxAgent).ExecuteUpdate();
+                if (DialectExtensions.IsMySqlDialect)
+                    UpdateAgentOSFamilyMySql(daoTransaction, AgentOSFamilyType.Linux, AgentOSType.Linux, AgentOSType.Solaris, AgentOSType.Aix);
+                else
+                    daoTransaction.Session.CreateSQLQuery(sqlUpdateLinuxAgent).ExecuteUpdate();
             }
             catch (Exception exception)
             {
@@ -367,7 +391,10 @@ namespace Miletia.Web.Manager.Engine
             try
             {
                 string sqlUpdateMacAgent = string.Format("UPDATE [dbo].[wp_agent] SET [OperatingSystemFamily] = {0} WHERE [OperatingSystemFamily] = {1} AND [OperatingSystemType] IN ({2})",(int)AgentOSFamilyType.Mac, (int)AgentOSFamilyType.None, (int)AgentOSType.Mac);
-                daoTransaction.Session.CreateSQLQuery(sqlUpdateMacAgent).ExecuteUpdate();
+                if (DialectExtensions.IsMySqlDialect)
+                    UpdateAgentOSFamilyMySql(daoTransaction, AgentOSFamilyType.Mac, AgentOSType.Mac);
+                else
+                    daoTransaction.Session.CreateSQLQuery(sqlUpdateMacAgent).ExecuteUpdate();
             }
             catch (Exception exception)
             {
@@ -378,12 +405,28 @@ namespace Miletia.Web.Manager.Engine
             try
             {
                 string sqlUpdateAndroidDevices = string.Format("UPDATE [dbo].[wp_agent] SET [OperatingSystemFamily] = {0} WHERE [OperatingSystemFamily] = {1} AND [OperatingSystemType] IN ({2})", (int)AgentOSFamilyType.Android, (int)AgentOSFamilyType.None, (int)AgentOSType.Android);
-                daoTransaction.Session.CreateSQLQuery(sqlUpdateAndroidDevices).ExecuteUpdate();
+                if (DialectExtensions.IsMySqlDialect)
+                    UpdateAgentOSFamilyMySql(daoTransaction, AgentOSFamilyType.Android, AgentOSType.Android);
+                else
+                    daoTransaction.Session.CreateSQLQuery(sqlUpdateAndroidDevices).ExecuteUpdate();
             }
             catch (Exception exception)
             {
                 _logger.Error("Error during setting OS Family for Android devices", exception);
             }
+        }
+
+        /// <summary>
+        /// The MySQL form of one family's UPDATE in UpdateAgentOSFamily, with its values as
+        /// parameters.
+        /// </summary>
+        private static void UpdateAgentOSFamilyMySql(DaoTransaction daoTransaction, AgentOSFamilyType family, params AgentOSType[] types)
+        {
+            daoTransaction.Session.CreateSQLQuery("UPDATE wp_agent SET OperatingSystemFamily = :family WHERE OperatingSystemFamily = :none AND OperatingSystemType IN (:types)")
+                .SetParameter("family", (int)family)
+                .SetParameter("none", (int)AgentOSFamilyType.None)
+                .SetParameterList("types", types.Select(x => (int)x).ToArray())
+                .ExecuteUpdate();
         }
 
         private static void UpdateLastPulseCurrentUserEmptyField(DaoTransaction daoTransaction)
@@ -392,6 +435,8 @@ namespace Miletia.Web.Manager.Engine
             // becomes NULL. Existing NULLs are not matched.
             string sqlUpdateEmptyCurrentUser =
                 "UPDATE [dbo].[wp_lastpulse] SET [CurrentUser] = NULL WHERE [CurrentUser] = '' OR [CurrentUser] not like CHAR(123)+'%'";
+            if (DialectExtensions.IsMySqlDialect)
+                sqlUpdateEmptyCurrentUser = "UPDATE wp_lastpulse SET CurrentUser = NULL WHERE CurrentUser = '' OR CurrentUser NOT LIKE CONCAT(CHAR(123), '%')";
             try
             {
                 daoTransaction.Session.CreateSQLQuery(sqlUpdateEmptyCurrentUser).ExecuteUpdate();
@@ -573,6 +618,16 @@ namespace Miletia.Web.Manager.Engine
 		                            CREATE NONCLUSTERED INDEX [TaskTemplateId_Index3] ON [wp_task] ([State]) INCLUDE ([TemplateSource_Id])
 	                            END";
             var queries = new[] { sqlCreateIndexTaskCommandTaskId, sqlCreateIndexTaskCommandResponse, sqlCreateIndexTaskTemplateId, sqlCreateIndexTaskTemplateId2, sqlCreateIndexTaskTemplateId3 };
+            // MySQL has no INCLUDE column: the included column ends the index key instead.
+            if (DialectExtensions.IsMySqlDialect)
+                queries = new[]
+                {
+                    "CREATE INDEX IF NOT EXISTS TaskId_Index ON wp_task_command (Task_Id)",
+                    "CREATE INDEX IF NOT EXISTS TaskCommandResponse_Index ON wp_task_command_response (Agent_Id, DateStart, Task_Id)",
+                    "CREATE INDEX IF NOT EXISTS TaskTemplateId_Index ON wp_task (TemplateSource_Id)",
+                    "CREATE INDEX IF NOT EXISTS TaskTemplateId_Index2 ON wp_task (TemplateSource_Id, State)",
+                    "CREATE INDEX IF NOT EXISTS TaskTemplateId_Index3 ON wp_task (State, TemplateSource_Id)"
+                };
             foreach(string query in queries)
             {
                 try
@@ -582,6 +637,40 @@ namespace Miletia.Web.Manager.Engine
                 catch(Exception exception)
                 {
                     _logger.Error("Unable to create this index: " + query, exception);
+                }
+            }
+        }
+
+        /// <summary>
+        /// SchemaUpdate adds columns but changes none: on MySQL a JSON column made before it had
+        /// its length (SchemaUtils.JsonLength) is still VARCHAR(255), too short for a device's
+        /// JSON, and is widened here to the mapped type, keeping its nullability.
+        /// </summary>
+        private static void WidenJsonColumns(DaoTransaction daoTransaction)
+        {
+            if (!DialectExtensions.IsMySqlDialect)
+                return;
+
+            string[] columns = { "wp_lastpulse.CurrentUser", "wp_pm_agent_info.LastUpdatesCheckError", "wp_pm_agent_info.AvailableUpdates", "wp_pm_queue.Data",
+                "wp_pm_wu_localization.MoreInfoUrls", "wp_task_command_response.Result", "wp_firewall.Rules" };
+            foreach (string[] column in columns.Select(x => x.Split('.')))
+            {
+                try
+                {
+                    string nullable = daoTransaction.Session
+                        .CreateSQLQuery("SELECT IS_NULLABLE FROM information_schema.COLUMNS WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = :table AND COLUMN_NAME = :column AND DATA_TYPE = 'varchar'")
+                        .SetParameter("table", column[0])
+                        .SetParameter("column", column[1])
+                        .UniqueResult<string>();
+                    if (nullable != null)
+                    {
+                        daoTransaction.Session.CreateSQLQuery("ALTER TABLE " + column[0] + " MODIFY " + column[1] + " MEDIUMTEXT " + (nullable == "YES" ? "NULL" : "NOT NULL")).ExecuteUpdate();
+                        _logger.Info("Column " + column[1] + " of table " + column[0] + " widened");
+                    }
+                }
+                catch (Exception exception)
+                {
+                    _logger.Error("Unable to widen column " + column[1] + " of table " + column[0], exception);
                 }
             }
         }
