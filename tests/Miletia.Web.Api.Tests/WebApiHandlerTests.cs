@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Web;
 using System.Web.Hosting;
 using Miletia.AccountEngine;
+using Miletia.Common.Models.DeviceSecurity;
 using Miletia.Dao;
 using Miletia.Dao.Repository.Common;
 using Miletia.Dao.Repository.Groups;
@@ -139,6 +142,31 @@ namespace Miletia.Web.Api.Tests
 				var agent = context.Create<DaoAgent>().Get(AgentIdentifier);
 				Assert.Equal(UpdatesCheckStatus.Success, context.Create<DaoPatchManagement>().GetAgentInformation(agent).LastUpdatesCheckStatus);
 			}
+		}
+
+		[Fact]
+		public void TheFirewallRulesAnAgentPostsAreReadBackPerRule()
+		{
+			// As the agent's firewall observer sends them: its rule list as JSON.
+			var rules = new List<FirewallRuleModel>
+			{
+				new FirewallRuleModel { Name = "Web server", IsEnable = true, Action = FirewallRuleAction.Allow, Direction = FirewallRuleDirection.In, Protocol = FirewallRuleProtocol.Tcp, LocalPortType = FirewallRulePortType.Specific, LocalPorts = { "80", "443" }, RemoteAddresses = { "10.0.0.1", "10.0.0.2" } },
+				new FirewallRuleModel { Name = "Block app", Action = FirewallRuleAction.Block, Direction = FirewallRuleDirection.Out, Protocol = FirewallRuleProtocol.Any, Type = FirewallRuleType.ClassicApp, ClassicApp = @"C:\Program Files\App\app.exe" }
+			};
+			var body = Send("POST", "api/firewall", AgentIdentifier + ":agent-key", out var response, JsonConvert.SerializeObject(rules));
+			Assert.True(response.StatusCode < 300, body);
+
+			body = Send("GET", "api/firewall/" + AgentIdentifier, "admin:admin", out response);
+
+			Assert.True(200 == response.StatusCode, body);
+			var read = JsonConvert.DeserializeObject<List<FirewallRuleModel>>(body);
+			Assert.Equal(new[] { "Block app", "Web server" }, read.Select(x => x.Name));
+			Assert.Equal(new[] { "443", "80" }, read[1].LocalPorts.OrderBy(x => x));
+			Assert.Equal(new[] { "10.0.0.1", "10.0.0.2" }, read[1].RemoteAddresses.OrderBy(x => x));
+			Assert.True(read[1].IsEnable);
+			Assert.Equal(FirewallRuleProtocol.Tcp, read[1].Protocol);
+			Assert.Equal(rules[1].ClassicApp, read[0].ClassicApp);
+			Assert.Equal(FirewallRuleType.ClassicApp, read[0].Type);
 		}
 
 		[Fact]

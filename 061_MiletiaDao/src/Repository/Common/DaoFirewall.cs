@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Miletia.Common.Logging;
 using Miletia.Common.Models.DeviceSecurity;
+using Miletia.Dao.Dialect;
 using Miletia.Manager.Common.Domain.Inventory.System;
 
 namespace Miletia.Dao.Repository.Common
@@ -53,6 +54,27 @@ namespace Miletia.Dao.Repository.Common
                     RemotePort nvarchar(max) '$'
                     ) as e ";
         /// <summary>
+        /// BASE_QUERY for MySQL, which has no OPENJSON or string_agg: JSON_TABLE reads the rules,
+        /// a NESTED PATH each list, and GROUP_CONCAT joins the list items by commas.
+        /// </summary>
+        private const string BASE_QUERY_MYSQL = @"SELECT Action, Direction, IsEnable, Name, LocalPortType, Profiles, Protocol, Scope, GROUP_CONCAT(LocalAddress) LocalAddresses, GROUP_CONCAT(LocalPort) LocalPorts, GROUP_CONCAT(RemoteAddress) RemoteAddresses, GROUP_CONCAT(RemotePort) RemotePorts, ClassicApp, WinStoreApp, Type
+                FROM wp_firewall, JSON_TABLE(Rules, '$[*]' COLUMNS (
+                    Name TEXT PATH '$.Name',
+                    IsEnable BOOLEAN PATH '$.IsEnable',
+                    Action INT PATH '$.Action',
+                    Direction INT PATH '$.Direction',
+                    LocalPortType INT PATH '$.LocalPortType',
+                    Profiles INT PATH '$.Profiles',
+                    Protocol INT PATH '$.Protocol',
+                    Scope INT PATH '$.Scope',
+                    ClassicApp TEXT PATH '$.ClassicApp',
+                    WinStoreApp TEXT PATH '$.WinStoreApp',
+                    Type INT PATH '$.Type',
+                    NESTED PATH '$.LocalPorts[*]' COLUMNS (LocalPort TEXT PATH '$'),
+                    NESTED PATH '$.LocalAddresses[*]' COLUMNS (LocalAddress TEXT PATH '$'),
+                    NESTED PATH '$.RemoteAddresses[*]' COLUMNS (RemoteAddress TEXT PATH '$'),
+                    NESTED PATH '$.RemotePorts[*]' COLUMNS (RemotePort TEXT PATH '$'))) a ";
+        /// <summary>
         /// The SQL query for selecting firewall rule group-by.
         /// </summary>
         private const string BASE_GROUPBY = @" GROUP BY Name, IsEnable, Action, Direction, LocalPortType, Profiles, Protocol, Scope, ClassicApp, WinStoreApp, Type";
@@ -83,7 +105,7 @@ namespace Miletia.Dao.Repository.Common
             {
                 // GROUP BY collapses the rows produced by the four OUTER APPLY joins back to one
                 // row per rule, with string_agg joining the list items by commas.
-                string queryString = $"{BASE_QUERY}{BASE_GROUPBY}{BASE_ORDERBY}";
+                string queryString = $"{(DialectExtensions.IsMySqlDialect ? BASE_QUERY_MYSQL : BASE_QUERY)}{BASE_GROUPBY}{BASE_ORDERBY}";
 
                 // Each row comes back as an object array whose positions follow the SELECT list,
                 // so reordering columns there breaks the index-based mapping below.
@@ -116,7 +138,9 @@ namespace Miletia.Dao.Repository.Common
                 // WHERE must sit before GROUP BY or the statement is invalid.
                 string queryString = $"{BASE_QUERY} WHERE Id = {id.ToString()}{BASE_GROUPBY}{BASE_ORDERBY}";
 
-                IList list = session.CreateSQLQuery(queryString).List();
+                IList list = DialectExtensions.IsMySqlDialect
+                    ? session.CreateSQLQuery($"{BASE_QUERY_MYSQL} WHERE Id = :id{BASE_GROUPBY}{BASE_ORDERBY}").SetParameter("id", id).List()
+                    : session.CreateSQLQuery(queryString).List();
 
                 firewallRuleModels = GenerateFirewallRuleModel(list);
             }

@@ -1,4 +1,5 @@
 using FluentNHibernate.Mapping;
+using Miletia.Dao.Utils;
 using Miletia.Manager.Common.Domain.Inventory.System;
 
 namespace Miletia.Dao.Mapping.Inventory.System
@@ -15,7 +16,8 @@ namespace Miletia.Dao.Mapping.Inventory.System
             Table("wp_firewall");
 
             this.Id(x => x.Id);
-            this.Map(x => x.Rules);
+            // The rules are the agent's JSON list of every rule: as long a column as a JSON one.
+            this.Map(x => x.Rules).Length(SchemaUtils.JsonLength);
         }
     }
 }
