@@ -6,10 +6,13 @@ using System.Web.Mvc;
 using Newtonsoft.Json;
 using Miletia.Dao;
 using Miletia.Dao.Repository.Common;
+using Miletia.Dao.Repository.Conformity;
 using Miletia.Dao.Repository.Groups;
 using Miletia.Manager.Common;
 using Miletia.Manager.Common.Domain.Config;
+using Miletia.Manager.Common.Domain.Conformity;
 using Miletia.Manager.Common.Domain.Groups;
+using Miletia.Manager.Common.Domain.Inventory.CustomField;
 using Miletia.Web.Manager.Controllers;
 using Miletia.Web.Manager.Models.Account;
 using Xunit;
@@ -70,6 +73,52 @@ namespace Miletia.Web.Manager.Tests
             Assert.Equal("2", second.page);
             Assert.Single(((IEnumerable)second.rows).Cast<object>());
             Assert.Contains("pc-list-3", JsonConvert.SerializeObject(second.rows));
+        }
+
+        [Fact]
+        public void DevicesListShowsACustomFieldAndAConformityTemplateAsColumnsAndFilters()
+        {
+            AccountControllerTests.StoreUser("ctrl2-erin", "Erin-pass-1");
+            int groupId, fieldId, templateId;
+            using (var context = DaoContext.Create())
+            {
+                var daoGroup = context.Create<DaoGroupManual>();
+                var group = new GroupManual { Name = "ctrl2-devices", Parent = daoGroup.GetRootGroup(), Level = 1 };
+                daoGroup.Save(group);
+                groupId = group.Id;
+                var agent = new AgentPoco(Guid.NewGuid()) { MachineName = "pc-columns-1", EnrollementState = EnrollementState.Enrolled };
+                agent.UpdateGroupAfterMove(group);
+                context.Create<DaoAgent>().Save(agent);
+                var field = new CustomFieldPoco { CustomFieldName = "ctrl2-asset-tag", CustomFieldType = CustomFieldType.CUSTOM_TEXT, CreateDate = DateTime.Now };
+                context.Create<DaoCustomField>().Save(field);
+                fieldId = field.Id;
+                context.Create<DaoAgentCustomField>().Save(new CustomFieldAgentPoco { CustomField = field, Agent = agent, Value = "TAG-0042" });
+                var template = new ConformityTemplatePoco { Name = "ctrl2-baseline" };
+                context.Create<DaoConformity>().Save(template);
+                templateId = template.Id;
+                context.DaoFactory.CreateDaoConformityTemplateResult(context.Transaction).Save(new ConformityTemplateResultPoco { TemplateId = template.Id, AgentId = agent.Id, Compliant = true });
+            }
+            var sessionId = Guid.NewGuid().ToString("N");
+            Assert.True(((LoginResult)((JsonResult)AccountControllerTests.Login(_manager, "ctrl2-erin", "Erin-pass-1", sessionId)).Data).Success);
+            var user = new GenericPrincipal(new GenericIdentity("ctrl2-erin", "Forms"), new[] { "multiView_right" });
+            Func<string, string[], string> call = (action, values) => JsonConvert.SerializeObject(Assert.IsType<JsonResult>(MvcCall.Invoke<DevicesController>(_manager.Application, action, action == "GetDevicesList" && values.Length == 2 ? "POST" : "GET", user, sessionId, values)).Data);
+            string fieldColumn = "CustomField.CustomField" + fieldId, templateColumn = "ConformityTemplate.ConformityTemplate" + templateId;
+
+            call("GetDevicesList", new[] { "queryId", "0" });
+            var columns = call("GetAvailableColumns", new string[0]);
+            var filters = call("GetAvailableFilters", new string[0]);
+            foreach (var column in new[] { fieldColumn, templateColumn })
+            {
+                Assert.Contains("\"" + column + "\"", columns);
+                Assert.Contains("\"" + column + "\"", filters);
+                MvcCall.Invoke<DevicesController>(_manager.Application, "AddColumnToDevicesList", "POST", user, sessionId, "property", column);
+            }
+            MvcCall.Invoke<DevicesController>(_manager.Application, "AddValueFilterToDevicesList", "POST", user, sessionId, "property", fieldColumn, "value", "TAG-0042");
+            var rows = call("GetDevicesList", new[] { "rows", "10", "page", "1", "sidx", "MachineName", "sord", "asc", "groupId", groupId.ToString() });
+
+            Assert.Contains("pc-columns-1", rows);
+            Assert.Contains("\"CustomFieldCustomField" + fieldId + "\":\"TAG-0042\"", rows);
+            Assert.Contains("\"ConformityTemplateConformityTemplate" + templateId + "\":true", rows);
         }
     }
 }

@@ -4,6 +4,7 @@ namespace Miletia.ReportingEngine.Builders
     using System.Linq.Expressions;
     using global::Miletia.Common.Manager.Conformity;
     using global::Miletia.Common.Manager.UserDataCache;
+    using global::Miletia.Dao.Dialect;
     using global::Miletia.Manager.Common.Domain;
     using global::Miletia.Manager.Common.Domain.Common;
     using global::Miletia.Manager.Common.Domain.Config;
@@ -82,6 +83,13 @@ namespace Miletia.ReportingEngine.Builders
                 {
                     Projections.Property(() => agent.Id)
                 };
+            }
+
+            // On MySQL the SELECT is inlined as a scalar subquery, as the agent builder's columns
+            // are, with the template id as a second parameter.
+            if (DialectExtensions.IsMySqlDialect)
+            {
+                return CreateSqlFunction<bool?>($"({string.Format(ConformityValue, "?1", "?2")})", arguments[0], Projections.Constant(conformityId));
             }
 
             // The template id is put straight into the SQL text while the agent id remains a

@@ -3,6 +3,7 @@ using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Inventory.CustomField;
 using Miletia.Common.Manager.UserDataCache;
 using Miletia.Common.Manager.CustomField;
+using Miletia.Dao.Dialect;
 using NHibernate;
 using NHibernate.Criterion;
 using System;
@@ -18,6 +19,11 @@ namespace Miletia.ReportingEngine.Builders
 	public class QueryBuilderCustomField : QueryBuilder<CustomFieldPoco>
 	{
 		private const string CustomFieldValue = @"SELECT TOP (1) (CASE WHEN (SELECT TOP (1) cfv.Value FROM wp_custom_field_values cfv INNER JOIN wp_custom_field cf ON cfv.CustomField_id = cf.Id INNER JOIN wp_agent a ON cfv.Agent_id = a.Id WHERE cfv.Type = 'CustomFieldAgentPoco' AND cf.Id = {0} AND a.Id = @AgentId) IS NULL THEN (SELECT TOP (1) cfv.Value FROM wp_custom_field_values cfv INNER JOIN wp_custom_field cf ON cfv.CustomField_id = cf.Id INNER JOIN wp_group_manual grp ON cfv.Group_id = grp.Group_id WHERE cfv.Type = 'CustomFieldGroupPoco' AND cf.Id = {0} AND (grp.Group_id = gl1.Group_id OR grp.Group_id = gl2.Group_id OR grp.Group_id = gl3.Group_id OR grp.Group_id = gl4.Group_id OR grp.Group_id = gl5.Group_id OR grp.Group_id = gl6.Group_id OR grp.Group_id = gl7.Group_id) ORDER BY grp.Level DESC) ELSE (SELECT TOP (1) cfv.Value FROM wp_custom_field_values cfv INNER JOIN wp_custom_field cf ON cfv.CustomField_id = cf.Id INNER JOIN wp_agent a ON cfv.Agent_id = a.Id WHERE cfv.Type = 'CustomFieldAgentPoco' AND cf.Id = {0} AND a.Id = @AgentId) END) FROM wp_agent a2 LEFT JOIN wp_group_manual gl1 ON a2.GroupLevel1_id = gl1.Group_id LEFT JOIN wp_group_manual gl2 ON a2.GroupLevel2_id = gl2.Group_id LEFT JOIN wp_group_manual gl3 ON a2.GroupLevel3_id = gl3.Group_id LEFT JOIN wp_group_manual gl4 ON a2.GroupLevel4_id = gl4.Group_id LEFT JOIN wp_group_manual gl5 ON a2.GroupLevel5_id = gl5.Group_id LEFT JOIN wp_group_manual gl6 ON a2.GroupLevel6_id = gl6.Group_id LEFT JOIN wp_group_manual gl7 ON a2.GroupLevel7_id = gl7.Group_id WHERE a2.Id = @AgentId";
+		/// <summary>
+		/// CustomFieldValue for MySQL, inlined as a scalar subquery: LIMIT 1 in place of TOP (1),
+		/// ?1 the agent id and ?2 the custom field id.
+		/// </summary>
+		private const string CustomFieldValueMySql = @"(SELECT (CASE WHEN (SELECT cfv.Value FROM wp_custom_field_values cfv INNER JOIN wp_custom_field cf ON cfv.CustomField_id = cf.Id INNER JOIN wp_agent a ON cfv.Agent_id = a.Id WHERE cfv.Type = 'CustomFieldAgentPoco' AND cf.Id = ?2 AND a.Id = ?1 LIMIT 1) IS NULL THEN (SELECT cfv.Value FROM wp_custom_field_values cfv INNER JOIN wp_custom_field cf ON cfv.CustomField_id = cf.Id INNER JOIN wp_group_manual grp ON cfv.Group_id = grp.Group_id WHERE cfv.Type = 'CustomFieldGroupPoco' AND cf.Id = ?2 AND (grp.Group_id = gl1.Group_id OR grp.Group_id = gl2.Group_id OR grp.Group_id = gl3.Group_id OR grp.Group_id = gl4.Group_id OR grp.Group_id = gl5.Group_id OR grp.Group_id = gl6.Group_id OR grp.Group_id = gl7.Group_id) ORDER BY grp.Level DESC LIMIT 1) ELSE (SELECT cfv.Value FROM wp_custom_field_values cfv INNER JOIN wp_custom_field cf ON cfv.CustomField_id = cf.Id INNER JOIN wp_agent a ON cfv.Agent_id = a.Id WHERE cfv.Type = 'CustomFieldAgentPoco' AND cf.Id = ?2 AND a.Id = ?1 LIMIT 1) END) FROM wp_agent a2 LEFT JOIN wp_group_manual gl1 ON a2.GroupLevel1_id = gl1.Group_id LEFT JOIN wp_group_manual gl2 ON a2.GroupLevel2_id = gl2.Group_id LEFT JOIN wp_group_manual gl3 ON a2.GroupLevel3_id = gl3.Group_id LEFT JOIN wp_group_manual gl4 ON a2.GroupLevel4_id = gl4.Group_id LEFT JOIN wp_group_manual gl5 ON a2.GroupLevel5_id = gl5.Group_id LEFT JOIN wp_group_manual gl6 ON a2.GroupLevel6_id = gl6.Group_id LEFT JOIN wp_group_manual gl7 ON a2.GroupLevel7_id = gl7.Group_id WHERE a2.Id = ?1 LIMIT 1)";
 
 		private readonly Dictionary<string, IProjection> _extendedProjections = new Dictionary<string, IProjection>();
 		private readonly IDictionary<string, int> _customFields =
@@ -127,6 +133,12 @@ namespace Miletia.ReportingEngine.Builders
 						() => agent.Id
 					)
 				};
+			}
+			// On MySQL the SELECT is inlined as a scalar subquery, as the agent builder's columns are,
+			// with the field id as a second parameter.
+			if (DialectExtensions.IsMySqlDialect)
+			{
+				return this.CreateSqlFunction<string>(CustomFieldValueMySql, parameters[0], Projections.Constant(customFieldId));
 			}
 			// Only the integer field id is formatted into the SQL text; the agent id is bound as
 			// the function parameter @AgentId.

@@ -106,12 +106,16 @@ namespace Miletia.ReportingEngine.Builders
                 projectionAgentId = new IProjection[] { Projections.Property(() => agent.Id) };
             }
 
+            // On MySQL the SELECT is inlined as a scalar subquery, as the agent builder's columns are,
+            // with the rule id as a second parameter.
+            if (DialectExtensions.IsMySqlDialect)
+            {
+                return CreateSqlFunction<string>($"({string.Format(monitoringRuleValueMySql, "?1", "?2")})", projectionAgentId[0], Projections.Constant(monitoringRuleId));
+            }
+
             // The rule id is formatted directly into the SQL text, while the agent id stays as the
             // @AgentId parameter of the created function.
-            // On MySQL the SELECT is inlined as a scalar subquery, as the agent builder's columns are.
-            string monitoringRule = DialectExtensions.IsMySqlDialect
-                ? $"({string.Format(monitoringRuleValueMySql, "?1", monitoringRuleId)})"
-                : CreateSqlFunction<string>(monitoringName, string.Format(monitoringRuleValue, "@AgentId", monitoringRuleId),
+            string monitoringRule = CreateSqlFunction<string>(monitoringName, string.Format(monitoringRuleValue, "@AgentId", monitoringRuleId),
                                                               "@AgentId varchar(max)");
             return CreateSqlFunction<string>(monitoringRule, projectionAgentId);
         }
