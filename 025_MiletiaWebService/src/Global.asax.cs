@@ -8,7 +8,8 @@ namespace Miletia.Web.Service
     {
         protected void Application_Start(object sender, EventArgs e)
         {
-
+            // The log4net settings of Web.config, as the web manager reads its own.
+            log4net.Config.XmlConfigurator.Configure();
         }
 
         protected void Session_Start(object sender, EventArgs e)

@@ -100,6 +100,23 @@ namespace Miletia.Web.Service.Tests
             }
         }
 
+        [Fact]
+        public void RequestUpdatedBySoapIsExportedAsCsvTemplateOneLinePerAgent()
+        {
+            Soap(x => x.GetDatas(AgentsRequest("web service csv template"), ExportType.JSON));
+            // The same name again, with UpdateIfExist: the stored request is updated, then read.
+            Assert.IsType<ValidResponse>(Soap(x => x.GetDatas(AgentsRequest("web service csv template"), ExportType.CSV)));
+
+            using (var client = _service.Client(WebServiceFixture.Login, WebServiceFixture.Password))
+            {
+                var body = client.GetStringAsync("export.csv?template=web%20service%20csv%20template").Result;
+
+                var lines = body.Split(new[] { "\r\n", "\n" }, System.StringSplitOptions.RemoveEmptyEntries);
+                Assert.Equal(new[] { "sep=;", "Agent.MachineName" }, lines.Take(2));
+                Assert.Equal(_service.Agents.Select(x => x + ";"), lines.Skip(2).OrderBy(x => x));
+            }
+        }
+
         private static RequestModel AgentsRequest(string name) => new RequestModel
         {
             Name = name,

@@ -42,6 +42,11 @@ namespace Miletia.Web.Service.Soap
                 DaoRequest dRequest = factory.CreateDaoRequest(transaction);
                 RequestPoco request = dRequest.Get(requestModel.Name);
                 bool isModification = request == null || requestModel.UpdateIfExist;
+                // The model's Id is no data member, so a SOAP caller never sends it: the stored
+                // request keeps its own, or the save of this transaction fails and closes the
+                // session the read below runs in.
+                if (request != null)
+                    requestModel.Id = request.Id;
 
                 new WebServiceAdapter().LoadRequest(requestModel, ref request);
 

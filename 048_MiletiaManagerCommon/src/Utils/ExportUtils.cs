@@ -241,7 +241,8 @@ namespace Miletia.Manager.Common.Utils
         public string CSVExport(object exportedObjects)
         {
             csvData = new Dictionary<string, List<string>>();
-            CSVExportEngine(exportedObjects);
+            // A ValidResponse is unwrapped so only its Data is exported, as JSONExport does.
+            CSVExportEngine(exportedObjects is ValidResponse ? (exportedObjects as ValidResponse).Data : exportedObjects);
 
             StringBuilder data = new StringBuilder();
             // The "sep=;" first line tells spreadsheet readers which separator to use.
