@@ -157,8 +157,14 @@ var miletia = (function () {
     }
 
     // Forms with data-ajax are sent with XHR; the answer goes into the data-ajax target (else after the form).
+    // Forms with data-hash open that page of the shell with the form's fields as its query.
     document.addEventListener('submit', function (event) {
         var form = event.target;
+        if (form.hasAttribute('data-hash')) {
+            event.preventDefault();
+            window.location.hash = form.getAttribute('data-hash') + '?' + new URLSearchParams(new FormData(form));
+            return;
+        }
         if (!form.hasAttribute('data-ajax')) return;
         event.preventDefault();
         var selector = form.getAttribute('data-ajax'), target = selector ? document.querySelector(selector) : null;
@@ -170,6 +176,17 @@ var miletia = (function () {
         send((form.getAttribute('method') || 'GET').toUpperCase(), form.getAttribute('action'), new FormData(form), function (result) {
             show(target, result);
             if (form.hasAttribute('data-reload')) reload(document.querySelector(form.getAttribute('data-reload')));
+        });
+    });
+
+    // Buttons with data-show="url" put the answer of the url (GET, or data-method, with the data-params JSON) into the
+    // data-target element, else into the next one.
+    document.addEventListener('click', function (event) {
+        var button = event.target.closest && event.target.closest('button[data-show]');
+        if (!button) return;
+        var selector = button.getAttribute('data-target'), target = selector ? document.querySelector(selector) : button.nextElementSibling;
+        send((button.getAttribute('data-method') || 'GET').toUpperCase(), button.getAttribute('data-show'), JSON.parse(button.getAttribute('data-params') || '{}'), function (result) {
+            show(target, result);
         });
     });
 

@@ -23,6 +23,7 @@ namespace Miletia.Web.Manager.Views.Tests
 
         private readonly string database = "miletia_views_" + DateTime.UtcNow.ToString("yyyyMMddHHmmss");
         private readonly HttpClient client;
+        private readonly Lazy<bool> signedIn;
         private readonly string runDirectory = Path.Combine(Path.GetTempPath(), "miletia-views-" + Guid.NewGuid().ToString("N"));
         private string token;
 
@@ -36,9 +37,18 @@ namespace Miletia.Web.Manager.Views.Tests
                 .Replace("\"VncServerPort\" value=\"5500\"", "\"VncServerPort\" value=\"5520\"")
                 .Replace("\"VncViewerPort\" value=\"5501\"", "\"VncViewerPort\" value=\"5521\""));
             Assert.Contains("http://127.0.0.1:" + Port + "/", StartServer(""));
+            client = Browser();
+            signedIn = new Lazy<bool>(() => { SignInFirstTime(); return true; });
+        }
+
+        /// <summary>
+        /// A browser session with no cookie yet (the sign-in cookie is secure, so over https).
+        /// </summary>
+        private static HttpClient Browser()
+        {
             var handler = new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = false };
             handler.ServerCertificateCustomValidationCallback = (request, certificate, chain, errors) => true;
-            client = new HttpClient(handler)
+            return new HttpClient(handler)
             {
                 BaseAddress = new Uri("https://localhost:" + SslPort + "/"),
                 Timeout = TimeSpan.FromMinutes(5)
@@ -57,10 +67,15 @@ namespace Miletia.Web.Manager.Views.Tests
         }
 
         /// <summary>
+        /// Signs the session in (once for the tests of the host).
+        /// </summary>
+        public void SignIn() => _ = signedIn.Value;
+
+        /// <summary>
         /// Signs in as the first administrator as the manager asks it the first time: its default
         /// password replaced, then two-factor authentication set up with the secret it gives.
         /// </summary>
-        public void SignIn()
+        private void SignInFirstTime()
         {
             token = Token(Get("Manager/Error"));
             Post("Account/Login", ("username", "admin"), ("password", "admin"), ("returnUrl", ""));
@@ -70,11 +85,26 @@ namespace Miletia.Web.Manager.Views.Tests
             Post("Account/Configure2Fa", ("pinCode", new Totp(Base32Encoding.ToBytes(secret)).ComputeTotp()));
         }
 
-        public string Get(string path)
+        public string Get(string path) => Get(client, path, out _);
+
+        /// <summary>
+        /// The page and the Content-Security-Policy header it came with, in the session or, when
+        /// anonymous, in a browser with no session.
+        /// </summary>
+        public string Get(string path, out string policy, bool anonymous = false)
         {
-            var response = client.GetAsync(path).Result;
+            if (!anonymous)
+                return Get(client, path, out policy);
+            using (var browser = Browser())
+                return Get(browser, path, out policy);
+        }
+
+        private static string Get(HttpClient browser, string path, out string policy)
+        {
+            var response = browser.GetAsync(path).Result;
             var body = response.Content.ReadAsStringAsync().Result;
             Assert.True(response.StatusCode == HttpStatusCode.OK, $"{path}: {(int)response.StatusCode} {response.Headers.Location} {body}");
+            policy = response.Headers.TryGetValues("Content-Security-Policy", out var values) ? string.Join("; ", values) : null;
             return body;
         }
 
