@@ -547,6 +547,8 @@ namespace Miletia.Web.Manager.Controllers
 
                 //Clone the current task to avoid the user changing it during the publication thread (which is asynchron)
                 taskInfo.Task = currentTask.Clone();
+                // The user's task stays for another publication: each published copy stores commands of its own (new Guids).
+                ManagerCommon.LoadCommands(currentTask, taskInfo.Task);
 
                 //convert collection to serializable list
                 taskInfo.Agents = agents.ToList();
