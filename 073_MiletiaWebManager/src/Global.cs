@@ -20,6 +20,7 @@ using Miletia.FileTransfer.Configuration;
 using Miletia.FileTransfer.Extensions.Constraint;
 using Miletia.FileTransfer.Extensions;
 using Miletia.LicenseEngine;
+using Miletia.LogViewerEngine;
 using Miletia.Manager.Conformity;
 using Miletia.Manager.Dispatcher.Extensions;
 using Miletia.Manager.Engine;
@@ -116,6 +117,9 @@ namespace Miletia.Web.Manager
                 RegisterEngine(engine);
             DaoHelper.InitializeHelper(new object[] { applicationManager }.Concat(engines).Concat(new object[] { OnlineOfflineMonitoringEngine.Instance }).ToArray());
             EnlistmentManager.InitializePulseFrequency();
+            // The log viewer lists what the manager and the database logged before this start too (the log files).
+            LogViewerManager.Get(LogType.Manager).Load();
+            LogViewerManager.Get(LogType.Database).Load();
 
             // The manager pulse and its extensions (their routes come before MVC's).
             pulseEngine = new ManagerPulseEngine();
