@@ -46,11 +46,12 @@ miletia.live = (function () {
         });
     }
 
-    // The hub tells every connection who joins or leaves: only this page's own id counts.
+    // The hub tells every connection who joins or leaves: only this page's own id counts, and not once the page
+    // is leaving (its own disconnect, sent on beforeunload, would otherwise turn the user's navigation to the login).
     window.joined = function (connectionId) { };
     window.rejoined = function (connectionId) { };
     window.leave = function (connectionId) {
-        if (connectionId !== id && id) return;
+        if (stopped || (connectionId !== id && id)) return;
         stopped = true;
         window.location = '/Account/Login?returnUrl=' + encodeURIComponent(window.location.pathname + window.location.hash);
     };
