@@ -1,6 +1,6 @@
 // The web manager's page script: loads the partial views into the page (the shell's hash "#/Controller/Action"),
 // sends forms and calls with the page's anti-forgery token, and fills the lists from the jqGrid-shaped JSON
-// actions ({page, total, records, rows}). Conventions: /tmp/brief/views_conventions.md.
+// actions ({page, total, records, rows}).
 var miletia = (function () {
     function token() {
         var input = document.querySelector('input[name=__RequestVerificationToken]');

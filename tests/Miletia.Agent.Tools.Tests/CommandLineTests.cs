@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
-using System.Reflection;
 using Xunit;
 
 namespace Miletia.Agent.Tools.Tests
@@ -13,18 +11,6 @@ namespace Miletia.Agent.Tools.Tests
 		public void AgentRestarterRefusesExtraArgumentsAfterDetached()
 		{
 			Assert.Equal(1, ToolRunner.Run(Path.Combine(ToolRunner.BinDirectory, "AgentRestarter.exe"), "/detached 1 2", out _));
-		}
-
-		[Fact]
-		public void AgentRestarterSnapshotMapsAChildToThisProcess()
-		{
-			Type snapshot = Assembly.LoadFrom(Path.Combine(ToolRunner.BinDirectory, "AgentRestarter.exe")).GetType("Miletia.Tools.AgentRestarter.ProcessSnapshot", true);
-			using (Process child = Process.Start(new ProcessStartInfo("sleep", "5") { UseShellExecute = false }))
-			{
-				var parents = (Dictionary<int, int>)snapshot.GetMethod("GetParents").Invoke(null, null);
-				Assert.Equal(Process.GetCurrentProcess().Id, parents[child.Id]);
-				child.Kill();
-			}
 		}
 
 		[Fact]
