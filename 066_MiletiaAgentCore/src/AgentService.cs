@@ -408,11 +408,15 @@ namespace Miletia.Agent.Core
             var guids = commands.ConvertAll(c => c.WebGuid);
             Manager.ManagerCommunication.AckCommands(guids);
             Interlocked.Add(ref commandInQueue, commands.Count);
+            IModel lastReturn = null;
             foreach (var command in commands)
             {
                 try
                 {
-                    SendCommandResponse(ExecuteCommand(command));
+                    // A command that depends on the previous one runs only when that one succeeded.
+                    var response = DependsOn.NotExecutedResponse(command, lastReturn) ?? ExecuteCommand(command);
+                    lastReturn = response.ResponseValue;
+                    SendCommandResponse(response);
                 }
                 finally
                 {

@@ -105,34 +105,18 @@ namespace Miletia.Manager.Dispatcher.Pulse
                 foreach (ICommand<IModelCommand> command in commandsProcess)
                 {
                     Logger.GetLogger(this).Debug("Command to be processed: {0}", command.GetType().Name);
-                    CommandResponse response;
                     // A command that depends on the previous one is skipped when that result was
-                    // missing, an error or a warning; the skip result, a ModelNotExecuted, is
-                    // neither, so only the next dependent command after it is still run.
-                    if (command.DependsOn == DependsOn.Previous &&
-                        (lastReturn == null || lastReturn is IModelError || lastReturn is IModelWarning))
+                    // missing, an error or a warning (the rule the agents follow too).
+                    CommandResponse response = DependsOn.NotExecutedResponse(command, lastReturn);
+                    if (response != null)
                     {
-                        lastReturn = new ModelNotExecuted
-                        {
-                            MessageNumber = 2101255,
-                            Message = String.Format("This command wasn't executed because previous command return an error.")
-                        };
-
-                        response = new CommandResponse
-                        {
-                            WebGuid = command.WebGuid,
-                            NotificationResponse = NotificationResponse.Agreed,
-                            Date = DateTime.Now,
-                            ResponseValue = lastReturn
-                        };
-
                         Logger.GetLogger(this).Info("Previous command is in error, command {0}, wasn't executed", command.GetType().Name);
                     }
                     else
                     {
                         response = ((IPluginContext)executor).ExecuteCommand(command);
-                        lastReturn = response.ResponseValue;
                     }
+                    lastReturn = response.ResponseValue;
 
                     // Skipped commands are reported too, so the console receives one response per
                     // command.
