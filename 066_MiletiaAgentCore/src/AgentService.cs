@@ -227,6 +227,7 @@ namespace Miletia.Agent.Core
             TryRun("redirection server", () => LocalServer.GetInstance(this).StartRedirectionServer());
             TryRun("connection launcher IPC server", Connection.ConnectionProvider.StartIpcServer);
             TryRun("notification remoting server", () => Notification.NotificationProvider.StartRemotingServer(AgentInfo, configuration));
+            Connection.ConnectionProvider.OnReceiveConnectionInfo += StartConnection;
 
             agentPulseEngine = new Miletia.Common.PulseEngine.AgentPulseEngine();
             agentPulseEngine.Start();
@@ -253,6 +254,7 @@ namespace Miletia.Agent.Core
                 });
                 TryRun("connection launcher IPC server stop", Connection.ConnectionProvider.StopIpcServer);
                 TryRun("notification remoting server stop", Notification.NotificationProvider.StopRemotingServer);
+                Connection.ConnectionProvider.OnReceiveConnectionInfo -= StartConnection;
                 if (IsHelloSucceeded)
                 {
                     Manager.ManagerCommunication.Goodbye(reason);
@@ -427,23 +429,32 @@ namespace Miletia.Agent.Core
 
         public CommandResponse ExecuteCommand(ICommand<IModelCommand> command)
         {
-            IModel result;
+            IModel result = null;
+            CommandResponse trayResponse = null;
             try
             {
                 if (command == null)
                 {
                     result = new ModelError { MessageNumber = 1060866, Message = "The command passed in parameters is null" };
                 }
-                else if (adapters.TryGetValue(command.AdapterGuid, out var adapter))
-                {
-                    logger.Info("Execute command {0} through {1}", command.GetType().Name, adapter.GetType().Name);
-                    result = adapter.Do(command);
-                }
                 else
                 {
-                    var message = string.Format("No adapter {0} is loaded for the command {1}", command.AdapterGuid, command.GetType().Name);
-                    logger.Warn(message);
-                    result = new ModelError { MessageNumber = 4097, Message = message, MessageParams = new[] { command.GetType().Name } };
+                    // As on the manager (080 ManagerExecutor): a tray command goes to the tray of the
+                    // logged-on user; one that is an agent command too then runs on its adapter,
+                    // whose result replaces the tray's.
+                    var isTrayCommand = command.GetType().GetInterface(typeof(ICommandTray<>).FullName) != null;
+                    if (isTrayCommand)
+                    {
+                        logger.Info("Send command {0} to the tray", command.GetType().Name);
+                        trayResponse = Notification.NotificationProvider.ExecuteCommand((ICommandTray<IModelCommand>)command);
+                        result = trayResponse != null
+                            ? trayResponse.ResponseValue
+                            : new ModelError { MessageNumber = 2101251, Message = "Unable to find the miletia tray" };
+                    }
+                    if (!isTrayCommand || command.GetType().GetInterface(typeof(ICommandAgent<>).FullName) != null)
+                    {
+                        result = ExecuteOnAdapter(command);
+                    }
                 }
             }
             catch (Exception ex)
@@ -457,8 +468,30 @@ namespace Miletia.Agent.Core
                 Date = DateTime.Now,
                 WebGuid = command?.WebGuid ?? Guid.Empty,
                 ResponseValue = result,
+                NotificationResponse = trayResponse?.NotificationResponse ?? default,
                 VisualResponse = result?.Message
             };
+        }
+
+        private IModel ExecuteOnAdapter(ICommand<IModelCommand> command)
+        {
+            if (adapters.TryGetValue(command.AdapterGuid, out var adapter))
+            {
+                logger.Info("Execute command {0} through {1}", command.GetType().Name, adapter.GetType().Name);
+                return adapter.Do(command);
+            }
+            var message = string.Format("No adapter {0} is loaded for the command {1}", command.AdapterGuid, command.GetType().Name);
+            logger.Warn(message);
+            return new ModelError { MessageNumber = 4097, Message = message, MessageParams = new[] { command.GetType().Name } };
+        }
+
+        /// <summary>
+        /// A connection asked by the connection launcher (041) is started by the tray.
+        /// </summary>
+        private void StartConnection()
+        {
+            var response = ExecuteCommand(new StartConnectionCommand { Model = Connection.ConnectionProvider.InfoConnectionLauncher });
+            logger.Info("Start connection {0}: {1}", Connection.ConnectionProvider.InfoConnectionLauncher?.ConnectionName, response.ResponseValue?.Message);
         }
 
         public void SendCommandResponse(CommandResponse commandResponse)

@@ -7,7 +7,10 @@ using Miletia.Common.Actions;
 using Miletia.Common.Agent;
 using Miletia.Common.Command;
 using Miletia.Common.Commands.Common;
+using Miletia.Common.Commands.Notification;
+using Miletia.Common.Models;
 using Miletia.Common.Models.Common;
+using Miletia.Common.Models.Notification;
 using Xunit;
 using Task = Miletia.Common.Command.Task;
 
@@ -48,6 +51,37 @@ namespace Miletia.Agents.Tests
                 Assert.Equal(task.WebGuid, response.WebGuid);
                 Assert.True(((FreeSpaceModel)response.ResponseValue).Size > 0);
                 Assert.Empty(Directory.GetFiles(kept));
+            }
+        }
+
+        [Fact]
+        public void TrayCommandIsAnsweredByTheTrayProviderAndTheCommandDependingOnItIsNotRun()
+        {
+            var agentId = Guid.NewGuid();
+            var notification = new NotificationCommand { WebGuid = Guid.NewGuid(), Model = new NotificationModel { Title = "Miletia", Message = "Hello" } };
+            var freeSpace = new FreeSpaceCommand { WebGuid = Guid.NewGuid(), DependsOn = DependsOn.Previous };
+            var task = new Task(notification);
+            task.Commands.Add(freeSpace);
+            var polls = 0;
+            using (var manager = new FakeManager((method, payload) =>
+            {
+                switch (method)
+                {
+                    case "hello": return new HelloResult { AgentIdentifier = agentId, PulseFrequency = 30 };
+                    case "gettasksqueue": return Interlocked.Increment(ref polls) == 1 ? new List<Task> { task } : new List<Task>();
+                    default: return true;
+                }
+            }))
+            using (var agent = new AgentFolder("066_MiletiaAgentCore", manager))
+            {
+                agent.Start("mono-service", $"--debug -l:{agent.Path}/agent.lock -d:{agent.Path} Miletia.Agent.Core.exe");
+
+                Assert.True(AgentFolder.WaitFor(() => manager.Received("sendresponse").Length == 2, 60));
+                var responses = manager.Received("sendresponse").Cast<CommandResponse>().ToDictionary(r => r.WebGuid, r => r.ResponseValue);
+                // The notification went to NotificationProvider, which has no tray connected (not to
+                // an adapter, none of which is loaded for it here).
+                Assert.Equal("Unable to find the miletia tray", ((ModelError)responses[notification.WebGuid]).Message);
+                Assert.Equal(2101255, ((ModelNotExecuted)responses[freeSpace.WebGuid]).MessageNumber);
             }
         }
     }
