@@ -33,6 +33,7 @@ using Miletia.Common.Monitoring;
 using Miletia.Common.Plugin;
 using Miletia.Common.Utils;
 using Miletia.Engine.Pulse;
+using Miletia.PatchManagement;
 using Task = Miletia.Common.Command.Task;
 
 namespace Miletia.Agent.Core
@@ -212,6 +213,10 @@ namespace Miletia.Agent.Core
                 Register(new GenerateIdentityCommand().AdapterGuid, AdapterCommon);
             }
             logger.Info("{0} adapters loaded", adapters.Count);
+            foreach (var listener in adapters.Values.OfType<IAdapterListener>().Distinct())
+            {
+                TryRun("listeners of " + listener.GetType().Name, listener.StartListeners);
+            }
         }
 
         public void StartAgentService()
@@ -616,9 +621,12 @@ namespace Miletia.Agent.Core
                 }
                 mqttClient?.Dispose();
                 mqttClient = new MqttFactory().CreateMqttClient();
+                mqttClient.ApplicationMessageReceivedAsync += OnMqttMessageReceived;
                 mqttClient.ConnectAsync(builder.Build()).Wait(TimeSpan.FromSeconds(30));
                 if (mqttClient.IsConnected)
                 {
+                    mqttClient.SubscribeAsync(new MqttClientSubscribeOptionsBuilder()
+                        .WithTopicFilter(mqttRootTopic + "/patch-management/action/#").Build()).Wait(TimeSpan.FromSeconds(30));
                     Publish("/MqttState", true, true);
                     MqttConnected?.Invoke();
                 }
@@ -627,6 +635,18 @@ namespace Miletia.Agent.Core
             {
                 logger.Warn("Unable to connect to the MQTT broker " + mqttAuthority, ex);
             }
+        }
+
+        /// <summary>
+        /// The manager's patch-management actions go to the supervisor (017), off the client's
+        /// receive loop: a check waits for the Windows Update search.
+        /// </summary>
+        private System.Threading.Tasks.Task OnMqttMessageReceived(MqttApplicationMessageReceivedEventArgs e)
+        {
+            var topic = e.ApplicationMessage.Topic.Substring(mqttRootTopic.Length);
+            ThreadPool.QueueUserWorkItem(_ => TryRun("patch management action " + topic,
+                () => PatchManagementSupervisor.ProcessMessage(topic, e.ApplicationMessage.Payload)));
+            return System.Threading.Tasks.Task.CompletedTask;
         }
 
         public bool Publish<T>(string topic, T payload, bool retain = false)

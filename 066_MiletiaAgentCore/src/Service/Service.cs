@@ -517,6 +517,9 @@ namespace Miletia.Agent.Core.Service
             // Each start replaces the agent reference. The old instance was released by
             // StopAgentService.
             _agentService = AgentService.CreateInstance(agentConfig);
+            // Patch management (Windows Update) waits for the agent's first API key, so it starts
+            // with the adapters loaded and before the first hello.
+            Miletia.PatchManagement.PatchManagementSupervisor.Initialize(_agentService);
             _agentService.StartAgentService(); // unable to handle execution time (on Windows, the service needs at least to respond)
 
             // The tray start is queued ahead of SetReady, so it runs after any session events that
