@@ -364,7 +364,8 @@ namespace Miletia.Agent.Core
             }
             if (!string.IsNullOrEmpty(hello.MqttAuthority))
             {
-                mqttRootTopic = string.Format("managers/{0}/{1}/devices/{2}", OemConfiguration.ProductName, hello.MqttManagerId, AgentIdentifier);
+                // The manager id is "{product}/{broker user}", the root of the manager's topics (015 MqttIdentityResolver).
+                mqttRootTopic = string.Format("managers/{0}/devices/{1}", hello.MqttManagerId, AgentIdentifier);
                 ConnectMqtt(hello.MqttAuthority, hello.MqttCredentials);
             }
             if (doInventory && configuration.InventoryEnabled)
