@@ -58,6 +58,7 @@ namespace Miletia.Agent.Core
         private IMqttClient mqttClient;
         private string mqttRootTopic;
         private int commandInQueue;
+        private EnlistmentListener enlistmentListener;
 
         #endregion
 
@@ -233,6 +234,10 @@ namespace Miletia.Agent.Core
             TryRun("connection launcher IPC server", Connection.ConnectionProvider.StartIpcServer);
             TryRun("notification remoting server", () => Notification.NotificationProvider.StartRemotingServer(AgentInfo, configuration));
             Connection.ConnectionProvider.OnReceiveConnectionInfo += StartConnection;
+            if (configuration.EnlistmentEnabled)
+            {
+                TryRun("enlistment listener", () => enlistmentListener = new EnlistmentListener(this, configuration.EnlistmentPort));
+            }
 
             agentPulseEngine = new Miletia.Common.PulseEngine.AgentPulseEngine();
             agentPulseEngine.Start();
@@ -260,6 +265,7 @@ namespace Miletia.Agent.Core
                 TryRun("connection launcher IPC server stop", Connection.ConnectionProvider.StopIpcServer);
                 TryRun("notification remoting server stop", Notification.NotificationProvider.StopRemotingServer);
                 Connection.ConnectionProvider.OnReceiveConnectionInfo -= StartConnection;
+                enlistmentListener?.Dispose();
                 if (IsHelloSucceeded)
                 {
                     Manager.ManagerCommunication.Goodbye(reason);

@@ -2,15 +2,18 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Threading;
 using Miletia.Common.Actions;
 using Miletia.Common.Agent;
 using Miletia.Common.Command;
 using Miletia.Common.Commands.Common;
 using Miletia.Common.Commands.Notification;
+using Miletia.Common.Enlistment;
 using Miletia.Common.Models;
 using Miletia.Common.Models.Common;
 using Miletia.Common.Models.Notification;
+using Miletia.Common.Serialization;
 using Xunit;
 using Task = Miletia.Common.Command.Task;
 
@@ -82,6 +85,35 @@ namespace Miletia.Agents.Tests
                 // an adapter, none of which is loaded for it here).
                 Assert.Equal("Unable to find the miletia tray", ((ModelError)responses[notification.WebGuid]).Message);
                 Assert.Equal(2101255, ((ModelNotExecuted)responses[freeSpace.WebGuid]).MessageNumber);
+            }
+        }
+
+        [Fact]
+        public void DiscoveryDatagramEnlistsTheAgentWithTheManagerItNames()
+        {
+            var agentId = Guid.NewGuid();
+            using (var manager = new FakeManager((method, payload) =>
+            {
+                switch (method)
+                {
+                    case "addagent": return new Enlistment { AgentIdentifier = agentId };
+                    case "hello": return new HelloResult { AgentIdentifier = agentId, PulseFrequency = 30 };
+                    case "gettasksqueue": return new List<Task>();
+                    default: return true;
+                }
+            }))
+            using (var agent = new AgentFolder("066_MiletiaAgentCore", manager))
+            using (var udp = new UdpClient())
+            {
+                // The agent knows no manager until the datagram (004 EnlistmentManager.Discover) names one.
+                var config = Path.Combine(agent.Path, "Miletia.config");
+                File.WriteAllText(config, File.ReadAllText(config).Replace(manager.Url, "https://127.0.0.1:1"));
+                agent.Start("mono-service", $"--debug -l:{agent.Path}/agent.lock -d:{agent.Path} Miletia.Agent.Core.exe");
+                var datagram = BinarySerializer.ObjectToByteArray(new Enlistment(Guid.NewGuid(), manager.Url, 80, manager.Port, "hash"));
+
+                Assert.True(AgentFolder.WaitFor(() => udp.Send(datagram, datagram.Length, "127.0.0.1", 9999) > 0 && manager.Received("addagent").Length > 0, 60));
+                Assert.Equal(Environment.MachineName, ((AgentInfo)manager.Received("addagent")[0]).MachineName);
+                Assert.True(AgentFolder.WaitFor(() => manager.Received("hello").Length > 0, 30));
             }
         }
     }
