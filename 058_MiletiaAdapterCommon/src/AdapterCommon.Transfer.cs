@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using Miletia.Adapter.Common.Distributed;
 using Miletia.Common;
@@ -26,6 +27,10 @@ namespace Miletia.Adapter.Common
                     ? Path.GetPathRoot(Path.GetFullPath(this.AgentService.AgentConfiguration.LocalFolderPath))
                     : model.DriveLetter;
                 model.Size = new DriveInfo(drive).AvailableFreeSpace;
+                // The manager keeps a response's message and parameters, not the model's Size.
+                var size = model.Size.ToString(CultureInfo.InvariantCulture);
+                model.Message = string.Format("{0} bytes free on {1}", size, drive);
+                model.MessageParams = new[] { size, drive };
                 command.Model = model;
                 return model;
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
@@ -52,7 +53,10 @@ namespace Miletia.Agents.Tests
                 Assert.True(AgentFolder.WaitFor(() => manager.Received("sendresponse").Length > 0, 60));
                 var response = (CommandResponse)manager.Received("sendresponse")[0];
                 Assert.Equal(task.WebGuid, response.WebGuid);
-                Assert.True(((FreeSpaceModel)response.ResponseValue).Size > 0);
+                var freeSpace = (FreeSpaceModel)response.ResponseValue;
+                Assert.True(freeSpace.Size > 0);
+                // The manager keeps the message, not the model: the number is in it.
+                Assert.Contains(freeSpace.Size.ToString(CultureInfo.InvariantCulture), freeSpace.Message);
                 Assert.Empty(Directory.GetFiles(kept));
             }
         }
