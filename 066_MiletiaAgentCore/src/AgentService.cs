@@ -35,6 +35,7 @@ using Miletia.Common.P2P;
 using Miletia.Common.Plugin;
 using Miletia.Common.Utils;
 using Miletia.Engine.Pulse;
+using Miletia.PatchManagement;
 using Task = Miletia.Common.Command.Task;
 
 namespace Miletia.Agent.Core
@@ -59,6 +60,7 @@ namespace Miletia.Agent.Core
         private IMqttClient mqttClient;
         private string mqttRootTopic;
         private int commandInQueue;
+        private EnlistmentListener enlistmentListener;
 
         #endregion
 
@@ -214,6 +216,10 @@ namespace Miletia.Agent.Core
                 Register(new GenerateIdentityCommand().AdapterGuid, AdapterCommon);
             }
             logger.Info("{0} adapters loaded", adapters.Count);
+            foreach (var listener in adapters.Values.OfType<IAdapterListener>().Distinct())
+            {
+                TryRun("listeners of " + listener.GetType().Name, listener.StartListeners);
+            }
         }
 
         public void StartAgentService()
@@ -229,6 +235,11 @@ namespace Miletia.Agent.Core
             TryRun("redirection server", () => LocalServer.GetInstance(this).StartRedirectionServer());
             TryRun("connection launcher IPC server", Connection.ConnectionProvider.StartIpcServer);
             TryRun("notification remoting server", () => Notification.NotificationProvider.StartRemotingServer(AgentInfo, configuration));
+            Connection.ConnectionProvider.OnReceiveConnectionInfo += StartConnection;
+            if (configuration.EnlistmentEnabled)
+            {
+                TryRun("enlistment listener", () => enlistmentListener = new EnlistmentListener(this, configuration.EnlistmentPort));
+            }
 
             agentPulseEngine = new Miletia.Common.PulseEngine.AgentPulseEngine();
             agentPulseEngine.Start();
@@ -255,6 +266,8 @@ namespace Miletia.Agent.Core
                 });
                 TryRun("connection launcher IPC server stop", Connection.ConnectionProvider.StopIpcServer);
                 TryRun("notification remoting server stop", Notification.NotificationProvider.StopRemotingServer);
+                Connection.ConnectionProvider.OnReceiveConnectionInfo -= StartConnection;
+                enlistmentListener?.Dispose();
                 if (IsHelloSucceeded)
                 {
                     Manager.ManagerCommunication.Goodbye(reason);
@@ -361,7 +374,8 @@ namespace Miletia.Agent.Core
             }
             if (!string.IsNullOrEmpty(hello.MqttAuthority))
             {
-                mqttRootTopic = string.Format("managers/{0}/{1}/devices/{2}", OemConfiguration.ProductName, hello.MqttManagerId, AgentIdentifier);
+                // The manager id is "{product}/{broker user}", the root of the manager's topics (015 MqttIdentityResolver).
+                mqttRootTopic = string.Format("managers/{0}/devices/{1}", hello.MqttManagerId, AgentIdentifier);
                 ConnectMqtt(hello.MqttAuthority, hello.MqttCredentials);
             }
             if (doInventory && configuration.InventoryEnabled)
@@ -439,11 +453,15 @@ namespace Miletia.Agent.Core
             var guids = commands.ConvertAll(c => c.WebGuid);
             Manager.ManagerCommunication.AckCommands(guids);
             Interlocked.Add(ref commandInQueue, commands.Count);
+            IModel lastReturn = null;
             foreach (var command in commands)
             {
                 try
                 {
-                    SendCommandResponse(ExecuteCommand(command));
+                    // A command that depends on the previous one runs only when that one succeeded.
+                    var response = DependsOn.NotExecutedResponse(command, lastReturn) ?? ExecuteCommand(command);
+                    lastReturn = response.ResponseValue;
+                    SendCommandResponse(response);
                 }
                 finally
                 {
@@ -454,23 +472,32 @@ namespace Miletia.Agent.Core
 
         public CommandResponse ExecuteCommand(ICommand<IModelCommand> command)
         {
-            IModel result;
+            IModel result = null;
+            CommandResponse trayResponse = null;
             try
             {
                 if (command == null)
                 {
                     result = new ModelError { MessageNumber = 1060866, Message = "The command passed in parameters is null" };
                 }
-                else if (adapters.TryGetValue(command.AdapterGuid, out var adapter))
-                {
-                    logger.Info("Execute command {0} through {1}", command.GetType().Name, adapter.GetType().Name);
-                    result = adapter.Do(command);
-                }
                 else
                 {
-                    var message = string.Format("No adapter {0} is loaded for the command {1}", command.AdapterGuid, command.GetType().Name);
-                    logger.Warn(message);
-                    result = new ModelError { MessageNumber = 4097, Message = message, MessageParams = new[] { command.GetType().Name } };
+                    // As on the manager (080 ManagerExecutor): a tray command goes to the tray of the
+                    // logged-on user; one that is an agent command too then runs on its adapter,
+                    // whose result replaces the tray's.
+                    var isTrayCommand = command.GetType().GetInterface(typeof(ICommandTray<>).FullName) != null;
+                    if (isTrayCommand)
+                    {
+                        logger.Info("Send command {0} to the tray", command.GetType().Name);
+                        trayResponse = Notification.NotificationProvider.ExecuteCommand((ICommandTray<IModelCommand>)command);
+                        result = trayResponse != null
+                            ? trayResponse.ResponseValue
+                            : new ModelError { MessageNumber = 2101251, Message = "Unable to find the miletia tray" };
+                    }
+                    if (!isTrayCommand || command.GetType().GetInterface(typeof(ICommandAgent<>).FullName) != null)
+                    {
+                        result = ExecuteOnAdapter(command);
+                    }
                 }
             }
             catch (Exception ex)
@@ -484,8 +511,30 @@ namespace Miletia.Agent.Core
                 Date = DateTime.Now,
                 WebGuid = command?.WebGuid ?? Guid.Empty,
                 ResponseValue = result,
+                NotificationResponse = trayResponse?.NotificationResponse ?? default,
                 VisualResponse = result?.Message
             };
+        }
+
+        private IModel ExecuteOnAdapter(ICommand<IModelCommand> command)
+        {
+            if (adapters.TryGetValue(command.AdapterGuid, out var adapter))
+            {
+                logger.Info("Execute command {0} through {1}", command.GetType().Name, adapter.GetType().Name);
+                return adapter.Do(command);
+            }
+            var message = string.Format("No adapter {0} is loaded for the command {1}", command.AdapterGuid, command.GetType().Name);
+            logger.Warn(message);
+            return new ModelError { MessageNumber = 4097, Message = message, MessageParams = new[] { command.GetType().Name } };
+        }
+
+        /// <summary>
+        /// A connection asked by the connection launcher (041) is started by the tray.
+        /// </summary>
+        private void StartConnection()
+        {
+            var response = ExecuteCommand(new StartConnectionCommand { Model = Connection.ConnectionProvider.InfoConnectionLauncher });
+            logger.Info("Start connection {0}: {1}", Connection.ConnectionProvider.InfoConnectionLauncher?.ConnectionName, response.ResponseValue?.Message);
         }
 
         public void SendCommandResponse(CommandResponse commandResponse)
@@ -610,9 +659,12 @@ namespace Miletia.Agent.Core
                 }
                 mqttClient?.Dispose();
                 mqttClient = new MqttFactory().CreateMqttClient();
+                mqttClient.ApplicationMessageReceivedAsync += OnMqttMessageReceived;
                 mqttClient.ConnectAsync(builder.Build()).Wait(TimeSpan.FromSeconds(30));
                 if (mqttClient.IsConnected)
                 {
+                    mqttClient.SubscribeAsync(new MqttClientSubscribeOptionsBuilder()
+                        .WithTopicFilter(mqttRootTopic + "/patch-management/action/#").Build()).Wait(TimeSpan.FromSeconds(30));
                     Publish("/MqttState", true, true);
                     MqttConnected?.Invoke();
                 }
@@ -621,6 +673,18 @@ namespace Miletia.Agent.Core
             {
                 logger.Warn("Unable to connect to the MQTT broker " + mqttAuthority, ex);
             }
+        }
+
+        /// <summary>
+        /// The manager's patch-management actions go to the supervisor (017), off the client's
+        /// receive loop: a check waits for the Windows Update search.
+        /// </summary>
+        private System.Threading.Tasks.Task OnMqttMessageReceived(MqttApplicationMessageReceivedEventArgs e)
+        {
+            var topic = e.ApplicationMessage.Topic.Substring(mqttRootTopic.Length);
+            ThreadPool.QueueUserWorkItem(_ => TryRun("patch management action " + topic,
+                () => PatchManagementSupervisor.ProcessMessage(topic, e.ApplicationMessage.Payload)));
+            return System.Threading.Tasks.Task.CompletedTask;
         }
 
         public bool Publish<T>(string topic, T payload, bool retain = false)

@@ -521,6 +521,9 @@ namespace Miletia.Agent.Core.Service
             // the agent pulse once it runs.
             var agent = (AgentService)_agentService;
             agent.AdapterMonitor = new Adapters.AdapterMonitorWindows(agent);
+            // Patch management (Windows Update) waits for the agent's first API key, so it starts
+            // with the adapters loaded and before the first hello.
+            Miletia.PatchManagement.PatchManagementSupervisor.Initialize(_agentService);
             _agentService.StartAgentService(); // unable to handle execution time (on Windows, the service needs at least to respond)
             agent.AgentPulseEngine.Attach(new Observers.SecurityObserver(agent, agent.AdapterCommon));
             agent.AgentPulseEngine.Attach(new Observers.HealthObserver(agent, agent.AdapterCommon));
