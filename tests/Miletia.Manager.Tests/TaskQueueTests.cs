@@ -113,6 +113,36 @@ namespace Miletia.Manager.Tests
             }
         }
 
+        [Fact]
+        public void UnenrolmentCommandReachesTheAgentAndUnenrolsIt()
+        {
+            var agentIdentifier = Guid.NewGuid();
+            var unlist = new UnlistmentCommand { WebGuid = Guid.NewGuid() };
+            using (var context = DaoContext.Create())
+            {
+                // As Licenses unenrols a device: it waits for its unenrolment, the command is published to it.
+                var agent = new AgentPoco(agentIdentifier) { MachineName = "leaving-agent", DeviceAgentVersion = "2.30.0.0", EnrollementState = EnrollementState.PendingUneslistment };
+                context.Create<DaoAgent>().Save(agent);
+                var task = new TaskPoco(new CommandPoco { BinaryCommand = unlist, Guid = unlist.WebGuid, CommandType = typeof(UnlistmentCommand).ToString() }) { Hidden = true };
+                new Publisher(context) { PublisherType = PublisherType.Uninstall }.PublishTask(task, new List<AgentPoco> { agent });
+            }
+
+            using (var context = DaoContext.Create())
+            {
+                var queue = new TaskProcessEngine().TaskGetQueue(context.Transaction, agentIdentifier, 30, false, null);
+                Assert.Single(queue.SelectMany(x => x.Commands).OfType<UnlistmentCommand>(), x => x.WebGuid == unlist.WebGuid);
+            }
+            // The agent then unlists itself.
+            using (var context = DaoContext.Create())
+            {
+                Assert.True(new EnlistmentManager(Miletia.Common.Web.GlobalCommon.Instance).UnlistAgent(agentIdentifier, unlist.WebGuid, context.Transaction));
+            }
+            using (var context = DaoContext.Create(true))
+            {
+                Assert.Equal(EnrollementState.Unenrolled, context.Create<DaoAgent>().Get(agentIdentifier).EnrollementState);
+            }
+        }
+
         private static TaskPoco.TaskResponseState TaskState(int taskId)
         {
             using (var context = DaoContext.Create(true))

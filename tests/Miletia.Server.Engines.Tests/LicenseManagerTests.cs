@@ -35,5 +35,22 @@ namespace Miletia.Server.Engines.Tests
                 Assert.Equal(0, manager.GetAvailableSeatsQuantity(context.Transaction));
             }
         }
+
+        [Fact]
+        public void LicenceRequestCountsTheEnrolledAgents()
+        {
+            using (var context = DaoContext.Create())
+            {
+                var dao = context.Create<DaoAgent>();
+                var before = dao.CountAllEnrolledEnable();
+                dao.Save(new AgentPoco(Guid.NewGuid()) { MachineName = "request-enrolled", EnrollementState = EnrollementState.Enrolled });
+                dao.Save(new AgentPoco(Guid.NewGuid()) { MachineName = "request-waiting", EnrollementState = EnrollementState.WaitEnrollement });
+                context.Transaction.Session.Flush();
+
+                // The EnrolledAgents of the licence request and the metrics' EnrolledDevices (078),
+                // which first read the host's Windows identity (WMI), absent here.
+                Assert.Equal(before + 1, dao.CountAllEnrolledEnable());
+            }
+        }
     }
 }

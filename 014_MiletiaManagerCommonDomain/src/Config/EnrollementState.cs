@@ -17,19 +17,25 @@ namespace Miletia.Manager.Common.Domain.Config
         WaitingEnrollement = WaitEnrollement,
         WaitingEnrollment = WaitEnrollement,
         PendingUneslistment = WaitUnenrollement,
-        Aborted = 5,
-        Accepted = 6,
+        // An agent in a duplication conflict (004 sets it on hello and on enlistment) cannot be
+        // enrolled until the conflict is solved.
+        Aborted = Unenrollable,
+        // An enrolled device: enrolment (004) stores Enrolled; conformity (009), the device lists,
+        // the licence report and the inventory schedule (061, 010) read it under these names.
+        Accepted = Enrolled,
         Dismissed = 7,
-        DuplicationInConflict = 8,
+        DuplicationInConflict = Unenrollable,
         Enroll = Enrolled,
-        EnrollmentDone = 11,
+        EnrollmentDone = Enrolled,
         Failure = 12,
-        Flushed = 13,
-        ManagedNormal = 14,
+        // A device the user unenrols from Licenses (073) waits for its unenrolment command, which
+        // the task queue (004) hands to it in this state.
+        Flushed = WaitUnenrollement,
+        ManagedNormal = Enrolled,
         NotConfigured = 16,
-        UnenrollementInProgress = 18,
+        UnenrollementInProgress = WaitUnenrollement,
         Unknown = 19,
-        Valide = 20,
+        Valide = Enrolled,
         Wait = WaitEnrollement,
         // The enrolment engine (004) sets an agent "in progress" and enrols it from WaitingEnrollment
         // at the same hello; the licence count (061) and the task queue read it as Waiting.

@@ -1583,7 +1583,7 @@ namespace Miletia.Web.Manager.Controllers
                                                     .Where(x => !x.Removed && x.TypeAlert != MonitorRuleTypeAlert.AppEvent));
                         break;
                     case "QueryAgent_EnrollementState":
-                        foreach (EnrollementState state in Enum.GetValues(typeof(EnrollementState)))
+                        foreach (EnrollementState state in Enum.GetValues(typeof(EnrollementState)).Cast<EnrollementState>().Distinct())
                         {
                             values.Add(((int)state).ToString());
                             values.Add(state.ToString());

@@ -86,12 +86,13 @@ namespace Miletia.Dao.Repository.Tasks
         }
 
         /// <summary>
-        /// Responses of the agent not yet handed to it whose command type names an unenrollment.
+        /// Responses of the agent not yet handed to it whose command is the unenrolment (unlistment)
+        /// command that Licenses publishes.
         /// </summary>
         public IList<CommandResponsePoco> GetAllUnenrollmentCommand(AgentPoco agent)
         {
             return GetAllFromAgentNotTaken(agent)
-                .Where(x => x.Command?.CommandType != null && x.Command.CommandType.IndexOf("Unenroll", StringComparison.OrdinalIgnoreCase) >= 0)
+                .Where(x => x.Command?.CommandType == typeof(Miletia.Common.Commands.Common.UnlistmentCommand).ToString())
                 .ToList();
         }
 
