@@ -82,5 +82,52 @@ namespace Miletia.Web.Manager.Tests
             }
             Assert.Equal(1, _manager.Scalar(queued));
         }
+
+        [Fact]
+        public void CompletedOccurrenceOfARecurrentTaskIsNotMarkedObsolete()
+        {
+            _ = SchedulerStarted.Value;
+            var agent = new AgentPoco(Guid.NewGuid()) { MachineName = "pc-recurrent", EnrollementState = EnrollementState.Enrolled };
+            ConfigurationTaskRecurrent completed, unfinished;
+            using (var context = DaoContext.Create())
+            {
+                agent.Group = context.Create<DaoGroupManual>().GetRootGroup();
+                context.Create<DaoAgent>().Save(agent);
+                completed = Recurrent(context, agent, "ctrl2-recurrent-done", TaskPoco.TaskResponseState.Completed);
+                unfinished = Recurrent(context, agent, "ctrl2-recurrent-late", TaskPoco.TaskResponseState.Published);
+            }
+
+            // The web manager's pulse: each due occurrence is published and the one before leaves.
+            new Miletia.Web.Manager.Pulse.TaskRecurrentObserver().Tick();
+
+            using (var context = DaoContext.Create(true))
+            {
+                var daoTask = context.Create<Miletia.Dao.Repository.Tasks.DaoTask>();
+                Assert.Equal(TaskPoco.TaskResponseState.Completed, daoTask.Get(completed.PreviousTask.Id).State);
+                Assert.Equal(TaskPoco.TaskResponseState.Obsolete, daoTask.Get(unfinished.PreviousTask.Id).State);
+            }
+        }
+
+        /// <summary>
+        /// A daily recurrence whose previous occurrence (in the given state) stopped an hour ago
+        /// and whose next one is due.
+        /// </summary>
+        private static ConfigurationTaskRecurrent Recurrent(DaoContext context, AgentPoco agent, string name, TaskPoco.TaskResponseState previousState)
+        {
+            var now = DateTime.Now;
+            var configuration = new ConfigurationTaskRecurrent { DateStart = now.AddDays(-2), DateStop = now.AddDays(5), Active = true, Unit = RecurrentUnit.Day, ValueUnit = 1, ExpirationUnit = RecurrentUnit.Day, ExpirationValueUnit = 1 };
+            TaskRecurrentPoco Occurrence(DateTime start, TaskPoco.TaskResponseState state)
+            {
+                var task = new TaskRecurrentPoco { Name = name, Configuration = configuration, DateScheduled = start, DateStop = start.AddDays(1), State = state };
+                var sleep = new SleepCommand { Model = new SleepModel { Duration = 1 }, WebGuid = Guid.NewGuid() };
+                task.Commands.Add(new CommandPoco { BinaryCommand = sleep, CommandType = typeof(SleepCommand).ToString(), Guid = sleep.WebGuid });
+                task.AssignedAgents.Add(new TaskAssignedPoco(agent, task));
+                return task;
+            }
+            configuration.PreviousTask = Occurrence(now.AddDays(-1).AddHours(-1), previousState);
+            configuration.NextTask = Occurrence(now.AddMinutes(-1), TaskPoco.TaskResponseState.Scheduled);
+            context.Create<Miletia.Dao.Repository.Tasks.DaoConfigurationTaskRecurrent>().Save(configuration);
+            return configuration;
+        }
     }
 }

@@ -45,6 +45,12 @@ namespace Miletia.Web.Manager.Tests
 
         public void Dispose()
         {
+            // The scheduling engine the tasks tests start has no stop of its own; its Quartz
+            // threads would keep the test domain from unloading.
+            foreach (var quartz in new Quartz.Impl.StdSchedulerFactory().GetAllSchedulers().Result)
+            {
+                quartz.Shutdown(false).Wait();
+            }
             DaoHelper.CurrentHelper?.SessionFactory.Close();
             TestDatabase.Drop(DatabaseName);
         }

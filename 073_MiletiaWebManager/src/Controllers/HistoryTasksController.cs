@@ -192,7 +192,6 @@ namespace Miletia.Web.Manager.Controllers
                 switch (task.State)
                 {
                     case TaskPoco.TaskResponseState.Ended:
-                    case TaskPoco.TaskResponseState.NotifyEndWithoutError:
                         jsonTask.CanStopped = (task.DateEnd == DateTime.MinValue) && (jsonTask.Ended < jsonTask.MachineCount);
                         jsonTask.CanDeleted = false;
                         break;

@@ -271,6 +271,9 @@ namespace Miletia.Web.Manager.Pulse
 
             if (agents != null && agents.Count > 0)
             {
+                // The previous occurrence leaves the configuration here: past its stop date and
+                // unfinished, it is marked obsolete.
+                this.UpdatePreviousTaskState(configuration);
                 TaskRecurrentPoco previousTask = configuration.PreviousTask;
                 TaskRecurrentPoco nextTask = configuration.NextTask;
                 // The pending occurrence becomes the previous one, and a fresh copy of it becomes
