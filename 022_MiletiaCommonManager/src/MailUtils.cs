@@ -46,6 +46,16 @@ namespace Miletia.Common.Manager
 		}
 
 		/// <summary>
+		/// The theme's template folder. Mails built off a request (the policies' threads) have no
+		/// request to map it with; the folder is then taken under the application's root.
+		/// </summary>
+		private static string MapTemplatesPath(string theme)
+		{
+			var folder = string.Format(MAILS_TEMPLATE_FOLDER, theme);
+			return HostingEnvironment.MapPath(folder) ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, folder.TrimStart('~', '/'));
+		}
+
+		/// <summary>
 		/// Returns null when the template is missing or has no subject or body, so callers must
 		/// handle null.
 		/// </summary>
@@ -54,7 +64,7 @@ namespace Miletia.Common.Manager
 			MailSendModel model = null;
 
 			// Read mail template from custom theme model
-			string templatesPath = HostingEnvironment.MapPath(string.Format(MAILS_TEMPLATE_FOLDER, OemConfiguration.Theme));
+			string templatesPath = MapTemplatesPath(OemConfiguration.Theme);
 			string templateFilePath = templatesPath != null ? Path.Combine(templatesPath, templateName + ".xml") : null;
 
 			// A custom theme falls back to the default theme's template when its own file is
@@ -64,7 +74,7 @@ namespace Miletia.Common.Manager
 				// Couldn't read mail template from custom theme model, fallback to default theme model then
 				if (templateFilePath == null || !File.Exists(templateFilePath))
 				{
-					templatesPath = HostingEnvironment.MapPath(string.Format(MAILS_TEMPLATE_FOLDER, "default"));
+					templatesPath = MapTemplatesPath("default");
 					templateFilePath = templatesPath != null ? Path.Combine(templatesPath, templateName + ".xml") : null;
 				}
 			}

@@ -318,10 +318,11 @@ namespace Miletia.Manager.AutomaticPolicies
             if (canBePerform)
             {
                 var arrayCommandPoco = new List<CommandPoco>();
-                // Actions run only when the trigger is in scope. The only exception is task
-                // notifications, which use the single ActionSetting, and IsInScope never returns
-                // true for them.
-                if (isHardwareInScope)
+                // Actions run only when the trigger is in scope. The exceptions are task
+                // notifications, which use the single ActionSetting, and a monitoring rule's own
+                // recipes (GetRecipesForTriggerTypeAndRule: its GLPI and mail notifications), which
+                // act on the incidents of that rule; IsInScope never returns true for either.
+                if (isHardwareInScope || IsRuleRecipe(recipe, triggerData))
                 {
                     foreach (var trigActSettingsPoco in recipe.ActionsSetting)
                     {
@@ -339,6 +340,12 @@ namespace Miletia.Manager.AutomaticPolicies
             }
 
             return commandPocos;
+        }
+
+        private static bool IsRuleRecipe(RecipePoco recipe, ITriggerData triggerData)
+        {
+            var rule = (recipe.TriggerSetting?.Settings as IncidentTrigger)?.MonitoringRule;
+            return rule != null && (triggerData as IIncidentTriggerData)?.Incident?.MonitoringRule?.Id == rule.Id;
         }
 
         private bool CheckAllRecipeConditions(DaoTransaction transaction, RecipePoco recipe, List<AgentPoco> listOfAgentTriggered)

@@ -34,7 +34,6 @@ namespace Miletia.Manager.AutomaticPolicies.Action
 				switch (triggerData.TriggerType)
 				{
 					case TriggerType.OneAgentCorrelatedIncidentOpened:
-					case TriggerType.OneAgentRunningAlerted:
 						command = PrepareCommandMoveGroup(triggerData as IIncidentTriggerData);
 						break;
 					case TriggerType.AgentChanged:

@@ -32,7 +32,6 @@ namespace Miletia.Manager.AutomaticPolicies.Action
 				switch (triggerData.TriggerType)
 				{
 					case TriggerType.OneAgentCorrelatedIncidentOpened:
-					case TriggerType.OneAgentRunningAlerted:
 						// The as cast yields null for a mismatched type; the resulting
 						// NullReferenceException is caught below and logged, and null is returned.
 						command = PrepareCommandExecuteTemplate(recipe, triggerData as IIncidentTriggerData);

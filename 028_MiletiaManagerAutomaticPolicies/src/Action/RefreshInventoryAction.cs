@@ -34,7 +34,6 @@ namespace Miletia.Manager.AutomaticPolicies.Action
 				switch (triggerData.TriggerType)
 				{
 					case TriggerType.OneAgentCorrelatedIncidentOpened:
-					case TriggerType.OneAgentRunningAlerted:
 						command = PrepareCommandExecuteTemplate(recipe, triggerData as IIncidentTriggerData);
 						break;
 					case TriggerType.AgentInGroup:

@@ -62,7 +62,6 @@ namespace Miletia.Manager.AutomaticPolicies.Action
                     case TriggerType.TaskCommandDone:
                     // TaskStopped shares the success path. The stopped template is chosen again
                     // inside PrepareCommandSendMailSuccess.
-                    case TriggerType.OnSuccessTask:
                     case TriggerType.TaskStopped:
                         commandPoco = PrepareCommandSendMailSuccess(triggerData as ITaskTriggerData);
                         break;
@@ -839,7 +838,6 @@ namespace Miletia.Manager.AutomaticPolicies.Action
                     switch (triggerData.TriggerType)
                     {
                         case TriggerType.TaskDone:
-                        case TriggerType.OnSuccessTask:
                             templateName = "task-on-success";
                             string emailSubject = String.Format(Localization.Instance["Mail_TaskSucceededSubject"], label);
                             string taskErrorMessage = String.Format(Localization.Instance["Mail_ReceiveTaskSucceeded"], label);

@@ -27,7 +27,6 @@ namespace Miletia.Common.Monitoring
         Health,
 
         // Types the list above lacks, numbered after Health.
-        Incident = 5,
         Disk = 6,
         Service = 7,
         OFFLINE = 8,
@@ -42,8 +41,10 @@ namespace Miletia.Common.Monitoring
         // Rules on application events; the web manager's device lists leave them out (073).
         AppEvent = 17,
 
-        // Names the manager uses for the types above; same values.
+        // Names the manager uses for the types above; same values. The Library stores its rules
+        // as Incident: an agent's alert on one opens an incident, as for Alert.
         ALERT = Alert,
+        Incident = Alert,
         Perf = Performance,
         SecurityFailure = Security,
         HealthFailure = Health
