@@ -120,7 +120,7 @@ namespace Miletia.Web.Manager.Controllers
 
             var result = new List<object>();
 
-            var osFamilyValues = Enum.GetValues(typeof(OSFamily));
+            var osFamilyValues = Enum.GetValues(typeof(OSFamily)).Cast<OSFamily>().Distinct();
             foreach (OSFamily osFamily in osFamilyValues)
             {
                 // Android is dropped from the chart entirely when Android agents are excluded,
@@ -333,7 +333,7 @@ namespace Miletia.Web.Manager.Controllers
 
             var result = new List<object>();
 
-            var incidentsLevel = Enum.GetValues(typeof(MonitorRuleAlertLevel));
+            var incidentsLevel = Enum.GetValues(typeof(MonitorRuleAlertLevel)).Cast<MonitorRuleAlertLevel>().Distinct();
 
             foreach (MonitorRuleAlertLevel incidentLevel in incidentsLevel)
             {
@@ -365,7 +365,7 @@ namespace Miletia.Web.Manager.Controllers
 
             var result = new List<object>();
 
-            var incidentsLevel = Enum.GetValues(typeof(MonitorRuleAlertLevel));
+            var incidentsLevel = Enum.GetValues(typeof(MonitorRuleAlertLevel)).Cast<MonitorRuleAlertLevel>().Distinct();
 
             foreach (MonitorRuleAlertLevel incidentLevel in incidentsLevel)
             {
@@ -555,7 +555,7 @@ namespace Miletia.Web.Manager.Controllers
 
             var result = new List<object>();
 
-            var onOffValues = Enum.GetValues(typeof(HealthStatus));
+            var onOffValues = Enum.GetValues(typeof(HealthStatus)).Cast<HealthStatus>().Distinct();
             foreach (HealthStatus healthStatus in onOffValues)
             {
                 int count;
@@ -612,7 +612,7 @@ namespace Miletia.Web.Manager.Controllers
 
             var result = new List<object>();
 
-            var onOffValues = Enum.GetValues(typeof(HealthStatus));
+            var onOffValues = Enum.GetValues(typeof(HealthStatus)).Cast<HealthStatus>().Distinct();
             foreach (HealthStatus healthStatus in onOffValues)
             {
                 int count;
@@ -669,7 +669,7 @@ namespace Miletia.Web.Manager.Controllers
 
             var result = new List<object>();
 
-            var onOffValues = Enum.GetValues(typeof(HealthStatus));
+            var onOffValues = Enum.GetValues(typeof(HealthStatus)).Cast<HealthStatus>().Distinct();
             foreach (HealthStatus healthStatus in onOffValues)
             {
                 int count;
