@@ -25,7 +25,7 @@ namespace Miletia.Server.Logic.Tests
             using (var context = DaoContext.Create())
             {
                 var dao = context.Create<DaoAgent>();
-                dao.Save(new AgentPoco(Guid.NewGuid()) { MachineName = "LAB-001", Domain = "lab" });
+                dao.Save(new AgentPoco(Guid.NewGuid()) { MachineName = "LAB-001", Domain = "lab", EnrollementState = EnrollementState.Enrolled });
                 dao.Save(new AgentPoco(Guid.NewGuid()) { MachineName = "LAB-002", Domain = "lab" });
                 dao.Save(new AgentPoco(Guid.NewGuid()) { MachineName = "office-7", Domain = "hq" });
             }
@@ -46,6 +46,11 @@ namespace Miletia.Server.Logic.Tests
                 var json = JArray.Parse(Encoding.UTF8.GetString(new ReportingExportFormatter("JSON").Format(query.Properties, rows, CultureInfo.InvariantCulture)));
                 Assert.Equal(2, json.Count);
                 Assert.Equal("LAB-002", (string)json[0]["MachineName"]);
+
+                // An enum value is shown under its stored member's name, not a later alias's.
+                var state = new List<QueryProperty> { new QueryProperty("MachineName"), new QueryProperty("EnrollementState") };
+                var states = Encoding.UTF8.GetString(new ReportingExportFormatter("JSON").Format(state, new QueryBuilderAgent(context.Transaction.Session, new ReportingQuery("agents") { Properties = state, Filter = query.Filter }).GetData<object>(), CultureInfo.InvariantCulture));
+                Assert.Contains("\"Enrolled\"", states);
             }
         }
     }
