@@ -72,14 +72,15 @@ namespace Miletia.Manager.Engine
         }
 
         /// <summary>
-        /// Blocks the caller until some thread pulses wakeUp; RemoveAgentWorking pulses after every
-        /// agent it removes.
+        /// Blocks the caller until some thread pulses wakeUp (RemoveAgentWorking pulses after every
+        /// agent it removes) or a second has passed: the caller checks its condition outside this
+        /// lock, so a pulse sent between that check and this wait would otherwise be lost.
         /// </summary>
         public void Wait()
         {
             lock (wakeUp)
             {
-                Monitor.Wait(wakeUp);
+                Monitor.Wait(wakeUp, 1000);
             }
         }
 
