@@ -4,6 +4,7 @@ using Miletia.Common.Adapter;
 using Miletia.Common.Agent;
 using Miletia.Common.Commands.DeviceSecurity;
 using Miletia.Common.Logging;
+using Miletia.Common.Models;
 using Miletia.Common.Models.DeviceSecurity;
 using Miletia.Engine.Pulse;
 
@@ -40,6 +41,8 @@ namespace Miletia.Agent.Core.Observers
                 // A null response, or a value of another type, clears the stored health model
                 // instead of keeping old data.
                 adapterCommon.DeviceHealthModel = response?.ResponseValue as DeviceHealthModel;
+                // The manager keeps the device's health and security from the status it is sent.
+                (agentService as IAgentService)?.Manager?.ManagerCommunication?.SendDeviceStatus(new DeviceStatus { Health = adapterCommon.DeviceHealthModel, Security = adapterCommon.DeviceSecurityModel });
                 // Success only means the command did not throw. An empty model still counts as
                 // success.
                 result = true;

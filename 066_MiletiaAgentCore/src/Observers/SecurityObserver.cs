@@ -41,6 +41,8 @@ namespace Miletia.Agent.Core.Observers
                 // An error response or a value of another type clears the security model, so old
                 // state is never reported as current.
                 adapterCommon.DeviceSecurityModel = response is null || response.ResponseValue is IModelError ? null : response.ResponseValue as DeviceSecurityModel;
+                // The manager keeps the device's health and security from the status it is sent.
+                (agentService as IAgentService)?.Manager?.ManagerCommunication?.SendDeviceStatus(new DeviceStatus { Health = adapterCommon.DeviceHealthModel, Security = adapterCommon.DeviceSecurityModel });
                 // Success only means the command did not throw. An empty model still counts as
                 // success.
                 result = true;
