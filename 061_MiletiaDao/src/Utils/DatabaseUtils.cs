@@ -54,8 +54,9 @@ namespace Miletia.Dao.Utils
                 if (DialectExtensions.IsMySqlDialect)
                 {
                     // MySQL has no SERVERPROPERTY, so only version and edition are read, and
-                    // ProductLevel and EngineEdition stay at their defaults.
-                    string queryStr = @"SELECT @@innodb_version AS ProductVersion, @@version_comment as Edition;";
+                    // ProductLevel and EngineEdition stay at their defaults. VERSION() rather
+                    // than @@innodb_version, which MariaDB no longer has.
+                    string queryStr = @"SELECT VERSION() AS ProductVersion, @@version_comment as Edition;";
                                          
                     // Every aliased column needs AddScalar with a type so AliasToBean can set the
                     // property of the same name.

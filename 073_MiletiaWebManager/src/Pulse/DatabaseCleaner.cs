@@ -8,6 +8,7 @@ using System.Threading;
 using Miletia.Common.Logging;
 using Miletia.Common.Utils;
 using Miletia.Dao;
+using Miletia.Dao.Dialect;
 using Miletia.Dao.Repository.File;
 using Miletia.Dao.Repository.Monitoring;
 using Miletia.Dao.Repository.Tasks;
@@ -821,7 +822,10 @@ namespace Miletia.Web.Manager.Pulse
                 cleanDetails.DeleteSuccess = true;
                 var commitErrorCount = 0;
 
-                foreach (var tableName in TablesToClean)
+                // MariaDB checks foreign keys per connection, not per table: each task's
+                // transaction below turns them off on its own connection around its deletes.
+                var mySql = DialectExtensions.IsMySqlDialect;
+                foreach (var tableName in mySql ? new string[0] : TablesToClean)
                 {
                     // Foreign key checks are switched off on every table in TablesToClean before
                     // any task is deleted, so DeleteTask can remove rows in any order without
@@ -834,9 +838,19 @@ namespace Miletia.Web.Manager.Pulse
                 {
                     daoTransaction.Begin(false);
 
+                    if (mySql)
+                    {
+                        QueryUtils.ExecuteRawSql(daoTransaction.Session, "SET FOREIGN_KEY_CHECKS = 0;");
+                    }
+
                     int fileEntriesUpdated;
                     int commandEntriesDeleted;
                     daoTask.DeleteTask(taskId, out fileEntriesUpdated, out commandEntriesDeleted);
+
+                    if (mySql)
+                    {
+                        QueryUtils.ExecuteRawSql(daoTransaction.Session, "SET FOREIGN_KEY_CHECKS = 1;");
+                    }
 
                     var committed = daoTransaction.Commit(_logger);
                     if (cleanDetails.DeleteSuccess && !committed)
@@ -866,7 +880,7 @@ namespace Miletia.Web.Manager.Pulse
                 // Constraints are switched back on with WITH NOCHECK, so rows written while checks
                 // were off are not validated again. If a task deletion leaves dangling references,
                 // this step does not report them.
-                foreach (var tableName in TablesToClean)
+                foreach (var tableName in mySql ? new string[0] : TablesToClean)
                 {
                     QueryUtils.ExecuteRawSql(daoTransaction.Session, $"ALTER TABLE {tableName} WITH NOCHECK CHECK CONSTRAINT ALL;");
                 }
