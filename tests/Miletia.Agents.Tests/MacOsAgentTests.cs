@@ -7,6 +7,7 @@ using Miletia.Agent.MacOS;
 using Miletia.Common.Actions;
 using Miletia.Common.Agent;
 using Miletia.Common.Commands.Inventory;
+using Miletia.Common.Models.Common;
 using Miletia.Common.Models.Inventory;
 using Xunit;
 
@@ -26,7 +27,9 @@ namespace Miletia.Agents.Tests
             try
             {
                 var agent = (AgentService)AgentServiceMacOs.GetAgentService();
-                processor = (ProcessorModel)agent.ExecuteCommand(new ProcessorInformationsCommand()).ResponseValue;
+                // The processor as the manager's inventory request (AutoInventoryEngine) gets it.
+                var answer = (GenerateInventoryModel)((AdapterCommonBase)agent.AdapterCommon).GenerateInventory(new GenerateInventoryModel { DoConfiguration = true, DoInventory = true });
+                processor = answer.ExportInventoryModel.Commands.OfType<HardwareInformationCommand>().Single().Model.HardwareModelsList.OfType<ProcessorModel>().Single();
                 identity = (IdentityModel)((AdapterCommonBase)agent.AdapterCommon).GenerateIdentity((Miletia.Common.Models.IModelCommand)null);
             }
             finally

@@ -3,6 +3,7 @@ using Miletia.Common.Agent;
 using Miletia.Common.Command;
 using Miletia.Common.Commands.GeneralConfiguration;
 using Miletia.Common.Commands.Inventory;
+using Miletia.Common.Commands.ProfilManagement;
 using Miletia.Common.Models;
 using Miletia.Common.Models.GeneralConfiguration;
 using Miletia.Common.Models.Inventory;
@@ -121,10 +122,10 @@ namespace Miletia.Agent.Core.Adapters
 
         public IModel Do(ICommand<IModelCommand> command)
         {
-            switch (command?.Model)
+            switch (command)
             {
-                case ExportConfigurationModel _: return ExportConfiguration(command.Model);
-                case ExportInventoryModel _: return ExportInventory(command.Model);
+                case ExportConfigurationCommand _: return ExportConfiguration(command.Model);
+                case ExportInventoryCommand _: return ExportInventory(command.Model);
                 default:
                     return new ModelError { MessageNumber = 1060865, Message = "The command is not supported by the profile management adapter, " + command?.GetType().FullName };
             }
