@@ -1,5 +1,9 @@
 using System;
 using System.Linq;
+using Miletia.Common.Commands.Inventory;
+using Miletia.Common.Models.Inventory;
+using Miletia.Common.Models.ProfilManagement;
+using Miletia.Dao.Adapter;
 using Miletia.Dao.Grids;
 using Miletia.Dao.Repository.Common;
 using Miletia.Dao.Repository.Groups;
@@ -52,6 +56,32 @@ namespace Miletia.Dao.Tests
                 Assert.Equal(groupId, agent.Group.Id);
                 Assert.Equal("Lab", context.Create<DaoGroupManual>().Get(groupId).Name);
                 Assert.Equal("Inventory", context.Create<DaoTask>().Get(taskId).Name);
+            }
+        }
+
+        [Fact]
+        public void InventoryAnswerIsMergedIntoTheInventoryTheAgentWasSavedWith()
+        {
+            var identifier = Guid.NewGuid();
+            using (var context = DaoContext.Create())
+            {
+                context.Create<DaoAgent>().Save(new AgentPoco(identifier) { MachineName = "mac-1", DeviceAgentVersion = "2.38.8.0" });
+            }
+
+            // A partial answer, as the macOS agent's: a processor, no bios, disks or software.
+            var hardware = new HardwareInformationModel();
+            hardware.HardwareModelsList.Add(new ProcessorModel { Type = "Apple M2" });
+            var answer = new ExportInventoryModel();
+            answer.Commands.Add(new HardwareInformationCommand { Model = hardware });
+            using (var context = DaoContext.Create())
+            {
+                var agent = context.Create<DaoAgent>().Get(identifier);
+                Assert.True(AdapterFactory.GetManagerAdapter(agent, context.Transaction).Parser.Parse(agent, answer));
+            }
+
+            using (var context = DaoContext.Create(true))
+            {
+                Assert.Equal("Apple M2", context.Create<DaoAgent>().Get(identifier).Inventory.Processors.Single().Model);
             }
         }
 
