@@ -144,6 +144,11 @@ namespace Miletia.Agent.Core
         public bool IsHelloSucceeded { get; private set; }
         public bool IsOnLongPulse => false;
         public bool CanReboot { get; set; } = true;
+        /// <summary>
+        /// Set where the patch-management supervisor (017) is initialised, the Windows service: only
+        /// there does the agent take the manager's patch-management actions.
+        /// </summary>
+        public bool PatchManagementStarted { get; set; }
         public bool WaitingUnenrollment { get; private set; }
         public int CommandInQueue => commandInQueue;
         public string ApiKey { get; private set; }
@@ -663,8 +668,11 @@ namespace Miletia.Agent.Core
                 mqttClient.ConnectAsync(builder.Build()).Wait(TimeSpan.FromSeconds(30));
                 if (mqttClient.IsConnected)
                 {
-                    mqttClient.SubscribeAsync(new MqttClientSubscribeOptionsBuilder()
-                        .WithTopicFilter(mqttRootTopic + "/patch-management/action/#").Build()).Wait(TimeSpan.FromSeconds(30));
+                    if (PatchManagementStarted)
+                    {
+                        mqttClient.SubscribeAsync(new MqttClientSubscribeOptionsBuilder()
+                            .WithTopicFilter(mqttRootTopic + "/patch-management/action/#").Build()).Wait(TimeSpan.FromSeconds(30));
+                    }
                     Publish("/MqttState", true, true);
                     MqttConnected?.Invoke();
                 }

@@ -524,6 +524,7 @@ namespace Miletia.Agent.Core.Service
             // Patch management (Windows Update) waits for the agent's first API key, so it starts
             // with the adapters loaded and before the first hello.
             Miletia.PatchManagement.PatchManagementSupervisor.Initialize(_agentService);
+            agent.PatchManagementStarted = true;
             _agentService.StartAgentService(); // unable to handle execution time (on Windows, the service needs at least to respond)
             agent.AgentPulseEngine.Attach(new Observers.SecurityObserver(agent, agent.AdapterCommon));
             agent.AgentPulseEngine.Attach(new Observers.HealthObserver(agent, agent.AdapterCommon));
