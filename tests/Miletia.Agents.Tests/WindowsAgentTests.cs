@@ -86,7 +86,7 @@ namespace Miletia.Agents.Tests
             }))
             using (var agent = new AgentFolder("066_MiletiaAgentCore", manager))
             {
-                agent.Start("mono-service", $"--debug -l:{agent.Path}/agent.lock -d:{agent.Path} Miletia.Agent.Core.exe");
+                agent.Start("mono-service", $"--debug -l:{agent.Path}/agent.lock -d:{agent.Path} XcaliburW.Agent.Windows.exe");
 
                 Assert.True(AgentFolder.WaitFor(() => manager.Received("sendresponse").Length == 2, 60));
                 var responses = manager.Received("sendresponse").Cast<CommandResponse>().ToDictionary(r => r.WebGuid, r => r.ResponseValue);
@@ -117,7 +117,7 @@ namespace Miletia.Agents.Tests
                 // The agent knows no manager until the datagram (004 EnlistmentManager.Discover) names one.
                 var config = Path.Combine(agent.Path, "Miletia.config");
                 File.WriteAllText(config, File.ReadAllText(config).Replace(manager.Url, "https://127.0.0.1:1"));
-                agent.Start("mono-service", $"--debug -l:{agent.Path}/agent.lock -d:{agent.Path} Miletia.Agent.Core.exe");
+                agent.Start("mono-service", $"--debug -l:{agent.Path}/agent.lock -d:{agent.Path} XcaliburW.Agent.Windows.exe");
                 var datagram = BinarySerializer.ObjectToByteArray(new Enlistment(Guid.NewGuid(), manager.Url, 80, manager.Port, "hash"));
 
                 Assert.True(AgentFolder.WaitFor(() => udp.Send(datagram, datagram.Length, "127.0.0.1", 9999) > 0 && manager.Received("addagent").Length > 0, 60));
