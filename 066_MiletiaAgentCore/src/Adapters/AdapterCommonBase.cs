@@ -723,7 +723,9 @@ namespace Miletia.Agent.Core.Adapters
                 case Miletia.Common.Models.Plugin.PluginModel _: return RunExtension(command.Model);
                 case UptimeModel _: return GetSystemUpTime(command.Model);
                 default:
+                    // The agent's own identity and plug-in inventory commands come without a model.
                     return command is GenerateIdentityCommand ? GenerateIdentity(command.Model)
+                        : command is PluginInventoryCommand ? GetPluginInventory(command.Model)
                         : new ModelError { MessageNumber = 1060865, Message = "The command passed in parameters is not supported by AdapterCommon, " + command?.GetType().FullName };
             }
         }
