@@ -525,6 +525,9 @@ namespace Miletia.Manager.AutomaticPolicies
                 case TriggerType.RUN_SCENARIO:
                 case TriggerType.REMOVE_ENABLE_MAIL:
                 case TriggerType.INVENTORY_AVAILABLE:
+                // AgentInGroupTrigger.IsRunNeeded checks the target group against the watched
+                // group or the recipe's scope.
+                case TriggerType.AgentInGroup:
                     result = true;
                     break;
                 case TriggerType.GROUP:

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 using System.Security.Principal;
 using System.Web.Mvc;
@@ -8,8 +9,15 @@ using Miletia.Dao;
 using Miletia.Dao.Repository.Common;
 using Miletia.Dao.Repository.Conformity;
 using Miletia.Dao.Repository.Groups;
+using Miletia.Dao.Repository.Tasks;
+using Miletia.Manager.AutomaticPolicies.Action;
+using Miletia.Manager.AutomaticPolicies.Tools;
+using Miletia.Manager.AutomaticPolicies.Trigger;
+using Miletia.Manager.Commands;
+using Miletia.Manager.Common.Domain.AutomaticPolicies;
 using Miletia.Manager.Common;
 using Miletia.Manager.Common.Domain.Config;
+using Miletia.Common.AutomaticPolicies;
 using Miletia.Manager.Common.Domain.Conformity;
 using Miletia.Manager.Common.Domain.Groups;
 using Miletia.Manager.Common.Domain.Inventory.CustomField;
@@ -119,6 +127,52 @@ namespace Miletia.Web.Manager.Tests
             Assert.Contains("pc-columns-1", rows);
             Assert.Contains("\"CustomFieldCustomField" + fieldId + "\":\"TAG-0042\"", rows);
             Assert.Contains("\"ConformityTemplateConformityTemplate" + templateId + "\":true", rows);
+        }
+
+        [Fact]
+        public void APolicyOnDevicesEnteringAGroupRefreshesADeviceMovedThere()
+        {
+            AccountControllerTests.StoreUser("ctrl4-gina", "Gina-pass-1");
+            // Neither device is enrolled: the other tests take the trial's seats.
+            var agent = new AgentPoco(Guid.NewGuid()) { MachineName = "pc-moved-1" };
+            AgentPoco manager;
+            int groupId;
+            using (var context = DaoContext.Create())
+            {
+                var daoGroup = context.Create<DaoGroupManual>();
+                var group = new GroupManual { Name = "ctrl4-shop", Parent = daoGroup.GetRootGroup(), Level = 1 };
+                daoGroup.Save(group);
+                groupId = group.Id;
+                var daoAgent = context.Create<DaoAgent>();
+                daoAgent.Save(agent);
+                // The server's own device, which the dispatcher registers at its start: policies
+                // publish their commands to it.
+                var managerGuid = new Guid("ffffffff-ffff-ffff-ffff-ffffffffffff");
+                manager = daoAgent.Get(managerGuid) ?? new AgentPoco(managerGuid) { MachineName = "manager" };
+                daoAgent.SaveOrUpdate(manager);
+                var trigger = AutomaticPoliciesTools.GetTrigAgentInGroup();
+                ((AgentInGroupTrigger)trigger.Settings).GroupWatchedId = groupId;
+                context.Create<DaoRecipe>().Save(new RecipePoco
+                {
+                    Name = "ctrl4-refresh", Enable = true, CreateDate = DateTime.Now, TriggerSetting = trigger,
+                    ActionsSetting = new List<TrigActSettingsPoco> { new TrigActSettingsPoco { Settings = new RefreshInventoryAction(), Type = TypeSetting.Action, TypeTrigActSetting = (int)ActionType.RefreshInventory } },
+                    ConditionSetting = new List<TrigActSettingsPoco>(), GroupsGranted = new List<GroupManual>()
+                });
+            }
+            var sessionId = Guid.NewGuid().ToString("N");
+            Assert.True(((LoginResult)((JsonResult)AccountControllerTests.Login(_manager, "ctrl4-gina", "Gina-pass-1", sessionId)).Data).Success);
+            var user = new GenericPrincipal(new GenericIdentity("ctrl4-gina", "Forms"), new[] { "deviceGroups_right" });
+
+            MvcCall.Invoke<DevicesController>(_manager.Application, "UpdateGroup", "POST", user, sessionId, "agentIdentifiers", agent.AgentIdentifier.ToString(), "groupId", groupId.ToString());
+
+            // The refresh is queued on the server's device, which plays it on the moved device.
+            using (var context = DaoContext.Create(true))
+            {
+                var played = new DaoTaskAssigned(context.Transaction).GetAllWithCommand<PlayCommandOnAgentCommand>(manager)
+                    .SelectMany(x => x.Commands).Select(x => (PlayCommandOnAgentCommand)x.BinaryCommand)
+                    .Where(x => x.Model.To.Contains(agent.AgentIdentifier));
+                Assert.IsType<Miletia.Common.Commands.Common.GenerateInventoryCommand>(Assert.Single(Assert.Single(played).Model.Commands).BinaryCommand);
+            }
         }
     }
 }
