@@ -116,10 +116,8 @@ namespace Miletia.ReportingEngine
 					{
 						// Enum values look up "TypeName_ValueName", for example "ExportType_CSV",
 						// and fall back to the bare value name when no translation exists.
-						// The stored member is declared first: its name, not that of a later
-						// alias of the same value, is the one shown.
-						string enumName = dataType.GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)
-							.FirstOrDefault(x => x.GetValue(null).Equals(data))?.Name ?? Enum.GetName(dataType, data);
+						// The stored member's name, not that of a later alias of the same value.
+						string enumName = ((Enum)data).StoredName();
 						string key = dataType.Name + "_" + enumName;
 
 						tempData = Localization.Instance.Contains(key) ? Localization.Instance[key] : enumName;

@@ -1915,7 +1915,7 @@ namespace Miletia.Manager.Conformity
                 case "Inventory.OperatingSystem.Architecture":
                     // The architecture is turned into a string so all keys are strings.
                     output = agents.GroupBy(x =>
-                        x.Inventory?.OperatingSystem == null ? string.Empty : x.Inventory.OperatingSystem.Architecture.ToString());
+                        x.Inventory?.OperatingSystem == null ? string.Empty : x.Inventory.OperatingSystem.Architecture.StoredName());
                     break;
                 case "Inventory.OperatingSystem.OsAndSp":
                     output = agents.GroupBy(x => x.Inventory?.OperatingSystem != null

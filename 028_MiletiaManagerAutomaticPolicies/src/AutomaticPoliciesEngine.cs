@@ -73,7 +73,7 @@ namespace Miletia.Manager.AutomaticPolicies
             }
             catch (Exception e)
             {
-                Logger.GetLogger(apEngine).Error(string.Format("An error occured while processing a {0} trigger", triggerData.TriggerType), e);
+                Logger.GetLogger(apEngine).Error(string.Format("An error occured while processing a {0} trigger", triggerData.TriggerType.StoredName()), e);
             }
             return null;
         }
@@ -96,7 +96,7 @@ namespace Miletia.Manager.AutomaticPolicies
             // sibling recipes do not reach this run.
             T clone = Utils.Clone(triggerData);
 
-            var threadName = string.Format("Perform{0}Scenario_{1}", triggerData.TriggerType, recipeId);
+            var threadName = string.Format("Perform{0}Scenario_{1}", triggerData.TriggerType.StoredName(), recipeId);
             return Task.Run(
                 () =>
                 {
@@ -120,7 +120,7 @@ namespace Miletia.Manager.AutomaticPolicies
                         // The recipe name from the database replaces the name the caller passed,
                         // and is used in the log lines below.
                         recipeName = string.IsNullOrWhiteSpace(recipePoco.Name) ? string.Format("Unamed#{0}", recipePoco.Id) : recipePoco.Name;
-                        _logger.Info(string.Format("Starting scenario \"{0}\" triggered by {1} event", recipeName, triggerData.TriggerType));
+                        _logger.Info(string.Format("Starting scenario \"{0}\" triggered by {1} event", recipeName, triggerData.TriggerType.StoredName()));
 
                         recipePoco.LastRunningDate = DateTime.UtcNow;
                         recipePoco.TotalRunCount++;
@@ -136,12 +136,12 @@ namespace Miletia.Manager.AutomaticPolicies
                         clone.RecipeId = recipePoco.Id;
                         clone.Hidden = recipePoco.Hidden;
                         CommandPoco[] commandPocos = this.PerformTrigger(transaction, recipePoco, clone);
-                        _logger.Info(string.Format("[SUCCESS] Scenario \"{0}\" triggered by {1} event has been successfully completed", recipeName, triggerData.TriggerType));
+                        _logger.Info(string.Format("[SUCCESS] Scenario \"{0}\" triggered by {1} event has been successfully completed", recipeName, triggerData.TriggerType.StoredName()));
                         return commandPocos;
                     }
                     catch (Exception ex)
                     {
-                        _logger.Error(string.Format("[FAILURE] Unable to perform scenario \"{0}\" triggered by {1} event", recipeName, triggerData.TriggerType), ex);
+                        _logger.Error(string.Format("[FAILURE] Unable to perform scenario \"{0}\" triggered by {1} event", recipeName, triggerData.TriggerType.StoredName()), ex);
                         return null;
                     }
                     finally

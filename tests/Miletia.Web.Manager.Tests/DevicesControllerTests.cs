@@ -130,6 +130,20 @@ namespace Miletia.Web.Manager.Tests
         }
 
         [Fact]
+        public void EnrolmentStateFilterOffersEachStateUnderItsStoredName()
+        {
+            AccountControllerTests.StoreUser("ctrl5-hana", "Hana-pass-1");
+            var sessionId = Guid.NewGuid().ToString("N");
+            Assert.True(((LoginResult)((JsonResult)AccountControllerTests.Login(_manager, "ctrl5-hana", "Hana-pass-1", sessionId)).Data).Success);
+            var user = new GenericPrincipal(new GenericIdentity("ctrl5-hana", "Forms"), new[] { "multiView_right" });
+
+            var values = (IEnumerable<string>)Assert.IsType<JsonResult>(MvcCall.Invoke<DevicesController>(_manager.Application, "HasPredefinedValues", "POST", user, sessionId, "property", "QueryAgent_EnrollementState")).Data;
+
+            Assert.Equal(new[] { "Dismissed", "Enrolled", "Failure", "NotConfigured", "Unenrollable", "Unenrolled", "Unknown", "WaitEnrollement", "WaitUnenrollement" },
+                values.Where(x => !char.IsDigit(x[0])));
+        }
+
+        [Fact]
         public void APolicyOnDevicesEnteringAGroupRefreshesADeviceMovedThere()
         {
             AccountControllerTests.StoreUser("ctrl4-gina", "Gina-pass-1");

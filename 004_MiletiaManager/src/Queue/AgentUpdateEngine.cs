@@ -219,7 +219,7 @@ namespace Miletia.Manager.Queue
                 var updater = GetUpdaterInfo(queueIdentifier.OSFamily);
                 if (updater?.AgentVersion == null || !updater.Selected || updater.Downloading)
                 {
-                    throw ExitQueueProcess(agentIdentifier, "no updater is selected for the OS family", "NoUpdater", queueIdentifier.OSFamily.ToString());
+                    throw ExitQueueProcess(agentIdentifier, "no updater is selected for the OS family", "NoUpdater", queueIdentifier.OSFamily.StoredName());
                 }
                 if (!Version.TryParse(queueIdentifier.DeviceAgentVersion, out var agentVersion) || agentVersion >= updater.AgentVersion)
                 {

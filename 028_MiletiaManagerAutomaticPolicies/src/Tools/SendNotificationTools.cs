@@ -57,7 +57,7 @@ namespace Miletia.Manager.AutomaticPolicies.Tools
             // not in UTC.
             var startDate = incident.StartDate.ToLocalTime().ToString("dd/MM/yy - HH:mm");
             var agentIp = incident.Agent.IpAddress;
-            var alertSeverity = monitoringRule.AlertLevel.ToString();
+            var alertSeverity = monitoringRule.AlertLevel.StoredName();
             var agentMacAddress = incident.Agent.MacAddress;
 
             // The rule model is built for the current culture only, so the condition table follows
@@ -152,7 +152,7 @@ namespace Miletia.Manager.AutomaticPolicies.Tools
             // ended before this is called.
             var endDate = incident.EndDate.ToLocalTime().ToString("dd/MM/yy - HH:mm");
             var agentIp = incident.Agent.IpAddress;
-            var alertSeverity = monitoringRule.AlertLevel.ToString();
+            var alertSeverity = monitoringRule.AlertLevel.StoredName();
             var agentMacAddress = incident.Agent.MacAddress;
 
             var lst = new List<string> { CultureInfo.CurrentCulture.ToString() };

@@ -8,6 +8,7 @@ using System.Xml;
 using System.IO;
 using System.Reflection;
 using System.Linq;
+using Miletia.Common.Utils;
 using System.Web.Script.Serialization;
 using System.Security.Principal;
 
@@ -175,7 +176,7 @@ namespace Miletia.Manager.Common.Utils
                     }
                     else if (IsEnumMember(kvp.Value))
                     {
-                        string name = Enum.GetName(kvp.Value.GetType(), kvp.Value);
+                        string name = ((Enum)kvp.Value).StoredName();
                         csvData[kvp.Key].Add(name);
                     } 
                     else

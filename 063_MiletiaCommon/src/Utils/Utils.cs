@@ -2449,6 +2449,18 @@ namespace Miletia.Common.Utils
             return process.WaitForExit(milliseconds);
         }
 
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<Enum, string> storedNames = new System.Collections.Concurrent.ConcurrentDictionary<Enum, string>();
+
+        /// <summary>
+        /// The name of the member a value is stored under, the first declared with it: an enum's
+        /// later names for the same value are aliases, of which Enum.ToString gives any one. A
+        /// value no member has (combined flags) reads as ToString gives it.
+        /// </summary>
+        public static string StoredName(this Enum value)
+        {
+            return storedNames.GetOrAdd(value, v => v.GetType().GetFields(BindingFlags.Public | BindingFlags.Static).FirstOrDefault(x => x.GetValue(null).Equals(v))?.Name ?? v.ToString());
+        }
+
         /// <summary>
         /// Transforms flags into arrays.
         /// </summary>

@@ -9,6 +9,7 @@ namespace Miletia.Web.Api.Controllers
     using Newtonsoft.Json;
 
     using Miletia.Common.Manager;
+    using Miletia.Common.Utils;
     using Miletia.Dao.Repository.Common;
     using Miletia.Dao.Repository.WebManager;
     using Miletia.Manager.Common.Domain.Common;
@@ -44,7 +45,7 @@ namespace Miletia.Web.Api.Controllers
                         FieldName = field.CustomFieldName,
                         FieldDescription = field.Description,
                         FieldType = (int)field.CustomFieldType,
-                        FieldTypeDescription = Enum.GetName(typeof(CustomFieldType), field.CustomFieldType),
+                        FieldTypeDescription = field.CustomFieldType.StoredName(),
                         FieldCreateDate = field.CreateDate
                     };
 
@@ -110,7 +111,7 @@ namespace Miletia.Web.Api.Controllers
                 FieldDescription = field.Description,
                 FieldId = field.Id,
                 FieldType = (int)field.CustomFieldType,
-                FieldTypeDescription = Enum.GetName(typeof(CustomFieldType), field.CustomFieldType)
+                FieldTypeDescription = field.CustomFieldType.StoredName()
             };
 
             if (field.CustomFieldType != CustomFieldType.CstmFldTypeFile)

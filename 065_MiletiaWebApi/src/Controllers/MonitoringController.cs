@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Miletia.Common.Utils;
 using Miletia.Dao.Repository.Monitoring;
 using Miletia.Manager.Common.Domain.Monitoring;
 using Miletia.Web.Api.Interfaces;
@@ -55,7 +56,7 @@ namespace Miletia.Web.Api.Controllers
 					Hostname = i.Hostname,
 					IpAddress = i.IpAddress,
 					RuleName = i.RuleName,
-					AlertLevel = i.AlertLevel.ToString(),
+					AlertLevel = i.AlertLevel.StoredName(),
 				};
 				return model;
 			}).ToList();

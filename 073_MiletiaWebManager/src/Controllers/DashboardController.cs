@@ -141,7 +141,7 @@ namespace Miletia.Web.Manager.Controllers
 
                 result.Add(new
                 {
-                    text = string.Format("{0}", osFamily),
+                    text = osFamily.StoredName(),
                     value = count
                 });
             }
@@ -347,7 +347,7 @@ namespace Miletia.Web.Manager.Controllers
                 // with 0 for levels that have no incident.
                 result.Insert(0, new
                 {
-                    text = string.Format("{0}", incidentLevel),
+                    text = incidentLevel.StoredName(),
                     value = count
                 });
             }
@@ -379,7 +379,7 @@ namespace Miletia.Web.Manager.Controllers
                 // charts line up.
                 result.Insert(0, new
                 {
-                    text = string.Format("{0}", incidentLevel),
+                    text = incidentLevel.StoredName(),
                     value = count
                 });
             }
@@ -570,7 +570,7 @@ namespace Miletia.Web.Manager.Controllers
 
                 result.Add(new
                 {
-                    text = string.Format("{0}", healthStatus),
+                    text = healthStatus.StoredName(),
                     value = count
                 });
             }
@@ -627,7 +627,7 @@ namespace Miletia.Web.Manager.Controllers
 
                 result.Add(new
                 {
-                    text = string.Format("{0}", healthStatus),
+                    text = healthStatus.StoredName(),
                     value = count
                 });
             }
@@ -684,7 +684,7 @@ namespace Miletia.Web.Manager.Controllers
 
                 result.Add(new
                 {
-                    text = string.Format("{0}", healthStatus),
+                    text = healthStatus.StoredName(),
                     value = count
                 });
             }

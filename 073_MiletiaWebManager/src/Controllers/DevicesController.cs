@@ -1586,7 +1586,7 @@ namespace Miletia.Web.Manager.Controllers
                         foreach (EnrollementState state in Enum.GetValues(typeof(EnrollementState)).Cast<EnrollementState>().Distinct())
                         {
                             values.Add(((int)state).ToString());
-                            values.Add(state.ToString());
+                            values.Add(state.StoredName());
                         }
 
                         break;

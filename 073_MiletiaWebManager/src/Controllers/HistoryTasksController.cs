@@ -475,7 +475,7 @@ namespace Miletia.Web.Manager.Controllers
                         {
                             Name = scenario.Name,
                             Id = scenario.Id,
-                            Trigger = Localization.Instance["AutoPolicies_Trigger_" + trigger],
+                            Trigger = Localization.Instance["AutoPolicies_Trigger_" + trigger.StoredName()],
                             Type = PublisherType.Scenario
                         };
                     }

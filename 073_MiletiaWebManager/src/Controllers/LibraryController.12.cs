@@ -240,7 +240,7 @@ namespace Miletia.Web.Manager.Controllers
                         id = task.Id,
                         name = task.Name,
                         dateStart = task.DateScheduled.ToString("o", CultureInfo.InvariantCulture),
-                        state = task.State.ToString()
+                        state = task.State.StoredName()
                     });
                 }
             }

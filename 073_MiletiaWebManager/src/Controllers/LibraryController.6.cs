@@ -198,9 +198,9 @@ namespace Miletia.Web.Manager.Controllers
                         Name = rule.Name,
                         Enable = rule.Enabled,
                         DateStart = rule.DateStart,
-                        Severity = rule.TypeAlert == MonitorRuleTypeAlert.Incident ? rule.AlertLevel.ToString() : string.Empty,
+                        Severity = rule.TypeAlert == MonitorRuleTypeAlert.Incident ? rule.AlertLevel.StoredName() : string.Empty,
                         Guid = rule.Guid,
-                        AlertType = rule.TypeAlert.ToString(),
+                        AlertType = rule.TypeAlert.StoredName(),
                         IsInIncident = isContainedInIncident
                     };
                     ruleJson.Add(modelrule);

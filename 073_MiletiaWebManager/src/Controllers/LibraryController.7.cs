@@ -299,7 +299,7 @@ namespace Miletia.Web.Manager.Controllers
             {
                 // The label is a localization key built from the trigger type's enum name. It is
                 // used as the display name when the recipe has none, with any "..." removed.
-                string defaultname = Localization.Instance["AutoPolicies_Trigger_" + (TriggerType)recipePoco.TriggerSetting.TypeTrigActSetting].Replace("...", "");
+                string defaultname = Localization.Instance["AutoPolicies_Trigger_" + ((TriggerType)recipePoco.TriggerSetting.TypeTrigActSetting).StoredName()].Replace("...", "");
 
                 IEnumerable<TrigActSettingsPoco> results = recipePoco.ActionsSetting?.Where(x => x.Settings is DeployRuleAction);
                 if (results != null)

@@ -148,7 +148,7 @@ namespace Miletia.Web.Manager.Controllers {
 					RecipePoco automaticPolicy = _daoRecipe.Get(taskTemplate.LastPublisherId);
 					if (automaticPolicy != null) {
 						var triggerType = (TriggerType) automaticPolicy.TriggerSetting.TypeTrigActSetting;
-						lastPublisherText = Localization.Instance["AutoPolicies_Trigger_" + triggerType.ToString()];
+						lastPublisherText = Localization.Instance["AutoPolicies_Trigger_" + triggerType.StoredName()];
 					} else {
 						// A publisher that no longer exists has its id reset to 0 on the loaded
 						// entity; the UI then gets no publisher text for it.
@@ -248,7 +248,7 @@ namespace Miletia.Web.Manager.Controllers {
 					return new AutomaticPolicy {
 						Id = x.Id,
 						Type = triggerType,
-						Name = x.Name != null ? x.Name : Localization.Instance["AutoPolicies_Trigger_" + triggerType.ToString()]
+						Name = x.Name != null ? x.Name : Localization.Instance["AutoPolicies_Trigger_" + triggerType.StoredName()]
 					};
 				}).ToArray();
 			}

@@ -294,9 +294,9 @@ namespace Miletia.Web.Manager.Controllers
 					LocalDateAlert = item.LocalDateAlert.ToLocalTime(),
 					Device = item.Agent.MachineName,
 					IpAddress = item.Agent.IpAddress,
-					TypeAlert = item.MonitoringRule.TypeAlert.ToString(),
+					TypeAlert = item.MonitoringRule.TypeAlert.StoredName(),
 					Task = ((item.MonitoringRule.Template != null) ? item.MonitoringRule.Template.Name : string.Empty),
-					AlertLevel = item.MonitoringRule.AlertLevel.ToString(),
+					AlertLevel = item.MonitoringRule.AlertLevel.StoredName(),
 					Frequency = item.MonitoringRule.FrequencyValue.ToString(),
 					Unit = (int)item.MonitoringRule.FrequencyUnit
 				};

@@ -1977,7 +1977,7 @@ namespace Miletia.Web.Manager.Controllers
 			return new JsonNetResult(new
 			{
 				MqttIssueType = MqttEngine.IssueType,
-				Message = Localization.Instance[$"LandingPage_Mqtt_{MqttEngine.IssueType}"]
+				Message = Localization.Instance[$"LandingPage_Mqtt_{MqttEngine.IssueType.StoredName()}"]
 			});
 		}
 

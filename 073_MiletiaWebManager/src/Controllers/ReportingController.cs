@@ -653,7 +653,7 @@ namespace Miletia.Web.Manager.Controllers
                     x.GroupHierarchy,
                     x.KBArticle,
                     x.Title,
-                    Localization.Instance[$"QuickReports_WindowsUpdatesHistory_Category_{x.Category}"],
+                    Localization.Instance[$"QuickReports_WindowsUpdatesHistory_Category_{x.Category.StoredName()}"],
                     Localization.Instance[$"QuickReports_WindowsUpdatesHistory_Operation_{x.Operation}"],
                     Localization.Instance[$"QuickReports_WindowsUpdatesHistory_ResultCode_{x.ResultCode}"],
                     x.SupportUrl
@@ -728,7 +728,7 @@ namespace Miletia.Web.Manager.Controllers
         [Authorize(Roles = "superadmin_right")]
         public JsonResult GetRequestEntities()
         {
-            return Json(Enum.GetNames(typeof(RequestEntity)), JsonRequestBehavior.AllowGet);
+            return Json(Enum.GetValues(typeof(RequestEntity)).Cast<Enum>().Distinct().Select(x => x.StoredName()).ToArray(), JsonRequestBehavior.AllowGet);
         }
 
         [HttpGet]

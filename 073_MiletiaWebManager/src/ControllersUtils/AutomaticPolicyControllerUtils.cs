@@ -578,7 +578,7 @@ namespace Miletia.Web.Manager.ControllersUtils
             recipeModel.dateToShow = recipePoco.CreateDate.ToString(CultureInfo.CurrentCulture);
 
             // Trailing "..." in the localized trigger label is removed for the list display.
-            recipeModel.triggerExpression = LocalizationManager.Instance["AutoPolicies_" + triggerType.ToString()].Replace("...", string.Empty);
+            recipeModel.triggerExpression = LocalizationManager.Instance["AutoPolicies_" + triggerType.StoredName()].Replace("...", string.Empty);
             recipeModel.count = recipePoco.TotalRunCount;
             recipeModel.lastDateToSort = recipePoco.LastRunningDate;
             recipeModel.lastDateToShow = recipePoco.LastRunningDate.ToString(CultureInfo.CurrentCulture);
@@ -614,7 +614,7 @@ namespace Miletia.Web.Manager.ControllersUtils
             // practice it is never false here.
             if (recipePoco.ActionSetting != null)
             {
-                recipeModel.actionExpression = LocalizationManager.Instance["Automatic_Policy_Action_" + actionType.ToString()].Replace("...", string.Empty);
+                recipeModel.actionExpression = LocalizationManager.Instance["Automatic_Policy_Action_" + actionType.StoredName()].Replace("...", string.Empty);
                 switch (actionType)
                 {
                     case ActionType.MoveInGroup:
@@ -677,7 +677,7 @@ namespace Miletia.Web.Manager.ControllersUtils
             recipeModel.modifiedDate = recipePoco.ModifiedDate;
             recipeModel.dateToShow = recipePoco.CreateDate.ToString(CultureInfo.CurrentCulture);
 
-            recipeModel.triggerExpression = LocalizationManager.Instance["AutoPolicies_" + triggerType.ToString()].Replace("...", string.Empty);
+            recipeModel.triggerExpression = LocalizationManager.Instance["AutoPolicies_" + triggerType.StoredName()].Replace("...", string.Empty);
             recipeModel.count = recipePoco.TotalRunCount;
             recipeModel.lastDateToSort = recipePoco.LastRunningDate;
             recipeModel.lastDateToShow = recipePoco.LastRunningDate.ToString(CultureInfo.CurrentCulture);

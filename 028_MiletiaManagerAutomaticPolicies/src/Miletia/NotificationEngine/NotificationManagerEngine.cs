@@ -981,7 +981,7 @@ namespace Miletia.NotificationEngine
             {
                 if ((triggerData != null) || CanProcessNotification(transaction, notification))
                 {
-                    object[] title = { "NotificationCenter_ConcatTitle_" + notification.Type, sibling.Count };
+                    object[] title = { "NotificationCenter_ConcatTitle_" + notification.Type.StoredName(), sibling.Count };
 
                     // Group collects get a detailed title with the group name, but only when the
                     // group still exists. Otherwise the generic counted title remains.
@@ -990,7 +990,7 @@ namespace Miletia.NotificationEngine
                         var targetGroup = daoFactory.CreateDaoGroupManual(transaction).Get(notification.TargetGroup);
                         if (targetGroup != null)
                         {
-                            title = new object[] { "NotificationCenter_ConcatTitle_" + notification.Type + "WithDetail", sibling.Count, targetGroup.Name };
+                            title = new object[] { "NotificationCenter_ConcatTitle_" + notification.Type.StoredName() + "WithDetail", sibling.Count, targetGroup.Name };
                         }
                     }
 
@@ -1034,7 +1034,7 @@ namespace Miletia.NotificationEngine
                                      Id = notification.Id,
                                      CreationDate = notification.CreationDate,
                                      Type = notification.Type,
-                                     Title = new object[] { "NotificationCenter_Title_" + notification.Type },
+                                     Title = new object[] { "NotificationCenter_Title_" + notification.Type.StoredName() },
                                      TargetId = notification.TargetId,
                                      TargetType = notification.TargetType
                                  };
@@ -1048,7 +1048,7 @@ namespace Miletia.NotificationEngine
                         result.NotificationsIds = history.Select(x => x.Id).ToArray();
                         // The notification itself stays in NotificationsIds but is excluded from
                         // Events, so the timeline lists only earlier occurrences.
-                        result.Events = history.Where(x => x.Id != notification.Id).Select(x => new Tuple<String, DateTime>("NotificationCenter_Text_" + x.Type, x.CreationDate)).ToList();
+                        result.Events = history.Where(x => x.Id != notification.Id).Select(x => new Tuple<String, DateTime>("NotificationCenter_Text_" + x.Type.StoredName(), x.CreationDate)).ToList();
                     }
 
                     if (triggerData == null)
@@ -1747,7 +1747,7 @@ namespace Miletia.NotificationEngine
                             if (recipe != null)
                             {
                                 var type = (TriggerType)recipe.TriggerSetting.TypeTrigActSetting;
-                                notification.Publisher = Localization.Instance["AutoPolicies_Trigger_" + type];
+                                notification.Publisher = Localization.Instance["AutoPolicies_Trigger_" + type.StoredName()];
                                 // A link to the policy is given only when it is visible and the
                                 // user is fully granted it. The label is shown either way.
                                 if (!recipe.Hidden && ManagerCommon.IsGranted(user, recipe, true) == 1)
@@ -1810,7 +1810,7 @@ namespace Miletia.NotificationEngine
         {
             var recipe = daoFactory.CreateDaoRecipe(transaction).Get(poco.RecipeId);
             // The title carries the recipe's trigger key and the number of executions grouped.
-            notification.Title = new object[] { "NotificationCenter_Title_AutomaticPolicyExecuted", "AutoPolicies_Trigger_" + poco.Type, count };
+            notification.Title = new object[] { "NotificationCenter_Title_AutomaticPolicyExecuted", "AutoPolicies_Trigger_" + poco.Type.StoredName(), count };
             if (recipe != null && ManagerCommon.IsGranted(user, recipe, true) == 1)
             {
                 notification.ViewDetailsLink = string.Format("/#/AutomaticPolicies/EditPolicy?policyId={0}", poco.RecipeId);
@@ -1834,7 +1834,7 @@ namespace Miletia.NotificationEngine
                 {
                     notification.ViewDetailsLink = string.Format("/Device/{0}#/Monitor/SystemInformations", agentTriggerData.Agent.AgentIdentifier);
                 }
-                notification.Title = new object[] { "NotificationCenter_Title_" + agentTriggerData.TriggerType, agentTriggerData.Agent.MachineName };
+                notification.Title = new object[] { "NotificationCenter_Title_" + agentTriggerData.TriggerType.StoredName(), agentTriggerData.Agent.MachineName };
             }
             else if (triggerData is AgentInGroupTriggerData)
             {
@@ -1846,19 +1846,19 @@ namespace Miletia.NotificationEngine
                     notification.ViewDetailsLink = string.Format("/Device/{0}#/Monitor/SystemInformations", agent.AgentIdentifier);
                     // This assumes the group-collect trigger has a target group, otherwise it
                     // throws.
-                    notification.Title = new object[] { "NotificationCenter_Title_" + agentInGroupTriggerData.TriggerType, agent.MachineName, agentInGroupTriggerData.TargetGroup.Name };
+                    notification.Title = new object[] { "NotificationCenter_Title_" + agentInGroupTriggerData.TriggerType.StoredName(), agent.MachineName, agentInGroupTriggerData.TargetGroup.Name };
                 }
             }
             else if (triggerData is ITemplateTriggerData)
             {
                 var templateTriggerData = triggerData as ITemplateTriggerData;
-                notification.Title = new object[] { "NotificationCenter_Title_" + templateTriggerData.TriggerType, templateTriggerData.Template.Name };
+                notification.Title = new object[] { "NotificationCenter_Title_" + templateTriggerData.TriggerType.StoredName(), templateTriggerData.Template.Name };
                 notification.ViewDetailsLink = string.Format("#/Library/TaskTemplates/?id={0}", templateTriggerData.Template.Id);
             }
             else if (triggerData is IMonitoringRuleTriggerData)
             {
                 var monitoringRuleTriggerData = triggerData as IMonitoringRuleTriggerData;
-                notification.Title = new object[] { "NotificationCenter_Title_" + monitoringRuleTriggerData.TriggerType, monitoringRuleTriggerData.MonitoringRule.Name };
+                notification.Title = new object[] { "NotificationCenter_Title_" + monitoringRuleTriggerData.TriggerType.StoredName(), monitoringRuleTriggerData.MonitoringRule.Name };
                 if (ManagerCommon.IsGranted(user, monitoringRuleTriggerData.MonitoringRule, true) == 1)
                 {
                     notification.ViewDetailsLink = string.Format("/#/Monitoring/EditMonitoringRules?ruleId={0}", monitoringRuleTriggerData.MonitoringRule.Id);
@@ -1879,12 +1879,12 @@ namespace Miletia.NotificationEngine
                 var param = string.Format("incidentId={0}", incidentTriggerData.Incident.Id);
 
                 notification.ViewDetailsLink = string.Format("/#/Monitoring/IncidentManagement/?{0}", param);
-                notification.Title = new object[] { "NotificationCenter_Title_" + incidentTriggerData.TriggerType, incidentTriggerData.Incident.Agent.MachineName, incidentTriggerData.Incident.MonitoringRule.Name };
+                notification.Title = new object[] { "NotificationCenter_Title_" + incidentTriggerData.TriggerType.StoredName(), incidentTriggerData.Incident.Agent.MachineName, incidentTriggerData.Incident.MonitoringRule.Name };
             }
             else if (triggerData is IRecipeTriggerData)
             {
                 var recipeTriggerData = triggerData as IRecipeTriggerData;
-                notification.Title = new object[] { "NotificationCenter_Title_" + recipeTriggerData.TriggerType, "AutoPolicies_Trigger_" + (TriggerType)recipeTriggerData.Recipe.TriggerSetting.TypeTrigActSetting };
+                notification.Title = new object[] { "NotificationCenter_Title_" + recipeTriggerData.TriggerType.StoredName(), "AutoPolicies_Trigger_" + ((TriggerType)recipeTriggerData.Recipe.TriggerSetting.TypeTrigActSetting).StoredName() };
                 if (ManagerCommon.IsGranted(user, recipeTriggerData.Recipe, true) == 1)
                 {
                     notification.ViewDetailsLink = string.Format("/#/AutomaticPolicies/EditPolicy?policyId={0}", recipeTriggerData.Recipe.Id);
@@ -1893,13 +1893,13 @@ namespace Miletia.NotificationEngine
             else if (triggerData is IFileTriggerData)
             {
                 var fileTriggerData = triggerData as IFileTriggerData;
-                notification.Title = new object[] { "NotificationCenter_Title_" + fileTriggerData.TriggerType, fileTriggerData.File.Filename };
+                notification.Title = new object[] { "NotificationCenter_Title_" + fileTriggerData.TriggerType.StoredName(), fileTriggerData.File.Filename };
             }
             else if (triggerData is ITaskTriggerData)
             {
                 var taskTriggerData = triggerData as ITaskTriggerData;
                 notification.ViewDetailsLink = string.Format("/#/History/Tasks/?id={0}", taskTriggerData.Task.Id);
-                notification.Title = new object[] { "NotificationCenter_Title_" + taskTriggerData.TriggerType, taskTriggerData.Task.Name };
+                notification.Title = new object[] { "NotificationCenter_Title_" + taskTriggerData.TriggerType.StoredName(), taskTriggerData.Task.Name };
             }
         }
 
@@ -1915,7 +1915,7 @@ namespace Miletia.NotificationEngine
             // System-information reports get a plain title with no link or lookup.
             if (poco.TargetType == TargetType.SystInfoReport)
             {
-                notification.Title = new object[] { "NotificationCenter_Title_" + poco.Type };
+                notification.Title = new object[] { "NotificationCenter_Title_" + poco.Type.StoredName() };
                 return;
             }
 
@@ -1931,7 +1931,7 @@ namespace Miletia.NotificationEngine
                         if (targetAgent != null)
                         {
                             notification.ViewDetailsLink = string.Format("/Device/{0}#/Monitor/SystemInformations", targetAgent.AgentIdentifier);
-                            notification.Title = new object[] { "NotificationCenter_Title_" + poco.Type, targetAgent.MachineName };
+                            notification.Title = new object[] { "NotificationCenter_Title_" + poco.Type.StoredName(), targetAgent.MachineName };
                         }
                     }
                     break;
@@ -1949,7 +1949,7 @@ namespace Miletia.NotificationEngine
 
                             if (targetGroup != null)
                             {
-                                notification.Title = new object[] { "NotificationCenter_Title_" + poco.Type, targetAgent.MachineName, targetGroup.Name };
+                                notification.Title = new object[] { "NotificationCenter_Title_" + poco.Type.StoredName(), targetAgent.MachineName, targetGroup.Name };
                             }
                             else
                             {
@@ -1966,7 +1966,7 @@ namespace Miletia.NotificationEngine
                         var targetTemplate = daoFactory.CreateDaoTemplate(transaction).Get(poco.TargetId);
                         if (targetTemplate != null)
                         {
-                            notification.Title = new object[] { "NotificationCenter_Title_" + poco.Type, targetTemplate.Name };
+                            notification.Title = new object[] { "NotificationCenter_Title_" + poco.Type.StoredName(), targetTemplate.Name };
                             notification.ViewDetailsLink = string.Format("#/Library/TaskTemplates/?id={0}", targetTemplate.Id);
                         }
 
@@ -1978,7 +1978,7 @@ namespace Miletia.NotificationEngine
                         MonitoringRulePoco targetMonitoringRule = daoFactory.CreateDaoMonitoringRule(transaction).Get(poco.TargetId);
                         if (targetMonitoringRule != null)
                         {
-                            notification.Title = new object[] { "NotificationCenter_Title_" + poco.Type, targetMonitoringRule.Name };
+                            notification.Title = new object[] { "NotificationCenter_Title_" + poco.Type.StoredName(), targetMonitoringRule.Name };
                             if (ManagerCommon.IsGranted(user, targetMonitoringRule, true) == 1)
                             {
                                 notification.ViewDetailsLink = string.Format("/#/Monitoring/EditMonitoringRules?ruleId={0}", targetMonitoringRule.Id);
@@ -1995,7 +1995,7 @@ namespace Miletia.NotificationEngine
                             var param = string.Format("incidentId={0}", incident.Id);
 
                             notification.ViewDetailsLink = string.Format("/#/Monitoring/IncidentManagement/?{0}", param);
-                            notification.Title = new object[] { "NotificationCenter_Title_" + poco.Type, incident.Agent.MachineName, incident.MonitoringRule.Name };
+                            notification.Title = new object[] { "NotificationCenter_Title_" + poco.Type.StoredName(), incident.Agent.MachineName, incident.MonitoringRule.Name };
                         }
                     }
                     break;
@@ -2006,7 +2006,7 @@ namespace Miletia.NotificationEngine
                         if (recipe != null)
                         {
                             var type = (TriggerType)recipe.TriggerSetting.TypeTrigActSetting;
-                            notification.Title = new object[] { "NotificationCenter_Title_" + poco.Type, "AutoPolicies_Trigger_" + type };
+                            notification.Title = new object[] { "NotificationCenter_Title_" + poco.Type.StoredName(), "AutoPolicies_Trigger_" + type.StoredName() };
                             if (ManagerCommon.IsGranted(user, recipe, true) == 1)
                             {
                                 notification.ViewDetailsLink = string.Format("/#/AutomaticPolicies/EditPolicy?policyId={0}", recipe.Id);
@@ -2019,7 +2019,7 @@ namespace Miletia.NotificationEngine
                         var fileTargeted = daoFactory.CreateDaoFileBase(transaction).Get(poco.TargetId);
                         if (fileTargeted != null)
                         {
-                            notification.Title = new object[] { "NotificationCenter_Title_" + poco.Type, fileTargeted.Filename };
+                            notification.Title = new object[] { "NotificationCenter_Title_" + poco.Type.StoredName(), fileTargeted.Filename };
                         }
                     }
                     break;
@@ -2037,7 +2037,7 @@ namespace Miletia.NotificationEngine
                         if (task != null)
                         {
                             notification.ViewDetailsLink = string.Format("/#/History/Tasks/?id={0}", task.Id);
-                            notification.Title = new object[] { "NotificationCenter_Title_" + poco.Type, task.Name };
+                            notification.Title = new object[] { "NotificationCenter_Title_" + poco.Type.StoredName(), task.Name };
                         }
                     }
                     break;

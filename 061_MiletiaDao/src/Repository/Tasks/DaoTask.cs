@@ -5,6 +5,7 @@ using System.Linq.Expressions;
 using NHibernate.Criterion;
 using NHibernate.Transform;
 using Miletia.Common.Logging;
+using Miletia.Common.Utils;
 using Miletia.Dao.Grids;
 using Miletia.Dao.Utils;
 using Miletia.Manager.Common.Domain.Config;
@@ -302,7 +303,7 @@ namespace Miletia.Dao.Repository.Tasks
                     x.Agent.MachineName,
                     x.Agent.Group?.Name,
                     string.Join(" > ", path),
-                    x.Task.State.ToString()
+                    x.Task.State.StoredName()
                 };
             }).ToList();
         }
