@@ -35,8 +35,8 @@ namespace Miletia.Agents.Tests
                 {
                     case "hello": return new HelloResult { AgentIdentifier = agentId, PulseFrequency = 30 };
                     case "gettasksqueue": return Interlocked.Increment(ref polls) == 1 ? new List<Task> { new Task(task) } : new List<Task>();
-                    // The manager is down when the first response comes.
-                    case "sendresponse": return Interlocked.Increment(ref sends) == 1 ? (object)503 : true;
+                    // The manager is down when the task's first response comes (the observers send the device's status too).
+                    case "sendresponse": return (payload.Object as CommandResponse)?.WebGuid == task.WebGuid && Interlocked.Increment(ref sends) == 1 ? (object)503 : true;
                     default: return true;
                 }
             }))
@@ -55,8 +55,8 @@ namespace Miletia.Agents.Tests
                 Assert.True(AgentFolder.WaitFor(() => Directory.Exists(kept) && Directory.GetFiles(kept).Length == 1, 30));
                 Assert.Equal(new[] { task.WebGuid }, manager.Received("ackcommands").Cast<IList<Guid>>().Single());
 
-                Assert.True(AgentFolder.WaitFor(() => manager.Received("sendresponse").Length > 0, 60));
-                var response = (CommandResponse)manager.Received("sendresponse")[0];
+                Assert.True(AgentFolder.WaitFor(() => manager.Received("sendresponse").OfType<CommandResponse>().Any(), 60));
+                var response = manager.Received("sendresponse").OfType<CommandResponse>().First();
                 Assert.Equal(task.WebGuid, response.WebGuid);
                 var freeSpace = (FreeSpaceModel)response.ResponseValue;
                 Assert.True(freeSpace.Size > 0);
@@ -88,8 +88,8 @@ namespace Miletia.Agents.Tests
             {
                 agent.Start("mono-service", $"--debug -l:{agent.Path}/agent.lock -d:{agent.Path} XcaliburW.Agent.Windows.exe");
 
-                Assert.True(AgentFolder.WaitFor(() => manager.Received("sendresponse").Length == 2, 60));
-                var responses = manager.Received("sendresponse").Cast<CommandResponse>().ToDictionary(r => r.WebGuid, r => r.ResponseValue);
+                Assert.True(AgentFolder.WaitFor(() => manager.Received("sendresponse").OfType<CommandResponse>().Count() == 2, 60));
+                var responses = manager.Received("sendresponse").OfType<CommandResponse>().ToDictionary(r => r.WebGuid, r => r.ResponseValue);
                 // The notification went to NotificationProvider, which has no tray connected (not to
                 // an adapter, none of which is loaded for it here).
                 Assert.Equal("Unable to find the miletia tray", ((ModelError)responses[notification.WebGuid]).Message);
