@@ -2,9 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Management;
 using System.Reflection;
-using System.IO;
-using log4net;
-using log4net.Config;
 using Miletia.Common.Logging;
 using Miletia.Common.Utils;
 
@@ -86,7 +83,7 @@ namespace Miletia.Tools.AgentRestarter
         public static void Main(String[] commandLineArguments)
         {
             // log4net.config beside the program
-            XmlConfigurator.Configure(LogManager.GetRepository(Assembly.GetEntryAssembly()), new FileInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log4net.config")));
+            Logger.ConfigureBeside(Assembly.GetEntryAssembly());
             Int32 exitCode;
             if (commandLineArguments.Length == 0 || commandLineArguments[0] != "/detached")
                 exitCode = StartDetachedProcess();

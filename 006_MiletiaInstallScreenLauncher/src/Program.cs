@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using log4net;
-using log4net.Config;
 using Miletia.Common;
 using Miletia.InstallScreen.Launcher.AssemblyUtils;
 using CommandLine;
@@ -48,7 +46,7 @@ namespace Miletia.InstallScreen.Launcher
         public static int Main(string[] args)
         {
             // log4net.config beside the program
-            XmlConfigurator.Configure(LogManager.GetRepository(Assembly.GetEntryAssembly()), new FileInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log4net.config")));
+            Logger.ConfigureBeside(Assembly.GetEntryAssembly());
             // With no arguments the process acts as the launcher: it copies itself, starts the
             // copy and exits with 0.
             if (args.Length == 0)

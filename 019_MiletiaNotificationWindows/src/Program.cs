@@ -13,8 +13,6 @@ using System.Security;
 using System.Security.Permissions;
 using System.Threading;
 using System.Diagnostics;
-using log4net;
-using log4net.Config;
 
 using Microsoft.Win32;
 
@@ -42,7 +40,7 @@ namespace Miletia.Notification.Windows
 		private static void Main()
 		{
 			// log4net.config beside the program
-			XmlConfigurator.Configure(LogManager.GetRepository(Assembly.GetEntryAssembly()), new FileInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log4net.config")));
+			Logger.ConfigureBeside(Assembly.GetEntryAssembly());
 			//Attached console, in case we are in Debug mode ...
 			WinApiUtils.AttachConsole();
 			string path = Path.GetDirectoryName(Application.ExecutablePath);

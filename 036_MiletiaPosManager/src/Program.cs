@@ -5,17 +5,15 @@ namespace Miletia.PosManager
 	using Miletia.Common.Agent;
 	using System;
 	using System.Text;
-	using System.IO;
 	using System.Reflection;
-	using log4net;
-	using log4net.Config;
+	using Miletia.Common.Logging;
 
 	public class Program
 	{
 		private static void Main(string[] args)
 		{
 			// log4net.config beside the program
-			XmlConfigurator.Configure(LogManager.GetRepository(Assembly.GetEntryAssembly()), new FileInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log4net.config")));
+			Logger.ConfigureBeside(Assembly.GetEntryAssembly());
 			//***************************************************************
 			// This to solve the problem of forbidden input/output
 			// assignment by the Microsoft.PointOfService.

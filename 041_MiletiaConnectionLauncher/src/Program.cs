@@ -9,8 +9,6 @@ using System.Runtime.Serialization.Formatters;
 using System.Security.Principal;
 using System.Threading;
 using System.Reflection;
-using log4net;
-using log4net.Config;
 using Miletia.Common;
 using Miletia.Common.ConnectionLauncher;
 using Miletia.Common.Logging;
@@ -23,7 +21,7 @@ namespace Miletia.ConnectionLauncher
     private static void Main(string[] args)
     {
       // log4net.config beside the program
-      XmlConfigurator.Configure(LogManager.GetRepository(Assembly.GetEntryAssembly()), new FileInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log4net.config")));
+      Logger.ConfigureBeside(Assembly.GetEntryAssembly());
       try
       {
         Logger.GetLogger(typeof (Program)).Info("Start Connection Launcher");

@@ -1,8 +1,5 @@
 using System;
-using System.IO;
 using System.Reflection;
-using log4net;
-using log4net.Config;
 
 using CommandLine;
 using CommandLine.Text;
@@ -26,7 +23,7 @@ namespace Miletia.Updater
     public static int Main(string[] args)
     {
       // log4net.config beside the program
-      XmlConfigurator.Configure(LogManager.GetRepository(Assembly.GetEntryAssembly()), new FileInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log4net.config")));
+      Logger.ConfigureBeside(Assembly.GetEntryAssembly());
       _logger.Info("Start Updater");
       if (args.Length == 0)
       {

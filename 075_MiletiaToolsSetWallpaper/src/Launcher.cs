@@ -1,9 +1,6 @@
 using System;
 using System.Diagnostics;
-using System.IO;
 using System.Reflection;
-using log4net;
-using log4net.Config;
 using System.Runtime.InteropServices;
 using Miletia.Common.Logging;
 using Miletia.Common.Windows;
@@ -80,7 +77,7 @@ namespace Miletia.Tools.SetWallpaper
         public static int Main(string[] args)
         {
             // log4net.config beside the program
-            XmlConfigurator.Configure(LogManager.GetRepository(Assembly.GetEntryAssembly()), new FileInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log4net.config")));
+            Logger.ConfigureBeside(Assembly.GetEntryAssembly());
             // Hides the console window before any parsing or logging so it does not flash on
             // screen; output written to the console still goes to the hidden window. Only Windows
             // has these user32/kernel32 entry points.

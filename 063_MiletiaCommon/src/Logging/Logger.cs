@@ -1,5 +1,9 @@
 using System;
 using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using log4net;
+using log4net.Config;
 using log4net.Core;
 
 namespace Miletia.Common.Logging
@@ -15,6 +19,15 @@ namespace Miletia.Common.Logging
         public delegate void LoggingHandler(string loggerName, Level level, string message, Exception exception, Type type);
 
         public static event LoggingHandler EventLogged;
+
+        /// <summary>
+        /// Configures log4net from the log4net.config beside the program's assembly, wherever the
+        /// program was started from (a service starts in another directory).
+        /// </summary>
+        public static void ConfigureBeside(Assembly program)
+        {
+            XmlConfigurator.Configure(LogManager.GetRepository(program), new FileInfo(Path.Combine(Path.GetDirectoryName(program.Location), "log4net.config")));
+        }
 
         /// <summary>
         /// Logger named after the calling method's class.

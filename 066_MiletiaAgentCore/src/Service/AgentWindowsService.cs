@@ -1,8 +1,6 @@
-using System.IO;
 using System.ServiceProcess;
-using log4net;
-using log4net.Config;
 using Miletia.Common;
+using Miletia.Common.Logging;
 
 namespace Miletia.Agent.Core.Service
 {
@@ -19,8 +17,7 @@ namespace Miletia.Agent.Core.Service
         public static void Main()
         {
             // log4net.config beside the program: a service starts in another directory.
-            var assembly = typeof(AgentWindowsService).Assembly;
-            XmlConfigurator.Configure(LogManager.GetRepository(assembly), new FileInfo(Path.Combine(Path.GetDirectoryName(assembly.Location), "log4net.config")));
+            Logger.ConfigureBeside(typeof(AgentWindowsService).Assembly);
             Run(new AgentWindowsService());
         }
     }
