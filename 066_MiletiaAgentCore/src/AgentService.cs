@@ -34,6 +34,7 @@ using Miletia.Common.Monitoring;
 using Miletia.Common.P2P;
 using Miletia.Common.Plugin;
 using Miletia.Common.Utils;
+using Miletia.Dao.Utils;
 using Miletia.Engine.Pulse;
 using Miletia.PatchManagement;
 using Task = Miletia.Common.Command.Task;
@@ -411,9 +412,8 @@ namespace Miletia.Agent.Core
                 TryRun("P2P engine", () =>
                 {
                     var address = IPAddress.TryParse(Address, out var own) ? own : IPAddress.Any;
-                    var mask = IPAddress.TryParse(AddressMask, out var netmask) ? netmask.GetAddressBytes() : new byte[4];
-                    var broadcast = new IPAddress(address.GetAddressBytes().Select((x, i) => (byte)(x | ~mask[i])).ToArray());
-                    new P2PEngine(port, configuration.LocalFolderPath, address, broadcast).Start();
+                    var mask = IPAddress.TryParse(AddressMask, out var netmask) ? netmask : IPAddress.Any;
+                    new P2PEngine(port, configuration.LocalFolderPath, address, address.GetBroadcastAddress(mask)).Start();
                 });
             }
         }
