@@ -30,7 +30,10 @@ namespace Miletia.Web.Manager.Tests
             _manager = manager;
         }
 
-        private static object Send(string command, Guid securityIdentifier, params object[] packets)
+        /// <summary>
+        /// Posts the packets to /Handler.ashx/{command} as the agent of that security identifier does.
+        /// </summary>
+        internal static object Send(string command, Guid securityIdentifier, params object[] packets)
         {
             var packet = new Wrapper.WrapperMulti();
             packet.AddRange(packets);

@@ -39,13 +39,6 @@ namespace Miletia.Web.Manager.Tests
             _manager.SetConfig("2fa_required", "false");
         }
 
-        private static object Send(string command, Guid securityIdentifier, params object[] packets)
-        {
-            var packet = new Wrapper.WrapperMulti();
-            packet.AddRange(packets);
-            return HandlerRequest.Send(new Handler(), "Handler.ashx", command, new Wrapper(packet) { AgentIdentifier = securityIdentifier }, out _);
-        }
-
         [Fact]
         public void AlertOnALibraryRuleOpensAnIncidentAndItsTicket()
         {
@@ -92,7 +85,7 @@ namespace Miletia.Web.Manager.Tests
                 // The agent has said hello and is enrolled (the trial's seats may be taken by the
                 // other tests: its state is set as enrolment stores it).
                 var sid = Guid.NewGuid();
-                Send("hello", sid, new AgentInfo { AgentIdentifier = sid, MachineName = "pc-alert", IpAddress = "10.1.9.4", MacAddress = "00:15:5D:09:09:04", DeviceAgentVersion = "2.30.0.0" });
+                HandlerTests.Send("hello", sid, new AgentInfo { AgentIdentifier = sid, MachineName = "pc-alert", IpAddress = "10.1.9.4", MacAddress = "00:15:5D:09:09:04", DeviceAgentVersion = "2.30.0.0" });
                 Guid triggerGuid;
                 using (var context = DaoContext.Create())
                 {
