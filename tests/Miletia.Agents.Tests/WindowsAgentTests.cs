@@ -62,7 +62,8 @@ namespace Miletia.Agents.Tests
                 Assert.True(freeSpace.Size > 0);
                 // The manager keeps the message, not the model: the number is in it.
                 Assert.Contains(freeSpace.Size.ToString(CultureInfo.InvariantCulture), freeSpace.Message);
-                Assert.Empty(Directory.GetFiles(kept));
+                // The agent drops the kept response once the manager has answered it.
+                Assert.True(AgentFolder.WaitFor(() => Directory.GetFiles(kept).Length == 0, 10));
             }
         }
 
