@@ -39,7 +39,9 @@ namespace Miletia.Server.EndToEnd.Tests
                 JToken task = null;
                 Assert.True(WaitFor(() => (task = Rows(manager.Get("HistoryTasks/GetHistory?" + Grid)).FirstOrDefault(x => (string)x["TaskName"] == "e2e free space")) != null, 60));
                 JToken response = null;
-                Assert.True(WaitFor(() => (bool)(response = Rows(manager.Get("HistoryTasks/GetHistoryListAgents?" + Grid + "&taskId=" + task["TaskId"])).Single())["Ended"], 300), response?.ToString());
+                // The agent polls its queue once a pulse, 300 s for an enrolled agent (it takes no MQTT sync): a task
+                // published just after a poll waits a whole pulse.
+                Assert.True(WaitFor(() => (bool)(response = Rows(manager.Get("HistoryTasks/GetHistoryListAgents?" + Grid + "&taskId=" + task["TaskId"])).Single())["Ended"], 420), response?.ToString());
                 Assert.False((bool)response["Error"]);
                 Assert.Equal(Environment.MachineName, (string)response["MachineName"]);
             }
