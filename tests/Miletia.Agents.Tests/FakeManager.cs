@@ -64,7 +64,15 @@ namespace Miletia.Agents.Tests
 
         public void Dispose()
         {
-            listener.Close();
+            try
+            {
+                listener.Close();
+            }
+            catch (AggregateException)
+            {
+                // Mono's TLS stream refuses to end a connection whose answer an agent's request is
+                // still being written on ("Invalid nested call"); the listener has stopped by then.
+            }
             File.Delete(listenerCertificate);
             File.Delete(Path.ChangeExtension(listenerCertificate, ".pvk"));
             Directory.Delete(folder, true);
