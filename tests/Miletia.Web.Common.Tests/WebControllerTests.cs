@@ -22,9 +22,24 @@ namespace Miletia.Web.Common.Tests
 			}
 		}
 
+		// No System.Web HttpContext: under Mono, building one swaps the configuration system for the web one, and the
+		// settings that AuthenticatorTests reads from App.config are gone for the rest of the run.
+		private class Http : HttpContextBase
+		{
+			private readonly HttpResponseBase response = new Response();
+			public override HttpResponseBase Response => response;
+		}
+
+		private class Response : HttpResponseBase
+		{
+			public override int StatusCode { get; set; }
+			public override void Clear() { }
+			public override void AddHeader(string name, string value) { }
+		}
+
 		private static ExceptionContext Fail(System.Exception exception, out HttpContextBase http)
 		{
-			http = new HttpContextWrapper(new HttpContext(new HttpRequest("", "http://localhost/Devices/List", ""), new HttpResponse(new StringWriter())));
+			http = new Http();
 			var controller = new PageController();
 			var context = new ExceptionContext(new ControllerContext(http, new RouteData(), controller), exception);
 			controller.Fail(context);
