@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Threading;
 using Miletia.Common.Serialization;
@@ -16,10 +17,10 @@ namespace Miletia.Agents.Tests
     /// </summary>
     internal sealed class FakeManager : IDisposable
     {
-        private readonly HttpListener listener = new HttpListener();
+        private HttpListener listener;
         private readonly List<KeyValuePair<string, object>> requests = new List<KeyValuePair<string, object>>();
         private readonly string folder = Path.Combine(Path.GetTempPath(), "fake-manager-" + Guid.NewGuid());
-        private readonly string listenerCertificate;
+        private string listenerCertificate;
 
         public FakeManager(Func<string, object, object> answer) : this((Func<string, Wrapper, object>)((method, wrapper) => answer(method, wrapper?.Object)))
         {
@@ -30,25 +31,36 @@ namespace Miletia.Agents.Tests
         /// </summary>
         public FakeManager(Func<string, Wrapper, object> answer)
         {
-            Port = FreePort();
             Directory.CreateDirectory(folder);
             CertificatePath = Path.Combine(folder, "cert.cer");
-            Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 2 -subj /CN=127.0.0.1");
-            Run("openssl", "x509 -in cert.pem -outform DER -out cert.cer");
-            Run("openssl", "rsa -in key.pem -outform PVK -pvk-none -out key.pvk");
             // Mono's HttpListener takes the certificate of an https port from these two files.
             var monoCertificates = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "httplistener");
             Directory.CreateDirectory(monoCertificates);
-            listenerCertificate = Path.Combine(monoCertificates, Port + ".cer");
-            File.Copy(CertificatePath, listenerCertificate, true);
-            File.Copy(Path.Combine(folder, "key.pvk"), Path.ChangeExtension(listenerCertificate, ".pvk"), true);
+            // About one RSA key in 30 that openssl makes is one Mono's listener can't do TLS with, and a port keeps
+            // the first key it had: such a key is thrown away with its port.
+            do
+            {
+                if (listener != null)
+                {
+                    Dispose(false);
+                }
+                Port = FreePort();
+                Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 2 -subj /CN=127.0.0.1");
+                Run("openssl", "x509 -in cert.pem -outform DER -out cert.cer");
+                Run("openssl", "rsa -in key.pem -outform PVK -pvk-none -out key.pvk");
+                listenerCertificate = Path.Combine(monoCertificates, Port + ".cer");
+                File.Copy(CertificatePath, listenerCertificate, true);
+                File.Copy(Path.Combine(folder, "key.pvk"), Path.ChangeExtension(listenerCertificate, ".pvk"), true);
 
-            listener.Prefixes.Add($"https://127.0.0.1:{Port}/");
-            listener.Start();
+                listener = new HttpListener();
+                listener.Prefixes.Add($"https://127.0.0.1:{Port}/");
+                listener.Start();
+            }
+            while (!Handshakes());
             new Thread(() => Serve(answer)) { IsBackground = true }.Start();
         }
 
-        public int Port { get; }
+        public int Port { get; private set; }
 
         public string Url => $"https://127.0.0.1:{Port}";
 
@@ -64,6 +76,11 @@ namespace Miletia.Agents.Tests
 
         public void Dispose()
         {
+            Dispose(true);
+        }
+
+        private void Dispose(bool withFolder)
+        {
             try
             {
                 listener.Close();
@@ -75,7 +92,10 @@ namespace Miletia.Agents.Tests
             }
             File.Delete(listenerCertificate);
             File.Delete(Path.ChangeExtension(listenerCertificate, ".pvk"));
-            Directory.Delete(folder, true);
+            if (withFolder)
+            {
+                Directory.Delete(folder, true);
+            }
         }
 
         private void Serve(Func<string, Wrapper, object> answer)
@@ -118,6 +138,23 @@ namespace Miletia.Agents.Tests
             {
                 process.StandardError.ReadToEnd();
                 process.WaitForExit();
+            }
+        }
+
+        private bool Handshakes()
+        {
+            using (var client = new TcpClient("127.0.0.1", Port))
+            using (var tls = new SslStream(client.GetStream(), false, (sender, certificate, chain, errors) => true))
+            {
+                try
+                {
+                    tls.AuthenticateAsClient("127.0.0.1");
+                    return true;
+                }
+                catch (IOException)
+                {
+                    return false;
+                }
             }
         }
 
