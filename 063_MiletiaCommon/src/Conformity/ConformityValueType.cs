@@ -26,14 +26,18 @@ namespace Miletia.Common.Conformity
 
         // Value types the conformity engine and pages use, numbered after None; kept distinct
         // because the pages list the members with Enum.GetValues.
-        Activation = 4,
-        NoActivation = 5,
-        Both = 6,
-        AllItems = 7,
         Enumeration = 8,
-        Each = 9,
-        One = 10,
         String = 11,
-        Value = 12
+        Value = 12,
+
+        // Names the conformity engine and pages use for the scopes above; same values (the
+        // pages' Any, Each and One, the engine's Both, Activation and NoActivation; a rule with
+        // no scope, as on a list's identifying value, is None, the engine's AllItems).
+        Both = Any,
+        Activation = All,
+        Each = All,
+        NoActivation = Custom,
+        One = Custom,
+        AllItems = None
     }
 }

@@ -405,7 +405,7 @@ namespace Miletia.Web.Manager.ControllersUtils
             if (!string.IsNullOrWhiteSpace(inventoryType.RadioButtonLocalization) && !inventoryType.RadioButtonDegraded)
             {
                 wizardRadio = new WizardRadioButton("EditUser_ApplicationScope", "applicationScope");
-                foreach (ConformityValueType scopeElement in Enum.GetValues(typeof(ConformityValueType)))
+                foreach (ConformityValueType scopeElement in Enum.GetValues(typeof(ConformityValueType)).Cast<ConformityValueType>().Distinct())
                 {
                     switch (scopeElement)
                     {
