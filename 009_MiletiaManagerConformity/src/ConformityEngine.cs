@@ -515,8 +515,8 @@ namespace Miletia.Manager.Conformity
             {
                 switch (property.PropertyType)
                 {
-                    case ConformityPropertyType.Property:
                     case ConformityPropertyType.Conf:
+                    case ConformityPropertyType.ProtectionStatus:
                         object agentValue = GetAgentValueFromProperty(property, agent);
                         result = CompareAgentValueWithConformityValue(agentValue, property);
                         break;
@@ -531,6 +531,7 @@ namespace Miletia.Manager.Conformity
                         result = CalculateConformityForIncidentProperty(property, agent, currentTransaction);
                         break;
                     case ConformityPropertyType.Tag:
+                    case ConformityPropertyType.TagAuto:
                         result = CalculateConformityForTagProperty(property, agent);
                         break;
                     case ConformityPropertyType.Notes:

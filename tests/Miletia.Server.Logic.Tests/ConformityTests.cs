@@ -23,7 +23,7 @@ namespace Miletia.Server.Logic.Tests
             return new ConformityPropertyPoco
             {
                 Type = "Inventory.ApplicationsInstalled.Version;Name",
-                PropertyType = ConformityPropertyType.Property,
+                PropertyType = ConformityPropertyType.Basic,
                 ValueType = ConformityValueType.NoActivation,
                 Property = "7-zip*",
                 UnitType = ConformityUnitType.Version,

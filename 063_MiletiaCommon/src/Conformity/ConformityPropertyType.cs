@@ -26,38 +26,44 @@ namespace Miletia.Common.Conformity
         CustomField = 11,
 
         // Kinds the conformity engine, pages and queries use, numbered after Count.
-        Basic = 13,
-        Agent = 14,
-        Property = 15,
-        MultiplesValues = 16,
-        Monitoring = 17,
-        BasicCustomInformation = 18,
         MonitoringTemplate = 19,
-        MonitoringTask = 20,
-        UpdateHistoryEntryPoco = 21,
         System = 22,
         StaticValueString = 23,
         StaticGroup = 24,
         Software = 25,
-        SecurityProduct = 26,
         Security = 27,
-        Rule = 28,
         Notes = 29,
         Network = 30,
         MonitoringRuleValue = 31,
-        MagicComputerField = 32,
         Inventory = 33,
         Hardware = 34,
         FullName = 35,
-        FieldType = 36,
-        Enum = 37,
-        CustomTags = 38,
         ConformityRule = 39,
-        Conf = 40,
 
         // Names used for the kinds above; same values.
         Group = Groups,
         CUSTOM_FIELD = CustomField,
-        Incidents = Incident
+        Incidents = Incident,
+
+        // Names the conformity dialog, engine, pages and queries use for the stored kinds; same values.
+        // A value read on each item of an inventory list (the dialog's Basic, the engine's Conf).
+        Basic = ValueFromInventoryList,
+        Conf = ValueFromInventoryList,
+        // One value read along a path from the agent (the dialog's Agent, the engine's FieldType).
+        Agent = ValueFromInventoryElement,
+        FieldType = ValueFromInventoryElement,
+        MagicComputerField = Sum,
+        // A monitoring rule published on the agent or its incidents.
+        Monitoring = Incident,
+        MonitoringTask = Incident,
+        Rule = Incident,
+        MultiplesValues = DeviceSecurity,
+        SecurityProduct = DeviceSecurity,
+        Enum = ProtectionStatus,
+        UpdateHistoryEntryPoco = PatchManagement,
+        // A custom field, by its id in the rule's Property.
+        Property = CustomField,
+        CustomTags = CustomField,
+        BasicCustomInformation = CustomField
     }
 }
