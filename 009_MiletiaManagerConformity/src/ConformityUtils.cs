@@ -1623,21 +1623,21 @@ namespace Miletia.Manager.Conformity
                         var kbArticleProperty = CreateNewConformityPropertyCreationJson(
                             typeUpdateHistoryEntry,
                             typeUpdateHistoryEntry.GetProperty(GetPropertyName(() => entry.KBArticle)),
-                            ConformityPropertyType.Agent,
+                            ConformityPropertyType.PatchManagement,
                             "Conformity_PatchManagement_InstalledUpdates_KBArticle",
                             ConformityUnitType.Text);
 
                         var titleProperty = CreateNewConformityPropertyCreationJson(
                             typeUpdateHistoryEntry,
                             typeUpdateHistoryEntry.GetProperty(GetPropertyName(() => entry.Title)),
-                            ConformityPropertyType.Agent,
+                            ConformityPropertyType.PatchManagement,
                             "Conformity_PatchManagement_InstalledUpdates_Title",
                             ConformityUnitType.Text);
 
                         var dateProperty = CreateNewConformityPropertyCreationJson(
                             typeUpdateHistoryEntry,
                             typeUpdateHistoryEntry.GetProperty(GetPropertyName(() => entry.Date)),
-                            ConformityPropertyType.Agent,
+                            ConformityPropertyType.PatchManagement,
                             "Conformity_PatchManagement_InstalledUpdates_Date",
                             ConformityUnitType.Date);
 
