@@ -3,12 +3,14 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Principal;
+using System.Text.RegularExpressions;
 using System.Web.Mvc;
 using Newtonsoft.Json;
 using Miletia.Dao;
 using Miletia.Dao.Repository.Common;
 using Miletia.Dao.Repository.Conformity;
 using Miletia.Dao.Repository.Groups;
+using Miletia.Dao.Repository.Monitoring;
 using Miletia.Dao.Repository.Tasks;
 using Miletia.Manager.AutomaticPolicies.Action;
 using Miletia.Manager.AutomaticPolicies.Tools;
@@ -21,6 +23,7 @@ using Miletia.Common.AutomaticPolicies;
 using Miletia.Manager.Common.Domain.Conformity;
 using Miletia.Manager.Common.Domain.Groups;
 using Miletia.Manager.Common.Domain.Inventory.CustomField;
+using Miletia.Manager.Common.Domain.Monitoring;
 using Miletia.Web.Manager.Controllers;
 using Miletia.Web.Manager.Models.Account;
 using Xunit;
@@ -84,10 +87,10 @@ namespace Miletia.Web.Manager.Tests
         }
 
         [Fact]
-        public void DevicesListShowsACustomFieldAndAConformityTemplateAsColumnsAndFilters()
+        public void DevicesListShowsACustomFieldATemplateAndARuleOfItsColumnPagesAsColumnsAndFilters()
         {
             AccountControllerTests.StoreUser("ctrl2-erin", "Erin-pass-1");
-            int groupId, fieldId, templateId;
+            int groupId, fieldId, templateId, ruleId;
             using (var context = DaoContext.Create())
             {
                 var daoGroup = context.Create<DaoGroupManual>();
@@ -105,17 +108,24 @@ namespace Miletia.Web.Manager.Tests
                 context.Create<DaoConformity>().Save(template);
                 templateId = template.Id;
                 context.DaoFactory.CreateDaoConformityTemplateResult(context.Transaction).Save(new ConformityTemplateResultPoco { TemplateId = template.Id, AgentId = agent.Id, Compliant = true });
+                var rule = new MonitoringRulePoco { Guid = Guid.NewGuid(), Name = "ctrl2-rule", Enabled = true };
+                context.Create<DaoMonitoringRule>().Save(rule);
+                ruleId = rule.Id;
+                context.Create<DaoMonitoringRuleAssigned>().Save(new MonitoringRuleAssignedPoco(agent, rule));
             }
             var sessionId = Guid.NewGuid().ToString("N");
             Assert.True(((LoginResult)((JsonResult)AccountControllerTests.Login(_manager, "ctrl2-erin", "Erin-pass-1", sessionId)).Data).Success);
             var user = new GenericPrincipal(new GenericIdentity("ctrl2-erin", "Forms"), new[] { "multiView_right" });
             Func<string, string[], string> call = (action, values) => JsonConvert.SerializeObject(Assert.IsType<JsonResult>(MvcCall.Invoke<DevicesController>(_manager.Application, action, action == "GetDevicesList" && values.Length == 2 ? "POST" : "GET", user, sessionId, values)).Data);
-            string fieldColumn = "CustomField.CustomField" + fieldId, templateColumn = "ConformityTemplate.ConformityTemplate" + templateId;
+            // The column as the devices list's column page posts it for the field (the template, the rule).
+            Func<string, string, string> posted = (page, name) => Regex.Match(((RazorViews.View)((ViewResultBase)MvcCall.Invoke<DevicesController>(_manager.Application, page, "GET", user, sessionId)).View).Html,
+                "<td>" + name + "</td>.*?name=\"property\" value=\"([^\"]*)\"", RegexOptions.Singleline).Groups[1].Value;
+            string fieldColumn = posted("CustomFieldsColumns", "ctrl2-asset-tag"), templateColumn = posted("ConformityColumns", "ctrl2-baseline"), ruleColumn = posted("MonitoringRulesColumns", "ctrl2-rule");
 
             call("GetDevicesList", new[] { "queryId", "0" });
             var columns = call("GetAvailableColumns", new string[0]);
             var filters = call("GetAvailableFilters", new string[0]);
-            foreach (var column in new[] { fieldColumn, templateColumn })
+            foreach (var column in new[] { fieldColumn, templateColumn, ruleColumn })
             {
                 Assert.Contains("\"" + column + "\"", columns);
                 Assert.Contains("\"" + column + "\"", filters);
@@ -127,6 +137,10 @@ namespace Miletia.Web.Manager.Tests
             Assert.Contains("pc-columns-1", rows);
             Assert.Contains("\"CustomFieldCustomField" + fieldId + "\":\"TAG-0042\"", rows);
             Assert.Contains("\"ConformityTemplateConformityTemplate" + templateId + "\":true", rows);
+            Assert.Contains("\"MonitoringRuleDetailsMonitoringRuleDetails" + ruleId + "\":\"1\"", rows);
+            // Removed, the column leaves the list.
+            MvcCall.Invoke<DevicesController>(_manager.Application, "DeleteColumnToDevicesList", "POST", user, sessionId, "property", templateColumn);
+            Assert.DoesNotContain("ConformityTemplate" + templateId, call("GetDevicesList", new[] { "rows", "10", "page", "1", "sidx", "MachineName", "sord", "asc", "groupId", groupId.ToString() }));
         }
 
         [Fact]

@@ -15,7 +15,8 @@ namespace Miletia.Web.Manager.Tests
     /// web controller's transaction, session and error handling, the [Authorize] roles) and the
     /// result executed into the response. MVC's anti-forgery and output-cache filters are left
     /// out: they need a page rendered before and a hosted output cache. The parameters come from
-    /// the query string without ASP.NET's request validation, which needs a hosted application.
+    /// the query string without ASP.NET's request validation, which needs a hosted application;
+    /// the views come from RazorViews.
     /// </summary>
     public static class MvcCall
     {
@@ -32,6 +33,8 @@ namespace Miletia.Web.Manager.Tests
             ValueProviderFactories.Factories.Clear();
             ValueProviderFactories.Factories.Add(new RouteDataValueProviderFactory());
             ValueProviderFactories.Factories.Add(new QueryValues());
+            ViewEngines.Engines.Clear();
+            ViewEngines.Engines.Add(new RazorViews());
         }
 
         private sealed class QueryValues : ValueProviderFactory
@@ -93,6 +96,9 @@ namespace Miletia.Web.Manager.Tests
             }
 
             public override string HttpMethod => _verb;
+
+            // Remote, as the views ask before writing their debug header (which needs a worker request).
+            public override bool IsLocal => false;
         }
 
         private sealed class Invoker : ControllerActionInvoker
