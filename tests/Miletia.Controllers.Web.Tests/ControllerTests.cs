@@ -144,6 +144,12 @@ namespace Miletia.Controllers.Web.Tests
 		}
 
 		[Fact]
+		public void QueuedFirewallStateCommandOpensItsModule()
+		{
+			Assert.Equal("/DeviceSecurity/FirewallStateModule", ControllerEngine.Instance.GetView(new FirewallCommand()));
+		}
+
+		[Fact]
 		public void InventoryPluginGridListsThePluginsOfTheDevice()
 		{
 			var grid = (Grid)Created<InventoryController>().CreatePluginTable(true).Data;

@@ -11,7 +11,7 @@ namespace Miletia.Common.Commands.DeviceSecurity {
 	[Serializable]
 	[Guid(GUID)]
 	public class FirewallCommand : Command<FirewallModel> {
-		public const string GUID = "6E2F1B7D-3C84-4A95-B0D6-81F4C2E9A357";
+		public const string GUID = "5DDEFE1F-0134-4817-8EC9-9628A640A768";
 
 		public override Guid AdapterGuid {
 			get { return new Guid("69D9F157-F651-4569-AAAB-8DA097114098"); }
