@@ -193,6 +193,7 @@ namespace Miletia.Agent.Core
                 AgentStartDate = DateTime.Now,
                 DeviceAgentVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString(),
                 PlatformVersion = Environment.OSVersion.VersionString,
+                OperatingSystemType = AgentUtils.GetOperatingSystemType(),
                 DotNetFrameworkVersion = Environment.Version.ToString(),
                 ProductName = OemConfiguration.ProductName,
                 SynchronisationEnabled = configuration.SynchronisationEnabled,

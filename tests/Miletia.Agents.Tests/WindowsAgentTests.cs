@@ -50,6 +50,8 @@ namespace Miletia.Agents.Tests
                 Assert.Equal(Environment.MachineName, ((AgentInfo)manager.Received("hello")[0]).MachineName);
                 // The build's version, which the manager needs (2.25 and later) to hand out MQTT credentials.
                 Assert.True(new Version(((AgentInfo)manager.Received("hello")[0]).DeviceAgentVersion) >= new Version(2, 25));
+                // Its operating-system type, by which the manager's device menu goes: Linux, where mono-service runs it here.
+                Assert.Equal(Miletia.Common.OperatingSystemType.Linux, ((AgentInfo)manager.Received("hello")[0]).OperatingSystemType);
                 // Its log4net.config writes its log beside it.
                 Assert.True(File.GetLastWriteTimeUtc(Path.Combine(agent.Path, "logs", "XcaliburW.Agent.Windows.exe.log")) > started);
                 Assert.True(AgentFolder.WaitFor(() => Directory.Exists(kept) && Directory.GetFiles(kept).Length == 1, 30));
