@@ -22,6 +22,8 @@ namespace Miletia.Agent.MacOS
             // service was started from.
             Directory.SetCurrentDirectory(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location));
             XmlConfigurator.Configure(LogManager.GetRepository(Assembly.GetEntryAssembly()), new FileInfo("log4net.config"));
+            // No NTP server is configured: the toolkit's log writes its entries at once instead of buffering them.
+            Miletia.Toolkit.Time.NtpClient.Disabled = true;
             Logger.GetLogger(typeof(Launcher), "MiletiaLogger").Info("ServiceBase.Run");
             // The handler is attached before the agent is built, so failures during Init or start
             // are logged too.

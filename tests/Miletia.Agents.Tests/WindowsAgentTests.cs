@@ -52,8 +52,9 @@ namespace Miletia.Agents.Tests
                 Assert.True(new Version(((AgentInfo)manager.Received("hello")[0]).DeviceAgentVersion) >= new Version(2, 25));
                 // Its operating-system type, by which the manager's device menu goes: Linux, where mono-service runs it here.
                 Assert.Equal(Miletia.Common.OperatingSystemType.Linux, ((AgentInfo)manager.Received("hello")[0]).OperatingSystemType);
-                // Its log4net.config writes its log beside it.
+                // Its log4net.config writes its log beside it, the toolkit's entries too.
                 Assert.True(File.GetLastWriteTimeUtc(Path.Combine(agent.Path, "logs", "XcaliburW.Agent.Windows.exe.log")) > started);
+                Assert.Contains("Set the Operating System type to linux", File.ReadAllText(Path.Combine(agent.Path, "logs", "XcaliburW.Agent.Windows.exe.log")));
                 Assert.True(AgentFolder.WaitFor(() => Directory.Exists(kept) && Directory.GetFiles(kept).Length == 1, 30));
                 Assert.Equal(new[] { task.WebGuid }, manager.Received("ackcommands").Cast<IList<Guid>>().Single());
 

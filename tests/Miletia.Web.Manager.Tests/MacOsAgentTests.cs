@@ -27,6 +27,9 @@ namespace Miletia.Web.Manager.Tests
                 agent.Start("mono", "Miletia.Agent.MacOS.exe", Path.Combine(AgentFolder.RepositoryRoot, "stubs", "macOS"));
 
                 Assert.True(AgentFolder.WaitFor(() => _manager.Scalar($"SELECT COUNT(*) FROM wp_agent WHERE LOWER(MachineName) = LOWER('{Environment.MachineName}')") > 0, 60));
+                // Stored with its operating-system type (Linux, where it runs here) and its start in its log.
+                Assert.Equal((long)Miletia.Common.OperatingSystemType.Linux, _manager.Scalar($"SELECT OperatingSystemType FROM wp_agent WHERE LOWER(MachineName) = LOWER('{Environment.MachineName}')"));
+                Assert.Contains("ServiceBase.Run", File.ReadAllText(Path.Combine(agent.Path, "logs", "agent.log")));
             }
         }
     }

@@ -18,6 +18,8 @@ namespace Miletia.Agent.Core.Service
         {
             // log4net.config beside the program: a service starts in another directory.
             Logger.ConfigureBeside(typeof(AgentWindowsService).Assembly);
+            // No NTP server is configured: the toolkit's log writes its entries at once instead of buffering them.
+            Miletia.Toolkit.Time.NtpClient.Disabled = true;
             Run(new AgentWindowsService());
         }
     }
