@@ -122,7 +122,7 @@ namespace Miletia.InstallScreen.Launcher
         }
 
         /// <summary>
-        /// This copies the exe, its config, CommandLine.dll and two Miletia DLLs into
+        /// This copies the exe, its config, CommandLine.dll, two Miletia DLLs and log4net into
         /// ApplicationData\ProductName, deleting each old copy first. All copies finish before
         /// Process.Start, so the copy starts next to its libraries. Any I/O error is logged as
         /// fatal and rethrown.
@@ -168,6 +168,15 @@ namespace Miletia.InstallScreen.Launcher
                 if (File.Exists(miletiaCommonWDllPathShadow))
                     File.Delete(miletiaCommonWDllPathShadow);
                 File.Copy(miletiaCommonWDllPath, miletiaCommonWDllPathShadow);
+
+                //copy log4net.dll and log4net.config, which Main configures the logs from
+                foreach (var name in new[] { "log4net.dll", "log4net.config" })
+                {
+                    var pathShadow = Path.Combine(folderPathlogs, name);
+                    if (File.Exists(pathShadow))
+                        File.Delete(pathShadow);
+                    File.Copy(Path.Combine(AssemblyCurrentDirectory, name), pathShadow);
+                }
 
                 // Example: -p "C:\App" -i 1234 -s. The child then skips PID 1234 when it looks for
                 // duplicates.
