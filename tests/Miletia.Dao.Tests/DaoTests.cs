@@ -68,9 +68,10 @@ namespace Miletia.Dao.Tests
                 context.Create<DaoAgent>().Save(new AgentPoco(identifier) { MachineName = "mac-1", DeviceAgentVersion = "2.38.8.0" });
             }
 
-            // A partial answer, as the macOS agent's: a processor, no bios, disks or software.
+            // A partial answer, as the macOS agent's: a processor and a board, no bios, disks or software.
             var hardware = new HardwareInformationModel();
             hardware.HardwareModelsList.Add(new ProcessorModel { Type = "Apple M2" });
+            hardware.HardwareModelsList.Add(new BaseBoardModel { Manufacturer = "Apple", Model = "Mac14,2" });
             var answer = new ExportInventoryModel();
             answer.Commands.Add(new HardwareInformationCommand { Model = hardware });
             using (var context = DaoContext.Create())
@@ -82,6 +83,7 @@ namespace Miletia.Dao.Tests
             using (var context = DaoContext.Create(true))
             {
                 Assert.Equal("Apple M2", context.Create<DaoAgent>().Get(identifier).Inventory.Processors.Single().Model);
+                Assert.Equal("Mac14,2", context.Create<DaoAgent>().Get(identifier).Inventory.MotherBoard.Model);
             }
         }
 

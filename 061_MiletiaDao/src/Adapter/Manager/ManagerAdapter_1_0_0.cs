@@ -1965,7 +1965,7 @@ namespace Miletia.Dao.Adapter.Manager
             {
                 poco.Serial = baseBoardModelDto.SerialNumber;
                 poco.Manufacturer = baseBoardModelDto.Manufacturer;
-                poco.Model = baseBoardModelDto.Name;
+                poco.Model = baseBoardModelDto.Model;
             }
             else
             {
