@@ -340,6 +340,8 @@ namespace Miletia.Agent.Core
         public bool RefreshServer(bool doInventory = false)
         {
             AgentInfo.HelloDate = DateTime.Now;
+            // The device's networks, which the manager keeps for it (none without an inventory adapter).
+            AgentInfo.Networks = ExecuteCommand(new NetworksInformationLightCommand()).ResponseValue as NetworksBaseModel;
             try
             {
                 AgentInfo.AgentIdentity = AdapterCommon.GenerateIdentity(configuration);
