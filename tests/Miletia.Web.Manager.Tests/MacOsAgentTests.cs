@@ -30,6 +30,8 @@ namespace Miletia.Web.Manager.Tests
                 // Stored with its operating-system type (Linux, where it runs here) and its start in its log.
                 Assert.Equal((long)Miletia.Common.OperatingSystemType.Linux, _manager.Scalar($"SELECT OperatingSystemType FROM wp_agent WHERE LOWER(MachineName) = LOWER('{Environment.MachineName}')"));
                 Assert.Contains("ServiceBase.Run", File.ReadAllText(Path.Combine(agent.Path, "logs", "agent.log")));
+                // Its hello carries its networks, kept as the device's.
+                Assert.True(AgentFolder.WaitFor(() => _manager.Scalar($"SELECT COUNT(*) FROM wp_network n JOIN wp_agent a ON a.Id = n.agent_Id WHERE LOWER(a.MachineName) = LOWER('{Environment.MachineName}') AND n.MacAddress <> ''") > 0, 60));
             }
         }
     }
