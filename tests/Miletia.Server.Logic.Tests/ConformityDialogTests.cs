@@ -6,6 +6,7 @@ using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Conformity;
 using Miletia.Manager.Common.Domain.Inventory.System;
 using Miletia.Manager.Conformity;
+using Miletia.Web.Manager.ControllersUtils;
 using Xunit;
 
 namespace Miletia.Server.Logic.Tests
@@ -56,6 +57,22 @@ namespace Miletia.Server.Logic.Tests
                 Assert.True(ConformityEngine.Instance.CalculateConformityPropertyResult(rule, matching, null).Result, rule.Type);
                 Assert.False(ConformityEngine.Instance.CalculateConformityPropertyResult(rule, other, null).Result, rule.Type);
             }
+        }
+
+        [Fact]
+        public void AnEachRuleKeepsItsScopeWhenItsTemplateIsSavedAgain()
+        {
+            var network = new ConformityCreationWebDialog { Properties = new List<ConformityPropertyCreationJson>() };
+            ConformityUtils.GetPropertyDialogCardAndDisksConfiguration(TypeOfCardsAndDisksProperty.Network, network);
+            var template = new ConformityTemplatePoco();
+            template.Properties.Add(Rule(network, "QueryNetwork_Gateway", "10.0.0.1", ConformityValueType.Each));
+            var saved = new List<ConformityPropertyPoco>();
+
+            // The form opens the template and posts its rules back unchanged.
+            ConformityControllerUtils.AddGroupProperties(template, ConformityControllerUtils.EditionGetPropertiesData(template, null, null), null, 1, null, saved);
+
+            Assert.Equal(ConformityValueType.Each, saved.Single().ValueType);
+            Assert.False(ConformityEngine.Instance.CalculateConformityPropertyResult(saved.Single(), Agent("Windows 10 Pro", "192.168.1.254"), null).Result);
         }
     }
 }

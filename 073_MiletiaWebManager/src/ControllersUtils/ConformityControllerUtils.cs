@@ -52,8 +52,8 @@ namespace Miletia.Web.Manager.ControllersUtils
                 var propertyType = new JsonFormResult { name = "propertyType", value = string.Format("{0}|{1}", split.FirstOrDefault(), ConformityUtils.GetCustomValueLocalization(rule, customValuesLocalizations, true)) };
                 var inventoryType = new JsonFormResult { name = "inventoryType", value = ConformityUtils.GetCustomValueLocalization(rule, customValuesLocalizations, false) };
                 var valuePropertyType = new JsonFormResult { name = "valuePropertyType", value = ((int)rule.PropertyType).ToString() };
-                // ValueType All is not sent, so on submit the missing field falls back to scope 3.
-                if (rule.ValueType != ConformityValueType.All)
+                // ValueType None is not sent, as on submit a missing field falls back to it (3).
+                if (rule.ValueType != ConformityValueType.None)
                 {
                     var applicationScope = new JsonFormResult { name = "applicationScope", value = ((int)rule.ValueType).ToString() };
                     json.Add(applicationScope);
