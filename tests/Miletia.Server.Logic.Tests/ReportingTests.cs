@@ -2,8 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
+using Miletia.Common.Commands.Inventory;
+using Miletia.Common.Models.Inventory;
+using Miletia.Common.Models.ProfilManagement;
 using Miletia.Dao;
+using Miletia.Dao.Adapter;
 using Miletia.Dao.Repository.Common;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.ReportingEngine;
@@ -22,17 +27,30 @@ namespace Miletia.Server.Logic.Tests
         public void FilteredAgentReportIsExportedAsCsvAndJson()
         {
             MariaDb.Initialize();
+            var lab1 = Guid.NewGuid();
             using (var context = DaoContext.Create())
             {
                 var dao = context.Create<DaoAgent>();
-                dao.Save(new AgentPoco(Guid.NewGuid()) { MachineName = "LAB-001", Domain = "lab", EnrollementState = EnrollementState.Enrolled });
+                dao.Save(new AgentPoco(lab1) { MachineName = "LAB-001", Domain = "lab", EnrollementState = EnrollementState.Enrolled, DeviceAgentVersion = "2.38.8.0", Networks = { new NetworkPoco { IpAddress = "192.168.1.10" } } });
                 dao.Save(new AgentPoco(Guid.NewGuid()) { MachineName = "LAB-002", Domain = "lab" });
                 dao.Save(new AgentPoco(Guid.NewGuid()) { MachineName = "office-7", Domain = "hq" });
             }
 
+            // Two inventories of LAB-001: the second one's networks replace the first one's.
+            foreach (var ip in new[] { "10.0.0.7", "10.0.0.8" })
+            {
+                var answer = new ExportInventoryModel();
+                answer.Commands.Add(new NetworkInformationsCommand { Model = new NetworkInterfacesModel { new NetworkInterfaceModel { IpAddress = ip, MacAddress = "AA-BB-CC-00-00-01" } } });
+                using (var context = DaoContext.Create())
+                {
+                    var agent = context.Create<DaoAgent>().Get(lab1);
+                    Assert.True(AdapterFactory.GetManagerAdapter(agent, context.Transaction).Parser.Parse(agent, answer));
+                }
+            }
+
             var query = new ReportingQuery("agents")
             {
-                Properties = new List<QueryProperty> { new QueryProperty("MachineName"), new QueryProperty("Domain") },
+                Properties = new List<QueryProperty> { new QueryProperty("MachineName"), new QueryProperty("Domain"), new QueryProperty("Inventory.Networks.IpAddress"), new QueryProperty("Inventory.Networks.MacAddress") },
                 Filter = new QueryValueFilter { Property = "MachineName", Value = "LAB-*" },
                 Orders = new List<QueryOrder> { new QueryOrder { Property = "MachineName", OrderType = QueryOrder.Type.Descending } }
             };
@@ -41,16 +59,20 @@ namespace Miletia.Server.Logic.Tests
                 var rows = new QueryBuilderAgent(context.Transaction.Session, query).GetData<object>();
 
                 var csv = Encoding.GetEncoding(1252).GetString(new ReportingExportFormatter("CSV").Format(query.Properties, rows, CultureInfo.InvariantCulture));
-                Assert.Equal("sep=;\r\nMachineName;Domain\r\nLAB-002;lab\r\nLAB-001;lab\r\n", csv.Replace(Environment.NewLine, "\r\n"));
+                Assert.Equal("sep=;\r\nMachineName;Domain;InventoryNetworksIpAddress;InventoryNetworksMacAddress\r\nLAB-002;lab;;\r\nLAB-001;lab;10.0.0.8;AA-BB-CC-00-00-01\r\n", csv.Replace(Environment.NewLine, "\r\n"));
 
                 var json = JArray.Parse(Encoding.UTF8.GetString(new ReportingExportFormatter("JSON").Format(query.Properties, rows, CultureInfo.InvariantCulture)));
                 Assert.Equal(2, json.Count);
                 Assert.Equal("LAB-002", (string)json[0]["MachineName"]);
+                Assert.Equal("10.0.0.8", (string)json[1]["Inventory.Networks.IpAddress"]);
 
                 // An enum value is shown under its stored member's name, not a later alias's.
                 var state = new List<QueryProperty> { new QueryProperty("MachineName"), new QueryProperty("EnrollementState") };
                 var states = Encoding.UTF8.GetString(new ReportingExportFormatter("JSON").Format(state, new QueryBuilderAgent(context.Transaction.Session, new ReportingQuery("agents") { Properties = state, Filter = query.Filter }).GetData<object>(), CultureInfo.InvariantCulture));
                 Assert.Contains("\"Enrolled\"", states);
+
+                // The agent's own networks, from its hello, stay apart from its inventory's.
+                Assert.Equal("192.168.1.10", context.Create<DaoAgent>().Get(lab1).Networks.Single().IpAddress);
             }
         }
     }

@@ -172,9 +172,9 @@ namespace Miletia.Dao.Mapping.Config
             // Replacing the collection instance instead of clearing it is rejected by NHibernate.
             HasMany<ApplicationProfilPoco>(l => l.Connections).KeyColumn("agent_Id").Cascade.AllDeleteOrphan().LazyLoad();
             HasMany<DeviceUserPoco>(l => l.DeviceUsers).KeyColumn("agent_Id").Cascade.AllDeleteOrphan().LazyLoad();            
-            // The key column is NOT NULL, so NHibernate writes agent_Id in the insert itself. The
-            // agent must therefore be saved before or with its networks.
-            HasMany<NetworkPoco>(l => l.Networks).KeyColumn("agent_Id").Not.KeyNullable().Cascade.AllDeleteOrphan().Not.LazyLoad();
+            // wp_network also holds the inventory's networks, which have no agent_Id, so this key
+            // stays nullable.
+            HasMany<NetworkPoco>(l => l.Networks).KeyColumn("agent_Id").Cascade.AllDeleteOrphan().Not.LazyLoad();
             Map(x => x.KeyboardLanguage);
             Map(x => x.KeyboardRepeatDelay);
             Map(x => x.KeyboardRepeatRate);

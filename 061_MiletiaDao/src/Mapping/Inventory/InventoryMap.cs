@@ -57,6 +57,9 @@ namespace Miletia.Dao.Mapping.Inventory
             // column.
             HasMany(l => l.ApplicationsInstalled).KeyColumn("inventory_Id").Not.KeyNullable().Cascade.AllDeleteOrphan().LazyLoad().Cache.ReadWrite();
             HasMany(l => l.Services).KeyColumn("inventory_Id").Not.KeyNullable().Cascade.AllDeleteOrphan().LazyLoad().Cache.ReadWrite();
+            // wp_network also holds the agent's own networks, which have no inventory_Id, so this
+            // key stays nullable.
+            HasMany(l => l.Networks).KeyColumn("inventory_Id").Cascade.AllDeleteOrphan().LazyLoad();
         }
 
     }
