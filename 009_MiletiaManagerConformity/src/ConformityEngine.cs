@@ -1235,6 +1235,7 @@ namespace Miletia.Manager.Conformity
                     resultValue.AgentValue = agentValue_str;
                     break;
                 case ConformityUnitType.Nbr:
+                case ConformityUnitType.MegaHertz:
                 case ConformityUnitType.Months:
                 case ConformityUnitType.Years:
                     resultValue.Result = CheckIntegerValueIsCorrect(agentValue_str, property);
@@ -1406,7 +1407,6 @@ namespace Miletia.Manager.Conformity
                 case ConformityOperatorType.Greather:
                     result = compareToResult > -1 && compareToResult != 0;
                     break;
-                case ConformityOperatorType.Interval:
                 case ConformityOperatorType.Between:
                     // The two bounds are accepted in either order, and both ends are inclusive.
                     result = compareToResult > -1 && compareToResultEnd < 1;

@@ -36,16 +36,20 @@ namespace Miletia.Common.Conformity
         PublishedRule = Published,
         NotPublishedRule = NotPublished,
 
+        // Names the conformity engine, dialog and pages use for the operators above, same values:
+        // the ranges of numbers, sizes, versions and dates are Between; a monitoring rule is
+        // published (Enabled), not published (Disabled) or without an open incident (Active, Normal).
+        Interval = Between,
+        Range = Between,
+        RangeDate = Between,
+        Enabled = Published,
+        Disabled = NotPublished,
+        Active = NotHavingIncident,
+        Normal = NotHavingIncident,
+
         // Operators the list above lacks (numbered explicitly after UnSelected).
-        Interval = 16,
-        Range = 17,
-        RangeDate = 18,
         BetweenEqual = 19,
         Never = 20,
-        Normal = 21,
-        Active = 22,
-        Enabled = 23,
-        Disabled = 24,
         Unknown = 25
     }
 }

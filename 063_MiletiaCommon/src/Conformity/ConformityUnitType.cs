@@ -27,18 +27,17 @@ namespace Miletia.Common.Conformity
         BuildNumber,
 
         // Units the list above lacks, numbered after BuildNumber.
-        Day = 21,
         Months = 22,
         Years = 23,
         FloatingDataGB = 24,
         FloatingDataMB = 25,
-        MonitoringRuleCommand = 26,
         MultipleFormats = 27,
         TextAndNumeric = 28,
         ArrayString = 29,
 
         // Short names the conformity engine and pages use for the units above; same values.
         Date = DateTime,
+        Day = DateTime,
         ValueAsDate = DateTime,
         B = Bytes,
         FixedDataBytes = Bytes,
@@ -66,6 +65,7 @@ namespace Miletia.Common.Conformity
         Nbr = Integer,
         Numeric = Integer,
         ValueAsNumber = Integer,
-        ValueAsMhz = MegaHertz
+        ValueAsMhz = MegaHertz,
+        MonitoringRuleCommand = Rules
     }
 }
