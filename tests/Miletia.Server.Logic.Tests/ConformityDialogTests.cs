@@ -71,6 +71,7 @@ namespace Miletia.Server.Logic.Tests
         [Fact]
         public void AnEachRuleKeepsItsScopeWhenItsTemplateIsSavedAgain()
         {
+            MariaDb.Initialize();
             var network = new ConformityCreationWebDialog { Properties = new List<ConformityPropertyCreationJson>() };
             ConformityUtils.GetPropertyDialogCardAndDisksConfiguration(TypeOfCardsAndDisksProperty.Network, network);
             var template = new ConformityTemplatePoco();
