@@ -24,12 +24,14 @@ namespace Miletia.Agents.Tests
             Environment.SetEnvironmentVariable("PATH", MacTools + ":" + path);
             ProcessorModel processor;
             IdentityModel identity;
+            NetworkInterfacesModel networks;
             try
             {
                 var agent = (AgentService)AgentServiceMacOs.GetAgentService();
                 // The processor as the manager's inventory request (AutoInventoryEngine) gets it.
                 var answer = (GenerateInventoryModel)((AdapterCommonBase)agent.AdapterCommon).GenerateInventory(new GenerateInventoryModel { DoConfiguration = true, DoInventory = true });
                 processor = answer.ExportInventoryModel.Commands.OfType<HardwareInformationCommand>().Single().Model.HardwareModelsList.OfType<ProcessorModel>().Single();
+                networks = answer.ExportInventoryModel.Commands.OfType<NetworkInformationsCommand>().Single().Model;
                 identity = (IdentityModel)((AdapterCommonBase)agent.AdapterCommon).GenerateIdentity((Miletia.Common.Models.IModelCommand)null);
             }
             finally
@@ -41,6 +43,8 @@ namespace Miletia.Agents.Tests
             Assert.Equal(cpuName, processor.Name);
             Assert.Equal(cpuName, processor.Type);
             Assert.Equal(Environment.ProcessorCount.ToString(), processor.Number);
+            // The inventory's networks, which the manager keeps for its reports (Inventory.Networks).
+            Assert.Contains(networks, x => !string.IsNullOrEmpty(x.IpAddress));
             Assert.False(string.IsNullOrWhiteSpace(identity.Computer.Model));
             Assert.NotEmpty(identity.DiskDrives);
             Assert.All(identity.DiskDrives, disk => Assert.False(string.IsNullOrEmpty(disk.Model)));

@@ -258,7 +258,7 @@ namespace Miletia.Agent.Core.Adapters
 
         /// <summary>
         /// Builds a reduced copy of the full network inventory by running the network command
-        /// through the executor; if the response is not a ModelList of NetworkInterfaceModel the
+        /// through the executor; if the response is not a list of NetworkInterfaceModel the
         /// result is an empty list.
         /// </summary>
         public IModel NetworkInformationLight(IModelCommand modelCommand = null)
@@ -266,7 +266,7 @@ namespace Miletia.Agent.Core.Adapters
             var networkBaseInformations = new NetworksBaseModel();
 
             var networkInformationsCommand = new NetworkInformationsCommand();
-            var model = this.AgentService.ExecuteCommand(networkInformationsCommand).ResponseValue as ModelList<NetworkInterfaceModel>;
+            var model = this.AgentService.ExecuteCommand(networkInformationsCommand).ResponseValue as IModelList<NetworkInterfaceModel>;
             if (model != null)
             {
                 networkBaseInformations.AddRange(model.Select(m => new NetworkBaseModel {

@@ -35,7 +35,7 @@ namespace Miletia.Agent.MacOS.Adapters
     public override IModel NetworkInformations(IModelCommand modelCommand = null)
     {
       Logger.GetLogger((object) this).Debug("Start NetworkInformations()");
-      IModelList<NetworkInterfaceModel> ns = (IModelList<NetworkInterfaceModel>) new ModelList<NetworkInterfaceModel>();
+      IModelList<NetworkInterfaceModel> ns = (IModelList<NetworkInterfaceModel>) new NetworkInterfacesModel();
       IList<string> stringList1 = (IList<string>) new List<string>();
       IList<string> stringList2 = (IList<string>) new List<string>();
       string str = ((LaunchCmdModel) AgentService.ExecuteCommand((ICommand<IModelCommand>) new LaunchCmdCommand()
