@@ -8,7 +8,7 @@ namespace Miletia.Manager.Common.Domain.Config
 	/// One network adapter of a device; AgentPoco.Networks holds these.
 	/// </summary>
 	[Serializable()]
-	public  class NetworkPoco : Entity
+	public  class NetworkPoco : Entity, IEquatable<NetworkPoco>
 	{
 		[ReportingOperators("Equals", "Like")]
 		public virtual string AdapterName { get; set; }
@@ -58,5 +58,27 @@ namespace Miletia.Manager.Common.Domain.Config
 	    public NetworkPoco()
 		{
 		}
+
+        /// <summary>
+        /// Two networks are equal when all their values match (Id is not compared), so an
+        /// inventory's networks are merged as its other lists are.
+        /// </summary>
+        public virtual bool Equals(NetworkPoco other)
+        {
+            return other != null && AdapterName == other.AdapterName && IpAddress == other.IpAddress && Netmask == other.Netmask
+                   && NetworkAddress == other.NetworkAddress && Gateway == other.Gateway && Dns == other.Dns && MacAddress == other.MacAddress
+                   && Dhcp == other.Dhcp && IpStatus == other.IpStatus && DnsAuto == other.DnsAuto && DnsSecondary == other.DnsSecondary
+                   && Domain == other.Domain && SettingId == other.SettingId && Speed == other.Speed;
+        }
+
+        public override bool Equals(object obj)
+        {
+            return Equals(obj as NetworkPoco);
+        }
+
+        public override int GetHashCode()
+        {
+            return base.GetHashCode();
+        }
 	}
 }

@@ -2825,14 +2825,8 @@ namespace Miletia.Dao.Adapter.Manager
                 LoadDevicePointOfService(agent.Inventory.PointOfServices, inventory.PointOfServices, _logger);
                 LoadInventory(agent.Inventory.Qfes, inventory.Qfes, _logger);
                 LoadInventory(agent.Inventory.Services, inventory.Services, _logger);
-                // NetworkPoco has no equality to merge by, so the reported networks replace the
-                // stored ones, cleared in place as the mapped collection must stay the same.
                 agent.Inventory.Networks = agent.Inventory.Networks ?? new List<NetworkPoco>();
-                agent.Inventory.Networks.Clear();
-                foreach (var network in inventory.Networks ?? new List<NetworkPoco>())
-                {
-                    agent.Inventory.Networks.Add(network);
-                }
+                LoadInventory(agent.Inventory.Networks, inventory.Networks ?? new List<NetworkPoco>(), _logger);
 
                 // The product name is filled from the computer model only when still blank, so a
                 // name set earlier is never overwritten.
