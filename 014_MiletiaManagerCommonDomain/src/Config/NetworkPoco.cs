@@ -78,7 +78,7 @@ namespace Miletia.Manager.Common.Domain.Config
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return (SettingId + "|" + MacAddress + "|" + IpAddress).GetHashCode();
         }
 	}
 }

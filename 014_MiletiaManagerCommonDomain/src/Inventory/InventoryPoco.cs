@@ -63,6 +63,6 @@ namespace Miletia.Manager.Common.Domain.Inventory
 
         public virtual IList<ServicePoco> Services { get; set; } = new List<ServicePoco>();
 
-        public virtual IList<NetworkPoco> Networks { get; set; }
+        public virtual IList<NetworkPoco> Networks { get; set; } = new List<NetworkPoco>();
     }
 }

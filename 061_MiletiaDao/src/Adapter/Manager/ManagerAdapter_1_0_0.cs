@@ -2825,8 +2825,7 @@ namespace Miletia.Dao.Adapter.Manager
                 LoadDevicePointOfService(agent.Inventory.PointOfServices, inventory.PointOfServices, _logger);
                 LoadInventory(agent.Inventory.Qfes, inventory.Qfes, _logger);
                 LoadInventory(agent.Inventory.Services, inventory.Services, _logger);
-                agent.Inventory.Networks = agent.Inventory.Networks ?? new List<NetworkPoco>();
-                LoadInventory(agent.Inventory.Networks, inventory.Networks ?? new List<NetworkPoco>(), _logger);
+                LoadInventory(agent.Inventory.Networks, inventory.Networks, _logger);
 
                 // The product name is filled from the computer model only when still blank, so a
                 // name set earlier is never overwritten.
