@@ -105,8 +105,8 @@ namespace Miletia.ReportingEngine.Builders.Inventory
             NetworkPoco network = null;
 
             if (typeof (T) == typeof (NetworkPoco))
-                return Projections.Property<T>(x => rootPoco.DnsSecondary);
-            return Projections.Property<T>(x => network.DnsSecondary);
+                return Projections.Property<T>(x => rootPoco.Dns);
+            return Projections.Property<T>(x => network.Dns);
         }
 
         private IProjection GetDnsSecondaryProjection<T>()
