@@ -198,11 +198,11 @@ namespace Miletia.ReportingEngine.Builders
             {
                 try
                 {
-                    // The array is sized by the non-null entries, but the loop indexes the
-                    // original list. A null entry therefore shortens the range of positions that
-                    // get processed.
+                    // The array is sized by the non-null entries and filled in list order,
+                    // skipping null entries.
                     var projections = new IProjection[properties.Count(x => x != null)];
-                    for (int i = 0; i < properties.Count(x => x != null); i++)
+                    var projectionIndex = 0;
+                    for (int i = 0; i < properties.Count; i++)
                     {
                         if (properties[i] != null)
                         {
@@ -221,7 +221,7 @@ namespace Miletia.ReportingEngine.Builders
                                 counterProjection = projection;
                             }
 
-                            projections[i] = projection;
+                            projections[projectionIndex++] = projection;
                         }
                     }
 
@@ -660,9 +660,8 @@ namespace Miletia.ReportingEngine.Builders
                         {
                             // A long value on a DateTime column holds DateTime.ToBinary data. The
                             // column is rendered as text and LIKE-matched against the short date
-                            // plus '*', selecting the whole day. The short-date text depends on
-                            // the current culture, so it must match the database text format for
-                            // hits to occur.
+                            // plus '*', selecting the whole day. The date text uses the
+                            // year-month-day form of the database text format.
                             var dateTimeVal = DateTime.FromBinary((long)filter.Value);
                             string SqlConvertDateForFilter;
                             if (DialectExtensions.IsMySqlDialect)
@@ -677,7 +676,7 @@ namespace Miletia.ReportingEngine.Builders
                                 SqlConvertDateForFilter = CreateSqlFunction("ConvertDateForFilter", typeof(string), string.Format(ConvertDateForFilterSqlServer, "@date"), "@date datetime");
                             }
 
-                            value = GetLikeValue(dateTimeVal.ToShortDateString() + "*");
+                            value = GetLikeValue(dateTimeVal.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "*");
                             projection = CreateSqlFunction(SqlConvertDateForFilter, typeof(bool), Projections.Cast(NHibernateUtil.DateTime, projection));
                         }
                         else if (filter.Value is bool && DialectExtensions.IsMySqlDialect)
@@ -741,9 +740,9 @@ namespace Miletia.ReportingEngine.Builders
             string[] enSuffixes = { "bytes", "kb", "mb", "gb", "tb" };
             string value = Regex.Match(filterValue, @"^[0-9]+(\.[0-9]+)?").Value;
             // Everything after the numeric prefix is the unit, e.g. "1.5 Mo" gives value "1.5" and
-            // unit "mo". Input without a unit leaves the interval at (0, 0).
+            // unit "mo". Input without a unit is taken as bytes.
             string suffixe = filterValue.Remove(0, value.Length).Trim().ToLower();
-            if (suffixe.Length > 0)
+            if (suffixe.Length > 0 || value.Length > 0)
             {
                 double valueAsDouble = 0;
                 if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out valueAsDouble))
@@ -823,9 +822,9 @@ namespace Miletia.ReportingEngine.Builders
 
                     // A max date is widened to the last millisecond of its day, so a date-only
                     // bound includes the whole day, e.g. 2020-01-05 becomes 2020-01-05
-                    // 23:59:59.999. An unparsable string yields DateTime.MinValue and is widened
-                    // the same way.
-                    if (val == DateTime.MaxValue)
+                    // 23:59:59.999. An unparsable string yields DateTime.MinValue and is treated
+                    // as no upper bound.
+                    if (val == DateTime.MaxValue || val == DateTime.MinValue)
                     {
                         maxVal = null;
                     }
