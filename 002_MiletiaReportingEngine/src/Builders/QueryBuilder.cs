@@ -85,7 +85,7 @@ namespace Miletia.ReportingEngine.Builders
             if (expression is MemberExpression)
                 name = (expression as MemberExpression).Member.Name;
             else if (expression is UnaryExpression)
-                name = GetPropertyName((expression as UnaryExpression).Operand);
+                name = GetPropertyName((expression as UnaryExpression).Operand, property);
             else if (expression is ConstantExpression)
                 name = (expression as ConstantExpression).Value.ToString();
             else if (expression is MethodCallExpression)
