@@ -29,7 +29,7 @@ namespace Miletia.ReportingEngine.Builders
                                                     "FROM [wp_monitoring_rule] rules left outer join [wp_monitoring_rule_assigned] ruleassigned on ruleassigned.MonitoringRule_Id = rules.Id " +
                                                     " and ruleassigned.Agent_Id is null " +
                                                     "or (ruleassigned.Agent_Id = {0} and rules.id = ruleassigned.MonitoringRule_Id) " +
-                                                    "left outer join [wp_incident_management] incident on rules.Id = incident.MonitoringRule_Id and incident.Agent_Id = ruleassigned.Agent_Id or incident.Agent_Id is null " +
+                                                    "left outer join [wp_incident_management] incident on rules.Id = incident.MonitoringRule_Id and (incident.Agent_Id = ruleassigned.Agent_Id or incident.Agent_Id is null) " +
                                                     "where rules.id = {1} and incident.Agent_Id is null " +
                                                     "or incident.Id = (SELECT max(Id) FROM [wp_incident_management] where Agent_Id = {0} and MonitoringRule_Id = {1})";
 
