@@ -204,11 +204,11 @@ namespace Miletia.ReportingEngine.Builders
         /// <returns>The <see cref="Projection"/></returns>
         private IProjection GetRecurrentProjection<T1>()
         {
-            // Unlike the other projections, this always uses the nested task alias, even when
-            // TaskPoco is the root.
+            // Like the other projections, this uses the root alias when TaskPoco is the root,
+            // otherwise the nested task alias.
             TaskPoco task = null;
 
-            var arguments = new IProjection[] { Projections.Property(() => task.Id) };
+            var arguments = new IProjection[] { typeof(T1) == typeof(TaskPoco) ? Projections.Property<T1>(x => rootPoco.Id) : Projections.Property<T1>(x => task.Id) };
 
             var sqlFunction = "";
 
