@@ -35,22 +35,22 @@ namespace Miletia.ReportingEngine
 					if (property.Property.StartsWith("ConformityTemplate"))
 					{
 						// A null column list counts as "not visible", so the column is dropped.
-						// Matching uses EndsWith, so id 1 also matches a property ending in 11.
-						if (QueryBuilderConformity.ConformityColumns.GetData(currentUserId, true)?.Exists(x => property.Property.EndsWith(x.Id.ToString())) != true)
+						// Matching needs the whole trailing number to equal the id, so id 1 does not match 11.
+						if (QueryBuilderConformity.ConformityColumns.GetData(currentUserId, true)?.Exists(x => EndsWithId(property.Property, x.Id.ToString())) != true)
 						{
 							propertyToRemove.Add(property);
 						}
 					}
 					else if (property.Property.StartsWith("CustomField"))
 					{
-						if (QueryBuilderCustomField.CustomFieldColumns.GetData(currentUserId, true)?.Exists(x => property.Property.EndsWith(x.Id.ToString())) != true)
+						if (QueryBuilderCustomField.CustomFieldColumns.GetData(currentUserId, true)?.Exists(x => EndsWithId(property.Property, x.Id.ToString())) != true)
 						{
 							propertyToRemove.Add(property);
 						}
 					}
 					else if (property.Property.StartsWith("MonitoringRuleDetails"))
 					{
-						if (QueryBuilderMonitoringRuleDetails.MonitoringRuleColumns.GetData(currentUserId, true)?.Exists(x => property.Property.EndsWith(x.Id.ToString())) != true)
+						if (QueryBuilderMonitoringRuleDetails.MonitoringRuleColumns.GetData(currentUserId, true)?.Exists(x => EndsWithId(property.Property, x.Id.ToString())) != true)
 						{
 							propertyToRemove.Add(property);
 						}
@@ -67,5 +67,15 @@ namespace Miletia.ReportingEngine
 		}
 
 		#endregion
+
+		private static bool EndsWithId(string property, string id)
+		{
+			if (!property.EndsWith(id))
+			{
+				return false;
+			}
+			int before = property.Length - id.Length - 1;
+			return before < 0 || !char.IsDigit(property[before]);
+		}
 	}
 }
