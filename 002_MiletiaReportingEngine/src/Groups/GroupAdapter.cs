@@ -107,11 +107,14 @@ namespace Miletia.ReportingEngine.Groups
 						var group = daoGroup.Get(groupFilter.GroupId);
 
 						// Group id 0 with no stored group means devices with no group. Any other
-						// missing id is passed on as null, and ExtractGroupFilter then returns
-						// null for it.
+						// missing id is rejected with an ArgumentException.
 						if (group == null && groupFilter.GroupId == 0)
 						{
 							filter = ExtractNoGroupFilter();
+						}
+						else if (group == null)
+						{
+							throw new ArgumentException(string.Format("Group {0} does not exist.", groupFilter.GroupId), "groupFilters");
 						}
 						else
 						{
@@ -125,8 +128,7 @@ namespace Miletia.ReportingEngine.Groups
 					else
 					{
 						// Filters are chained left-deep, so three filters give ((f1 AND f2) AND
-						// f3). A null filter from an unknown group still becomes one side of an
-						// AND.
+						// f3).
 						queryFilter = new QueryFilterAnd()
 						{
 							Left = queryFilter,
