@@ -320,9 +320,9 @@ namespace Miletia.ReportingEngine
 						}
 					}
 
-					// Values are not quoted or escaped, so a value containing ';' adds a column in
-					// that row.
-					stringBuilder.AppendLine(string.Join(";", resultLine));
+					// Values containing ';' or '"' are quoted, with inner quotes doubled, so each row
+					// keeps one cell per header.
+					stringBuilder.AppendLine(string.Join(";", resultLine.Select(EscapeCsvValue)));
 				}
 
 				string resultString = stringBuilder.ToString();
@@ -357,6 +357,18 @@ namespace Miletia.ReportingEngine
 			}
 
 			return outputName;
+		}
+
+		private static string EscapeCsvValue(object value)
+		{
+			string text = value == null ? string.Empty : value.ToString();
+
+			if (text.IndexOf(';') >= 0 || text.IndexOf('"') >= 0)
+			{
+				return "\"" + text.Replace("\"", "\"\"") + "\"";
+			}
+
+			return text;
 		}
 
 		#endregion

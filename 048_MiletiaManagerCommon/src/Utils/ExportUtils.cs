@@ -259,7 +259,9 @@ namespace Miletia.Manager.Common.Utils
                 {
                     foreach (string key in csvData.Keys)
                     {
-                        data.Append(csvData[key].ElementAtOrDefault(index));
+                        // A cell holding the separator or a quote is quoted, inner quotes doubled.
+                        string cell = csvData[key].ElementAtOrDefault(index) ?? string.Empty;
+                        data.Append(cell.IndexOf(SEPARATOR) >= 0 || cell.IndexOf('"') >= 0 ? "\"" + cell.Replace("\"", "\"\"") + "\"" : cell);
                         // Every cell, including the last of a row, is followed by the separator.
                         data.Append(SEPARATOR);
                     }
