@@ -121,10 +121,10 @@ namespace Miletia.Manager.Engine
             bool result = false;
             lock (lockList)
             {
-                // The test is "<= 50", so a 51st agent can still be admitted when 50 are already
-                // working.
+                // The test is "< nbThread", so no more than nbThread agents are admitted to work at
+                // once.
                 if (agentsWorking != null &&
-                    agentsWorking.Count() <= 50)
+                    agentsWorking.Count() < nbThread)
                 {
                     result = true;
 
