@@ -29,8 +29,8 @@ namespace Miletia.Manager.Engine
 
         /// <summary>
         /// After the first build, any call made while fewer than 10 controller types are cached
-        /// builds a new instance and rescans the assemblies, outside the lock. Each new instance
-        /// starts with an empty controller cache.
+        /// rescans the assemblies under the lock. The existing instance and its controller cache
+        /// are kept.
         /// </summary>
         public static ControllerEngine Instance
         {
@@ -48,7 +48,10 @@ namespace Miletia.Manager.Engine
                 }
                 else if (cacheTypes.Count < 10)
                 {
-                    instance = new ControllerEngine();
+                    lock (lockInstance)
+                    {
+                        new ControllerEngine();
+                    }
                 }
 
                 return instance;
@@ -101,9 +104,9 @@ namespace Miletia.Manager.Engine
         {
             IControllerCommand ret = null;
 
-            if (cacheTypes.ContainsKey(controllerGuid))
+            lock (lockInstance)
             {
-                lock (lockInstance)
+                if (cacheTypes.ContainsKey(controllerGuid))
                 {
                     if (!cacheControllers.ContainsKey(controllerGuid))
                     {
