@@ -327,6 +327,7 @@ namespace Miletia.Manager.Engine
         private static int _lastComputedPulseFrequency;
         private static int _lastComputedUsedLicensesPulseFrequency;
         private static int _lastCustomPulseFrequency;
+        private static bool _lastCustomModeEnabled;
         private static int _lastCountAgentWithMqtt;
 
         private static void ComputePulseFrequency(Miletia.Common.Logging.ILogger logger)
@@ -351,8 +352,9 @@ namespace Miletia.Manager.Engine
                 bool enabledCustomRestOfChange = Convert.ToBoolean(customMode);
 
                 // A custom value change counts only while custom mode is on. Editing the value
-                // with custom mode off triggers nothing.
-                bool customRateOfChangeChanged = enabledCustomRestOfChange && _lastCustomPulseFrequency != rateOfChange;
+                // with custom mode off triggers nothing. Switching custom mode on or off also
+                // counts as a change.
+                bool customRateOfChangeChanged = enabledCustomRestOfChange != _lastCustomModeEnabled || (enabledCustomRestOfChange && _lastCustomPulseFrequency != rateOfChange);
                 int nonAndroidTotalDevices = licenseUsage.TotalDevices - licenseUsage.TotalAndroidDevices;
                 int nonAndroidLicensedDevices = licenseUsage.LicensedDevices - licenseUsage.LicensedAndroidDevices;
                 // The 10% band keeps the unenrolled frequency from being recomputed on small fleet
@@ -417,6 +419,7 @@ namespace Miletia.Manager.Engine
                 {
                     _lastCustomPulseFrequency = rateOfChange;
                 }
+                _lastCustomModeEnabled = enabledCustomRestOfChange;
             }
             finally
             {
