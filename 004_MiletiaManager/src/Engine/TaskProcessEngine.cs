@@ -1102,8 +1102,8 @@ namespace Miletia.Manager.Engine
             {
                 if (agent.Inventory?.ApplicationsInstalled != null)
                 {
-                    // SingleOrDefault throws if two installed applications share the name.
-                    ApplicationInstalledPoco app = agent.Inventory.ApplicationsInstalled.SingleOrDefault(x => x.Name == appModel.Name);
+                    // When several installed applications share the name, the first one is removed.
+                    ApplicationInstalledPoco app = agent.Inventory.ApplicationsInstalled.FirstOrDefault(x => x.Name == appModel.Name);
                     if (app != default)
                     {
                         agent.Inventory.ApplicationsInstalled.Remove(app);
@@ -1356,8 +1356,13 @@ namespace Miletia.Manager.Engine
                     }
 
                     TaskPoco taskPoco = UpdateTaskFromTemplate(transaction, templatePoco, agent, commandResponseMonitoring);
-                    // UpdateTaskFromTemplate returns null when the template is missing. The
-                    // assignments here then throw.
+                    // UpdateTaskFromTemplate returns null when the template is missing. No task
+                    // is created then.
+                    if (taskPoco == null)
+                    {
+                        return;
+                    }
+
                     taskPoco.PublisherType = PublisherType.Monitoring;
                     taskPoco.PublisherId = monitoringRulePoco.Id;
 
