@@ -382,9 +382,9 @@ namespace Miletia.Adapter.Windows.DeviceSecurity
                       }
                       var consentPromptBehaviorAdmin = (int)registryKey.GetValue("ConsentPromptBehaviorAdmin", null);
                       var consentPromptBehaviorUser = (int)registryKey.GetValue("ConsentPromptBehaviorUser", null);
-                      // A value of 0 for either the admin or the user consent behaviour counts as
-                      // POOR. Any non-zero value for both gives GOOD.
-                      if (consentPromptBehaviorAdmin == 0 || consentPromptBehaviorUser == 0)
+                      // A value of 0 for the admin consent behaviour (elevate without prompting)
+                      // counts as POOR. A user value of 0 denies elevation and is acceptable.
+                      if (consentPromptBehaviorAdmin == 0)
                       {
                           UserAccountControl = WSC_SECURITY_PROVIDER_HEALTH.WSC_SECURITY_PROVIDER_HEALTH_POOR;
                           return;
