@@ -623,7 +623,7 @@ namespace Miletia.Manager.Conformity
                         result = daoPatchManagement.HavingInstalledUpdate(agent, property.Type, property.Value);
                         break;
                     case ConformityOperatorType.NotEqual:
-                        result = !daoPatchManagement.HavingInstalledUpdate(agent, property.Property, property.Value);
+                        result = !daoPatchManagement.HavingInstalledUpdate(agent, property.Type, property.Value);
                         break;
                 }
             }
@@ -990,8 +990,8 @@ namespace Miletia.Manager.Conformity
         {
             object value, agentValueCast;
             bool isCorrect = ManagerCommon.TryCast(typeof(decimal), agentValue, out agentValueCast, System.Globalization.CultureInfo.InvariantCulture);
-            //Agent is sending dot instead of comma so we fix it
-            string value2 = property.Value.Replace(".", ",");
+            //A comma used as decimal mark is turned into a dot for the invariant culture parse
+            string value2 = property.Value.Replace(",", ".");
 
             if (property.Comparator == ConformityOperatorType.Interval)
             {
@@ -1488,7 +1488,7 @@ namespace Miletia.Manager.Conformity
                 if (index == firstPropertyElements.Length - 1)
                 {
                     var enumerable = propertyValue as IEnumerable;
-                    result = GetAllValuesToCheckFromItemList(property, enumerable, element);
+                    result = enumerable != null ? GetAllValuesToCheckFromItemList(property, enumerable, element) : null;
                 }
                 else
                 {
@@ -1709,33 +1709,38 @@ namespace Miletia.Manager.Conformity
             daoTransaction.Begin(false);
             daoTransaction.IsReadOnly = true;
 
-            var daoConformity = _daoFactory.CreateDaoConformity(daoTransaction);
-            var daoGroupManual = _daoFactory.CreateDaoGroupManual(daoTransaction);
-            var groupMoved = daoGroupManual.Get(groupParentId);
-            var groupToMove = daoGroupManual.Get(groupMovedId);
-
-            // Runs only when the first agent id is positive. Otherwise the session is left open.
-            if (agentsFromGroup != null && agentsFromGroup.Count > 0 && agentsFromGroup[0] > 0)
+            try
             {
-                var templates = daoConformity.GetAll();
-                var templatesToRemove = new List<ConformityTemplatePoco>();
-                foreach (var template in templates.Where(x => x != null))
+                var daoConformity = _daoFactory.CreateDaoConformity(daoTransaction);
+                var daoGroupManual = _daoFactory.CreateDaoGroupManual(daoTransaction);
+                var groupMoved = daoGroupManual.Get(groupParentId);
+                var groupToMove = daoGroupManual.Get(groupMovedId);
+
+                // Runs only when the first agent id is positive.
+                if (agentsFromGroup != null && agentsFromGroup.Count > 0 && agentsFromGroup[0] > 0)
                 {
-                    // A template is kept for re-adding when it is granted to the parent group or
-                    // lists the moved group directly.
-                    if ((template.GroupsGranted == null || !template.GroupsGranted.IsGranted(groupMoved)) &&
-                        (template.GroupsGranted == null || groupToMove == null ||
-                         !template.GroupsGranted.Any(x => x.Id == groupToMove.Id)))
-                        continue;
+                    var templates = daoConformity.GetAll();
+                    var templatesToRemove = new List<ConformityTemplatePoco>();
+                    foreach (var template in templates.Where(x => x != null))
+                    {
+                        // A template is kept for re-adding when it is granted to the parent group or
+                        // lists the moved group directly.
+                        if ((template.GroupsGranted == null || !template.GroupsGranted.IsGranted(groupMoved)) &&
+                            (template.GroupsGranted == null || groupToMove == null ||
+                             !template.GroupsGranted.Any(x => x.Id == groupToMove.Id)))
+                            continue;
 
-                    templatesToRemove.Add(template);
+                        templatesToRemove.Add(template);
+                    }
+
+                    if (agentsFromGroup.Count > 0)
+                        CleanAgentsConformityStateAndLaunchCalculation(info, agentsFromGroup, agentsFromGroup, templates.Select(x => x.Id).ToList(), templatesToRemove.Select(x => x.Id).ToList());
                 }
-
-                daoTransaction.CloseSession();
-                if (agentsFromGroup.Count > 0)
-                    CleanAgentsConformityStateAndLaunchCalculation(info, agentsFromGroup, agentsFromGroup, templates.Select(x => x.Id).ToList(), templatesToRemove.Select(x => x.Id).ToList());
             }
-
+            finally
+            {
+                daoTransaction.CloseSession();
+            }
         }
 
         public double ComputeCompliance(ConformityTemplatePoco template, out int devices, out int compliantDevices, int[] scope)
