@@ -1983,10 +1983,11 @@ namespace Miletia.Manager.Conformity
                     output = agents.GroupBy(x => x.WriteFilterType);
                     break;
                 case "Inventory.Processors.Cores":
-                    // The key is the number of processor entries as text, e.g. two processors give
-                    // "2". A null list gives an empty string. An empty list gives "0", unlike the
-                    // architecture and model cases, which give an empty string.
-                    output = agents.GroupBy(x => x.Inventory?.Processors == null ? string.Empty : x.Inventory.Processors.Count().ToString());
+                    // The key is the total core count over all processors as text, e.g. two
+                    // quad-core processors give "8". A null list gives an empty string. An empty
+                    // list gives "0", unlike the architecture and model cases, which give an empty
+                    // string.
+                    output = agents.GroupBy(x => x.Inventory?.Processors == null ? string.Empty : x.Inventory.Processors.Sum(p => p.Cores).ToString());
                     break;
                 case "Inventory.Processors.Model":
                     output = agents.GroupBy(x => x.Inventory?.Processors != null && x.Inventory.Processors.Count > 0
