@@ -26,6 +26,10 @@ public class NotificationQueue
 
     private ThreadX? _queueThread;
 
+    private readonly object _dequeueLock = new object();
+    private bool _dequeueRequested;
+    private bool _dequeueRunning;
+
     private readonly ILogger _logger;
 
     private readonly AndroidEngine _androidEngine;
@@ -88,7 +92,10 @@ public class NotificationQueue
             // Subscribed before Commit so the handler runs when the commit succeeds; a failed
             // commit never starts the dequeue for this row.
             daoTransaction.TransactionCommitted += StartDequeue;
-            daoTransaction.Commit();
+            if (!daoTransaction.Commit())
+            {
+                throw new AndroidDevicesManagementException("Unable to commit PUB/SUB notification to queue");
+            }
         }
         catch (Exception ex)
         {
@@ -126,13 +133,16 @@ public class NotificationQueue
     /// </summary>
     private void StartDequeue()
     {
-        if (_queueThread == null || !_queueThread.IsRunning)
+        lock (_dequeueLock)
         {
-            _queueThread = ThreadManager.CreateThread(Dequeue, "Android_Notification_Dequeue", true);
-        }
+            _dequeueRequested = true;
+            if (_dequeueRunning && _queueThread != null && _queueThread.IsRunning)
+            {
+                return;
+            }
 
-        if (!_queueThread.IsRunning)
-        {
+            _dequeueRunning = true;
+            _queueThread = ThreadManager.CreateThread(Dequeue, "Android_Notification_Dequeue", true);
             _queueThread.Start();
         }
     }
@@ -154,6 +164,10 @@ public class NotificationQueue
         while (true)
         {
             AndroidPubSubNotificationPoco? item = null;
+            lock (_dequeueLock)
+            {
+                _dequeueRequested = false;
+            }
 
             try
             {
@@ -162,6 +176,16 @@ public class NotificationQueue
 
                 if (item == null)
                 {
+                    lock (_dequeueLock)
+                    {
+                        if (_dequeueRequested)
+                        {
+                            continue;
+                        }
+
+                        _dequeueRunning = false;
+                    }
+
                     _logger.Info("No more item found to process, exit loop");
                     break;
                 }
@@ -192,6 +216,16 @@ public class NotificationQueue
                     item.Skip = true;
 
                     dao.Update(item);
+                }
+                else
+                {
+                    _logger.Error("Unable to read the next PUB/SUB notification", ex);
+                    lock (_dequeueLock)
+                    {
+                        _dequeueRunning = false;
+                    }
+
+                    break;
                 }
             }
             finally
