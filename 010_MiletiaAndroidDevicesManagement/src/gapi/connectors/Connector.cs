@@ -60,10 +60,13 @@ namespace Miletia.AndroidDevicesManagement.gapi.connectors
 			// AddQueryParameters runs on every verb; callers pass dictionaries whose values may be
 			// null.
 			var requestUri = new UriBuilder(url).AddQueryParameters(parameters).Uri;
-			var task = this.CreateHttpClientWithAuthorization().PutAsync(requestUri, content);
-			var log = $"PUT request: {requestUri}";
+			using (var httpClient = this.CreateHttpClientWithAuthorization())
+			{
+				var task = httpClient.PutAsync(requestUri, content);
+				var log = $"PUT request: {requestUri}";
 
-			return ExecuteRequest<T>(task, log);
+				return ExecuteRequest<T>(task, log);
+			}
 		}
 
 		protected T Post<T>(string url, IDictionary<string, object> parameters = null, HttpContent content = null)
@@ -71,10 +74,13 @@ namespace Miletia.AndroidDevicesManagement.gapi.connectors
 			if (string.IsNullOrWhiteSpace(url)) throw new ArgumentNullException(nameof(url));
 
 			var requestUri = new UriBuilder(url).AddQueryParameters(parameters).Uri;
-			var task = this.CreateHttpClientWithAuthorization().PostAsync(requestUri, content);
-			var log = $"POST request: {requestUri}";
+			using (var httpClient = this.CreateHttpClientWithAuthorization())
+			{
+				var task = httpClient.PostAsync(requestUri, content);
+				var log = $"POST request: {requestUri}";
 
-			return ExecuteRequest<T>(task, log);
+				return ExecuteRequest<T>(task, log);
+			}
 		}
 
 		protected T Delete<T>(string url, IDictionary<string, object> parameters = null)
@@ -82,10 +88,13 @@ namespace Miletia.AndroidDevicesManagement.gapi.connectors
 			if (string.IsNullOrWhiteSpace(url)) throw new ArgumentNullException(nameof(url));
 
 			var requestUri = new UriBuilder(url).AddQueryParameters(parameters).Uri;
-			var task = this.CreateHttpClientWithAuthorization().DeleteAsync(requestUri);
-			var log = $"DELETE request: {requestUri}";
+			using (var httpClient = this.CreateHttpClientWithAuthorization())
+			{
+				var task = httpClient.DeleteAsync(requestUri);
+				var log = $"DELETE request: {requestUri}";
 
-			return ExecuteRequest<T>(task, log);
+				return ExecuteRequest<T>(task, log);
+			}
 		}
 
 		/// <summary>
@@ -174,7 +183,7 @@ namespace Miletia.AndroidDevicesManagement.gapi.connectors
 					ApiErrorResult rawErrorResult;
 					// Code and Message are copied only when the body parses into the Google error
 					// shape.
-					if (this.IsJson(t.Result, out rawErrorResult))
+					if (this.IsJson(t.Result, out rawErrorResult) && rawErrorResult?.Error != null)
 					{
 						googleRequestError.Code = rawErrorResult.Error.Code;
 						googleRequestError.Message = rawErrorResult.Error.Message;
@@ -224,10 +233,13 @@ namespace Miletia.AndroidDevicesManagement.gapi.connectors
 			if (string.IsNullOrWhiteSpace(url)) throw new ArgumentNullException(nameof(url));
 
 			var requestUri = new UriBuilder(url).AddQueryParameters(parameters).Uri;
-			var task = this.CreateHttpClientWithAuthorization().GetAsync(requestUri);
-			var log = $"GET request: {requestUri}";
+			using (var httpClient = this.CreateHttpClientWithAuthorization())
+			{
+				var task = httpClient.GetAsync(requestUri);
+				var log = $"GET request: {requestUri}";
 
-			return ExecuteRequest<T>(task, log);
+				return ExecuteRequest<T>(task, log);
+			}
 		}
 
 		/// <summary>
@@ -242,7 +254,8 @@ namespace Miletia.AndroidDevicesManagement.gapi.connectors
 			var process = task.ContinueWith(t =>
 			{
 				this._logger.Debug($"[SUCCESS] {log}");
-				return this.ProcessHttpResponseMessage<T>(t.Result);
+				using (var response = t.Result)
+					return this.ProcessHttpResponseMessage<T>(response);
 			},
 			TaskContinuationOptions.OnlyOnRanToCompletion);
 
@@ -263,10 +276,13 @@ namespace Miletia.AndroidDevicesManagement.gapi.connectors
 			if (string.IsNullOrWhiteSpace(url)) throw new ArgumentNullException(nameof(url));
 
 			var requestUri = new UriBuilder(url).AddQueryParameters(parameters).Uri;
-			var task = this.CreateHttpClientWithAuthorization().PatchAsync(requestUri, content);
-			var log = $"PATCH request: {requestUri}";
+			using (var httpClient = this.CreateHttpClientWithAuthorization())
+			{
+				var task = httpClient.PatchAsync(requestUri, content);
+				var log = $"PATCH request: {requestUri}";
 
-			return ExecuteRequest<T>(task, log);
+				return ExecuteRequest<T>(task, log);
+			}
 		}
 	}
 }
