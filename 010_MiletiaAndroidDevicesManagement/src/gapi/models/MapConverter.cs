@@ -27,7 +27,7 @@ namespace Miletia.AndroidDevicesManagement.gapi.models
                 var jObject = new JObject();
                 foreach (var key in map.Keys)
                 {
-                    var jToken = JToken.FromObject(map[key], serializer);
+                    var jToken = map[key] == null ? JValue.CreateNull() : JToken.FromObject(map[key], serializer);
                     jObject.Add(key, jToken);
                 }
                 // The serializer's converters are passed on so nested values keep their custom
