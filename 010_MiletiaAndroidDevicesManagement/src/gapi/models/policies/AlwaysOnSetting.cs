@@ -15,9 +15,9 @@ namespace Miletia.AndroidDevicesManagement.gapi.models.policies
         /// </summary>
         [EnumMember(Value = "ALWAYS_ON_SETTING_UNSPECIFIED")]
         Unspecified,
-        [EnumMember(Value = "ALWAYS_ON_TRUE")]
+        [EnumMember(Value = "ALWAYS_ON")]
         AlwaysOnTrue,
-        [EnumMember(Value = "ALWAYS_ON_FALSE")]
+        [EnumMember(Value = "NOT_ALWAYS_ON")]
         AlwaysOnFalse,
     }
 }
