@@ -133,9 +133,12 @@ namespace Miletia.Adapter.Windows.Monitoring.MonitoringTriggers.SystemTriggers
                     case "sys.reg.key":
                         key = ExtractFullKeyPath(queryString, out _valueName);
                         // ExtractFullKeyPath returns null when the hive name matches none of its
-                        // four branches, and key.Name then throws.
-                        conditionResult = GetAlertResult(key.Name);
-                        MonitorEngine.AddAlertResult(ConditionTrigger.Guid, conditionResult);
+                        // four branches or the key no longer exists; nothing is reported then.
+                        if (key != null)
+                        {
+                            conditionResult = GetAlertResult(key.Name);
+                            MonitorEngine.AddAlertResult(ConditionTrigger.Guid, conditionResult);
+                        }
                         break;
 
                     case "sys.reg.value":
