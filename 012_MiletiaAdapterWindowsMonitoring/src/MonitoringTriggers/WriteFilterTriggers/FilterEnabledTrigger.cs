@@ -110,7 +110,7 @@ namespace Miletia.Adapter.Windows.Monitoring.MonitoringTriggers.WriteFilterTrigg
                     // one enabled flag.
                     var wfc = UtilsWin.GetWriteFiltersAvailability();
                     object result = null;
-                    // Holds the state of the filter queried most recently, so later filters can OR
+                    // Holds the combined state of the filters queried so far, so later filters can OR
                     // it into the result.
                     var prevResult = false;
                     if (agentService != null)
@@ -155,7 +155,7 @@ namespace Miletia.Adapter.Windows.Monitoring.MonitoringTriggers.WriteFilterTrigg
                                     // Enabled if UWF or FBWF reports enabled. Example: UWF false
                                     // and FBWF true give true.
                                     result = prevResult || (response.ResponseValue as WriteFilterFBWFModel).CurrentState;
-                                    prevResult = (response.ResponseValue as WriteFilterFBWFModel).CurrentState;
+                                    prevResult = prevResult || (response.ResponseValue as WriteFilterFBWFModel).CurrentState;
                                 }
                                 else
                                 {
@@ -178,8 +178,8 @@ namespace Miletia.Adapter.Windows.Monitoring.MonitoringTriggers.WriteFilterTrigg
                             {
                                 if (response.ResponseValue is WriteFilterEWFModel)
                                 {
-                                    // EWF is ORed with prevResult only, which holds FBWF's state
-                                    // when FBWF was queried.
+                                    // EWF is ORed with prevResult, which holds the combined state
+                                    // of the filters queried before it.
                                     result = prevResult || (response.ResponseValue as WriteFilterEWFModel).CurrentState;
                                 }
                                 else
