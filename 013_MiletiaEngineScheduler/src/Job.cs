@@ -149,6 +149,7 @@ namespace Miletia.Engine.Scheduler
                         }
                         catch (System.Threading.ThreadAbortException)
                         {
+                            System.Threading.Thread.ResetAbort();
                             // The abort is caught here and replaced by a SchedulerException so
                             // that Interrupt ends up as a normal failure.
                             throw new SchedulerException("The « " + job.Name + " » has been aborted");
