@@ -67,7 +67,7 @@ namespace Miletia.Manager.Common.Domain.Config
         {
             unchecked
             {
-                return (Agent.GetHashCode() * 397) ^ Plugin.GetHashCode();
+                return ((Agent?.Id ?? 0) * 397) ^ (Plugin?.Id ?? 0);
             }
         }
 
