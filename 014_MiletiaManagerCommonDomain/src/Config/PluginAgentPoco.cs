@@ -74,7 +74,7 @@ namespace Miletia.Manager.Common.Domain.Config
             if (obj != null && obj is PluginAgentPoco)
             {
                 // Ordering uses the culture-sensitive string comparison on Title.
-                toReturn = this.Title.CompareTo(((PluginAgentPoco)obj).Title);
+                toReturn = string.Compare(this.Title, ((PluginAgentPoco)obj).Title);
             }
 
             return toReturn;
