@@ -85,7 +85,7 @@ namespace Miletia.Manager.Common.Domain.Config
             {
                 // Ordering uses the culture-sensitive string comparison on Title. PluginName and
                 // version play no part.
-                toReturn = this.Title.CompareTo(((PluginPoco)obj).Title);
+                toReturn = string.Compare(this.Title, ((PluginPoco)obj).Title);
             }
             return toReturn;
         }
