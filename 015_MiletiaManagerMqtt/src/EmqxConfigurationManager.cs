@@ -21,13 +21,13 @@ namespace Miletia.ManagerMqtt
         /// Group 1 holds the whole "key = value" text without leading whitespace. The key and value
         /// groups are read by name in Load and in the logging.
         /// </summary>
-        private const String ALLOW_ANONYMOUS = @"\s*((?<key>" + ALLOW_ANONYMOUS_KEY + @")\s*=\s*(?<value>.*))$";
+        private const String ALLOW_ANONYMOUS = @"[ \t]*((?<key>" + ALLOW_ANONYMOUS_KEY + @")\s*=\s*(?<value>.*))$";
         /// <summary>
         /// The key group ends in ".*", so every listener.tcp.external and listener.tcp.external.*
         /// line matches, such as ".acceptors". The WS pattern below works the same way.
         /// </summary>
-        private const String LISTENER_TCP_EXTERNAL_ALL = @"\s*((?<key>" + LISTENER_TCP_EXTERNAL_KEY + @".*)\s*=\s*(?<value>.*))$";
-        private const String LISTENER_WS_EXTERNAL_ALL = @"\s*((?<key>" + LISTENER_WS_EXTERNAL_KEY + @".*)\s*=\s*(?<value>.*))$";
+        private const String LISTENER_TCP_EXTERNAL_ALL = @"[ \t]*((?<key>" + LISTENER_TCP_EXTERNAL_KEY + @".*)\s*=\s*(?<value>.*))$";
+        private const String LISTENER_WS_EXTERNAL_ALL = @"[ \t]*((?<key>" + LISTENER_WS_EXTERNAL_KEY + @".*)\s*=\s*(?<value>.*))$";
 
         private const String LISTENER_SSL_EXTERNAL_KEY = "listener.ssl.external";
         private const String LISTENER_SSL_EXTERNAL_KEYFILE_KEY = "listener.ssl.external.keyfile";
@@ -283,7 +283,7 @@ namespace Miletia.ManagerMqtt
                 if (match.Success)
                 {
                     String key = match.Groups["key"].Value;
-                    String value = match.Groups["value"].Value;
+                    String value = match.Groups["value"].Value.TrimEnd('\r');
 
                     // Blank values are ignored so they do not overwrite defaults with an empty
                     // path or a zero port.
@@ -447,15 +447,15 @@ namespace Miletia.ManagerMqtt
             // When the WSS key file and the SSL key file are the same path, that file was already
             // written above and is skipped. The certificate and chain files below follow the same
             // rule.
-            if (_brokerConfiguration.WssKeyFile.FullName != _brokerConfiguration.SslKeyFile.FullName)
+            if (_brokerConfiguration.WssKeyFile != null && _brokerConfiguration.WssKeyFile.FullName != _brokerConfiguration.SslKeyFile.FullName)
             {
                 CertUtils.ExportPrivateKey(certificate, _brokerConfiguration.WssKeyFile);
             }
-            if (_brokerConfiguration.WssCertFile.FullName != _brokerConfiguration.SslCertFile.FullName)
+            if (_brokerConfiguration.WssCertFile != null && _brokerConfiguration.WssCertFile.FullName != _brokerConfiguration.SslCertFile.FullName)
             {
                 CertUtils.ExportToPem(certificate, _brokerConfiguration.WssCertFile);
             }
-            if (_brokerConfiguration.WssCaCertFile.FullName != _brokerConfiguration.SslCaCertFile.FullName)
+            if (_brokerConfiguration.WssCaCertFile != null && _brokerConfiguration.WssCaCertFile.FullName != _brokerConfiguration.SslCaCertFile.FullName)
             {
                 CertUtils.ExportToPem(fullChain, _brokerConfiguration.WssCaCertFile);
             }
