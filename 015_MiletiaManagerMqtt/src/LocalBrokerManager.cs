@@ -654,6 +654,8 @@ namespace Miletia.ManagerMqtt
             }, "LocalBrokerManager_EmqxScript", true).Start(false);
 
             processExitEvent.WaitOne();
+            // Waits until the redirected streams have been read to the end.
+            process.WaitForExit();
 
             output = outputBuilder.ToString().Trim();
 
