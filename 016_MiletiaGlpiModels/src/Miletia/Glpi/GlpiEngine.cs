@@ -212,9 +212,20 @@ namespace Miletia.Glpi
             var request = new RestRequest(Method.GET);
             request.AddHeader("Session-Token", _sessionToken);
             IRestResponse response = client.Execute(request);
+            if (response.StatusCode == HttpStatusCode.Unauthorized && InitSession())
+            {
+                request = new RestRequest(Method.GET);
+                request.AddHeader("Session-Token", _sessionToken);
+                response = client.Execute(request);
+            }
+            if (!response.IsSuccessful)
+            {
+                _logger.Error($"{response.StatusCode} - {response.ErrorMessage}");
+                throw new Exception("Unable to search the external link from GLPI", response.ErrorException);
+            }
             // The search returns a JSON array. The literal "[]" means no link with the product
             // name exists.
-            if (response.IsSuccessful && response.Content != "[]")
+            if (response.Content != "[]")
             {
                 return true;
             }
@@ -566,10 +577,21 @@ namespace Miletia.Glpi
                 var request = new RestRequest(Method.GET);
                 request.AddHeader("Session-Token", _sessionToken);
                 IRestResponse response = client.Execute(request);
+                if (response.StatusCode == HttpStatusCode.Unauthorized && InitSession())
+                {
+                    request = new RestRequest(Method.GET);
+                    request.AddHeader("Session-Token", _sessionToken);
+                    response = client.Execute(request);
+                }
                 if (response.IsSuccessful)
                 {
                     //deserialize json string, will be a list of computers
                     result = JsonConvert.DeserializeObject<List<GlpiComputerInfosModel>>(response.Content);
+                }
+                else
+                {
+                    _logger.Error($"{response.StatusCode} - {response.ErrorMessage}");
+                    throw new Exception("Unable to get computers from GLPI", response.ErrorException);
                 }
             }
             catch (Exception ex)
