@@ -215,8 +215,8 @@ namespace Miletia.PatchManagement
             _windowsUpdateInfoTimer = new Timer(_ =>
             {
                 // A successful send clears the pending flag, so a timer that fires after that send
-                // does nothing. The failure retry path arms the timer without setting the flag, so
-                // that retry only goes out if an anti-spam deferral also set the flag.
+                // does nothing. The failure retry path arms the timer and sets the flag, so
+                // that retry goes out as well.
                 if (!_pendingWindowsUpdateInfo)
                 {
                     return;
@@ -323,7 +323,7 @@ namespace Miletia.PatchManagement
                 }
 
                 // Success resets the throttle window and cancels any deferred send. Failure rearms
-                // the timer for a full interval without setting the pending flag.
+                // the timer for a full interval and sets the pending flag.
                 if (ApiHelper.SendWindowsUpdateInfo(_windowsUpdateInfo))
                 {
                     _lastWindowsUpdateInfoSent = DateTime.UtcNow;
@@ -333,6 +333,7 @@ namespace Miletia.PatchManagement
                 else
                 {
                     _logger.Warn($"Windows Update info sending failed, retry in {_windowsUpdateInfoMinInterval.TotalSeconds:F1}s");
+                    _pendingWindowsUpdateInfo = true;
                     _ = _windowsUpdateInfoTimer.Change(_windowsUpdateInfoMinInterval, Timeout.InfiniteTimeSpan);
                 }
             }
@@ -865,19 +866,18 @@ namespace Miletia.PatchManagement
                 }
 
                 _updateIdentifiers.Add(updateIdentifier);
-            }
 
-            // Only one worker runs at a time. The check and the creation of the thread are not
-            // under the lock, so two callers arriving at the same moment could both start a
-            // worker.
-            if (_installationThread != null && _installationThread.IsRunning)
-            {
-                _logger.Error("Installation process is already running");
-                return;
-            }
+                // Only one worker runs at a time. The check and the creation of the thread are
+                // under the lock, so two callers arriving at the same moment start one worker.
+                if (_installationThread != null && _installationThread.IsRunning)
+                {
+                    _logger.Error("Installation process is already running");
+                    return;
+                }
 
-            _installationThread = ThreadManager.CreateThread<Guid>(TryInstallUpdate, "InstallUpdate_Worker");
-            _installationThread.Start(updateIdentifier, false);
+                _installationThread = ThreadManager.CreateThread<Guid>(TryInstallUpdate, "InstallUpdate_Worker");
+                _installationThread.Start(updateIdentifier, false);
+            }
         }
 
         /// <summary>
@@ -920,6 +920,10 @@ namespace Miletia.PatchManagement
                 // The next identifier is chosen under the lock so that additions made during the
                 // install are seen.
                 updateIdentifier = _updateIdentifiers.FirstOrDefault();
+                if (updateIdentifier == Guid.Empty)
+                {
+                    _installationThread = null;
+                }
             }
 
             if (updateIdentifier != Guid.Empty)
