@@ -22,7 +22,7 @@ namespace Miletia.PatchManagement
     internal class UpdateManager : IUpdateManager
     {
         private const string WU_DETECT_RESULT_REGISTRY_KEY = @"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\Results\Detect";
-        private const string WU_ACCESS_DISABLED_REGISTRY_KEY = @"SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate\Auto Update\Results\Detect";
+        private const string WU_ACCESS_DISABLED_REGISTRY_KEY = @"SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate";
         private const string WU_CATEGORY_WINDOWS_DEFENDER = "Windows Defender";
         private const string WU_CATEGORY_MICROSOFT_DEFENDER_ANTIVIRUS = "Microsoft Defender Antivirus";
 
