@@ -148,8 +148,8 @@ namespace Miletia.Notification.Windows.Forms
             int time = message.DisplayTime == 0 ? 15 : message.DisplayTime;
 
             this.notify.BalloonTipTitle = !string.IsNullOrEmpty(message.Title) ? string.Format("{0} - {1}", "MileTia", message.Title) : "MileTia";
-            // A null message becomes a single space because ShowBalloonTip refuses empty text.
-            this.notify.BalloonTipText = message.Message ?? " ";
+            // A null or empty message becomes a single space because ShowBalloonTip refuses empty text.
+            this.notify.BalloonTipText = !string.IsNullOrEmpty(message.Message) ? message.Message : " ";
 
             this.notify.ShowBalloonTip(time);
         }
