@@ -519,7 +519,7 @@ namespace Miletia.Notification.Windows
 			{
 				lock (service)
 				{
-					while (service.Status == ServiceControllerStatus.StopPending) { Thread.Sleep(250); }
+					while (service.Status == ServiceControllerStatus.StopPending) { Thread.Sleep(250); service.Refresh(); }
 					if (service.Status != ServiceControllerStatus.StartPending
 						&& service.Status != ServiceControllerStatus.Running)
 					{
