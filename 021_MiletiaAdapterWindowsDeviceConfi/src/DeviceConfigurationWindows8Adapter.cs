@@ -193,9 +193,8 @@ namespace Miletia.Adapter.Windows.DeviceConfiguration
                 RegistryKey connectivityKey = Registry.LocalMachine.OpenSubKey(
                  @"SYSTEM\CurrentControlSet\Control\GraphicsDrivers\Connectivity");
 
-                // With no "+" entry keyName stays empty and the root of HKEY_LOCAL_MACHINE is
-                // opened for writing.
-                configurationKey = Registry.LocalMachine.OpenSubKey(keyName, true);
+                // With no "+" entry keyName stays empty and nothing is opened for writing.
+                configurationKey = keyName.Length > 0 ? Registry.LocalMachine.OpenSubKey(keyName, true) : null;
 
                 if (configurationKey != null && connectivityKey != null)
                 {
@@ -216,8 +215,8 @@ namespace Miletia.Adapter.Windows.DeviceConfiguration
                         }
                     }
 
-                    // When nothing matched, tempKeyName is empty and the hive root is opened.
-                    connectivityKey = Registry.LocalMachine.OpenSubKey(tempKeyName, true);
+                    // When nothing matched, tempKeyName is empty and nothing is opened.
+                    connectivityKey = tempKeyName.Length > 0 ? Registry.LocalMachine.OpenSubKey(tempKeyName, true) : null;
 
                     Logger.GetLogger().Debug("tempKeyName : " + tempKeyName);
 
@@ -448,9 +447,9 @@ namespace Miletia.Adapter.Windows.DeviceConfiguration
                                             foreach (string subkeyName in regKey.GetSubKeyNames())
                                             {
                                                 RegistryKey subKey = regKey.OpenSubKey(subkeyName, true);
-                                                if (subKey != null)
+                                                if (subKey != null && subKey.GetValue("Attach.RelativeX") != null && subKey.GetValue("Attach.RelativeY") != null)
                                                 {
-                                                    // Any subkey lacking these values throws. The last
+                                                    // Subkeys lacking these values are skipped. The last
                                                     // subkey enumerated with a non-zero offset sets the
                                                     // position.
                                                     if ((subKey.GetValue("Attach.RelativeX").ToString() != "0") || (subKey.GetValue("Attach.RelativeY").ToString() != "0"))
