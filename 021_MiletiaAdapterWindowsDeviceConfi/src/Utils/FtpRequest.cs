@@ -320,12 +320,9 @@ namespace Miletia.Adapter.Windows.DeviceConfiguration.Utils
         /// </summary>
         private FtpWebResponse UploadFileToFtp(FtpWebRequest ftpRequest, string fullPathLocal)
         {
-            // The local file is read as UTF-8 text and re-encoded to UTF-8 bytes, so it is sent as
-            // text, not as a raw byte copy.
-            StreamReader sourceStream = new StreamReader(fullPathLocal, Encoding.UTF8);
-            byte[] fileContents = Encoding.UTF8.GetBytes(sourceStream.ReadToEnd());
-            sourceStream.Close();
-            // ContentLength is the byte count after encoding, not the character count. Example:
+            // The local file is read as raw bytes, so it is sent as an exact byte copy.
+            byte[] fileContents = File.ReadAllBytes(fullPathLocal);
+            // ContentLength is the byte count, not the character count. Example:
             // "é" is one character but two bytes.
             ftpRequest.ContentLength = fileContents.Length;
 

@@ -270,9 +270,7 @@ namespace Miletia.Agent.Core.Utils
 
         private FtpWebResponse UploadFile(FtpWebRequest ftpRequest, string fullPathLocal)
         {
-            var sourceStream = new StreamReader(fullPathLocal, Encoding.UTF8);
-            var fileContents = Encoding.UTF8.GetBytes(sourceStream.ReadToEnd());
-            sourceStream.Close();
+            var fileContents = File.ReadAllBytes(fullPathLocal);
 
             ftpRequest.ContentLength = fileContents.Length;
 
