@@ -32,6 +32,7 @@ namespace Miletia.Common.Manager.Authentication
             {
                 string error = string.Format("No information can be found in the LDAP for the user: {0}", username);
                 Logger.GetLogger(this).Error(error, e);
+                _userPrincipal = null;
             }
             return _userPrincipal == null ? null : _userPrincipal.SamAccountName;
         }
