@@ -134,7 +134,7 @@ namespace Miletia.Common.Manager
                 parent = parent.Parent;
                 // Ancestors outside the user's scope are skipped, not cut off, so a visible
                 // grandparent can still appear above a hidden parent.
-                if (parent != null && IsGroupInUserScope(parent.Id, user, context))
+                if (parent != null && parent.Name != UnassignedGroupName && IsGroupInUserScope(parent.Id, user, context))
                 {
                     // Names are added in front, so parents A > B under a group give "A > B".
                     fullName = $"{parent.Name} > {fullName}";
