@@ -40,9 +40,12 @@ namespace Miletia.Common.Manager.UserDataCache
         {
             UserDataCacheList dataCache = null;
 
-            if (_dataCacheCollection.ContainsKey(userId))
+            lock (_dataCacheLock)
             {
-                dataCache = _dataCacheCollection[userId];
+                if (_dataCacheCollection.ContainsKey(userId))
+                {
+                    dataCache = _dataCacheCollection[userId];
+                }
             }
 
             // The non-short-circuit & evaluates both sides; a reload happens only when the entry
@@ -53,9 +56,12 @@ namespace Miletia.Common.Manager.UserDataCache
                 PopulateData();
             }
 
-            if (_dataCacheCollection.ContainsKey(userId))
+            lock (_dataCacheLock)
             {
-                dataCache = _dataCacheCollection[userId];
+                if (_dataCacheCollection.ContainsKey(userId))
+                {
+                    dataCache = _dataCacheCollection[userId];
+                }
             }
 
             return dataCache;
@@ -71,12 +77,9 @@ namespace Miletia.Common.Manager.UserDataCache
 
         protected void DeleteData(int userId)
         {
-            if (_dataCacheCollection.ContainsKey(userId))
+            lock (_dataCacheLock)
             {
-                lock (_dataCacheLock)
-                {
-                    _dataCacheCollection.Remove(userId);
-                }
+                _dataCacheCollection.Remove(userId);
             }
         }
 
