@@ -85,7 +85,7 @@ namespace Miletia.Web.Service
             {
                 headerBasic = headerBasic.Replace("Basic ", "");
                 headerBasic = DecodeBase64String(headerBasic);
-                string[] credentials = headerBasic.Split(':');
+                string[] credentials = headerBasic.Split(new[] { ':' }, 2);
                 if (credentials.Length == 2)
                 {
                     user = new AuthenticationUser();
