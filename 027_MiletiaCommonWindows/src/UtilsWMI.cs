@@ -2813,7 +2813,7 @@ namespace Miletia.Common.Windows
             foreach (var networkinterface in networksInterfaces)
             {
                 if (networkinterface.IpStatus == OperationalStatus.Up.ToString() &&
-                    string.IsNullOrEmpty(networkinterface.MacAddress))
+                    !string.IsNullOrEmpty(networkinterface.MacAddress))
                 {
                     networksInterfacesList.Add(networkinterface);
                 }
