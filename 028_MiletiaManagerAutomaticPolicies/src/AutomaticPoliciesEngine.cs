@@ -136,6 +136,7 @@ namespace Miletia.Manager.AutomaticPolicies
                         clone.RecipeId = recipePoco.Id;
                         clone.Hidden = recipePoco.Hidden;
                         CommandPoco[] commandPocos = this.PerformTrigger(transaction, recipePoco, clone);
+                        transaction.Commit();
                         _logger.Info(string.Format("[SUCCESS] Scenario \"{0}\" triggered by {1} event has been successfully completed", recipeName, triggerData.TriggerType.StoredName()));
                         return commandPocos;
                     }
