@@ -197,11 +197,14 @@ namespace Miletia.NotificationEngine
         private void Wait()
         {
             // Wait has no timeout. The dispatcher depends entirely on RemoveTriggerData pulsing
-            // waitLock when a worker finishes, and a pulse sent before Wait takes the lock is
-            // lost.
+            // waitLock when a worker finishes, so the slot count is rechecked under the lock
+            // before waiting.
             lock (waitLock)
             {
-                Monitor.Wait(waitLock);
+                if (!CanStartThread)
+                {
+                    Monitor.Wait(waitLock);
+                }
             }
         }
 
@@ -450,9 +453,8 @@ namespace Miletia.NotificationEngine
                     {
                         var roles = GetNotificationRoles(notification);
                         // Users holding any of the roles are collected per role. A user with two
-                        // matching roles appears twice and gets two UserNotification rows, because
-                        // no Distinct is applied. A type with no roles goes to all users.
-                        var users = roles.Count != 0 ? roles.SelectMany(daoUser.FindUsersInRole).ToList() : daoUser.GetAll();
+                        // matching roles is kept once. A type with no roles goes to all users.
+                        var users = roles.Count != 0 ? roles.SelectMany(daoUser.FindUsersInRole).Distinct().ToList() : daoUser.GetAll();
                         // When no user holds a required role, the notification goes to superadmins
                         // so that it always has some recipient.
                         if (users.Count == 0)
