@@ -11,6 +11,7 @@ using Miletia.Dao;
 using Miletia.Manager.Common.Domain.AutomaticPolicies;
 using Miletia.Common.Manager;
 using Miletia.Common.Utils;
+using Miletia.Manager.Common.Utils;
 
 namespace Miletia.Manager.AutomaticPolicies.Trigger
 {
@@ -108,16 +109,13 @@ namespace Miletia.Manager.AutomaticPolicies.Trigger
 
                 agents = da.GetByGroup(GroupWatched);
 
-                // Only direct children that are manual groups are added here, not deeper
-                // descendants.
+                // Descendants at every depth that are manual groups are added here.
                 if (WithSubGroup)
                 {
-                    foreach (Group child in GroupWatched.Childs)
+                    // The first entry is the watched group itself, whose agents are already read.
+                    foreach (GroupManual child in GroupWatched.GetGroupAndAllChildren().Skip(1))
                     {
-                        if (child is GroupManual)
-                        { 
-                            agents.AddRange(da.GetByGroup(child as GroupManual));
-                        }
+                        agents.AddRange(da.GetByGroup(child));
                     }
                 }
             }
