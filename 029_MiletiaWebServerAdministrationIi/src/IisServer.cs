@@ -102,9 +102,8 @@ namespace Miletia.Web.Server.Administration.Iis
                 : (TimeSpan?)null;
 
             // A schedule counts as already set only when the interval restart is off and there is
-            // exactly one entry at 4:00 sharp; any other state, including a random time written by
-            // an earlier run, is rewritten.
-            if (periodicRestart.Time == TimeSpan.Zero && recyclingTimeSpan == TimeSpan.FromHours(4))
+            // exactly one entry between 4:00 and 6:00; any other state is rewritten.
+            if (periodicRestart.Time == TimeSpan.Zero && recyclingTimeSpan >= TimeSpan.FromHours(4) && recyclingTimeSpan < TimeSpan.FromHours(6))
                 Logger.GetLogger(this).Info($"Pool recycling is scheduled at {recyclingTimeSpan:hh\\:mm} each day");
             else
             {
@@ -129,9 +128,8 @@ namespace Miletia.Web.Server.Administration.Iis
         /// <inheritdoc/>
         public X509Certificate2 GetBoundCertificate()
         {
-            // SingleOrDefault throws when the site has more than one https binding, unlike the
-            // FirstOrDefault used in GetDns and GetHttpsEndPoint.
-            var binding = webManagerSite?.Bindings.SingleOrDefault(b => b.Protocol == "https");
+            // The first https binding is used, as in GetDns and GetHttpsEndPoint.
+            var binding = webManagerSite?.Bindings.FirstOrDefault(b => b.Protocol == "https");
             if (binding == null)
                 return null;
 
