@@ -244,20 +244,19 @@ namespace Miletia.FileTransfer.Distributed
             if (manager is null) return;
             if (downloadFinishedCallback != null)
             {
-                // This fires on entering Downloading, not on completion, because magnet metadata
-                // gives the file list only once downloading begins.
+                // This fires on entering Seeding, i.e. once the download has completed.
                 manager.TorrentStateChanged += (sender, args) =>
                 {
-                    if (args.NewState == TorrentState.Downloading)
+                    if (args.NewState == TorrentState.Seeding)
                     {
                         downloadFinishedCallback.Invoke(args.TorrentManager.Torrent.Files[0].FullPath);
                     }
                 };
             }
 
-            // The manager was already registered in LoadMagnetLink; AddTorrentManager is called a
-            // second time here.
-            AddTorrentManager(manager);
+            // The manager was already registered in LoadMagnetLink; it is only registered here if
+            // the engine does not hold it.
+            if (!_engine.Contains(manager)) AddTorrentManager(manager);
             StartTorrentManager(manager);
         }
 
@@ -321,13 +320,12 @@ namespace Miletia.FileTransfer.Distributed
             }
             else
             {
-                newDownloadFinishedCallback = _backupEvents[manager.InfoHash];
+                newDownloadFinishedCallback = downloadFinishedCallback ?? _backupEvents[manager.InfoHash];
             }
 
             // Every call adds another handler to the same manager, so re-adding one file makes the
-            // callback fire once per handler. The first callback stored for an info hash wins, and
-            // later callbacks for that hash are replaced by it until the entry is removed on
-            // completion.
+            // callback fire once per handler. The first callback stored for an info hash is reused
+            // by later calls that pass no callback, until the entry is removed on completion.
             manager.TorrentStateChanged += (sender, args) =>
             {
                 // Any state change clears the flag; only a transition into Downloading sets it
@@ -512,7 +510,7 @@ namespace Miletia.FileTransfer.Distributed
             var managers = new List<TorrentManager>(_torrentManagers);
             foreach (var manager in managers)
             {
-                if (manager.Torrent.Name != model.Name) continue;
+                if (manager.Torrent == null || manager.Torrent.Name != model.Name) continue;
                 StopTorrentManager(manager);
                 break; 
             }
