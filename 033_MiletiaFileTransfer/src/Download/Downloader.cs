@@ -52,7 +52,7 @@ namespace Miletia.FileTransfer.Download
                             TransportHttp.ValidateRemoteCertificate;
 
                         var originalDownloadingFolder = model.TargetPath;
-                        var file = new FileInfo(model.TargetPath);
+                        var file = new FileInfo(model.TargetPath ?? AgentService.AgentConfiguration.LocalFolderPath);
                         if (!file.Exists || string.IsNullOrEmpty(model.Hash) || Miletia.Common.Utils.Utils.GetMD5Hash(model.TargetPath) != model.Hash)
                         {
                             PrepareDownload(model, file);
@@ -230,7 +230,11 @@ namespace Miletia.FileTransfer.Download
                 Logger.GetLogger(this).Debug("{0} directory exists : {1}", finalName, dir.Exists);
                 if (dir.Exists)
                 {
-                    dir.Delete(true);
+                    finalName = Path.Combine(dir.FullName, model.Name);
+                    if (File.Exists(finalName))
+                    {
+                        File.Delete(finalName);
+                    }
                 }
                 File.Move(model.TargetPath, finalName);
             }
