@@ -152,7 +152,9 @@ namespace Miletia.FileTransfer.Download
             }
 
             // Add port
-            url = $"{url}:{AgentService.AgentConfiguration.ManagerHandlerUrl.Port}/";
+            url = AgentService.AgentConfiguration.ManagerHandlerUrl.IsDefaultPort
+                ? $"{url}:{AgentService.AgentConfiguration.ManagerHandlerUrl.Port}/"
+                : $"{url}/";
             return url;
         }
 
