@@ -59,7 +59,7 @@ namespace Miletia.FileTransfer.Download
         private static NetworkCredential GetCredential(string url)
         {
             var cred = new NetworkCredential();
-            url = url.ToLower().Replace("ftp://", "");
+            url = url.StartsWith("ftp://", StringComparison.OrdinalIgnoreCase) ? url.Substring("ftp://".Length) : url;
             var atIndex = url.IndexOf("@", StringComparison.Ordinal);
             if (atIndex < 0)
             {

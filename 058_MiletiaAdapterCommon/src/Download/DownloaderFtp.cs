@@ -70,7 +70,7 @@ namespace Miletia.Adapter.Common.Download
         private static NetworkCredential GetCredential(string url)
         {
             NetworkCredential result = new NetworkCredential();
-            url = url.ToLower().Replace("ftp://", "");
+            url = url.StartsWith("ftp://", StringComparison.OrdinalIgnoreCase) ? url.Substring("ftp://".Length) : url;
             int atIndex = url.IndexOf("@", StringComparison.Ordinal);
             if (atIndex < 0)
             {
