@@ -224,6 +224,7 @@ namespace Miletia.FileTransfer.Download
                 finally
                 {
                     // The temp file is moved only if no file remains at the final path.
+                    finalFile.Refresh();
                     if (!finalFile.Exists)
                     {
                         tempFile.MoveTo(finalFile.FullName);
@@ -334,9 +335,16 @@ namespace Miletia.FileTransfer.Download
                 var start = _contentDispositionHeader.IndexOf("filename=", StringComparison.CurrentCultureIgnoreCase);
                 if (start >= 0)
                 {
-                    // Everything after "filename=" is kept. Unescaping is followed by GetFileName
-                    // so directory parts are dropped, and "." or ".." is rejected.
+                    // The value after "filename=" is kept up to the next ';', without quotes.
+                    // Unescaping is followed by GetFileName so directory parts are dropped, and
+                    // "." or ".." is rejected.
                     filename = _contentDispositionHeader.Substring(start + "filename=".Length);
+                    var end = filename.IndexOf(';');
+                    if (end >= 0)
+                    {
+                        filename = filename.Substring(0, end);
+                    }
+                    filename = filename.Trim().Trim('"');
                     filename = Uri.UnescapeDataString(filename);
                     filename = Path.GetFileName(filename);
                     if (filename == "." || filename == "..")
