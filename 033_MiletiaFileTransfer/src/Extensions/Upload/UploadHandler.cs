@@ -27,45 +27,49 @@ namespace Miletia.FileTransfer.Extensions.Upload
 			var transaction = factory.CreateDaoTransaction();
 
 			transaction.Begin(false);
-
-			var uploadProvider = new UploadProvider(factory, transaction);
-			HttpRequestBase request = new HttpRequestWrapper(context.Request);
-			HttpResponseBase response = new HttpResponseWrapper(context.Response);
-			string fileGuid;
-
-			if ((fileGuid = request.Params["upload_id"]) != null)
+			try
 			{
-				var repositoryPath = Path.GetFullPath(Path.Combine(context.Server.MapPath("/"), extension.FileRespository));
-				var path = Path.GetFullPath(Path.Combine(repositoryPath, fileGuid));
+				var uploadProvider = new UploadProvider(factory, transaction);
+				HttpRequestBase request = new HttpRequestWrapper(context.Request);
+				HttpResponseBase response = new HttpResponseWrapper(context.Response);
+				string fileGuid;
 
-				if (IsInsideDirectory(path, repositoryPath))
+				if ((fileGuid = request.Params["upload_id"]) != null)
 				{
-					Logger.GetLogger(this).Info($"File to upload : {path}");
+					var repositoryPath = Path.GetFullPath(Path.Combine(context.Server.MapPath("/"), extension.FileRespository));
+					var path = Path.GetFullPath(Path.Combine(repositoryPath, fileGuid));
 
-					var file = new FileInfo(path);
-					var range = Range.GetRange(new HttpRequestWrapper(context.Request));
+					if (IsInsideDirectory(path, repositoryPath))
+					{
+						Logger.GetLogger(this).Info($"File to upload : {path}");
 
-					uploadProvider.ResumeUpload(response, request, file, range);
+						var file = new FileInfo(path);
+						var range = Range.GetRange(new HttpRequestWrapper(context.Request));
+
+						uploadProvider.ResumeUpload(response, request, file, range);
+					}
+					else
+					{
+						Logger.GetLogger(this).Error($"Upload id {fileGuid} does not resolve to a file of the repository, abort upload");
+						response.StatusCode = 400;
+					}
+				}
+				else if (request.Headers["X-Upload-Content-Length"] != null)
+				{
+					uploadProvider.CreateUpload(response, request);
 				}
 				else
 				{
-					Logger.GetLogger(this).Error($"Upload id {fileGuid} does not resolve to a file of the repository, abort upload");
-					response.StatusCode = 400;
+					uploadProvider.SimpleUpload(response, request);
 				}
-			}
-			else if (request.Headers["X-Upload-Content-Length"] != null)
-			{
-				uploadProvider.CreateUpload(response, request);
-			}
-			else
-			{
-				uploadProvider.SimpleUpload(response, request);
-			}
 
-			if (transaction.IsActive)
-				transaction.Commit();
-
-			transaction.CloseSession();
+				if (transaction.IsActive)
+					transaction.Commit();
+			}
+			finally
+			{
+				transaction.CloseSession();
+			}
 
 			AsyncRequestEngine.Instance.RefreshDownloadsList(); // Call this to refresh the page displayed on the client side
 		}
