@@ -29,9 +29,13 @@ namespace Miletia.FileTransfer.HttpCommon
 		{
 			var result = new Range();
 			var ranges = headerKeyPair.Substring("bytes".Length + 1).Split('-');
+			long start, end;
 
-			result.StartRange = long.Parse(ranges[0]);
-			result.EndRange = long.Parse(ranges[1]);
+			if (ranges.Length != 2 || !long.TryParse(ranges[0], out start) || !long.TryParse(ranges[1], out end))
+				return null;
+
+			result.StartRange = start;
+			result.EndRange = end;
 
 			return result;
 		}
