@@ -3,6 +3,7 @@ using Miletia.Common.Manager.CustomTaskEngine;
 using Miletia.Dao;
 using Miletia.Manager.Common.Domain.Config;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Threading;
 
 namespace Miletia.FileTransfer.Queue
@@ -21,15 +22,21 @@ namespace Miletia.FileTransfer.Queue
 		private static FileDownloadEngine _fileDownloadEngineInstance;
 
 		/// <summary>
-		/// Générateur d'id de tache
-		/// </summary>
-		private readonly Random taskIdGenerator = new Random(10000);
-
-		/// <summary>
 		/// Créé une instance de <see cref="FileDownloadEngine"/>
 		/// </summary>
 		private FileDownloadEngine() : base(new FileDownloadEngineSettings())
 		{
+		}
+
+		/// <summary>
+		/// Génère un id de tache non prévisible
+		/// </summary>
+		private static int NextTaskId()
+		{
+			var bytes = new byte[4];
+			using (var rng = RandomNumberGenerator.Create())
+				rng.GetBytes(bytes);
+			return BitConverter.ToInt32(bytes, 0) & int.MaxValue;
 		}
 
 		/// <summary>
@@ -46,7 +53,7 @@ namespace Miletia.FileTransfer.Queue
 			{
 				var newFileDownloadElement = new FileDownloadElement
 				{
-					Id = 0 - taskIdGenerator.Next(),
+					Id = 0 - NextTaskId(),
 					QueueTime = DateTime.Now,
 					AgentId = queueIdentifier.Id,
 					FileId = queueIdentifier.FileIdentifier,
