@@ -39,29 +39,32 @@ namespace Miletia.Controllers.Web.Inventory.Controllers
         {
             var peripherals = new List<HardwareModel>();
 
-            // The agent and its Inventory are dereferenced without a null check, so a missing
-            // agent or inventory throws instead of returning an empty list.
+            // A missing agent returns 404, and a missing inventory gives an empty list.
             AgentPoco agent = daoFactory.CreateDaoAgent(Transaction).Get(GetCurrentAgentIdentifier());
+            if (agent == null)
+            {
+                return new HttpNotFoundResult();
+            }
             IManagerAdapter managerAdapter = AdapterFactory.GetManagerAdapter(agent, Transaction);
 
             // The four peripheral kinds are merged into one list of HardwareModel so they can be
             // filtered and sorted together as a single grid.
-            foreach (DeviceKeyboardPoco keyboard in agent.Inventory.Keyboards)
+            foreach (DeviceKeyboardPoco keyboard in agent.Inventory?.Keyboards ?? Enumerable.Empty<DeviceKeyboardPoco>())
             {
                 peripherals.Add(managerAdapter.Extract<DeviceKeyboardPoco, KeyboardModel>(keyboard));
             }
 
-            foreach (DevicePointingPoco pointing in agent.Inventory.Pointings)
+            foreach (DevicePointingPoco pointing in agent.Inventory?.Pointings ?? Enumerable.Empty<DevicePointingPoco>())
             {
                 peripherals.Add(managerAdapter.Extract<DevicePointingPoco, PointingDeviceModel>(pointing));
             }
 
-            foreach (DevicePrinterPoco printer in agent.Inventory.Printers)
+            foreach (DevicePrinterPoco printer in agent.Inventory?.Printers ?? Enumerable.Empty<DevicePrinterPoco>())
             {
                 peripherals.Add(managerAdapter.Extract<DevicePrinterPoco, PrinterModel>(printer));
             }
 
-            foreach (DevicePointOfServicePoco pos in agent.Inventory.PointOfServices)
+            foreach (DevicePointOfServicePoco pos in agent.Inventory?.PointOfServices ?? Enumerable.Empty<DevicePointOfServicePoco>())
             {
                 peripherals.Add(managerAdapter.Extract<DevicePointOfServicePoco, PointOfServiceModel>(pos));
             }
@@ -482,8 +485,7 @@ namespace Miletia.Controllers.Web.Inventory.Controllers
         {
             AgentPoco agent = daoFactory.CreateDaoAgent(Transaction).Get(GetCurrentAgentIdentifier());
 
-            // An unknown agent id returns 404 here. PeripheralsInformationModule has no such
-            // check.
+            // An unknown agent id returns 404 here, as in PeripheralsInformationModule.
             if (agent == null)
             {
                 return new HttpNotFoundResult();
