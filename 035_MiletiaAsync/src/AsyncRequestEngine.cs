@@ -111,9 +111,13 @@ namespace Miletia.Async
         /// </summary>
         private void CleanSubscriptions()
         {
-            // This is a deferred query that is evaluated inside the loop below, and it reads
-            // _targets without holding the _targets lock.
-            var sessionIds = _targets.Select(x => Utils.GetSessionId(x));
+            // This is materialised under the _targets lock, so the loop below works on a stable
+            // snapshot of the connected sessions.
+            string[] sessionIds;
+            lock (_targets)
+            {
+                sessionIds = _targets.Select(x => Utils.GetSessionId(x)).ToArray();
+            }
 
             lock (_subscriptions)
             {
