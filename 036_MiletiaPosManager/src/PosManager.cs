@@ -31,7 +31,14 @@ namespace Miletia.PosManager
 
 				foreach (DeviceInfo dv in deviceCollection)
 				{
-					pdevices.Add(posExplorer.CreateInstance(dv));
+					try
+					{
+						pdevices.Add(posExplorer.CreateInstance(dv));
+					}
+					catch (Exception ex)
+					{
+						Logger.GetLogger().Error("exception: {0} - {1}", ex.Message, ex.GetType().Name);
+					}
 				}
 
 				foreach (PosDevice pdevice in pdevices)
