@@ -312,14 +312,14 @@ namespace Miletia.Controllers.Web.GeneralConfiguration.Controllers
         [AcceptVerbs(HttpVerbs.Post)]
         public ActionResult PackageDeployModuleEdit(PackageDeployCommand command)
         {
-            if (command.Model.Path != null)
+            if (command.Model.TargetPath != null)
             {
-                command.Model.Path = command.Model.TargetPath.Replace("\\\\", "\\");
+                command.Model.TargetPath = command.Model.TargetPath.Replace("\\\\", "\\");
             }
             EditCommand(command);
-            if (command.Model.Path != null)
+            if (command.Model.TargetPath != null)
             {
-                command.Model.Path = command.Model.TargetPath.Replace("\\", "\\\\");
+                command.Model.TargetPath = command.Model.TargetPath.Replace("\\", "\\\\");
             }
             ViewData["EditMode"] = true;
             return PartialView("PackageDeployModule", command);
@@ -448,6 +448,11 @@ namespace Miletia.Controllers.Web.GeneralConfiguration.Controllers
                 var agent = context.Create<DaoAgent>().Get(agentIdentifier);
                 if (agent == null)
                     throw new ObjectNotFoundException(agentIdentifier, typeof(AgentPoco));
+
+                if (!ManagerUtils.IsInUserScope(agent, context, LoggedUser.Login))
+                {
+                    throw new Exception($"Device is out of the current user scope");
+                }
 
                 var lastPulse = context.Create<DaoLastPulse>().GetByAgentIdentifier(agent.AgentIdentifier);
 
