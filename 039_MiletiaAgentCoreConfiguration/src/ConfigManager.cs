@@ -27,9 +27,8 @@ namespace Miletia.Agent.Core.Configuration
                     if (childNode.Name.ToLower() == ConfigurationHelper.XML_MANAGER)
                     {
                         var value = ParseManager(childNode);
-                        // A manager with no name attribute has a null Name, and ContainsKey would
-                        // throw on that null key.
-                        if (value != null && !configManagers.ContainsKey(value.Name))
+                        // A manager with no name attribute is dropped.
+                        if (value != null && value.Name != null && !configManagers.ContainsKey(value.Name))
                             configManagers.Add(value.Name, value);
                     }
             }
