@@ -95,7 +95,7 @@ namespace Miletia.Agent.Core.Configuration
                     if (type != null)
                     {
                         var deriveCommand =
-                            type.GetInterface(typeof (ICommand<IModelCommand>).FullName);
+                            type.GetInterface(typeof (ICommand<>).FullName);
                         // Commands are checked against adaptersTypes without populating it, so
                         // GetAdaptersTypes must run first or every command is dropped. The lookup
                         // compares the adapter's expanded type string with keys built as
