@@ -7,6 +7,7 @@ namespace Miletia.EwfNet.Api
     /// Field order and sizes follow the native layout. LevelName always marshals as exactly 32
     /// characters.
     /// </summary>
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     internal struct EwfLevelDesc
     {
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = EwfApi.EWF_MAX_LEVEL_NAME_LENGTH)]
