@@ -6,6 +6,7 @@ namespace Miletia.EwfNet.Api
     /// Both arrays marshal as exactly 32 characters each, in this order, matching the native
     /// layout.
     /// </summary>
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     internal struct EwfVolumeDesc
     {
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = EwfApi.EWF_MAX_DEVICE_NAME_LENGTH)]
