@@ -10,6 +10,7 @@ namespace Miletia.FbwfNet.Events
     public class CacheThresholdEvent : IDisposable
     {
         private readonly EventWaitHandle eventWait;
+        private readonly ManualResetEvent closedEvent = new ManualResetEvent(false);
 
         public event CacheThresholdEventHandler CacheThreshold;
 
@@ -32,11 +33,11 @@ namespace Miletia.FbwfNet.Events
             // raises the event once.
             new Thread(() =>
             {
-                if (eventWait.WaitOne())
+                if (WaitHandle.WaitAny(new WaitHandle[] { eventWait, closedEvent }) == 0)
                 {
                     OnCacheThreshold(EventArgs.Empty);
                 }
-            }).Start();
+            }) { IsBackground = true }.Start();
         }
 
         protected virtual void OnCacheThreshold(EventArgs e)
@@ -49,6 +50,7 @@ namespace Miletia.FbwfNet.Events
 
         public void Close()
         {
+            closedEvent.Set();
             eventWait.Close();
         }
 
