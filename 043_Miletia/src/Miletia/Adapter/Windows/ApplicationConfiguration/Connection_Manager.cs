@@ -146,6 +146,7 @@ namespace Miletia.Adapter.Windows.ApplicationConfiguration
         /// </summary>
         private void CreateConnectionExecutable(FileInfo fileInfo, int cptFail = 0)
         {
+        Relaunch:
             Logger.GetLogger(this).Info("Create new connection Executable {0}", fileInfo.Name);
             try
             {
@@ -175,13 +176,13 @@ namespace Miletia.Adapter.Windows.ApplicationConfiguration
                     Logger.GetLogger(this).Debug("Process {0} is terminated", string.Format("{0} {1}", processStartInfo.FileName, processStartInfo.Arguments));
                     if (connectionOptionFromFileConfig.AutoReconnect)
                     {
-                        // A relaunch happens only when no failover was started. Each relaunch is a
-                        // nested call with cptFail one higher.
+                        // A relaunch happens only when no failover was started. Each relaunch goes
+                        // back to the start of this method with cptFail one higher.
                         if (!this.LaunchFailOverProcess(connectionOptionFromFileConfig, cptFail, cmd, startProcessTime))
                         {
                             cptFail++;
                             Logger.GetLogger(this).Debug("Re launch the connection");
-                            this.CreateConnectionExecutable(fileInfo, cptFail);
+                            goto Relaunch;
                         }
                     }
                 }
@@ -198,6 +199,7 @@ namespace Miletia.Adapter.Windows.ApplicationConfiguration
         /// </summary>
         private void CreateConnectionRDP(FileInfo fileInfo, int cptFail = 0)
         {
+        Relaunch:
             Logger.GetLogger(this).Info("Create new connection RDP {0}", fileInfo.Name);
             try
             {
@@ -229,7 +231,7 @@ namespace Miletia.Adapter.Windows.ApplicationConfiguration
                         {
                             cptFail++;
                             Logger.GetLogger(this).Debug("Re launch the connection");
-                            this.CreateConnectionRDP(fileInfo, cptFail);
+                            goto Relaunch;
                         }
                     }
                 }
@@ -246,6 +248,7 @@ namespace Miletia.Adapter.Windows.ApplicationConfiguration
         /// </summary>
         private void CreateConnectionVMWARE(FileInfo fileInfo, int cptFail = 0)
         {
+        Relaunch:
             Logger.GetLogger(this).Info("Create new connection VMWARE {0}", fileInfo.Name);
             try
             {
@@ -278,7 +281,7 @@ namespace Miletia.Adapter.Windows.ApplicationConfiguration
                         {
                             cptFail++;
                             Logger.GetLogger(this).Debug("Re launch the connection");
-                            this.CreateConnectionVMWARE(fileInfo, cptFail);
+                            goto Relaunch;
                         }
                     }
                 }
