@@ -123,7 +123,7 @@ namespace Miletia.Adapter.Windows.WriteFilter
                     {
                         break;
                     }
-                    foreach (ManagementBaseObject file in (ManagementBaseObject[])wmiOverlayFilesResult.GetPropertyValue("OverlayFiles"))
+                    foreach (ManagementBaseObject file in (ManagementBaseObject[])wmiOverlayFilesResult.GetPropertyValue("OverlayFiles") ?? new ManagementBaseObject[0])
                     {
                         // Each overlay file name has the upper-cased volume put in front of it,
                         // the same way exclusions are built.
@@ -138,13 +138,16 @@ namespace Miletia.Adapter.Windows.WriteFilter
 
         public IList<string> GetVolumeList(bool currentSession)
         {
-            var driveLetters = GetWmiUwfField("UWF_Volume", "DriveLetter");
+            var uwfVolumes = GetWmiUwfObjects("UWF_Volume");
             IList<string> names = new List<string>();
-            if (driveLetters != null && driveLetters.Count > 0)
+            if (uwfVolumes != null)
             {
-                foreach (var driveLetter in driveLetters)
+                foreach (ManagementObject uwfVolumeItem in uwfVolumes)
                 {
-                    names.Add(driveLetter.ToString());
+                    if ((bool)uwfVolumeItem.GetPropertyValue("CurrentSession") == currentSession)
+                    {
+                        names.Add(uwfVolumeItem.GetPropertyValue("DriveLetter").ToString());
+                    }
                 }
             }
             return names;
@@ -191,10 +194,32 @@ namespace Miletia.Adapter.Windows.WriteFilter
             return result;
         }
 
+        private object GetVolumeProtectedValue(string volume, bool currentSession)
+        {
+            try
+            {
+                var uwfVolume = GetWmiUwfObjects("UWF_Volume", "DriveLetter", volume);
+                if (uwfVolume != null)
+                {
+                    foreach (ManagementObject uwfVolumeItem in uwfVolume)
+                    {
+                        if ((bool)uwfVolumeItem.GetPropertyValue("CurrentSession") == currentSession)
+                        {
+                            return uwfVolumeItem.GetPropertyValue("Protected");
+                        }
+                    }
+                }
+            }
+            catch (ManagementException)
+            {
+            }
+            return null;
+        }
+
         public bool IsVolumeCurrentSessionProtected(string volume)
         {
             bool result = false;
-            var value = GetFieldValue("UWF_Volume", "Protected");
+            var value = GetVolumeProtectedValue(volume, true);
             if (value != null)
             {
                 bool.TryParse(value.ToString(), out result);
@@ -205,7 +230,7 @@ namespace Miletia.Adapter.Windows.WriteFilter
         public bool IsVolumeNextSessionProtected(string volume)
         {
             bool result = false;
-            var value = GetFieldValue("UWF_Volume", "Protected", 2);
+            var value = GetVolumeProtectedValue(volume, false);
             if (value != null)
             {
                 bool.TryParse(value.ToString(), out result);
@@ -234,7 +259,9 @@ namespace Miletia.Adapter.Windows.WriteFilter
         public CommandResponse ProtectVolume(string volume = null)
         {
             var parameters = $"Volume Protect {(volume != null ? SanitizeVolumeArgument(volume) : "all")}";
-            return LaunchUwfFilterCmd(parameters);
+            var commandResult = LaunchUwfFilterCmd(parameters);
+            commandResult.ResponseValue = CheckResponse(commandResult.ResponseValue);
+            return commandResult;
         }
 
         /// <summary>
