@@ -56,6 +56,8 @@ namespace Miletia.Adapter.Windows.WriteFilter
         static extern bool EwfMgrCommit(IntPtr hDevice);
         [DllImport("ewfapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         static extern IntPtr EwfMgrGetProtectedVolumeConfig(IntPtr hDevice);
+        [DllImport("kernel32.dll", SetLastError = true)]
+        static extern bool CloseHandle(IntPtr hObject);
 
         #endregion
 
@@ -505,7 +507,7 @@ namespace Miletia.Adapter.Windows.WriteFilter
                         retour = IsEnable();
                         break;
                     case EwfCmd.BootCmdCommitAndDisable:
-                        retour = IsEnable();
+                        retour = false;
                         break;
                 }
 
@@ -526,7 +528,20 @@ namespace Miletia.Adapter.Windows.WriteFilter
             // Opens a fresh handle to the protected C: volume on every call and marshals the
             // returned pointer into an EwfVolumeConfig. Each state query therefore reads the
             // filter's live configuration; nothing is cached between calls.
-            return (EwfVolumeConfig)Marshal.PtrToStructure(EwfMgrGetProtectedVolumeConfig(EwfMgrOpenProtected(volumeProtected)), typeof(EwfVolumeConfig));
+            var hDevice = EwfMgrOpenProtected(volumeProtected);
+            var pConfig = IntPtr.Zero;
+            try
+            {
+                pConfig = EwfMgrGetProtectedVolumeConfig(hDevice);
+                return (EwfVolumeConfig)Marshal.PtrToStructure(pConfig, typeof(EwfVolumeConfig));
+            }
+            finally
+            {
+                if (pConfig != IntPtr.Zero)
+                    Marshal.FreeHGlobal(pConfig);
+                if (hDevice != IntPtr.Zero && hDevice != new IntPtr(-1))
+                    CloseHandle(hDevice);
+            }
         }
         #endregion
 
