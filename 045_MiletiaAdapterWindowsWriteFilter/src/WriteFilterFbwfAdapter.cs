@@ -208,11 +208,11 @@ namespace Miletia.Adapter.Windows.WriteFilter
             var model = command.Model;
             if (model != null)
             {
-                // Every exclusion active in the current session is removed first and then the
+                // Every exclusion in the next-session list is removed first and then the
                 // requested next-session list is added, so the new list replaces the old one
                 // instead of being merged into it.
                 var lst = GetFileExclusions();
-                foreach (var exc in lst.CurrentSession)
+                foreach (var exc in lst.NextSession)
                     fbwfConnector.RemoveExclusion(exc);
                 foreach (var exc in model.FileExclusions.NextSession)
                     fbwfConnector.AddExclusion(exc);
