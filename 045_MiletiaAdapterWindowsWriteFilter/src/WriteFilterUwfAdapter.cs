@@ -393,11 +393,11 @@ namespace Miletia.Adapter.Windows.WriteFilter
             var model = command.Model;
             if (model != null)
             {
-                // Every exclusion of the current session is removed first, then the requested
+                // Every exclusion of the next session is removed first, then the requested
                 // next-session list is added, so the result is exactly the new list. Failures of
                 // single calls are not checked, and a null from GetFileExclusions would throw
                 // here.
-                foreach (string file in GetFileExclusions().CurrentSession)
+                foreach (string file in GetFileExclusions().NextSession)
                 {
                     uwfConnector.RemoveExclusion(file);
                 }
@@ -521,10 +521,9 @@ namespace Miletia.Adapter.Windows.WriteFilter
                     {
                         if (model.ActionExtended == WriteFilterUWFActions.CacheManagment)
                         {
-                            res = uwfConnector.CommitFile(path).ResponseValue;
-                            // res holds only the result of the last path, so an error on an
-                            // earlier path is overwritten by a later success.
-                            res = !(res is ModelError) ? model : res;
+                            var commitResult = uwfConnector.CommitFile(path).ResponseValue;
+                            // The first error is kept; later paths are still committed.
+                            res = res is IModelError ? res : (commitResult is IModelError ? commitResult : model);
                         }
                     }
                 }
