@@ -17,6 +17,9 @@ namespace Miletia.Manager.Common.Conformity
       TypeOfConformityPropertyTab first = (TypeOfConformityPropertyTab)a;
       TypeOfConformityPropertyTab second = (TypeOfConformityPropertyTab)b;
 
+      if (first == second)
+        return 0;
+
       if (first > second)
         return 1;
 
