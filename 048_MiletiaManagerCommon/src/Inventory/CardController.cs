@@ -1,8 +1,9 @@
 namespace Miletia.Manager.Common.Inventory
 {
     /// <summary>
-    /// Controller card; unlike most inventory types it has no [Serializable] attribute.
+    /// Controller card.
     /// </summary>
+    [System.Serializable]
     public class CardController : Hardware
     {
         public string Caption { get; set; }
