@@ -8,6 +8,7 @@ namespace Miletia.Manager.Common.Models.WebService
     [KnownType(typeof(Criterion))]
     public class AbstractCriteria
     {
+        [DataMember]
         public virtual bool Inverse { get; set; }
 
         /// <summary>
