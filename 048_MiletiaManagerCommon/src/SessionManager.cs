@@ -208,9 +208,12 @@ namespace Miletia.Manager.Common
                 throw new ArgumentNullException(nameof(username));
             }
 
-            // This read does not take _locker, so it can run alongside a writer inside Add or
+            // This read takes _locker, so it cannot run alongside a writer inside Add or
             // Remove.
-            return this._sessions.Any(x => x.User == username);
+            lock (_locker)
+            {
+                return this._sessions.Any(x => x.User == username);
+            }
         }
 
         /// <summary>
@@ -279,11 +282,14 @@ namespace Miletia.Manager.Common
         }
 
         /// <summary>
-        /// This read is not done under _locker, unlike Users.
+        /// This read is done under _locker, like Users.
         /// </summary>
         public string[] GetSessionIds()
         {
-            return this._sessions.Select(x => x.SessionId).ToArray();
+            lock (_locker)
+            {
+                return this._sessions.Select(x => x.SessionId).ToArray();
+            }
         }
 
         #endregion
