@@ -21,7 +21,7 @@ namespace Miletia.Manager.Common.Utils
             {
                 result = true;
             }
-            else if (interfaceType.IsGenericType)
+            else if (interfaceType.IsGenericTypeDefinition)
             {
                 result = type.GetInterfaces().Where(t => t.IsGenericType).Select(t => t.GetGenericTypeDefinition()).ToArray().Contains(interfaceType);
             }
