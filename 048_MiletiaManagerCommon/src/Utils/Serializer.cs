@@ -47,7 +47,7 @@ namespace Miletia.Manager.Common.Utils
                 }
                 else
                 {
-                    items = child as ListErrorResponse;
+                    items = child as IEnumerable;
                 }
 
                 foreach (object item in items)
