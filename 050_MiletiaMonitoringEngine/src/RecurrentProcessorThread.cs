@@ -41,6 +41,7 @@ namespace Miletia.MonitoringEngine
         private readonly bool _isRuleEnabled;
         private readonly CancellationToken _token;
         private readonly List<KeyValuePair<IncidentOnOffPoco, bool>> _incidentToClose;
+        private readonly object _incidentsLock = new object();
 
         public RecurrentProcessorThread(DateTime processDateTime, CancellationToken token, int? ruleId = null, bool?
             isRuleEnabled = null, DaoFactory daoFactory = null, OnlineOfflineMonitoringEngine engine = null)
@@ -174,7 +175,10 @@ namespace Miletia.MonitoringEngine
             }
 
             // no already open incident, create a new one
-            IncidentsToCreate.Add(new KeyValuePair<OnlineOfflineRulePoco, AgentPoco>(rule, agent));
+            lock (_incidentsLock)
+            {
+                IncidentsToCreate.Add(new KeyValuePair<OnlineOfflineRulePoco, AgentPoco>(rule, agent));
+            }
 
             ScheduleIncident(rule, agent, dateTimeOnAgent, lastPulse);
         }
@@ -221,13 +225,20 @@ namespace Miletia.MonitoringEngine
         {
             _engine.CreateIncident(rule, agent, _processDateTime, startDateOnDevice, _ruleId != 0 ? OnOffIncidentReason.RuleModified : OnOffIncidentReason.ExceptionPeriod);
             // Runs on a pool thread; First throws if the pair was already removed.
-            IncidentsToCreate.Remove(IncidentsToCreate.First(i => i.Key.Id == rule.Id && i.Value.Id == agent.Id));
+            lock (_incidentsLock)
+            {
+                IncidentsToCreate.Remove(IncidentsToCreate.First(i => i.Key.Id == rule.Id && i.Value.Id == agent.Id));
+            }
+            EndProcessor();
         }
 
         private void EndProcessor()
         {
             // Pending incident creations keep this processor registered in the engine.
-            if (IncidentsToCreate.Any()) return;
+            lock (_incidentsLock)
+            {
+                if (IncidentsToCreate.Any()) return;
+            }
             Logger.GetLogger(this).Debug(_ruleId != 0
                 ? $"On/off monitoring - RecurrentProcessorThread - end of processor for rule creation/edition (ruleId : {_ruleId})."
                 : "On/off monitoring - RecurrentProcessorThread - end of processor done every 15min.");
