@@ -50,6 +50,8 @@ namespace Miletia.MonitoringEngine
         /// </summary>
         private readonly List<KeyValuePair<IncidentOnOffPoco, bool>> _incidentToClose;
 
+        private readonly object _rulesLock = new object();
+
         private List<OnlineOfflineRulePoco> RulesToProcess
         {
             // Created on first read, so EndProcessor can call Any() before any rules have been
@@ -204,7 +206,7 @@ namespace Miletia.MonitoringEngine
         private void ScheduleTriggeredRules(DaoTransaction currentTransaction, IList<IncidentOnOffPoco> existingIncidents)
         {
             var rules = GetTriggeredRules(currentTransaction, _agent, _eventDateTimeOnAgent);
-            RulesToProcess = rules.ToList();
+            RulesToProcess = rules.Where(rule => existingIncidents.All(i => i.OnOffRule.Id != rule.Id)).ToList();
             foreach (var rule in rules)
             {
                 // A rule that still has an open incident for this agent is not scheduled again.
@@ -260,7 +262,11 @@ namespace Miletia.MonitoringEngine
             _engine.CreateIncident(rule, agent, startDate, startDateOnDevice, _reason);
             // First() throws if the rule is no longer in the list. Each rule Id is expected to be
             // created only once per processor.
-            RulesToProcess.Remove(RulesToProcess.First(r => r.Id == rule.Id));
+            lock (_rulesLock)
+            {
+                RulesToProcess.Remove(RulesToProcess.First(r => r.Id == rule.Id));
+                EndProcessor();
+            }
         }
 
         private IList<OnlineOfflineRulePoco> GetTriggeredRules(DaoTransaction transaction, AgentPoco agent, DateTime dateTime)
@@ -281,8 +287,8 @@ namespace Miletia.MonitoringEngine
                 if (_incidentToClose.All(i => i.Key.Id != incident.Id))
                 {
                     _incidentToClose.Add(new KeyValuePair<IncidentOnOffPoco, bool>(incident, sendNotification));
-                    toRemove.Add(incident);
                 }
+                toRemove.Add(incident);
             }
 
             // Queued incidents are removed from the caller's list afterwards, not during the loop
