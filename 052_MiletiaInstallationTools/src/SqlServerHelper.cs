@@ -117,14 +117,20 @@ namespace Miletia.InstallationTools
 
 			FileInfo[] files = this._scriptsDirectory.GetFiles("*.sql");
 
-			IDictionary<Version, FileInfo> scriptsToExecute = new Dictionary<Version, FileInfo>();
+			IDictionary<Version, List<FileInfo>> scriptsToExecute = new Dictionary<Version, List<FileInfo>>();
 
 			foreach (FileInfo file in files)
 			{
 				Match match = Regex.Match(file.Name, @"^(?<version>[0-9]+(?>\.[0-9]+){1,3}).*");
 				if (match.Success && Version.TryParse(match.Groups["version"].Value, out Version scriptVersion))
 				{
-					scriptsToExecute.Add(scriptVersion, file);
+					if (!scriptsToExecute.TryGetValue(scriptVersion, out List<FileInfo> versionFiles))
+					{
+						versionFiles = new List<FileInfo>();
+						scriptsToExecute.Add(scriptVersion, versionFiles);
+					}
+
+					versionFiles.Add(file);
 				}
 			}
 
@@ -145,15 +151,18 @@ namespace Miletia.InstallationTools
 
 					if (needToRun)
 					{
-						try
+						foreach (FileInfo scriptFile in scriptsToExecute[scriptVersion].OrderBy(x => x.Name, StringComparer.Ordinal))
 						{
-							this.ExecuteScript(sqlConnection, scriptsToExecute[scriptVersion], database);
-						}
-						catch (Exception e)
-						{
-							string error = $"Error: {e.Message} ({e.GetType()}){Environment.NewLine}";
-							errorMessage += error;
-							this.Log(error);
+							try
+							{
+								this.ExecuteScript(sqlConnection, scriptFile, database);
+							}
+							catch (Exception e)
+							{
+								string error = $"Error: {e.Message} ({e.GetType()}){Environment.NewLine}";
+								errorMessage += error;
+								this.Log(error);
+							}
 						}
 					}
 				}
