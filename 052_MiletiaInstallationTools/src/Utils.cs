@@ -17,7 +17,7 @@ namespace Miletia.InstallationTools
 				}
 
 				int[] processes = System.Diagnostics.Process.GetProcessesByName(processName)
-					.Where(x => !x.HasExited)
+					.Where(x => IsRunning(x))
 					.Select(x => x.Id)
 					.ToArray();
 
@@ -27,6 +27,18 @@ namespace Miletia.InstallationTools
 			{
 				Console.WriteLine(e);
 				return string.Empty;
+			}
+		}
+
+		private static bool IsRunning(System.Diagnostics.Process process)
+		{
+			try
+			{
+				return !process.HasExited;
+			}
+			catch (System.ComponentModel.Win32Exception)
+			{
+				return true;
 			}
 		}
 
