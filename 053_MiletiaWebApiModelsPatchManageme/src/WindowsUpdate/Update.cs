@@ -171,11 +171,11 @@ namespace Miletia.Web.Api.Models.PatchManagement.WindowsUpdate
 				(Title != null ? Title.GetHashCode() : 0) * 397)
 				^ (Description != null ? Description.GetHashCode() : 0)) * 397)
 				^ (Eula != null ? Eula.GetHashCode() : 0)) * 397)
-				^ (Culture != null ? Culture.GetHashCode() : 0)) * 397)
+				^ (Culture != null ? Culture.TwoLetterISOLanguageName.GetHashCode() : 0)) * 397)
 				^ Identifier.GetHashCode()) * 397)
 				^ LastDeploymentChangeTime.GetHashCode()) * 397)
 				^ AutoSelectOnWebSites.GetHashCode()) * 397)
-				^ (Categories != null ? Categories.GetHashCode() : 0)) * 397)
+				^ SequenceHashCode(Categories)) * 397)
 				^ (int)DeploymentAction) * 397)
 				^ IsDownloaded.GetHashCode()) * 397)
 				^ IsInstalled.GetHashCode()) * 397)
@@ -191,13 +191,27 @@ namespace Miletia.Web.Api.Models.PatchManagement.WindowsUpdate
 				^ (int)InstallationRebootBehavior) * 397)
 				^ (int)Type) * 397)
 				^ (int)Severity) * 397)
-				^ (SupersededUpdates != null ? SupersededUpdates.GetHashCode() : 0)) * 397)
-				^ (CommonVulnerabilitiesAndExposures != null ? CommonVulnerabilitiesAndExposures.GetHashCode() : 0)) * 397)
+				^ SequenceHashCode(SupersededUpdates)) * 397)
+				^ SequenceHashCode(CommonVulnerabilitiesAndExposures)) * 397)
 				^ UninstallationCanRequestUserInput.GetHashCode()) * 397)
 				^ UninstallationImpact.GetHashCode()) * 397)
 				^ UninstallationRebootBehavior.GetHashCode()) * 397)
-				^ (KBArticles != null ? KBArticles.GetHashCode() : 0)) * 397)
-				^ (MoreInfoUrls != null ? MoreInfoUrls.GetHashCode() : 0);
+				^ SequenceHashCode(KBArticles)) * 397)
+				^ SequenceHashCode(MoreInfoUrls);
+		}
+
+		private static int SequenceHashCode<T>(T[] items)
+		{
+			if(items == null)
+			{
+				return 0;
+			}
+			int hash = 0;
+			foreach(T item in items)
+			{
+				hash = (hash * 397) ^ (item != null ? item.GetHashCode() : 0);
+			}
+			return hash;
 		}
 	}
 }
