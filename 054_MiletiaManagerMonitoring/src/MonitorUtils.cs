@@ -179,14 +179,18 @@ namespace Miletia.Manager.Monitoring
         {
 			var commands = task.GetBinaryCommands<MonitoringRuleCommand>();
 
-            // A task with any command that is not add or remove counts as an inverse. With no
-            // commands, All is true and the empty guid sequence is compared.
+            // A task already NotAvailable, or with any command that is not add or remove, is not an
+            // inverse. With no commands, All is true and the empty guid sequence is compared.
+            if (task.State == TaskPoco.TaskResponseState.NotAvailable) {
+                return false;
+            }
+
             if (commands.All(predicate)) {
-                return !commands.SelectMany(c => c.Model.MonitorRules.Select(m => m.Guid))
+                return commands.SelectMany(c => c.Model.MonitorRules.Select(m => m.Guid))
                     .SequenceEqual(guids);
             }
 
-            return true;
+            return false;
         }
 
 		/// <summary>
@@ -199,10 +203,10 @@ namespace Miletia.Manager.Monitoring
             var guidsToSetObsolete = monitoringRuleCommands
                 .SelectMany(x => x.Model.MonitorRules.Select(m => m.Guid)).ToList();
             
-            // Inverse returns true for any candidate that is not exactly an add/remove task over
-            // the same guids in the same order. The first candidate that passes is taken, so the
-            // match depends on list order.
-            var taskToRemove = waitingTasksMonitoringRule.FirstOrDefault(x => this.Inverse(x, guidsToSetObsolete, this.isAddOrRemoveRuleMonitoringRuleCommand));
+            // Inverse returns true only for an available add/remove task over the same guids in the
+            // same order; the task itself is skipped. The first candidate that passes is taken, so
+            // the match depends on list order.
+            var taskToRemove = waitingTasksMonitoringRule.FirstOrDefault(x => x != task && this.Inverse(x, guidsToSetObsolete, this.isAddOrRemoveRuleMonitoringRuleCommand));
 
 			if (taskToRemove != null) {
 				task.State = TaskPoco.TaskResponseState.NotAvailable;
