@@ -390,7 +390,8 @@ namespace Miletia.Adapter.Windows.Utils
 				{
 					Logger.GetLogger(this).Info($"Network availability change handled, start {DEBOUNCE_DELAY.Seconds} seconds debounce timer.");
 				}
-				_networkAvailabilityChangedDebounceTimer = new Timer(_ =>
+				Timer timer = null;
+				_networkAvailabilityChangedDebounceTimer = timer = new Timer(_ =>
 				{
 					// The counters are static, so thread names keep counting across instances.
 					// Interlocked keeps the numbers unique when timers fire on different pool
@@ -401,11 +402,10 @@ namespace Miletia.Adapter.Windows.Utils
 					// this one.
 					lock (_debounceNetworkAvailabilityChangedLock)
 					{
-						if (_networkAvailabilityChangedDebounceTimer != null)
-						{
-							_networkAvailabilityChangedDebounceTimer.Dispose();
-							_networkAvailabilityChangedDebounceTimer = null;
-						}
+						if (_networkAvailabilityChangedDebounceTimer != timer)
+							return;
+						_networkAvailabilityChangedDebounceTimer.Dispose();
+						_networkAvailabilityChangedDebounceTimer = null;
 					}
 					// The handler is copied to a local so a subscriber removed between the null
 					// check and the call cannot cause a null reference.
@@ -438,16 +438,16 @@ namespace Miletia.Adapter.Windows.Utils
 				{
 					Logger.GetLogger(this).Info($"Network address change handled, start {DEBOUNCE_DELAY.Seconds} seconds debounce timer.");
 				}
-				_networkAddressChangedDebounceTimer = new Timer(_ =>
+				Timer timer = null;
+				_networkAddressChangedDebounceTimer = timer = new Timer(_ =>
 				{
 					Miletia.Common.Utils.Utils.SetThreadName($"NetworkAddressChanged_{Interlocked.Increment(ref _networkAddressChangedEventCounter)}");
 					lock (_debounceNetworkAddressChangedLock)
 					{
-						if (_networkAddressChangedDebounceTimer != null)
-						{
-							_networkAddressChangedDebounceTimer.Dispose();
-							_networkAddressChangedDebounceTimer = null;
-						}
+						if (_networkAddressChangedDebounceTimer != timer)
+							return;
+						_networkAddressChangedDebounceTimer.Dispose();
+						_networkAddressChangedDebounceTimer = null;
 					}
 					var handler = DeviceNetworkAddressChanged;
 					if (handler == null)
@@ -534,6 +534,7 @@ namespace Miletia.Adapter.Windows.Utils
 			Logger.GetLogger(null).Debug("Agent IS managed, manager on : {0}", managerAddress);
 			int i = 0;
 			CancellationTokenSource checkingManagerConnectionCancellationToken;
+			CancellationToken checkingManagerConnectionToken;
 			lock(_checkingManagerConnectionCancellationTokenLock)
 			{
 				// Only one manager check runs at a time. A new call cancels and disposes the
@@ -547,6 +548,7 @@ namespace Miletia.Adapter.Windows.Utils
 					_checkingManagerConnectionCancellationToken = null;
 				}
 				_checkingManagerConnectionCancellationToken = checkingManagerConnectionCancellationToken = new CancellationTokenSource();
+				checkingManagerConnectionToken = checkingManagerConnectionCancellationToken.Token;
 			}
 
 			#endregion
@@ -576,7 +578,7 @@ namespace Miletia.Adapter.Windows.Utils
 								// address, so port 1 is never contacted. Success means this
 								// address can route to the manager. Non-IPv4 addresses always
 								// return false.
-								ipFound = CheckUdpPort(unicastAddress.Address, managerAddress, 1, checkingManagerConnectionCancellationToken.Token);
+								ipFound = CheckUdpPort(unicastAddress.Address, managerAddress, 1, checkingManagerConnectionToken);
 								if(ipFound)
 								{
 									ipAddress = unicastAddress.Address.ToString();
@@ -622,7 +624,7 @@ namespace Miletia.Adapter.Windows.Utils
 								// The delay and the wait both take the token, so cancelling from
 								// another call ends the 10 second pause at once instead of
 								// blocking.
-								System.Threading.Tasks.Task.Delay(10000, checkingManagerConnectionCancellationToken.Token).Wait(checkingManagerConnectionCancellationToken.Token);
+								System.Threading.Tasks.Task.Delay(10000, checkingManagerConnectionToken).Wait(checkingManagerConnectionToken);
 							}
 							catch (OperationCanceledException)
 							{
