@@ -124,7 +124,7 @@ namespace Miletia.Controllers.Web.Common
 
                     if (monitoringRuleCommand.All(isRemoveRuleMonitoringRuleCommand))
                     {
-                        UpdateTaskForAddRuleCommands(daoTask, task, monitoringRuleCommand, waitingTasksMonitoringRule);
+                        UpdateTaskForRemoveRuleCommands(daoTask, task, monitoringRuleCommand, waitingTasksMonitoringRulePerf);
                     }
                 }
             }
@@ -166,8 +166,8 @@ namespace Miletia.Controllers.Web.Common
         }
 
         /// <summary>
-        /// Returns true when the task's commands do not all satisfy the predicate. When they all
-        /// do, returns true only if the GUIDs they carry differ from the given ones. SequenceEqual
+        /// Returns false when the task's commands do not all satisfy the predicate. When they all
+        /// do, returns true only if the GUIDs they carry equal the given ones. SequenceEqual
         /// is order-sensitive, so the same GUIDs in another order count as different.
         /// </summary>
         private bool Inverse(TaskPoco task, IList<Guid> guids,Func<MonitoringRuleCommand, bool> predicate)
@@ -176,10 +176,10 @@ namespace Miletia.Controllers.Web.Common
             if (commands.All(predicate))
             {
                 return
-                    !commands.SelectMany(c => c.Model.MonitorRules.Select(m => m.Guid)).
+                    commands.SelectMany(c => c.Model.MonitorRules.Select(m => m.Guid)).
                         SequenceEqual(guids);
             }
-            return true;
+            return false;
         }
 
         private void UpdateTaskForAddRuleCommands(DaoTask daoTask, TaskPoco task, IList<MonitoringRuleCommand> monitoringRuleCommands,
