@@ -463,6 +463,11 @@ namespace Miletia.Adapter.Common
             Assembly result = null;
             foreach (IPlugin plugin in this.Plugins)
             {
+                if (plugin.LoadedAssemblies == null)
+                {
+                    continue;
+                }
+
                 foreach (Assembly assembly in plugin.LoadedAssemblies)
                 {
                     if (assembly.FullName == args.Name)
@@ -514,7 +519,9 @@ namespace Miletia.Adapter.Common
                 url = url.Remove(urlLength - 1, 1);
             }
 
-            url = string.Format("{0}:{1}/", url, this.AgentService.AgentConfiguration.ManagerHandlerURL.Port);
+            url = this.AgentService.AgentConfiguration.ManagerHandlerURL.IsDefaultPort
+                ? string.Format("{0}:{1}/", url, this.AgentService.AgentConfiguration.ManagerHandlerURL.Port)
+                : url + "/";
 
             return url;
         }
@@ -589,7 +596,7 @@ namespace Miletia.Adapter.Common
                     configuration = this.AgentService.ExecuteCommand(new ExportConfigurationCommand()).ResponseValue as ExportConfigurationModel;
                 }
 
-                if (inventory != null && configuration != null)
+                if ((inventory != null || !generateInventoryModel.DoInventory) && (configuration != null || !generateInventoryModel.DoConfiguration))
                 {
                     generateInventoryModel.ExportConfigurationModel = configuration;
                     generateInventoryModel.ExportInventoryModel = inventory;
@@ -1613,9 +1620,9 @@ namespace Miletia.Adapter.Common
 
                     // Back to previous shell
                     IInstallScreen installScreen = AdapterFactory.GetInstance().GetInstallScreen(this.AgentService);
-                    installScreen.KillInstallScreen();
+                    installScreen?.KillInstallScreen();
 
-                    if (!installScreen.StartCurrentShell(true))
+                    if (installScreen != null && !installScreen.StartCurrentShell(true))
                     {
                         // Reboot
                         this.AgentService.ExecuteCommand(new PowerManagementCommand() { Model = new PowerManagementModel { ShutDown = ShutDown.SoftReboot } });

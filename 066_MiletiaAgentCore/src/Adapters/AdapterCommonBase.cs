@@ -109,8 +109,8 @@ namespace Miletia.Agent.Core.Adapters
             IModel result;
             try {
                 ExportInventoryModel inventory = null;
-                // Each export runs only when the request asks for it. Both must produce a result,
-                // or an error is returned, so asking for only one also gives an error.
+                // Each export runs only when the request asks for it, and each one asked for must
+                // produce a result, or an error is returned.
                 if (resultModel != null && resultModel.DoInventory) {
                     inventory = (AgentService.ExecuteCommand(new ExportInventoryCommand())).ResponseValue as ExportInventoryModel;
                 }
@@ -118,7 +118,7 @@ namespace Miletia.Agent.Core.Adapters
                 if (resultModel != null && resultModel.DoConfiguration) {
                     configuration = (AgentService.ExecuteCommand(new ExportConfigurationCommand())).ResponseValue as ExportConfigurationModel;
                 }
-                if (inventory != null && configuration != null) {
+                if (resultModel != null && (inventory != null || !resultModel.DoInventory) && (configuration != null || !resultModel.DoConfiguration)) {
                     resultModel.ExportConfigurationModel = configuration;
                     resultModel.ExportInventoryModel = inventory;
                     result = resultModel;
