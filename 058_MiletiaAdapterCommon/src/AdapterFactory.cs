@@ -113,7 +113,7 @@ namespace Miletia.Adapter.Common
             Logger.GetLogger(this).Info("GetInstallScreen");
             if (installScreen == null)
             {
-                foreach (var type in adaptersTypes)
+                foreach (var type in GetAdaptersTypes())
                 {
                     if (type.GetInterface(typeof(IInstallScreen).FullName) != null)
                     {
