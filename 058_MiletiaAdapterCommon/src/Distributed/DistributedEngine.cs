@@ -263,9 +263,9 @@ namespace Miletia.Adapter.Common.Distributed
                 {
                     manager.TorrentStateChanged += (sender, args) =>
                     {
-                        // Fires when the manager enters Downloading, i.e. once metadata from the
-                        // magnet link is available. It does not fire on completion.
-                        if (args.NewState == TorrentState.Downloading)
+                        // Fires when the manager enters Seeding, i.e. once the download has
+                        // completed.
+                        if (args.NewState == TorrentState.Seeding)
                         {
                             downloadFinishedCallback(args.TorrentManager.Torrent.Files[0].FullPath);
                         }
@@ -344,9 +344,8 @@ namespace Miletia.Adapter.Common.Distributed
         {
 			DownloadFinished newDownloadFinishedCallback;
 
-			// Only the first callback registered for an info hash is kept. Later calls for the
-			// same hash reuse the stored one instead of the callback passed in, and a null
-			// argument picks up a stored callback left from an earlier run.
+			// Only the first callback registered for an info hash is stored. A null argument
+			// picks up that stored callback, left from an earlier run.
 			if (backupEvents == null)
 				backupEvents = new Dictionary<InfoHash, DownloadFinished>();
 
@@ -359,7 +358,7 @@ namespace Miletia.Adapter.Common.Distributed
 				newDownloadFinishedCallback = downloadFinishedCallback;
 			}
 			else
-				newDownloadFinishedCallback = backupEvents[manager.InfoHash];
+				newDownloadFinishedCallback = downloadFinishedCallback ?? backupEvents[manager.InfoHash];
 			
             // Each call adds another handler to the manager, so repeated calls for one manager run
             // the handler several times per state change.
@@ -466,7 +465,8 @@ namespace Miletia.Adapter.Common.Distributed
         {
             lock (lockEngine)
             {
-                engine.Register(manager);
+                if (!engine.Contains(manager))
+                    engine.Register(manager);
                 // Keeps torrentManagers free of duplicates when the same manager is registered
                 // again.
                 if (!engine.Contains(manager) || !torrentManagers.Contains(manager))
@@ -552,7 +552,7 @@ namespace Miletia.Adapter.Common.Distributed
                 IList<TorrentManager> currentTorrentManagers = new List<TorrentManager>(torrentManagers);
                 foreach (TorrentManager manager in currentTorrentManagers)
                 {
-                    if (manager.Torrent.Name == model.Name)
+                    if (manager.Torrent != null && manager.Torrent.Name == model.Name)
                     {
                         StopTorrentManager(manager);
                         break;
