@@ -81,7 +81,7 @@ namespace Miletia.Adapter.Common.Download
                         // model.TargetPath to a temporary GUID path. MoveFile later uses this
                         // value as the final destination in the tunnel case.
                         string nonTemporaryFileName = model.TargetPath;
-                        FileInfo currentFileNonTemp = new FileInfo(model.TargetPath);
+                        FileInfo currentFileNonTemp = new FileInfo(model.TargetPath ?? AgentService.AgentConfiguration.LocalFolderPath);
                         // The download is skipped only when OverwriteFile is set, the target
                         // exists, a hash is given, and the target's SHA-256 equals that hash.
                         // Without OverwriteFile the file is always downloaded. The hash is only
@@ -286,13 +286,17 @@ namespace Miletia.Adapter.Common.Download
                     {
                         finalFile.Delete();
                     }
-                    // A folder with the final name is removed recursively as well, since File.Move
-                    // and File.Copy fail when anything already occupies the destination.
+                    // A folder with the final name receives the file under its name, since
+                    // File.Move and File.Copy fail when anything already occupies the destination.
                     DirectoryInfo finalDirectory = new DirectoryInfo(fileName);
                     Logger.GetLogger(this).Debug("{0} directory exists : {1}", fileName, finalDirectory.Exists);
                     if (finalDirectory.Exists)
                     {
-                        finalDirectory.Delete(true);
+                        fileName = Path.Combine(finalDirectory.FullName, model.Name);
+                        if (File.Exists(fileName))
+                        {
+                            File.Delete(fileName);
+                        }
                     }
 
                     // For p2p the downloaded file is left at its source location and only copied.
