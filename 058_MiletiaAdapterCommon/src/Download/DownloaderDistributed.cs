@@ -162,14 +162,15 @@ namespace Miletia.Adapter.Common.Download
         /// <returns></returns>
         public string GetUrlManager()
         {
-            string managerHandlerUrl = AgentService.AgentConfiguration.ManagerHandlerURL.ToString().Replace("/" + AgentService.AgentConfiguration.ManagerHandlerPath, "http://");
+            string managerHandlerUrl = AgentService.AgentConfiguration.ManagerHandlerURL.ToString().Replace("/" + AgentService.AgentConfiguration.ManagerHandlerPath, "");
             int lengthUrl = managerHandlerUrl.Length;
             if (managerHandlerUrl.EndsWith("/"))
             {
                 // Drops one trailing slash so the port is appended straight after the host part.
                 managerHandlerUrl = managerHandlerUrl.Remove(lengthUrl - 1, 1);
             }
-            managerHandlerUrl = String.Format("{0}:{1}", managerHandlerUrl, AgentService.AgentConfiguration.ManagerHandlerURL.Port);
+            if (AgentService.AgentConfiguration.ManagerHandlerURL.IsDefaultPort)
+                managerHandlerUrl = String.Format("{0}:{1}", managerHandlerUrl, AgentService.AgentConfiguration.ManagerHandlerURL.Port);
             return managerHandlerUrl;
         }
 
