@@ -276,6 +276,7 @@ namespace Miletia.Adapter.Common.Download
                 }
                 finally
                 {
+                    targetedFile.Refresh();
                     if (!targetedFile.Exists) tempFile.MoveTo(targetedFile.FullName);
                 }
             }
