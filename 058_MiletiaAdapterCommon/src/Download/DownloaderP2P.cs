@@ -143,10 +143,12 @@ namespace Miletia.Adapter.Common.Download
             Logger.GetLogger(this).Info("Begin get chunks");
 
             // The loop continues until every chunk is written. A chunk that neither agents nor the
-            // manager return is simply picked again, with no limit on retries.
+            // manager return is picked again, until too many attempts in a row fail.
+            var failures = 0;
             while (chunkArray.Count > 0)
             {
                 Logger.GetLogger(this).Info(string.Format("Remaining chunks to get: {0}", chunkArray.Count));
+                var remaining = chunkArray.Count;
                 // Chunks are taken in random order, which spreads requests from different agents
                 // across the file.
                 var randomNextChunkArray = rng.Next(chunkArray.Count);
@@ -193,6 +195,15 @@ namespace Miletia.Adapter.Common.Download
                     {
                         Logger.GetLogger(this).Warn("Failed to write chunk to file", e);
                     }
+                }
+
+                if (chunkArray.Count < remaining)
+                {
+                    failures = 0;
+                }
+                else if (++failures > 3)
+                {
+                    throw new LocalizedException((int)LocalizedExceptionEnum.DownloadFailure, new object[] { model.Name });
                 }
             }
         }
