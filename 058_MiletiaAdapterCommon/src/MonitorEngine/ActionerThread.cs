@@ -97,7 +97,7 @@ namespace Miletia.Adapter.Common.MonitorEngine
                                 }
                                 Logger.GetLogger(this).Debug("Trigger result : {0} - Expected value : {1}", value.Value, conditionTrigger.ValueTrigger);
                                 if (value.Value != null)
-                                    cptGoodCondition += CptGoodCondition(value.Value, conditionTrigger.ValueTrigger, conditionTrigger, cptGoodCondition);
+                                    cptGoodCondition += CptGoodCondition(value.Value, conditionTrigger.ValueTrigger, conditionTrigger, 0);
                             }
 
                             // A condition passes only if at least NbOfCheckingTrigger of its
@@ -113,8 +113,8 @@ namespace Miletia.Adapter.Common.MonitorEngine
                         {
                             Logger.GetLogger(this).Debug("Trigger result : {0} - Expected value : {1}", res.Result, conditionTrigger.ValueTrigger);
                             // Here the whole alert result object is compared through its ToString,
-                            // using the rule-wide count as the baseline.
-                            nbGoodCondition += CptGoodCondition(res, conditionTrigger.ValueTrigger, conditionTrigger, previousNbGoodCondition);
+                            // using a fresh per-call count as the baseline.
+                            nbGoodCondition += CptGoodCondition(res, conditionTrigger.ValueTrigger, conditionTrigger, 0);
 
                             if (previousNbGoodCondition < nbGoodCondition)
                             {
@@ -183,8 +183,8 @@ namespace Miletia.Adapter.Common.MonitorEngine
             ExtractValueAndUnit(triggerStr, out valueDouble, out unit);
             ExtractValueAndUnit(expectedStr, out valueCurrentDouble, out unitCurrent);
 
-            // Both sides hold a numeric portion when the extracted unit differs from the raw string
-            var numericComparable = triggerStr != unit && expectedStr != unitCurrent;
+            // Both sides hold a numeric portion when the extracted unit differs from the trimmed string
+            var numericComparable = triggerStr.Trim() != unit && expectedStr.Trim() != unitCurrent;
 
             //Convert values with different units to the same base unit
             if (numericComparable)
