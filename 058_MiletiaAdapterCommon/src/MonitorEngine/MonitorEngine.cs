@@ -129,11 +129,11 @@ namespace Miletia.Adapter.Common.MonitorEngine
             // so callers cannot tell it apart from a successful add.
             if (monitorRule.Enable)
             {
-                // Re-adding a rule with a known Guid replaces the stored rule, but triggers
-                // started for the earlier copy stay in monitorTriggers and keep running.
+                // Re-adding a rule with a known Guid replaces the stored rule, and triggers
+                // started for the earlier copy are stopped and removed first.
                 if (MonitorRules.ContainsKey(monitorRule.Guid))
                 {
-                    MonitorRules.Remove(monitorRule.Guid);
+                    RemoveRule(monitorRule);
                 }
 
                 MonitorRules.Add(monitorRule.Guid, monitorRule);
@@ -371,9 +371,8 @@ namespace Miletia.Adapter.Common.MonitorEngine
             {
                 monitorTrigger.TriggerTick -= monitorTrigger_TriggerTick;
                 monitorTrigger.StopTrigger();
-                // This removes by the trigger's own Guid, not by MonitorRuleGuid, so the rule
-                // entries may remain in MonitorRules.
-                MonitorRules.Remove(monitorTrigger.Guid);
+                // This removes the rule each trigger belongs to, by MonitorRuleGuid.
+                MonitorRules.Remove(monitorTrigger.MonitorRuleGuid);
             }
             monitorTriggers.Clear();
         }
