@@ -126,9 +126,8 @@ namespace Miletia.Adapter.Common.Monitoring.Triggers.FileTriggers
                 var dir = new DirectoryInfo(ConditionTrigger.ParamsTrigger);
                 if ((file.Directory != null && file.Directory.Exists) || dir.Exists)
                 {
-                    // FileInfo.Directory is set for almost any path, so for a directory path this
-                    // usually watches its parent, not the directory itself.
-                    var directory = file.Directory != null ? file.Directory.FullName : dir.FullName;
+                    // An existing directory is watched itself; otherwise the file's parent directory is watched.
+                    var directory = dir.Exists ? dir.FullName : file.Directory.FullName;
 
                     watcher = new FileSystemWatcher(directory);
 
@@ -228,9 +227,9 @@ namespace Miletia.Adapter.Common.Monitoring.Triggers.FileTriggers
                     }
                     break;
                 case "file.size":
-                    // Size changes are only reported for the exact configured path; FullPath must
-                    // match it character for character.
-                    if (fileEvent != null && fileEvent.ChangeType == WatcherChangeTypes.Changed && fileEvent.FullPath == path)
+                    // Size changes are only reported for the configured path; FullPath is compared
+                    // with its resolved full form, ignoring letter case.
+                    if (fileEvent != null && fileEvent.ChangeType == WatcherChangeTypes.Changed && string.Equals(fileEvent.FullPath, new FileInfo(path).FullName, StringComparison.OrdinalIgnoreCase))
                     {
                         var file = new FileInfo(path);
 
