@@ -71,9 +71,8 @@ namespace Miletia.Adapter.Common.Monitoring.Triggers.PerformanceTriggers
                 {
                     IModelList<MonitorCpuModel> monitorCpuModels = null;
 
-                    // Keeps asking until a non-empty CPU list comes back, pausing 500 ms between
-                    // attempts; this blocks while holding the lock.
-                    while (monitorCpuModels != null && monitorCpuModels.Count == 0 || monitorCpuModels == null)
+                    // Asks once per tick, then pauses 500 ms; this blocks while holding the lock.
+                    if (monitorCpuModels != null && monitorCpuModels.Count == 0 || monitorCpuModels == null)
                     {
                         var commandResponse = agentService.ExecuteCommand(new MonitorCpuCommand());
                         if (!(commandResponse.ResponseValue is IModelError))
@@ -85,7 +84,11 @@ namespace Miletia.Adapter.Common.Monitoring.Triggers.PerformanceTriggers
                     }
 
                     // Only the first CPU entry is kept, stamped with the time the tick began.
-                    ResultTrigger.Add(new ResultValue(monitorCpuModels[0], dateNow));
+                    // A tick that got no CPU list still counts, so the report is always sent.
+                    if (monitorCpuModels != null && monitorCpuModels.Count > 0)
+                    {
+                        ResultTrigger.Add(new ResultValue(monitorCpuModels[0], dateNow));
+                    }
                     RunningTimes++;
                 }
                 else
