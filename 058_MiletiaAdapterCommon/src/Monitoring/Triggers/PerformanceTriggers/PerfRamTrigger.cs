@@ -71,11 +71,10 @@ namespace Miletia.Adapter.Common.Monitoring.Triggers.PerformanceTriggers
 
                 if (RunningTimes < ConditionTrigger.NbOfCheckingTrigger)
                 {
-                    // Starts from an empty list so the loop below runs at least once.
+                    // Starts from an empty list so the request below is sent.
                     IModelList<MonitorRamModel> monitorRamModels = new ModelList<MonitorRamModel>();
-                    // Keeps asking until a non-empty RAM list comes back, pausing 500 ms between
-                    // attempts; this blocks while holding the lock.
-                    while (monitorRamModels != null && monitorRamModels.Count == 0 || monitorRamModels == null)
+                    // Asks once per tick, then pauses 500 ms; this blocks while holding the lock.
+                    if (monitorRamModels != null && monitorRamModels.Count == 0 || monitorRamModels == null)
                     {
                         var commandResponse = agentService.ExecuteCommand(new MonitorRamCommand());
                         if (!(commandResponse.ResponseValue is IModelError))
@@ -87,7 +86,11 @@ namespace Miletia.Adapter.Common.Monitoring.Triggers.PerformanceTriggers
                     }
 
                     // Only the first RAM entry is kept, stamped with the time the tick began.
-                    ResultTrigger.Add(new ResultValue(monitorRamModels[0], dateNow));
+                    // A tick that got no RAM list still counts, so the report is always sent.
+                    if (monitorRamModels != null && monitorRamModels.Count > 0)
+                    {
+                        ResultTrigger.Add(new ResultValue(monitorRamModels[0], dateNow));
+                    }
                     RunningTimes++;
                 }
                 else
