@@ -65,6 +65,8 @@ namespace Miletia.Adapter.Common.Monitoring.Triggers.SystemTriggers
             {
                 processToWatch.Exited -= new EventHandler(watchEvent.WatcherTick);
             }
+            RelaunchTimer?.Dispose();
+            RelaunchTimer = null;
         }
 
         public override void StartTrigger()
@@ -152,6 +154,12 @@ namespace Miletia.Adapter.Common.Monitoring.Triggers.SystemTriggers
             catch (Exception ex)
             {
                 Logger.GetLogger(this).Error(ex);
+                RelaunchTimer = new System.Threading.Timer((e) =>
+                {
+
+                    StartTrigger();
+
+                }, null, GetInterval(FrequencyUnit, CheckFrequency), new TimeSpan(0, 0, 0, 0, -1));
             }
         }
 
