@@ -387,6 +387,7 @@ namespace Miletia.Adapter.Common
                     Message = msg,
                     MessageNumber = 4210704
                 };
+                this.StartPulseEngine();
             }
 
             return Result;
