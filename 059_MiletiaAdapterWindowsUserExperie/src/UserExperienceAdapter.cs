@@ -154,6 +154,10 @@ namespace Miletia.Adapter.Windows.UserExperience
                                 result = new ModelError {MessageNumber = 13635588, Message = "Cannot find image file or boot.ini file"};
                             }
                         }
+                        else
+                        {
+                            result = new ModelError {MessageNumber = 13635588, Message = "Cannot find image file or boot.ini file"};
+                        }
                         if (result == null)
                             result = model;
                     }

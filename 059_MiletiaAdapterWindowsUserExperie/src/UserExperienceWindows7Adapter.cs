@@ -62,8 +62,10 @@ namespace Miletia.Adapter.Windows.UserExperience
                             sw2.Flush();
                         }
                     }
+                    result = model;
                 }
-                result = model;
+                else
+                    result = new ModelError {MessageNumber = 13635588, Message = "Cannot find image file or boot.ini file"};
             }
             else
                 result = this.InitializeBootScreen(command);
