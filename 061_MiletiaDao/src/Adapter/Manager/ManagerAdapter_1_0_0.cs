@@ -262,7 +262,7 @@ namespace Miletia.Dao.Adapter.Manager
                 result.MachineName = agentPoco.MachineName;
                 result.Networks = nList;
                 result.DeviceAgentVersion = agentPoco.DeviceAgentVersion;
-                result.PlatformVersion = agentPoco.DeviceAgentVersion;
+                result.PlatformVersion = agentPoco.PlatformVersion;
                 result.DotNetFrameworkVersion = agentPoco.DotNetFrameworkVersion;
                 result.WriteFilterState = agentPoco.WriteFilterState;
                 result.WriteFilterType = agentPoco.WriteFilterType;
@@ -1267,6 +1267,8 @@ namespace Miletia.Dao.Adapter.Manager
                 {
                     if (configurationConnectionModel != null)
                     {
+                        // we load what we have 
+                        ret &= LoadEntity(poco, configurationConnectionModel);
                         // Name plus type is the identity of a connection. SingleOrDefault throws
                         // if two stored connections share both, so that pair must stay unique.
                         var connectToUpdate = poco.Connections.SingleOrDefault(app =>
@@ -1278,8 +1280,6 @@ namespace Miletia.Dao.Adapter.Manager
                             // removal pass below leaves them alone.
                             connect2Remove.Add(connectToUpdate);
                         }
-                        // we load what we have 
-                        ret &= LoadEntity(poco, configurationConnectionModel);
                     }
                     else
                     {
