@@ -1037,7 +1037,7 @@ namespace Miletia.Dao.Adapter.Manager
                 monitoringRulePoco.Property = monitorRuleDto.PropertyTrigger;
                 // The record stores the value as text, so it is written with ToString. On the way
                 // out (line 939) it is read back without conversion.
-                monitoringRulePoco.Value = monitorRuleDto.ValueTrigger.ToString();
+                monitoringRulePoco.Value = monitorRuleDto.ValueTrigger == null ? null : monitorRuleDto.ValueTrigger.ToString();
                 monitoringRulePoco.Invert = monitorRuleDto.InvertTrigger;
             }
             else
