@@ -247,13 +247,14 @@ namespace Miletia.Dao.Adapter
                         new[] { poco.GetType(), result.GetType().MakeByRefType() },
                         null);
 
-                // The ref argument written by the handler is not read back from this array, so
-                // only in-place changes to the created instance reach the caller.
+                // The ref argument written by the handler is read back from this array, so
+                // both in-place changes and a replaced instance reach the caller.
                 var parameters = new object[] { poco, result };
 
                 if (method != null)
                 {
                     invoke = method.Invoke(this, parameters);
+                    result = parameters[1] as T;
                 }
 
                 // A missing handler or one declared void yields null; only an explicit true keeps
@@ -421,7 +422,7 @@ namespace Miletia.Dao.Adapter
             }
             else if (poco is DevicePointOfServicePoco)
             {
-                result = Extract<DevicePointOfServicePoco>(poco);
+                result = Extract<PosPeripheral>(poco);
             }
 
             // Types not listed here yield null.
