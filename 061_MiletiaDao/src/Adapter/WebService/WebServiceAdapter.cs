@@ -56,7 +56,7 @@ namespace Miletia.Dao.Adapter.WebService
 					}
 				}
 
-			var criteria = requestPoco.Criteria;
+			var criteria = requestModel.Criteria != null ? requestPoco.Criteria : null;
 			LoadCriteria(requestModel.Criteria, ref criteria);
 			if (requestPoco.Criteria != null && criteria != null)
 			{
