@@ -134,11 +134,11 @@ namespace Miletia.Dao
         }
 
         /// <summary>
-        /// Closes the session at once, and Dispose later rolls back and logs instead of committing.
+        /// Closes an owned session at once, and Dispose later rolls back and logs instead of committing.
         /// </summary>
         public void ExceptionHandled(Exception exception, string message = null)
         {
-            if (Transaction != null)
+            if (_processTransaction && Transaction != null)
             {
                 Transaction.CloseSession();
             }
