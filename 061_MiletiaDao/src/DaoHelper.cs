@@ -571,7 +571,7 @@ namespace Miletia.Dao
             logger.Debug("Dispose Database");
 
             // NHibernate
-            nhSession.Close();
+            nhSession?.Close();
             // This closes the shared factory. Any session still open from OpenSession or NHSession
             // belongs to it.
             nhFactory.Close();
