@@ -35,10 +35,19 @@ namespace Miletia.Dao
 
         public override void AfterTransactionCompletion(NHibernate.ITransaction tx)
         {
-            // After a rollback the queued actions are kept, not cleared, so they run after the
-            // next successful commit on this interceptor.
-            if (tx == null || !tx.WasCommitted)
+            // After a rollback the queued actions are discarded, so they never run after a later
+            // unrelated commit on this interceptor.
+            if (tx == null)
             {
+                return;
+            }
+
+            if (!tx.WasCommitted)
+            {
+                lock (_locker)
+                {
+                    _actions.Clear();
+                }
                 return;
             }
 
