@@ -53,8 +53,8 @@ namespace Miletia.Dao
 
         #region Init
         /// <summary>
-        /// OpenSession always asks wrapperDaoHelper for the helper, so this constructor is the one
-        /// that can open sessions unless SetWrapperDaoHelper is called later.
+        /// OpenSession asks wrapperDaoHelper for the helper when one is set, and otherwise uses the
+        /// helper given to the other constructor.
         /// </summary>
         public DaoTransaction()
         {
@@ -62,8 +62,8 @@ namespace Miletia.Dao
         }
 
         /// <summary>
-        /// wrapperDaoHelper stays null here, so OpenSession fails unless SetWrapperDaoHelper
-        /// supplies one.
+        /// wrapperDaoHelper stays null here, so OpenSession uses the given helper unless
+        /// SetWrapperDaoHelper supplies one.
         /// </summary>
         public DaoTransaction(DaoHelper daoHelper)
         {
@@ -175,7 +175,7 @@ namespace Miletia.Dao
                     cont = false;
                     commited = true;
                 }
-                catch (SqlException sqlEx)
+                catch (Exception wrapped) when ((wrapped as SqlException ?? wrapped.InnerException) is SqlException sqlEx)
                 {
                     // The sixth SqlException ends the loop and asks for a rollback.
                     if (count <= 5)
@@ -233,7 +233,7 @@ namespace Miletia.Dao
         /// </summary>
         public void Rollback()
         {
-            if (this.transaction != null && this.transaction.IsActive && !this.transaction.WasRolledBack && this.Session.IsConnected)
+            if (this.transaction != null && this.transaction.IsActive && !this.transaction.WasRolledBack && (this.Session?.IsConnected == true || this.statelessSession?.IsConnected == true))
             {
                 try
                 {
@@ -263,7 +263,7 @@ namespace Miletia.Dao
             
             try
             {
-                if (!this.session.IsConnected)
+                if (this.session == null || !this.session.IsConnected)
                     this.OpenSession();
 
                 transaction = this.session.BeginTransaction(IsolationLevel.ReadUncommitted);
@@ -296,7 +296,7 @@ namespace Miletia.Dao
 
             try
             {
-                if (!this.statelessSession.IsConnected)
+                if (this.statelessSession == null || !this.statelessSession.IsConnected)
                     this.OpenSession(true);
 
                 transaction = this.statelessSession.BeginTransaction();
@@ -357,7 +357,8 @@ namespace Miletia.Dao
         /// </summary>
         public virtual void OpenSession(bool stateless = false)
         {
-            daoHelper = wrapperDaoHelper.GetDaoHelper();
+            if (wrapperDaoHelper != null)
+                daoHelper = wrapperDaoHelper.GetDaoHelper();
 
             if (daoHelper == null)
                 throw new NullReferenceException("The DAO Helper was not found");
