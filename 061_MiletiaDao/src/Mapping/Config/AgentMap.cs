@@ -204,7 +204,7 @@ namespace Miletia.Dao.Mapping.Config
             Map(x => x.NTPNames);
             // The join table has no cascade-delete of orphans. Removing a plugin from the list
             // deletes only the link row, not the plugin.
-            HasManyToMany<PluginAgentPoco>(x => x.Plugins).Table("wp_plugin_agent_plugin").ParentKeyColumn("Agent_Id").ChildKeyColumn("Plugin_Agent_Id").Cascade.All();            
+            HasManyToMany<PluginAgentPoco>(x => x.Plugins).Table("wp_plugin_agent_plugin").ParentKeyColumn("Agent_Id").ChildKeyColumn("Plugin_Agent_Id").Cascade.SaveUpdate();            
             References(x => x.DeviceHealth).Column("DeviceHealth_Id").Cascade.All().Not.LazyLoad();
             References(x => x.DeviceSecurity).Column("DeviceSecurity_Id").Cascade.All().Not.LazyLoad();
             Map(x => x.RepeaterID);
