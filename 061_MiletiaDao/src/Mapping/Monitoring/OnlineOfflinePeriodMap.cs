@@ -22,8 +22,9 @@ namespace Miletia.Dao.Mapping.Monitoring
       Map(x => x.StartDay);
       Map(x => x.EndDay);
 
-      // One-to-one link to the rule, loaded lazily; saving a period never cascades to the rule.
-      HasOne(x => x.Rule).Cascade.None().LazyLoad();
+      // Link to the owning rule through the OnOffRule_Id key that the rule's Periods write, loaded
+      // lazily; saving a period never cascades to the rule.
+      References(x => x.Rule).Column("OnOffRule_Id").Not.Insert().Not.Update().Cascade.None().LazyLoad();
 
     }
 
