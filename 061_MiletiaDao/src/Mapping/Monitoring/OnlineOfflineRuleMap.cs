@@ -35,6 +35,7 @@ namespace Miletia.Dao.Mapping.Monitoring
             // Incidents own the OnOffRule_Id key (inverse), so each incident must reference this
             // rule before saving; removed ones are deleted.
             HasMany(x => x.Incidents)
+                .KeyColumn("OnOffRule_Id")
                 .Inverse()
                 .Not.KeyNullable()
                 .Cascade.AllDeleteOrphan()
