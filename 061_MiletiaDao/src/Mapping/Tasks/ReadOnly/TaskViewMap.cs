@@ -21,8 +21,8 @@ namespace Miletia.Dao.Mapping.Tasks.ReadOnly
 			Id(x => x.Id);
 			Map(x => x.Acknowledgement).AsBoolean(false);
 			Map(x => x.DateScheduled).AsUtcDateTime().Index("task_state_DateScheduled");
-			Map(x => x.DateEnd).AsDateTime();
-			Map(x => x.DateStop).AsDateTime();
+			Map(x => x.DateEnd).AsUtcDateTime();
+			Map(x => x.DateStop).AsUtcDateTime();
 			Map(x => x.Hidden).AsBoolean(false).Index("task_hidden_index");
 			Map(x => x.LocalizedName);
 			Map(x => x.Name);
