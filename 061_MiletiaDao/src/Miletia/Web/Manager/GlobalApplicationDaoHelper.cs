@@ -200,12 +200,14 @@ namespace Miletia.Web.Manager
             // every acquire.
             _globalApplicationUpdateQueue.Wait();
 
-            DaoTransaction session = _daoFactory.CreateDaoTransaction();
-            session.Begin(false);
-            session.IsReadOnly = false;
+            DaoTransaction session = null;
 
             try
             {
+                session = _daoFactory.CreateDaoTransaction();
+                session.Begin(false);
+                session.IsReadOnly = false;
+
                 var agent = session.Session.Get<AgentGroupViewPoco>(agentId);
 
                 if (agent == null)
@@ -282,7 +284,7 @@ namespace Miletia.Web.Manager
                 // Release comes before CloseSession so a failing close cannot leave the semaphore
                 // held.
                 _globalApplicationUpdateQueue.Release();
-                session.CloseSession();
+                session?.CloseSession();
             }
         }
     }
