@@ -233,9 +233,8 @@ SET foreign_key_checks = 1;
         /// <summary>
         /// A single NOT FOUND handler sets done for every cursor, so done must be reset to 0 before
         /// each new cursor is opened. Without the reset, the later loops would not run. Here the
-        /// first cursor always includes TypeAlert 3 and 4, and it also matches rules whose Ack
-        /// column is 1. Rule rows are removed only after their triggers, assignments and group
-        /// grants.
+        /// first cursor always includes TypeAlert 3 and 4. Rule rows are removed only after their
+        /// triggers, assignments and group grants.
         /// </summary>
         public static string PurgeMonitoringMySQL =
 @"
@@ -259,7 +258,6 @@ BEGIN
     ( AlertLevel = Low
     OR AlertLevel = Medium
     OR AlertLevel = High
-    OR Ack = 1
     );
 
  DECLARE curseur_liveDatas CURSOR FOR
@@ -272,6 +270,11 @@ BEGIN
     SELECT  Id FROM wp_monitoring_rule WHERE Removed = Deleted AND TypeAlert = Rule;
 
  DECLARE CONTINUE HANDLER FOR NOT FOUND SET done = 1;
+
+ IF Ack = 1 THEN
+  DELETE FROM wp_monitoring_rule_alert WHERE wp_monitoring_rule_alert.Ack = 1 AND DateAlert < date;
+  DELETE FROM wp_incident_management WHERE wp_incident_management.Ack = 1 AND EndDate < date;
+ END IF;
 
  
 OPEN curseur_rules;
