@@ -210,7 +210,7 @@ BEGIN
  UPDATE wp_task_command set FileBasePoco_id = null where Task_Id in(select Id from wp_task
   WHERE DateScheduled < Date
    AND(
-    Hidden = Hidden
+    wp_task.Hidden = Hidden
  OR Acknowledgement =Ack
  OR State =Finished 
  OR State =Unpersisted 
@@ -238,7 +238,7 @@ BEGIN
  DELETE FROM wp_task_command
  Where Task_Id in ( SELECT Id FROM wp_task WHERE DateScheduled < Date	
     AND(
-    Hidden = Hidden
+    wp_task.Hidden = Hidden
  OR Acknowledgement =Ack
  OR State =Finished 
  OR State =Unpersisted 
@@ -247,6 +247,8 @@ BEGIN
  OR State =Stopped 
  OR State =Obsolete) AND Task_Id not in (SELECT TaskPoco_id FROM wp_task_template)
  AND Task_Id not in (Select Task_Id FROM wp_task_command_response where Id in (Select Response_Id from wp_file_agent))
+ AND Id not in (SELECT Previous_Task_Id FROM wp_task_config_recurrent WHERE Previous_Task_Id is not null)
+ AND Id not in (SELECT Next_Task_Id FROM wp_task_config_recurrent WHERE Next_Task_Id is not null)
  )
  
  
@@ -263,7 +265,7 @@ set deleteLoop = 1;
  DELETE FROM wp_task
 WHERE DateScheduled < Date
     AND(
-    Hidden = Hidden
+    wp_task.Hidden = Hidden
  OR Acknowledgement =Ack
  OR State =Finished 
  OR State =Unpersisted 
@@ -273,6 +275,8 @@ WHERE DateScheduled < Date
  OR State =Obsolete)
  AND Id not in (SELECT TaskPoco_id FROM wp_task_template) 
  AND Id not in (Select Task_Id FROM wp_task_command_response where Id in (Select Response_Id from wp_file_agent))
+ AND Id not in (SELECT Previous_Task_Id FROM wp_task_config_recurrent WHERE Previous_Task_Id is not null)
+ AND Id not in (SELECT Next_Task_Id FROM wp_task_config_recurrent WHERE Next_Task_Id is not null)
  ORDER BY `Id`
  LIMIT 1000;
  set deleteLoop = (SELECT ROW_COUNT());
