@@ -189,7 +189,7 @@ namespace Miletia.Dao.Repository.Common
                                         () => agentUpdateAlias.Agent, () => agentUpdateAgentAlias)
                                 .Add(Restrictions.EqProperty(Projections.Property(() => agentAlias.Id), Projections.Property(() => agentUpdateAgentAlias.Id)))
                                 .CreateCriteria(() => agentUpdateAlias.Update, () => updateAlias)
-                                .Add(Restrictions.Not(Restrictions.Eq(Projections.Property(() => updateAlias.DeploymentAction), DeploymentAction.Optional)))
+                                .Add(Restrictions.Eq(Projections.Property(() => updateAlias.DeploymentAction), DeploymentAction.Optional))
                                 .SetProjection(Projections.CountDistinct(() => updateAlias.Identifier));
 
                 // Projects one scalar column. The left outer join keeps the subquery valid when an
