@@ -32,7 +32,7 @@ namespace Miletia.Dao.Repository.Common
                           .Where(x => !x.Removed && x.EnrollementState == EnrollementState.Accepted && x.Licence == LicenseType.Full)
                           .And(x => x.LastInventory < outdatedInventoryDate)
                           .OrderBy(x => x.LastInventory)
-                          .Desc
+                          .Asc
                           .Select(x => x.Id)
                           .WithSubquery
                           .WhereProperty(x => x.Id)
