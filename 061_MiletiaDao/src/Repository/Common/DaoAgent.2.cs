@@ -265,8 +265,8 @@ namespace Miletia.Dao.Repository.Common
                 System.Collections.Generic.IList<GroupManual> submanualgroups = daoGroupManual.GetAllFromGroup(group as GroupManual);
 
                 GroupManual groupManual = null;
-                // groupManual is never joined into query, so this restriction relies on the alias
-                // name being resolvable in the outer query.
+                // groupManual is joined on the agent's direct group and restricted to the sub groups.
+                query.JoinAlias(x => x.Group, () => groupManual);
                 QueryUtils.WhereIn(query, () => groupManual.Id, submanualgroups.Select(x => x.Id).ToArray());
             }
 
