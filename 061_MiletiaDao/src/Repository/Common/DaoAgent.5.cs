@@ -55,8 +55,8 @@ namespace Miletia.Dao.Repository.Common
         {
             return session.QueryOver<DevicePointOfServicePoco>()
                 .Select(Projections.Distinct(Projections.Property<DevicePointOfServicePoco>(x => x.DeviceCategory)))
-                .Where(x => x.Manufacturer != "null")
-                .And(x => x.Manufacturer != "")
+                .Where(x => x.DeviceCategory != "null")
+                .And(x => x.DeviceCategory != "")
                 .List<string>();
         }
 
@@ -64,8 +64,8 @@ namespace Miletia.Dao.Repository.Common
         {
             return session.QueryOver<DevicePointOfServicePoco>()
                 .Select(Projections.Distinct(Projections.Property<DevicePointOfServicePoco>(x => x.Model)))
-                .Where(x => x.Manufacturer != "null")
-                .And(x => x.Manufacturer != "")
+                .Where(x => x.Model != "null")
+                .And(x => x.Model != "")
                 .List<string>();
         }
         /// <summary>
