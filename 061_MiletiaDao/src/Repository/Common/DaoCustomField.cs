@@ -309,13 +309,14 @@ namespace Miletia.Dao.Repository.Common
                 // granting group must be in this group's hierarchy, not merely in the shared
                 // union.
                 foreach (var field in fieldRows.Where(row =>
-                    (string) row[3] == RootGroupName || hierarchies[groupId].Contains((int) row[2])))
+                    (string) row[3] == RootGroupName || hierarchies[groupId].Contains((int) row[2]))
+                    .GroupBy(row => (int) row[0]).Select(rows => rows.First()))
                 {
                     // A missing override leaves value null, so the field is listed with no value
                     // rather than skipped.
                     valueOverrides.TryGetValue(Tuple.Create(groupId, (int) field[0]), out var value);
-                    // A field granted to two groups in the same hierarchy matches twice and is
-                    // added twice.
+                    // A field granted to two groups in the same hierarchy matches twice but is
+                    // added once.
                     map[groupId].Add(new CustomFieldModel
                     {
                         Id = (int) field[0],
