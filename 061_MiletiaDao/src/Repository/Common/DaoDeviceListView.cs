@@ -36,16 +36,16 @@ namespace Miletia.Dao.Repository.Common
         public IList<DeviceListViewPoco> GetAllSelected(IEnumerable<Guid> agentIdentifiers, RequestLimit limit, out int count, string sidx = null, string sord = null, JsonFilter filter = null)
         {
             // The identifiers are cast to ICollection; a sequence that is not a collection (such
-            // as a LINQ query) becomes null here.
+            // as a LINQ query) is copied to a list here.
             IQueryOver<DeviceListViewPoco, DeviceListViewPoco> query = InitQuery()
-                                                                            .WhereRestrictionOn(a => a.AgentIdentifier).IsIn(agentIdentifiers as ICollection);
+                                                                            .WhereRestrictionOn(a => a.AgentIdentifier).IsIn(agentIdentifiers as ICollection ?? agentIdentifiers.ToList());
             // FinalizeQuery applies the paging, sorting and filter and sets count.
             return FinalizeQuery(query, filter, out count, limit, sidx, sord);
         }
         public IList<DeviceListViewPoco> GetAllSelected(IEnumerable<Guid> agentIdentifiers)
         {
             IQueryOver<DeviceListViewPoco, DeviceListViewPoco> query = InitQuery()
-                                                                            .WhereRestrictionOn(a => a.AgentIdentifier).IsIn(agentIdentifiers as ICollection);
+                                                                            .WhereRestrictionOn(a => a.AgentIdentifier).IsIn(agentIdentifiers as ICollection ?? agentIdentifiers.ToList());
             return query.List();
         }
         public IList<DeviceListViewPoco> GetAllEnrolled(RequestLimit limit, out int count, string sidx = null, string sord = null, JsonFilter filter = null)
@@ -212,6 +212,22 @@ namespace Miletia.Dao.Repository.Common
 
                     // Runs the final batch against the parent group of the last filter handled.
                     CompleteQueryWithParentGroupFilter(group, jsonFilter, query, stuff);
+                }
+                else if (group is GroupFilter)
+                {
+                    GroupFilter groupFilter = group as GroupFilter;
+                    DaoGroupAuto daoGroupAuto = new DaoFactory().CreateDaoGroupAuto(this.transaction);
+                    group = groupFilter.Parent as GroupManual;
+                    if (group == null)
+                        group = daoGroupAuto.GetRootGroup((groupFilter.Parent as IGroupDynamic));
+
+                    QueryUtils.QueryFromRequest(query, JsonFilter.GetJsonFilter(groupFilter));
+                    if (group is GroupManual)
+                    {
+                        DaoGroupManual daoGroupManual = new DaoFactory().CreateDaoGroupManual(this.transaction);
+                        query.AndRestrictionOn(a => a.Group).IsIn(daoGroupManual.GetAllFromGroup(group as GroupManual) as ICollection);
+                    }
+                    stuff.AddRange(query.List());
                 }
                 else if (group is GroupManual)
                 {
