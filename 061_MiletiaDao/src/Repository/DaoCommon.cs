@@ -309,13 +309,15 @@ namespace Miletia.Dao.Repository
                 }
                 else
                 {
-                    // The projected ids are loaded without reordering, so on this path the result
-                    // order is whatever the second query returns.
+                    // The projected ids are loaded, then the results are sorted back into the
+                    // order of the paged id list.
                     var ids = query.Select(Projections.GroupProperty(Projections.Property(() => entityForProjection.Id))).List<int>();
 
                     list = session.QueryOver<T2>()
                         .WhereIn(x => x.Id, ids)
                         .List();
+
+                    list = list.OrderBy(d => ids.IndexOf(d.Id)).ToList();
                 }
 
             }
