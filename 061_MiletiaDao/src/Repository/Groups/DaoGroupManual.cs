@@ -226,9 +226,9 @@ namespace Miletia.Dao.Repository.Groups
         {
             //Get parents of currently checked group
             List<Group> groupGrantedParents = new List<Group>();
-            FillGroupListWithGroupParents(groupGrantedParents, groupGranted);
             if (groupGranted != null)
             {
+                FillGroupListWithGroupParents(groupGrantedParents, groupGranted);
                 // Checking groupsGrantedDeleted as well means a group is also rejected when an
                 // ancestor was itself rejected earlier.
                 if (!groupsGranted.Any(x => groupGrantedParents.Contains(x)) && !groupsGrantedDeleted.Any(x => groupGrantedParents.Contains(x)))
@@ -259,7 +259,7 @@ namespace Miletia.Dao.Repository.Groups
                     GroupManual groupGranted = this.Get(Id);
 
                     // root is granted
-                    if (groupGranted.Name == "4a7645c6-e766-4390-90b8-e0d107ea2155")
+                    if (groupGranted?.Name == "4a7645c6-e766-4390-90b8-e0d107ea2155")
                     {
                         groupsGranted.Add(groupGranted);
                         break;
@@ -282,7 +282,7 @@ namespace Miletia.Dao.Repository.Groups
                 GroupManual groupGranted = this.Get(id);
 
                 // root is granted
-                if (groupGranted.Name == "4a7645c6-e766-4390-90b8-e0d107ea2155")
+                if (groupGranted?.Name == "4a7645c6-e766-4390-90b8-e0d107ea2155")
                 {
                     groupsGranted.Add(groupGranted);
                     break;
@@ -409,7 +409,7 @@ namespace Miletia.Dao.Repository.Groups
             T groupSettings = null;
             if (group == null)
             {
-                groupSettings = session.QueryOver<T>().WhereIn(x => x.Group, new[] { 1 }).List().SingleOrDefault(s => s.Group == null);
+                groupSettings = session.QueryOver<T>().Where(x => x.Group == null).List().SingleOrDefault();
 
                 //If no settings defined for group all_group (Default config)
                 if (groupSettings == null)
