@@ -208,6 +208,7 @@ namespace Miletia.Dao.Repository.Tasks
 				.Where(x => x.Agent == agent)
 				.WithSubquery.WhereExists( QueryOver.Of<TaskPoco>()
 										.Select( t => t.Id )
+										.Where( t => t.Id == taskAssigned.Task.Id )
 										.Where( t => t.DateScheduled <= DateTime.Now )
 										.Where( t => t.State != TaskPoco.TaskResponseState.Disregarded ) );
 					
