@@ -407,17 +407,16 @@ namespace Miletia.Dao.Repository.WebManager
       }
 
 
-      // The cache is updated before commit and without taking objectLocker.
-      if (CurrentConfiguration.ContainsKey(config_fifglobal.Key))
-        CurrentConfiguration[key] = config_fifglobal.Value;
-      else
-        CurrentConfiguration.Add(key, config_fifglobal.Value);
+      // The cache is updated before commit, under objectLocker.
+      SetConfig(key, config_fifglobal.Value);
     }
 
     public void SaveCurrentConfiguration()
     {
       // Only keys in the cache are written; database rows without a cache entry are left as they
       // are.
+      lock (objectLocker)
+      {
       if (CurrentConfiguration != null && CurrentConfiguration.Keys.Count > 0)
       {
         IList<ManagerConfiguration> lstSrvConfig = GetAll();
@@ -447,6 +446,7 @@ namespace Miletia.Dao.Repository.WebManager
             Logger.GetLogger(this).Error("Unable to save the configuration for key : " + key, ex);
           }
         }
+      }
       }
     }
 
