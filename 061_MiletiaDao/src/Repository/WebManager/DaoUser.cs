@@ -62,7 +62,7 @@ namespace Miletia.Dao.Repository.WebManager
         public virtual IList<UserPoco> FindUsersInRole(string roleName, string usernameToMatch)
         {
             IQueryOver<UserPoco, UserPoco> criteria = session.QueryOver<UserPoco>()
-                .Where(u => u.Login.Contains(usernameToMatch));
+                .WhereRestrictionOn(u => u.Login).IsLike(usernameToMatch, MatchMode.Anywhere);
             criteria.JoinQueryOver<RolePoco>(u => u.Roles)
                 .Where(r => r.Name == roleName);
             return criteria.List();
