@@ -120,8 +120,14 @@ namespace Miletia.Dao.Repository.WebService
                         if (splitEntity.Length == 2) // There is a plugin that is defined.
                         {
                             var plugin = daoPLugin.Get(splitEntity[1]);
-                            // plugin is dereferenced without a null check, so an unknown plugin
-                            // name throws here.
+                            // An unknown plugin name is reported as an error.
+                            if (plugin == null)
+                            {
+                                var notFoundMessage = string.Format("The plugin {0} was not found in the database !", splitEntity[1]);
+                                Logger.GetLogger(this).Error(notFoundMessage);
+                                errors.Add("ExecuteQuery : " + notFoundMessage);
+                                break;
+                            }
                             var pluginExtension = PluginsManager.Instance.GetPluginExtension<IPluginDao>(plugin.PluginIdentifier);
                             if (pluginExtension != null)
                                 objectResult = pluginExtension.QueryFromRequest(request, ref errors, requestLimit);
