@@ -51,6 +51,8 @@ namespace Miletia.Dao.Repository.WebService
 
         public IProjection GetSqlGroupFunction(SqlFunctionPoco sqlFunction)
         {
+            string sqlCode = sqlFunction.SqlCode;
+
             if (sqlFunction.Projections != null)
             {
                 string[] projections = sqlFunction.Projections.Split(',');
@@ -63,12 +65,12 @@ namespace Miletia.Dao.Repository.WebService
                     // Placeholders ?1, ?2, … are replaced by position in the comma list with
                     // "this_." plus the property. With ten or more projections, replacing ?1 also
                     // rewrites the start of ?10, so numbering must stay below ten.
-                    sqlFunction.SqlCode = sqlFunction.SqlCode.Replace("?" + (i + 1), "this_." + projection);
+                    sqlCode = sqlCode.Replace("?" + (i + 1), "this_." + projection);
                 }
             }
 
             Type type = Type.GetType(sqlFunction.ReturnType);
-            return Projections.SqlGroupProjection(string.Format("{0} as '{1}'", sqlFunction.SqlCode, sqlFunction.Field), sqlFunction.SqlCode, new string[] { sqlFunction.Field }, new IType[] { NHibernateUtil.GuessType(type) });
+            return Projections.SqlGroupProjection(string.Format("{0} as '{1}'", sqlCode, sqlFunction.Field), sqlCode, new string[] { sqlFunction.Field }, new IType[] { NHibernateUtil.GuessType(type) });
         }
 
         public void SaveSpecificFunctions()
