@@ -324,8 +324,8 @@ namespace Miletia.Dao.Utils
 
         public bool Equals(object x, object y)
         {
-            // Two nulls compare as not equal here, unlike object.Equals.
-            return x != null && x.Equals(y);
+            // Two nulls compare as equal, as with object.Equals.
+            return object.Equals(x, y);
         }
 
         public int GetHashCode(object x)
