@@ -72,7 +72,7 @@ namespace Miletia.Dao.Utils
         public override TypedValue[] GetTypedValues(ICriteria criteria, ICriteriaQuery criteriaQuery)
         {
             // No parameters are bound, because the values are already inside the SQL text.
-            return null;
+            return new TypedValue[0];
         }
 
         /// <summary>
