@@ -212,13 +212,12 @@ namespace Miletia.Dao.Utils
                 {
                     foreach (JsonFilter.JsonValueFilter rule in filters.rules)
                     {
-                        // "not equal" and "nc" rules only set this flag; the rule itself is still
-                        // built below as an ordinary condition, and the flag later negates the
-                        // whole OR group (or the AND group when no OR group exists), not just this
-                        // rule.
-                        if (rule.op == "not equal" || rule.op == "nc")
+                        // "nc" rules are built below as a Contains condition that is negated on
+                        // its own, so the other rules of the group keep their meaning.
+                        bool notRule = false;
+                        if (rule.op == "nc")
                         {
-                            not = true;
+                            notRule = true;
                         }
 
                         if (rule.field == "[type]")
@@ -231,9 +230,9 @@ namespace Miletia.Dao.Utils
                                 equace = false;
                             }
                             
-                            // The handler is added again for every "[type]" rule and never
-                            // removed, so repeated calls stack the same handler on the application
-                            // domain.
+                            // Any earlier registration is removed first, so the handler is
+                            // attached to the application domain only once.
+                            AppDomain.CurrentDomain.ReflectionOnlyAssemblyResolve -= ResolveAssemblyReflectionOnly;
                             AppDomain.CurrentDomain.ReflectionOnlyAssemblyResolve += ResolveAssemblyReflectionOnly;
 
                             // "[type]" filters compare the entity's runtime type with a type name;
@@ -307,11 +306,11 @@ namespace Miletia.Dao.Utils
                                 {
                                     condition = ExpressionCondition.LessThanOrEqual;
                                 }
-                                else if (rule.op == "neq" || rule.op == "ne")
+                                else if (rule.op == "neq" || rule.op == "ne" || rule.op == "not equal")
                                 {
                                     condition = ExpressionCondition.NotEqual;
                                 }
-                                else if (rule.op == "cn")
+                                else if (rule.op == "cn" || rule.op == "nc")
                                 {
                                     condition = ExpressionCondition.Contains;
                                 }
@@ -320,14 +319,20 @@ namespace Miletia.Dao.Utils
                                     condition = ExpressionCondition.BeginWith;
                                 }
 
+                                Expression ruleExp = GetBoolExp<T>(exp, condition, rule.data, ref errors);
+                                if (notRule && ruleExp != null)
+                                {
+                                    ruleExp = Expression.Not(ruleExp);
+                                }
+
                                 if (filters.groupOp == "AND")
                                 {
-                                    andExp.Add(GetBoolExp<T>(exp, condition, rule.data, ref errors));
+                                    andExp.Add(ruleExp);
 
                                 }
                                 else
                                 {
-                                    orExp.Add(GetBoolExp<T>(exp, condition, rule.data, ref errors));
+                                    orExp.Add(ruleExp);
                                 }
                             }
                         }
@@ -716,11 +721,12 @@ namespace Miletia.Dao.Utils
                         break;
 
                     case ExpressionCondition.NotEqual:
-                        Expression nullNotEqualExpression = Expression.Equal(exp, Expression.Constant(null));
+                        Expression nullNotEqualExpression = exp.Type.IsValueType && Nullable.GetUnderlyingType(exp.Type) == null ? null : Expression.Equal(exp, Expression.Constant(null));
                         // A plain SQL "<>" drops rows whose column is NULL, so NULL is added as a
                         // match to keep those rows for "not equal". Example: filtering Name != "x"
-                        // still returns rows with no Name.
-                        result = Expression.OrElse(Expression.NotEqual(exp, constExp), nullNotEqualExpression);
+                        // still returns rows with no Name. A non-nullable value type cannot be
+                        // NULL, so only "<>" is used for it.
+                        result = nullNotEqualExpression == null ? Expression.NotEqual(exp, constExp) : Expression.OrElse(Expression.NotEqual(exp, constExp), nullNotEqualExpression);
                         break;
 
                     case ExpressionCondition.Contains:
