@@ -75,6 +75,25 @@ namespace Miletia.Windows.Libraries.Tests
         }
 
         [Fact]
+        public void AStoppedJobFreesTheSchedulerForTheNextJob()
+        {
+            var started = new ManualResetEventSlim(false);
+            var running = new SimpleJob("running " + Guid.NewGuid(), _ =>
+            {
+                started.Set();
+                Thread.Sleep(Timeout.Infinite);
+            });
+            Scheduler.Trigger(running);
+            Assert.True(started.Wait(Wait));
+
+            Assert.True(Scheduler.Stop(running));
+
+            var next = CreateJob("next " + Guid.NewGuid(), _ => { }, out var completed);
+            Scheduler.Trigger(next);
+            Assert.True(completed.Wait(Wait));
+        }
+
+        [Fact]
         public void InvalidTriggersAreRejected()
         {
             var job = new SimpleJob("invalid " + Guid.NewGuid(), _ => { });
