@@ -87,5 +87,27 @@ namespace Miletia.Agent.Libraries.Tests
                 engine.RemoveRule(rule);
             }
         }
+
+        [Fact]
+        public void AnInvertedConditionPassesWhenEverySampleMisses()
+        {
+            var trigger = new ConditionTrigger
+            {
+                Guid = Guid.NewGuid(),
+                PropertyTrigger = "sys.serv.started",
+                OperatorTrigger = OperatorTrigger.Equal,
+                ValueTrigger = "running",
+                InvertTrigger = true,
+                NbOfCheckingTrigger = 2
+            };
+            var rule = new MonitorRule { Guid = Guid.NewGuid(), ConditionTriggers = new List<ConditionTrigger> { trigger } };
+            MonitorEngine.AddAlertResult(trigger.Guid, new MonitoringAlertResult
+            {
+                ConditionTriggerGuid = trigger.Guid,
+                Result = new List<ResultValue> { new ResultValue("stopped", DateTime.UtcNow), new ResultValue("stopped", DateTime.UtcNow) }
+            });
+
+            Assert.True(new ActionerThread(rule).Evaluate());
+        }
     }
 }
