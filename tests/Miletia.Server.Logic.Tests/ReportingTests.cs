@@ -75,6 +75,35 @@ namespace Miletia.Server.Logic.Tests
                 Assert.Equal("192.168.1.10", context.Create<DaoAgent>().Get(lab1).Networks.Single().IpAddress);
             }
         }
+
+        [Fact]
+        public void NetworkDnsColumnShowsThePrimaryDns()
+        {
+            MariaDb.Initialize();
+            var id = Guid.NewGuid();
+            using (var context = DaoContext.Create())
+            {
+                context.Create<DaoAgent>().Save(new AgentPoco(id) { MachineName = "DNS-001", DeviceAgentVersion = "2.38.8.0" });
+            }
+            var answer = new ExportInventoryModel();
+            answer.Commands.Add(new NetworkInformationsCommand { Model = new NetworkInterfacesModel { new NetworkInterfaceModel { IpAddress = "10.0.1.7", Dns = "10.0.1.53", DnsSecondary = "10.0.1.54" } } });
+            using (var context = DaoContext.Create())
+            {
+                var agent = context.Create<DaoAgent>().Get(id);
+                Assert.True(AdapterFactory.GetManagerAdapter(agent, context.Transaction).Parser.Parse(agent, answer));
+            }
+
+            var query = new ReportingQuery("agents")
+            {
+                Properties = new List<QueryProperty> { new QueryProperty("MachineName"), new QueryProperty("Inventory.Networks.Dns") },
+                Filter = new QueryValueFilter { Property = "MachineName", Value = "DNS-001" }
+            };
+            using (var context = DaoContext.Create(true))
+            {
+                var row = (object[])new QueryBuilderAgent(context.Transaction.Session, query).GetData<object>().Single();
+                Assert.Equal("10.0.1.53", row[1]);
+            }
+        }
     }
 
     /// <summary>
