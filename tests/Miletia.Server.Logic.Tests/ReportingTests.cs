@@ -104,6 +104,17 @@ namespace Miletia.Server.Logic.Tests
                 Assert.Equal("10.0.1.53", row[1]);
             }
         }
+
+        [Fact]
+        public void CsvExportKeepsAValueHoldingTheSeparatorInOneCell()
+        {
+            var properties = new List<QueryProperty> { new QueryProperty("MachineName"), new QueryProperty("Tag1") };
+            var rows = new List<object> { new object[] { "LAB-003", "Paris; floor 2" } };
+
+            var csv = Encoding.GetEncoding(1252).GetString(new ReportingExportFormatter("CSV").Format(properties, rows, CultureInfo.InvariantCulture));
+
+            Assert.Equal("sep=;\r\nMachineName;Tag1\r\nLAB-003;\"Paris; floor 2\"\r\n", csv.Replace(Environment.NewLine, "\r\n"));
+        }
     }
 
     /// <summary>
