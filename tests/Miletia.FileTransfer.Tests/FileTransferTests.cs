@@ -97,6 +97,41 @@ namespace Miletia.FileTransfer.Tests
         }
 
         [Fact]
+        public async Task AFileDownloadedIntoAFolderLandsThereBesideTheFolderFiles()
+        {
+            var content = Enumerable.Range(0, 1000).Select(i => (byte)i).ToArray();
+            var target = Path.Combine(folder, "target") + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(target);
+            File.WriteAllText(Path.Combine(target, "kept.txt"), "kept");
+
+            using (var http = StartListener(out var url))
+            {
+                var serve = Task.Run(() =>
+                {
+                    var context = http.GetContext();
+                    context.Response.ContentLength64 = content.Length;
+                    context.Response.OutputStream.Write(content, 0, content.Length);
+                    context.Response.Close();
+                });
+
+                var command = new DownloadCommand
+                {
+                    Model = new DownloadModel
+                    {
+                        Path = url + "Handler.ashx/download/5/0/12", Name = "package.bin", TargetPath = target,
+                        RessourceId = 12, Size = content.Length, ResourceGuid = Guid.NewGuid()
+                    }
+                };
+                var result = new DownloadDispatcher(executor, null).Do(command);
+                await Task.WhenAny(serve, Task.Delay(TimeSpan.FromSeconds(10)));
+
+                Assert.IsType<DownloadModel>(result);
+                Assert.Equal(content, File.ReadAllBytes(Path.Combine(target, "package.bin")));
+                Assert.True(File.Exists(Path.Combine(target, "kept.txt")));
+            }
+        }
+
+        [Fact]
         public void ADownloadByAnUnknownProtocolIsRefused()
         {
             var command = new DownloadCommand { Model = new DownloadModel { Path = "gopher://files/package.bin", Name = "package.bin", ResourceGuid = Guid.NewGuid() } };
