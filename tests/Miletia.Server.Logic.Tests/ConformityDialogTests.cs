@@ -10,6 +10,7 @@ using Miletia.Manager.Common.Conformity;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Conformity;
 using Miletia.Manager.Common.Domain.Inventory;
+using Miletia.Manager.Common.Domain.Inventory.Card;
 using Miletia.Manager.Common.Domain.Inventory.CustomField;
 using Miletia.Manager.Common.Domain.Inventory.Drive;
 using Miletia.Manager.Common.Domain.Inventory.System;
@@ -66,6 +67,18 @@ namespace Miletia.Server.Logic.Tests
                 Assert.True(ConformityEngine.Instance.CalculateConformityPropertyResult(rule, matching, null).Result, rule.Type);
                 Assert.False(ConformityEngine.Instance.CalculateConformityPropertyResult(rule, other, null).Result, rule.Type);
             }
+        }
+
+        [Fact]
+        public void ASizeRuleWithADecimalValueIsComparedToTheDeviceSize()
+        {
+            var memory = new ConformityCreationWebDialog { Properties = new List<ConformityPropertyCreationJson>() };
+            ConformityUtils.GetPropertyDialogCardAndDisksConfiguration(TypeOfCardsAndDisksProperty.Memory, memory);
+            var agent = new AgentPoco();
+            agent.Inventory.Memories = new List<CardMemoryPoco> { new CardMemoryPoco { Size = 3L << 29 } };
+
+            // The module holds 1.5 GB.
+            Assert.True(ConformityEngine.Instance.CalculateConformityPropertyResult(Rule(memory, "QueryMemories_Size", "1.5", ConformityValueType.Any), agent, null).Result);
         }
 
         [Fact]
