@@ -1,6 +1,9 @@
 using System;
 using System.Linq;
+using Miletia.Common.Commands.ApplicationConfiguration;
 using Miletia.Common.Commands.Inventory;
+using Miletia.Common.ConnectionLauncher;
+using Miletia.Common.Models.ApplicationConfiguration;
 using Miletia.Common.Models.Inventory;
 using Miletia.Common.Models.ProfilManagement;
 using Miletia.Dao.Adapter;
@@ -84,6 +87,30 @@ namespace Miletia.Dao.Tests
             {
                 Assert.Equal("Apple M2", context.Create<DaoAgent>().Get(identifier).Inventory.Processors.Single().Model);
                 Assert.Equal("Mac14,2", context.Create<DaoAgent>().Get(identifier).Inventory.MotherBoard.Model);
+            }
+        }
+
+        [Fact]
+        public void ConnectionAddedByAConfigurationAnswerIsKept()
+        {
+            var identifier = Guid.NewGuid();
+            using (var context = DaoContext.Create())
+            {
+                context.Create<DaoAgent>().Save(new AgentPoco(identifier) { MachineName = "pc-3", DeviceAgentVersion = "2.38.8.0" });
+            }
+
+            var connections = new ConfigurationConnectionsModel { new ConfigurationConnectionModel { ConnectionName = "Desk1", ConnectionType = ConnectionType.RDP, Action = ActionConnection.Add, Password = "secret" } };
+            var answer = new ExportConfigurationModel();
+            answer.Commands.Add(new ConfigurationConnectionCommand { Model = connections });
+            using (var context = DaoContext.Create())
+            {
+                var agent = context.Create<DaoAgent>().Get(identifier);
+                Assert.True(AdapterFactory.GetManagerAdapter(agent, context.Transaction).Parser.Parse(agent, answer));
+            }
+
+            using (var context = DaoContext.Create(true))
+            {
+                Assert.Equal("Desk1", context.Create<DaoAgent>().Get(identifier).Connections.Single().ConnectionName);
             }
         }
 
