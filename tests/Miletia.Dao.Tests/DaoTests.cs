@@ -7,15 +7,19 @@ using Miletia.Common.Models.ApplicationConfiguration;
 using Miletia.Common.Models.Inventory;
 using Miletia.Common.Models.ProfilManagement;
 using Miletia.Dao.Adapter;
+using Miletia.Dao.Adapter.WebService;
 using Miletia.Dao.Grids;
 using Miletia.Dao.Repository.Common;
 using Miletia.Dao.Repository.Groups;
 using Miletia.Dao.Repository.Tasks;
+using Miletia.Dao.Repository.WebService;
 using Miletia.Dao.Utils;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Groups;
 using Miletia.Manager.Common.Domain.Tasks;
 using Miletia.Manager.Common.Domain.WebManager;
+using Miletia.Manager.Common.Domain.WebService;
+using Miletia.Manager.Common.Models.WebService;
 using Xunit;
 
 namespace Miletia.Dao.Tests
@@ -111,6 +115,33 @@ namespace Miletia.Dao.Tests
             using (var context = DaoContext.Create(true))
             {
                 Assert.Equal("Desk1", context.Create<DaoAgent>().Get(identifier).Connections.Single().ConnectionName);
+            }
+        }
+
+        [Fact]
+        public void StoredRequestSavedWithoutItsFilterLosesIt()
+        {
+            var model = new RequestModel { Name = "Lab devices", Entity = RequestEntity.Agent, Criteria = new Criterion { Field = "Agent.MachineName", Operator = CriterionOperator.Equals, Value = "pc-1" } };
+            var adapter = new WebServiceAdapter();
+            using (var context = DaoContext.Create())
+            {
+                RequestPoco request = null;
+                adapter.LoadRequest(model, ref request);
+                context.Create<DaoRequest>().SaveOrUpdateRequest(request, true);
+                model.Id = request.Id;
+            }
+
+            model.Criteria = null;
+            using (var context = DaoContext.Create())
+            {
+                var request = context.Create<DaoRequest>().Get(model.Id);
+                adapter.LoadRequest(model, ref request);
+                context.Create<DaoRequest>().SaveOrUpdateRequest(request, true);
+            }
+
+            using (var context = DaoContext.Create(true))
+            {
+                Assert.Null(context.Create<DaoRequest>().Get(model.Id).Criteria);
             }
         }
 
