@@ -170,6 +170,29 @@ namespace Miletia.Dao.Tests
         }
 
         [Fact]
+        public void NotContainsFilterLeavesTheOtherRulesAsTheyAre()
+        {
+            var culture = "n" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            using (var context = DaoContext.Create())
+            {
+                foreach (var key in new[] { "a", "ab", "c" })
+                {
+                    context.Transaction.Session.Save(new LocalizationPoco { Culture = culture, ItemKey = key, ItemValue = key });
+                }
+            }
+
+            using (var context = DaoContext.Create(true))
+            {
+                var filter = new JsonFilter { groupOp = "AND" };
+                filter.rules.Add(new JsonFilter.JsonValueFilter { field = "Culture", op = "eq", data = culture });
+                filter.rules.Add(new JsonFilter.JsonValueFilter { field = "ItemKey", op = "nc", data = "b" });
+                var keys = context.Transaction.Session.QueryOver<LocalizationPoco>().QueryFromRequest(filter).List().Select(x => x.ItemKey);
+
+                Assert.Equal(new[] { "a", "c" }, keys.OrderBy(x => x));
+            }
+        }
+
+        [Fact]
         public void PreUpdateListenerReportsAnOnlineChange()
         {
             int agentId;
