@@ -20,6 +20,7 @@ using Miletia.Manager.Common.Domain.Tasks;
 using Miletia.Manager.Common.Domain.WebManager;
 using Miletia.Manager.Common.Domain.WebService;
 using Miletia.Manager.Common.Models.WebService;
+using Miletia.Manager.Common.Utils;
 using Xunit;
 
 namespace Miletia.Dao.Tests
@@ -189,6 +190,30 @@ namespace Miletia.Dao.Tests
                 var keys = context.Transaction.Session.QueryOver<LocalizationPoco>().QueryFromRequest(filter).List().Select(x => x.ItemKey);
 
                 Assert.Equal(new[] { "a", "c" }, keys.OrderBy(x => x));
+            }
+        }
+
+        [Fact]
+        public void EnrolledAgentsOfAManualGroupAreListed()
+        {
+            int groupId, agentId;
+            using (var context = DaoContext.Create())
+            {
+                var group = new GroupManual { Name = "Desk" };
+                context.Create<DaoGroupManual>().Save(group);
+                var agent = new AgentPoco(Guid.NewGuid()) { MachineName = "pc-3", Group = group, EnrollementState = EnrollementState.Enrolled, Licence = LicenseType.Full };
+                context.Create<DaoAgent>().Save(agent);
+                context.Create<DaoAgent>().Save(new AgentPoco(Guid.NewGuid()) { MachineName = "pc-4", EnrollementState = EnrollementState.Enrolled, Licence = LicenseType.Full });
+                groupId = group.Id;
+                agentId = agent.Id;
+            }
+
+            using (var context = DaoContext.Create(true))
+            {
+                var admin = new UserPoco { Profile = new UserProfilePoco { Name = ManagerCommon.PROFILE_ADMIN } };
+                var group = context.Create<DaoGroupManual>().Get(groupId);
+
+                Assert.Equal(new[] { agentId }, context.Create<DaoAgent>().GetAllEnrolled(admin, null, group));
             }
         }
 
