@@ -221,13 +221,7 @@ namespace Miletia.Dao.Repository.Common
                     if (group == null)
                         group = daoGroupAuto.GetRootGroup((groupFilter.Parent as IGroupDynamic));
 
-                    QueryUtils.QueryFromRequest(query, JsonFilter.GetJsonFilter(groupFilter));
-                    if (group is GroupManual)
-                    {
-                        DaoGroupManual daoGroupManual = new DaoFactory().CreateDaoGroupManual(this.transaction);
-                        query.AndRestrictionOn(a => a.Group).IsIn(daoGroupManual.GetAllFromGroup(group as GroupManual) as ICollection);
-                    }
-                    stuff.AddRange(query.List());
+                    CompleteQueryWithParentGroupFilter(group, JsonFilter.GetJsonFilter(groupFilter), query, stuff);
                 }
                 else if (group is GroupManual)
                 {
@@ -258,7 +252,7 @@ namespace Miletia.Dao.Repository.Common
             else
             {
                 // With no manual group only the rules restrict the query.
-                QueryUtils.QueryFromRequest(query, filters).List();
+                QueryUtils.QueryFromRequest(query, filters);
                 result.AddRange(query.List());
             }
         }
