@@ -193,6 +193,17 @@ namespace Miletia.Glpi
         }
 
         /// <summary>
+        /// Sends a GET with the session token. A 401 opens a new session and sends it once more.
+        /// </summary>
+        private IRestResponse ExecuteGet(RestClient client, bool retry = true)
+        {
+            var request = new RestRequest(Method.GET);
+            request.AddHeader("Session-Token", _sessionToken);
+            IRestResponse response = client.Execute(request);
+            return retry && response.StatusCode == HttpStatusCode.Unauthorized && InitSession() ? ExecuteGet(client, false) : response;
+        }
+
+        /// <summary>
         /// Check if the external link exits
         /// </summary>
         /// <returns></returns>
@@ -209,15 +220,7 @@ namespace Miletia.Glpi
 
             var client = new RestClient(_glpiModel.Url + "/apirest.php/Link?searchText[name]=" + Common.OemConfiguration.ProductName);
             client.Timeout = -1;
-            var request = new RestRequest(Method.GET);
-            request.AddHeader("Session-Token", _sessionToken);
-            IRestResponse response = client.Execute(request);
-            if (response.StatusCode == HttpStatusCode.Unauthorized && InitSession())
-            {
-                request = new RestRequest(Method.GET);
-                request.AddHeader("Session-Token", _sessionToken);
-                response = client.Execute(request);
-            }
+            IRestResponse response = ExecuteGet(client);
             if (!response.IsSuccessful)
             {
                 _logger.Error($"{response.StatusCode} - {response.ErrorMessage}");
@@ -574,15 +577,7 @@ namespace Miletia.Glpi
 
                 var client = new RestClient(_glpiModel.Url + "/apirest.php/Computer/");
                 client.Timeout = -1;
-                var request = new RestRequest(Method.GET);
-                request.AddHeader("Session-Token", _sessionToken);
-                IRestResponse response = client.Execute(request);
-                if (response.StatusCode == HttpStatusCode.Unauthorized && InitSession())
-                {
-                    request = new RestRequest(Method.GET);
-                    request.AddHeader("Session-Token", _sessionToken);
-                    response = client.Execute(request);
-                }
+                IRestResponse response = ExecuteGet(client);
                 if (response.IsSuccessful)
                 {
                     //deserialize json string, will be a list of computers
