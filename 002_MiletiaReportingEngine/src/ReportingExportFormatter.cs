@@ -322,7 +322,7 @@ namespace Miletia.ReportingEngine
 
 					// Values containing ';' or '"' are quoted, with inner quotes doubled, so each row
 					// keeps one cell per header.
-					stringBuilder.AppendLine(string.Join(";", resultLine.Select(EscapeCsvValue)));
+					stringBuilder.AppendLine(string.Join(";", resultLine.Select(ExportUtils.EscapeCsvValue)));
 				}
 
 				string resultString = stringBuilder.ToString();
@@ -357,18 +357,6 @@ namespace Miletia.ReportingEngine
 			}
 
 			return outputName;
-		}
-
-		private static string EscapeCsvValue(object value)
-		{
-			string text = value == null ? string.Empty : value.ToString();
-
-			if (text.IndexOf(';') >= 0 || text.IndexOf('"') >= 0)
-			{
-				return "\"" + text.Replace("\"", "\"\"") + "\"";
-			}
-
-			return text;
 		}
 
 		#endregion

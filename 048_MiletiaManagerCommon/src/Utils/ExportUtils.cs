@@ -259,9 +259,7 @@ namespace Miletia.Manager.Common.Utils
                 {
                     foreach (string key in csvData.Keys)
                     {
-                        // A cell holding the separator or a quote is quoted, inner quotes doubled.
-                        string cell = csvData[key].ElementAtOrDefault(index) ?? string.Empty;
-                        data.Append(cell.IndexOf(SEPARATOR) >= 0 || cell.IndexOf('"') >= 0 ? "\"" + cell.Replace("\"", "\"\"") + "\"" : cell);
+                        data.Append(EscapeCsvValue(csvData[key].ElementAtOrDefault(index)));
                         // Every cell, including the last of a row, is followed by the separator.
                         data.Append(SEPARATOR);
                     }
@@ -270,6 +268,15 @@ namespace Miletia.Manager.Common.Utils
             }
 
             return data.ToString();
+        }
+
+        /// <summary>
+        /// Quotes a CSV cell that holds the separator or a quote, doubling the inner quotes.
+        /// </summary>
+        public static string EscapeCsvValue(object value)
+        {
+            string text = value == null ? string.Empty : value.ToString();
+            return text.IndexOf(';') >= 0 || text.IndexOf('"') >= 0 ? "\"" + text.Replace("\"", "\"\"") + "\"" : text;
         }
 
         public string JSONExport(object exportedObject)
