@@ -67,26 +67,33 @@ namespace Miletia.Dao.Tests
             }
         }
 
-        [Fact]
-        public void InventoryAnswerIsMergedIntoTheInventoryTheAgentWasSavedWith()
+        // Saves a new agent of this build's version, then parses an agent's answer for it as the
+        // handler does.
+        private static Guid SaveAgentAndParse(string machineName, object answer)
         {
             var identifier = Guid.NewGuid();
             using (var context = DaoContext.Create())
             {
-                context.Create<DaoAgent>().Save(new AgentPoco(identifier) { MachineName = "mac-1", DeviceAgentVersion = "2.38.8.0" });
+                context.Create<DaoAgent>().Save(new AgentPoco(identifier) { MachineName = machineName, DeviceAgentVersion = "2.38.8.0" });
             }
+            using (var context = DaoContext.Create())
+            {
+                var agent = context.Create<DaoAgent>().Get(identifier);
+                Assert.True(AdapterFactory.GetManagerAdapter(agent, context.Transaction).Parser.Parse(agent, answer));
+            }
+            return identifier;
+        }
 
+        [Fact]
+        public void InventoryAnswerIsMergedIntoTheInventoryTheAgentWasSavedWith()
+        {
             // A partial answer, as the macOS agent's: a processor and a board, no bios, disks or software.
             var hardware = new HardwareInformationModel();
             hardware.HardwareModelsList.Add(new ProcessorModel { Type = "Apple M2" });
             hardware.HardwareModelsList.Add(new BaseBoardModel { Manufacturer = "Apple", Model = "Mac14,2" });
             var answer = new ExportInventoryModel();
             answer.Commands.Add(new HardwareInformationCommand { Model = hardware });
-            using (var context = DaoContext.Create())
-            {
-                var agent = context.Create<DaoAgent>().Get(identifier);
-                Assert.True(AdapterFactory.GetManagerAdapter(agent, context.Transaction).Parser.Parse(agent, answer));
-            }
+            var identifier = SaveAgentAndParse("mac-1", answer);
 
             using (var context = DaoContext.Create(true))
             {
@@ -98,20 +105,10 @@ namespace Miletia.Dao.Tests
         [Fact]
         public void ConnectionAddedByAConfigurationAnswerIsKept()
         {
-            var identifier = Guid.NewGuid();
-            using (var context = DaoContext.Create())
-            {
-                context.Create<DaoAgent>().Save(new AgentPoco(identifier) { MachineName = "pc-3", DeviceAgentVersion = "2.38.8.0" });
-            }
-
             var connections = new ConfigurationConnectionsModel { new ConfigurationConnectionModel { ConnectionName = "Desk1", ConnectionType = ConnectionType.RDP, Action = ActionConnection.Add, Password = "secret" } };
             var answer = new ExportConfigurationModel();
             answer.Commands.Add(new ConfigurationConnectionCommand { Model = connections });
-            using (var context = DaoContext.Create())
-            {
-                var agent = context.Create<DaoAgent>().Get(identifier);
-                Assert.True(AdapterFactory.GetManagerAdapter(agent, context.Transaction).Parser.Parse(agent, answer));
-            }
+            var identifier = SaveAgentAndParse("pc-3", answer);
 
             using (var context = DaoContext.Create(true))
             {

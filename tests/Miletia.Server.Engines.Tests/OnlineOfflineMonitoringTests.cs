@@ -26,16 +26,15 @@ namespace Miletia.Server.Engines.Tests
             }
         }
 
-        [Fact]
-        public void OfflineDeviceOpensAnIncidentOnItsGroupRuleAndReturningClosesIt()
+        // Saves an offline device in a new group watched by an always-open on/off rule, then
+        // raises its offline event and waits for the incident.
+        private static GroupManual OpenIncidentOnOfflineDevice(string groupName, string machineName, out AgentPoco agent, out LastPulsePoco lastPulse)
         {
-            AgentPoco agent;
-            LastPulsePoco lastPulse;
+            var group = new GroupManual { Name = groupName };
             using (var context = DaoContext.Create())
             {
-                var group = new GroupManual { Name = "Watched" };
                 context.Create<DaoGroupManual>().Save(group);
-                agent = new AgentPoco(Guid.NewGuid()) { MachineName = "watched-pc", EnrollementState = EnrollementState.Enrolled, Licence = LicenseType.Full };
+                agent = new AgentPoco(Guid.NewGuid()) { MachineName = machineName, EnrollementState = EnrollementState.Enrolled, Licence = LicenseType.Full };
                 agent.LoadGroups(new List<GroupManual> { group });
                 context.Create<DaoAgent>().Save(agent);
                 lastPulse = new LastPulsePoco(agent) { IsOnline = false, LastPulse = DateTime.UtcNow.AddHours(-1) };
@@ -47,7 +46,17 @@ namespace Miletia.Server.Engines.Tests
             }
 
             OnlineOfflineMonitoringEngine.Instance.Process("IsOnlineChanged", lastPulse, false, false);
-            Assert.True(TestDatabase.WaitFor(() => OpenIncidents(agent) == 1));
+            var saved = agent;
+            Assert.True(TestDatabase.WaitFor(() => OpenIncidents(saved) == 1));
+            return group;
+        }
+
+        [Fact]
+        public void OfflineDeviceOpensAnIncidentOnItsGroupRuleAndReturningClosesIt()
+        {
+            AgentPoco agent;
+            LastPulsePoco lastPulse;
+            OpenIncidentOnOfflineDevice("Watched", "watched-pc", out agent, out lastPulse);
 
             using (var context = DaoContext.Create())
             {
@@ -66,24 +75,7 @@ namespace Miletia.Server.Engines.Tests
         {
             AgentPoco agent;
             LastPulsePoco lastPulse;
-            GroupManual group;
-            using (var context = DaoContext.Create())
-            {
-                group = new GroupManual { Name = "Left" };
-                context.Create<DaoGroupManual>().Save(group);
-                agent = new AgentPoco(Guid.NewGuid()) { MachineName = "leaving-pc", EnrollementState = EnrollementState.Enrolled, Licence = LicenseType.Full };
-                agent.LoadGroups(new List<GroupManual> { group });
-                context.Create<DaoAgent>().Save(agent);
-                lastPulse = new LastPulsePoco(agent) { IsOnline = false, LastPulse = DateTime.UtcNow.AddHours(-1) };
-                context.Create<DaoLastPulse>().Save(lastPulse);
-
-                var rule = new OnlineOfflineRulePoco { GroupId = group.Id, Enabled = true, AlertDelay = 0 };
-                rule.Periods.Add(new OnlineOfflinePeriodPoco { Rule = rule, StartDay = DayOfWeek.Sunday, StartTime = DateTime.Today, EndDay = DayOfWeek.Saturday, EndTime = DateTime.Today.AddDays(1).AddSeconds(-1) });
-                context.Create<DaoOnlineOfflineRule>().Save(rule);
-            }
-
-            OnlineOfflineMonitoringEngine.Instance.Process("IsOnlineChanged", lastPulse, false, false);
-            Assert.True(TestDatabase.WaitFor(() => OpenIncidents(agent) == 1));
+            var group = OpenIncidentOnOfflineDevice("Left", "leaving-pc", out agent, out lastPulse);
 
             // The devices page moves the device out of every group and raises the event.
             agent.ClearGroups();
