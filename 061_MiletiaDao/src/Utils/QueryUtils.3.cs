@@ -262,7 +262,7 @@ namespace Miletia.Dao.Utils
             // NONE has no bits, so masking would always give 0 and match every agent; instead only
             // agents with no features at all are matched.
             if (feature == AgentFeatures.NONE)
-                return Restrictions.Eq(availableFeaturesProperty, 0);
+                return NHibernate.Criterion.Expression.Sql(string.Format("{0} = 0", availableFeaturesProperty));
 
             return Restrictions.Eq(Projections.SqlProjection(
                         string.Format("({0} & {1}) as AgentFeature", availableFeaturesProperty, (int)feature),
