@@ -131,11 +131,11 @@ namespace Miletia.Dao.Utils
                 return callback(new GroupManual[] { }, true);
             }
 
-            // If we select the super administration (Group id = 1) no filter will be applied.
+            // If a super administrator selects the super administration (Group id = 1) no filter will be applied.
             // And if the user have the group root, no filter will be applied
-            if (groupId != 1)
+            if (groupId != 1 || !ManagerCommon.IsSuperAdmin(user))
             {
-                // Not for group 1, so test that the target group is accessible to the user
+                // Unless a super administrator selects group 1, test that the target group is accessible to the user
                 if (!ManagerCommon.CanAccessToGroup(user, targetGroup))
                 {
                     throw new UnauthorizedGroupException();
