@@ -55,6 +55,8 @@ namespace Miletia.Dao.Utils
 			ICriterion criterion = null;
 			if (!ManagerCommon.hasAllGroupRights(user))
 			{
+				// An empty disjunction matches no row, so an empty granted list yields no agent.
+				criterion = Restrictions.Disjunction();
 				foreach (var g in user.GroupsGranted)
 				{
 					// The query compares on the database identifier of each granted group, not on
