@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Type;
 using Miletia.Dao.Grids;
@@ -199,7 +200,7 @@ namespace Miletia.Dao.Utils
             return HandleNullEmptyValue(value,
                 column + " IS NULL",
                 column + " = ''",
-                column + " IN (SELECT value FROM STRING_SPLIT(:" + parameterName + ", ','))", parameters, parameterName, parameterType);
+                column + " IN (SELECT value FROM STRING_SPLIT(:" + parameterName + ", ','))", parameters, parameterName, NHibernateUtil.String);
         }
 
         private static string BuildIsNotInFilter(string column, string value, IList<FilterParameter> parameters, string parameterName, IType parameterType)
@@ -207,7 +208,7 @@ namespace Miletia.Dao.Utils
             return HandleNullEmptyValue(value,
                 column + " IS NOT NULL",
                 column + " <> ''",
-                column + " NOT IN (SELECT value FROM STRING_SPLIT(:" + parameterName + ", ','))", parameters, parameterName, parameterType);
+                column + " NOT IN (SELECT value FROM STRING_SPLIT(:" + parameterName + ", ','))", parameters, parameterName, NHibernateUtil.String);
         }
 
         private static string BuildEndsWithFilter(string column, string value, IList<FilterParameter> parameters, string parameterName, IType parameterType)
