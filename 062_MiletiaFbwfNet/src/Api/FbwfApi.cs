@@ -21,8 +21,12 @@ namespace Miletia.FbwfNet.Api {
         /// FBWF_STATUS_NOT_ENOUGH_MEMORY:
         /// FBWF_STATUS_UNKNOWN_ERROR
         /// </returns>
-        [DllImport("fbwflib.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        public static extern UInt64 FbwfEnableFilter();
+        public static UInt64 FbwfEnableFilter() {
+            return FbwfEnableFilterNative();
+        }
+
+        [DllImport("fbwflib.dll", EntryPoint = "FbwfEnableFilter", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern UInt32 FbwfEnableFilterNative();
 
 
         /// <summary>
@@ -32,8 +36,12 @@ namespace Miletia.FbwfNet.Api {
         /// FBWF_STATUS_SUCCESS
         /// FBWF_STATUS_NOT_INSTALLED
         /// </returns>
-        [DllImport("fbwflib.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        public static extern UInt64 FbwfDisableFilter();
+        public static UInt64 FbwfDisableFilter() {
+            return FbwfDisableFilterNative();
+        }
+
+        [DllImport("fbwflib.dll", EntryPoint = "FbwfDisableFilter", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern UInt32 FbwfDisableFilterNative();
 
 
         /// <summary>
@@ -45,8 +53,12 @@ namespace Miletia.FbwfNet.Api {
         /// FBWF_STATUS_SUCCESS
         /// FBWF_STATUS_NOT_INSTALLED
         /// </returns>
-        [DllImport("fbwflib.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        public static extern UInt64 FbwfIsFilterEnabled(out bool currentSession, out bool nextSession);
+        public static UInt64 FbwfIsFilterEnabled(out bool currentSession, out bool nextSession) {
+            return FbwfIsFilterEnabledNative(out currentSession, out nextSession);
+        }
+
+        [DllImport("fbwflib.dll", EntryPoint = "FbwfIsFilterEnabled", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern UInt32 FbwfIsFilterEnabledNative(out bool currentSession, out bool nextSession);
 
 
         /// <summary>
@@ -246,8 +258,12 @@ namespace Miletia.FbwfNet.Api {
         /// FBWF_STATUS_BUFFER_TOO_SMALL
         /// FBWF_STATUS_INVALID_DATA
         /// </returns>
-        [DllImport("fbwflib.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        public static extern UInt64 FbwfGetVolumeList(bool currentSession, [MarshalAs(UnmanagedType.LPArray)] byte[] volumeList, [In, Out] ref UInt64 size);
+        public static UInt64 FbwfGetVolumeList(bool currentSession, byte[] volumeList, ref UInt64 size) {
+            return FbwfGetVolumeListNative(currentSession, volumeList, ref size);
+        }
+
+        [DllImport("fbwflib.dll", EntryPoint = "FbwfGetVolumeList", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern UInt32 FbwfGetVolumeListNative(bool currentSession, [MarshalAs(UnmanagedType.LPArray)] byte[] volumeList, [In, Out] ref UInt64 size);
 
 
         /// <summary>
@@ -314,8 +330,12 @@ namespace Miletia.FbwfNet.Api {
         /// Adds a file or directory on a protected volume to the exclusion list, so writes to it
         /// bypass the cache. The path is relative to the volume named in the first argument.
         /// </summary>
-        [DllImport("fbwflib.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        public static extern UInt64 FbwfAddExclusion(string volume, string path);
+        public static UInt64 FbwfAddExclusion(string volume, string path) {
+            return FbwfAddExclusionNative(volume, path);
+        }
+
+        [DllImport("fbwflib.dll", EntryPoint = "FbwfAddExclusion", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern UInt32 FbwfAddExclusionNative(string volume, string path);
 
 
         /// <summary>
@@ -328,8 +348,12 @@ namespace Miletia.FbwfNet.Api {
         /// FBWF_STATUS_BUFFER_TOO_SMALL
         /// FBWF_STATUS_INVALID_DATA
         /// </returns>
-        [DllImport("fbwflib.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        public static extern UInt64 FbwfRemoveExclusion(string volume, string path);
+        public static UInt64 FbwfRemoveExclusion(string volume, string path) {
+            return FbwfRemoveExclusionNative(volume, path);
+        }
+
+        [DllImport("fbwflib.dll", EntryPoint = "FbwfRemoveExclusion", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern UInt32 FbwfRemoveExclusionNative(string volume, string path);
 
 
         /// <summary>
@@ -346,8 +370,12 @@ namespace Miletia.FbwfNet.Api {
         /// FBWF_STATUS_BUFFER_TOO_SMALL = 0x13,
         /// FBWF_STATUS_INVALID_DATA = 0x0D
         /// </returns>
-        [DllImport("fbwflib.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        public static extern UInt64 FbwfGetExclusionList(string volume, int currentSession, [MarshalAs(UnmanagedType.LPArray)] byte[] exclusionList, out int size);
+        public static UInt64 FbwfGetExclusionList(string volume, int currentSession, byte[] exclusionList, out int size) {
+            return FbwfGetExclusionListNative(volume, currentSession, exclusionList, out size);
+        }
+
+        [DllImport("fbwflib.dll", EntryPoint = "FbwfGetExclusionList", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern UInt32 FbwfGetExclusionListNative(string volume, int currentSession, [MarshalAs(UnmanagedType.LPArray)] byte[] exclusionList, out int size);
 
 
         /// <summary>
