@@ -887,7 +887,8 @@ namespace Miletia.Common.Agent
                 case PULSE_DELAY_KEY:
                     if (value is int)
                     {
-                        this.PulseDelay = (int)value;
+                        this.SetConfigurationValue(PULSE_DELAY_KEY, value.ToString());
+                        this.PulseDelay = Math.Max((int)value, PULSE_DELAY_MIN);
                         configurationValuesChanged = true;
                     }
                     break;
@@ -970,6 +971,7 @@ namespace Miletia.Common.Agent
                 case VNC_PROMPT_KEY:
                     if (value is bool)
                     {
+                        this.SetConfigurationValue(VNC_PROMPT_KEY, value.ToString());
                         this.VncPromptUser = (bool)value;
                         configurationValuesChanged = true;
                     }
