@@ -87,35 +87,37 @@ namespace Miletia.Common.Agent
         {
             return
                 AgentIdentifier.GetHashCode() ^
-                NetworkCards?.GetHashCode() ??
-                (
-                    0 ^
-                    SecurityIdentifier.GetHashCode() ^
-                    Computer?.GetHashCode() ??
-                    (
-                        0 ^
-                        (Motherboard ?? string.Empty).GetHashCode() ^
-                        (Bios ?? string.Empty).GetHashCode() ^
-                        DiskDrives?.GetHashCode() ??
-                        (
-                            0 ^
-                            (GeneratedHash ?? string.Empty).GetHashCode() ^
-                            (SavedHash ?? string.Empty).GetHashCode() ^
-                            AgentVersion?.GetHashCode() ??
-                            (
-                                0 ^
-                                (Hostname ?? string.Empty).GetHashCode() ^
-                                (IpAddress ?? string.Empty).GetHashCode() ^
-                                (MacAddress ?? string.Empty).GetHashCode() ^
-                                PreviousAgentVersion?.GetHashCode() ??
-                                (
-                                    0 ^
-                                    (Revision ?? string.Empty).GetHashCode()
-                                )
-                            )
-                        )
-                    )
-                );
+                HashOfItems(NetworkCards) ^
+                SecurityIdentifier.GetHashCode() ^
+                (Computer?.GetHashCode() ?? 0) ^
+                (Motherboard ?? string.Empty).GetHashCode() ^
+                (Bios ?? string.Empty).GetHashCode() ^
+                HashOfItems(DiskDrives) ^
+                (GeneratedHash ?? string.Empty).GetHashCode() ^
+                (SavedHash ?? string.Empty).GetHashCode() ^
+                (AgentVersion?.GetHashCode() ?? 0) ^
+                (Hostname ?? string.Empty).GetHashCode() ^
+                (IpAddress ?? string.Empty).GetHashCode() ^
+                (MacAddress ?? string.Empty).GetHashCode() ^
+                (PreviousAgentVersion?.GetHashCode() ?? 0) ^
+                (Revision ?? string.Empty).GetHashCode();
+        }
+
+        private static int HashOfItems(object[] items)
+        {
+            if (items == null)
+            {
+                return 0;
+            }
+            unchecked
+            {
+                int hash = 17;
+                foreach (var item in items)
+                {
+                    hash = hash * 31 + (item?.GetHashCode() ?? 0);
+                }
+                return hash;
+            }
         }
 
         /// <summary>
