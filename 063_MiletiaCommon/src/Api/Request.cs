@@ -13,6 +13,7 @@ namespace Miletia.Common.Api
         private readonly ILogger _logger;
         private readonly JsonSerializerSettings _settings;
         private readonly HttpWebRequest _webRequest;
+        private readonly JsonSerializerSettings _readSettings = new JsonSerializerSettings();
 
         /// <summary>
         /// Initializes a new api http web request
@@ -95,7 +96,7 @@ namespace Miletia.Common.Api
                 throw new ArgumentNullException(nameof(response));
             }
 
-            if (response.ContentLength <= 0)
+            if (response.ContentLength == 0)
             {
                 return null;
             }
@@ -109,7 +110,8 @@ namespace Miletia.Common.Api
 
                 using (var reader = new System.IO.StreamReader(stream))
                 {
-                    return reader.ReadToEnd();
+                    var text = reader.ReadToEnd();
+                    return string.IsNullOrEmpty(text) ? null : text;
                 }
             }
         }
@@ -131,7 +133,7 @@ namespace Miletia.Common.Api
 
                         if (content != null)
                         {
-                            response = ApiRequestHelper.CreateResponse<T>(httpResponse.StatusCode, content, this._settings);
+                            response = ApiRequestHelper.CreateResponse<T>(httpResponse.StatusCode, content, this._readSettings);
                         }
                     }
 
@@ -164,7 +166,7 @@ namespace Miletia.Common.Api
                     {
                         try
                         {
-                            var apiError = (IApiError)JsonConvert.DeserializeObject(content, this._settings);
+                            IApiError apiError = JsonConvert.DeserializeObject<ApiError>(content, this._readSettings);
                             response = ApiRequestHelper.CreateResponse<T>(httpResponse.StatusCode, success, apiError);
                         }
                         catch (Exception ex)
