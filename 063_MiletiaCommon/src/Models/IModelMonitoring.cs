@@ -121,17 +121,16 @@ namespace Miletia.Common.Models
             }
             else
             {
-                // Values holds MonitoringAlertResultItem, which is not an IList, so this branch is
-                // never taken and repeated adds nest one list inside another.
-                if (Values[index] is IList<MonitoringAlertResultItem>)
+                // Once an entry wraps a list, further adds append to that same list.
+                if (Values[index] is ListResultItem)
                 {
-                    (Values[index] as IList<MonitoringAlertResultItem>).Add(value);
+                    ((ListResultItem)Values[index]).Items.Add(value);
                 }
                 else
                 {
                     var itemTmp = Values[index];
                     var lstTMp = new List<MonitoringAlertResultItem> {itemTmp, value};
-                    Values[index] = new MonitoringAlertResultItem(lstTMp);
+                    Values[index] = new ListResultItem(lstTMp);
                 }
             }
         }
@@ -141,6 +140,17 @@ namespace Miletia.Common.Models
             var helper = new MonitoringAlertResultItem(value);
 
             Add(key, helper);
+        }
+
+        [Serializable]
+        private class ListResultItem : MonitoringAlertResultItem
+        {
+            public List<MonitoringAlertResultItem> Items;
+
+            public ListResultItem(List<MonitoringAlertResultItem> items) : base(items)
+            {
+                Items = items;
+            }
         }
     }
 
