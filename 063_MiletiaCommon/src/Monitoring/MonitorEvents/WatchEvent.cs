@@ -64,6 +64,14 @@ namespace Miletia.Common.Monitoring.MonitorEvents
                     oldCheck = new TimeSpan(-_checkFrequency, 0, 0, 0);
                     lastCheck = DateTime.Now.Add(oldCheck);
                     break;
+                case MonitorRuleFrequencyUnit.Month:
+                    oldCheck = new TimeSpan(-_checkFrequency * 30, 0, 0, 0);
+                    lastCheck = DateTime.Now.Add(oldCheck);
+                    break;
+                case MonitorRuleFrequencyUnit.Year:
+                    oldCheck = new TimeSpan(-_checkFrequency * 365, 0, 0, 0);
+                    lastCheck = DateTime.Now.Add(oldCheck);
+                    break;
                 default:
                     lastCheck = DateTime.Now;
                     break;
