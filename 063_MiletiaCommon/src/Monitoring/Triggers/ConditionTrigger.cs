@@ -29,6 +29,7 @@ namespace Miletia.Common.Monitoring.Triggers
         /// </summary>
         public Object ValueTrigger { get; set; }
 
+        [XmlIgnore]
         public MonitorTrigger Trigger
         {
             get { return trigger; }
