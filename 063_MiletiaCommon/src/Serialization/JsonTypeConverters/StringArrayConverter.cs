@@ -25,7 +25,7 @@ namespace Miletia.Common.Serialization.JsonTypeConverters
             // becomes a JSON null.
             foreach (var item in (IList)value)
             {
-                values.Add(JToken.FromObject(item, serializer));
+                values.Add(item == null ? JValue.CreateNull() : JToken.FromObject(item, serializer));
             }
 
             var jObject = new JObject();
