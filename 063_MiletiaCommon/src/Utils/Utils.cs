@@ -1021,11 +1021,8 @@ namespace Miletia.Common.Utils
             {
                 foreach (var culture in cultures)
                 {
-                    if (culture.IndexOf(';') > 0)
-                    {
-                        var s = culture.Remove(culture.IndexOf(';'));
-                        result.Add(CultureInfo.GetCultureInfo(s));
-                    }
+                    var s = culture.IndexOf(';') > 0 ? culture.Remove(culture.IndexOf(';')) : culture;
+                    result.Add(CultureInfo.GetCultureInfo(s));
                 }
             }
             else
