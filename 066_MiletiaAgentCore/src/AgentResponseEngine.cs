@@ -292,10 +292,12 @@ namespace Miletia.Agent.Core
             List<CommandResponse> commandResponseList = new List<CommandResponse>();
             try
             {
-                // Any unreadable file makes the catch below return only the responses loaded
-                // before it, unsorted.
+                // An unreadable file is logged and skipped, and the remaining files are still
+                // loaded.
                 foreach (string filename in Directory.GetFiles(folderResponseNotSended))
                 {
+                    try
+                    {
                     using (FileStream fileStream = new FileStream(filename, FileMode.Open))
                     {
                         CommandResponse commandResponse = Serializer.GetSerializer().DeSerialize(fileStream) as CommandResponse;
@@ -308,6 +310,11 @@ namespace Miletia.Agent.Core
                             Logger.GetLogger().Warn("The file {0} does not seem to be a CommandResponse serialized object", filename);
                             Logger.GetLogger().Warn("The file {0} was ignored", filename);
                         }
+                    }
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.GetLogger().Error(string.Format("Failed to load response file {0} from the disk", filename), ex);
                     }
                 }
                 // Sorted ascending by Date so the oldest unsent response is retried first.
