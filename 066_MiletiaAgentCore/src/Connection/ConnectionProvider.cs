@@ -60,7 +60,7 @@ namespace Miletia.Agent.Core.Connection
                 properties["priority"] = "20";
                 properties["portName"] = "Miletia.ConnectionLauncher.IpcServer";
 
-                var serverProvider = new BinaryServerFormatterSinkProvider { TypeFilterLevel = TypeFilterLevel.Full };
+                var serverProvider = new BinaryServerFormatterSinkProvider { TypeFilterLevel = TypeFilterLevel.Low };
                 var clientProvider = new BinaryClientFormatterSinkProvider();
 
                 ChannelServices.RegisterChannel(new IpcChannel(properties, clientProvider, serverProvider), false);
