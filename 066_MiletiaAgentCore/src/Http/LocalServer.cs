@@ -135,28 +135,35 @@ namespace Miletia.Agent.Core.Http
             if (listener != null && listener.IsListening)
             {
                 Logger.GetLogger(this).Debug("HttpListener.IsListenning: {0}", listener.IsListening);
-                var context = listener.EndGetContext(result);
-                string localPath;
-
-                if (service.AgentConfiguration.ManagerHandlerURL.Scheme == Uri.UriSchemeHttp)
+                try
                 {
-                    localPath = string.Format("http://{0}:{1}/Device/{2}",
-                        service.AgentConfiguration.ManagerHandlerURL.Host,
-                        service.AgentConfiguration.ManagerHandlerURL.Port,
-                        service.AgentInfo.AgentIdentifier);
+                    var context = listener.EndGetContext(result);
+                    string localPath;
+
+                    if (service.AgentConfiguration.ManagerHandlerURL.Scheme == Uri.UriSchemeHttp)
+                    {
+                        localPath = string.Format("http://{0}:{1}/Device/{2}",
+                            service.AgentConfiguration.ManagerHandlerURL.Host,
+                            service.AgentConfiguration.ManagerHandlerURL.Port,
+                            service.AgentInfo.AgentIdentifier);
+                    }
+                    else
+                    {
+                        localPath = string.Format("https://{0}:{1}/Device/{2}",
+                            service.AgentConfiguration.ManagerHandlerURL.Host,
+                            service.AgentConfiguration.ManagerHandlerURL.Port,
+                            service.AgentInfo.AgentIdentifier);
+                    }
+
+                    Logger.GetLogger(this).Info("redirection to: {0}", localPath);
+
+                    context.Response.Redirect(localPath);
+                    context.Response.Close();
                 }
-                else
+                catch (Exception e)
                 {
-                    localPath = string.Format("https://{0}:{1}/Device/{2}",
-                        service.AgentConfiguration.ManagerHandlerURL.Host,
-                        service.AgentConfiguration.ManagerHandlerURL.Port,
-                        service.AgentInfo.AgentIdentifier);
+                    Logger.GetLogger(this).Error("On redirection callback", e);
                 }
-
-                Logger.GetLogger(this).Info("redirection to: {0}", localPath);
-
-                context.Response.Redirect(localPath);
-                context.Response.Close();
             }
             else
             {
