@@ -50,7 +50,7 @@ namespace Miletia.Agent.Core.Notification
                             NotificationObserver;
                         if (client != null)
                         {
-                            result = client.IsActive;
+                            result = client.IsActive || result;
                         }
                     }
                     catch (RemotingException)
@@ -70,7 +70,7 @@ namespace Miletia.Agent.Core.Notification
                 {
                     try
                     {
-                        result = clients[i].IsActive;
+                        result = clients[i].IsActive || result;
                     }
                     catch (RemotingException)
                     {
