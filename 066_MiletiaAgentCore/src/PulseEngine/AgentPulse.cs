@@ -73,7 +73,7 @@ namespace Miletia.Agent.Core.PulseEngine
                 _httpListenerSynchro.Prefixes.Add($"http://*:{Service.AgentConfiguration.SynchronisationPort}/");
                 _httpListenerSynchro.Start();
                 Logger.GetLogger(this).Info($"Synchro - Listening on http://*:{Service.AgentConfiguration.SynchronisationPort}");
-                while (Started && _httpListenerSynchro != null)
+                while (_httpListenerSynchro != null)
                 {
                     if (_httpListenerSynchro.IsListening)
                     {
