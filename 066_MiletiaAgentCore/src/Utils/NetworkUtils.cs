@@ -214,7 +214,7 @@ namespace Miletia.Agent.Core.Utils
 
                                 if (!agentService.AddressHost.IsIPv4())
                                     break;
-                                agentService.AddressSubNet = NetworkTools.GetNetworkAddress(agentService.AddressHost, agentService.AddressMask);
+                                agentService.AddressSubNet = NetworkTools.GetNetworkAddress(agentService.Address, agentService.AddressMask);
 
                                 break;
                             }
@@ -229,7 +229,7 @@ namespace Miletia.Agent.Core.Utils
                         Logger.GetLogger(LoggerName).Error($"Check UDP Connection - An error occurred while trying to retrieve the main network interface.", e);
                     }
 
-                    if (!valid)
+                    if (!valid || string.IsNullOrEmpty(agentService.AddressHost))
                     {
                         if (attempt++ >= 5)
                             continue;
@@ -278,7 +278,7 @@ namespace Miletia.Agent.Core.Utils
 
                     if (!agentService.AddressHost.IsIPv4())
                         continue;
-                    agentService.AddressSubNet = NetworkTools.GetNetworkAddress(agentService.AddressHost, agentService.AddressMask);
+                    agentService.AddressSubNet = NetworkTools.GetNetworkAddress(agentService.Address, agentService.AddressMask);
                 }
             }
         }
