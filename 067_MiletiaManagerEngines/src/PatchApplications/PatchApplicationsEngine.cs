@@ -144,7 +144,7 @@ namespace Miletia.Manager.Engines.PatchApplications
             {
                 DaoHelper.InitializeHelper();
                 // The whole batch pass runs in one transaction; if it throws, Commit is skipped
-                // and the exception is rethrown on the sync thread.
+                // and the exception is logged on the sync thread.
                 var daoTransaction = _daoFactory.CreateDaoTransaction();
                 var daoInventoryMulti = _daoFactory.Create<DaoInventoryMulti>(daoTransaction);
                 daoTransaction.OpenSession(false);
@@ -160,7 +160,6 @@ namespace Miletia.Manager.Engines.PatchApplications
             catch (Exception ex)
             {
                 _logger.Error(ex);
-                throw;
             }
             finally
             {
@@ -373,10 +372,11 @@ namespace Miletia.Manager.Engines.PatchApplications
 
             try
             {
-                // System.Version accepts two to four numeric parts. "5" or a five-part version
-                // throws, and the ordinal fallback then compares text, so "10" sorts below "9".
-                var available = new Version(availableVersion);
-                var current = new Version(currentVersion);
+                // System.Version accepts two to four numeric parts. A single part such as "5" gets
+                // ".0" appended; a five-part version throws, and the ordinal fallback then compares
+                // text, so "10" sorts below "9".
+                var available = new Version(availableVersion.Contains(".") ? availableVersion : availableVersion + ".0");
+                var current = new Version(currentVersion.Contains(".") ? currentVersion : currentVersion + ".0");
                 return available > current ? WingetUpdateStatus.UpdateAvailable : WingetUpdateStatus.UpToDate;
             }
             catch
