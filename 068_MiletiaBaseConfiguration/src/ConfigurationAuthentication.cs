@@ -68,7 +68,7 @@ namespace Miletia.BaseConfiguration
             {
                 // AUTHENTICATION_MODE is seeded as the int 0, so it is written whenever the stored
                 // value is null or blank. The empty string defaults (LDAP server, group access, AD
-                // groups) are written only when the key is absent, so a blank value an
+                // groups, AD profile) are written only when the key is absent, so a blank value an
                 // administrator saved is kept.
                 return new Dictionary<string, object>
                 {
@@ -77,7 +77,7 @@ namespace Miletia.BaseConfiguration
                     { ConfigurationAuthentication.AUTHENTICATION_LDAP_SERVER, "" },
                     { ConfigurationAuthentication.AUTHENTICATION_GROUP_ENABLE, "0" },
                     { ConfigurationAuthentication.AUTHENTICATION_GROUP_ACCESS, "" },
-                    { ConfigurationAuthentication.DEFAULT_AD_PROFILE, "superadmin" },
+                    { ConfigurationAuthentication.DEFAULT_AD_PROFILE, string.Empty },
                     { ConfigurationAuthentication.DEFAULT_AD_GROUPS, string.Empty }
                 };
             }
