@@ -60,11 +60,11 @@ namespace Miletia.Controllers.Web.ApplicationConfiguration
 
             using (HttpClient httpClient = new HttpClient())
             {
-                HttpResponseMessage response = await httpClient.GetAsync(uriBuilder.Uri);
+                HttpResponseMessage response = await httpClient.GetAsync(uriBuilder.Uri).ConfigureAwait(false);
                 response.EnsureSuccessStatusCode();
 
                 // Returns untyped JSON, so the manifest is passed through without a fixed schema.
-                return JsonConvert.DeserializeObject(await response.Content.ReadAsStringAsync());
+                return JsonConvert.DeserializeObject(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
             }
         }
     }
