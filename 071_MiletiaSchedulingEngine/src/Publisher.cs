@@ -941,6 +941,10 @@ namespace Miletia.SchedulingEngine
                 {
                     throw new ArgumentException("The resource id of the transfer model is not valid!", nameof(model));
                 }
+                if (mamm != null && mamm.Type == InstallType.Guid)
+                {
+                    return;
+                }
             }
 
                 var fileBase = _daoFileBase.Get(model.RessourceId);
@@ -1238,9 +1242,9 @@ namespace Miletia.SchedulingEngine
         /// <returns></returns>
         public static bool PublishPoliciesTask(TaskPoco taskPoco, IList<AgentPoco> agents, DaoTransaction daoTransaction, int recipeId)
         {
-            // This always returns false, even after a successful commit. Failures are only logged
+            // This returns true only after a successful commit. Failures are only logged
             // at Debug level.
-            const bool success = false;
+            var success = false;
             DaoTransaction transaction = null;
             try
             {
@@ -1270,6 +1274,7 @@ namespace Miletia.SchedulingEngine
                     publisher.PublishTask(taskPoco, agents);
                 }
                 transaction.Commit();
+                success = true;
 
                 if (taskPoco.TemplateSource != null)
                 {
