@@ -42,15 +42,14 @@ namespace Miletia.SchedulingEngine
             string log = $"Schedule job {jobDetail.Key.Name} for run at {date}";
 
             // The failure continuation only logs; the fault itself reaches the caller through the
-            // second continuation below.
+            // wait below.
             task.ContinueWith(t =>
             {
                 _logger.Error($"[FAILURE] {log}", t.Exception?.InnerException);
             }, TaskContinuationOptions.OnlyOnFaulted);
 
-            // When the scheduling task faults, this continuation is cancelled, so waiting on it
-            // throws an AggregateException holding a TaskCanceledException rather than the
-            // original fault.
+            // When the scheduling task faults, this continuation is cancelled, so the wait below
+            // is made on the scheduling task itself to surface the original fault.
             var subTask = task.ContinueWith(t =>
             {
                 _logger.Info($"[SUCCESS] {log}");
@@ -60,7 +59,7 @@ namespace Miletia.SchedulingEngine
 
             try
             {
-                subTask.Wait();
+                task.Wait();
             }
             catch (AggregateException ae)
             {
@@ -101,7 +100,7 @@ namespace Miletia.SchedulingEngine
 
             try
             {
-                subTask.Wait();
+                task.Wait();
             }
             catch (AggregateException ae)
             {
@@ -139,7 +138,7 @@ namespace Miletia.SchedulingEngine
 
             try
             {
-                subTask.Wait();
+                task.Wait();
             }
             catch (AggregateException ae)
             {
