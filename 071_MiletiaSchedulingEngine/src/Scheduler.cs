@@ -217,7 +217,7 @@ namespace Miletia.SchedulingEngine
 
             // Both log lines print the trigger start converted to server local time.
             _logger.Debug($"#=> Schedules the job « {job.Name} » for running at: {trigger.StartTimeUtc.LocalDateTime:G}");
-            _scheduler.ScheduleJob(job.Detail, trigger);
+            _scheduler.ScheduleJob(job.Detail, trigger).GetAwaiter().GetResult();
             _logger.Info($"#=> The job « {job.Name} » has been scheduled for running at: {trigger.StartTimeUtc.LocalDateTime:G}");
         }
 
