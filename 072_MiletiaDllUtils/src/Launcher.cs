@@ -63,6 +63,10 @@ namespace Miletia.DllUtils
 
 				// The decoded text is split with Windows command-line quoting rules, so quoted
 				// values may contain spaces; every resulting parameter is a string.
+				if (parameterString.Length == 0)
+				{
+					return new object[] { parameterString };
+				}
 				argv = CommandLineToArgvW(parameterString, out int argc);
 				if (argv == IntPtr.Zero)
 				{
