@@ -105,8 +105,7 @@ namespace Miletia.Web.Manager
 
             // Method to call is the first element of the PathInfo (Ex. /command)
             string methodName = context.Request.PathInfo.Replace('/', ' ').Trim();
-            // Stays null when the subclass throws, so the caller gets an empty response rather
-            // than an error status.
+            // Stays null until the subclass returns; a thrown exception is rethrown after logging.
             object response = null;
             try
             {
@@ -115,9 +114,10 @@ namespace Miletia.Web.Manager
             }
             catch (Exception exc)
             {
-                // The exception is logged and swallowed here; only an Exception returned as a
-                // value is rethrown below.
+                // The exception is logged and rethrown so the client receives an error status;
+                // an Exception returned as a value is rethrown below.
                 Logger.GetLogger(this).Error("An error occured while processing request for : " + methodName, exc);
+                throw;
             }
             finally
             {
