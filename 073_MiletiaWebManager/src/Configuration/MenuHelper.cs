@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Web;
 using System.Xml;
 using Miletia.Common;
@@ -325,7 +326,7 @@ namespace Miletia.Web.Manager.Configuration {
 					}
 					nodesToRemove = doc.DocumentElement.SelectNodes(string.Format(@"//*[@{0}]", param));
 					if (nodesToRemove != null) {
-						foreach (XmlNode nodeToRemove in nodesToRemove) {
+						foreach (XmlNode nodeToRemove in nodesToRemove.Cast<XmlNode>().ToList()) {
 							if (!HasXmlValue(nodeToRemove.Attributes[param], value) && nodeToRemove.ParentNode != null) {
 								nodeToRemove.ParentNode.RemoveChild(nodeToRemove);
 							}
@@ -382,23 +383,29 @@ namespace Miletia.Web.Manager.Configuration {
 
 			/// <summary>
 			/// Containers are cached per operating system for the life of the process; a null agent
-			/// uses the Windows entry. The cache is a plain Dictionary with no locking.
+			/// uses its own unfiltered entry. Access to the cache is serialised by a lock.
 			/// </summary>
 			public static MenusContainer GetMenus(AgentPoco agent) {
 				MenusContainer retour = null;
 
-				// The Windows entry for a null agent is built from unfiltered documents, while a
-				// Windows agent reuses whatever entry is cached first.
+				// A null agent gets a separate entry built from unfiltered documents, so it never
+				// shares the Windows entry.
 				OperatingSystemType oType = OperatingSystemType.Windows;
 				if (agent != null) {
 					oType = agent.OperatingSystemType;
 				}
 
-				if (!menusContainer.ContainsKey(oType)) {
-					retour = new MenusContainer(agent);
-					menusContainer.Add(oType, retour);
-				} else {
-					retour = menusContainer[oType];
+				lock (menusLock) {
+					if (agent == null) {
+						if (unfilteredContainer == null)
+							unfilteredContainer = new MenusContainer(agent);
+						retour = unfilteredContainer;
+					} else if (!menusContainer.ContainsKey(oType)) {
+						retour = new MenusContainer(agent);
+						menusContainer.Add(oType, retour);
+					} else {
+						retour = menusContainer[oType];
+					}
 				}
 				return retour;
 			}
@@ -412,6 +419,8 @@ namespace Miletia.Web.Manager.Configuration {
 			private Dictionary<string, MenuGroup> menuGroupsByView;
 
 			private static Dictionary<OperatingSystemType, MenusContainer> menusContainer = new Dictionary<OperatingSystemType, MenusContainer>();
+			private static MenusContainer unfilteredContainer;
+			private static readonly object menusLock = new object();
 
 			#endregion Variables
 		}
