@@ -106,16 +106,16 @@ namespace Miletia.Web.Manager
         private IController GetWebController(IManagerPluginController controller, string controllerName)
         {
             var webController = controller as WebController;
-            // Matches on the exact type name with the Controller suffix, for example "Rule"
+            // Matches on the type name, ignoring case, with the Controller suffix, for example "Rule"
             // matches RuleController.
             return webController == null ? null
-                : webController.GetType().Name != controllerName + "Controller" ? null : webController;
+                : !string.Equals(webController.GetType().Name, controllerName + "Controller", StringComparison.OrdinalIgnoreCase) ? null : webController;
         }
 
         private IDictionary<string, IManagerPlugin> GetOverriddenControllers()
         {
             IDictionary<string, IManagerPlugin> overriddenControllers =
-                new Dictionary<string, IManagerPlugin>();
+                new Dictionary<string, IManagerPlugin>(StringComparer.OrdinalIgnoreCase);
             foreach (var plugin in this._plugins)
             {
                 foreach (var overriddenController in plugin.GetOverriddenControllers())
