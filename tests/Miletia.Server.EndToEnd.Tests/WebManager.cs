@@ -83,6 +83,7 @@ namespace Miletia.Server.EndToEnd.Tests
         {
             token = Token(Get("Account/Login"));
             Post("Account/Login", ("username", "admin"), ("password", "admin"), ("returnUrl", ""));
+            token = Token(Get("Account/ChangeDefaultPassword"));
             Post("Account/ChangeDefaultPassword", ("password", password), ("confirm", password));
             token = Token(Get("Account/Configure2Fa"));
             var key = (string)JObject.Parse(Post("Account/GetQRCode", ("useCurrentUser", "true")))["ManualEntryKey"];

@@ -79,6 +79,7 @@ namespace Miletia.Web.Manager.Views.Tests
         {
             token = Token(Get("Manager/Error"));
             Post("Account/Login", ("username", "admin"), ("password", "admin"), ("returnUrl", ""));
+            token = Token(Get("Account/ChangeDefaultPassword"));
             Post("Account/ChangeDefaultPassword", ("password", "ViewsTestPassword2026xyz"), ("confirm", "ViewsTestPassword2026xyz"));
             token = Token(Get("Account/Configure2Fa"));
             var secret = (string)JObject.Parse(Post("Account/GetQRCode", ("useCurrentUser", "true")))["ManualEntryKey"];

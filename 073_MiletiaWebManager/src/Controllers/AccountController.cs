@@ -401,6 +401,7 @@ namespace Miletia.Web.Manager.Controllers
         /// </summary>
         [AuthorizeAttribute(Users = "admin")]
         [HttpPost]
+        [ValidateAntiForgeryToken]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
         public JsonResult ChangeDefaultPassword(string password, string confirm)
         {
@@ -519,14 +520,14 @@ namespace Miletia.Web.Manager.Controllers
                     result.NeedPinCode = false;
                     return;
                 }
-
-                user.PinCodeError = true;
-                CountdownBruteForce(user, "Account_Bad_PinCode");
             }
             catch (Exception exception)
             {
                 CountdownBruteForce(user, (exception as LocalizedException)?.LocalizationKey);
             }
+
+            user.PinCodeError = true;
+            CountdownBruteForce(user, "Account_Bad_PinCode");
         }
 
         private void HandleExistingLoginSession(LoginResult result, AuthenticationUser user, HttpCookie sessionCookie,
