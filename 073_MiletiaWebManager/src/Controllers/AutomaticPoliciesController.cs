@@ -311,6 +311,11 @@ namespace Miletia.Web.Manager.Controllers
 
             RecipePoco recipe = DaoRecipe.Get(id);
 
+            if (recipe == null || !ScopeUtils.IsScenarioInScope(recipe.Id, LoggedUser, DaoRecipe))
+            {
+                throw new LocalizedException("Scenario_Form_OutOfScope_Validator");
+            }
+
             recipe.Enable = !recipe.Enable;
 
             recipe.ModifiedDate = DateTime.UtcNow;
@@ -343,6 +348,11 @@ namespace Miletia.Web.Manager.Controllers
             DaoRecipe DaoRecipe = this.daoFactory.CreateDaoRecipe(this.Transaction);
 
             RecipePoco recipe = DaoRecipe.Get(id);
+
+            if (recipe == null || !ScopeUtils.IsScenarioInScope(recipe.Id, LoggedUser, DaoRecipe))
+            {
+                throw new LocalizedException("Scenario_Form_OutOfScope_Validator");
+            }
 
             DaoRecipe.Delete(recipe);
 
