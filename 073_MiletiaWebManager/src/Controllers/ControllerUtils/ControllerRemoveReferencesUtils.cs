@@ -111,7 +111,7 @@ public static class ControllerRemoveReferencesUtils
                 // make a recipe count as a reference.
                 if (setting.conformityProperty != null)
                 {
-                    if (setting.conformityProperty.PropertyType == ConformityPropertyType.BasicCustomInformation.ToString() && setting.conformityProperty.Property == customFieldId.ToString())
+                    if (IsBasicCustomInformation(setting.conformityProperty.PropertyType) && setting.conformityProperty.Property == customFieldId.ToString())
                     {
                         recipes.Add(recipe);
                     }
@@ -148,12 +148,15 @@ public static class ControllerRemoveReferencesUtils
                 foreach (var setting in recipe.ConditionSetting.Where(x => x.Settings is AutomaticPolicyConditionInventory))
                 {
                     var conditionSetting = setting.Settings as AutomaticPolicyConditionInventory;
-                    // Here PropertyType and Property are parsed as integers and compared to the
-                    // enum value. The first pass compared PropertyType with the enum name string
-                    // instead, so a recipe only shows references if both forms match.
-                    var isProperty = int.TryParse(conditionSetting.conformityProperty.PropertyType, out int propertyType);
+                    if (conditionSetting.conformityProperty == null)
+                    {
+                        continue;
+                    }
+                    // PropertyType is accepted as the enum name or its number, as in the first
+                    // pass, while Property is parsed as an integer.
+                    var isProperty = IsBasicCustomInformation(conditionSetting.conformityProperty.PropertyType);
                     var isProperty1 = int.TryParse(conditionSetting.conformityProperty.Property, out int id);
-                    if (isProperty && isProperty1 && propertyType == (int)ConformityPropertyType.BasicCustomInformation && id == customFieldId)
+                    if (isProperty && isProperty1 && id == customFieldId)
                     {
                         // The comparator is parsed without TryParse. A non-numeric Comparator on a
                         // matching condition throws and aborts the whole check.
@@ -170,6 +173,12 @@ public static class ControllerRemoveReferencesUtils
             dependentInformations.Add(itemInfo);
         }
         return dependentInformations;
+    }
+
+    private static bool IsBasicCustomInformation(string propertyType)
+    {
+        // Any name of the value or its number; Enum.ToString gives any one of its aliases.
+        return Enum.TryParse(propertyType, out ConformityPropertyType type) && type == ConformityPropertyType.BasicCustomInformation;
     }
 
     public static List<RemoveDependentItemsDetails> CheckConformityTemplateInScenario(ConformityTemplatePoco template, UserPoco loggedUser, DaoContext context)
