@@ -133,9 +133,10 @@ namespace Miletia.Web.Manager.Controllers
                         var adGroup = daoGroupActiveDirectory.GetADRootGroupFromName(adRootName);
                         if (adGroup != null)
                         {
-                            group = ADGroupUtils.GetAdGroupsForAgent(adPath.Path, adGroup).LastOrDefault(ag => ag != null);
-                            if (group != null)
+                            var adAgentGroup = ADGroupUtils.GetAdGroupsForAgent(adPath.Path, adGroup).LastOrDefault(ag => ag != null);
+                            if (adAgentGroup != null)
                             {
+                                group = adAgentGroup;
                                 groupId = group.Id;
                                 groupsToUpdate = GetGroupsToUpdate(group);
                             }
@@ -594,7 +595,8 @@ namespace Miletia.Web.Manager.Controllers
             var filters = filter?.Split('&');
             if (poco == "Agent")
             {
-                QueryBuilder<AgentPoco> queryBuilder = new QueryBuilderAgent(Transaction.Session);
+                var queryBuilder = new QueryBuilderAgent(Transaction.Session);
+                LimitQueryToUserScope(queryBuilder, LoggedUser, false);
                 queryBuilder.SetProperties(new QueryProperty("MachineName", "MachineName"), new QueryProperty($"{property}.*", true));
                 queryBuilder.AddFilter(new QueryValueFilter { Property = "AgentIdentifier", Value = agentIdentifier });
 
@@ -1234,11 +1236,12 @@ namespace Miletia.Web.Manager.Controllers
             JsonResult result = null;
             Transaction.DefaultReadOnly = true;
             var gridAdapter = new GridAdapter();
+            var queryBuilder = new QueryBuilderAgent(Transaction.Session, LoggedUser.Id);
 
             var gridFilters = gridAdapter.ExtractGridFilters(filters);
             if(gridFilters != null)
             {
-                gridAdapter.ExtractQueryFilter(gridFilters);
+                queryBuilder.AddFilter(gridAdapter.ExtractQueryFilter(gridFilters));
             }
             QueryOrder order = null;
 
@@ -1255,6 +1258,7 @@ namespace Miletia.Web.Manager.Controllers
                         var f = new QueryValueFilter();
                         f.Property = i.name;
                         f.Value = (i.value == "Null value") ? null : i.value;
+                        queryBuilder.AddFilter(f);
                     }
                 }
             }
@@ -1296,7 +1300,8 @@ namespace Miletia.Web.Manager.Controllers
                              };
             }
 
-            var queryBuilder = new QueryBuilderAgent(Transaction.Session, LoggedUser.Id);
+            LimitQueryToUserScope(queryBuilder, LoggedUser, groupid == -3);
+            ApplyAndroidRestrictions(queryBuilder);
             try
             {
                 var queryBuilderPropertyNames = new[] { "Agent.AgentIdentifier", "Agent.OperatingSystemType", "PulseInfo.IsOnline", "Agent.MachineName", "Agent.MacAddress",
