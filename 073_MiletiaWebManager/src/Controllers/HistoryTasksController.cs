@@ -330,7 +330,7 @@ namespace Miletia.Web.Manager.Controllers
                 }
                 else
                 {
-                    task.State = TaskPoco.TaskResponseState.Running;
+                    task.State = TaskPoco.TaskResponseState.Stopped;
                     Miletia.SchedulingEngine.Publisher.CreateAndPerformTaskDataTrigger(task, null, Transaction, TriggerType.TaskStateChange, false, PublisherType.Monitoring, 0);                    
                 }
                 _asyncEngine.RefreshTasksList(TaskType.Command);
