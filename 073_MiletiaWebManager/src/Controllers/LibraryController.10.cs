@@ -84,6 +84,9 @@ namespace Miletia.Web.Manager.Controllers
             }
             else
             {
+                if (!hasAllRights && (groups.IsAllGroups() || groups.Except(groups.GetGrantedGroups(this.LoggedUser)).Any())) {
+                    throw new LocalizedException("TaskTemplatesLibrary_Error_UserNotAllowedEditTaskTemplateScope", template.Name);
+                }
                 template.GroupsGranted = groups;
             }
             _daoTemplate.Update(template);
@@ -221,7 +224,7 @@ namespace Miletia.Web.Manager.Controllers
         /// <summary>
         /// Saves the current task template.
         /// </summary>
-        [HttpGet, OutputCache(NoStore = true, Duration = 0, VaryByParam = "*"), Authorize(Roles = "template_right_all")]
+        [HttpPost, ValidateAntiForgeryToken, OutputCache(NoStore = true, Duration = 0, VaryByParam = "*"), Authorize(Roles = "template_right_all")]
         public void SaveTaskTemplate()
         {
             // This requires a template loaded in the session; with none loaded, or a task not
