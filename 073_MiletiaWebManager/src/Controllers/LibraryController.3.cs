@@ -165,7 +165,7 @@ namespace Miletia.Web.Manager.Controllers
         [ValidateAntiForgeryToken]
         public void SetCustomFieldForGroup(int groupId, int customFieldId, string customFieldValue)
         {
-            this.Transaction.IsReadOnly = true;
+            this.Transaction.IsReadOnly = false;
 
             GroupManual group = this.daoFactory.CreateDaoGroupManual(this.Transaction).Get(groupId);
             if (group == null)
