@@ -66,24 +66,22 @@ namespace Miletia.Web.Manager.Controllers
             int totalRecords;
             var DaoRuleAssigned = daoFactory.CreateDaoMonitoringRuleAssigned(Transaction);
 
-            // Page is 1-based: page 3 with 20 rows skips 60 results and takes the next 20. A page
-            // of 0 gives a negative start.
-            var requestLimit = new RequestLimit { NumberResults = rows, StartResult = rows * (page - 1) };
+            // The whole filtered set is fetched; paging is applied after the alert-type filter.
+            // Page is 1-based: page 3 with 20 rows skips 40 results and takes the next 20.
+            var requestLimit = new RequestLimit { NumberResults = int.MaxValue, StartResult = 0 };
             Transaction.DefaultReadOnly = true;
 
             var jsonFilter = JsonFilter.GetJsonFilter(filters);
             IList<MonitoringRulePoco> rules = DaoRule.GetAllNotRemoved(requestLimit, out totalRecords, sidx, sord, jsonFilter);
 
-            // The DAO count is discarded and recounted from the returned page, keeping only
-            // incident rules, so records and total reflect that page alone rather than the whole
-            // filtered set.
-            totalRecords = 0;
+            // The DAO count is replaced by the number of incident rules in the whole filtered set.
+            var incidentRules = rules.Where(m => m.TypeAlert == MonitorRuleTypeAlert.Incident).ToList();
+            totalRecords = incidentRules.Count;
 
             // Only incident rules reach the grid; rules of other alert types are skipped even
             // though the DAO returned them.
-            foreach (var rule in rules.Where(m => m.TypeAlert == MonitorRuleTypeAlert.Incident))
+            foreach (var rule in incidentRules.Skip(rows * (page - 1)).Take(rows))
             {
-                totalRecords++;
                 // The device count is scoped to the logged-in user, so two users can see different
                 // counts for the same rule.
                 int nbcomputers = DaoRuleAssigned.CountAgents(LoggedUser, rule.Id);
@@ -160,13 +158,13 @@ namespace Miletia.Web.Manager.Controllers
 
             var DaoRule = daoFactory.CreateDaoMonitoringRule(Transaction);
             int totalRecords;
-            var requestLimit = new RequestLimit { NumberResults = rows, StartResult = rows * (page - 1) };
+            var requestLimit = new RequestLimit { NumberResults = int.MaxValue, StartResult = 0 };
             Transaction.DefaultReadOnly = true;
 
             var jsonFilter = JsonFilter.GetJsonFilter(filters);
             IList<MonitoringRulePoco> rules = DaoRule.GetAllNotRemovedAndNotPerf(requestLimit, out totalRecords, sidx, sord, jsonFilter);
-            // As in the overall grid, the count is rebuilt from the fetched page, here after
-            // filtering by assignment, so it covers only this page.
+            // As in the overall grid, the count is rebuilt from the whole fetched set, here after
+            // filtering by assignment, and paging is applied afterwards.
             totalRecords = 0;
 
 
@@ -177,7 +175,10 @@ namespace Miletia.Web.Manager.Controllers
 
             var daoIncident = daoFactory.CreateDaoIncidentManagement(Transaction);
 
-            foreach (var rule in rules)
+            var matchingRules = rules.Where(r => (daoRuleAssigned.Get(agent, r) == null) == notOnAgent).ToList();
+            totalRecords = matchingRules.Count;
+
+            foreach (var rule in matchingRules.Skip(rows * (page - 1)).Take(rows))
             {
                 MonitoringRuleAssignedPoco assignement = daoRuleAssigned.Get(agent, rule);
 
@@ -185,7 +186,6 @@ namespace Miletia.Web.Manager.Controllers
                 // agent, false keeps only assigned ones.
                 if ((assignement != null && notOnAgent == false) || (assignement == null && notOnAgent == true))
                 {
-                    totalRecords++;
                     // One query per listed rule; a rule counts as in incident while an active
                     // incident exists for this agent and rule.
                     var incidentForRuleAndAgent = daoIncident.GetActiveForAgentAndRule(agent, rule);
