@@ -341,6 +341,7 @@ namespace Miletia.Web.Manager.Controllers
         }
 
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*"), HttpPost]
+        [ValidateAntiForgeryToken]
         [Authorize(Roles = "monitoring_right_manage")]
         public bool RemoveRule(int id)
         {
