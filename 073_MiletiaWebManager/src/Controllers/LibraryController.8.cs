@@ -179,7 +179,7 @@ namespace Miletia.Web.Manager.Controllers
                                 if (attachmentSettings != null)
                                 {
                                     notificationMailGroupIds = attachmentSettings.MailingLists;
-                                    notificationMails = attachmentSettings.EmailAddresses;
+                                    notificationMails = attachmentSettings.EmailAddresses ?? new string[] { };
                                     notificationsCustomFields = attachmentSettings.CustomFields;
                                     retrieveFileOrDirectory = true;
                                     retrieveFile = attachmentSettings.Attachment;
@@ -192,7 +192,7 @@ namespace Miletia.Web.Manager.Controllers
                                     if (mailSettings != null)
                                     {
                                         notificationMailGroupIds = mailSettings.MailingLists;
-                                        notificationMails = mailSettings.EmailAddresses;
+                                        notificationMails = mailSettings.EmailAddresses ?? new string[] { };
                                         notificationsCustomFields = mailSettings.CustomFields;
                                     }
                                 }
@@ -243,8 +243,8 @@ namespace Miletia.Web.Manager.Controllers
                             if (actionSettings != null)
                             {
                                 mailGroupIdsOnClosing = actionSettings.MailingLists;
-                                // Unlike the opening path, missing addresses on closing fall back
-                                // to an empty array so the join below does not receive null.
+                                // As on the opening path, missing addresses fall back to an
+                                // empty array so the join below does not receive null.
                                 notificationMailsOnClosing = actionSettings.EmailAddresses ?? new string[] { };
                                 notificationsCustomFieldsOnClosing = actionSettings.CustomFields;
                             }
@@ -330,10 +330,9 @@ namespace Miletia.Web.Manager.Controllers
                 {
                     if (assignedPoco.Agent.Group != null)
                     {
-                        // Locked groups are deduplicated by a substring test on the id string, so
-                        // an id that appears inside an earlier one (5 inside 15-) is skipped as
-                        // well.
-                        if (!editMon.GroupsLocked.Contains(assignedPoco.Agent.Group.Id.ToString()))
+                        // Locked groups are deduplicated by matching the whole id between
+                        // separators, so 5 is not mistaken for part of 15-.
+                        if (!("-" + editMon.GroupsLocked).Contains($"-{assignedPoco.Agent.Group.Id}-"))
                         {
                             editMon.GroupsLocked += $"{assignedPoco.Agent.Group.Id}-";
                             editMon.GroupsLockedName += $"{assignedPoco.Agent.Group.Name}-";
