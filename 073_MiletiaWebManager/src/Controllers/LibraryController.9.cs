@@ -55,7 +55,7 @@ namespace Miletia.Web.Manager.Controllers {
 		}
 
 
-		[HttpPost, ValidateAntiForgeryToken, Authorize(Roles = "manager_manage,file_transfer_config")]
+		[HttpPost, ValidateAntiForgeryToken, Authorize(Roles = "template_right_all")]
 		[OutputCache(Duration = 0, NoStore = true, VaryByParam = "*")]
 		public void DeleteCategory(int id, int target) {
 			var category = _daoCategory.Get(id);
