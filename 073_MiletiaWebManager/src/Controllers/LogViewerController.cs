@@ -54,7 +54,7 @@ namespace Miletia.Web.Manager.Controllers
         private IList<LogEvent> GetLogs(LogViewerManager logViewerManager, object filters)
         {
             // A null result from the log viewer skips all filtering, and the list built at the end
-            // then receives null.
+            // is then empty.
             IEnumerable<LogEvent> logs = logViewerManager.GetLogEvents();
 
             if (logs != null)
@@ -96,7 +96,7 @@ namespace Miletia.Web.Manager.Controllers
 
             // Copies into a new list so callers get a count and can page without re-running the
             // filters.
-            return new List<LogEvent>(logs);
+            return new List<LogEvent>(logs ?? Enumerable.Empty<LogEvent>());
         }
 
         /// <summary>
