@@ -1191,8 +1191,8 @@ namespace Miletia.Web.Manager.Controllers
 
 				try
 				{
-					// A null login or host throws here. The exception is logged and nothing is
-					// saved.
+					// A null login or host throws here. The exception is logged, nothing is
+					// saved, and the client is told of the error.
 					var trimedLogin = loginSmtp.Trim();
 					var trimedPassword = passwordSmtp?.Trim();
 					DaoManagerConfiguration.SetConfig("MAIL.SMTP.HOST", host.Trim());
@@ -1213,6 +1213,7 @@ namespace Miletia.Web.Manager.Controllers
 				catch (Exception e)
 				{
 					Logger.GetLogger(this).Error(e);
+					throw;
 				}
 			}
 		}
@@ -1626,6 +1627,10 @@ namespace Miletia.Web.Manager.Controllers
 					DaoManagerConfiguration.SetConfig("clean_highlevel_alerts", config.Monitoring.CleanHighLevelAlerts);
 					DaoManagerConfiguration.SetConfig("clean_deletedrule_alerts", config.Monitoring.CleanDeletedRuleAlerts);
 					DaoManagerConfiguration.SetConfig("clean_acked_alerts", config.Monitoring.CleanAckedAlerts);
+
+					DaoManagerConfiguration.SetConfig("clean_inventories", config.Inventory.CleanInventories);
+					DaoManagerConfiguration.SetConfig("clean_inventory_max_days", config.Inventory.CleanInventoryMaxDays);
+					DaoManagerConfiguration.SetConfig("clean_obsolete_inventories", config.Inventory.CleanObsoleteInventories);
 
 					DaoManagerConfiguration.SetConfig("clean_tasks", config.Tasks.CleanTasks);
 					DaoManagerConfiguration.SetConfig("clean_task_max_days", config.Tasks.CleanTaskMaxDays);
