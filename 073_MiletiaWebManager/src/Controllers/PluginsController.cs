@@ -159,7 +159,8 @@ namespace Miletia.Web.Manager.Controllers
                 if (pluginManager != null)
                 {
                     Version managerVersion = new Version(pluginManager.Version);
-                    if (agentVersion.ToString(3) == managerVersion.ToString(3))
+                    if (agentVersion.Major == managerVersion.Major && agentVersion.Minor == managerVersion.Minor
+                        && Math.Max(agentVersion.Build, 0) == Math.Max(managerVersion.Build, 0))
                     {
                         state = PluginState.UpToDate;
                     }
@@ -210,6 +211,7 @@ namespace Miletia.Web.Manager.Controllers
             foreach (PluginAgentPoco pluginAgent in new List<PluginAgentPoco>(agentPoco.Plugins))
             {
                 JsonPluginJqGrid poco = ConvertPluginPocoIntoPluginJson(pluginAgent);
+                listPlugin.Add(poco);
             }
 
             JsonGrid jqGrid = new JsonGrid
