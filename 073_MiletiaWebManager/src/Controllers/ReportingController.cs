@@ -46,6 +46,7 @@ namespace Miletia.Web.Manager.Controllers
     public partial class ReportingController : WebController
     {
         private static IDictionary<string, FileStreamResult> ReadyExports;
+        private static readonly object ReadyExportsLock = new object();
 
         public ReportingController() : base((string)null)
         {
@@ -1137,18 +1138,21 @@ namespace Miletia.Web.Manager.Controllers
                     // The ready-exports map is static, so it is shared by every request and user
                     // of the application and lives until the application restarts or the file is
                     // fetched.
-                    if (ReadyExports == null)
+                    lock (ReadyExportsLock)
                     {
-                        ReadyExports = new Dictionary<string, FileStreamResult>();
-                    }
+                        if (ReadyExports == null)
+                        {
+                            ReadyExports = new Dictionary<string, FileStreamResult>();
+                        }
 
-                    // An export with the same name replaces the earlier one that was not yet
-                    // downloaded.
-                    if (ReadyExports.ContainsKey(exportName))
-                    {
-                        ReadyExports.Remove(exportName);
+                        // An export with the same name replaces the earlier one that was not yet
+                        // downloaded.
+                        if (ReadyExports.ContainsKey(exportName))
+                        {
+                            ReadyExports.Remove(exportName);
+                        }
+                        ReadyExports.Add(exportName, link);
                     }
-                    ReadyExports.Add(exportName, link);
 
                     actionResult = new JsonResult()
                     {
@@ -1185,10 +1189,13 @@ namespace Miletia.Web.Manager.Controllers
             ActionResult actionResult = null;
             // Each prepared export can be downloaded only once: it is removed as soon as it is
             // handed out. An unknown or already fetched name returns null.
-            if (ReadyExports != null && ReadyExports.ContainsKey(name))
+            lock (ReadyExportsLock)
             {
-                actionResult = ReadyExports[name];
-                ReadyExports.Remove(name);
+                if (ReadyExports != null && ReadyExports.ContainsKey(name))
+                {
+                    actionResult = ReadyExports[name];
+                    ReadyExports.Remove(name);
+                }
             }            
             return actionResult;
         }
