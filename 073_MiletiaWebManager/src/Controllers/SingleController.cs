@@ -20,6 +20,11 @@ namespace Miletia.Web.Manager.Controllers
     /// </summary>
     public class SingleController : WebController
     {
+        private static string ToThreePartString(Version v)
+        {
+            return string.Format("{0}.{1}.{2}", v.Major, v.Minor, Math.Max(v.Build, 0));
+        }
+
         #region GETTERS
 
         [HttpGet]
@@ -110,9 +115,9 @@ namespace Miletia.Web.Manager.Controllers
                 PluginPoco pluginPoco = datas.Find(x => x.PluginName == plugin.PluginName);
 
                 bool enable = false;
-                // ToString(3) throws when a version has fewer than three parts, as does new
-                // Version on an invalid plugin version string.
-                if (pluginPoco != null && new Version(pluginPoco.Version).ToString(3) == version1.ToString(3))
+                // Versions are compared on three parts, a missing build counting as 0; new
+                // Version throws on an invalid plugin version string.
+                if (pluginPoco != null && ToThreePartString(new Version(pluginPoco.Version)) == ToThreePartString(version1))
                 {
                     enable = true;
                 }
@@ -136,6 +141,7 @@ namespace Miletia.Web.Manager.Controllers
         /// Permet d'afficher la view Not Found
         /// </summary>
         /// <returns></returns>
+        [NonAction]
         [HttpGet]
         [Authorize(Roles = "singleView_right")]
         public ActionResult NotFound()
