@@ -966,8 +966,8 @@ namespace Miletia.Web.Manager.ControllersUtils
                     GroupManual group = context.Create<DaoGroupManual>().Get(((AgentToManualGroupAction)(action.Settings)).GroupId);
                     // The stored group name is compared with a fixed marker string and replaced by
                     // the localized all-groups label.
-                    string existingGroupName = group.Name == "4a7645c6-e766-4390-90b8-e0d107ea2155" ? Localization.Instance["GroupsController_all_groups"] : group.Name;
-                    JsonFormResult groupSearchField = new JsonFormResult() { name = "groupSearch", value = existingGroupName, description = ScopeUtils.GetGroupFullPath(group, user, context) };
+                    string existingGroupName = group?.Name == "4a7645c6-e766-4390-90b8-e0d107ea2155" ? Localization.Instance["GroupsController_all_groups"] : group?.Name;
+                    JsonFormResult groupSearchField = new JsonFormResult() { name = "groupSearch", value = existingGroupName, description = group != null ? ScopeUtils.GetGroupFullPath(group, user, context) : null };
 
                     // Having custom levels means the action was saved as a custom tree. The choice
                     // is switched to that mode, and the levels are emitted as
