@@ -784,7 +784,7 @@ namespace Miletia.Web.Manager.Engine
                 bool needAlert = false;
                 bool needNotification = false;
 
-                IUpdatableTrigger newTrigger = recipe.TriggerSetting.Settings as IUpdatableTrigger;
+                IUpdatableTrigger newTrigger = recipe.TriggerSetting?.Settings as IUpdatableTrigger;
                 if (newTrigger != null)
                 {
                     recipe.TriggerSetting.Settings = (ISettings)newTrigger.Update();
@@ -792,7 +792,7 @@ namespace Miletia.Web.Manager.Engine
                     needUpdate = true;
                 }
 
-                IUpdatableAction action = recipe.ActionSetting.Settings as IUpdatableAction;
+                IUpdatableAction action = recipe.ActionSetting?.Settings as IUpdatableAction;
                 if (action != null)
                 {
                     recipe.ActionSetting.Settings = (ISettings)action.Update();
