@@ -67,17 +67,17 @@ namespace Miletia.Web.Manager.Engine
         private MembershipUser Convert(UserPoco user)
         {
             // Activity and password dates are not stored, so they are reported as the current
-            // time; the lock-out flag is filled from IsActivate.
-            return new MembershipUser(ApplicationName, user.Login, null, user.Email, null, null, true, user.IsActivate, user.CreateDate, DateTime.Now, DateTime.Now, DateTime.Now, DateTime.Now);
+            // time; the lock-out flag is the inverse of IsActivate.
+            return new MembershipUser(ApplicationName, user.Login, null, user.Email, null, null, true, !user.IsActivate, user.CreateDate, DateTime.Now, DateTime.Now, DateTime.Now, DateTime.Now);
         }
 
         private void Convert(MembershipUser membershipIn, UserPoco userOut)
         {
             userOut.Login = membershipIn.UserName;
             userOut.Email = membershipIn.Email;
-            // Writes IsLockedOut into IsActivate, mirroring how Convert above maps IsActivate onto
-            // the lock-out flag.
-            userOut.IsActivate = membershipIn.IsLockedOut;
+            // Writes the inverse of IsLockedOut into IsActivate, mirroring how Convert above maps
+            // IsActivate onto the lock-out flag.
+            userOut.IsActivate = !membershipIn.IsLockedOut;
         }
 
         #endregion Convert
