@@ -30,7 +30,7 @@ namespace Miletia.Web.Manager
 
             // Falls back to the normal view when no mobile variant exists or the device is not
             // mobile.
-            if (null == result || null == result.View)
+            if (null == result || (null == result.View && !useCache))
             {
                 result = base.FindView(controllerContext, viewName, masterName, useCache);
             }
