@@ -141,6 +141,20 @@ namespace Miletia.Web.Manager
 			return AgentIsLocked(agentIdentifier);
 		}
 
+		private bool TryLockAgent(Guid agentIdentifier)
+		{
+			lock (_agentsWorkingLocker)
+			{
+				if (AgentsWorking.Contains(agentIdentifier))
+				{
+					return false;
+				}
+
+				AgentsWorking.Add(agentIdentifier);
+				return true;
+			}
+		}
+
 		private bool UnlockAgent(Guid agentIdentifier)
 		{
 			lock (_agentsWorkingLocker)
@@ -221,7 +235,7 @@ namespace Miletia.Web.Manager
 					UpdateLastViewInfo(wrapper.AgentIdentifier);
 
 					
-					if (!AgentIsLocked(wrapper.AgentIdentifier))
+					if (TryLockAgent(wrapper.AgentIdentifier))
 					{
 						try
 						{
