@@ -652,6 +652,7 @@ namespace Miletia.VncSecureEngine
 
         private bool StopConnection(IDaoContext daoContext, AgentPoco agent, VncConnection vncConnection)
         {
+            lock (_connectionsLocker)
             lock (stopConnexionLocker)
             {
                 if (vncConnection != null && !vncConnection.StopInProgress)
@@ -740,6 +741,7 @@ namespace Miletia.VncSecureEngine
         {
             var daoAgent = daoContext.Create<DaoAgent>();
             ContinueToRun = false;
+            lock (_connectionsLocker)
             lock (stopConnexionLocker)
             {
                 var connections = GetConnections();
