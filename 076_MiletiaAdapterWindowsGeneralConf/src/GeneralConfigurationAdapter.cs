@@ -241,8 +241,8 @@ namespace Miletia.Adapter.Windows.GeneralConfiguration
                     if (AgentService.AgentConfiguration != null)
                     {
                         deployPackage.TargetPath = Path.Combine(AgentService.AgentConfiguration.LocalFolderPath, deployPackage.Name);
-                        result = AgentService.AdapterTransfer.DownloadFile(command) as PackageDeployModel;
-                        deployPackage.TargetPath = ((IModelTransfer)result)?.TargetPath;
+                        result = AgentService.AdapterTransfer.DownloadFile(command);
+                        deployPackage.TargetPath = (result as IModelTransfer)?.TargetPath ?? deployPackage.TargetPath;
                     }
                     else
                     {
@@ -956,6 +956,7 @@ namespace Miletia.Adapter.Windows.GeneralConfiguration
             {
                 switch (model.ShutDown)
                 {
+                    case ShutDown.Reboot:
                     case ShutDown.RebootCompulsorily:
                     case ShutDown.SoftwareReboot:
                         UtilsApi.Reboot();
@@ -1352,7 +1353,7 @@ namespace Miletia.Adapter.Windows.GeneralConfiguration
 							file = deployFile.TargetPath;
 						}
 
-						if (!deployFile.OverwriteFile || !File.Exists(file))
+						if (deployFile.OverwriteFile || !File.Exists(file))
 						{
 							result = AgentService.AdapterTransfer.DownloadFile(command);
 						}
