@@ -42,10 +42,16 @@ namespace Miletia.Manager.Dispatcher.Pulse
             // A new transaction is opened on every pulse and closed once the queue has been read
             // and processed.
             transaction = factory.CreateDaoTransaction();
-            this.taskUtils = GetTaskUtils();
-            bool @return = taskUtils.GetTasksQueue();
-            transaction.CloseSession();
-            return @return;
+            try
+            {
+                this.taskUtils = GetTaskUtils();
+                bool @return = taskUtils.GetTasksQueue();
+                return @return;
+            }
+            finally
+            {
+                transaction.CloseSession();
+            }
         }
 
         /// <summary>
