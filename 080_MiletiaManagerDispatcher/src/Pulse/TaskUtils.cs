@@ -102,6 +102,8 @@ namespace Miletia.Manager.Dispatcher.Pulse
             lock (lockProcess)
             {
                 IModel lastReturn = null;
+                try
+                {
                 foreach (ICommand<IModelCommand> command in commandsProcess)
                 {
                     Logger.GetLogger(this).Debug("Command to be processed: {0}", command.GetType().Name);
@@ -132,10 +134,14 @@ namespace Miletia.Manager.Dispatcher.Pulse
                         System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
                     }
                 }
+                }
+                finally
+                {
                 Logger.GetLogger(this).Debug("Clear List of commands");
-                // Cleared only after the whole batch ran, so a command is never run twice by a
-                // later pulse.
+                // Cleared after the batch ran or stopped on an exception, so a command is never
+                // run twice by a later pulse.
                 commandsProcess.Clear();
+                }
             }
         }
     }
