@@ -127,7 +127,7 @@ namespace Miletia.Adapter.Windows.Imaging
             if (ReadFile(ref doc))
             {
                 //Remplace {wp_os} by os name
-                doc = doc.Replace("{wp_os}", "wes7");
+                doc = doc.Replace("{wp_os}", OsName);
 
                 // Replace {wp_sourceserver} by source
                 doc = doc.Replace("{wp_sourceserver}", "SMB"); // Always SMB for now
