@@ -92,7 +92,7 @@ namespace Miletia.Agent.MacOS.Adapters
 
             var response = this.AgentService.ExecuteCommand(command).ResponseValue as LaunchCmdModel;
 
-            if (response != null)
+            if (response != null && response.Output.Count > 0)
             {
                 // Only the first output line is read, and the text is not trimmed before parsing.
                 var uuid = Encoding.GetEncoding(response.EncodingCodePage).GetString(response.Output[0]);
@@ -125,7 +125,7 @@ namespace Miletia.Agent.MacOS.Adapters
 
             // Only interfaces that ioreg reports as Ethernet class are kept, so virtual or tunnel
             // interfaces that .NET lists are skipped.
-            foreach (var ni in NetworkInterface.GetAllNetworkInterfaces().Where(x => names.Contains(x.Name)))
+            foreach (var ni in NetworkInterface.GetAllNetworkInterfaces().Where(x => names != null && names.Contains(x.Name)))
             {
                 if (ni.NetworkInterfaceType != NetworkInterfaceType.Loopback)
                 {
@@ -187,7 +187,7 @@ namespace Miletia.Agent.MacOS.Adapters
 
             var response = this.AgentService.ExecuteCommand(command).ResponseValue as LaunchCmdModel;
 
-            if (response != null)
+            if (response != null && response.Output.Count > 0)
             {
                 // The awk prints the fourth field, so the serial value here is the text after
                 // "Serial Number (system):".
@@ -280,7 +280,7 @@ namespace Miletia.Agent.MacOS.Adapters
 
                 var response = this.AgentService.ExecuteCommand(command).ResponseValue as LaunchCmdModel;
 
-                if (response != null)
+                if (response != null && response.Output.Count > 0)
                 {
                     ret.OperatingSystem = Encoding.GetEncoding(response.EncodingCodePage).GetString(response.Output[0]);
                     Logger.GetLogger(this).Debug($"Found operating system: {ret.OperatingSystem}");
@@ -328,7 +328,7 @@ namespace Miletia.Agent.MacOS.Adapters
 
                 var response = this.AgentService.ExecuteCommand(command).ResponseValue as LaunchCmdModel;
 
-                if (response != null)
+                if (response != null && response.Output.Count > 0)
                 {
                     // This model identifier is a fallback, replaced below when the online lookup
                     // gives a name.
@@ -363,9 +363,9 @@ namespace Miletia.Agent.MacOS.Adapters
 
                     var modelResponse = this.AgentService.ExecuteCommand(commandModel).ResponseValue as LaunchCmdModel;
                     string model = null;
-                    // Trim runs on the result of the Aggregate, so output with no lines yields
-                    // null and Trim throws.
-                    model = modelResponse?.Output.Aggregate(model, (current, line) => current + Encoding.UTF8.GetString(line)).Trim();
+                    // Trim runs on the result of the Aggregate; output with no lines yields
+                    // null, which is kept as null.
+                    model = modelResponse?.Output.Aggregate(model, (current, line) => current + Encoding.UTF8.GetString(line))?.Trim();
                     if (!string.IsNullOrWhiteSpace(model))
                     {
                         ret.Model = model;
