@@ -48,7 +48,7 @@ namespace Miletia.Toolkit.Time
         {
             // The local offset is looked up for the system's current time, not the corrected one,
             // so around a daylight saving change the two can disagree.
-            return this.GetUtcNow() + TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
+            return DateTime.SpecifyKind(this.GetUtcNow() + TimeZoneInfo.Local.GetUtcOffset(DateTime.Now), DateTimeKind.Local);
         }
 
         public static Clock.Timer StartTimer()
