@@ -228,51 +228,59 @@ namespace Miletia.Toolkit.Time
                     }
                     catch (Exception ex)
                     {
+                        udpInfo.UdpClient.Close();
                         Logger.GetLogger(this).Error("Error on StartSynchronization", ex);
                     }
                 }
 
                 if (connected && udpInfo.UdpClient != null)
                 {
-                    udpInfo.UdpClient.Send(udpInfo.NtpInfo.Data, 48);
-                    // Polls up to about 11 times at 100 ms, so the reply is awaited for roughly
-                    // 1.1 seconds.
-                    int iterationCount = 0;
-                    do
+                    try
                     {
-                        Thread.Sleep(100);
-                        if (udpInfo.UdpClient.Available != 0)
+                        udpInfo.UdpClient.Send(udpInfo.NtpInfo.Data, 48);
+                        // Polls up to about 11 times at 100 ms, so the reply is awaited for roughly
+                        // 1.1 seconds.
+                        int iterationCount = 0;
+                        do
                         {
-                            break;
+                            Thread.Sleep(100);
+                            if (udpInfo.UdpClient.Available != 0)
+                            {
+                                break;
+                            }
+                        }
+                        while (iterationCount++ < 10);
+
+                        if (udpInfo.UdpClient.Available > 0)
+                        {
+                            IPEndPoint endPoint = udpInfo.EndPoint;
+                            byte[] data = udpInfo.UdpClient.Receive(ref endPoint);
+                            // Reception time is taken immediately after Receive, as it becomes the
+                            // local arrival timestamp in the offset computation.
+                            DateTime utcNow = DateTime.UtcNow;                        
+                            udpInfo.NtpInfo.UpdateFrom(data, utcNow);
+
+                            // Only replies whose mode field is server are accepted; other replies
+                            // count as a failed synchronization.
+                            if (udpInfo.NtpInfo.Mode == NtpMode.Server)
+                            {
+                                // The previous offset must be read before NtpInfo is replaced below.
+                                this._previousOffset = ((this.NtpInfo != null) ? TimeSpan.FromMilliseconds(this.NtpInfo.LocalClockOffset) : TimeSpan.Zero);
+                                this._previousDateTime = Clock.UtcNow;
+                                // The base is reset to the raw system time at reception; the NTP
+                                // offset is applied on top of it by Clock.
+                                this._clock.Update(utcNow);
+                                this.NtpInfo = udpInfo.NtpInfo;
+                                this._currentOffset = TimeSpan.FromMilliseconds(this.NtpInfo.LocalClockOffset);
+                                this._currentDateTime = Clock.UtcNow;
+                                synchronized = true;
+                                NtpClient.Instance = this;
+                            }
                         }
                     }
-                    while (iterationCount++ < 10);
-
-                    if (udpInfo.UdpClient.Available > 0)
+                    finally
                     {
-                        IPEndPoint endPoint = udpInfo.EndPoint;
-                        byte[] data = udpInfo.UdpClient.Receive(ref endPoint);
-                        // Reception time is taken immediately after Receive, as it becomes the
-                        // local arrival timestamp in the offset computation.
-                        DateTime utcNow = DateTime.UtcNow;                        
-                        udpInfo.NtpInfo.UpdateFrom(data, utcNow);
-
-                        // Only replies whose mode field is server are accepted; other replies
-                        // count as a failed synchronization.
-                        if (udpInfo.NtpInfo.Mode == NtpMode.Server)
-                        {
-                            // The previous offset must be read before NtpInfo is replaced below.
-                            this._previousOffset = ((this.NtpInfo != null) ? TimeSpan.FromMilliseconds(this.NtpInfo.LocalClockOffset) : TimeSpan.Zero);
-                            this._previousDateTime = Clock.UtcNow;
-                            // The base is reset to the raw system time at reception; the NTP
-                            // offset is applied on top of it by Clock.
-                            this._clock.Update(utcNow);
-                            this.NtpInfo = udpInfo.NtpInfo;
-                            this._currentOffset = TimeSpan.FromMilliseconds(this.NtpInfo.LocalClockOffset);
-                            this._currentDateTime = Clock.UtcNow;
-                            synchronized = true;
-                            NtpClient.Instance = this;
-                        }
+                        udpInfo.UdpClient.Close();
                     }
                 }
             }
