@@ -301,7 +301,7 @@ namespace weldaTor
             // apply rule only if rule could be rat the connected user
             if (!string.IsNullOrEmpty(connectedUser) && RuleNeedToBePlayed(connectedUser, rule, isLocalAccount))
             {
-                result = ApplyRules(rule);
+                result += ApplyRules(rule);
                 // force gpupdate to apply the changes (local policy only exists for pro edition)
                 ForceGpupdate();
             }
@@ -323,7 +323,7 @@ namespace weldaTor
             // Get Users info
 
             // Local claims
-            var localClaims = GetUserLocalGroups(connectedUser, Environment.MachineName);
+            var localClaims = GetUserLocalGroups(connectedUser.Substring(connectedUser.LastIndexOf('\\') + 1), Environment.MachineName);
 
             // AD Claims
             IList<string> externClaims = new List<string>();
@@ -665,6 +665,11 @@ namespace weldaTor
                     result = Registry.CurrentUser;
                     key.KeyPath = key.KeyPath.Replace("HKEY_CURRENT_USER\\", string.Empty);
                 }
+                else if (key.KeyPath.StartsWith("HKEY_USERS"))
+                {
+                    result = Registry.Users;
+                    key.KeyPath = key.KeyPath.Replace("HKEY_USERS\\", string.Empty);
+                }
             }
             LogsPlugin(string.Format("GetRootKey result - {0}", result));
             return result;
@@ -816,10 +821,10 @@ namespace weldaTor
             foreach (var key in keys)
             {
                 RegistryKey keyExe = root.OpenSubKey(key, true);
-                var applied = (string)keyExe.GetValue("weldaTor", "true");
+                var applied = (string)keyExe.GetValue("weldaTor", null);
 
-                // GetValue defaults to "true", so a subkey without the "weldaTor" marker is
-                // treated the same as one the plugin marked.
+                // Only subkeys carrying the "weldaTor" marker are cleared; others are left
+                // untouched.
                 if (applied == "true")
                 {
                     keyExe.DeleteValue("Debugger", false);
@@ -889,8 +894,8 @@ namespace weldaTor
                         Registry.SetValue(string.Format("{0}{1}", @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\policies\Ratings\PICSRules\.Default\0\PRPolicy\", siteCount - 1), "PRPPolicyAttribute", authorization, RegistryValueKind.DWord);
                         Registry.SetValue(string.Format(@"{0}{1}\PRPPolicySub", @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\policies\Ratings\PICSRules\.Default\0\PRPolicy\", siteCount - 1), "PRNumURLExpressions", "00000001", RegistryValueKind.DWord);
                         Registry.SetValue(string.Format(@"{0}{1}\PRPPolicySub\0", @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\policies\Ratings\PICSRules\.Default\0\PRPolicy\", siteCount - 1), "PRBUInternetPattern", "00000001", RegistryValueKind.DWord);
-                        Registry.SetValue(string.Format(@"{0}{1}\PRPPolicySub\0", @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\policies\Ratings\PICSRules\.Default\0\PRPolicy\", siteCount - 1), "PRBUNonWild", "12", RegistryValueKind.DWord);
-                        Registry.SetValue(string.Format(@"{0}{1}\PRPPolicySub\0", @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\policies\Ratings\PICSRules\.Default\0\PRPolicy\", siteCount - 1), "PRBUSpecified", "31", RegistryValueKind.DWord);
+                        Registry.SetValue(string.Format(@"{0}{1}\PRPPolicySub\0", @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\policies\Ratings\PICSRules\.Default\0\PRPolicy\", siteCount - 1), "PRBUNonWild", 0x12, RegistryValueKind.DWord);
+                        Registry.SetValue(string.Format(@"{0}{1}\PRPPolicySub\0", @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\policies\Ratings\PICSRules\.Default\0\PRPolicy\", siteCount - 1), "PRBUSpecified", 0x31, RegistryValueKind.DWord);
                         Registry.SetValue(string.Format(@"{0}{1}\PRPPolicySub\0", @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\policies\Ratings\PICSRules\.Default\0\PRPolicy\", siteCount - 1), "PRBUHost", tabTmp[0], RegistryValueKind.String);
                         Registry.SetValue(string.Format(@"{0}{1}\PRPPolicySub\0", @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\policies\Ratings\PICSRules\.Default\0\PRPolicy\", siteCount - 1), "PRBUPort", tabTmp[1], RegistryValueKind.String);
                         Registry.SetValue(string.Format(@"{0}{1}\PRPPolicySub\0", @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\policies\Ratings\PICSRules\.Default\0\PRPolicy\", siteCount - 1), "PRBUUrl", tabTmp[2], RegistryValueKind.String);
