@@ -289,12 +289,12 @@ namespace Miletia.LogViewerEngine
 
 							// A line opening a new event starts a new entry, and any other line is
 							// appended to the current one. Lines before the first event leave
-							// nbEvents at 0 and the index below at -1, which throws.
+							// nbEvents at 0 and are skipped.
 							if (eventXMLs.Count < nbEvents)
 							{
 								eventXMLs.Add(eventXML);
 							}
-							else
+							else if (nbEvents > 0)
 							{
 								eventXMLs[nbEvents - 1] = eventXMLs[nbEvents - 1] + eventXML;
 							}
@@ -348,9 +348,9 @@ namespace Miletia.LogViewerEngine
 								long.TryParse(reader.GetAttribute("timestamp"), out timestamp);
 								// The log4j timestamp counts milliseconds since 1970, and one
 								// millisecond is 10000 ticks: 1000 becomes 1970-01-01 00:00:01
-								// before conversion to local time. A missing or unparsable value
+								// UTC, as for live events. A missing or unparsable value
 								// gives 0, the epoch itself.
-								logEvent.TimeStamp = (new DateTime(1970, 1, 1)).AddTicks(timestamp * 10000).ToLocalTime();
+								logEvent.TimeStamp = (new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).AddTicks(timestamp * 10000);
 
 								LogLevel logLevelParsed;
 								Enum.TryParse<LogLevel>(reader.GetAttribute("level"), true, out logLevelParsed);
