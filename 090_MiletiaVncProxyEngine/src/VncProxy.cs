@@ -205,9 +205,14 @@ namespace Miletia.VncProxyEngine
 
         protected string CreateConfigFile()
         {
-            // The file name is keyed by agent port; an existing file is reused unchanged, so it
-            // keeps the password it was written with.
+            // The file name is keyed by agent port; an existing file is replaced so it carries the
+            // current Password.
             string fullPath = VncProxyManager.ConfigsDirectory + "config" + Port + ".cfg";
+
+            if (File.Exists(fullPath))
+            {
+                File.Delete(fullPath);
+            }
 
             if (!File.Exists(fullPath))
             {
@@ -278,8 +283,8 @@ namespace Miletia.VncProxyEngine
             }
             else
             {
-                // Only sessions with neither a websockify port nor a repeater id are stopped here.
-                if (string.IsNullOrEmpty(WebsockifyPort) && string.IsNullOrEmpty(RepeaterId))
+                // Only sessions without a repeater id are stopped here.
+                if (string.IsNullOrEmpty(RepeaterId))
                 {
                     proxyManager.StopVncProxy(this);
                 }
@@ -295,7 +300,7 @@ namespace Miletia.VncProxyEngine
         {
             Logger.GetLogger(this).Debug("Reflector process has exited");
 
-            if (string.IsNullOrEmpty(WebsockifyPort) && string.IsNullOrEmpty(RepeaterId))
+            if (string.IsNullOrEmpty(RepeaterId))
             {
                 proxyManager.StopVncProxy(this);
             }
