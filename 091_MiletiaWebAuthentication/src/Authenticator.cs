@@ -28,9 +28,9 @@ namespace Miletia.Web.Authentication
                 {
                     type = Type.GetType(authenticationName);
 
-                    // A configured type that already resolved is looked up again after loading its
+                    // A configured type that did not resolve is looked up again after loading its
                     // named assembly from this assembly's folder.
-                    if (type != null && authenticationName.Contains(","))
+                    if (type == null && authenticationName.Contains(","))
                     {
                         var split = authenticationName.Split(',');
 
