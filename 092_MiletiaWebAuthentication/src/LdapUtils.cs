@@ -29,6 +29,7 @@ namespace Miletia.Web.Authentication
             }
             catch (MultipleMatchesException e)
             {
+                _userPrincipal = null;
                 var message = $"No information can be found in the LDAP for the user: {username}";
                 Logger.GetLogger(this).Error(message, e);
             }
