@@ -29,7 +29,7 @@ namespace Miletia.Common.Tests
             public string Method, Authorization, Body;
             public readonly Task Served;
 
-            public OneShotServer(int status, string reply)
+            public OneShotServer(int status, string reply, bool chunked = false)
             {
                 var probe = new TcpListener(IPAddress.Loopback, 0);
                 probe.Start();
@@ -47,7 +47,7 @@ namespace Miletia.Common.Tests
                         Body = reader.ReadToEnd();
                     var bytes = Encoding.UTF8.GetBytes(reply);
                     context.Response.StatusCode = status;
-                    context.Response.ContentLength64 = bytes.Length;
+                    if (chunked) context.Response.SendChunked = true; else context.Response.ContentLength64 = bytes.Length;
                     context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                     context.Response.Close();
                 });
@@ -75,6 +75,18 @@ namespace Miletia.Common.Tests
                 Assert.False(response.IsError);
                 Assert.Equal(HttpStatusCode.Created, response.StatusCode);
                 Assert.Equal("created", response.Model.Name);
+            }
+        }
+
+        [Fact]
+        public void RestClientReadsTheModelOfAChunkedReply()
+        {
+            using (var server = new OneShotServer(200, "{\"Name\":\"listed\"}", true))
+            {
+                var response = new ApiRequestHelper(new Uri(server.Url), null, Guid.NewGuid(), "key")
+                    .CreateRequest("items").Get<Item>();
+
+                Assert.Equal("listed", response.Model?.Name);
             }
         }
 
