@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Miletia.Common.Commands.ApplicationConfiguration;
 using Miletia.Common.Commands.Inventory;
@@ -8,6 +9,7 @@ using Miletia.Common.Models.Inventory;
 using Miletia.Common.Models.ProfilManagement;
 using Miletia.Dao.Adapter;
 using Miletia.Dao.Adapter.WebService;
+using Miletia.Dao.Exceptions;
 using Miletia.Dao.Grids;
 using Miletia.Dao.Repository.Common;
 using Miletia.Dao.Repository.Groups;
@@ -211,6 +213,22 @@ namespace Miletia.Dao.Tests
                 var group = context.Create<DaoGroupManual>().Get(groupId);
 
                 Assert.Equal(new[] { agentId }, context.Create<DaoAgent>().GetAllEnrolled(admin, null, group));
+            }
+        }
+
+        [Fact]
+        public void AUserWithoutRootRightsIsRefusedGroupOne()
+        {
+            using (var context = DaoContext.Create())
+            {
+                context.Create<DaoGroupManual>().Save(new GroupManual { Name = "Any" });
+            }
+
+            using (var context = DaoContext.Create(true))
+            {
+                var user = new UserPoco { Profile = new UserProfilePoco { Name = ManagerCommon.PROFILE_BASIC }, GroupsGranted = new List<GroupManual>() };
+
+                Assert.Throws<UnauthorizedGroupException>(() => context.Create<DaoGroupManual>().Do(user, 1, (groups, unassigned) => 0));
             }
         }
 
