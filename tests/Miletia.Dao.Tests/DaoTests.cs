@@ -233,6 +233,24 @@ namespace Miletia.Dao.Tests
         }
 
         [Fact]
+        public void AUserGrantedNoGroupSeesNoCustomFieldRow()
+        {
+            using (var context = DaoContext.Create())
+            {
+                var group = new GroupManual { Name = "Shop" };
+                context.Create<DaoGroupManual>().Save(group);
+                context.Create<DaoAgent>().Save(new AgentPoco(Guid.NewGuid()) { MachineName = "pc-5", Group = group, EnrollementState = EnrollementState.Enrolled, Licence = LicenseType.Full });
+            }
+
+            using (var context = DaoContext.Create(true))
+            {
+                var user = new UserPoco { Profile = new UserProfilePoco { Name = ManagerCommon.PROFILE_BASIC }, GroupsGranted = new List<GroupManual>() };
+
+                Assert.Empty(context.Create<DaoAgentCustomField>().GetAllForGrid(user, null, out int count, false));
+            }
+        }
+
+        [Fact]
         public void PreUpdateListenerReportsAnOnlineChange()
         {
             int agentId;
