@@ -118,5 +118,25 @@ namespace Miletia.Web.Manager.Tests
             Assert.Equal("Account_LoginLocked", Refusal(Login(_manager, "ctrl1-carol", "Carol-pass-1", sessionId)));
             Assert.Null(SessionManager.Instance.GetSessionId("ctrl1-carol"));
         }
+
+        [Fact]
+        public void WrongPinCodeCountsOnceTowardsTheLock()
+        {
+            StoreUser("ctrl1-dina", "Dina-pass-1");
+            using (var context = DaoContext.Create())
+            {
+                var daoUser = context.Create<DaoUser>();
+                var user = daoUser.GetByName("ctrl1-dina");
+                user.TwoFAEnabled = true;
+                user.SecretKey = "JBSWY3DPEHPK3PXP";
+                daoUser.Update(user);
+            }
+            Func<ActionResult> login = () => MvcCall.Invoke<AccountController>(_manager.Application, "Login", "POST", null, Guid.NewGuid().ToString("N"),
+                "username", "ctrl1-dina", "password", "Dina-pass-1", "returnUrl", "/#/Dashboard", "pincode", "0000000");
+
+            // 3 attempts: two wrong pin codes leave one.
+            Assert.Equal("Account_Bad_PinCode", Refusal(login()));
+            Assert.Equal("Account_Bad_PinCode", Refusal(login()));
+        }
     }
 }
