@@ -12,6 +12,7 @@ using Miletia.Dao.Repository.Conformity;
 using Miletia.Dao.Repository.Groups;
 using Miletia.Dao.Repository.Monitoring;
 using Miletia.Dao.Repository.Tasks;
+using Miletia.Dao.Repository.WebManager;
 using Miletia.Manager.AutomaticPolicies.Action;
 using Miletia.Manager.AutomaticPolicies.Tools;
 using Miletia.Manager.AutomaticPolicies.Trigger;
@@ -24,6 +25,7 @@ using Miletia.Manager.Common.Domain.Conformity;
 using Miletia.Manager.Common.Domain.Groups;
 using Miletia.Manager.Common.Domain.Inventory.CustomField;
 using Miletia.Manager.Common.Domain.Monitoring;
+using Miletia.Manager.Common.Domain.WebManager;
 using Miletia.Web.Manager.Controllers;
 using Miletia.Web.Manager.Models.Account;
 using Xunit;
@@ -201,6 +203,38 @@ namespace Miletia.Web.Manager.Tests
                     .Where(x => x.Model.To.Contains(agent.AgentIdentifier));
                 Assert.IsType<Miletia.Common.Commands.Common.GenerateInventoryCommand>(Assert.Single(Assert.Single(played).Model.Commands).BinaryCommand);
             }
+        }
+
+        [Fact]
+        public void AManagerOfOneGroupCannotSwitchAPolicyOfAnother()
+        {
+            AccountControllerTests.StoreUser("ctrl6-ivan", "Ivan-pass-1");
+            var sessionId = Guid.NewGuid().ToString("N");
+            Assert.True(((LoginResult)((JsonResult)AccountControllerTests.Login(_manager, "ctrl6-ivan", "Ivan-pass-1", sessionId)).Data).Success);
+            var recipe = new RecipePoco { Name = "ctrl6-policy", Enable = true, CreateDate = DateTime.Now, TriggerSetting = AutomaticPoliciesTools.GetTrigAgentInGroup(),
+                ActionsSetting = new List<TrigActSettingsPoco>(), ConditionSetting = new List<TrigActSettingsPoco>() };
+            using (var context = DaoContext.Create())
+            {
+                var daoGroup = context.Create<DaoGroupManual>();
+                GroupManual own = new GroupManual { Name = "ctrl6-own", Parent = daoGroup.GetRootGroup(), Level = 1 }, other = new GroupManual { Name = "ctrl6-other", Parent = daoGroup.GetRootGroup(), Level = 1 };
+                daoGroup.Save(own);
+                daoGroup.Save(other);
+                recipe.GroupsGranted = new List<GroupManual> { other };
+                context.Create<DaoRecipe>().Save(recipe);
+                // A profile of its own and one group: the user is no super administrator.
+                var profile = new UserProfilePoco { Name = "ctrl6-manager" };
+                context.Create<DaoUserProfile>().Save(profile);
+                var daoUser = context.Create<DaoUser>();
+                var user = daoUser.GetByName("ctrl6-ivan");
+                user.Profile = profile;
+                user.GroupsGranted = new List<GroupManual> { own };
+                daoUser.Update(user);
+            }
+            var manager = new GenericPrincipal(new GenericIdentity("ctrl6-ivan", "Forms"), new[] { "AP_right_manage" });
+
+            var refusal = Assert.IsType<JsonResult>(MvcCall.Invoke<AutomaticPoliciesController>(_manager.Application, "EditState", "POST", manager, sessionId, "id", recipe.Id.ToString()));
+
+            Assert.Equal("Scenario_Form_OutOfScope_Validator", ((Miletia.Controllers.Web.Common.ExceptionResult)refusal.Data).LocalizationKey);
         }
     }
 }
