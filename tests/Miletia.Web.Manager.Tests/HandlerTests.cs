@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using Miletia.Common.Actions;
 using Miletia.Common.Agent;
+using Miletia.Common.Commands.ApplicationConfiguration;
 using Miletia.Common.Commands.Common;
+using Miletia.Common.Models.ApplicationConfiguration;
 using Miletia.Common.Models.Common;
 using Miletia.Common.Serialization;
 using Miletia.Dao;
@@ -93,6 +95,22 @@ namespace Miletia.Web.Manager.Tests
 
             Assert.Equal("Restart Agent", Assert.Single(idle).TaskName);
             Assert.Null(busy);
+        }
+
+        [Fact]
+        public void AnApplicationManagedByItsGuidIsPublished()
+        {
+            var manage = new ManageApplicationCommand { Model = new ManageApplicationModel { Type = InstallType.Guid, Parameters = "{6F9D5B5B-0000-4000-8000-000000000001}" }, WebGuid = Guid.NewGuid() };
+            using (var context = DaoContext.Create())
+            {
+                var agent = new AgentPoco(Guid.NewGuid()) { MachineName = "pc-guid-app" };
+                context.Create<DaoAgent>().Save(agent);
+                var task = new TaskPoco { Name = "Guid app" };
+                task.Commands.Add(new CommandPoco { BinaryCommand = manage, CommandType = typeof(ManageApplicationCommand).ToString(), Guid = manage.WebGuid });
+                new Publisher(context) { PublisherType = PublisherType.User }.PublishTask(task, agent);
+            }
+
+            Assert.Equal(1L, _manager.Scalar("SELECT COUNT(*) FROM wp_task_assigned ta JOIN wp_agent a ON a.Id = ta.Agent_Id WHERE a.MachineName = 'pc-guid-app'"));
         }
     }
 }
