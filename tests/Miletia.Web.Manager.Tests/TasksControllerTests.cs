@@ -108,6 +108,25 @@ namespace Miletia.Web.Manager.Tests
             }
         }
 
+        [Fact]
+        public void PendingTaskStoppedFromTheHistoryIsStoredStopped()
+        {
+            var task = new TaskPoco { Name = "ctrl2-stopped", DateScheduled = DateTime.UtcNow, DateStop = DateTime.UtcNow.AddDays(1), State = TaskPoco.TaskResponseState.Pending };
+            using (var context = DaoContext.Create())
+            {
+                context.Create<Miletia.Dao.Repository.Tasks.DaoTask>().Save(task);
+            }
+            SignIn(_manager, "ctrl2-history", out var sessionId);
+
+            MvcCall.Invoke<HistoryTasksController>(_manager.Application, "StopTask", "POST",
+                new GenericPrincipal(new GenericIdentity("ctrl2-history", "Forms"), new[] { "taskList_settings" }), sessionId, "id", task.Id.ToString());
+
+            using (var context = DaoContext.Create(true))
+            {
+                Assert.Equal(TaskPoco.TaskResponseState.Stopped, context.Create<Miletia.Dao.Repository.Tasks.DaoTask>().Get(task.Id).State);
+            }
+        }
+
         /// <summary>
         /// A daily recurrence whose previous occurrence (in the given state) stopped an hour ago
         /// and whose next one is due.
