@@ -146,6 +146,17 @@ namespace Miletia.Web.Manager.Tests
         }
 
         [Fact]
+        public void DeviceNotFoundPageOpensOnAPlainGet()
+        {
+            TasksControllerTests.SignIn(_manager, "ctrl7-june", out var sessionId);
+            var user = new GenericPrincipal(new GenericIdentity("ctrl7-june", "Forms"), new[] { "singleView_right" });
+
+            var view = Assert.IsType<ViewResult>(MvcCall.Invoke<SingleController>(_manager.Application, "NotFound", "GET", user, sessionId));
+
+            Assert.NotNull(view.ViewData["Message"]);
+        }
+
+        [Fact]
         public void EnrolmentStateFilterOffersEachStateUnderItsStoredName()
         {
             AccountControllerTests.StoreUser("ctrl5-hana", "Hana-pass-1");
