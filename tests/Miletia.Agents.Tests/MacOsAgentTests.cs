@@ -49,5 +49,27 @@ namespace Miletia.Agents.Tests
             Assert.NotEmpty(identity.DiskDrives);
             Assert.All(identity.DiskDrives, disk => Assert.False(string.IsNullOrEmpty(disk.Model)));
         }
+
+        [Fact]
+        public void IdentityKeepsTheModelIdentifierWhenTheModelLookupAnswersNothing()
+        {
+            // A Mac without network: the model lookup's curl prints nothing.
+            var offline = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "offline-" + Guid.NewGuid())).FullName;
+            File.WriteAllText(Path.Combine(offline, "curl"), "#!/bin/sh\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(offline, "curl")).WaitForExit();
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", offline + ":" + MacTools + ":" + path);
+            try
+            {
+                var agent = (AgentService)AgentServiceMacOs.GetAgentService();
+                var identity = (IdentityModel)((AdapterCommonBase)agent.AdapterCommon).GenerateIdentity((Miletia.Common.Models.IModelCommand)null);
+                Assert.False(string.IsNullOrWhiteSpace(identity.Computer.Model));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+                Directory.Delete(offline, true);
+            }
+        }
     }
 }
