@@ -3,6 +3,7 @@ using System.Linq;
 using Newtonsoft.Json;
 using Miletia.Common.Api;
 using Miletia.Common.PatchManagement.WindowsUpdate;
+using Miletia.Common.Utils;
 
 namespace Miletia.Web.Api.Models.PatchManagement.WindowsUpdate
 {
@@ -175,7 +176,7 @@ namespace Miletia.Web.Api.Models.PatchManagement.WindowsUpdate
 				^ Identifier.GetHashCode()) * 397)
 				^ LastDeploymentChangeTime.GetHashCode()) * 397)
 				^ AutoSelectOnWebSites.GetHashCode()) * 397)
-				^ SequenceHashCode(Categories)) * 397)
+				^ ArrayUtils.ArrayHashCode(Categories)) * 397)
 				^ (int)DeploymentAction) * 397)
 				^ IsDownloaded.GetHashCode()) * 397)
 				^ IsInstalled.GetHashCode()) * 397)
@@ -191,27 +192,13 @@ namespace Miletia.Web.Api.Models.PatchManagement.WindowsUpdate
 				^ (int)InstallationRebootBehavior) * 397)
 				^ (int)Type) * 397)
 				^ (int)Severity) * 397)
-				^ SequenceHashCode(SupersededUpdates)) * 397)
-				^ SequenceHashCode(CommonVulnerabilitiesAndExposures)) * 397)
+				^ ArrayUtils.ArrayHashCode(SupersededUpdates)) * 397)
+				^ ArrayUtils.ArrayHashCode(CommonVulnerabilitiesAndExposures)) * 397)
 				^ UninstallationCanRequestUserInput.GetHashCode()) * 397)
 				^ UninstallationImpact.GetHashCode()) * 397)
 				^ UninstallationRebootBehavior.GetHashCode()) * 397)
-				^ SequenceHashCode(KBArticles)) * 397)
-				^ SequenceHashCode(MoreInfoUrls);
-		}
-
-		private static int SequenceHashCode<T>(T[] items)
-		{
-			if(items == null)
-			{
-				return 0;
-			}
-			int hash = 0;
-			foreach(T item in items)
-			{
-				hash = (hash * 397) ^ (item != null ? item.GetHashCode() : 0);
-			}
-			return hash;
+				^ ArrayUtils.ArrayHashCode(KBArticles)) * 397)
+				^ ArrayUtils.ArrayHashCode(MoreInfoUrls);
 		}
 	}
 }

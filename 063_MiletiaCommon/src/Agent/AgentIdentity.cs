@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using System;
 using System.Linq;
+using Miletia.Common.Utils;
 
 namespace Miletia.Common.Agent
 {
@@ -87,12 +88,12 @@ namespace Miletia.Common.Agent
         {
             return
                 AgentIdentifier.GetHashCode() ^
-                HashOfItems(NetworkCards) ^
+                ArrayUtils.ArrayHashCode(NetworkCards) ^
                 SecurityIdentifier.GetHashCode() ^
                 (Computer?.GetHashCode() ?? 0) ^
                 (Motherboard ?? string.Empty).GetHashCode() ^
                 (Bios ?? string.Empty).GetHashCode() ^
-                HashOfItems(DiskDrives) ^
+                ArrayUtils.ArrayHashCode(DiskDrives) ^
                 (GeneratedHash ?? string.Empty).GetHashCode() ^
                 (SavedHash ?? string.Empty).GetHashCode() ^
                 (AgentVersion?.GetHashCode() ?? 0) ^
@@ -101,23 +102,6 @@ namespace Miletia.Common.Agent
                 (MacAddress ?? string.Empty).GetHashCode() ^
                 (PreviousAgentVersion?.GetHashCode() ?? 0) ^
                 (Revision ?? string.Empty).GetHashCode();
-        }
-
-        private static int HashOfItems(object[] items)
-        {
-            if (items == null)
-            {
-                return 0;
-            }
-            unchecked
-            {
-                int hash = 17;
-                foreach (var item in items)
-                {
-                    hash = hash * 31 + (item?.GetHashCode() ?? 0);
-                }
-                return hash;
-            }
         }
 
         /// <summary>

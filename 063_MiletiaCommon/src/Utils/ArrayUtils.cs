@@ -57,5 +57,26 @@ namespace Miletia.Common.Utils
             var comparer = EqualityComparer<T>.Default;
             return !array1.Where((t, i) => !comparer.Equals(t, array2[i])).Any();
         }
+
+        /// <summary>
+        /// A hash that follows the items, in order, so arrays equal item by item hash alike. A null
+        /// array hashes to 0.
+        /// </summary>
+        public static int ArrayHashCode<T>(T[] array)
+        {
+            if (array == null)
+            {
+                return 0;
+            }
+            unchecked
+            {
+                int hash = 17;
+                foreach (var item in array)
+                {
+                    hash = hash * 31 + (item?.GetHashCode() ?? 0);
+                }
+                return hash;
+            }
+        }
     }
 }
