@@ -79,16 +79,7 @@ namespace Miletia.FileTransfer.Tests
                     }
                 });
 
-                var command = new DownloadCommand
-                {
-                    Model = new DownloadModel
-                    {
-                        Path = url + "download/5/0/12", Name = "package.bin", TargetPath = target,
-                        RessourceId = 12, Size = content.Length, ResourceGuid = Guid.NewGuid()
-                    }
-                };
-                var result = new DownloadDispatcher(executor, null).Do(command);
-                await Task.WhenAny(serve, Task.Delay(TimeSpan.FromSeconds(10)));
+                var result = await Download(url + "download/5/0/12", target, content.Length, serve);
 
                 Assert.IsType<DownloadModel>(result);
                 Assert.Equal(content, File.ReadAllBytes(target));
@@ -114,21 +105,29 @@ namespace Miletia.FileTransfer.Tests
                     context.Response.Close();
                 });
 
-                var command = new DownloadCommand
-                {
-                    Model = new DownloadModel
-                    {
-                        Path = url + "Handler.ashx/download/5/0/12", Name = "package.bin", TargetPath = target,
-                        RessourceId = 12, Size = content.Length, ResourceGuid = Guid.NewGuid()
-                    }
-                };
-                var result = new DownloadDispatcher(executor, null).Do(command);
-                await Task.WhenAny(serve, Task.Delay(TimeSpan.FromSeconds(10)));
+                var result = await Download(url + "Handler.ashx/download/5/0/12", target, content.Length, serve);
 
                 Assert.IsType<DownloadModel>(result);
                 Assert.Equal(content, File.ReadAllBytes(Path.Combine(target, "package.bin")));
                 Assert.True(File.Exists(Path.Combine(target, "kept.txt")));
             }
+        }
+
+        // Downloads package.bin (resource 12) from the address into the target through the
+        // dispatcher, then waits for the listener to have served it.
+        private async Task<object> Download(string path, string target, long size, Task serve)
+        {
+            var command = new DownloadCommand
+            {
+                Model = new DownloadModel
+                {
+                    Path = path, Name = "package.bin", TargetPath = target,
+                    RessourceId = 12, Size = size, ResourceGuid = Guid.NewGuid()
+                }
+            };
+            var result = new DownloadDispatcher(executor, null).Do(command);
+            await Task.WhenAny(serve, Task.Delay(TimeSpan.FromSeconds(10)));
+            return result;
         }
 
         [Fact]
