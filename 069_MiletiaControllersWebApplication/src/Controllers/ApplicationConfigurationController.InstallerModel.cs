@@ -115,8 +115,8 @@ namespace Miletia.Controllers.Web.ApplicationConfiguration.Controllers
 				model.Hash = hash;
 				var installerSwitches = (string)(installer.installerSwitches?.silent ?? string.Empty);
 				var installerSwitchesManifest = (string)(installer.installerSwitches?.custom ?? string.Empty);
-				// This reads the Type the caller set on the model before this method, since line
-				// 182 overwrites it with Exe; only an incoming EXEOrCustom adds the upgrade
+				// This reads the Type the caller set on the model before this method, since the
+				// assignment below overwrites it with Exe; only an incoming EXEOrCustom adds the upgrade
 				// switches.
 				if (model.Type == InstallType.EXEOrCustom)
 				{
