@@ -79,10 +79,10 @@ namespace Miletia.ReportingEngine
         /// </summary>
         public static IList<OrderByPoco> ExtractOrders(DaoFactory daoFactory, DaoTransaction daoTransaction, IDictionary<string, string> query, ref IList<string> errors)
         {
-            IList<OrderByPoco> orderByPrco = null;
+            IList<OrderByPoco> orderBys = null;
             if (query.ContainsKey("orders"))
             {
-                orderByPrco = new List<OrderByPoco>();
+                orderBys = new List<OrderByPoco>();
                 foreach (string order in query["orders"].Replace(" ", "").Split(','))
                 {
                     int orderDirection = 0;
@@ -106,12 +106,12 @@ namespace Miletia.ReportingEngine
                     // FunctionAlias marks fields that name a known SQL function rather than an
                     // entity property.
                     SqlFunctionPoco function = daoFactory.CreateDaoSqlFunction(daoTransaction).Get(field);
-                    orderByPrco.Add(new OrderByPoco { Field = field, OrderDirection = orderDirection, FunctionAlias = function != null });
+                    orderBys.Add(new OrderByPoco { Field = field, OrderDirection = orderDirection, FunctionAlias = function != null });
                 }
                 // Removed so that "orders" is not later read as a filter criterion.
                 query.Remove("orders");
             }
-            return orderByPrco;
+            return orderBys;
         }
 
         /// <summary>
@@ -119,19 +119,19 @@ namespace Miletia.ReportingEngine
         /// </summary>
         public static IList<GroupByPoco> ExtractGroups(DaoFactory daoFactory, DaoTransaction daoTransaction, IDictionary<string, string> query, ref IList<string> errors)
         {
-            IList<GroupByPoco> groupByPrco = null;
+            IList<GroupByPoco> groupBys = null;
             if (query.ContainsKey("groups"))
             {
-                groupByPrco = new List<GroupByPoco>();
+                groupBys = new List<GroupByPoco>();
                 Dao.Repository.WebService.DaoSqlFunction daoSqlFunction = daoFactory.CreateDaoSqlFunction(daoTransaction);
                 foreach (string group in query["groups"].Replace(" ", "").Split(','))
                 {
                     SqlFunctionPoco function = daoSqlFunction.Get(group);
-                    groupByPrco.Add(new GroupByPoco { Field = group, FunctionAlias = function != null});
+                    groupBys.Add(new GroupByPoco { Field = group, FunctionAlias = function != null});
                 }
                 query.Remove("groups");
             }
-            return groupByPrco;
+            return groupBys;
         }
 
         /// <summary>

@@ -206,10 +206,10 @@ namespace Miletia.Manager.Conformity
             {
                 // SingleOrDefault throws if two results share the same template and agent; Create
                 // keeps that pair unique.
-                var tr = _data.SingleOrDefault(x => x.TemplateId == templateId && x.AgentId == agentId);
+                var templateResult = _data.SingleOrDefault(x => x.TemplateId == templateId && x.AgentId == agentId);
                 // Returns the live list, not a copy, so callers see and can affect later changes
                 // outside the lock.
-                return tr?.PropertyResults;
+                return templateResult?.PropertyResults;
             }
         }
         public int[] GetAgentTemplateIds(int agentId)

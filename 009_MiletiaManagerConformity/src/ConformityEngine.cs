@@ -613,7 +613,7 @@ namespace Miletia.Manager.Conformity
             bool result = false;
 
             var daoPatchManagement = _daoFactory.Create<DaoPatchManagement>(transaction);
-            var cor = new ConformityResultValue {Result = false};
+            var conformityResult = new ConformityResultValue {Result = false};
 
             if (property.Value != null)
             {
@@ -627,9 +627,9 @@ namespace Miletia.Manager.Conformity
                         break;
                 }
             }
-            cor.Result = result;
-            cor.AgentValue = result ? "Yes" : "No";
-            return cor;
+            conformityResult.Result = result;
+            conformityResult.AgentValue = result ? "Yes" : "No";
+            return conformityResult;
         }
 
         private ConformityResultValue CalculateConformityForDeviceSecurityProperty(ConformityPropertyPoco property, AgentPoco agent)
@@ -726,7 +726,7 @@ namespace Miletia.Manager.Conformity
 
             var daoMonitoringRule = _daoFactory.CreateDaoMonitoringRule(transaction);
             var daoIncidentManagement = _daoFactory.CreateDaoIncidentManagement(transaction);
-            var cor = new ConformityResultValue {Result = false};
+            var conformityResult = new ConformityResultValue {Result = false};
 
             if (property.Value != null)
             {
@@ -747,9 +747,9 @@ namespace Miletia.Manager.Conformity
                 }
             }
 
-            cor.Result = result;
-            cor.AgentValue = null;
-            return cor;
+            conformityResult.Result = result;
+            conformityResult.AgentValue = null;
+            return conformityResult;
         }
 
         private bool CompareAgentGroupWithConformityProperty(GroupManual group, string value)

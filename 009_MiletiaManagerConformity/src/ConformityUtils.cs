@@ -1266,10 +1266,10 @@ namespace Miletia.Manager.Conformity
         /// Date-only variants, return an empty list.
         /// </summary>
         public static List<ConformityPropertyTypeAndName> LoadComparatorListFromTypeIfSpecified(
-            ConformityUnitType unitype = ConformityUnitType.Text)
+            ConformityUnitType unitType = ConformityUnitType.Text)
         {
             List<ConformityPropertyTypeAndName> comparatorList = new List<ConformityPropertyTypeAndName>();
-            switch (unitype)
+            switch (unitType)
             {
                 case ConformityUnitType.Date:
                     comparatorList.Add(new ConformityPropertyTypeAndName

@@ -475,16 +475,16 @@ namespace Miletia.AndroidDevicesManagement
             var callbackUri = new UriBuilder(_callbackUrl).AddQueryParameter("enterpriseIdentifier", guid).Uri;
             var apiSignupUrl = signupUrlsConnector.Create(callbackUri, userEmail);
             _logger.Info("A new signup URL has been registered in project " + _project.Identifier + ": " + apiSignupUrl.Name);
-            var pocoSingupUrl = new AndroidSignupUrlPoco
+            var signupUrlPoco = new AndroidSignupUrlPoco
             {
                 EnterpriseIdentifier = guid,
                 Name = apiSignupUrl.Name,
                 RegistrationUrl = apiSignupUrl.RegistrationUrl,
                 CreationDate = DateTime.UtcNow
             };
-            daoAndroidSignupUrl.Save(pocoSingupUrl);
+            daoAndroidSignupUrl.Save(signupUrlPoco);
             daoTransaction.Commit();
-            return pocoSingupUrl;
+            return signupUrlPoco;
         }
 
         public AndroidSignupUrlPoco GetEnterpriseRegistrationUrl(DaoTransaction daoTransaction, string userEmail)
@@ -2569,14 +2569,14 @@ namespace Miletia.AndroidDevicesManagement
         {
             var devicesConnector = _connectorFactory.CreateForDevices();
             var androidDevicePoco = androidDeviceAgent.AndroidDevice;
-            var params1 = new StartLostModeParams
+            var lostModeParams = new StartLostModeParams
             {
                 LostMessage = new UserFacingMessage { DefaultMessage = command.Model.LostMessage },
                 LostOrganization = new UserFacingMessage { DefaultMessage = androidDevicePoco.AndroidEnterprise.DisplayName },
                 LostPhoneNumber = new UserFacingMessage { DefaultMessage = command.Model.PhoneNumber },
                 LostEmailAddress = command.Model.EmailAddress
             };
-            var operation = devicesConnector.StartLostMode(androidDevicePoco.Name, params1, command.Model.Duration);
+            var operation = devicesConnector.StartLostMode(androidDevicePoco.Name, lostModeParams, command.Model.Duration);
             var startLostModeCommand = (StartLostModeDeviceCommand)operation.Metadata;
             SaveOperation(daoTransaction, androidDeviceAgent, operation, startLostModeCommand, command.WebGuid);
         }

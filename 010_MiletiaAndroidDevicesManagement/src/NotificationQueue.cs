@@ -330,10 +330,10 @@ public class NotificationQueue
 
             case NotificationType.EnterpriseUpgrade:
                 {
-                    var eevent = JsonConvert.DeserializeObject<gapi.models.enterprises.EnterpriseUpgradeEvent>(data);
-                    if (eevent == null) throw new JsonSerializationException("Unable to deserialize enterprise upgrade event from json");
+                    var upgradeEvent = JsonConvert.DeserializeObject<gapi.models.enterprises.EnterpriseUpgradeEvent>(data);
+                    if (upgradeEvent == null) throw new JsonSerializationException("Unable to deserialize enterprise upgrade event from json");
 
-                    _androidEngine.ProcessEnterpriseUpgradeEvent(daoTransaction, eevent);
+                    _androidEngine.ProcessEnterpriseUpgradeEvent(daoTransaction, upgradeEvent);
                     break;
                 }
 

@@ -415,9 +415,9 @@ namespace Miletia.Manager.AutomaticPolicies
             IList<int> listBadAgentIds = new List<int>();
 
             var daoAgent = context.Create<DaoAgent>();
-            foreach (var ag in listOfAgentTriggered)
+            foreach (var triggeredAgent in listOfAgentTriggered)
             {
-                AgentPoco agent = daoAgent.Get(ag.Id);
+                AgentPoco agent = daoAgent.Get(triggeredAgent.Id);
 
                 bool result = true;
 
@@ -430,7 +430,7 @@ namespace Miletia.Manager.AutomaticPolicies
                         {
                             case ConditionType.CONFIGURATION:
                                 var rulePropertyId = automaticPolicyConditionItem.ItemId;
-                                var conformityResults = ConformityDataManager.Instance.GetResultsForDevice(rulePropertyId, ag.Id);
+                                var conformityResults = ConformityDataManager.Instance.GetResultsForDevice(rulePropertyId, triggeredAgent.Id);
                                 switch (automaticPolicyConditionItem.Value)
                                 {
                                     case ConditionValue.CONFORM:
@@ -497,7 +497,7 @@ namespace Miletia.Manager.AutomaticPolicies
                 }
                 if(!result)
                 {
-                    listBadAgentIds.Add(ag.Id);
+                    listBadAgentIds.Add(triggeredAgent.Id);
                 }
             }
 

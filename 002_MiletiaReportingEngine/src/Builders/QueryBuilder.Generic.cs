@@ -1119,11 +1119,11 @@ namespace Miletia.ReportingEngine.Builders
             InventoryPoco inventory = null;
 
 
-            string lk = GetLikeValue(value.ToString());
+            string likeValue = GetLikeValue(value.ToString());
             // LIKE form is chosen only when the value held a wildcard; the matching function body
             // is picked to fit.
-            var useLike = !value.ToString().Equals(lk);
-            var constant = Projections.Constant(useLike ? lk : value);
+            var useLike = !value.ToString().Equals(likeValue);
+            var constant = Projections.Constant(useLike ? likeValue : value);
 
             IProjection[] parameters;
             if (typeof(T) == typeof(InventoryPoco))

@@ -18,7 +18,7 @@ namespace Miletia.ReportingEngine.Builders
     {
         public object TransformTuple(object[] tuple, string[] aliases)
         {
-            IDictionary<string, object> retorno = new Dictionary<string, object>();
+            IDictionary<string, object> row = new Dictionary<string, object>();
 
             var value = Activator.CreateInstance<T>();
 
@@ -27,15 +27,15 @@ namespace Miletia.ReportingEngine.Builders
                 if (typeof(T).GetProperties().SingleOrDefault(x => x.Name == aliases[i]) != null)
                 {
                     // Dictionary.Add throws if two aliases in one row are equal.
-                    retorno.Add(aliases[i], tuple[i]);
+                    row.Add(aliases[i], tuple[i]);
                 }
                 else
                 {
-                    retorno.Add(aliases[i], tuple[i]);
+                    row.Add(aliases[i], tuple[i]);
                 }
             }
 
-            return retorno;
+            return row;
         }
 
         public IList TransformList(IList collection)

@@ -27,8 +27,8 @@ namespace Miletia.ReportingEngine.Grid
                 foreach (var jsonFilter in jsonFilters)
                 {
                     var dataContractJsonSerializer = new DataContractJsonSerializer(typeof(GridFilters));
-                    var afilterMemoryStream = new MemoryStream(Encoding.UTF8.GetBytes(jsonFilter));
-                    gridFilters = dataContractJsonSerializer.ReadObject(afilterMemoryStream) as GridFilters;
+                    var filterMemoryStream = new MemoryStream(Encoding.UTF8.GetBytes(jsonFilter));
+                    gridFilters = dataContractJsonSerializer.ReadObject(filterMemoryStream) as GridFilters;
                 }
             }
 

@@ -41,8 +41,8 @@ namespace Miletia.Manager.AutomaticPolicies.Action
                     case TriggerType.AgentChanged:
                         if (triggerData is MultipleAgentChangedTriggerData)
                         {
-                            var mutipleAgentChangedTriggerData = triggerData as MultipleAgentChangedTriggerData;
-                            command = PrepareCommandDeployRule(recipe, mutipleAgentChangedTriggerData.AgentsList.ToArray());
+                            var multipleAgentChangedTriggerData = triggerData as MultipleAgentChangedTriggerData;
+                            command = PrepareCommandDeployRule(recipe, multipleAgentChangedTriggerData.AgentsList.ToArray());
                         }
                         else if (triggerData is AgentChangedTriggerData)
                         {

@@ -131,7 +131,7 @@ namespace Miletia.Manager.AutomaticPolicies.Tools {
 
                             var fileUploaded        = notifications.Count(x => x.Type == TriggerType.DeviceFileUploaded);
                             var templateCreated     = notifications.Count(x => x.Type == TriggerType.DeviceTemplateCreated);
-                            var templateModifed     = notifications.Count(x => x.Type == TriggerType.DeviceTemplateModified);
+                            var templateModified    = notifications.Count(x => x.Type == TriggerType.DeviceTemplateModified);
 
                             AddNotificationItem(writer, "cid:file", "files uploaded", fileUploaded);
                             AddSpaceBetweenItem(writer);
@@ -139,7 +139,7 @@ namespace Miletia.Manager.AutomaticPolicies.Tools {
                             AddNotificationItem(writer, "cid:template", "templates created", templateCreated);
                             AddSpaceBetweenItem(writer, true);
 
-                            AddNotificationItem(writer, "cid:template", "templates changed", templateModifed, true);
+                            AddNotificationItem(writer, "cid:template", "templates changed", templateModified, true);
                             EndNotificationContainerLine(writer);
                              
                             AddNotificationDetailItems(writer, modifiedTemplates, "Templates Modified", "cid:template");
@@ -767,9 +767,9 @@ namespace Miletia.Manager.AutomaticPolicies.Tools {
             {
                 // Only a result held as a List<ResultValue> is read. Any other result type gives
                 // an empty string.
-                if (res.Result.Result is System.Collections.Generic.List<ResultValue> lres)
+                if (res.Result.Result is System.Collections.Generic.List<ResultValue> resultValues)
                 {
-                    var last = lres.LastOrDefault();
+                    var last = resultValues.LastOrDefault();
                     if (last != null)
                     {
                         result = last.Value.ToString();
@@ -846,9 +846,9 @@ namespace Miletia.Manager.AutomaticPolicies.Tools {
                 writer.RenderEndTag();
 
                 var even = true;
-                foreach (var ct in responsesWithFailed)
+                foreach (var response in responsesWithFailed)
                 {
-                    if (ct != null)
+                    if (response != null)
                     {
                         if (even)
                         {
@@ -863,14 +863,14 @@ namespace Miletia.Manager.AutomaticPolicies.Tools {
                         writer.RenderBeginTag(HtmlTextWriterTag.Tr);
                         // When the command has no name, the text is looked up in Localization
                         // under the command's runtime type name.
-                        var name = String.IsNullOrEmpty(ct.Command.BinaryCommand.CommandName) ? Localization.Instance[ct.Command.BinaryCommand.GetType().Name] : ct.Command.BinaryCommand.CommandName;
+                        var name = String.IsNullOrEmpty(response.Command.BinaryCommand.CommandName) ? Localization.Instance[response.Command.BinaryCommand.GetType().Name] : response.Command.BinaryCommand.CommandName;
                         AddTableContent(writer, name);
                         // The red colour stays pending and is applied, together with the border
                         // styles, to the result cell rendered next, not to the name cell.
                         writer.AddStyleAttribute(HtmlTextWriterStyle.Color, "red");
                         // The response value's result is used when present. Otherwise the
                         // response's own Result is passed on.
-                        var message = ManagerCommon.GetModelMessage(ct.ResponseValue != null ? ct.ResponseValue.GetResult() : ct.Result);
+                        var message = ManagerCommon.GetModelMessage(response.ResponseValue != null ? response.ResponseValue.GetResult() : response.Result);
                         AddTableContent(writer,  message);
                         writer.RenderEndTag();
                     }

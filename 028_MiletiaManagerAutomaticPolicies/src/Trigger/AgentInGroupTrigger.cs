@@ -27,8 +27,8 @@ namespace Miletia.Manager.AutomaticPolicies.Trigger
             bool result = false;
 
             DaoFactory factory = new DaoFactory();
-            var s = factory.CreateDaoGroupManual(transaction);
-            GroupWatched = s.Get(GroupWatchedId);
+            var daoGroupManual = factory.CreateDaoGroupManual(transaction);
+            GroupWatched = daoGroupManual.Get(GroupWatchedId);
             if (GroupWatched != null && triggerData.AgentsList != null && triggerData.AgentsList.Count > 0)
             {
                 // The event only counts when agents land in the watched group itself, or in one of
@@ -65,7 +65,7 @@ namespace Miletia.Manager.AutomaticPolicies.Trigger
 
                 // A RunOnce payload always runs; otherwise the target group must lie in the
                 // recipe's scope.
-                result = triggerData.RunOnce || ScopeUtils.IsGroupInScope(triggerData.TargetGroup.Id, recipe, s);
+                result = triggerData.RunOnce || ScopeUtils.IsGroupInScope(triggerData.TargetGroup.Id, recipe, daoGroupManual);
 
                 // Agents already in scope before the move are removed, and the run is cancelled
                 // once the list empties.
@@ -74,7 +74,7 @@ namespace Miletia.Manager.AutomaticPolicies.Trigger
                     foreach (int agentId in triggerData.AgentCurrentGroupDictionary.Keys)
                     {
                         GroupManual agentCurrentGroup = triggerData.AgentCurrentGroupDictionary[agentId];
-                        if (agentCurrentGroup != null && ScopeUtils.IsGroupInScope(agentCurrentGroup.Id, recipe, s))
+                        if (agentCurrentGroup != null && ScopeUtils.IsGroupInScope(agentCurrentGroup.Id, recipe, daoGroupManual))
                         {
                             AgentPoco agentToRemove = triggerData.AgentsList.FirstOrDefault(x => x.Id == agentId);
                             if (agentToRemove != null)
@@ -99,7 +99,7 @@ namespace Miletia.Manager.AutomaticPolicies.Trigger
         public AgentInGroupTriggerData RunOnce(DaoTransaction transaction, int recipeId)
         {
             DaoFactory factory = new DaoFactory();
-            var da = factory.CreateDaoAgent(transaction);
+            var daoAgent = factory.CreateDaoAgent(transaction);
             AgentInGroupTriggerData data = null;
             List<AgentPoco> agents;
             if (GroupWatchedId > 0)
@@ -107,7 +107,7 @@ namespace Miletia.Manager.AutomaticPolicies.Trigger
                 var dao = factory.CreateDaoGroupManual(transaction);
                 GroupWatched = dao.Get(GroupWatchedId);
 
-                agents = da.GetByGroup(GroupWatched);
+                agents = daoAgent.GetByGroup(GroupWatched);
 
                 // Descendants at every depth that are manual groups are added here.
                 if (WithSubGroup)
@@ -115,7 +115,7 @@ namespace Miletia.Manager.AutomaticPolicies.Trigger
                     // The first entry is the watched group itself, whose agents are already read.
                     foreach (GroupManual child in GroupWatched.GetGroupAndAllChildren().Skip(1))
                     {
-                        agents.AddRange(da.GetByGroup(child));
+                        agents.AddRange(daoAgent.GetByGroup(child));
                     }
                 }
             }
@@ -124,13 +124,13 @@ namespace Miletia.Manager.AutomaticPolicies.Trigger
                 // Without a watched group, every agent enrolled in any group under the recipe's
                 // granted groups is collected.
                 RecipePoco recipe = factory.CreateDaoRecipe(transaction).Get(recipeId);
-                var d = factory.CreateDaoGroupManual(transaction);
+                var daoGroupManual = factory.CreateDaoGroupManual(transaction);
                 List<GroupManual> allGroup = new List<GroupManual>();
                 foreach (GroupManual group in recipe.GroupsGranted)
                 {
-                    allGroup.AddRange(d.GetAllFromGroup(group, null));
+                    allGroup.AddRange(daoGroupManual.GetAllFromGroup(group, null));
                 }
-                agents = da.GetEnrolledInGroups(allGroup)?.ToList();
+                agents = daoAgent.GetEnrolledInGroups(allGroup)?.ToList();
             }
 
             // The list is cloned so that IsRunNeeded can remove agents without touching the list

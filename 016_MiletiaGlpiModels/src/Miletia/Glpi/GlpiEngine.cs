@@ -683,9 +683,9 @@ namespace Miletia.Glpi
                     var daoIncident = _daoFactory.CreateDaoIncidentManagement(transaction);
                     // The id is written to a copy read from the database, not to the incident
                     // object passed in.
-                    var baseIm = daoIncident.Get(incident.Id);
-                    baseIm.GlpiTicketId = ticketId;
-                    daoIncident.Update(baseIm);
+                    var storedIncident = daoIncident.Get(incident.Id);
+                    storedIncident.GlpiTicketId = ticketId;
+                    daoIncident.Update(storedIncident);
 
                     //link the ticket with the computer
                     AddTicketElement(incident, ticketId);

@@ -653,28 +653,28 @@ namespace Miletia.NotificationEngine
                         var targetGroups = daoUserNotification.GetTargetGroupsForUser(user);
                         foreach (var targetGroup in targetGroups)
                         {
-                            var siblings2 = daoUserNotification.GetNotificationsByTargetGroupForUser(user, targetGroup);
-                            if (siblings2.Count > threshold)
+                            var groupSiblings = daoUserNotification.GetNotificationsByTargetGroupForUser(user, targetGroup);
+                            if (groupSiblings.Count > threshold)
                             {
-                                var notification2 = CreateNotificationWithType(transaction, siblings2[0], siblings2);
-                                if (notification2 != null)
+                                var groupNotification = CreateNotificationWithType(transaction, groupSiblings[0], groupSiblings);
+                                if (groupNotification != null)
                                 {
-                                    SpecializePublisher(transaction, user, notification2, triggerPublisherDetail.Type, triggerPublisherDetail.Id);
-                                    result.Add(notification2);
+                                    SpecializePublisher(transaction, user, groupNotification, triggerPublisherDetail.Type, triggerPublisherDetail.Id);
+                                    result.Add(groupNotification);
                                 }
                             }
                             else
                             {
                                 // Under the threshold, every group notification is expanded with
                                 // its own history.
-                                foreach (var notification in siblings2)
+                                foreach (var notification in groupSiblings)
                                 {
                                     var histories = daoUserNotification.GetHistoryNotificationsForUser(user, notification);
-                                    var notification3 = CreateNotificationWithHistory(transaction, user, notification, histories);
-                                    if (notification != null && notification3 != null)
+                                    var notificationWithHistory = CreateNotificationWithHistory(transaction, user, notification, histories);
+                                    if (notification != null && notificationWithHistory != null)
                                     {
-                                        SpecializePublisher(transaction, user, notification3, notification.PublisherType, notification.PublisherId);
-                                        result.Add(notification3);
+                                        SpecializePublisher(transaction, user, notificationWithHistory, notification.PublisherType, notification.PublisherId);
+                                        result.Add(notificationWithHistory);
                                     }
                                 }
                             }
@@ -690,11 +690,11 @@ namespace Miletia.NotificationEngine
                             var histories = daoUserNotification.GetHistoryNotificationsForUser(user, notification);
                             if (histories.Count > 0)
                             {
-                                var notification4 = CreateNotificationWithHistory(transaction, user, histories[0], histories);
-                                if (notification4 != null)
+                                var notificationWithHistory = CreateNotificationWithHistory(transaction, user, histories[0], histories);
+                                if (notificationWithHistory != null)
                                 {
-                                    SpecializePublisher(transaction, user, notification4, notification.PublisherType, notification.PublisherId);
-                                    result.Add(notification4);
+                                    SpecializePublisher(transaction, user, notificationWithHistory, notification.PublisherType, notification.PublisherId);
+                                    result.Add(notificationWithHistory);
                                 }
                             }
                         }
@@ -757,10 +757,10 @@ namespace Miletia.NotificationEngine
                 {
                     result.AddRange(notifications);
                 }
-                var notifications2 = CreateAllNotificationsWithoutRecipe(transaction, user, threshold);
-                if (notifications2.Count > 0)
+                var notificationsWithoutRecipe = CreateAllNotificationsWithoutRecipe(transaction, user, threshold);
+                if (notificationsWithoutRecipe.Count > 0)
                 {
-                    result.AddRange(notifications2);
+                    result.AddRange(notificationsWithoutRecipe);
                 }
             }
 
