@@ -27,10 +27,10 @@ namespace Miletia.ReportingEngine.Builders
         public IDictionary<string, Property> Properties;
         public string PropertyType;
 
-        public Property(Type type, bool standarRefusal, string propNameTranslationKey = null)
+        public Property(Type type, bool devicesList, string propNameTranslationKey = null)
         {
             PropertyType = type != null ? type.FullName : null;
-            DevicesList = standarRefusal;
+            DevicesList = devicesList;
             LocalizationKey = propNameTranslationKey;
             IsDateTime = (type == typeof(DateTime) || type == typeof(DateTime?));
             // Only dates and int, nullable int and Int64 can be interval filters by default; other

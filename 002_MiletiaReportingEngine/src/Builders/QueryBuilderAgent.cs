@@ -237,107 +237,107 @@ namespace Miletia.ReportingEngine.Builders
         /// </summary>
         protected override void InitializeProperties()
         {
-            devicesListProperties.Add(() => rootPoco.AgentIdentifier, new Property(typeof(Guid), standarRefusal: true, propNameTranslationKey: "QueryAgent_AgentIdentifier") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => rootPoco.AgentStartDate, new Property(typeof(DateTime), standarRefusal: true, propNameTranslationKey: "QueryAgent_AgentStartDate") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => rootPoco.CreateDate, new Property(typeof(DateTime), standarRefusal: true, propNameTranslationKey: "QueryAgent_CreateDate") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => rootPoco.CurrentTimeZone, new Property(typeof(string), standarRefusal: true, propNameTranslationKey: "QueryAgent_CurrentTimeZone") { GroupName = "OperatingSystemSettings" });
-            devicesListProperties.Add(() => rootPoco.DeviceAgentVersion, new Property(typeof(string), standarRefusal: true, propNameTranslationKey: "QueryAgent_DeviceAgentVersion") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => rootPoco.DeviceStartDate, new Property(typeof(DateTime), standarRefusal: true, propNameTranslationKey: "QueryAgent_DeviceStartDate") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => rootPoco.DisplayCurrent, new Property(null, standarRefusal: true, propNameTranslationKey: "QueryAgent_DisplayCurrent"));
-            devicesListProperties.Add(() => rootPoco.Domain, new Property(typeof(string), standarRefusal: true, propNameTranslationKey: "QueryAgent_Domain") { GroupName = "OperatingSystemSettings" });
-            devicesListProperties.Add(() => rootPoco.EnrollementDate, new Property(typeof(DateTime), standarRefusal: true, propNameTranslationKey: "QueryAgent_EnrollementDate") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => rootPoco.EnrollementState, new Property(typeof(EnrollementState), standarRefusal: false, propNameTranslationKey: "QueryAgent_EnrollementState") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => rootPoco.Inventory, new Property(null, standarRefusal: true, propNameTranslationKey: "QueryAgent_Inventory"));
-            devicesListProperties.Add(() => rootPoco.IpAddress, new Property(typeof(string), standarRefusal: true, propNameTranslationKey: "QueryAgent_IpAddress") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => rootPoco.KeyboardLanguage, new Property(typeof(string), standarRefusal: true, propNameTranslationKey: "QueryAgent_KeyboardLanguage") { GroupName = "OperatingSystemSettings" });
-            devicesListProperties.Add(() => rootPoco.LastAgentInfo, new Property(typeof(DateTime), standarRefusal: true, propNameTranslationKey: "QueryAgent_LastAgentInfo") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => rootPoco.LastInventory, new Property(typeof(DateTime), standarRefusal: true, propNameTranslationKey: "QueryAgent_LastInventory") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => rootPoco.MacAddress, new Property(typeof(string), standarRefusal: true, propNameTranslationKey: "QueryAgent_MacAddress") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => rootPoco.MachineName, new Property(typeof(string), standarRefusal: true, propNameTranslationKey: "QueryAgent_MachineName") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => rootPoco.IsInPersistance, new Property(typeof(bool), standarRefusal: true, propNameTranslationKey: "QueryAgent_IsInPersistance") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => rootPoco.NetworkAddress, new Property(typeof(string), standarRefusal: false, propNameTranslationKey: "QueryAgent_NetworkAddress") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => rootPoco.Networks, new Property(null, standarRefusal: false, propNameTranslationKey: "QueryAgent_Networks") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => rootPoco.ProductName, new Property(typeof(string), standarRefusal: true, propNameTranslationKey: "QueryAgent_ProductName") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => rootPoco.OSFamily, new Property(typeof(OSFamily), standarRefusal: false, propNameTranslationKey: "QueryAgent_OSFamily") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => rootPoco.OperatingSystemType, new Property(typeof(OperatingSystemType), standarRefusal: false, propNameTranslationKey: "QueryAgent_OperatingSystemType") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => rootPoco.PlatformVersion, new Property(typeof(string), standarRefusal: true, propNameTranslationKey: "QueryAgent_PlatformVersion") { GroupName = "OperatingSystemSettings" });
-            devicesListProperties.Add(() => rootPoco.Removed, new Property(typeof(bool), standarRefusal: false, propNameTranslationKey: "QueryAgent_Removed"));
+            devicesListProperties.Add(() => rootPoco.AgentIdentifier, new Property(typeof(Guid), devicesList: true, propNameTranslationKey: "QueryAgent_AgentIdentifier") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => rootPoco.AgentStartDate, new Property(typeof(DateTime), devicesList: true, propNameTranslationKey: "QueryAgent_AgentStartDate") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => rootPoco.CreateDate, new Property(typeof(DateTime), devicesList: true, propNameTranslationKey: "QueryAgent_CreateDate") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => rootPoco.CurrentTimeZone, new Property(typeof(string), devicesList: true, propNameTranslationKey: "QueryAgent_CurrentTimeZone") { GroupName = "OperatingSystemSettings" });
+            devicesListProperties.Add(() => rootPoco.DeviceAgentVersion, new Property(typeof(string), devicesList: true, propNameTranslationKey: "QueryAgent_DeviceAgentVersion") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => rootPoco.DeviceStartDate, new Property(typeof(DateTime), devicesList: true, propNameTranslationKey: "QueryAgent_DeviceStartDate") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => rootPoco.DisplayCurrent, new Property(null, devicesList: true, propNameTranslationKey: "QueryAgent_DisplayCurrent"));
+            devicesListProperties.Add(() => rootPoco.Domain, new Property(typeof(string), devicesList: true, propNameTranslationKey: "QueryAgent_Domain") { GroupName = "OperatingSystemSettings" });
+            devicesListProperties.Add(() => rootPoco.EnrollementDate, new Property(typeof(DateTime), devicesList: true, propNameTranslationKey: "QueryAgent_EnrollementDate") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => rootPoco.EnrollementState, new Property(typeof(EnrollementState), devicesList: false, propNameTranslationKey: "QueryAgent_EnrollementState") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => rootPoco.Inventory, new Property(null, devicesList: true, propNameTranslationKey: "QueryAgent_Inventory"));
+            devicesListProperties.Add(() => rootPoco.IpAddress, new Property(typeof(string), devicesList: true, propNameTranslationKey: "QueryAgent_IpAddress") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => rootPoco.KeyboardLanguage, new Property(typeof(string), devicesList: true, propNameTranslationKey: "QueryAgent_KeyboardLanguage") { GroupName = "OperatingSystemSettings" });
+            devicesListProperties.Add(() => rootPoco.LastAgentInfo, new Property(typeof(DateTime), devicesList: true, propNameTranslationKey: "QueryAgent_LastAgentInfo") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => rootPoco.LastInventory, new Property(typeof(DateTime), devicesList: true, propNameTranslationKey: "QueryAgent_LastInventory") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => rootPoco.MacAddress, new Property(typeof(string), devicesList: true, propNameTranslationKey: "QueryAgent_MacAddress") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => rootPoco.MachineName, new Property(typeof(string), devicesList: true, propNameTranslationKey: "QueryAgent_MachineName") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => rootPoco.IsInPersistance, new Property(typeof(bool), devicesList: true, propNameTranslationKey: "QueryAgent_IsInPersistance") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => rootPoco.NetworkAddress, new Property(typeof(string), devicesList: false, propNameTranslationKey: "QueryAgent_NetworkAddress") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => rootPoco.Networks, new Property(null, devicesList: false, propNameTranslationKey: "QueryAgent_Networks") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => rootPoco.ProductName, new Property(typeof(string), devicesList: true, propNameTranslationKey: "QueryAgent_ProductName") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => rootPoco.OSFamily, new Property(typeof(OSFamily), devicesList: false, propNameTranslationKey: "QueryAgent_OSFamily") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => rootPoco.OperatingSystemType, new Property(typeof(OperatingSystemType), devicesList: false, propNameTranslationKey: "QueryAgent_OperatingSystemType") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => rootPoco.PlatformVersion, new Property(typeof(string), devicesList: true, propNameTranslationKey: "QueryAgent_PlatformVersion") { GroupName = "OperatingSystemSettings" });
+            devicesListProperties.Add(() => rootPoco.Removed, new Property(typeof(bool), devicesList: false, propNameTranslationKey: "QueryAgent_Removed"));
             // The key is the type name "WriteFilter", and the value is the string produced by the
             // WriteFilter SQL.
-            devicesListProperties.Add(() => nameof(WriteFilter), new Property(typeof(WriteFilter), standarRefusal: true, propNameTranslationKey: "QueryAgent_WriteFilter") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => rootPoco.InformativeComment, new Property(typeof(string), standarRefusal: true, propNameTranslationKey: "QueryAgent_InformativeComment") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => rootPoco.InformativeComment2, new Property(typeof(string), standarRefusal: true, propNameTranslationKey: "QueryAgent_InformativeComment2") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => rootPoco.InformativeComment3, new Property(typeof(string), standarRefusal: true, propNameTranslationKey: "QueryAgent_InformativeComment3") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => rootPoco.InformativeComment4, new Property(typeof(string), standarRefusal: true, propNameTranslationKey: "QueryAgent_InformativeComment4") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => rootPoco.InformativeComment5, new Property(typeof(string), standarRefusal: true, propNameTranslationKey: "QueryAgent_InformativeComment5") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => nameof(LastPulse), new Property(typeof(DateTime), standarRefusal: true, propNameTranslationKey: "QueryAgent_LastPulse") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => nameof(MqttConnected), new Property(typeof(bool), standarRefusal: true, propNameTranslationKey: "QueryAgent_MqttConnected") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => nameof(WriteFilter), new Property(typeof(WriteFilter), devicesList: true, propNameTranslationKey: "QueryAgent_WriteFilter") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => rootPoco.InformativeComment, new Property(typeof(string), devicesList: true, propNameTranslationKey: "QueryAgent_InformativeComment") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => rootPoco.InformativeComment2, new Property(typeof(string), devicesList: true, propNameTranslationKey: "QueryAgent_InformativeComment2") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => rootPoco.InformativeComment3, new Property(typeof(string), devicesList: true, propNameTranslationKey: "QueryAgent_InformativeComment3") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => rootPoco.InformativeComment4, new Property(typeof(string), devicesList: true, propNameTranslationKey: "QueryAgent_InformativeComment4") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => rootPoco.InformativeComment5, new Property(typeof(string), devicesList: true, propNameTranslationKey: "QueryAgent_InformativeComment5") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => nameof(LastPulse), new Property(typeof(DateTime), devicesList: true, propNameTranslationKey: "QueryAgent_LastPulse") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => nameof(MqttConnected), new Property(typeof(bool), devicesList: true, propNameTranslationKey: "QueryAgent_MqttConnected") { GroupName = "AgentInformation" });
             // The declared type is bool, but the projection returns an int from 0 to 3. See
             // IsOnlineMySql.
-            devicesListProperties.Add(() => "IsOnline", new Property(typeof(bool), standarRefusal: true, propNameTranslationKey: "QueryAgent_IsOnline") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => "Tags", new Property(null, standarRefusal: true, propNameTranslationKey: "QueryAgent_Tags"));
-            devicesListProperties.Add(() => nameof(SentTasksQuantity), new Property(typeof(int), standarRefusal: false, propNameTranslationKey: "QueryAgent_SentTasksQuantity") { GroupName = "TasksInformation" });
-            devicesListProperties.Add(() => nameof(ProcessingTasksQuantity), new Property(typeof(int), standarRefusal: false, propNameTranslationKey: "QueryAgent_ProcessingTasksQuantity") { GroupName = "TasksInformation" });
-            devicesListProperties.Add(() => nameof(FailedTasksQuantity), new Property(typeof(int), standarRefusal: false, propNameTranslationKey: "QueryAgent_FailedTasksQuantity") { GroupName = "TasksInformation" });
-            devicesListProperties.Add(() => "IsInIncident", new Property(typeof(bool), standarRefusal: true, propNameTranslationKey: "QueryAgent_IsInIncident") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => "Groups", new Property(null, standarRefusal: true, propNameTranslationKey: "QueryAgent_Groups"));
-            devicesListProperties.Add(() => "Android", new Property(null, standarRefusal: true, propNameTranslationKey: "QueryAgent_Android"));
-            devicesListProperties.Add(() => nameof(MonitoringRuleAssignedQuantity), new Property(typeof(int), standarRefusal: true, propNameTranslationKey: "QueryAgent_MonitoringRuleAssignedQuantity") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => "MonitoringRule", new Property(null, standarRefusal: true, propNameTranslationKey: "QueryAgent_MonitoringRules"));            
+            devicesListProperties.Add(() => "IsOnline", new Property(typeof(bool), devicesList: true, propNameTranslationKey: "QueryAgent_IsOnline") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => "Tags", new Property(null, devicesList: true, propNameTranslationKey: "QueryAgent_Tags"));
+            devicesListProperties.Add(() => nameof(SentTasksQuantity), new Property(typeof(int), devicesList: false, propNameTranslationKey: "QueryAgent_SentTasksQuantity") { GroupName = "TasksInformation" });
+            devicesListProperties.Add(() => nameof(ProcessingTasksQuantity), new Property(typeof(int), devicesList: false, propNameTranslationKey: "QueryAgent_ProcessingTasksQuantity") { GroupName = "TasksInformation" });
+            devicesListProperties.Add(() => nameof(FailedTasksQuantity), new Property(typeof(int), devicesList: false, propNameTranslationKey: "QueryAgent_FailedTasksQuantity") { GroupName = "TasksInformation" });
+            devicesListProperties.Add(() => "IsInIncident", new Property(typeof(bool), devicesList: true, propNameTranslationKey: "QueryAgent_IsInIncident") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => "Groups", new Property(null, devicesList: true, propNameTranslationKey: "QueryAgent_Groups"));
+            devicesListProperties.Add(() => "Android", new Property(null, devicesList: true, propNameTranslationKey: "QueryAgent_Android"));
+            devicesListProperties.Add(() => nameof(MonitoringRuleAssignedQuantity), new Property(typeof(int), devicesList: true, propNameTranslationKey: "QueryAgent_MonitoringRuleAssignedQuantity") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => "MonitoringRule", new Property(null, devicesList: true, propNameTranslationKey: "QueryAgent_MonitoringRules"));            
 
             // These conditions must match the sub-builder registration in InitializeSubBuilders.
             if (QueryBuilderCustomField.CustomFieldColumns.HasData(currentUserId))
             {
                 // Unlike the entries around it, the translation key here is passed positionally.
-                devicesListProperties.Add(() => "CustomField", new Property(null, standarRefusal: true, "DevicesList_Groups_CustomFields"));
+                devicesListProperties.Add(() => "CustomField", new Property(null, devicesList: true, "DevicesList_Groups_CustomFields"));
             }
 
             if (QueryBuilderConformity.ConformityColumns.HasData(currentUserId))
             {
-                devicesListProperties.Add(() => "ConformityTemplate", new Property(null, standarRefusal: true, propNameTranslationKey: "QueryAgent_Conformity"));
+                devicesListProperties.Add(() => "ConformityTemplate", new Property(null, devicesList: true, propNameTranslationKey: "QueryAgent_Conformity"));
             }
 
             if (QueryBuilderMonitoringRuleDetails.MonitoringRuleColumns.HasData(currentUserId))
             {
-                devicesListProperties.Add(() => "MonitoringRuleDetails", new Property(null, standarRefusal: true, propNameTranslationKey: "MonitoringRules_OneRule"));
+                devicesListProperties.Add(() => "MonitoringRuleDetails", new Property(null, devicesList: true, propNameTranslationKey: "MonitoringRules_OneRule"));
             }
             
-            devicesListProperties.Add(() => "Plugins", new Property(null, standarRefusal: false, propNameTranslationKey: "QueryAgent_Plugins"));
-            devicesListProperties.Add(() => "DeviceSecurity", new Property(null, standarRefusal: true, propNameTranslationKey: "QueryAgent_DeviceSecurity"));
-            devicesListProperties.Add(() => "DeviceHealth", new Property(null, standarRefusal: true, propNameTranslationKey: "QueryAgent_DeviceHealth"));
-            devicesListProperties.Add(() => nameof(UsbRight), new Property(typeof(UsbRight), standarRefusal: true, propNameTranslationKey: "QueryAgent_GetUsbRights") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => "Conformity", new Property(typeof(int), standarRefusal: true, propNameTranslationKey: "QueryAgent_Conformity") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => nameof(RemoteDesktopAvailable), new Property(typeof(bool), standarRefusal: true, propNameTranslationKey: "QueryAgent_RemoteDesktopAvailable") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => nameof(SecureShellAvailable), new Property(typeof(bool), standarRefusal: true, propNameTranslationKey: "QueryAgent_SecureShellAvailable") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => nameof(TeamViewerAvailable), new Property(typeof(bool), standarRefusal: true, propNameTranslationKey: "QueryAgent_TeamViewerAvailable") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => nameof(TeamViewerClientId), new Property(typeof(string), standarRefusal: true, propNameTranslationKey: "QueryAgent_TeamViewerClientId") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => nameof(VNCInstalled), new Property(typeof(bool), standarRefusal: true, propNameTranslationKey: "QueryAgent_VNCInstalled") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => nameof(VNCAvailable), new Property(typeof(bool), standarRefusal: true, propNameTranslationKey: "QueryAgent_VNCAvailable") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => nameof(ProViewerInstalled), new Property(typeof(bool), standarRefusal: true, propNameTranslationKey: "QueryAgent_ProViewerInstalled") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => nameof(ProViewerAvailable), new Property(typeof(bool), standarRefusal: true, propNameTranslationKey: "QueryAgent_ProViewerAvailable") { GroupName = "AgentInformation" });
-            devicesListProperties.Add(() => nameof(CurrentUser), new Property(typeof(string), standarRefusal: true, propNameTranslationKey: "QueryAgent_CurrentUser") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => "Plugins", new Property(null, devicesList: false, propNameTranslationKey: "QueryAgent_Plugins"));
+            devicesListProperties.Add(() => "DeviceSecurity", new Property(null, devicesList: true, propNameTranslationKey: "QueryAgent_DeviceSecurity"));
+            devicesListProperties.Add(() => "DeviceHealth", new Property(null, devicesList: true, propNameTranslationKey: "QueryAgent_DeviceHealth"));
+            devicesListProperties.Add(() => nameof(UsbRight), new Property(typeof(UsbRight), devicesList: true, propNameTranslationKey: "QueryAgent_GetUsbRights") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => "Conformity", new Property(typeof(int), devicesList: true, propNameTranslationKey: "QueryAgent_Conformity") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => nameof(RemoteDesktopAvailable), new Property(typeof(bool), devicesList: true, propNameTranslationKey: "QueryAgent_RemoteDesktopAvailable") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => nameof(SecureShellAvailable), new Property(typeof(bool), devicesList: true, propNameTranslationKey: "QueryAgent_SecureShellAvailable") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => nameof(TeamViewerAvailable), new Property(typeof(bool), devicesList: true, propNameTranslationKey: "QueryAgent_TeamViewerAvailable") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => nameof(TeamViewerClientId), new Property(typeof(string), devicesList: true, propNameTranslationKey: "QueryAgent_TeamViewerClientId") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => nameof(VNCInstalled), new Property(typeof(bool), devicesList: true, propNameTranslationKey: "QueryAgent_VNCInstalled") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => nameof(VNCAvailable), new Property(typeof(bool), devicesList: true, propNameTranslationKey: "QueryAgent_VNCAvailable") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => nameof(ProViewerInstalled), new Property(typeof(bool), devicesList: true, propNameTranslationKey: "QueryAgent_ProViewerInstalled") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => nameof(ProViewerAvailable), new Property(typeof(bool), devicesList: true, propNameTranslationKey: "QueryAgent_ProViewerAvailable") { GroupName = "AgentInformation" });
+            devicesListProperties.Add(() => nameof(CurrentUser), new Property(typeof(string), devicesList: true, propNameTranslationKey: "QueryAgent_CurrentUser") { GroupName = "AgentInformation" });
 			// Has no translation key or group, so it is hidden from the column picker. It supplies
 			// structured user data alongside CurrentUser.
-			devicesListProperties.Add(() => nameof(CurrentUserInfo), new Property(typeof(Common.Mqtt.UserInfo), standarRefusal: false, propNameTranslationKey: null));
-			devicesListProperties.Add(() => rootPoco.RebootRequired, new Property(typeof(bool), standarRefusal: true, propNameTranslationKey: "QueryAgent_RebootRequired") { GroupName = "AgentInformation" });
+			devicesListProperties.Add(() => nameof(CurrentUserInfo), new Property(typeof(Common.Mqtt.UserInfo), devicesList: false, propNameTranslationKey: null));
+			devicesListProperties.Add(() => rootPoco.RebootRequired, new Property(typeof(bool), devicesList: true, propNameTranslationKey: "QueryAgent_RebootRequired") { GroupName = "AgentInformation" });
             
             // A status column rather than a true flag. Its value is one of the
             // PatchManagementStatus codes computed in GetPatchManagementEnabledProjection.
-            devicesListProperties.Add(() => "PatchManagementEnabled", new Property(typeof(bool), standarRefusal: true, propNameTranslationKey: "QueryAgent_PatchManagementEnabled") { GroupName = "PatchManagement" });
+            devicesListProperties.Add(() => "PatchManagementEnabled", new Property(typeof(bool), devicesList: true, propNameTranslationKey: "QueryAgent_PatchManagementEnabled") { GroupName = "PatchManagement" });
             // Like AvailableUpdates and CurrentUserInfo, this has no translation key and is not
             // shown as a selectable column.
-            devicesListProperties.Add(() => nameof(IsCheckingUpdates), new Property(typeof(bool?), standarRefusal: false, propNameTranslationKey: null));
-            devicesListProperties.Add(() => nameof(LastUpdatesCheckDate), new Property(typeof(DateTime?), standarRefusal: true, propNameTranslationKey: "QueryAgent_LastUpdatesCheckDate") { GroupName = "PatchManagement" });
-            devicesListProperties.Add(() => nameof(LastUpdatesCheckStatus), new Property(typeof(UpdatesCheckStatus?), standarRefusal: true, propNameTranslationKey: "QueryAgent_LastUpdatesCheckStatus") { GroupName = "PatchManagement" });
-            devicesListProperties.Add(() => nameof(LastUpdatesCheckError), new Property(typeof(string), standarRefusal: true, propNameTranslationKey: "QueryAgent_LastUpdatesCheckError") { GroupName = "PatchManagement" });            
-            devicesListProperties.Add(() => nameof(AvailableUpdates), new Property(typeof(AvailableUpdatesDetails), standarRefusal: false, propNameTranslationKey: null));
-            devicesListProperties.Add(() => nameof(TotalAvailableUpdates), new Property(typeof(int), standarRefusal: true, propNameTranslationKey: "QueryAgent_TotalAvailableUpdates") { GroupName = "PatchManagement" });
-            devicesListProperties.Add(() => nameof(RecommendedUpdatesAvailable), new Property(typeof(int?), standarRefusal: true, propNameTranslationKey: "QueryAgent_RecommendedUpdatesAvailable") { GroupName = "PatchManagement" });
-            devicesListProperties.Add(() => nameof(OptionalUpdatesAvailable), new Property(typeof(int?), standarRefusal: true, propNameTranslationKey: "QueryAgent_OptionalUpdatesAvailable") { GroupName = "PatchManagement" });
-            devicesListProperties.Add(() => nameof(SoftwareUpdatesAvailable), new Property(typeof(int?), standarRefusal: true, propNameTranslationKey: "QueryAgent_SoftwareUpdatesAvailable") { GroupName = "PatchManagement" });
-            devicesListProperties.Add(() => nameof(DriverUpdatesAvailable), new Property(typeof(int?), standarRefusal: true, propNameTranslationKey: "QueryAgent_DriverUpdatesAvailable") { GroupName = "PatchManagement" });
+            devicesListProperties.Add(() => nameof(IsCheckingUpdates), new Property(typeof(bool?), devicesList: false, propNameTranslationKey: null));
+            devicesListProperties.Add(() => nameof(LastUpdatesCheckDate), new Property(typeof(DateTime?), devicesList: true, propNameTranslationKey: "QueryAgent_LastUpdatesCheckDate") { GroupName = "PatchManagement" });
+            devicesListProperties.Add(() => nameof(LastUpdatesCheckStatus), new Property(typeof(UpdatesCheckStatus?), devicesList: true, propNameTranslationKey: "QueryAgent_LastUpdatesCheckStatus") { GroupName = "PatchManagement" });
+            devicesListProperties.Add(() => nameof(LastUpdatesCheckError), new Property(typeof(string), devicesList: true, propNameTranslationKey: "QueryAgent_LastUpdatesCheckError") { GroupName = "PatchManagement" });            
+            devicesListProperties.Add(() => nameof(AvailableUpdates), new Property(typeof(AvailableUpdatesDetails), devicesList: false, propNameTranslationKey: null));
+            devicesListProperties.Add(() => nameof(TotalAvailableUpdates), new Property(typeof(int), devicesList: true, propNameTranslationKey: "QueryAgent_TotalAvailableUpdates") { GroupName = "PatchManagement" });
+            devicesListProperties.Add(() => nameof(RecommendedUpdatesAvailable), new Property(typeof(int?), devicesList: true, propNameTranslationKey: "QueryAgent_RecommendedUpdatesAvailable") { GroupName = "PatchManagement" });
+            devicesListProperties.Add(() => nameof(OptionalUpdatesAvailable), new Property(typeof(int?), devicesList: true, propNameTranslationKey: "QueryAgent_OptionalUpdatesAvailable") { GroupName = "PatchManagement" });
+            devicesListProperties.Add(() => nameof(SoftwareUpdatesAvailable), new Property(typeof(int?), devicesList: true, propNameTranslationKey: "QueryAgent_SoftwareUpdatesAvailable") { GroupName = "PatchManagement" });
+            devicesListProperties.Add(() => nameof(DriverUpdatesAvailable), new Property(typeof(int?), devicesList: true, propNameTranslationKey: "QueryAgent_DriverUpdatesAvailable") { GroupName = "PatchManagement" });
             
-            devicesListProperties.Add(() => "ApplicationsGlobal", new Property(null, standarRefusal: true, propNameTranslationKey: "QueryInventory_ApplicationsInstalled"));
+            devicesListProperties.Add(() => "ApplicationsGlobal", new Property(null, devicesList: true, propNameTranslationKey: "QueryInventory_ApplicationsInstalled"));
         }
 
         /// <summary>
