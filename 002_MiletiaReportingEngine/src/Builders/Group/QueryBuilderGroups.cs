@@ -30,7 +30,7 @@ namespace Miletia.ReportingEngine.Builders.Group
     /// </summary>
     protected override IProjection GetProperty<T>(string projection)
     {
-      IProjection projection1 = (IProjection) null;
+      IProjection projection1 = null;
       switch (projection)
       {
         // The current group yields its id, while "CurrentGroupName" yields its name from the same
@@ -116,7 +116,7 @@ namespace Miletia.ReportingEngine.Builders.Group
       // The CurrentGroup join comes first because the IN test below filters on the joined group
       // alias; without the join that alias has no table to bind to.
       this.JoinAlias<T>(query, "CurrentGroup", false);
-      AgentPoco agent = (AgentPoco) null;
+      AgentPoco agent = null;
       // When the query root is AgentPoco the group is reached through the root alias, otherwise
       // through an alias named "agent". Both compare the device's group reference, not the joined
       // group row, so a device with no group is seen as null here.
@@ -129,7 +129,7 @@ namespace Miletia.ReportingEngine.Builders.Group
         // not.
         if (hasUnassigned)
           return;
-        query.UnderlyingCriteria.Add((ICriterion) Restrictions.IsNotNull((IProjection) groupRestriction));
+        query.UnderlyingCriteria.Add(Restrictions.IsNotNull(groupRestriction));
       }
       else
       {
@@ -140,16 +140,16 @@ namespace Miletia.ReportingEngine.Builders.Group
         // match no grouped device at all.
         if (!hasUnassigned)
         {
-          query.UnderlyingCriteria.Add((ICriterion) inExpression);
+          query.UnderlyingCriteria.Add(inExpression);
         }
         else
         {
           // With unassigned devices allowed, a device passes if its group is in the list or it has
           // no group at all.
           Junction disjunction = Restrictions.Disjunction();
-          disjunction.Add((ICriterion) inExpression);
-          disjunction.Add((ICriterion) Restrictions.IsNull((IProjection) groupRestriction));
-          query.UnderlyingCriteria.Add((ICriterion) disjunction);
+          disjunction.Add(inExpression);
+          disjunction.Add(Restrictions.IsNull(groupRestriction));
+          query.UnderlyingCriteria.Add(disjunction);
         }
       }
     }
@@ -160,14 +160,14 @@ namespace Miletia.ReportingEngine.Builders.Group
     /// </summary>
     private IProjection GetGroupProjection<T>()
     {
-      GroupManual group = (GroupManual) null;
-      return (IProjection) Projections.Property<T>((Expression<Func<T, object>>) (x => (object) group.Id));
+      GroupManual group = null;
+      return Projections.Property<T>((Expression<Func<T, object>>) (x => (object) group.Id));
     }
 
     private IProjection GetGroupNameProjection<T>()
     {
-      GroupManual group = (GroupManual) null;
-      return (IProjection) Projections.Property<T>((Expression<Func<T, object>>) (x => group.Name));
+      GroupManual group = null;
+      return Projections.Property<T>((Expression<Func<T, object>>) (x => group.Name));
     }
 
     /// <summary>
@@ -176,86 +176,86 @@ namespace Miletia.ReportingEngine.Builders.Group
     /// </summary>
     private IProjection GetGroupLevel1Projection<T>()
     {
-      GroupManual group1 = (GroupManual) null;
-      return (IProjection) Projections.Property<T>((Expression<Func<T, object>>) (x => group1.Name));
+      GroupManual group1 = null;
+      return Projections.Property<T>((Expression<Func<T, object>>) (x => group1.Name));
     }
 
     private IProjection GetGroupLevel1IdProjection<T>()
     {
-      GroupManual group1 = (GroupManual) null;
-      return (IProjection) Projections.Property<T>((Expression<Func<T, object>>) (x => (object) group1.Id));
+      GroupManual group1 = null;
+      return Projections.Property<T>((Expression<Func<T, object>>) (x => (object) group1.Id));
     }
 
     private IProjection GetGroupLevel2Projection<T>()
     {
-      GroupManual group2 = (GroupManual) null;
-      return (IProjection) Projections.Property<T>((Expression<Func<T, object>>) (x => group2.Name));
+      GroupManual group2 = null;
+      return Projections.Property<T>((Expression<Func<T, object>>) (x => group2.Name));
     }
 
     private IProjection GetGroupLevel2IdProjection<T>()
     {
-      GroupManual group2 = (GroupManual) null;
-      return (IProjection) Projections.Property<T>((Expression<Func<T, object>>) (x => (object) group2.Id));
+      GroupManual group2 = null;
+      return Projections.Property<T>((Expression<Func<T, object>>) (x => (object) group2.Id));
     }
 
     private IProjection GetGroupLevel3Projection<T>()
     {
-      GroupManual group3 = (GroupManual) null;
-      return (IProjection) Projections.Property<T>((Expression<Func<T, object>>) (x => group3.Name));
+      GroupManual group3 = null;
+      return Projections.Property<T>((Expression<Func<T, object>>) (x => group3.Name));
     }
 
     private IProjection GetGroupLevel3IdProjection<T>()
     {
-      GroupManual group3 = (GroupManual) null;
-      return (IProjection) Projections.Property<T>((Expression<Func<T, object>>) (x => (object) group3.Id));
+      GroupManual group3 = null;
+      return Projections.Property<T>((Expression<Func<T, object>>) (x => (object) group3.Id));
     }
 
     private IProjection GetGroupLevel4Projection<T>()
     {
-      GroupManual group4 = (GroupManual) null;
-      return (IProjection) Projections.Property<T>((Expression<Func<T, object>>) (x => group4.Name));
+      GroupManual group4 = null;
+      return Projections.Property<T>((Expression<Func<T, object>>) (x => group4.Name));
     }
 
     private IProjection GetGroupLevel4IdProjection<T>()
     {
-      GroupManual group4 = (GroupManual) null;
-      return (IProjection) Projections.Property<T>((Expression<Func<T, object>>) (x => (object) group4.Id));
+      GroupManual group4 = null;
+      return Projections.Property<T>((Expression<Func<T, object>>) (x => (object) group4.Id));
     }
 
     private IProjection GetGroupLevel5Projection<T>()
     {
-      GroupManual group5 = (GroupManual) null;
-      return (IProjection) Projections.Property<T>((Expression<Func<T, object>>) (x => group5.Name));
+      GroupManual group5 = null;
+      return Projections.Property<T>((Expression<Func<T, object>>) (x => group5.Name));
     }
 
     private IProjection GetGroupLevel5IdProjection<T>()
     {
-      GroupManual group5 = (GroupManual) null;
-      return (IProjection) Projections.Property<T>((Expression<Func<T, object>>) (x => (object) group5.Id));
+      GroupManual group5 = null;
+      return Projections.Property<T>((Expression<Func<T, object>>) (x => (object) group5.Id));
     }
 
     private IProjection GetGroupLevel6Projection<T>()
     {
-      GroupManual group6 = (GroupManual) null;
-      return (IProjection) Projections.Property<T>((Expression<Func<T, object>>) (x => group6.Name));
+      GroupManual group6 = null;
+      return Projections.Property<T>((Expression<Func<T, object>>) (x => group6.Name));
     }
 
     private IProjection GetGroupLevel6IdProjection<T>()
     {
-      GroupManual group6 = (GroupManual) null;
-      return (IProjection) Projections.Property<T>((Expression<Func<T, object>>) (x => (object) group6.Id));
+      GroupManual group6 = null;
+      return Projections.Property<T>((Expression<Func<T, object>>) (x => (object) group6.Id));
     }
 
     private IProjection GetGroupLevel7Projection<T>()
     {
-      GroupManual group7 = (GroupManual) null;
-      return (IProjection) Projections.Property<T>((Expression<Func<T, object>>) (x => group7.Name));
+      GroupManual group7 = null;
+      return Projections.Property<T>((Expression<Func<T, object>>) (x => group7.Name));
     }
 
     private IProjection GetGroupLevel7IdProjection<T>()
     {
-      GroupManual group7 = (GroupManual) null;
-      return (IProjection) Projections.Property<T>((Expression<Func<T, object>>) (x => (object) group7.Id));
+      GroupManual group7 = null;
+      return Projections.Property<T>((Expression<Func<T, object>>) (x => (object) group7.Id));
     }
 
     /// <summary>
@@ -299,8 +299,8 @@ namespace Miletia.ReportingEngine.Builders.Group
     /// </summary>
     private void JoinGroup<T>(IQueryOver<T, T> query) where T : Miletia.Manager.Common.Domain.Common.Entity
     {
-      AgentPoco agent = (AgentPoco) null;
-      GroupManual group = (GroupManual) null;
+      AgentPoco agent = null;
+      GroupManual group = null;
       // Join from the root alias when the query is over AgentPoco; for any other root the join
       // path starts at an alias named "agent", which that query must already define.
       if (typeof (T) == typeof (AgentPoco))
@@ -314,8 +314,8 @@ namespace Miletia.ReportingEngine.Builders.Group
     /// </summary>
     private void JoinGroupLevel1<T>(IQueryOver<T, T> query) where T : Miletia.Manager.Common.Domain.Common.Entity
     {
-      AgentPoco agent = (AgentPoco) null;
-      GroupManual group1 = (GroupManual) null;
+      AgentPoco agent = null;
+      GroupManual group1 = null;
       if (typeof (T) == typeof (AgentPoco))
         query.JoinAlias((Expression<Func<object>>) (() => (object) this.rootPoco.GroupLevel1), (Expression<Func<object>>) (() => (object) group1), JoinType.LeftOuterJoin);
       else
@@ -324,8 +324,8 @@ namespace Miletia.ReportingEngine.Builders.Group
 
     private void JoinGroupLevel2<T>(IQueryOver<T, T> query) where T : Miletia.Manager.Common.Domain.Common.Entity
     {
-      AgentPoco agent = (AgentPoco) null;
-      GroupManual group2 = (GroupManual) null;
+      AgentPoco agent = null;
+      GroupManual group2 = null;
       if (typeof (T) == typeof (AgentPoco))
         query.JoinAlias((Expression<Func<object>>) (() => (object) this.rootPoco.GroupLevel2), (Expression<Func<object>>) (() => (object) group2), JoinType.LeftOuterJoin);
       else
@@ -334,8 +334,8 @@ namespace Miletia.ReportingEngine.Builders.Group
 
     private void JoinGroupLevel3<T>(IQueryOver<T, T> query) where T : Miletia.Manager.Common.Domain.Common.Entity
     {
-      AgentPoco agent = (AgentPoco) null;
-      GroupManual group3 = (GroupManual) null;
+      AgentPoco agent = null;
+      GroupManual group3 = null;
       if (typeof (T) == typeof (AgentPoco))
         query.JoinAlias((Expression<Func<object>>) (() => (object) this.rootPoco.GroupLevel3), (Expression<Func<object>>) (() => (object) group3), JoinType.LeftOuterJoin);
       else
@@ -344,8 +344,8 @@ namespace Miletia.ReportingEngine.Builders.Group
 
     private void JoinGroupLevel4<T>(IQueryOver<T, T> query) where T : Miletia.Manager.Common.Domain.Common.Entity
     {
-      AgentPoco agent = (AgentPoco) null;
-      GroupManual group4 = (GroupManual) null;
+      AgentPoco agent = null;
+      GroupManual group4 = null;
       if (typeof (T) == typeof (AgentPoco))
         query.JoinAlias((Expression<Func<object>>) (() => (object) this.rootPoco.GroupLevel4), (Expression<Func<object>>) (() => (object) group4), JoinType.LeftOuterJoin);
       else
@@ -354,8 +354,8 @@ namespace Miletia.ReportingEngine.Builders.Group
 
     private void JoinGroupLevel5<T>(IQueryOver<T, T> query) where T : Miletia.Manager.Common.Domain.Common.Entity
     {
-      AgentPoco agent = (AgentPoco) null;
-      GroupManual group5 = (GroupManual) null;
+      AgentPoco agent = null;
+      GroupManual group5 = null;
       if (typeof (T) == typeof (AgentPoco))
         query.JoinAlias((Expression<Func<object>>) (() => (object) this.rootPoco.GroupLevel5), (Expression<Func<object>>) (() => (object) group5), JoinType.LeftOuterJoin);
       else
@@ -364,8 +364,8 @@ namespace Miletia.ReportingEngine.Builders.Group
 
     private void JoinGroupLevel6<T>(IQueryOver<T, T> query) where T : Miletia.Manager.Common.Domain.Common.Entity
     {
-      AgentPoco agent = (AgentPoco) null;
-      GroupManual group6 = (GroupManual) null;
+      AgentPoco agent = null;
+      GroupManual group6 = null;
       if (typeof (T) == typeof (AgentPoco))
         query.JoinAlias((Expression<Func<object>>) (() => (object) this.rootPoco.GroupLevel6), (Expression<Func<object>>) (() => (object) group6), JoinType.LeftOuterJoin);
       else
@@ -374,8 +374,8 @@ namespace Miletia.ReportingEngine.Builders.Group
 
     private void JoinGroupLevel7<T>(IQueryOver<T, T> query) where T : Miletia.Manager.Common.Domain.Common.Entity
     {
-      AgentPoco agent = (AgentPoco) null;
-      GroupManual group7 = (GroupManual) null;
+      AgentPoco agent = null;
+      GroupManual group7 = null;
       if (typeof (T) == typeof (AgentPoco))
         query.JoinAlias((Expression<Func<object>>) (() => (object) this.rootPoco.GroupLevel7), (Expression<Func<object>>) (() => (object) group7), JoinType.LeftOuterJoin);
       else
