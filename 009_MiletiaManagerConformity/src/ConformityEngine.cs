@@ -569,7 +569,6 @@ namespace Miletia.Manager.Conformity
                 var resultInverseOfOperation = property.Comparator == ConformityOperatorType.Unknown ||
                                                property.Comparator == ConformityOperatorType.NotEqual ||
                                                property.Comparator == ConformityOperatorType.Different;
-                // Bug #6087
                 result = new ConformityResultValue
                          {
                              Result = resultInverseOfOperation,
