@@ -30,63 +30,63 @@ namespace Miletia.ReportingEngine.Builders.Group
     /// </summary>
     protected override IProjection GetProperty<T>(string projection)
     {
-      IProjection projection1 = null;
+      IProjection result = null;
       switch (projection)
       {
         // The current group yields its id, while "CurrentGroupName" yields its name from the same
         // alias.
         case "CurrentGroup":
-          projection1 = this.GetGroupProjection<T>();
+          result = this.GetGroupProjection<T>();
           break;
         case "CurrentGroupName":
-          projection1 = this.GetGroupNameProjection<T>();
+          result = this.GetGroupNameProjection<T>();
           break;
         // The bare level key gives the group name and the ".Id" key gives its id; both read the
         // one alias joined for that level.
         case "GroupLevel1":
-          projection1 = this.GetGroupLevel1Projection<T>();
+          result = this.GetGroupLevel1Projection<T>();
           break;
         case "GroupLevel1.Id":
-          projection1 = this.GetGroupLevel1IdProjection<T>();
+          result = this.GetGroupLevel1IdProjection<T>();
           break;
         case "GroupLevel2":
-          projection1 = this.GetGroupLevel2Projection<T>();
+          result = this.GetGroupLevel2Projection<T>();
           break;
         case "GroupLevel2.Id":
-          projection1 = this.GetGroupLevel2IdProjection<T>();
+          result = this.GetGroupLevel2IdProjection<T>();
           break;
         case "GroupLevel3":
-          projection1 = this.GetGroupLevel3Projection<T>();
+          result = this.GetGroupLevel3Projection<T>();
           break;
         case "GroupLevel3.Id":
-          projection1 = this.GetGroupLevel3IdProjection<T>();
+          result = this.GetGroupLevel3IdProjection<T>();
           break;
         case "GroupLevel4":
-          projection1 = this.GetGroupLevel4Projection<T>();
+          result = this.GetGroupLevel4Projection<T>();
           break;
         case "GroupLevel4.Id":
-          projection1 = this.GetGroupLevel4IdProjection<T>();
+          result = this.GetGroupLevel4IdProjection<T>();
           break;
         case "GroupLevel5":
-          projection1 = this.GetGroupLevel5Projection<T>();
+          result = this.GetGroupLevel5Projection<T>();
           break;
         case "GroupLevel5.Id":
-          projection1 = this.GetGroupLevel5IdProjection<T>();
+          result = this.GetGroupLevel5IdProjection<T>();
           break;
         case "GroupLevel6":
-          projection1 = this.GetGroupLevel6Projection<T>();
+          result = this.GetGroupLevel6Projection<T>();
           break;
         case "GroupLevel6.Id":
-          projection1 = this.GetGroupLevel6IdProjection<T>();
+          result = this.GetGroupLevel6IdProjection<T>();
           break;
         case "GroupLevel7":
-          projection1 = this.GetGroupLevel7Projection<T>();
+          result = this.GetGroupLevel7Projection<T>();
           break;
         case "GroupLevel7.Id":
-          projection1 = this.GetGroupLevel7IdProjection<T>();
+          result = this.GetGroupLevel7IdProjection<T>();
           break;
       }
-      return projection1;
+      return result;
     }
 
     /// <summary>
