@@ -151,9 +151,9 @@ namespace Miletia.AndroidDevicesManagement
                 throw new ArgumentException("Unable to retrieve the HTTPS endpoint");
             }
 
-            _logger = Logger.GetLogger(this, "Android");
-            _callbackUrl = new Uri(httpsEndPoint, "/AndroidDevicesManagement/RegistrationCallback");
-            _pushEndPoint = new Uri(httpsEndPoint, "/AndroidDevicesManagement/PushNotification");
+            _logger = Logger.GetLogger(this, AndroidConstants.ANDROID_LOGGER_NAME);
+            _callbackUrl = new Uri(httpsEndPoint, AndroidConstants.SIGNUP_URL_CALLBACK_PATH);
+            _pushEndPoint = new Uri(httpsEndPoint, AndroidConstants.PUSH_URL_PATH);
             _applicationsIframeUrl = httpsEndPoint;
             _project = new Project();
             _logger.Info("Credential loaded for project: " + _project.Identifier);
@@ -179,7 +179,7 @@ namespace Miletia.AndroidDevicesManagement
 
         string IDaoExtension.Name
         {
-            get { return "Android Engine"; }
+            get { return AndroidConstants.ANDROID_ENGINE_NAME; }
         }
 
         bool IDaoExtension.RunSynchronously
@@ -201,14 +201,14 @@ namespace Miletia.AndroidDevicesManagement
             try
             {
                 var daoManagerConfiguration = _daoAndroidFactory.CreateDaoManagerConfiguration(daoTransaction);
-                if (!daoManagerConfiguration.RetrieveConfig<bool>("Android.IsEnabled"))
+                if (!daoManagerConfiguration.RetrieveConfig<bool>(AndroidConstants.DBCONFIG_ENABLED_FEATURE))
                 {
                     _logger.Info("Android feature is not enabled");
                 }
                 else
                 {
                     var installationType = daoManagerConfiguration.RetrieveConfig<InstallationType>("GLOBAL.INSTALLATION_TYPE");
-                    var cleanNotificationQueueOnStart = daoManagerConfiguration.RetrieveConfig<bool>("Android.CleanNotificationQueueOnStart");
+                    var cleanNotificationQueueOnStart = daoManagerConfiguration.RetrieveConfig<bool>(AndroidConstants.DBCONFIG_CLEAN_NOTIFICATION_QUEUE_ON_START);
                     Start(daoTransaction, installationType, cleanNotificationQueueOnStart);
                 }
 

@@ -48,7 +48,7 @@ public class NotificationQueue
 
     private NotificationQueue(NotificationQueueConfiguration config)
     {
-        _logger = Logger.GetLogger(this, "Android");
+        _logger = Logger.GetLogger(this, AndroidConstants.ANDROID_LOGGER_NAME);
 
         _androidEngine = config.Engine;
         _daoAndroidFactory = config.DaoFactory;
@@ -142,7 +142,7 @@ public class NotificationQueue
             }
 
             _dequeueRunning = true;
-            _queueThread = ThreadManager.CreateThread(Dequeue, "Android_Notification_Dequeue", true);
+            _queueThread = ThreadManager.CreateThread(Dequeue, AndroidConstants.ANDROID_NOTIFICATION_QUEUE, true);
             _queueThread.Start();
         }
     }

@@ -17,15 +17,15 @@ internal class Project : IProject
     /// </summary>
     internal Project()
     {
-        var info = new FileInfo(AndroidEngine.MapPath(Path.Combine("bin", "googleapis-oauth.json")));
+        var info = new FileInfo(AndroidEngine.MapPath(Path.Combine("bin", AndroidConstants.GOOGLE_OAUTH_KEY_FILE)));
         if (!info.Exists) throw new FileNotFoundException($"The credential file {info.FullName} could not be found.", info.FullName);
 
         GoogleCredential credential;
         using (var stream = info.OpenRead())
         {
             credential = GoogleCredential.FromStream(stream).CreateScoped(
-                "https://www.googleapis.com/auth/androidmanagement",
-                "https://www.googleapis.com/auth/pubsub");
+                AndroidConstants.ANDROID_MANAGEMENT_SCOPE,
+                AndroidConstants.PUB_SUB_SCOPE);
         }
 
         // Only service-account credentials are accepted, since Identifier reads ProjectId from

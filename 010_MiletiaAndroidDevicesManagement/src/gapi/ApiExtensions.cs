@@ -10,7 +10,7 @@ namespace Miletia.AndroidDevicesManagement.gapi
 {
     internal static class ApiExtensions
     {
-        private static readonly ILogger _logger = Logger.GetLogger(typeof(ApiExtensions), "Android");
+        private static readonly ILogger _logger = Logger.GetLogger(typeof(ApiExtensions), AndroidConstants.ANDROID_LOGGER_NAME);
 
         /// <summary>
         /// The capture excludes slashes, so exactly one segment may follow "enterprises/"; a name

@@ -21,7 +21,7 @@ namespace Miletia.AndroidDevicesManagement.gapi.connectors
         public ApplicationsConnector(IProject project)
             : base(project)
         {
-            _logger = Logger.GetLogger(this, "Android");
+            _logger = Logger.GetLogger(this, AndroidConstants.ANDROID_LOGGER_NAME);
         }
 
         /// <summary>

@@ -50,7 +50,7 @@ namespace Miletia.AndroidDevicesManagement.gapi.connectors
 			if (project == null) throw new ArgumentNullException(nameof(project));
 
 			this._project = project;
-			this._logger = Logger.GetLogger(this, "Android");
+			this._logger = Logger.GetLogger(this, AndroidConstants.ANDROID_LOGGER_NAME);
 		}
 
 		protected T Put<T>(string url, IDictionary<string, object> parameters = null, HttpContent content = null)
@@ -189,7 +189,7 @@ namespace Miletia.AndroidDevicesManagement.gapi.connectors
 						googleRequestError.Message = rawErrorResult.Error.Message;
 					}
 
-					return new GoogleApiException("Android Management")
+					return new GoogleApiException(AndroidConstants.ANDROID_MANAGEMENT_SERVICE_NAME)
 					{
 						HttpStatusCode = httpResponseMessage.StatusCode,
 						Error = googleRequestError

@@ -28,7 +28,7 @@ namespace Miletia.AndroidDevicesManagement.gapi.connectors
 		public DevicesConnector(IProject project) 
 			: base(project)
 		{
-			this._logger = Logger.GetLogger(this, "Android");
+			this._logger = Logger.GetLogger(this, AndroidConstants.ANDROID_LOGGER_NAME);
 		}
 
 		/// <summary>

@@ -31,7 +31,7 @@ namespace Miletia.AndroidDevicesManagement.gapi.connectors
         public EnterprisesConnector(IProject project)
             : base(project)
         {
-            _logger = Logger.GetLogger(this, "Android");
+            _logger = Logger.GetLogger(this, AndroidConstants.ANDROID_LOGGER_NAME);
         }
 
         #endregion

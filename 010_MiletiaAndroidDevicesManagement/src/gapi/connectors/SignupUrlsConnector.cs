@@ -25,7 +25,7 @@ namespace Miletia.AndroidDevicesManagement.gapi.connectors
         public SignupUrlsConnector(IProject project)
             : base(project)
         {
-            _logger = Logger.GetLogger(this, "Android");
+            _logger = Logger.GetLogger(this, AndroidConstants.ANDROID_LOGGER_NAME);
         }
 
         #endregion

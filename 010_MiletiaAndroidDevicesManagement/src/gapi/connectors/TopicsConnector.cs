@@ -27,7 +27,7 @@ namespace Miletia.AndroidDevicesManagement.gapi.connectors
         public TopicsConnector(IProject project)
             : base(project)
         {
-            _logger = Logger.GetLogger(this, "Android");
+            _logger = Logger.GetLogger(this, AndroidConstants.ANDROID_LOGGER_NAME);
         }
 
         #endregion

@@ -19,7 +19,7 @@ namespace Miletia.AndroidDevicesManagement.gapi.connectors
 
         public WebTokensConnector(IProject project) : base(project)
         {
-            _logger = Logger.GetLogger(this, "Android");
+            _logger = Logger.GetLogger(this, AndroidConstants.ANDROID_LOGGER_NAME);
         }
 
         /// <summary>
