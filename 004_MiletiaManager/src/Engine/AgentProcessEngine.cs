@@ -353,8 +353,8 @@ namespace Miletia.Manager.Engine
                 if (agentInfo != null)
                 {
 
-                    // Changement de numéro d'agent : #22841
-                    // #22812 (dans cas indémentiel où l'agent a du reset son GUID de manière impromptu 
+                    // Changement de numéro d'agent
+                    // (dans cas indémentiel où l'agent a du reset son GUID de manière impromptu 
                     // dans des termes moins techniques : agent fait hello avec son nouveau GUID, mais on l'a déjà enrolé comme depuis longtemps,
                     // on va le promouvoir à son nouveau GUID (qu'il croit actuel vu qu'il a reset le bidule), 
                     // du coup il envoie immédiatement un hello avec son ancien GUID depuis le service
@@ -480,7 +480,7 @@ namespace Miletia.Manager.Engine
 
         private void UpdateAutomaticAgentPulse(AgentPoco agent)
         {
-            // Update agent automatic pulse => because we reced pulse even when we aren't connected, so the calculation algorithm isn't correct - see US#7643
+            // Update agent automatic pulse => because we reced pulse even when we aren't connected, so the calculation algorithm isn't correct
             if (!string.IsNullOrEmpty(agent.DeviceAgentVersion) && System.Version.TryParse(agent.DeviceAgentVersion, out var version) && version != null && version.CompareTo(new Version(2, 6, 1, 0)) >= 0)
             {
                 int pulseFrequency = 0;
@@ -755,7 +755,7 @@ namespace Miletia.Manager.Engine
         /// <param name="agent">The agent source.</param>
         private void ChangeReceivedCommandsState(DaoTransaction transaction, AgentPoco agent)
         {
-            // #9953 / stoppage des tâches en attente
+            // stoppage des tâches en attente
             // actuellement sauf pour EWF
             if (agent.WriteFilterState && agent.WriteFilterType == "EWF")
                 return;
