@@ -25,11 +25,11 @@ namespace Miletia.ConnectionLauncher
       try
       {
         Logger.GetLogger(typeof (Program)).Info("Start Connection Launcher");
-        Logger.GetLogger(typeof (Program)).Debug("args.Lenght = {0}", (object) args.Length);
+        Logger.GetLogger(typeof (Program)).Debug("args.Lenght = {0}", args.Length);
         if (args.Length == 2)
         {
-          Logger.GetLogger(typeof (Program)).Debug("args[0] = {0}", (object) args[0]);
-          Logger.GetLogger(typeof (Program)).Debug("args[1] = {0}", (object) args[1]);
+          Logger.GetLogger(typeof (Program)).Debug("args[0] = {0}", args[0]);
+          Logger.GetLogger(typeof (Program)).Debug("args[1] = {0}", args[1]);
           bool tray = false;
           // Loops until a tray process exists; each failed check launches the tray and waits 5
           // seconds, so a tray that never starts keeps this loop running.
@@ -53,9 +53,9 @@ namespace Miletia.ConnectionLauncher
     private static void LaunchTray()
     {
       string path1 = Utils.SetCurrentDirectoryFromAssembly();
-      string path2 = string.Format("{0}.exe", (object) OemConfiguration.NotificationTrayName);
+      string path2 = string.Format("{0}.exe", OemConfiguration.NotificationTrayName);
       string fileName = Path.Combine(path1, path2);
-      Logger.GetLogger(typeof (Program)).Info("Launch tray: {0}", (object) fileName);
+      Logger.GetLogger(typeof (Program)).Info("Launch tray: {0}", fileName);
       Process.Start(fileName);
       // Gives the tray time to appear in the process list before the next check.
       Thread.Sleep(5000);
@@ -84,7 +84,7 @@ namespace Miletia.ConnectionLauncher
     private static void ConnectToIpcServer(string connectionName, string connectionType)
     {
       Logger.GetLogger(typeof (Program)).Debug("ConnectToIpcServer");
-      IpcChannel ipcChannel = (IpcChannel) null;
+      IpcChannel ipcChannel = null;
       try
       {
         BinaryServerFormatterSinkProvider formatterSinkProvider = new BinaryServerFormatterSinkProvider();
@@ -95,23 +95,23 @@ namespace Miletia.ConnectionLauncher
         string str = WindowsIdentity.GetCurrent().Name;
         // The unique portName lets several launchers run at once without clashing on the local
         // pipe; authorizedGroup limits callers to the current user.
-        ipcChannel = new IpcChannel((IDictionary) new Hashtable()
+        ipcChannel = new IpcChannel(new Hashtable()
         {
           {
-            (object) "authorizedGroup",
-            (object) str
+            "authorizedGroup",
+            str
           },
           {
-            (object) "name",
-            (object) "Miletia.ConnectionLauncher.IpcServer"
+            "name",
+            "Miletia.ConnectionLauncher.IpcServer"
           },
           {
-            (object) "portName",
-            (object) ("Miletia.ConnectionLauncher.IpcServer" + Guid.NewGuid().ToString())
+            "portName",
+            "Miletia.ConnectionLauncher.IpcServer" + Guid.NewGuid().ToString()
           }
-        }, (IClientChannelSinkProvider) clientSinkProvider, (IServerChannelSinkProvider) formatterSinkProvider);
-        Logger.GetLogger(typeof (Program)).Debug("Register channel {0}", (object) ipcChannel.ChannelName);
-        ChannelServices.RegisterChannel((IChannel) ipcChannel, false);
+        }, clientSinkProvider, formatterSinkProvider);
+        Logger.GetLogger(typeof (Program)).Debug("Register channel {0}", ipcChannel.ChannelName);
+        ChannelServices.RegisterChannel(ipcChannel, false);
         IRemoteObject remoteObject = (IRemoteObject) Activator.GetObject(typeof (IRemoteObject), "ipc://Miletia.ConnectionLauncher.IpcServer/Miletia.ConnectionLauncher.RemotingObject");
         bool sent = false;
         InfoConnectionLauncher conenctionLauncher = new InfoConnectionLauncher();
@@ -136,7 +136,7 @@ namespace Miletia.ConnectionLauncher
           catch (RemotingException ex)
           {
             Logger.GetLogger(typeof (Program)).Warn("The server IPC is not started on the agent");
-            Logger.GetLogger(typeof (Program)).Warn((Exception) ex);
+            Logger.GetLogger(typeof (Program)).Warn(ex);
           }
           if (!sent)
             Thread.Sleep(10000);
@@ -151,7 +151,7 @@ namespace Miletia.ConnectionLauncher
         // Unregisters in every case, including after a parse failure, so the channel is never left
         // registered.
         if (ipcChannel != null)
-          ChannelServices.UnregisterChannel((IChannel) ipcChannel);
+          ChannelServices.UnregisterChannel(ipcChannel);
       }
     }
   }

@@ -252,7 +252,7 @@ namespace Miletia.Manager.Monitoring
                 {
                     // Each pass overwrites, so only the last value survives; e.g. values 3, 7, 12
                     // give "12".
-                    result = ((object)resultalert.Value).ToString();
+                    result = resultalert.Value.ToString();
                 }
             }
 

@@ -38,7 +38,7 @@ namespace Miletia.Manager.Adapter.Monitoring.MonitoringTriggers.AgentTriggers
                 {
                     // On a match, the configured ValueTrigger becomes the result, and every
                     // condition result from the alert is copied in by property name.
-                    alertResult = GetAlertResult((object)ConditionTrigger.ValueTrigger);
+                    alertResult = GetAlertResult(ConditionTrigger.ValueTrigger);
 
                     foreach (var result in alert.AlertResults) {
                         // A property repeated across the alert results may collide in the map.

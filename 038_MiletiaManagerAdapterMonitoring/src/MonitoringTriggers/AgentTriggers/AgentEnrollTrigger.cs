@@ -36,7 +36,7 @@ namespace Miletia.Manager.Adapter.Monitoring.MonitoringTriggers.AgentTriggers
 
                 // There is no filtering. Every enrollment is a hit.
                 alertResult = GetAlertResult(true);
-                alertResult.Values.Add("MachineName", (object)agent.MachineName);
+                alertResult.Values.Add("MachineName", agent.MachineName);
 
                 AddTriggerResult(alertResult);
             }

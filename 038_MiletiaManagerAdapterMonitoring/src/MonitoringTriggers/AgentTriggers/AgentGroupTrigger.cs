@@ -44,9 +44,9 @@ namespace Miletia.Manager.Adapter.Monitoring.MonitoringTriggers.AgentTriggers
                     ParamsTrigger == null            // Not configured
                     || ParamsTrigger == groupName    // New Group configured
                     );
-                alertResult.Values.Add("MachineName", (object)agent.MachineName);
-                alertResult.Values.Add("GroupName", (object)groupName);
-                alertResult.Values.Add("OldGroupName", (object)oldGroupName);
+                alertResult.Values.Add("MachineName", agent.MachineName);
+                alertResult.Values.Add("GroupName", groupName);
+                alertResult.Values.Add("OldGroupName", oldGroupName);
                 
                 AddTriggerResult(alertResult);
             }

@@ -34,7 +34,7 @@ namespace Miletia.Manager.Adapter.Monitoring.MonitoringTriggers.AgentTriggers
 
                 // Every hello counts as a hit. ParamsTrigger is not consulted.
                 alertResult = GetAlertResult(true);
-                alertResult.Values.Add("MachineName", (object)agent.MachineName);
+                alertResult.Values.Add("MachineName", agent.MachineName);
 
                 AddTriggerResult(alertResult);
             }

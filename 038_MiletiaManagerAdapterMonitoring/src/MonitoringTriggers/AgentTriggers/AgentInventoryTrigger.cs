@@ -35,7 +35,7 @@ namespace Miletia.Manager.Adapter.Monitoring.MonitoringTriggers.AgentTriggers
 
                 // There is no condition to test. Every inventory change is a hit.
                 alertResult = GetAlertResult(true);
-                alertResult.Values.Add("MachineName", (object)agent.MachineName);
+                alertResult.Values.Add("MachineName", agent.MachineName);
 
                 AddTriggerResult(alertResult);
             }
