@@ -583,8 +583,8 @@ namespace Miletia.Notification.Windows
 				if (user != null)
 				{
 					Logger.GetLogger().Debug("Get the current user, {0}", user.Name);
-					WindowsPrincipal pricipal = new WindowsPrincipal(user);
-					isAdmin = pricipal.IsInRole(WindowsBuiltInRole.Administrator);
+					WindowsPrincipal principal = new WindowsPrincipal(user);
+					isAdmin = principal.IsInRole(WindowsBuiltInRole.Administrator);
 				}
 			}
 			catch (Exception exception)

@@ -28,12 +28,12 @@ namespace Miletia.Async
         /// </summary>
         public override bool Equals<TU>(TU other)
         {
-            var otherst = other as DeviceRebootRequiredSubscription;
+            var otherSubscription = other as DeviceRebootRequiredSubscription;
 
-            return otherst != null
-                && Type == otherst.Type
-                && SessionId == otherst.SessionId
-                && DeviceIdentifier == otherst.DeviceIdentifier;
+            return otherSubscription != null
+                && Type == otherSubscription.Type
+                && SessionId == otherSubscription.SessionId
+                && DeviceIdentifier == otherSubscription.DeviceIdentifier;
         }
 
         public bool Check()

@@ -26,14 +26,14 @@ namespace Miletia.PosManager
 			{
 				PosExplorer posExplorer = new PosExplorer();
 				DeviceCollection deviceCollection = posExplorer.GetDevices();
-				List<PosDevice> pdevices = new List<PosDevice>();
+				List<PosDevice> posDevices = new List<PosDevice>();
 				bool opened = false;
 
-				foreach (DeviceInfo dv in deviceCollection)
+				foreach (DeviceInfo deviceInfo in deviceCollection)
 				{
 					try
 					{
-						pdevices.Add(posExplorer.CreateInstance(dv));
+						posDevices.Add(posExplorer.CreateInstance(deviceInfo));
 					}
 					catch (Exception ex)
 					{
@@ -41,7 +41,7 @@ namespace Miletia.PosManager
 					}
 				}
 
-				foreach (PosDevice pdevice in pdevices)
+				foreach (PosDevice posDevice in posDevices)
 				{
 					PosCommon commonPos = null;
 					PointOfServiceModel model = new PointOfServiceModel();
@@ -53,7 +53,7 @@ namespace Miletia.PosManager
 					{
 						// A device that is not a PosCommon leaves commonPos null and is left out
 						// of the result.
-						commonPos = pdevice as PosCommon;
+						commonPos = posDevice as PosCommon;
 						opened = this.ProcessPosDevice(commonPos, model);
 					}
 					catch (PosControlException ex)

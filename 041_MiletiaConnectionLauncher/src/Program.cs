@@ -52,9 +52,9 @@ namespace Miletia.ConnectionLauncher
 
     private static void LaunchTray()
     {
-      string path1 = Utils.SetCurrentDirectoryFromAssembly();
-      string path2 = string.Format("{0}.exe", OemConfiguration.NotificationTrayName);
-      string fileName = Path.Combine(path1, path2);
+      string directory = Utils.SetCurrentDirectoryFromAssembly();
+      string trayFileName = string.Format("{0}.exe", OemConfiguration.NotificationTrayName);
+      string fileName = Path.Combine(directory, trayFileName);
       Logger.GetLogger(typeof (Program)).Info("Launch tray: {0}", fileName);
       Process.Start(fileName);
       // Gives the tray time to appear in the process list before the next check.
@@ -92,14 +92,14 @@ namespace Miletia.ConnectionLauncher
         // channel.
         formatterSinkProvider.TypeFilterLevel = TypeFilterLevel.Low;
         BinaryClientFormatterSinkProvider clientSinkProvider = new BinaryClientFormatterSinkProvider();
-        string str = WindowsIdentity.GetCurrent().Name;
+        string userName = WindowsIdentity.GetCurrent().Name;
         // The unique portName lets several launchers run at once without clashing on the local
         // pipe; authorizedGroup limits callers to the current user.
         ipcChannel = new IpcChannel(new Hashtable()
         {
           {
             "authorizedGroup",
-            str
+            userName
           },
           {
             "name",

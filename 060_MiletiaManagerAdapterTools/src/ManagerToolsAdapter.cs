@@ -225,16 +225,16 @@ namespace Miletia.Manager.Adapter.Tools
                         CommandType = monitoringCommand.GetType().ToString()
                     };
 
-                    TaskPoco taskPoco2 = new TaskPoco();
+                    TaskPoco ruleTask = new TaskPoco();
                     // Tasks for plugin command or plugin script alerts are marked hidden. All
                     // other rule tasks stay visible.
                     if (monitoringCommand.Model.MonitorRules.Any(x => x.TypeAlert == MonitorRuleTypeAlert.PluginCommand ||
                                                                 x.TypeAlert == MonitorRuleTypeAlert.PluginScript))
                     {
-                        taskPoco2.Hidden = true;
+                        ruleTask.Hidden = true;
                     }
 
-                    taskPoco2.Commands.Add(commandPoco);
+                    ruleTask.Commands.Add(commandPoco);
 
 
                     DaoAgent daoAgent = daoFactory.CreateDaoAgent(daoTransaction);
@@ -271,7 +271,7 @@ namespace Miletia.Manager.Adapter.Tools
                     // the model back as success.
                     if (agentList.Count > 0)
                     {
-                        Publisher.PublishPoliciesTask(taskPoco2, agentList, daoTransaction, command.Model.RecipeId);
+                        Publisher.PublishPoliciesTask(ruleTask, agentList, daoTransaction, command.Model.RecipeId);
                     }
 
                     result = command.Model;

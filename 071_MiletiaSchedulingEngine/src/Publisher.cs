@@ -145,21 +145,21 @@ namespace Miletia.SchedulingEngine
 
             //ajout du WakeOnLan
             // si il y a déja une Command Wol dans la commandConfig, alors OptionWol n'est pas sensé existé => null
-            CommandPoco cWol = null;
+            CommandPoco wakeOnLanCommand = null;
             if (taskInfo.TaskOptionWakeUp)
             {
-                cWol = this.CreateWakeOnLanCommand();
+                wakeOnLanCommand = this.CreateWakeOnLanCommand();
                 // The wake-up command goes to index 0 so agents get it before any other command.
                 // The persistence-end command below goes last.
-                task.Commands.Insert(0, cWol);
+                task.Commands.Insert(0, wakeOnLanCommand);
             }
 
             // ajout de la command End persist
-            CommandPoco cPersist = null;
+            CommandPoco endPersistenceCommand = null;
             if (taskInfo.AddPersistantModeEndCommand)
             {
-                cPersist = this.CreateEndPersistanceTaskCommand();
-                task.Commands.Add(cPersist);
+                endPersistenceCommand = this.CreateEndPersistanceTaskCommand();
+                task.Commands.Add(endPersistenceCommand);
             }
 
             if (taskInfo.TaskOptionNotify)
@@ -475,9 +475,9 @@ namespace Miletia.SchedulingEngine
                 return;
             }
 
-            foreach (var cWol in wakeOnLanCommands)
+            foreach (var wakeOnLanCommand in wakeOnLanCommands)
             {
-                var m = cWol.BinaryCommand.Model as WakeOnLanModel;
+                var m = wakeOnLanCommand.BinaryCommand.Model as WakeOnLanModel;
                 if (m != null)
                 {
                     // Set the mac addresses to wake up
@@ -936,12 +936,12 @@ namespace Miletia.SchedulingEngine
                 }
 
                 // Cas spécial : Manage application avec type installation GUID.
-                var mamm = model as ManageApplicationModel;
-                if (mamm != null && mamm.Type != InstallType.Guid && model.RessourceId <= 0 && string.IsNullOrWhiteSpace(model.Path))
+                var manageApplicationModel = model as ManageApplicationModel;
+                if (manageApplicationModel != null && manageApplicationModel.Type != InstallType.Guid && model.RessourceId <= 0 && string.IsNullOrWhiteSpace(model.Path))
                 {
                     throw new ArgumentException("The resource id of the transfer model is not valid!", nameof(model));
                 }
-                if (mamm != null && mamm.Type == InstallType.Guid)
+                if (manageApplicationModel != null && manageApplicationModel.Type == InstallType.Guid)
                 {
                     return;
                 }
@@ -1312,13 +1312,13 @@ namespace Miletia.SchedulingEngine
         {
             // Command.Guid and WebGuid are set to the same value so responses can be traced back
             // to this command.
-            var cPersist = new EndPersistantModeCommand { Model = new EndPersistantModeModel(), WebGuid = Guid.NewGuid() };
+            var endPersistenceCommand = new EndPersistantModeCommand { Model = new EndPersistantModeModel(), WebGuid = Guid.NewGuid() };
 
             return new CommandPoco
             {
-                BinaryCommand = cPersist,
+                BinaryCommand = endPersistenceCommand,
                 CommandType = typeof(EndPersistantModeCommand).ToString(),
-                Guid = cPersist.WebGuid
+                Guid = endPersistenceCommand.WebGuid
             };
         }
     }

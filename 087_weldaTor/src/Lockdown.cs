@@ -382,10 +382,10 @@ namespace weldaTor
             // The AD helper receives the name without its domain, e.g. "CORP\jdoe" becomes "jdoe".
             if (userName.Contains("\\"))
             {
-                var tabUser = userName.Split(new[] { '\\' });
-                if (tabUser.Length > 1)
+                var userParts = userName.Split(new[] { '\\' });
+                if (userParts.Length > 1)
                 {
-                    userName = tabUser[1];
+                    userName = userParts[1];
                 }
             }
 
@@ -537,12 +537,12 @@ namespace weldaTor
                 Registry.SetValue(root, "GPOLink", "00000001", RegistryValueKind.DWord);
                 Registry.SetValue(root, "lParam", "00000000", RegistryValueKind.DWord);
 
-                var result2 = string.Format("{0}\\{1}", GetCurrentUserPath(), "Software\\Microsoft\\Windows\\CurrentVersion\\Group Policy\\Status\\GPExtensions\\{35378EAC-683F-11D2-A89A-00C04FBBCFA2}");
-                Registry.SetValue(result2, "Status", "00000000", RegistryValueKind.DWord);
-                Registry.SetValue(result2, "RsopStatus", "00000000", RegistryValueKind.DWord);
-                Registry.SetValue(result2, "PrevSlowLink", "00000000", RegistryValueKind.DWord);
-                Registry.SetValue(result2, "PrevRsopLogging", "00000001", RegistryValueKind.DWord);
-                Registry.SetValue(result2, "ForceRefreshFG", "00000000", RegistryValueKind.DWord);
+                var gpExtensionStatusPath = string.Format("{0}\\{1}", GetCurrentUserPath(), "Software\\Microsoft\\Windows\\CurrentVersion\\Group Policy\\Status\\GPExtensions\\{35378EAC-683F-11D2-A89A-00C04FBBCFA2}");
+                Registry.SetValue(gpExtensionStatusPath, "Status", "00000000", RegistryValueKind.DWord);
+                Registry.SetValue(gpExtensionStatusPath, "RsopStatus", "00000000", RegistryValueKind.DWord);
+                Registry.SetValue(gpExtensionStatusPath, "PrevSlowLink", "00000000", RegistryValueKind.DWord);
+                Registry.SetValue(gpExtensionStatusPath, "PrevRsopLogging", "00000001", RegistryValueKind.DWord);
+                Registry.SetValue(gpExtensionStatusPath, "ForceRefreshFG", "00000000", RegistryValueKind.DWord);
             }
         }
 
@@ -890,15 +890,15 @@ namespace weldaTor
                     {
                         siteCount++;
                         // Each site needs three ';'-separated fields: host, port and url.
-                        var tabTmp = site.Split(new[] { ';' });
+                        var siteFields = site.Split(new[] { ';' });
                         Registry.SetValue(string.Format("{0}{1}", @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\policies\Ratings\PICSRules\.Default\0\PRPolicy\", siteCount - 1), "PRPPolicyAttribute", authorization, RegistryValueKind.DWord);
                         Registry.SetValue(string.Format(@"{0}{1}\PRPPolicySub", @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\policies\Ratings\PICSRules\.Default\0\PRPolicy\", siteCount - 1), "PRNumURLExpressions", "00000001", RegistryValueKind.DWord);
                         Registry.SetValue(string.Format(@"{0}{1}\PRPPolicySub\0", @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\policies\Ratings\PICSRules\.Default\0\PRPolicy\", siteCount - 1), "PRBUInternetPattern", "00000001", RegistryValueKind.DWord);
                         Registry.SetValue(string.Format(@"{0}{1}\PRPPolicySub\0", @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\policies\Ratings\PICSRules\.Default\0\PRPolicy\", siteCount - 1), "PRBUNonWild", 0x12, RegistryValueKind.DWord);
                         Registry.SetValue(string.Format(@"{0}{1}\PRPPolicySub\0", @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\policies\Ratings\PICSRules\.Default\0\PRPolicy\", siteCount - 1), "PRBUSpecified", 0x31, RegistryValueKind.DWord);
-                        Registry.SetValue(string.Format(@"{0}{1}\PRPPolicySub\0", @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\policies\Ratings\PICSRules\.Default\0\PRPolicy\", siteCount - 1), "PRBUHost", tabTmp[0], RegistryValueKind.String);
-                        Registry.SetValue(string.Format(@"{0}{1}\PRPPolicySub\0", @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\policies\Ratings\PICSRules\.Default\0\PRPolicy\", siteCount - 1), "PRBUPort", tabTmp[1], RegistryValueKind.String);
-                        Registry.SetValue(string.Format(@"{0}{1}\PRPPolicySub\0", @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\policies\Ratings\PICSRules\.Default\0\PRPolicy\", siteCount - 1), "PRBUUrl", tabTmp[2], RegistryValueKind.String);
+                        Registry.SetValue(string.Format(@"{0}{1}\PRPPolicySub\0", @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\policies\Ratings\PICSRules\.Default\0\PRPolicy\", siteCount - 1), "PRBUHost", siteFields[0], RegistryValueKind.String);
+                        Registry.SetValue(string.Format(@"{0}{1}\PRPPolicySub\0", @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\policies\Ratings\PICSRules\.Default\0\PRPolicy\", siteCount - 1), "PRBUPort", siteFields[1], RegistryValueKind.String);
+                        Registry.SetValue(string.Format(@"{0}{1}\PRPPolicySub\0", @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\policies\Ratings\PICSRules\.Default\0\PRPolicy\", siteCount - 1), "PRBUUrl", siteFields[2], RegistryValueKind.String);
                     }
                 }
             }
@@ -1077,10 +1077,10 @@ namespace weldaTor
                     Thread.Sleep(10000);
                 }
 
-                var result2 = response.ResponseValue as LaunchCmdModel;
-                if (result2 != null)
+                var launchCmdModel = response.ResponseValue as LaunchCmdModel;
+                if (launchCmdModel != null)
                 {
-                    IList<byte[]> output = result2.Output;
+                    IList<byte[]> output = launchCmdModel.Output;
                     if (output.Count > 0)
                         userFull = System.Console.OutputEncoding.GetString(output[0]);
                     else
@@ -1097,11 +1097,11 @@ namespace weldaTor
 
                 LogsPlugin(string.Format("GetConnectedUser() - UserFull: {0}", userFull));
                 // split the user to rebuild the userFull without the machineName
-                var tabUser = userFull.Split(new[] { '\\' });
-                if (tabUser.Length > 1)
+                var userParts = userFull.Split(new[] { '\\' });
+                if (userParts.Length > 1)
                 {
-                    var userName = tabUser[1];
-                    var domainName = tabUser[0];
+                    var userName = userParts[1];
+                    var domainName = userParts[0];
 
                     /*
                      * If the domain is equals to computer name, user is local

@@ -1025,11 +1025,11 @@ namespace Miletia.Manager.Engine
                 port = this.EnlistmentPort;
             }
 
-            using (System.Net.Sockets.UdpClient updClient = new System.Net.Sockets.UdpClient())
+            using (System.Net.Sockets.UdpClient udpClient = new System.Net.Sockets.UdpClient())
             {
-                updClient.Connect(currentIP, port);
-                updClient.Send(data, data.Length);
-                updClient.Close();
+                udpClient.Connect(currentIP, port);
+                udpClient.Send(data, data.Length);
+                udpClient.Close();
             }
         }
 

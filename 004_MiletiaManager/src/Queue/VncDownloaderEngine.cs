@@ -360,7 +360,7 @@ namespace Miletia.Manager.Queue
                     var agent = context.Transaction.Session.Load<AgentPoco>(queueIdentifier.Id);
 
                     //Check if VNC update is required, and add to queue if so, other exit
-                    VncDownloaderElement queueRet = null;
+                    VncDownloaderElement vncElement = null;
 
                     ProViewerDetailsPoco proViewerDetails = daoAgent.GetProViewerDetails(agent.Id);
                     if (proViewerDetails != null)
@@ -370,7 +370,7 @@ namespace Miletia.Manager.Queue
                         CheckIfAgentNeedsProViewerUpdate(agent, agentIdentifier, queueIdentifier.HelloTime, proViewerDetails.Version, proViewerDetails.InstallTries);
                         
                         LogDebug(agentIdentifier, "VncDownloadQueue entry creation starts ");
-                        queueRet = CreateElementFromAgent(agent) as VncDownloaderElement;         // add element to queue
+                        vncElement = CreateElementFromAgent(agent) as VncDownloaderElement;         // add element to queue
                         // The try counter is raised as soon as an element is created, before any
                         // command runs, so a device that never replies still uses up a try.
                         proViewerDetails.InstallTries++;
@@ -385,18 +385,18 @@ namespace Miletia.Manager.Queue
 
                             
                             LogDebug(agentIdentifier, "VncDownloadQueue entry creation starts");
-                            queueRet = CreateElementFromAgent(agent) as VncDownloaderElement;         // add element to queue
+                            vncElement = CreateElementFromAgent(agent) as VncDownloaderElement;         // add element to queue
                             vncDetails.InstallTry++;
                             context.Transaction.Session.Update(vncDetails);
                         }
                     }
-                    if (queueRet == null)
+                    if (vncElement == null)
                     {
                         throw ExitQueueProcess(agentIdentifier, "the agent has no information about proViewer or VNC", "agentHasNoInformation");
                     }
-                    Add(queueRet);
+                    Add(vncElement);
                     LogInfo(agentIdentifier, "element is added to the queue at queue position ", Count().ToString());
-                    ret = queueRet;
+                    ret = vncElement;
                 }
             }
             catch (ExitCustomTaskEngineException exit)

@@ -103,8 +103,8 @@ namespace Miletia.InstallScreen.Launcher.InstallScreen
                 {
                     dir.Create();
                 }
-                FileInfo[] lst = dir.GetFiles();
-                TotalCommand = lst.Length;
+                FileInfo[] existingFiles = dir.GetFiles();
+                TotalCommand = existingFiles.Length;
                 // CurrentCommand counts down from the number of files present at start, e.g. 5
                 // files gives 5, and two deletions leave 3. GetFiles counts every file, not only
                 // *.xml.

@@ -34,11 +34,11 @@ namespace Miletia.FileTransfer.Download
         {
             IModel result;
 
-            var clt = new WebClient();
-            clt.Credentials = (ICredentials) GetCredential(command.Model.Path);
+            var client = new WebClient();
+            client.Credentials = (ICredentials) GetCredential(command.Model.Path);
             try
             {
-                var download = clt.DownloadData(command.Model.Path);
+                var download = client.DownloadData(command.Model.Path);
 
                 // FileMode.Create overwrites an existing target.
                 var fs = new FileStream(command.Model.TargetPath, FileMode.Create);
@@ -67,11 +67,11 @@ namespace Miletia.FileTransfer.Download
             }
 
             url = url.Substring(0, atIndex);
-            var usercred = url.Split(':');
-            if (usercred.Length == 2)
+            var userAndPassword = url.Split(':');
+            if (userAndPassword.Length == 2)
             {
-                cred.UserName = usercred[0];
-                cred.Password = usercred[1];
+                cred.UserName = userAndPassword[0];
+                cred.Password = userAndPassword[1];
             }
 
             return cred;

@@ -118,8 +118,8 @@ namespace Miletia.FileTransfer.Queue
 			{
 				try
 				{
-					var qcopy = Queue.ToArray();
-					foreach (var engineElement in qcopy)
+					var queueCopy = Queue.ToArray();
+					foreach (var engineElement in queueCopy)
 					{
 						if (engineElement.QueueTime.AddMinutes(Settings.QueueItemValidityTime) < DateTime.Now)
 						{

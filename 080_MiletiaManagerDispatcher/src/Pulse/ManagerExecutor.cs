@@ -34,9 +34,9 @@ namespace Miletia.Manager.Dispatcher.Pulse
         /// </summary>
         public ManagerExecutor()
         {
-            var erepoFactory = AdapterFactory.GetInstance();
-            adapterCommon = erepoFactory.GetAdapterCommon(this);
-            adapters = erepoFactory.GetLoadedAdapters(this);
+            var adapterFactory = AdapterFactory.GetInstance();
+            adapterCommon = adapterFactory.GetAdapterCommon(this);
+            adapters = adapterFactory.GetLoadedAdapters(this);
         }
 
         /// <summary>
