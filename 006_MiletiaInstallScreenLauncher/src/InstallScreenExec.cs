@@ -260,11 +260,11 @@ namespace Miletia.InstallScreen.Launcher
 
                 if (directoryConfiguration.Parent != null && directoryConfiguration.Parent.Parent != null)
                 {
-                    var fileFullPathWpSessionLaunshed = Path.Combine(directoryConfiguration.Parent.Parent.FullName, "MileTiaWfActivated"); 
+                    var fileFullPathWpSessionLaunched = Path.Combine(directoryConfiguration.Parent.Parent.FullName, "MileTiaWfActivated"); 
 
-                    Logger.GetLogger().Debug("Path to file WF: {0}", fileFullPathWpSessionLaunshed);
+                    Logger.GetLogger().Debug("Path to file WF: {0}", fileFullPathWpSessionLaunched);
 
-                    if (File.Exists(fileFullPathWpSessionLaunshed))
+                    if (File.Exists(fileFullPathWpSessionLaunched))
                     {
                         wfInstalled = true;
                     }

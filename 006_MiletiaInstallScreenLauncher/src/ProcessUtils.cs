@@ -7,11 +7,11 @@ namespace Miletia.InstallScreen.Launcher
         private static string FindIndexedProcessName(int pid)
         {
             var processName = Process.GetProcessById(pid).ProcessName;
-            string processIndexdName = null;
-            processIndexdName = ObtainProcessName(processName, pid);
-            var p = new PerformanceCounter("Process", "ID Process", processIndexdName);
+            string indexedProcessName = null;
+            indexedProcessName = ObtainProcessName(processName, pid);
+            var p = new PerformanceCounter("Process", "ID Process", indexedProcessName);
             var pid2 = (int)p.NextValue();
-            return processIndexdName;
+            return indexedProcessName;
         }
 
 
@@ -24,24 +24,24 @@ namespace Miletia.InstallScreen.Launcher
         {
             var isFound = true;
             var index = 0;
-            string processIndexdName = null;
+            string indexedProcessName = null;
             var indexLimit = 4;
             var processNameExe = name;
-            var processtPid = pid;
+            var processPid = pid;
             //Find an indexed process name with the same process ID
             while (isFound)
             {
-                processIndexdName = processNameExe; //firt entries
+                indexedProcessName = processNameExe; //firt entries
                 if (index > indexLimit)
                     break;
                 if (index == 1)
-                    processIndexdName = string.Format("{0}_{1}", processNameExe, processtPid); //second entries
+                    indexedProcessName = string.Format("{0}_{1}", processNameExe, processPid); //second entries
                 else if (index > 1)
-                    processIndexdName = string.Format("{0}#{1}", processNameExe, index - 1); //more entries
+                    indexedProcessName = string.Format("{0}#{1}", processNameExe, index - 1); //more entries
                 try
                 {
-                    var p = new PerformanceCounter("Process", "ID Process", processIndexdName);
-                    if (processtPid == (int)p.NextValue())
+                    var p = new PerformanceCounter("Process", "ID Process", indexedProcessName);
+                    if (processPid == (int)p.NextValue())
                     {
                         isFound = false; //loop end here!!
                     }
@@ -51,7 +51,7 @@ namespace Miletia.InstallScreen.Launcher
                 }
                 index += 1;
             }
-            return processIndexdName;
+            return indexedProcessName;
         }
 
         /// <summary>

@@ -131,10 +131,10 @@ namespace Miletia.InstallationTools
 				XmlNodeList xmlNodeList = xmlDocument.GetElementsByTagName("appSettings");
 				if (xmlNodeList.Count == 1)
 				{
-					IList<string> customizedApplitcationSettings = new List<string>();
-					IList<string> standardApplitcationSettings = new List<string>();
-					IList<string> newApplitcationSettingsForNewVersion = new List<string>();
-					IList<string> newApplitcationSettingsForBackupVersion = new List<string>();
+					IList<string> customizedApplicationSettings = new List<string>();
+					IList<string> standardApplicationSettings = new List<string>();
+					IList<string> newApplicationSettingsForNewVersion = new List<string>();
+					IList<string> newApplicationSettingsForBackupVersion = new List<string>();
 
 					foreach (XmlNode childNode in xmlNodeList[0].ChildNodes)
 					{
@@ -155,7 +155,7 @@ namespace Miletia.InstallationTools
 										if (!(appSettings.SingleOrDefault(x => x is AddSetting && x.Key == key) is AddSetting addSetting))
 										{
 											// Setting defined in default version configuration (new standard configuration)
-											newApplitcationSettingsForNewVersion.Add($"\tadd: {key} = {xmlAttribute.Value}");
+											newApplicationSettingsForNewVersion.Add($"\tadd: {key} = {xmlAttribute.Value}");
 										}
 										else
 										{
@@ -169,11 +169,11 @@ namespace Miletia.InstallationTools
 												{
 													xmlNode.Attributes.Append(xmlAttribute);
 												}
-												customizedApplitcationSettings.Add($"\tadd: {key} = {addSetting.Value}");
+												customizedApplicationSettings.Add($"\tadd: {key} = {addSetting.Value}");
 											}
 											else
 											{
-												standardApplitcationSettings.Add($"\tadd: {key} = {addSetting.Value}");
+												standardApplicationSettings.Add($"\tadd: {key} = {addSetting.Value}");
 											}
 
 											// Remove treated configuration
@@ -186,12 +186,12 @@ namespace Miletia.InstallationTools
 
 										if (removedSetting != null)
 										{
-											standardApplitcationSettings.Add($"\tremove: {key}");
+											standardApplicationSettings.Add($"\tremove: {key}");
 											appSettings.Remove(removedSetting);
 										}
 										else
 										{
-											newApplitcationSettingsForNewVersion.Add($"\tremove: {key}");
+											newApplicationSettingsForNewVersion.Add($"\tremove: {key}");
 										}
 
 										break;
@@ -214,7 +214,7 @@ namespace Miletia.InstallationTools
 							XmlAttribute xremovemlAttribute = xmlDocument.CreateAttribute("key");
 							xremovemlAttribute.Value = removeSetting.Key;
 							xmlremoveNode.Attributes.Append(xremovemlAttribute);
-							newApplitcationSettingsForBackupVersion.Add($"\tremove: {removeSetting.Key}");
+							newApplicationSettingsForBackupVersion.Add($"\tremove: {removeSetting.Key}");
 							xmlNodeList[0].AppendChild(xmlremoveNode);
 						}
 
@@ -227,33 +227,33 @@ namespace Miletia.InstallationTools
 						xmlAttributeAddValue.Value = addSetting.Value;
 						xmlAddNode.Attributes.Append(xmlAttributeAddValue);
 						
-						newApplitcationSettingsForBackupVersion.Add($"\tadd: {addSetting.Key} = {addSetting.Value}");
+						newApplicationSettingsForBackupVersion.Add($"\tadd: {addSetting.Key} = {addSetting.Value}");
 						xmlNodeList[0].AppendChild(xmlAddNode);
 					}
 
 					StringBuilder message = new StringBuilder();
-					if (standardApplitcationSettings.Count > 0)
+					if (standardApplicationSettings.Count > 0)
 					{
 						message.AppendLine("Configurations not updated:");
-						message.AppendLine(string.Join(Environment.NewLine, standardApplitcationSettings));
+						message.AppendLine(string.Join(Environment.NewLine, standardApplicationSettings));
 					}
 
-					if (customizedApplitcationSettings.Count > 0)
+					if (customizedApplicationSettings.Count > 0)
 					{
 						message.AppendLine("Customized configurations:");
-						message.AppendLine(string.Join(Environment.NewLine, customizedApplitcationSettings));
+						message.AppendLine(string.Join(Environment.NewLine, customizedApplicationSettings));
 					}
 
-					if (newApplitcationSettingsForNewVersion.Count > 0)
+					if (newApplicationSettingsForNewVersion.Count > 0)
 					{
 						message.AppendLine("Configurations added by update:");
-						message.AppendLine(string.Join(Environment.NewLine, newApplitcationSettingsForNewVersion));
+						message.AppendLine(string.Join(Environment.NewLine, newApplicationSettingsForNewVersion));
 					}
 
-					if (newApplitcationSettingsForBackupVersion.Count > 0)
+					if (newApplicationSettingsForBackupVersion.Count > 0)
 					{
 						message.AppendLine("Configurations reapplied found in previous version:");
-						message.AppendLine(string.Join(Environment.NewLine, newApplitcationSettingsForBackupVersion));
+						message.AppendLine(string.Join(Environment.NewLine, newApplicationSettingsForBackupVersion));
 					}
 
 					if (message.Length > 0)

@@ -49,9 +49,9 @@ namespace Miletia.InstallationTools
 		/// </summary>
 		public int CompareVersions(string first, string second)
 		{
-			Version fistVersion = new Version(first);
+			Version firstVersion = new Version(first);
 			Version secondVersion = new Version(second);
-			return fistVersion.CompareTo(secondVersion);
+			return firstVersion.CompareTo(secondVersion);
 		}
 
 		/// <summary>

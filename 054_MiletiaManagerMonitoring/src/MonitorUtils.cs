@@ -49,7 +49,7 @@ namespace Miletia.Manager.Monitoring
         /// </summary>
         private IList<TaskPoco> FilterTasksMonitoringRule(IList<TaskPoco> tasks, string type, MonitorRuleTypeAlert typeAlert = MonitorRuleTypeAlert.Alert)
         {
-            var peformanceTasks = new List<TaskPoco>();
+            var performanceTasks = new List<TaskPoco>();
             var daoMonitoringRule = daoFactory.CreateDaoMonitoringRule(this.daoTransaction);
 
             if (tasks != null)
@@ -78,15 +78,15 @@ namespace Miletia.Manager.Monitoring
                         // rule. A task counts only if the stored rule has exactly one trigger
                         // whose Property equals type, and each task is added at most once.
                         if (monitoringRulePoco.ConditionTriggers.Count == 1 && monitoringRulePoco.ConditionTriggers[0].Property == type
-                            && !peformanceTasks.Contains(task))
+                            && !performanceTasks.Contains(task))
                         {
-                            peformanceTasks.Add(task);
+                            performanceTasks.Add(task);
                         }
                     }
                 }
             }
 
-            return peformanceTasks;
+            return performanceTasks;
         }
 
         /// <summary>

@@ -36,7 +36,7 @@ namespace Miletia.Manager.Engine
         private static int nbThread;
         private static Thread taskResponseThread;
         public static object wakeUp = new object();
-        private static object lockDictionnary = new object();
+        private static object lockDictionary = new object();
 
         /// <summary>
         /// Static, yet the private constructor rebuilds it, so any count stored before the first
@@ -254,7 +254,7 @@ namespace Miletia.Manager.Engine
         {
             bool result = false;
 
-            lock (lockDictionnary)
+            lock (lockDictionary)
             {
                 if (TaskResponseRemaining.ContainsKey(taskId))
                 {
@@ -271,7 +271,7 @@ namespace Miletia.Manager.Engine
         public static int GetTaskResponseRemaining(int taskId)
         {
             int result = 0;
-            lock (lockDictionnary)
+            lock (lockDictionary)
             {
                 if (TaskResponseRemaining.ContainsKey(taskId))
                 {
@@ -287,7 +287,7 @@ namespace Miletia.Manager.Engine
         public static bool GetContains(int taskId)
         {
             bool result = false;
-            lock (lockDictionnary)
+            lock (lockDictionary)
             {
 
                 if (TaskResponseRemaining != null)
@@ -302,7 +302,7 @@ namespace Miletia.Manager.Engine
         {
             bool result = false;
 
-            lock (lockDictionnary)
+            lock (lockDictionary)
             {
 
                 // The first call for a task id stores nb and returns true. Any later call ignores
@@ -324,7 +324,7 @@ namespace Miletia.Manager.Engine
         public static bool RemoveTaskResponseRemaining(int taskId)
         {
             bool result = false;
-            lock (lockDictionnary)
+            lock (lockDictionary)
             {
                 if (TaskResponseRemaining.ContainsKey(taskId))
                 {

@@ -41,7 +41,7 @@ namespace Miletia.Manager.Engine
 	{
 		#region Private and Protected Members
 
-		private static List<AgentPoco> _agentAvailableForEnrollement;
+		private static List<AgentPoco> _agentAvailableForEnrollment;
 
 		private GlobalCommon globalCommon;
 		private int enlistmentPort;
@@ -55,7 +55,7 @@ namespace Miletia.Manager.Engine
 
 		#region Public Members
 
-		private static readonly object _agentAvailableForEnrollementLocker = new object();
+		private static readonly object _agentAvailableForEnrollmentLocker = new object();
 		public static bool UpToDateConfiguration = false;
 
 		#endregion
@@ -67,18 +67,18 @@ namespace Miletia.Manager.Engine
 			{
 				// Double-checked creation under a lock ensures only one list instance is ever
 				// published. Access to the list itself is not locked.
-				if (EnlistmentManager._agentAvailableForEnrollement == null)
+				if (EnlistmentManager._agentAvailableForEnrollment == null)
 				{
-					lock (_agentAvailableForEnrollementLocker)
+					lock (_agentAvailableForEnrollmentLocker)
 					{
-						if (EnlistmentManager._agentAvailableForEnrollement == null)
+						if (EnlistmentManager._agentAvailableForEnrollment == null)
 						{
-							EnlistmentManager._agentAvailableForEnrollement = new List<AgentPoco>();
+							EnlistmentManager._agentAvailableForEnrollment = new List<AgentPoco>();
 						}
 					}
 				}
 
-				return _agentAvailableForEnrollement;
+				return _agentAvailableForEnrollment;
 			}
 		}		
 

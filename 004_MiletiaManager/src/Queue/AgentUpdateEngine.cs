@@ -45,7 +45,7 @@ namespace Miletia.Manager.Queue
         public static readonly string LinuxFileName = "AgentLinuxUpdater";
 
         private static readonly Guid DeployCommandEngineGuid = new Guid("6f1c6d52-3f0e-4a55-9c1b-2b7f0f0c8a41");
-        private static readonly object lockAckDictionnary = new object();
+        private static readonly object lockAckDictionary = new object();
 
         private readonly AgentUpdateEngineDaoManager daoManager = new AgentUpdateEngineDaoManager();
         private AgentUpdateFileInfo windowsUpdater;
@@ -280,7 +280,7 @@ namespace Miletia.Manager.Queue
             {
                 return false;
             }
-            lock (lockAckDictionnary)
+            lock (lockAckDictionary)
             {
                 if (element.WebGuidsAck.Any())
                 {
@@ -299,7 +299,7 @@ namespace Miletia.Manager.Queue
                 {
                     throw ExitQueueProcess(id.ToString(), "task or element is missing", "PublishElementNotFound");
                 }
-                lock (lockAckDictionnary)
+                lock (lockAckDictionary)
                 {
                     if (element.WebGuidsAck.Any())
                     {
@@ -359,7 +359,7 @@ namespace Miletia.Manager.Queue
             {
                 return ret;
             }
-            lock (lockAckDictionnary)
+            lock (lockAckDictionary)
             {
                 foreach (var webGuid in webGuids.Where(x => element.WebGuidsAck.ContainsKey(x)).ToList())
                 {
@@ -378,7 +378,7 @@ namespace Miletia.Manager.Queue
         public bool ProcessResponse(IDaoContext context, Guid identifier, CommandResponse commandResponse)
         {
             var element = Get(identifier) as AgentUpdateElement;
-            lock (lockAckDictionnary)
+            lock (lockAckDictionary)
             {
                 if (element == null || !element.WebGuidsAck.ContainsKey(commandResponse.WebGuid))
                 {

@@ -72,7 +72,7 @@ namespace Miletia.Manager.Queue
         private static readonly Guid DeployCommandEngineGuid = new Guid("88d23267-ba27-494c-8acb-7eef761dad79");
         private static readonly Guid SleepBeforeRefreshEngineGuid = new Guid("ccb9eb79-675d-445f-8d22-96e390733d31");
         private static readonly Guid RefreshVncDataEngineGuid = new Guid("5c182634-53a9-47d1-9531-9f2106a8c21a");
-        private static readonly object lockAckDictionnary = new object();
+        private static readonly object lockAckDictionary = new object();
         public static readonly Version AgentVersionMinimumNumber = new Version(2, 24, 0);
 
         private VncDownloaderEngine() : base(new VncDownloaderEngineSettings())
@@ -153,7 +153,7 @@ namespace Miletia.Manager.Queue
 
             // Each command registers its WebGuid as unacknowledged; Publish and ProcessResponse
             // rely on this dictionary to know which replies belong to this element.
-            lock (lockAckDictionnary)
+            lock (lockAckDictionary)
             {
                 if (!vncAgentElement.WebGuidsAck.ContainsKey(ret.WebGuid))
                 {
@@ -175,7 +175,7 @@ namespace Miletia.Manager.Queue
                     Duration = Convert.ToInt32(timeSpan.TotalSeconds)
                 }
             };
-            lock (lockAckDictionnary)
+            lock (lockAckDictionary)
             {
                 if (!vncAgentElement.WebGuidsAck.ContainsKey(ret.WebGuid))
                 {
@@ -197,7 +197,7 @@ namespace Miletia.Manager.Queue
 
                 }
             };
-            lock (lockAckDictionnary)
+            lock (lockAckDictionary)
             {
                 if (!vncAgentElement.WebGuidsAck.ContainsKey(ret.WebGuid))
                 {
@@ -236,7 +236,7 @@ namespace Miletia.Manager.Queue
 
                 // A non-empty ack dictionary means deploy, sleep and refresh were already handed
                 // out for this element; publishing twice would send a second install.
-                lock (lockAckDictionnary)
+                lock (lockAckDictionary)
                 {
                     if (vncAgentElement.WebGuidsAck.Any())
                     {
@@ -293,7 +293,7 @@ namespace Miletia.Manager.Queue
                 // owns are collected to be removed from the caller's list afterwards.
                 foreach (var webGuid in webGuids)
                 {
-                    lock (lockAckDictionnary)
+                    lock (lockAckDictionary)
                     {
                         if (vncAgentElement.WebGuidsAck.ContainsKey(webGuid))
                         {
@@ -615,7 +615,7 @@ namespace Miletia.Manager.Queue
                     throw ExitQueueProcess(identifier.ToString(), "ProcessResponse element was not found", "ProcessResponseELementNotFound", webGuid.ToString());
                 }
 
-                lock (lockAckDictionnary)
+                lock (lockAckDictionary)
                 {
                     if (!vncAgentElement.WebGuidsAck.ContainsKey(webGuid))
                     {
@@ -642,7 +642,7 @@ namespace Miletia.Manager.Queue
             {
                 // The webGuid is removed even when processing failed, so one bad reply still
                 // counts toward finishing the device's command set.
-                lock (lockAckDictionnary)
+                lock (lockAckDictionary)
                 {
                     if (vncAgentElement != null && vncAgentElement.WebGuidsAck.ContainsKey(webGuid))
                     {

@@ -13,9 +13,9 @@ namespace Miletia.InstallScreen.Launcher.AssemblyUtils
 			return assembly;
 		}
 
-		protected virtual Stream GetResource(Assembly assembly, string ressourceName)
+		protected virtual Stream GetResource(Assembly assembly, string resourceName)
 		{
-			return assembly.GetManifestResourceStream(new AssemblyName(ressourceName).Name);
+			return assembly.GetManifestResourceStream(new AssemblyName(resourceName).Name);
 		}
 
 		protected virtual Assembly ExtractAssembly(Stream stream)

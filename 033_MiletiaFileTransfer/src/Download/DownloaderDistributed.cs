@@ -145,10 +145,10 @@ namespace Miletia.FileTransfer.Download
         {
             var url = AgentService.AgentConfiguration.ManagerHandlerUrl.ToString().Replace("/" + AgentService.AgentConfiguration.ManagerHandlerPath, "");
 
-            var lenght = url.Length;
+            var length = url.Length;
             if (url.EndsWith("/"))
             {
-                url = url.Remove(lenght - 1, 1);
+                url = url.Remove(length - 1, 1);
             }
 
             // Add port

@@ -1025,7 +1025,7 @@ namespace Miletia.Manager.Engines.PatchManagement
                 {
                     // Four counts split by type (software or driver) and by deployment action
                     // (recommended or optional). Each count may be null as returned by the DAO.
-                    int? softwareUpdatesRecommenedCount =
+                    int? softwareUpdatesRecommendedCount =
                         daoPatchManagement.CountUpdates(
                             agentInfo.Agent,
                             UpdateType.Software,
@@ -1035,7 +1035,7 @@ namespace Miletia.Manager.Engines.PatchManagement
                             agentInfo.Agent,
                             UpdateType.Software,
                             DeploymentAction.OptionalInstallation);
-                    int? driversUpdatesRecommenedCount =
+                    int? driversUpdatesRecommendedCount =
                         daoPatchManagement.CountUpdates(
                             agentInfo.Agent,
                             UpdateType.Driver,
@@ -1047,9 +1047,9 @@ namespace Miletia.Manager.Engines.PatchManagement
                             DeploymentAction.OptionalInstallation);
                     agentInfo.AvailableUpdates = new AvailableUpdatesDetails
                     {
-                        SoftwareRecommended = softwareUpdatesRecommenedCount,
+                        SoftwareRecommended = softwareUpdatesRecommendedCount,
                         SoftwareOptional = softwareUpdatesOptionalCount,
-                        DriverRecommended = driversUpdatesRecommenedCount,
+                        DriverRecommended = driversUpdatesRecommendedCount,
                         DriverOptional = driversUpdatesOptionalCount
                     };
                 }

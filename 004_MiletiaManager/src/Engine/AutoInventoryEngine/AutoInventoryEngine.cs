@@ -44,7 +44,7 @@ namespace Miletia.Manager.Engine.AutoInventoryEngine
         /// Guards every WebGuidsAck dictionary across threads. It is taken inside lockInstance in
         /// RetryPendingInventoryAfterAgentUpdate, so that order must be kept to avoid deadlock.
         /// </summary>
-        private static readonly object lockAckDictionnary = new object();
+        private static readonly object lockAckDictionary = new object();
         private static AutoInventoryEngine _automaticInventoryEngineInstance;
         private readonly Func<AutomaticInventoryFrequency> _getInventoryFrequency;
         /// <summary>
@@ -121,25 +121,25 @@ namespace Miletia.Manager.Engine.AutoInventoryEngine
         public TimeSpan GetAutoInventoryFrequencyTimeSpan(string agentIdentifier = "")
         {
             var freq = _getInventoryFrequency();
-            TimeSpan autoInvetoryFreq = TimeSpan.FromDays(1);
+            TimeSpan autoInventoryFrequency = TimeSpan.FromDays(1);
             switch (freq)
             {
                 case AutomaticInventoryFrequency.Never:
                     throw ExitQueueProcess(agentIdentifier, "inventory is disabled", "FrequencyNever");
                 case AutomaticInventoryFrequency.Daily:
-                    autoInvetoryFreq = TimeSpan.FromDays(1);
+                    autoInventoryFrequency = TimeSpan.FromDays(1);
                     break;
                 case AutomaticInventoryFrequency.Weekly:
-                    autoInvetoryFreq = TimeSpan.FromDays(7);
+                    autoInventoryFrequency = TimeSpan.FromDays(7);
                     break;
                 case AutomaticInventoryFrequency.Monthly:
-                    autoInvetoryFreq = TimeSpan.FromDays(30);
+                    autoInventoryFrequency = TimeSpan.FromDays(30);
                     break;
                 case AutomaticInventoryFrequency.Yearly:
-                    autoInvetoryFreq = TimeSpan.FromDays(365);
+                    autoInventoryFrequency = TimeSpan.FromDays(365);
                     break;
             }
-            return autoInvetoryFreq;
+            return autoInventoryFrequency;
         }
 
         /// <summary>
@@ -171,7 +171,7 @@ namespace Miletia.Manager.Engine.AutoInventoryEngine
 
                 // the agent needs to inventory again, but the version or something changed such that it must run another
                 // run of inventory command with the new version
-                lock (lockAckDictionnary)
+                lock (lockAckDictionary)
                 {
                     // Clearing the pending acks lets Publish accept this element again, because
                     // Publish refuses elements that already have WebGuids registered.
@@ -212,7 +212,7 @@ namespace Miletia.Manager.Engine.AutoInventoryEngine
                 var valueToRemove = new List<Guid>();
                 foreach (var webGuid in webGuids)
                 {
-                    lock (lockAckDictionnary)
+                    lock (lockAckDictionary)
                     {
                         if (inventoryElement.WebGuidsAck.ContainsKey(webGuid))
                         {
@@ -366,7 +366,7 @@ namespace Miletia.Manager.Engine.AutoInventoryEngine
                     throw ExitQueueProcess(identifier.ToString(), "ProcessResponse element was not found", "ProcessResponseELementNotFound", webGuid.ToString());
                 }
 
-                lock (lockAckDictionnary)
+                lock (lockAckDictionary)
                 {
                     if (!inventoryElement.WebGuidsAck.ContainsKey(webGuid))
                     {
@@ -437,7 +437,7 @@ namespace Miletia.Manager.Engine.AutoInventoryEngine
             }
             finally
             {
-                lock (lockAckDictionnary)
+                lock (lockAckDictionary)
                 {
                     if (inventoryElement != null && inventoryElement.WebGuidsAck.ContainsKey(webGuid))
                     {
@@ -484,7 +484,7 @@ namespace Miletia.Manager.Engine.AutoInventoryEngine
                     throw ExitQueueProcess(id.ToString(), "autoInventory element  is not found", "PublishElementNotFound");
                 }
 
-                lock (lockAckDictionnary)
+                lock (lockAckDictionary)
                 {
                     if (elementToPublish.WebGuidsAck.Any())
                     {
@@ -501,7 +501,7 @@ namespace Miletia.Manager.Engine.AutoInventoryEngine
 
                 // The two separate locks leave a gap in which a concurrent Publish could pass the
                 // first check. The ContainsKey test keeps Add from throwing on a duplicate key.
-                lock (lockAckDictionnary)
+                lock (lockAckDictionary)
                 {
                     if (!elementToPublish.WebGuidsAck.ContainsKey(generateInventory.WebGuid))
                     {
