@@ -7,10 +7,9 @@ namespace Miletia.InstallScreen.Launcher
         private static string FindIndexedProcessName(int pid)
         {
             var processName = Process.GetProcessById(pid).ProcessName;
-            string indexedProcessName = null;
-            indexedProcessName = ObtainProcessName(processName, pid);
+            string indexedProcessName = ObtainProcessName(processName, pid);
             var p = new PerformanceCounter("Process", "ID Process", indexedProcessName);
-            var pid2 = (int)p.NextValue();
+            p.NextValue();
             return indexedProcessName;
         }
 
@@ -26,22 +25,20 @@ namespace Miletia.InstallScreen.Launcher
             var index = 0;
             string indexedProcessName = null;
             var indexLimit = 4;
-            var processNameExe = name;
-            var processPid = pid;
             //Find an indexed process name with the same process ID
             while (isFound)
             {
-                indexedProcessName = processNameExe; //firt entries
+                indexedProcessName = name; //firt entries
                 if (index > indexLimit)
                     break;
                 if (index == 1)
-                    indexedProcessName = string.Format("{0}_{1}", processNameExe, processPid); //second entries
+                    indexedProcessName = string.Format("{0}_{1}", name, pid); //second entries
                 else if (index > 1)
-                    indexedProcessName = string.Format("{0}#{1}", processNameExe, index - 1); //more entries
+                    indexedProcessName = string.Format("{0}#{1}", name, index - 1); //more entries
                 try
                 {
                     var p = new PerformanceCounter("Process", "ID Process", indexedProcessName);
-                    if (processPid == (int)p.NextValue())
+                    if (pid == (int)p.NextValue())
                     {
                         isFound = false; //loop end here!!
                     }

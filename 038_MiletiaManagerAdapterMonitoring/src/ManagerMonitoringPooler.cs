@@ -54,8 +54,7 @@ namespace Miletia.Manager.Adapter.Monitoring
         {
             // Values always starts as an empty map, so callers can add entries straight away
             // without a null check.
-            var alertResult = new MonitoringAlertResult() { ConditionTriggerGuid = ConditionTrigger.Guid, ConditionProperty = ConditionTrigger.PropertyTrigger, Result = result, Values = new MonitoringAlertResultMap() };
-            return alertResult;
+            return new MonitoringAlertResult() { ConditionTriggerGuid = ConditionTrigger.Guid, ConditionProperty = ConditionTrigger.PropertyTrigger, Result = result, Values = new MonitoringAlertResultMap() };
         }
     }
 }

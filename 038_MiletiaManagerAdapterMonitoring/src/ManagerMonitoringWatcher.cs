@@ -81,8 +81,7 @@ namespace Miletia.Manager.Adapter.Monitoring
 
         protected MonitoringAlertResult GetAlertResult<T>(T result)
         {
-            var alertResult = new MonitoringAlertResult() { ConditionTriggerGuid = ConditionTrigger.Guid, ConditionProperty = ConditionTrigger.PropertyTrigger, Result = result, Values = new MonitoringAlertResultMap() };
-            return alertResult;
+            return new MonitoringAlertResult() { ConditionTriggerGuid = ConditionTrigger.Guid, ConditionProperty = ConditionTrigger.PropertyTrigger, Result = result, Values = new MonitoringAlertResultMap() };
         }
     }
 }

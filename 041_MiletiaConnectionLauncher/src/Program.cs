@@ -114,16 +114,15 @@ namespace Miletia.ConnectionLauncher
         ChannelServices.RegisterChannel(ipcChannel, false);
         IRemoteObject remoteObject = (IRemoteObject) Activator.GetObject(typeof (IRemoteObject), "ipc://Miletia.ConnectionLauncher.IpcServer/Miletia.ConnectionLauncher.RemotingObject");
         bool sent = false;
-        InfoConnectionLauncher conenctionLauncher = new InfoConnectionLauncher();
-        conenctionLauncher.ConnectionName = connectionName.Split(new string[1]
+        InfoConnectionLauncher launcher = new InfoConnectionLauncher();
+        launcher.ConnectionName = connectionName.Split(new string[1]
         {
           "/name="
         }, StringSplitOptions.None)[1];
-        conenctionLauncher.ConnectionType = (ConnectionType) int.Parse(connectionType.Split(new string[1]
+        launcher.ConnectionType = (ConnectionType) int.Parse(connectionType.Split(new string[1]
         {
           "/type="
         }, StringSplitOptions.None)[1]);
-        InfoConnectionLauncher launcher = conenctionLauncher;
         // Retries every 10 seconds until the agent returns true; there is no upper limit, so the
         // process stays alive until the agent accepts the request.
         while (!sent)

@@ -112,8 +112,7 @@ namespace Miletia.Manager.Adapter.Tools
                         return result = MoveGroup(cmd);
                     default:
                         string commandType = command.GetType().Name;
-                        var modelError1 = new ModelError { MessageNumber = 22020098, MessageParams = new[] { commandType }, Message = $"The command type `{commandType}` is not supported by ManagerToolsAdapter." };
-                        return modelError1;
+                        return new ModelError { MessageNumber = 22020098, MessageParams = new[] { commandType }, Message = $"The command type `{commandType}` is not supported by ManagerToolsAdapter." };
                 }
             }
             catch (Exception ex)

@@ -186,8 +186,7 @@ namespace Miletia.VncProxyEngine
         /// <returns></returns>
         public VncProxy GetVncProxy(Guid agentIdentifier)
         {
-            VncProxy vncProxy = this.vncProxies.FirstOrDefault(proxy => proxy.AgentIdentifier == agentIdentifier);
-            return vncProxy;
+            return this.vncProxies.FirstOrDefault(proxy => proxy.AgentIdentifier == agentIdentifier);
         }
 
         /// <summary>
@@ -232,9 +231,7 @@ namespace Miletia.VncProxyEngine
 
         public IList<VncProxy> GetVncProxyList()
         {
-            IList<VncProxy> result = this.vncProxies.ToList();
-
-            return result;
+            return this.vncProxies.ToList();
         }
 
         /// <summary>
@@ -493,9 +490,7 @@ namespace Miletia.VncProxyEngine
             IPGlobalProperties ipp = IPGlobalProperties.GetIPGlobalProperties();
             IPEndPoint[] tab = ipp.GetActiveTcpListeners();
 
-            IList<int> listenedPorts = tab.Select(activeTcpListener => activeTcpListener.Port).ToList();
-
-            return listenedPorts;
+            return tab.Select(activeTcpListener => activeTcpListener.Port).ToList();
         }
 
         public static string CreateRandomPassword(int passwordLength)
@@ -540,8 +535,7 @@ namespace Miletia.VncProxyEngine
         {
             // Websockify ports are not checked here, so a new agent or viewer port can match one
             // that is not yet listening.
-            bool result = this.vncProxies.Count(p => p.ViewerPort == port || p.Port == port) == 0;
-            return result;
+            return this.vncProxies.Count(p => p.ViewerPort == port || p.Port == port) == 0;
         }
     }
 }

@@ -8,9 +8,7 @@ namespace Miletia.InstallScreen.Launcher.AssemblyUtils
 		public Assembly AssemblyResolve(object sender, System.ResolveEventArgs args)
 		{
 			var executing = Assembly.GetExecutingAssembly();
-			var assembly = ExtractAssembly(GetResource(executing, args.Name));
-			
-			return assembly;
+			return ExtractAssembly(GetResource(executing, args.Name));
 		}
 
 		protected virtual Stream GetResource(Assembly assembly, string resourceName)
