@@ -235,7 +235,7 @@ namespace Miletia.Manager.Queue
                 {
                     throw ExitQueueProcess(agentIdentifier, "the agent has reached the maximum try number", "TryInstallMaxReached");
                 }
-                if (!daoManager.CheckIsTimingIsOkAfterErrorOnUpdate(context, queueIdentifier.Id, Settings.BlockingTimeAfterDeviceFailrure))
+                if (!daoManager.CheckIsTimingIsOkAfterErrorOnUpdate(context, queueIdentifier.Id, Settings.BlockingTimeAfterDeviceFailure))
                 {
                     throw ExitQueueProcess(agentIdentifier, "the agent failed its last update too recently", "BlockingTime");
                 }

@@ -9,12 +9,12 @@ namespace Miletia.Manager.Queue
     /// </summary>
     public class AgentUpdateEngineSettings: ICustomTaskEngineSettings
     {
-        private readonly int TryInstallMaxDefaut = 5;
+        private readonly int TryInstallMaxDefault = 5;
         private readonly int NbFailureAllowedBeforeBlockingQueueDefault = 10;
         private readonly int QueueSizeDefault = 10;
         private readonly int QueueSizeMax = 50;
-        private readonly int MqttLoadDefaut = 5;
-        private readonly int BlockingTimeDefaut = 2;
+        private readonly int MqttLoadDefault = 5;
+        private readonly int BlockingTimeDefault = 2;
 
         public int QueueSize { get; private set; }
 
@@ -31,7 +31,7 @@ namespace Miletia.Manager.Queue
 
         public int NbFailureAllowedBeforeBlockingQueue { get; private set; }
 
-        public int BlockingTimeAfterDeviceFailrure { get; private set; }
+        public int BlockingTimeAfterDeviceFailure { get; private set; }
 
         /// <summary>
         /// Both platforms are always enabled; not configurable.
@@ -46,15 +46,15 @@ namespace Miletia.Manager.Queue
             var  installErrorMaxStr = ConfigurationManager.AppSettings.Get("AgentUpdateMaxErrorByDevice");
             var queueSizeStr = ConfigurationManager.AppSettings.Get("AgentUpdateQueueSize");
             var queueMqttLoadStr = ConfigurationManager.AppSettings.Get("AgentUpdateMQTTLoad");
-            var  isBlockingTimeStr = ConfigurationManager.AppSettings.Get("AgentUpdateBlockingTimeAfterFailure");
+            var  blockingTimeStr = ConfigurationManager.AppSettings.Get("AgentUpdateBlockingTimeAfterFailure");
 
-            if (int.TryParse(isBlockingTimeStr, out var isBlockingTime))
+            if (int.TryParse(blockingTimeStr, out var blockingTime))
             {
-                BlockingTimeAfterDeviceFailrure = isBlockingTime;
+                BlockingTimeAfterDeviceFailure = blockingTime;
             }
             else
             {
-                BlockingTimeAfterDeviceFailrure = BlockingTimeDefaut;
+                BlockingTimeAfterDeviceFailure = BlockingTimeDefault;
             }
 
             if (int.TryParse(queueSizeStr, out var queueSize))
@@ -73,7 +73,7 @@ namespace Miletia.Manager.Queue
             }
             else
             {
-                MqttLoad = MqttLoadDefaut;
+                MqttLoad = MqttLoadDefault;
             }
             // The key name and property name differ: "AgentUpdateMaxDevicesFail" feeds
             // TryInstallMax, and "AgentUpdateMaxErrorByDevice" feeds
@@ -84,7 +84,7 @@ namespace Miletia.Manager.Queue
             }
             else
             {
-                TryInstallMax = TryInstallMaxDefaut;
+                TryInstallMax = TryInstallMaxDefault;
             }
 
             if (int.TryParse(installErrorMaxStr, out var installErrorMax))
