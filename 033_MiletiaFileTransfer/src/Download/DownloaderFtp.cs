@@ -35,7 +35,7 @@ namespace Miletia.FileTransfer.Download
             IModel result;
 
             var client = new WebClient();
-            client.Credentials = (ICredentials) GetCredential(command.Model.Path);
+            client.Credentials = GetCredential(command.Model.Path);
             try
             {
                 var download = client.DownloadData(command.Model.Path);

@@ -114,7 +114,7 @@ namespace Miletia.Manager.Dispatcher.Pulse
                     Logger.GetLogger(this).Debug("Do command");
                     try
                     {
-                        response.ResponseValue = ((IAdapterCommon) adapterCommon).Do(command);
+                        response.ResponseValue = adapterCommon.Do(command);
                     }
                     catch (Exception ex)
                     {

@@ -116,7 +116,7 @@ namespace Miletia.Manager.Dispatcher.Pulse
                     }
                     else
                     {
-                        response = ((IPluginContext)executor).ExecuteCommand(command);
+                        response = executor.ExecuteCommand(command);
                     }
                     lastReturn = response.ResponseValue;
 
