@@ -33,11 +33,11 @@ namespace Miletia.InstallScreen.Launcher
             parentPid = pidParent;
 
             string currentAccount = string.Empty;
-            var wi = WindowsIdentity.GetCurrent();
+            var identity = WindowsIdentity.GetCurrent();
 
-            if (wi != null)
+            if (identity != null)
             {
-                currentAccount = wi.Name;
+                currentAccount = identity.Name;
             }
 
 
@@ -223,16 +223,16 @@ namespace Miletia.InstallScreen.Launcher
 
             try
             {
-                var Id = process.Id;
-                var query = string.Format("SELECT ParentProcessId FROM Win32_Process WHERE ProcessId = {0}", Id);
+                var processId = process.Id;
+                var query = string.Format("SELECT ParentProcessId FROM Win32_Process WHERE ProcessId = {0}", processId);
 
                 var search = new ManagementObjectSearcher("root\\CIMV2", query);
 
-                var moenum = search.Get().GetEnumerator();
-                if (!moenum.MoveNext())
+                var results = search.Get().GetEnumerator();
+                if (!results.MoveNext())
                     throw new Exception("Huh?");
 
-                parent = System.Diagnostics.Process.GetProcessById((int)((uint)moenum.Current["ParentProcessId"]));
+                parent = System.Diagnostics.Process.GetProcessById((int)((uint)results.Current["ParentProcessId"]));
             }
             catch (ArgumentException ex)
             {

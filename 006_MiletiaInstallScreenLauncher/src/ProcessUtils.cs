@@ -63,8 +63,8 @@ namespace Miletia.InstallScreen.Launcher
 
         public static Process Parent(Process process)
         {
-            var pName = ObtainProcessName(process.ProcessName, process.Id);
-            return FindPidFromIndexedProcessName(pName);
+            var indexedName = ObtainProcessName(process.ProcessName, process.Id);
+            return FindPidFromIndexedProcessName(indexedName);
         }
 
 

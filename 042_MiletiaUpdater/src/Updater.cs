@@ -72,14 +72,14 @@ namespace Miletia.Updater
       }
       this.adapterCommon = new AdapterCommon(this);
       DownloadCommand download = new DownloadCommand();
-      int ressourceId = 0;
+      int resourceId = 0;
       string[] fileUri = file.Split('/');
-      int.TryParse(fileUri[fileUri.Length - 1], out ressourceId);
+      int.TryParse(fileUri[fileUri.Length - 1], out resourceId);
       download.Model = new DownloadModel
       {
         Path = file
         , TargetPath = Environment.CurrentDirectory
-        , RessourceId = ressourceId
+        , RessourceId = resourceId
         , UseP2P = false
       };
       int startFileName = file.LastIndexOf('/');
@@ -89,18 +89,18 @@ namespace Miletia.Updater
         download.Model.Name = fileNameWithExt;
         download.Model.TargetPath = Path.Combine(Environment.CurrentDirectory, fileNameWithExt);
       }
-      IModelTransfer downfile = this.adapterCommon.Do(download) as IModelTransfer;
-      if (downfile != null && File.Exists(downfile.TargetPath))
+      IModelTransfer downloadedFile = this.adapterCommon.Do(download) as IModelTransfer;
+      if (downloadedFile != null && File.Exists(downloadedFile.TargetPath))
       {
-        if (downfile.TargetPath.EndsWith(".exe"))
+        if (downloadedFile.TargetPath.EndsWith(".exe"))
         {
-          var newVersion = new Version(FileVersionInfo.GetVersionInfo(downfile.TargetPath).FileVersion);
+          var newVersion = new Version(FileVersionInfo.GetVersionInfo(downloadedFile.TargetPath).FileVersion);
           Logger.GetLogger(this).Warn("Current Device Agent version : {0}", this.CurrentAgentVersion);
           Logger.GetLogger(this).Warn("Trying to update to version : {0}", newVersion);
 
           if (newVersion > this.CurrentAgentVersion)
           {
-            newVersionFile = new UploadFileInfo { Name = downfile.Name, Path = downfile.TargetPath };
+            newVersionFile = new UploadFileInfo { Name = downloadedFile.Name, Path = downloadedFile.TargetPath };
           }
           else if (newVersion == this.CurrentAgentVersion)
           {

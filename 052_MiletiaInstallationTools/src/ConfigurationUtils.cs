@@ -210,12 +210,12 @@ namespace Miletia.InstallationTools
 						if (removeSetting != null)
 						{
 							// Remove parameter (because it canceled back by previous version configuration
-							XmlElement xmlremoveNode = xmlDocument.CreateElement("remove");
-							XmlAttribute xremovemlAttribute = xmlDocument.CreateAttribute("key");
-							xremovemlAttribute.Value = removeSetting.Key;
-							xmlremoveNode.Attributes.Append(xremovemlAttribute);
+							XmlElement xmlRemoveNode = xmlDocument.CreateElement("remove");
+							XmlAttribute xmlRemoveKeyAttribute = xmlDocument.CreateAttribute("key");
+							xmlRemoveKeyAttribute.Value = removeSetting.Key;
+							xmlRemoveNode.Attributes.Append(xmlRemoveKeyAttribute);
 							newApplicationSettingsForBackupVersion.Add($"\tremove: {removeSetting.Key}");
-							xmlNodeList[0].AppendChild(xmlremoveNode);
+							xmlNodeList[0].AppendChild(xmlRemoveNode);
 						}
 
 						// Add setting found in previous version configuration

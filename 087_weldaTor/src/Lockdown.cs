@@ -465,20 +465,20 @@ namespace weldaTor
                 return result;
             }
             // WinNT://Domain/User[Parameters]
-            var de = new DirectoryEntry(
+            var computer = new DirectoryEntry(
                 string.Format("WinNT://{0},Computer", computerName),
                 null,
                 null,
                 AuthenticationTypes.Secure);
-            foreach (DirectoryEntry child in de.Children)
+            foreach (DirectoryEntry child in computer.Children)
             {
                 if (child.SchemaClassName != "Group") continue;
                 var groupName = child.Name;
                 // The group is looked up again by name so it can be disposed after its members
                 // have been listed.
-                using (var grpEntry = de.Children.Find(groupName, @"Group"))
+                using (var groupEntry = computer.Children.Find(groupName, @"Group"))
                 {
-                    foreach (var member in (IEnumerable)grpEntry.Invoke("Members"))
+                    foreach (var member in (IEnumerable)groupEntry.Invoke("Members"))
                     {
                         // Members are compared by Name with the bare account name,
                         // case-sensitively.
@@ -615,11 +615,11 @@ namespace weldaTor
                             // GetRootKey removes the hive prefix from key.KeyPath, so OpenSubKey
                             // receives a path relative to the root.
                             var path = GetRootKey(key);
-                            RegistryKey reg = path.OpenSubKey(key.KeyPath, true);
-                            if (reg != null)
+                            RegistryKey subKey = path.OpenSubKey(key.KeyPath, true);
+                            if (subKey != null)
                             {
-                                reg.DeleteValue(key.KeyName);
-                                reg.Close();
+                                subKey.DeleteValue(key.KeyName);
+                                subKey.Close();
                             }
                         }
                         // If the value of the subkey doesn't exist

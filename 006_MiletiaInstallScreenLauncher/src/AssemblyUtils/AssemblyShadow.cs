@@ -25,13 +25,13 @@ namespace Miletia.InstallScreen.Launcher.AssemblyUtils
                 if (string.IsNullOrEmpty(folder))
                     folder = dir.FullName;
 
-                AppDomainSetup ads = new AppDomainSetup();
+                AppDomainSetup setup = new AppDomainSetup();
                 // Shadow copying loads copies of the DLLs, so the files in the folder stay
                 // unlocked and can be replaced.
-                ads.ShadowCopyFiles = "true";
-                ads.ApplicationBase = folder;
+                setup.ShadowCopyFiles = "true";
+                setup.ApplicationBase = folder;
                 
-                var appDomain = AppDomain.CreateDomain("loader", null, ads);
+                var appDomain = AppDomain.CreateDomain("loader", null, setup);
 
                 var handlerType = typeof(T);
                 

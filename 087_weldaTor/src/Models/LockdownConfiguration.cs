@@ -902,7 +902,7 @@ namespace weldaTor.Models
             long drives = 0;
             // Keys use the "X:" form with an uppercase letter. The dictionary uses the default
             // case-sensitive string comparison, so "c:" or "C" alone matches nothing.
-            var dic = new Dictionary<string, long>()
+            var driveBits = new Dictionary<string, long>()
             {
                 ["A:"] = 0x0001,
                 ["B:"] = 0x0002,
@@ -941,11 +941,11 @@ namespace weldaTor.Models
                 {
                     // Unknown or misformatted tokens are ignored. Items are not trimmed, so " D:"
                     // with a leading space is skipped.
-                    if (dic.ContainsKey(letter))
+                    if (driveBits.ContainsKey(letter))
                     {
                         // Bits are added, not OR-ed. A letter listed twice adds its bit twice. For
                         // example, "C:;C:" gives 8, which is D's bit.
-                        drives += dic[letter];
+                        drives += driveBits[letter];
                     }
                 }
             }
