@@ -1078,17 +1078,17 @@ namespace Miletia.SchedulingEngine
                         OverwriteFile = false,         // Pas d'overwrite si exit dans le dossier d'arrivé
                         TargetPath = targetGuid.ToString()
                     };
-                    var fileDeployCommand2 = new FileDeployCommand { Model = fileDeployModel };
+                    var deployCommand = new FileDeployCommand { Model = fileDeployModel };
 
                     fileDeployCommand = new CommandPoco
                     {
-                        BinaryCommand = fileDeployCommand2,
+                        BinaryCommand = deployCommand,
                         CommandType = typeof(FileDeployCommand).ToString(),
                         Guid = Guid.NewGuid()  // Il faut enregistrer le Guid dans le CommandPoco
                     };
                     // WebGuid must match the CommandPoco Guid so responses can be matched back to
                     // the command.
-                    fileDeployCommand2.WebGuid = fileDeployCommand.Guid;
+                    deployCommand.WebGuid = fileDeployCommand.Guid;
                     trigger.ScriptNameTrigger = fileBase.Filename;
                     trigger.ScriptGuidTrigger = targetGuid.ToString();
                 }

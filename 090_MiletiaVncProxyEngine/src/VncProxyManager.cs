@@ -470,11 +470,11 @@ namespace Miletia.VncProxyEngine
         /// <returns></returns>
         public IList<int> ConnectedPorts()
         {
-            IPGlobalProperties ipp = IPGlobalProperties.GetIPGlobalProperties();
-            TcpConnectionInformation[] tab = ipp.GetActiveTcpConnections();
+            IPGlobalProperties ipProperties = IPGlobalProperties.GetIPGlobalProperties();
+            TcpConnectionInformation[] connections = ipProperties.GetActiveTcpConnections();
 
             // On fait la liste des port sur lesquels une connexion tcp est établie
-            IList<int> connectedPorts = tab.Where(tcpConnectionInformation => tcpConnectionInformation.State == TcpState.Established)
+            IList<int> connectedPorts = connections.Where(tcpConnectionInformation => tcpConnectionInformation.State == TcpState.Established)
                                               .Select(tcpConnectionInformation => tcpConnectionInformation.LocalEndPoint.Port)
                                               .ToList();
 
@@ -487,10 +487,10 @@ namespace Miletia.VncProxyEngine
         /// <returns></returns>
         private IList<int> ListenedPorts()
         {
-            IPGlobalProperties ipp = IPGlobalProperties.GetIPGlobalProperties();
-            IPEndPoint[] tab = ipp.GetActiveTcpListeners();
+            IPGlobalProperties ipProperties = IPGlobalProperties.GetIPGlobalProperties();
+            IPEndPoint[] listeners = ipProperties.GetActiveTcpListeners();
 
-            return tab.Select(activeTcpListener => activeTcpListener.Port).ToList();
+            return listeners.Select(activeTcpListener => activeTcpListener.Port).ToList();
         }
 
         public static string CreateRandomPassword(int passwordLength)
