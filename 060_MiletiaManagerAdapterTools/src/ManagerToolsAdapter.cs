@@ -31,10 +31,9 @@ using Miletia.Common.Agent;
 using Miletia.Common.Commands;
 using Miletia.Common.Logging;
 using Miletia.Common.Manager;
-using Wonga = Miletia.Common.Monitoring;
+using CommonMonitoring = Miletia.Common.Monitoring;
 using Miletia.Common.Models;
 using Miletia.Common.Models.Common;
-using WongaCommon = Miletia.Common.Commands.Monitoring;
 using Miletia.SchedulingEngine;
 
 namespace Miletia.Manager.Adapter.Tools
@@ -155,7 +154,7 @@ namespace Miletia.Manager.Adapter.Tools
                     // caught below, and the method returns null.
                     MonitoringRulePoco ruleDb = daoMonitoringRule.Get(command.Model.RuleId);
 
-                    var monitorRules = new List<Wonga.MonitorRule>();
+                    var monitorRules = new List<CommonMonitoring.MonitorRule>();
 
                     Task task = null;
                     // A rule without a template is sent with a null Task.
@@ -188,7 +187,7 @@ namespace Miletia.Manager.Adapter.Tools
                         conditionTriggers.Add(conditionTrigger);
                     }
 
-                    monitorRules.Add(new Wonga.MonitorRule
+                    monitorRules.Add(new CommonMonitoring.MonitorRule
                     {
                         Name = ruleDb.Name,
                         Enable = ruleDb.Enabled,
