@@ -82,10 +82,10 @@ namespace Miletia.Updater
         , RessourceId = resourceId
         , UseP2P = false
       };
-      int startFileName = file.LastIndexOf('/');
-      if (startFileName > 0 && startFileName < file.Length)
+      int lastSlashIndex = file.LastIndexOf('/');
+      if (lastSlashIndex > 0 && lastSlashIndex < file.Length)
       {
-        string fileNameWithExt = file.Substring(startFileName + 1);
+        string fileNameWithExt = file.Substring(lastSlashIndex + 1);
         download.Model.Name = fileNameWithExt;
         download.Model.TargetPath = Path.Combine(Environment.CurrentDirectory, fileNameWithExt);
       }

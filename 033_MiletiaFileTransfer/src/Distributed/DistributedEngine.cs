@@ -402,22 +402,22 @@ namespace Miletia.FileTransfer.Distributed
         /// the whole engine and returns; the outer loop then keeps polling with its own count past
         /// 30.
         /// </summary>
-        private void WaitUntilFileIsUnlocked(string fileFullPath, int cptTryRecur = 0)
+        private void WaitUntilFileIsUnlocked(string fileFullPath, int previousTries = 0)
         {
-            int cptTry = cptTryRecur;
+            int tries = previousTries;
             while (FileIsLocked(fileFullPath))
             {
                 Logger.GetLogger(this).Debug("Downloaded file is locked, wait until it is unlocked");
                 Thread.Sleep(2000);
 
-                cptTry++;
-                if (cptTry == 30)
+                tries++;
+                if (tries == 30)
                 {
                     Logger.GetLogger(this).Debug("File is locked after 1 min of waiting, stop all torrents");
                     _engine.StopAll();
-                    WaitUntilFileIsUnlocked(fileFullPath, cptTry);
+                    WaitUntilFileIsUnlocked(fileFullPath, tries);
                 }
-                else if (cptTry == 60)
+                else if (tries == 60)
                 {
                     Logger.GetLogger(this).Error("File is completely dead locked after 2 min, error may be raised at the move of the file, Dispose engine");
                     Stop();
