@@ -30,18 +30,18 @@ namespace Miletia.Agent.MacOS.Adapters
     {
     }
 
-    public override IModel InstalledSoftwareInformations(IModelCommand modelCommand = null) => (IModel) null;
+    public override IModel InstalledSoftwareInformations(IModelCommand modelCommand = null) => null;
 
     public override IModel NetworkInformations(IModelCommand modelCommand = null)
     {
-      Logger.GetLogger((object) this).Debug("Start NetworkInformations()");
-      IModelList<NetworkInterfaceModel> ns = (IModelList<NetworkInterfaceModel>) new NetworkInterfacesModel();
-      IList<string> stringList1 = (IList<string>) new List<string>();
-      IList<string> stringList2 = (IList<string>) new List<string>();
-      string str = ((LaunchCmdModel) AgentService.ExecuteCommand((ICommand<IModelCommand>) new LaunchCmdCommand()
+      Logger.GetLogger(this).Debug("Start NetworkInformations()");
+      IModelList<NetworkInterfaceModel> ns = new NetworkInterfacesModel();
+      IList<string> stringList1 = new List<string>();
+      IList<string> stringList2 = new List<string>();
+      string str = ((LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
       {
         Model = new LaunchCmdModel() { Path = "networksetup -listallhardwareports" }
-      }).ResponseValue)?.Output.Aggregate<byte[], string>((string) null, (Func<string, byte[], string>) ((current, line) => current + Encoding.UTF8.GetString(line)));
+      }).ResponseValue)?.Output.Aggregate<byte[], string>(null, (current, line) => current + Encoding.UTF8.GetString(line));
       if (str != null)
       {
         // The pattern has no newline between fields, so it matches only if the command output
@@ -68,7 +68,7 @@ namespace Miletia.Agent.MacOS.Adapters
         {
           Hostname = Dns.GetHostName(),
           SettingId = networkInterface.Id,
-          MacAddress = string.Join<string>(":", ((IEnumerable<byte>) physicalAddress.GetAddressBytes()).Select<byte, string>((Func<byte, string>) (x => x.ToString("X2")))),
+          MacAddress = string.Join<string>(":", physicalAddress.GetAddressBytes().Select<byte, string>(x => x.ToString("X2"))),
           AdapterName = networkInterface.Description,
           IpStatus = networkInterface.OperationalStatus.ToString(),
           IsPhysicalInterface = stringList1.Contains(networkInterface.Description),
@@ -99,7 +99,7 @@ namespace Miletia.Agent.MacOS.Adapters
             networkInterfaceModel.Gateway = gatewayAddress.Address.ToString();
           foreach (UnicastIPAddressInformation unicastAddress in ipProperties.UnicastAddresses)
           {
-            if (!unicastAddress.IPv4Mask.Equals((object) new System.Net.IPAddress(new byte[4])))
+            if (!unicastAddress.IPv4Mask.Equals(new System.Net.IPAddress(new byte[4])))
             {
               networkInterfaceModel.IpAddress = unicastAddress.Address.ToString();
               networkInterfaceModel.Netmask = unicastAddress.IPv4Mask.ToString();
@@ -112,27 +112,27 @@ namespace Miletia.Agent.MacOS.Adapters
         }
         ns.Add(networkInterfaceModel);
       }
-      return (IModel) ns;
+      return ns;
     }
 
     public override IModel OperatingSystemInformations(IModelCommand modelCommand = null)
     {
-      Logger.GetLogger((object) this).Debug("Start OperatingSystemSystemInformations()");
+      Logger.GetLogger(this).Debug("Start OperatingSystemSystemInformations()");
       OperatingSystemInformationsModel system = new OperatingSystemInformationsModel();
       try
       {
         // The output fragments are joined into a single string; a null response leaves the string
         // null, so Is64Bits is then left unset.
-        string str1 = ((LaunchCmdModel) AgentService.ExecuteCommand((ICommand<IModelCommand>) new LaunchCmdCommand()
+        string str1 = ((LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
         {
           Model = new LaunchCmdModel() { Path = "getconf LONG_BIT" }
-        }).ResponseValue)?.Output.Aggregate<byte[], string>((string) null, (Func<string, byte[], string>) ((current, line) => current + Encoding.UTF8.GetString(line)))?.Trim();
-        string str2 = ((LaunchCmdModel) AgentService.ExecuteCommand((ICommand<IModelCommand>) new LaunchCmdCommand()
+        }).ResponseValue)?.Output.Aggregate<byte[], string>(null, (current, line) => current + Encoding.UTF8.GetString(line))?.Trim();
+        string str2 = ((LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
         {
           Model = new LaunchCmdModel() { Path = "(sw_vers -productName ; sw_vers -productVersion) | tr '\n' ' '" }
-        }).ResponseValue)?.Output.Aggregate<byte[], string>((string) null, (Func<string, byte[], string>) ((current, line) => current + Encoding.UTF8.GetString(line)))?.Trim();
+        }).ResponseValue)?.Output.Aggregate<byte[], string>(null, (current, line) => current + Encoding.UTF8.GetString(line))?.Trim();
         system.OsName = str2;
-        LaunchCmdModel responseValue = (LaunchCmdModel) AgentService.ExecuteCommand((ICommand<IModelCommand>) new LaunchCmdCommand()
+        LaunchCmdModel responseValue = (LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
         {
           Model = new LaunchCmdModel() { Path = "system_profiler SPSoftwareDataType | awk '/System Version/ {a=\\\"\\\";for (i=3;i<=NF;i++){a=a\\\" \\\"$i}print a}'" }
         }).ResponseValue;
@@ -140,11 +140,11 @@ namespace Miletia.Agent.MacOS.Adapters
         if (responseValue != null && responseValue.Output.Count > 0)
         {
           system.OsAndSp = Encoding.GetEncoding(responseValue.EncodingCodePage).GetString(responseValue.Output[0]).Trim();
-          Logger.GetLogger((object) this).Debug("Found operating system: " + system.OsAndSp);
+          Logger.GetLogger(this).Debug("Found operating system: " + system.OsAndSp);
         }
         if (!string.IsNullOrEmpty(str1))
           system.Is64Bits = str1.Contains("64");
-        LaunchCmdModel responseValue1 = (LaunchCmdModel) AgentService.ExecuteCommand((ICommand<IModelCommand>) new LaunchCmdCommand()
+        LaunchCmdModel responseValue1 = (LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
         {
           Model = new LaunchCmdModel() { Path = "system_profiler SPSoftwareDataType | awk '/Computer Name/ {a=\\\"\\\";for (i=3;i<=NF;i++){a=a\\\" \\\"$i}print a}'" }
         }).ResponseValue;
@@ -159,63 +159,63 @@ namespace Miletia.Agent.MacOS.Adapters
       }
       catch (Exception ex)
       {
-        Logger.GetLogger((object) this).Error("Error while retrieving OS informations", ex);
+        Logger.GetLogger(this).Error("Error while retrieving OS informations", ex);
       }
-      return (IModel) system;
+      return system;
     }
 
     public override IModel ProcessorInformations(IModelCommand modelCommand = null)
     {
-      Logger.GetLogger((object) this).Debug("ProcessorInformations()");
+      Logger.GetLogger(this).Debug("ProcessorInformations()");
       ProcessorModel processorModel = new ProcessorModel();
       try
       {
-        LaunchCmdModel responseValue = (LaunchCmdModel) AgentService.ExecuteCommand((ICommand<IModelCommand>) new LaunchCmdCommand()
+        LaunchCmdModel responseValue = (LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
         {
           Model = new LaunchCmdModel() { Path = "(sysctl -a | grep machdep.cpu.vendor ; sysctl -a | grep machdep.cpu.core_count ; sysctl -a | grep machdep.cpu.brand_string )" }
         }).ResponseValue;
         // The three sysctl lines are split into key and value on ":", and any key that is missing
         // leaves its field unset.
-        IDictionary<string, string> dictionary = ConsoleParser.Parse((responseValue != null ? responseValue.Output : (IList<byte[]>) null)!, ":");
+        IDictionary<string, string> dictionary = ConsoleParser.Parse((responseValue != null ? responseValue.Output : null)!, ":");
         if (dictionary.ContainsKey("machdep.cpu.vendor"))
           processorModel.Manufacturer = dictionary["machdep.cpu.vendor"];
         if (dictionary.ContainsKey("machdep.cpu.core_count"))
           processorModel.Number = dictionary["machdep.cpu.core_count"];
         if (dictionary.ContainsKey("machdep.cpu.brand_string"))
           processorModel.Type = dictionary["machdep.cpu.brand_string"];
-        string str = ((LaunchCmdModel) AgentService.ExecuteCommand((ICommand<IModelCommand>) new LaunchCmdCommand()
+        string str = ((LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
         {
           Model = new LaunchCmdModel() { Path = "getconf LONG_BIT" }
-        }).ResponseValue)?.Output.Aggregate<byte[], string>(string.Empty, (Func<string, byte[], string>) ((current, line) => current + Encoding.UTF8.GetString(line)))?.Trim();
+        }).ResponseValue)?.Output.Aggregate<byte[], string>(string.Empty, (current, line) => current + Encoding.UTF8.GetString(line))?.Trim();
         // A LONG_BIT of "64" gives "x64"; because the join starts from an empty string, no output
         // gives just "x".
         processorModel.Architecture = "x" + str;
-        LaunchCmdModel responseValue1 = (LaunchCmdModel) AgentService.ExecuteCommand((ICommand<IModelCommand>) new LaunchCmdCommand()
+        LaunchCmdModel responseValue1 = (LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
         {
           Model = new LaunchCmdModel() { Path = "system_profiler SPHardwareDataType | grep 'Processor Name' | sed 's/^[ \t]*//' | cut -f 3- -d\\ " }
         }).ResponseValue;
-        processorModel.Name = responseValue1?.Output.Aggregate<byte[], string>((string) null, (Func<string, byte[], string>) ((current, line) => current + Encoding.UTF8.GetString(line)))?.Trim();
-        LaunchCmdModel responseValue2 = (LaunchCmdModel) AgentService.ExecuteCommand((ICommand<IModelCommand>) new LaunchCmdCommand()
+        processorModel.Name = responseValue1?.Output.Aggregate<byte[], string>(null, (current, line) => current + Encoding.UTF8.GetString(line))?.Trim();
+        LaunchCmdModel responseValue2 = (LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
         {
           // The last sed changes a decimal comma into a point, so a speed such as "2,3 GHz"
           // becomes "2.3 GHz".
           Model = new LaunchCmdModel() { Path = "system_profiler SPHardwareDataType | grep 'Processor Speed' | sed 's/^[ \t]*//' | cut -f 3- -d\\ | sed 's/,/./'" }
         }).ResponseValue;
-        processorModel.CpuSpeed = responseValue2?.Output.Aggregate<byte[], string>((string) null, (Func<string, byte[], string>) ((current, line) => current + Encoding.UTF8.GetString(line)))?.Trim();
+        processorModel.CpuSpeed = responseValue2?.Output.Aggregate<byte[], string>(null, (current, line) => current + Encoding.UTF8.GetString(line))?.Trim();
       }
       catch (Exception ex)
       {
-        Logger.GetLogger((object) this).Error("Error while retrieving processor informations", ex);
+        Logger.GetLogger(this).Error("Error while retrieving processor informations", ex);
       }
-      Logger.GetLogger((object) this).Debug("return ProcessorInformations()");
-      return (IModel) processorModel;
+      Logger.GetLogger(this).Debug("return ProcessorInformations()");
+      return processorModel;
     }
 
-    public override IModel QuickFixEngineeringInformations(IModelCommand modelCommand = null) => (IModel) null;
+    public override IModel QuickFixEngineeringInformations(IModelCommand modelCommand = null) => null;
 
-    protected override IModelList<HardwareModel> CdromInformations() => (IModelList<HardwareModel>) null;
+    protected override IModelList<HardwareModel> CdromInformations() => null;
 
-    protected override IModelList<HardwareModel> ControllerInformations() => (IModelList<HardwareModel>) null;
+    protected override IModelList<HardwareModel> ControllerInformations() => null;
 
     /// <summary>
     /// A single board entry is returned, with the manufacturer always set to "Apple"; if a command
@@ -223,77 +223,77 @@ namespace Miletia.Agent.MacOS.Adapters
     /// </summary>
     protected override IModelList<HardwareModel> GetBaseBoard()
     {
-      Logger.GetLogger((object) this).Debug("GetBaseBoard()");
-      IModelList<HardwareModel> list = (IModelList<HardwareModel>) new ModelList<HardwareModel>();
+      Logger.GetLogger(this).Debug("GetBaseBoard()");
+      IModelList<HardwareModel> list = new ModelList<HardwareModel>();
       BaseBoardModel baseBoardModel = new BaseBoardModel();
       baseBoardModel.Manufacturer = "Apple";
       try
       {
-        LaunchCmdModel responseValue = (LaunchCmdModel) AgentService.ExecuteCommand((ICommand<IModelCommand>) new LaunchCmdCommand()
+        LaunchCmdModel responseValue = (LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
         {
           // The awk prints the fourth field of every line containing "Serial", and all such lines
           // are joined into one value.
           Model = new LaunchCmdModel() { Path = "system_profiler SPHardwareDataType | awk '/Serial/ {print $4}'" }
         }).ResponseValue;
-        baseBoardModel.SerialNumber = responseValue?.Output.Aggregate<byte[], string>((string) null, (Func<string, byte[], string>) ((current, line) => current + Encoding.UTF8.GetString(line)))?.Trim();
-        LaunchCmdModel responseValue1 = (LaunchCmdModel) AgentService.ExecuteCommand((ICommand<IModelCommand>) new LaunchCmdCommand()
+        baseBoardModel.SerialNumber = responseValue?.Output.Aggregate<byte[], string>(null, (current, line) => current + Encoding.UTF8.GetString(line))?.Trim();
+        LaunchCmdModel responseValue1 = (LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
         {
           Model = new LaunchCmdModel() { Path = "system_profiler SPHardwareDataType | awk '/Model Identifier/ {print $3}'" }
         }).ResponseValue;
-        baseBoardModel.Model = responseValue1?.Output.Aggregate<byte[], string>((string) null, (Func<string, byte[], string>) ((current, line) => current + Encoding.UTF8.GetString(line)))?.Trim();
-        list.Add((HardwareModel) baseBoardModel);
+        baseBoardModel.Model = responseValue1?.Output.Aggregate<byte[], string>(null, (current, line) => current + Encoding.UTF8.GetString(line))?.Trim();
+        list.Add(baseBoardModel);
       }
       catch (Exception ex)
       {
-        Logger.GetLogger((object) this).Error("Error while retrieving baseboard informations", ex);
+        Logger.GetLogger(this).Error("Error while retrieving baseboard informations", ex);
       }
-      Logger.GetLogger((object) this).Debug("return GetBaseBoard()");
+      Logger.GetLogger(this).Debug("return GetBaseBoard()");
       return list;
     }
 
-    protected override IModelList<HardwareModel> GetBiosInfo() => (IModelList<HardwareModel>) null;
+    protected override IModelList<HardwareModel> GetBiosInfo() => null;
 
     protected override Miletia.Common.Models.Inventory.ComputerSystemInformationsModel GetComputerSystem()
     {
       Miletia.Common.Models.Inventory.ComputerSystemInformationsModel system = new Miletia.Common.Models.Inventory.ComputerSystemInformationsModel();
       try
       {
-        LaunchCmdModel responseValue = (LaunchCmdModel) AgentService.ExecuteCommand((ICommand<IModelCommand>) new LaunchCmdCommand()
+        LaunchCmdModel responseValue = (LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
         {
           Model = new LaunchCmdModel() { Path = "system_profiler SPHardwareDataType | awk '/Serial/ {print $4}'" }
         }).ResponseValue;
-        string productId = responseValue?.Output.Aggregate<byte[], string>((string) null, (Func<string, byte[], string>) ((current, line) => current + Encoding.UTF8.GetString(line)))?.Trim();
+        string productId = responseValue?.Output.Aggregate<byte[], string>(null, (current, line) => current + Encoding.UTF8.GetString(line))?.Trim();
         system.SerialNumber = productId;
         system.ManufacturerOnly = "Apple";
         // Only the last four characters of the serial are sent, with non-alphanumerics removed;
         // the response's configCode text becomes the product name. A null or shorter-than-four
         // serial throws here, which the catch logs, leaving ProductName unset.
         string str = "curl -s https://support-sp.apple.com/sp/product?cc=" + new string(productId.Substring(productId.Length - 4).Where<char>(char.IsLetterOrDigit).ToArray<char>()) + " | sed 's|.*<configCode>\\(.*\\)</configCode>.*|\\1|'";
-        LaunchCmdModel responseValue1 = (LaunchCmdModel) AgentService.ExecuteCommand((ICommand<IModelCommand>) new LaunchCmdCommand()
+        LaunchCmdModel responseValue1 = (LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
         {
           Model = new LaunchCmdModel() { Path = str }
         }).ResponseValue;
-        system.ProductName = responseValue1?.Output.Aggregate<byte[], string>((string) null, (Func<string, byte[], string>) ((current, line) => current + Encoding.UTF8.GetString(line)))?.Trim();
+        system.ProductName = responseValue1?.Output.Aggregate<byte[], string>(null, (current, line) => current + Encoding.UTF8.GetString(line))?.Trim();
       }
       catch (Exception ex)
       {
-        Logger.GetLogger((object) this).Error("Error while retrieving computer informations", ex);
+        Logger.GetLogger(this).Error("Error while retrieving computer informations", ex);
       }
       return system;
     }
 
-    protected override IModelList<DiskDriveModel> GetDiskDrives() => (IModelList<DiskDriveModel>) null;
+    protected override IModelList<DiskDriveModel> GetDiskDrives() => null;
 
-    protected override IModelList<HardwareModel> GetNetworkAdapters() => (IModelList<HardwareModel>) null;
+    protected override IModelList<HardwareModel> GetNetworkAdapters() => null;
 
-    protected override string GetSmartStatus(string diskName) => (string) null;
+    protected override string GetSmartStatus(string diskName) => null;
 
-    protected override IModelList<HardwareModel> MemoryInformations() => (IModelList<HardwareModel>) null;
+    protected override IModelList<HardwareModel> MemoryInformations() => null;
 
-    protected override IModelList<HardwareModel> ModemInformations() => (IModelList<HardwareModel>) null;
+    protected override IModelList<HardwareModel> ModemInformations() => null;
 
-    protected override IModelList<HardwareModel> SoundInformations() => (IModelList<HardwareModel>) null;
+    protected override IModelList<HardwareModel> SoundInformations() => null;
 
-    protected override IModelList<HardwareModel> VideoInformations() => (IModelList<HardwareModel>) null;
+    protected override IModelList<HardwareModel> VideoInformations() => null;
   }
 }
