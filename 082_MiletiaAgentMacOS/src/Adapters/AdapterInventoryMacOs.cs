@@ -35,28 +35,28 @@ namespace Miletia.Agent.MacOS.Adapters
     public override IModel NetworkInformations(IModelCommand modelCommand = null)
     {
       Logger.GetLogger(this).Debug("Start NetworkInformations()");
-      IModelList<NetworkInterfaceModel> ns = new NetworkInterfacesModel();
-      IList<string> stringList1 = new List<string>();
-      IList<string> stringList2 = new List<string>();
-      string str = ((LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
+      IModelList<NetworkInterfaceModel> networkInterfaces = new NetworkInterfacesModel();
+      IList<string> physicalInterfaceNames = new List<string>();
+      IList<string> hashCompatibleInterfaceNames = new List<string>();
+      string hardwarePorts = ((LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
       {
         Model = new LaunchCmdModel() { Path = "networksetup -listallhardwareports" }
       }).ResponseValue)?.Output.Aggregate<byte[], string>(null, (current, line) => current + Encoding.UTF8.GetString(line));
-      if (str != null)
+      if (hardwarePorts != null)
       {
         // The pattern has no newline between fields, so it matches only if the command output
         // reaches this point with its line breaks gone; each block yields the device name, and its
         // type decides whether it is also hash-compatible.
-        foreach (Match match in Regex.Matches(str, "Hardware Port: (?<Type>.*?)Device: (?<InterfaceName>[a-z]+[0-9]+)Ethernet Address: (?<MacAddress>[a-f0-9:]+)"))
+        foreach (Match match in Regex.Matches(hardwarePorts, "Hardware Port: (?<Type>.*?)Device: (?<InterfaceName>[a-z]+[0-9]+)Ethernet Address: (?<MacAddress>[a-f0-9:]+)"))
         {
           string interfaceName = match.Groups["InterfaceName"].Value;
-          string str1 = match.Groups["Type"].Value;
-          string str2 = match.Groups["MacAddress"].Value;
+          string portType = match.Groups["Type"].Value;
+          string macAddress = match.Groups["MacAddress"].Value;
           // Only the "Ethernet" and "Wi-Fi" port types count as hash-compatible; every port listed
           // counts as physical.
-          if (str1 == "Ethernet" || str1 == "Wi-Fi")
-            stringList2.Add(interfaceName);
-          stringList1.Add(interfaceName);
+          if (portType == "Ethernet" || portType == "Wi-Fi")
+            hashCompatibleInterfaceNames.Add(interfaceName);
+          physicalInterfaceNames.Add(interfaceName);
         }
       }
       // Every interface the runtime reports is added, whether up or not; only interfaces that are
@@ -71,8 +71,8 @@ namespace Miletia.Agent.MacOS.Adapters
           MacAddress = string.Join<string>(":", physicalAddress.GetAddressBytes().Select<byte, string>(x => x.ToString("X2"))),
           AdapterName = networkInterface.Description,
           IpStatus = networkInterface.OperationalStatus.ToString(),
-          IsPhysicalInterface = stringList1.Contains(networkInterface.Description),
-          IsHashCompatible = stringList2.Contains(networkInterface.Description),
+          IsPhysicalInterface = physicalInterfaceNames.Contains(networkInterface.Description),
+          IsHashCompatible = hashCompatibleInterfaceNames.Contains(networkInterface.Description),
           RemovableInterface = false,
           IsVirtualInterface = false
         };
@@ -80,18 +80,18 @@ namespace Miletia.Agent.MacOS.Adapters
         {
           networkInterfaceModel.Speed = NetworkTools.Speed(networkInterface.Speed);
           IPInterfaceProperties ipProperties = networkInterface.GetIPProperties();
-          int num = 0;
+          int dnsCount = 0;
           // Only IPv4 servers are counted: the first becomes Dns and the second DnsSecondary, and
           // any further ones are ignored.
           foreach (IPAddress dnsAddress in ipProperties.DnsAddresses)
           {
             if (!dnsAddress.IsIPv6SiteLocal && dnsAddress.AddressFamily != AddressFamily.InterNetworkV6)
             {
-              if (num == 0)
+              if (dnsCount == 0)
                 networkInterfaceModel.Dns = NetworkTools.IPAddress(dnsAddress.GetAddressBytes());
-              else if (num == 1)
+              else if (dnsCount == 1)
                 networkInterfaceModel.DnsSecondary = NetworkTools.IPAddress(dnsAddress.GetAddressBytes());
-              ++num;
+              ++dnsCount;
             }
           }
           // When several gateways exist, the last one listed wins.
@@ -110,9 +110,9 @@ namespace Miletia.Agent.MacOS.Adapters
           if (networkInterfaceModel.Dhcp)
             networkInterfaceModel.DnsAuto = !ipProperties.DhcpServerAddresses.Any<System.Net.IPAddress>();
         }
-        ns.Add(networkInterfaceModel);
+        networkInterfaces.Add(networkInterfaceModel);
       }
-      return ns;
+      return networkInterfaces;
     }
 
     public override IModel OperatingSystemInformations(IModelCommand modelCommand = null)
@@ -123,34 +123,34 @@ namespace Miletia.Agent.MacOS.Adapters
       {
         // The output fragments are joined into a single string; a null response leaves the string
         // null, so Is64Bits is then left unset.
-        string str1 = ((LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
+        string longBit = ((LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
         {
           Model = new LaunchCmdModel() { Path = "getconf LONG_BIT" }
         }).ResponseValue)?.Output.Aggregate<byte[], string>(null, (current, line) => current + Encoding.UTF8.GetString(line))?.Trim();
-        string str2 = ((LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
+        string osName = ((LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
         {
           Model = new LaunchCmdModel() { Path = "(sw_vers -productName ; sw_vers -productVersion) | tr '\n' ' '" }
         }).ResponseValue)?.Output.Aggregate<byte[], string>(null, (current, line) => current + Encoding.UTF8.GetString(line))?.Trim();
-        system.OsName = str2;
-        LaunchCmdModel responseValue = (LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
+        system.OsName = osName;
+        LaunchCmdModel systemVersionResponse = (LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
         {
           Model = new LaunchCmdModel() { Path = "system_profiler SPSoftwareDataType | awk '/System Version/ {a=\\\"\\\";for (i=3;i<=NF;i++){a=a\\\" \\\"$i}print a}'" }
         }).ResponseValue;
         // Only the first output line is read, decoded with the code page the command reports.
-        if (responseValue != null && responseValue.Output.Count > 0)
+        if (systemVersionResponse != null && systemVersionResponse.Output.Count > 0)
         {
-          system.OsAndSp = Encoding.GetEncoding(responseValue.EncodingCodePage).GetString(responseValue.Output[0]).Trim();
+          system.OsAndSp = Encoding.GetEncoding(systemVersionResponse.EncodingCodePage).GetString(systemVersionResponse.Output[0]).Trim();
           Logger.GetLogger(this).Debug("Found operating system: " + system.OsAndSp);
         }
-        if (!string.IsNullOrEmpty(str1))
-          system.Is64Bits = str1.Contains("64");
-        LaunchCmdModel responseValue1 = (LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
+        if (!string.IsNullOrEmpty(longBit))
+          system.Is64Bits = longBit.Contains("64");
+        LaunchCmdModel computerNameResponse = (LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
         {
           Model = new LaunchCmdModel() { Path = "system_profiler SPSoftwareDataType | awk '/Computer Name/ {a=\\\"\\\";for (i=3;i<=NF;i++){a=a\\\" \\\"$i}print a}'" }
         }).ResponseValue;
-        if (responseValue1 != null && responseValue1.Output.Count > 0)
+        if (computerNameResponse != null && computerNameResponse.Output.Count > 0)
         {
-          system.HostName = Encoding.GetEncoding(responseValue1.EncodingCodePage).GetString(responseValue1.Output[0]).Trim();
+          system.HostName = Encoding.GetEncoding(computerNameResponse.EncodingCodePage).GetString(computerNameResponse.Output[0]).Trim();
           // If the computer name comes back blank, the machine name from the runtime is used; if
           // there is no output at all, HostName stays unset.
           if (string.IsNullOrWhiteSpace(system.HostName))
@@ -170,38 +170,38 @@ namespace Miletia.Agent.MacOS.Adapters
       ProcessorModel processorModel = new ProcessorModel();
       try
       {
-        LaunchCmdModel responseValue = (LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
+        LaunchCmdModel sysctlResponse = (LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
         {
           Model = new LaunchCmdModel() { Path = "(sysctl -a | grep machdep.cpu.vendor ; sysctl -a | grep machdep.cpu.core_count ; sysctl -a | grep machdep.cpu.brand_string )" }
         }).ResponseValue;
         // The three sysctl lines are split into key and value on ":", and any key that is missing
         // leaves its field unset.
-        IDictionary<string, string> dictionary = ConsoleParser.Parse((responseValue != null ? responseValue.Output : null)!, ":");
+        IDictionary<string, string> dictionary = ConsoleParser.Parse((sysctlResponse != null ? sysctlResponse.Output : null)!, ":");
         if (dictionary.ContainsKey("machdep.cpu.vendor"))
           processorModel.Manufacturer = dictionary["machdep.cpu.vendor"];
         if (dictionary.ContainsKey("machdep.cpu.core_count"))
           processorModel.Number = dictionary["machdep.cpu.core_count"];
         if (dictionary.ContainsKey("machdep.cpu.brand_string"))
           processorModel.Type = dictionary["machdep.cpu.brand_string"];
-        string str = ((LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
+        string longBit = ((LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
         {
           Model = new LaunchCmdModel() { Path = "getconf LONG_BIT" }
         }).ResponseValue)?.Output.Aggregate<byte[], string>(string.Empty, (current, line) => current + Encoding.UTF8.GetString(line))?.Trim();
         // A LONG_BIT of "64" gives "x64"; because the join starts from an empty string, no output
         // gives just "x".
-        processorModel.Architecture = "x" + str;
-        LaunchCmdModel responseValue1 = (LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
+        processorModel.Architecture = "x" + longBit;
+        LaunchCmdModel processorNameResponse = (LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
         {
           Model = new LaunchCmdModel() { Path = "system_profiler SPHardwareDataType | grep 'Processor Name' | sed 's/^[ \t]*//' | cut -f 3- -d\\ " }
         }).ResponseValue;
-        processorModel.Name = responseValue1?.Output.Aggregate<byte[], string>(null, (current, line) => current + Encoding.UTF8.GetString(line))?.Trim();
-        LaunchCmdModel responseValue2 = (LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
+        processorModel.Name = processorNameResponse?.Output.Aggregate<byte[], string>(null, (current, line) => current + Encoding.UTF8.GetString(line))?.Trim();
+        LaunchCmdModel processorSpeedResponse = (LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
         {
           // The last sed changes a decimal comma into a point, so a speed such as "2,3 GHz"
           // becomes "2.3 GHz".
           Model = new LaunchCmdModel() { Path = "system_profiler SPHardwareDataType | grep 'Processor Speed' | sed 's/^[ \t]*//' | cut -f 3- -d\\ | sed 's/,/./'" }
         }).ResponseValue;
-        processorModel.CpuSpeed = responseValue2?.Output.Aggregate<byte[], string>(null, (current, line) => current + Encoding.UTF8.GetString(line))?.Trim();
+        processorModel.CpuSpeed = processorSpeedResponse?.Output.Aggregate<byte[], string>(null, (current, line) => current + Encoding.UTF8.GetString(line))?.Trim();
       }
       catch (Exception ex)
       {
@@ -229,18 +229,18 @@ namespace Miletia.Agent.MacOS.Adapters
       baseBoardModel.Manufacturer = "Apple";
       try
       {
-        LaunchCmdModel responseValue = (LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
+        LaunchCmdModel serialResponse = (LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
         {
           // The awk prints the fourth field of every line containing "Serial", and all such lines
           // are joined into one value.
           Model = new LaunchCmdModel() { Path = "system_profiler SPHardwareDataType | awk '/Serial/ {print $4}'" }
         }).ResponseValue;
-        baseBoardModel.SerialNumber = responseValue?.Output.Aggregate<byte[], string>(null, (current, line) => current + Encoding.UTF8.GetString(line))?.Trim();
-        LaunchCmdModel responseValue1 = (LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
+        baseBoardModel.SerialNumber = serialResponse?.Output.Aggregate<byte[], string>(null, (current, line) => current + Encoding.UTF8.GetString(line))?.Trim();
+        LaunchCmdModel modelResponse = (LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
         {
           Model = new LaunchCmdModel() { Path = "system_profiler SPHardwareDataType | awk '/Model Identifier/ {print $3}'" }
         }).ResponseValue;
-        baseBoardModel.Model = responseValue1?.Output.Aggregate<byte[], string>(null, (current, line) => current + Encoding.UTF8.GetString(line))?.Trim();
+        baseBoardModel.Model = modelResponse?.Output.Aggregate<byte[], string>(null, (current, line) => current + Encoding.UTF8.GetString(line))?.Trim();
         list.Add(baseBoardModel);
       }
       catch (Exception ex)
@@ -258,22 +258,22 @@ namespace Miletia.Agent.MacOS.Adapters
       Miletia.Common.Models.Inventory.ComputerSystemInformationsModel system = new Miletia.Common.Models.Inventory.ComputerSystemInformationsModel();
       try
       {
-        LaunchCmdModel responseValue = (LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
+        LaunchCmdModel serialResponse = (LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
         {
           Model = new LaunchCmdModel() { Path = "system_profiler SPHardwareDataType | awk '/Serial/ {print $4}'" }
         }).ResponseValue;
-        string productId = responseValue?.Output.Aggregate<byte[], string>(null, (current, line) => current + Encoding.UTF8.GetString(line))?.Trim();
-        system.SerialNumber = productId;
+        string serial = serialResponse?.Output.Aggregate<byte[], string>(null, (current, line) => current + Encoding.UTF8.GetString(line))?.Trim();
+        system.SerialNumber = serial;
         system.ManufacturerOnly = "Apple";
         // Only the last four characters of the serial are sent, with non-alphanumerics removed;
         // the response's configCode text becomes the product name. A null or shorter-than-four
         // serial throws here, which the catch logs, leaving ProductName unset.
-        string str = "curl -s https://support-sp.apple.com/sp/product?cc=" + new string(productId.Substring(productId.Length - 4).Where<char>(char.IsLetterOrDigit).ToArray<char>()) + " | sed 's|.*<configCode>\\(.*\\)</configCode>.*|\\1|'";
-        LaunchCmdModel responseValue1 = (LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
+        string productCommand = "curl -s https://support-sp.apple.com/sp/product?cc=" + new string(serial.Substring(serial.Length - 4).Where<char>(char.IsLetterOrDigit).ToArray<char>()) + " | sed 's|.*<configCode>\\(.*\\)</configCode>.*|\\1|'";
+        LaunchCmdModel productResponse = (LaunchCmdModel) AgentService.ExecuteCommand(new LaunchCmdCommand()
         {
-          Model = new LaunchCmdModel() { Path = str }
+          Model = new LaunchCmdModel() { Path = productCommand }
         }).ResponseValue;
-        system.ProductName = responseValue1?.Output.Aggregate<byte[], string>(null, (current, line) => current + Encoding.UTF8.GetString(line))?.Trim();
+        system.ProductName = productResponse?.Output.Aggregate<byte[], string>(null, (current, line) => current + Encoding.UTF8.GetString(line))?.Trim();
       }
       catch (Exception ex)
       {
