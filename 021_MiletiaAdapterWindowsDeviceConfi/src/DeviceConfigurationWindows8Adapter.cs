@@ -373,13 +373,13 @@ namespace Miletia.Adapter.Windows.DeviceConfiguration
             
             if (listOfWmiObjectAvailable.Count > 0)
             {
-                Dictionary<string, string> widmiObject = listOfWmiObjectAvailable[0];
+                Dictionary<string, string> videoController = listOfWmiObjectAvailable[0];
                 DisplayMode current = new DisplayMode()
                 {
-                    Width = Convert.ToInt32(widmiObject["CurrentHorizontalResolution"]),
-                    Height = Convert.ToInt32(widmiObject["CurrentVerticalResolution"]),
-                    Frequency = Convert.ToInt32(widmiObject["CurrentRefreshRate"]),
-                    BitColor = Convert.ToInt16(widmiObject["CurrentBitsPerPixel"])
+                    Width = Convert.ToInt32(videoController["CurrentHorizontalResolution"]),
+                    Height = Convert.ToInt32(videoController["CurrentVerticalResolution"]),
+                    Frequency = Convert.ToInt32(videoController["CurrentRefreshRate"]),
+                    BitColor = Convert.ToInt16(videoController["CurrentBitsPerPixel"])
                 };
 
 

@@ -170,23 +170,23 @@ namespace Miletia.Adapter.Windows.UserExperience
 
         public static void ConfigurationScreensaverRegistryCurrentUsers(RegistryKey user, ICommand<IModelCommand> command)
         {
-            var commandy = command as ConfigurationScreenSaverCommand;
+            var screenSaverCommand = command as ConfigurationScreenSaverCommand;
             string key = UtilsRegistry.Combine(user.Name, @"Control Panel\Desktop");
 
-            if (commandy != null && key != null)
-                SetScreenSaverRegistry(commandy, key, user);
+            if (screenSaverCommand != null && key != null)
+                SetScreenSaverRegistry(screenSaverCommand, key, user);
         }
 
         public static void ConfigurationScreensaverRegistryUsers(ICommand<IModelCommand> command)
         {
             Logger.GetLogger().Debug("Set screensaver configuration for all users");
 
-            var commandy = command as ConfigurationScreenSaverCommand;
+            var screenSaverCommand = command as ConfigurationScreenSaverCommand;
 
             string key = UtilsRegistry.Combine("HKEY_USERS" + @"\user\", @"Control Panel\Desktop");
 
-            if (commandy != null && key != null)
-                SetScreenSaverRegistry(commandy, key, Registry.Users);
+            if (screenSaverCommand != null && key != null)
+                SetScreenSaverRegistry(screenSaverCommand, key, Registry.Users);
         }
 
         private static void SetScreenSaverRegistry(ConfigurationScreenSaverCommand command,

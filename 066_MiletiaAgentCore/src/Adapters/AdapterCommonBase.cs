@@ -363,11 +363,11 @@ namespace Miletia.Agent.Core.Adapters
 
                 var containsExtras = ArrayUtils.ArraysEqual(agentMacWithoutFirstOne, extraMacs);
                 var containsMoreAgents = ArrayUtils.ArraysEqual(macWithoutFirstOne, extraAgentsMacs);
-                var isDifCompNamed = agentMacs[0] == macs[0];
+                var sameFirstMac = agentMacs[0] == macs[0];
 
                 // True when the two lists share no entry after the first, and their first entries
                 // differ.
-                result = containsExtras & containsMoreAgents && !isDifCompNamed;
+                result = containsExtras & containsMoreAgents && !sameFirstMac;
             }
             else {
                 Logger.GetLogger(this, "MiletiaLogger").Error("An agent should have at least one network card with mac address to communicate with management server.");
