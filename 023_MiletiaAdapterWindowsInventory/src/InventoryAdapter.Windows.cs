@@ -427,30 +427,30 @@ namespace Miletia.Adapter.Windows.Inventory
 
 			// ProcessCommand may return null; null commands are left out, so the returned list can
 			// hold fewer than three entries, or none.
-			HardwareInformationCommand result2 = Utils.ProcessCommand<HardwareInformationCommand, HardwareInformationModel>(this);
-			if (result2 != null)
+			HardwareInformationCommand hardwareCommand = Utils.ProcessCommand<HardwareInformationCommand, HardwareInformationModel>(this);
+			if (hardwareCommand != null)
 			{
-				commandList.Add(result2);
+				commandList.Add(hardwareCommand);
 			}
 
 			#endregion GetHardwareInformation
 
 			#region GetSystemInformations
 
-			SystemInformationsCommand result3 = Utils.ProcessCommand<SystemInformationsCommand, SystemInformationsModel>(this);
-			if (result3 != null)
+			SystemInformationsCommand systemCommand = Utils.ProcessCommand<SystemInformationsCommand, SystemInformationsModel>(this);
+			if (systemCommand != null)
 			{
-				commandList.Add(result3);
+				commandList.Add(systemCommand);
 			}
 
 			#endregion GetSystemInformations
 
 			#region GetNetworkInformations
 
-			NetworkInformationsCommand result4 = Utils.ProcessCommand<NetworkInformationsCommand, NetworkInterfacesModel>(this);
-			if (result4 != null)
+			NetworkInformationsCommand networkCommand = Utils.ProcessCommand<NetworkInformationsCommand, NetworkInterfacesModel>(this);
+			if (networkCommand != null)
 			{
-				commandList.Add(result4);
+				commandList.Add(networkCommand);
 			}
 
 			#endregion GetNetworkInformations

@@ -153,13 +153,13 @@ namespace Miletia.Common.Windows
 
 
                 query = new SelectQuery("SELECT * FROM Win32_OperatingSystem");
-                var searcher2 = new ManagementObjectSearcher(scope, query);
-                var collection2 = searcher2.Get();
+                var osSearcher = new ManagementObjectSearcher(scope, query);
+                var osCollection = osSearcher.Get();
                 // The properties are read only when exactly one instance is returned. Otherwise
                 // OperatingSystem stays null.
-                if (collection2.Count == 1)
+                if (osCollection.Count == 1)
                 {
-                    var enumerator = collection2.GetEnumerator();
+                    var enumerator = osCollection.GetEnumerator();
                     if (enumerator.MoveNext())
                     {
                         var managementObject = (ManagementObject) enumerator.Current;
@@ -1868,9 +1868,9 @@ namespace Miletia.Common.Windows
                     }
 
                     var objClass = new ManagementClass("WIN32_BIOS");
-                    var result2 = objClass.GetInstances();
+                    var biosInstances = objClass.GetInstances();
 
-                    foreach (var mo in result2)
+                    foreach (var mo in biosInstances)
                     {
                         biosInfo.Manufacturer = mo["Manufacturer"].ToString();
                         // The version strings are joined with a trailing space after each one.
@@ -1884,11 +1884,11 @@ namespace Miletia.Common.Windows
                         // ReleaseDate is a CIM datetime that starts with yyyyMMdd. For example,
                         // "20190315000000.000000+000" gives 15 March 2019, and only the date part
                         // is kept, as ticks.
-                        var dt1 = biosDate.Substring(0, 4);
-                        var dt2 = biosDate.Substring(4, 2);
-                        var dt3 = biosDate.Substring(6, 2);
-                        var released = new DateTime(Convert.ToInt32(dt1), Convert.ToInt32(dt2),
-                            Convert.ToInt32(dt3));
+                        var year = biosDate.Substring(0, 4);
+                        var month = biosDate.Substring(4, 2);
+                        var day = biosDate.Substring(6, 2);
+                        var released = new DateTime(Convert.ToInt32(year), Convert.ToInt32(month),
+                            Convert.ToInt32(day));
                         biosInfo.DateBios = released.Ticks;
                     }
 
@@ -3151,8 +3151,8 @@ namespace Miletia.Common.Windows
             }
 
             // A space-dash-space separator is removed, so "Foo - Bar" becomes "FooBar".
-            var pattern2 = new Regex(@"\s-\s", RegexOptions.None, TimeSpan.FromMilliseconds(1000));
-            applicationModel.Name = pattern2.Replace(applicationModel.Name, string.Empty);
+            var dashSeparator = new Regex(@"\s-\s", RegexOptions.None, TimeSpan.FromMilliseconds(1000));
+            applicationModel.Name = dashSeparator.Replace(applicationModel.Name, string.Empty);
 
             applicationModel.Name = applicationModel.Name.Trim();
         }
@@ -3289,9 +3289,9 @@ namespace Miletia.Common.Windows
                 _biosModel = new BiosModel();
 
                 var objClass = new ManagementClass("WIN32_BIOS");
-                var result2 = objClass.GetInstances();
+                var biosInstances = objClass.GetInstances();
 
-                foreach (var mo in result2)
+                foreach (var mo in biosInstances)
                 {
                     _biosModel.Manufacturer = mo["Manufacturer"].ToString();
                     foreach (string version in (string[]) mo["BIOSVersion"])
@@ -3301,10 +3301,10 @@ namespace Miletia.Common.Windows
 
                     _biosModel.SerialNumber = mo["SerialNumber"].ToString();
                     var biosDate = mo["ReleaseDate"].ToString();
-                    var dt1 = biosDate.Substring(0, 4);
-                    var dt2 = biosDate.Substring(4, 2);
-                    var dt3 = biosDate.Substring(6, 2);
-                    var released = new DateTime(Convert.ToInt32(dt1), Convert.ToInt32(dt2), Convert.ToInt32(dt3));
+                    var year = biosDate.Substring(0, 4);
+                    var month = biosDate.Substring(4, 2);
+                    var day = biosDate.Substring(6, 2);
+                    var released = new DateTime(Convert.ToInt32(year), Convert.ToInt32(month), Convert.ToInt32(day));
                     _biosModel.DateBios = released.Ticks;
                 }
             }

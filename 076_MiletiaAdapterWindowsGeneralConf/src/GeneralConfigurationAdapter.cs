@@ -423,24 +423,24 @@ namespace Miletia.Adapter.Windows.GeneralConfiguration
                 return error;
             }
 
-            if (CheckOsArchitecture(model, ConvertTargetOsArchitecture(packageDeployment.TargetOSArchitecture)) is ModelError error1)
+            if (CheckOsArchitecture(model, ConvertTargetOsArchitecture(packageDeployment.TargetOSArchitecture)) is ModelError architectureError)
             {
-                return error1;
+                return architectureError;
             }
 
-            if (CheckDiskDriveSize(model, packageDeployment, ConvertFlashDriveStorage(packageDeployment.FlashDriveStorage)) is ModelError error2)
+            if (CheckDiskDriveSize(model, packageDeployment, ConvertFlashDriveStorage(packageDeployment.FlashDriveStorage)) is ModelError diskSizeError)
             {
-                return error2;
+                return diskSizeError;
             }
 
-            if (CheckDiskDriveFreeSpace(model, packageDeployment) is ModelError error3)
+            if (CheckDiskDriveFreeSpace(model, packageDeployment) is ModelError diskFreeSpaceError)
             {
-                return error3;
+                return diskFreeSpaceError;
             }
 
-            if (CheckRamDriveFreeSpace(model, packageDeployment) is ModelError error4)
+            if (CheckRamDriveFreeSpace(model, packageDeployment) is ModelError ramFreeSpaceError)
             {
-                return error4;
+                return ramFreeSpaceError;
             }
 
             return model;

@@ -100,19 +100,19 @@ namespace Miletia.Adapter.Common.Download
 
                             if (!(result is ModelError) && result is IModelTransfer)
                             {
-                                IModelTransfer model2 = result as IModelTransfer;
-                                Logger.GetLogger(this).Debug("File downloaded through {0} protocol", model2.Protocol);
+                                IModelTransfer transferModel = result as IModelTransfer;
+                                Logger.GetLogger(this).Debug("File downloaded through {0} protocol", transferModel.Protocol);
 
                                 // A different protocol means another downloader took over, and per
                                 // the log below it already renamed and moved the file. Doing it
                                 // again here would act on a path that has already moved.
-                                if (model2.Protocol == currentProtocol)
+                                if (transferModel.Protocol == currentProtocol)
                                 {
                                     // The name must be set before moving, because MoveFile does
                                     // nothing when model.Name is empty.
-                                    RenameToFinalName(model2);
-                                    MoveFile(model2, nonTemporaryFileName);
-                                    DownloadEnded(model2);
+                                    RenameToFinalName(transferModel);
+                                    MoveFile(transferModel, nonTemporaryFileName);
+                                    DownloadEnded(transferModel);
 
                                     //log file exists in downloadFolder
                                     if (File.Exists(model.TargetPath))
@@ -123,7 +123,7 @@ namespace Miletia.Adapter.Common.Download
                                 else
                                 {
                                     Logger.GetLogger(this).Debug("Download Protocol was changed");
-                                    Logger.GetLogger(this).Debug("No need to do the changes applied after a failed {0} download, already applied by the {1} downloader", currentProtocol, model2.Protocol);
+                                    Logger.GetLogger(this).Debug("No need to do the changes applied after a failed {0} download, already applied by the {1} downloader", currentProtocol, transferModel.Protocol);
                                 }
                             }
                             else

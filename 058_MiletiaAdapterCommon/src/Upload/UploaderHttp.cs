@@ -61,9 +61,9 @@ namespace Miletia.Adapter.Common.Upload
             // check if the file to upload exists
             if (!targetFile.Exists)
             {
-                IModel model1 = Miletia.Common.Utils.Utils.CreateModelError(1056788, targetFile.FullName);
-                Logger.GetLogger(this).Error(model1.Message);
-                return model1;
+                IModel missingFileError = Miletia.Common.Utils.Utils.CreateModelError(1056788, targetFile.FullName);
+                Logger.GetLogger(this).Error(missingFileError.Message);
+                return missingFileError;
             }
 
             // Keeps the '?' so ParseQueryString can strip it from the first parameter.

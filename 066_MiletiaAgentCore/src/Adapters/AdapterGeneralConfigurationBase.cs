@@ -181,8 +181,8 @@ namespace Miletia.Agent.Core.Adapters
                     }
                     catch (Exception ex)
                     {
-                        string message1 = $"Error while deleting file {deployModel.TargetPath}";
-                        Logger.GetLogger(this).Warn(message1, ex);
+                        string message = $"Error while deleting file {deployModel.TargetPath}";
+                        Logger.GetLogger(this).Warn(message, ex);
                     }
                 }
             }
