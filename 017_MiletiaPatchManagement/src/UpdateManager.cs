@@ -702,8 +702,8 @@ namespace Miletia.PatchManagement
                             _supervisor.Publish("/patch-management/updateStatus", status, false);
                             var downloader = new WindowsUpdateDownloader();
                             downloader.DownloadUpdate(update);
-                            var status2 = new UpdateStatus(updateId, AgentUpdateStatus.Downloaded);
-                            _supervisor.Publish("/patch-management/updateStatus", status2, false);
+                            var downloadedStatus = new UpdateStatus(updateId, AgentUpdateStatus.Downloaded);
+                            _supervisor.Publish("/patch-management/updateStatus", downloadedStatus, false);
 
                         }
                         catch (Exception exception)
@@ -728,8 +728,8 @@ namespace Miletia.PatchManagement
                         _supervisor.Publish("/patch-management/updateStatus", status, false);
                         var installer = new WindowsUpdateInstaller();
                         installer.InstallUpdate(update);
-                        var status2 = new UpdateStatus(updateId, AgentUpdateStatus.Installed);
-                        _supervisor.Publish("/patch-management/updateStatus", status2, false);
+                        var installedStatus = new UpdateStatus(updateId, AgentUpdateStatus.Installed);
+                        _supervisor.Publish("/patch-management/updateStatus", installedStatus, false);
                     }
                     catch (Exception exception)
                     {

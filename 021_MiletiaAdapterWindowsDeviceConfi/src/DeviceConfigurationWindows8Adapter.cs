@@ -201,16 +201,16 @@ namespace Miletia.Adapter.Windows.DeviceConfiguration
                     string tempKeyName = string.Empty;
                     foreach (string subkeyName in connectivityKey.GetSubKeyNames())
                     {
-                        RegistryKey configuration2 = connectivityKey.OpenSubKey(subkeyName);
+                        RegistryKey connectivityEntry = connectivityKey.OpenSubKey(subkeyName);
 
-                        if (configuration2 != null)
+                        if (connectivityEntry != null)
                         {
                             // The Connectivity SetId is matched against the chosen SetId with
                             // every '+' turned into '^'; when several match, the last enumerated
                             // wins.
-                            if (configuration2.GetValue("SetId").ToString() == vName.Replace('+', '^'))
+                            if (connectivityEntry.GetValue("SetId").ToString() == vName.Replace('+', '^'))
                             {
-                                tempKeyName = configuration2.ToString().Replace(@"HKEY_LOCAL_MACHINE\", "");
+                                tempKeyName = connectivityEntry.ToString().Replace(@"HKEY_LOCAL_MACHINE\", "");
                             }
                         }
                     }

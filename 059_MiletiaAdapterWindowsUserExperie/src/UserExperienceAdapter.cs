@@ -134,7 +134,7 @@ namespace Miletia.Adapter.Windows.UserExperience
                                     File.Delete(@"c:\boot.ini.bak");
                                 File.Copy(@"c:\boot.ini", @"c:\boot.ini.bak");
                                 string[] allfile = File.ReadAllLines(@"c:\boot.ini");
-                                using (StreamWriter sw2 = new StreamWriter(@"c:\boot.ini", false))
+                                using (StreamWriter bootIniWriter = new StreamWriter(@"c:\boot.ini", false))
                                 {
                                     bool bootEntry = false;
                                     foreach (string line in allfile)
@@ -144,9 +144,9 @@ namespace Miletia.Adapter.Windows.UserExperience
                                             bootEntry = true;
                                         if (bootEntry && line.Contains("multi("))
                                             newLine += " /bootlogo /noguiboot";
-                                        sw2.WriteLine(newLine);
+                                        bootIniWriter.WriteLine(newLine);
                                     }
-                                    sw2.Flush();
+                                    bootIniWriter.Flush();
                                 }
                             }
                             else
