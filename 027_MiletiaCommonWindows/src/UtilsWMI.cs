@@ -4133,14 +4133,14 @@ namespace Miletia.Common.Windows
                     }
 
                     // The given temperature is in tenth of Kelvin
-                    var currentTemperatureCelcius = Math.Round((currentTemperature / 10d) - 273.15, 2);
-                    _logger.Debug($"Temperature for thermal zone {thermalZoneId}: {currentTemperatureCelcius}°C");
+                    var currentTemperatureCelsius = Math.Round((currentTemperature / 10d) - 273.15, 2);
+                    _logger.Debug($"Temperature for thermal zone {thermalZoneId}: {currentTemperatureCelsius}°C");
 
                     var temperatureInfo = new TemperatureInfo
                     {
                         Id = (uint)temperatureInfos.Count,
                         Name = thermalZoneId,
-                        Value = currentTemperatureCelcius
+                        Value = currentTemperatureCelsius
                     };
                     temperatureInfos.Add(temperatureInfo);
                 }

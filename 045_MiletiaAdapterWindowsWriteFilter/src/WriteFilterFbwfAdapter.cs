@@ -570,12 +570,12 @@ namespace Miletia.Adapter.Windows.WriteFilter
         {
             Logger.GetLogger(this).Debug("Begin IsEnable");
             var result = false;
-            var isEnableCurretSession = fbwfConnector.IsFilterCurrentSessionEnabled();
+            var isEnabledOnCurrentSession = fbwfConnector.IsFilterCurrentSessionEnabled();
             var isEnableNextSession = fbwfConnector.IsFilterNextSessionEnabled();
             if (onNextSession)
                 result = isEnableNextSession;
             else
-                result = isEnableCurretSession;
+                result = isEnabledOnCurrentSession;
             Logger.GetLogger(this).Debug("End IsEnable");
             return result;
         }

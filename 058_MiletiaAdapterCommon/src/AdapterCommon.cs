@@ -160,12 +160,12 @@ namespace Miletia.Adapter.Common
             if (model != null)
             {
                 model.PulseFrequency = Math.Max(model.PulseFrequency, 30);
-                int pulseFrenquency = AgentService.AgentConfiguration.PulseDelay;
+                int pulseFrequency = AgentService.AgentConfiguration.PulseDelay;
 
-                if (pulseFrenquency != model.PulseFrequency)
+                if (pulseFrequency != model.PulseFrequency)
                 {
-                    double acceptedDelayMin = pulseFrenquency * 0.9;
-                    double acceptedDelayMax = pulseFrenquency * 1.1;
+                    double acceptedDelayMin = pulseFrequency * 0.9;
+                    double acceptedDelayMax = pulseFrequency * 1.1;
 
                     if (model.PulseFrequency >= acceptedDelayMax || model.PulseFrequency <= acceptedDelayMin)
                     {
@@ -174,8 +174,8 @@ namespace Miletia.Adapter.Common
 
                         ((IAgentCorePulseService)AgentService).PulseEngine.UpdatePulseFrequency(!((IAgentCorePulseService)AgentService).IsOnLongPulse);
 
-                        pulseFrenquency = model.PulseFrequency;                        
-                        result = new SettingsModel { PulseFrequency = pulseFrenquency };
+                        pulseFrequency = model.PulseFrequency;                        
+                        result = new SettingsModel { PulseFrequency = pulseFrequency };
                     }
                 }
             }
@@ -199,7 +199,7 @@ namespace Miletia.Adapter.Common
                 FileVersionInfo fileVersion = FileVersionInfo.GetVersionInfo(string.Format("{0}{1}{2}.dll", dir, Path.DirectorySeparatorChar, directoryInfo.Name));
                 if (fileVersion != null)
                 {
-                    PluginInventoryModel pluginInvenotry = new PluginInventoryModel()
+                    PluginInventoryModel pluginInventory = new PluginInventoryModel()
                     {
                         Version = fileVersion.FileVersion,
                         PluginName = fileVersion.FileDescription,
@@ -209,7 +209,7 @@ namespace Miletia.Adapter.Common
                         Description = fileVersion.Comments
                     };
 
-                    pluginInventoryCommand.Model.plugins.Add(pluginInvenotry);
+                    pluginInventoryCommand.Model.plugins.Add(pluginInventory);
                 }
             }            
 

@@ -78,7 +78,7 @@ namespace Miletia.Adapter.Common.Download
 
                         // Throws for a relative or malformed path; the catch below then reports it
                         // as an error result.
-                        Uri uriOrigen = new Uri(command.Model.Path);
+                        Uri originUri = new Uri(command.Model.Path);
                         string urlManager = GetUrlManager();
                             // A false return means the manager could not serve the file, and the
                             // parent download below is used instead.
@@ -107,7 +107,7 @@ namespace Miletia.Adapter.Common.Download
                                             inDist = false;
                                         }
                                     }),
-                                    uriOrigen
+                                    originUri
                             );
 
                     }

@@ -50,18 +50,18 @@ namespace Miletia.Agent.Core.Utils
         /// <returns></returns>
         private static IPAddress GetNetworkAddress(IPAddress address, IPAddress subnetMask)
         {
-            var ipAdressBytes = address.GetAddressBytes();
+            var ipAddressBytes = address.GetAddressBytes();
             var subnetMaskBytes = subnetMask.GetAddressBytes();
 
-            if (ipAdressBytes.Length != subnetMaskBytes.Length)
+            if (ipAddressBytes.Length != subnetMaskBytes.Length)
             {
                 throw new ArgumentException("Lengths of IP address and subnet mask do not match.");
             }
 
-            var broadcastAddress = new byte[ipAdressBytes.Length];
+            var broadcastAddress = new byte[ipAddressBytes.Length];
             for (var i = 0; i < broadcastAddress.Length; i++)
             {
-                broadcastAddress[i] = (byte)(ipAdressBytes[i] & (subnetMaskBytes[i]));
+                broadcastAddress[i] = (byte)(ipAddressBytes[i] & (subnetMaskBytes[i]));
             }
 
             return new IPAddress(broadcastAddress);

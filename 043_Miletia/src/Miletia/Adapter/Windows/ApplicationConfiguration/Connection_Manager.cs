@@ -205,7 +205,7 @@ namespace Miletia.Adapter.Windows.ApplicationConfiguration
             {
                 DateTime startProcessTime;
                 ConfigurationConnectionModel connectionOptionFromFileConfig = GetConnectionOptionFromFileConfig(fileInfo);
-                Process processLaucher = new Process();
+                Process processLauncher = new Process();
                 ProcessStartInfo processStartInfo = new ProcessStartInfo();
                 processStartInfo.FileName = @"c:\windows\system32\mstsc.exe";
 
@@ -215,19 +215,19 @@ namespace Miletia.Adapter.Windows.ApplicationConfiguration
                 // The file path is quoted so paths with spaces reach mstsc as one argument. Extra
                 // Arguments follow it.
                 processStartInfo.Arguments = string.Format("\"{0}\" {1}", fileInfo.FullName, connectionOptionFromFileConfig.Arguments);
-                processLaucher.StartInfo = processStartInfo;
-                processLaucher.EnableRaisingEvents = true;
+                processLauncher.StartInfo = processStartInfo;
+                processLauncher.EnableRaisingEvents = true;
                 Logger.GetLogger(this).Debug("Start the new process");
                 startProcessTime = DateTime.Now;
-                processLaucher.Start();
-                processLaucher.WaitForExit();
+                processLauncher.Start();
+                processLauncher.WaitForExit();
 
-                if (processLaucher.HasExited)
+                if (processLauncher.HasExited)
                 {
                     Logger.GetLogger(this).Debug("Process {0} is terminated", string.Format("{0} {1}", processStartInfo.FileName, processStartInfo.Arguments));
                     if (connectionOptionFromFileConfig.AutoReconnect)
                     {
-                        if(!this.LaunchFailOverProcess(connectionOptionFromFileConfig, cptFail, processLaucher, startProcessTime))
+                        if(!this.LaunchFailOverProcess(connectionOptionFromFileConfig, cptFail, processLauncher, startProcessTime))
                         {
                             cptFail++;
                             Logger.GetLogger(this).Debug("Re launch the connection");
@@ -254,7 +254,7 @@ namespace Miletia.Adapter.Windows.ApplicationConfiguration
             {
                 DateTime startProcessTime;
                 ConfigurationConnectionModel connectionOptionFromFileConfig = GetConnectionOptionFromFileConfig(fileInfo);
-                Process processLaucher = new Process();
+                Process processLauncher = new Process();
                 ProcessStartInfo processStartInfo = new ProcessStartInfo();
                 processStartInfo.FileName = @"c:\Program Files\VMWare\VMWare View\Client\bin\wswc.exe";
 
@@ -265,19 +265,19 @@ namespace Miletia.Adapter.Windows.ApplicationConfiguration
                 // port leaves just "srv".
                 string port = string.IsNullOrEmpty(connectionOptionFromFileConfig.Port) ? string.Empty : ":" + connectionOptionFromFileConfig.Port;
                 processStartInfo.Arguments = string.Format("-serverURL \"{0}{4}\" -userName \"{1}\" -password \"{2}\" -domainName \"{3}\" {5}", connectionOptionFromFileConfig.HostName, connectionOptionFromFileConfig.Login, connectionOptionFromFileConfig.Password, connectionOptionFromFileConfig.Domain, port, connectionOptionFromFileConfig.Arguments);
-                processLaucher.StartInfo = processStartInfo;
-                processLaucher.EnableRaisingEvents = true;
+                processLauncher.StartInfo = processStartInfo;
+                processLauncher.EnableRaisingEvents = true;
                 Logger.GetLogger(this).Debug("Start the new process");
                 startProcessTime = DateTime.Now;
-                processLaucher.Start();
-                processLaucher.WaitForExit();
+                processLauncher.Start();
+                processLauncher.WaitForExit();
 
-                if (processLaucher.HasExited)
+                if (processLauncher.HasExited)
                 {
                     Logger.GetLogger(this).Debug("Process {0} is terminated", processStartInfo.FileName);
                     if (connectionOptionFromFileConfig.AutoReconnect)
                     {
-                        if (!this.LaunchFailOverProcess(connectionOptionFromFileConfig, cptFail, processLaucher, startProcessTime))
+                        if (!this.LaunchFailOverProcess(connectionOptionFromFileConfig, cptFail, processLauncher, startProcessTime))
                         {
                             cptFail++;
                             Logger.GetLogger(this).Debug("Re launch the connection");
