@@ -40,7 +40,7 @@ namespace Miletia.Adapter.Windows.DeviceConfiguration
             try
             {
                 
-                result = (IModel)command.Model;
+                result = command.Model;
 
                 if (result != null && command.Model.Count == 1)
                 {
@@ -116,7 +116,7 @@ namespace Miletia.Adapter.Windows.DeviceConfiguration
                         errorModel.Message = string.Format("Error while changing display resolution, the resolution '{0}' may not be supported.", frequencyLabel);
                         errorModel.MessageNumber = 0x40300C;
                         errorModel.MessageParams = new string[] { frequencyLabel };
-                        result = (IModel)errorModel;
+                        result = errorModel;
                     }
                 }
                 else

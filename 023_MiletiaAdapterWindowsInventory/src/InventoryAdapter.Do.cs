@@ -27,9 +27,9 @@ namespace Miletia.Adapter.Windows.Inventory
 			if (command is DiskDriveInformationsCommand)
 				return DiskDriveInformations();
 			if (command is GetPartitionCommand)
-				return (IModel)GetPartition();
+				return GetPartition();
 			if (command is InstalledSoftwareInformationsCommand)
-				return (IModel)InstalledSoftwareInformations();
+				return InstalledSoftwareInformations();
 			if (command is MemoryInformationsCommand)
 				return MemoryInformations();
 			if (command is NetworksInformationLightCommand)
@@ -41,7 +41,7 @@ namespace Miletia.Adapter.Windows.Inventory
 			if (command is ProcessorInformationsCommand)
 				return ProcessorInformations();
 			if (command is GetInfoCommand)
-				return (IModel)GetPosPeripherals();
+				return GetPosPeripherals();
 			if (command is QuickFixEngineeringInformationsCommand)
 				return QuickFixEngineeringInformations();
 			Logger.GetLogger(this).Error("The command passed in parameters is not supported by InventoryAdapter");

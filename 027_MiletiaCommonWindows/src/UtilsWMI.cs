@@ -3813,9 +3813,7 @@ namespace Miletia.Common.Windows
             };
 
             var searcher = new ManagementObjectSearcher(scope, query);
-            var result = searcher.SingleOrDefault();
-
-            return result;
+            return searcher.SingleOrDefault();
         }
 
         /// <summary>

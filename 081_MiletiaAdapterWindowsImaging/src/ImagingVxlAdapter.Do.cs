@@ -39,7 +39,7 @@ namespace Miletia.Adapter.Windows.Imaging
             File.WriteAllText(Path.Combine(IMAGING_PARTITION, restore ? UPDATES_FILENAME : UPLOAD_FILENAME),
                               string.Join(NEWLINE_UNIX, $"ftp://{model.FtpUrl}:{model.FtpPort}{model.Path}", model.FtpLogin, model.FtpPassword, model.ImageName) + NEWLINE_UNIX);
             var response = AgentService.ExecuteCommand(new PowerManagementCommand { Model = new PowerManagementModel { ShutDown = ShutDown.REBOOT } });
-            return response.ResponseValue is IModelError ? (IModel)response.ResponseValue : model;
+            return response.ResponseValue is IModelError ? response.ResponseValue : model;
         }
     }
 }

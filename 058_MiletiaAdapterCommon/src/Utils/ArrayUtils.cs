@@ -57,9 +57,9 @@ namespace Miletia.Adapter.Common.Utils
 
             T[] arrayResult = new T[result.Count];
 
-            for (uint i = 0; i < result.Count; i++)
+            for (int i = 0; i < result.Count; i++)
             {
-                arrayResult[i] = result[(int)i];
+                arrayResult[i] = result[i];
             }
 
             return arrayResult;
