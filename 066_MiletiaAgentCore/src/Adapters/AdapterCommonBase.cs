@@ -299,16 +299,16 @@ namespace Miletia.Agent.Core.Adapters
         /// Copy the informations from the model returned by the upload/download procedures to the original model
         /// </summary>
         /// <param name="original">The original model containing "an empty" info</param>
-        /// <param name="copycat">The model containing the information about the upload/download process</param>
+        /// <param name="transferred">The model containing the information about the upload/download process</param>
         /// <remarks></remarks>
-        private void CopyModelInfo(IModelTransfer original, IModelTransfer copycat) {
-            original.Hash = copycat.Hash;
-            original.Name = copycat.Name;
-            original.Path = copycat.Path;
-            original.ResourceGuid = copycat.ResourceGuid;
-            original.RessourceId = copycat.RessourceId;
-            original.Size = copycat.Size;
-            original.TargetPath = copycat.TargetPath;
+        private void CopyModelInfo(IModelTransfer original, IModelTransfer transferred) {
+            original.Hash = transferred.Hash;
+            original.Name = transferred.Name;
+            original.Path = transferred.Path;
+            original.ResourceGuid = transferred.ResourceGuid;
+            original.RessourceId = transferred.RessourceId;
+            original.Size = transferred.Size;
+            original.TargetPath = transferred.TargetPath;
         }
 
         /// <summary>
