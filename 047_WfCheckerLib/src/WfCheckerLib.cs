@@ -33,11 +33,11 @@ namespace WfCheckerLib
       try
       {
         bool ewfOnCurrentSession = IsEwfEnabledOnCurrentSession(volumeProtected);
-        bool fbfwOnCurrentSession = IsFbwfEnabledOnCurrentSession();
+        bool fbwfOnCurrentSession = IsFbwfEnabledOnCurrentSession();
         bool uwfOnCurrentSession = IsUwfEnabledOnCurrentSession();
         // Each helper catches and logs its own failures and then reports false, so a failing check
         // counts as "not enabled" rather than making the result -2.
-        if (ewfOnCurrentSession || fbfwOnCurrentSession || uwfOnCurrentSession)
+        if (ewfOnCurrentSession || fbwfOnCurrentSession || uwfOnCurrentSession)
           detected = -1;
       }
       catch (Exception ex)
