@@ -227,12 +227,12 @@ namespace Miletia.Adapter.Windows.DeviceSecurity
                   return;
               }
 
-              object v;
+              object antispywareValue;
               // A property that is missing or not a bool marks only that provider as ERROR. The
               // other value is still evaluated on its own.
-              if (wmiObject.TryGetValue(properties[0], out v) && v is bool)
+              if (wmiObject.TryGetValue(properties[0], out antispywareValue) && antispywareValue is bool)
               {
-                  var status = (bool)v;
+                  var status = (bool)antispywareValue;
                   _logger.Info("Windows Defender antispyware is " + (status ? "enabled" : "disabled"));
                   Antispyware = status
                       ? WSC_SECURITY_PROVIDER_HEALTH.WSC_SECURITY_PROVIDER_HEALTH_GOOD
@@ -244,10 +244,10 @@ namespace Miletia.Adapter.Windows.DeviceSecurity
                   Antispyware = WSC_SECURITY_PROVIDER_HEALTH.WSC_SECURITY_PROVIDER_HEALTH_ERROR;
               }
 
-              object v2;
-              if (wmiObject.TryGetValue(properties[1], out v2) && v2 is bool)
+              object antivirusValue;
+              if (wmiObject.TryGetValue(properties[1], out antivirusValue) && antivirusValue is bool)
               {
-                  var status = (bool)v2;
+                  var status = (bool)antivirusValue;
                   _logger.Info("Windows Defender antivirus is " + (status ? "enabled" : "disabled"));
                   Antivirus = status
                       ? WSC_SECURITY_PROVIDER_HEALTH.WSC_SECURITY_PROVIDER_HEALTH_GOOD
