@@ -40,7 +40,7 @@ namespace Miletia.Common.Windows
             lock (_wtsLock)
             {
                 IntPtr pSessionInfo = IntPtr.Zero;
-                WindowsUserInfo[] rv;
+                WindowsUserInfo[] sessionUsers;
                 int iCount = 0; 
                 // A zero return means the enumeration failed, so callers get an empty array rather
                 // than null.
@@ -53,7 +53,7 @@ namespace Miletia.Common.Windows
                 _logger.Info($"{iCount} session found on the local machine");
                 // Entries stay null if a later step throws; the finally block counts only the
                 // filled ones.
-                rv = new WindowsUserInfo[iCount];
+                sessionUsers = new WindowsUserInfo[iCount];
 
                 try
                 {
@@ -92,14 +92,14 @@ namespace Miletia.Common.Windows
                         };
 
                         _logger.Info($"{ui}");
-                        rv[i] = ui;
+                        sessionUsers[i] = ui;
                     }
                 }
                 finally
                 { 
                     // Runs even when the loop throws, so the log shows how many entries were read
                     // before the failure.
-                    _logger.Info($"{rv.Count(x => x != null)}/{iCount} session info loaded");
+                    _logger.Info($"{sessionUsers.Count(x => x != null)}/{iCount} session info loaded");
 
                     if (pSessionInfo != IntPtr.Zero)
                     {
@@ -109,7 +109,7 @@ namespace Miletia.Common.Windows
                     }
                 }
 
-                return rv;
+                return sessionUsers;
             }
         }
 

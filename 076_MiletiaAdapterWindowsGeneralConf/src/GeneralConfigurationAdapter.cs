@@ -1214,8 +1214,8 @@ namespace Miletia.Adapter.Windows.GeneralConfiguration
                 }
                 else
                 {
-                    var tab = model.TargetPath.Split('|');
-                    if (tab.Length == 0)
+                    var targetPaths = model.TargetPath.Split('|');
+                    if (targetPaths.Length == 0)
                     {
                         response = new ModelError { MessageNumber = 6295558, Message = "Target Path is empty" };
                         Logger.GetLogger(this).Error(response.Message);
@@ -1226,7 +1226,7 @@ namespace Miletia.Adapter.Windows.GeneralConfiguration
                     try
                     {
                         var package = new Package($@"{Miletia.Common.OemConfiguration.ProductName}_{DateTime.UtcNow:yyyy-dd-M-HH-mm-ss}");
-                        foreach (var item in tab)
+                        foreach (var item in targetPaths)
                         {
                             var info = item.Trim();
                             if (!string.IsNullOrEmpty(info))
