@@ -7,8 +7,6 @@ using Miletia.Common.Models.ApplicationConfiguration;
 using Miletia.Common.Monitoring;
 using Miletia.Common.Monitoring.Triggers;
 using Miletia.Common.PulseEngine;
-using System;
-using System.Text;
 using System.IO;
 
 namespace Miletia.Adapter.Windows.Monitoring.MonitoringTriggers.SystemTriggers
