@@ -173,17 +173,17 @@ namespace Miletia.Toolkit.Time.Models
 
         private void SetReferenceId()
         {
-            var text = "N/A";
+            var referenceId = "N/A";
 
             switch (this.Stratum)
             {
                 case NtpStratum.Unspecified:
                 case NtpStratum.PrimaryReference:
-                    text = string.Empty;
-                    text += (char)this._data[12];
-                    text += (char)this._data[13];
-                    text += (char)this._data[14];
-                    text += (char)this._data[15];
+                    referenceId = string.Empty;
+                    referenceId += (char)this._data[12];
+                    referenceId += (char)this._data[13];
+                    referenceId += (char)this._data[14];
+                    referenceId += (char)this._data[15];
                     break;
                 default:
                     if (this.Stratum == NtpStratum.SecondaryReference)
@@ -192,12 +192,12 @@ namespace Miletia.Toolkit.Time.Models
                         {
                             case 3:
                                 {
-                                    var text2 = this._data[12].ToString() + "." + this._data[13] + "." + this._data[14] + "." + this._data[15];
+                                    var address = this._data[12].ToString() + "." + this._data[13] + "." + this._data[14] + "." + this._data[15];
                                     try
                                     {
-                                        if (Dns.GetHostEntry(IPAddress.Parse(text2)) is { } ipHostEntry)
+                                        if (Dns.GetHostEntry(IPAddress.Parse(address)) is { } ipHostEntry)
                                         {
-                                            text = string.Format("{0} ({1})", ipHostEntry.HostName, text2);
+                                            referenceId = string.Format("{0} ({1})", ipHostEntry.HostName, address);
                                         }
                                     }
                                     catch (Exception)
@@ -210,7 +210,7 @@ namespace Miletia.Toolkit.Time.Models
                                 {
                                     var milliseconds = this.GetMilliseconds(12);
                                     var dateTime = new DateTime(1900, 1, 1) + TimeSpan.FromMilliseconds(milliseconds);
-                                    text = dateTime.ToString();
+                                    referenceId = dateTime.ToString();
                                     break;
                                 }
                         }
@@ -219,21 +219,21 @@ namespace Miletia.Toolkit.Time.Models
                     break;
             }
 
-            this.ReferenceId = text;
+            this.ReferenceId = referenceId;
         }
 
         private void SetRootDispersion()
         {
             // 32-bit big-endian value with 16 fractional bits, converted to milliseconds;
             // 0x00010000 gives 1000 ms.
-            var num = 256 * (256 * (256 * (int)this._data[8] + (int)this._data[9]) + (int)this._data[10]) + (int)this._data[11];
-            this.RootDispersion = 1000.0 * ((double)num / 65536.0);
+            var fixedPoint = 256 * (256 * (256 * (int)this._data[8] + (int)this._data[9]) + (int)this._data[10]) + (int)this._data[11];
+            this.RootDispersion = 1000.0 * ((double)fixedPoint / 65536.0);
         }
 
         private void SetRootDelay()
         {
-            var num = 256 * (256 * (256 * (int)this._data[4] + (int)this._data[5]) + (int)this._data[6]) + (int)this._data[7];
-            this.RootDelay = 1000.0 * ((double)num / 65536.0);
+            var fixedPoint = 256 * (256 * (256 * (int)this._data[4] + (int)this._data[5]) + (int)this._data[6]) + (int)this._data[7];
+            this.RootDelay = 1000.0 * ((double)fixedPoint / 65536.0);
         }
 
         private void SetReferenceTimestamp()
@@ -283,49 +283,49 @@ namespace Miletia.Toolkit.Time.Models
 
         private void SetDate(byte offset, DateTime date)
         {            
-            var dateTime = new DateTime(1900, 1, 1, 0, 0, 0);
+            var epoch = new DateTime(1900, 1, 1, 0, 0, 0);
             // Dates before 1900 would give a negative span that does not fit an unsigned value.
-            var totalMilliseconds = (ulong)(date - dateTime).TotalMilliseconds;
-            var num = totalMilliseconds / 1000UL;
+            var totalMilliseconds = (ulong)(date - epoch).TotalMilliseconds;
+            var seconds = totalMilliseconds / 1000UL;
             // Sub-second milliseconds scaled to a 32-bit fraction; 500 ms becomes 2147483648.
-            var num2 = totalMilliseconds % 1000UL * 4294967296UL / 1000UL;
-            var num3 = num;
+            var fraction = totalMilliseconds % 1000UL * 4294967296UL / 1000UL;
+            var remaining = seconds;
 
             // Seconds go big-endian into bytes 0-3 of the field, the fraction into bytes 4-7.
-            for (var num4 = 3; num4 >= 0; num4--)
+            for (var i = 3; i >= 0; i--)
             {
-                this._data[offset + num4] = (byte)(num3 % 256UL);
-                num3 /= 256UL;
+                this._data[offset + i] = (byte)(remaining % 256UL);
+                remaining /= 256UL;
             }
 
-            num3 = num2;
+            remaining = fraction;
 
-            var num5 = 7;
-            while (num5 >= 4)
+            var j = 7;
+            while (j >= 4)
             {
-                this._data[offset + num5] = (byte)(num3 % 256UL);
-                num3 /= 256UL;
-                num5--;
+                this._data[offset + j] = (byte)(remaining % 256UL);
+                remaining /= 256UL;
+                j--;
             }
         }
 
         private ulong GetMilliseconds(byte offset)
         {
-            var num = 0UL;
-            var num2 = 0UL;
+            var seconds = 0UL;
+            var fraction = 0UL;
             for (var i = 0; i <= 3; i++)
             {
-                num = 256UL * num + (ulong)this._data[offset + i];
+                seconds = 256UL * seconds + (ulong)this._data[offset + i];
             }
 
             for (var j = 4; j <= 7; j++)
             {
-                num2 = 256UL * num2 + (ulong)this._data[offset + j];
+                fraction = 256UL * fraction + (ulong)this._data[offset + j];
             }
 
             // Inverse of SetDate; a fraction of 2147483648 contributes 500 ms, and precision below
             // a millisecond is dropped.
-            return num * 1000UL + num2 * 1000UL / 4294967296UL;
+            return seconds * 1000UL + fraction * 1000UL / 4294967296UL;
         }
     }
 }
