@@ -156,14 +156,14 @@ namespace Miletia.Toolkit.Time.Models
         private void SetPollInterval()
         {
             // Byte 2 is a power-of-two exponent; a value of 6 gives 64.
-            this.PollInterval = (uint)Math.Round(Math.Pow(2.0, (double)this._data[2]));
+            this.PollInterval = (uint)Math.Round(Math.Pow(2.0, this._data[2]));
         }
 
         private void SetPrecision()
         {
             // Byte is read unsigned here, so a typical negative precision exponent comes out as a
             // very large value.
-            this.Precision = 1000.0 * Math.Pow(2.0, (double)this._data[3]);
+            this.Precision = 1000.0 * Math.Pow(2.0, this._data[3]);
         }
 
         private void SetVersionNumber()
@@ -226,14 +226,14 @@ namespace Miletia.Toolkit.Time.Models
         {
             // 32-bit big-endian value with 16 fractional bits, converted to milliseconds;
             // 0x00010000 gives 1000 ms.
-            var fixedPoint = 256 * (256 * (256 * (int)this._data[8] + (int)this._data[9]) + (int)this._data[10]) + (int)this._data[11];
-            this.RootDispersion = 1000.0 * ((double)fixedPoint / 65536.0);
+            var fixedPoint = 256 * (256 * (256 * this._data[8] + this._data[9]) + this._data[10]) + this._data[11];
+            this.RootDispersion = 1000.0 * (fixedPoint / 65536.0);
         }
 
         private void SetRootDelay()
         {
-            var fixedPoint = 256 * (256 * (256 * (int)this._data[4] + (int)this._data[5]) + (int)this._data[6]) + (int)this._data[7];
-            this.RootDelay = 1000.0 * ((double)fixedPoint / 65536.0);
+            var fixedPoint = 256 * (256 * (256 * this._data[4] + this._data[5]) + this._data[6]) + this._data[7];
+            this.RootDelay = 1000.0 * (fixedPoint / 65536.0);
         }
 
         private void SetReferenceTimestamp()
@@ -315,12 +315,12 @@ namespace Miletia.Toolkit.Time.Models
             var fraction = 0UL;
             for (var i = 0; i <= 3; i++)
             {
-                seconds = 256UL * seconds + (ulong)this._data[offset + i];
+                seconds = 256UL * seconds + this._data[offset + i];
             }
 
             for (var j = 4; j <= 7; j++)
             {
-                fraction = 256UL * fraction + (ulong)this._data[offset + j];
+                fraction = 256UL * fraction + this._data[offset + j];
             }
 
             // Inverse of SetDate; a fraction of 2147483648 contributes 500 ms, and precision below
