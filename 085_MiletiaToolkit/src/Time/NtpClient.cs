@@ -237,7 +237,7 @@ namespace Miletia.Toolkit.Time
                 {
                     try
                     {
-                        udpInfo.UdpClient.Send(udpInfo.NtpInfo.Data, 48);
+                        udpInfo.UdpClient.Send(udpInfo.NtpInfo.Data, NtpInfo.NtpDataLength);
                         // Polls up to about 11 times at 100 ms, so the reply is awaited for roughly
                         // 1.1 seconds.
                         int iterationCount = 0;

@@ -65,10 +65,10 @@ namespace Miletia.Toolkit.Time.Models
 
         public NtpInfo()
         {
-            this._data = new byte[48];
+            this._data = new byte[NtpDataLength];
             // 27 sets leap indicator 0, version 3 and mode 3 (client) in the first byte.
             this._data[0] = 27;
-            for (int i = 1; i < 48; i++)
+            for (int i = 1; i < NtpDataLength; i++)
             {
                 this._data[i] = 0;
             }
@@ -86,12 +86,12 @@ namespace Miletia.Toolkit.Time.Models
             }
 
             // Replies of any other length, including those with extension fields, are rejected.
-            if (data.Length != 48)
+            if (data.Length != NtpDataLength)
             {
                 throw new ArgumentException("The parameter is not a NTP datagram", "data");
             }
 
-            for (int i = 0; i < 48; i++)
+            for (int i = 0; i < NtpDataLength; i++)
             {
                 this._data[i] = data[i];
             }
@@ -208,7 +208,7 @@ namespace Miletia.Toolkit.Time.Models
                                 }
                             case 4:
                                 {
-                                    var milliseconds = this.GetMilliseconds(12);
+                                    var milliseconds = this.GetMilliseconds(OffReferenceId);
                                     var dateTime = new DateTime(1900, 1, 1) + TimeSpan.FromMilliseconds(milliseconds);
                                     referenceId = dateTime.ToString();
                                     break;
@@ -238,25 +238,25 @@ namespace Miletia.Toolkit.Time.Models
 
         private void SetReferenceTimestamp()
         {
-            var milliseconds = this.GetMilliseconds(16);
+            var milliseconds = this.GetMilliseconds(OffReferenceTimestamp);
             this.ReferenceTimestamp = new DateTime(1900, 1, 1) + TimeSpan.FromMilliseconds(milliseconds);
         }
 
         private void SetOriginateTimestamp()
         {
-            var milliseconds = this.GetMilliseconds(24);
+            var milliseconds = this.GetMilliseconds(OffOriginateTimestamp);
             this.OriginateTimestamp = new DateTime(1900, 1, 1) + TimeSpan.FromMilliseconds(milliseconds);
         }
 
         private void SetReceiveTimestamp()
         {
-            var milliseconds = this.GetMilliseconds(32);
+            var milliseconds = this.GetMilliseconds(OffReceiveTimestamp);
             this.ReceiveTimestamp = new DateTime(1900, 1, 1) + TimeSpan.FromMilliseconds(milliseconds);
         }
 
         private void SetTransmitTimestamp()
         {
-            var milliseconds = this.GetMilliseconds(40);
+            var milliseconds = this.GetMilliseconds(OffTransmitTimestamp);
             this.TransmitTimestamp = new DateTime(1900, 1, 1) + TimeSpan.FromMilliseconds(milliseconds);
         }
 
