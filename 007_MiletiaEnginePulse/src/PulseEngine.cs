@@ -146,8 +146,8 @@ namespace Miletia.Engine.Pulse
                         {
                             // Iterates a copy of the list, so an observer attached or detached
                             // during the loop cannot break the enumeration.
-                            var aux = new List<IPulseObserver>(observers);
-                            foreach (var observer in aux)
+                            var observersCopy = new List<IPulseObserver>(observers);
+                            foreach (var observer in observersCopy)
                             {
                                 // A ratio of 0 throws here, and the surrounding catch then skips
                                 // every remaining observer for this tick.

@@ -40,25 +40,25 @@ namespace Miletia.Common.Models
 
         /// <summary>
         /// A list with several values is printed one "date - value" per line in local time, and a
-        /// single-item list prints its value only. An empty list throws on tempo[0], and a null
+        /// single-item list prints its value only. An empty list throws on resultValues[0], and a null
         /// Result throws as well.
         /// </summary>
         public override string ToString()
         {
             var strResult = string.Empty;
-            var tempo = Result as List<Monitoring.ResultValue>;
-            if (tempo != null)
+            var resultValues = Result as List<Monitoring.ResultValue>;
+            if (resultValues != null)
             {
-                if (tempo.Count > 1)
+                if (resultValues.Count > 1)
                 {
-                    foreach (var value in tempo)
+                    foreach (var value in resultValues)
                     {
                         strResult += string.Format("{0} - {1} {2}", value.Date.ToLocalTime(), value.Value,
                             Environment.NewLine);
                     }
                 }
                 else
-                    strResult = string.Format("{0} {1}", tempo[0].Value, Environment.NewLine);
+                    strResult = string.Format("{0} {1}", resultValues[0].Value, Environment.NewLine);
             }
             else
                 strResult = Result.ToString();
@@ -128,9 +128,9 @@ namespace Miletia.Common.Models
                 }
                 else
                 {
-                    var itemTmp = Values[index];
-                    var lstTMp = new List<MonitoringAlertResultItem> {itemTmp, value};
-                    Values[index] = new ListResultItem(lstTMp);
+                    var existingItem = Values[index];
+                    var items = new List<MonitoringAlertResultItem> {existingItem, value};
+                    Values[index] = new ListResultItem(items);
                 }
             }
         }

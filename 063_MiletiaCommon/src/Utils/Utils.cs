@@ -1263,23 +1263,23 @@ namespace Miletia.Common.Utils
 
         public static object[] GetFormattedFileSize(double size)
         {
-            object[] bf = new object[2];
-            var pass = string.Format("{0}", size);
-            var pass2 = string.Format("{0}", (long)size);
+            object[] sizeAndUnit = new object[2];
+            var sizeText = string.Format("{0}", size);
+            var wholeSizeText = string.Format("{0}", (long)size);
             var i = 1;
-            while (pass2.Length > 3)
+            while (wholeSizeText.Length > 3)
             {
 
                 size = size / 1024;
                 size = (double)Math.Round(Convert.ToDecimal(size * 10)) / 10;
-                pass = string.Format("{0}", size);
-                pass2 = string.Format("{0}", (long)size);
+                sizeText = string.Format("{0}", size);
+                wholeSizeText = string.Format("{0}", (long)size);
                 i++;
             }
 
-            bf[0] = pass;
-            bf[1] = (Unit)Enum.Parse(typeof(Unit), string.Format("{0}", i));
-            return bf;
+            sizeAndUnit[0] = sizeText;
+            sizeAndUnit[1] = (Unit)Enum.Parse(typeof(Unit), string.Format("{0}", i));
+            return sizeAndUnit;
         }
 
         /// <summary>
@@ -1984,11 +1984,11 @@ namespace Miletia.Common.Utils
         /// <returns>The number representing a TCP port.</returns>
         public static int FreeTcpPort()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
 
-            var port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
             return port;
         }
 
