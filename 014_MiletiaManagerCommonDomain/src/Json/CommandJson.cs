@@ -29,14 +29,14 @@ namespace Miletia.Manager.Common.Domain.Json
         public static CommandJson GetJson(CommandPoco command)
         {
             var editable = command.BinaryCommand as ICommandEditable;
-            var bc = command.BinaryCommand;
+            var binaryCommand = command.BinaryCommand;
 
             return new CommandJson()
             {
-                DependsOn = bc.DependsOn,
+                DependsOn = binaryCommand.DependsOn,
                 // We must set a name to the command
-                Name = string.IsNullOrEmpty(bc.CommandName) ? Localization.Instance[bc.GetType().Name] : bc.CommandName,
-                Guid = bc.WebGuid,
+                Name = string.IsNullOrEmpty(binaryCommand.CommandName) ? Localization.Instance[binaryCommand.GetType().Name] : binaryCommand.CommandName,
+                Guid = binaryCommand.WebGuid,
                 IsEditable = editable != null && editable.IsEditable,
                 IsViewable = editable != null && editable.IsViewable,
                 IsNotLinkable = command.BinaryCommand.IsNotLinkable

@@ -83,13 +83,13 @@ namespace Miletia.Manager.Common.Domain.WebManager
             var ret = new JsonFilter() { groupOp = this.groupOp };
             foreach (var rule in this.rules)
             {
-                var nr = new JsonValueFilter()
+                var ruleCopy = new JsonValueFilter()
                 {
                     data = rule.data,
                     field = rule.field,
                     op = rule.op
                 };
-                ret.rules.Add(nr);
+                ret.rules.Add(ruleCopy);
             }
             return ret;
         }

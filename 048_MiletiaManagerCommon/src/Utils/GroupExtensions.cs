@@ -15,12 +15,12 @@ namespace Miletia.Manager.Common.Utils
 		public static IList<GroupManual> GetGroupAndAllChildren(this GroupManual group)
 		{
 			var result = new List<GroupManual> { group };
-			foreach (var g in group.Childs)
+			foreach (var child in group.Childs)
 			{
-				var g2 = g as GroupManual;
-				if (g2 != null)
+				var manualChild = child as GroupManual;
+				if (manualChild != null)
 				{
-					var list = GetGroupAndAllChildren(g2);
+					var list = GetGroupAndAllChildren(manualChild);
 					result.AddRange(list);
 				}
 			}

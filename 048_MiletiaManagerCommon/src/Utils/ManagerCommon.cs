@@ -1006,23 +1006,23 @@ namespace Miletia.Manager.Common.Utils
         {
             // Failed starts as not conflicting; any other value is conflicting unless a rule below
             // clears it.
-            bool isconffict = reason != DuplicationReason.Failed;
+            bool isConflicting = reason != DuplicationReason.Failed;
             if (reason == DuplicationReason.Undefined)
             {
-                isconffict = false;
+                isConflicting = false;
             }
             else if (reason.HasFlag(DuplicationReason.MacAddresses) && reason.HasFlag(DuplicationReason.HostName))
             {
                 //Les deux ont changés
-                isconffict = false;
+                isConflicting = false;
             }
             else if (reason.HasFlag(DuplicationReason.MacAddress) && !reason.HasFlag(DuplicationReason.HostName))
             {
                 //macadress ok, hostname pas ok
-                isconffict = false;
+                isConflicting = false;
             }
-            Logger.GetLogger().Debug("ConflictingReason {0} ? => {1}", reason, isconffict);
-            return isconffict;
+            Logger.GetLogger().Debug("ConflictingReason {0} ? => {1}", reason, isConflicting);
+            return isConflicting;
         }
 
         public static void AgentConflictResolver(DuplicationReason reason, string oldMachineName, string newMachineName, Action onAgentInConflict)
