@@ -433,9 +433,7 @@ namespace Miletia.Common.Manager
         {
             GroupManual groupToCheck = daoGroupManual.Get(groupId);
             // No super admin shortcut: the grantable's own group list alone decides.
-            bool toReturn = groupToCheck != null && grantable.GroupsGranted.IsGranted(groupToCheck);
-
-            return toReturn;
+            return groupToCheck != null && grantable.GroupsGranted.IsGranted(groupToCheck);
         }
 
         public static bool IsAgentInScope(AgentPoco agent, IGrantable grantable, DaoGroupManual daoGroup)

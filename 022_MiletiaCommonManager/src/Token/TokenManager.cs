@@ -192,9 +192,7 @@ namespace Miletia.Common.Manager.Token
                     throw new ArgumentNullException(nameof(data));
                 }
 
-            var token = Instance.CreateToken(data);
-
-            return token;
+            return Instance.CreateToken(data);
         }
 
         public static object GetData(Guid token, UserPoco user)

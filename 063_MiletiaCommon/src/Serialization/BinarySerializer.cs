@@ -37,9 +37,7 @@ namespace Miletia.Common.Serialization
 
             memStream.Write(arrBytes, 0, arrBytes.Length);
             memStream.Seek(0, SeekOrigin.Begin);
-            var obj = binForm.Deserialize(memStream);
-
-            return obj;
+            return binForm.Deserialize(memStream);
         }
     }
 }

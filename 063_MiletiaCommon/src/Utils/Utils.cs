@@ -2685,8 +2685,7 @@ namespace Miletia.Common.Utils
             try
             {
                 ptr = Marshal.SecureStringToBSTR(secureString);
-                var result = Marshal.PtrToStringBSTR(ptr);
-                return result;
+                return Marshal.PtrToStringBSTR(ptr);
             }
             finally
             {
