@@ -444,7 +444,7 @@ namespace Miletia.Common.Manager
 			var smtp = new SmtpClient
 				{
 					Host = smtpConfig.Host,
-					Port = (int)smtpConfig.Port,
+					Port = smtpConfig.Port,
 					Timeout = (int)smtpConfig.Timeout,
 					DeliveryMethod = SmtpDeliveryMethod.Network,
 					EnableSsl = smtpConfig.UseSsl,

@@ -75,10 +75,10 @@ namespace Miletia.Manager.Common.Utils
                 {
                     if (result[i - 1] != null)
                     {
-                        // The cast assumes every group on the path is a GroupManual. Once one
+                        // A child that is not a GroupActiveDirectory counts as not found. Once one
                         // level is not found, every deeper slot stays null.
                         result[i] =
-                            ((GroupManual) result[i - 1]).Childs.Where(x => x.Name == ADGroupFullName[i - 1]).
+                            result[i - 1].Childs.Where(x => x.Name == ADGroupFullName[i - 1]).
                                 FirstOrDefault() as GroupActiveDirectory;
                     }
                     else

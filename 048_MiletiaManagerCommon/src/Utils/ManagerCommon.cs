@@ -267,7 +267,7 @@ namespace Miletia.Manager.Common.Utils
         /// <param name="separator">separator</param>
         public static string ConvertGroupsGrantedListToString(this IGrantable grantable, char separator)
         {
-            return string.Join(char.ConvertFromUtf32((int)separator), grantable.GroupsGranted.Select(x => x.Id));
+            return string.Join(char.ConvertFromUtf32(separator), grantable.GroupsGranted.Select(x => x.Id));
         }
 
         /// <summary>

@@ -141,7 +141,7 @@ namespace Miletia.Common.Api
                     {
                         var success = acceptedStatusCodes == null
                             || acceptedStatusCodes.Contains(httpResponse.StatusCode);
-                        response = ApiRequestHelper.CreateResponse<T>(httpResponse.StatusCode, success, (IApiError)null);
+                        response = ApiRequestHelper.CreateResponse<T>(httpResponse.StatusCode, success, null);
                     }
                 }
             }

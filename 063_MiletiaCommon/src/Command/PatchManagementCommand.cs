@@ -12,6 +12,6 @@ namespace Miletia.Common.Command
 
         public override Guid ControllerGuid => Guid.Empty;
 
-        PatchManagementModel IPatchManagementCommand.Model => (PatchManagementModel)this.Model;
+        PatchManagementModel IPatchManagementCommand.Model => this.Model;
     }
 }
