@@ -24,7 +24,7 @@ namespace Miletia.Manager.Common.Utils
             var count = groupsForAgent?.Where(x => x != null).Count() ?? 0;
             if (agent != null
                 && groupsForAgent != null
-                && groupsForAgent.Count() == 7
+                && groupsForAgent.Count() == GroupManual.MaxStaticGroupLevel
                 && count >= 1)
             {
                 // Group takes the deepest filled level. This works only because
@@ -60,7 +60,7 @@ namespace Miletia.Manager.Common.Utils
         {
             // Index 0 is the root group and indexes 1–6 follow the OU chain, so at most 6 OU
             // levels below the root are resolved.
-            var result = new GroupActiveDirectory[7];
+            var result = new GroupActiveDirectory[GroupManual.MaxStaticGroupLevel];
 
             if (ADGroup != null)
             {
@@ -71,7 +71,7 @@ namespace Miletia.Manager.Common.Utils
                 // root-first order to match the walk down the tree.
                 ADGroupFullName.Reverse();
 
-                for (int i = 1; i <= ADGroupFullName.Count && i < 7; i++)
+                for (int i = 1; i <= ADGroupFullName.Count && i < GroupManual.MaxStaticGroupLevel; i++)
                 {
                     if (result[i - 1] != null)
                     {
