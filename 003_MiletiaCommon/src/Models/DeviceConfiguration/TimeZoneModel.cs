@@ -29,17 +29,17 @@ namespace Miletia.Common.Models.DeviceConfiguration
         /// </summary>
         public int Compare(TimeZoneModel x, TimeZoneModel y)
         {
-            var retour = 0;
+            var comparison = 0;
             if (x.Utc > y.Utc)
             {
-                retour = 1;
+                comparison = 1;
             }
             else
             {
-                if (x.Utc < y.Utc) retour = -1;
+                if (x.Utc < y.Utc) comparison = -1;
             }
 
-            return retour;
+            return comparison;
         }
 
         #endregion

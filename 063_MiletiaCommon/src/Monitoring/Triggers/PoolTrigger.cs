@@ -120,11 +120,11 @@ namespace Miletia.Common.Monitoring.Triggers
         protected int EvaluateTimeOutTime()
         {
             int timeoutTimePool;
-            var nbCheking = ConditionTrigger.NbOfCheckingTrigger;
+            var checkingCount = ConditionTrigger.NbOfCheckingTrigger;
             var frequency = ConditionTrigger.CheckFrequency;
             var defaultTime = 20 * 60000; // 20 minutes
 
-            if (nbCheking <= 1)
+            if (checkingCount <= 1)
             {
                 switch (FrequencyUnit)
                 {
