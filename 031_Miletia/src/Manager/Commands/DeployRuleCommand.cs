@@ -16,7 +16,7 @@ namespace Miletia.Manager.Commands
         public const string GUID = "3ED310F3-2598-4AD2-8F1A-FEFB69C9D96E";
 
         /// <summary>
-        /// Shared adapter and controller identifiers. Every command shown routes through this same
+        /// Shared adapter and controller identifiers. Every manager command routes through this same
         /// pair.
         /// </summary>
         public override Guid AdapterGuid => Guid.Parse("a4ee4841-c988-44ef-8503-808181c54498");

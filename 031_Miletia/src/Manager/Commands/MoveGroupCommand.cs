@@ -16,7 +16,7 @@ namespace Miletia.Manager.Commands
         public const string GUID = "2AE14EE0-38CA-4AE2-8FB3-67DEF9768069";
 
         /// <summary>
-        /// Adapter and controller identifiers are the same for every command shown, so all of them
+        /// Adapter and controller identifiers are the same for every manager command, so all of them
         /// go through one route.
         /// </summary>
         public override Guid AdapterGuid => Guid.Parse("a4ee4841-c988-44ef-8503-808181c54498");

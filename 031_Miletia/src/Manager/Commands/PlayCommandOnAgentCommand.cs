@@ -16,7 +16,7 @@ namespace Miletia.Manager.Commands
         public const string GUID = "97C4A7B7-CB5E-4AF7-BA28-B375F47D6E3C";
 
         /// <summary>
-        /// Same adapter and controller pair as every other command shown.
+        /// Same adapter and controller pair as every other manager command.
         /// </summary>
         public override Guid AdapterGuid => Guid.Parse("a4ee4841-c988-44ef-8503-808181c54498");
         public override Guid ControllerGuid => Guid.Parse("B48B8E7A-DFB3-496E-815C-57E2E1B99C43");

@@ -16,7 +16,7 @@ namespace Miletia.Manager.Commands
         public const string GUID = "8D974490-7D12-4E6A-99D9-89F73F26DD41";
 
         /// <summary>
-        /// Shared adapter and controller identifiers, identical across all commands shown.
+        /// Shared adapter and controller identifiers, identical across all manager commands.
         /// </summary>
         public override Guid AdapterGuid => Guid.Parse("a4ee4841-c988-44ef-8503-808181c54498");
         public override Guid ControllerGuid => Guid.Parse("B48B8E7A-DFB3-496E-815C-57E2E1B99C43");

@@ -18,7 +18,7 @@ namespace Miletia.Manager.Commands.Commands
         /// </summary>
         public const string GUID = "EBEC9583-6FC6-483E-94CE-FA207B51F685";
         /// <summary>
-        /// Same adapter and controller pair as the other commands shown.
+        /// Same adapter and controller pair as the other manager commands.
         /// </summary>
         public override Guid AdapterGuid => Guid.Parse("a4ee4841-c988-44ef-8503-808181c54498");
         public override Guid ControllerGuid => Guid.Parse("B48B8E7A-DFB3-496E-815C-57E2E1B99C43");

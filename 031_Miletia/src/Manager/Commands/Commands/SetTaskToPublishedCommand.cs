@@ -18,7 +18,7 @@ namespace Miletia.Manager.Commands.Commands
         /// </summary>
         public const string GUID = "E147E2BB-4A4A-4FFC-9839-7C8E4832F90A";
         /// <summary>
-        /// Same adapter and controller pair as every other command shown.
+        /// Same adapter and controller pair as every other manager command.
         /// </summary>
         public override Guid AdapterGuid => Guid.Parse("a4ee4841-c988-44ef-8503-808181c54498");
         public override Guid ControllerGuid => Guid.Parse("B48B8E7A-DFB3-496E-815C-57E2E1B99C43");
