@@ -26,9 +26,6 @@ namespace Miletia.Common.Utils
         }
         
         /// <summary>
-        /// Compares item by item with the default equality comparer.
-        /// </summary>
-        /// <summary>
         /// The items of the first array that the second does not hold, in order.
         /// </summary>
         public static T[] Except<T>(T[] array1, T[] array2)
@@ -36,6 +33,9 @@ namespace Miletia.Common.Utils
             return array1.Where(x => !array2.Contains(x)).ToArray();
         }
 
+        /// <summary>
+        /// Compares item by item with the default equality comparer.
+        /// </summary>
         public static bool ArraysEqual<T>(T[] array1, T[] array2) 
         {
             // The same reference, including two nulls, counts as equal.
