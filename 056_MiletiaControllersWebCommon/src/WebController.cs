@@ -1685,8 +1685,7 @@ namespace Miletia.Controllers.Web.Common
             }
 
             DaoGroupManual daoGroup = this.daoFactory.CreateDaoGroupManual(this.Transaction);
-            T callbackResult = Miletia.Dao.Utils.QueryUtils.Do(daoGroup, LoggedUser, groupId, callback);
-            return callbackResult;
+            return Miletia.Dao.Utils.QueryUtils.Do(daoGroup, LoggedUser, groupId, callback);
         }
 
         /// <summary>
@@ -1758,8 +1757,7 @@ namespace Miletia.Controllers.Web.Common
             if (!result.IsAuthenticated)
                 throw new AuthenticationException();
 
-            T data = TokenManager.GetData<T>(token, this.LoggedUser);
-            return data;
+            return TokenManager.GetData<T>(token, this.LoggedUser);
         }
 
         protected GridFilters GetGridFilters(string filters)

@@ -718,8 +718,7 @@ namespace PublisherEngine
         protected string GetDistributedFilesDirectory()
         {
             // Requires an HTTP context; outside a web request HttpContext.Current is null.
-            string newFilePath = Path.Combine(HttpContext.Current.Server.MapPath("/"), "dfm");
-            return newFilePath;
+            return Path.Combine(HttpContext.Current.Server.MapPath("/"), "dfm");
         }
 
         #region member injection

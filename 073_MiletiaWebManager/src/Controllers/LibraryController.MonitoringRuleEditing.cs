@@ -46,8 +46,7 @@ namespace Miletia.Web.Manager.Controllers
         /// </summary>
         private string GetSecondPartExpression(string triggerProperty, object value, OperatorTrigger operatorTrigger)
         {
-            string expression = ManagerCommon.FormatConditionTriggerResult(triggerProperty, value, operatorTrigger, false);
-            return expression;
+            return ManagerCommon.FormatConditionTriggerResult(triggerProperty, value, operatorTrigger, false);
         }
 
         #region <MonitoringRule>

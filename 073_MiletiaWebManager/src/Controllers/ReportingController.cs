@@ -229,8 +229,7 @@ namespace Miletia.Web.Manager.Controllers
                     toSend = toSend.Where(x => ManagerCommon.CanAccessToGroup(x, group)).ToList();                    
                 }
             }
-            var json = new JsonNetResult(toSend.Select(x => new { x.Id, x.Fullname, x.Login }).ToList(), Newtonsoft.Json.Formatting.None);
-            return json;
+            return new JsonNetResult(toSend.Select(x => new { x.Id, x.Fullname, x.Login }).ToList(), Newtonsoft.Json.Formatting.None);
         }
 
         [HttpGet]
