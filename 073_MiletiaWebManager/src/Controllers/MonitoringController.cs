@@ -161,16 +161,15 @@ namespace Miletia.Web.Manager.Controllers
 			createEditOnOffRuleViewModel.Enabled = true;
 			createEditOnOffRuleViewModel.AlertDelay = 5;
 			createEditOnOffRuleViewModel.GroupId = groupId;
-			CreateEditOnOffRuleViewModel createEditOnOffRuleViewModel2 = createEditOnOffRuleViewModel;
 			OnlineOfflineRulePoco byGroupId = daoFactory.CreateDaoOnlineOfflineRule(base.Transaction).GetByGroupId(groupId);
 			if (byGroupId == null)
 			{
-				return PartialView("OnOffRuleCreateEdit", createEditOnOffRuleViewModel2);
+				return PartialView("OnOffRuleCreateEdit", createEditOnOffRuleViewModel);
 			}
-			createEditOnOffRuleViewModel2.Id = byGroupId.Id;
-			createEditOnOffRuleViewModel2.Enabled = byGroupId.Enabled;
-			createEditOnOffRuleViewModel2.GroupId = byGroupId.GroupId;
-			createEditOnOffRuleViewModel2.AlertDelay = byGroupId.AlertDelay;
+			createEditOnOffRuleViewModel.Id = byGroupId.Id;
+			createEditOnOffRuleViewModel.Enabled = byGroupId.Enabled;
+			createEditOnOffRuleViewModel.GroupId = byGroupId.GroupId;
+			createEditOnOffRuleViewModel.AlertDelay = byGroupId.AlertDelay;
 			List<SimplifiedPeriod> list = new List<SimplifiedPeriod>();
 			foreach (OnlineOfflinePeriodPoco period in byGroupId.Periods)
 			{
@@ -182,24 +181,24 @@ namespace Miletia.Web.Manager.Controllers
 					EndTime = period.EndTime
 				});
 			}
-			createEditOnOffRuleViewModel2.Periods = list.ToArray();
+			createEditOnOffRuleViewModel.Periods = list.ToArray();
 			if (byGroupId.OpenMailGroupsId != null)
 			{
-				createEditOnOffRuleViewModel2.OnOpeningGroupMail1 = byGroupId.OpenMailGroupsId.Contains("1");
-				createEditOnOffRuleViewModel2.OnOpeningGroupMail2 = byGroupId.OpenMailGroupsId.Contains("2");
-				createEditOnOffRuleViewModel2.OnOpeningGroupMail3 = byGroupId.OpenMailGroupsId.Contains("3");
-				createEditOnOffRuleViewModel2.OnOpeningGroupMail4 = byGroupId.OpenMailGroupsId.Contains("4");
-				createEditOnOffRuleViewModel2.OnOpeningGroupMail5 = byGroupId.OpenMailGroupsId.Contains("5");
+				createEditOnOffRuleViewModel.OnOpeningGroupMail1 = byGroupId.OpenMailGroupsId.Contains("1");
+				createEditOnOffRuleViewModel.OnOpeningGroupMail2 = byGroupId.OpenMailGroupsId.Contains("2");
+				createEditOnOffRuleViewModel.OnOpeningGroupMail3 = byGroupId.OpenMailGroupsId.Contains("3");
+				createEditOnOffRuleViewModel.OnOpeningGroupMail4 = byGroupId.OpenMailGroupsId.Contains("4");
+				createEditOnOffRuleViewModel.OnOpeningGroupMail5 = byGroupId.OpenMailGroupsId.Contains("5");
 			}
 			if (byGroupId.CloseMailGroupsId != null)
 			{
-				createEditOnOffRuleViewModel2.OnClosingGroupMail1 = byGroupId.CloseMailGroupsId.Contains("1");
-				createEditOnOffRuleViewModel2.OnClosingGroupMail2 = byGroupId.CloseMailGroupsId.Contains("2");
-				createEditOnOffRuleViewModel2.OnClosingGroupMail3 = byGroupId.CloseMailGroupsId.Contains("3");
-				createEditOnOffRuleViewModel2.OnClosingGroupMail4 = byGroupId.CloseMailGroupsId.Contains("4");
-				createEditOnOffRuleViewModel2.OnClosingGroupMail5 = byGroupId.CloseMailGroupsId.Contains("5");
+				createEditOnOffRuleViewModel.OnClosingGroupMail1 = byGroupId.CloseMailGroupsId.Contains("1");
+				createEditOnOffRuleViewModel.OnClosingGroupMail2 = byGroupId.CloseMailGroupsId.Contains("2");
+				createEditOnOffRuleViewModel.OnClosingGroupMail3 = byGroupId.CloseMailGroupsId.Contains("3");
+				createEditOnOffRuleViewModel.OnClosingGroupMail4 = byGroupId.CloseMailGroupsId.Contains("4");
+				createEditOnOffRuleViewModel.OnClosingGroupMail5 = byGroupId.CloseMailGroupsId.Contains("5");
 			}
-			return PartialView("OnOffRuleCreateEdit", createEditOnOffRuleViewModel2);
+			return PartialView("OnOffRuleCreateEdit", createEditOnOffRuleViewModel);
 		}
 
 		[Authorize(Roles = "monitoring_right_manage")]
