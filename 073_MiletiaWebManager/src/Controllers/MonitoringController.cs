@@ -161,19 +161,19 @@ namespace Miletia.Web.Manager.Controllers
 			createEditOnOffRuleViewModel.Enabled = true;
 			createEditOnOffRuleViewModel.AlertDelay = 5;
 			createEditOnOffRuleViewModel.GroupId = groupId;
-			OnlineOfflineRulePoco byGroupId = daoFactory.CreateDaoOnlineOfflineRule(base.Transaction).GetByGroupId(groupId);
-			if (byGroupId == null)
+			OnlineOfflineRulePoco existingRule = daoFactory.CreateDaoOnlineOfflineRule(base.Transaction).GetByGroupId(groupId);
+			if (existingRule == null)
 			{
 				return PartialView("OnOffRuleCreateEdit", createEditOnOffRuleViewModel);
 			}
-			createEditOnOffRuleViewModel.Id = byGroupId.Id;
-			createEditOnOffRuleViewModel.Enabled = byGroupId.Enabled;
-			createEditOnOffRuleViewModel.GroupId = byGroupId.GroupId;
-			createEditOnOffRuleViewModel.AlertDelay = byGroupId.AlertDelay;
-			List<SimplifiedPeriod> list = new List<SimplifiedPeriod>();
-			foreach (OnlineOfflinePeriodPoco period in byGroupId.Periods)
+			createEditOnOffRuleViewModel.Id = existingRule.Id;
+			createEditOnOffRuleViewModel.Enabled = existingRule.Enabled;
+			createEditOnOffRuleViewModel.GroupId = existingRule.GroupId;
+			createEditOnOffRuleViewModel.AlertDelay = existingRule.AlertDelay;
+			List<SimplifiedPeriod> periods = new List<SimplifiedPeriod>();
+			foreach (OnlineOfflinePeriodPoco period in existingRule.Periods)
 			{
-				list.Add(new SimplifiedPeriod
+				periods.Add(new SimplifiedPeriod
 				{
 					StartDay = period.StartDay,
 					StartTime = period.StartTime,
@@ -181,22 +181,22 @@ namespace Miletia.Web.Manager.Controllers
 					EndTime = period.EndTime
 				});
 			}
-			createEditOnOffRuleViewModel.Periods = list.ToArray();
-			if (byGroupId.OpenMailGroupsId != null)
+			createEditOnOffRuleViewModel.Periods = periods.ToArray();
+			if (existingRule.OpenMailGroupsId != null)
 			{
-				createEditOnOffRuleViewModel.OnOpeningGroupMail1 = byGroupId.OpenMailGroupsId.Contains("1");
-				createEditOnOffRuleViewModel.OnOpeningGroupMail2 = byGroupId.OpenMailGroupsId.Contains("2");
-				createEditOnOffRuleViewModel.OnOpeningGroupMail3 = byGroupId.OpenMailGroupsId.Contains("3");
-				createEditOnOffRuleViewModel.OnOpeningGroupMail4 = byGroupId.OpenMailGroupsId.Contains("4");
-				createEditOnOffRuleViewModel.OnOpeningGroupMail5 = byGroupId.OpenMailGroupsId.Contains("5");
+				createEditOnOffRuleViewModel.OnOpeningGroupMail1 = existingRule.OpenMailGroupsId.Contains("1");
+				createEditOnOffRuleViewModel.OnOpeningGroupMail2 = existingRule.OpenMailGroupsId.Contains("2");
+				createEditOnOffRuleViewModel.OnOpeningGroupMail3 = existingRule.OpenMailGroupsId.Contains("3");
+				createEditOnOffRuleViewModel.OnOpeningGroupMail4 = existingRule.OpenMailGroupsId.Contains("4");
+				createEditOnOffRuleViewModel.OnOpeningGroupMail5 = existingRule.OpenMailGroupsId.Contains("5");
 			}
-			if (byGroupId.CloseMailGroupsId != null)
+			if (existingRule.CloseMailGroupsId != null)
 			{
-				createEditOnOffRuleViewModel.OnClosingGroupMail1 = byGroupId.CloseMailGroupsId.Contains("1");
-				createEditOnOffRuleViewModel.OnClosingGroupMail2 = byGroupId.CloseMailGroupsId.Contains("2");
-				createEditOnOffRuleViewModel.OnClosingGroupMail3 = byGroupId.CloseMailGroupsId.Contains("3");
-				createEditOnOffRuleViewModel.OnClosingGroupMail4 = byGroupId.CloseMailGroupsId.Contains("4");
-				createEditOnOffRuleViewModel.OnClosingGroupMail5 = byGroupId.CloseMailGroupsId.Contains("5");
+				createEditOnOffRuleViewModel.OnClosingGroupMail1 = existingRule.CloseMailGroupsId.Contains("1");
+				createEditOnOffRuleViewModel.OnClosingGroupMail2 = existingRule.CloseMailGroupsId.Contains("2");
+				createEditOnOffRuleViewModel.OnClosingGroupMail3 = existingRule.CloseMailGroupsId.Contains("3");
+				createEditOnOffRuleViewModel.OnClosingGroupMail4 = existingRule.CloseMailGroupsId.Contains("4");
+				createEditOnOffRuleViewModel.OnClosingGroupMail5 = existingRule.CloseMailGroupsId.Contains("5");
 			}
 			return PartialView("OnOffRuleCreateEdit", createEditOnOffRuleViewModel);
 		}
@@ -241,12 +241,12 @@ namespace Miletia.Web.Manager.Controllers
 		{
 			DaoOnlineOfflineRule daoOnlineOfflineRule = daoFactory.CreateDaoOnlineOfflineRule(base.Transaction);
 			OnlineOfflineRulePoco onlineOfflineRulePoco = daoOnlineOfflineRule.Get(ruleId);
-			bool flag = daoOnlineOfflineRule.Delete(onlineOfflineRulePoco);
-			bool flag2 = base.Transaction.Commit();
-			if (!flag || !flag2)
+			bool deleted = daoOnlineOfflineRule.Delete(onlineOfflineRulePoco);
+			bool committed = base.Transaction.Commit();
+			if (!deleted || !committed)
 			{
-				string text = daoFactory.CreateDaoGroup(base.Transaction).Get(onlineOfflineRulePoco.GroupId).Name;
-				throw new LocalizedException("TaskTemplatesLibrary_Error_CategoryDeletion", text);
+				string groupName = daoFactory.CreateDaoGroup(base.Transaction).Get(onlineOfflineRulePoco.GroupId).Name;
+				throw new LocalizedException("TaskTemplatesLibrary_Error_CategoryDeletion", groupName);
 			}
 		}
 
@@ -281,10 +281,10 @@ namespace Miletia.Web.Manager.Controllers
 				}
 			};
 			IList<MonitoringAlertPoco> all = daoFactory.CreateDaoMonitoringRuleAlert(base.Transaction).GetAll(incidentManagementPoco, base.LoggedUser, param, out int rowsNumber);
-			List<JsonMonitoringAlertModel> list = new List<JsonMonitoringAlertModel>();
+			List<JsonMonitoringAlertModel> alerts = new List<JsonMonitoringAlertModel>();
 			foreach (MonitoringAlertPoco item in all)
 			{
-				JsonMonitoringAlertModel item2 = new JsonMonitoringAlertModel
+				JsonMonitoringAlertModel alertModel = new JsonMonitoringAlertModel
 				{
 					Id = item.Id,
 					Name = item.MonitoringRule.Name,
@@ -299,23 +299,23 @@ namespace Miletia.Web.Manager.Controllers
 					Frequency = item.MonitoringRule.FrequencyValue.ToString(),
 					Unit = (int)item.MonitoringRule.FrequencyUnit
 				};
-				list.Add(item2);
+				alerts.Add(alertModel);
 			}
-			int num;
+			int totalPages;
 			if (rows <= 0)
 			{
-				num = 0;
+				totalPages = 0;
 			}
 			else
 			{
-				num = ((rowsNumber != 0) ? ((int)Math.Ceiling((float)rowsNumber / (float)rows)) : 1);
+				totalPages = ((rowsNumber != 0) ? ((int)Math.Ceiling((float)rowsNumber / (float)rows)) : 1);
 			}
 			JsonGrid data = new JsonGrid
 			{
 				page = page.ToString(CultureInfo.InvariantCulture),
 				records = rowsNumber.ToString(CultureInfo.InvariantCulture),
-				total = num,
-				rows = list
+				total = totalPages,
+				rows = alerts
 			};
 			return Json(data, JsonRequestBehavior.AllowGet);
 		}
@@ -326,7 +326,7 @@ namespace Miletia.Web.Manager.Controllers
 		public JsonResult GetMonitoringIncidents(int page, int rows, string sidx, string sord, string filters, int? agentId = null)
 		{
 			base.Transaction.DefaultReadOnly = true;
-			GridFilters filters2 = GetGridFilters(filters);
+			GridFilters filter = GetGridFilters(filters);
 			GridParameters param = new GridParameters
 			{
 				Offset = rows * (page - 1),
@@ -335,7 +335,7 @@ namespace Miletia.Web.Manager.Controllers
 				SortOrder = sord,
 				Filters = new GridFilters[1]
 				{
-					filters2
+					filter
 				}
 			};
 			ManagerUtils.UpdateUserUISettings(base.LoggedUser, UserPagingConfiguration.monitoring, rows);
@@ -346,20 +346,20 @@ namespace Miletia.Web.Manager.Controllers
 				guid = daoFactory.CreateDaoAgent(base.Transaction).Get(agentId.Value)?.AgentIdentifier;
 			}
 			IList<IncidentManagementModel> all = daoIncidentManagement.GetAll(base.LoggedUser, param, null, guid, base.ExcludeAndroidAgents, out int rowsNumber);
-			int num;
+			int totalPages;
 			if (rows <= 0)
 			{
-				num = 0;
+				totalPages = 0;
 			}
 			else
 			{
-				num = ((rowsNumber != 0) ? ((int)Math.Ceiling((float)rowsNumber / (float)rows)) : 1);
+				totalPages = ((rowsNumber != 0) ? ((int)Math.Ceiling((float)rowsNumber / (float)rows)) : 1);
 			}
 			JsonGrid data = new JsonGrid
 			{
 				page = page.ToString(CultureInfo.InvariantCulture),
 				records = rowsNumber.ToString(CultureInfo.InvariantCulture),
-				total = num,
+				total = totalPages,
 				rows = all
 			};
 			return Json(data, JsonRequestBehavior.AllowGet);
@@ -415,10 +415,10 @@ namespace Miletia.Web.Manager.Controllers
 			DaoMonitoringRuleAlert daoMonitoringRuleAlert = daoFactory.CreateDaoMonitoringRuleAlert(base.Transaction);
 			RequestLimit param = new RequestLimit();
 			JsonFilter filter = JsonFilter.GetJsonFilter(filters);
-			IncidentManagementPoco[] array = (from x in daoIncidentManagement.GetAll(param, out int _, null, null, filter)
+			IncidentManagementPoco[] closedIncidents = (from x in daoIncidentManagement.GetAll(param, out int _, null, null, filter)
 				where !x.Ack && x.Status == IncidentManagementStatus.Closed
 				select x).ToArray();
-			foreach (IncidentManagementPoco incident in array)
+			foreach (IncidentManagementPoco incident in closedIncidents)
 			{
 				AckIncidentAndAlerts(daoIncidentManagement, daoMonitoringRuleAlert, incident);
 			}
@@ -730,37 +730,37 @@ namespace Miletia.Web.Manager.Controllers
 
 		private List<OnOffRuleItemViewModel> PrepareOnOffRuleList(IList<OnlineOfflineRulePoco> rules)
 		{
-			List<OnOffRuleItemViewModel> list = new List<OnOffRuleItemViewModel>();
+			List<OnOffRuleItemViewModel> items = new List<OnOffRuleItemViewModel>();
 			DaoGroupManual daoGroupManual = daoFactory.CreateDaoGroupManual(base.Transaction);
 			DaoAgent daoAgent = daoFactory.CreateDaoAgent(base.Transaction);
-			IList<int> list2 = new List<int>();
-			IList<int> list3 = new List<int>();
+			IList<int> agentGroupIdsWithoutAndroid = new List<int>();
+			IList<int> agentGroupIds = new List<int>();
 			if (rules.Any())
 			{
-				list2 = daoAgent.GetAllGroups(excludeAndroidAgents: true);
-				list3 = daoAgent.GetAllGroups(excludeAndroidAgents: false);
+				agentGroupIdsWithoutAndroid = daoAgent.GetAllGroups(excludeAndroidAgents: true);
+				agentGroupIds = daoAgent.GetAllGroups(excludeAndroidAgents: false);
 			}
 			foreach (OnlineOfflineRulePoco rule in rules)
 			{
 				GroupManual groupManual = daoGroupManual.Get(rule.GroupId);
-				int num;
-				int num2;
+				int monitoredDevices;
+				int devicesWithAndroid;
 				if (rule.GroupId == -1)
 				{
-					num = list2.Count;
-					num2 = list3.Count;
+					monitoredDevices = agentGroupIdsWithoutAndroid.Count;
+					devicesWithAndroid = agentGroupIds.Count;
 					if (base.LoggedUser.HasUnassigned || ManagerCommon.IsSuperAdmin(base.LoggedUser))
 					{
-						num += daoAgent.CountUnassignedGroup(excludeAndroidAgents: true);
-						num2 += daoAgent.CountUnassignedGroup(excludeAndroidAgents: false);
+						monitoredDevices += daoAgent.CountUnassignedGroup(excludeAndroidAgents: true);
+						devicesWithAndroid += daoAgent.CountUnassignedGroup(excludeAndroidAgents: false);
 					}
 				}
 				else
 				{
-					num = CountDevicesInGroupManual(list2, rule.GroupId);
-					num2 = CountDevicesInGroupManual(list3, rule.GroupId);
+					monitoredDevices = CountDevicesInGroupManual(agentGroupIdsWithoutAndroid, rule.GroupId);
+					devicesWithAndroid = CountDevicesInGroupManual(agentGroupIds, rule.GroupId);
 				}
-				list.Add(new OnOffRuleItemViewModel
+				items.Add(new OnOffRuleItemViewModel
 				{
 					Id = rule.Id,
 					Enabled = rule.Enabled,
@@ -772,11 +772,11 @@ namespace Miletia.Web.Manager.Controllers
 					OpenIncidentsNbr = rule.Incidents.Count((IncidentOnOffPoco i) => i.Status == IncidentOnOffStatus.Open),
 					GroupName = ((rule.GroupId == -1) ? Localization.Instance["GroupsController_all_devices"] : groupManual.Name),
 					GroupId = rule.GroupId,
-					MonitoredDevicesNbr = (rule.Enabled ? num : 0),
-					ExcludedAndroidDevicesNbr = (num2 - num)
+					MonitoredDevicesNbr = (rule.Enabled ? monitoredDevices : 0),
+					ExcludedAndroidDevicesNbr = (devicesWithAndroid - monitoredDevices)
 				});
 			}
-			return list.OrderByDescending((OnOffRuleItemViewModel r) => r.Enabled)
+			return items.OrderByDescending((OnOffRuleItemViewModel r) => r.Enabled)
 				.ThenBy((OnOffRuleItemViewModel r) => r.OpenIncidentsNbr)
 				.ThenBy((OnOffRuleItemViewModel r) => r.GroupName)
 				.ToList();
@@ -785,19 +785,19 @@ namespace Miletia.Web.Manager.Controllers
 		private int CountDevicesInGroupManual(IList<int> listGroupAgent, int groupId)
 		{
 			DaoGroupManual daoGroupManual = daoFactory.CreateDaoGroupManual(base.Transaction);
-			int num = listGroupAgent.Count((int a) => a == groupId);
+			int devicesInGroup = listGroupAgent.Count((int a) => a == groupId);
 			GroupManual groupManual = daoGroupManual.Get(groupId);
-			return num + (from x in groupManual.Childs
+			return devicesInGroup + (from x in groupManual.Childs
 				where x is GroupManual
 				select x).Sum((Group child) => CountDevicesInGroupManual(listGroupAgent, child.Id));
 		}
 
 		private string GetMailGroupsNames(IEnumerable<string> mailGroupsId)
 		{
-			string text = "";
+			string names = "";
 			if (mailGroupsId == null)
 			{
-				return text;
+				return names;
 			}
 			using (IEnumerator<string> enumerator = mailGroupsId.GetEnumerator())
 			{
@@ -806,24 +806,24 @@ namespace Miletia.Web.Manager.Controllers
 					switch (enumerator.Current)
 					{
 					case "1":
-						text = text + (text.IsEmpty() ? "" : ", ") + (string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP1.NAME")) ? Localization.Instance["Mail_Grouping_Group1"] : DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP1.NAME"));
+						names = names + (names.IsEmpty() ? "" : ", ") + (string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP1.NAME")) ? Localization.Instance["Mail_Grouping_Group1"] : DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP1.NAME"));
 						break;
 					case "2":
-						text = text + (text.IsEmpty() ? "" : ", ") + (string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP2.NAME")) ? Localization.Instance["Mail_Grouping_Group2"] : DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP2.NAME"));
+						names = names + (names.IsEmpty() ? "" : ", ") + (string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP2.NAME")) ? Localization.Instance["Mail_Grouping_Group2"] : DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP2.NAME"));
 						break;
 					case "3":
-						text = text + (text.IsEmpty() ? "" : ", ") + (string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP3.NAME")) ? Localization.Instance["Mail_Grouping_Group3"] : DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP3.NAME"));
+						names = names + (names.IsEmpty() ? "" : ", ") + (string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP3.NAME")) ? Localization.Instance["Mail_Grouping_Group3"] : DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP3.NAME"));
 						break;
 					case "4":
-						text = text + (text.IsEmpty() ? "" : ", ") + (string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP4.NAME")) ? Localization.Instance["Mail_Grouping_Group4"] : DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP4.NAME"));
+						names = names + (names.IsEmpty() ? "" : ", ") + (string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP4.NAME")) ? Localization.Instance["Mail_Grouping_Group4"] : DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP4.NAME"));
 						break;
 					case "5":
-						text = text + (text.IsEmpty() ? "" : ", ") + (string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP5.NAME")) ? Localization.Instance["Mail_Grouping_Group5"] : DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP5.NAME"));
+						names = names + (names.IsEmpty() ? "" : ", ") + (string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP5.NAME")) ? Localization.Instance["Mail_Grouping_Group5"] : DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP5.NAME"));
 						break;
 					}
 				}
 			}
-			return text;
+			return names;
 		}
 
 		[Authorize(Roles = "AP_right_manage")]
@@ -840,10 +840,10 @@ namespace Miletia.Web.Manager.Controllers
 				}
 				DaoRecipe daoRecipe = context.Create<DaoRecipe>();
 				IList<RecipePoco> openedRecipes = AutomaticPoliciesEngine.GetRecipeForTriggerTypeAndRuleAndName(daoRecipe, monitoringRulePoco, TriggerType.IncidentOpened, null);
-				bool item = DeleteCustomFieldInIncidentRecipes(daoRecipe, openedRecipes, customFieldId);
+				bool openedRecipesCleaned = DeleteCustomFieldInIncidentRecipes(daoRecipe, openedRecipes, customFieldId);
 				IList<RecipePoco> closedRecipes = AutomaticPoliciesEngine.GetRecipeForTriggerTypeAndRuleAndName(daoRecipe, monitoringRulePoco, TriggerType.IncidentClosed, null);
-				bool item2 = DeleteCustomFieldInIncidentRecipes(daoRecipe, closedRecipes, customFieldId);
-				return item && item2;
+				bool closedRecipesCleaned = DeleteCustomFieldInIncidentRecipes(daoRecipe, closedRecipes, customFieldId);
+				return openedRecipesCleaned && closedRecipesCleaned;
 			}
 		}
 
