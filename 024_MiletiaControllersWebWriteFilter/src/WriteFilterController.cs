@@ -484,17 +484,17 @@ namespace Miletia.Controllers.Web.WriteFilter.Controllers
         [OutputCacheAttribute(VaryByParam = "*", Duration = 0, NoStore = true)]
         public JsonResult GetPerfUwf(string monitoringRuleGuid)
         {
-            object _result = null;
+            object result = null;
             // A payload that is not a UWF model becomes null, and the action returns JSON null.
-            var fileSYstem = GetFilterPerf(monitoringRuleGuid) as WriteFilterUWFModel;
-            if (fileSYstem != null)
+            var uwfModel = GetFilterPerf(monitoringRuleGuid) as WriteFilterUWFModel;
+            if (uwfModel != null)
             {
-                _result = new WriteFilterUwfJsonModel(fileSYstem);
+                result = new WriteFilterUwfJsonModel(uwfModel);
             }
 
             // AllowGet is required because this action answers GET. Without it MVC refuses to
             // return JSON. A null result serializes as JSON null.
-            return Json(_result, JsonRequestBehavior.AllowGet);
+            return Json(result, JsonRequestBehavior.AllowGet);
         }
         #region Exclusion list
 
@@ -574,15 +574,15 @@ namespace Miletia.Controllers.Web.WriteFilter.Controllers
         [OutputCacheAttribute(VaryByParam = "*", Duration = 0, NoStore = true)]
         public JsonResult GetPerfFbwf(string monitoringRuleGuid)
         {
-            object _result = null;
+            object result = null;
             // A payload that is not an FBWF model becomes null, and the action returns JSON null.
-            var fileSYstem = GetFilterPerf(monitoringRuleGuid) as WriteFilterFBWFModel;
-            if (fileSYstem != null)
+            var fbwfModel = GetFilterPerf(monitoringRuleGuid) as WriteFilterFBWFModel;
+            if (fbwfModel != null)
             {
-                _result = new WriteFilterFbwfJsonModel(fileSYstem);
+                result = new WriteFilterFbwfJsonModel(fbwfModel);
             }
 
-            return Json(_result, JsonRequestBehavior.AllowGet);
+            return Json(result, JsonRequestBehavior.AllowGet);
         }
 
         #region FBWF Memory alert

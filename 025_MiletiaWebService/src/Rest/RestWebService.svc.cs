@@ -52,11 +52,11 @@ namespace Miletia.Web.Service.Rest
                 WebServiceAuthenticator authenticator = new WebServiceAuthenticator();
                 if (authenticator.AuthenticateRequest(WebOperationContext.Current))
                 {
-                    ExportType eportType = ExportUtils.GetExportType(format);
-                    var rresult = ReportingEngine.Old.Reporting.GetDatasFromTemplate(requestName);
-                    object result = ExportUtils.Export(rresult, eportType);
+                    ExportType exportType = ExportUtils.GetExportType(format);
+                    var templateData = ReportingEngine.Old.Reporting.GetDatasFromTemplate(requestName);
+                    object result = ExportUtils.Export(templateData, exportType);
                     response = new MemoryStream(result is string ? Encoding.UTF8.GetBytes(result as string) : result as byte[]);
-                    context.OutgoingResponse.ContentType = ExportUtils.GetContentType(eportType);
+                    context.OutgoingResponse.ContentType = ExportUtils.GetContentType(exportType);
                 }
 
                 context.OutgoingResponse.Headers.Add("Access-Control-Allow-Origin", "*");
@@ -118,7 +118,7 @@ namespace Miletia.Web.Service.Rest
                     Logger.GetLogger(this).Debug("Authenticated");
                     DaoFactory factory = new DaoFactory();
                     DaoTransaction transaction = factory.CreateDaoTransaction();
-                    ExportType eportType = ExportUtils.GetExportType(format);
+                    ExportType exportType = ExportUtils.GetExportType(format);
 
                     #region Parameters validation
                     IList<string> errors = new List<string>();
@@ -155,13 +155,13 @@ namespace Miletia.Web.Service.Rest
 
                     object result = null;
                     if (modelResponse is ValidResponse)
-                        result = ExportUtils.Export((modelResponse as ValidResponse).Data, eportType);
+                        result = ExportUtils.Export((modelResponse as ValidResponse).Data, exportType);
                     else
-                        result = ExportUtils.Export(modelResponse, eportType);
+                        result = ExportUtils.Export(modelResponse, exportType);
 
 
                     response = new MemoryStream(result is string ? Encoding.UTF8.GetBytes(result as string) : result as byte[]);
-                    context.OutgoingResponse.ContentType = ExportUtils.GetContentType(eportType);
+                    context.OutgoingResponse.ContentType = ExportUtils.GetContentType(exportType);
                     transaction.CloseSession();
                 }
                 else

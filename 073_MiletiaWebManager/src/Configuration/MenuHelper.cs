@@ -116,21 +116,21 @@ namespace Miletia.Web.Manager.Configuration {
 		/// than the file list.
 		/// </summary>
 		private static IEnumerable<XmlDocument> LoadAllXmlDocuments(AgentPoco agent) {
-			var te = new List<XmlDocument>();
+			var documents = new List<XmlDocument>();
 			foreach (var modulesFile in GetXmlDeviceFiles()) {
 				try {
 					var document = XmlHelper.LoadXmlDocument(modulesFile);
 					if (agent != null) {
 						UpdateXmlDocument(XML_DEVICE_TYPE, DeviceType.GetDescription(agent.OperatingSystemType), document);
 					}
-					te.Add(document);
+					documents.Add(document);
 				} catch (Exception ex) {
 					Logger.GetLogger(typeof(MenuHelper)).Warn("Error during loadind xml document.");
 					Logger.GetLogger(typeof(MenuHelper)).Warn(ex.Message);
 				}
 			}
 
-			return te;
+			return documents;
 		}
 
 		/// <summary>
@@ -347,8 +347,8 @@ namespace Miletia.Web.Manager.Configuration {
 			var oldValue = attribut.Value;
 			if (!String.IsNullOrWhiteSpace(oldValue)) {
 				var oldValues = oldValue.Split(' ');
-				foreach (var oval in oldValues) {
-					if (value.ToLower().Equals(oval.ToLower())) {
+				foreach (var candidate in oldValues) {
+					if (value.ToLower().Equals(candidate.ToLower())) {
 						retour = true;
 						break;
 					}

@@ -325,12 +325,12 @@ namespace Miletia.Web.Manager.Controllers
             NHibernate.NHibernateUtil.Initialize((recipe).GroupsGranted);
 
 
-            Miletia.Manager.AutomaticPolicies.TriggersData.AutomaticPolicyChangedTriggerData DeployRuleHledata = new Miletia.Manager.AutomaticPolicies.TriggersData.AutomaticPolicyChangedTriggerData
+            Miletia.Manager.AutomaticPolicies.TriggersData.AutomaticPolicyChangedTriggerData policyChangedTriggerData = new Miletia.Manager.AutomaticPolicies.TriggersData.AutomaticPolicyChangedTriggerData
             {
                 Recipe = Utils.Clone(recipe)
             };
 
-            CommandPoco[] publishCommands = AutomaticPoliciesEngine.PerformTriggerData(this.Transaction, DeployRuleHledata, -1);
+            CommandPoco[] publishCommands = AutomaticPoliciesEngine.PerformTriggerData(this.Transaction, policyChangedTriggerData, -1);
 
             if (publishCommands != null)
             {

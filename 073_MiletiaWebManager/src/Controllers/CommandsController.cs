@@ -273,11 +273,11 @@ namespace Miletia.Web.Manager.Controllers
                 }
             }
 
-            var cl = taskPoco.Commands.Select(CommandJson.GetJson).ToList();
+            var commands = taskPoco.Commands.Select(CommandJson.GetJson).ToList();
 
             // TemplateFromOps is true whenever the task has a TemplateSource, whatever its
             // contents.
-            return Json(new { TemplateName = taskPoco.Name, Commands = cl, TemplateChanged = this.DataSession.TemplateChanged, TemplateLocked = this.DataSession.TemplateLocked, TemplateFromOps = taskPoco.TemplateSource != null }, JsonRequestBehavior.AllowGet);
+            return Json(new { TemplateName = taskPoco.Name, Commands = commands, TemplateChanged = this.DataSession.TemplateChanged, TemplateLocked = this.DataSession.TemplateLocked, TemplateFromOps = taskPoco.TemplateSource != null }, JsonRequestBehavior.AllowGet);
         }
 
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
@@ -310,8 +310,8 @@ namespace Miletia.Web.Manager.Controllers
                 }
             }
 
-            var cl = taskPoco.Commands.Select(CommandJson.GetJson).ToList();
-            return Json(cl, JsonRequestBehavior.AllowGet);
+            var commands = taskPoco.Commands.Select(CommandJson.GetJson).ToList();
+            return Json(commands, JsonRequestBehavior.AllowGet);
         }
         #endregion
 

@@ -58,7 +58,7 @@ namespace Miletia.Web.Manager.Controllers
 			agentIds = agentIds.Replace("\"", "").Replace("\"", "");
 			IList<int> agentIdsList = agentIds.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(x => { int r; return !Int32.TryParse(x, out r) ? ((int?)null) : r; }).Where(x => x.HasValue).Select(x => x.Value).ToList();
 
-			DaoCustomFieldFile daoCustomFileFile = daoFactory.CreateDaoCustomFieldFile(Transaction);
+			DaoCustomFieldFile daoCustomFieldFile = daoFactory.CreateDaoCustomFieldFile(Transaction);
 			DaoAgentCustomField daoAgentCustomField = daoFactory.CreateDaoAgentCustomField(Transaction);
 			// Only agents that already hold their own value for this field are returned; agents
 			// that only inherit a group value have nothing to delete.
@@ -85,11 +85,11 @@ namespace Miletia.Web.Manager.Controllers
 					// Check if this file is no longer used
 					if (fileRef.CustomFieldsAgent.Count == 0)
 					{
-						RemoveCustomFieldFile(fileRef, daoCustomFileFile);
+						RemoveCustomFieldFile(fileRef, daoCustomFieldFile);
 					}
 					else
 					{
-						daoCustomFileFile.Update(fileRef);
+						daoCustomFieldFile.Update(fileRef);
 					}
 				}
 				daoAgentCustomField.Delete(customFieldAgent);
@@ -373,7 +373,7 @@ namespace Miletia.Web.Manager.Controllers
 			string fileExtension = new FileInfo(filename).Extension;
 
 			DaoAgentCustomField daoAgentCustomField = daoFactory.CreateDaoAgentCustomField(daoTransaction);
-			DaoCustomFieldFile daoCustomFileFile = daoFactory.CreateDaoCustomFieldFile(daoTransaction);
+			DaoCustomFieldFile daoCustomFieldFile = daoFactory.CreateDaoCustomFieldFile(daoTransaction);
 			Guid newFileGuid = DaoFileBase<FileBasePoco, int>.GetNewGuidForFile();
 
 			foreach (CustomFieldAgentPoco customFieldAgent in customFields)
@@ -384,7 +384,7 @@ namespace Miletia.Web.Manager.Controllers
 					// newFileGuid is generated once per call, so on the first pass this lookup
 					// returns null and a new file row is saved; each later agent in the same call
 					// then finds that row and is added to it, sharing one file record.
-					CustomFieldFilePoco newFileRef = daoCustomFileFile.GetCustomFieldFile(newFileGuid);
+					CustomFieldFilePoco newFileRef = daoCustomFieldFile.GetCustomFieldFile(newFileGuid);
 
 
 					// The stored value becomes the file name, so readers of a file-type field see
@@ -405,17 +405,17 @@ namespace Miletia.Web.Manager.Controllers
 						{
 							oldFileRef.CustomFieldsAgent.Remove(customFieldAgent);
 							newFileRef.CustomFieldsAgent.Add(customFieldAgent);
-							daoCustomFileFile.Update(newFileRef);
+							daoCustomFieldFile.Update(newFileRef);
 						}
 
 						// Check if this file is no longer used
 						if (oldFileRef.CustomFieldsAgent.Count == 0)
 						{
-							RemoveCustomFieldFile(oldFileRef, daoCustomFileFile);
+							RemoveCustomFieldFile(oldFileRef, daoCustomFieldFile);
 						}
 						else
 						{
-							daoCustomFileFile.Update(oldFileRef);
+							daoCustomFieldFile.Update(oldFileRef);
 						}
 					}
 
@@ -435,12 +435,12 @@ namespace Miletia.Web.Manager.Controllers
 								Type = fileExtension,
 								CustomFieldsAgent = new List<CustomFieldAgentPoco> { customFieldAgent }
 							};
-							daoCustomFileFile.Save(fileRef);
+							daoCustomFieldFile.Save(fileRef);
 						}
 						else
 						{
 							newFileRef.CustomFieldsAgent.Add(customFieldAgent);
-							daoCustomFileFile.Update(newFileRef);
+							daoCustomFieldFile.Update(newFileRef);
 						}
 					}
 				}

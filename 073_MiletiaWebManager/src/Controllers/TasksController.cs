@@ -620,12 +620,12 @@ namespace Miletia.Web.Manager.Controllers
             var daoGroup = daoFactory.CreateDaoGroup(Transaction);
             var group = daoGroup.Get(groupId);
             var groupAdapter = new GroupAdapter();
-            var selectedGroupIsAut0 = group is GroupAuto && ((GroupAuto)group).Parent == null;
-            if (groupId == -1 || groupId == -3 || selectedGroupIsAut0)
+            var selectedGroupIsRootAuto = group is GroupAuto && ((GroupAuto)group).Parent == null;
+            if (groupId == -1 || groupId == -3 || selectedGroupIsRootAuto)
             {
                 LimitQueryToUserScope(query2, LoggedUser, groupId == -3);
 
-                if (selectedGroupIsAut0)
+                if (selectedGroupIsRootAuto)
                 {
                     var queryGroupFilter = groupAdapter.ExtractGroupFilter(group, true);
                     query2.AddFilter(queryGroupFilter);

@@ -213,8 +213,8 @@ namespace Miletia.Web.Manager.ControllersUtils
                     foreach (var prop in selectElement.Properties)
                     {
                         // The option value is "type|name", which is split on '|' when saving.
-                        SelectListWizardItem subValueWiwizard = new SelectListWizardItem() { Text = ConformityUtils.GetTagPropertyName(prop.Name) ?? Localization.Instance[prop.Name + "_Description"], Value = prop.Type + "|" + prop.Name };
-                        subRadioButton.SelectElements.Add(subValueWiwizard);
+                        SelectListWizardItem subValueWizard = new SelectListWizardItem() { Text = ConformityUtils.GetTagPropertyName(prop.Name) ?? Localization.Instance[prop.Name + "_Description"], Value = prop.Type + "|" + prop.Name };
+                        subRadioButton.SelectElements.Add(subValueWizard);
                         WizardPage pageWizard = CreateInventoryConditionFormPage(forConformityForm, selectElement, prop);
                         // The next page is keyed by type, falling back to name when the type is
                         // empty.

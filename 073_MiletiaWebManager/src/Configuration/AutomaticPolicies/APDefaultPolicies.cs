@@ -83,9 +83,9 @@ namespace Miletia.Web.Manager.Configuration.AutomaticPolicies {
 			if (rule != null) {
 				var daoRecipe = this.daoFactory.CreateDaoRecipe(this.daoTransaction);
 
-				var tssp = AutomaticPoliciesTools.GetTrigEnrolled();
-				var tasp = AutomaticPoliciesTools.GetActDeployRule(rule.Id);
-				result = AutomaticPoliciesTools.CreateRecipePoco(tssp, tasp, true);
+				var enrolledTrigger = AutomaticPoliciesTools.GetTrigEnrolled();
+				var deployRuleAction = AutomaticPoliciesTools.GetActDeployRule(rule.Id);
+				result = AutomaticPoliciesTools.CreateRecipePoco(enrolledTrigger, deployRuleAction, true);
 				result.Hidden = true;
 				daoRecipe.Save(result);
 			}

@@ -60,7 +60,7 @@ namespace Miletia.Web.Manager.Configuration.Monitoring {
 			};
 
 			//creation anti-virus monitoring
-			var anVi = new ConditionTriggerPoco() {
+			var antivirus = new ConditionTriggerPoco() {
 				Operator = OperatorTrigger.EQUAL,
 				Params = "Antivirus",
 				Property = "sys.dev.security",
@@ -71,10 +71,10 @@ namespace Miletia.Web.Manager.Configuration.Monitoring {
 				FrequencyUnit = MonitorRuleFrequencyUnit.Hours,
 				NbOfCheckingTrigger = 1,
 			};
-			newRule.ConditionTriggers.Add(anVi);
+			newRule.ConditionTriggers.Add(antivirus);
 
 			//creation anti-spyware monitoring
-			var asp = new ConditionTriggerPoco() {
+			var antispyware = new ConditionTriggerPoco() {
 				Operator = OperatorTrigger.EQUAL,
 				Params = "Antispyware",
 				Property = "sys.dev.security",
@@ -85,10 +85,10 @@ namespace Miletia.Web.Manager.Configuration.Monitoring {
 				FrequencyUnit = MonitorRuleFrequencyUnit.Hours,
 				NbOfCheckingTrigger = 1,
 			};
-			newRule.ConditionTriggers.Add(asp);
+			newRule.ConditionTriggers.Add(antispyware);
 
 			//creation autoupdate monitoring
-			var autu = new ConditionTriggerPoco() {
+			var autoUpdate = new ConditionTriggerPoco() {
 				Operator = OperatorTrigger.EQUAL,
 				Params = "AutoUpdate",
 				Property = "sys.dev.security",
@@ -99,10 +99,10 @@ namespace Miletia.Web.Manager.Configuration.Monitoring {
 				FrequencyUnit = MonitorRuleFrequencyUnit.Hours,
 				NbOfCheckingTrigger = 1,
 			};
-			newRule.ConditionTriggers.Add(autu);
+			newRule.ConditionTriggers.Add(autoUpdate);
 
 			//creation firewall monitoring
-			var firw = new ConditionTriggerPoco() {
+			var firewall = new ConditionTriggerPoco() {
 				Operator = OperatorTrigger.EQUAL,
 				Params = "Firewall",
 				Property = "sys.dev.security",
@@ -113,10 +113,10 @@ namespace Miletia.Web.Manager.Configuration.Monitoring {
 				FrequencyUnit = MonitorRuleFrequencyUnit.Hours,
 				NbOfCheckingTrigger = 1,
 			};
-			newRule.ConditionTriggers.Add(firw);
+			newRule.ConditionTriggers.Add(firewall);
 
 			//creation internet settings monitoring
-			var inst = new ConditionTriggerPoco() {
+			var internetSettings = new ConditionTriggerPoco() {
 				Operator = OperatorTrigger.EQUAL,
 				Params = "InternetSettings",
 				Property = "sys.dev.security",
@@ -127,10 +127,10 @@ namespace Miletia.Web.Manager.Configuration.Monitoring {
 				FrequencyUnit = MonitorRuleFrequencyUnit.Hours,
 				NbOfCheckingTrigger = 1,
 			};
-			newRule.ConditionTriggers.Add(inst);
+			newRule.ConditionTriggers.Add(internetSettings);
 
 			//creation uac control monitoring
-			var uacc = new ConditionTriggerPoco() {
+			var uacControl = new ConditionTriggerPoco() {
 				Operator = OperatorTrigger.EQUAL,
 				Params = "UACControl",
 				Property = "sys.dev.security",
@@ -141,7 +141,7 @@ namespace Miletia.Web.Manager.Configuration.Monitoring {
 				FrequencyUnit = MonitorRuleFrequencyUnit.Hours,
 				NbOfCheckingTrigger = 1,
 			};
-			newRule.ConditionTriggers.Add(uacc);
+			newRule.ConditionTriggers.Add(uacControl);
 
 			//save new default monitoring rule
 			this.transaction.Session.Save(newRule);

@@ -251,8 +251,8 @@ public static class ControllerRemoveReferencesUtils
             {
                 foreach (var setting in recipe.ActionsSetting)
                 {
-                    var menail = setting?.Settings as SendMailAction;
-                    if (menail != null && menail.CustomFields != null && menail.CustomFields.Any() && menail.CustomFields.Contains(customFieldId))
+                    var sendMailAction = setting?.Settings as SendMailAction;
+                    if (sendMailAction != null && sendMailAction.CustomFields != null && sendMailAction.CustomFields.Any() && sendMailAction.CustomFields.Contains(customFieldId))
                     {
                         return true;
                     }
@@ -270,8 +270,8 @@ public static class ControllerRemoveReferencesUtils
         {
             foreach (var setting in recipe.ActionsSetting)
             {
-                var menail = setting?.Settings as SendMailAction;
-                if (menail != null && menail.CustomFields != null && menail.CustomFields.Any() && menail.CustomFields.Contains(customFieldId))
+                var sendMailAction = setting?.Settings as SendMailAction;
+                if (sendMailAction != null && sendMailAction.CustomFields != null && sendMailAction.CustomFields.Any() && sendMailAction.CustomFields.Contains(customFieldId))
                 {
                     return true;
                 }
