@@ -237,7 +237,8 @@ namespace Miletia.Web.Manager.Controllers {
 			}
 
 			if (automaticPolicies) {
-				// Tout filtrage doit-etre fait en C#, cf #12435
+				// Each action's settings are stored serialized, so the template is matched here in C#,
+				// not in the query.
 				IList<RecipePoco> recipes = _daoRecipe.GetAllWithTemplate();
 				result.AutomaticPolicies = recipes.Where(recipe => {
 					return recipe.ActionsSetting.Count(act => {
