@@ -102,9 +102,9 @@ namespace Miletia.Web.Manager.Handlers
             if ( packetList == null || packetList.Count == 0 )
                throw new InvalidDataException( "The wrapper object does not contains expected data !" );
 
-            var noErrorsAlreadyOccuredOnLastTasks = packetList.Last();
+            var lastPacket = packetList.Last();
             // A missing or non-bool last item means no commands are asked for.
-            bool askForCommands = noErrorsAlreadyOccuredOnLastTasks is bool && (bool)noErrorsAlreadyOccuredOnLastTasks;
+            bool askForCommands = lastPacket is bool && (bool)lastPacket;
             if (packetList.Count == 3)
             {
                // The whole wrapper object, not just one item, is queued as the response.

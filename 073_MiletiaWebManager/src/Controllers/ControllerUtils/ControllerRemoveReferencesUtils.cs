@@ -154,9 +154,9 @@ public static class ControllerRemoveReferencesUtils
                     }
                     // PropertyType is accepted as the enum name or its number, as in the first
                     // pass, while Property is parsed as an integer.
-                    var isProperty = IsBasicCustomInformation(conditionSetting.conformityProperty.PropertyType);
-                    var isProperty1 = int.TryParse(conditionSetting.conformityProperty.Property, out int id);
-                    if (isProperty && isProperty1 && id == customFieldId)
+                    var isCustomFieldProperty = IsBasicCustomInformation(conditionSetting.conformityProperty.PropertyType);
+                    var isPropertyNumeric = int.TryParse(conditionSetting.conformityProperty.Property, out int id);
+                    if (isCustomFieldProperty && isPropertyNumeric && id == customFieldId)
                     {
                         // The comparator is parsed without TryParse. A non-numeric Comparator on a
                         // matching condition throws and aborts the whole check.
