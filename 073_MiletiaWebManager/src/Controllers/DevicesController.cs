@@ -1138,7 +1138,7 @@ namespace Miletia.Web.Manager.Controllers
 
                     int totalItems = queryBuilder.TotalResults;
                     ((GlobalDataSession)DataSession).ViewAgentsCount = totalItems;
-                    int totalPages = (int)Math.Ceiling((float)totalItems/(float)rows);
+                    int totalPages = (int)Math.Ceiling((float)totalItems/rows);
                     var ret = new JsonGridWithUserData()
                               {
                                   rows = adaptData,
@@ -1329,7 +1329,7 @@ namespace Miletia.Web.Manager.Controllers
                 IList<object> adaptData = UpdateSelectedAgents(selectedAgent, treatedData, groupid == -2);
 
                 int totalItems = paging != -1 ? propertiesCount : queryBuilder.TotalResults;
-                int totalPages = (int)Math.Ceiling((float)totalItems/(float)rows);
+                int totalPages = (int)Math.Ceiling((float)totalItems/rows);
 
                 JsonGrid ret = new JsonGrid();
                 ret.rows = adaptData;

@@ -111,7 +111,7 @@ namespace Miletia.Web.Manager.Controllers
             // Example: 45 records with 20 rows gives ceiling(2.25) = 3 pages. A rows value of 0
             // makes the float division yield infinity or NaN before the cast, so callers must send
             // a positive size.
-            int total = (int)Math.Ceiling((float)totalRecords / (float)rows);
+            int total = (int)Math.Ceiling((float)totalRecords / rows);
 
             // With no records the grid is told it sits on page 0, not on the requested page.
             if (total == 0) { page = 0; }
@@ -205,7 +205,7 @@ namespace Miletia.Web.Manager.Controllers
                     ruleJson.Add(modelrule);
                 }
             }
-            int total = (int)Math.Ceiling((float)totalRecords / (float)rows);
+            int total = (int)Math.Ceiling((float)totalRecords / rows);
 
             if (total == 0) { page = 0; }
 

@@ -308,7 +308,7 @@ namespace Miletia.Web.Manager.Controllers
 			}
 			else
 			{
-				totalPages = ((rowsNumber != 0) ? ((int)Math.Ceiling((float)rowsNumber / (float)rows)) : 1);
+				totalPages = ((rowsNumber != 0) ? ((int)Math.Ceiling((float)rowsNumber / rows)) : 1);
 			}
 			JsonGrid data = new JsonGrid
 			{
@@ -353,7 +353,7 @@ namespace Miletia.Web.Manager.Controllers
 			}
 			else
 			{
-				totalPages = ((rowsNumber != 0) ? ((int)Math.Ceiling((float)rowsNumber / (float)rows)) : 1);
+				totalPages = ((rowsNumber != 0) ? ((int)Math.Ceiling((float)rowsNumber / rows)) : 1);
 			}
 			JsonGrid data = new JsonGrid
 			{

@@ -1118,7 +1118,7 @@ namespace Miletia.Web.Manager.Controllers
 
 			// Example: 7 recipients and rows=5 give 2 pages. When there are no recipients the page
 			// is reset to 0.
-			int total = (int)Math.Ceiling((float)totalRecords / (float)rows);
+			int total = (int)Math.Ceiling((float)totalRecords / rows);
 
 			if (total == 0)
 				page = 0;

@@ -1438,7 +1438,7 @@ namespace Miletia.Web.Manager.Controllers
                 // Page count rounds up, e.g. 51 records at 25 rows per page gives ceil(2.04) = 3
                 // pages. A non-positive page size yields 0 pages so the division never runs with a
                 // zero divisor.
-                total = (int)Math.Ceiling((float)totalRecords / (float)rows);
+                total = (int)Math.Ceiling((float)totalRecords / rows);
             }
 
             var jsonData = new JsonGrid() { page = page.ToString(CultureInfo.InvariantCulture), records = totalRecords.ToString(CultureInfo.InvariantCulture), total = total, rows = results };
