@@ -30,8 +30,7 @@ namespace Miletia.Web.Manager
                     Type valueType = rawValue.GetType();
                     if (rawValue is int)
                     {
-                        int localresult = (int)rawValue;
-                        result = localresult;
+                        result = (int)rawValue;
                     }
                     else if (valueType.IsArray)
                     {

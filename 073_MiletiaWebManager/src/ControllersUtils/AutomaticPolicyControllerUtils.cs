@@ -1797,8 +1797,7 @@ namespace Miletia.Web.Manager.ControllersUtils
         private static void ConfigureNotificationAction(TrigActSettingsPoco actionPoco, IList<JsonFormResult> dataJson)
         {
             var actionSettings = new SendNotificationAction();
-            var groupsId = dataJson.Where(x => x.name == ValueFieldName).Select(x => x.value).ToArray();
-            actionSettings.MailGroupsId = groupsId;
+            actionSettings.MailGroupsId = dataJson.Where(x => x.name == ValueFieldName).Select(x => x.value).ToArray();
             // The notification type is always the enum default here.
             actionSettings.NotificationType = default(NotificationType);
             actionPoco.Settings = actionSettings;
@@ -1924,8 +1923,7 @@ namespace Miletia.Web.Manager.ControllersUtils
 
         private static void ConfigureRefreshInventoryAndConformityAction(TrigActSettingsPoco actionPoco)
         {
-            RefreshInventoryAction actionPlayTemplate = new RefreshInventoryAction();
-            actionPoco.Settings = actionPlayTemplate;
+            actionPoco.Settings = new RefreshInventoryAction();
             actionPoco.Type = TypeSetting.Action;
             actionPoco.TypeTrigActSetting = (int)ActionType.RefreshInventory;
         }
