@@ -450,8 +450,8 @@ namespace Miletia.Controllers.Web.WriteFilter.Controllers
             var daoRule = daoFactory.CreateDaoMonitoringRule(Transaction, null);
             var daoAlert = daoFactory.CreateDaoMonitoringRulePerfAlert(Transaction, null);
 
-            var EventRule = daoRule.Get(WebUtils.ConvertToGuid(monitorRuleGuid));
-            var perfAlert = daoAlert.GetRecentFromRule(EventRule).FirstOrDefault();
+            var eventRule = daoRule.Get(WebUtils.ConvertToGuid(monitorRuleGuid));
+            var perfAlert = daoAlert.GetRecentFromRule(eventRule).FirstOrDefault();
 
             // Only the first alert result is read. An empty AlertResults list throws here instead
             // of falling through to the empty object.

@@ -883,8 +883,8 @@ namespace PublisherEngine
 
             // The commands produced by the matching policies are published right away in a
             // separate transaction.
-            var OutputCommands = AutomaticPoliciesEngine.PerformTriggerData<ITriggerData>(transaction, triggerData, -1);
-            PublishPoliciesCommands(new DaoFactory(), OutputCommands);
+            var outputCommands = AutomaticPoliciesEngine.PerformTriggerData<ITriggerData>(transaction, triggerData, -1);
+            PublishPoliciesCommands(new DaoFactory(), outputCommands);
         }
 
         /// <summary>

@@ -132,8 +132,8 @@ namespace Miletia.Web.Manager.Controllers
                 SortOrder = sord,
                 Filters = new GridFilters[] { gridFilters }
             };
-            var TasksList = daoTask.GetAllTasks(lightMode, LoggedUser, gridParams, out var numberOfTasks, types: ExcludeAndroidAgents);
-            var history = numberOfTasks > 0 ? FormatTaskForJQGrid(TasksList, LoggedUser) : new List<JsonHistoryTaskModel>();
+            var tasks = daoTask.GetAllTasks(lightMode, LoggedUser, gridParams, out var numberOfTasks, types: ExcludeAndroidAgents);
+            var history = numberOfTasks > 0 ? FormatTaskForJQGrid(tasks, LoggedUser) : new List<JsonHistoryTaskModel>();
             var totalPage = rows > 0 ? (numberOfTasks == 0 ? 1 : (int)Math.Ceiling((float)numberOfTasks / rows)) : 0;            
             return new JsonGrid()
             {

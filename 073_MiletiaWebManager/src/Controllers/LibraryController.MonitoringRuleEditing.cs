@@ -234,11 +234,11 @@ namespace Miletia.Web.Manager.Controllers
                 var interceptor = new QueryBuilderInterceptorAction("SaveMonitoringRule", QueryBuilderMonitoringRuleDetails.MonitoringRuleColumns, _asyncEngine);
                 daoContext.Transaction.Interceptor.AddInterceptorAction(interceptor);
 
-                var DaoTask = daoContext.Create<DaoTemplate>();
+                var daoTemplate = daoContext.Create<DaoTemplate>();
                 var daoGroup = daoContext.Create<DaoGroupManual>();
 
                 // A template id that matches nothing leaves the rule without a template.
-                var template = DaoTask.Get(model.Template);
+                var template = daoTemplate.Get(model.Template);
 
                 var rule = new MonitoringRulePoco
                 {
@@ -446,8 +446,8 @@ namespace Miletia.Web.Manager.Controllers
                     daoGroup.GetGroupsGranted(groupIdsOrder, ruleToUpdate.GroupsGranted);
 
                 }
-                var DaoTask = daoContext.Create<DaoTemplate>();
-                var template = DaoTask.Get(model.Template);
+                var daoTemplate = daoContext.Create<DaoTemplate>();
+                var template = daoTemplate.Get(model.Template);
                 ruleToUpdate.Template = template;
 
                 // Existing triggers whose id is absent from the model are only flagged as removed,

@@ -845,14 +845,14 @@ namespace Miletia.Web.Manager.ControllersUtils
             IList<IWizardComponent> elements = new List<IWizardComponent>();
             // The add or remove choice is stored in the comparator field, reusing the condition
             // values.
-            var AddOrRemove = new WizardRadioButton(null, ComparatorFieldName);
+            var addOrRemove = new WizardRadioButton(null, ComparatorFieldName);
 
-            AddOrRemove.SelectElements.Add(new SelectListWizardItem() { Text = Localization.Instance["Automatic_Policy_Action_Configure__DeployRule_Add"], Value = ((int)ConditionValue.RULE_ADD).ToString() });
-            AddOrRemove.SelectElements.Add(new SelectListWizardItem() { Text = Localization.Instance["Automatic_Policy_Action_Configure__DeployRule_Remove"], Value = ((int)ConditionValue.RULE_REMOVE).ToString() });
+            addOrRemove.SelectElements.Add(new SelectListWizardItem() { Text = Localization.Instance["Automatic_Policy_Action_Configure__DeployRule_Add"], Value = ((int)ConditionValue.RULE_ADD).ToString() });
+            addOrRemove.SelectElements.Add(new SelectListWizardItem() { Text = Localization.Instance["Automatic_Policy_Action_Configure__DeployRule_Remove"], Value = ((int)ConditionValue.RULE_REMOVE).ToString() });
 
             var monitoringRuleId = new WizardSelectField("Automatic_Policy_Action_Configure__DeployRule", ValueFieldName);
 
-            elements.Add(AddOrRemove);
+            elements.Add(addOrRemove);
             elements.Add(monitoringRuleId);
 
             monitoringRuleId.SelectValuesUrl = "/AutomaticPolicies/LoadMonitoringRuleDetailsForConditionList";
