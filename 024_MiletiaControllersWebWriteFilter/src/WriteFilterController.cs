@@ -419,19 +419,19 @@ namespace Miletia.Controllers.Web.WriteFilter.Controllers
             // The returned value is sent back as the response body, and the GetPerfUwf and
             // GetPerfFbwf actions take it as their monitoringRuleGuid parameter. An empty string
             // is returned unchanged and leaves the stored rule identifier as it is.
-            string _Guid = utils.manageStartRule(agent, "perffilter", time, alertTime, frequencyAlert);
+            string ruleGuid = utils.manageStartRule(agent, "perffilter", time, alertTime, frequencyAlert);
             // The identifier is kept in a static field, so it is shared by every controller
             // instance and every request, not by one user or one device. Only a non-empty
             // identifier that differs from the stored one reaches the RemoveRule call and then
             // replaces the stored value.
-            if (_Guid != String.Empty && _Guid != _GuidPerfRule)
+            if (ruleGuid != String.Empty && ruleGuid != _GuidPerfRule)
             {
                 // RemoveRule is called with the newly returned identifier, before the static field
                 // is updated. The 30 is passed through as it stands.
-                utils.RemoveRule(_Guid, 30);
-                _GuidPerfRule = _Guid;
+                utils.RemoveRule(ruleGuid, 30);
+                _GuidPerfRule = ruleGuid;
             }
-            return _Guid;
+            return ruleGuid;
 
            
         }
