@@ -31,8 +31,8 @@ namespace Miletia.Web.Manager
 
 			object result = null;
 
-            var _logger = Common.Logging.Logger.GetLogger(this);
-            _logger.Debug("Handler Enlistment - Distpatch request");
+            var logger = Common.Logging.Logger.GetLogger(this);
+            logger.Debug("Handler Enlistment - Distpatch request");
 
             // Certificate requests are answered before any agent identifier is resolved, so they
             // need neither a known agent nor a DAO context.
