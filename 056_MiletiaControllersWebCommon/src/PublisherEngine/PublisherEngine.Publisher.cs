@@ -106,36 +106,36 @@ namespace PublisherEngine
         public bool CreateCommandsResponses(TaskAssignedPoco taskAssigned, TaskPoco task)
         {
             // Starts false so that a null task or null command list reports failure.
-            bool r = false;
+            bool created = false;
             if (task != null && task.Commands != null)
             {
                 // Success starts true only if at least one non-null command exists; a task whose
                 // commands are all null therefore returns false even though nothing failed.
-                bool r2 = task.Commands.Count(x => x != null) > 0;
+                bool allCreated = task.Commands.Count(x => x != null) > 0;
                 foreach (CommandPoco command in task.Commands)
                 {
                     if (command != null)
                     {
-                        // r is overwritten per command and then replaced by r2 after the loop, so
-                        // only r2 carries the aggregated result.
-                        r = this.CreateCommandResponse(taskAssigned, command);
-                        if (!r)
+                        // created is overwritten per command and then replaced by allCreated after the loop,
+                        // so only allCreated carries the aggregated result.
+                        created = this.CreateCommandResponse(taskAssigned, command);
+                        if (!created)
                         {
                             Logger.GetLogger(this).Error("Can't create the command response for the command : {0}", command.CommandType);
-                            r2 = false;
+                            allCreated = false;
                         }
                     }
 
                 }
                 // One failing command makes the whole result false, but the remaining commands
                 // still get their responses created.
-                r = r2;
+                created = allCreated;
             }
             else
             {
                 Logger.GetLogger(this).Error("The task is null, can't create the commands responses");
             }
-            return r;
+            return created;
         }
 
         /// <summary>
@@ -485,7 +485,7 @@ namespace PublisherEngine
         {
             // Result is true only if there is at least one non-null agent and every command
             // response succeeded.
-            bool r = false;
+            bool published = false;
             if (transaction != null && task != null && agents != null)
             {
                 // With autoCommit, any open transaction is committed first and a fresh one begun,
@@ -506,7 +506,7 @@ namespace PublisherEngine
                 DaoTask daoTask = daoFactory.CreateDaoTask(transaction);
                 daoTask.Save(task);
 
-                r = agents.Count(x => x != null) > 0;
+                published = agents.Count(x => x != null) > 0;
                 foreach (var agent in agents)
                 {
                     if (agent != null)
@@ -529,12 +529,12 @@ namespace PublisherEngine
                             task.Name = Localization.Instance["Tasks_task"];
                         }
 
-                        bool r2 = CreateCommandsResponses(taskAssigned, task);
+                        bool responsesCreated = CreateCommandsResponses(taskAssigned, task);
 
-                        if (!r2)
+                        if (!responsesCreated)
                         {
                             Logger.GetLogger(this).Error("Can't create command response for the task : {0}", task.Name);
-                            r = false;
+                            published = false;
                         }
                     }
                 }
@@ -574,7 +574,7 @@ namespace PublisherEngine
                     taskSetObsolete.Name = "Set Task To Obsolete - " + managerAgentPoco.MachineName;
 
                     // Publish task to Manager agent
-                    r &= this.PublishTaskWeb(taskSetObsolete, managerAgentPoco, autoCommit);
+                    published &= this.PublishTaskWeb(taskSetObsolete, managerAgentPoco, autoCommit);
                 }
                 
                 // The transaction is committed before the trigger runs, so policies see the
@@ -601,7 +601,7 @@ namespace PublisherEngine
                 Logger.GetLogger(this).Error("The task is null : {0}", task == null);
                 Logger.GetLogger(this).Error("The agents list is null : {0}", agents == null);
             }
-            return r;
+            return published;
         }
 
         #endregion
