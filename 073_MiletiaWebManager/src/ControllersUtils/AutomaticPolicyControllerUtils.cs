@@ -951,7 +951,7 @@ namespace Miletia.Web.Manager.ControllersUtils
             JsonRuleFormResultContent result = new JsonRuleFormResultContent() { name = "actions" };
             foreach (TrigActSettingsPoco action in recipe.ActionsSetting)
             {
-                List<JsonFormResult> l = new List<JsonFormResult>();
+                List<JsonFormResult> fields = new List<JsonFormResult>();
                 JsonFormResult idField = new JsonFormResult() { name = "id", value = action.Id.ToString() };
                 JsonFormResult typeField = new JsonFormResult() { name = "type", value = action.TypeTrigActSetting.ToString() };
                 JsonFormResult valueField = new JsonFormResult() { name = ValueFieldName };
@@ -975,7 +975,7 @@ namespace Miletia.Web.Manager.ControllersUtils
                     if (moveAction.Settings != null && moveAction.Settings.Count() > 0)
                     {
                         JsonFormResult nbOfGroupChoice = new JsonFormResult() { name = MoveDeviceNbOfGroupsFieldName, value = moveAction.Settings.Count().ToString() };
-                        l.Add(nbOfGroupChoice);
+                        fields.Add(nbOfGroupChoice);
 
                         choiceField.value = ((int)MoveGroupChoice.MoveAgentCustomGroupTree).ToString();
                         int lvl = 1;
@@ -984,12 +984,12 @@ namespace Miletia.Web.Manager.ControllersUtils
                             JsonFormResult customLevelValue = new JsonFormResult() { name = CustomLevelValueFieldPrefix + lvl, value = setting.CustomGroupName };
                             JsonFormResult customLevel = new JsonFormResult() { name = SelectLevelFieldPrefix + lvl, value = setting.Expression };
                             lvl++;
-                            l.Add(customLevelValue);
-                            l.Add(customLevel);
+                            fields.Add(customLevelValue);
+                            fields.Add(customLevel);
                         }
                     }
-                    l.Add(choiceField);
-                    l.Add(groupSearchField);
+                    fields.Add(choiceField);
+                    fields.Add(groupSearchField);
                 }
                 if (action.Settings is ExecuteTemplateAction)
                 {
@@ -1000,10 +1000,10 @@ namespace Miletia.Web.Manager.ControllersUtils
                 {
                     JsonFormResult comparatorField = new JsonFormResult() { name = ComparatorFieldName, value = ((int)(deployRuleAction).Comparator).ToString() };
                     valueField.value = ((DeployRuleAction)(action.Settings)).RuleId.ToString();
-                    l.Add(comparatorField);
+                    fields.Add(comparatorField);
                 }
-                l.Add(idField);
-                l.Add(typeField);
+                fields.Add(idField);
+                fields.Add(typeField);
                 SendNotificationAction sendNotificationAction = action.Settings as SendNotificationAction;
                 if (sendNotificationAction != null)
                 {
@@ -1027,7 +1027,7 @@ namespace Miletia.Web.Manager.ControllersUtils
                     }
                     foreach (var group in notificationValues)
                     {
-                        l.Add(group);
+                        fields.Add(group);
                     }
 
                 }
@@ -1035,11 +1035,11 @@ namespace Miletia.Web.Manager.ControllersUtils
                 {
                     // The refresh action has no value, so no empty value field is sent for it.
                     if (!(action.Settings is RefreshInventoryAction))
-                        l.Add(valueField);
+                        fields.Add(valueField);
                 }
 
 
-                JsonFormResultListAndDescription dataResult = new JsonFormResultListAndDescription() { dataJson = l };
+                JsonFormResultListAndDescription dataResult = new JsonFormResultListAndDescription() { dataJson = fields };
                 result.ListOfContents.Add(dataResult);
                 // This runs inside the loop, so earlier actions are described again on each pass.
                 // The result matches a single call after the loop.
@@ -1057,22 +1057,22 @@ namespace Miletia.Web.Manager.ControllersUtils
             Logger.GetLogger().Info(string.Format("Load trigger info from scenario '{0}' (id: {1})", recipe.Name, recipe.Id));
             JsonRuleFormResultContent result = new JsonRuleFormResultContent() { name = "trigger" };
             TrigActSettingsPoco trigger = recipe.TriggerSetting;
-            List<JsonFormResult> l = new List<JsonFormResult>();
+            List<JsonFormResult> fields = new List<JsonFormResult>();
             JsonFormResult idField = new JsonFormResult() { name = "id", value = trigger.Id.ToString() };
             JsonFormResult typeField = new JsonFormResult() { name = "type", value = trigger.TypeTrigActSetting.ToString() };
             JsonFormResult valueField = new JsonFormResult() { name = ValueFieldName, value = trigger.TemplateId.ToString() };
 
 
-            l.Add(idField);
-            l.Add(typeField);
-            l.Add(valueField);
+            fields.Add(idField);
+            fields.Add(typeField);
+            fields.Add(valueField);
             AgentChangedTrigger changedTrigger = trigger.Settings as AgentChangedTrigger;
             if (changedTrigger != null)
             {
                 // This maps the stored bool back to the radio choice used by the wizard.
                 int anyValue = ((changedTrigger.AnyValue) ? (int)AgentWatchedGroupChoice.AnyChange : (int)AgentWatchedGroupChoice.ValueChange);
                 JsonFormResult agentChangedScopeField = new JsonFormResult() { name = "agentChangedScope", value = anyValue.ToString() };
-                l.Add(agentChangedScopeField);
+                fields.Add(agentChangedScopeField);
 
                 // Value, comparator and expected value exist only for the value-change mode.
                 if (!changedTrigger.AnyValue)
@@ -1080,9 +1080,9 @@ namespace Miletia.Web.Manager.ControllersUtils
                     JsonFormResult valueToWatchField = new JsonFormResult() { name = "valueToWatch", value = changedTrigger.ValueToWatch };
                     JsonFormResult comparatorField = new JsonFormResult() { name = ComparatorFieldName, value = (((int)(changedTrigger).Condition).ToString()) };
                     JsonFormResult valueExpectedField = new JsonFormResult() { name = "valueExpected", value = changedTrigger.ValueExpected };
-                    l.Add(valueToWatchField);
-                    l.Add(comparatorField);
-                    l.Add(valueExpectedField);
+                    fields.Add(valueToWatchField);
+                    fields.Add(comparatorField);
+                    fields.Add(valueExpectedField);
                 }
             }
             else
@@ -1097,11 +1097,11 @@ namespace Miletia.Web.Manager.ControllersUtils
                     // saved.
                     int anyGroup = (inGroupTrigger.GroupWatched == null) ? (int)GroupWatchedChoice.GroupWatchedAny : (int)GroupWatchedChoice.GroupWatchedOne;
                     JsonFormResult agentChangedScopeField = new JsonFormResult() { name = "agentInGroupChoice", value = anyGroup.ToString() };
-                    l.Add(agentChangedScopeField);
+                    fields.Add(agentChangedScopeField);
                 }
             }
 
-            JsonFormResultListAndDescription dataResult = new JsonFormResultListAndDescription() { dataJson = l };
+            JsonFormResultListAndDescription dataResult = new JsonFormResultListAndDescription() { dataJson = fields };
             result.ListOfContents.Add(dataResult);
             BuildDescriptionFromJsonRuleFormResultContent(result, context, user);
 
@@ -1143,12 +1143,12 @@ namespace Miletia.Web.Manager.ControllersUtils
             JsonRuleFormResultContent result = new JsonRuleFormResultContent() { name = "conditions" };
             foreach (TrigActSettingsPoco condition in recipe.ConditionSetting)
             {
-                List<JsonFormResult> l = new List<JsonFormResult>();
+                List<JsonFormResult> fields = new List<JsonFormResult>();
                 JsonFormResult idField = new JsonFormResult() { name = "id", value = condition.Id.ToString() };
                 JsonFormResult typeField = new JsonFormResult() { name = "type", value = condition.TypeTrigActSetting.ToString() };
 
-                l.Add(idField);
-                l.Add(typeField);
+                fields.Add(idField);
+                fields.Add(typeField);
                 // This stays 0 for settings of unknown type.
                 int conditionGroupId = 0;
 
@@ -1159,8 +1159,8 @@ namespace Miletia.Web.Manager.ControllersUtils
                     JsonFormResult comparatorField = new JsonFormResult() { name = ComparatorFieldName, value = ((int)conditionItem.Value).ToString() };
                     JsonFormResult valueField = new JsonFormResult() { name = ValueFieldName, value = conditionItem.ItemId.ToString() };
 
-                    l.Add(comparatorField);
-                    l.Add(valueField);
+                    fields.Add(comparatorField);
+                    fields.Add(valueField);
                 }
                 else
                 {
@@ -1195,32 +1195,32 @@ namespace Miletia.Web.Manager.ControllersUtils
                         if (conformityProperty.ValueType != ((int)ConformityValueType.Value).ToString())
                         {
                             JsonFormResult applicationScope = new JsonFormResult() { name = "applicationScope", value = conformityProperty.ValueType };
-                            l.Add(applicationScope);
+                            fields.Add(applicationScope);
                         }
                         // Exactly two parts means a custom name type was appended on save.
                         if (propertyTypes.Length == 2)
                         {
                             JsonFormResult customNameTypeField = new JsonFormResult() { name = "customNameType", value = propertyTypes.Last() };
-                            l.Add(customNameTypeField);
+                            fields.Add(customNameTypeField);
                         }
                         if (conformityProperty.Property != null)
                         {
                             JsonFormResult customProperty = new JsonFormResult() { name = "customItemName", value = conformityProperty.Property };
-                            l.Add(customProperty);
+                            fields.Add(customProperty);
                         }
 
                         JsonFormResult unitTypeField = new JsonFormResult() { name = "unitType", value = conformityProperty.UnitType };
-                        l.Add(comparatorField);
-                        l.Add(valueField);
-                        l.Add(typeProperty);
-                        l.Add(inventoryType);
-                        l.Add(valuePropertyType);
-                        l.Add(unitTypeField);
+                        fields.Add(comparatorField);
+                        fields.Add(valueField);
+                        fields.Add(typeProperty);
+                        fields.Add(inventoryType);
+                        fields.Add(valuePropertyType);
+                        fields.Add(unitTypeField);
 
                     }
                 }
                 // The condition group id lets the client group conditions as they were saved.
-                JsonFormResultListAndDescription dataResult = new JsonFormResultListAndDescription() { dataJson = l, conditionGroupId = conditionGroupId };
+                JsonFormResultListAndDescription dataResult = new JsonFormResultListAndDescription() { dataJson = fields, conditionGroupId = conditionGroupId };
                 result.ListOfContents.Add(dataResult);
             }
             BuildDescriptionFromJsonRuleFormResultContent(result, context, user);
