@@ -756,11 +756,11 @@ namespace Miletia.Controllers.Web.WriteFilter.Controllers
             // an empty view path.
             switch (command.CommandGuid.ToString().ToUpper())
             {
-                case "CE300AED-99B8-4F7C-9426-390BDF9D1C24":
+                case WriteFilterEWFCommand.GUID:
                     view = "/WriteFilter/WriteFilterEWFModule";
                     break;
 
-                case "AB61BEAF-4812-4C59-90A2-C539B42672BD":
+                case WriteFilterFBWFCommand.GUID:
                     // The hard cast assumes this identifier is always carried by a
                     // WriteFilterFBWFCommand. An action that is not listed leaves the view empty.
                     switch (((WriteFilterFBWFCommand)command).Model.ActionExtended)
@@ -782,7 +782,7 @@ namespace Miletia.Controllers.Web.WriteFilter.Controllers
                     }
                     break;
 
-                case "A9F74835-46FF-4C21-AE71-8D233C72D93B":
+                case WriteFilterUWFCommand.GUID:
                     // The hard cast assumes a WriteFilterUWFCommand. SetFilterState and
                     // ResetAndActivate share the main UWF page.
                     switch (((WriteFilterUWFCommand)command).Model.ActionExtended)

@@ -240,11 +240,11 @@ namespace Miletia.Controllers.Web.DeviceSecurity.Controllers
             // Guid.ToString yields lowercase hex, so it is upper-cased to match the case labels.
             switch (command.CommandGuid.ToString().ToUpper())
             {
-                case "D6846D4D-90B7-4E31-9DC3-63E28A1F4BF5":
+                case DeviceAccountCommand.GUID:
                     viewName = "/DeviceAccounts/DeviceAccountModule";
                     break;
 
-                case "4D87ADDE-ED6A-4D3C-91A6-8800A16F54FF":
+                case AutoLogonCommand.GUID:
                     viewName = "/DeviceAccounts/AutoLogonModule";
                     break;
             }

@@ -416,19 +416,19 @@ namespace Miletia.Controllers.Web.DeviceSecurity.Controllers
             // case. Unmatched commands map to an empty string.
             switch (command.CommandGuid.ToString().ToUpper())
             {
-                case "5DDEFE1F-0134-4817-8EC9-9628A640A768":
+                case FirewallCommand.GUID:
                     viewToGo = "/DeviceSecurity/FirewallStateModule";
                     break;
 
-                case "EFA87CC4-1FFA-4A8B-8EBA-E936DE2F3F69":
+                case RamDriveCommand.GUID:
                     viewToGo = "/DeviceSecurity/RamDriveModule";
                     break;
 
-                case "4BD9CA79-B294-434B-9E08-6592E86459E5":
+                case UsbCommand.GUID:
                     viewToGo = "/DeviceSecurity/UsbModule";
                     break;
 
-                case "FCF5A46A-485A-476A-A0FD-9966130EAF0A":
+                case DeployCertificateCommand.GUID:
                     viewToGo = "/DeviceSecurity/DeployCertificateModule";
                     break;
             }

@@ -108,7 +108,7 @@ namespace Miletia.Controllers.Web.AgentConfiguration.Controllers {
             // Guid.ToString() gives lower-case hex, so the text is upper-cased before comparing
             // with this upper-case literal. Only this command GUID maps to a view. Any other
             // command gets an empty string.
-            if (command.CommandGuid.ToString().ToUpper() == "E17103DD-C4AC-4CED-8564-63946EEA4AC5") view = "/AgentConfiguration/AgentConfigurationModule";
+            if (command.CommandGuid.ToString().ToUpper() == AgentConfigurationCommand.GUID) view = "/AgentConfiguration/AgentConfigurationModule";
             return view;
         }
 

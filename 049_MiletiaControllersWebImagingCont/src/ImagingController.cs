@@ -77,11 +77,11 @@ namespace Miletia.Controllers.Web.Imaging.Controllers
             // unknown GUID returns an empty string.
             switch (command.CommandGuid.ToString().ToUpper())
             {
-                case "8A95AE59-938B-4B12-919F-6940F2E41F9B":
+                case ImagingVxlCommand.GUID:
                     str = "/Imaging/ImagingVxlModule";
                     break;
 
-                case "C80A9844-9EB0-47A0-9D7D-D1EB5A0068D6":
+                case ImagingCommand.GUID:
                     str = "/Imaging/ImagingModule";
                     break;
             }

@@ -654,8 +654,8 @@ namespace Miletia.Controllers.Web.Common
             // Starts than Ends, so at most one open Start and no unmatched End.
             bool maintenance = false;
             TaskPoco ct = GetCurrentTaskWeb();
-            int lstNumberStartPersistant = ct.Commands.Count(p => p.BinaryCommand.CommandGuid == Guid.Parse("AD02903A-D460-4672-A19B-7BA6BDB0049C"));
-            int lstNumberEndPersistant = ct.Commands.Count(p => p.BinaryCommand.CommandGuid == Guid.Parse("86768F49-7F34-4492-955E-C71B7DDDFE59"));
+            int lstNumberStartPersistant = ct.Commands.Count(p => p.BinaryCommand.CommandGuid == Guid.Parse(StartPersistantModeCommand.GUID));
+            int lstNumberEndPersistant = ct.Commands.Count(p => p.BinaryCommand.CommandGuid == Guid.Parse(EndPersistantModeCommand.GUID));
             if (lstNumberStartPersistant == 0 && command is StartPersistantModeCommand)
             {
                 maintenance = true;

@@ -187,7 +187,7 @@ namespace Miletia.Controllers.Web.UserExperience.Controllers
             // Only the command with this GUID has a view path; any other command gets an empty
             // string. The comparison upper-cases the GUID text, so the literal must stay upper
             // case to match.
-            if (command.CommandGuid.ToString().ToUpper() == ("B491E1CA-33E9-4398-BC93-E62CD3D85F12"))
+            if (command.CommandGuid.ToString().ToUpper() == ConfigurationWallpaperCommand.GUID)
             {
                 strViewPath = "/UserExperience/ConfigurationWallpaperModule";
             }

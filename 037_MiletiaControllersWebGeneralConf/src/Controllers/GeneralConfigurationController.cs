@@ -669,16 +669,16 @@ namespace Miletia.Controllers.Web.GeneralConfiguration.Controllers
 
             switch (command.CommandGuid.ToString().ToUpper())
             {
-                case "87107B77-8649-4A84-ADEB-9D72A5282474":
+                case PowerManagementCommand.GUID:
                     moduleToLoad = @"/GeneralConfiguration/PowerManagementModule";
                     break;
-                case "A31F4D00-E772-4BE6-8DB8-88A1DA95C270":
+                case FileDeployCommand.GUID:
                     moduleToLoad = @"/GeneralConfiguration/FileDeployModule";
                     break;
-                case "3B2EFD6C-EC60-4412-8562-49DB47BA057E":
+                case FileArchiveCommand.GUID:
                     moduleToLoad = @"/GeneralConfiguration/FileArchiveModule";
                     break;
-                case "5BD33B2A-DF02-49E7-A4A6-7D4C0BFA4D47":
+                case PackageDeployCommand.GUID:
                     moduleToLoad = @"/GeneralConfiguration/PackageDeployModule";
                     break;
             }

@@ -34,8 +34,8 @@ namespace Miletia.Web.Manager.Controllers
 
 			// Counts of maintenance start and end commands already queued in the current task,
 			// matched by command GUID; they drive which buttons the partial offers.
-			int maintenanceModeStartCount = currentTask.Commands.Count(p => p.BinaryCommand.CommandGuid == Guid.Parse("AD02903A-D460-4672-A19B-7BA6BDB0049C"));
-			int maintenanceModeEndCount = currentTask.Commands.Count(p => p.BinaryCommand.CommandGuid == Guid.Parse("86768F49-7F34-4492-955E-C71B7DDDFE59"));
+			int maintenanceModeStartCount = currentTask.Commands.Count(p => p.BinaryCommand.CommandGuid == Guid.Parse(StartPersistantModeCommand.GUID));
+			int maintenanceModeEndCount = currentTask.Commands.Count(p => p.BinaryCommand.CommandGuid == Guid.Parse(EndPersistantModeCommand.GUID));
 
 			Guid agentGuid = GetCurrentAgentIdentifier();
 			// With no single agent selected, availability depends only on the task: start is
@@ -100,8 +100,8 @@ namespace Miletia.Web.Manager.Controllers
 		{
 			switch (command.CommandGuid.ToString().ToUpper())
 			{
-				case "AD02903A-D460-4672-A19B-7BA6BDB0049C":
-				case "86768F49-7F34-4492-955E-C71B7DDDFE59":
+				case StartPersistantModeCommand.GUID:
+				case EndPersistantModeCommand.GUID:
 					return "/Persistance/PersistanceModule";
 			}
 			return string.Empty;

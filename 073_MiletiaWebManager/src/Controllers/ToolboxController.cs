@@ -205,13 +205,13 @@ namespace Miletia.Web.Manager.Controllers
             // Lock screen commands have no case and get an empty string.
             switch (command.CommandGuid.ToString().ToUpper())
             {
-                case "327397D7-9DF2-4067-BB1D-744AF5A7C727":
+                case SleepCommand.GUID:
                     view = "/Toolbox/SleepModule";
                     break;
-                case "7B296DE3-27F1-4559-9A7D-867D8C2DD98B":
+                case FreeSpaceCommand.GUID:
                     view = "/Toolbox/FreeSpaceModule";
                     break;               
-                case "90A2C237-2848-4E1F-9CC8-58EF09C514AC":
+                case FlushAgentCommandQueueCommand.GUID:
                     view = "/Toolbox/FlushAgentCommandQueueModule";
                     break;
             }
