@@ -914,7 +914,7 @@ namespace Miletia.Web.Manager.Controllers
                     {
                         string groupPath = ScopeUtils.GetGroupFullPath(group, LoggedUser, context);
 
-                        var groupName = (group.Name == "4a7645c6-e766-4390-90b8-e0d107ea2155") ? Localization.Instance["GroupsController_all_groups"] : group.Name;
+                        var groupName = (group.Name == GroupManual.ROOT_GROUP) ? Localization.Instance["GroupsController_all_groups"] : group.Name;
 
                         SelectListWizardItem item = new SelectListWizardItem()
                         {
@@ -927,7 +927,7 @@ namespace Miletia.Web.Manager.Controllers
 
                         listGroups.Add(item);
 
-                        if (group.Name == "4a7645c6-e766-4390-90b8-e0d107ea2155")
+                        if (group.Name == GroupManual.ROOT_GROUP)
                         {
                             indexRootToDelete = indexLoop;
                         }
@@ -971,13 +971,13 @@ namespace Miletia.Web.Manager.Controllers
             {
                 DaoGroupManual DaoGroupManual = context.Create<DaoGroupManual>();
 
-                foreach (GroupManual group in DaoGroupManual.GetAllGroupsWithoutAdGroups().Where(x => x.Name != "4a7645c6-e766-4390-90b8-e0d107ea2155"))
+                foreach (GroupManual group in DaoGroupManual.GetAllGroupsWithoutAdGroups().Where(x => x.Name != GroupManual.ROOT_GROUP))
                 {
                     if (ScopeUtils.IsGroupInUserScope(group.Id, LoggedUser, context))
                     {
                         string groupPath = ScopeUtils.GetGroupFullPath(group, LoggedUser, context);
 
-                        var groupName = (group.Name == "4a7645c6-e766-4390-90b8-e0d107ea2155") ? Localization.Instance["GroupsController_all_groups"] : group.Name;
+                        var groupName = (group.Name == GroupManual.ROOT_GROUP) ? Localization.Instance["GroupsController_all_groups"] : group.Name;
 
                         SelectListWizardItem item = new SelectListWizardItem()
                         {
@@ -1433,7 +1433,7 @@ namespace Miletia.Web.Manager.Controllers
 
             foreach (var grant in groups)
             {
-                if (grant != null && grant.Name != "4a7645c6-e766-4390-90b8-e0d107ea2155")
+                if (grant != null && grant.Name != GroupManual.ROOT_GROUP)
                 {
                     result.Add(new SelectListItem() { Text = grant.Name, Value = grant.Id.ToString() });
                     result.AddRange(GetAllGroupsFromGranted((grant.Childs.Where(x => x is GroupManual).Cast<GroupManual>()).ToList()));

@@ -78,7 +78,7 @@ namespace Miletia.Web.Manager.Controllers
             IList<GroupManual> groups = _daoGroupManual.GetGroups(categoryIds);
             // A scope that contains the group with this fixed name is not stored as given; the
             // template instead takes a copy of every group granted to the logged user.
-            if (groups.Any(x => x.Name == "4a7645c6-e766-4390-90b8-e0d107ea2155"))
+            if (groups.Any(x => x.Name == GroupManual.ROOT_GROUP))
             {
                 template.GroupsGranted = LoggedUser.GroupsGranted.ToList();
             }

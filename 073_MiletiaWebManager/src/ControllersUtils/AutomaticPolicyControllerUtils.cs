@@ -966,7 +966,7 @@ namespace Miletia.Web.Manager.ControllersUtils
                     GroupManual group = context.Create<DaoGroupManual>().Get(((AgentToManualGroupAction)(action.Settings)).GroupId);
                     // The stored group name is compared with a fixed marker string and replaced by
                     // the localized all-groups label.
-                    string existingGroupName = group?.Name == "4a7645c6-e766-4390-90b8-e0d107ea2155" ? Localization.Instance["GroupsController_all_groups"] : group?.Name;
+                    string existingGroupName = group?.Name == GroupManual.ROOT_GROUP ? Localization.Instance["GroupsController_all_groups"] : group?.Name;
                     JsonFormResult groupSearchField = new JsonFormResult() { name = "groupSearch", value = existingGroupName, description = group != null ? ScopeUtils.GetGroupFullPath(group, user, context) : null };
 
                     // Having custom levels means the action was saved as a custom tree. The choice
@@ -2165,7 +2165,7 @@ namespace Miletia.Web.Manager.ControllersUtils
                 DescriptionLine line2 = new DescriptionLine();
                 line2.Parts.Add(new DescriptionBuilderPart() { Content = Localization.Instance["action_moveToGroup_select_newGroup"], Style = stringStyle.none, Separator = " : " });
                 string groupName = dao.Get(groupId)?.Name;
-                groupName = groupName == "4a7645c6-e766-4390-90b8-e0d107ea2155" ? Localization.Instance["GroupsController_all_groups"] : groupName;
+                groupName = groupName == GroupManual.ROOT_GROUP ? Localization.Instance["GroupsController_all_groups"] : groupName;
                 line2.Parts.Add(new DescriptionBuilderPart() { Content = groupName, Style = stringStyle.bold, Separator = " " });
                 description.Lines.Add(line2);
 
@@ -2175,7 +2175,7 @@ namespace Miletia.Web.Manager.ControllersUtils
             {
                 DescriptionLine line = new DescriptionLine();
                 string groupName = dao.Get(groupId)?.Name;
-                groupName = groupName == "4a7645c6-e766-4390-90b8-e0d107ea2155" ? Localization.Instance["GroupsController_all_groups"] : groupName;
+                groupName = groupName == GroupManual.ROOT_GROUP ? Localization.Instance["GroupsController_all_groups"] : groupName;
                 line.Parts.Add(new DescriptionBuilderPart() { Content = Localization.Instance["Automatic_Policy_Action_MoveToGroup"], Style = AutomaticPolicyControllerUtils.stringStyle.none, Separator = " : " });
                 line.Parts.Add(new DescriptionBuilderPart() { Content = groupName, Style = stringStyle.bold, Separator = string.Empty });
                 description.Lines.Add(line);
