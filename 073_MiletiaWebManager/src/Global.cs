@@ -156,7 +156,7 @@ namespace Miletia.Web.Manager
             ViewEngines.Engines.Add(new ExtendRazorViewEngine());
             ViewEngines.Engines.Add(new ExtendWebFormViewEngine());
             ControllerBuilder.Current.SetControllerFactory(new ControllerFactory());
-            ModelBinders.Binders.DefaultBinder = new U413ModelBinder();
+            ModelBinders.Binders.DefaultBinder = new EnumAndConverterModelBinder();
         }
 
         /// <summary>

@@ -12,7 +12,7 @@ namespace Miletia.Web.Manager
     /// Binds enum properties from an int or the first posted string, and properties whose
     /// JsonConverter implements IAndroidConverter through that converter.
     /// </summary>
-    public class U413ModelBinder : DefaultModelBinder
+    public class EnumAndConverterModelBinder : DefaultModelBinder
     {
         protected override object GetPropertyValue(ControllerContext controllerContext, ModelBindingContext bindingContext, PropertyDescriptor propertyDescriptor, IModelBinder propertyBinder)
         {
