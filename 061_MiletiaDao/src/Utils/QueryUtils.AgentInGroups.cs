@@ -215,7 +215,7 @@ namespace Miletia.Dao.Utils
             // A null group list, or any entry whose Name equals this fixed marker, turns off group
             // filtering; entries after it are ignored, and only the unassigned rule below still
             // applies.
-            if (groups == null || groups.Any(x => x?.Name == "4a7645c6-e766-4390-90b8-e0d107ea2155"))
+            if (groups == null || groups.Any(x => x?.Name == GroupManual.ROOT_GROUP))
             {
                 if (!includeUnassigned)
                 {

@@ -79,7 +79,7 @@ namespace Miletia.Dao.Utils
 
 			return CreateCriteria( criteria, groupsGrantedProperty, () => groupEntity )
 				.Add( Restrictions.Disjunction()
-				                  .Add( Restrictions.Eq( Projections.Property( () => groupEntity.Name ), "4a7645c6-e766-4390-90b8-e0d107ea2155" ) )
+				                  .Add( Restrictions.Eq( Projections.Property( () => groupEntity.Name ), GroupManual.ROOT_GROUP ) )
 				                  .Add( Restrictions.Eq( Projections.Property( () => groupEntity.Id ), agent.GroupLevel1 ) )
 				                  .Add( Restrictions.Eq( Projections.Property( () => groupEntity.Id ), agent.GroupLevel2 ) )
 				                  .Add( Restrictions.Eq( Projections.Property( () => groupEntity.Id ), agent.GroupLevel3 ) )

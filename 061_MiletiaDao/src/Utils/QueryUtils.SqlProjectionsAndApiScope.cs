@@ -301,7 +301,7 @@ namespace Miletia.Dao.Utils
             if (unrestricted) return query;
             // The root-group parameter is bound only when the query text uses it; Agent filters
             // never reference it.
-            if (query.NamedParameters.Contains("apiRootGroup")) query.SetString("apiRootGroup", "4a7645c6-e766-4390-90b8-e0d107ea2155");
+            if (query.NamedParameters.Contains("apiRootGroup")) query.SetString("apiRootGroup", GroupManual.ROOT_GROUP);
             query.SetGuid("apiScopeId", scopeId);
             return query;
         }
@@ -386,7 +386,7 @@ namespace Miletia.Dao.Utils
         public static PublicApiGroupHierarchy Load(ISession session)
         {
             var rows = session.CreateQuery("select g.Id, g.Parent.Id, case when g.Name = :apiRootGroup then 1 else 0 end from GroupManual g")
-                .SetString("apiRootGroup", "4a7645c6-e766-4390-90b8-e0d107ea2155")
+                .SetString("apiRootGroup", GroupManual.ROOT_GROUP)
                 .List<object[]>();
             return new PublicApiGroupHierarchy(rows);
         }

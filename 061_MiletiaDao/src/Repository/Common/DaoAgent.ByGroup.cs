@@ -110,7 +110,7 @@ namespace Miletia.Dao.Repository.Common
 
             // This group name selects every agent that has any group rather than one specific
             // group. group must not be null here, since Name is read before the null check below.
-            if ( group.Name == "4a7645c6-e766-4390-90b8-e0d107ea2155" )
+            if ( group.Name == GroupManual.ROOT_GROUP )
             {
                 query.Where(a => a.Group != null);
             }
@@ -138,7 +138,7 @@ namespace Miletia.Dao.Repository.Common
             QueryUtils.AddAgentEnrolledRestriction(query);
 
             // Same group name rule as GetByGroup; group must not be null.
-            if ( group.Name == "4a7645c6-e766-4390-90b8-e0d107ea2155" )
+            if ( group.Name == GroupManual.ROOT_GROUP )
             {
                 query.Where(a => a.Group != null);
             }

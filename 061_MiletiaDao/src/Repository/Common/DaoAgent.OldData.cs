@@ -60,7 +60,7 @@ namespace Miletia.Dao.Repository.Common
 
             // List.Remove drops only the first match, which is enough because the projection is
             // already distinct. Nothing happens if the name is absent.
-            result.Remove("4a7645c6-e766-4390-90b8-e0d107ea2155");
+            result.Remove(Group.ROOT_GROUP);
             return result;
         }
 

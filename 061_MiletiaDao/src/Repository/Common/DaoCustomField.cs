@@ -22,7 +22,7 @@ namespace Miletia.Dao.Repository.Common
 {
     public class DaoCustomField : DaoBase<CustomFieldPoco, int>
     {
-        private const string RootGroupName = "4a7645c6-e766-4390-90b8-e0d107ea2155";
+        private const string RootGroupName = GroupManual.ROOT_GROUP;
 
         public DaoCustomField(DaoTransaction transaction) : base(transaction)
         {

@@ -92,7 +92,7 @@ namespace Miletia.Dao.Repository.File
                         Restrictions.Disjunction()
                             .Add(Restrictions.Eq(
                                 Projections.Property(() => fileGroupManual.Name),
-                                "4a7645c6-e766-4390-90b8-e0d107ea2155")
+                                GroupManual.ROOT_GROUP)
                             )
                             .Add(
                                 QueryUtils.In(() => fileGroupManual.Id, scope)

@@ -23,7 +23,7 @@ namespace Miletia.Dao.Repository.Groups
         /// </summary>
         public bool HasGroupOnServer()
         {
-            return session.QueryOver<Group>().Where(x => x.Name != "4a7645c6-e766-4390-90b8-e0d107ea2155").RowCount() > 0;
+            return session.QueryOver<Group>().Where(x => x.Name != GroupManual.ROOT_GROUP).RowCount() > 0;
         }
     }
 }

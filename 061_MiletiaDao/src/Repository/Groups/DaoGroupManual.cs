@@ -39,7 +39,7 @@ namespace Miletia.Dao.Repository.Groups
             GroupManual entityAlias = null;
             DetachedCriteria query = QueryUtils.CreateQuery<GroupManual>(() => entityAlias)
                 .Add(Restrictions.IsNull(Projections.Property(() => entityAlias.Parent)))
-                .Add(Restrictions.Not(Restrictions.Eq(Projections.Property(() => entityAlias.Name), "4a7645c6-e766-4390-90b8-e0d107ea2155")))
+                .Add(Restrictions.Not(Restrictions.Eq(Projections.Property(() => entityAlias.Name), GroupManual.ROOT_GROUP)))
                 .AddOrder(Order.Asc(Projections.Property(() => entityAlias.Position)));
             // By default directory-synced groups are excluded; the root-named group is always
             // excluded.
@@ -55,14 +55,14 @@ namespace Miletia.Dao.Repository.Groups
         }
         public IList<GroupManual> GetAll()
         {
-            return session.QueryOver<GroupManual>().Where(x => x.Name != "4a7645c6-e766-4390-90b8-e0d107ea2155").List();
+            return session.QueryOver<GroupManual>().Where(x => x.Name != GroupManual.ROOT_GROUP).List();
         }
 
         public IList<GroupManual> GetAllPaged(int page, int pageSize, out int totalCount)
         {
             var queryOver = session
             .QueryOver<GroupManual>()
-            .Where(x => x.Name != "4a7645c6-e766-4390-90b8-e0d107ea2155");
+            .Where(x => x.Name != GroupManual.ROOT_GROUP);
             // The total is counted before ordering and paging are applied, so it reflects every
             // matching group, not just the returned page.
             totalCount = queryOver.RowCount();
@@ -161,13 +161,13 @@ namespace Miletia.Dao.Repository.Groups
             ICollection<GroupManual> groupsRetrieved = new List<GroupManual>();
             // The root-named group stands for every group. For a user without all-group rights it
             // expands to the union of the user's granted subtrees, not to the whole tree.
-            if (user != null && group.Name == "4a7645c6-e766-4390-90b8-e0d107ea2155")
+            if (user != null && group.Name == GroupManual.ROOT_GROUP)
             {
                 groupsRetrieved = ManagerCommon.hasAllGroupRights(user)
                 ? GetAll()
                 : user.GroupsGranted.SelectMany(x => this.GetAllFromGroup(x, user)).ToArray();
             }
-            else if (group.Name == "4a7645c6-e766-4390-90b8-e0d107ea2155")
+            else if (group.Name == GroupManual.ROOT_GROUP)
             {
                 groupsRetrieved = GetAll();
             }
@@ -197,7 +197,7 @@ namespace Miletia.Dao.Repository.Groups
 
         public GroupManual GetRootGroup()
         {
-            return session.QueryOver<GroupManual>().Where(group => group.Name == "4a7645c6-e766-4390-90b8-e0d107ea2155").SingleOrDefault();
+            return session.QueryOver<GroupManual>().Where(group => group.Name == GroupManual.ROOT_GROUP).SingleOrDefault();
         }
 
         /// <summary>
@@ -259,7 +259,7 @@ namespace Miletia.Dao.Repository.Groups
                     GroupManual groupGranted = this.Get(Id);
 
                     // root is granted
-                    if (groupGranted?.Name == "4a7645c6-e766-4390-90b8-e0d107ea2155")
+                    if (groupGranted?.Name == GroupManual.ROOT_GROUP)
                     {
                         groupsGranted.Add(groupGranted);
                         break;
@@ -282,7 +282,7 @@ namespace Miletia.Dao.Repository.Groups
                 GroupManual groupGranted = this.Get(id);
 
                 // root is granted
-                if (groupGranted?.Name == "4a7645c6-e766-4390-90b8-e0d107ea2155")
+                if (groupGranted?.Name == GroupManual.ROOT_GROUP)
                 {
                     groupsGranted.Add(groupGranted);
                     break;
@@ -300,7 +300,7 @@ namespace Miletia.Dao.Repository.Groups
             foreach (GroupManual manual in groupManuals)
             {
                 // root is granted
-                if (manual.Name == "4a7645c6-e766-4390-90b8-e0d107ea2155")
+                if (manual.Name == GroupManual.ROOT_GROUP)
                 {
                     groupsGranted.Add(manual);
                     break;
@@ -341,7 +341,7 @@ namespace Miletia.Dao.Repository.Groups
                 }
 
                 // parent group can be empty if user.GroupGranted was overiden with groups from teamviewer
-                parentGroup = list.SingleOrDefault(x => x.Name == "4a7645c6-e766-4390-90b8-e0d107ea2155");
+                parentGroup = list.SingleOrDefault(x => x.Name == GroupManual.ROOT_GROUP);
                 // The root is appended only when the list is empty. When the list holds the root,
                 // or any groups at all, parentGroup becomes null and nothing is added.
                 parentGroup = parentGroup == null && list.Count() == 0 ? GetRootGroup() : null;
@@ -448,7 +448,7 @@ namespace Miletia.Dao.Repository.Groups
                 }
 
                 //If no settings defined for group (cascading)
-                else if (group.Name != "4a7645c6-e766-4390-90b8-e0d107ea2155")
+                else if (group.Name != GroupManual.ROOT_GROUP)
                 {
                     //Get group ALL for get default config
                     group = GetRootGroup();
@@ -652,7 +652,7 @@ namespace Miletia.Dao.Repository.Groups
             return QueryUtils.CreateQuery(entityAlias)
                     .Add(Restrictions.Not(Restrictions.Eq(
                         QueryUtils.GetPropertyProjection(entityAlias, x => x.Name),
-                        "4a7645c6-e766-4390-90b8-e0d107ea2155")))
+                        GroupManual.ROOT_GROUP)))
                     .SetProjection(
                        projectionList
                     )
@@ -715,7 +715,7 @@ namespace Miletia.Dao.Repository.Groups
             return QueryUtils.CreateCriteria<GroupManual>(session, () => groupManual)
                 .Add(Restrictions.IsNull(Projections.Property(() => groupManual.Parent)))
                 .Add(Restrictions.Not(Restrictions.Eq(
-                        Projections.Property(() => groupManual.Name), "4a7645c6-e766-4390-90b8-e0d107ea2155")))
+                        Projections.Property(() => groupManual.Name), GroupManual.ROOT_GROUP)))
                 .Add(Restrictions.Eq(
                         Projections.Property(() => groupManual.Id), groupId))
                 .UniqueResult<GroupManual>();
@@ -730,7 +730,7 @@ namespace Miletia.Dao.Repository.Groups
             return QueryUtils.CreateCriteria<GroupManual>(session, () => groupManual)
                 .Add(Restrictions.IsNull(Projections.Property(() => groupManual.Parent)))
                 .Add(Restrictions.Not(Restrictions.Eq(
-                        Projections.Property(() => groupManual.Name), "4a7645c6-e766-4390-90b8-e0d107ea2155")))
+                        Projections.Property(() => groupManual.Name), GroupManual.ROOT_GROUP)))
                 .Add(Restrictions.Eq(
                         Projections.Property(() => groupManual.Name), groupName))
                 .SetProjection(

@@ -190,7 +190,7 @@ namespace Miletia.Dao.Repository.Tasks
 				// restrict template to the default group or the scope
 				var subqyery = QueryUtils.CreateCriteria<GroupManual>(query, () => entity.GroupsGranted, () => groupEntity)
 					.Add(Restrictions.Disjunction()
-						.Add(Restrictions.Eq(Projections.Property(() => groupEntity.Name), "4a7645c6-e766-4390-90b8-e0d107ea2155"))
+						.Add(Restrictions.Eq(Projections.Property(() => groupEntity.Name), GroupManual.ROOT_GROUP))
 						.Add(QueryUtils.In(() => groupEntity.Id, scope)))
 				;
 
