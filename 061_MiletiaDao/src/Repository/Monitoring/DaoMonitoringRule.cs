@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq.Expressions;
 using NHibernate;
 using NHibernate.Transform;
+using Miletia.Common.Monitoring;
 using Miletia.Dao.Utils;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Monitoring;
@@ -141,7 +142,7 @@ namespace Miletia.Dao.Repository.Monitoring
             // only 0.
             var filterPoco = this.session.QueryOver<MonitoringRulePoco>()    //TypeAlert = 0 is a normal monitoring rules, 1 is a performance rule
                 .WhereNot(x => x.Removed)
-                .And(x => (int)x.TypeAlert != 1);
+                .And(x => (int)x.TypeAlert != (int)MonitorRuleTypeAlert.Performance);
 
             return this.FinalizeQuery(filterPoco, filters, out count, limit, sidx, sord);
         }
@@ -154,7 +155,7 @@ namespace Miletia.Dao.Repository.Monitoring
             return
                 this.session.QueryOver<MonitoringRulePoco>()
                     .WhereNot(t => t.Removed)
-                    .And(x => (int)x.TypeAlert != 1)
+                    .And(x => (int)x.TypeAlert != (int)MonitorRuleTypeAlert.Performance)
                     .List();
         }
 
@@ -206,7 +207,7 @@ namespace Miletia.Dao.Repository.Monitoring
                 .JoinAlias(x => x.MonitoringRule, ()=>monitoringRule)
                 .Select(x => x.MonitoringRule)
                 .Where(x => x.Agent == agent)
-                .Where(x => (int)monitoringRule.TypeAlert == 1)
+                .Where(x => (int)monitoringRule.TypeAlert == (int)MonitorRuleTypeAlert.Performance)
                     .List<MonitoringRulePoco>();
         }
 
@@ -243,7 +244,7 @@ namespace Miletia.Dao.Repository.Monitoring
             return
                 this.session.QueryOver<MonitoringRulePoco>()
                 .WhereNot(x=>x.Removed)
-                .And(x => (int)x.TypeAlert != 1)
+                .And(x => (int)x.TypeAlert != (int)MonitorRuleTypeAlert.Performance)
                 .List();
         }
 
@@ -266,7 +267,7 @@ namespace Miletia.Dao.Repository.Monitoring
                 .JoinAlias(x => x.MonitoringRule, () => monitoringRule)
                 .Where(x => monitoringRule.DateStart < DateTime.UtcNow.AddMinutes(-expiryTimeInMin))
                 .Where(x => !monitoringRule.Removed)
-                .Where(x => (int)monitoringRule.TypeAlert == 1)
+                .Where(x => (int)monitoringRule.TypeAlert == (int)MonitorRuleTypeAlert.Performance)
                 .List();
         }
 
@@ -287,7 +288,7 @@ namespace Miletia.Dao.Repository.Monitoring
                     this.session.QueryOver<MonitoringRulePoco>()
                         .Where(x => (int)x.TypeAlert == 0   // Normal Monitoring Rules
                             || (int)x.TypeAlert == 4   // Email Access Monitoring Rules
-                            || (int)x.TypeAlert == 1)   // Performance Monitoring Rules
+                            || (int)x.TypeAlert == (int)MonitorRuleTypeAlert.Performance)   // Performance Monitoring Rules
                         .And(x => x.DateStart < DateTime.Today.Subtract(fromDays)).List();
             }
             catch (Exception ex)
@@ -317,7 +318,7 @@ namespace Miletia.Dao.Repository.Monitoring
                     this.session.QueryOver<MonitoringRulePoco>()
                         .Where(x => (int)x.TypeAlert == 0   // Normal Monitoring Rules
                             || (int)x.TypeAlert == 4   // Email Access Monitoring Rules
-                            || (int)x.TypeAlert == 1)    // Performance Monitoring Rules
+                            || (int)x.TypeAlert == (int)MonitorRuleTypeAlert.Performance)    // Performance Monitoring Rules
                         .And(criteria)
                         .And(x => x.DateStart < DateTime.Today.Subtract(fromDays)).List();
             }
@@ -340,7 +341,7 @@ namespace Miletia.Dao.Repository.Monitoring
             {
                 // Removed performance rules are included, as are enabled and disabled ones.
                 monitoringRules = this.session.QueryOver<MonitoringRulePoco>()
-                    .Where(x => (int)x.TypeAlert == 1).List();
+                    .Where(x => (int)x.TypeAlert == (int)MonitorRuleTypeAlert.Performance).List();
             }
             catch (Exception ex)
             {
