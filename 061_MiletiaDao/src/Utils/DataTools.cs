@@ -97,15 +97,15 @@ namespace Miletia.Dao.Utils
                     switch (filter.op)
                     {
                         case "eq":
-                            intOp = 0; break;
+                            intOp = (int)QueryUtils.ExpressionCondition.Equal; break;
                         case "lt":
-                            intOp = 2; break;
+                            intOp = (int)QueryUtils.ExpressionCondition.LessThan; break;
                         case "gt":
-                            intOp = 3; break;
+                            intOp = (int)QueryUtils.ExpressionCondition.GreaterThan; break;
                         case "ne":
-                            intOp = 6; break;
+                            intOp = (int)QueryUtils.ExpressionCondition.NotEqual; break;
                         default:
-                            intOp = 1; break;
+                            intOp = (int)QueryUtils.ExpressionCondition.Like; break;
                     }
 
                     var criterionPoco = new CriterionPoco { Field = filter.field, Operator = intOp, Value = filter.data };
@@ -144,7 +144,7 @@ namespace Miletia.Dao.Utils
             var criterion = new CriterionPoco
             {
               Field = string.Format( "Agent.GroupLevel{0}.Id", current + 1 ),
-              Operator = 0,
+              Operator = (int)QueryUtils.ExpressionCondition.Equal,
               Value = string.Format( "{0}", groups[current].Id )
             };
             request.AddCriterion( criterion );
@@ -172,7 +172,7 @@ namespace Miletia.Dao.Utils
                 var criterion = new CriterionPoco
                 {
                     Field = "Agent.Group",
-                    Operator = 0,
+                    Operator = (int)QueryUtils.ExpressionCondition.Equal,
                     Value = ""
                 };
                 request.AddCriterion(criterion);
@@ -190,7 +190,7 @@ namespace Miletia.Dao.Utils
                     var criterion = new CriterionPoco
                         {
                             Field = item.name,
-                            Operator = 0,
+                            Operator = (int)QueryUtils.ExpressionCondition.Equal,
                             Value = item.value == JsonGroupValue.VALUE_NULL
                                 ? null
                                 : item.value
