@@ -223,11 +223,11 @@ namespace Miletia.Dao.Utils
                         if (rule.field == "[type]")
                         {
                             string typeValue = rule.data;
-                            bool equace = true;
+                            bool typeEquals = true;
                             if (typeValue.StartsWith("!"))
                             {
                                 typeValue = typeValue.Substring(1);
-                                equace = false;
+                                typeEquals = false;
                             }
                             
                             // Any earlier registration is removed first, so the handler is
@@ -243,16 +243,16 @@ namespace Miletia.Dao.Utils
                             MethodInfo mi1 = typeof(System.Type).GetMethod("ReflectionOnlyGetType", BindingFlags.Static | BindingFlags.Public);
                             MethodCallExpression mc2 = Expression.Call(null, mi1, Expression.Constant(typeValue), Expression.Constant(false), Expression.Constant(false));
                             
-                            BinaryExpression eX = equace ? Expression.Equal(mc1, mc2) : Expression.NotEqual(mc1, mc2);
+                            BinaryExpression typeComparison = typeEquals ? Expression.Equal(mc1, mc2) : Expression.NotEqual(mc1, mc2);
 
                             if (filters.groupOp == "AND")
                             {
-                                andExp.Add(eX);
+                                andExp.Add(typeComparison);
                                 
                             }
                             else
                             {
-                                orExp.Add(eX);
+                                orExp.Add(typeComparison);
                             }
                         }
                         else
@@ -754,12 +754,12 @@ namespace Miletia.Dao.Utils
 
         public static Expression GetConstantExpression(Type propertyType, object value, ref IList<string> errors)
         {
-            ConstantExpression constExpressionSourceTaget = null;
+            ConstantExpression constantExpression = null;
             object constantValue = null;
 
             if (ManagerCommon.TryCast(propertyType, value, out constantValue, null))
             {
-                constExpressionSourceTaget = Expression.Constant(constantValue, propertyType);
+                constantExpression = Expression.Constant(constantValue, propertyType);
             }
             else if (constantValue is Exception)
             {
@@ -778,7 +778,7 @@ namespace Miletia.Dao.Utils
                 } while (e != null);
             }
 
-            return constExpressionSourceTaget;
+            return constantExpression;
         }
 
         #region FinalizeQuery

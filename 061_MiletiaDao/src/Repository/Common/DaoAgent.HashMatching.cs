@@ -202,13 +202,13 @@ namespace Miletia.Dao.Repository.Common
                 // flagged, the result is null.
                 if (agents.Count == 1 && agents[0].DuplicationReason == DuplicationReason.None)
                 {
-                    AgentPoco fondAgent = agents[0];
-                    DuplicationReason tmpReason = ManagerCommon.GuessDuplicationReason(agentIdentity.GeneratedHash, fondAgent.GeneratedHash, false);
+                    AgentPoco foundAgent = agents[0];
+                    DuplicationReason tmpReason = ManagerCommon.GuessDuplicationReason(agentIdentity.GeneratedHash, foundAgent.GeneratedHash, false);
                     if (!tmpReason.HasFlag(DuplicationReason.HostNameDoesNotMatch))
                     {
                         if (tmpReason.HasFlag(DuplicationReason.AgentDuplicate) || tmpReason.HasFlag(DuplicationReason.ClientIntegrityDuplicate))
                         {
-                            agent = fondAgent;
+                            agent = foundAgent;
                         }
                     }
                 }

@@ -61,20 +61,20 @@ namespace Miletia.Dao.Repository.Common
 
             // Delay is converted to milliseconds and truncated, e.g. 60 s at ratio 25 gives 75000.
             // The cutoff is built from the database's current date, not the server clock.
-            IProjection todayDshortPulse =  QueryUtils.GetLocalDateAddMillisecondsProjection((long)Math.Truncate(1000d * shortPulseDelay * computedRatio), QueryUtils.CurrentDateProjection);
+            IProjection shortPulseCutoff =  QueryUtils.GetLocalDateAddMillisecondsProjection((long)Math.Truncate(1000d * shortPulseDelay * computedRatio), QueryUtils.CurrentDateProjection);
             // Devices without MQTT are expected to pulse often, so they are judged against the
             // short delay.
             AbstractCriterion mqttShortPulse = Restrictions.And(
                         Restrictions.Eq(Projections.Property(() => pulseEntity.MqttConnected), false),
-                        Restrictions.LeProperty(Projections.Property(() => pulseEntity.LastPulse), todayDshortPulse));
+                        Restrictions.LeProperty(Projections.Property(() => pulseEntity.LastPulse), shortPulseCutoff));
 
-            IProjection todayDlongPulse = QueryUtils.GetLocalDateAddMillisecondsProjection((long)Math.Truncate(1000d * longPulseDelay * computedRatio), QueryUtils.CurrentDateProjection);
+            IProjection longPulseCutoff = QueryUtils.GetLocalDateAddMillisecondsProjection((long)Math.Truncate(1000d * longPulseDelay * computedRatio), QueryUtils.CurrentDateProjection);
 
             // MQTT-connected devices pulse less often, so they get the long delay; each row
             // matches at most one branch because MqttConnected is either true or false.
             ICriterion mqttLongPulse = Restrictions.And(
                         Restrictions.Eq(Projections.Property(() => pulseEntity.MqttConnected), true),
-                        Restrictions.LeProperty(Projections.Property(() => pulseEntity.LastPulse), todayDlongPulse));
+                        Restrictions.LeProperty(Projections.Property(() => pulseEntity.LastPulse), longPulseCutoff));
 
             ICriterion or = Restrictions.Or(mqttShortPulse, mqttLongPulse);
 

@@ -68,23 +68,23 @@ namespace Miletia.Dao.Repository.Monitoring
             IList<MonitoringRulePoco> lstMonitoringRule = null;
             try
             {
-                var monitroingRuleQuery = this.session.QueryOver<MonitoringRulePoco>();
+                var monitoringRuleQuery = this.session.QueryOver<MonitoringRulePoco>();
 
                 // A null or empty guid array adds no restriction, which means every rule passing
                 // the filter is returned rather than none.
                 if (guids != null && guids.Length > 0)
                 {
-                    monitroingRuleQuery.WhereIn(x => x.Guid, guids);
+                    monitoringRuleQuery.WhereIn(x => x.Guid, guids);
                 }
 
                 if (filter != null)
                 {
                     // The filter expression is translated to SQL by NHibernate, so it may only use
                     // members and operations the mapping can express.
-                    monitroingRuleQuery.Where(filter);
+                    monitoringRuleQuery.Where(filter);
                 }
 
-                lstMonitoringRule = monitroingRuleQuery.List();
+                lstMonitoringRule = monitoringRuleQuery.List();
             }
             catch (Exception ex)
             {

@@ -188,14 +188,14 @@ namespace Miletia.Dao.Repository.Tasks
 				GroupManual groupEntity = null;
 
 				// restrict template to the default group or the scope
-				var subqyery = QueryUtils.CreateCriteria<GroupManual>(query, () => entity.GroupsGranted, () => groupEntity)
+				var scopedQuery = QueryUtils.CreateCriteria<GroupManual>(query, () => entity.GroupsGranted, () => groupEntity)
 					.Add(Restrictions.Disjunction()
 						.Add(Restrictions.Eq(Projections.Property(() => groupEntity.Name), GroupManual.ROOT_GROUP))
 						.Add(QueryUtils.In(() => groupEntity.Id, scope)))
 				;
 
 				// execute request
-				return subqyery.List<TemplatePoco>();
+				return scopedQuery.List<TemplatePoco>();
 			}
 		}
 	}

@@ -114,12 +114,12 @@ namespace Miletia.Dao.Repository.WebService
                         break;
 
                     case RequestEntity.Plugin:
-                        var daoPLugin = daoFactory.CreateDaoPlugin(transaction);
+                        var daoPlugin = daoFactory.CreateDaoPlugin(transaction);
                         // Expects "Plugin/<name>". Any other number of segments gives a null
                         // result and no error message.
                         if (splitEntity.Length == 2) // There is a plugin that is defined.
                         {
-                            var plugin = daoPLugin.Get(splitEntity[1]);
+                            var plugin = daoPlugin.Get(splitEntity[1]);
                             // An unknown plugin name is reported as an error.
                             if (plugin == null)
                             {
@@ -210,10 +210,10 @@ namespace Miletia.Dao.Repository.WebService
                     {
                         entity = prop.PropertyType.GetGenericArguments()[0];
                         var properties = entity.GetProperties();
-                        foreach (var prope in properties)
+                        foreach (var elementProperty in properties)
                         {
-                            if (prope.Name != "Id")
-                                projections.Add(new ProjectionPoco { Field = projection.Field + "." + prope.Name });
+                            if (elementProperty.Name != "Id")
+                                projections.Add(new ProjectionPoco { Field = projection.Field + "." + elementProperty.Name });
                         }
                     }
                     entity = prop.PropertyType;
@@ -344,9 +344,9 @@ namespace Miletia.Dao.Repository.WebService
                             if (group.FunctionAlias)
                             {
                                 var sqlFunction = daoSqlFunction.Get(group.Field);
-                                foreach (var projec in sqlFunction.Projections.Split(','))
+                                foreach (var property in sqlFunction.Projections.Split(','))
                                 {
-                                    QueryUtils.JoinAlias(query, projec);
+                                    QueryUtils.JoinAlias(query, property);
                                 }
                                 projectionBuilder.Select(daoSqlFunction.GetSqlGroupFunction(sqlFunction));
                             }
@@ -390,8 +390,8 @@ namespace Miletia.Dao.Repository.WebService
 
         private void CustomSqlFunction<T, V>(IQueryOver<T, V> query, DaoSqlFunction daoSqlFunction, QueryOverProjectionBuilder<T> projectionBuilder, SqlFunctionPoco sqlFunction, ref IList<string> errors)
         {
-            foreach (var projectionsparam in sqlFunction.Projections.Split(','))
-                QueryUtils.JoinAlias(query, projectionsparam);
+            foreach (var property in sqlFunction.Projections.Split(','))
+                QueryUtils.JoinAlias(query, property);
 
             object expressionObject = null;
             // An expression lookup is tried only for a single argument. With several

@@ -32,7 +32,7 @@ namespace Miletia.Web.Manager
         /// <summary>
         /// Batch size for the initial scan. A batch with fewer agents than this ends the loop.
         /// </summary>
-        private readonly int _inititalCheckPaging = 10;
+        private readonly int _initialCheckPaging = 10;
 
         /// <summary>
         /// Inventories registered by RegisterNewAgentApplication that wait for CommitChanges. These
@@ -61,7 +61,7 @@ namespace Miletia.Web.Manager
         public static event Func<ApplicationGlobalPoco, ApplicationGlobalPoco> NewGlobalApplicationAdded;
 
         /// <summary>
-        /// Reads agents in batches of _inititalCheckPaging and links each one's apps to global
+        /// Reads agents in batches of _initialCheckPaging and links each one's apps to global
         /// records. It runs until a short batch comes back. Any exception ends the whole scan and
         /// is only logged.
         /// </summary>
@@ -80,7 +80,7 @@ namespace Miletia.Web.Manager
                         DaoInventoryMulti inventoryMultiDao = context.Create<DaoInventoryMulti>();
                         
                         var agentsToCheck =
-                            inventoryMultiDao.GetAllExistingApplicationsNotProcessed(_inititalCheckPaging);
+                            inventoryMultiDao.GetAllExistingApplicationsNotProcessed(_initialCheckPaging);
 
                         var allApplications = inventoryMultiDao.GetAllApplications();
 
@@ -99,7 +99,7 @@ namespace Miletia.Web.Manager
                         // A batch of 10 keeps the loop going, and a batch of 7 ends it after this
                         // pass. The agents in this batch are still processed below before the loop
                         // exits.
-                        stop = agentsToCheck.Count < _inititalCheckPaging;
+                        stop = agentsToCheck.Count < _initialCheckPaging;
                     }
                     
                     // Keys are copied first because RegisterNewAgentApplication may remove entries
