@@ -105,9 +105,7 @@ namespace Miletia.Dao.Adapter
     private static IManagerAdapter GetManagerAdapter(IManagerAdapter adapter, DaoTransaction transaction)
     {
       // Adapters must have a constructor that takes a DaoTransaction; otherwise Activator throws.
-      var ret = Activator.CreateInstance(adapter.GetType(), transaction) as IManagerAdapter;
-
-      return ret;
+      return Activator.CreateInstance(adapter.GetType(), transaction) as IManagerAdapter;
     }
 
     public static IManagerAdapter GetLastAdapter(DaoTransaction transaction)
@@ -115,9 +113,7 @@ namespace Miletia.Dao.Adapter
       // Returns the same adapter as the single-argument overload, but an empty list passes null on
       // and fails with a null reference.
       var adapter = adapters.OrderByDescending(x => x.MinVersion).FirstOrDefault();
-      var ret  = GetManagerAdapter(adapter, transaction);
-
-      return ret;
+      return GetManagerAdapter(adapter, transaction);
     }
   }
 }

@@ -250,8 +250,7 @@ namespace Miletia.Dao.Repository
 
         protected ICriteria InitBreadcrumbQuery<U>(System.Linq.Expressions.Expression<Func<U>> alias, Miletia.Manager.Common.Domain.WebManager.UserPoco user, int? breadcrumbGroup, Guid breadcrumbDevice) where U : Miletia.Manager.Common.Domain.Config.ReadOnly.AgentGroupBasePoco
         {
-            var criteria = session.CreateCriteria(alias).ApplyUserScope(alias, user).ApplyBreadcrumb(alias, breadcrumbGroup, breadcrumbDevice);
-            return criteria;
+            return session.CreateCriteria(alias).ApplyUserScope(alias, user).ApplyBreadcrumb(alias, breadcrumbGroup, breadcrumbDevice);
         }
 
         /// <summary>

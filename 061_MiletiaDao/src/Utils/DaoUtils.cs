@@ -13,8 +13,7 @@ namespace Miletia.Dao.Utils
         {
             DaoFactory daoFactory = new DaoFactory();
             DaoAgent daoAgent = daoFactory.CreateDaoAgent(transaction);
-            AgentPoco agentPoco = daoAgent.Get(agentIdentifier);
-            return agentPoco;
+            return daoAgent.Get(agentIdentifier);
         }
     }
 }

@@ -221,8 +221,7 @@ namespace Miletia.Dao.Utils
         {
             get
             {
-                var sqlTypes = new SqlType[] { new StringClobSqlType() };
-                return sqlTypes;
+                return new SqlType[] { new StringClobSqlType() };
             }
         }
 

@@ -268,10 +268,9 @@ namespace Miletia.Dao.Repository.Common
 
         public int CountCertificate(string serialNumber)
         {
-            int count = InitQuery()
+            return InitQuery()
                     .And(a => a.EnrollementState == EnrollementState.Enrolled && a.CertificateSecondSerialNumber == serialNumber)
                     .RowCount();
-            return count;
         }
 
         public int CountAllWaitingEnrollment()
@@ -304,93 +303,76 @@ namespace Miletia.Dao.Repository.Common
         {
             // Values stored as the literal text "null" are excluded from the filter lists; real
             // database nulls are not affected by this comparison.
-            var buildNumber = session.QueryOver<OperatingSystemPoco>()
+            return session.QueryOver<OperatingSystemPoco>()
                  .Select(Projections.Distinct(Projections.Property<OperatingSystemPoco>(o => o.BuildNumber)))
                  .Where(x => x.BuildNumber != "null")
                  .List<string>();
-
-            return buildNumber;
         }
 
         public virtual IList<string> GetAllDistinctManufacturer()
         {
-            var distinctManufacturer = session.QueryOver<ComputerPoco>()
+            return session.QueryOver<ComputerPoco>()
                 .Select(Projections.Distinct(Projections.Property<ComputerPoco>(x => x.Manufacturer)))
                 .Where(x => x.Manufacturer != "null")
                 .List<string>();
-
-            return distinctManufacturer;
         }
 
         public virtual IList<string> GetAllDistinctComputerModel()
         {
-            var distinctComputerModel = session.QueryOver<ComputerPoco>()
+            return session.QueryOver<ComputerPoco>()
                 .Select(Projections.Distinct(Projections.Property<ComputerPoco>(x => x.Model)))
                 .Where(x => x.Model != "null")
                 .List<string>();
-
-            return distinctComputerModel;
         }
 
         public virtual IList<string> GetAllDistinctOsName()
         {
-            var distinctOsName = session.QueryOver<OperatingSystemPoco>()
+            return session.QueryOver<OperatingSystemPoco>()
                 .Select(Projections.Distinct(Projections.Property<OperatingSystemPoco>(x => x.OsName)))
                 .Where(x => x.OsName != "null")
                 .List<string>();
-
-            return distinctOsName;
         }
 
         public virtual IList<string> GetAllDistinctFeatureUpdateVersion()
         {
-            var distinctFeatureUpdateVersion = session.QueryOver<OperatingSystemPoco>()
+            return session.QueryOver<OperatingSystemPoco>()
                 .Select(Projections.Distinct(Projections.Property<OperatingSystemPoco>(x => x.FeatureUpdateVersion)))
                 .Where(x => x.FeatureUpdateVersion != "null")
                 .List<string>();
-
-            return distinctFeatureUpdateVersion;
         }
 
         public virtual IList<string> GetAllDistinctOsAndSp()
         {
             // The filter is on OsName while the projected column is OsAndSp.
-            var distinctOsAndSp = session.QueryOver<OperatingSystemPoco>()
+            return session.QueryOver<OperatingSystemPoco>()
                  .Select(Projections.Distinct(Projections.Property<OperatingSystemPoco>(x => x.OsAndSp)))
                  .Where(x => x.OsName != "null")
                  .List<string>();
-            return distinctOsAndSp;
         }
 
 
         public virtual IList<string> GetAllDistinctArchitecture()
         {
-            var distincatArchitecture = session.QueryOver<ProcessorPoco>()
+            return session.QueryOver<ProcessorPoco>()
                  .Select(Projections.Distinct(Projections.Property<ProcessorPoco>(x => x.Architecture)))
                  .Where(x => x.Architecture != "null")
                  .List<string>();
-
-            return distincatArchitecture;
         }
 
         public virtual IList<string> GetAllDistinctTotalCores()
         {
             // Sums the cores of every processor row per inventory, so a machine with two 4-core
             // processors contributes "8".
-            var distinctTotalCores = session.CreateSQLQuery("select distinct sum(Cores) from wp_processor group by inventory_Id")
+            return session.CreateSQLQuery("select distinct sum(Cores) from wp_processor group by inventory_Id")
                 .List<object>().Select(x => x.ToString()).ToList();
-
-            return distinctTotalCores;
         }
 
         public virtual IList<string> GetAllDistinctProcessorModel()
         {
-            var distinctProcessorModel = session.QueryOver<ProcessorPoco>()
+            return session.QueryOver<ProcessorPoco>()
                 .Select(Projections.Distinct(Projections.Property<ProcessorPoco>(x => x.Model)))
                 .Where(x => x.Model != "null")
                 .List<string>();
-
-            return distinctProcessorModel;
         }
 
         public virtual bool IsEnrolled(Guid agentId)

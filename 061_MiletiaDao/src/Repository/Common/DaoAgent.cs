@@ -372,10 +372,8 @@ namespace Miletia.Dao.Repository.Common
 
         public AgentIdentifierLightPoco GetAgentLight(int id)
         {
-            AgentIdentifierLightPoco agent = session.QueryOver<AgentIdentifierLightPoco>()
+            return session.QueryOver<AgentIdentifierLightPoco>()
                  .Where(x => x.Id == id).SingleOrDefault<AgentIdentifierLightPoco>();
-
-            return agent;
         }
 
     }

@@ -42,10 +42,8 @@ namespace Miletia.Dao.Repository.File
             FileManagerPoco alias = null;
             GroupManual fileGroupAlias = null;
             var criteria = QueryUtils.CreateCriteria(session, () => alias);
-            IList<FileManagerPoco> filePocoList = QueryUtils.CreateCriteria(criteria, () => alias.GroupsGranted, () => fileGroupAlias)
+            return QueryUtils.CreateCriteria(criteria, () => alias.GroupsGranted, () => fileGroupAlias)
                 .Add(Restrictions.Eq(Projections.Property( () => fileGroupAlias.Id), group.Id)).List<FileManagerPoco>();
-
-            return filePocoList;
         }
 
         public IList<FileManagerPoco> GetFiles(int[] scope, int[] fileIds = null)

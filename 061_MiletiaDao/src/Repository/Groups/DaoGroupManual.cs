@@ -182,17 +182,15 @@ namespace Miletia.Dao.Repository.Groups
 
         public IList<GroupManual> GetAllAdGroup()
         {
-            IList<GroupManual> groups = session.QueryOver<GroupActiveDirectory>().List<GroupManual>();
-            return groups;
+            return session.QueryOver<GroupActiveDirectory>().List<GroupManual>();
         }
 
         public IList<GroupManual> GetAllByName(string groupName)
         {
-            IList<GroupManual> groups = session
+            return session
             .QueryOver<GroupManual>()
             .Where(g => g.Name == groupName)
             .List();
-            return groups;
         }
 
         public GroupManual GetRootGroup()

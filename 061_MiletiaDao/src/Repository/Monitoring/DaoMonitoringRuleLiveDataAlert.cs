@@ -19,12 +19,11 @@ namespace Miletia.Dao.Repository.Monitoring
         /// </summary>
         public IList<MonitoringPerfAlertPoco> GetRecentFromRule(MonitoringRulePoco monitoringRulePoco)
         {
-            IList<MonitoringPerfAlertPoco> list = base.session.QueryOver<MonitoringPerfAlertPoco>()
+            return base.session.QueryOver<MonitoringPerfAlertPoco>()
                 .Where(m => m.MonitoringRule == monitoringRulePoco)
                 .OrderBy(m => m.DateAlert)
                 .Desc
                 .List<MonitoringPerfAlertPoco>();
-            return list;
         }
     }
 }

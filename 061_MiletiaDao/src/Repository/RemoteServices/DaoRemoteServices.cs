@@ -71,8 +71,7 @@ namespace Miletia.Dao.Repository.RemoteServices
             // once.
             criteria.SetProjection(Projections.Distinct(Projections.Property(() => agentEntity.Id)));
 
-            IList<int> result = QueryUtils.List<RemoteServiceUpdateStatusPoco, int>(criteria, () => entity , session);
-            return result;
+            return QueryUtils.List<RemoteServiceUpdateStatusPoco, int>(criteria, () => entity , session);
         }
 
         /// <summary>
