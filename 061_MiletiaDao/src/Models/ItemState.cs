@@ -19,7 +19,7 @@ namespace Miletia.Dao.Models
         Closed,
         [EnumMember(Value = "open")]
         Open,
-        // The web manager (073) names an open tree node expanded; it is written as "open".
+        // The web manager (Miletia.Web.Manager) names an open tree node expanded; it is written as "open".
         expanded = Open,
     }
 }

@@ -3849,7 +3849,7 @@ namespace Miletia.Dao.Adapter.Manager
                     resourceDto.RessourceId = fileBasePoco.Id;
                     resourceDto.Size = fileBasePoco.Size;
                     // The download path needs the agent and the task: whoever sends the model sets it
-                    // (FileTransferUtils.CheckModelDownload(model, agentId, taskId) in 033).
+                    // (FileTransferUtils.CheckModelDownload(model, agentId, taskId) in Miletia.FileTransfer).
                 }                
             }
 
