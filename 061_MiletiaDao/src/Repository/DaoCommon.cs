@@ -226,7 +226,7 @@ namespace Miletia.Dao.Repository
 
         protected DaoFactory DaoFactory;
 
-        protected readonly ILogger ado;
+        protected readonly ILogger logger;
 
         #endregion
 
@@ -236,7 +236,7 @@ namespace Miletia.Dao.Repository
         {
             this.DaoFactory = new DaoFactory();
 
-            this.ado = logger ?? Logger.GetLogger(this);
+            this.logger = logger ?? Logger.GetLogger(this);
         }
 
         #endregion

@@ -487,7 +487,7 @@ namespace Miletia.Dao.Repository.Groups
             if (!ManagerCommon.CanAccessToGroup(user, null))
             {
                 string error = string.Format(Localization.Instance["Breadcrumb_UnassignedNotAllowed"], user.Login);
-                ado.Error(error);
+                logger.Error(error);
                 throw new UnauthorizedGroupException();
             }
             AgentEnrolledViewPoco entityAlias = null;
@@ -527,7 +527,7 @@ namespace Miletia.Dao.Repository.Groups
             if (!group.IsRootGroup && !useAllGroups && !ManagerCommon.CanAccessToGroup(user, group))
             {
                 string error = string.Format(Localization.Instance["Breadcrumb_GroupNotAllowed"], user.Login, group.Id);
-                ado.Error(error);
+                logger.Error(error);
                 throw new UnauthorizedGroupException();
             }
 

@@ -64,7 +64,7 @@ namespace Miletia.Dao.Repository.Monitoring
             catch (Exception ex)
             {
                 String msg = String.Format("Error during deleting condition triggers for the monitoring rule with id : {0} !", monitoringRuleId);
-                this.ado.Error(msg, ex);
+                this.logger.Error(msg, ex);
                 // The out parameter must be assigned on every path, so a failed delete reports
                 // zero after logging.
                 triggersDeleted = 0;

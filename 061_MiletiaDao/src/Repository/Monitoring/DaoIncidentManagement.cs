@@ -319,7 +319,7 @@ namespace Miletia.Dao.Repository.Monitoring
 			{
 				// Any failure is logged and turned into an empty list, so callers cannot tell an
 				// error from zero incidents.
-				ado.Error("Error during counting incidents !", exception);
+				logger.Error("Error during counting incidents !", exception);
 				return Array.Empty<AlertLevelCounter>();
 			}
 		}
@@ -356,7 +356,7 @@ namespace Miletia.Dao.Repository.Monitoring
             catch (Exception exception)
             {
                 // Errors here also return an empty list after logging.
-                ado.Error("Error during counting incidents !", exception);
+                logger.Error("Error during counting incidents !", exception);
                 return Array.Empty<AlertLevelCounter>();
             }
         }
@@ -441,7 +441,7 @@ namespace Miletia.Dao.Repository.Monitoring
             catch (Exception exc)
             {
                 string strException = string.Format("Error during deleting incident managements for the monitoring rule with id : {0} !", monitoringRuleId);
-                ado.Error(strException, exc);
+                logger.Error(strException, exc);
                 incidentsDeleted = 0;
             }
         }
@@ -471,7 +471,7 @@ namespace Miletia.Dao.Repository.Monitoring
             catch (Exception exc)
             {
                 string strException = string.Format("Error during deleting incident managements for the monitoring rule with id : {0} !", monitoringRuleId);
-                ado.Error(strException, exc);
+                logger.Error(strException, exc);
                 incidentsDeleted = 0;
             }
         }
@@ -499,7 +499,7 @@ namespace Miletia.Dao.Repository.Monitoring
             catch (Exception exc)
             {
                 string strException = string.Format("Error during deleting incident managements for the monitoring rule with id : {0} !", monitoringRuleId);
-                ado.Error(strException, exc);
+                logger.Error(strException, exc);
                 incidentsDeleted = 0;
             }
         }

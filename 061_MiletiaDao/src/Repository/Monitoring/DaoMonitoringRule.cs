@@ -324,7 +324,7 @@ namespace Miletia.Dao.Repository.Monitoring
             }
             catch (Exception ex)
             {
-                this.ado.Error("Error during retrieving monitoring rules !", ex);
+                this.logger.Error("Error during retrieving monitoring rules !", ex);
             }
 
             return monitoringRules;
@@ -345,7 +345,7 @@ namespace Miletia.Dao.Repository.Monitoring
             }
             catch (Exception ex)
             {
-                this.ado.Error("Error during retrieving performance rules !", ex);
+                this.logger.Error("Error during retrieving performance rules !", ex);
             }
 
             return monitoringRules;
@@ -385,7 +385,7 @@ namespace Miletia.Dao.Repository.Monitoring
                 var msg = string.Format("Error during deleting monitoring rule with id : {0} !", monitoringRuleId);
                 // The error is logged and not rethrown, so callers detect failure only through the
                 // zero counts.
-                this.ado.Error(msg, ex);
+                this.logger.Error(msg, ex);
             }
         }
     }

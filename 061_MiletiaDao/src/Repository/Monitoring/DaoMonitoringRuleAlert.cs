@@ -256,7 +256,7 @@ namespace Miletia.Dao.Repository.Monitoring
                 // exception is logged, not rethrown, so callers cannot tell "nothing to delete"
                 // from an error.
                 string msg = string.Format("Error during deleting acked alert for the monitoring rule with id : {0} !", monitoringRuleId);
-                ado.Error(msg, ex);
+                logger.Error(msg, ex);
                 alertResultsDeleted = 0;
                 alertsDeleted = 0;
             }
@@ -289,7 +289,7 @@ namespace Miletia.Dao.Repository.Monitoring
                 // The counts are reset to 0 after a logged failure, whatever may already have been
                 // deleted.
                 string msg = string.Format("Error during deleting acked alert for the monitoring rule with id : {0} !", monitoringRuleId);
-                ado.Error(msg, ex);
+                logger.Error(msg, ex);
                 alertResultsDeleted = 0;
                 alertsDeleted = 0;
             }

@@ -149,7 +149,7 @@ namespace Miletia.Dao.Repository.Monitoring
             catch (Exception e)
             {
                 string message = string.Format("Error during deleting monitoring rules assigned for the monitoring rule with id : {0} !", monitoringRuleId);
-                ado.Error(message, e);
+                logger.Error(message, e);
                 assignedDeleted = 0;
             }
         }

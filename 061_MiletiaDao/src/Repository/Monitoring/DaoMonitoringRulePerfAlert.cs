@@ -113,7 +113,7 @@ namespace Miletia.Dao.Repository.Monitoring
 			{
 				var message = string.Format("Error during deleting performance alert for the monitoring rule with id : {0} !", monitoringRuleId);
 
-				this.ado.Error(message, e);
+				this.logger.Error(message, e);
 
 				// On any failure both counts read zero, so callers cannot tell "nothing to delete"
 				// from an error.

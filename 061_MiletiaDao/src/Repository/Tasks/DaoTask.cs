@@ -326,7 +326,7 @@ namespace Miletia.Dao.Repository.Tasks
             commandEntriesDeleted = session.CreateSQLQuery("DELETE FROM wp_task_command WHERE Task_Id = :taskId").SetParameter("taskId", taskId).ExecuteUpdate();
             session.CreateSQLQuery("DELETE FROM wp_task_assigned WHERE Task_Id = :taskId").SetParameter("taskId", taskId).ExecuteUpdate();
             session.CreateSQLQuery("DELETE FROM wp_task WHERE Id = :taskId").SetParameter("taskId", taskId).ExecuteUpdate();
-            ado.Debug("Task {0} deleted with {1} commands.", taskId, commandEntriesDeleted);
+            logger.Debug("Task {0} deleted with {1} commands.", taskId, commandEntriesDeleted);
         }
     }
 }
