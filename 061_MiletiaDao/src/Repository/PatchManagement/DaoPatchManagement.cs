@@ -426,7 +426,7 @@ namespace Miletia.Dao.Repository.PatchManagement
 			var criterionDeploymentActionUninstall = Restrictions.Eq(deploymentActionProjection, DeploymentAction.Uninstall);
 			// Every non-aggregate column is a GroupProperty, because the projection groups by
 			// update. A new column needs the same treatment or the SQL will not run.
-			var records32 = QueryUtils.List<UpdateGridModel>(QueryUtils.WithAgentInGroups(CreateWindowsUpdatesCriteria(culture, gridData).Add(restriction)
+			return QueryUtils.List<UpdateGridModel>(QueryUtils.WithAgentInGroups(CreateWindowsUpdatesCriteria(culture, gridData).Add(restriction)
 				.Add(Restrictions.Disjunction().Add(criterionDeploymentActionInstall).Add(criterionDeploymentActionUninstall))
 				.SetProjection(Projections.ProjectionList()
 					.Add(projectionIsTaken.WithAlias(() => gridModel.Taken))
@@ -445,7 +445,6 @@ namespace Miletia.Dao.Repository.PatchManagement
 				.CreateAlias("au.Agent", "agent")
 				.Add(Restrictions.Ge(Projections.Property("agent.DeviceAgentVersion"), String.Format("{0}", GlobalManagerData.PatchManagementMinimalVersion)))
 				.SetResultTransformer(Transformers.AliasToBean<UpdateGridModel>()), groups, includeUnassigned), Session, out records, gridData, Projections.Property("update.Identifier"));
-			return records32;
 		}
 
 		/// <summary>
