@@ -53,8 +53,8 @@ namespace Miletia.Dao.Repository.Common
                     // instead of throwing. For example, "abc" gives 0.
                     convert = (string value) =>
                     {
-                        int dummyId;
-                        return int.TryParse(value, out dummyId) ? dummyId : 0;
+                        int parsedId;
+                        return int.TryParse(value, out parsedId) ? parsedId : 0;
                     };
                     break;
 
@@ -64,8 +64,8 @@ namespace Miletia.Dao.Repository.Common
                     // error.
                     convert = (string value) =>
                     {
-                        Guid dummyAgentId;
-                        return Guid.TryParse(value, out dummyAgentId) ? dummyAgentId : Guid.Empty;
+                        Guid parsedAgentId;
+                        return Guid.TryParse(value, out parsedAgentId) ? parsedAgentId : Guid.Empty;
                     };
                     break;
 

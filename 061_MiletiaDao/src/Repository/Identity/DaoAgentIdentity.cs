@@ -147,32 +147,32 @@ namespace Miletia.Dao.Repository.Identity
                     projection = Projections.Property(() => identityAlias.Id).WithAlias(() => enrollInfoAlias.Id);
                     convert = value =>
                     {
-                        int d;
-                        return int.TryParse(value, out d) ? d : 0;
+                        int parsed;
+                        return int.TryParse(value, out parsed) ? parsed : 0;
                     };
                     break;
                 case nameof(AgentEnrollInfo.AgentIdentifier):
                     projection = Projections.Property(() => identityAlias.AgentIdentifier).WithAlias(() => enrollInfoAlias.AgentIdentifier);
                     convert = value =>
                     {
-                        int d;
-                        return int.TryParse(value, out d) ? d : 0;
+                        int parsed;
+                        return int.TryParse(value, out parsed) ? parsed : 0;
                     };
                     break;
                 case nameof(AgentEnrollInfo.Failure):
                     projection = Projections.Property(() => identityAlias.Failure).WithAlias(() => enrollInfoAlias.Failure);
                     convert = value =>
                     {
-                        bool d;
-                        return bool.TryParse(value, out d) && d;
+                        bool parsed;
+                        return bool.TryParse(value, out parsed) && parsed;
                     };
                     break;
                 case nameof(AgentEnrollInfo.Unenrolled):
                     projection = Projections.Property(() => identityAlias.Unenrolled).WithAlias(() => enrollInfoAlias.Unenrolled);
                     convert = value =>
                     {
-                        bool d;
-                        return bool.TryParse(value, out d) && d;
+                        bool parsed;
+                        return bool.TryParse(value, out parsed) && parsed;
                     };
                     break;
                 case nameof(AgentEnrollInfo.Manufacturer):
