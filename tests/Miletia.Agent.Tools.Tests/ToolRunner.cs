@@ -17,9 +17,9 @@ namespace Miletia.Agent.Tools.Tests
 			get
 			{
 				DirectoryInfo directory = new DirectoryInfo(BinDirectory);
-				while (!Directory.Exists(Path.Combine(directory.FullName, "066_MiletiaAgentCore")))
+				while (!Directory.Exists(Path.Combine(directory.FullName, "Miletia.Agent.Core")))
 					directory = directory.Parent;
-				return Path.Combine(directory.FullName, "066_MiletiaAgentCore", "bin", "Debug");
+				return Path.Combine(directory.FullName, "Miletia.Agent.Core", "bin", "Debug");
 			}
 		}
 

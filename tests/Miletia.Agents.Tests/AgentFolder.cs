@@ -32,7 +32,7 @@ namespace Miletia.Agents.Tests
             get
             {
                 var directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-                while (!Directory.Exists(System.IO.Path.Combine(directory.FullName, "066_MiletiaAgentCore")))
+                while (!Directory.Exists(System.IO.Path.Combine(directory.FullName, "Miletia.Agent.Core")))
                 {
                     directory = directory.Parent;
                 }

@@ -40,7 +40,7 @@ namespace Miletia.Agents.Tests
                     default: return true;
                 }
             }))
-            using (var agent = new AgentFolder("066_MiletiaAgentCore", manager))
+            using (var agent = new AgentFolder("Miletia.Agent.Core", manager))
             {
                 var kept = Path.Combine(agent.Path, "ResponsesNotSended");
                 var started = DateTime.UtcNow;
@@ -88,7 +88,7 @@ namespace Miletia.Agents.Tests
                     default: return true;
                 }
             }))
-            using (var agent = new AgentFolder("066_MiletiaAgentCore", manager))
+            using (var agent = new AgentFolder("Miletia.Agent.Core", manager))
             {
                 agent.Start("mono-service", $"--debug -l:{agent.Path}/agent.lock -d:{agent.Path} XcaliburW.Agent.Windows.exe");
 
@@ -115,7 +115,7 @@ namespace Miletia.Agents.Tests
                     default: return true;
                 }
             }))
-            using (var agent = new AgentFolder("066_MiletiaAgentCore", manager))
+            using (var agent = new AgentFolder("Miletia.Agent.Core", manager))
             using (var udp = new UdpClient())
             {
                 // The agent knows no manager until the datagram (004 EnlistmentManager.Discover) names one.

@@ -15,7 +15,7 @@ namespace Miletia.Server.EndToEnd.Tests
 
         public Agent(WebManager manager)
         {
-            var output = Path.Combine(WebManager.RepositoryRoot, "066_MiletiaAgentCore", "bin", "Debug");
+            var output = Path.Combine(WebManager.RepositoryRoot, "Miletia.Agent.Core", "bin", "Debug");
             foreach (var file in Directory.GetFiles(output, "*", SearchOption.AllDirectories))
             {
                 var target = Path.Combine(path, file.Substring(output.Length + 1));

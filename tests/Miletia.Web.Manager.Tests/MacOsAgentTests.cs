@@ -22,7 +22,7 @@ namespace Miletia.Web.Manager.Tests
         public void MacOsAgentSaysHelloAndIsEnlisted()
         {
             using (var manager = new FakeManager((method, wrapper) => HandlerRequest.Send(new Handler(), "Handler.ashx", method, wrapper, out var status) ?? (status == 200 ? null : (object)status)))
-            using (var agent = new AgentFolder("082_MiletiaAgentMacOS", manager))
+            using (var agent = new AgentFolder("Miletia.Agent.MacOS", manager))
             {
                 agent.Start("mono", "Miletia.Agent.MacOS.exe", Path.Combine(AgentFolder.RepositoryRoot, "stubs", "macOS"));
 

@@ -14,7 +14,7 @@ namespace Miletia.Web.Manager.Tests
 {
     /// <summary>
     /// The web manager's views as its site compiles them (MVC's Razor host with the namespaces of
-    /// Views/web.config), from 073_MiletiaWebManager/Views/{controller}/{view}.cshtml, rendered into
+    /// Views/web.config), from Miletia.Web.Manager/Views/{controller}/{view}.cshtml, rendered into
     /// the response of the action that gives them: outside an ASP.NET host MVC's own engines find
     /// no view. A rendered view keeps its HTML.
     /// </summary>
@@ -22,7 +22,7 @@ namespace Miletia.Web.Manager.Tests
     {
         public ViewEngineResult FindPartialView(ControllerContext context, string viewName, bool useCache)
         {
-            var path = Path.Combine(AgentFolder.RepositoryRoot, "073_MiletiaWebManager", "Views", context.RouteData.GetRequiredString("controller"), viewName + ".cshtml");
+            var path = Path.Combine(AgentFolder.RepositoryRoot, "Miletia.Web.Manager", "Views", context.RouteData.GetRequiredString("controller"), viewName + ".cshtml");
             return File.Exists(path) ? new ViewEngineResult(new View(path), this) : new ViewEngineResult(new[] { path });
         }
 

@@ -13,7 +13,7 @@ namespace Miletia.Web.Manager.Views.Tests
 {
     /// <summary>
     /// The web manager started by run/start-server on a new database, from a web root of links to
-    /// 073_MiletiaWebManager whose Web.config moves the VNC relay ports (so it can run beside another
+    /// Miletia.Web.Manager whose Web.config moves the VNC relay ports (so it can run beside another
     /// instance), and a browser session on it over https (the sign-in cookie is secure).
     /// </summary>
     public sealed class ViewsHost : IDisposable
@@ -30,7 +30,7 @@ namespace Miletia.Web.Manager.Views.Tests
         public ViewsHost()
         {
             var site = Directory.CreateDirectory(Path.Combine(runDirectory, "site")).FullName;
-            var web = Path.Combine(RepositoryRoot, "073_MiletiaWebManager");
+            var web = Path.Combine(RepositoryRoot, "Miletia.Web.Manager");
             foreach (var entry in Directory.GetFileSystemEntries(web).Where(x => Path.GetFileName(x) != "Web.config"))
                 Run("ln", $"-s \"{entry}\" \"{site}/\"");
             File.WriteAllText(Path.Combine(site, "Web.config"), File.ReadAllText(Path.Combine(web, "Web.config"))
