@@ -472,11 +472,11 @@ namespace Miletia.Dao.Adapter
                     inventory.Keyboards = new List<DeviceKeyboardPoco>();
                 }
 
-                DeviceKeyboardPoco keyb = new DeviceKeyboardPoco();
-                state = managerAdapter.Load(keyb, model);
+                DeviceKeyboardPoco keyboard = new DeviceKeyboardPoco();
+                state = managerAdapter.Load(keyboard, model);
                 if (state)
                 {
-                    inventory.Keyboards.Add(keyb);
+                    inventory.Keyboards.Add(keyboard);
                 }
             }
 
@@ -555,11 +555,11 @@ namespace Miletia.Dao.Adapter
                     inventory.Pointings = new List<DevicePointingPoco>();
                 }
 
-                DevicePointingPoco pointeur = new DevicePointingPoco();
-                state = managerAdapter.Load(pointeur, model);
+                DevicePointingPoco pointing = new DevicePointingPoco();
+                state = managerAdapter.Load(pointing, model);
                 if (state)
                 {
-                    inventory.Pointings.Add(pointeur);
+                    inventory.Pointings.Add(pointing);
                 }
             }
 
@@ -599,11 +599,11 @@ namespace Miletia.Dao.Adapter
                     inventory.Cdroms = new List<DriveCdromPoco>();
                 }
 
-                DriveCdromPoco cdroms = new DriveCdromPoco();
-                state = managerAdapter.Load(cdroms, model);
+                DriveCdromPoco cdrom = new DriveCdromPoco();
+                state = managerAdapter.Load(cdrom, model);
                 if (state)
                 {
-                    inventory.Cdroms.Add(cdroms);
+                    inventory.Cdroms.Add(cdrom);
                 }
             }
 
@@ -670,11 +670,11 @@ namespace Miletia.Dao.Adapter
             if (inventory != null && model != null)
             {
                 // Only one motherboard is kept. A later successful BaseBoardModel overwrites it.
-                MotherboardPoco carteMere = new MotherboardPoco();
-                state = managerAdapter.Load(carteMere, model);
+                MotherboardPoco motherboard = new MotherboardPoco();
+                state = managerAdapter.Load(motherboard, model);
                 if (state)
                 {
-                    inventory.MotherBoard = carteMere;
+                    inventory.MotherBoard = motherboard;
                 }
 
             }
@@ -695,11 +695,11 @@ namespace Miletia.Dao.Adapter
 
                 // Connectors are appended in arrival order, so several port connectors can be
                 // stored per inventory.
-                PortConnectorPoco carteMere = new PortConnectorPoco();
-                state = managerAdapter.Load(carteMere, model);
+                PortConnectorPoco connector = new PortConnectorPoco();
+                state = managerAdapter.Load(connector, model);
                 if (state)
                 {
-                    inventory.Connectors.Add(carteMere);
+                    inventory.Connectors.Add(connector);
                 }
             }
 
@@ -741,12 +741,12 @@ namespace Miletia.Dao.Adapter
                     inventory.Qfes = new List<QfePoco>();
                 }
 
-                QfePoco functionElement = new QfePoco();
+                QfePoco qfe = new QfePoco();
 
-                state = managerAdapter.Load(functionElement, model);
+                state = managerAdapter.Load(qfe, model);
                 if (state)
                 {
-                    inventory.Qfes.Add(functionElement);
+                    inventory.Qfes.Add(qfe);
                 }
             }
 
@@ -766,12 +766,12 @@ namespace Miletia.Dao.Adapter
                     inventory.ApplicationsInstalled = new List<ApplicationInstalledPoco>();
                 }
 
-                ApplicationInstalledPoco applications = new ApplicationInstalledPoco();
+                ApplicationInstalledPoco application = new ApplicationInstalledPoco();
 
-                state = managerAdapter.Load(applications, model);
+                state = managerAdapter.Load(application, model);
                 if (state)
                 {
-                    inventory.ApplicationsInstalled.Add(applications);
+                    inventory.ApplicationsInstalled.Add(application);
                 }
             }
 
@@ -812,11 +812,11 @@ namespace Miletia.Dao.Adapter
                     inventory.ApplicationsRunning = new List<ApplicationRunningPoco>();
                 }
 
-                ApplicationRunningPoco applications = new ApplicationRunningPoco();
-                state = managerAdapter.Load(applications, model);
+                ApplicationRunningPoco application = new ApplicationRunningPoco();
+                state = managerAdapter.Load(application, model);
                 if (state)
                 {
-                    inventory.ApplicationsRunning.Add(applications);
+                    inventory.ApplicationsRunning.Add(application);
                 }
             }
 
@@ -853,11 +853,11 @@ namespace Miletia.Dao.Adapter
             if (inventory != null && model != null)
             {
                 // Computer is a single value, replaced on each successful load.
-                ComputerPoco main = new ComputerPoco();
-                state = managerAdapter.Load(main, model);
+                ComputerPoco computer = new ComputerPoco();
+                state = managerAdapter.Load(computer, model);
                 if (state)
                 {
-                    inventory.Computer = main;
+                    inventory.Computer = computer;
                 }
             }
 
