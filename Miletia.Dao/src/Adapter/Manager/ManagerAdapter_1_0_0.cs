@@ -1262,7 +1262,7 @@ namespace Miletia.Dao.Adapter.Manager
             bool ret = true;
             if (poco != null && configurationConnectionsModel != null && poco.Connections != null)
             {
-                var connect2Remove = new List<ApplicationProfilPoco>();
+                var connectionsToKeep = new List<ApplicationProfilPoco>();
                 foreach (var configurationConnectionModel in configurationConnectionsModel)
                 {
                     if (configurationConnectionModel != null)
@@ -1278,7 +1278,7 @@ namespace Miletia.Dao.Adapter.Manager
                         {
                             // Connections present in the report are set aside here so that the
                             // removal pass below leaves them alone.
-                            connect2Remove.Add(connectToUpdate);
+                            connectionsToKeep.Add(connectToUpdate);
                         }
                     }
                     else
@@ -1289,8 +1289,8 @@ namespace Miletia.Dao.Adapter.Manager
                    
                 }
                 // other connections are removed
-                var updatedList = new List<ApplicationProfilPoco>(poco.Connections.Except(connect2Remove));
-                foreach (var appProfilPoco in updatedList)
+                var connectionsToRemove = new List<ApplicationProfilPoco>(poco.Connections.Except(connectionsToKeep));
+                foreach (var appProfilPoco in connectionsToRemove)
                 {
                     if (appProfilPoco != null)
                     {
