@@ -1305,11 +1305,11 @@ namespace Miletia.Dao.Adapter.Manager
                             if (appProfilPoco.Resource != null)
                             {
                                 // if connection is removed we should remove resource from agent cache
-                                string _fileManagerFolder = DaoFileBase<FileBasePoco, int>.GetRepositoryFileFolder();
-                                var _fileManagerFullpath = Path.Combine(_fileManagerFolder, appProfilPoco.Resource.Guid.ToString());
-                                if (File.Exists(_fileManagerFullpath))
+                                string fileManagerFolder = DaoFileBase<FileBasePoco, int>.GetRepositoryFileFolder();
+                                var fileManagerFullpath = Path.Combine(fileManagerFolder, appProfilPoco.Resource.Guid.ToString());
+                                if (File.Exists(fileManagerFullpath))
                                 {
-                                    File.Delete(_fileManagerFullpath);
+                                    File.Delete(fileManagerFullpath);
                                 }
                             }
 
@@ -1392,11 +1392,11 @@ namespace Miletia.Dao.Adapter.Manager
                         if (appProfileToAddorUpdate.Resource != null)
                         {
                             // if connection is removed we should remove resource from agent cache
-                            string _fileManagerFolder = DaoFileBase<FileBasePoco, int>.GetRepositoryFileFolder();
-                            var _fileManagerFullpath = Path.Combine(_fileManagerFolder, appProfileToAddorUpdate.Resource.Guid.ToString());
-                            if (File.Exists(_fileManagerFullpath))
+                            string fileManagerFolder = DaoFileBase<FileBasePoco, int>.GetRepositoryFileFolder();
+                            var fileManagerFullpath = Path.Combine(fileManagerFolder, appProfileToAddorUpdate.Resource.Guid.ToString());
+                            if (File.Exists(fileManagerFullpath))
                             {
-                                File.Delete(_fileManagerFullpath);
+                                File.Delete(fileManagerFullpath);
                             }
                         }
                     }
