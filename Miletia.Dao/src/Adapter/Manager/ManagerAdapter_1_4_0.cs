@@ -1021,28 +1021,24 @@ namespace Miletia.Dao.Adapter.Manager
             return r;
         }
 
-        /// <summary>
-        /// The parameter names say monitoring rule, but they hold a condition trigger record and
-        /// its model.
-        /// </summary>
-        protected virtual bool LoadEntity(ConditionTriggerPoco monitoringRulePoco, ConditionTrigger monitorRuleDto)
+        protected virtual bool LoadEntity(ConditionTriggerPoco conditionTriggerPoco, ConditionTrigger conditionTrigger)
         {
             bool r = true;
 
-            if (monitorRuleDto != null && monitoringRulePoco != null)
+            if (conditionTrigger != null && conditionTriggerPoco != null)
             {
-                monitoringRulePoco.Guid = monitorRuleDto.Guid;
-                monitoringRulePoco.Operator = monitorRuleDto.OperatorTrigger;
-                monitoringRulePoco.Params = monitorRuleDto.ParamsTrigger;
-                monitoringRulePoco.Property = monitorRuleDto.PropertyTrigger;
+                conditionTriggerPoco.Guid = conditionTrigger.Guid;
+                conditionTriggerPoco.Operator = conditionTrigger.OperatorTrigger;
+                conditionTriggerPoco.Params = conditionTrigger.ParamsTrigger;
+                conditionTriggerPoco.Property = conditionTrigger.PropertyTrigger;
                 // The record stores the value as text, so it is written with ToString. On the way
                 // out (line 939) it is read back without conversion.
-                monitoringRulePoco.Value = monitorRuleDto.ValueTrigger == null ? null : monitorRuleDto.ValueTrigger.ToString();
-                monitoringRulePoco.Invert = monitorRuleDto.InvertTrigger;
+                conditionTriggerPoco.Value = conditionTrigger.ValueTrigger == null ? null : conditionTrigger.ValueTrigger.ToString();
+                conditionTriggerPoco.Invert = conditionTrigger.InvertTrigger;
             }
             else
             {
-                _logger.Error("monitoringRulePoco is null ? : {0},monitorRuleDto is null ? : {1}", monitoringRulePoco == null, monitorRuleDto == null);
+                _logger.Error("monitoringRulePoco is null ? : {0},monitorRuleDto is null ? : {1}", conditionTriggerPoco == null, conditionTrigger == null);
                 r = false;
             }
             return r;
