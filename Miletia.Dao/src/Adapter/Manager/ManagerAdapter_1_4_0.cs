@@ -1032,7 +1032,7 @@ namespace Miletia.Dao.Adapter.Manager
                 conditionTriggerPoco.Params = conditionTrigger.ParamsTrigger;
                 conditionTriggerPoco.Property = conditionTrigger.PropertyTrigger;
                 // The record stores the value as text, so it is written with ToString. On the way
-                // out (line 939) it is read back without conversion.
+                // out, ExtractModel reads it back without conversion.
                 conditionTriggerPoco.Value = conditionTrigger.ValueTrigger == null ? null : conditionTrigger.ValueTrigger.ToString();
                 conditionTriggerPoco.Invert = conditionTrigger.InvertTrigger;
             }
