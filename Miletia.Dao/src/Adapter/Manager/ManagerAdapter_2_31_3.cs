@@ -73,7 +73,7 @@ namespace Miletia.Dao.Adapter.Manager
             {
                 if (admin != null)
                 {
-                    var DeviceAdmin = new DeviceAdministratorPoco
+                    var deviceAdmin = new DeviceAdministratorPoco
                         {
                             Name = admin.Name,
                             FullName = admin.FullName,
@@ -86,9 +86,9 @@ namespace Miletia.Dao.Adapter.Manager
                     // LastLogin is assigned only when the model has a value, so the record keeps
                     // its default otherwise.
                     if (admin.LastLogin.HasValue)
-                        DeviceAdmin.LastLogin = admin.LastLogin.Value;
+                        deviceAdmin.LastLogin = admin.LastLogin.Value;
 
-                    DaoUtils.Save(Transaction, DeviceAdmin);
+                    DaoUtils.Save(Transaction, deviceAdmin);
                 }
             }
 
