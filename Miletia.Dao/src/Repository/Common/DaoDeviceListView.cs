@@ -65,7 +65,7 @@ namespace Miletia.Dao.Repository.Common
         {
             // Empty result returned when a filter points at a GroupAuto that no longer exists,
             // with count set to zero.
-            IList<DeviceListViewPoco> stuff = new List<DeviceListViewPoco>(0);
+            IList<DeviceListViewPoco> devices = new List<DeviceListViewPoco>(0);
             IQueryOver<DeviceListViewPoco, DeviceListViewPoco> query = InitQuery().And(a => a.EnrollementState == EnrollementState.Accepted && a.Licence == 0);
 
             // A null group selects enrolled devices that belong to no group.
@@ -100,7 +100,7 @@ namespace Miletia.Dao.Repository.Common
                         else
                         {
                             count = 0;
-                            return stuff;
+                            return devices;
                         }
                     }
                 }
@@ -132,12 +132,12 @@ namespace Miletia.Dao.Repository.Common
         /// </summary>
         public IList<DeviceListViewPoco> GetAllEnrolled(IGroup group)
         {
-            var stuff = new List<DeviceListViewPoco>(0);
+            var devices = new List<DeviceListViewPoco>(0);
             IQueryOver<DeviceListViewPoco, DeviceListViewPoco> query = InitQuery().And(a => a.EnrollementState == EnrollementState.Accepted && a.Licence == 0);
 
             if (group == null)
             {
-                stuff.AddRange(query.And(a => a.Group == null).List<DeviceListViewPoco>());
+                devices.AddRange(query.And(a => a.Group == null).List<DeviceListViewPoco>());
             }
             else
             {
@@ -180,7 +180,7 @@ namespace Miletia.Dao.Repository.Common
                                 // collects the next rules.
                                 if (lastId == groupFilter.Id)
                                 {
-                                    CompleteQueryWithParentGroupFilter(group, jsonFilter, query, stuff);
+                                    CompleteQueryWithParentGroupFilter(group, jsonFilter, query, devices);
                                     query = InitQuery().And(a => a.EnrollementState == EnrollementState.Accepted && a.Licence == 0);
 
                                     jsonFilter = new JsonFilter();
@@ -206,12 +206,12 @@ namespace Miletia.Dao.Repository.Common
                         {
                             // A missing GroupAuto stops processing and returns only what earlier
                             // batches have already added.
-                            return stuff;
+                            return devices;
                         }
                     }
 
                     // Runs the final batch against the parent group of the last filter handled.
-                    CompleteQueryWithParentGroupFilter(group, jsonFilter, query, stuff);
+                    CompleteQueryWithParentGroupFilter(group, jsonFilter, query, devices);
                 }
                 else if (group is GroupFilter)
                 {
@@ -221,16 +221,16 @@ namespace Miletia.Dao.Repository.Common
                     if (group == null)
                         group = daoGroupAuto.GetRootGroup((groupFilter.Parent as IGroupDynamic));
 
-                    CompleteQueryWithParentGroupFilter(group, JsonFilter.GetJsonFilter(groupFilter), query, stuff);
+                    CompleteQueryWithParentGroupFilter(group, JsonFilter.GetJsonFilter(groupFilter), query, devices);
                 }
                 else if (group is GroupManual)
                 {
                     DaoGroupManual daoGroupManual = new DaoFactory().CreateDaoGroupManual(this.transaction);
                     query.AndRestrictionOn(a => a.Group).IsIn(daoGroupManual.GetAllFromGroup(group as GroupManual) as ICollection);
-                    stuff.AddRange(query.List());
+                    devices.AddRange(query.List());
                 }
             }
-            return stuff;
+            return devices;
         }
 
         /// <summary>

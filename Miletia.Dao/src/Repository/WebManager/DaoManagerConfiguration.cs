@@ -390,25 +390,25 @@ namespace Miletia.Dao.Repository.WebManager
       else
         value = $"{config}";
 
-      var config_fifglobal = base.Get(key);
-      if (config_fifglobal != null)
+      var configuration = base.Get(key);
+      if (configuration != null)
       {
-        config_fifglobal.Value = value;
-        base.Update(config_fifglobal);
+        configuration.Value = value;
+        base.Update(configuration);
 
-        _logger.Debug(string.Format("Configuration [{0}] updated", config_fifglobal));
+        _logger.Debug(string.Format("Configuration [{0}] updated", configuration));
       }
       else
       {
-        config_fifglobal = new ManagerConfiguration { Key = key, Value = value };
-        base.Save(config_fifglobal);
+        configuration = new ManagerConfiguration { Key = key, Value = value };
+        base.Save(configuration);
 
-        _logger.Debug(string.Format("Configuration [{0}] saved", config_fifglobal));
+        _logger.Debug(string.Format("Configuration [{0}] saved", configuration));
       }
 
 
       // The cache is updated before commit, under objectLocker.
-      SetConfig(key, config_fifglobal.Value);
+      SetConfig(key, configuration.Value);
     }
 
     public void SaveCurrentConfiguration()
