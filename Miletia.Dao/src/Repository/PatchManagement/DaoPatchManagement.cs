@@ -1328,12 +1328,12 @@ namespace Miletia.Dao.Repository.PatchManagement
 		/// </summary>
 		private void DeleteAllHistoryEntriesMatchingThumbprints(AgentPoco agent, bool isGuid)
 		{
-			var perhaps = (isGuid ? "LIKE" : "NOT LIKE");
-			var sql = string.Format("DELETE FROM {0} WHERE Agent_id = {1} AND Thumbprint {2} '________-____-____-____-____________'", "wp_pm_wu_agent_history_entry", agent.Id, perhaps);
-			var num = Session.CreateSQLQuery(sql).ExecuteUpdate();
-			if (num >= 0)
+			var likeOperator = (isGuid ? "LIKE" : "NOT LIKE");
+			var sql = string.Format("DELETE FROM {0} WHERE Agent_id = {1} AND Thumbprint {2} '________-____-____-____-____________'", "wp_pm_wu_agent_history_entry", agent.Id, likeOperator);
+			var affectedRows = Session.CreateSQLQuery(sql).ExecuteUpdate();
+			if (affectedRows >= 0)
 			{
-				_logger.Debug($"{num} history entries deleted for agent {agent.Id}");
+				_logger.Debug($"{affectedRows} history entries deleted for agent {agent.Id}");
 			}
 			else
 			{
