@@ -846,15 +846,15 @@ namespace Miletia.ReportingEngine.Builders
             if (prop.IsInsideCollection() && !inSubquery)
             {
                 T rootPoco = default(T);
-                var on = QueryOver.Of(() => rootPoco).Select(Projections.Distinct(Projections.Property(() => rootPoco.Id)));
-                var filterCriterion = BuildCriterion(on, new QueryIntervalFilter(filter) { Inverse = false }, true);
+                var matchingIdsQuery = QueryOver.Of(() => rootPoco).Select(Projections.Distinct(Projections.Property(() => rootPoco.Id)));
+                var filterCriterion = BuildCriterion(matchingIdsQuery, new QueryIntervalFilter(filter) { Inverse = false }, true);
                 if (filterCriterion != null)
                 {
-                    on.Where(filterCriterion);
+                    matchingIdsQuery.Where(filterCriterion);
                 }
 
                 var parameter = Expression.Parameter(typeof(T), "x");
-                res = Restrictions.In(Projections.Property(Expression.Lambda<Func<T, object>>(Expression.Convert(Expression.Property(parameter, typeof(Manager.Common.Domain.Common.Entity).GetMethod("get_Id")), typeof(object)), parameter)), on.GetExecutableQueryOver(Session).List<int>().ToArray());
+                res = Restrictions.In(Projections.Property(Expression.Lambda<Func<T, object>>(Expression.Convert(Expression.Property(parameter, typeof(Manager.Common.Domain.Common.Entity).GetMethod("get_Id")), typeof(object)), parameter)), matchingIdsQuery.GetExecutableQueryOver(Session).List<int>().ToArray());
             }
             else
             {
