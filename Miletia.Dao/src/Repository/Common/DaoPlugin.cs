@@ -20,12 +20,12 @@ namespace Miletia.Dao.Repository.Common
         {
             // SingleOrDefault returns null when nothing matches and throws if the name is not
             // unique.
-            PluginPoco pluginPocoList = session.QueryOver<PluginPoco>()
+            PluginPoco pluginPoco = session.QueryOver<PluginPoco>()
                  .Where(x => x.PluginName == name)
                  .SingleOrDefault();
       
             Logger.GetLogger(this).Debug("Gets plugin from name (" + name + ")");
-            return pluginPocoList;
+            return pluginPoco;
         }
 
         public virtual PluginPoco Get(string pluginName, string pluginVersion)
@@ -43,12 +43,12 @@ namespace Miletia.Dao.Repository.Common
 
         public virtual PluginPoco Get(System.Guid guid)
         {
-            PluginPoco pluginPocoList = session.QueryOver<PluginPoco>()
+            PluginPoco pluginPoco = session.QueryOver<PluginPoco>()
               .Where(x => x.PluginIdentifier == guid)
               .SingleOrDefault();
            
             Logger.GetLogger(this).Debug("Gets plugin from guid (" + guid + ")");
-            return pluginPocoList;
+            return pluginPoco;
         }
 
         public virtual IList<PluginPoco> GetAllInstalled()
