@@ -57,7 +57,7 @@ namespace Miletia.Dao.Utils
             // hour; succeeded, scheduled by now and stopping later than an hour ago; progressing
             // or scheduled with no end date yet or an end within the last hour; or state None and
             // stopped within the last hour.
-            var result = Restrictions.Disjunction()
+            return Restrictions.Disjunction()
                 .Add(Restrictions.And(scheduledDates, Restrictions.Eq(taskResponseStateProjection, TaskPoco.TaskResponseState.Waiting)))
                 .Add(Restrictions.Eq(taskResponseStateProjection, TaskPoco.TaskResponseState.Failure))
                 .Add(Restrictions.Eq(taskResponseStateProjection, TaskPoco.TaskResponseState.Expired))
@@ -65,8 +65,6 @@ namespace Miletia.Dao.Utils
                 .Add(Restrictions.And(Restrictions.Eq(taskResponseStateProjection, TaskPoco.TaskResponseState.Success), scheduledToNowDates))
                 .Add(Restrictions.And(isWaitingOrProgressing, Restrictions.Or(isDateEndNotNullRestriction, endDates)))
                 .Add(Restrictions.And(Restrictions.Eq(taskResponseStateProjection, TaskPoco.TaskResponseState.None), expiredDates));
-
-            return result;
         }
 
         /// <summary>
@@ -278,12 +276,11 @@ namespace Miletia.Dao.Utils
             AgentPoco agentEntity = null;
             // Only enrolled agents are returned, and the subquery projects their ids for use in an
             // IN clause.
-            var subCriteria = QueryUtils
+            return QueryUtils
                 .CreateQuery(() => agentEntity)
                 .ApplyAgentEnrolledRestriction(() => agentEntity)
                           .WithAgentInGroups(() => agentEntity, groups, includeUnassigned)
                           .SetProjection(Projections.Property(() => agentEntity.Id));
-            return subCriteria;
         }
 
         public static ICriteria WithUpdateIn(this ICriteria criteria, Guid[] updateIds)

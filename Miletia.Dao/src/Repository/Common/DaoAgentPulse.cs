@@ -81,7 +81,7 @@ namespace Miletia.Dao.Repository.Common
             // Joins pulse to agent to last pulse. Only enrolled, non-server agents that are still
             // flagged online are returned, so agents already marked offline are not picked up
             // again.
-            IList<AgentPulsePoco> entityList = QueryUtils.CreateCriteria<LastPulsePoco>(
+            return QueryUtils.CreateCriteria<LastPulsePoco>(
                     QueryUtils.ApplyAgentEnrolledRestriction<AgentPoco>(
                         QueryUtils.CreateCriteria<AgentPoco>(QueryUtils.CreateCriteria<AgentPulsePoco>(session, () => entity), () => entity.Agent, () => agentEntity),
                         () => agentEntity)
@@ -90,9 +90,6 @@ namespace Miletia.Dao.Repository.Common
                 .Add(Restrictions.Eq(Projections.Property(() => pulseEntity.IsOnline), true))
                 .Add(or)
                 .List<AgentPulsePoco>();
-
-
-            return entityList;
         }
     }
 

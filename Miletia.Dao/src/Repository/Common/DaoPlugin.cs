@@ -53,28 +53,22 @@ namespace Miletia.Dao.Repository.Common
 
         public virtual IList<PluginPoco> GetAllInstalled()
         {
-            IList<PluginPoco> pluginPocoList = new List<PluginPoco>();
-            pluginPocoList = session.QueryOver<PluginPoco>()
+            return session.QueryOver<PluginPoco>()
                 .Where(x => x.Installed)
                 .List();
-            return pluginPocoList;
         }
 
         public virtual IList<PluginPoco> GetAllEnabled()
         {
-            IList<PluginPoco> pluginPocoList = new List<PluginPoco>();
-            pluginPocoList = session.QueryOver<PluginPoco>()
+            return session.QueryOver<PluginPoco>()
                 .Where(x => x.Installed && x.Enabled)
                 .List();
-            return pluginPocoList;
         }
         public virtual IList<PluginPoco> GetAllDisabled()
         {
-            IList<PluginPoco> pluginPocoList = new List<PluginPoco>();
-            pluginPocoList = session.QueryOver<PluginPoco>()
+            return session.QueryOver<PluginPoco>()
                 .Where(x => !x.Enabled)
                 .List();
-            return pluginPocoList;
         }
 
         public IList<PluginPoco> GetAllWithSort(string sidx, string sord)

@@ -135,15 +135,13 @@ namespace Miletia.Dao.Repository.Identity
 
 			// Paging, sorting and grid filters are applied here, and totalRows receives the count
 			// of all matching rows, not just this page.
-			IList<AgentEnrollInfo> entities = QueryUtils.List<DomainAlias.Identity.ReadOnly.AgentEnrollmentViewPoco, AgentEnrollInfo>(
+			return QueryUtils.List<DomainAlias.Identity.ReadOnly.AgentEnrollmentViewPoco, AgentEnrollInfo>(
 				qry,
 				() => entity,
 				session,
 				out totalRows,
 				gridParameters,
 				projectionMap);
-
-			return entities;
 		}
 	}
 }

@@ -99,12 +99,10 @@ namespace Miletia.Dao.Repository.Identity
 
             // Joining NetworkCards is an inner join by default, so identities without any network
             // card are never returned, even when their security identifier matches.
-            var criteria = session.CreateCriteria<AgentIdentityPoco>(() => projectIdentityPoco)
+            return session.CreateCriteria<AgentIdentityPoco>(() => projectIdentityPoco)
                 .CreateCriteria(() => projectIdentityPoco.NetworkCards, () => network)
                 .Add(query)
                 .List<AgentIdentityPoco>();
-
-            return criteria;
         }
 
         public virtual IList<AgentIdentityPoco> Get(Guid[] agentIdentifiers)

@@ -99,13 +99,11 @@ namespace Miletia.Dao.Repository.Monitoring
                     query.SetParameter("status", status.Value);
                 }
 
-                var list = query
+                return query
                     .SetFirstResult((int)startRow)
                     .SetMaxResults(pageSize)
                     .SetResultTransformer(Transformers.AliasToBean<PublicIncident>())
                     .List<PublicIncident>();
-
-                return list;
             }
         }
 
@@ -298,7 +296,7 @@ namespace Miletia.Dao.Repository.Monitoring
 			{
                 // Counts unacknowledged incidents for one enrolled agent, grouped by rule alert
                 // level. Levels with no incidents produce no row.
-                var list = QueryUtils.CreateCriteria(QueryUtils.CreateCriteria(
+                return QueryUtils.CreateCriteria(QueryUtils.CreateCriteria(
                                 QueryUtils.ApplyAgentEnrolledRestriction(QueryUtils.CreateQuery<IncidentManagementViewPoco>(() => entity), () => entity)
                                     .Add(Restrictions.Eq(Projections.Property(() => entity.Id), agent.Id)),
                             () => entity.Incidents,
@@ -312,8 +310,6 @@ namespace Miletia.Dao.Repository.Monitoring
                         .SetResultTransformer(Transformers.AliasToBean<AlertLevelCounter>())
                         .GetExecutableCriteria(session)
                         .List<AlertLevelCounter>();
-
-				return list;
 			}
 			catch (Exception exception)
 			{
@@ -335,7 +331,7 @@ namespace Miletia.Dao.Repository.Monitoring
             {
                 // This is the same grouping as the agent overload, limited by the user scope
                 // instead of one agent id.
-                var list = QueryUtils.CreateCriteria(QueryUtils.CreateCriteria(
+                return QueryUtils.CreateCriteria(QueryUtils.CreateCriteria(
                         QueryUtils.ApplyUserScope(
                             QueryUtils.ApplyAgentEnrolledRestriction(QueryUtils.CreateQuery<IncidentManagementViewPoco>(() => entity), () => entity),
                             () => entity, user),
@@ -350,8 +346,6 @@ namespace Miletia.Dao.Repository.Monitoring
                     .SetResultTransformer(Transformers.AliasToBean<AlertLevelCounter>())
                     .GetExecutableCriteria(session)
                     .List<AlertLevelCounter>();
-
-                return list;
             }
             catch (Exception exception)
             {

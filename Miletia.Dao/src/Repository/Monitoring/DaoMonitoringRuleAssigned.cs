@@ -339,13 +339,11 @@ namespace Miletia.Dao.Repository.Monitoring
             // that user see it, and at least one live assignment of a live rule exists for it.
             // Because EXISTS is used, an agent with several matching assignments is still returned
             // only once.
-            var query = agentAlias
+            return agentAlias
                 .CreateQuery()
                 .ApplyAgentEnrolledRestriction(agentAlias)
                 .ApplyUserScope(agentAlias, user)
                 .Add(Subqueries.Exists(queryAgent));
-
-            return query;
         }
 
         /// <summary>

@@ -387,12 +387,11 @@ namespace Miletia.Dao.Repository.PatchManagement
 				.Add(Restrictions.Not(eq))
 				.SetProjection(Projections.CountDistinct<WindowsUpdateLocalizationPoco>(x => x.Culture));
 			var filter = Restrictions.Disjunction().Add(Subqueries.Eq(0, defaultLocalization)).Add(Restrictions.Not(eq));
-			var criteria = DetachedCriteria.For<WindowsUpdateLocalizationPoco>("localization")
+			return DetachedCriteria.For<WindowsUpdateLocalizationPoco>("localization")
 				.Add(Restrictions.EqProperty(Projections.Property<WindowsUpdateLocalizationPoco>(x => x.Identifier), Projections.Property(identifier)))
 				.Add(filter)
 				.SetProjection(Projections.Distinct(Projections.Property<WindowsUpdateLocalizationPoco>(x => x.Title)))
 				.SetMaxResults(1);
-			return criteria;
 		}
 
 		/// <summary>

@@ -33,7 +33,7 @@ namespace Miletia.Dao.Repository.RemoteServices
 
             // The agent join carries the enrolled, user-scope and Android filters, so the counts
             // cover only agents the user may see.
-            IList<VncUpdateDetails> result = QueryUtils.List<RemoteServiceUpdateStatusPoco, VncUpdateDetails>(QueryUtils.ApplyAndroidRestrictions(QueryUtils.ApplyUserScope(QueryUtils.ApplyAgentEnrolledRestriction(QueryUtils.CreateCriteria<AgentEnrolledViewPoco>(QueryUtils.CreateQuery<RemoteServiceUpdateStatusPoco>(() => entity), () => entity.Agent, () => agentEntity), () => agentEntity), () => agentEntity, user), () => agentEntity, true)
+            return QueryUtils.List<RemoteServiceUpdateStatusPoco, VncUpdateDetails>(QueryUtils.ApplyAndroidRestrictions(QueryUtils.ApplyUserScope(QueryUtils.ApplyAgentEnrolledRestriction(QueryUtils.CreateCriteria<AgentEnrolledViewPoco>(QueryUtils.CreateQuery<RemoteServiceUpdateStatusPoco>(() => entity), () => entity.Agent, () => agentEntity), () => agentEntity), () => agentEntity, user), () => agentEntity, true)
                 .Add(Restrictions.Eq(Projections.Property(() => entity.Type), (RemoteServiceType.VNC).ToString()))
              .SetProjection(Projections.ProjectionList()
                     .Add(Projections.GroupProperty(Projections.Property(() => entity.FeatureInstalled)).WithAlias(() => model.FeatureInstalled))
@@ -41,7 +41,6 @@ namespace Miletia.Dao.Repository.RemoteServices
                     .Add(Projections.Count(Projections.Property(() => entity.Id)).WithAlias(() => model.Count))
              )
                 .SetResultTransformer(Transformers.AliasToBean<VncUpdateDetails>()), () => entity, session);
-            return result;
         }
 
         /// <summary>

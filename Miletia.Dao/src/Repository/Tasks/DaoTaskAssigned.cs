@@ -39,12 +39,11 @@ namespace Miletia.Dao.Repository.Tasks
 		{
 			// Expects at most one assignment per agent and task pair. NHibernate's SingleOrDefault
 			// throws when more than one row matches, and returns null when none does.
-			TaskAssignedPoco result = session
+			return session
 				.QueryOver<TaskAssignedPoco>()
 				.Where(t => t.Agent == agent)
 				.Where(t => t.Task == task)
 				.SingleOrDefault();
-			return result;
 		}
 
 		/// <summary>
