@@ -100,9 +100,7 @@ namespace Miletia.ReportingEngine.Builders
 
         protected internal virtual QueryOver<E, E> CreateSubquery()
         {
-            var subQuery = QueryOver.Of(() => rootPoco);
-
-            return subQuery;
+            return QueryOver.Of(() => rootPoco);
         }
 
         // Work-around to be able to retrieve parent ids from subqueries

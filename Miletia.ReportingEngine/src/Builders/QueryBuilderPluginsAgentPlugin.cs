@@ -63,12 +63,10 @@ namespace Miletia.ReportingEngine.Builders
             PluginAgentPluginPoco rootPoco = null;
             AgentPoco agent = null;
 
-            QueryOver<PluginAgentPluginPoco, PluginAgentPluginPoco> subquery = QueryOver
+            return QueryOver
                                                                                 .Of<PluginAgentPluginPoco>(() => rootPoco)
                                                                                 .JoinAlias(() => rootPoco.Agent, () => agent)
                                                                                 .Select(Projections.Distinct(Projections.Property(() => agent.Id)));
-
-            return subquery;
 
         }
 
