@@ -8,7 +8,7 @@ namespace Miletia.ReportingEngine
         CSV,
         JSON,
         XML,
-        // Checked by the web manager's task export (073); no export here produces it.
+        // Checked by the web manager's task export; no export here produces it.
         Html
     }
 }

@@ -101,7 +101,7 @@ namespace Miletia.ReportingEngine.Query
         {
             Ascending,
             Descending,
-            // Names of the web manager's grids (073).
+            // Names of the web manager's grids.
             Asc = Ascending,
             ASC = Ascending,
             Desc = Descending,
