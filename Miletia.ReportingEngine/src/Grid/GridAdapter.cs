@@ -195,10 +195,10 @@ namespace Miletia.ReportingEngine.Grid
         public IList<object> Format(IList<QueryProperty> properties, IList<object> data, bool useAliasAsKey = true)
         {
             IList<object> result = new List<object>();
-            foreach (var r in data)
+            foreach (var row in data)
             {
-                object[] rs = r as object[];
-                if (rs != null)
+                object[] rowValues = row as object[];
+                if (rowValues != null)
                 {
                     IDictionary<string, object> oResult = new Dictionary<string, object>();
                     for (int i = 0; i < properties.Count; i++)
@@ -213,11 +213,11 @@ namespace Miletia.ReportingEngine.Grid
                         if (oResult.ContainsKey(key))
                         {
                             // If two columns give the same key, the later column wins.
-                            oResult[key] = rs[i];
+                            oResult[key] = rowValues[i];
                         }
                         else
                         {
-                            oResult.Add(key, rs[i]);
+                            oResult.Add(key, rowValues[i]);
                         }
                     }
 
@@ -233,10 +233,10 @@ namespace Miletia.ReportingEngine.Grid
             IList<object> result = new List<object>();
             // DateTime values are written with ToString in the given culture.
             reportingExportFormatter.AddFormatter(typeof(DateTime), (o, info) => ((DateTime)o).ToString(cultureInfo));
-            foreach (var r in data)
+            foreach (var row in data)
             {
-                var rs = r as object[];
-                if (rs != null)
+                var rowValues = row as object[];
+                if (rowValues != null)
                 {
                     IDictionary<string, object> oResult = new Dictionary<string, object>();
                     for (int i = 0; i < properties.Count; i++)
@@ -255,7 +255,7 @@ namespace Miletia.ReportingEngine.Grid
                                 key = FormatProperty(key);
                             }
 
-                            object value = reportingExportFormatter.Format(rs[i], cultureInfo, key);
+                            object value = reportingExportFormatter.Format(rowValues[i], cultureInfo, key);
                             // If two columns give the same key here, the first one wins.
                             if (!oResult.ContainsKey(key))
                             {
