@@ -557,19 +557,17 @@ namespace Miletia.Dao.Utils
 
         private static Expression GetOrderByExp<T>(string property)
         {
-            Expression exp;
-            object o = null;
+            object expressionOrError = null;
 
-            ManagerCommon.TryGetExpression(typeof(T), property, out o);
+            ManagerCommon.TryGetExpression(typeof(T), property, out expressionOrError);
             // A failed lookup hands back the exception in place of the expression; it is logged
             // and null is returned, which then fails when the sort lambda is built.
-            if (o is Exception)
+            if (expressionOrError is Exception)
             {
-                Miletia.Common.Logging.Logger.GetLogger().Error(o as Exception);
+                Miletia.Common.Logging.Logger.GetLogger().Error(expressionOrError as Exception);
             }
-            exp = o as Expression;
 
-            return exp;
+            return expressionOrError as Expression;
         }
 
         #endregion
