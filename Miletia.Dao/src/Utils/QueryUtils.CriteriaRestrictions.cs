@@ -96,11 +96,11 @@ namespace Miletia.Dao.Utils
             var runningTaskAgentRestrictions = Restrictions.Gt(Projections.SubQuery(QueryOver.Of<TaskPoco>().Select(Projections.Count<TaskPoco>(t => t.AssignedAgents)).JoinAlias(t => t.AssignedAgents, () => taskAssigned, JoinType.LeftOuterJoin).Where(t => t.Id == task.Id).And(t => taskAssigned.Running || taskAssigned.Waiting)), 0);
             var and = Restrictions.And(progressingOrScheduledRestriction, runningTaskAgentRestrictions);
 
-            var or2 = Restrictions.Or(Restrictions.Or(stateFailureRestriction, stateExpiredRestriction), and);
+            var stateRestriction = Restrictions.Or(Restrictions.Or(stateFailureRestriction, stateExpiredRestriction), and);
 
             // Outside the date window, only failed or expired tasks, or progressing or scheduled
             // tasks that still have an active agent, stay in the export.
-            query.Where(Restrictions.Or(dateRestriction, or2));
+            query.Where(Restrictions.Or(dateRestriction, stateRestriction));
         }
 
         public static ICriteria ApplyAndroidRestrictions(this ICriteria criteria, bool excludeAndroidAgents)
