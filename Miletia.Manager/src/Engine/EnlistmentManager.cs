@@ -361,7 +361,7 @@ namespace Miletia.Manager.Engine
                 // changes. With 100 stored and 105 counted now, the band is 94.5..115.5, so
                 // nothing changes. With 120 counted, the band is 108..132 and 100 falls below it,
                 // so the frequency is recomputed. The comparison is against the non-Android count,
-                // but line 335 stores licenseUsage.TotalDevices.
+                // but the block below stores licenseUsage.TotalDevices.
                 bool totalDevicesChanged = _lastComputeTotalDevices < nonAndroidTotalDevices*0.9 || _lastComputeTotalDevices > nonAndroidTotalDevices*1.1;
                 // This uses the same 10% band, on licensed non-Android devices, and drives both
                 // the MQTT short pulse and the non-MQTT frequency. On the first tick with zero
@@ -406,8 +406,8 @@ namespace Miletia.Manager.Engine
 
                     logger.Info($"Set pulse frequency for others agents to {_lastComputedPulseFrequency}");
 
-                    // Both baselines are updated only here. When only licences changed, line 338
-                    // has already pushed the short pulse, and this block records the new licence
+                    // Both baselines are updated only here. When only licences changed, the block
+                    // above has already pushed the short pulse, and this block records the new licence
                     // count.
                     _lastComputeUsedLicenses = nonAndroidLicensedDevices;
                     _lastCountAgentWithMqtt = countMqttConnectedAndOnline;
@@ -551,7 +551,8 @@ namespace Miletia.Manager.Engine
                         {
                             // The conflict is checked against whichever record already owns the
                             // saved hash. With no such record there is nothing to conflict with
-                            // here, unlike the branch at line 524.
+                            // here, unlike the revival branch below, which still flags a
+                            // differing saved hash.
                             AgentPoco fromDbAgent = daoAgent.FindByHash(agent.SavedHash);
 
                             if (fromDbAgent != null)
