@@ -349,12 +349,12 @@ namespace Miletia.Manager.Engine
 
                 // Convert.ToBoolean on an int is true for any non-zero value, so any setting other
                 // than YesOrNo.No's underlying value enables the custom rate.
-                bool enabledCustomRestOfChange = Convert.ToBoolean(customMode);
+                bool enabledCustomRateOfChange = Convert.ToBoolean(customMode);
 
                 // A custom value change counts only while custom mode is on. Editing the value
                 // with custom mode off triggers nothing. Switching custom mode on or off also
                 // counts as a change.
-                bool customRateOfChangeChanged = enabledCustomRestOfChange != _lastCustomModeEnabled || (enabledCustomRestOfChange && _lastCustomPulseFrequency != rateOfChange);
+                bool customRateOfChangeChanged = enabledCustomRateOfChange != _lastCustomModeEnabled || (enabledCustomRateOfChange && _lastCustomPulseFrequency != rateOfChange);
                 int nonAndroidTotalDevices = licenseUsage.TotalDevices - licenseUsage.TotalAndroidDevices;
                 int nonAndroidLicensedDevices = licenseUsage.LicensedDevices - licenseUsage.LicensedAndroidDevices;
                 // The 10% band keeps the unenrolled frequency from being recomputed on small fleet
@@ -372,7 +372,7 @@ namespace Miletia.Manager.Engine
                 if (customRateOfChangeChanged || totalDevicesChanged)
                 {
                     //compute pulse frequency for unenrolled agents : use global frequency
-                    _lastComputedTotalDevicesPulseFrequency = Utils.CalculatePulseFrequencyUnenrolled(licenseUsage.TotalDevices, enabledCustomRestOfChange, rateOfChange);
+                    _lastComputedTotalDevicesPulseFrequency = Utils.CalculatePulseFrequencyUnenrolled(licenseUsage.TotalDevices, enabledCustomRateOfChange, rateOfChange);
 
                     daoConfig.SaveConfiguration("pulse_frequency_unenrolled", _lastComputedTotalDevicesPulseFrequency);
                     logger.Info($"Set pulse frequency for not enrolled agents to {_lastComputedTotalDevicesPulseFrequency}");
@@ -383,7 +383,7 @@ namespace Miletia.Manager.Engine
                 if (customRateOfChangeChanged || usedLicensesChanged)
                 {
                     // compute shortpulsefrequency for agents with mqtt
-                    _lastComputedUsedLicensesPulseFrequency = Utils.CalculatePulseFrequency(nonAndroidLicensedDevices, mode, enabledCustomRestOfChange, rateOfChange);
+                    _lastComputedUsedLicensesPulseFrequency = Utils.CalculatePulseFrequency(nonAndroidLicensedDevices, mode, enabledCustomRateOfChange, rateOfChange);
                     // When MQTT is unavailable, the short pulse is computed but not pushed, and
                     // the run continues so the other frequencies still get saved.
                     try
@@ -401,7 +401,7 @@ namespace Miletia.Manager.Engine
                 if (customRateOfChangeChanged || usedLicensesChanged || _lastCountAgentWithMqtt < countMqttConnectedAndOnline*0.9 || _lastCountAgentWithMqtt > countMqttConnectedAndOnline*1.1)
                 {
                     // compute pulsefrequency for agents without mqtt
-                    _lastComputedPulseFrequency = Utils.CalculatePulseFrequency(nonAndroidLicensedDevices - countMqttConnectedAndOnline + 1, mode, enabledCustomRestOfChange, rateOfChange);
+                    _lastComputedPulseFrequency = Utils.CalculatePulseFrequency(nonAndroidLicensedDevices - countMqttConnectedAndOnline + 1, mode, enabledCustomRateOfChange, rateOfChange);
                     daoConfig.SaveConfiguration("pulse_frequency", _lastComputedPulseFrequency);
 
                     logger.Info($"Set pulse frequency for others agents to {_lastComputedPulseFrequency}");
@@ -419,7 +419,7 @@ namespace Miletia.Manager.Engine
                 {
                     _lastCustomPulseFrequency = rateOfChange;
                 }
-                _lastCustomModeEnabled = enabledCustomRestOfChange;
+                _lastCustomModeEnabled = enabledCustomRateOfChange;
             }
             finally
             {
