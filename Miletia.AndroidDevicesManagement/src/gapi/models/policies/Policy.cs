@@ -47,23 +47,23 @@ namespace Miletia.AndroidDevicesManagement.gapi.models.policies {
         public int MaximumTimeToLock {
             // Reads the stored millisecond string as whole seconds.
             get{
-                long r;
+                long milliseconds;
                 // A null, empty or non-numeric string reads as 0, the same as "no restriction".
-                if (!long.TryParse(_maximumTimeToLock, out r)){
+                if (!long.TryParse(_maximumTimeToLock, out milliseconds)){
                     return 0;
                 }
                 // Math.Round defaults to rounding half to even. For example, "1500" gives 2,
                 // "2500" gives 2 and "61499" gives 61.
-                var i = (int) System.Math.Round((double) r / 1000);
+                var i = (int) System.Math.Round((double) milliseconds / 1000);
                 return i;
             }
             // Stores seconds as a millisecond string. For example, 30 is stored as "30000".
             set{
                 // The product is computed in int arithmetic before it is formatted.
-                var r = value * 1000;
+                var milliseconds = value * 1000;
                 // Uses the current culture. Plain integers format as digits, with a leading '-'
                 // when negative.
-                _maximumTimeToLock = string.Format("{0}", r);
+                _maximumTimeToLock = string.Format("{0}", milliseconds);
             }
         }
         
