@@ -54,8 +54,7 @@ namespace Miletia.AndroidDevicesManagement.gapi.models.policies {
                 }
                 // Math.Round defaults to rounding half to even. For example, "1500" gives 2,
                 // "2500" gives 2 and "61499" gives 61.
-                var i = (int) System.Math.Round((double) milliseconds / 1000);
-                return i;
+                return (int) System.Math.Round((double) milliseconds / 1000);
             }
             // Stores seconds as a millisecond string. For example, 30 is stored as "30000".
             set{
