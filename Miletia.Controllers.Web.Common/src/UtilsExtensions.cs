@@ -9,9 +9,9 @@ namespace Miletia.Controllers.Web.Common
         /// </summary>
         public static double UnixTicks(this DateTime dt)
         {
-            DateTime d1 = new DateTime(1970, 1, 1);
-            DateTime d2 = dt.ToUniversalTime();
-            TimeSpan ts = new TimeSpan(d2.Ticks - d1.Ticks);
+            DateTime epoch = new DateTime(1970, 1, 1);
+            DateTime utc = dt.ToUniversalTime();
+            TimeSpan ts = new TimeSpan(utc.Ticks - epoch.Ticks);
             return ts.TotalMilliseconds;
         }
     }

@@ -160,29 +160,29 @@ namespace Miletia.Controllers.Web.Common
 
             if (request != null)
             {
-                var p = request.Params;
+                var requestParams = request.Params;
 
-                if (p.Count > 0)
+                if (requestParams.Count > 0)
                 {
-                    var guid = p[PARAM_GUID];
+                    var guid = requestParams[PARAM_GUID];
                     if (!string.IsNullOrEmpty(guid))
                     {
                         result.Add(PARAM_GUID, guid);
                     }
 
-                    var macAddress = p[PARAM_MAC_ADDRESS];
+                    var macAddress = requestParams[PARAM_MAC_ADDRESS];
                     if (!string.IsNullOrEmpty(macAddress))
                     {
                         result.Add(PARAM_MAC_ADDRESS, macAddress);
                     }
 
-                    var ipAddress = p[PARAM_IP_ADDRESS];
+                    var ipAddress = requestParams[PARAM_IP_ADDRESS];
                     if (!string.IsNullOrEmpty(ipAddress))
                     {
                         result.Add(PARAM_IP_ADDRESS, ipAddress);
                     }
 
-                    var hostname = p[PARAM_HOSTNAME];
+                    var hostname = requestParams[PARAM_HOSTNAME];
                     if (!string.IsNullOrEmpty(hostname))
                     {
                         result.Add(PARAM_HOSTNAME, hostname);

@@ -191,7 +191,7 @@ namespace PublisherEngine
         {
             // Returns true for commands needing no side effect; false only when a needed model,
             // resource or file record is missing.
-            bool r = false;
+            bool updated = false;
             if (command.BinaryCommand != null)
             {
                 // Upload commands produce a new FileAgentPoco per response, so each agent upload
@@ -212,7 +212,7 @@ namespace PublisherEngine
                         fileAgent.Commands.Add(command);
                         DaoFileAgent daoFileAgent = daoFactory.CreateDaoFileAgent(transaction);
                         daoFileAgent.Save(fileAgent);
-                        r = true;
+                        updated = true;
                     }
                     else
                     {
@@ -233,7 +233,7 @@ namespace PublisherEngine
                             // commands deploy it.
                             daoFileBase.Update(fileBase);
 
-                            r = true;
+                            updated = true;
                         }
                         else
                         {
@@ -255,7 +255,7 @@ namespace PublisherEngine
                     var daoAgent = daoFactory.CreateDaoAgent(transaction);
                     daoAgent.Update(agent);
 
-                    r = true;
+                    updated = true;
                 }
                 else if (command.BinaryCommand is ConfigurationFtpUpdateCommand)
                 {
@@ -276,7 +276,7 @@ namespace PublisherEngine
                                     fileBase.Commands.Add(command);
                                     daoFileBase.Save(fileBase);
 
-                                    r = true;
+                                    updated = true;
                                 }
                                 else
                                 {
@@ -292,7 +292,7 @@ namespace PublisherEngine
                         {
                             // FTP updates not done through the library, or with no path, need no
                             // file link and count as success.
-                            r = true;
+                            updated = true;
                         }
                     }
                     else
@@ -303,14 +303,14 @@ namespace PublisherEngine
                 else
                 {
                     // Every other command type needs no extra persistence.
-                    r = true;
+                    updated = true;
                 }
             }
             else
             {
                 Logger.GetLogger(this).Error("The binaryCommand is null");
             }
-            return r;
+            return updated;
         }
 
         /// <summary>
@@ -417,13 +417,13 @@ namespace PublisherEngine
         /// <returns>if we have succeed or not to publish the task</returns>
         public virtual bool PublishTaskWeb(TaskPoco task, AgentPoco agent, bool autoCommit = true)
         {
-            bool r = false;
+            bool published = false;
             if (agent != null)
             {
                 // A null agent publishes nothing and returns false.
-                r = PublishTaskWeb(task, new List<AgentPoco>() { agent }, autoCommit);
+                published = PublishTaskWeb(task, new List<AgentPoco>() { agent }, autoCommit);
             }
-            return r;
+            return published;
         }
 
         /// <summary>
