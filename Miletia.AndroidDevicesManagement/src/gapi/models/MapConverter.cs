@@ -46,13 +46,13 @@ namespace Miletia.AndroidDevicesManagement.gapi.models
         {
             // Any token that is not an object, including null or an array, becomes a null map
             // rather than an error.
-            var d = JToken.ReadFrom(reader) as JObject;
-            if(d == null)
+            var jsonObject = JToken.ReadFrom(reader) as JObject;
+            if(jsonObject == null)
             {
                 return null;
             }
             var map = new Map<T>();
-            foreach (var property in d.Properties())
+            foreach (var property in jsonObject.Properties())
             {
                 var value = property.Value.ToObject<T>(serializer);
                 // Goes through the indexer, so properties with blank names are lost.
