@@ -1017,27 +1017,27 @@ namespace Miletia.Manager.AutomaticPolicies.Tools {
                                     information = Localization.Instance["Mail_OnOffIncident_Information_GroupChange"];
                                 }
                             }
-                            var information2 = string.Empty;
+                            var dateInformation = string.Empty;
                             if (isOpenedIncidents)
                             {
-                                information2 = incident.FormattedStartDate;
+                                dateInformation = incident.FormattedStartDate;
 
                                 // If the dates are different in timezone, we add the device date after the dates
                                 if (incident.StartDate.ToLocalTime() != incident.StartDateOnDevice)
                                 {
-                                    information2 += " (" + Localization.Instance["Mail_Incident_OnDevice"] + " " + incident.FormattedStartDateOnDevice + ")";
+                                    dateInformation += " (" + Localization.Instance["Mail_Incident_OnDevice"] + " " + incident.FormattedStartDateOnDevice + ")";
                                 }
                             }
                             else
                             {
-                                information2 = incident.FormattedEndDate;
+                                dateInformation = incident.FormattedEndDate;
 
                                 // If the dates are different in timezone, we add the device date after the dates
                                 if (incident.EndDate.ToLocalTime() != incident.EndDateOnDevice)
                                 {
                                     // The device end date is appended as day/month/two-digit year
                                     // and 24-hour time, for example " (… 05/03/24 - 14:07)".
-                                    information2 += string.Format(" ({0} {1:dd/MM/yy - HH:mm})", Localization.Instance["Mail_Incident_OnDevice"], incident.EndDateOnDevice);
+                                    dateInformation += string.Format(" ({0} {1:dd/MM/yy - HH:mm})", Localization.Instance["Mail_Incident_OnDevice"], incident.EndDateOnDevice);
                                 }
                             }
                             // The duration is measured on device dates. It is only shown for
@@ -1070,13 +1070,13 @@ namespace Miletia.Manager.AutomaticPolicies.Tools {
                             if (isOpenedIncidents)
                             {
                                 writer.RenderBeginTag(HtmlTextWriterTag.Span);
-                                writer.Write(information2);
+                                writer.Write(dateInformation);
                                 writer.RenderEndTag();
                             }
                             else
                             {
                                 writer.RenderBeginTag(HtmlTextWriterTag.Div);
-                                writer.Write(information2);
+                                writer.Write(dateInformation);
                                 writer.RenderEndTag();
 
                                 writer.RenderBeginTag(HtmlTextWriterTag.Div);
