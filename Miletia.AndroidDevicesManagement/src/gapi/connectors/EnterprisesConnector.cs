@@ -93,8 +93,7 @@ namespace Miletia.AndroidDevicesManagement.gapi.connectors
                     var raw = Newtonsoft.Json.JsonConvert.SerializeObject(@default);
                     content = new StringContent(raw, Encoding.UTF8, "application/json");
                 }
-                var result = Post<Enterprise>(BASE_URL + "/enterprises", queryParameters, content);
-                return result;
+                return Post<Enterprise>(BASE_URL + "/enterprises", queryParameters, content);
             }
             catch (Exception e)
             {
@@ -167,8 +166,7 @@ namespace Miletia.AndroidDevicesManagement.gapi.connectors
 
             try
             {
-                var result = Get<Enterprise>(BASE_URL + "/" + name);
-                return result;
+                return Get<Enterprise>(BASE_URL + "/" + name);
             }
             catch (GoogleApiException gae) when (gae.HttpStatusCode == HttpStatusCode.NotFound)
             {
@@ -211,8 +209,7 @@ namespace Miletia.AndroidDevicesManagement.gapi.connectors
             };
             try
             {
-                var result = Get<EnterprisesList>(BASE_URL + "/enterprises", queryParameters);
-                return result;
+                return Get<EnterprisesList>(BASE_URL + "/enterprises", queryParameters);
             }
             catch (Exception e)
             {
@@ -252,8 +249,7 @@ namespace Miletia.AndroidDevicesManagement.gapi.connectors
                 var raw = Newtonsoft.Json.JsonConvert.SerializeObject(request ?? new GenerateEnterpriseUpgradeUrlRequest());
                 var content = new StringContent(raw, Encoding.UTF8, "application/json");
 
-                var result = Post<GenerateEnterpriseUpgradeUrlResponse>(BASE_URL + "/" + name + ":generateEnterpriseUpgradeUrl", null, content);
-                return result;
+                return Post<GenerateEnterpriseUpgradeUrlResponse>(BASE_URL + "/" + name + ":generateEnterpriseUpgradeUrl", null, content);
             }
             catch (Exception e)
             {
@@ -298,8 +294,7 @@ namespace Miletia.AndroidDevicesManagement.gapi.connectors
                 var raw = Newtonsoft.Json.JsonConvert.SerializeObject(@default);
                 var content = new StringContent(raw, Encoding.UTF8, "application/json");
 
-                var result = Patch<Enterprise>(BASE_URL + "/" + name, queryParameters, content);
-                return result;
+                return Patch<Enterprise>(BASE_URL + "/" + name, queryParameters, content);
             }
             catch (Exception e)
             {

@@ -80,8 +80,7 @@ namespace Miletia.AndroidDevicesManagement.gapi.connectors
                 var raw = Newtonsoft.Json.JsonConvert.SerializeObject(@default);
                 var content = new StringContent(raw, Encoding.UTF8, "application/json");
                 
-                var result = Patch<Policy>(BASE_URL + "/" + name, queryParameters, content);
-                return result;
+                return Patch<Policy>(BASE_URL + "/" + name, queryParameters, content);
             }
             catch (Exception e)
             {
@@ -139,8 +138,7 @@ namespace Miletia.AndroidDevicesManagement.gapi.connectors
             _logger.Debug($"Getting policy '{name}'.");
             try
             {
-                var result = Get<Policy>(BASE_URL + "/" + name);
-                return result;
+                return Get<Policy>(BASE_URL + "/" + name);
             }
             catch (GoogleApiException gae) when (gae.HttpStatusCode == HttpStatusCode.NotFound)
             {

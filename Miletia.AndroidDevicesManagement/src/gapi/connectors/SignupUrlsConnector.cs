@@ -60,8 +60,7 @@ namespace Miletia.AndroidDevicesManagement.gapi.connectors
             try
             {
                 // Every argument goes in the query string, so the POST has no body.
-                var result = Post<SignupUrl>(BASE_URL + "/signupUrls", queryParameters);
-                return result;
+                return Post<SignupUrl>(BASE_URL + "/signupUrls", queryParameters);
             }
             catch (Exception e)
             {

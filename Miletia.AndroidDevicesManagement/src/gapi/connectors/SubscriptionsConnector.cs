@@ -71,8 +71,7 @@ namespace Miletia.AndroidDevicesManagement.gapi.connectors
 
             try
             {
-                var result = Get<Subscription>(BASE_URL + "/" + name);
-                return result;
+                return Get<Subscription>(BASE_URL + "/" + name);
             }
             catch (GoogleApiException gae) when (gae.HttpStatusCode == HttpStatusCode.NotFound)
             {
@@ -103,8 +102,7 @@ namespace Miletia.AndroidDevicesManagement.gapi.connectors
                 // Pub/Sub creates a subscription with PUT on its full name. The content is sent
                 // without an explicit JSON media type.
                 var content = new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(details));
-                var result = Put<Subscription>(BASE_URL + "/" + name, null, content);
-                return result;
+                return Put<Subscription>(BASE_URL + "/" + name, null, content);
             }
             catch (Exception e)
             {

@@ -69,8 +69,7 @@ namespace Miletia.AndroidDevicesManagement.gapi.connectors
 
             try
             {
-                var result = Get<Topic>(BASE_URL + "/" + name);
-                return result;
+                return Get<Topic>(BASE_URL + "/" + name);
             }
             catch (GoogleApiException gae) when (gae.HttpStatusCode == HttpStatusCode.NotFound)
             {
@@ -97,8 +96,7 @@ namespace Miletia.AndroidDevicesManagement.gapi.connectors
             try
             {
                 // Pub/Sub creates a topic with a PUT to its full name and no body.
-                var result = Put<Topic>(BASE_URL + "/" + name);
-                return result;
+                return Put<Topic>(BASE_URL + "/" + name);
             }
             catch (Exception e)
             {
