@@ -762,12 +762,12 @@ namespace Miletia.Manager.AutomaticPolicies.Tools {
         private static string GetResultTrigger(ConditionTriggerPoco condition, MonitoringAlertPoco alert)
         {
             string result = string.Empty;
-            var res = alert.AlertResults.FirstOrDefault(x => x.Result.ConditionTriggerGuid == condition.Guid);
-            if (res != null)
+            var alertResult = alert.AlertResults.FirstOrDefault(x => x.Result.ConditionTriggerGuid == condition.Guid);
+            if (alertResult != null)
             {
                 // Only a result held as a List<ResultValue> is read. Any other result type gives
                 // an empty string.
-                if (res.Result.Result is System.Collections.Generic.List<ResultValue> resultValues)
+                if (alertResult.Result.Result is System.Collections.Generic.List<ResultValue> resultValues)
                 {
                     var last = resultValues.LastOrDefault();
                     if (last != null)

@@ -62,8 +62,8 @@ namespace Miletia.Manager.AutomaticPolicies.Tools
 
             // The rule model is built for the current culture only, so the condition table follows
             // the culture of the thread that runs the policy.
-            var lst = new List<string> { System.Globalization.CultureInfo.CurrentCulture.ToString() };
-            var monitoringRuleModel = UtilsMonitoringAdvanced.CreateMonitoringRuleModelFromRule(monitoringRule, lst);
+            var cultures = new List<string> { System.Globalization.CultureInfo.CurrentCulture.ToString() };
+            var monitoringRuleModel = UtilsMonitoringAdvanced.CreateMonitoringRuleModelFromRule(monitoringRule, cultures);
             // The alert is passed through so the conditions table can show the values that fired;
             // it may be null.
             var conditionsHtml = HtmlGenerator.GenerateTableForConditionsTrigger(monitoringRule.ConditionTriggers, monitoringRuleModel, alert);
@@ -155,8 +155,8 @@ namespace Miletia.Manager.AutomaticPolicies.Tools
             var alertSeverity = monitoringRule.AlertLevel.StoredName();
             var agentMacAddress = incident.Agent.MacAddress;
 
-            var lst = new List<string> { CultureInfo.CurrentCulture.ToString() };
-            var monitoringRuleModel = UtilsMonitoringAdvanced.CreateMonitoringRuleModelFromRule(monitoringRule, lst);
+            var cultures = new List<string> { CultureInfo.CurrentCulture.ToString() };
+            var monitoringRuleModel = UtilsMonitoringAdvanced.CreateMonitoringRuleModelFromRule(monitoringRule, cultures);
             var conditionsHtml = HtmlGenerator.GenerateTableForConditionsTrigger(monitoringRule.ConditionTriggers, monitoringRuleModel, null);
             var incidentLink = HtmlGenerator.GenerateManagerLink(url + "/#/Monitoring/IncidentManagement/?incidentId=" + incident.Id, "Go to the Incident");
 
