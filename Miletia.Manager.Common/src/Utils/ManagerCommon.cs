@@ -188,28 +188,28 @@ namespace Miletia.Manager.Common.Utils
         /// <returns></returns>
         public static bool IsAgentOnline(DateTime lastPulse, int pulseDelay, string agentVersion)
         {
-            bool ok = false;
+            bool isOnline = false;
 
             // A null or empty agent version always reports offline, whatever the last pulse.
             if (!string.IsNullOrEmpty(agentVersion))
             {
-                Version v = null;
+                Version version = null;
 
-                if (Version.TryParse(agentVersion, out v) &&
-                    v != null &&
-                    v.CompareTo(new Version(2, 6, 1, 0)) >= 0)
+                if (Version.TryParse(agentVersion, out version) &&
+                    version != null &&
+                    version.CompareTo(new Version(2, 6, 1, 0)) >= 0)
                 {
-                    ok = DateTime.Now < lastPulse.Add(new TimeSpan(0, 0, pulseDelay + ((pulseDelay * 10) / 100) + 10));
+                    isOnline = DateTime.Now < lastPulse.Add(new TimeSpan(0, 0, pulseDelay + ((pulseDelay * 10) / 100) + 10));
                 }
                 else
                 {
                     // Older agents, or versions that do not parse, get only a flat 10 seconds:
                     // with pulseDelay 60 the deadline is lastPulse + 70 seconds.
-                    ok = DateTime.Now < lastPulse.Add(new TimeSpan(0, 0, pulseDelay + 10));
+                    isOnline = DateTime.Now < lastPulse.Add(new TimeSpan(0, 0, pulseDelay + 10));
                 }
             }
 
-            return ok;
+            return isOnline;
         }
         
         /// <summary>

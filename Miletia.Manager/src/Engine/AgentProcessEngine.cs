@@ -520,10 +520,10 @@ namespace Miletia.Manager.Engine
 
         private bool ParseAgentInformation(DaoTransaction transaction, AgentPoco agent, AgentInfo agentInfo, IList<object> objects)
         {
-            bool res = false;
+            bool allParsed = false;
             var wrapperParser = adapterFactory.GetManagerAdapter(agentInfo, transaction)
                         .Parser;
-            res = wrapperParser.Parse(agent, agentInfo);
+            allParsed = wrapperParser.Parse(agent, agentInfo);
 
             if (objects != null)
             {
@@ -531,11 +531,11 @@ namespace Miletia.Manager.Engine
                 {
                     if (!wrapperParser.Parse(agent, obj))
                     {
-                        res = false;
+                        allParsed = false;
                     }
                 }
             }
-            return res;
+            return allParsed;
         }
 
         #region Private methods
