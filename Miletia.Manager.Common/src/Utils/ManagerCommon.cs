@@ -595,7 +595,7 @@ namespace Miletia.Manager.Common.Utils
                 string[] split = property.Split('.');
                 for (int i = 0; i < split.Length; i++)
                 {
-                    string propertyI = split[i];
+                    string propertySegment = split[i];
                     // The first segment and the second-to-last segment start over from a new
                     // parameter of the current type; other segments chain onto the previous
                     // expression.
@@ -603,23 +603,23 @@ namespace Miletia.Manager.Common.Utils
 
                     if ((i == split.Length - 2) || i == 0)
                     {
-                        propertyToFilterExpression = Expression.Property(Expression.Parameter(currentType, parameter), propertyI);
+                        propertyToFilterExpression = Expression.Property(Expression.Parameter(currentType, parameter), propertySegment);
                         // For a generic enumerable inside a longer path, element 0 is taken
                         // through a List<object> indexer and converted to the element type.
                         if (propertyToFilterExpression.Type.IsEnumerable() && split.Length != 1)
                         {
-                            Type _enumerableType = typeof(List<object>);
-                            MethodCallExpression constantExpressionToFilter = Expression.Call((Expression.Convert(propertyToFilterExpression, _enumerableType)), _enumerableType.GetMethod("get_Item"), Expression.Constant(0));
-                            Type t = (propertyToFilterExpression.Type.GetGenericArguments())[0];
-                            propertyToFilterExpression = Expression.Convert(constantExpressionToFilter, t);
+                            Type listType = typeof(List<object>);
+                            MethodCallExpression firstItemExpression = Expression.Call((Expression.Convert(propertyToFilterExpression, listType)), listType.GetMethod("get_Item"), Expression.Constant(0));
+                            Type elementType = (propertyToFilterExpression.Type.GetGenericArguments())[0];
+                            propertyToFilterExpression = Expression.Convert(firstItemExpression, elementType);
                         }
                     }
                     else if (propertyToFilterExpression != null)
                     {
-                        propertyToFilterExpression = Expression.Property(propertyToFilterExpression, propertyI);
+                        propertyToFilterExpression = Expression.Property(propertyToFilterExpression, propertySegment);
                     }
 
-                    parameter = propertyI;
+                    parameter = propertySegment;
                 }
                 outValue = propertyToFilterExpression;
             }
