@@ -237,13 +237,13 @@ namespace Miletia.Controllers.Web.Common
             if (queryId > 0)
             {
                 // Load query from database
-                ReportingPoco p = this.daoFactory.CreateDaoReporting(Transaction).Get(queryId);
+                ReportingPoco reporting = this.daoFactory.CreateDaoReporting(Transaction).Get(queryId);
                 // Evicted so changes made to the query for this request are never flushed back on
                 // commit.
-                this.Transaction.Evict(p);
-                if (p != null && p.Query is ReportingQuery)
+                this.Transaction.Evict(reporting);
+                if (reporting != null && reporting.Query is ReportingQuery)
                 {
-                    query = p.Query as ReportingQuery;
+                    query = reporting.Query as ReportingQuery;
                 }
             }
             else
@@ -268,8 +268,8 @@ namespace Miletia.Controllers.Web.Common
                     IIdentity identity = User?.Identity;
                     if (identity != null && identity.IsAuthenticated)
                     {
-                        var c = this.HttpContext.GetSessionCookie();
-                        if (null != c && !string.IsNullOrWhiteSpace(c.Value) && _sessionManager.GetSessionId(identity.Name) == c.Value)
+                        var sessionCookie = this.HttpContext.GetSessionCookie();
+                        if (null != sessionCookie && !string.IsNullOrWhiteSpace(sessionCookie.Value) && _sessionManager.GetSessionId(identity.Name) == sessionCookie.Value)
                         {
                             // _daoUser is set in InitializeDaoObjects, so this getter relies on
                             // the transaction having been initialized first.
@@ -443,11 +443,11 @@ namespace Miletia.Controllers.Web.Common
             List<CommandPoco> commands = GetCurrentTaskWeb().Commands as List<CommandPoco>;
             if (commands != null)
             {
-                foreach (CommandPoco c in commands)
+                foreach (CommandPoco commandPoco in commands)
                 {
-                    if (c.Guid == webguid)
+                    if (commandPoco.Guid == webguid)
                     {
-                        command = c.BinaryCommand;
+                        command = commandPoco.BinaryCommand;
                         break;
                     }
                 }
@@ -502,7 +502,7 @@ namespace Miletia.Controllers.Web.Common
                     command.WebGuid = Guid.NewGuid();
                 }
 
-                CommandPoco c = new CommandPoco()
+                CommandPoco newCommandPoco = new CommandPoco()
                 {
                     BinaryCommand = command,
                     Guid = command.WebGuid,
@@ -510,19 +510,19 @@ namespace Miletia.Controllers.Web.Common
                 };
                 if (IsSingleView() && !addToQueueFromSingle)
                 {
-                    DaoAgent da = daoFactory.CreateDaoAgent(Transaction);
-                    TaskPoco t = new TaskPoco(c)
+                    DaoAgent daoAgent = daoFactory.CreateDaoAgent(Transaction);
+                    TaskPoco agentTask = new TaskPoco(newCommandPoco)
                     {
                         DateScheduled = Utils.GetPreciseDate(DateTime.UtcNow)
                     };
                     Guid agentIdentifier = GetCurrentAgentIdentifier();
-                    AgentPoco agent = da.Get(agentIdentifier);
-                    t.DateStop = t.DateScheduled.AddDays(1);
-                    using (Publisher pub = new Publisher(daoFactory, Transaction))
+                    AgentPoco agent = daoAgent.Get(agentIdentifier);
+                    agentTask.DateStop = agentTask.DateScheduled.AddDays(1);
+                    using (Publisher publisher = new Publisher(daoFactory, Transaction))
                     {
-                        pub.PublisherId = LoggedUser.Id;
-                        pub.PublisherType = PublisherType.User;
-                        pub.PublishTask(t, agent);
+                        publisher.PublisherId = LoggedUser.Id;
+                        publisher.PublisherType = PublisherType.User;
+                        publisher.PublishTask(agentTask, agent);
                     }
                 }
                 else
@@ -538,7 +538,7 @@ namespace Miletia.Controllers.Web.Common
                     if (add)
                     {
                         TaskPoco task = GetCurrentTaskWeb();
-                        task.Commands.Add(c);
+                        task.Commands.Add(newCommandPoco);
                         // The command right after an FTP update whose action is not Free is marked
                         // not linkable. The scan covers the whole task, so earlier commands may be
                         // flagged again.
@@ -635,11 +635,11 @@ namespace Miletia.Controllers.Web.Common
 
             task.Commands.Add(commandPoco);
 
-            using (Publisher pub = new Publisher(daoFactory, Transaction))
+            using (Publisher publisher = new Publisher(daoFactory, Transaction))
             {
-                pub.PublisherId = LoggedUser.Id;
-                pub.PublisherType = PublisherType.User;
-                pub.PublishTask(task, agents);
+                publisher.PublisherId = LoggedUser.Id;
+                publisher.PublisherType = PublisherType.User;
+                publisher.PublishTask(task, agents);
             }
         }
 
@@ -653,14 +653,14 @@ namespace Miletia.Controllers.Web.Common
             // Start is accepted only when the task has none yet; End only when there are more
             // Starts than Ends, so at most one open Start and no unmatched End.
             bool maintenance = false;
-            TaskPoco ct = GetCurrentTaskWeb();
-            int lstNumberStartPersistant = ct.Commands.Count(p => p.BinaryCommand.CommandGuid == Guid.Parse(StartPersistantModeCommand.GUID));
-            int lstNumberEndPersistant = ct.Commands.Count(p => p.BinaryCommand.CommandGuid == Guid.Parse(EndPersistantModeCommand.GUID));
-            if (lstNumberStartPersistant == 0 && command is StartPersistantModeCommand)
+            TaskPoco currentTask = GetCurrentTaskWeb();
+            int startCount = currentTask.Commands.Count(p => p.BinaryCommand.CommandGuid == Guid.Parse(StartPersistantModeCommand.GUID));
+            int endCount = currentTask.Commands.Count(p => p.BinaryCommand.CommandGuid == Guid.Parse(EndPersistantModeCommand.GUID));
+            if (startCount == 0 && command is StartPersistantModeCommand)
             {
                 maintenance = true;
             }
-            if (lstNumberStartPersistant > lstNumberEndPersistant && command is EndPersistantModeCommand)
+            if (startCount > endCount && command is EndPersistantModeCommand)
             {
                 maintenance = true;
             }
@@ -695,24 +695,24 @@ namespace Miletia.Controllers.Web.Common
             foreach (string file in context.Request.Files.AllKeys)
             {
 
-                HttpPostedFileBase hpf = context.Request.Files[file];
+                HttpPostedFileBase postedFile = context.Request.Files[file];
                 string path = context.Server.MapPath(string.Format("{0}Temp{0}", SysIOPath.DirectorySeparatorChar));
                 DirectoryInfo dir = new DirectoryInfo(path);
                 if (!dir.Exists)
                 {
                     dir.Create();
                 }
-                if (hpf != null)
+                if (postedFile != null)
                 {
-                    if (!string.IsNullOrEmpty(hpf.FileName))
+                    if (!string.IsNullOrEmpty(postedFile.FileName))
                     {
-                        FileInfo f = new FileInfo(hpf.FileName);
-                        string savedFileName = SysIOPath.Combine(path, f.Name);
-                        Logger.GetLogger(this).Debug("Upload file '{0}'", f.Name);
+                        FileInfo fileInfo = new FileInfo(postedFile.FileName);
+                        string savedFileName = SysIOPath.Combine(path, fileInfo.Name);
+                        Logger.GetLogger(this).Debug("Upload file '{0}'", fileInfo.Name);
                         Logger.GetLogger(this).Debug("Save file to {0}", savedFileName);
 
-                        hpf.SaveAs(savedFileName);
-                        uploadModel.Name = f.Name;
+                        postedFile.SaveAs(savedFileName);
+                        uploadModel.Name = fileInfo.Name;
                         if (HttpContext.Request.UrlReferrer != null)
                         {
                             string serverUrl = HttpContext.Request.UrlReferrer.ToString();
@@ -766,16 +766,16 @@ namespace Miletia.Controllers.Web.Common
             {
                 foreach (string filename in context.Request.Files.AllKeys)
                 {
-                    HttpPostedFileBase hpf = context.Request.Files[filename];
-                    if (hpf != null)
+                    HttpPostedFileBase postedFile = context.Request.Files[filename];
+                    if (postedFile != null)
                     {
                         if (agentFile)
                         {
-                            ProcessAgentHttpUpload(hpf.InputStream, idFile);
+                            ProcessAgentHttpUpload(postedFile.InputStream, idFile);
                         }
                         else
                         {
-                            ProcessHttpUpload(hpf.InputStream, idFile);
+                            ProcessHttpUpload(postedFile.InputStream, idFile);
                         }
                     }
                 }
@@ -802,35 +802,35 @@ namespace Miletia.Controllers.Web.Common
             if (file != null && file.Length > 0 && idFile != Guid.Empty)
             {
                 DaoFileManager dao = daoFactory.CreateDaoFileManager(this.Transaction);
-                FileManagerPoco p = dao.Get(idFile);
-                int requestManageRes = ManagerCommon.IsGranted(LoggedUser, p, true);
-                if (p != null && requestManageRes == 1)
+                FileManagerPoco fileManager = dao.Get(idFile);
+                int requestManageRes = ManagerCommon.IsGranted(LoggedUser, fileManager, true);
+                if (fileManager != null && requestManageRes == 1)
                 {
-                    if (p.Available == false)
+                    if (fileManager.Available == false)
                     {
                         string path = SysIOPath.Combine(DaoFileBase<FileBasePoco, int>.GetRepositoryFileFolder(), idFile.ToString());
-                        bool isComplete = ContinueHttpUpload(p, file, path);
+                        bool isComplete = ContinueHttpUpload(fileManager, file, path);
                         if (!isComplete)
                         {
-                            dao.Delete(p);
+                            dao.Delete(fileManager);
                         }
                         else
                         {
-                            dao.SaveOrUpdate(p);
+                            dao.SaveOrUpdate(fileManager);
                             // Automatic policies fire only once the last chunk completes the file;
                             // the clone and the initialized groups let the trigger data outlive
                             // the session.
-                            if (p.Available)
+                            if (fileManager.Available)
                             {
-                                NHibernateUtil.Initialize(p.GroupsGranted);
+                                NHibernateUtil.Initialize(fileManager.GroupsGranted);
                                 FileUploadedTriggerData trigger = new FileUploadedTriggerData
                                 {
-                                    File = (FileBasePoco)Utils.Clone(p)
+                                    File = (FileBasePoco)Utils.Clone(fileManager)
                                 };
-                                CommandPoco[] cpocos = AutomaticPoliciesEngine.PerformTriggerData(this.Transaction, trigger);
-                                if (cpocos != null)
+                                CommandPoco[] policyCommands = AutomaticPoliciesEngine.PerformTriggerData(this.Transaction, trigger);
+                                if (policyCommands != null)
                                 {
-                                    Publisher.PublishPoliciesCommands(this.Transaction, cpocos);
+                                    Publisher.PublishPoliciesCommands(this.Transaction, policyCommands);
                                 }
                             }
                         }
@@ -859,29 +859,29 @@ namespace Miletia.Controllers.Web.Common
                 using (var context = DaoContext.Create(this.daoFactory, this.Transaction))
                 {
                     DaoCustomFieldFile dao = context.Create<DaoCustomFieldFile>();
-                    CustomFieldFilePoco p = dao.GetCustomFieldFile(idFile);
+                    CustomFieldFilePoco customFieldFile = dao.GetCustomFieldFile(idFile);
                     var daoGroup = context.Create<DaoGroupManual>();
                     bool isAllow = true;
-                    if (p != null)
+                    if (customFieldFile != null)
                     {
-                        foreach (CustomFieldAgentPoco cf in p.CustomFieldsAgent)
+                        foreach (CustomFieldAgentPoco customFieldAgent in customFieldFile.CustomFieldsAgent)
                         {
-                            isAllow &= ScopeUtils.IsGrantedToAgent(LoggedUser, cf.Agent);
+                            isAllow &= ScopeUtils.IsGrantedToAgent(LoggedUser, customFieldAgent.Agent);
                         }
                     }
-                    if (p != null && isAllow)
+                    if (customFieldFile != null && isAllow)
                     {
-                        if (p.Available == false)
+                        if (customFieldFile.Available == false)
                         {
-                            string path = SysIOPath.Combine(DaoFileBase<FileBasePoco, int>.GetRepositoryFileFolder(), p.Guid.ToString());
-                            bool isComplete = ContinueHttpUpload(p, file, path);
+                            string path = SysIOPath.Combine(DaoFileBase<FileBasePoco, int>.GetRepositoryFileFolder(), customFieldFile.Guid.ToString());
+                            bool isComplete = ContinueHttpUpload(customFieldFile, file, path);
                             if (!isComplete)
                             {
-                                dao.Delete(p);
+                                dao.Delete(customFieldFile);
                             }
                             else
                             {
-                                dao.SaveOrUpdate(p);
+                                dao.SaveOrUpdate(customFieldFile);
                             }
                         }
                         else
@@ -1380,13 +1380,13 @@ namespace Miletia.Controllers.Web.Common
             }
             else if (filterContext.Exception is RedirectException)
             {
-                RedirectException lex = filterContext.Exception as RedirectException;
+                RedirectException redirectException = filterContext.Exception as RedirectException;
                 // Redirect exceptions are sent as status 500 with a JSON body naming the target;
                 // the client reads the body to navigate.
                 statusCode = 500;
                 filterContext.ExceptionHandled = true;
-                var s = JsonConvert.SerializeObject(new RedirectData { Target = lex.Target, Data = lex.TargetData });
-                filterContext.Result = Content(s, "application/json");
+                var redirectJson = JsonConvert.SerializeObject(new RedirectData { Target = redirectException.Target, Data = redirectException.TargetData });
+                filterContext.Result = Content(redirectJson, "application/json");
             }
 
             // Only handled exceptions get the Provider-Error-Type header and the computed status;
