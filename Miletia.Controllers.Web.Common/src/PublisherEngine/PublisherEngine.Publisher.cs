@@ -781,8 +781,8 @@ namespace PublisherEngine
                     triggerType == TriggerType.TaskFailedWithAgentUnpersistedTrigger
                     )
                 {
-                    var triggerCmddResponseDao = df.CreateDaoCommandResponse(transaction);
-                    var listCmdResponses = triggerCmddResponseDao.GetAllFromAgentAndTask(taskAssigned);
+                    var commandResponseDao = df.CreateDaoCommandResponse(transaction);
+                    var listCmdResponses = commandResponseDao.GetAllFromAgentAndTask(taskAssigned);
 
                     // For failure triggers each cloned command keeps only this agent's response,
                     // or a single null entry if none exists; SingleOrDefault throws if several
