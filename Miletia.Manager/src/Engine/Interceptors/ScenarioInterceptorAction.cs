@@ -51,38 +51,38 @@ namespace Miletia.Manager.Engine.Interceptors
                 DaoRecipe daoRecipe = daoContext.Create<DaoRecipe>();
                 RecipePoco recipePoco = daoRecipe.Get(_recipeId);
 
-                CommandPoco[] commandPoco = null;
+                CommandPoco[] policyCommands = null;
 
                 // Does nothing when the recipe is missing or has no trigger or action settings.
                 // Trigger types other than the two cases below publish nothing.
                 if (recipePoco != null && recipePoco.TriggerSetting != null && recipePoco.ActionsSetting != null)
                 {
-                    var actType = (TriggerType)recipePoco.TriggerSetting.TypeTrigActSetting;
+                    var triggerType = (TriggerType)recipePoco.TriggerSetting.TypeTrigActSetting;
 
-                    switch (actType)
+                    switch (triggerType)
                     {
                         case TriggerType.AgentInGroup:
-                            AgentInGroupTriggerData td = ((AgentInGroupTrigger)recipePoco.TriggerSetting.Settings).RunOnce(daoContext.Transaction, recipePoco.Id);
+                            AgentInGroupTriggerData agentInGroupTriggerData = ((AgentInGroupTrigger)recipePoco.TriggerSetting.Settings).RunOnce(daoContext.Transaction, recipePoco.Id);
 
-                            if (td != null)
+                            if (agentInGroupTriggerData != null)
                             {
-                                commandPoco = AutomaticPoliciesEngine.PerformTriggerData(daoContext.Transaction, td, recipePoco.Id);
+                                policyCommands = AutomaticPoliciesEngine.PerformTriggerData(daoContext.Transaction, agentInGroupTriggerData, recipePoco.Id);
                             }
                             break;
 
                         case TriggerType.AgentChanged:
-                            MultipleAgentChangedTriggerData mcstd = ((AgentChangedTrigger)recipePoco.TriggerSetting.Settings).RunOnce(daoContext.Transaction, recipePoco.Id);
+                            MultipleAgentChangedTriggerData agentChangedTriggerData = ((AgentChangedTrigger)recipePoco.TriggerSetting.Settings).RunOnce(daoContext.Transaction, recipePoco.Id);
 
-                            if (mcstd != null)
+                            if (agentChangedTriggerData != null)
                             {
-                                commandPoco = AutomaticPoliciesEngine.PerformTriggerData(daoContext.Transaction, mcstd, recipePoco.Id);
+                                policyCommands = AutomaticPoliciesEngine.PerformTriggerData(daoContext.Transaction, agentChangedTriggerData, recipePoco.Id);
                             }
                             break;
                     }
 
-                    if (commandPoco != null)
+                    if (policyCommands != null)
                     {
-                        Publisher.PublishPoliciesCommands(daoContext.Transaction, commandPoco);
+                        Publisher.PublishPoliciesCommands(daoContext.Transaction, policyCommands);
                     }
                 }
             }
