@@ -133,36 +133,36 @@ namespace Miletia.Controllers.Web.Common
             var alertList = daoMonitoringRule.GetAllPerfRuleFromAgent(agent);
             // A rule matches the type only if every one of its condition triggers is on that
             // property. A rule without triggers matches every type.
-            var monitorulelist = alertList.Where(rule => rule.ConditionTriggers.All(x => x.Property == type)).ToList();
-            MonitoringRulePoco res = null;
-            if (monitorulelist.Count > 0)
+            var matchingRules = alertList.Where(rule => rule.ConditionTriggers.All(x => x.Property == type)).ToList();
+            MonitoringRulePoco monitoringRule = null;
+            if (matchingRules.Count > 0)
             {
                 // A rule is reused only while it is not flagged Removed and is still inside its
                 // window of `time` minutes from DateStart. For example, DateStart 10:00 with time
                 // 30 keeps it valid until 10:30; at 10:30 or later, a new rule is created.
-                res = monitorulelist.FirstOrDefault(x => x.DateStart.AddMinutes(time).CompareTo(DateTime.Now) > 0 && !x.Removed);
-                if (res == null)
+                monitoringRule = matchingRules.FirstOrDefault(x => x.DateStart.AddMinutes(time).CompareTo(DateTime.Now) > 0 && !x.Removed);
+                if (monitoringRule == null)
                 {
                     // When no rule is currently valid, a removal is published for every matching
                     // rule, including ones already flagged Removed. A fresh rule is then created
                     // below.
-                    foreach (var r in monitorulelist)
+                    foreach (var matchingRule in matchingRules)
                     {
-                        RemoveRule(r.Guid.ToString());                        
+                        RemoveRule(matchingRule.Guid.ToString());                        
                     }
                 }
             }
 
-            if (res == null)
+            if (monitoringRule == null)
             {
                 var agents = new List<AgentPoco>{agent};
-                res = CreateRuleMonitoring(agent, type, alertTime, frequencyAlert);
-                PublishAddRule(agents, res);
+                monitoringRule = CreateRuleMonitoring(agent, type, alertTime, frequencyAlert);
+                PublishAddRule(agents, monitoringRule);
             }
 
-            // res is never null here, because a new rule is created and published whenever no
-            // valid one was found.
-            return res.Guid.ToString();            
+            // monitoringRule is never null here, because a new rule is created and published whenever
+            // no valid one was found.
+            return monitoringRule.Guid.ToString();            
         }
 
         /// <summary>
@@ -221,27 +221,27 @@ namespace Miletia.Controllers.Web.Common
 
         private void PublishAddRule(List<AgentPoco> agentPocos, MonitoringRulePoco monitoringRulePoco)
         {
-            IList<MonitorRule> monitoringRuleCommands = new List<MonitorRule>();           
+            IList<MonitorRule> monitorRules = new List<MonitorRule>();           
             var taskMonitoringRule = new TaskPoco();
             IList<ConditionTrigger> listCond = new List<ConditionTrigger>();
             // Only condition triggers not flagged Removed are sent to the agent, copied into the
             // agent-side ConditionTrigger shape.
-            foreach (var c in monitoringRulePoco.ConditionTriggers.Where(x => !x.Removed))
+            foreach (var conditionTrigger in monitoringRulePoco.ConditionTriggers.Where(x => !x.Removed))
             {
                 var cond = new ConditionTrigger()
                 {
-                    Guid = c.Guid, 
-                    OperatorTrigger = c.Operator, 
-                    ParamsTrigger = c.Params, 
-                    PropertyTrigger = c.Property, 
-                    ValueTrigger = c.Value,
-                    InvertTrigger = c.Invert,
-                    NbOfCheckingTrigger = c.NbOfCheckingTrigger
+                    Guid = conditionTrigger.Guid, 
+                    OperatorTrigger = conditionTrigger.Operator, 
+                    ParamsTrigger = conditionTrigger.Params, 
+                    PropertyTrigger = conditionTrigger.Property, 
+                    ValueTrigger = conditionTrigger.Value,
+                    InvertTrigger = conditionTrigger.Invert,
+                    NbOfCheckingTrigger = conditionTrigger.NbOfCheckingTrigger
                 };
                 listCond.Add(cond);
             }
 
-            monitoringRuleCommands.Add(
+            monitorRules.Add(
                 new MonitorRule {
                     Name = monitoringRulePoco.Name, 
                     Enable = monitoringRulePoco.Enabled, 
@@ -259,7 +259,7 @@ namespace Miletia.Controllers.Web.Common
                                             Model = new MonitoringRuleModel
                                                         {
                                                             Actions = MonitoringRuleActions.AddRule,
-                                                            MonitorRules = monitoringRuleCommands
+                                                            MonitorRules = monitorRules
                                                         }
                                            },
                                         CommandType =
@@ -342,12 +342,12 @@ namespace Miletia.Controllers.Web.Common
 
         private void PublishRemoveRule(List<AgentPoco> agentPocos, MonitoringRulePoco monitoringRulePoco, int timeToRemove)
         {
-            IList<MonitorRule> monitoringRuleCommands = new List<MonitorRule>();
+            IList<MonitorRule> monitorRules = new List<MonitorRule>();
             var taskMonitoringRule = new TaskPoco();
             
                 // A removal carries only the identity fields: Guid, Md5Hash and TypeAlert. No
                 // triggers or schedule are sent.
-                monitoringRuleCommands.Add(
+                monitorRules.Add(
                     new MonitorRule
                     {                        
                         Guid = monitoringRulePoco.Guid,
@@ -361,7 +361,7 @@ namespace Miletia.Controllers.Web.Common
                     Model = new MonitoringRuleModel
                     {
                         Actions = MonitoringRuleActions.RemoveRule,
-                        MonitorRules = monitoringRuleCommands
+                        MonitorRules = monitorRules
                     }
                 },
                 CommandType =
