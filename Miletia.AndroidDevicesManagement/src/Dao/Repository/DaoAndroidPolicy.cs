@@ -70,7 +70,7 @@ namespace Miletia.AndroidDevicesManagement.Dao.Repository
             }
             // These variables stay null; they exist only so the lambdas below can name query
             // aliases and projection targets.
-            AndroidPolicyModel apm = null;
+            AndroidPolicyModel model = null;
             AndroidPolicyPoco policy = null;
             AndroidPolicyPoco androidPolicyDevicePoco = null;
             AndroidPolicyPoco androidPolicyEnrollmentTokenPoco = null;
@@ -191,18 +191,18 @@ namespace Miletia.AndroidDevicesManagement.Dao.Repository
 
             var queryGetValues = CriteriaTransformer.Clone(baseQuery)
                 .SetProjection(Projections.ProjectionList()
-                    .Add(Projections.Property(() => policy.Id).WithAlias(() => apm.Id))
-                    .Add(Projections.Property(() => policy.Name).WithAlias(() => apm.Name))
-                    .Add(Projections.Property(() => androidPolicyEnterprisePoco.DisplayName).WithAlias(() => apm.EnterpriseName))
-                    .Add(Projections.Property(() => policy.CreationDate).WithAlias(() => apm.CreationDate))
-                    .Add(Projections.Property(() => policy.DisplayName).WithAlias(() => apm.DisplayName))
-                    .Add(Projections.Property(() => policy.Description).WithAlias(() => apm.Description))
-                    .Add(Projections.SubQuery(enrollmentTokenCountQuery).WithAlias(() => apm.EnrollmentTokens))
-                    .Add(Projections.SubQuery(deviceCountQuery).WithAlias(() => apm.Devices))
-                    .Add(Projections.SubQuery(assignedDeviceCountQuery).WithAlias(() => apm.TotalDevices))
-                    .Add(Projections.Property(() => policy.CanBeDeleted).WithAlias(() => apm.CanBeDeleted))
-                    .Add(countIfCurrentPolicyProjection.WithAlias(() => apm.IsCurrentPolicy))
-                    .Add(countIfNextPolicyProjection.WithAlias(() => apm.IsNextPolicy)));
+                    .Add(Projections.Property(() => policy.Id).WithAlias(() => model.Id))
+                    .Add(Projections.Property(() => policy.Name).WithAlias(() => model.Name))
+                    .Add(Projections.Property(() => androidPolicyEnterprisePoco.DisplayName).WithAlias(() => model.EnterpriseName))
+                    .Add(Projections.Property(() => policy.CreationDate).WithAlias(() => model.CreationDate))
+                    .Add(Projections.Property(() => policy.DisplayName).WithAlias(() => model.DisplayName))
+                    .Add(Projections.Property(() => policy.Description).WithAlias(() => model.Description))
+                    .Add(Projections.SubQuery(enrollmentTokenCountQuery).WithAlias(() => model.EnrollmentTokens))
+                    .Add(Projections.SubQuery(deviceCountQuery).WithAlias(() => model.Devices))
+                    .Add(Projections.SubQuery(assignedDeviceCountQuery).WithAlias(() => model.TotalDevices))
+                    .Add(Projections.Property(() => policy.CanBeDeleted).WithAlias(() => model.CanBeDeleted))
+                    .Add(countIfCurrentPolicyProjection.WithAlias(() => model.IsCurrentPolicy))
+                    .Add(countIfNextPolicyProjection.WithAlias(() => model.IsNextPolicy)));
 
             // Id is the tie-breaker after the chosen sort column, so rows with equal values keep a
             // stable order across pages.
