@@ -3125,7 +3125,7 @@ namespace Miletia.AndroidDevicesManagement
             }
 
             var applicationTitle = Localization.Instance["Header_Manager"];
-            var stringUrlHttp = ManagerUtils.GetExternalHttpsAddress(null);
+            var externalHttpsAddress = ManagerUtils.GetExternalHttpsAddress(null);
             var parameters = new[]
             {
                 Localization.Instance["Mail_SentBy"],
@@ -3136,7 +3136,7 @@ namespace Miletia.AndroidDevicesManagement
                 androidEnrollmentTokenPoco.RawEnrollmentToken.Value,
                 Localization.Instance["AndroidDevicesManagement_EnrollDevice_Message_Choice_2"]
             };
-            var mailToSend = MailUtils.GetMailFromTemplate("provisioning-information", applicationTitle, stringUrlHttp, parameters);
+            var mailToSend = MailUtils.GetMailFromTemplate("provisioning-information", applicationTitle, externalHttpsAddress, parameters);
             // Recipients may be separated by commas, spaces or semicolons; empty entries are
             // skipped.
             foreach (var recipient in recipientsList.Split(new[] { ',', ' ', ';' }, StringSplitOptions.RemoveEmptyEntries))
