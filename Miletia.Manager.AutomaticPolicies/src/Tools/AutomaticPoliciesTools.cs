@@ -50,7 +50,7 @@ namespace Miletia.Manager.AutomaticPolicies.Tools
                 CustomFields = mailParameters.CustomFields?.Where(x => x > 0).ToArray()
             };
             actionSetting.Type = TypeSetting.Action;
-            actionSetting.TypeTrigActSetting = 0;
+            actionSetting.TypeTrigActSetting = (int)ActionType.Notification;
 
             // complete et renvoi la recette
             recipe.TriggerSetting = triggerSetting;
@@ -80,7 +80,7 @@ namespace Miletia.Manager.AutomaticPolicies.Tools
             // initialise l'action
             actionSetting.Settings = new SendNotificationAction {NotificationType = NotificationType.GLPI};
             actionSetting.Type = TypeSetting.Action;
-            actionSetting.TypeTrigActSetting = 0;
+            actionSetting.TypeTrigActSetting = (int)ActionType.Notification;
 
             // complete et renvoi la recette
             recipe.TriggerSetting = triggerSetting;
@@ -115,7 +115,7 @@ namespace Miletia.Manager.AutomaticPolicies.Tools
                 MailGroupsId = mailingLists
             };
             actionSetting.Type = TypeSetting.Action;
-            actionSetting.TypeTrigActSetting = 0;
+            actionSetting.TypeTrigActSetting = (int)ActionType.Notification;
 
             // complete et renvoi la recette
             recipe.TriggerSetting = triggerSetting;
@@ -156,7 +156,7 @@ namespace Miletia.Manager.AutomaticPolicies.Tools
             actionSetting.Type = TypeSetting.Action;
             // The attachment mail action is stored with action type 4, while the plain mail and
             // notification actions use 0.
-            actionSetting.TypeTrigActSetting = 4;
+            actionSetting.TypeTrigActSetting = (int)ActionType.NotificationWithAttachment;
 
             // complete et renvoi la recette
             recipe.TriggerSetting = triggerSetting;
@@ -222,7 +222,7 @@ namespace Miletia.Manager.AutomaticPolicies.Tools
             actionSendNotif.MailGroupsId = task.GroupNotification?.Split(';');
             actionSetting.Settings = actionSendNotif;
             actionSetting.Type = TypeSetting.Action;
-            actionSetting.TypeTrigActSetting = 0;
+            actionSetting.TypeTrigActSetting = (int)ActionType.Notification;
 
             recipe.TriggerSetting = triggerSetting;
             if (recipe.ActionsSetting == null)
@@ -249,7 +249,7 @@ namespace Miletia.Manager.AutomaticPolicies.Tools
 
             actionSetting.Settings = new SendNotificationAction { NotificationType = NotificationType.Mail, MailGroupsId = mailingLists };
             actionSetting.Type = TypeSetting.Action;
-            actionSetting.TypeTrigActSetting = 0;
+            actionSetting.TypeTrigActSetting = (int)ActionType.Notification;
 
             recipe.TriggerSetting = triggerSetting;
             if (recipe.ActionsSetting == null)
@@ -283,22 +283,22 @@ namespace Miletia.Manager.AutomaticPolicies.Tools
         /// </summary>
         public static TrigActSettingsPoco GetTrigHello()
         {
-            return new TrigActSettingsPoco { Settings =  new AgentHelloTrigger(), Type = TypeSetting.Trigger, TypeTrigActSetting =7};  
+            return new TrigActSettingsPoco { Settings =  new AgentHelloTrigger(), Type = TypeSetting.Trigger, TypeTrigActSetting =(int)TriggerType.AgentHello};  
         }
 
         public static TrigActSettingsPoco GetTrigEnrolled()
         {
-            return new TrigActSettingsPoco { Settings = new AgentEnrolledTrigger(), Type = TypeSetting.Trigger, TypeTrigActSetting = 8 };
+            return new TrigActSettingsPoco { Settings = new AgentEnrolledTrigger(), Type = TypeSetting.Trigger, TypeTrigActSetting = (int)TriggerType.AgentEnrolled };
         }
 
         public static TrigActSettingsPoco GetTrigAgentInGroup()
         {
-            return new TrigActSettingsPoco { Settings = new AgentInGroupTrigger(), Type = TypeSetting.Trigger, TypeTrigActSetting = 5 };
+            return new TrigActSettingsPoco { Settings = new AgentInGroupTrigger(), Type = TypeSetting.Trigger, TypeTrigActSetting = (int)TriggerType.AgentInGroup };
         }
 
         public static TrigActSettingsPoco GetTrigAgentChange(string value, string valueExpected, ExpressionCondition condition)
         {
-            return new TrigActSettingsPoco { Settings = new AgentChangedTrigger { ValueToWatch = value, ValueExpected = valueExpected, Condition = condition }, Type = TypeSetting.Trigger, TypeTrigActSetting = 6 };
+            return new TrigActSettingsPoco { Settings = new AgentChangedTrigger { ValueToWatch = value, ValueExpected = valueExpected, Condition = condition }, Type = TypeSetting.Trigger, TypeTrigActSetting = (int)TriggerType.AgentChanged };
         }
 
         /// <summary>
@@ -312,7 +312,7 @@ namespace Miletia.Manager.AutomaticPolicies.Tools
             action.TemplateId = id;
             result.Settings = action;
             result.Type = TypeSetting.Action;
-            result.TypeTrigActSetting = 2;
+            result.TypeTrigActSetting = (int)ActionType.PlayTemplate;
             result.TemplateId = id;
             return result;
         }
@@ -327,7 +327,7 @@ namespace Miletia.Manager.AutomaticPolicies.Tools
             action.RuleId = id;
             result.Settings = action;
             result.Type = TypeSetting.Action;
-            result.TypeTrigActSetting = 3;
+            result.TypeTrigActSetting = (int)ActionType.DeployRule;
             return result;
         }
 
@@ -341,7 +341,7 @@ namespace Miletia.Manager.AutomaticPolicies.Tools
             action.GroupId = id;
             result.Settings = action;
             result.Type = TypeSetting.Action;
-            result.TypeTrigActSetting = 1;
+            result.TypeTrigActSetting = (int)ActionType.MoveGroup;
             return result;
         }
 
@@ -363,7 +363,7 @@ namespace Miletia.Manager.AutomaticPolicies.Tools
             // initialise l'action
             actionSetting.Settings = new ExecuteTemplateAction { TemplateId = templateId };
             actionSetting.Type = TypeSetting.Action;
-            actionSetting.TypeTrigActSetting = 2;
+            actionSetting.TypeTrigActSetting = (int)ActionType.PlayTemplate;
             // The template id is kept on the action and on the row, as in GetActPlayTemplate.
             actionSetting.TemplateId = templateId;
 
