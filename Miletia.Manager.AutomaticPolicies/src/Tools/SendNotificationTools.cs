@@ -48,7 +48,7 @@ namespace Miletia.Manager.AutomaticPolicies.Tools
             // a null check, so a missing one throws NullReferenceException.
             var monitoringRule = incident.MonitoringRule;
 
-            var hd_manager = Localization.Instance["Header_Manager"];
+            var managerName = Localization.Instance["Header_Manager"];
             var url = ManagerUtils.GetExternalHttpsAddress();
 
             var ruleName = monitoringRule.Name;
@@ -106,7 +106,7 @@ namespace Miletia.Manager.AutomaticPolicies.Tools
 
             // A null result means the template could not be produced; the caller receives null and
             // no logo or attachment is added.
-            var mail = MailUtils.GetMailFromTemplate("incident-opened", hd_manager, url, args);
+            var mail = MailUtils.GetMailFromTemplate("incident-opened", managerName, url, args);
             if (mail == null)
             {
                 return null;
@@ -142,7 +142,7 @@ namespace Miletia.Manager.AutomaticPolicies.Tools
         {
             var monitoringRule = incident.MonitoringRule;
 
-            var hd_manager = Localization.Instance["Header_Manager"];
+            var managerName = Localization.Instance["Header_Manager"];
             var url = ManagerUtils.GetExternalHttpsAddress();
 
             var ruleName = monitoringRule.Name;
@@ -196,7 +196,7 @@ namespace Miletia.Manager.AutomaticPolicies.Tools
                     incidentLink
                 };
 
-            var mail = MailUtils.GetMailFromTemplate("incident-closed", hd_manager, url, args);
+            var mail = MailUtils.GetMailFromTemplate("incident-closed", managerName, url, args);
             if (mail != null)
             {
                 var logoId = @"Content\themes\" + OemConfiguration.Theme + @"\images\logo.png";
