@@ -804,8 +804,8 @@ namespace Miletia.Manager.Common.Utils
                         if (values.Length == 4)
                         {
                             //EventId
-                            var valueNumber = values[0];
-                            sb.AppendFormat("{0} <b>{1}</b>", Localization.Instance["Monitoring_cdt_eventId"], WebUtility.HtmlEncode(valueNumber));
+                            var eventId = values[0];
+                            sb.AppendFormat("{0} <b>{1}</b>", Localization.Instance["Monitoring_cdt_eventId"], WebUtility.HtmlEncode(eventId));
                             //Source
                             var valueSource = values[1];
                             if (!string.IsNullOrWhiteSpace(valueSource))
@@ -819,15 +819,15 @@ namespace Miletia.Manager.Common.Utils
                                 sb.Append(" - ");
                                 // The log and level parts become resource keys, so they must match
                                 // existing localization suffixes.
-                                var operatorLog = Localization.Instance["Monitoring_cdt_event" + values[2]];
-                                sb.AppendFormat("{0} <b>{1}</b>", Localization.Instance["Monitoring_cdt_eventLog"], WebUtility.HtmlEncode(operatorLog));
+                                var logName = Localization.Instance["Monitoring_cdt_event" + values[2]];
+                                sb.AppendFormat("{0} <b>{1}</b>", Localization.Instance["Monitoring_cdt_eventLog"], WebUtility.HtmlEncode(logName));
                             }
                             //EventLvl
                             if (!string.IsNullOrWhiteSpace(values[3]))
                             {
                                 sb.Append(" - ");
-                                var operatorLvl = Localization.Instance["Common_" + values[3]];
-                                sb.AppendFormat("{0} <b>{1}</b>", Localization.Instance["Monitoring_cdt_eventLvl"], WebUtility.HtmlEncode(operatorLvl));
+                                var levelName = Localization.Instance["Common_" + values[3]];
+                                sb.AppendFormat("{0} <b>{1}</b>", Localization.Instance["Monitoring_cdt_eventLvl"], WebUtility.HtmlEncode(levelName));
                             }
                         }
 
