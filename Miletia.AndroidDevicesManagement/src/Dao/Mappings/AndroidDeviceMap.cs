@@ -8,7 +8,7 @@ namespace Miletia.AndroidDevicesManagement.Dao.Mappings
     public class AndroidDeviceMap : ClassMap<AndroidDevicePoco>
     {
         public const string TABLE_NAME = "wp_android_devices";
-        private const string SUFFIXE = "android_devices";
+        private const string SUFFIX = "android_devices";
         internal const string EnterpriseId = "Enterprise_Id";
         internal const string PolicyId = "Policy_Id";
 

@@ -12,7 +12,7 @@ namespace Miletia.AndroidDevicesManagement.Dao.Mappings
     public class AndroidEnrollmentTokenMap : ClassMap<AndroidEnrollmentTokenPoco>
     {
         public const string TABLE_NAME = "wp_android_enrollment_tokens";
-        private const string SUFFIXE = "android_enrollment_tokens";
+        private const string SUFFIX = "android_enrollment_tokens";
 
         /// <summary>
         /// These key column names are shared with the policy and enterprise collections, so

@@ -13,7 +13,7 @@ namespace Miletia.AndroidDevicesManagement.Dao.Mappings
     public class AndroidEnterpriseMap : ClassMap<AndroidEnterprisePoco>
     {
         public const string TABLE_NAME = "wp_android_enterprises";
-        private const string SUFFIXE = "android_enterprises";
+        private const string SUFFIX = "android_enterprises";
 
         public AndroidEnterpriseMap()
         {

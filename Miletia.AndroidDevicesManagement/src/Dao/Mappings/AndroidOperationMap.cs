@@ -12,7 +12,7 @@ namespace Miletia.AndroidDevicesManagement.Dao.Mappings
     public class AndroidOperationMap : ClassMap<AndroidOperationPoco>
     {
         public const string TABLE_NAME = "wp_android_operations";
-        private const string SUFFIXE = "android_operations";
+        private const string SUFFIX = "android_operations";
 
         internal const string DeviceId = "Device_Id";
 

@@ -12,7 +12,7 @@ namespace Miletia.AndroidDevicesManagement.Dao.Mappings
     public class AndroidPolicyMap : ClassMap<AndroidPolicyPoco>
     {
         public const string TABLE_NAME = "wp_android_policies";
-        private const string SUFFIXE = "android_policies";
+        private const string SUFFIX = "android_policies";
 
         internal const string EnterpriseId = "Enterprise_Id";
 

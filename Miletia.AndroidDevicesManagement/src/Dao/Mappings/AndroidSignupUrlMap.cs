@@ -12,7 +12,7 @@ namespace Miletia.AndroidDevicesManagement.Dao.Mappings
     public class AndroidSignupUrlMap : ClassMap<AndroidSignupUrlPoco>
     {
         public const string TABLE_NAME = "wp_android_signupurls";
-        private const string SUFFIXE = "android_signupurls";
+        private const string SUFFIX = "android_signupurls";
 
         public AndroidSignupUrlMap()
         {
