@@ -1109,7 +1109,7 @@ namespace Miletia.Web.Manager.Controllers
             {
                 WizardPage page = null;
 
-                string text = string.Empty;
+                string description = string.Empty;
 
                 string select = string.Empty;
 
@@ -1123,22 +1123,22 @@ namespace Miletia.Web.Manager.Controllers
                             remove = true;
                         }
                         select = "Automatic_Policy_TriggerDeviceEnrollment";
-                        text = "Automatic_Policy_Trigger_Enrollment_Description";
+                        description = "Automatic_Policy_Trigger_Enrollment_Description";
                         break;
 
                     case TriggerType.TriggerDeviceAgentInGroup:
                         select = "Automatic_Policy_TriggerDeviceAgentInGroup";
-                        text = "Automatic_Policy_Trigger_MoveDeviceInGroup_Description";
+                        description = "Automatic_Policy_Trigger_MoveDeviceInGroup_Description";
                         break;
 
                     case TriggerType.TriggerDeviceInventory:
                         select = "Automatic_Policy_TriggerDeviceInventory";
-                        text = "Automatic_Policy_Trigger_InventoryChange_Description";
+                        description = "Automatic_Policy_Trigger_InventoryChange_Description";
                         break;
 
                     case TriggerType.TriggerDeviceStart:
                         select = "Automatic_Policy_TriggerDeviceStart";
-                        text = "Automatic_Policy_Trigger_DeviceStart_Description";
+                        description = "Automatic_Policy_Trigger_DeviceStart_Description";
                         break;
                 }
 
@@ -1151,7 +1151,7 @@ namespace Miletia.Web.Manager.Controllers
                         wizardSelectField.SelectElements.Add(deploy);
                     }
 
-                    wizardSelectField.NextPages.Add(new WizardPageConditions(page, ((int)type).ToString(), text));
+                    wizardSelectField.NextPages.Add(new WizardPageConditions(page, ((int)type).ToString(), description));
                 }
             }
 
@@ -1183,7 +1183,7 @@ namespace Miletia.Web.Manager.Controllers
             {
                 WizardPage page = null;
 
-                string text = string.Empty;
+                string description = string.Empty;
 
                 string select = string.Empty;
 
@@ -1199,24 +1199,24 @@ namespace Miletia.Web.Manager.Controllers
                         }
 
                         select = "Automatic_Policy_TriggerDeviceEnrollment";
-                        text = "Automatic_Policy_Trigger_Enrollment_Description";
+                        description = "Automatic_Policy_Trigger_Enrollment_Description";
                         break;
 
                     case TriggerType.TriggerDeviceAgentInGroup:
                         select = "Automatic_Policy_TriggerDeviceAgentInGroup";
-                        text = "Automatic_Policy_Trigger_MoveDeviceInGroup_Description";
+                        description = "Automatic_Policy_Trigger_MoveDeviceInGroup_Description";
                         page = AutomaticPolicyControllerUtils.WizardTriggerAgentInGroup();
                         break;
 
                     case TriggerType.TriggerDeviceInventory:
                         select = "Automatic_Policy_TriggerDeviceInventory";
-                        text = "Automatic_Policy_Trigger_InventoryChange_Description";
+                        description = "Automatic_Policy_Trigger_InventoryChange_Description";
                         page = AutomaticPolicyControllerUtils.WizardTriggerAgentChange();
                         break;
 
                     case TriggerType.TriggerDeviceStart:
                         select = "Automatic_Policy_TriggerDeviceStart";
-                        text = "Automatic_Policy_Trigger_DeviceStart_Description";
+                        description = "Automatic_Policy_Trigger_DeviceStart_Description";
                         break;
                 }
 
@@ -1229,7 +1229,7 @@ namespace Miletia.Web.Manager.Controllers
                         wizardSelectField.SelectElements.Add(deploy);
                     }
 
-                    wizardSelectField.NextPages.Add(new WizardPageConditions(page, ((int)type).ToString(), text));
+                    wizardSelectField.NextPages.Add(new WizardPageConditions(page, ((int)type).ToString(), description));
                 }
             }
 
@@ -1262,7 +1262,7 @@ namespace Miletia.Web.Manager.Controllers
             {
                 string select = string.Empty;
 
-                string text = string.Empty;
+                string description = string.Empty;
 
                 WizardPage page = null;
 
@@ -1277,7 +1277,7 @@ namespace Miletia.Web.Manager.Controllers
                         }
 
                         page = AutomaticPolicyControllerUtils.WizardPageActionDeployRule();
-                        text = "Automatic_Policy_Action_DeployRule_Description";
+                        description = "Automatic_Policy_Action_DeployRule_Description";
                         select = "Automatic_Policy_Action_DeployRule";
                         break;
 
@@ -1286,7 +1286,7 @@ namespace Miletia.Web.Manager.Controllers
                         {
                             remove = true;
                         }
-                        text = "Automatic_Policy_Action_MoveGroup_Description";
+                        description = "Automatic_Policy_Action_MoveGroup_Description";
                         select = "Automatic_Policy_Action_MoveToGroup";
                         page = AutomaticPolicyControllerUtils.WizardPageActionMoveGroup();
                         break;
@@ -1297,7 +1297,7 @@ namespace Miletia.Web.Manager.Controllers
                             remove = true;
                         }
 
-                        text = "Automatic_Policy_Action_Notification_Description";
+                        description = "Automatic_Policy_Action_Notification_Description";
                         select = "Automatic_Policy_Action_Notification";
                         page = AutomaticPolicyControllerUtils.WizardPageActionSendNotification();
                         break;
@@ -1307,13 +1307,13 @@ namespace Miletia.Web.Manager.Controllers
                         {
                             remove = true;
                         }
-                        text = "Automatic_Policy_Action_PlayTemplate_Description";
+                        description = "Automatic_Policy_Action_PlayTemplate_Description";
                         select = "Automatic_Policy_Action_PlayTemplate";
                         page = AutomaticPolicyControllerUtils.WizardPageActionPlayTemplate();
                         break;
 
                     case ActionType.RefreshInventory:
-                        text = "Automatic_Policy_Action_RefreshInventory_Description";
+                        description = "Automatic_Policy_Action_RefreshInventory_Description";
                         select = "Automatic_Policy_Action_RefreshInventory";
                         break;
                 }
@@ -1329,12 +1329,12 @@ namespace Miletia.Web.Manager.Controllers
 
                     if (page != null)
                     {
-                        wizardSelectField.NextPages.Add(new WizardPageConditions(page, ((int)type).ToString(), text));
+                        wizardSelectField.NextPages.Add(new WizardPageConditions(page, ((int)type).ToString(), description));
                         page.ShowInputValues.Add(new SelectListWizardItem() { Text = "Automatic_Policy_Action_InputValue", Value = "type" });
                     }
                     else
                     {
-                        wizardSelectField.NextPages.Add(new WizardPageConditions(null, ((int)type).ToString(), text));
+                        wizardSelectField.NextPages.Add(new WizardPageConditions(null, ((int)type).ToString(), description));
                     }
                 }
             }
