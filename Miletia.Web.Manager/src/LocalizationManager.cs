@@ -50,10 +50,10 @@ namespace Miletia.Web.Manager
 			var transaction = _daoFactory.CreateDaoTransaction();
 			transaction.Begin(false);
 			var daoLocalization = _daoFactory.CreateDaoLocalization(transaction);
-			foreach (var tmp in daoLocalization.GetByCulture(culture))
+			foreach (var localization in daoLocalization.GetByCulture(culture))
 			{
 				// Add throws if the culture returns the same ItemKey twice.
-				dico.Add(tmp.ItemKey, tmp.ItemValue);
+				dico.Add(localization.ItemKey, localization.ItemValue);
 			}
 			transaction.CloseSession();
 			return dico;
@@ -75,19 +75,19 @@ namespace Miletia.Web.Manager
 
 			// A null culture falls back to "en".
 			var language               = cultureInfo?.TwoLetterISOLanguageName ?? "en";
-			var daoLocalizationRemoval = _daoFactory.CreateDaoLocalization(daoTransaction);
+			var daoLocalization = _daoFactory.CreateDaoLocalization(daoTransaction);
 
-			foreach (var tmp in _tagsKeys)
+			foreach (var tagKey in _tagsKeys)
 			{
-				var loc = daoLocalizationRemoval.GetByKey(tmp, language);
+				var storedLocalization = daoLocalization.GetByKey(tagKey, language);
 				// A stored entry for the tag wins. Otherwise the in-memory localization is used.
-				if (loc != null && !string.IsNullOrWhiteSpace(loc.ItemKey))
+				if (storedLocalization != null && !string.IsNullOrWhiteSpace(storedLocalization.ItemKey))
 				{
-					result.Add(tmp, loc.ItemValue);
+					result.Add(tagKey, storedLocalization.ItemValue);
 				}
 				else
 				{
-					result.Add(tmp, this[tmp]);
+					result.Add(tagKey, this[tagKey]);
 				}
 			}
 

@@ -154,10 +154,10 @@ namespace Miletia.Web.Manager.Handlers
          Logger.GetLogger( this ).Debug("Begin execute Handler method RemoveAgent");
          if (packet != null && packet.AgentIdentifier != Guid.Empty )
          {
-            Guid tmp;
+            Guid parsedGuid;
             // A guid sent as a string is accepted and normalised to a Guid.
-            if (!(packet.Object is Guid) && packet.Object is string && Guid.TryParse(packet.Object.ToString(), out tmp))
-               packet.Object = tmp;
+            if (!(packet.Object is Guid) && packet.Object is string && Guid.TryParse(packet.Object.ToString(), out parsedGuid))
+               packet.Object = parsedGuid;
 
             // A payload that is neither a Guid nor a parseable string returns false.
             if (packet.Object is Guid)

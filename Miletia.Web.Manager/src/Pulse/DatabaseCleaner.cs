@@ -457,7 +457,7 @@ namespace Miletia.Web.Manager.Pulse
         {
             var cleanDetails = new CleanNotificationDetails { DeleteSuccess = false };
 
-            var p = DateTime.Now;
+            var dateTimeBegin = DateTime.Now;
 
             using (var context = DaoContext.Create(_daoFactory, daoTransaction))
             {
@@ -481,7 +481,7 @@ namespace Miletia.Web.Manager.Pulse
                 }
             }
 
-            TimeSpan elapsedTime = DateTime.Now - p;
+            TimeSpan elapsedTime = DateTime.Now - dateTimeBegin;
 
             cleanDetails.ElapsedTime = elapsedTime;
 
