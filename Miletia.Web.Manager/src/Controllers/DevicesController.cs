@@ -602,12 +602,12 @@ namespace Miletia.Web.Manager.Controllers
 
                 if (filters != null)
                 {
-                    foreach (var f in filters)
+                    foreach (var propertyFilter in filters)
                     {
-                        var tmp = f.Split('=');
-                        if (tmp.Length == 2)
+                        var propertyAndValue = propertyFilter.Split('=');
+                        if (propertyAndValue.Length == 2)
                         {
-                            queryBuilder.AddFilter(new QueryValueFilter { Property = tmp[0], Value = tmp[1] });
+                            queryBuilder.AddFilter(new QueryValueFilter { Property = propertyAndValue[0], Value = propertyAndValue[1] });
                         }
                     }
                 }
@@ -625,12 +625,12 @@ namespace Miletia.Web.Manager.Controllers
 
                 if (filters != null)
                 {
-                    foreach (var f in filters)
+                    foreach (var propertyFilter in filters)
                     {
-                        var tmp = f.Split('=');
-                        if (tmp.Length == 2)
+                        var propertyAndValue = propertyFilter.Split('=');
+                        if (propertyAndValue.Length == 2)
                         {
-                            queryBuilder.AddFilter(new QueryValueFilter { Property = tmp[0], Value = tmp[1] });
+                            queryBuilder.AddFilter(new QueryValueFilter { Property = propertyAndValue[0], Value = propertyAndValue[1] });
                         }
                     }
                 }

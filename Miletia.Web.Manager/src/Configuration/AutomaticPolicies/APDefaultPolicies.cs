@@ -62,8 +62,8 @@ namespace Miletia.Web.Manager.Configuration.AutomaticPolicies {
 			var rule = this.daoFactory.CreateDaoMonitoringRule(daoTransaction).Get(ruleGuid);
 			if (rule != null) {
 				foreach (var recipe in this.daoFactory.CreateDaoRecipe(this.daoTransaction).GetAllWithDeployRule()) {
-					var r = (recipe.ActionSetting.Settings as DeployRuleAction);
-					if (r != null && r.RuleId == rule.Id) {
+					var deployRuleAction = (recipe.ActionSetting.Settings as DeployRuleAction);
+					if (deployRuleAction != null && deployRuleAction.RuleId == rule.Id) {
 						exist = true;
 						break;
 					}
@@ -102,8 +102,8 @@ namespace Miletia.Web.Manager.Configuration.AutomaticPolicies {
 				var daoRecipe = this.daoFactory.CreateDaoRecipe(this.daoTransaction);
 				foreach (var recipe in daoRecipe.GetAllWithDeployRule()) {
 					if (recipe.Hidden) {
-						var r = (recipe.ActionSetting.Settings as DeployRuleAction);
-						if (r != null && r.RuleId == rule.Id) {
+						var deployRuleAction = (recipe.ActionSetting.Settings as DeployRuleAction);
+						if (deployRuleAction != null && deployRuleAction.RuleId == rule.Id) {
 							daoRecipe.Delete(recipe);
 							break;
 						}
