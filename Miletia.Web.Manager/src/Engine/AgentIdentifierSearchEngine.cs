@@ -746,12 +746,12 @@ namespace Miletia.Web.Manager.Engine
         /// </summary>
         public void RunAutoDiagnostic()
         {
-            var poList = _daoAgentIdentity.GetFailures();
+            var failedIdentities = _daoAgentIdentity.GetFailures();
 
-            foreach (var po in poList) {
-                var agentIdentity = po.ExtractAgentIdentity();
-                var pos = _daoAgentIdentity.GetAllMatchingTo(agentIdentity);
-                var matchableAgentIdentities = pos != null ? pos.Select(x => x.ExtractAgentIdentity()).ToArray() : null;
+            foreach (var failedIdentity in failedIdentities) {
+                var agentIdentity = failedIdentity.ExtractAgentIdentity();
+                var matchingIdentities = _daoAgentIdentity.GetAllMatchingTo(agentIdentity);
+                var matchableAgentIdentities = matchingIdentities != null ? matchingIdentities.Select(x => x.ExtractAgentIdentity()).ToArray() : null;
 
                 AgentIdentityPoco identityPocoToSave = null;
                 var recalculate = false;
@@ -820,19 +820,19 @@ namespace Miletia.Web.Manager.Engine
                         {
                             var ids = identifier as Guid[];
 
-                            // These two branches change po directly but leave result empty, so the
+                            // These two branches change failedIdentity directly but leave result empty, so the
                             // write block below skips them; the change reaches the database only
                             // through the session, if at all.
                             if (ids == null || ids.Length == 0) {
-                                po.Failure = false;
-                                po.Matches.Clear();
+                                failedIdentity.Failure = false;
+                                failedIdentity.Matches.Clear();
                             }
                             else if (ids.Length != 0) {
-                                po.Failure = true;
-                                po.Matches.Clear();
+                                failedIdentity.Failure = true;
+                                failedIdentity.Matches.Clear();
 
-                                foreach (var indentityPoco in _daoAgentIdentity.Get(ids)) {
-                                    po.Matches.Add(indentityPoco);
+                                foreach (var matchedIdentity in _daoAgentIdentity.Get(ids)) {
+                                    failedIdentity.Matches.Add(matchedIdentity);
                                 }
                             }
                         }
@@ -841,7 +841,7 @@ namespace Miletia.Web.Manager.Engine
                 else {
                     // With no candidates left the identity is cleared, but result is still empty
                     // here, so the guarded update below is not run for it.
-                    identityPocoToSave = po;
+                    identityPocoToSave = failedIdentity;
                     identityPocoToSave.Failure = false;
                     identityPocoToSave.Matches.Clear();
                 }
