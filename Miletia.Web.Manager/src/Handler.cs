@@ -192,9 +192,9 @@ namespace Miletia.Web.Manager
 						// null or empty payload throws.
 						if (wrapper.Revision == "rev-1")
 						{
-							var wme  = (WrapperMulti) wrapper.Object;
-							if (wme == null || wme.Count == 0) { throw new System.IO.InvalidDataException("The wrapper object does not contains expected data !"); }
-							var last = wme.Last();
+							var wrapperMulti = (WrapperMulti) wrapper.Object;
+							if (wrapperMulti == null || wrapperMulti.Count == 0) { throw new System.IO.InvalidDataException("The wrapper object does not contains expected data !"); }
+							var last = wrapperMulti.Last();
 							processingCommand = last is bool && (bool) last;
 						}
 						else if (wrapper.Revision == "rev-2")

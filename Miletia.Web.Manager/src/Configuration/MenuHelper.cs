@@ -242,16 +242,16 @@ namespace Miletia.Web.Manager.Configuration {
 		private static void AddBreadCrumbIcons(IDictionary<string, string> breadCrumb, MenuGroup menuGroup, string icon = null) {
 			if (menuGroup != null) {
 				// A group without an icon inherits the icon passed down from its parent group.
-				var val = menuGroup.Icon ?? icon;
+				var groupIcon = menuGroup.Icon ?? icon;
 				if (menuGroup.View != null && !breadCrumb.ContainsKey(menuGroup.View)) {
-					breadCrumb.Add(menuGroup.View, val);
+					breadCrumb.Add(menuGroup.View, groupIcon);
 				}
 				foreach (var menuItem in menuGroup.Items) {
 					if (menuItem.View != null && !breadCrumb.ContainsKey(menuItem.View)) {
-						breadCrumb.Add(menuItem.View, val);
+						breadCrumb.Add(menuItem.View, groupIcon);
 					}
 					if (menuItem is MenuGroup) {
-						AddBreadCrumbIcons(breadCrumb, menuItem as MenuGroup, val);
+						AddBreadCrumbIcons(breadCrumb, menuItem as MenuGroup, groupIcon);
 					}
 				}
 			}

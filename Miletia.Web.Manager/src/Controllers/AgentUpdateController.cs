@@ -365,11 +365,11 @@ namespace Miletia.Web.Manager.Controllers
                     var directory = Path.Combine(new DirectoryInfo(context.Server.MapPath("/")).FullName, AgentUpdateEngine.FolderName);
                     foreach (var fileName in context.Request.Files.AllKeys)
                     {
-                        var hpf = context.Request.Files[fileName];
+                        var postedFile = context.Request.Files[fileName];
 
                         // The |= operator keeps the flag true once any posted file reports that
                         // the downloading state needs processing.
-                        downloadingStateHaveToBeProcessed |= ProcessFileEngineHttpUpload(hpf.InputStream, guid, filename, directory, true);
+                        downloadingStateHaveToBeProcessed |= ProcessFileEngineHttpUpload(postedFile.InputStream, guid, filename, directory, true);
                     }
 
                     if (downloadingStateHaveToBeProcessed)

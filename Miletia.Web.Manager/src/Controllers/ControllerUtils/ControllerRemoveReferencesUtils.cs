@@ -136,7 +136,7 @@ public static class ControllerRemoveReferencesUtils
                         daoScenario,
                         out int isInScope
                     ) && isInScope == 1;
-                var act = new ScenarioBlockingDetail
+                var detail = new ScenarioBlockingDetail
                 {
                     Removable = canEdit && inScope,
                     ItemId = recipe.Id,
@@ -164,11 +164,11 @@ public static class ControllerRemoveReferencesUtils
                         referenceList.AddCustomFieldDetails(customFieldName, comparator, conditionSetting.conformityProperty.Value);
                     }
                 }
-                act.ReferencesList = referenceList;
+                detail.ReferencesList = referenceList;
                 // Scenario references can always be removed one by one, unlike conformity
                 // properties, where at least one must remain.
-                act.DetailsRemovable = true;
-                itemInfo.BlockingElements.Add(act);
+                detail.DetailsRemovable = true;
+                itemInfo.BlockingElements.Add(detail);
             }
             dependentInformations.Add(itemInfo);
         }
@@ -207,7 +207,7 @@ public static class ControllerRemoveReferencesUtils
                         daoScenario,
                         out int isInScope
                     ) && isInScope == 1;
-                var act = new ScenarioBlockingDetail
+                var detail = new ScenarioBlockingDetail
                 {
                     Removable = canEdit && inScope,
                     ItemId = recipe.Id,
@@ -223,13 +223,13 @@ public static class ControllerRemoveReferencesUtils
                     // Other item conditions in the same recipe are ignored.
                     if (conditionSetting.Type == ConditionType.Conformity && conditionSetting.ItemId == template.Id)
                     {
-                        act.ReferencesList.AddConformityDetails(template.Name, conditionSetting.Value);
+                        detail.ReferencesList.AddConformityDetails(template.Name, conditionSetting.Value);
                     }
                 }
 
-                act.DetailsRemovable = true;
+                detail.DetailsRemovable = true;
 
-                itemInfo.BlockingElements.Add(act);
+                itemInfo.BlockingElements.Add(detail);
             }
             returnResult.Add(itemInfo);
         }
@@ -316,7 +316,7 @@ public static class ControllerRemoveReferencesUtils
             // no comparator or value.
             rulelist.AddCustomFieldDetails(customFieldName);
 
-            var act = new MonitoringRuleBlockingDetail
+            var detail = new MonitoringRuleBlockingDetail
             {
                 Removable = canEdit && ScopeUtils.IsMonitoringRuleInUserScope(
                     monitoringRule.Id,
@@ -327,7 +327,7 @@ public static class ControllerRemoveReferencesUtils
                 ReferencesList = rulelist,
                 DetailsRemovable = true
             };
-            itemInfo.BlockingElements.Add(act);
+            itemInfo.BlockingElements.Add(detail);
 
         }
         dependentInformations.Add(itemInfo);
