@@ -508,15 +508,15 @@ namespace Miletia.Web.Manager.Controllers
             // expose no trigger names are skipped.
             foreach (PluginPoco plugin in plugins)
             {
-                IManagerPlugin pl = PluginsManager.Instance.GetPlugin(plugin.PluginIdentifier);
-                if (pl == null || pl.TriggersName == null)
+                IManagerPlugin managerPlugin = PluginsManager.Instance.GetPlugin(plugin.PluginIdentifier);
+                if (managerPlugin == null || managerPlugin.TriggersName == null)
                 {
                     continue;
                 }
 
-                for (int i = 0; i < pl.TriggersName.Count(); i++)
+                for (int i = 0; i < managerPlugin.TriggersName.Count(); i++)
                 {
-                    triggers.Add(pl.TriggersName[i]);
+                    triggers.Add(managerPlugin.TriggersName[i]);
                 }
             }
             return Json(triggers, JsonRequestBehavior.AllowGet);

@@ -287,8 +287,8 @@ namespace Miletia.Web.Manager.Controllers {
 				// Only templates where IsGranted returns 0 or more are shown; negative means no
 				// access.
 				if (ManagerCommon.IsGranted(LoggedUser, taskTemplate.GroupsGranted, true) >= 0) {
-					TaskTemplate t = CreateTaskTemplateForUI(taskTemplate);
-					taskTemplateUi.Add(t);
+					TaskTemplate uiTemplate = CreateTaskTemplateForUI(taskTemplate);
+					taskTemplateUi.Add(uiTemplate);
 				}
 			}
 			// The order comes from TaskTemplate's own comparison.

@@ -817,8 +817,8 @@ namespace Miletia.Web.Manager.Controllers
                     itIsDateTimeValue = checkedValue.IsDate;
                 }
 
-                var obj = new { field = poco.Field, CriterionOperator = currentOperator.ToString(), value = currentValue, inverse = poco.Inverse, isDate = itIsDateTimeValue };
-                list.Add(obj);
+                var criterion = new { field = poco.Field, CriterionOperator = currentOperator.ToString(), value = currentValue, inverse = poco.Inverse, isDate = itIsDateTimeValue };
+                list.Add(criterion);
             }            
 
             return list;
@@ -1120,11 +1120,11 @@ namespace Miletia.Web.Manager.Controllers
 
                 // The engine returns either a ValidResponse wrapper or a bare payload; the payload
                 // is unwrapped before checking for an error list.
-                object res = result as ValidResponse != null ? (result as ValidResponse).Data : result;
+                object payload = result as ValidResponse != null ? (result as ValidResponse).Data : result;
                 // An error list is sent back as JSON instead of building a file.
-                if (!(res is ListErrorResponse))
+                if (!(payload is ListErrorResponse))
                 {                    
-                    var val = ExportUtils.Export(res, type);
+                    var exportedData = ExportUtils.Export(payload, type);
 
                     var dateAndTime = DateTime.Now.ToShortDateString() + "_" + DateTime.Now.ToShortTimeString();
                     // Spaces are removed from the request name, and the short date and time are
@@ -1132,7 +1132,7 @@ namespace Miletia.Web.Manager.Controllers
                     // so two exports with the same name in the same minute overwrite each other's
                     // entry.
                     string exportName = request.Name.Replace(" ", "") + "-" + dateAndTime + "." + format.ToLower();
-                    FileStreamResult link = GenerateFile(val, exportName);
+                    FileStreamResult link = GenerateFile(exportedData, exportName);
 
                     // The ready-exports map is static, so it is shared by every request and user
                     // of the application and lives until the application restarts or the file is
@@ -1163,7 +1163,7 @@ namespace Miletia.Web.Manager.Controllers
                 {
                     actionResult = new JsonResult()
                     {
-                        Data = res,
+                        Data = payload,
                         JsonRequestBehavior = JsonRequestBehavior.AllowGet
                     };
                 }
@@ -1230,10 +1230,10 @@ namespace Miletia.Web.Manager.Controllers
             var result = Old.Reporting.GetDatas(
                 request, Transaction, null, null);
 
-            var val = ExportUtils.Export((result is ValidResponse) ? (result as ValidResponse).Data : result, type);
+            var exportedData = ExportUtils.Export((result is ValidResponse) ? (result as ValidResponse).Data : result, type);
 
             var dateAndTime = DateTime.Now.ToShortDateString() + "_" + DateTime.Now.ToShortTimeString();
-            return GenerateFile(val, request.Name.Replace(" ", "") + "-" + dateAndTime + "." + format.ToLower());
+            return GenerateFile(exportedData, request.Name.Replace(" ", "") + "-" + dateAndTime + "." + format.ToLower());
         }
 
         private FileStreamResult GenerateFile(object rawData, string exportName)
