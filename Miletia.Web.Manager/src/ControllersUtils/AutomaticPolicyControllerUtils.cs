@@ -168,10 +168,10 @@ namespace Miletia.Web.Manager.ControllersUtils
 
             // Properties are grouped by dialog tab, and the tabs are shown in the conformity
             // order.
-            foreach (var p in ConformityUtils.GetPropertiesForAllTypesOfInventoryDatas().GroupBy(d => d.DialogType).OrderBy(x => ConformityUtils.OrderInventoryTypeForConformity(x.Key)))
+            foreach (var propertiesOfTab in ConformityUtils.GetPropertiesForAllTypesOfInventoryDatas().GroupBy(d => d.DialogType).OrderBy(x => ConformityUtils.OrderInventoryTypeForConformity(x.Key)))
             {
                 string dialogKeyName;
-                switch (p.Key)
+                switch (propertiesOfTab.Key)
                 {
                     case TypeOfConformityPropertyTab.BaseHardware:
                         dialogKeyName = Localization.Instance["Conformity_HardwareBase"]; break;
@@ -187,13 +187,13 @@ namespace Miletia.Web.Manager.ControllersUtils
                         dialogKeyName = Localization.Instance["Conformity_DeviceConfiguration"]; break;
                     default:
                         // Tabs without an explicit case use a key built from the enum name.
-                        dialogKeyName = Localization.Instance[string.Format("Conformity_{0}", p.Key)]; break;
+                        dialogKeyName = Localization.Instance[string.Format("Conformity_{0}", propertiesOfTab.Key)]; break;
                 }
 
                 SelectListWizardItem dialogWizard = new SelectListWizardItem() { Text = dialogKeyName };
 
 
-                foreach (var selectElement in p.OrderBy(i => Localization.Instance[i.Name]))
+                foreach (var selectElement in propertiesOfTab.OrderBy(i => Localization.Instance[i.Name]))
                 {
                     // The radio label, when set, is the value that picks this element's property
                     // page. Otherwise the name is used.
@@ -601,12 +601,12 @@ namespace Miletia.Web.Manager.ControllersUtils
                     recipeModel.recipeCategory = LocalizationManager.Instance["AutoPolicies_Trigger_Hello"];
                     break;
                 case TriggerType.AgentChanged:
-                    AgentChangedTrigger t = (AgentChangedTrigger)triggerSettings;
+                    AgentChangedTrigger agentChangedTrigger = (AgentChangedTrigger)triggerSettings;
                     recipeModel.recipeCategory = LocalizationManager.Instance["AutoPolicies_Trigger_Change"];
                     recipeModel.triggerValue1 = LocalizationManager.Instance["Automatic_Policy_TriggerDeviceInventory_value_Trigger_Description"];
-                    recipeModel.triggerValue = LocalizationManager.Instance.GetGroupAutoLocalization(t.ValueToWatch);
-                    recipeModel.triggerValue2 = string.Format("{0}", GetExpression(t.Condition));
-                    recipeModel.triggerValue3 = string.Format("{0}", t.ValueExpected);
+                    recipeModel.triggerValue = LocalizationManager.Instance.GetGroupAutoLocalization(agentChangedTrigger.ValueToWatch);
+                    recipeModel.triggerValue2 = string.Format("{0}", GetExpression(agentChangedTrigger.Condition));
+                    recipeModel.triggerValue3 = string.Format("{0}", agentChangedTrigger.ValueExpected);
                     break;
             }
 

@@ -463,8 +463,8 @@ namespace Miletia.Web.Manager.Pulse
             // the start stays at DateStart.
             if (period.Ticks > 0)
             {
-                long nb = timeBetween.Ticks / period.Ticks;
-                TimeSpan timeSpan = TimeSpan.FromTicks(nb * period.Ticks);
+                long elapsedPeriods = timeBetween.Ticks / period.Ticks;
+                TimeSpan timeSpan = TimeSpan.FromTicks(elapsedPeriods * period.Ticks);
                 newStart = motherStart.Add(timeSpan);
             }
             else
