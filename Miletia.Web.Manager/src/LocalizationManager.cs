@@ -46,17 +46,17 @@ namespace Miletia.Web.Manager
 		{
 			// A blank culture is treated as "en".
 			if (string.IsNullOrWhiteSpace(culture)) culture = "en";
-			IDictionary<string, string> dico = new Dictionary<string, string>();
+			IDictionary<string, string> localizations = new Dictionary<string, string>();
 			var transaction = _daoFactory.CreateDaoTransaction();
 			transaction.Begin(false);
 			var daoLocalization = _daoFactory.CreateDaoLocalization(transaction);
 			foreach (var localization in daoLocalization.GetByCulture(culture))
 			{
 				// Add throws if the culture returns the same ItemKey twice.
-				dico.Add(localization.ItemKey, localization.ItemValue);
+				localizations.Add(localization.ItemKey, localization.ItemValue);
 			}
 			transaction.CloseSession();
-			return dico;
+			return localizations;
 		}
 
 		public void Start()

@@ -279,8 +279,8 @@ namespace Miletia.Web.Manager.Controllers
                 return HttpNotFound();
             }
 
-            var task2 = task as TaskRecurrentPoco;
-            if (task2 != null && task2.Configuration != null)
+            var recurrentTask = task as TaskRecurrentPoco;
+            if (recurrentTask != null && recurrentTask.Configuration != null)
             {
                 return Json(false);
             }

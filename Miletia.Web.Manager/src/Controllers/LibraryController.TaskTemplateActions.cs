@@ -280,8 +280,8 @@ namespace Miletia.Web.Manager.Controllers
             // removed template's name can be reused.
             TemplatePoco template = _daoTemplate.GetByNameAndCategoryNotRemoved(name, cat);
             if (template != null) {
-                String tempCategory = (cat != null) ? cat.Name : Miletia.Common.Utils.Localization.Instance["TaskTemplatesLibrary_NoCategory"];
-                throw new LocalizedException("TaskTemplatesLibrary_Error_TaskTemplateAlreadyInTargetCategory", template.Name, tempCategory);
+                String categoryName = (cat != null) ? cat.Name : Miletia.Common.Utils.Localization.Instance["TaskTemplatesLibrary_NoCategory"];
+                throw new LocalizedException("TaskTemplatesLibrary_Error_TaskTemplateAlreadyInTargetCategory", template.Name, categoryName);
             }
             template = new TemplatePoco {
                 DateScheduled = DateTime.MinValue,

@@ -685,7 +685,7 @@ namespace Miletia.Web.Manager.Controllers
         /// </summary>
         private static IList<WindowsUpdatesHistoryModel> KeepOnlyLastUpdate(IEnumerable<WindowsUpdatesHistoryModel> models)
         {
-            var tmpList = new List<WindowsUpdatesHistoryModel>();
+            var keptUpdates = new List<WindowsUpdatesHistoryModel>();
             // Rows are walked newest first, so the first row kept for a given title or KB is the
             // latest attempt and older attempts for the same key are dropped.
             foreach (var model in models.OrderByDescending(x => x.Date))
@@ -695,17 +695,17 @@ namespace Miletia.Web.Manager.Controllers
                 // KB. A titled row and a KB row with the same text never hide each other. The &&
                 // operators bind tighter than ||, so each half of the condition is its own case.
                 if (model.KBArticle == null && 
-                    tmpList.Where(x => x.KBArticle == null).All(x => x.Title != model.Title) ||
+                    keptUpdates.Where(x => x.KBArticle == null).All(x => x.Title != model.Title) ||
                     model.KBArticle != null && 
-                    tmpList.Where(x => x.KBArticle != null).All(x => x.KBArticle != model.KBArticle))
+                    keptUpdates.Where(x => x.KBArticle != null).All(x => x.KBArticle != model.KBArticle))
                 {
-                    tmpList.Add(model);
+                    keptUpdates.Add(model);
                 }
             }
 
             // The kept rows are returned oldest first, so the export reads chronologically for
             // each device.
-            return tmpList.OrderBy(x => x.Date).ToList();
+            return keptUpdates.OrderBy(x => x.Date).ToList();
         }
 
         private string FormatPublisher(int publisherId)

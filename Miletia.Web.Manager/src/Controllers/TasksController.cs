@@ -605,7 +605,7 @@ namespace Miletia.Web.Manager.Controllers
             };
 
             // Query builder
-            var query2 = new QueryBuilderAgent(Transaction.Session, query);
+            var queryBuilder = new QueryBuilderAgent(Transaction.Session, query);
 
             // Grid filters
             var gridAdapter = new GridAdapter();
@@ -613,7 +613,7 @@ namespace Miletia.Web.Manager.Controllers
             if (gridFilters != null)
             {
                 var queryFilter = gridAdapter.ExtractQueryFilter(gridFilters);
-                query2.AddFilter(queryFilter);
+                queryBuilder.AddFilter(queryFilter);
             }
 
             // Limit query to user scope
@@ -623,42 +623,42 @@ namespace Miletia.Web.Manager.Controllers
             var selectedGroupIsRootAuto = group is GroupAuto && ((GroupAuto)group).Parent == null;
             if (groupId == -1 || groupId == -3 || selectedGroupIsRootAuto)
             {
-                LimitQueryToUserScope(query2, LoggedUser, groupId == -3);
+                LimitQueryToUserScope(queryBuilder, LoggedUser, groupId == -3);
 
                 if (selectedGroupIsRootAuto)
                 {
                     var queryGroupFilter = groupAdapter.ExtractGroupFilter(group, true);
-                    query2.AddFilter(queryGroupFilter);
+                    queryBuilder.AddFilter(queryGroupFilter);
                 }
             }
             else if (groupId == -2)
             {
                 var agents = GetCurrentAgentInfos();
-                query2.AddFilter<AgentPoco, Guid>("AgentIdentifier", agents.ToArray());
+                queryBuilder.AddFilter<AgentPoco, Guid>("AgentIdentifier", agents.ToArray());
             }
             else
             {
-                IQueryFilter queryFilter1;
+                IQueryFilter selectedGroupFilter;
                 if (group == null && groupId == 0)
                 {
-                    queryFilter1 = groupAdapter.ExtractNoGroupFilter();
+                    selectedGroupFilter = groupAdapter.ExtractNoGroupFilter();
                 }
                 else
                 {
-                    queryFilter1 = groupAdapter.ExtractGroupFilter(group, true);
+                    selectedGroupFilter = groupAdapter.ExtractGroupFilter(group, true);
                 }
-                query2.AddFilter(queryFilter1);
+                queryBuilder.AddFilter(selectedGroupFilter);
             }
 
             // Group filter
             var groupFilters = groupAdapter.ExtractGroupFilters(propvalues);
             if (groupFilters != null)
             {
-                var queryFilter2 = groupAdapter.ExtractQueryFilter(daoGroup, groupFilters);
-                query2.AddFilter(queryFilter2);
+                var groupValuesFilter = groupAdapter.ExtractQueryFilter(daoGroup, groupFilters);
+                queryBuilder.AddFilter(groupValuesFilter);
             }
 
-            return query2.GetData<object>().Select(x => (Guid)x).ToArray();
+            return queryBuilder.GetData<object>().Select(x => (Guid)x).ToArray();
         }
 
         [HttpPost]
