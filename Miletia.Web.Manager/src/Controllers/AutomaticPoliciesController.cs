@@ -580,9 +580,7 @@ namespace Miletia.Web.Manager.Controllers
                                 {
                                     foreach (JsonFormResultListAndDescription sublistContent in content.ListOfContents)
                                     {
-                                        List<string> lstString = sublistContent.dataJson.Where(x => x.name == "group").Select(x => x.value)?.ToList();
-
-                                        IList<string> selectedGroupIds = lstString;
+                                        IList<string> selectedGroupIds = sublistContent.dataJson.Where(x => x.name == "group").Select(x => x.value)?.ToList();
                                         //no empty scope
                                         if (!selectedGroupIds.Any())
                                         {

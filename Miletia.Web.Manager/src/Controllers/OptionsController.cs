@@ -605,8 +605,7 @@ namespace Miletia.Web.Manager.Controllers
 			// The mode is read back after saving and parsed as the enum. Enum.Parse throws if the
 			// stored value is not a valid name or number.
 			result.AuthenticationType = (AuthenticationMode)Enum.Parse(typeof(AuthenticationMode), modeResult);
-			var tmpResult = new KeyValuePair<bool, AuthenticationValueJson>(true, result);
-			return Json(tmpResult);
+			return Json(new KeyValuePair<bool, AuthenticationValueJson>(true, result));
 		}
 
 		/// <summary>
