@@ -814,11 +814,11 @@ namespace Miletia.Web.Manager.Controllers
                 string name4;
                 string name5;
 
-                DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP1.NAME", out name, mail => mail ?? Localization.Instance["Mail_Grouping_Group1"]);
-                DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP2.NAME", out name2, mail => mail ?? Localization.Instance["Mail_Grouping_Group2"]);
-                DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP3.NAME", out name3, mail => mail ?? Localization.Instance["Mail_Grouping_Group3"]);
-                DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP4.NAME", out name4, mail => mail ?? Localization.Instance["Mail_Grouping_Group4"]);
-                DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP5.NAME", out name5, mail => mail ?? Localization.Instance["Mail_Grouping_Group5"]);
+                DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup1Name, out name, mail => mail ?? Localization.Instance["Mail_Grouping_Group1"]);
+                DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup2Name, out name2, mail => mail ?? Localization.Instance["Mail_Grouping_Group2"]);
+                DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup3Name, out name3, mail => mail ?? Localization.Instance["Mail_Grouping_Group3"]);
+                DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup4Name, out name4, mail => mail ?? Localization.Instance["Mail_Grouping_Group4"]);
+                DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup5Name, out name5, mail => mail ?? Localization.Instance["Mail_Grouping_Group5"]);
 
                 SelectListItem group1 = new SelectListItem { Text = groupName[0], Value = "1" };
                 SelectListItem group2 = new SelectListItem { Text = groupName[1], Value = "2" };

@@ -165,15 +165,15 @@ namespace Miletia.Web.Manager.Controllers
                     switch (x)
                     {
                         case 1:
-                            mailName = DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP1.NAME"); break;
+                            mailName = DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup1Name); break;
                         case 2:
-                            mailName = DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP2.NAME"); break;
+                            mailName = DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup2Name); break;
                         case 3:
-                            mailName = DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP3.NAME"); break;
+                            mailName = DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup3Name); break;
                         case 4:
-                            mailName = DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP4.NAME"); break;
+                            mailName = DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup4Name); break;
                         case 5:
-                            mailName = DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP5.NAME"); break;
+                            mailName = DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup5Name); break;
                         default:
                             return null;
                     }
@@ -348,21 +348,21 @@ namespace Miletia.Web.Manager.Controllers
         {
             // Each label uses the same rule as BuildMailingListNames: the configured group name,
             // or the localized default when the setting is empty.
-            ViewData["Customization_Notification1"] = string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP1.NAME"))
+            ViewData["Customization_Notification1"] = string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup1Name))
                 ? Localization.Instance["Mail_Grouping_Group1"]
-                : DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP1.NAME");
-            ViewData["Customization_Notification2"] = string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP2.NAME"))
+                : DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup1Name);
+            ViewData["Customization_Notification2"] = string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup2Name))
                 ? Localization.Instance["Mail_Grouping_Group2"]
-                : DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP2.NAME");
-            ViewData["Customization_Notification3"] = string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP3.NAME"))
+                : DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup2Name);
+            ViewData["Customization_Notification3"] = string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup3Name))
                 ? Localization.Instance["Mail_Grouping_Group3"]
-                : DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP3.NAME");
-            ViewData["Customization_Notification4"] = string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP4.NAME"))
+                : DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup3Name);
+            ViewData["Customization_Notification4"] = string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup4Name))
                 ? Localization.Instance["Mail_Grouping_Group4"]
-                : DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP4.NAME");
-            ViewData["Customization_Notification5"] = string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP5.NAME"))
+                : DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup4Name);
+            ViewData["Customization_Notification5"] = string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup5Name))
                 ? Localization.Instance["Mail_Grouping_Group5"]
-                : DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP5.NAME");
+                : DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup5Name);
         }
 
         private List<MonitoringRulesModel> GetMonitoringRulesList()

@@ -806,19 +806,19 @@ namespace Miletia.Web.Manager.Controllers
 					switch (enumerator.Current)
 					{
 					case "1":
-						names = names + (names.IsEmpty() ? "" : ", ") + (string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP1.NAME")) ? Localization.Instance["Mail_Grouping_Group1"] : DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP1.NAME"));
+						names = names + (names.IsEmpty() ? "" : ", ") + (string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup1Name)) ? Localization.Instance["Mail_Grouping_Group1"] : DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup1Name));
 						break;
 					case "2":
-						names = names + (names.IsEmpty() ? "" : ", ") + (string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP2.NAME")) ? Localization.Instance["Mail_Grouping_Group2"] : DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP2.NAME"));
+						names = names + (names.IsEmpty() ? "" : ", ") + (string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup2Name)) ? Localization.Instance["Mail_Grouping_Group2"] : DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup2Name));
 						break;
 					case "3":
-						names = names + (names.IsEmpty() ? "" : ", ") + (string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP3.NAME")) ? Localization.Instance["Mail_Grouping_Group3"] : DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP3.NAME"));
+						names = names + (names.IsEmpty() ? "" : ", ") + (string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup3Name)) ? Localization.Instance["Mail_Grouping_Group3"] : DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup3Name));
 						break;
 					case "4":
-						names = names + (names.IsEmpty() ? "" : ", ") + (string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP4.NAME")) ? Localization.Instance["Mail_Grouping_Group4"] : DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP4.NAME"));
+						names = names + (names.IsEmpty() ? "" : ", ") + (string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup4Name)) ? Localization.Instance["Mail_Grouping_Group4"] : DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup4Name));
 						break;
 					case "5":
-						names = names + (names.IsEmpty() ? "" : ", ") + (string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP5.NAME")) ? Localization.Instance["Mail_Grouping_Group5"] : DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP5.NAME"));
+						names = names + (names.IsEmpty() ? "" : ", ") + (string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup5Name)) ? Localization.Instance["Mail_Grouping_Group5"] : DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup5Name));
 						break;
 					}
 				}

@@ -1276,11 +1276,11 @@ namespace Miletia.Web.Manager.Controllers
 			// Group ids outside 1 to 5 change nothing but still save.
 			switch (groupId)
 			{
-				case 1: DaoManagerConfiguration.SetConfig("MAIL.TO.GROUP1.NAME", groupName); break;
-				case 2: DaoManagerConfiguration.SetConfig("MAIL.TO.GROUP2.NAME", groupName); break;
-				case 3: DaoManagerConfiguration.SetConfig("MAIL.TO.GROUP3.NAME", groupName); break;
-				case 4: DaoManagerConfiguration.SetConfig("MAIL.TO.GROUP4.NAME", groupName); break;
-				case 5: DaoManagerConfiguration.SetConfig("MAIL.TO.GROUP5.NAME", groupName); break;
+				case 1: DaoManagerConfiguration.SetConfig(ConfigNames.MailToGroup1Name, groupName); break;
+				case 2: DaoManagerConfiguration.SetConfig(ConfigNames.MailToGroup2Name, groupName); break;
+				case 3: DaoManagerConfiguration.SetConfig(ConfigNames.MailToGroup3Name, groupName); break;
+				case 4: DaoManagerConfiguration.SetConfig(ConfigNames.MailToGroup4Name, groupName); break;
+				case 5: DaoManagerConfiguration.SetConfig(ConfigNames.MailToGroup5Name, groupName); break;
 				default: break;
 			}
 
@@ -1687,11 +1687,11 @@ namespace Miletia.Web.Manager.Controllers
 
 		private void LoadEmailGroupNameDatas()
 		{
-			ViewData["Customization_Notification1"] = Encoder.HtmlEncode(string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP1.NAME")) ? Localization.Instance["Mail_Grouping_Group1"] : DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP1.NAME"));
-			ViewData["Customization_Notification2"] = Encoder.HtmlEncode(string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP2.NAME")) ? Localization.Instance["Mail_Grouping_Group2"] : DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP2.NAME"));
-			ViewData["Customization_Notification3"] = Encoder.HtmlEncode(string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP3.NAME")) ? Localization.Instance["Mail_Grouping_Group3"] : DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP3.NAME"));
-			ViewData["Customization_Notification4"] = Encoder.HtmlEncode(string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP4.NAME")) ? Localization.Instance["Mail_Grouping_Group4"] : DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP4.NAME"));
-			ViewData["Customization_Notification5"] = Encoder.HtmlEncode(string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP5.NAME")) ? Localization.Instance["Mail_Grouping_Group5"] : DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP5.NAME"));
+			ViewData["Customization_Notification1"] = Encoder.HtmlEncode(string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup1Name)) ? Localization.Instance["Mail_Grouping_Group1"] : DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup1Name));
+			ViewData["Customization_Notification2"] = Encoder.HtmlEncode(string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup2Name)) ? Localization.Instance["Mail_Grouping_Group2"] : DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup2Name));
+			ViewData["Customization_Notification3"] = Encoder.HtmlEncode(string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup3Name)) ? Localization.Instance["Mail_Grouping_Group3"] : DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup3Name));
+			ViewData["Customization_Notification4"] = Encoder.HtmlEncode(string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup4Name)) ? Localization.Instance["Mail_Grouping_Group4"] : DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup4Name));
+			ViewData["Customization_Notification5"] = Encoder.HtmlEncode(string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup5Name)) ? Localization.Instance["Mail_Grouping_Group5"] : DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup5Name));
 		}
 
 		private string GetMailingListForGroup(int groupNumber)

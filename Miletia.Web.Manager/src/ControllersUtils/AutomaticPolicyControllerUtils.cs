@@ -2347,19 +2347,19 @@ namespace Miletia.Web.Manager.ControllersUtils
             List<string> groups = new List<string>();
 
             string mailGroup1Value;
-            DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP1.NAME", out mailGroup1Value, (mail) => mail ?? LocalizationManager.Instance["Mail_Grouping_Group1"]);
+            DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup1Name, out mailGroup1Value, (mail) => mail ?? LocalizationManager.Instance["Mail_Grouping_Group1"]);
 
             string mailGroup2Value;
-            DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP2.NAME", out mailGroup2Value, (mail) => mail ?? LocalizationManager.Instance["Mail_Grouping_Group2"]);
+            DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup2Name, out mailGroup2Value, (mail) => mail ?? LocalizationManager.Instance["Mail_Grouping_Group2"]);
 
             string mailGroup3Value;
-            DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP3.NAME", out mailGroup3Value, (mail) => mail ?? LocalizationManager.Instance["Mail_Grouping_Group3"]);
+            DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup3Name, out mailGroup3Value, (mail) => mail ?? LocalizationManager.Instance["Mail_Grouping_Group3"]);
 
             string mailGroup4Value;
-            DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP4.NAME", out mailGroup4Value, (mail) => mail ?? LocalizationManager.Instance["Mail_Grouping_Group4"]);
+            DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup4Name, out mailGroup4Value, (mail) => mail ?? LocalizationManager.Instance["Mail_Grouping_Group4"]);
 
             string mailGroup5Value;
-            DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP5.NAME", out mailGroup5Value, (mail) => mail ?? LocalizationManager.Instance["Mail_Grouping_Group5"]);
+            DaoManagerConfiguration.GetConfig(ConfigNames.MailToGroup5Name, out mailGroup5Value, (mail) => mail ?? LocalizationManager.Instance["Mail_Grouping_Group5"]);
 
             groups.Add(mailGroup1Value);
             groups.Add(mailGroup2Value);
