@@ -1059,11 +1059,11 @@ namespace Miletia.Web.Manager.Controllers
 			ViewData["Is_SMTP_Configured"] = true;
 
 			//Check if one group of recipient is configure
-			if (string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP1")) &&
-				string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP2")) &&
-				string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP3")) &&
-				string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP4")) &&
-				string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP5")))
+			if (string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig(ConfigurationManager.MAIL_TO_GROUP1)) &&
+				string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig(ConfigurationManager.MAIL_TO_GROUP2)) &&
+				string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig(ConfigurationManager.MAIL_TO_GROUP3)) &&
+				string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig(ConfigurationManager.MAIL_TO_GROUP4)) &&
+				string.IsNullOrEmpty(DaoManagerConfiguration.GetConfig(ConfigurationManager.MAIL_TO_GROUP5)))
 			{
 				ViewData["Is_Recipient_Configured"] = false;
 			}
@@ -1699,11 +1699,11 @@ namespace Miletia.Web.Manager.Controllers
 			var list = "";
 			switch (groupNumber)
 			{
-				case 1: list = DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP1"); break;
-				case 2: list = DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP2"); break;
-				case 3: list = DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP3"); break;
-				case 4: list = DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP4"); break;
-				case 5: list = DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP5"); break;
+				case 1: list = DaoManagerConfiguration.GetConfig(ConfigurationManager.MAIL_TO_GROUP1); break;
+				case 2: list = DaoManagerConfiguration.GetConfig(ConfigurationManager.MAIL_TO_GROUP2); break;
+				case 3: list = DaoManagerConfiguration.GetConfig(ConfigurationManager.MAIL_TO_GROUP3); break;
+				case 4: list = DaoManagerConfiguration.GetConfig(ConfigurationManager.MAIL_TO_GROUP4); break;
+				case 5: list = DaoManagerConfiguration.GetConfig(ConfigurationManager.MAIL_TO_GROUP5); break;
 				default: break;
 			}
 
