@@ -718,7 +718,7 @@ namespace Miletia.Web.Manager.Controllers
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
         [HttpPost]
         [ValidateAntiForgeryToken]
-        [Authorize(Roles = "accounter_manage")]
+        [Authorize(Roles = RoleAuthorization.PrivilegeAccounterManage)]
         public JsonResult GetUsers()
         {
             var users = GetUsersList();
@@ -765,7 +765,7 @@ namespace Miletia.Web.Manager.Controllers
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
         [HttpPost]
         [ValidateAntiForgeryToken]
-        [Authorize(Roles = "accounter_manage")]
+        [Authorize(Roles = RoleAuthorization.PrivilegeAccounterManage)]
         public JsonResult GetUsersSearchList()
         {
             var users = GetUsersList();
@@ -780,7 +780,7 @@ namespace Miletia.Web.Manager.Controllers
         /// Method Ajax to get the data about the user profiles
         /// </summary>
         /// <returns>list of user profiles information</returns>
-        [AuthorizeAttribute(Roles = "accounter_manage")]
+        [AuthorizeAttribute(Roles = RoleAuthorization.PrivilegeAccounterManage)]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
         [HttpPost]
         [ValidateAntiForgeryToken]        
@@ -795,7 +795,7 @@ namespace Miletia.Web.Manager.Controllers
         /// Method Ajax to get list of origins
         /// </summary>
         /// <returns>list of origins</returns>
-        [AuthorizeAttribute(Roles = "accounter_manage")]
+        [AuthorizeAttribute(Roles = RoleAuthorization.PrivilegeAccounterManage)]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
         [HttpPost]
         [ValidateAntiForgeryToken]
@@ -833,7 +833,7 @@ namespace Miletia.Web.Manager.Controllers
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
         [HttpPost]
         [ValidateAntiForgeryToken]
-        [Authorize(Roles = "accounter_manage")]
+        [Authorize(Roles = RoleAuthorization.PrivilegeAccounterManage)]
         public void EnableUser(int id)
         {
             using (var daoContext = DaoContext.Create(daoFactory, Transaction))
@@ -855,7 +855,7 @@ namespace Miletia.Web.Manager.Controllers
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
         [HttpPost]
         [ValidateAntiForgeryToken]
-        [Authorize(Roles = "accounter_manage")]
+        [Authorize(Roles = RoleAuthorization.PrivilegeAccounterManage)]
         public void Reset2FA(int id)
         {
             UserPoco user;
@@ -925,7 +925,7 @@ namespace Miletia.Web.Manager.Controllers
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
         [HttpPost]
         [ValidateAntiForgeryToken]
-        [Authorize(Roles = "accounter_manage")]
+        [Authorize(Roles = RoleAuthorization.PrivilegeAccounterManage)]
         public void DisableUser(int id)
         {
             using (var daoContext = DaoContext.Create(daoFactory, Transaction))
@@ -955,7 +955,7 @@ namespace Miletia.Web.Manager.Controllers
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
         [HttpPost]
         [ValidateAntiForgeryToken]
-        [Authorize(Roles = "accounter_manage")]
+        [Authorize(Roles = RoleAuthorization.PrivilegeAccounterManage)]
         public JsonResult DeleteUser(int id)
         {
             using (var daoContext = DaoContext.Create(daoFactory, Transaction))
@@ -989,7 +989,7 @@ namespace Miletia.Web.Manager.Controllers
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
         [HttpPost]
         [ValidateAntiForgeryToken]
-        [Authorize(Roles = "accounter_manage")]
+        [Authorize(Roles = RoleAuthorization.PrivilegeAccounterManage)]
         public void ContinueDeleteUser(Guid token, string password)
         {
             var authenticationUser = new AuthenticationUser { Username = LoggedUser.Login.Trim(), Password = password.Trim() };
@@ -1159,7 +1159,7 @@ namespace Miletia.Web.Manager.Controllers
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
         [HttpPost]
         [ValidateAntiForgeryToken]
-        [Authorize(Roles = "accounter_manage")]
+        [Authorize(Roles = RoleAuthorization.PrivilegeAccounterManage)]
         public void CreateUser(string login, string firstname, string lastname, string email, string password, int profileId, bool tfa, string token, bool active = false, string groups = null)
         {
             var authValue = DaoManagerConfiguration.GetConfig(@"authentication_mode");

@@ -27,7 +27,7 @@ namespace Miletia.Web.Manager.Controllers
         #region AgentUpdate
         [OutputCache(Duration = 0, VaryByParam = "*", NoStore = true)]
         [HttpGet]
-        [Authorize(Roles = "manager_manage,file_transfer_config")]
+        [Authorize(Roles = RoleAuthorization.ManagerManageOrFileTransfer)]
         public ActionResult GetDevicesForUpdateCategory(TaskEngineType feature, AgentUpdateCategory category)
         {
             // Return an error if the parameters are not valid
@@ -89,7 +89,7 @@ namespace Miletia.Web.Manager.Controllers
         [OutputCache(Duration = 0, VaryByParam = "*", NoStore = true)]
         [ValidateAntiForgeryToken]
         [HttpPost]
-        [Authorize(Roles = "manager_manage,file_transfer_config")]
+        [Authorize(Roles = RoleAuthorization.ManagerManageOrFileTransfer)]
         public void ToggleAutomaticUpdate(bool enabled, TaskEngineType feature)
         {
             // For the remote-control updater both the 64-bit and the 32-bit file records are
@@ -229,7 +229,7 @@ namespace Miletia.Web.Manager.Controllers
         /// <returns></returns>
         [OutputCache(Duration = 0, VaryByParam = "*", NoStore = true)]
         [HttpGet]
-        [Authorize(Roles = "manager_manage,file_transfer_config")]
+        [Authorize(Roles = RoleAuthorization.ManagerManageOrFileTransfer)]
         public JsonResult AutomaticUpdateFailing()
         {
             using (var context = DaoContext.Create(daoFactory, Transaction))
@@ -273,7 +273,7 @@ namespace Miletia.Web.Manager.Controllers
         }
 
         [HttpPost]
-        [Authorize(Roles = "manager_manage,file_transfer_config")]
+        [Authorize(Roles = RoleAuthorization.ManagerManageOrFileTransfer)]
         [ValidateAntiForgeryToken]
         [OutputCache(Duration = 0, VaryByParam = "*", NoStore = true)]
         public JsonResult SaveFileEngineForWindowsAgentUpdate(string filename, long size = 0, string guid = null)
@@ -333,7 +333,7 @@ namespace Miletia.Web.Manager.Controllers
         }
 
         [HttpPost]
-        [Authorize(Roles = "manager_manage,file_transfer_config")]
+        [Authorize(Roles = RoleAuthorization.ManagerManageOrFileTransfer)]
         [ValidateAntiForgeryToken]
         [OutputCache(Duration = 0, VaryByParam = "*", NoStore = true)]
         public JsonResult SaveFileEngineForLinuxAgentUpdate(string filename, long size = 0, string guid = null)
@@ -348,7 +348,7 @@ namespace Miletia.Web.Manager.Controllers
         /// <param name="filename">Unique name of the package</param>
         ///
         [HttpPost]
-        [Authorize(Roles = "manager_manage,file_transfer_config")]
+        [Authorize(Roles = RoleAuthorization.ManagerManageOrFileTransfer)]
         [OutputCache(Duration = 0, VaryByParam = "*", NoStore = true)]
         public void UploadAgentUpdateFile(Guid guid, string filename)
         {

@@ -57,7 +57,7 @@ namespace Miletia.Web.Manager.Controllers
         /// GET AndroidDevicesManagement/Settings.
         /// Gets Android settings view.
         /// </summary>
-        [HttpGet, AuthorizeAttribute(Roles = "android_administrate")]
+        [HttpGet, AuthorizeAttribute(Roles = RoleAuthorization.PrivilegeAndroidAdministrate)]
         [OutputCache(VaryByParam = "*", Duration = 0, NoStore = true)]
         public ActionResult Settings()
         {
@@ -69,7 +69,7 @@ namespace Miletia.Web.Manager.Controllers
         /// Gets data for enterprises data grid.
         /// </summary>
         /// <returns>Enterprise table data</returns>
-        [HttpGet, AuthorizeAttribute(Roles = "android_administrate"), ActionName("GetEnterprises")]
+        [HttpGet, AuthorizeAttribute(Roles = RoleAuthorization.PrivilegeAndroidAdministrate), ActionName("GetEnterprises")]
         public ActionResult GetEnterprisesTableData(string search, int offset, int limit, string sort = null, string order = "asc")
         {
             var gridQuery = new GridQuery(search, offset, limit, sort, order);
@@ -185,7 +185,7 @@ namespace Miletia.Web.Manager.Controllers
         /// GET android/GetAvailableEnterprises.
         /// Gets availables enterprises.
         /// </summary>
-        [AuthorizeAttribute(Roles = "android_administrate"), ActionName("GetAvailableEnterprises"), HttpGet]
+        [AuthorizeAttribute(Roles = RoleAuthorization.PrivilegeAndroidAdministrate), ActionName("GetAvailableEnterprises"), HttpGet]
         public ActionResult GetAvailableEnterprises()
         {
             return new JsonNetResult(_androidEngine.GetAvailableEnterprises(Transaction));
@@ -195,7 +195,7 @@ namespace Miletia.Web.Manager.Controllers
         /// GET android/GetEnterprisesAvailability.
         /// Gets account availability when register new enterprises.
         /// </summary>
-        [AuthorizeAttribute(Roles = "android_administrate"), ActionName("GetEnterprisesAvailability"), HttpGet]
+        [AuthorizeAttribute(Roles = RoleAuthorization.PrivilegeAndroidAdministrate), ActionName("GetEnterprisesAvailability"), HttpGet]
         public ActionResult GetEnterprisesAvailability()
         {
             return new JsonNetResult(_androidEngine.GetEnterprisesAvailability(Transaction));
@@ -206,7 +206,7 @@ namespace Miletia.Web.Manager.Controllers
         /// Gets top level groups.
         /// </summary>
         /// <param name="groupId">The identifier of the current group.</param>
-        [AuthorizeAttribute(Roles = "android_administrate"), ActionName("GetTopLevelGroups"), HttpGet]
+        [AuthorizeAttribute(Roles = RoleAuthorization.PrivilegeAndroidAdministrate), ActionName("GetTopLevelGroups"), HttpGet]
         public JsonNetResult GetTopLevelGroups(int? groupId = null)
         {
             var used = _androidEngine.GetUsedGroups(Transaction)
@@ -242,7 +242,7 @@ namespace Miletia.Web.Manager.Controllers
         /// GET android/CanRegisterEnterprise.
         /// Gets indicating whether you can register Android enterprises.
         /// </summary>
-        [AuthorizeAttribute(Roles = "android_administrate"), ActionName("CanRegisterEnterprise"), HttpGet]
+        [AuthorizeAttribute(Roles = RoleAuthorization.PrivilegeAndroidAdministrate), ActionName("CanRegisterEnterprise"), HttpGet]
         public JsonResult CanRegisterEnterprise()
         {
             return new JsonNetResult(_androidEngine.CanRegisterEnterprise(Transaction, Global.InstallationType));
@@ -369,7 +369,7 @@ namespace Miletia.Web.Manager.Controllers
         /// <summary>
         /// Sends provisioning information by email.
         /// </summary>
-        [AuthorizeAttribute(Roles = "android_administrate"), ActionName("SendEnrollmentInfoByMail"), OutputCache(VaryByParam = "*", Duration = 0, NoStore = true), HttpPost, ValidateAntiForgeryToken]
+        [AuthorizeAttribute(Roles = RoleAuthorization.PrivilegeAndroidAdministrate), ActionName("SendEnrollmentInfoByMail"), OutputCache(VaryByParam = "*", Duration = 0, NoStore = true), HttpPost, ValidateAntiForgeryToken]
         public ActionResult SendEnrollmentInformationByMail(int enrollmentTokenId, string recipients)
         {
             return Do(() =>
@@ -541,7 +541,7 @@ namespace Miletia.Web.Manager.Controllers
         /// <summary>
         /// POST /SetEnterpriseSettings.
         /// </summary>
-        [OutputCache(Duration = 0, NoStore = true, VaryByParam = "*"), AuthorizeAttribute(Roles = "android_administrate"), HttpPost, ValidateAntiForgeryToken]
+        [OutputCache(Duration = 0, NoStore = true, VaryByParam = "*"), AuthorizeAttribute(Roles = RoleAuthorization.PrivilegeAndroidAdministrate), HttpPost, ValidateAntiForgeryToken]
         public ActionResult SetEnterpriseSettings(Guid enterpriseId, string displayName, int groupId, AndroidContactInfoModel contactInfo)
         {
             return Do(() =>
@@ -554,7 +554,7 @@ namespace Miletia.Web.Manager.Controllers
         /// <summary>
         /// POST /DeleteEnterprise.
         /// </summary>
-        [AuthorizeAttribute(Roles = "android_administrate"), ActionName("DeleteEnterprise"), HttpPost]
+        [AuthorizeAttribute(Roles = RoleAuthorization.PrivilegeAndroidAdministrate), ActionName("DeleteEnterprise"), HttpPost]
         public ActionResult DeleteEnterprise(Guid enterpriseId)
         {
             return Do(() =>
@@ -567,7 +567,7 @@ namespace Miletia.Web.Manager.Controllers
         /// <summary>
         /// POST /DisableEnterprise.
         /// </summary>
-        [AuthorizeAttribute(Roles = "android_administrate"), ActionName("DisableEnterprise"), HttpPost]
+        [AuthorizeAttribute(Roles = RoleAuthorization.PrivilegeAndroidAdministrate), ActionName("DisableEnterprise"), HttpPost]
         public ActionResult DisableEnterprise(Guid enterpriseId)
         {
             return Do(() =>
@@ -580,7 +580,7 @@ namespace Miletia.Web.Manager.Controllers
         /// <summary>
         /// POST /EnableEnterprise.
         /// </summary>
-        [AuthorizeAttribute(Roles = "android_administrate"), ActionName("EnableEnterprise"), HttpPost]
+        [AuthorizeAttribute(Roles = RoleAuthorization.PrivilegeAndroidAdministrate), ActionName("EnableEnterprise"), HttpPost]
         public ActionResult EnableEnterprise(Guid enterpriseId)
         {
             return Do(() =>
@@ -593,7 +593,7 @@ namespace Miletia.Web.Manager.Controllers
         /// <summary>
         /// POST /GenerateEnterpriseUpgradeUrl.
         /// </summary>
-        [AuthorizeAttribute(Roles = "android_administrate"), ActionName("GenerateEnterpriseUpgradeUrl"), HttpPost]
+        [AuthorizeAttribute(Roles = RoleAuthorization.PrivilegeAndroidAdministrate), ActionName("GenerateEnterpriseUpgradeUrl"), HttpPost]
         public ActionResult GenerateEnterpriseUpgradeUrl(Guid enterpriseId)
         {
             return Do(() =>

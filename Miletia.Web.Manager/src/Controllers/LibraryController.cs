@@ -109,7 +109,7 @@ namespace Miletia.Web.Manager.Controllers
         }
 
         [HttpGet]
-        [Authorize(Roles = "superadmin_right")]
+        [Authorize(Roles = RoleAuthorization.SuperadminOnly)]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
         public ActionResult Filters()
         {

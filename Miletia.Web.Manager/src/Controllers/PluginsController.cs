@@ -45,7 +45,7 @@ namespace Miletia.Web.Manager.Controllers
 
         [HttpGet]
         [OutputCache(Duration = 0, VaryByParam = "*", NoStore = true)]
-        [Authorize(Roles = "superadmin_right")]
+        [Authorize(Roles = RoleAuthorization.SuperadminOnly)]
         public JsonResult GetPluginsWithDao()
         {
             IList<string> listPlugins = new List<string>();

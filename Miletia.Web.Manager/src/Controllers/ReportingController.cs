@@ -62,7 +62,7 @@ namespace Miletia.Web.Manager.Controllers
 
         [HttpGet]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
-        [Authorize(Roles = "superadmin_right")]
+        [Authorize(Roles = RoleAuthorization.SuperadminOnly)]
         public ActionResult Filters()
         {
             return PartialView();
@@ -71,7 +71,7 @@ namespace Miletia.Web.Manager.Controllers
         [HttpPost]
         [ValidateAntiForgeryToken]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
-        [Authorize(Roles = "superadmin_right")]
+        [Authorize(Roles = RoleAuthorization.SuperadminOnly)]
         public ActionResult AddFilter()
         {
             ViewData["TokenData"] = "Filter";
@@ -81,7 +81,7 @@ namespace Miletia.Web.Manager.Controllers
         [HttpPost]
         [ValidateAntiForgeryToken]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
-        [Authorize(Roles = "superadmin_right")]
+        [Authorize(Roles = RoleAuthorization.SuperadminOnly)]
         public ActionResult DuplicateFilter(int id, string name = "")
         {
             ViewData["TokenData"] = "Filter";
@@ -96,7 +96,7 @@ namespace Miletia.Web.Manager.Controllers
         [HttpPost]
         [ValidateAntiForgeryToken]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
-        [Authorize(Roles = "superadmin_right")]
+        [Authorize(Roles = RoleAuthorization.SuperadminOnly)]
         public ActionResult EditFilter(int id = 0, string filter = "")
         {
             ViewData["TokenData"] = "Filter";
@@ -116,7 +116,7 @@ namespace Miletia.Web.Manager.Controllers
 
         [HttpGet]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
-        [Authorize(Roles = "superadmin_right")]
+        [Authorize(Roles = RoleAuthorization.SuperadminOnly)]
         public ActionResult Layouts()
         {
             return PartialView();
@@ -125,7 +125,7 @@ namespace Miletia.Web.Manager.Controllers
         [HttpPost]
         [ValidateAntiForgeryToken]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
-        [Authorize(Roles = "superadmin_right")]
+        [Authorize(Roles = RoleAuthorization.SuperadminOnly)]
         public ActionResult AddLayout()
         {
             ViewData["TokenData"] = "Layout";
@@ -135,7 +135,7 @@ namespace Miletia.Web.Manager.Controllers
         [HttpPost]
         [ValidateAntiForgeryToken]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
-        [Authorize(Roles = "superadmin_right")]
+        [Authorize(Roles = RoleAuthorization.SuperadminOnly)]
         public ActionResult EditLayout(int id)
         {
             ViewData["TokenData"] = "Layout";
@@ -147,7 +147,7 @@ namespace Miletia.Web.Manager.Controllers
         [HttpPost]
         [ValidateAntiForgeryToken]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
-        [Authorize(Roles = "superadmin_right")]
+        [Authorize(Roles = RoleAuthorization.SuperadminOnly)]
         public ActionResult DuplicateLayout(int id, string name = "")
         {
             ViewData["TokenData"] = "Layout";
@@ -159,7 +159,7 @@ namespace Miletia.Web.Manager.Controllers
 
         [HttpGet]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
-        [Authorize(Roles = "superadmin_right")]
+        [Authorize(Roles = RoleAuthorization.SuperadminOnly)]
         public ActionResult Export()
         {
             return PartialView();
@@ -167,7 +167,7 @@ namespace Miletia.Web.Manager.Controllers
 
         [HttpGet]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
-        [Authorize(Roles = "superadmin_right")]
+        [Authorize(Roles = RoleAuthorization.SuperadminOnly)]
         public ActionResult QuickReports()
         {
             var daoGroup = daoFactory.Create<DaoGroupManual>(Transaction);
@@ -717,7 +717,7 @@ namespace Miletia.Web.Manager.Controllers
 
         [HttpGet]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
-        [Authorize(Roles = "superadmin_right")]
+        [Authorize(Roles = RoleAuthorization.SuperadminOnly)]
         public JsonResult GetCriterionOperators()
         {
             return Json(Enum.GetNames(typeof(CriterionOperator)), JsonRequestBehavior.AllowGet);
@@ -725,7 +725,7 @@ namespace Miletia.Web.Manager.Controllers
         
         [HttpGet]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
-        [Authorize(Roles = "superadmin_right")]
+        [Authorize(Roles = RoleAuthorization.SuperadminOnly)]
         public JsonResult GetRequestEntities()
         {
             return Json(Enum.GetValues(typeof(RequestEntity)).Cast<Enum>().Distinct().Select(x => x.StoredName()).ToArray(), JsonRequestBehavior.AllowGet);
@@ -733,7 +733,7 @@ namespace Miletia.Web.Manager.Controllers
 
         [HttpGet]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
-        [Authorize(Roles = "superadmin_right")]
+        [Authorize(Roles = RoleAuthorization.SuperadminOnly)]
         public JsonResult GetExportFormats()
         {
             return Json(Enum.GetNames(typeof(ExportType)), JsonRequestBehavior.AllowGet);
@@ -760,7 +760,7 @@ namespace Miletia.Web.Manager.Controllers
 
         [HttpGet]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
-        [Authorize(Roles = "superadmin_right")]
+        [Authorize(Roles = RoleAuthorization.SuperadminOnly)]
         public JsonResult CheckCriterionValue(string entity, string field, string value)
         {
             var checkedValue = ReportingUtils.CheckCriterionValue(daoFactory, Transaction, entity, field, value, GetCulture());
@@ -782,7 +782,7 @@ namespace Miletia.Web.Manager.Controllers
 
         [HttpGet]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
-        [Authorize(Roles = "superadmin_right")]
+        [Authorize(Roles = RoleAuthorization.SuperadminOnly)]
         public JsonResult GetCriteria(int requestId)
         {
             var rootRequest = daoFactory.CreateDaoRequest(Transaction).Get(requestId);
@@ -862,7 +862,7 @@ namespace Miletia.Web.Manager.Controllers
 
         [HttpGet]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
-        [Authorize(Roles = "superadmin_right")]
+        [Authorize(Roles = RoleAuthorization.SuperadminOnly)]
         public JsonResult GetFilters(object propvalues, int page , int rows , string sidx , string sord, bool _search , object filters )
         {
             JsonResult jsonResult = null;
@@ -913,7 +913,7 @@ namespace Miletia.Web.Manager.Controllers
 
         [HttpGet]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
-        [Authorize(Roles = "superadmin_right")]
+        [Authorize(Roles = RoleAuthorization.SuperadminOnly)]
         public JsonResult GetLayouts(object propvalues, int page, int rows, string sidx, string sord, bool _search, object filters)
         {
             JsonResult jsonResult = null;
@@ -944,7 +944,7 @@ namespace Miletia.Web.Manager.Controllers
 
         [HttpGet]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
-        [Authorize(Roles = "superadmin_right")]
+        [Authorize(Roles = RoleAuthorization.SuperadminOnly)]
         public JsonResult GetLayoutsByEntity(string entity)
         {
             IList<Criterion> criterionList = new List<Criterion>()
@@ -965,7 +965,7 @@ namespace Miletia.Web.Manager.Controllers
 
         [HttpGet]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
-        [Authorize(Roles = "superadmin_right")]
+        [Authorize(Roles = RoleAuthorization.SuperadminOnly)]
         public JsonResult GetFiltersByEntity(string entity)
         {
             IList<Criterion> criterionList = new List<Criterion>() {
@@ -1020,7 +1020,7 @@ namespace Miletia.Web.Manager.Controllers
         [HttpPost]
         [ValidateAntiForgeryToken]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
-        [Authorize(Roles = "superadmin_right")]
+        [Authorize(Roles = RoleAuthorization.SuperadminOnly)]
         public void SaveOrUpdateRequest(SimpleRequest simpleRequest)
         {
             var request = new RequestModel();
@@ -1100,7 +1100,7 @@ namespace Miletia.Web.Manager.Controllers
         [HttpPost]
         [ValidateAntiForgeryToken]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
-        [Authorize(Roles = "superadmin_right")]
+        [Authorize(Roles = RoleAuthorization.SuperadminOnly)]
         public ActionResult GetExportFileName(string entity, string name, string layout, string filter, string format, bool limit = false)
         {
             ActionResult actionResult = null;
@@ -1182,7 +1182,7 @@ namespace Miletia.Web.Manager.Controllers
 
         [HttpGet]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
-        [Authorize(Roles = "superadmin_right")]
+        [Authorize(Roles = RoleAuthorization.SuperadminOnly)]
         public ActionResult GetFile(string name)
         {            
             ActionResult actionResult = null;
@@ -1248,7 +1248,7 @@ namespace Miletia.Web.Manager.Controllers
 
         [HttpGet]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
-        [Authorize(Roles = "superadmin_right")]
+        [Authorize(Roles = RoleAuthorization.SuperadminOnly)]
         public ActionResult QuickExport(int groupid, string layout, string filter, string format, 
             string sidx , string sord, object filters , object propvalues)
         {
@@ -1291,7 +1291,7 @@ namespace Miletia.Web.Manager.Controllers
         [HttpPost]
         [ValidateAntiForgeryToken]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
-        [Authorize(Roles = "superadmin_right")]
+        [Authorize(Roles = RoleAuthorization.SuperadminOnly)]
         public void DeleteRequest(int id)
         {
             var daoRequest = daoFactory.CreateDaoRequest(Transaction);
@@ -1303,7 +1303,7 @@ namespace Miletia.Web.Manager.Controllers
 
         [HttpGet]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
-        [Authorize(Roles = "superadmin_right")]
+        [Authorize(Roles = RoleAuthorization.SuperadminOnly)]
         public ActionResult GetProperties(string entity, string fullProperty)
         {
             List<string> properties = new List<string>();
@@ -1342,7 +1342,7 @@ namespace Miletia.Web.Manager.Controllers
 
         [HttpGet]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
-        [Authorize(Roles = "superadmin_right")]
+        [Authorize(Roles = RoleAuthorization.SuperadminOnly)]
         public ActionResult RequestExists(string name)
         {
             var daoRequest = daoFactory.CreateDaoRequest(Transaction);
@@ -1352,7 +1352,7 @@ namespace Miletia.Web.Manager.Controllers
         [HttpPost]
         [ValidateAntiForgeryToken]
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
-        [Authorize(Roles = "superadmin_right")]
+        [Authorize(Roles = RoleAuthorization.SuperadminOnly)]
         public ActionResult GetDocumentation(string entity)
         {
             Type type = Old.Reporting.GetEntityType(daoFactory, Transaction, entity);
