@@ -46,7 +46,7 @@ namespace Miletia.Web.Manager.Controllers
     public class ConformityController : WebController
     {
         #region web views
-        private const string AllGroupsName = "4a7645c6-e766-4390-90b8-e0d107ea2155";
+        private const string AllGroupsName = GroupManual.ROOT_GROUP;
         private readonly ConformityEngine _conformityEngine = ConformityEngine.Instance;
         private readonly ConformityDataManager _conformityDataManager = ConformityDataManager.Instance;
 
