@@ -77,11 +77,11 @@ namespace Miletia.Web.Manager
                     {
                         // Only partial view formats are searched, and paths are checked on disk,
                         // so views served from a virtual path provider are not found.
-                        var path1 = GlobalCommon.HttpContext.Server.MapPath(string.Format(location, view, controller));
-                        Logger.GetLogger(typeof(ControllerHelper)).Debug("Search view {0}/{1} in {2}", controller, view, path1);
-                        if (new FileInfo(path1).Exists)
+                        var candidatePath = GlobalCommon.HttpContext.Server.MapPath(string.Format(location, view, controller));
+                        Logger.GetLogger(typeof(ControllerHelper)).Debug("Search view {0}/{1} in {2}", controller, view, candidatePath);
+                        if (new FileInfo(candidatePath).Exists)
                         {
-                            path = path1;
+                            path = candidatePath;
                             break;
                         }
                     }

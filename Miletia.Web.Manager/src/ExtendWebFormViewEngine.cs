@@ -110,11 +110,11 @@ namespace Miletia.Web.Manager
 
                     foreach (var location in (viewEngine as ExtendWebFormViewEngine).PartialViewLocationFormats)
                     {
-                        var path1 = GlobalCommon.HttpContext.Server.MapPath(string.Format(location, view, controller));
-                        Logger.GetLogger().Debug("Search view {0}/{1} in {2}", controller, view, path1);
-                        if (new FileInfo(path1).Exists)
+                        var candidatePath = GlobalCommon.HttpContext.Server.MapPath(string.Format(location, view, controller));
+                        Logger.GetLogger().Debug("Search view {0}/{1} in {2}", controller, view, candidatePath);
+                        if (new FileInfo(candidatePath).Exists)
                         {
-                            path = path1;
+                            path = candidatePath;
                             break;
                         }
                     }

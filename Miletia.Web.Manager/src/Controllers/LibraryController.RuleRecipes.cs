@@ -383,10 +383,10 @@ namespace Miletia.Web.Manager.Controllers
                     }
                 }
 
-                RecipePoco recipePoco1 = AutomaticPoliciesEngine.GetRecipeForTriggerTypeAndRule(daoRecipe, rule, TriggerType.IncidentClosed);
-                if (recipePoco1 != null)
+                RecipePoco incidentClosedRecipe = AutomaticPoliciesEngine.GetRecipeForTriggerTypeAndRule(daoRecipe, rule, TriggerType.IncidentClosed);
+                if (incidentClosedRecipe != null)
                 {
-                    daoRecipe.Delete(recipePoco1);
+                    daoRecipe.Delete(incidentClosedRecipe);
                 }
 
                 DaoConditionTrigger daoConditionTrigger = context.Create<DaoConditionTrigger>();

@@ -111,13 +111,13 @@ namespace Miletia.Web.Manager.Controllers
 
             foreach (PluginAgentPoco plugin in agent.Plugins)
             {
-                Version version1 = new Version(plugin.Version);
+                Version agentPluginVersion = new Version(plugin.Version);
                 PluginPoco pluginPoco = datas.Find(x => x.PluginName == plugin.PluginName);
 
                 bool enable = false;
                 // Versions are compared on three parts, a missing build counting as 0; new
                 // Version throws on an invalid plugin version string.
-                if (pluginPoco != null && ToThreePartString(new Version(pluginPoco.Version)) == ToThreePartString(version1))
+                if (pluginPoco != null && ToThreePartString(new Version(pluginPoco.Version)) == ToThreePartString(agentPluginVersion))
                 {
                     enable = true;
                 }

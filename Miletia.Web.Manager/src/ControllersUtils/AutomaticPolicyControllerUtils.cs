@@ -340,7 +340,7 @@ namespace Miletia.Web.Manager.ControllersUtils
 
           private static WizardRadioButton CreateUnitTypeChoiceForConditionForm(ConformityPropertyCreationJson prop)
         {
-            WizardRadioButton UnitTypeChoice = new WizardRadioButton("Automatic_Policy_Condition_inventory_unitType", "unitType");
+            WizardRadioButton unitTypeChoice = new WizardRadioButton("Automatic_Policy_Condition_inventory_unitType", "unitType");
 
             foreach (ConformityUnitTypeAndName unit in prop.UnitTypes)
             {
@@ -355,18 +355,18 @@ namespace Miletia.Web.Manager.ControllersUtils
                     {
                         continue;
                     }
-                    SelectListWizardItem valueField = new SelectListWizardItem() { Text = Localization.Instance[oper.Name], Value = ((int)oper.Comparator).ToString() };
-                    comparatorField.SelectElements.Add(valueField);
+                    SelectListWizardItem comparatorOption = new SelectListWizardItem() { Text = Localization.Instance[oper.Name], Value = ((int)oper.Comparator).ToString() };
+                    comparatorField.SelectElements.Add(comparatorOption);
                 }
 
-                UnitTypeChoice.SelectElements.Add(unitTypeElement);
+                unitTypeChoice.SelectElements.Add(unitTypeElement);
                 WizardDescriptionText editorUnitTypeInput = BuildUnitTypeDescription(unit.Type);
 
-                WizardInputField valueField2 = new WizardInputField("Automatic_Policy_Condition_inventory_value", ValueFieldName);
+                WizardInputField valueField = new WizardInputField("Automatic_Policy_Condition_inventory_value", ValueFieldName);
                 // Date and numeric flags follow the unit, so the client can validate the input
                 // format.
-                valueField2.IsDate = (unit.Type == ConformityUnitType.ValueAsDate);
-                valueField2.IsNumeric = (unit.Type == ConformityUnitType.ValueAsNumber ||
+                valueField.IsDate = (unit.Type == ConformityUnitType.ValueAsDate);
+                valueField.IsNumeric = (unit.Type == ConformityUnitType.ValueAsNumber ||
                                              unit.Type == ConformityUnitType.ValueAsByte ||
                                              unit.Type == ConformityUnitType.ValueAsKB ||
                                              unit.Type == ConformityUnitType.ValueAsMB ||
@@ -374,14 +374,14 @@ namespace Miletia.Web.Manager.ControllersUtils
                                              unit.Type == ConformityUnitType.ValueAsGB ||
                                              unit.Type == ConformityUnitType.ValueAsTB);
 
-                valueField2.Description = editorUnitTypeInput;
+                valueField.Description = editorUnitTypeInput;
 
                 // Autocomplete from known device values is offered only when none of the
                 // property's units is a "Common_Unit" one, so measured quantities get no
                 // suggestions.
                 if (prop.UnitTypes.Count(x => x.Name.Contains("Common_Unit")) == 0)
                 {
-                    valueField2.Autocomplete = new WizardInputAutocomplete()
+                    valueField.Autocomplete = new WizardInputAutocomplete()
                     {
                         AutoCompletePropertyName = prop.Name,
                         AutoCompleteUrl = "/Devices/HasPredefinedValues"
@@ -390,11 +390,11 @@ namespace Miletia.Web.Manager.ControllersUtils
 
                 // The comparator and value fields are tied to the chosen unit's value, so each
                 // unit shows its own comparator list and input.
-                UnitTypeChoice.NextElements.Add(new WizardELementCondition(comparatorField, ((int)unit.Type).ToString()));
-                UnitTypeChoice.NextElements.Add(new WizardELementCondition(valueField2, ((int)unit.Type).ToString()));
+                unitTypeChoice.NextElements.Add(new WizardELementCondition(comparatorField, ((int)unit.Type).ToString()));
+                unitTypeChoice.NextElements.Add(new WizardELementCondition(valueField, ((int)unit.Type).ToString()));
             }
 
-            return UnitTypeChoice;
+            return unitTypeChoice;
         }
 
         private static WizardRadioButton CreateScopeForInventoryConditionForm(ConformityCreationWebDialog inventoryType)
