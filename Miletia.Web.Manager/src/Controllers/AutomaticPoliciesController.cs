@@ -307,11 +307,11 @@ namespace Miletia.Web.Manager.Controllers
         [System.Web.Mvc.Authorize(Roles = "AP_right_manage")]
         public bool EditState(int id)
         {
-            DaoRecipe DaoRecipe = this.daoFactory.CreateDaoRecipe(this.Transaction);
+            DaoRecipe daoRecipe = this.daoFactory.CreateDaoRecipe(this.Transaction);
 
-            RecipePoco recipe = DaoRecipe.Get(id);
+            RecipePoco recipe = daoRecipe.Get(id);
 
-            if (recipe == null || !ScopeUtils.IsScenarioInScope(recipe.Id, LoggedUser, DaoRecipe))
+            if (recipe == null || !ScopeUtils.IsScenarioInScope(recipe.Id, LoggedUser, daoRecipe))
             {
                 throw new LocalizedException("Scenario_Form_OutOfScope_Validator");
             }
@@ -320,7 +320,7 @@ namespace Miletia.Web.Manager.Controllers
 
             recipe.ModifiedDate = DateTime.UtcNow;
 
-            DaoRecipe.Update(recipe);
+            daoRecipe.Update(recipe);
 
             NHibernate.NHibernateUtil.Initialize((recipe).GroupsGranted);
 
@@ -345,16 +345,16 @@ namespace Miletia.Web.Manager.Controllers
         [System.Web.Mvc.Authorize(Roles = "AP_right_manage")]
         public bool DeletePolicy(int id)
         {
-            DaoRecipe DaoRecipe = this.daoFactory.CreateDaoRecipe(this.Transaction);
+            DaoRecipe daoRecipe = this.daoFactory.CreateDaoRecipe(this.Transaction);
 
-            RecipePoco recipe = DaoRecipe.Get(id);
+            RecipePoco recipe = daoRecipe.Get(id);
 
-            if (recipe == null || !ScopeUtils.IsScenarioInScope(recipe.Id, LoggedUser, DaoRecipe))
+            if (recipe == null || !ScopeUtils.IsScenarioInScope(recipe.Id, LoggedUser, daoRecipe))
             {
                 throw new LocalizedException("Scenario_Form_OutOfScope_Validator");
             }
 
-            DaoRecipe.Delete(recipe);
+            daoRecipe.Delete(recipe);
 
             return recipe.Enable;
         }
@@ -705,15 +705,15 @@ namespace Miletia.Web.Manager.Controllers
             jsonRule.TriggersList.DescriptionLocalization = Localization.Instance["Automatic_Policy_Trigger_description"];
             jsonRule.TriggersList.TitleListLocalization = Localization.Instance["Automatic_Policy_Trigger_Title_List"];
 
-            ListOfItemsForRuleEditionModel ConditionsList = new ListOfItemsForRuleEditionModel("/AutomaticPolicies/LoadConditionsList", "ConditionsListForAP");
-            ConditionsList.ButtonLocalization = Localization.Instance["Automatic_Policy_Condition_ToGroup_Button"];
-            ConditionsList.TitleLocalization = Localization.Instance["Automatic_Policy_CreateRule_Condition_Title"];
-            ConditionsList.DescriptionLocalization = Localization.Instance["Automatic_Policy_Condition_description"];
-            ConditionsList.DescriptionExtraInfos.Add(Localization.Instance["Automatic_Policy_Condition_info1"]);
-            ConditionsList.TitleListLocalization = Localization.Instance["Automatic_Policy_Condition_Title_List"];
-            ConditionsList.GroupButtonLocalization = Localization.Instance["Automatic_Policy_Condition_NewGroup_Button"];
-            ConditionsList.OrInsideGroup = true;
-            jsonRule.ConditionsList = ConditionsList;
+            ListOfItemsForRuleEditionModel conditionsList = new ListOfItemsForRuleEditionModel("/AutomaticPolicies/LoadConditionsList", "ConditionsListForAP");
+            conditionsList.ButtonLocalization = Localization.Instance["Automatic_Policy_Condition_ToGroup_Button"];
+            conditionsList.TitleLocalization = Localization.Instance["Automatic_Policy_CreateRule_Condition_Title"];
+            conditionsList.DescriptionLocalization = Localization.Instance["Automatic_Policy_Condition_description"];
+            conditionsList.DescriptionExtraInfos.Add(Localization.Instance["Automatic_Policy_Condition_info1"]);
+            conditionsList.TitleListLocalization = Localization.Instance["Automatic_Policy_Condition_Title_List"];
+            conditionsList.GroupButtonLocalization = Localization.Instance["Automatic_Policy_Condition_NewGroup_Button"];
+            conditionsList.OrInsideGroup = true;
+            jsonRule.ConditionsList = conditionsList;
 
             jsonRule.ActionsList = new ListOfItemsForRuleEditionModel("/AutomaticPolicies/LoadActionsList", "ActionsListForAP");
             jsonRule.ActionsList.ButtonLocalization = Localization.Instance["Automatic_Policy_Action_Button"];
@@ -754,9 +754,9 @@ namespace Miletia.Web.Manager.Controllers
 
                         _logger.Info($"Edit scenario '{recipePoco.Name}' (id: {recipePoco.Id})");
 
-                        bool Warn = false;
+                        bool warn = false;
 
-                        jsonCondition = AutomaticPolicyControllerUtils.EditionGetConditionsData(recipePoco, context, LoggedUser, ref Warn);
+                        jsonCondition = AutomaticPolicyControllerUtils.EditionGetConditionsData(recipePoco, context, LoggedUser, ref warn);
 
                         jsonAction = AutomaticPolicyControllerUtils.EditionGetActionsData(recipePoco, context, LoggedUser);
 
@@ -766,7 +766,7 @@ namespace Miletia.Web.Manager.Controllers
 
                         AutomaticPolicyControllerUtils.BuildDescriptionFromJsonRuleFormResultContent(jsonTrigger, context, LoggedUser);
 
-                        jsonRule.Warn = Warn;
+                        jsonRule.Warn = warn;
 
                         jsonRule.ConditionsList.ItemsList = jsonCondition;
 
@@ -901,12 +901,12 @@ namespace Miletia.Web.Manager.Controllers
 
             using (DaoContext context = DaoContext.Create(true))
             {
-                DaoGroupManual DaoGroupManual = context.Create<DaoGroupManual>();
+                DaoGroupManual daoGroupManual = context.Create<DaoGroupManual>();
 
                 int indexRootToDelete = 0;
                 int indexLoop = 0;
 
-                foreach (GroupManual group in DaoGroupManual.GetAllGroupsWithoutAdGroups())
+                foreach (GroupManual group in daoGroupManual.GetAllGroupsWithoutAdGroups())
                 {
                     if (ScopeUtils.IsGroupInUserScope(group.Id, LoggedUser, context))
                     {
@@ -967,9 +967,9 @@ namespace Miletia.Web.Manager.Controllers
 
             using (DaoContext context = DaoContext.Create(true))
             {
-                DaoGroupManual DaoGroupManual = context.Create<DaoGroupManual>();
+                DaoGroupManual daoGroupManual = context.Create<DaoGroupManual>();
 
-                foreach (GroupManual group in DaoGroupManual.GetAllGroupsWithoutAdGroups().Where(x => x.Name != GroupManual.ROOT_GROUP))
+                foreach (GroupManual group in daoGroupManual.GetAllGroupsWithoutAdGroups().Where(x => x.Name != GroupManual.ROOT_GROUP))
                 {
                     if (ScopeUtils.IsGroupInUserScope(group.Id, LoggedUser, context))
                     {
@@ -1438,8 +1438,8 @@ namespace Miletia.Web.Manager.Controllers
                 }
                 else
                 {
-                    DaoGroupManual DaoGroupManual = daoFactory.CreateDaoGroupManual(Transaction);
-                    result.AddRange(GetAllGroupsFromGranted(DaoGroupManual.GetAllRootGroups()));
+                    DaoGroupManual daoGroupManual = daoFactory.CreateDaoGroupManual(Transaction);
+                    result.AddRange(GetAllGroupsFromGranted(daoGroupManual.GetAllRootGroups()));
                 }
             }
 

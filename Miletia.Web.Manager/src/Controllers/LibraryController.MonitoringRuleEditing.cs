@@ -61,9 +61,9 @@ namespace Miletia.Web.Manager.Controllers
         {
             IList<JsonMonitoringRuleModel> ruleJson = new List<JsonMonitoringRuleModel>();
 
-            var DaoRule = daoFactory.CreateDaoMonitoringRule(Transaction);
+            var daoRule = daoFactory.CreateDaoMonitoringRule(Transaction);
             int totalRecords;
-            var DaoRuleAssigned = daoFactory.CreateDaoMonitoringRuleAssigned(Transaction);
+            var daoRuleAssigned = daoFactory.CreateDaoMonitoringRuleAssigned(Transaction);
 
             // The whole filtered set is fetched; paging is applied after the alert-type filter.
             // Page is 1-based: page 3 with 20 rows skips 40 results and takes the next 20.
@@ -71,7 +71,7 @@ namespace Miletia.Web.Manager.Controllers
             Transaction.DefaultReadOnly = true;
 
             var jsonFilter = JsonFilter.GetJsonFilter(filters);
-            IList<MonitoringRulePoco> rules = DaoRule.GetAllNotRemoved(requestLimit, out totalRecords, sidx, sord, jsonFilter);
+            IList<MonitoringRulePoco> rules = daoRule.GetAllNotRemoved(requestLimit, out totalRecords, sidx, sord, jsonFilter);
 
             // The DAO count is replaced by the number of incident rules in the whole filtered set.
             var incidentRules = rules.Where(m => m.TypeAlert == MonitorRuleTypeAlert.Incident).ToList();
@@ -83,7 +83,7 @@ namespace Miletia.Web.Manager.Controllers
             {
                 // The device count is scoped to the logged-in user, so two users can see different
                 // counts for the same rule.
-                int nbcomputers = DaoRuleAssigned.CountAgents(LoggedUser, rule.Id);
+                int nbcomputers = daoRuleAssigned.CountAgents(LoggedUser, rule.Id);
 
                 JsonMonitoringRuleModel modelrule = new JsonMonitoringRuleModel
                 {
@@ -155,13 +155,13 @@ namespace Miletia.Web.Manager.Controllers
         {
             IList<JsonMonitoringRuleModelSingleView> ruleJson = new List<JsonMonitoringRuleModelSingleView>();
 
-            var DaoRule = daoFactory.CreateDaoMonitoringRule(Transaction);
+            var daoRule = daoFactory.CreateDaoMonitoringRule(Transaction);
             int totalRecords;
             var requestLimit = new RequestLimit { NumberResults = int.MaxValue, StartResult = 0 };
             Transaction.DefaultReadOnly = true;
 
             var jsonFilter = JsonFilter.GetJsonFilter(filters);
-            IList<MonitoringRulePoco> rules = DaoRule.GetAllNotRemovedAndNotPerf(requestLimit, out totalRecords, sidx, sord, jsonFilter);
+            IList<MonitoringRulePoco> rules = daoRule.GetAllNotRemovedAndNotPerf(requestLimit, out totalRecords, sidx, sord, jsonFilter);
             // As in the overall grid, the count is rebuilt from the whole fetched set, here after
             // filtering by assignment, and paging is applied afterwards.
             totalRecords = 0;
@@ -320,25 +320,25 @@ namespace Miletia.Web.Manager.Controllers
 
                 // Recipes are created only for the flags the model sets; unset flags create
                 // nothing.
-                var DaoRecipe = daoFactory.CreateDaoRecipe(daoContext.Transaction);
+                var daoRecipe = daoFactory.CreateDaoRecipe(daoContext.Transaction);
                 if (model.APOnOpening)
                 {
-                    CreateRecipeForOpeningMailNotification(DaoRecipe, rule, model);
+                    CreateRecipeForOpeningMailNotification(daoRecipe, rule, model);
                 }
 
                 if (model.APOnClosing)
                 {
-                    CreateRecipeForClosingMailNotification(DaoRecipe, rule, model);
+                    CreateRecipeForClosingMailNotification(daoRecipe, rule, model);
                 }
 
                 if (model.GlpiOnOpening)
                 {
-                    CreateRecipeForGlpi(DaoRecipe, rule, TriggerType.OnMonitoringRuleOpened);
+                    CreateRecipeForGlpi(daoRecipe, rule, TriggerType.OnMonitoringRuleOpened);
                 }
 
                 if (model.GlpiOnClosing)
                 {
-                    CreateRecipeForGlpi(DaoRecipe, rule, TriggerType.OnMonitoringRuleClosed);
+                    CreateRecipeForGlpi(daoRecipe, rule, TriggerType.OnMonitoringRuleClosed);
                 }
             }
         }
@@ -521,10 +521,10 @@ namespace Miletia.Web.Manager.Controllers
                 SaveOrUpdateRecipeGlpi(ruleToUpdate, TriggerType.OnMonitoringRuleOpened, model.GlpiOnOpening);
                 SaveOrUpdateRecipeGlpi(ruleToUpdate, TriggerType.OnMonitoringRuleClosed, model.GlpiOnClosing);
 
-                var DaoRuleAssigned = daoContext.Create<DaoMonitoringRuleAssigned>();
+                var daoRuleAssigned = daoContext.Create<DaoMonitoringRuleAssigned>();
 
                 // Only agents still enrolled and not removed are told of the edit.
-                var agents = DaoRuleAssigned.GetAllFromRuleWithoutUnenrolledAndRemoved(ruleToUpdate).Select(x => x.Agent).ToList();
+                var agents = daoRuleAssigned.GetAllFromRuleWithoutUnenrolledAndRemoved(ruleToUpdate).Select(x => x.Agent).ToList();
                 var publisher = new PublisherMonitoring(daoContext.Transaction);
                 publisher.PublishEditRule(agents, ruleToUpdate, this.LoggedUser);
 

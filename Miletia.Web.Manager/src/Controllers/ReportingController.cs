@@ -88,9 +88,9 @@ namespace Miletia.Web.Manager.Controllers
             ViewData["RequestId"] = id;
             // The clone is shown with a copy suffix; the id is passed along separately in
             // RequestId.
-            RequestModel R = GetRequest(id).Clone();
-            R.Name = string.Format("{0} - {1}", R.Name, Localization.Instance["Reporting_Copy"]);
-            return PartialView("AddOrEdit", R);
+            RequestModel copy = GetRequest(id).Clone();
+            copy.Name = string.Format("{0} - {1}", copy.Name, Localization.Instance["Reporting_Copy"]);
+            return PartialView("AddOrEdit", copy);
         }
 
         [HttpPost]

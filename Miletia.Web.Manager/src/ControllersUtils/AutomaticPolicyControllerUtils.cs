@@ -159,11 +159,11 @@ namespace Miletia.Web.Manager.ControllersUtils
             string titleNamePage = forConformityForm ? "Conformity_Form_Rule_Edition_Inventory_Element" : "Automatic_Policy_Condition_inventory_Type_Choice";
             string descriptionNamePage = forConformityForm ? "Conformity_Form_Rule_Edition_Inventory_Element_Description"
                                                            : "Automatic_Policy_Condition_Choose_InventoryType";
-            string InventoryDescriptionFieldName = forConformityForm ? "Conformity_Form_Rule_Edition_Inventory_Element_Select" : "Automatic_Policy_Condition_Type_Inventory_select";
+            string inventoryDescriptionKey = forConformityForm ? "Conformity_Form_Rule_Edition_Inventory_Element_Select" : "Automatic_Policy_Condition_Type_Inventory_select";
             WizardPage ret = new WizardPage(titleNamePage);
             ret.Description = descriptionNamePage;
 
-            WizardSelectField inventoryType = new WizardSelectField(InventoryDescriptionFieldName, "inventoryType");
+            WizardSelectField inventoryType = new WizardSelectField(inventoryDescriptionKey, "inventoryType");
             inventoryType.EmptyOptionLocalization = Localization.Instance["Automatic_Policy_Condition_Inventory_Type_EmptyOptionLocalization"];
 
             // Properties are grouped by dialog tab, and the tabs are shown in the conformity
@@ -264,9 +264,9 @@ namespace Miletia.Web.Manager.ControllersUtils
 
             // A hidden field carries the numeric property type, which the description and save
             // steps need.
-            WizardInputField ValuePropertyType = new WizardInputField(string.Empty, "valuePropertyType");
-            ValuePropertyType.Hidden = true;
-            ValuePropertyType.Value = ((int)prop.PropertyType).ToString();
+            WizardInputField valuePropertyType = new WizardInputField(string.Empty, "valuePropertyType");
+            valuePropertyType.Hidden = true;
+            valuePropertyType.Value = ((int)prop.PropertyType).ToString();
 
             IList<IWizardComponent> elements = new List<IWizardComponent>();
 
@@ -306,17 +306,17 @@ namespace Miletia.Web.Manager.ControllersUtils
                 // The result is null for degraded dialogs or ones without a radio label. In that
                 // case no scope radio is added, and the item-name field stays unreachable unless
                 // it was added directly above.
-                WizardRadioButton ScopeForconformity = CreateScopeForInventoryConditionForm(inventoryType);
-                if (ScopeForconformity != null)
+                WizardRadioButton scopeForConformity = CreateScopeForInventoryConditionForm(inventoryType);
+                if (scopeForConformity != null)
                 {
                     // The item-name field is shown only when the "One" scope is picked, and it is
                     // placed after the scope radio so it appears beneath it.
-                    ScopeForconformity.NextElements.Add(new WizardELementCondition(subValueWizardElement, ((int)ConformityValueType.One).ToString()) { AfterElementName = "applicationScope" });
-                    elements.Add(ScopeForconformity);
+                    scopeForConformity.NextElements.Add(new WizardELementCondition(subValueWizardElement, ((int)ConformityValueType.One).ToString()) { AfterElementName = "applicationScope" });
+                    elements.Add(scopeForConformity);
                 }
             }
 
-            elements.Add(ValuePropertyType);
+            elements.Add(valuePropertyType);
 
             ConformityPropertyCreationJson typeProperty = inventoryType.Properties.SingleOrDefault(x => x.IsIdentifiantValue);
             if (typeProperty != null)
