@@ -25,7 +25,7 @@ namespace Miletia.Web.Manager
 		private const string CMD_GET_ACK_COMMANDS = "ackcommands";
 		private const string CMD_GET_RESPONSE = "sendresponse";
 		private const string CMD_DECLARE_AGENT = "hello";
-		private const string CMD_DISCONECT_AGENT = "goodbye";
+		private const string CMD_DISCONNECT_AGENT = "goodbye";
 		
 		private const string CMD_AGENT2MANAGER = "download";
 		private const string CMD_MANAGER2AGENT = "upload";
@@ -329,7 +329,7 @@ namespace Miletia.Web.Manager
 						}
 						break;
 
-					case CMD_DISCONECT_AGENT:
+					case CMD_DISCONNECT_AGENT:
 						try
 						{
 							var hello = new HandleAgent(daoCtx);
