@@ -692,7 +692,7 @@ namespace Miletia.Web.Manager.Controllers
 		}
 
 		[NonAction]
-		public void CheckCommand(Miletia.Common.Command.ICommand<IModelCommand> command, Guid webGuid, CommandResponsePoco commmandReponse)
+		public void CheckCommand(Miletia.Common.Command.ICommand<IModelCommand> command, Guid webGuid, CommandResponsePoco commandResponse)
 		{
 		}
 

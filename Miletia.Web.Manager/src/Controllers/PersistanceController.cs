@@ -113,7 +113,7 @@ namespace Miletia.Web.Manager.Controllers
 		/// <param name="command"></param>
 		/// <param name="webGuid"></param>
 		 [NonAction]
-		public void CheckCommand(Miletia.Common.Command.ICommand<IModelCommand> command, Guid webGuid, CommandResponsePoco commmandReponse)
+		public void CheckCommand(Miletia.Common.Command.ICommand<IModelCommand> command, Guid webGuid, CommandResponsePoco commandResponse)
 		{
 			if (command is StartPersistantModeCommand)
 			{
@@ -125,20 +125,20 @@ namespace Miletia.Web.Manager.Controllers
 				// A start counts as persisted when the agent is already persistent or its write
 				// filter is FBWF, UWF or NONE, and then only if the command was taken; any other
 				// filter type leaves it unpersisted.
-				if (commmandReponse.TaskAssigned.Agent.IsInPersistance ||
-					 commmandReponse.TaskAssigned.Agent.WriteFilterType == "FBWF" ||
-					 commmandReponse.TaskAssigned.Agent.WriteFilterType == "UWF" ||
-					 commmandReponse.TaskAssigned.Agent.WriteFilterType == "NONE")
+				if (commandResponse.TaskAssigned.Agent.IsInPersistance ||
+					 commandResponse.TaskAssigned.Agent.WriteFilterType == "FBWF" ||
+					 commandResponse.TaskAssigned.Agent.WriteFilterType == "UWF" ||
+					 commandResponse.TaskAssigned.Agent.WriteFilterType == "NONE")
 				{
-					commmandReponse.Persisted = commmandReponse.Taken;
+					commandResponse.Persisted = commandResponse.Taken;
 				}
 				else
 				{
-					commmandReponse.Persisted = false;
+					commandResponse.Persisted = false;
 				}
 
 				// An agent whose write filter is currently on must reboot to enter maintenance.
-				if (commmandReponse.TaskAssigned.Agent.WriteFilterState)
+				if (commandResponse.TaskAssigned.Agent.WriteFilterState)
 				{
 					 ((StartPersistantModeCommand)command).Model.Reboot = true;
 				}
@@ -149,7 +149,7 @@ namespace Miletia.Web.Manager.Controllers
 				string writeFilterTypeEndPersitance = null;
 
 				// The first filter scheduled to be on after reboot wins; later ones are ignored.
-				foreach (WriteFilterPoco writeFilter in commmandReponse.TaskAssigned.Agent.WriteFilters)
+				foreach (WriteFilterPoco writeFilter in commandResponse.TaskAssigned.Agent.WriteFilters)
 				{
 					if (writeFilter.NextState)
 					{
@@ -161,25 +161,25 @@ namespace Miletia.Web.Manager.Controllers
                 // Fallback to the agent's own filter type, unless that type says no usable filter
                 // exists (NONE, NOT_AVAILABLE, NOT_INSTALLED).
                 if (string.IsNullOrEmpty(writeFilterTypeEndPersitance) &&
-					commmandReponse.TaskAssigned.Agent.WriteFilterType != "NONE" &&
-					commmandReponse.TaskAssigned.Agent.WriteFilterType != "NOT_AVAILABLE" &&
-					commmandReponse.TaskAssigned.Agent.WriteFilterType != "NOT_INSTALLED")
+					commandResponse.TaskAssigned.Agent.WriteFilterType != "NONE" &&
+					commandResponse.TaskAssigned.Agent.WriteFilterType != "NOT_AVAILABLE" &&
+					commandResponse.TaskAssigned.Agent.WriteFilterType != "NOT_INSTALLED")
 				{
-					writeFilterTypeEndPersitance = commmandReponse.TaskAssigned.Agent.WriteFilterType;
+					writeFilterTypeEndPersitance = commandResponse.TaskAssigned.Agent.WriteFilterType;
 				}
 
 				((EndPersistantModeCommand)command).Model = new EndPersistantModeModel()
 				{
-					Reboot = writeFilterTypeEndPersitance != null && commmandReponse.TaskAssigned.Agent.WriteFilterState == false,
+					Reboot = writeFilterTypeEndPersitance != null && commandResponse.TaskAssigned.Agent.WriteFilterState == false,
 					RestoreWriteFilter = writeFilterTypeEndPersitance != null,
 					WriteFilterType = writeFilterTypeEndPersitance,
-					Shell = commmandReponse.TaskAssigned.Agent.DefaultShell
+					Shell = commandResponse.TaskAssigned.Agent.DefaultShell
 				};
 
 				// An end command is always marked persisted and the agent flagged for a future
 				// persistence change, whatever the filter outcome.
-				commmandReponse.TaskAssigned.Agent.IsInPersistanceFuture = true;
-				commmandReponse.Persisted = true;
+				commandResponse.TaskAssigned.Agent.IsInPersistanceFuture = true;
+				commandResponse.Persisted = true;
 			}
 		}
 	}

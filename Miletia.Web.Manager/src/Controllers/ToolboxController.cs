@@ -179,7 +179,7 @@ namespace Miletia.Web.Manager.Controllers
         /// values that only that agent can supply.
         /// </summary>
         [NonAction]
-        public void CheckCommand(ICommand<IModelCommand> command, Guid webGuid, CommandResponsePoco commmandReponse)
+        public void CheckCommand(ICommand<IModelCommand> command, Guid webGuid, CommandResponsePoco commandResponse)
         {
             if (command is LockScreenCommand)
             {
@@ -191,7 +191,7 @@ namespace Miletia.Web.Manager.Controllers
                     // from the assigned task is copied in, so the unlocked machine goes back to
                     // its own shell. Lock commands and commands with no model are left as they
                     // are.
-                    lockScreenCommand.Model.RestoreShell = commmandReponse.TaskAssigned.Agent.DefaultShell;
+                    lockScreenCommand.Model.RestoreShell = commandResponse.TaskAssigned.Agent.DefaultShell;
                 }
             }
         }
