@@ -185,7 +185,7 @@ namespace Miletia.Web.Manager.Controllers
                 var process = daoTask.Get(configuration.EntityId);
                 var lastTask = configuration.LastEntity;
 
-                var gotNextConfiguration = IntervalConfiguration.TryGetNextOccurrence(configuration, out var instructionTimezone, out var nextOccurence);
+                var gotNextConfiguration = IntervalConfiguration.TryGetNextOccurrence(configuration, out var instructionTimezone, out var nextOccurrence);
 
                 // TaskId and NbOfAgents are -1 when the plan has never produced a task. Previous
                 // is set only when the last task's scheduled date is already past, and Next only
@@ -206,7 +206,7 @@ namespace Miletia.Web.Manager.Controllers
                     StartDate = startDate,
                     Timeout = configuration.Timeout,
                     TimeoutUnit = configuration.TimeoutUnit,
-                    Next = gotNextConfiguration && nextOccurence.HasValue ? nextOccurence : null,
+                    Next = gotNextConfiguration && nextOccurrence.HasValue ? nextOccurrence : null,
                     Previous = lastTask != null && lastTask.DateScheduled < DateTime.UtcNow ? new DateTime?(lastTask.DateScheduled) : null,
                     NbOfAgents = lastTask != null ? lastTask.AssignedAgents.Count() : -1,
                     HasScope = configuration.GroupsGranted != null && configuration.GroupsGranted.Count > 0,

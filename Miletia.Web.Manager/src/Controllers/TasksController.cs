@@ -793,15 +793,15 @@ namespace Miletia.Web.Manager.Controllers
                 // Cron
                 if (info.TaskType == PublishedTaskType.Supervision)
                 {
-                    if (!CronConfiguration.TryGetNextOccurrence(info.CronExpression, info.TaskStopDate, startDate, sourceTimeZone, out DateTime? nextOccurence))
+                    if (!CronConfiguration.TryGetNextOccurrence(info.CronExpression, info.TaskStopDate, startDate, sourceTimeZone, out DateTime? nextOccurrence))
                     {
-                        if (!nextOccurence.HasValue)
+                        if (!nextOccurrence.HasValue)
                         {
                             result = new Combo<bool, string>(false, Localization.Instance["ScheduledTaskEditionErrorNoNextOccurrence"]);
                             return Json(result, JsonRequestBehavior.AllowGet);
                         }
 
-                        var sourceStartDate = TimeZoneInfo.ConvertTimeFromUtc(nextOccurence.Value, sourceTimeZone);
+                        var sourceStartDate = TimeZoneInfo.ConvertTimeFromUtc(nextOccurrence.Value, sourceTimeZone);
                         var sourceDateEnd = TimeZoneInfo.ConvertTimeFromUtc(info.TaskStopDate, sourceTimeZone);
 
                         string message = string.Format(Localization.Instance["ScheduledTaskEditionErrorWhileGettingNextOccurrence"],
@@ -813,15 +813,15 @@ namespace Miletia.Web.Manager.Controllers
                 }
                 else if (info.TaskType == PublishedTaskType.Recurrent)
                 {
-                    if (!IntervalConfiguration.TryGetNextOccurrence(info.TaskInterval, info.TaskIntervalUnit, info.TaskStopDate, startDate, sourceTimeZone, out DateTime? nextOccurence))
+                    if (!IntervalConfiguration.TryGetNextOccurrence(info.TaskInterval, info.TaskIntervalUnit, info.TaskStopDate, startDate, sourceTimeZone, out DateTime? nextOccurrence))
                     {
-                        if (!nextOccurence.HasValue)
+                        if (!nextOccurrence.HasValue)
                         {
                             result = new Combo<bool, string>(false, Localization.Instance["ScheduledTaskEditionErrorNoNextOccurrence"]);
                             return Json(result, JsonRequestBehavior.AllowGet);
                         }
 
-                        var sourceStartDate = TimeZoneInfo.ConvertTimeFromUtc(nextOccurence.Value, sourceTimeZone);
+                        var sourceStartDate = TimeZoneInfo.ConvertTimeFromUtc(nextOccurrence.Value, sourceTimeZone);
                         var sourceDateEnd = TimeZoneInfo.ConvertTimeFromUtc(info.TaskStopDate, sourceTimeZone);
 
                         string message = string.Format(Localization.Instance["ScheduledTaskEditionErrorWhileGettingNextOccurrence"],

@@ -473,10 +473,10 @@ namespace Miletia.Web.Manager.Pulse
                     long userNotificationEntriesDeleted;
                     daoUserNotification.DeleteAllForOlderNotification(notification.Id, out userNotificationEntriesDeleted);
 
-                    long notificiationDeleted;
-                    daoNotification.DeleteAllForOlderNotification(notification.Id, out notificiationDeleted);
+                    long notificationsDeleted;
+                    daoNotification.DeleteAllForOlderNotification(notification.Id, out notificationsDeleted);
 
-                    cleanDetails.NotificationEntriesDeleted = notificiationDeleted;
+                    cleanDetails.NotificationEntriesDeleted = notificationsDeleted;
                     cleanDetails.UserNotificationEntriesDeleted = userNotificationEntriesDeleted;
                 }
             }
