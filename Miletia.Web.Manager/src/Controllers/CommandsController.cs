@@ -52,7 +52,7 @@ namespace Miletia.Web.Manager.Controllers
         public JsonResult MoveCommand(string guid, int newIndex)
         {
             Guid webGuid;
-            bool res = false;
+            bool moved = false;
 
             if (Guid.TryParse(guid, out webGuid))
             {
@@ -75,7 +75,7 @@ namespace Miletia.Web.Manager.Controllers
                         // newIndex is not range-checked: a value above the remaining count or
                         // below zero makes Insert throw after the command was already removed.
                         commands.Insert(newIndex, cmd);
-                        res = true;
+                        moved = true;
                     }
 
                     // Command FTP is always followed by the command "ConfigurationFtpUpdateCommand",
@@ -112,7 +112,7 @@ namespace Miletia.Web.Manager.Controllers
                 }
             }
 
-            return Json(res, JsonRequestBehavior.AllowGet);
+            return Json(moved, JsonRequestBehavior.AllowGet);
         }
 
         [HttpPost]
@@ -193,7 +193,7 @@ namespace Miletia.Web.Manager.Controllers
         [Authorize(Roles = "multiView_right")]
         public JsonResult CommandDependsOn(string guid, bool depends)
         {
-            bool res = false;
+            bool changed = false;
 
             Guid webGuid;
             if (Guid.TryParse(guid, out webGuid))
@@ -214,7 +214,7 @@ namespace Miletia.Web.Manager.Controllers
                             // Set the task as "TemplateChanged", because a command has been changed.
                             this.DataSession.TemplateChanged = true;
 
-                            res = true;
+                            changed = true;
 
                             break;
                         }
@@ -222,7 +222,7 @@ namespace Miletia.Web.Manager.Controllers
                 }
             }
 
-            return Json(res, JsonRequestBehavior.AllowGet);
+            return Json(changed, JsonRequestBehavior.AllowGet);
         }
 
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
