@@ -769,11 +769,11 @@ namespace Miletia.Web.Manager.Controllers
         public JsonResult GetUsersSearchList()
         {
             var users = GetUsersList();
-            IList<SearchItem> res = new List<SearchItem>();
+            IList<SearchItem> searchItems = new List<SearchItem>();
             foreach (var user in users.OrderBy(x => x.UserProfile?.Name))
-                res.Add(new SearchItem { id = user.Id, label = user.Fullname, value = user.Fullname, group = user.UserProfile?.Name ?? Localization.Instance[@"User_NoProfile"] });
+                searchItems.Add(new SearchItem { id = user.Id, label = user.Fullname, value = user.Fullname, group = user.UserProfile?.Name ?? Localization.Instance[@"User_NoProfile"] });
 
-            return Json(res, JsonRequestBehavior.DenyGet);
+            return Json(searchItems, JsonRequestBehavior.DenyGet);
         }
 
         /// <summary>
