@@ -200,7 +200,7 @@ namespace Miletia.Web.Manager.Controllers
             {
                 // DependsOn is stored as 1 or 0; only the first command with a matching Guid is
                 // changed, and an unknown or invalid Guid returns false.
-                int dependsOn = depends ? 1 : 0;
+                int dependsOn = depends ? Miletia.Common.Command.DependsOn.Previous : 0;
 
                 IList<CommandPoco> commands = this.DataSession.CurrentTaskWeb.Commands;
                 if (commands != null)
