@@ -434,14 +434,14 @@ namespace Miletia.Web.Manager.Controllers
         [OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
         public JsonResult GetProperties()
         {
-            IDictionary<string, Property> dictionnary = null;
+            IDictionary<string, Property> properties = null;
             var queryBuilder = new QueryBuilderAgent(Transaction.Session, LoggedUser.Id);
-            dictionnary = queryBuilder.Properties;
+            properties = queryBuilder.Properties;
             if (ExcludeAndroidAgents)
             {
-                dictionnary.Remove("Android");
+                properties.Remove("Android");
             }
-            return new JsonResult {Data = dictionnary, JsonRequestBehavior = JsonRequestBehavior.AllowGet};
+            return new JsonResult {Data = properties, JsonRequestBehavior = JsonRequestBehavior.AllowGet};
         }
         
         [ValidateAntiForgeryToken, HttpPost]
@@ -1253,12 +1253,12 @@ namespace Miletia.Web.Manager.Controllers
                     var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
 
                     var groupAndValues = serializer.Deserialize<List<JsonGroupValue>>(propertiesValue[0]);
-                    foreach (var i in groupAndValues)
+                    foreach (var groupValue in groupAndValues)
                     {
-                        var f = new QueryValueFilter();
-                        f.Property = i.name;
-                        f.Value = (i.value == "Null value") ? null : i.value;
-                        queryBuilder.AddFilter(f);
+                        var valueFilter = new QueryValueFilter();
+                        valueFilter.Property = groupValue.name;
+                        valueFilter.Value = (groupValue.value == "Null value") ? null : groupValue.value;
+                        queryBuilder.AddFilter(valueFilter);
                     }
                 }
             }
@@ -1374,24 +1374,24 @@ namespace Miletia.Web.Manager.Controllers
 
         private string UpdateSecurityValueToDisplay(WSC_SECURITY_PROVIDER_HEALTH wsc_security_provider_health)
         {
-            var formatedString = string.Empty;
+            var formattedString = string.Empty;
             switch(wsc_security_provider_health)
             {
                 case WSC_SECURITY_PROVIDER_HEALTH.WSC_SECURITY_PROVIDER_HEALTH_GOOD:
-                    formatedString = Localization.Instance["Common_Enabled"];
+                    formattedString = Localization.Instance["Common_Enabled"];
                     break;
                 case WSC_SECURITY_PROVIDER_HEALTH.WSC_SECURITY_PROVIDER_HEALTH_NOT_MONITORED:
-                    formatedString = Localization.Instance["Monitoring_trigger_sys.dev.security_NotMonitored"];
+                    formattedString = Localization.Instance["Monitoring_trigger_sys.dev.security_NotMonitored"];
                     break;
                 case WSC_SECURITY_PROVIDER_HEALTH.WSC_SECURITY_PROVIDER_HEALTH_NOT_MANAGED:
-                    formatedString = Localization.Instance["Common_Disabled"];
+                    formattedString = Localization.Instance["Common_Disabled"];
                     break;
                 default:
-                    formatedString = Localization.Instance["Index_unknown"];
+                    formattedString = Localization.Instance["Index_unknown"];
                     break;
             }
 
-            return formatedString;
+            return formattedString;
         }
         
         [AcceptVerbs(HttpVerbs.Get)]

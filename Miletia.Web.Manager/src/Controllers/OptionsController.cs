@@ -1192,17 +1192,17 @@ namespace Miletia.Web.Manager.Controllers
 				{
 					// A null login or host throws here. The exception is logged, nothing is
 					// saved, and the client is told of the error.
-					var trimedLogin = loginSmtp.Trim();
-					var trimedPassword = passwordSmtp?.Trim();
+					var trimmedLogin = loginSmtp.Trim();
+					var trimmedPassword = passwordSmtp?.Trim();
 					DaoManagerConfiguration.SetConfig("MAIL.SMTP.HOST", host.Trim());
 					DaoManagerConfiguration.SetConfig("MAIL.SMTP.PORT", port);
 					DaoManagerConfiguration.SetConfig("MAIL.SMTP.SSL", (ssl != null && ssl == true).ToString());
-					DaoManagerConfiguration.SetConfig("MAIL.SMTP.LOGIN", trimedLogin);
+					DaoManagerConfiguration.SetConfig("MAIL.SMTP.LOGIN", trimmedLogin);
 					// A null password keeps the stored one. An empty one is encrypted and replaces
 					// it.
 					if (passwordSmtp != null)
 					{
-						DaoManagerConfiguration.SetConfig("MAIL.SMTP.PASSWORD", Miletia.Common.Utils.Utils.EncryptPassWord(trimedPassword));
+						DaoManagerConfiguration.SetConfig("MAIL.SMTP.PASSWORD", Miletia.Common.Utils.Utils.EncryptPassWord(trimmedPassword));
 					}
 					DaoManagerConfiguration.SetConfig("MAIL.SMTP.TIMEOUT", timeoutInInteger.ToString());
 					DaoManagerConfiguration.SetConfig("MAIL.FROM", from.Trim());
@@ -1370,7 +1370,7 @@ namespace Miletia.Web.Manager.Controllers
 			// on Trim.
 			string encryptedPassword = string.IsNullOrWhiteSpace(passwordSmtp) ? DaoManagerConfiguration.GetConfig("MAIL.SMTP.PASSWORD").Trim()
 																			   : Miletia.Common.Utils.Utils.EncryptPassWord(passwordSmtp.Trim());
-			string trimedLogin = loginSmtp.Trim();
+			string trimmedLogin = loginSmtp.Trim();
 			try
 			{
 				var agent = this.daoFactory.CreateDaoAgent(this.Transaction).GetManager();
@@ -1378,7 +1378,7 @@ namespace Miletia.Web.Manager.Controllers
 				{
 					Subject = string.Format(Localization.Instance["SMTP_Configuration_Test_EmailSubject"], agent.MachineName),
 					Html = true,
-					To = new List<string> { trimedLogin },
+					To = new List<string> { trimmedLogin },
 					Body = Localization.Instance["SMTP_Configuration_Test_EmailBody"],
 				};
 				SmtpConfiguration smtpConfig = new SmtpConfiguration()
@@ -1386,7 +1386,7 @@ namespace Miletia.Web.Manager.Controllers
 					Host = host.Trim(),
 					Port = portInteger,
 					UseSsl = ssl ?? default(bool),
-					Login = trimedLogin,
+					Login = trimmedLogin,
 					EncryptedPassword = encryptedPassword,
 					Timeout = timeoutInInteger * 1000,
 					Sender = from.Trim()

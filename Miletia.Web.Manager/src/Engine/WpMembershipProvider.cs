@@ -224,10 +224,10 @@ namespace Miletia.Web.Manager.Engine
 
         public override string GetUserNameByEmail(string email)
         {
-            UserPoco userpoco = daoUser.GetByEmail(email);
-            if (userpoco != null)
+            UserPoco userPoco = daoUser.GetByEmail(email);
+            if (userPoco != null)
             {
-                return userpoco.Login;
+                return userPoco.Login;
             }
 
             return string.Empty;

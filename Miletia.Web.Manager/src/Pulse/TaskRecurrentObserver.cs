@@ -139,11 +139,11 @@ namespace Miletia.Web.Manager.Pulse
         private bool CheckActiveRecurrents(DaoConfigurationTaskRecurrent daoConfigurationTask)
         {
             bool updateTaskList = false;
-            IList<Miletia.Manager.Common.Domain.Tasks.ConfigurationTaskRecurrent> configerations = daoConfigurationTask.GetAllActive();
+            IList<Miletia.Manager.Common.Domain.Tasks.ConfigurationTaskRecurrent> configurations = daoConfigurationTask.GetAllActive();
             DateTime now = DateTime.Now;
-            if (configerations != null)
+            if (configurations != null)
             {
-                foreach (Miletia.Manager.Common.Domain.Tasks.ConfigurationTaskRecurrent configuration in configerations)
+                foreach (Miletia.Manager.Common.Domain.Tasks.ConfigurationTaskRecurrent configuration in configurations)
                 {
                     if (configuration != null)
                     {
