@@ -102,12 +102,12 @@ namespace Miletia.Common.Utils
             var res = string.Empty;
             if (physicalAddress != null && !string.IsNullOrEmpty(physicalAddress.ToString()))
             {
-                var addresse = physicalAddress.ToString();
-                if (addresse.Length == 12)
+                var address = physicalAddress.ToString();
+                if (address.Length == 12)
                 {
                     for (var i = 0; i < 12; i += 2)
                     {
-                        res = res + addresse.Substring(i, 2) + ":";
+                        res = res + address.Substring(i, 2) + ":";
                     }
 
                     res = res.Substring(0, res.Length - 1);
@@ -131,8 +131,8 @@ namespace Miletia.Common.Utils
         {
             var first = true;
             var builder = new StringBuilder();
-            var dns = domainName.Split('.');
-            foreach (var dn in dns)
+            var labels = domainName.Split('.');
+            foreach (var label in labels)
             {
                 if (first)
                 {
@@ -144,7 +144,7 @@ namespace Miletia.Common.Utils
                     builder.Append(",DC=");
                 }
 
-                builder.Append(dn);
+                builder.Append(label);
             }
 
             return builder.ToString();
@@ -752,13 +752,13 @@ namespace Miletia.Common.Utils
         private static byte[] StringToByteArray(string hex)
         {
             var length = hex.Length;
-            var ba = new byte[length / 2];
+            var bytes = new byte[length / 2];
             for (var i = 0; i < length; i += 2)
             {
-                ba[i / 2] = Convert.ToByte(hex.Substring(i, 2), 16);
+                bytes[i / 2] = Convert.ToByte(hex.Substring(i, 2), 16);
             }
 
-            return ba;
+            return bytes;
         }
 
         /// <summary>
@@ -909,34 +909,34 @@ namespace Miletia.Common.Utils
         /// <returns></returns>
         public static IList<string> GetLocalizationFilesPath()
         {
-            var pathes = new List<string>();
+            var paths = new List<string>();
 
-            var discoveryPathes = new List<string>();
+            var discoveryPaths = new List<string>();
             if (HttpContext.Current != null)
             {
-                discoveryPathes.Add(Path.Combine(HttpContext.Current.Server.MapPath("/"), "Localization"));
-                discoveryPathes.Add(Path.Combine(Path.Combine(HttpContext.Current.Server.MapPath("/"), "bin"), "Localization"));
+                discoveryPaths.Add(Path.Combine(HttpContext.Current.Server.MapPath("/"), "Localization"));
+                discoveryPaths.Add(Path.Combine(Path.Combine(HttpContext.Current.Server.MapPath("/"), "bin"), "Localization"));
             }
-            discoveryPathes.Add(Path.Combine(Environment.CurrentDirectory, "Localization"));
-            discoveryPathes.Add(Path.Combine(SetCurrentDirectoryFromAssembly(), "Localization"));
+            discoveryPaths.Add(Path.Combine(Environment.CurrentDirectory, "Localization"));
+            discoveryPaths.Add(Path.Combine(SetCurrentDirectoryFromAssembly(), "Localization"));
             var parentDirectory = new DirectoryInfo(SetCurrentDirectoryFromAssembly());
             if (parentDirectory.Exists)
             {
-                discoveryPathes.Add(Path.Combine(Path.Combine(parentDirectory.Parent.Parent.FullName, "Web"), "Localization"));
+                discoveryPaths.Add(Path.Combine(Path.Combine(parentDirectory.Parent.Parent.FullName, "Web"), "Localization"));
             }
 
-            foreach (var discoveryPath in discoveryPathes)
+            foreach (var discoveryPath in discoveryPaths)
             {
                 if (Directory.Exists(discoveryPath))
                 {
-                    if (!pathes.Contains(discoveryPath))
+                    if (!paths.Contains(discoveryPath))
                     {
-                        pathes.Add(discoveryPath);
+                        paths.Add(discoveryPath);
                     }
                 }
             }
 
-            return pathes;
+            return paths;
         }
 
         public enum PulseFrequency
@@ -1021,8 +1021,8 @@ namespace Miletia.Common.Utils
             {
                 foreach (var culture in cultures)
                 {
-                    var s = culture.IndexOf(';') > 0 ? culture.Remove(culture.IndexOf(';')) : culture;
-                    result.Add(CultureInfo.GetCultureInfo(s));
+                    var cultureName = culture.IndexOf(';') > 0 ? culture.Remove(culture.IndexOf(';')) : culture;
+                    result.Add(CultureInfo.GetCultureInfo(cultureName));
                 }
             }
             else
@@ -1568,9 +1568,9 @@ namespace Miletia.Common.Utils
                 if (codePage == encoding.WindowsCodePage &&
                     encoding.EncodingName.Contains("(DOS)"))
                 {
-                    var encoded = Encoding.UTF8.GetBytes(encoding.EncodingName);
-                    var encoded2 = encoding.GetBytes(encoding.EncodingName);
-                    if (encoded.SequenceEqual(encoded2))
+                    var utf8Bytes = Encoding.UTF8.GetBytes(encoding.EncodingName);
+                    var encodingBytes = encoding.GetBytes(encoding.EncodingName);
+                    if (utf8Bytes.SequenceEqual(encodingBytes))
                     {
                         result = encoding;
                         break;
@@ -2885,20 +2885,20 @@ namespace Miletia.Common.Utils
                     RedirectStandardError = true
                 };
 
-                using (var tk = Process.Start(startInfo))
+                using (var taskkill = Process.Start(startInfo))
                 {
-                    if (tk == null)
+                    if (taskkill == null)
                     {
                         logger.Error("Failed to start taskkill process");
                         return;
                     }
 
-                    if (!tk.WaitForExit(5000)) // 5 second timeout for taskkill itself
+                    if (!taskkill.WaitForExit(5000)) // 5 second timeout for taskkill itself
                     {
                         logger.Warn($"taskkill timeout for PID {pid}");
                         try
                         {
-                            tk.Kill();
+                            taskkill.Kill();
                         }
                         catch (Exception ex)
                         {
@@ -2907,14 +2907,14 @@ namespace Miletia.Common.Utils
                         return;
                     }
 
-                    var error = tk.StandardError.ReadToEnd();
-                    if (tk.ExitCode == 0)
+                    var error = taskkill.StandardError.ReadToEnd();
+                    if (taskkill.ExitCode == 0)
                     {
                         logger.Info($"taskkill succeeded for PID {pid}");
                     }
                     else
                     {
-                        logger.Warn($"taskkill returned code {tk.ExitCode} for PID {pid}");
+                        logger.Warn($"taskkill returned code {taskkill.ExitCode} for PID {pid}");
                         if (!string.IsNullOrWhiteSpace(error))
                         {
                             logger.Warn($"taskkill error: {error.Trim()}");
