@@ -83,35 +83,35 @@ namespace Miletia.Common.Windows
 
             // When no properties are given, the SelectQuery selects all properties.
             var scope = new ManagementScope(@namespace);
-            var properties_local = new StringCollection();
+            var selectedProperties = new StringCollection();
             foreach (string prop in properties)
             {
-                properties_local.Add(prop);
+                selectedProperties.Add(prop);
             }
 
             var query =
                 new SelectQuery
                 {
                     ClassName = @class,
-                    SelectedProperties = properties_local
+                    SelectedProperties = selectedProperties
                 };
             var searcher = new ManagementObjectSearcher(scope, query);
 
             // A row that fails while its properties are being copied is dropped silently. The
             // other rows are still returned.
-            foreach (var oReturn in searcher.Get())
+            foreach (var managementObject in searcher.Get())
             {
                 try
                 {
-                    var properties_list = new Dictionary<string, object>();
+                    var row = new Dictionary<string, object>();
 
-                    foreach (PropertyData prop in oReturn.Properties)
+                    foreach (PropertyData prop in managementObject.Properties)
                         if (prop != null)
                         {
-                            properties_list.Add(prop.Name, oReturn[prop.Name]);
+                            row.Add(prop.Name, managementObject[prop.Name]);
                         }
 
-                    toReturn.Add(properties_list);
+                    toReturn.Add(row);
                 }
                 catch
                 {
@@ -438,14 +438,14 @@ namespace Miletia.Common.Windows
         {
             Logger.GetLogger().Debug("GetWmiObject =>" + wmiClassName);
 
-            var lResult = new List<Dictionary<string, string>>();
+            var rows = new List<Dictionary<string, string>>();
 
             // A ManagementException while the rows are enumerated makes this return null instead
             // of a partial list. Callers check for null.
             var scope = new ManagementScope(@"\root\cimv2");
             var query = new ObjectQuery($"select * from {wmiClassName}");
-            var SearchProcedure = new ManagementObjectSearcher(scope, query);
-            var collection = SearchProcedure.Get();
+            var searcher = new ManagementObjectSearcher(scope, query);
+            var collection = searcher.Get();
 
             try
             {
@@ -461,17 +461,17 @@ namespace Miletia.Common.Windows
                             props.Add(prop.Name, Convert.ToString(proc[prop.Name]));
                         }
 
-                    lResult.Add(props);
+                    rows.Add(props);
                 }
             }
             catch (ManagementException e)
             {
                 Logger.GetLogger().Error("An error occurs while working with WMI object for class " + wmiClassName, e);
-                lResult = null;
+                rows = null;
             }
 
             Logger.GetLogger().Debug("Return GetWmiObject => " + wmiClassName);
-            return lResult;
+            return rows;
         }
 
         #region HardWare Information
@@ -648,8 +648,8 @@ namespace Miletia.Common.Windows
                         }
                     }
 
-                    long free_size = 0;
-                    long disk_size = 0;
+                    long freeSize = 0;
+                    long diskSize = 0;
 
                     var drives = DriveInfo.GetDrives();
                     foreach (var drive in drives)
@@ -658,13 +658,13 @@ namespace Miletia.Common.Windows
                         // fixed volumes.
                         if (drive.DriveType == DriveType.Fixed)
                         {
-                            free_size += drive.AvailableFreeSpace;
-                            disk_size += drive.TotalSize;
+                            freeSize += drive.AvailableFreeSpace;
+                            diskSize += drive.TotalSize;
                         }
                     }
 
-                    _diskDrive.DiskSize = disk_size.ToString();
-                    _diskDrive.DiskFree = free_size.ToString();
+                    _diskDrive.DiskSize = diskSize.ToString();
+                    _diskDrive.DiskFree = freeSize.ToString();
                 }
                 catch (Exception err)
 
@@ -2278,13 +2278,13 @@ namespace Miletia.Common.Windows
                         continue;
                     }
 
-                    var physical_address = current.GetPhysicalAddress();
+                    var physicalAddress = current.GetPhysicalAddress();
 
                     var networkInterface = new NetworkInterfaceModel
                     {
                         Hostname = Dns.GetHostName(),
                         SettingId = current.Id,
-                        MacAddress = NetworkTools.MacAddress(physical_address),
+                        MacAddress = NetworkTools.MacAddress(physicalAddress),
                         AdapterName = current.Description,
                         IpStatus = current.OperationalStatus.ToString()
                     };
@@ -2299,14 +2299,14 @@ namespace Miletia.Common.Windows
                         networkInterface.Dhcp = properties.IsDhcpEnabled;
                         if (networkInterface.Dhcp)
                         {
-                            var ns = Microsoft.Win32.Registry.GetValue(
+                            var nameServer = Microsoft.Win32.Registry.GetValue(
                                     $@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\services\Tcpip\Parameters\Interfaces\{current.Id}",
                                     "NameServer",
                                     string.Empty)
                                 .ToString();
                             // DHCP DNS counts as automatic only when the interface has no static
                             // NameServer value in the registry.
-                            networkInterface.DnsAuto = ns == string.Empty;
+                            networkInterface.DnsAuto = nameServer == string.Empty;
                         }
 
                         var i = 0;
@@ -3561,7 +3561,7 @@ namespace Miletia.Common.Windows
         /// <returns></returns>
         public static bool GetRamDiskStatus()
         {
-            bool rd_status = false;
+            bool ramDiskStarted = false;
             var result = GetWmiObject("Win32_SystemDriver");
             if (result != null)
             {
@@ -3573,13 +3573,13 @@ namespace Miletia.Common.Windows
                         {
                             // Only the first driver named "Ramdisk" is checked, and its Started
                             // value decides the result.
-                            rd_status = Convert.ToBoolean(row["Started"]);
+                            ramDiskStarted = Convert.ToBoolean(row["Started"]);
                         }
                         break;
                     }
                 }
             }
-            return rd_status;
+            return ramDiskStarted;
         }
 
         public static bool Is64BitOperatingSystem
@@ -3826,9 +3826,9 @@ namespace Miletia.Common.Windows
         {
             try
             {
-                using (var mod = GetService(serviceName))
+                using (var serviceObject = GetService(serviceName))
                 {
-                    service = ExtractServiceData(mod);
+                    service = ExtractServiceData(serviceObject);
                 }
             }
             catch (Exception ex)
