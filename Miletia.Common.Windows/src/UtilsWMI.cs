@@ -3438,7 +3438,7 @@ namespace Miletia.Common.Windows
             // Both buffers are sized from the lengths returned by the first call, so the two calls
             // must stay in this order.
             var referencedDomainName = new StringBuilder(cchDomainName);
-            var sid = Marshal.AllocHGlobal((int)cbSid);
+            var sid = Marshal.AllocHGlobal(cbSid);
             if (!LookupAccountName(
                 host,
                 lpSystemName,
