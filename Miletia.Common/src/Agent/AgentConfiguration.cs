@@ -913,9 +913,9 @@ namespace Miletia.Common.Agent
                 case ENLISTMENT_ENABLED_KEY:
                     if (value is bool)
                     {
-                        var enlistement = (bool)value;
-                        this.SetConfigurationValue(ENLISTMENT_ENABLED_KEY, enlistement.ToString());
-                        this.EnlistmentEnabled = enlistement;
+                        var enlistmentEnabled = (bool)value;
+                        this.SetConfigurationValue(ENLISTMENT_ENABLED_KEY, enlistmentEnabled.ToString());
+                        this.EnlistmentEnabled = enlistmentEnabled;
                     }
                     break;
                 case FTP_UPDATE_ENABLED_KEY:

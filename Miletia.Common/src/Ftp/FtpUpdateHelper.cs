@@ -147,7 +147,7 @@ namespace Miletia.Common.Ftp
         private bool GetVersion(Stream stream)
         {
             this.LogDebug("Begin GetVersion(Stream stream)");
-            var bResult = false;
+            var versionsRead = false;
 
             try
             {
@@ -157,25 +157,25 @@ namespace Miletia.Common.Ftp
                     // DTDs are refused and no resolver is given, so the downloaded XML cannot load
                     // external entities.
                     var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
-                    var xpd = new XPathDocument(XmlReader.Create(stream, settings));
-                    var nav = xpd.CreateNavigator();
+                    var document = new XPathDocument(XmlReader.Create(stream, settings));
+                    var navigator = document.CreateNavigator();
 
-                    var iter = nav.Select("Info/Imaging");
-                    iter.MoveNext();
-                    imagingVersion = new Version(iter.Current.SelectSingleNode("Version").Value);
-                    imagingPath = iter.Current.SelectSingleNode("Path").Value;
+                    var nodes = navigator.Select("Info/Imaging");
+                    nodes.MoveNext();
+                    imagingVersion = new Version(nodes.Current.SelectSingleNode("Version").Value);
+                    imagingPath = nodes.Current.SelectSingleNode("Path").Value;
 
-                    iter = nav.Select("Info/Profil");
-                    iter.MoveNext();
-                    profilVersion = new Version(iter.Current.SelectSingleNode("Version").Value);
-                    profilPath = iter.Current.SelectSingleNode("Path").Value;
+                    nodes = navigator.Select("Info/Profil");
+                    nodes.MoveNext();
+                    profilVersion = new Version(nodes.Current.SelectSingleNode("Version").Value);
+                    profilPath = nodes.Current.SelectSingleNode("Path").Value;
 
-                    iter = nav.Select("Info/Agent");
-                    iter.MoveNext();
-                    agentVersion = new Version(iter.Current.SelectSingleNode("Version").Value);
-                    agentPath = iter.Current.SelectSingleNode("Path").Value;
+                    nodes = navigator.Select("Info/Agent");
+                    nodes.MoveNext();
+                    agentVersion = new Version(nodes.Current.SelectSingleNode("Version").Value);
+                    agentPath = nodes.Current.SelectSingleNode("Path").Value;
 
-                    bResult = true;
+                    versionsRead = true;
                 }
                 else
                     this.LogWarn("stream is null");
@@ -186,7 +186,7 @@ namespace Miletia.Common.Ftp
             }
 
             this.LogDebug("End GetVersion(Stream stream)");
-            return bResult;
+            return versionsRead;
         }
 
         public string Message { get; set; }

@@ -58,14 +58,14 @@ namespace Miletia.Common.Serialization
             {
                 using(var streamReader = new StreamReader(stream))
                 {
-                    string strXML = streamReader.ReadToEnd();
-                    if(!string.IsNullOrEmpty(strXML))
+                    string xml = streamReader.ReadToEnd();
+                    if(!string.IsNullOrEmpty(xml))
                     {
                         if(crypt)
                         {
-                            strXML = Cryptography.Cryptography.GetCryptography().Decrypt(strXML);
+                            xml = Cryptography.Cryptography.GetCryptography().Decrypt(xml);
                         }
-                        deserializedObject = new XStream().FromXml(strXML);
+                        deserializedObject = new XStream().FromXml(xml);
                     }
                 }
             }

@@ -17,12 +17,12 @@ namespace Miletia.Common.Utils
                 string stringLine = Encoding.UTF8.GetString(line).Trim();
                 if (stringLine.Contains(separator))
                 {
-                    var splitedLine = stringLine.Split(new[] { separator }, System.StringSplitOptions.None);
+                    var parts = stringLine.Split(new[] { separator }, System.StringSplitOptions.None);
                     // Only the first occurrence of a key is kept. Anything after a second
                     // separator is dropped.
-                    if (!result.ContainsKey(splitedLine[0].Trim()))
+                    if (!result.ContainsKey(parts[0].Trim()))
                     {
-                        result.Add(splitedLine[0].Trim(), splitedLine[1].Trim());
+                        result.Add(parts[0].Trim(), parts[1].Trim());
                     }
                 }
             }
