@@ -55,19 +55,19 @@ namespace Miletia.Adapter.Common.Download
             if (command.Model != null)
             {
                 IModelTransfer model = command.Model;
-                TorrentManager.TorrentManager tm = null;
+                TorrentManager.TorrentManager torrentManager = null;
                 try
                 {
-                    tm = TorrentManager.TorrentManager.GetInstance();
+                    torrentManager = TorrentManager.TorrentManager.GetInstance();
                     //se comprueba que los engines esten funcionando
                     if (AgentService.AgentConfiguration.FileTransferDistributedEnabled)
                     {
                         Logger.GetLogger(this).Info("[dist] Comprobando que los engines están funcionando");
-                        if (!tm.engineStarted())
+                        if (!torrentManager.engineStarted())
                         {
                             Logger.GetLogger(this).Debug("[dist] Arrancamos manualmente los engines");
-                            IAdapterUtils au = AdapterFactory.GetInstance().GetUtils(AgentService);
-                            _common.StartDistributedEngine(au, false);
+                            IAdapterUtils adapterUtils = AdapterFactory.GetInstance().GetUtils(AgentService);
+                            _common.StartDistributedEngine(adapterUtils, false);
                         }
                         
                         //comienza a comportarse con todos los archivos
@@ -82,7 +82,7 @@ namespace Miletia.Adapter.Common.Download
                         string urlManager = GetUrlManager();
                             // A false return means the manager could not serve the file, and the
                             // parent download below is used instead.
-                            inDist = tm.downloadTorrent(
+                            inDist = torrentManager.downloadTorrent(
                                     urlManager,
                                     fullTorrentName,
                                     AgentService.AgentConfiguration.LocalFolderPath,
@@ -139,9 +139,9 @@ namespace Miletia.Adapter.Common.Download
                 {
                     // Stops the engine after every distributed download, so the next call must
                     // start it again.
-                    if (tm != null && AgentService.AgentConfiguration.FileTransferDistributedEnabled)
+                    if (torrentManager != null && AgentService.AgentConfiguration.FileTransferDistributedEnabled)
                     {
-                        tm.Stop();
+                        torrentManager.Stop();
                     }
                 }
             }
@@ -236,8 +236,8 @@ namespace Miletia.Adapter.Common.Download
             if (targetFile.Exists)
             {
                 //borrar torrent asociado de WG.
-                TorrentManager.TorrentManager tm = TorrentManager.TorrentManager.GetInstance();
-                tm.removeTorrentFile(model);
+                TorrentManager.TorrentManager torrentManager = TorrentManager.TorrentManager.GetInstance();
+                torrentManager.removeTorrentFile(model);
             }
             //comportamiento por defecto
             base.PrepareDownload(model, targetFile);

@@ -189,14 +189,14 @@ namespace Miletia.Adapter.Common.MonitorEngine
             //Convert values with different units to the same base unit
             if (numericComparable)
             {
-                var doubleA = valueDouble;
-                var doubleB = valueCurrentDouble;
+                var convertedValue = valueDouble;
+                var convertedCurrentValue = valueCurrentDouble;
 
-                ConvertToGoodUnit(valueDouble, unit, out doubleA);
-                ConvertToGoodUnit(valueCurrentDouble, unitCurrent, out doubleB);
+                ConvertToGoodUnit(valueDouble, unit, out convertedValue);
+                ConvertToGoodUnit(valueCurrentDouble, unitCurrent, out convertedCurrentValue);
 
-                valueDouble = doubleA;
-                valueCurrentDouble = doubleB;
+                valueDouble = convertedValue;
+                valueCurrentDouble = convertedCurrentValue;
             }
 
             // Equal, Different, Like and NotLike are handled here; the ordering operators

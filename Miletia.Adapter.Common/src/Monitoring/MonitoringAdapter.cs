@@ -99,9 +99,9 @@ namespace Miletia.Adapter.Common.Monitoring
                             var monitoringRuleModel = result as MonitoringRuleModel;
                             if (monitoringRuleModel != null && monitoringRuleModel.MonitorRules != null && monitoringRuleModel.MonitorRules[0].ConditionTriggers.Count > 0)
                             {
-                                foreach (var triggercond in (result as MonitoringRuleModel).MonitorRules[0].ConditionTriggers)
+                                foreach (var conditionTrigger in (result as MonitoringRuleModel).MonitorRules[0].ConditionTriggers)
                                 {
-                                    triggercond.Trigger = null;
+                                    conditionTrigger.Trigger = null;
                                 }
                             }
                         }

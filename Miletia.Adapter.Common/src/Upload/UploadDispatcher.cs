@@ -100,10 +100,10 @@ namespace Miletia.Adapter.Common.Upload
                 }
                 else
                 {
-                    int nResult = model.Path.IndexOf(':');
-                    if (nResult > 1)
+                    int colonIndex = model.Path.IndexOf(':');
+                    if (colonIndex > 1)
                     {
-                        protocol = model.Path.Substring(0, nResult);
+                        protocol = model.Path.Substring(0, colonIndex);
                     }
                 }
             }

@@ -423,10 +423,10 @@ namespace Miletia.Adapter.Common.Monitoring.Triggers.SystemTriggers
                     }).ResponseValue;
                     if (!(result is IModelError))
                     {
-                        var x = result as HardwareInformationModel;
-                        if (x != null)
+                        var hardwareInformation = result as HardwareInformationModel;
+                        if (hardwareInformation != null)
                         {
-                            var diskDrives = x.RestrictHardwareInformationToType<DiskDriveModel>();
+                            var diskDrives = hardwareInformation.RestrictHardwareInformationToType<DiskDriveModel>();
 
                             if (ConditionTrigger.PropertyTrigger == "sys.diskdrive.health")
                             {
