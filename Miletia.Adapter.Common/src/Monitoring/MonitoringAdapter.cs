@@ -99,7 +99,7 @@ namespace Miletia.Adapter.Common.Monitoring
                             var monitoringRuleModel = result as MonitoringRuleModel;
                             if (monitoringRuleModel != null && monitoringRuleModel.MonitorRules != null && monitoringRuleModel.MonitorRules[0].ConditionTriggers.Count > 0)
                             {
-                                foreach (var conditionTrigger in (result as MonitoringRuleModel).MonitorRules[0].ConditionTriggers)
+                                foreach (var conditionTrigger in monitoringRuleModel.MonitorRules[0].ConditionTriggers)
                                 {
                                     conditionTrigger.Trigger = null;
                                 }
