@@ -50,17 +50,17 @@ namespace Miletia.FileTransfer.Download
         {
             IModel result;
 
-            var m = command.Model;
+            var model = command.Model;
 
             // Local-server paths and a RessourceId of 0 use a single request; everything else is
             // resumed in ranges.
-            if (IsLocalServer(m) || command.Model.RessourceId == 0)
+            if (IsLocalServer(model) || command.Model.RessourceId == 0)
             {
-                result = DownloadSimple(m);
+                result = DownloadSimple(model);
             }
             else
             {
-                result = DownloadResumable(m);
+                result = DownloadResumable(model);
             }
 
             return result;
@@ -103,7 +103,7 @@ namespace Miletia.FileTransfer.Download
                 targetFile.Delete();
             }
 
-            using (var wc = new CompressWebClient())
+            using (var webClient = new CompressWebClient())
             {
                 var modelPath = model.Path;
                 if (AgentService.AgentInfo != null && AgentService.AgentInfo.WriteFilterState)
@@ -118,9 +118,9 @@ namespace Miletia.FileTransfer.Download
                 {
                     Logger.GetLogger(this, "MiletiaLogger").Debug("Path before downloadfile : {0}", modelPath);
 
-                    wc.DownloadFile(new Uri(modelPath), model.TargetPath);
+                    webClient.DownloadFile(new Uri(modelPath), model.TargetPath);
                     // Kept for RenameToFinalName.
-                    _contentDispositionHeader = wc.ResponseHeaders["Content-Disposition"];
+                    _contentDispositionHeader = webClient.ResponseHeaders["Content-Disposition"];
 
                     result = model;
                 }
@@ -255,8 +255,8 @@ namespace Miletia.FileTransfer.Download
                         var responseRange = response.Headers[HttpResponseHeader.ContentRange];
                         // "bytes 0-0/12345" becomes "0-0/12345", and the total is 12345.
                         var rangeInfo = responseRange.Substring("bytes".Length + 1);
-                        var rangeAndILength = rangeInfo.Split('-')[1].Split('/');
-                        totalFileLength = long.Parse(rangeAndILength[1]);
+                        var rangeEndAndLength = rangeInfo.Split('-')[1].Split('/');
+                        totalFileLength = long.Parse(rangeEndAndLength[1]);
                     }
 
                     using (var stream = response.GetResponseStream())
