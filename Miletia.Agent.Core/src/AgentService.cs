@@ -146,7 +146,7 @@ namespace Miletia.Agent.Core
         public bool IsOnLongPulse => false;
         public bool CanReboot { get; set; } = true;
         /// <summary>
-        /// Set where the patch-management supervisor (017) is initialised, the Windows service: only
+        /// Set where the patch-management supervisor (Miletia.PatchManagement) is initialised, the Windows service: only
         /// there does the agent take the manager's patch-management actions.
         /// </summary>
         public bool PatchManagementStarted { get; set; }
@@ -383,7 +383,7 @@ namespace Miletia.Agent.Core
             }
             if (!string.IsNullOrEmpty(hello.MqttAuthority))
             {
-                // The manager id is "{product}/{broker user}", the root of the manager's topics (015 MqttIdentityResolver).
+                // The manager id is "{product}/{broker user}", the root of the manager's topics (Miletia.ManagerMqtt's MqttIdentityResolver).
                 mqttRootTopic = string.Format("managers/{0}/devices/{1}", hello.MqttManagerId, AgentIdentifier);
                 ConnectMqtt(hello.MqttAuthority, hello.MqttCredentials);
             }
@@ -490,7 +490,7 @@ namespace Miletia.Agent.Core
                 }
                 else
                 {
-                    // As on the manager (080 ManagerExecutor): a tray command goes to the tray of the
+                    // As on the manager (Miletia.Manager.Dispatcher's ManagerExecutor): a tray command goes to the tray of the
                     // logged-on user; one that is an agent command too then runs on its adapter,
                     // whose result replaces the tray's.
                     var isTrayCommand = command.GetType().GetInterface(typeof(ICommandTray<>).FullName) != null;
@@ -537,7 +537,7 @@ namespace Miletia.Agent.Core
         }
 
         /// <summary>
-        /// A connection asked by the connection launcher (041) is started by the tray.
+        /// A connection asked by the connection launcher (Miletia.ConnectionLauncher) is started by the tray.
         /// </summary>
         private void StartConnection()
         {
@@ -687,7 +687,7 @@ namespace Miletia.Agent.Core
         }
 
         /// <summary>
-        /// The manager's patch-management actions go to the supervisor (017), off the client's
+        /// The manager's patch-management actions go to the supervisor (Miletia.PatchManagement), off the client's
         /// receive loop: a check waits for the Windows Update search.
         /// </summary>
         private System.Threading.Tasks.Task OnMqttMessageReceived(MqttApplicationMessageReceivedEventArgs e)

@@ -12,7 +12,7 @@ namespace Miletia.Agent.Core
 {
     /// <summary>
     /// Listens on the agent's enlistment port for a manager's discovery datagram (the Enlistment
-    /// that 004 EnlistmentManager.Discover sends, binary serialized) and enlists with the manager
+    /// that Miletia.Manager's EnlistmentManager.Discover sends, binary serialized) and enlists with the manager
     /// it names, then says hello to it.
     /// </summary>
     public class EnlistmentListener : IDisposable

@@ -47,7 +47,7 @@ namespace Miletia.Common
         Debian = LinuxVxl,
         [Description("linux-chippc")]
         Raspbian = LinuxChipPc,
-        // Names the web manager's database upgrade (073) gives the device types of each family.
+        // Names the web manager's database upgrade gives the device types of each family.
         [Description("windows")]
         Windows2000 = Windows,
         [Description("windows-vxl")]

@@ -84,11 +84,11 @@ namespace Miletia.Common.AutomaticPolicies
         TriggerDeviceInventory = AgentChanged,
         TriggerDeviceStart = AgentHello,
 
-        // Names the policy actions (028), the task publishers (004, 071, 073) and the monitoring
-        // rule pages (073) use for the triggers the code fires; same values. GROUP is the scope
-        // case of the AgentChanged data (028 IsInScope), INVENTORY_AVAILABLE the refreshed
-        // inventory; a rule's own GLPI and mail recipes (073 Library) answer the opened and
-        // closed incident.
+        // Names the automatic-policy actions, the task publishers (Miletia.Manager, the scheduling
+        // engine, the web manager) and the web manager's monitoring rule pages use for the triggers
+        // the code fires; same values. GROUP is the scope case of the AgentChanged data (the
+        // automatic policies' IsInScope), INVENTORY_AVAILABLE the refreshed inventory; a rule's own
+        // GLPI and mail recipes (the web manager's Library) answer the opened and closed incident.
         CreatesObject = AgentDiscovered,
         GROUP = AgentChanged,
         INVENTORY_AVAILABLE = InventoryRefreshed,

@@ -38,7 +38,7 @@ namespace Miletia.Common.Monitoring
         Basic = 14,
         BasicMinMax = 15,
         MinMax = 16,
-        // Rules on application events; the web manager's device lists leave them out (073).
+        // Rules on application events; the web manager's device lists leave them out.
         AppEvent = 17,
 
         // Names the manager uses for the types above; same values. The Library stores its rules
