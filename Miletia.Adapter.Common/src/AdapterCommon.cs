@@ -80,58 +80,58 @@ namespace Miletia.Adapter.Common
             {
                 switch (command.GetType().GUID.ToString().ToUpper())
                 {
-                    case "0A1F01B7-817A-42C9-9031-8B364A314779":
+                    case SettingsCommand.GUID:
                         result = this.UpdateSettings(command.Model as SettingsModel);
                         break;
-                    case "216A8E2D-084E-4F3F-A8CF-7FAA601DD4A9":
+                    case global::Miletia.Common.Commands.Common.LaunchStartupCommands.GUID:
                         result = this.LaunchStartupCommands(command as LaunchStartupCommands);
                         break;
-                    case "45CC6B89-B774-4703-B305-7FD253D9D66C":
+                    case DownloadCommand.GUID:
                         result = this.DownloadCommands(command as DownloadCommand);
                         break;
-                    case "C8C58B29-D3A8-42A4-A3E2-93D5AC6C24E9":
+                    case UploadCommand.GUID:
                         result = this.UploadCommands(command as UploadCommand);
                         break;
-                    case "C1CE9EA1-7DD0-4DBA-BDE8-7A1A26EBDE64":
+                    case WriteFilterCommand.GUID:
                         result = this.ManageWriteFilter(command as WriteFilterCommand);
                         break;
-                    case "045AB58C-2D99-4084-A5F3-A4F1DAFB9244":
+                    case global::Miletia.Common.Commands.Common.UnlistmentCommand.GUID:
                         result = this.UnlistmentCommand(command as UnlistmentCommand);
                         break;
-                    case "86768F49-7F34-4492-955E-C71B7DDDFE59":
+                    case EndPersistantModeCommand.GUID:
                         result = this.EndPersistantMode(command as EndPersistantModeCommand);
                         break;
-                    case "AD02903A-D460-4672-A19B-7BA6BDB0049C":
+                    case StartPersistantModeCommand.GUID:
                         result = this.StartPersistantMode(command as StartPersistantModeCommand);
                         break;
-                    case "74A4CF4D-9E0C-4285-9C37-8093C2AAB027":
+                    case LaunchInstallScreenCommand.GUID:
                         result = this.LaunchInstallScreen(command as LaunchInstallScreenCommand);
                         break;
-                    case "E17103DD-C4AC-4CED-8564-63946EEA4AC5":
+                    case AgentConfigurationCommand.GUID:
                         result = this.AgentConfiguration(command as AgentConfigurationCommand);
                         break;
-                    case "A6EF9664-1FB1-4CA8-B58C-79DC0C4B6374":
+                    case PluginInventoryCommand.GUID:
                         result = this.GetPluginInventory(command as PluginInventoryCommand);
                         break;
-                    case "595C9E3F-17E9-467E-8D4B-DB2A752DD6F7":
+                    case WriteFilterInfoCommand.GUID:
                         result = this.WriteFilterInfo();
                         break;
-                    case "0BCF77A3-447E-4CEC-9538-BB7B3776A122":
+                    case GenerateInventoryCommand.GUID:
                         result = this.GenerateInventory(command as GenerateInventoryCommand);
                         break;
-                    case "7B296DE3-27F1-4559-9A7D-867D8C2DD98B":
+                    case FreeSpaceCommand.GUID:
                         result = this.FreeSpace(command as FreeSpaceCommand);
                         break;
-                    case "3FE282A6-85AF-47ED-BDBE-ADD199439C8C":
+                    case WakeOnLanCommand.GUID:
                         result = this.WakeOnLan(command as WakeOnLanCommand);
                         break;
-                    case "5C1BCF4B-ABCC-4801-B62D-C1D0E7E62049":
+                    case FileTransferConfigurationCommand.GUID:
                         result = this.FileTransferConfiguration(command as FileTransferConfigurationCommand);
                         break;
-                    case "3845BEEA-4FC7-47A3-B3B6-4B27CCA7CD27":
+                    case global::Miletia.Common.Commands.InstallScreen.LockScreenCommand.GUID:
                         result = this.LockScreenManagement(command as global::Miletia.Common.Commands.InstallScreen.LockScreenCommand);
                         break;
-                    case "C69FC69A-05BF-4A83-9F88-8F476FE418FD":
+                    case PluginCommand.GUID:
                         result = this.PluginManagement(command as PluginCommand);
                         break;
                     default:
