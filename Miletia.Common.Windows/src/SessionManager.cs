@@ -66,7 +66,7 @@ namespace Miletia.Common.Windows
                         string domain;
                         DateTime? loginTime;
                         string sessionName;
-                        WindowsUserInfo ui;
+                        WindowsUserInfo userInfo;
                         WTS_SESSION_INFO session_info;
 
                         // Entries sit back to back in one native block, so entry i starts at i
@@ -78,7 +78,7 @@ namespace Miletia.Common.Windows
                         loginTime = GetLoginTime(sessionID);
                         sessionName = session_info.WinStationName;
 
-                        ui = new WindowsUserInfo
+                        userInfo = new WindowsUserInfo
                         {
                             SessionId = sessionID,
                             Username = username,
@@ -91,8 +91,8 @@ namespace Miletia.Common.Windows
                             IsRdpSession = !string.IsNullOrWhiteSpace(sessionName) && sessionName.StartsWith("RDP-Tcp", StringComparison.OrdinalIgnoreCase)
                         };
 
-                        _logger.Info($"{ui}");
-                        sessionUsers[i] = ui;
+                        _logger.Info($"{userInfo}");
+                        sessionUsers[i] = userInfo;
                     }
                 }
                 finally

@@ -2417,11 +2417,11 @@ namespace Miletia.Common.Windows
 
                             if (row.ContainsKey("WorkOffline"))
                             {
-                                bool b = false;
+                                bool workOffline = false;
                                 // An unparseable WorkOffline value counts as not offline, so the
                                 // printer is reported as ready.
-                                Boolean.TryParse(row["WorkOffline"], out b);
-                                printerModel.Ready = !b;
+                                Boolean.TryParse(row["WorkOffline"], out workOffline);
+                                printerModel.Ready = !workOffline;
                             }
 
                             _printers.Add(printerModel);

@@ -201,13 +201,13 @@ namespace Miletia.Agent.Core.Adapters
         /// To stop the DistributedEngine used for distributed commands.
         /// </summary>
         public void StopDistributedEngine() {
-            DistributedEngine d = DistributedEngine.Instance;
+            DistributedEngine distributedEngine = DistributedEngine.Instance;
             // Stopping an engine that is not running does nothing.
-            if (!d.Started) {
+            if (!distributedEngine.Started) {
                 return;
             }
             Logger.GetLogger(this, "MiletiaLogger").Info("Stop Distributed Engine");
-            d.Stop();
+            distributedEngine.Stop();
         }
 
         /// <summary>

@@ -76,10 +76,10 @@ namespace Miletia.Agent.Core.Service
                     _logger.Info("Service arguments: " + string.Join(", ", args));
                 }
 
-                FileInfo f = new FileInfo(Assembly.GetExecutingAssembly().Location);
-                if (f.Directory != null)
+                FileInfo assemblyFile = new FileInfo(Assembly.GetExecutingAssembly().Location);
+                if (assemblyFile.Directory != null)
                 {
-                    var path = f.Directory.FullName;
+                    var path = assemblyFile.Directory.FullName;
                     Directory.SetCurrentDirectory(path);
                     _logger.Info("Current directory has been set to: " + path);
                 }

@@ -173,34 +173,34 @@ namespace Miletia.FileTransfer.Distributed
             DownloadFinished downloadFinishedCallback,
             Uri uri)
         {
-            Torrent t = null;
+            Torrent torrent = null;
             try
             {
-                t = Torrent.Load(uri, storePath);
+                torrent = Torrent.Load(uri, storePath);
             }
             catch (Exception e)
             {
                 Logger.GetLogger(this).Error("Error while adding distributed file", e);
             }
 
-            if (t is null)
+            if (torrent is null)
             {
                 return false;
             }
 
             // The manager URL is added as a tracker tier before the info hash is checked against
             // registered torrents.
-            DistributedUtils.AddTier(ref t, managerUrl);
+            DistributedUtils.AddTier(ref torrent, managerUrl);
 
-            if (!_engine.Contains(t.InfoHash))
+            if (!_engine.Contains(torrent.InfoHash))
             {
-                CreateManager(downloadPath, downloadFinishedCallback, t);
+                CreateManager(downloadPath, downloadFinishedCallback, torrent);
             }
             else
             {
                 foreach (var manager in _engine.Torrents)
                 {
-                    if (manager.InfoHash != t.InfoHash) continue;
+                    if (manager.InfoHash != torrent.InfoHash) continue;
                     // An existing seeding torrent whose file is present is reported finished at
                     // once. If the file is missing, the manager is rebuilt so the data is fetched
                     // again. In any other state the callback is only attached to the running
@@ -209,13 +209,13 @@ namespace Miletia.FileTransfer.Distributed
                     {
                         // The path is built by plain concatenation, so downloadPath must end with
                         // a directory separator.
-                        if (File.Exists(downloadPath + t.Name))
+                        if (File.Exists(downloadPath + torrent.Name))
                         {
                             downloadFinishedCallback.Invoke(manager.Torrent.Files[0].FullPath);
                             break;
                         }
                         StopTorrentManager(manager);
-                        CreateManager(downloadPath, downloadFinishedCallback, t);
+                        CreateManager(downloadPath, downloadFinishedCallback, torrent);
                         break;
                     }
 
