@@ -84,9 +84,9 @@ namespace Miletia.Adapter.Common.Download
         }
 
         /// <summary>
-        /// Determines whether [is local server] [the specified path].
+        /// Determines whether the model's path is served by the local server.
         /// </summary>
-        /// <param name="path">The path.</param>
+        /// <param name="model">The transfer model, whose Path is checked.</param>
         /// <returns></returns>
         private bool IsLocalServer(IModelTransfer model)
         {
@@ -109,7 +109,6 @@ namespace Miletia.Adapter.Common.Download
         /// Downloads the file with a classic webclient (using http protocol).
         /// </summary>
         /// <param name="model"></param>
-        /// <param name="path"></param>
         /// <returns></returns>
         private IModel DownloadSimple(IModelTransfer model)
         {
@@ -180,7 +179,6 @@ namespace Miletia.Adapter.Common.Download
         /// Downloads the file in a resumable way (Http only)
         /// </summary>
         /// <param name="model"></param>
-        /// <param name="path"></param>
         /// <returns></returns>
         private IModel DownloadResumable(IModelTransfer model)
         {
