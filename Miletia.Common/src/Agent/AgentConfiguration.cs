@@ -41,7 +41,7 @@ namespace Miletia.Common.Agent
         private const string SYNCHRONISATION_ENABLED_KEY = "Miletia.Synchronisation.Activate";
         private const string ENLISTMENT_ENABLED_KEY = "Miletia.Enlistment.Enabled";
         // ReSharper disable once InconsistentNaming
-        private const string PULSE_ENBALED_KEY = "Miletia.Pulse.Enabled";
+        private const string PULSE_ENABLED_KEY = "Miletia.Pulse.Enabled";
         private const string SCRIPT_PATH_KEY = "Miletia.Path.Script";
         private const string PARAM_PATH_KEY = "Miletia.Path.Param";
         private const string CONNECTIONS_PATH_KEY = "Miletia.Path.Connections";
@@ -225,7 +225,7 @@ namespace Miletia.Common.Agent
             //défault value is true for enlistment enabled
             this.EnlistmentEnabled = this.GetValue<bool>(ENLISTMENT_ENABLED_KEY, true);
             this.PulseDelay = this.GetValue<int>(PULSE_DELAY_KEY, PULSE_DELAY_DEFAULT);
-            this.PulseEnabled = this.GetValue<bool>(PULSE_ENBALED_KEY, false);
+            this.PulseEnabled = this.GetValue<bool>(PULSE_ENABLED_KEY, false);
             // An explicit value in the file wins. Without one, the folder is created next to the
             // application folder. GetPath then turns either separator into the platform separator,
             // so "Param/Sub" and "Param\Sub" become the same path.
@@ -627,7 +627,7 @@ namespace Miletia.Common.Agent
         /// A file that lacks any of these keys counts as damaged, which triggers a restore from
         /// backup on load. It also blocks taking a backup of that file.
         /// </summary>
-        private static readonly string[] RequiredConfigurationKeys = { MANAGER_URL_KEY, IS_ENROLLED_KEY, IMAGE_VERSION_KEY, PULSE_ENBALED_KEY };
+        private static readonly string[] RequiredConfigurationKeys = { MANAGER_URL_KEY, IS_ENROLLED_KEY, IMAGE_VERSION_KEY, PULSE_ENABLED_KEY };
 
         /// <summary>
         /// Verifies that the configuration file is not empty and all required configuration keys are present.
@@ -809,7 +809,7 @@ namespace Miletia.Common.Agent
                 case AgentConfigurationKey.ManagerHandlerURL: return MANAGER_URL_KEY;
                 case AgentConfigurationKey.SynchronisationEnabled: return SYNCHRONISATION_ENABLED_KEY;
                 case AgentConfigurationKey.EnlistmentEnabled: return ENLISTMENT_ENABLED_KEY;
-                case AgentConfigurationKey.PulseEnabled: return PULSE_ENBALED_KEY;
+                case AgentConfigurationKey.PulseEnabled: return PULSE_ENABLED_KEY;
                 case AgentConfigurationKey.ScriptPath: return SCRIPT_PATH_KEY;
                 case AgentConfigurationKey.ParamPath: return PARAM_PATH_KEY;
                 case AgentConfigurationKey.LocalFolderPath: return LOCAL_FOLDER_PATH_KEY;
