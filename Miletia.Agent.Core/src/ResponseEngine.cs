@@ -35,7 +35,7 @@ namespace Miletia.Agent.Core
 		/// Unsent responses are persisted here, one file per WebGuid, relative to the process
 		/// working directory.
 		/// </summary>
-		private readonly string folderResponseNotSended = string.Format("{0}{1}ResponsesNotSended", Directory.GetCurrentDirectory(), Path.DirectorySeparatorChar);
+		private readonly string unsentResponsesFolder = string.Format("{0}{1}ResponsesNotSended", Directory.GetCurrentDirectory(), Path.DirectorySeparatorChar);
 		#endregion
 		#region Constructor
 
@@ -264,7 +264,7 @@ namespace Miletia.Agent.Core
         {
             // The file name is just the WebGuid, so saving the same response twice leaves one
             // file. An existing file is never overwritten.
-            string filename = string.Format("{0}{1}{2}", folderResponseNotSended, Path.DirectorySeparatorChar, response.WebGuid);
+            string filename = string.Format("{0}{1}{2}", unsentResponsesFolder, Path.DirectorySeparatorChar, response.WebGuid);
             Logger.GetLogger().Debug("Save response in file {0}", filename);
             try
             {
@@ -294,7 +294,7 @@ namespace Miletia.Agent.Core
             {
                 // An unreadable file is logged and skipped, and the remaining files are still
                 // loaded.
-                foreach (string filename in Directory.GetFiles(folderResponseNotSended))
+                foreach (string filename in Directory.GetFiles(unsentResponsesFolder))
                 {
                     try
                     {
@@ -330,7 +330,7 @@ namespace Miletia.Agent.Core
 
         private void RemoveFileFromDisk(CommandResponse response)
         {
-            string filename = string.Format("{0}{1}{2}", folderResponseNotSended, Path.DirectorySeparatorChar, response.WebGuid);
+            string filename = string.Format("{0}{1}{2}", unsentResponsesFolder, Path.DirectorySeparatorChar, response.WebGuid);
             try
             {
                 // A missing file is not an error, because responses that were never persisted also

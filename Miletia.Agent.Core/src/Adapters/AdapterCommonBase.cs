@@ -527,8 +527,8 @@ namespace Miletia.Agent.Core.Adapters
                 File.Delete(destPath);
                 var url = AgentService.AgentConfiguration.ManagerHandlerURL;
                 var hostUrl = string.Format("{0}://{1}:{2}/", url.Scheme, url.Host, url.Port);
-                EnlistmentHttp enlistmentConnexion = new EnlistmentHttp(this.AgentService as IAgentService, hostUrl, NetworkTools.GetWebProxy(AgentService.AgentConfiguration));
-                if ((model != null) && (enlistmentConnexion.GetCertificat(model.CertificateSerialNumber, destPath))) {
+                EnlistmentHttp enlistmentConnection = new EnlistmentHttp(this.AgentService as IAgentService, hostUrl, NetworkTools.GetWebProxy(AgentService.AgentConfiguration));
+                if ((model != null) && (enlistmentConnection.GetCertificat(model.CertificateSerialNumber, destPath))) {
                     bool haveBeenLoaded = false;
                     try {
                         // Parsing the bytes as an X509 certificate is the only validation. The
