@@ -37,13 +37,13 @@ namespace Miletia.Common.Monitoring.MonitorEvents
 
         public event CheckHandler PollingTick;
 
-        public PoolEvent(int _checkFrequency, MonitorRuleFrequencyUnit _frequencyUnit)
+        public PoolEvent(int checkFrequency, MonitorRuleFrequencyUnit frequencyUnit)
         {
             // A frequency of zero or less falls back to polling every 5 seconds.
-            if (_checkFrequency > 0)
+            if (checkFrequency > 0)
             {
-                CheckFrequency = _checkFrequency;
-                FrequencyUnit = _frequencyUnit;
+                CheckFrequency = checkFrequency;
+                FrequencyUnit = frequencyUnit;
             }
             else
             {

@@ -28,15 +28,15 @@ namespace Miletia.Common.Monitoring.MonitorEvents
 
         public event CheckHandler WatchTick;
 
-        public WatchEvent(int _checkFrequency, MonitorRuleFrequencyUnit _frequencyUnit, bool autorizedSpam = false)
+        public WatchEvent(int checkFrequency, MonitorRuleFrequencyUnit frequencyUnit, bool authorizedSpam = false)
         {
             // Only exactly zero falls back to 5 seconds, so negative values are kept.
             // AuthorizedSpam stays false on that fallback path.
-            if (_checkFrequency != 0)
+            if (checkFrequency != 0)
             {
-                CheckFrequency = _checkFrequency;
-                FrequencyUnit = _frequencyUnit;
-                AuthorizedSpam = autorizedSpam;
+                CheckFrequency = checkFrequency;
+                FrequencyUnit = frequencyUnit;
+                AuthorizedSpam = authorizedSpam;
             }
             else
             {
@@ -47,29 +47,29 @@ namespace Miletia.Common.Monitoring.MonitorEvents
             TimeSpan oldCheck;
             // This switch uses the raw arguments rather than the adjusted fields, so with a zero
             // frequency lastCheck works out to now.
-            switch (_frequencyUnit) {
+            switch (frequencyUnit) {
                 case MonitorRuleFrequencyUnit.Second:
-                    oldCheck = new TimeSpan(0, 0, 0, -_checkFrequency);
+                    oldCheck = new TimeSpan(0, 0, 0, -checkFrequency);
                     lastCheck = DateTime.Now.Add(oldCheck);
                     break;
                 case MonitorRuleFrequencyUnit.Minute:
-                    oldCheck = new TimeSpan(0, 0, -_checkFrequency, 0);
+                    oldCheck = new TimeSpan(0, 0, -checkFrequency, 0);
                     lastCheck = DateTime.Now.Add(oldCheck);
                     break;
                 case MonitorRuleFrequencyUnit.Hour:
-                    oldCheck = new TimeSpan(0, -_checkFrequency, 0, 0);
+                    oldCheck = new TimeSpan(0, -checkFrequency, 0, 0);
                     lastCheck = DateTime.Now.Add(oldCheck);
                     break;
                 case MonitorRuleFrequencyUnit.Day:
-                    oldCheck = new TimeSpan(-_checkFrequency, 0, 0, 0);
+                    oldCheck = new TimeSpan(-checkFrequency, 0, 0, 0);
                     lastCheck = DateTime.Now.Add(oldCheck);
                     break;
                 case MonitorRuleFrequencyUnit.Month:
-                    oldCheck = new TimeSpan(-_checkFrequency * 30, 0, 0, 0);
+                    oldCheck = new TimeSpan(-checkFrequency * 30, 0, 0, 0);
                     lastCheck = DateTime.Now.Add(oldCheck);
                     break;
                 case MonitorRuleFrequencyUnit.Year:
-                    oldCheck = new TimeSpan(-_checkFrequency * 365, 0, 0, 0);
+                    oldCheck = new TimeSpan(-checkFrequency * 365, 0, 0, 0);
                     lastCheck = DateTime.Now.Add(oldCheck);
                     break;
                 default:
