@@ -1,12 +1,13 @@
 namespace Miletia.Common.Notification
 {
     /// <summary>
-    /// Helper constantes - Helper for easy siplay
+    /// Channel names and IPC paths of the remoting between the agent and the notification tray.
     /// </summary>
     public static class NotificationHelper
     {
         /// <summary>
-        /// Is it cross remoting function gestion
+        /// When true, each tray serves its own observer channel and subscribes by its GUID, which the
+        /// agent connects to; when false, a tray subscribes with its observer object directly.
         /// </summary>
         public static bool CROSS_REMOTING = false;
         /// <summary>
