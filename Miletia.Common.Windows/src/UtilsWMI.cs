@@ -918,11 +918,11 @@ namespace Miletia.Common.Windows
                     {
                         foreach (var row in result)
                         {
-                            ProcessorModel proc_model = new ProcessorModel();
+                            ProcessorModel processorModel = new ProcessorModel();
 
-                            proc_model = GetProcessor();
+                            processorModel = GetProcessor();
 
-                            _infoProcessor.Add(proc_model);
+                            _infoProcessor.Add(processorModel);
                         }
                     }
                 }

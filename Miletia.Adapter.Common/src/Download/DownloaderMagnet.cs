@@ -47,17 +47,17 @@ namespace Miletia.Adapter.Common.Download
             IModel response = null;
             IModelTransfer model = command.Model;
 
-            TorrentManager.TorrentManager tm = TorrentManager.TorrentManager.GetInstance();
+            TorrentManager.TorrentManager torrentManager = TorrentManager.TorrentManager.GetInstance();
             try
             {
                 // The engine may have been stopped by a distributed download, so it is started
                 // again on demand.
-                if (!tm.engineStarted())
+                if (!torrentManager.engineStarted())
                 {
-                    IAdapterUtils au = AdapterFactory.GetInstance().GetUtils(AgentService);
-                    _common.StartDistributedEngine(au, false);
+                    IAdapterUtils adapterUtils = AdapterFactory.GetInstance().GetUtils(AgentService);
+                    _common.StartDistributedEngine(adapterUtils, false);
                 }
-                tm.downloadMagnet(model, new TorrentManager.TorrentManager.TorrentEndedListener(delegate(string target)
+                torrentManager.downloadMagnet(model, new TorrentManager.TorrentManager.TorrentEndedListener(delegate(string target)
                 {
                     // Any callback counts as success, even when the target is empty or missing.
                     response = command.Model;
