@@ -134,7 +134,7 @@ namespace Miletia.Agent.Core.Notification
         /// <summary>
         /// Adds remoting client in list
         /// </summary>
-        /// <param name="clientUriGuid">The notification observer client</param>
+        /// <param name="clientUriGuid">The GUID in the name of the tray's observer channel</param>
         public void Subscribe(Guid clientUriGuid)
         {
             Logger.GetLogger(this, null).Debug("Try to add new remoting client");
@@ -161,7 +161,7 @@ namespace Miletia.Agent.Core.Notification
         /// <summary>
         /// Remove remoting client from list
         /// </summary>
-        /// <param name="clientUriGuid">The notification observer client</param>
+        /// <param name="clientUriGuid">The GUID in the name of the tray's observer channel</param>
         public void UnSubscribe(Guid clientUriGuid)
         {
             Logger.GetLogger(this, null).Debug("Remove remoting client");
