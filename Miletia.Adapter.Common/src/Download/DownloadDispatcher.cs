@@ -75,13 +75,13 @@ namespace Miletia.Adapter.Common.Download
                     }
                     else
                     {
-                        result = new ModelError { MessageNumber = 1052673, Message = "This protocol is not supported" };
+                        result = new ModelError { MessageNumber = (int)ModelError.ErrorEnum.AdapterProtocolError, Message = "This protocol is not supported" };
                     }
                 }
                 else
                 {
                     Logger.GetLogger(this).Error("Model of DownloadCommand is null");
-                    result = new ModelError { MessageNumber = 1052674, Message = "Model of DownloadCommand is null" };
+                    result = new ModelError { MessageNumber = (int)ModelError.ErrorEnum.AdapterModelError, Message = "Model of DownloadCommand is null" };
                 }
             }
             else

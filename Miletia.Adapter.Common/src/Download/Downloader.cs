@@ -157,13 +157,13 @@ namespace Miletia.Adapter.Common.Download
                 else
                 {
                     Logger.GetLogger(this).Error("Model of DownloadCommand is null");
-                    result = new ModelError { MessageNumber = 0x102001, Message = "Model of DownloadCommand is null" };
+                    result = new ModelError { MessageNumber = (int)ModelError.ErrorEnum.CommandModelError, Message = "Model of DownloadCommand is null" };
                 }
             }
             else
             {
                 Logger.GetLogger(this).Error("DownloadCommand is null");
-                result = new ModelError { MessageNumber = 0x102002, Message = "DownloadCommand is null" };
+                result = new ModelError { MessageNumber = (int)ModelError.ErrorEnum.CommandCommandError, Message = "DownloadCommand is null" };
             }
 
             // Result is only null here when the command and model exist but nothing was produced,

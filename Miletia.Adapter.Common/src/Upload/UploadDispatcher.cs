@@ -51,13 +51,13 @@ namespace Miletia.Adapter.Common.Upload
                     }
                     else
                     {
-                        result = new ModelError() { MessageNumber = 1052673, Message = "This protocol is not supported" };
+                        result = new ModelError() { MessageNumber = (int)ModelError.ErrorEnum.AdapterProtocolError, Message = "This protocol is not supported" };
                     }
                 }
                 else
                 {
                     Logger.GetLogger(this).Error("Model of UploadCommand is null");
-                    result = new ModelError() { MessageNumber = 1052674, Message = "Model of UploadCommand is null" };
+                    result = new ModelError() { MessageNumber = (int)ModelError.ErrorEnum.AdapterModelError, Message = "Model of UploadCommand is null" };
                 }
             }
             else
