@@ -34,9 +34,9 @@ namespace Miletia.Agent.Core.Adapters
         /// </summary>
         public IModel Dump(IModelCommand model)
         {
-            var dumpCommand = model as DumpModel;
+            var dumpModel = model as DumpModel;
 
-            if (dumpCommand == null)
+            if (dumpModel == null)
             {
                 var messageError = "Model is not a DumpModel";
                 Logger.GetLogger(this).Error(messageError);
@@ -53,23 +53,23 @@ namespace Miletia.Agent.Core.Adapters
             IModel response;
             try
             {
-                var modelResponse = this.GenerateDump(dumpCommand);
+                var modelResponse = this.GenerateDump(dumpModel);
 
-                if (modelResponse is DumpModel cDumpCommand)
+                if (modelResponse is DumpModel generatedDump)
                 {
                     var uploadCommand = new UploadCommand {
-                        Model = cDumpCommand
+                        Model = generatedDump
                     };
 
                     response = this.AgentService.ExecuteCommand(uploadCommand).ResponseValue;
 
                     // The local archive is removed only after upload and only when the server is
                     // not local; with a local server the file is kept.
-                    if (!this.AgentService.AgentInfo.IsLocalServer && !string.IsNullOrEmpty(dumpCommand.TargetPath)
-                        && File.Exists(dumpCommand.TargetPath))
+                    if (!this.AgentService.AgentInfo.IsLocalServer && !string.IsNullOrEmpty(dumpModel.TargetPath)
+                        && File.Exists(dumpModel.TargetPath))
                     {
-                        Logger.GetLogger(this).Debug("Delete the dump file : " + dumpCommand.TargetPath);
-                        File.Delete(dumpCommand.TargetPath);
+                        Logger.GetLogger(this).Debug("Delete the dump file : " + dumpModel.TargetPath);
+                        File.Delete(dumpModel.TargetPath);
                     }
                 }
                 else if(modelResponse is IModelError modelError)
