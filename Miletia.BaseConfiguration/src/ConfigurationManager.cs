@@ -24,7 +24,7 @@ namespace Miletia.BaseConfiguration
         Weekly,
         Monthly,
         Yearly,
-        // Name of the web manager's options (073).
+        // Name of the web manager's options (Miletia.Web.Manager).
         None = Never
     }
 

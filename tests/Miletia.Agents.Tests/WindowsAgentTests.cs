@@ -118,7 +118,7 @@ namespace Miletia.Agents.Tests
             using (var agent = new AgentFolder("Miletia.Agent.Core", manager))
             using (var udp = new UdpClient())
             {
-                // The agent knows no manager until the datagram (004 EnlistmentManager.Discover) names one.
+                // The agent knows no manager until the datagram (Miletia.Manager EnlistmentManager.Discover) names one.
                 var config = Path.Combine(agent.Path, "Miletia.config");
                 File.WriteAllText(config, File.ReadAllText(config).Replace(manager.Url, "https://127.0.0.1:1"));
                 agent.Start("mono-service", $"--debug -l:{agent.Path}/agent.lock -d:{agent.Path} XcaliburW.Agent.Windows.exe");

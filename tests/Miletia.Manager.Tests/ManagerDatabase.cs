@@ -14,7 +14,7 @@ namespace Miletia.Manager.Tests
     /// <summary>
     /// A database of its own on the MariaDB that .ci/mariadb.sh starts (settings from the
     /// environment or its env file), the DAO on it, and the web manager's application as far as
-    /// 004's engines ask it: the licence manager (the code's own licence rules, nothing given) and
+    /// Miletia.Manager's engines ask it: the licence manager (the code's own licence rules, nothing given) and
     /// automatic enrolment switched on.
     /// </summary>
     public sealed class ManagerDatabase
@@ -35,7 +35,7 @@ namespace Miletia.Manager.Tests
     }
 
     /// <summary>
-    /// The running web application as 004 sees it (GlobalCommon.Instance) with the licence manager
+    /// The running web application as Miletia.Manager sees it (GlobalCommon.Instance) with the licence manager
     /// registered, as the web manager registers it at start.
     /// </summary>
     public sealed class TestApplication : GlobalCommon

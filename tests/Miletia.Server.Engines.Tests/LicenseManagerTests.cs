@@ -47,7 +47,7 @@ namespace Miletia.Server.Engines.Tests
                 dao.Save(new AgentPoco(Guid.NewGuid()) { MachineName = "request-waiting", EnrollementState = EnrollementState.WaitEnrollement });
                 context.Transaction.Session.Flush();
 
-                // The EnrolledAgents of the licence request and the metrics' EnrolledDevices (078),
+                // The EnrolledAgents of the licence request and the metrics' EnrolledDevices (Miletia.LicenseEngine),
                 // which first read the host's Windows identity (WMI), absent here.
                 Assert.Equal(before + 1, dao.CountAllEnrolledEnable());
             }

@@ -28,7 +28,7 @@ namespace Miletia.Async.EventArgs
         All = WindowsAgent | LinuxAgent | WindowsVnc,
 
         /// <summary>
-        /// Name used by the VNC downloader (004).
+        /// Name used by the VNC downloader (Miletia.Manager).
         /// </summary>
         VncDownloadSetVNC = WindowsVnc,
         VncUpdate = WindowsVnc

@@ -24,30 +24,30 @@ namespace Miletia.Async.EventArgs
         All = OneShot | Interval | Cron,
 
         /// <summary>
-        /// Commands sent to devices (Android engine, 010).
+        /// Commands sent to devices (Android engine, Miletia.AndroidDevicesManagement).
         /// </summary>
         COMMAND = 8,
         Command = COMMAND,
 
         /// <summary>
-        /// Published tasks and current tasks lists (scheduling engine, 071).
+        /// Published tasks and current tasks lists (scheduling engine, Miletia.SchedulingEngine).
         /// </summary>
         Published = 16,
 
         Current = 32,
 
         /// <summary>
-        /// Tasks taken or answered by agents (004): the current tasks list.
+        /// Tasks taken or answered by agents (Miletia.Manager): the current tasks list.
         /// </summary>
         Agents = Current,
 
         /// <summary>
-        /// Tasks the server ran on its own device (dispatcher, 080): the current tasks list.
+        /// Tasks the server ran on its own device (dispatcher, Miletia.Manager.Dispatcher): the current tasks list.
         /// </summary>
         RemoteCommand = Current,
 
         /// <summary>
-        /// Names of the web manager (073): scheduled tasks are the interval and CRON
+        /// Names of the web manager (Miletia.Web.Manager): scheduled tasks are the interval and CRON
         /// configurations, recurrent tasks the interval ones; a change of the hidden-tasks
         /// setting refreshes the published and current lists.
         /// </summary>

@@ -11,9 +11,9 @@ namespace Miletia.Manager.AutomaticPolicies.Action
         ManagerNotification,
         SMS,
         GLPI,
-        // The on/off incident notification (050) is sent as a mail.
+        // The on/off incident notification (Miletia.MonitoringEngine) is sent as a mail.
         OnOff = Mail,
-        // The web manager's upgrade (073) names the console notification about an agent so.
+        // The web manager's upgrade (Miletia.Web.Manager) names the console notification about an agent so.
         AGENT = ManagerNotification
     }
 }

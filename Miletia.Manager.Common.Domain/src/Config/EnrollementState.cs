@@ -17,19 +17,19 @@ namespace Miletia.Manager.Common.Domain.Config
         WaitingEnrollement = WaitEnrollement,
         WaitingEnrollment = WaitEnrollement,
         PendingUneslistment = WaitUnenrollement,
-        // An agent in a duplication conflict (004 sets it on hello and on enlistment) cannot be
+        // An agent in a duplication conflict (Miletia.Manager sets it on hello and on enlistment) cannot be
         // enrolled until the conflict is solved.
         Aborted = Unenrollable,
-        // An enrolled device: enrolment (004) stores Enrolled; conformity (009), the device lists,
-        // the licence report and the inventory schedule (061, 010) read it under these names.
+        // An enrolled device: enrolment (Miletia.Manager) stores Enrolled; conformity (Miletia.Manager.Conformity), the device lists,
+        // the licence report and the inventory schedule (Miletia.Dao, Miletia.AndroidDevicesManagement) read it under these names.
         Accepted = Enrolled,
         Dismissed = 7,
         DuplicationInConflict = Unenrollable,
         Enroll = Enrolled,
         EnrollmentDone = Enrolled,
         Failure = 12,
-        // A device the user unenrols from Licenses (073) waits for its unenrolment command, which
-        // the task queue (004) hands to it in this state.
+        // A device the user unenrols from Licenses (Miletia.Web.Manager) waits for its unenrolment command, which
+        // the task queue (Miletia.Manager) hands to it in this state.
         Flushed = WaitUnenrollement,
         ManagedNormal = Enrolled,
         NotConfigured = 16,
@@ -37,8 +37,8 @@ namespace Miletia.Manager.Common.Domain.Config
         Unknown = 19,
         Valide = Enrolled,
         Wait = WaitEnrollement,
-        // The enrolment engine (004) sets an agent "in progress" and enrols it from WaitingEnrollment
-        // at the same hello; the licence count (061) and the task queue read it as Waiting.
+        // The enrolment engine (Miletia.Manager) sets an agent "in progress" and enrols it from WaitingEnrollment
+        // at the same hello; the licence count (Miletia.Dao) and the task queue read it as Waiting.
         // An agent refused for lack of seats is Unenrolled and tried again as New.
         EnrollementInProgress = WaitEnrollement,
         Waiting = WaitEnrollement,

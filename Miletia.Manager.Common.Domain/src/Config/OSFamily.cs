@@ -20,7 +20,7 @@ namespace Miletia.Manager.Common.Domain.Config
         OSX = MacOS,
         SERVER = 5,
         ThirdParty = 6,
-        // Name the web manager's database upgrade (073) uses for an unset family.
+        // Name the web manager's database upgrade (Miletia.Web.Manager) uses for an unset family.
         None = Unspecified
     }
 }

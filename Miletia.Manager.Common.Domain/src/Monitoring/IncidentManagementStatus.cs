@@ -8,9 +8,9 @@ namespace Miletia.Manager.Common.Domain.Monitoring
         Unknown = 0,
         Closed = 1,
         Open = 2,
-        // A new incident (004 TaskMonitoringEngine) is an open one.
+        // A new incident (Miletia.Manager TaskMonitoringEngine) is an open one.
         New = Open,
-        // The web manager's dashboard (073) names it Opened.
+        // The web manager's dashboard (Miletia.Web.Manager) names it Opened.
         Opened = Open
     }
 }

@@ -17,10 +17,10 @@ namespace Miletia.Manager.Common.Domain.Tasks
         ReturnFailedPersisted = 5,
         Scheduled = 6,
         Ignored = 7,
-        // Names used by callers; they follow the stored ones. The manager adapter (061) stores an
+        // Names used by callers; they follow the stored ones. The manager adapter (Miletia.Dao) stores an
         // agent's answer as CommandResponse / CommandErrorResponse / CommandResponseWarning, which the
-        // task engine (004) reads as Ok / Error / Warning: one state each. The publishers (056, 071)
-        // store a new response as Pending, or NotExecutedYet / Future when due later, and 004 hands
+        // task engine (Miletia.Manager) reads as Ok / Error / Warning: one state each. The publishers (Miletia.Controllers.Web.Common, Miletia.SchedulingEngine)
+        // store a new response as Pending, or NotExecutedYet / Future when due later, and Miletia.Manager hands
         // it to the agent as Started: the stored Published, Scheduled and Taken.
         Canceled = 8,
         CanceledByManager = 9,
@@ -45,7 +45,7 @@ namespace Miletia.Manager.Common.Domain.Tasks
         ServerError = 28,
         Started = Taken,
         SucceedToWrite = 30,
-        // The enlistment manager (004) closes an answered unenrolment command as Success.
+        // The enlistment manager (Miletia.Manager) closes an answered unenrolment command as Success.
         Success = ReturnSuccess,
         TimedOut = 32,
         Timeout = 33,

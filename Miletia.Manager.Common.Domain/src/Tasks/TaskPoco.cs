@@ -30,9 +30,9 @@ namespace Miletia.Manager.Common.Domain.Tasks
             UnPersisted,
             PartialFailed,
             Obsolete,
-            // Names used by callers for the stored states above: the task engine (004) stores
+            // Names used by callers for the stored states above: the task engine (Miletia.Manager) stores
             // Published while no agent has answered, Processing while some have, then Completed,
-            // Failed or PartialFailed; the publisher (071) stores Scheduled for a later start and
+            // Failed or PartialFailed; the publisher (Miletia.SchedulingEngine) stores Scheduled for a later start and
             // Published when it is due; pausing stores Stopped.
             SCHEDULED = Scheduled,
             STOPPED = Stopped,

@@ -7,7 +7,7 @@ namespace Miletia.Manager.Common.Domain.WebManager
         /// </summary>
         Sql = 0,
         Ldap = 1,
-        // The web manager (073) names the directory mode AD.
+        // The web manager (Miletia.Web.Manager) names the directory mode AD.
         AD = Ldap
     }
 }

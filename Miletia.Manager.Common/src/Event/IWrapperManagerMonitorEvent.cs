@@ -13,7 +13,7 @@ namespace Miletia.Manager.Common.Event
     AgentSayHello,
     AgentInventory,
     AlertReceived,
-    // Names used by 004 AgentProcessEngine.
+    // Names used by Miletia.Manager AgentProcessEngine.
     Hello = AgentSayHello,
     Enrolled = AgentEnrolled
   }

@@ -25,7 +25,7 @@ namespace Miletia.Manager.Queue
         /// </summary>
         NotInstalled = 4,
 
-        // Names of the web manager's agent update actions (073): a failed update, an update not
+        // Names of the web manager's agent update actions (Miletia.Web.Manager): a failed update, an update not
         // installed yet, an agent up to date.
         Failed = UpdateFailed,
         InProgress = NotUpToDate,

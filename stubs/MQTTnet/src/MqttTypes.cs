@@ -1,5 +1,5 @@
-// Replacement for MQTTnet 4's client API, written for this project from its callers (063 MqttSubscriptionRetry,
-// 015 MqttEngine): the factory, options and builders, messages, results, event arguments and exceptions they use.
+// Replacement for MQTTnet 4's client API, written for this project from its callers (Miletia.Common MqttSubscriptionRetry,
+// Miletia.ManagerMqtt MqttEngine): the factory, options and builders, messages, results, event arguments and exceptions they use.
 using System;
 using System.Collections.Generic;
 using System.Net.Sockets;

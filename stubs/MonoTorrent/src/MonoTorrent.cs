@@ -1,5 +1,5 @@
 // Replacement for the MonoTorrent BitTorrent engine (not served by any registry here), written for this
-// project from its callers (058 Distributed/DistributedEngine, Utils/DistributedUtils): only the types and
+// project from its callers (Miletia.Adapter.Common Distributed/DistributedEngine, Utils/DistributedUtils): only the types and
 // members they use. No BitTorrent engine is behind it: creating an engine, a torrent manager or loading a
 // torrent throws NotSupportedException, so a P2P/magnet download reports that it cannot run while the
 // HTTP, FTP, SMB and file downloads work.

@@ -1,5 +1,5 @@
 // Replacement for the OctoTorrent BitTorrent engine (not served by any registry here), written for this
-// project from its callers (033 Distributed/DistributedEngine, Utils/DistributedUtils, Download/DownloaderDistributed and
+// project from its callers (Miletia.FileTransfer Distributed/DistributedEngine, Utils/DistributedUtils, Download/DownloaderDistributed and
 // DownloaderMagnet): only the types and
 // members they use. No BitTorrent engine is behind it: creating an engine, a torrent manager or loading a
 // torrent throws NotSupportedException, so a P2P/magnet download reports that it cannot run while the

@@ -49,7 +49,7 @@ namespace Miletia.AndroidDevicesManagement.Dao.Pocos
         /// Enterprise was deleted.
         /// </summary>
         Deleted = 8,
-        // The web manager (073) names a ready enterprise active.
+        // The web manager (Miletia.Web.Manager) names a ready enterprise active.
         ENTERPRISE_ACTIVE = Ready
     }
 }

@@ -12,7 +12,7 @@ namespace Miletia.Manager.Common.Domain.Inventory.CustomField
         Bool = 4,
         Email = 5,
         // Names used by callers for the same types keep their stored numbers. User: the fields
-        // whose values notifications mail to (028 SendNotificationTools), the Email type.
+        // whose values notifications mail to (Miletia.Manager.AutomaticPolicies SendNotificationTools), the Email type.
         FileType = File,
         CstmFldTypeFile = File,
         CUSTOM_BLOB = File,

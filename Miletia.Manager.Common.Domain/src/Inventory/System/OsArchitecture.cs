@@ -8,7 +8,7 @@ namespace Miletia.Manager.Common.Domain.Inventory.System
         Unknown = 0,
         _64_Bit = 1,
         _32_Bit = 2,
-        // Names used by the VNC downloader (004).
+        // Names used by the VNC downloader (Miletia.Manager).
         x64 = _64_Bit,
         x32 = _32_Bit
     }

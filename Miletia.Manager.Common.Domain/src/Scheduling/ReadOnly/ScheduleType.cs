@@ -8,7 +8,7 @@ namespace Miletia.Manager.Common.Domain.Scheduling.ReadOnly
         None = 0,
         Cron = 1,
         Interval = 2,
-        // The web manager (073): a task published at once has no schedule.
+        // The web manager (Miletia.Web.Manager): a task published at once has no schedule.
         Immediat = None
     }
 }
