@@ -7,6 +7,7 @@ using Miletia.Common.Manager;
 using Miletia.Common.Models;
 using Miletia.Common.Models.GeneralConfiguration;
 using Miletia.Common.Utils;
+using Miletia.BaseConfiguration;
 using Miletia.Dao;
 using Miletia.Dao.Repository.File;
 using Miletia.Dao.Repository.WebManager;
@@ -301,19 +302,19 @@ namespace Miletia.Manager.AutomaticPolicies.Tools
             {
                 case 1:
                     return
-                        DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP1");
+                        DaoManagerConfiguration.GetConfig(ConfigurationManager.MAIL_TO_GROUP1);
                 case 2:
                     return
-                        DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP2");
+                        DaoManagerConfiguration.GetConfig(ConfigurationManager.MAIL_TO_GROUP2);
                 case 3:
                     return
-                        DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP3");
+                        DaoManagerConfiguration.GetConfig(ConfigurationManager.MAIL_TO_GROUP3);
                 case 4:
                     return
-                        DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP4");
+                        DaoManagerConfiguration.GetConfig(ConfigurationManager.MAIL_TO_GROUP4);
                 case 5:
                     return
-                        DaoManagerConfiguration.GetConfig("MAIL.TO.GROUP5");
+                        DaoManagerConfiguration.GetConfig(ConfigurationManager.MAIL_TO_GROUP5);
                 default:
                     return string.Empty;
             }
