@@ -38,7 +38,7 @@ namespace Miletia.Common.Manager
         /// Name of the built-in group for unassigned items; it ends path walks and triggers the
         /// fallback to the user's own groups.
         /// </summary>
-        private const string UnassignedGroupName = "4a7645c6-e766-4390-90b8-e0d107ea2155";
+        private const string UnassignedGroupName = GroupManual.ROOT_GROUP;
 
         #endregion
 

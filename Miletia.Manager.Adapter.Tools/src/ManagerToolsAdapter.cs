@@ -811,7 +811,7 @@ namespace Miletia.Manager.Adapter.Tools
         /// Name of the group that FillGroupWithChild and MoveAgentsInsideGroup treat specially. It
         /// is compared by exact string equality.
         /// </summary>
-        private const string SOLUTIONS_GROUP_NAME = "4a7645c6-e766-4390-90b8-e0d107ea2155";
+        private const string SOLUTIONS_GROUP_NAME = GroupManual.ROOT_GROUP;
         #endregion
     }
 }
