@@ -5,6 +5,7 @@ using Miletia.Common.Adapter;
 using Miletia.Common.Agent;
 using Miletia.Common.Command;
 using Miletia.Common.Commands.Common;
+using Miletia.Common.Commands.PatchManagement;
 using Miletia.Common.Logging;
 using Miletia.Common.Models;
 using Miletia.Common.Models.Common;
@@ -46,21 +47,21 @@ namespace Miletia.Adapter.Windows.Common
       if (command != null)
       {
         // Commands are dispatched by the GUID of their runtime type, compared in upper case to
-        // match the literals below.
+        // match the GUIDs below.
         string guid =
           command.GetType().GUID.ToString()
             .ToUpper();
 
         switch (guid)
         {
-          case "EAF50879-3E4A-4A78-93D2-CF074905AF4B":
+          case UptimeCommand.GUID:
             result = GetUptime();
             break;
-          case "327397D7-9DF2-4067-BB1D-744AF5A7C727":
+          case SleepCommand.GUID:
             result = Sleep(command as SleepCommand);
             break;
           // Both retired command types answer with an error model instead of null.
-          case "ABCDC5D7-5E78-4B59-935C-7F297C63892A":
+          case UpdateAchieverCommand.GUID:
           case "223E8B3B-2F93-41A6-98A6-D65445F9565B":
             result = new ModelError
                      {
@@ -68,7 +69,7 @@ namespace Miletia.Adapter.Windows.Common
                        Message = "This command is no more used !"
                      };
             break;
-          case "1BD1727F-294F-40AA-8375-DA4BAA995466":
+          case CheckWindowsUpdatesCommand.GUID:
             result = PatchManagementSupervisor.CheckUpdates(
               command.Model as CheckWindowsUpdatesModel);
             break;

@@ -64,25 +64,25 @@ namespace Miletia.Adapter.Windows.GeneralConfiguration
 			{
 				switch (command.GetType().GUID.ToString().ToUpper())
 				{
-					case "87107B77-8649-4A84-ADEB-9D72A5282474":
+					case PowerManagementCommand.GUID:
 						resultat = PowerManagement(command as PowerManagementCommand);
 						break;		
-					case "3B2EFD6C-EC60-4412-8562-49DB47BA057E":
+					case FileArchiveCommand.GUID:
 						resultat = FileArchive(command as FileArchiveCommand);
 						break;
-                    case "A31F4D00-E772-4BE6-8DB8-88A1DA95C270":
+                    case FileDeployCommand.GUID:
 						resultat = FileDeploy((FileDeployCommand)command);
 						break;
-                    case "5BD33B2A-DF02-49E7-A4A6-7D4C0BFA4D47":
+                    case PackageDeployCommand.GUID:
 						resultat = PackageDeploy((PackageDeployCommand)command);
 						break;
-                    case "91412978-7EA4-48F0-BBCE-39122E8DBE1B":
+                    case VncProxyCommand.GUID:
                         resultat = VncProxy((VncProxyCommand)command);
                         break;
-                    case "B0D4D4B4-2A0E-4CFA-94CC-07C757A6AED6":
+                    case ActiveDirectoryInformationCommand.GUID:
                         resultat = GetAdMachinePath();
                         break;
-                    case "752A64EA-D927-47FB-BB9A-9934DC3CEF60":
+                    case RemoteServicesCommand.GUID:
 						resultat = GetRemoteServices();
 						break;
 					default:

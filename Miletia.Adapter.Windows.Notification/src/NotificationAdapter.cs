@@ -5,6 +5,7 @@ using Miletia.Common.Adapter;
 using Miletia.Common.Logging;
 using Miletia.Common.Utils;
 using Miletia.Common.Command;
+using Miletia.Common.Commands.Notification;
 using Miletia.Common.Models;
 using Miletia.Common.Models.Notification;
 
@@ -57,7 +58,7 @@ namespace Miletia.Adapter.Windows.Notification
                 // The command is matched by the GUID of its runtime type, compared upper-cased
                 // because Guid.ToString() yields lower-case hex; a command of any other type, even
                 // one with the same name, falls to the error branch.
-                if (command.GetType().GUID.ToString().ToUpper() == "91B72220-FE4A-4E96-970D-1CAFCA7DAFCF") {
+                if (command.GetType().GUID.ToString().ToUpper() == NotificationCommand.GUID) {
                     returnValue = Notify();
                 } 
                 else

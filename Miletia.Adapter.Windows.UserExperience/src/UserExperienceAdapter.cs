@@ -40,13 +40,13 @@ namespace Miletia.Adapter.Windows.UserExperience
             {
                 switch (command.GetType().GUID.ToString().ToUpper())
                 {
-                    case "B491E1CA-33E9-4398-BC93-E62CD3D85F12":
+                    case ConfigurationWallpaperCommand.GUID:
                         result = this.ChangeWallpaper(command.Model as ConfigurationWallpaperModel);
                         break;
-                    case "2EF9BEF1-4EB9-4621-9BE7-B3D3016A383E":
+                    case ConfigurationBootScreenCommand.GUID:
                         result = this.ConfigurationBootScreen(command as ConfigurationBootScreenCommand);
                         break;
-                    case "C5C3226A-8D0E-4912-B275-4DF4A939195C":
+                    case ConfigurationScreenSaverCommand.GUID:
                         result = this.ConfigurationScreenSaver(command as ConfigurationScreenSaverCommand);
                         break;
                     default: 
