@@ -141,6 +141,18 @@ namespace Miletia.Common.Tests
             }
         }
 
+        [Fact]
+        public void TransportRefusesAnUnknownSelfSignedCertificateOnTheCertificateFetch()
+        {
+            var certificate = new X509Certificate2(Convert.FromBase64String(SelfSigned));
+            var enrolled = Path.Combine(Directory.GetCurrentDirectory(), "miletia_certificate.cer");
+            File.Delete(enrolled);
+            new TransportHttp("http://127.0.0.1").RemoveCertificate();
+            var fetch = WebRequest.Create("https://127.0.0.1/enlistmenthandler.ashx/getcertificat");
+
+            Assert.False(TransportHttp.ValidateRemoteCertificate(fetch, certificate, null, SslPolicyErrors.RemoteCertificateChainErrors));
+        }
+
         private const string SelfSigned = "MIICDDCCAXWgAwIBAgIUVZ0rvNXTz+wzCGht+Kt4aKxHXwIwDQYJKoZIhvcNAQELBQAwFzEVMBMGA1UEAwwMbWlsZXRpYS10ZXN0MCAXDTI2MTIxNDAwMTIzOFoYDzIxMjYxMTIwMDAxMjM4WjAXMRUwEwYDVQQDDAxtaWxldGlhLXRlc3QwgZ8wDQYJKoZIhvcNAQEBBQADgY0AMIGJAoGBANdQ0cGL0k+FrW8pbTuQgZyLti3WdT/ZDB5nerqmSthV6vOhXo1Hv3r3/HiWimIp1pUaRGb6s/KBAWlgwKJaY/CHsDV4gZN5mqaimetQ+Vkq9HvUdN+Du9xJCg3xbiI4ZTqm+cU1KlciW/OqaDgNMNgGFrK2c2SEgMjNQAGrrbm1AgMBAAGjUzBRMB0GA1UdDgQWBBTV93XeuLkJsn6BUXy+KYIyWQ1wgDAfBgNVHSMEGDAWgBTV93XeuLkJsn6BUXy+KYIyWQ1wgDAPBgNVHRMBAf8EBTADAQH/MA0GCSqGSIb3DQEBCwUAA4GBADADR3+6xs0YWLbPLB/Z1NCn/Mns9kwr6pvrQuuA7nXs3eHpJa5gWPI6hMcsuwBT/lF5hFQh0ze7vdX8QkAlMnC7j8P/wfNedL1q5w+stFWsva/XqE9exIb+6iEJ1ub+gjqd2H5DSzPkTD3E7Z2Y6gfmYVClNCcwwq2GV8hlbnXf";
     }
 }

@@ -68,7 +68,7 @@ namespace Miletia.Common.Communication
             agentCertificate = null;
         }
 
-        /// <summary>Compare the certificat if endpoint is different</summary>
+        /// <summary>Compare the certificat, for every endpoint including the certificate fetch</summary>
         /// <param name="sender">See Microsoft ValidateServerCertificate method</param>
         /// <param name="certificate">See Microsoft ValidateServerCertificate method</param>
         /// <param name="chain">See Microsoft ValidateServerCertificate method</param>
@@ -78,14 +78,6 @@ namespace Miletia.Common.Communication
             object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors policyErrors)
         {
             bool? result = null;
-            HttpWebRequest httpWebRequest = sender as HttpWebRequest;
-            if (httpWebRequest != null
-                && httpWebRequest.Address.AbsolutePath.Equals(
-                    "/enlistmenthandler.ashx/getcertificat",
-                    StringComparison.InvariantCultureIgnoreCase))
-            {
-                return true;
-            }
 
             if (policyErrors == System.Net.Security.SslPolicyErrors.None)
             {
