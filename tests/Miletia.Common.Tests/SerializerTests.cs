@@ -1,4 +1,7 @@
+using System;
+using System.Collections;
 using System.IO;
+using System.Runtime.Serialization;
 using Miletia.Common.Command;
 using Miletia.Common.Commands.Plugin;
 using Miletia.Common.Models;
@@ -45,6 +48,18 @@ namespace Miletia.Common.Tests
         public void XmlKeepsCommandModelListAndErrorTypes()
         {
             AssertSame(RoundTrip(Serializer.GetSerializer()));
+        }
+
+        [Fact]
+        public void BinaryReadsAnEnlistmentAndRefusesOtherTypes()
+        {
+            var enlistment = new Miletia.Common.Enlistment.Enlistment(Guid.NewGuid(), "https://manager", 8080, 443) { Ip = "10.0.0.2" };
+            var read = Assert.IsType<Miletia.Common.Enlistment.Enlistment>(BinarySerializer.ByteArrayToObject(BinarySerializer.ObjectToByteArray(enlistment)));
+            Assert.Equal(enlistment.ManagerGuid, read.ManagerGuid);
+            Assert.Equal("10.0.0.2", read.Ip);
+            Assert.Equal(443, read.PortSSL);
+
+            Assert.Throws<SerializationException>(() => BinarySerializer.ByteArrayToObject(BinarySerializer.ObjectToByteArray(new ArrayList { "text" })));
         }
     }
 }
