@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Web.Routing;
 using Miletia.Common.Actions;
 using Miletia.Common.Agent;
 using Miletia.Common.Commands.ApplicationConfiguration;
@@ -10,7 +11,13 @@ using Miletia.Common.Models.Common;
 using Miletia.Common.Serialization;
 using Miletia.Dao;
 using Miletia.Dao.Repository.Common;
+using Miletia.Dao.Repository.File;
+using Miletia.Dao.Repository.Monitoring;
+using Miletia.Dao.Repository.Tasks;
+using Miletia.FileTransfer.Extensions;
 using Miletia.Manager.Common.Domain.Config;
+using Miletia.Manager.Common.Domain.File;
+using Miletia.Manager.Common.Domain.Monitoring;
 using Miletia.Manager.Common.Domain.Tasks;
 using Miletia.SchedulingEngine;
 using Xunit;
@@ -111,6 +118,51 @@ namespace Miletia.Web.Manager.Tests
             }
 
             Assert.Equal(1L, _manager.Scalar("SELECT COUNT(*) FROM wp_task_assigned ta JOIN wp_agent a ON a.Id = ta.Agent_Id WHERE a.MachineName = 'pc-guid-app'"));
+        }
+
+        /// <summary>
+        /// The download route /download/-2/-1/{fileId} that an agent's monitoring remediation takes.
+        /// </summary>
+        private sealed class RemediationDownload : DownloadHandlerBase
+        {
+            public RemediationDownload(int fileId)
+                : base(new RouteData { Values = { { DownloadExtension.agentIdParam, "-2" }, { DownloadExtension.taskIdParam, "-1" }, { DownloadExtension.fileIdParam, fileId.ToString() } } })
+            {
+            }
+
+            public FileBasePoco Get(DaoContext context, int fileId) => GetFileIfFileAvailableForDownload(context, fileId);
+        }
+
+        [Fact]
+        public void RemediationDownloadServesTheFileOfAMonitoringRulesTemplateOnly()
+        {
+            int remediation, other;
+            using (var context = DaoContext.Create())
+            {
+                var daoFile = context.Create<DaoFileBase>();
+                var remediationFile = new FileBasePoco { Guid = Guid.NewGuid(), Filename = "remediation.bat", DateCreated = DateTime.UtcNow };
+                var otherFile = new FileBasePoco { Guid = Guid.NewGuid(), Filename = "other.bat", DateCreated = DateTime.UtcNow };
+                daoFile.Save(remediationFile);
+                daoFile.Save(otherFile);
+
+                var download = new DownloadCommand { Model = new DownloadModel { RessourceId = remediationFile.Id }, WebGuid = Guid.NewGuid() };
+                var template = new TemplatePoco { Name = "remediation-template", DateCreated = DateTime.UtcNow, DateScheduled = DateTime.MinValue };
+                var command = new CommandPoco { BinaryCommand = download, CommandType = typeof(DownloadCommand).ToString(), Guid = download.WebGuid, Task = template };
+                template.Commands.Add(command);
+                context.Create<DaoTemplate>().Save(template);
+                // As the library links a template's transfer commands to their files.
+                remediationFile.Commands.Add(command);
+                daoFile.SaveOrUpdate(remediationFile);
+                context.Create<DaoMonitoringRule>().Save(new MonitoringRulePoco { Guid = Guid.NewGuid(), Name = "remediation-rule", Enabled = true, Template = template });
+                remediation = remediationFile.Id;
+                other = otherFile.Id;
+            }
+
+            using (var context = DaoContext.Create(true))
+            {
+                Assert.Equal("remediation.bat", new RemediationDownload(remediation).Get(context, remediation)?.Filename);
+                Assert.Null(new RemediationDownload(other).Get(context, other));
+            }
         }
     }
 }

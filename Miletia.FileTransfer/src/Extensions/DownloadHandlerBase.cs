@@ -7,6 +7,7 @@ using Miletia.FileTransfer.Queue;
 using Miletia.Dao.Repository.File;
 using Miletia.Dao.Repository.WebManager;
 using Miletia.Manager.Common.Domain.WebManager;
+using Miletia.Manager.Common.Domain.Tasks;
 
 namespace Miletia.FileTransfer.Extensions
 {
@@ -96,9 +97,13 @@ namespace Miletia.FileTransfer.Extensions
 					fileData = new FileBasePoco { Guid = InternalGuid };
 				}
 			}
-			else if (agentId == -2 && taskId == -1 && fileId > 0) //Security Remediation Script - We always accept this file
+			else if (agentId == -2 && taskId == -1 && fileId > 0) //Security Remediation Script - accepted when a monitoring rule's template uses this file
 			{
-				fileData = daoContext.Create<DaoFileBase>().Get(fileId);
+				var remediationFile = daoContext.Create<DaoFileBase>().Get(fileId);
+				if (remediationFile != null && remediationFile.Commands.Any(x => x.Task is TemplatePoco template && template.NbMonitoringRules > 0))
+				{
+					fileData = remediationFile;
+				}
 			}
 
 			return fileData;
