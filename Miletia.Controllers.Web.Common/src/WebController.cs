@@ -1100,7 +1100,7 @@ namespace Miletia.Controllers.Web.Common
             {
                 return true;
             }
-            FormsAuthentication.RedirectToLoginPage();
+            context.Result = new RedirectResult(FormsAuthentication.LoginUrl + "?ReturnUrl=" + HttpUtility.UrlEncode(context.HttpContext.Request.RawUrl));
             return false;
         }
 

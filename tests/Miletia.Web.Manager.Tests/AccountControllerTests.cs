@@ -138,5 +138,16 @@ namespace Miletia.Web.Manager.Tests
             Assert.Equal("Account_Bad_PinCode", Refusal(login()));
             Assert.Equal("Account_Bad_PinCode", Refusal(login()));
         }
+
+        [Fact]
+        public void PageAskedSignedOutGoesToTheLoginPageWithoutRunningItsAction()
+        {
+            var result = MvcCall.Invoke<MonitoringController>(_manager.Application, "GetCounterIncidentManagementNonAckForAgent", "GET", null, null,
+                "agentIdentifier", Guid.NewGuid().ToString());
+
+            // The login page, with the way back to the page asked; the action's counters are not sent.
+            Assert.StartsWith(System.Web.Security.FormsAuthentication.LoginUrl + "?ReturnUrl=" + System.Web.HttpUtility.UrlEncode("/Monitoring/GetCounterIncidentManagementNonAckForAgent"),
+                Assert.IsType<RedirectResult>(result).Url);
+        }
     }
 }
