@@ -113,5 +113,14 @@ namespace Miletia.Web.Manager.Tests
                 Assert.True(TestDatabase.WaitFor(() => { lock (paths) return paths.Contains("POST /apirest.php/Ticket/"); }));
             }
         }
+
+        [Fact]
+        public void OnOffRuleSavedFromItsFormAsksForThePageToken()
+        {
+            // The form posts the page's anti-forgery token, as the rule's removal does.
+            var save = typeof(MonitoringController).GetMethods().Single(x => x.Name == "CreateEditOnOffRule" && x.IsDefined(typeof(System.Web.Mvc.HttpPostAttribute), true));
+
+            Assert.True(save.IsDefined(typeof(System.Web.Mvc.ValidateAntiForgeryTokenAttribute), true));
+        }
     }
 }

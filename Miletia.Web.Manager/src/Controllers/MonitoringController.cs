@@ -201,6 +201,7 @@ namespace Miletia.Web.Manager.Controllers
 			return PartialView("OnOffRuleCreateEdit", createEditOnOffRuleViewModel);
 		}
 
+		[ValidateAntiForgeryToken]
 		[Authorize(Roles = "monitoring_right_manage")]
 		[HttpPost]
 		public void CreateEditOnOffRule(CreateEditOnOffRuleViewModel rule)
