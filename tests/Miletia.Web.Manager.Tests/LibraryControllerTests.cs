@@ -46,5 +46,15 @@ namespace Miletia.Web.Manager.Tests
             // A second template of the same name in the same category is refused.
             Assert.Equal("TaskTemplatesLibrary_Error_TaskTemplateAlreadyInTargetCategory", Assert.IsType<ExceptionResult>(Assert.IsType<JsonResult>(Save()).Data).LocalizationKey);
         }
+
+        [Fact]
+        public void RuleRemovalIsAPostWithThePageToken()
+        {
+            var remove = typeof(LibraryController).GetMethod("RemoveAgentFromRule");
+
+            Assert.True(remove.IsDefined(typeof(HttpPostAttribute), true));
+            Assert.False(remove.IsDefined(typeof(HttpGetAttribute), true));
+            Assert.True(remove.IsDefined(typeof(ValidateAntiForgeryTokenAttribute), true));
+        }
     }
 }

@@ -378,7 +378,7 @@ namespace Miletia.Web.Manager.Controllers
             return Json(editMon, JsonRequestBehavior.AllowGet);
         }
 
-        [HttpGet, Authorize(Roles = "monitoring_right_manage"), OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
+        [HttpPost, ValidateAntiForgeryToken, Authorize(Roles = "monitoring_right_manage"), OutputCache(NoStore = true, Duration = 0, VaryByParam = "*")]
         public void RemoveAgentFromRule(int ruleId)
         {
             DaoMonitoringRule daoMonitoringRule = daoFactory.CreateDaoMonitoringRule(Transaction);
