@@ -26,6 +26,7 @@ using Miletia.Manager.Common.Domain.Groups;
 using Miletia.Manager.Common.Domain.Inventory.CustomField;
 using Miletia.Manager.Common.Domain.Monitoring;
 using Miletia.Manager.Common.Domain.WebManager;
+using Miletia.Controllers.Web.GeneralConfiguration.Controllers;
 using Miletia.Web.Manager.Controllers;
 using Miletia.Web.Manager.Models.Account;
 using Xunit;
@@ -246,6 +247,45 @@ namespace Miletia.Web.Manager.Tests
             var refusal = Assert.IsType<JsonResult>(MvcCall.Invoke<AutomaticPoliciesController>(_manager.Application, "EditState", "POST", manager, sessionId, "id", recipe.Id.ToString()));
 
             Assert.Equal("Scenario_Form_OutOfScope_Validator", ((Miletia.Controllers.Web.Common.ExceptionResult)refusal.Data).LocalizationKey);
+        }
+
+        /// <summary>
+        /// A device with a remote view open by another user and one open by the signed-in user.
+        /// </summary>
+        private Miletia.VncSecureEngine.VncSecureEngine RemoteViews(string login, out string other, out string own, out string sessionId)
+        {
+            var agent = new AgentPoco(Guid.NewGuid()) { MachineName = login + "-pc" };
+            using (var context = DaoContext.Create())
+            {
+                agent.Group = context.Create<DaoGroupManual>().GetRootGroup();
+                context.Create<DaoAgent>().Save(agent);
+                context.Create<DaoLastPulse>().Save(new LastPulsePoco(agent) { IsOnline = false, LastPulse = DateTime.UtcNow });
+            }
+            TasksControllerTests.SignIn(_manager, login, out sessionId);
+            var engine = Miletia.VncSecureEngine.VncSecureEngine.Instance;
+            other = Guid.NewGuid().ToString("N").Substring(0, 8);
+            own = Guid.NewGuid().ToString("N").Substring(0, 8);
+            engine.CreateConnection(login + "-other", other, "localhost", agent);
+            engine.CreateConnection(login, own, "localhost", agent);
+            engine.EnableConnection(other);
+            engine.EnableConnection(own);
+            return engine;
+        }
+
+        [Fact]
+        public void RemoteViewStopClosesTheUsersOwnConnectionOnly()
+        {
+            var engine = RemoteViews("ctrl7-vnc", out var other, out var own, out var sessionId);
+            var user = new GenericPrincipal(new GenericIdentity("ctrl7-vnc", "Forms"), new[] { "securevnc_right_withoutnotif" });
+            void Stop(string repeaterId) => MvcCall.Invoke(_manager.Application, new GeneralConfigurationController(), "GeneralConfiguration", "StopVncConnection", "POST", user, sessionId, "repeaterId", repeaterId);
+
+            Stop(other);
+            Stop(own);
+
+            Assert.NotNull(engine.GetConnection(other));
+            Assert.Null(engine.GetConnection(own));
+            // The page posts its anti-forgery token with the stop.
+            Assert.True(typeof(GeneralConfigurationController).GetMethod("StopVncConnection").IsDefined(typeof(ValidateAntiForgeryTokenAttribute), true));
         }
     }
 }

@@ -516,11 +516,16 @@ namespace Miletia.Controllers.Web.GeneralConfiguration.Controllers
 
         [Authorize(Roles = "securevnc_right_gdpronly,securevnc_right_notifyuser,securevnc_right_withoutnotif")]
         [AcceptVerbs(HttpVerbs.Post)]
+        [ValidateAntiForgeryToken]
         public void StopVncConnection(string repeaterId)
         {
             using (var context = DaoContext.Create(daoFactory, Transaction))
             {
-                _vncSecureEngine.StopConnection(context, repeaterId);
+                // Only a connection of the signed-in user, as GetVncProxy and GetVncProxies list them.
+                if (_vncSecureEngine.GetConnection(repeaterId, LoggedUser.Login) != null)
+                {
+                    _vncSecureEngine.StopConnection(context, repeaterId);
+                }
             }
         }
 
