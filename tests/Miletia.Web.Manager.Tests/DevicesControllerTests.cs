@@ -287,5 +287,20 @@ namespace Miletia.Web.Manager.Tests
             // The page posts its anti-forgery token with the stop.
             Assert.True(typeof(GeneralConfigurationController).GetMethod("StopVncConnection").IsDefined(typeof(ValidateAntiForgeryTokenAttribute), true));
         }
+
+        [Fact]
+        public void RemoteViewLockTakesTheUsersOwnConnectionOnly()
+        {
+            var engine = RemoteViews("ctrl7-lock", out var other, out var own, out var sessionId);
+            var user = new GenericPrincipal(new GenericIdentity("ctrl7-lock", "Forms"), new[] { "securevnc_right_withoutnotif" });
+            void Lock(string repeaterId) => MvcCall.Invoke(_manager.Application, new GeneralConfigurationController(), "GeneralConfiguration", "LockVncConnection", "POST", user, sessionId, "repeaterId", repeaterId);
+
+            Lock(other);
+            Lock(own);
+
+            Assert.False(engine.GetConnection(other).SessionInUse);
+            Assert.Equal("ctrl7-lock", engine.GetConnection(own).SessionUsedBy.User.Login);
+            Assert.True(typeof(GeneralConfigurationController).GetMethod("LockVncConnection").IsDefined(typeof(ValidateAntiForgeryTokenAttribute), true));
+        }
     }
 }

@@ -535,13 +535,17 @@ namespace Miletia.Controllers.Web.GeneralConfiguration.Controllers
         /// <param name="repeaterId"></param>
         [Authorize(Roles = "securevnc_right_gdpronly,securevnc_right_notifyuser,securevnc_right_withoutnotif")]
         [AcceptVerbs(HttpVerbs.Post)]
+        [ValidateAntiForgeryToken]
         public void LockVncConnection(string repeaterId)
         {
             using (var context = DaoContext.Create(daoFactory, Transaction))
             {
                 var agentIdentifier = base.GetCurrentAgentIdentifier();
                 var isMultiView = agentIdentifier != Guid.Empty;
-                _vncSecureEngine.LockVncConnection(context, repeaterId, LoggedUser, isMultiView);
+                if (_vncSecureEngine.GetConnection(repeaterId, LoggedUser.Login) != null)
+                {
+                    _vncSecureEngine.LockVncConnection(context, repeaterId, LoggedUser, isMultiView);
+                }
             }
         }
 
