@@ -102,7 +102,80 @@ namespace Miletia.AccountEngine
 		#region Passwords and two-factor codes
 
 		/// <summary>
-		/// Lower-case hexadecimal SHA-256 of the UTF-8 text, as passwords are stored.
+		/// Start of a password stored by <see cref="HashPassword"/>.
+		/// </summary>
+		private const string PasswordHashPrefix = "$pbkdf2-sha256$";
+
+		private const int PasswordHashIterations = 10000;
+
+		/// <summary>
+		/// The form passwords are stored in: PBKDF2 (HMAC-SHA-256) of the UTF-8 text with a new
+		/// random salt, as "$pbkdf2-sha256$iterations$salt$hash" (salt and hash in base64).
+		/// </summary>
+		public static string HashPassword(string password)
+		{
+			var salt = new byte[16];
+			using (var random = RandomNumberGenerator.Create())
+			{
+				random.GetBytes(salt);
+			}
+			return PasswordHashPrefix + PasswordHashIterations + "$" + Convert.ToBase64String(salt) + "$" + Convert.ToBase64String(DerivePasswordHash(password, salt, PasswordHashIterations));
+		}
+
+		/// <summary>
+		/// True when the password matches the stored value: the form of <see cref="HashPassword"/>,
+		/// or an older form (SHA-256 or MD5 hexadecimal, see <see cref="IsOldPasswordHash"/>).
+		/// </summary>
+		public static bool VerifyPassword(string password, string storedPassword)
+		{
+			if (string.IsNullOrEmpty(storedPassword))
+			{
+				return false;
+			}
+
+			if (!IsOldPasswordHash(storedPassword))
+			{
+				var parts = storedPassword.Substring(PasswordHashPrefix.Length).Split('$');
+				return parts.Length == 3 && FixedTimeEquals(DerivePasswordHash(password, Convert.FromBase64String(parts[1]), int.Parse(parts[0])), Convert.FromBase64String(parts[2]));
+			}
+
+			var stored = Encoding.ASCII.GetBytes(storedPassword.ToLowerInvariant());
+			return FixedTimeEquals(Encoding.ASCII.GetBytes(Sha256Encrypt(password)), stored) | FixedTimeEquals(Encoding.ASCII.GetBytes(MD5Encrypt(password)), stored);
+		}
+
+		/// <summary>
+		/// True when the stored value is not in the form of <see cref="HashPassword"/>: a password
+		/// stored before it, which is re-stored in that form at its next sign-in.
+		/// </summary>
+		public static bool IsOldPasswordHash(string storedPassword)
+		{
+			return storedPassword == null || !storedPassword.StartsWith(PasswordHashPrefix, StringComparison.Ordinal);
+		}
+
+		private static byte[] DerivePasswordHash(string password, byte[] salt, int iterations)
+		{
+			using (var pbkdf2 = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(password ?? string.Empty), salt, iterations, HashAlgorithmName.SHA256))
+			{
+				return pbkdf2.GetBytes(32);
+			}
+		}
+
+		/// <summary>
+		/// Compares in a time that depends on the lengths only, not on where the bytes differ.
+		/// </summary>
+		private static bool FixedTimeEquals(byte[] left, byte[] right)
+		{
+			var difference = left.Length ^ right.Length;
+			for (var i = 0; i < left.Length && i < right.Length; i++)
+			{
+				difference |= left[i] ^ right[i];
+			}
+			return difference == 0;
+		}
+
+		/// <summary>
+		/// Lower-case hexadecimal SHA-256 of the UTF-8 text: the older password form, still
+		/// accepted by <see cref="VerifyPassword"/>.
 		/// </summary>
 		public static string Sha256Encrypt(string value)
 		{
@@ -110,8 +183,8 @@ namespace Miletia.AccountEngine
 		}
 
 		/// <summary>
-		/// Lower-case hexadecimal MD5 of the UTF-8 text: the older password form, still accepted
-		/// at sign-in and then replaced by the SHA-256 form.
+		/// Lower-case hexadecimal MD5 of the UTF-8 text: the oldest password form, still accepted
+		/// by <see cref="VerifyPassword"/>.
 		/// </summary>
 		public static string MD5Encrypt(string value)
 		{
@@ -292,7 +365,7 @@ namespace Miletia.AccountEngine
 					Firstname = ManagerCommon.USER_ADMIN,
 					Lastname = ManagerCommon.USER_ADMIN,
 					Fullname = ManagerCommon.USER_ADMIN,
-					Password = Sha256Encrypt(ManagerCommon.USER_PASSWORD),
+					Password = HashPassword(ManagerCommon.USER_PASSWORD),
 					Origin = UserPoco.UserOrigin.Local,
 					HasUnassigned = true
 				};

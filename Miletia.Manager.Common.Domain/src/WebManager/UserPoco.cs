@@ -43,7 +43,7 @@ namespace Miletia.Manager.Common.Domain.WebManager
         public virtual string Fullname { get; set; }
 
         /// <summary>
-        /// SHA1 of the current password
+        /// Stored hash of the current password (salted PBKDF2, or an older SHA-256/MD5 form)
         /// </summary>
         public virtual string Password { get; set; }
 
