@@ -31,14 +31,14 @@ namespace Miletia.Common.Manager.Authentication
 
             int support = userPoco != null ? (int)userPoco.Origin : -1;
             bool matchPassword = false;
-            if (userPoco != null && userPoco.Password == AccountManager.Sha256Encrypt(user.Password))
+            if (userPoco != null && !AccountManager.IsOldPasswordHash(userPoco.Password) && AccountManager.VerifyPassword(user.Password, userPoco.Password))
             {
                 matchPassword = true;
             }
-            else if (userPoco != null && userPoco.Password == AccountManager.MD5Encrypt(user.Password))
+            else if (userPoco != null && AccountManager.IsOldPasswordHash(userPoco.Password) && AccountManager.VerifyPassword(user.Password, userPoco.Password))
             {
                 matchPassword = true;
-                userPoco.Password = AccountManager.Sha256Encrypt(user.Password);
+                userPoco.Password = AccountManager.HashPassword(user.Password);
                 transaction.IsReadOnly = false;
                 // transaction.Save fails because current transaction is read-only
                 transaction.Begin(false);
