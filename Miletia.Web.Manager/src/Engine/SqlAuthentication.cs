@@ -33,14 +33,14 @@ namespace Miletia.Web.Manager.Engine
             var origine = userFromDatabase != null ? (int)userFromDatabase.Origin : -1;
             bool accepted = false;
 
-            if (userFromDatabase is object && userFromDatabase.Password == AccountManager.Sha256Encrypt(user.Password))
+            if (userFromDatabase is object && !AccountManager.IsOldPasswordHash(userFromDatabase.Password) && AccountManager.VerifyPassword(user.Password, userFromDatabase.Password))
             {
                 accepted = true;
             }
-            else if (userFromDatabase is object && userFromDatabase.Password == AccountManager.MD5Encrypt(user.Password))
+            else if (userFromDatabase is object && AccountManager.IsOldPasswordHash(userFromDatabase.Password) && AccountManager.VerifyPassword(user.Password, userFromDatabase.Password))
             {
                 accepted = true;
-                userFromDatabase.Password = AccountManager.Sha256Encrypt(user.Password);
+                userFromDatabase.Password = AccountManager.HashPassword(user.Password);
                 transaction.IsReadOnly = false;
                 transaction.Begin(false);
                 daoUser.SaveOrUpdate(userFromDatabase);
