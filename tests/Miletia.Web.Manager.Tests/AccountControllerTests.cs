@@ -149,5 +149,39 @@ namespace Miletia.Web.Manager.Tests
             Assert.StartsWith(System.Web.Security.FormsAuthentication.LoginUrl + "?ReturnUrl=" + System.Web.HttpUtility.UrlEncode("/Monitoring/GetCounterIncidentManagementNonAckForAgent"),
                 Assert.IsType<RedirectResult>(result).Url);
         }
+
+        [Fact]
+        public void ChangedPasswordsAreStoredSaltedAndSignIn()
+        {
+            StoreUser("ctrl1-erin", "Erin-pass-1");
+            StoreUser("ctrl1-fred", "Fred-pass-1");
+            StoreUser("ctrl1-gus", "Gus-pass-1");
+            var sessionId = Guid.NewGuid().ToString("N");
+            Assert.True(((LoginResult)((JsonResult)Login(_manager, "ctrl1-erin", "Erin-pass-1", sessionId)).Data).Success);
+            var manager = new GenericPrincipal(new GenericIdentity("ctrl1-erin", "Forms"), new[] { "accounter_manage" });
+
+            Func<string, string> storedPassword = login =>
+            {
+                using (var context = DaoContext.Create())
+                {
+                    return context.Create<DaoUser>().GetByName(login).Password;
+                }
+            };
+            foreach (var login in new[] { "ctrl1-fred", "ctrl1-gus" })
+            {
+                int userId;
+                using (var context = DaoContext.Create())
+                {
+                    userId = context.Create<DaoUser>().GetByName(login).Id;
+                }
+                MvcCall.Invoke<AccountController>(_manager.Application, "ChangePassword", "POST", manager, sessionId, "userId", userId.ToString(), "password", "Same-pass-1");
+            }
+
+            // The same password is stored as two different values, neither its bare SHA-256.
+            Assert.NotEqual(storedPassword("ctrl1-fred"), storedPassword("ctrl1-gus"));
+            Assert.NotEqual(AccountManager.Sha256Encrypt("Same-pass-1"), storedPassword("ctrl1-fred"));
+            Assert.True(((LoginResult)((JsonResult)Login(_manager, "ctrl1-fred", "Same-pass-1", Guid.NewGuid().ToString("N"))).Data).Success);
+            Assert.True(((LoginResult)((JsonResult)Login(_manager, "ctrl1-gus", "Same-pass-1", Guid.NewGuid().ToString("N"))).Data).Success);
+        }
     }
 }

@@ -428,7 +428,7 @@ namespace Miletia.Web.Manager.Controllers
             var user = _daoUser.GetByName(User.Identity.Name);
 
             //keep the new password
-            user.Password = password.Sha256Encrypt();
+            user.Password = AccountManager.HashPassword(password);
             _daoUser.Update(user);
 
             //recompute the bruteForceEngine state and remove user from users locked
@@ -1186,7 +1186,7 @@ namespace Miletia.Web.Manager.Controllers
                                       Firstname = @"" + firstname.Trim(), 
                                       Lastname = @"" + lastname.Trim(), 
                                       Email = email.Trim(), CreateDate = DateTime.Now, 
-                                      Password = password.Sha256Encrypt(),
+                                      Password = AccountManager.HashPassword(password),
                                       Profile = profile, Roles = new List<RolePoco>(profile.Roles),
                                       IsActivate = active,
                                       Origin = UserPoco.UserOrigin.Local,
@@ -1402,7 +1402,7 @@ namespace Miletia.Web.Manager.Controllers
 
             ValidatePasswordCharacters(password);
 
-            user.Password = password.Sha256Encrypt();
+            user.Password = AccountManager.HashPassword(password);
 
             _daoUser.Update(user);
 
