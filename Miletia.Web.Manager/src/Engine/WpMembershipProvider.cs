@@ -108,7 +108,7 @@ namespace Miletia.Web.Manager.Engine
                 UserPoco user = new UserPoco()
                 {
                     Login = username,
-                    Password = AccountManager.Sha256Encrypt(password),
+                    Password = AccountManager.HashPassword(password),
                     Email = email
                 };
 
@@ -171,7 +171,7 @@ namespace Miletia.Web.Manager.Engine
 
             // ValidateUser has succeeded above, so the user is expected to exist here.
             UserPoco user = daoUser.GetByName(username);
-            user.Password = AccountManager.Sha256Encrypt(newPassword);
+            user.Password = AccountManager.HashPassword(newPassword);
             try
             {
                 daoUser.SaveOrUpdate(user);
@@ -198,7 +198,8 @@ namespace Miletia.Web.Manager.Engine
 
         public override bool ValidateUser(string username, string password)
         {
-            return daoUser.IsValidLogin(username, password);
+            UserPoco user = daoUser.GetByName(username);
+            return user != null && AccountManager.VerifyPassword(password, user.Password);
         }
 
         public override bool UnlockUser(string userName)
