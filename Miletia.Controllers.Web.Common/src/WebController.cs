@@ -1239,17 +1239,23 @@ namespace Miletia.Controllers.Web.Common
         }
 
         /// <summary>
-        /// Only the literal admin login with the SHA-256 of the default word counts; the hash
-        /// compare ignores case because stored hashes may differ in hex casing. An empty stored
-        /// password never triggers the change.
+        /// The stored admin password last found not to be the default word, so that the salted
+        /// hash is not derived again at each request.
+        /// </summary>
+        private static string nonDefaultAdminPassword;
+
+        /// <summary>
+        /// Only the literal admin login whose stored password is the default word counts, in any
+        /// stored form (an older hash compares ignoring hex casing). An empty stored password
+        /// never triggers the change.
         /// </summary>
         private static bool RequiresDefaultPasswordChange(UserPoco user)
         {
             if (string.IsNullOrWhiteSpace(user.Password)) return false;
 
-            string defaultPasswordSha256 = AccountManager.Sha256Encrypt("admin");
             bool isDefaultLogin = user.Login == "admin";
-            bool isUsingDefaultPassword = user.Password.Equals(defaultPasswordSha256, StringComparison.InvariantCultureIgnoreCase);
+            bool isUsingDefaultPassword = isDefaultLogin && user.Password != nonDefaultAdminPassword && AccountManager.VerifyPassword("admin", user.Password);
+            if (isDefaultLogin && !isUsingDefaultPassword) nonDefaultAdminPassword = user.Password;
             return isDefaultLogin && isUsingDefaultPassword;
         }
 
