@@ -140,24 +140,20 @@ namespace Miletia.Web.Authentication
             var transaction = factory.CreateDaoTransaction();
             var daoUser = factory.CreateDaoUser(transaction);
             var userOrigin = daoUser.GetOrigin(user.Username);
-            var isValid = daoUser.IsValidLogin(user.Username, user.Password);
+            var userPoco = daoUser.GetByName(user.Username);
+            var isValid = userPoco != null && AccountManager.VerifyPassword(user.Password, userPoco.Password);
    
             authenticationUser.IsAuthenticated = false;
             if (userOrigin == UserPoco.UserOrigin.Local && isValid)
             {
-                var isActivated = daoUser.IsActivated(user.Username, AccountManager.Sha256Encrypt(user.Password));
-                if (isActivated == false)
+                var isActivated = userPoco.IsActivate;
+                if (isActivated && AccountManager.IsOldPasswordHash(userPoco.Password))
                 {
-                    isActivated = daoUser.IsActivated(user.Username, AccountManager.MD5Encrypt(user.Password));
-                    if (isActivated)
-                    {
-                        var userPoco = daoUser.GetByName(user.Username);
-                        userPoco.Password = AccountManager.Sha256Encrypt(user.Password);
-                        transaction.IsReadOnly = false;
-                        transaction.Begin(false);
-                        daoUser.SaveOrUpdate(userPoco);
-                        transaction.Commit();
-                    }
+                    userPoco.Password = AccountManager.HashPassword(user.Password);
+                    transaction.IsReadOnly = false;
+                    transaction.Begin(false);
+                    daoUser.SaveOrUpdate(userPoco);
+                    transaction.Commit();
                 }
                 if (isActivated)
                 {

@@ -151,6 +151,28 @@ namespace Miletia.Web.Manager.Tests
         }
 
         [Fact]
+        public void PasswordOfAnEarlierVersionSignsInAndIsStoredSalted()
+        {
+            // StoreUser stores the password as earlier versions did: its hexadecimal SHA-256.
+            StoreUser("ctrl1-hugo", "Hugo-pass-1");
+            StoreUser("ctrl1-ines", "Ines-pass-1");
+
+            Assert.True(new Miletia.Web.Manager.Engine.SqlAuthentication().IsValid(new Miletia.Web.Authentication.AuthenticationUser { Username = "ctrl1-hugo", Password = "Hugo-pass-1" }).IsAuthenticated);
+            // A local account under directory sign-in is checked against the same stored password.
+            Assert.True(new Miletia.Web.Authentication.LdapAuthentication("ldap.invalid").IsValid(new Miletia.Web.Authentication.AuthenticationUser { Username = "ctrl1-ines", Password = "Ines-pass-1" }).IsAuthenticated);
+
+            using (var context = DaoContext.Create())
+            {
+                var daoUser = context.Create<DaoUser>();
+                Assert.NotEqual(AccountManager.Sha256Encrypt("Hugo-pass-1"), daoUser.GetByName("ctrl1-hugo").Password);
+                Assert.NotEqual(AccountManager.Sha256Encrypt("Ines-pass-1"), daoUser.GetByName("ctrl1-ines").Password);
+            }
+            Assert.True(new Miletia.Web.Manager.Engine.SqlAuthentication().IsValid(new Miletia.Web.Authentication.AuthenticationUser { Username = "ctrl1-hugo", Password = "Hugo-pass-1" }).IsAuthenticated);
+            Assert.False(new Miletia.Web.Manager.Engine.SqlAuthentication().IsValid(new Miletia.Web.Authentication.AuthenticationUser { Username = "ctrl1-hugo", Password = "Hugo-pass-2" }).IsAuthenticated);
+            Assert.True(new Miletia.Web.Authentication.LdapAuthentication("ldap.invalid").IsValid(new Miletia.Web.Authentication.AuthenticationUser { Username = "ctrl1-ines", Password = "Ines-pass-1" }).IsAuthenticated);
+        }
+
+        [Fact]
         public void ChangedPasswordsAreStoredSaltedAndSignIn()
         {
             StoreUser("ctrl1-erin", "Erin-pass-1");
