@@ -1,6 +1,9 @@
+using System;
 using System.Collections.Generic;
+using Miletia.Common.Commands.Common;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Groups;
+using Miletia.Manager.Common.Domain.Tasks;
 using Miletia.Manager.Common.Domain.WebManager;
 using Miletia.Manager.Common.Utils;
 using Xunit;
@@ -37,6 +40,19 @@ namespace Miletia.Manager.Domain.Tests
 
             Assert.Equal(1, user.IsGranted(child));
             Assert.Equal(-1, user.IsGranted(other));
+        }
+
+        [Fact]
+        public void TaskMadeFromATemplateLeavesTheTemplateCommandAsItWas()
+        {
+            var webGuid = Guid.NewGuid();
+            var template = new TemplatePoco { Name = "Uptime" };
+            template.Commands.Add(new CommandPoco { Guid = webGuid, BinaryCommand = new UptimeCommand { WebGuid = webGuid } });
+
+            var task = new TaskPoco(template);
+
+            Assert.Equal(webGuid, template.Commands[0].BinaryCommand.WebGuid);
+            Assert.Equal(task.Commands[0].Guid, task.Commands[0].BinaryCommand.WebGuid);
         }
     }
 }

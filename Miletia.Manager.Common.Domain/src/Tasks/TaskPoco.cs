@@ -226,8 +226,8 @@ namespace Miletia.Manager.Common.Domain.Tasks
         #region #region Helpers
 
         /// <summary>
-        /// Gives each command a new Guid but shares the same BinaryCommand instance. Setting
-        /// WebGuid therefore also changes the source task's command object.
+        /// Gives each command a new Guid and a clone of the BinaryCommand, so setting WebGuid
+        /// leaves the source task's command object unchanged.
         /// </summary>
         protected void LoadCommands(TaskPoco task)
         {
@@ -236,7 +236,7 @@ namespace Miletia.Manager.Common.Domain.Tasks
                 var newCommand = new CommandPoco
                 {
                     Guid = Guid.NewGuid(),
-                    BinaryCommand = command.BinaryCommand,
+                    BinaryCommand = Miletia.Common.Utils.Utils.Clone(command.BinaryCommand),
                     CommandType = command.BinaryCommand.GetType().ToString()
                 };
                 newCommand.BinaryCommand.WebGuid = newCommand.Guid;
