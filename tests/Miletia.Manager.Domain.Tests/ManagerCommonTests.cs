@@ -5,6 +5,8 @@ using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Groups;
 using Miletia.Manager.Common.Domain.Tasks;
 using Miletia.Manager.Common.Domain.WebManager;
+using Miletia.Manager.Common.Domain.WebService;
+using Miletia.Manager.Common.Models.WebService;
 using Miletia.Manager.Common.Utils;
 using Xunit;
 
@@ -53,6 +55,19 @@ namespace Miletia.Manager.Domain.Tests
 
             Assert.Equal(webGuid, template.Commands[0].BinaryCommand.WebGuid);
             Assert.Equal(task.Commands[0].Guid, task.Commands[0].BinaryCommand.WebGuid);
+        }
+
+        [Fact]
+        public void ClonedRequestKeepsItsSqlFunctionProjection()
+        {
+            var request = new RequestModel { Projections = new List<Projection> { new SqlFunction { Field = "Agent.Uptime", FunctionName = "uptime", SqlCode = "NOW() - ?1", Type = SqlFunctionType.Function } } };
+
+            var function = Assert.IsType<SqlFunction>(request.Clone().Projections[0]);
+
+            Assert.Equal("Agent.Uptime", function.Field);
+            Assert.Equal("uptime", function.FunctionName);
+            Assert.Equal("NOW() - ?1", function.SqlCode);
+            Assert.Equal(SqlFunctionType.Function, function.Type);
         }
     }
 }

@@ -22,10 +22,10 @@ namespace Miletia.Manager.Common.Models.WebService
         public SqlFunctionType Type { get; set; }
 
         /// <summary>
-        /// Hides rather than overrides Projection.Clone, so a call through a Projection reference
-        /// runs the base version.
+        /// Overrides Projection.Clone, so a call through a Projection reference copies the
+        /// function as well.
         /// </summary>
-        public new SqlFunction Clone()
+        public override Projection Clone()
         {
             // base.Clone always builds a plain Projection, so the fallback with Field copied is
             // the path actually taken.
