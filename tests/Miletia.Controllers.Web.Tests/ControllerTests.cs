@@ -171,6 +171,13 @@ namespace Miletia.Controllers.Web.Tests
 		}
 
 		[Fact]
+		public void OnlyTheArchiveCommandOpensTheFileArchiveModule()
+		{
+			Assert.Equal("/GeneralConfiguration/FileArchiveModule", ControllerEngine.Instance.GetView(new FileArchiveCommand()));
+			Assert.Equal(string.Empty, ControllerEngine.Instance.GetView(new DownloadFileCommand()));
+		}
+
+		[Fact]
 		public void AgentConfigurationFormIsShownInItsModule()
 		{
 			var command = Posted<AgentConfigurationCommand>("Model.SynchronisationPort", "7271", "Model.InventoryEnabled", "false");

@@ -12,7 +12,7 @@ namespace Miletia.Common.Commands.GeneralConfiguration {
 	[Serializable]
 	[Guid(GUID)]
 	public class DownloadFileCommand : Command<DownloadFileModel>, ICommandTransfer<DownloadFileModel>, ICommandDownload<DownloadFileModel>, ICommandEditable {
-		public const string GUID = "3B2EFD6C-EC60-4412-8562-49DB47BA057E";
+		public const string GUID = "CD77CB6F-770A-456F-B9E9-F0A817FB6922";
 
 		private bool isEditable = true;
 
