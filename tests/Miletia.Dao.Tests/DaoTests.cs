@@ -18,6 +18,7 @@ using Miletia.Dao.Repository.WebService;
 using Miletia.Dao.Utils;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Groups;
+using Miletia.Manager.Common.Domain.Inventory.CustomField;
 using Miletia.Manager.Common.Domain.Tasks;
 using Miletia.Manager.Common.Domain.WebManager;
 using Miletia.Manager.Common.Domain.WebService;
@@ -247,6 +248,40 @@ namespace Miletia.Dao.Tests
                 var user = new UserPoco { Profile = new UserProfilePoco { Name = ManagerCommon.PROFILE_BASIC }, GroupsGranted = new List<GroupManual>() };
 
                 Assert.Empty(context.Create<DaoAgentCustomField>().GetAllForGrid(user, null, out int count, false));
+            }
+        }
+
+        [Fact]
+        public void AFieldGrantedToAllDevicesIsLoadedWithAnEnrolledDeviceOfAGroup()
+        {
+            int agentId;
+            using (var context = DaoContext.Create())
+            {
+                var daoGroup = context.Create<DaoGroupManual>();
+                var root = daoGroup.GetRootGroup();
+                if (root == null)
+                {
+                    root = new GroupManual { Name = GroupManual.ROOT_GROUP, Level = 0 };
+                    daoGroup.Save(root);
+                }
+                var group = new GroupManual { Name = "Till", Parent = root, Level = 1 };
+                daoGroup.Save(group);
+                var agent = new AgentPoco(Guid.NewGuid()) { MachineName = "pc-6", EnrollementState = EnrollementState.Enrolled, Licence = LicenseType.Full };
+                agent.UpdateGroupAfterMove(group);
+                context.Create<DaoAgent>().Save(agent);
+                context.Create<DaoAgent>().Save(new AgentPoco(Guid.NewGuid()) { MachineName = "pc-7", EnrollementState = EnrollementState.Enrolled, Licence = LicenseType.Full });
+                context.Create<DaoCustomField>().Save(new CustomFieldPoco { CustomFieldName = "Owner", GroupsGranted = new List<GroupManual> { root } });
+                context.Create<DaoCustomField>().Save(new CustomFieldPoco { CustomFieldName = "Site", GroupsGranted = new List<GroupManual> { root } });
+                context.Create<DaoCustomField>().Save(new CustomFieldPoco { CustomFieldName = "Till number", GroupsGranted = new List<GroupManual> { group } });
+                agentId = agent.Id;
+            }
+
+            using (var context = DaoContext.Create(true))
+            {
+                var admin = new UserPoco { Profile = new UserProfilePoco { Name = ManagerCommon.PROFILE_ADMIN } };
+                var device = context.Create<DaoCustomField>().GetAllForGrid(admin, null, out int count, null, null, false).Single(x => x.Id == agentId);
+
+                Assert.Equal(new[] { "Owner", "Site" }, device.CustomFields.Select(x => x.CustomFieldName).OrderBy(x => x));
             }
         }
 

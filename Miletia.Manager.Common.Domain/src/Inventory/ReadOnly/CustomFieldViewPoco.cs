@@ -10,5 +10,10 @@ namespace Miletia.Manager.Common.Domain.Inventory.ReadOnly
     public class CustomFieldViewPoco : AgentEnrolledBasePoco
     {
         public virtual IList<CustomFieldPoco> CustomFields { get; set; }
+
+        /// <summary>
+        /// GroupLevel1, or 0 for a device in no group: the never-null key CustomFields is read by.
+        /// </summary>
+        public virtual int GroupLevel1Key { get; set; }
     }
 }

@@ -22,27 +22,20 @@ namespace Miletia.Dao.Mapping.Inventory.ReadOnly
 
             // Reaches fields through the same join table that CustomFieldMap uses for
             // GroupsGranted. The Where keeps only grants to the group whose Name equals
-            // GroupManual.ROOT_GROUP (the all-devices group), and Fetch.Join loads the fields together with each
-            // device.
+            // GroupManual.ROOT_GROUP (the all-devices group; Id and Name are wp_group's columns),
+            // and a device's fields are read by a select of their own when first used, so a
+            // device with several fields is listed once. The root group heads every device's
+            // group chain, so it is the device's GroupLevel1 and the key refers to that level
+            // alone (a collection key is one property, matched on all its columns), read as 0 for
+            // a device in no group, since a null key cannot be resolved.
+            Map(x => x.GroupLevel1Key).Formula("COALESCE(GroupLevel1_Id, 0)");
             HasManyToMany(x => x.CustomFields)
                 .Table("wp_custom_field_groups_granted")
-                .PropertyRef("GroupLevel1")
+                .PropertyRef("GroupLevel1Key")
                 .ParentKeyColumns.Add("group_manual_id")
-                .PropertyRef("GroupLevel2")
-                .ParentKeyColumns.Add("group_manual_id")
-                .PropertyRef("GroupLevel3")
-                .ParentKeyColumns.Add("group_manual_id")
-                .PropertyRef("GroupLevel4")
-                .ParentKeyColumns.Add("group_manual_id")
-                .PropertyRef("GroupLevel5")
-                .ParentKeyColumns.Add("group_manual_id")
-                .PropertyRef("GroupLevel6")
-                .ParentKeyColumns.Add("group_manual_id")
-                .PropertyRef("GroupLevel7")
-                .Where($"group_manual_id  IN (SELECT rg.Id FROM wp_group_manual rg WHERE rg.Name = '{GroupManual.ROOT_GROUP}')")
+                .Where($"group_manual_id  IN (SELECT rg.Id FROM wp_group rg WHERE rg.Name = '{GroupManual.ROOT_GROUP}')")
                 .ChildKeyColumns.Add("custom_field_id")
-                .ChildPropertyRef("Id")
-                .Fetch.Join();
+                .Fetch.Select();
         }
     }
 }
