@@ -16,6 +16,7 @@ using Miletia.Dao.Repository.Groups;
 using Miletia.Dao.Repository.Tasks;
 using Miletia.Dao.Repository.WebService;
 using Miletia.Dao.Utils;
+using Miletia.Manager.Common.Domain.Common;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Groups;
 using Miletia.Manager.Common.Domain.Inventory.CustomField;
@@ -282,6 +283,24 @@ namespace Miletia.Dao.Tests
                 var device = context.Create<DaoCustomField>().GetAllForGrid(admin, null, out int count, null, null, false).Single(x => x.Id == agentId);
 
                 Assert.Equal(new[] { "Owner", "Site" }, device.CustomFields.Select(x => x.CustomFieldName).OrderBy(x => x));
+            }
+        }
+
+        [Fact]
+        public void AnOfflineDeviceWithoutIncidentIsReportedOffline()
+        {
+            using (var context = DaoContext.Create())
+            {
+                var agent = new AgentPoco(Guid.NewGuid()) { MachineName = "pc-8", EnrollementState = EnrollementState.Enrolled, Licence = LicenseType.Full };
+                context.Create<DaoAgent>().Save(agent);
+                context.Transaction.Session.Save(new LastPulsePoco(agent) { LastPulse = DateTime.UtcNow.AddDays(-1) });
+            }
+
+            using (var context = DaoContext.Create(true))
+            {
+                var row = (object[])context.Create<DaoAgent>().GetOnlineOfflineDevices(null, Guid.Empty, false).Single(x => (string)((object[])x)[2] == "pc-8");
+
+                Assert.Equal(OnOffStatus.Offline, row[5]);
             }
         }
 

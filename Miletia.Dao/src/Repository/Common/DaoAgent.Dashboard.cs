@@ -190,7 +190,8 @@ namespace Miletia.Dao.Repository.Common
             {
                 // Builds a per-row status inside the query: Unknown wins and maps to value 0;
                 // otherwise any connection state other than Offline maps to that state's value
-                // plus 2; only Offline rows fall through to the incident check.
+                // plus 2; only Offline rows fall through to the incident check, which gives
+                // InIncident or Offline as OnOffDashboardPoco.Status does.
                 var onOffStatus = Projections.Conditional(
                     Restrictions.Eq(Projections.Property(() => onOffQuickReport.Unknown), true),
                     Projections.Cast(NHibernateUtil.Enum(typeof(OnOffStatus)), Projections.Constant(0)),
@@ -199,8 +200,8 @@ namespace Miletia.Dao.Repository.Common
                         Projections.Cast(NHibernateUtil.Enum(typeof(OnOffStatus)), QueryUtils.CreateAdditionProjection(Projections.Property(() => onOffQuickReport.AgentConnectionState), Projections.Constant(2))),
                         Projections.Conditional(
                             Restrictions.Eq(Projections.Property(() => onOffQuickReport.InIncident), true),
-                            Projections.Cast(NHibernateUtil.Enum(typeof(OnOffStatus)), Projections.Constant(OnOffStatus.Offline)),
-                            Projections.Cast(NHibernateUtil.Enum(typeof(OnOffStatus)), Projections.Constant(OnOffStatus.Online)))
+                            Projections.Cast(NHibernateUtil.Enum(typeof(OnOffStatus)), Projections.Constant(OnOffStatus.InIncident)),
+                            Projections.Cast(NHibernateUtil.Enum(typeof(OnOffStatus)), Projections.Constant(OnOffStatus.Offline)))
                     )
                 );
 
