@@ -473,9 +473,11 @@ namespace Miletia.Engine.Scheduler
                 // Set trigger
                 _scheduler.ScheduleJob(job.Detail, trigger).GetAwaiter().GetResult();
 
-                // Set actions once completed
-                job.OnComplete += (offset) =>
+                // Set actions once completed; the handler removes itself, so it acts on this run only
+                JobCompleteHandler onComplete = null;
+                onComplete = (offset) =>
                                   {
+                                      job.OnComplete -= onComplete;
                                       try
                                       {
                                           this.Delete(job);
@@ -487,6 +489,7 @@ namespace Miletia.Engine.Scheduler
                                           Logger.GetLogger(this).Error(ex);
                                       }
                                   };
+                job.OnComplete += onComplete;
             }
             else
             {

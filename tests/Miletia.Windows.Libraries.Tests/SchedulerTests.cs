@@ -94,6 +94,32 @@ namespace Miletia.Windows.Libraries.Tests
         }
 
         [Fact]
+        public void AJobTriggeredOnceCanBeScheduledAfterwards()
+        {
+            var count = 0;
+            var release = new ManualResetEventSlim(false);
+            var twice = new ManualResetEventSlim(false);
+            var job = new SimpleJob("once then interval " + Guid.NewGuid(), _ =>
+            {
+                release.Wait(Wait);
+                if (Interlocked.Increment(ref count) == 3)
+                {
+                    twice.Set();
+                }
+            });
+            Scheduler.Trigger(job);
+            var completed = new ManualResetEventSlim(false);
+            job.OnComplete += _ => completed.Set();
+            release.Set();
+            Assert.True(completed.Wait(Wait));
+
+            Scheduler.Schedule(job, new IntervalTrigger { IntervalTime = TimeSpan.FromSeconds(2) });
+
+            Assert.True(twice.Wait(Wait));
+            Assert.True(Scheduler.Delete(job));
+        }
+
+        [Fact]
         public void InvalidTriggersAreRejected()
         {
             var job = new SimpleJob("invalid " + Guid.NewGuid(), _ => { });
