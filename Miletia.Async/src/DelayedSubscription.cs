@@ -53,8 +53,8 @@ namespace Miletia.Async
             lock (_eventArgsLocker)
             {
                 _eventArgs = eventArgs;
-                TryToNotify();
             }
+            TryToNotify();
         }
 
         protected override void OnNotify()

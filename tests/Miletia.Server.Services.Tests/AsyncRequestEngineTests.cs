@@ -1,7 +1,9 @@
 using System;
 using System.Security.Principal;
+using System.Threading;
 using System.Web;
 using Miletia.Async;
+using Miletia.Async.EventArgs;
 using Newtonsoft.Json.Linq;
 using SignalR.Hubs;
 using Xunit;
@@ -28,6 +30,37 @@ namespace Miletia.Server.Services.Tests
 
             Assert.Contains(dispatcher.Poll(subscribed, TimeSpan.FromSeconds(5)), m => m.Method == "refreshDevicesList");
             Assert.DoesNotContain(dispatcher.Poll(other, TimeSpan.FromSeconds(1)), m => m.Method == "refreshDevicesList");
+        }
+
+        [Fact]
+        public void TasksListNotificationsGoOnWhileTheDelayedSendFires()
+        {
+            var type = typeof(AsyncRequestEngine).Assembly.GetType("Miletia.Async.TasksListSubscription");
+            var subscription = (IDisposable)Activator.CreateInstance(type);
+            var sent = 0;
+            type.GetProperty("Callback").SetValue(subscription, new Action<TasksListEventArgs>(e => Interlocked.Increment(ref sent)));
+            var notify = (Action<TasksListEventArgs>)Delegate.CreateDelegate(typeof(Action<TasksListEventArgs>), subscription, type.GetMethod("Notify"));
+            try
+            {
+                // Notifications keep coming until the delayed send of the first one has fired.
+                var end = DateTime.UtcNow + AsyncRequestEngine.AsyncSleepTime + TimeSpan.FromSeconds(3);
+                var eventArgs = new TasksListEventArgs { Type = TaskType.All };
+                var notifier = new Thread(() =>
+                {
+                    while (DateTime.UtcNow < end)
+                    {
+                        notify(eventArgs);
+                    }
+                }) { IsBackground = true };
+                notifier.Start();
+
+                Assert.True(notifier.Join(end - DateTime.UtcNow + TimeSpan.FromSeconds(30)));
+                Assert.Equal(2, sent);
+            }
+            finally
+            {
+                subscription.Dispose();
+            }
         }
 
         [Fact]
