@@ -57,16 +57,24 @@ namespace Miletia.Adapter.Common.Download
                     IAdapterUtils adapterUtils = AdapterFactory.GetInstance().GetUtils(AgentService);
                     _common.StartDistributedEngine(adapterUtils, false);
                 }
+                ManualResetEvent ended = new ManualResetEvent(false);
                 torrentManager.downloadMagnet(model, new TorrentManager.TorrentManager.TorrentEndedListener(delegate(string target)
                 {
                     // Any callback counts as success, even when the target is empty or missing.
                     response = command.Model;
+                    ended.Set();
                 }));
-                // Polls every 2 s with no timeout; if the callback never runs, this call never
-                // returns.
-                while (response == null)
+                // Polls every 2 s with no timeout while the engine runs; stopping the engine stops
+                // its torrents, so the callback can no longer come and the wait ends with an error.
+                while (!ended.WaitOne(2000) && torrentManager.engineStarted())
                 {
-                    Thread.Sleep(2000);
+                }
+                if (!ended.WaitOne(0))
+                {
+                    response = new ModelError
+                    {
+                        Message = "The torrent engine was stopped before the magnet download ended"
+                    };
                 }
             }
             catch (Exception e)
