@@ -232,12 +232,14 @@ namespace Miletia.VncSecureEngine
                             lock (_connectionsLocker)
                             {
                                 cnx = GetConnection(repeaterId);
-                                if (cnx != null)
+                                // A viewer still attached keeps its session: another one does not take it over
+                                if (cnx != null && (cnx.Viewer == null || !cnx.Viewer.IsAvailable))
                                 {
                                     cnx.Viewer = socket;
                                 }
                                 else
                                 {
+                                    cnx = null;
                                     socket.Close();
                                     throw new Exception(
                                         "No connection from agent side, this websocket connection is useless");

@@ -77,5 +77,56 @@ namespace Miletia.Server.Engines.Tests
                 }
             }
         }
+
+        [Fact]
+        public void ASecondViewerWithTheSameIdDoesNotTakeOverTheAttachedViewer()
+        {
+            int agentPort = FreePort(), viewerPort = FreePort();
+            var engine = Miletia.VncSecureEngine.VncSecureEngine.Instance;
+            engine.StartEngine(agentPort, viewerPort);
+
+            using (var agent = new TcpClient("127.0.0.1", agentPort))
+            using (var agentStream = new SslStream(agent.GetStream(), false, (s, c, ch, e) => true))
+            {
+                agentStream.AuthenticateAsClient("localhost", null, SslProtocols.Tls12, false);
+                var id = Encoding.ASCII.GetBytes("ID:EF56AB12");
+                Write(agentStream, new[] { (byte)id.Length }.Concat(id).ToArray());
+                Write(agentStream, Encoding.ASCII.GetBytes("RFB 003.008\n"));
+                Assert.True(TestDatabase.WaitFor(() => engine.GetConnection("EF56AB12")?.RfbProtocol != null));
+
+                var received = new BlockingCollection<string>();
+                var secondReceived = new BlockingCollection<string>();
+                using (var viewer = new WebSocket($"wss://localhost:{viewerPort}/", "binary"))
+                using (var second = new WebSocket($"wss://localhost:{viewerPort}/", "binary"))
+                {
+                    viewer.SslConfiguration.ServerCertificateValidationCallback = (s, c, ch, e) => true;
+                    viewer.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
+                    viewer.OnMessage += (s, e) => received.Add(Encoding.ASCII.GetString(e.RawData));
+                    viewer.Connect();
+                    Assert.True(received.TryTake(out var greeting, 10000));
+                    Assert.Equal("RFB 000.000\n", greeting);
+                    System.Threading.Thread.Sleep(500);
+                    viewer.Send(Encoding.ASCII.GetBytes("ID:EF56AB12"));
+                    Assert.True(received.TryTake(out var protocol, 10000));
+                    Assert.Equal("RFB 003.008\n", protocol);
+
+                    second.SslConfiguration.ServerCertificateValidationCallback = (s, c, ch, e) => true;
+                    second.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
+                    second.OnMessage += (s, e) => secondReceived.Add(Encoding.ASCII.GetString(e.RawData));
+                    second.OnClose += (s, e) => secondReceived.Add("closed");
+                    second.Connect();
+                    Assert.True(secondReceived.TryTake(out var secondGreeting, 10000));
+                    Assert.Equal("RFB 000.000\n", secondGreeting);
+                    System.Threading.Thread.Sleep(500);
+                    second.Send(Encoding.ASCII.GetBytes("ID:EF56AB12"));
+                    Assert.True(secondReceived.TryTake(out var secondAnswer, 10000));
+                    Assert.Equal("closed", secondAnswer);
+
+                    Write(agentStream, Encoding.ASCII.GetBytes("to-viewer"));
+                    Assert.True(received.TryTake(out var fromAgent, 10000));
+                    Assert.Equal("to-viewer", fromAgent);
+                }
+            }
+        }
     }
 }
