@@ -457,6 +457,11 @@ namespace Miletia.VncSecureEngine
             }
             var repeaterId = Utils.ExtractRepeaterId(readBytes);
             var cnx = GetConnection(repeaterId);
+            // An agent stream still connected keeps its session: another connection does not replace it
+            if (cnx?.Agent?.Client?.Connected == true)
+            {
+                return null;
+            }
             if (cnx != null)
             {
                 cnx.Agent = tcpClientAgent;

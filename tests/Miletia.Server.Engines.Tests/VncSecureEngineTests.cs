@@ -79,6 +79,68 @@ namespace Miletia.Server.Engines.Tests
         }
 
         [Fact]
+        public void ASecondAgentConnectionWithTheSameIdDoesNotReplaceTheConnectedAgent()
+        {
+            int agentPort = FreePort(), viewerPort = FreePort();
+            var engine = Miletia.VncSecureEngine.VncSecureEngine.Instance;
+            engine.StartEngine(agentPort, viewerPort);
+            var id = Encoding.ASCII.GetBytes("ID:CD34EF56");
+
+            using (var agent = new TcpClient("127.0.0.1", agentPort))
+            using (var agentStream = new SslStream(agent.GetStream(), false, (s, c, ch, e) => true))
+            {
+                agentStream.AuthenticateAsClient("localhost", null, SslProtocols.Tls12, false);
+                Write(agentStream, new[] { (byte)id.Length }.Concat(id).ToArray());
+                Write(agentStream, Encoding.ASCII.GetBytes("RFB 003.008\n"));
+                Assert.True(TestDatabase.WaitFor(() => engine.GetConnection("CD34EF56")?.RfbProtocol != null));
+
+                using (var second = new TcpClient("127.0.0.1", agentPort))
+                using (var secondStream = new SslStream(second.GetStream(), false, (s, c, ch, e) => true))
+                {
+                    secondStream.AuthenticateAsClient("localhost", null, SslProtocols.Tls12, false);
+                    Write(secondStream, new[] { (byte)id.Length }.Concat(id).ToArray());
+                    Write(secondStream, Encoding.ASCII.GetBytes("RFB 003.003\n"));
+                    // Waits until the engine has dealt with the second connection (closed, or kept until the timeout).
+                    secondStream.ReadTimeout = 5000;
+                    try
+                    {
+                        secondStream.Read(new byte[1], 0, 1);
+                    }
+                    catch (System.Exception)
+                    {
+                        // Closed by the engine, or the timeout (Mono wraps it in an AggregateException).
+                    }
+                }
+
+                var received = new BlockingCollection<string>();
+                using (var viewer = new WebSocket($"wss://localhost:{viewerPort}/", "binary"))
+                {
+                    viewer.SslConfiguration.ServerCertificateValidationCallback = (s, c, ch, e) => true;
+                    viewer.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
+                    viewer.OnMessage += (s, e) => received.Add(Encoding.ASCII.GetString(e.RawData));
+                    viewer.Connect();
+
+                    Assert.True(received.TryTake(out var greeting, 10000));
+                    Assert.Equal("RFB 000.000\n", greeting);
+                    System.Threading.Thread.Sleep(500);
+                    viewer.Send(Encoding.ASCII.GetBytes("ID:CD34EF56"));
+                    Assert.True(received.TryTake(out var protocol, 10000));
+                    Assert.Equal("RFB 003.008\n", protocol);
+
+                    viewer.Send(Encoding.ASCII.GetBytes("to-agent"));
+                    agentStream.ReadTimeout = 10000;
+                    var buffer = new byte[8];
+                    var read = 0;
+                    while (read < buffer.Length)
+                    {
+                        read += agentStream.Read(buffer, read, buffer.Length - read);
+                    }
+                    Assert.Equal("to-agent", Encoding.ASCII.GetString(buffer));
+                }
+            }
+        }
+
+        [Fact]
         public void ASecondViewerWithTheSameIdDoesNotTakeOverTheAttachedViewer()
         {
             int agentPort = FreePort(), viewerPort = FreePort();
