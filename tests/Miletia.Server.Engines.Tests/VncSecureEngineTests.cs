@@ -30,6 +30,51 @@ namespace Miletia.Server.Engines.Tests
             stream.Flush();
         }
 
+        /// <summary>
+        /// The agent's side: TLS to the agent port, then its repeater ID and its RFB protocol line.
+        /// </summary>
+        private static SslStream ConnectAgent(TcpClient agent, string repeaterId, string protocol)
+        {
+            var agentStream = new SslStream(agent.GetStream(), false, (s, c, ch, e) => true);
+            agentStream.AuthenticateAsClient("localhost", null, SslProtocols.Tls12, false);
+            var id = Encoding.ASCII.GetBytes("ID:" + repeaterId);
+            Write(agentStream, new[] { (byte)id.Length }.Concat(id).ToArray());
+            Write(agentStream, Encoding.ASCII.GetBytes(protocol));
+            return agentStream;
+        }
+
+        /// <summary>
+        /// The viewer's side: a websocket that gets the engine's greeting and then sends the repeater
+        /// ID; what it receives next (and "closed" when the engine closes it) goes to received.
+        /// </summary>
+        private static WebSocket ConnectViewer(int viewerPort, string repeaterId, BlockingCollection<string> received)
+        {
+            var viewer = new WebSocket($"wss://localhost:{viewerPort}/", "binary");
+            viewer.SslConfiguration.ServerCertificateValidationCallback = (s, c, ch, e) => true;
+            viewer.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
+            viewer.OnMessage += (s, e) => received.Add(Encoding.ASCII.GetString(e.RawData));
+            viewer.OnClose += (s, e) => received.Add("closed");
+            viewer.Connect();
+
+            Assert.True(received.TryTake(out var greeting, 10000));
+            Assert.Equal("RFB 000.000\n", greeting);
+            // The engine sends its greeting before it starts reading the viewer.
+            System.Threading.Thread.Sleep(500);
+            viewer.Send(Encoding.ASCII.GetBytes("ID:" + repeaterId));
+            return viewer;
+        }
+
+        private static string Read(SslStream stream, int length)
+        {
+            var buffer = new byte[length];
+            var read = 0;
+            while (read < buffer.Length)
+            {
+                read += stream.Read(buffer, read, buffer.Length - read);
+            }
+            return Encoding.ASCII.GetString(buffer);
+        }
+
         [Fact]
         public void RelayPairsAnAgentTlsConnectionWithAWebSocketViewerBothWays()
         {
@@ -38,38 +83,18 @@ namespace Miletia.Server.Engines.Tests
             engine.StartEngine(agentPort, viewerPort);
 
             using (var agent = new TcpClient("127.0.0.1", agentPort))
-            using (var agentStream = new SslStream(agent.GetStream(), false, (s, c, ch, e) => true))
+            using (var agentStream = ConnectAgent(agent, "AB12CD34", "RFB 003.008\n"))
             {
-                agentStream.AuthenticateAsClient("localhost", null, SslProtocols.Tls12, false);
-                var id = Encoding.ASCII.GetBytes("ID:AB12CD34");
-                Write(agentStream, new[] { (byte)id.Length }.Concat(id).ToArray());
-                Write(agentStream, Encoding.ASCII.GetBytes("RFB 003.008\n"));
                 Assert.True(TestDatabase.WaitFor(() => engine.GetConnection("AB12CD34")?.RfbProtocol != null));
 
                 var received = new BlockingCollection<string>();
-                using (var viewer = new WebSocket($"wss://localhost:{viewerPort}/", "binary"))
+                using (var viewer = ConnectViewer(viewerPort, "AB12CD34", received))
                 {
-                    viewer.SslConfiguration.ServerCertificateValidationCallback = (s, c, ch, e) => true;
-                    viewer.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
-                    viewer.OnMessage += (s, e) => received.Add(Encoding.ASCII.GetString(e.RawData));
-                    viewer.Connect();
-
-                    Assert.True(received.TryTake(out var greeting, 10000));
-                    Assert.Equal("RFB 000.000\n", greeting);
-                    // The engine sends its greeting before it starts reading the viewer.
-                    System.Threading.Thread.Sleep(500);
-                    viewer.Send(Encoding.ASCII.GetBytes("ID:AB12CD34"));
                     Assert.True(received.TryTake(out var protocol, 10000));
                     Assert.Equal("RFB 003.008\n", protocol);
 
                     viewer.Send(Encoding.ASCII.GetBytes("to-agent"));
-                    var buffer = new byte[8];
-                    var read = 0;
-                    while (read < buffer.Length)
-                    {
-                        read += agentStream.Read(buffer, read, buffer.Length - read);
-                    }
-                    Assert.Equal("to-agent", Encoding.ASCII.GetString(buffer));
+                    Assert.Equal("to-agent", Read(agentStream, 8));
 
                     Write(agentStream, Encoding.ASCII.GetBytes("to-viewer"));
                     Assert.True(received.TryTake(out var fromAgent, 10000));
@@ -84,22 +109,15 @@ namespace Miletia.Server.Engines.Tests
             int agentPort = FreePort(), viewerPort = FreePort();
             var engine = Miletia.VncSecureEngine.VncSecureEngine.Instance;
             engine.StartEngine(agentPort, viewerPort);
-            var id = Encoding.ASCII.GetBytes("ID:CD34EF56");
 
             using (var agent = new TcpClient("127.0.0.1", agentPort))
-            using (var agentStream = new SslStream(agent.GetStream(), false, (s, c, ch, e) => true))
+            using (var agentStream = ConnectAgent(agent, "CD34EF56", "RFB 003.008\n"))
             {
-                agentStream.AuthenticateAsClient("localhost", null, SslProtocols.Tls12, false);
-                Write(agentStream, new[] { (byte)id.Length }.Concat(id).ToArray());
-                Write(agentStream, Encoding.ASCII.GetBytes("RFB 003.008\n"));
                 Assert.True(TestDatabase.WaitFor(() => engine.GetConnection("CD34EF56")?.RfbProtocol != null));
 
                 using (var second = new TcpClient("127.0.0.1", agentPort))
-                using (var secondStream = new SslStream(second.GetStream(), false, (s, c, ch, e) => true))
+                using (var secondStream = ConnectAgent(second, "CD34EF56", "RFB 003.003\n"))
                 {
-                    secondStream.AuthenticateAsClient("localhost", null, SslProtocols.Tls12, false);
-                    Write(secondStream, new[] { (byte)id.Length }.Concat(id).ToArray());
-                    Write(secondStream, Encoding.ASCII.GetBytes("RFB 003.003\n"));
                     // Waits until the engine has dealt with the second connection (closed, or kept until the timeout).
                     secondStream.ReadTimeout = 5000;
                     try
@@ -113,29 +131,14 @@ namespace Miletia.Server.Engines.Tests
                 }
 
                 var received = new BlockingCollection<string>();
-                using (var viewer = new WebSocket($"wss://localhost:{viewerPort}/", "binary"))
+                using (var viewer = ConnectViewer(viewerPort, "CD34EF56", received))
                 {
-                    viewer.SslConfiguration.ServerCertificateValidationCallback = (s, c, ch, e) => true;
-                    viewer.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
-                    viewer.OnMessage += (s, e) => received.Add(Encoding.ASCII.GetString(e.RawData));
-                    viewer.Connect();
-
-                    Assert.True(received.TryTake(out var greeting, 10000));
-                    Assert.Equal("RFB 000.000\n", greeting);
-                    System.Threading.Thread.Sleep(500);
-                    viewer.Send(Encoding.ASCII.GetBytes("ID:CD34EF56"));
                     Assert.True(received.TryTake(out var protocol, 10000));
                     Assert.Equal("RFB 003.008\n", protocol);
 
                     viewer.Send(Encoding.ASCII.GetBytes("to-agent"));
                     agentStream.ReadTimeout = 10000;
-                    var buffer = new byte[8];
-                    var read = 0;
-                    while (read < buffer.Length)
-                    {
-                        read += agentStream.Read(buffer, read, buffer.Length - read);
-                    }
-                    Assert.Equal("to-agent", Encoding.ASCII.GetString(buffer));
+                    Assert.Equal("to-agent", Read(agentStream, 8));
                 }
             }
         }
@@ -148,45 +151,26 @@ namespace Miletia.Server.Engines.Tests
             engine.StartEngine(agentPort, viewerPort);
 
             using (var agent = new TcpClient("127.0.0.1", agentPort))
-            using (var agentStream = new SslStream(agent.GetStream(), false, (s, c, ch, e) => true))
+            using (var agentStream = ConnectAgent(agent, "EF56AB12", "RFB 003.008\n"))
             {
-                agentStream.AuthenticateAsClient("localhost", null, SslProtocols.Tls12, false);
-                var id = Encoding.ASCII.GetBytes("ID:EF56AB12");
-                Write(agentStream, new[] { (byte)id.Length }.Concat(id).ToArray());
-                Write(agentStream, Encoding.ASCII.GetBytes("RFB 003.008\n"));
                 Assert.True(TestDatabase.WaitFor(() => engine.GetConnection("EF56AB12")?.RfbProtocol != null));
 
                 var received = new BlockingCollection<string>();
                 var secondReceived = new BlockingCollection<string>();
-                using (var viewer = new WebSocket($"wss://localhost:{viewerPort}/", "binary"))
-                using (var second = new WebSocket($"wss://localhost:{viewerPort}/", "binary"))
+                using (var viewer = ConnectViewer(viewerPort, "EF56AB12", received))
                 {
-                    viewer.SslConfiguration.ServerCertificateValidationCallback = (s, c, ch, e) => true;
-                    viewer.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
-                    viewer.OnMessage += (s, e) => received.Add(Encoding.ASCII.GetString(e.RawData));
-                    viewer.Connect();
-                    Assert.True(received.TryTake(out var greeting, 10000));
-                    Assert.Equal("RFB 000.000\n", greeting);
-                    System.Threading.Thread.Sleep(500);
-                    viewer.Send(Encoding.ASCII.GetBytes("ID:EF56AB12"));
                     Assert.True(received.TryTake(out var protocol, 10000));
                     Assert.Equal("RFB 003.008\n", protocol);
 
-                    second.SslConfiguration.ServerCertificateValidationCallback = (s, c, ch, e) => true;
-                    second.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
-                    second.OnMessage += (s, e) => secondReceived.Add(Encoding.ASCII.GetString(e.RawData));
-                    second.OnClose += (s, e) => secondReceived.Add("closed");
-                    second.Connect();
-                    Assert.True(secondReceived.TryTake(out var secondGreeting, 10000));
-                    Assert.Equal("RFB 000.000\n", secondGreeting);
-                    System.Threading.Thread.Sleep(500);
-                    second.Send(Encoding.ASCII.GetBytes("ID:EF56AB12"));
-                    Assert.True(secondReceived.TryTake(out var secondAnswer, 10000));
-                    Assert.Equal("closed", secondAnswer);
+                    using (ConnectViewer(viewerPort, "EF56AB12", secondReceived))
+                    {
+                        Assert.True(secondReceived.TryTake(out var secondAnswer, 10000));
+                        Assert.Equal("closed", secondAnswer);
 
-                    Write(agentStream, Encoding.ASCII.GetBytes("to-viewer"));
-                    Assert.True(received.TryTake(out var fromAgent, 10000));
-                    Assert.Equal("to-viewer", fromAgent);
+                        Write(agentStream, Encoding.ASCII.GetBytes("to-viewer"));
+                        Assert.True(received.TryTake(out var fromAgent, 10000));
+                        Assert.Equal("to-viewer", fromAgent);
+                    }
                 }
             }
         }
