@@ -57,7 +57,8 @@ namespace Miletia.Agent.Tools.Tests
 			try
 			{
 				plugin.SetContext(context);
-				string rule = "{\"Name\":\"kiosk\",\"Users\":[\"someone\",\"bob\"],\"Keys\":[{\"Key\":" + (int)Enum.Parse(plugin.GetType().Assembly.GetType("weldaTor.Models.LockdownKey"), "StartMenuEnable") + "}]}";
+				Type keys = plugin.GetType().Assembly.GetType("weldaTor.Models.LockdownKey");
+				string rule = "{\"Name\":\"kiosk\",\"Users\":[\"someone\",\"bob\"],\"Keys\":[{\"Key\":" + (int)Enum.Parse(keys, "StartMenuEnable") + "},{\"Key\":" + (int)Enum.Parse(keys, "ChangeWallpaperDisable") + "}]}";
 
 				PluginResult added = plugin.ExecuteAction("AddRule", rule);
 
@@ -65,6 +66,8 @@ namespace Miletia.Agent.Tools.Tests
 				Assert.Equal(rule, File.ReadAllText(Path.Combine(pluginFolder, "Rules", "kiosk.lck")));
 				using (RegistryKey key = Registry.LocalMachine.OpenSubKey(StartMenuKey))
 					Assert.NotNull(key);
+				// Disabling wallpaper changes sets the user's restriction flag.
+				Assert.Equal(1, Registry.GetValue($@"HKEY_USERS\{Sid}\Software\Microsoft\Windows\CurrentVersion\Policies\ActiveDesktop", "NoChangingWallPaper", null));
 				Assert.Contains(context.Commands, command => command.StartsWith("gpupdate /Force"));
 
 				Assert.False(plugin.ExecuteAction("DeleteRule", "kiosk").Error);

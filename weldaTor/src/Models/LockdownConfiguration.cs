@@ -738,12 +738,12 @@ namespace weldaTor.Models
                     }
                 case LockdownKey.ChangeWallpaperDisable:
                     {
-                        registryDetails.Add(new RegistryDetails { Action = RegistryDetailsActions.AddUpdateValue, KeyName = "NoChangingWallPaper", KeyPath = @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Policies\ActiveDesktop", KeyValue = "00000000", KeyType = RegistryValueKind.DWord });
+                        registryDetails.Add(new RegistryDetails { Action = RegistryDetailsActions.AddUpdateValue, KeyName = "NoChangingWallPaper", KeyPath = @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Policies\ActiveDesktop", KeyValue = "00000001", KeyType = RegistryValueKind.DWord });
                         break;
                     }
                 case LockdownKey.ChangeWallpaperEnable:
                     {
-                        registryDetails.Add(new RegistryDetails { Action = RegistryDetailsActions.AddUpdateValue, KeyName = "NoChangingWallPaper", KeyPath = @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Policies\ActiveDesktop", KeyValue = "00000001", KeyType = RegistryValueKind.DWord });
+                        registryDetails.Add(new RegistryDetails { Action = RegistryDetailsActions.AddUpdateValue, KeyName = "NoChangingWallPaper", KeyPath = @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Policies\ActiveDesktop", KeyValue = "00000000", KeyType = RegistryValueKind.DWord });
                         break;
                     }
                 // The Disable case writes CleanCookies as 0 under HKLM, while the Enable case
