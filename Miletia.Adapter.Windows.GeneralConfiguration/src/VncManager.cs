@@ -122,6 +122,8 @@ namespace Miletia.Adapter.Windows.GeneralConfiguration
             KillAgentConnectorProcess();
             _logger.Info("Start Agent connector");
             var agentConnectorProcess = CreateAgentConnectorProcess(managerName, port, repeaterId, serverUrl, localPort);
+            // Created before the process starts, so a "Step1" printed at once still finds it.
+            _waitForStep1FromConsole = new ManualResetEvent(false);
             if (agentConnectorProcess.Start())
             {
                 // Output must be read asynchronously so the "Step1" line can release the wait
@@ -137,7 +139,6 @@ namespace Miletia.Adapter.Windows.GeneralConfiguration
             // code checks.
             if (!agentConnectorProcess.HasExited)
             {
-                _waitForStep1FromConsole = new ManualResetEvent(false);
                 _logger.Info("Wait for event Step1 from agent connector");
                 // The wait gives up after five minutes whether or not "Step1" arrived; the port
                 // check below decides success.
