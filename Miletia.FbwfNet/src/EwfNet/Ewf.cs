@@ -21,10 +21,18 @@ namespace Miletia.EwfNet
         internal static bool IsEnableOnCurrentSession(string volume)
         {
             // Opens the volume, fetches its configuration and copies the native structure into
-            // managed memory. Only State is read.
-            var config = (EwfVolumeConfig)Marshal.PtrToStructure(GetProtectedVolumeConfig(OpenProtected(volume)), typeof(EwfVolumeConfig));
-            // EWF_ENABLED is 0, so a zeroed State field also reads as enabled.
-            return config.State == EwfState.EWF_ENABLED;
+            // managed memory, then closes the volume again. Only State is read.
+            var handle = OpenProtected(volume);
+            try
+            {
+                var config = (EwfVolumeConfig)Marshal.PtrToStructure(GetProtectedVolumeConfig(handle), typeof(EwfVolumeConfig));
+                // EWF_ENABLED is 0, so a zeroed State field also reads as enabled.
+                return config.State == EwfState.EWF_ENABLED;
+            }
+            finally
+            {
+                EwfApi.EwfMgrClose(handle);
+            }
         }
 
         internal static void Checkpoint(string volume)
