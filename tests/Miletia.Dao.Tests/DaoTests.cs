@@ -329,5 +329,29 @@ namespace Miletia.Dao.Tests
             Assert.Equal("IsOnlineChanged", call[0]);
             Assert.Equal(true, call[2]);
         }
+
+        [Fact]
+        public void MalformedStoredJsonFailsTheLoadAndIsKept()
+        {
+            int agentId;
+            using (var context = DaoContext.Create())
+            {
+                var agent = new AgentPoco(Guid.NewGuid()) { MachineName = "pc-9" };
+                context.Create<DaoAgent>().Save(agent);
+                context.Transaction.Session.Save(new LastPulsePoco(agent) { LastPulse = DateTime.UtcNow });
+                agentId = agent.Id;
+            }
+            _database.Scalar($"UPDATE wp_lastpulse SET CurrentUser = '{{' WHERE agent_Id = {agentId}");
+
+            Assert.ThrowsAny<NHibernate.HibernateException>(() =>
+            {
+                using (var context = DaoContext.Create())
+                {
+                    context.Transaction.Session.Get<LastPulsePoco>(agentId).MqttConnected = true;
+                }
+            });
+            Assert.Equal(1, _database.Scalar($"SELECT COUNT(*) FROM wp_lastpulse WHERE CurrentUser = '{{' AND agent_Id = {agentId}"));
+        }
+
     }
 }

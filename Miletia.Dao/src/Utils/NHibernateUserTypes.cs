@@ -167,13 +167,13 @@ namespace Miletia.Dao.Utils
             var obj = rs[names[0]];
             try
             {
-                // Malformed JSON or a type mismatch silently yields default(T) rather than failing
-                // the load.
+                // Malformed JSON or a type mismatch fails the load, so a later save cannot
+                // overwrite the stored text with NULL.
                 return obj != DBNull.Value ? JsonConvert.DeserializeObject<T>((string)obj, GetSerializerSettings()) : default(T);
             }
-            catch
+            catch (Exception e)
             {
-                return default(T);
+                throw new SerializationException(string.Format("Could not read the JSON of {0} as {1}", names[0], typeof(T)), e);
             }
         }
 
