@@ -11,6 +11,7 @@ using Miletia.Dao.Adapter;
 using Miletia.Dao.Adapter.WebService;
 using Miletia.Dao.Exceptions;
 using Miletia.Dao.Grids;
+using Miletia.Dao.Purge;
 using Miletia.Dao.Repository.Common;
 using Miletia.Dao.Repository.Groups;
 using Miletia.Dao.Repository.Tasks;
@@ -351,6 +352,17 @@ namespace Miletia.Dao.Tests
                 }
             });
             Assert.Equal(1, _database.Scalar($"SELECT COUNT(*) FROM wp_lastpulse WHERE CurrentUser = '{{' AND agent_Id = {agentId}"));
+        }
+
+        [Fact]
+        public void PurgeOfAnotherRuleTypeKeepsHealthAlerts()
+        {
+            // The procedure alone: the script run before it drops foreign keys by names this schema lacks.
+            _database.Scalar((string)typeof(DaoPurgeProcessor).Assembly.GetType("Miletia.Dao.Purge.StoredProcedureDeleteMonitoring").GetField("PurgeMonitoringMySQL").GetValue(null));
+            _database.Scalar("INSERT INTO wp_monitoring_rule (Guid, TypeAlert, AlertLevel) VALUES (UUID(), 4, 0); INSERT INTO wp_monitoring_rule_alert (MonitoringRule_Id, DateAlert) VALUES (LAST_INSERT_ID(), '2000-01-01')");
+            _database.Scalar("CALL DeleteMonitoring('2001-01-01', -1, -1, -1, -1, 0, -1, -1, 1)");
+
+            Assert.Equal(1, _database.Scalar("SELECT COUNT(*) FROM wp_monitoring_rule_alert WHERE DateAlert = '2000-01-01'"));
         }
 
     }

@@ -232,9 +232,9 @@ SET foreign_key_checks = 1;
 
         /// <summary>
         /// A single NOT FOUND handler sets done for every cursor, so done must be reset to 0 before
-        /// each new cursor is opened. Without the reset, the later loops would not run. Here the
-        /// first cursor always includes TypeAlert 3 and 4. Rule rows are removed only after their
-        /// triggers, assignments and group grants.
+        /// each new cursor is opened. Without the reset, the later loops would not run. As on SQL
+        /// Server, the first cursor includes TypeAlert 3 and 4 only for Rule 0. Rule rows are
+        /// removed only after their triggers, assignments and group grants.
         /// </summary>
         public static string PurgeMonitoringMySQL =
 @"
@@ -252,8 +252,8 @@ BEGIN
  DECLARE curseur_rules CURSOR FOR
     SELECT  Id FROM wp_monitoring_rule WHERE
     (TypeAlert = Rule 
-    OR TypeAlert = 3
-    OR TypeAlert = 4)
+    OR TypeAlert = health
+    OR TypeAlert = secu)
     AND    
     ( AlertLevel = Low
     OR AlertLevel = Medium
@@ -270,6 +270,11 @@ BEGIN
     SELECT  Id FROM wp_monitoring_rule WHERE Removed = Deleted AND TypeAlert = Rule;
 
  DECLARE CONTINUE HANDLER FOR NOT FOUND SET done = 1;
+
+ IF Rule = 0 THEN
+  SET health = 3;
+  SET secu = 4;
+ END IF;
 
  IF Ack = 1 THEN
   DELETE FROM wp_monitoring_rule_alert WHERE wp_monitoring_rule_alert.Ack = 1 AND DateAlert < date;
