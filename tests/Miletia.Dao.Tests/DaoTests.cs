@@ -365,5 +365,29 @@ namespace Miletia.Dao.Tests
             Assert.Equal(1, _database.Scalar("SELECT COUNT(*) FROM wp_monitoring_rule_alert WHERE DateAlert = '2000-01-01'"));
         }
 
+        [Fact]
+        public void ANewAssignmentOfAnAssignedPairUpdatesItsRow()
+        {
+            int agentId, taskId;
+            using (var context = DaoContext.Create())
+            {
+                var agent = new AgentPoco(Guid.NewGuid()) { MachineName = "pc-10" };
+                context.Create<DaoAgent>().Save(agent);
+                var task = new TaskPoco { Name = "Deploy" };
+                context.Create<DaoTask>().Save(task);
+                context.CreateTaskAssigned().SaveOrUpdate(new TaskAssignedPoco(agent, task));
+                agentId = agent.Id;
+                taskId = task.Id;
+            }
+
+            using (var context = DaoContext.Create())
+            {
+                var session = context.Transaction.Session;
+                context.CreateTaskAssigned().SaveOrUpdate(new TaskAssignedPoco(session.Get<AgentPoco>(agentId), session.Get<TaskPoco>(taskId)) { Running = true });
+            }
+
+            Assert.Equal(1, _database.Scalar($"SELECT COUNT(*) FROM wp_task_assigned WHERE Running = 1 AND Agent_Id = {agentId} AND Task_Id = {taskId}"));
+        }
+
     }
 }

@@ -286,12 +286,13 @@ namespace Miletia.Dao.Repository.Tasks
 		/// <param name="entity">The entity.</param>
 		public void SaveOrUpdate(TaskAssignedPoco entity)
 		{
-			// Looks up the existing row by agent and task to choose between Update and Save. The
-			// choice does not use the entity's own Id.
+			// Looks up the existing row by agent and task to choose between Merge and Save. The
+			// choice does not use the entity's own Id. Merge copies the entity onto the row loaded
+			// here, which may be another instance with the same agent and task.
 			TaskAssignedPoco task = Get(entity.Agent, entity.Task);
             if ( task != null )
 			{
-                session.Update(entity);
+                session.Merge(entity);
 			}
 			else
 			{
