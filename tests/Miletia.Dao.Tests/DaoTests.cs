@@ -389,5 +389,19 @@ namespace Miletia.Dao.Tests
             Assert.Equal(1, _database.Scalar($"SELECT COUNT(*) FROM wp_task_assigned WHERE Running = 1 AND Agent_Id = {agentId} AND Task_Id = {taskId}"));
         }
 
+        [Fact]
+        public void AUserAndARoleLinkedOnBothSidesGetOneLinkRow()
+        {
+            using (var context = DaoContext.Create())
+            {
+                var role = new RolePoco { Name = "both", Users = new List<UserPoco>() };
+                var user = new UserPoco { Login = "both" };
+                user.Roles.Add(role);
+                role.Users.Add(user);
+                context.Transaction.Session.Save(role);
+            }
+
+            Assert.Equal(1, _database.Scalar("SELECT COUNT(*) FROM wp_secu_usersinroles l JOIN wp_secu_users u ON u.Id = l.secu_user_id WHERE u.Login = 'both'"));
+        }
     }
 }

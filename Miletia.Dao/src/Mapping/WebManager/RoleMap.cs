@@ -24,12 +24,14 @@ namespace Miletia.Dao.Mapping.WebManager
                 .ChildKeyColumn("user_profile_id")
                 .Inverse();
 
-            // Role owns the user-role join table and cascades save and update to users.
+            // Inverse side of the user-role link, which the user's Roles own; cascades save and
+            // update to users.
             HasManyToMany(x => x.Users)
                 .Table("wp_secu_usersinroles")
                 .ParentKeyColumn("secu_role_id")
                 .ChildKeyColumn("secu_user_id")
-                .Cascade.SaveUpdate();
+                .Cascade.SaveUpdate()
+                .Inverse();
         }
     }
 }
