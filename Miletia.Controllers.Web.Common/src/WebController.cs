@@ -1270,7 +1270,7 @@ namespace Miletia.Controllers.Web.Common
 
         /// <summary>
         /// A non-null result from PreprocessAction replaces the action entirely. Any exception here
-        /// is logged and the session closed, so the action is then skipped without an error page.
+        /// is logged and the session closed, and the action is then skipped with status 500.
         /// </summary>
         private void ExecuteActionPreprocessing(ActionExecutingContext context)
         {
@@ -1279,7 +1279,7 @@ namespace Miletia.Controllers.Web.Common
                 ActionResult result = this.PreprocessAction(this.Transaction);
                 if (result != null)
                 {
-                    result.ExecuteResult(context);
+                    context.Result = result;
                 }
                 else
                 {
@@ -1290,6 +1290,7 @@ namespace Miletia.Controllers.Web.Common
             {
                 _logger.Error("Error while OnActionExecuting request", e);
                 Transaction?.CloseSession();
+                context.Result = new HttpStatusCodeResult((int)HttpStatusCode.InternalServerError);
             }
         }
 

@@ -20,6 +20,13 @@ namespace Miletia.Web.Common.Tests
 			{
 				OnException(context);
 			}
+
+			public ActionResult Preprocessed;
+
+			protected override ActionResult PreprocessAction(Miletia.Dao.DaoTransaction daoTransaction)
+			{
+				return Preprocessed ?? throw new IOException("disk");
+			}
 		}
 
 		// No System.Web HttpContext: under Mono, building one swaps the configuration system for the web one, and the
@@ -66,6 +73,21 @@ namespace Miletia.Web.Common.Tests
 
 			Assert.False(other.ExceptionHandled);
 			Assert.IsType<EmptyResult>(other.Result);
+		}
+
+		[Fact]
+		public void APreprocessedOrFailedPreprocessingTakesThePlaceOfTheAction()
+		{
+			var preprocessing = typeof(WebController).GetMethod("ExecuteActionPreprocessing", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+			var notFound = new HttpNotFoundResult();
+			ActionExecutingContext answered = new ActionExecutingContext(), failed = new ActionExecutingContext();
+
+			preprocessing.Invoke(new PageController { Preprocessed = notFound }, new object[] { answered });
+			preprocessing.Invoke(new PageController(), new object[] { failed });
+
+			// A result set on the context is what keeps MVC from running the action.
+			Assert.Same(notFound, answered.Result);
+			Assert.Equal(500, Assert.IsType<HttpStatusCodeResult>(failed.Result).StatusCode);
 		}
 	}
 }
