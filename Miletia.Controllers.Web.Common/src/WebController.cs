@@ -1064,6 +1064,7 @@ namespace Miletia.Controllers.Web.Common
             {
                 if (_androidEngine == null || !_androidEngine.IsRunning)
                 {
+                    context.Result = new HttpNotFoundResult();
                     return false;
                 }
             }
