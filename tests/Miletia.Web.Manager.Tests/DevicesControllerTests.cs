@@ -249,6 +249,18 @@ namespace Miletia.Web.Manager.Tests
             Assert.Equal("Scenario_Form_OutOfScope_Validator", ((Miletia.Controllers.Web.Common.ExceptionResult)refusal.Data).LocalizationKey);
         }
 
+        [Fact]
+        public void APolicySavedWithoutTriggerIsRefused()
+        {
+            TasksControllerTests.SignIn(_manager, "ctrl8-policy", out var sessionId);
+            var manager = new GenericPrincipal(new GenericIdentity("ctrl8-policy", "Forms"), new[] { "AP_right_manage" });
+
+            var refusal = Assert.IsType<JsonResult>(MvcCall.Invoke<AutomaticPoliciesController>(_manager.Application, "SaveCurrentScenario", "POST", manager, sessionId,
+                "data", "{\"Name\":\"ctrl8-empty\",\"DataJson\":[]}"));
+
+            Assert.Equal("Scenario_Form_Trigger_Validator", Assert.IsType<Miletia.Controllers.Web.Common.ExceptionResult>(refusal.Data).LocalizationKey);
+        }
+
         /// <summary>
         /// A device with a remote view open by another user and one open by the signed-in user.
         /// </summary>

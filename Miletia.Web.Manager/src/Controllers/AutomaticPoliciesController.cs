@@ -604,6 +604,7 @@ namespace Miletia.Web.Manager.Controllers
                     if (recipePoco.TriggerSetting == null || recipePoco.ActionsSetting?.Count() == 0)
                     {
                         context.Transaction.Rollback();
+                        throw new LocalizedException(recipePoco.TriggerSetting == null ? "Scenario_Form_Trigger_Validator" : "Scenario_Form_Action_Validator");
                     }
                     else
                     {
