@@ -205,5 +205,17 @@ namespace Miletia.Web.Manager.Tests
             Assert.True(((LoginResult)((JsonResult)Login(_manager, "ctrl1-fred", "Same-pass-1", Guid.NewGuid().ToString("N"))).Data).Success);
             Assert.True(((LoginResult)((JsonResult)Login(_manager, "ctrl1-gus", "Same-pass-1", Guid.NewGuid().ToString("N"))).Data).Success);
         }
+
+        [Fact]
+        public void PasswordChangedThroughTheMembershipProviderSignsIn()
+        {
+            StoreUser("ctrl1-jack", "Jack-pass-1");
+            var membership = new Miletia.Web.Manager.Engine.WpMembershipProvider();
+            membership.Initialize("WpMembershipProvider", new System.Collections.Specialized.NameValueCollection());
+
+            Assert.True(membership.ChangePassword("ctrl1-jack", "Jack-pass-1", "Jack-pass-2"));
+
+            Assert.True(((LoginResult)((JsonResult)Login(_manager, "ctrl1-jack", "Jack-pass-2", Guid.NewGuid().ToString("N"))).Data).Success);
+        }
     }
 }

@@ -19,14 +19,6 @@ namespace Miletia.Web.Manager.Engine
         }
 
         /// <summary>
-        /// A single transaction and DAO are created in Initialize and shared by every call on this
-        /// provider instance.
-        /// </summary>
-        private DaoTransaction transaction;
-        private DaoFactory factory;
-        private DaoUser daoUser;
-
-        /// <summary>
         /// Gets the application name.
         /// </summary>
         public override string ApplicationName
@@ -56,10 +48,6 @@ namespace Miletia.Web.Manager.Engine
 
             // Initialize the abstract base class.
             base.Initialize(name, config);
-
-            factory = new DaoFactory();
-            transaction = factory.CreateDaoTransaction();
-            daoUser = factory.CreateDaoUser(transaction);
         }
 
         #region Convert
@@ -112,6 +100,8 @@ namespace Miletia.Web.Manager.Engine
                     Email = email
                 };
 
+                using DaoContext context = DaoContext.Create();
+                DaoUser daoUser = context.Create<DaoUser>();
                 try
                 {
                     daoUser.SaveOrUpdate(user);
@@ -170,6 +160,8 @@ namespace Miletia.Web.Manager.Engine
             }
 
             // ValidateUser has succeeded above, so the user is expected to exist here.
+            using DaoContext context = DaoContext.Create();
+            DaoUser daoUser = context.Create<DaoUser>();
             UserPoco user = daoUser.GetByName(username);
             user.Password = AccountManager.HashPassword(newPassword);
             try
@@ -191,6 +183,8 @@ namespace Miletia.Web.Manager.Engine
 
         public override void UpdateUser(MembershipUser user)
         {
+            using DaoContext context = DaoContext.Create();
+            DaoUser daoUser = context.Create<DaoUser>();
             UserPoco userPoco = daoUser.GetByName(user.UserName);
             userPoco.Email = user.Email;
             daoUser.SaveOrUpdate(userPoco);
@@ -198,12 +192,16 @@ namespace Miletia.Web.Manager.Engine
 
         public override bool ValidateUser(string username, string password)
         {
+            using DaoContext context = DaoContext.Create();
+            DaoUser daoUser = context.Create<DaoUser>();
             UserPoco user = daoUser.GetByName(username);
             return user != null && AccountManager.VerifyPassword(password, user.Password);
         }
 
         public override bool UnlockUser(string userName)
         {
+            using DaoContext context = DaoContext.Create();
+            DaoUser daoUser = context.Create<DaoUser>();
             // Nothing is changed; the method only reports the stored activation flag.
             return daoUser.GetByName(userName).IsActivate;
         }
@@ -218,6 +216,8 @@ namespace Miletia.Web.Manager.Engine
         /// </summary>
         public override MembershipUser GetUser(string username, bool userIsOnline)
         {
+            using DaoContext context = DaoContext.Create();
+            DaoUser daoUser = context.Create<DaoUser>();
             UserPoco user = daoUser.GetByName(username);
 
             return user != null ? Convert(user) : null;
@@ -225,6 +225,8 @@ namespace Miletia.Web.Manager.Engine
 
         public override string GetUserNameByEmail(string email)
         {
+            using DaoContext context = DaoContext.Create();
+            DaoUser daoUser = context.Create<DaoUser>();
             UserPoco userPoco = daoUser.GetByEmail(email);
             if (userPoco != null)
             {
@@ -239,6 +241,8 @@ namespace Miletia.Web.Manager.Engine
         /// </summary>
         public override bool DeleteUser(string username, bool deleteAllRelatedData)
         {
+            using DaoContext context = DaoContext.Create();
+            DaoUser daoUser = context.Create<DaoUser>();
             UserPoco user = daoUser.GetByName(username);
             daoUser.Delete(user);
 
