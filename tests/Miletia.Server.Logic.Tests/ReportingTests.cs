@@ -13,6 +13,7 @@ using Miletia.Dao.Repository.Common;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.ReportingEngine;
 using Miletia.ReportingEngine.Builders;
+using Miletia.ReportingEngine.Grid;
 using Miletia.ReportingEngine.Query;
 using Miletia.ReportingEngine.Query.Filters;
 using Miletia.Tests;
@@ -114,6 +115,16 @@ namespace Miletia.Server.Logic.Tests
             var csv = Encoding.GetEncoding(1252).GetString(new ReportingExportFormatter("CSV").Format(properties, rows, CultureInfo.InvariantCulture));
 
             Assert.Equal("sep=;\r\nMachineName;Tag1\r\nLAB-003;\"Paris; floor 2\"\r\n", csv.Replace(Environment.NewLine, "\r\n"));
+        }
+
+        [Fact]
+        public void GridTextRulesMatchPartOfTheValue()
+        {
+            var adapter = new GridAdapter();
+            var filter = (QueryFilterAnd)adapter.ExtractQueryFilter(adapter.ExtractGridFilters(new[] { "{\"groupOp\":\"AND\",\"rules\":[{\"field\":\"MachineName\",\"op\":\"bw\",\"data\":\"LAB\"},{\"field\":\"Domain\",\"op\":\"nc\",\"data\":\"hq\"}]}" }));
+
+            Assert.Equal("LAB*", ((QueryValueFilter)filter.Left).Value);
+            Assert.Equal("*hq*", ((QueryValueFilter)filter.Right).Value);
         }
     }
 

@@ -105,7 +105,7 @@ namespace Miletia.ReportingEngine.Grid
                                                 value = null;
                                                 break;
                                             default:
-                                                value = filter.Value;
+                                                value = GetMatchValue(filter);
                                                 break;
                                         }
                                     }
@@ -154,7 +154,7 @@ namespace Miletia.ReportingEngine.Grid
                                                 value = null;
                                                 break;
                                             default:
-                                                value = filter.Value;
+                                                value = GetMatchValue(filter);
                                                 break;
                                         }
                                     }
@@ -269,6 +269,29 @@ namespace Miletia.ReportingEngine.Grid
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// Begins-with, ends-with and contains rules (and their negations) match through the '*'
+        /// wildcard, which the query builders turn into a LIKE. Example: begins-with "LAB" gives
+        /// "LAB*". Other rules keep the value as it is.
+        /// </summary>
+        private static string GetMatchValue(GridFilter filter)
+        {
+            switch (filter.Operator)
+            {
+                case GridFilterOperator.BeginWith:
+                case GridFilterOperator.NotBeginWith:
+                    return filter.Value + "*";
+                case GridFilterOperator.EndWith:
+                case GridFilterOperator.NotEndWith:
+                    return "*" + filter.Value;
+                case GridFilterOperator.Contains:
+                case GridFilterOperator.NotContain:
+                    return "*" + filter.Value + "*";
+                default:
+                    return filter.Value;
+            }
         }
 
         private string FormatProperty(string property)
