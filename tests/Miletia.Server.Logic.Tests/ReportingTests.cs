@@ -10,7 +10,9 @@ using Miletia.Common.Models.ProfilManagement;
 using Miletia.Dao;
 using Miletia.Dao.Adapter;
 using Miletia.Dao.Repository.Common;
+using Miletia.Dao.Repository.Monitoring;
 using Miletia.Manager.Common.Domain.Config;
+using Miletia.Manager.Common.Domain.Monitoring;
 using Miletia.ReportingEngine;
 using Miletia.ReportingEngine.Builders;
 using Miletia.ReportingEngine.Grid;
@@ -125,6 +127,29 @@ namespace Miletia.Server.Logic.Tests
 
             Assert.Equal("LAB*", ((QueryValueFilter)filter.Left).Value);
             Assert.Equal("*hq*", ((QueryValueFilter)filter.Right).Value);
+        }
+
+        [Fact]
+        public void IncidentsAreFilteredByStartDayAndAlertCount()
+        {
+            MariaDb.Initialize();
+            using (var context = DaoContext.Create())
+            {
+                context.Create<DaoIncidentManagement>().Save(new IncidentManagementPoco { StartDate = new DateTime(2001, 2, 3, 10, 0, 0, DateTimeKind.Utc), EndDate = new DateTime(2001, 2, 3, 11, 0, 0, DateTimeKind.Utc) });
+            }
+
+            var query = new ReportingQuery("incidents")
+            {
+                Properties = new List<QueryProperty> { new QueryProperty("StartDate"), new QueryProperty("NumberAlerts") },
+                Filter = new QueryFilterAnd { Left = new QueryIntervalFilter { Property = "StartDate", MinValue = "2001-02-03", MaxValue = "2001-02-03" }, Right = new QueryIntervalFilter { Property = "NumberAlerts", MaxValue = "1" } }
+            };
+            using (var context = DaoContext.Create(true))
+            {
+                var builder = new QueryBuilderIncident(context.Transaction.Session, query);
+                Assert.Single(builder.GetData<object>());
+                // The alert count is offered as an interval filter, as the other counts are.
+                Assert.True(builder.Properties["NumberAlerts"].CanBeIntervalFilter);
+            }
         }
     }
 

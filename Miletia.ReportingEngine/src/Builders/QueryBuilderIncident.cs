@@ -41,10 +41,10 @@ namespace Miletia.ReportingEngine.Builders
             // the type passed here differs from the property's own type for most columns.
             devicesListProperties.Add(() => rootPoco.Ack, new Property(typeof(string), true, "QueryIncident_Ack"));
             devicesListProperties.Add(() => rootPoco.Agent, new Property(typeof(bool), false, "QueryIncident_Agent"));
-            devicesListProperties.Add(() => rootPoco.EndDate, new Property(typeof(bool), true, "QueryIncident_EndDate"));
+            devicesListProperties.Add(() => rootPoco.EndDate, new Property(typeof(DateTime), true, "QueryIncident_EndDate"));
             devicesListProperties.Add(() => rootPoco.MonitoringRule, new Property(typeof(bool), true, "QueryIncident_MonitoringRule"));
-            devicesListProperties.Add(() => rootPoco.NumberAlerts, new Property(typeof(bool), true, "QueryIncident_NumberAlerts"));
-            devicesListProperties.Add(() => rootPoco.StartDate, new Property(typeof(bool), true, "QueryIncident_StartDate"));
+            devicesListProperties.Add(() => rootPoco.NumberAlerts, new Property(typeof(int), true, "QueryIncident_NumberAlerts"));
+            devicesListProperties.Add(() => rootPoco.StartDate, new Property(typeof(DateTime), true, "QueryIncident_StartDate"));
             devicesListProperties.Add(() => rootPoco.Status, new Property(typeof(bool), true, "QueryIncident_Status"));
         }
 
