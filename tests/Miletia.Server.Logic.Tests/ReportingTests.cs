@@ -9,6 +9,7 @@ using Miletia.Common.Models.Inventory;
 using Miletia.Common.Models.ProfilManagement;
 using Miletia.Dao;
 using Miletia.Dao.Adapter;
+using Miletia.Dao.Models.PatchManagement;
 using Miletia.Dao.Repository.Common;
 using Miletia.Dao.Repository.Monitoring;
 using Miletia.Manager.Common.Domain.Config;
@@ -127,6 +128,29 @@ namespace Miletia.Server.Logic.Tests
 
             Assert.Equal("LAB*", ((QueryValueFilter)filter.Left).Value);
             Assert.Equal("*hq*", ((QueryValueFilter)filter.Right).Value);
+        }
+
+        [Fact]
+        public void PatchManagementComparesAgentVersionsByNumber()
+        {
+            MariaDb.Initialize();
+            using (var context = DaoContext.Create())
+            {
+                context.Create<DaoAgent>().Save(new AgentPoco(Guid.NewGuid()) { MachineName = "PM-1", OSFamily = OSFamily.Windows, DeviceAgentVersion = "10.0.0.0" });
+                context.Create<DaoAgent>().Save(new AgentPoco(Guid.NewGuid()) { MachineName = "PM-2", OSFamily = OSFamily.Windows, DeviceAgentVersion = "2.3.0.0" });
+            }
+
+            var query = new ReportingQuery("agents")
+            {
+                Properties = new List<QueryProperty> { new QueryProperty("MachineName"), new QueryProperty("PatchManagementEnabled") },
+                Filter = new QueryValueFilter { Property = "MachineName", Value = "PM-*" },
+                Orders = new List<QueryOrder> { new QueryOrder { Property = "MachineName" } }
+            };
+            using (var context = DaoContext.Create(true))
+            {
+                var rows = new QueryBuilderAgent(context.Transaction.Session, query).GetData<object>().Cast<object[]>().Select(x => x[1]);
+                Assert.Equal(new object[] { PatchManagementStatus.NeedInventory, PatchManagementStatus.OutdatedAgent }, rows);
+            }
         }
 
         [Fact]
