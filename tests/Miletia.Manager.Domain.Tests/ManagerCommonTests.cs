@@ -69,5 +69,15 @@ namespace Miletia.Manager.Domain.Tests
             Assert.Equal("NOW() - ?1", function.SqlCode);
             Assert.Equal(SqlFunctionType.Function, function.Type);
         }
+
+        [Fact]
+        public void CsvExportWritesEachValueAsOneCell()
+        {
+            var rows = new List<object> { new Dictionary<string, object> { { "Agent.MachineName", "LAB-004" }, { "Agent.Comment", "Lyon\nfloor 3" } } };
+
+            var csv = (string)ExportUtils.Export(rows, ExportType.CSV);
+
+            Assert.EndsWith("Agent.MachineName;Agent.Comment" + Environment.NewLine + "LAB-004;\"Lyon\nfloor 3\";" + Environment.NewLine, csv);
+        }
     }
 }

@@ -271,12 +271,13 @@ namespace Miletia.Manager.Common.Utils
         }
 
         /// <summary>
-        /// Quotes a CSV cell that holds the separator or a quote, doubling the inner quotes.
+        /// Quotes a CSV cell that holds the separator, a quote or a line break, doubling the inner
+        /// quotes.
         /// </summary>
         public static string EscapeCsvValue(object value)
         {
             string text = value == null ? string.Empty : value.ToString();
-            return text.IndexOf(';') >= 0 || text.IndexOf('"') >= 0 ? "\"" + text.Replace("\"", "\"\"") + "\"" : text;
+            return text.IndexOfAny(new[] { ';', '"', '\r', '\n' }) >= 0 ? "\"" + text.Replace("\"", "\"\"") + "\"" : text;
         }
 
         public string JSONExport(object exportedObject)
