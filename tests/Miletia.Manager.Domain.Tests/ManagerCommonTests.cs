@@ -73,11 +73,13 @@ namespace Miletia.Manager.Domain.Tests
         [Fact]
         public void CsvExportWritesEachValueAsOneCell()
         {
-            var rows = new List<object> { new Dictionary<string, object> { { "Agent.MachineName", "LAB-004" }, { "Agent.Comment", "Lyon\nfloor 3" } } };
+            var date = new DateTime(2020, 1, 2);
+            var rows = new List<object> { new Dictionary<string, object> { { "Agent.MachineName", "LAB-004" }, { "Agent.Comment", "Lyon\nfloor 3" }, { "Agent.LastInventory", date } } };
 
             var csv = (string)ExportUtils.Export(rows, ExportType.CSV);
 
-            Assert.EndsWith("Agent.MachineName;Agent.Comment" + Environment.NewLine + "LAB-004;\"Lyon\nfloor 3\";" + Environment.NewLine, csv);
+            // A date is one cell under its own column, written as the other exported dates are.
+            Assert.EndsWith("Agent.MachineName;Agent.Comment;Agent.LastInventory" + Environment.NewLine + "LAB-004;\"Lyon\nfloor 3\";" + date + ";" + Environment.NewLine, csv);
         }
     }
 }

@@ -143,7 +143,7 @@ namespace Miletia.Manager.Common.Utils
                     {
                         // Only scalar, null and enum values create their column here; lists create
                         // theirs under a shortened key below, and nested objects recurse.
-                        if (kvp.Value is string || kvp.Value is Guid || IsNumber(kvp.Value) || kvp.Value == null || kvp.Value is bool || IsEnumMember(kvp.Value))
+                        if (kvp.Value is string || kvp.Value is Guid || IsNumber(kvp.Value) || kvp.Value == null || kvp.Value is bool || kvp.Value is DateTime || IsEnumMember(kvp.Value))
                         {
                             csvData.Add(kvp.Key, new List<string>());
                         }
@@ -157,7 +157,7 @@ namespace Miletia.Manager.Common.Utils
                     {
                         csvData[kvp.Key].Add(kvp.Value as string);
                     }
-                    else if (kvp.Value is Guid || IsNumber(kvp.Value) || kvp.Value is bool)
+                    else if (kvp.Value is Guid || IsNumber(kvp.Value) || kvp.Value is bool || kvp.Value is DateTime)
                     {
                         csvData[kvp.Key].Add(kvp.Value.ToString());
                     }
