@@ -320,7 +320,7 @@ namespace Miletia.ReportingEngine
 						}
 					}
 
-					// Values containing ';' or '"' are quoted, with inner quotes doubled, so each row
+					// Values containing ';', '"' or a line break are quoted, with inner quotes doubled, so each row
 					// keeps one cell per header.
 					stringBuilder.AppendLine(string.Join(";", resultLine.Select(ExportUtils.EscapeCsvValue)));
 				}
