@@ -165,6 +165,7 @@ namespace Miletia.Controllers.Web.Tests
 			var controller = Created<GeneralConfigurationController>();
 
 			Assert.Equal("/GeneralConfiguration/FileDeployModule", ControllerEngine.Instance.GetView(command));
+			Assert.Equal(string.Empty, ControllerEngine.Instance.GetView(new UploadFileCommand()));
 			controller.FileDeployModuleView(command);
 			Assert.Equal(@"C:\\Files\\a.txt", command.Model.Path);
 			Assert.Equal("command", Assert.Throws<ArgumentNullException>(() => controller.RemoteServicesModule(null)).ParamName);

@@ -11,7 +11,7 @@ namespace Miletia.Common.Commands.GeneralConfiguration {
 	[Serializable]
 	[Guid(GUID)]
 	public class UploadFileCommand : Command<UploadFileModel>, ICommandEditable {
-		public const string GUID = "A31F4D00-E772-4BE6-8DB8-88A1DA95C270";
+		public const string GUID = "165B0779-3323-4F4F-A357-E92755D34598";
 
 		private bool isEditable = true;
 
