@@ -85,5 +85,15 @@ namespace Miletia.Common.Tests
             Assert.False(helper.CheckUpdate(agent, "/", "version.xml"));
             Assert.Equal(0x404003, helper.GetError().MessageNumber);
         }
+
+        [Fact]
+        public void ZoneThatKeptItsSummerTimeConvertsAtItsNewOffset()
+        {
+            // The zone data has Vancouver stay on -07:00 from 2026 on.
+            var instant = NodaTime.Instant.FromUtc(2030, 1, 15, 12, 0);
+            var expected = NodaTime.DateTimeZoneProviders.Tzdb["America/Vancouver"].GetUtcOffset(instant).ToTimeSpan();
+
+            Assert.Equal(expected, "America/Vancouver".FindTimezone().GetUtcOffset(instant.ToDateTimeUtc()));
+        }
     }
 }

@@ -71,7 +71,7 @@ namespace Miletia.Common.Utils
             }
 
             // Analizar patrón de DST
-            var dstInfo = AnalyzeDSTPattern(transitions);
+            var dstInfo = AnalyzeDSTPattern(transitions, end);
 
             // Crear TimeZoneInfo con reglas por año
             return CreateTimeZoneWithDST(zoneId, dstInfo);
@@ -146,12 +146,15 @@ namespace Miletia.Common.Utils
             return transitions;
         }
         
-        private static DSTInfo AnalyzeDSTPattern(IList<DSTTransition> transitions)
+        private static DSTInfo AnalyzeDSTPattern(IList<DSTTransition> transitions, int endYear)
         {
             if (!transitions.Any()) return new DSTInfo();
 
-            // Encontrar offset estándar (el mínimo)
-            var standardOffset = transitions.Min(t => Math.Min(t.OffsetBefore.Ticks, t.OffsetAfter.Ticks));
+            // Encontrar offset estándar: the offset the zone keeps when it stops changing before the
+            // window's last year (e.g. DST abolished on summer time), else the lower side of its
+            // last change, so a zone that moved to a higher offset is not based on its old one.
+            var last = transitions[transitions.Count - 1];
+            var standardOffset = last.Year < endYear ? last.OffsetAfter.Ticks : Math.Min(last.OffsetBefore.Ticks, last.OffsetAfter.Ticks);
 
             // Encontrar offset de DST (el máximo)
             var daylightOffset = transitions.Max(t => Math.Max(t.OffsetBefore.Ticks, t.OffsetAfter.Ticks));
