@@ -81,5 +81,14 @@ namespace Miletia.Manager.Domain.Tests
             // A date is one cell under its own column, written as the other exported dates are.
             Assert.EndsWith("Agent.MachineName;Agent.Comment;Agent.LastInventory" + Environment.NewLine + "LAB-004;\"Lyon\nfloor 3\";" + date + ";" + Environment.NewLine, csv);
         }
+
+        [Fact]
+        public void TryCastTakesNonStringValues()
+        {
+            Assert.True(ManagerCommon.TryCast(typeof(int), 5L, out var number));
+            Assert.Equal(5, number);
+            Assert.True(ManagerCommon.TryCast(typeof(DayOfWeek), 1L, out var day));
+            Assert.Equal(DayOfWeek.Monday, day);
+        }
     }
 }

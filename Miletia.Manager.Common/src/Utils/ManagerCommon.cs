@@ -651,9 +651,8 @@ namespace Miletia.Manager.Common.Utils
                 }
 
                 if (culture == null) culture = CultureInfo.InvariantCulture;
-                // For any non-string target an empty string becomes null; the cast also throws
-                // when a non-string value is passed, and the catch turns that into a failed cast.
-                if (propertyType != typeof(string) && (string)value == string.Empty) value = null;
+                // For any non-string target an empty string becomes null; other values go on as given.
+                if (propertyType != typeof(string) && (value as string) == string.Empty) value = null;
 
                 if (value == null && propertyType == typeof(DateTime))
                 {
@@ -670,7 +669,7 @@ namespace Miletia.Manager.Common.Utils
                 else if (value != null && propertyType.IsEnum)
                 {
                     // Exception : string type and namespace
-                    outValue = Enum.Parse(propertyType, (string)value, true);
+                    outValue = Enum.Parse(propertyType, value.ToString(), true);
                 }
                 else if (value is string && propertyType == typeof(Guid))
                 {
