@@ -83,12 +83,14 @@ namespace Miletia.Manager.Domain.Tests
         }
 
         [Fact]
-        public void TryCastTakesNonStringValues()
+        public void TryCastTakesNonStringValuesAndReadsAPlainNumberAsMilliseconds()
         {
             Assert.True(ManagerCommon.TryCast(typeof(int), 5L, out var number));
             Assert.Equal(5, number);
             Assert.True(ManagerCommon.TryCast(typeof(DayOfWeek), 1L, out var day));
             Assert.Equal(DayOfWeek.Monday, day);
+            Assert.True(ManagerCommon.TryCast(typeof(TimeSpan), "5", out var duration));
+            Assert.Equal(TimeSpan.FromMilliseconds(5), duration);
         }
     }
 }

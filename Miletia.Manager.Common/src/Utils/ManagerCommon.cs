@@ -707,10 +707,9 @@ namespace Miletia.Manager.Common.Utils
                     }
                     else
                     {
-                        // A plain number is multiplied by 1000 ticks, so "5" gives 5000 ticks,
-                        // that is 0.5 ms.
+                        // A plain number is read as milliseconds, so "5" gives 5 ms.
                         long valueLong = long.Parse(valueString);
-                        outValue = new TimeSpan(valueLong * 1000);
+                        outValue = new TimeSpan(valueLong * TimeSpan.TicksPerMillisecond);
                     }
                 }
                 else if (value is string && propertyType == typeof(DateTime))
