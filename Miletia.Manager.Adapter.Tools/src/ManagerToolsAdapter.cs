@@ -143,10 +143,11 @@ namespace Miletia.Manager.Adapter.Tools
             IModel result = null;
             if (command.Model != null)
             {
+                DaoTransaction daoTransaction = null;
                 try
                 {
                     var daoFactory = new DaoFactory();
-                    DaoTransaction daoTransaction = daoFactory.CreateDaoTransaction();
+                    daoTransaction = daoFactory.CreateDaoTransaction();
                     daoTransaction.Begin(false);
 
                     DaoMonitoringRule daoMonitoringRule = daoFactory.CreateDaoMonitoringRule(daoTransaction);
@@ -281,6 +282,12 @@ namespace Miletia.Manager.Adapter.Tools
                     // second time.
                     result = null;
                     Logger.GetLogger(this).Error("Unable to play command : PlayTemplateCommand ", e);
+                }
+                finally
+                {
+                    // Publishing commits and closes the session; with no agent to change, or after
+                    // a failure, it is closed here and the uncommitted transaction goes with it.
+                    daoTransaction?.CloseSession();
                 }
             }
             else

@@ -13,10 +13,12 @@ using Miletia.Common.Plugin;
 using Miletia.Dao;
 using Miletia.Dao.Repository.Common;
 using Miletia.Dao.Repository.Groups;
+using Miletia.Dao.Repository.Monitoring;
 using Miletia.Dao.Repository.Tasks;
 using Miletia.Manager.Commands;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Groups;
+using Miletia.Manager.Common.Domain.Monitoring;
 using Miletia.Manager.Common.Domain.Tasks;
 using Miletia.Manager.Common.Event;
 using Miletia.Manager.Dispatcher.Pulse;
@@ -107,6 +109,23 @@ namespace Miletia.Manager.Dispatcher.Tests
             agent.Group = new GroupManual { Name = "Stock" };
             AgentGroupChangedEvent.AgentGroupChange(this, agent, null);
             Assert.Equal(false, MonitorEngine.GetAlertResult(condition.Guid).Result);
+        }
+
+        [Fact]
+        public void DeployingARuleThatNoAgentNeedsLeavesNoTransactionOpen()
+        {
+            var rule = new MonitoringRulePoco { Guid = Guid.NewGuid(), Name = "deployed-nowhere", Enabled = true };
+            using (var context = DaoContext.Create())
+            {
+                context.Create<DaoMonitoringRule>().Save(rule);
+            }
+            // An agent with no group is out of the rule's scope, so nothing is published.
+            var model = new DeployRuleModel { RuleId = rule.Id };
+            model.To.Add(SaveAgent("out-of-scope").AgentIdentifier);
+            Assert.Same(model, Execute(new DeployRuleCommand { WebGuid = Guid.NewGuid(), Model = model }));
+
+            // A transaction left open on the rules keeps their table from being locked.
+            TestDatabase.Scalar(TestDatabase.Name("dispatcher"), "SET lock_wait_timeout = 2; LOCK TABLES wp_monitoring_rule WRITE; UNLOCK TABLES");
         }
 
         [Fact]
