@@ -705,10 +705,11 @@ namespace Miletia.Manager.Adapter.Tools
             IModel result = null;
             if (command.Model != null)
             {
+                DaoTransaction daoTransaction = null;
                 try
                 {
                     var daoFactory = new DaoFactory();
-                    DaoTransaction daoTransaction = daoFactory.CreateDaoTransaction();
+                    daoTransaction = daoFactory.CreateDaoTransaction();
                     daoTransaction.Begin(false);
                     DaoTemplate daoTemplate = daoFactory.CreateDaoTemplate(daoTransaction);
  
@@ -727,6 +728,12 @@ namespace Miletia.Manager.Adapter.Tools
                     result = null;
                     Logger.GetLogger(this).Error("Unable to play command : PlayTemplateCommand ", e);
                 }
+                finally
+                {
+                    // Publishing commits and closes the session; a failure before it leaves the
+                    // session to close here.
+                    daoTransaction?.CloseSession();
+                }
             }
             else
             {
@@ -741,10 +748,11 @@ namespace Miletia.Manager.Adapter.Tools
             IModel result = null;
             if (command.Model != null)
             {
+                DaoTransaction daoTransaction = null;
                 try
                 {
                     var daoFactory = new DaoFactory();
-                    DaoTransaction daoTransaction = daoFactory.CreateDaoTransaction();
+                    daoTransaction = daoFactory.CreateDaoTransaction();
                     daoTransaction.Begin(false);
 
                     // Ad-hoc commands run as a hidden task that carries the caller's command list
@@ -766,6 +774,12 @@ namespace Miletia.Manager.Adapter.Tools
                 {
                     result = null;
                     Logger.GetLogger(this).Error("Unable to play command : RetrieveFileOnAgentCommand ", e);
+                }
+                finally
+                {
+                    // Publishing commits and closes the session; a failure before it leaves the
+                    // session to close here.
+                    daoTransaction?.CloseSession();
                 }
             }
             else
