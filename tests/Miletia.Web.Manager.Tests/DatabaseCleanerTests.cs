@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Reflection;
 using Miletia.Common.Commands.Common;
 using Miletia.Common.Models.Common;
 using Miletia.Dao;
@@ -74,6 +75,37 @@ namespace Miletia.Web.Manager.Tests
             Assert.Equal(1, Rows("wp_task", "Id", recentTaskId));
             Assert.Equal(1, Rows("wp_task_command", "Task_Id", recentTaskId));
             Assert.Equal(1, Rows("wp_task_command_response", "Task_Id", recentTaskId));
+        }
+
+        [Fact]
+        public void ARunThatFailsLeavesTheNextRunToClean()
+        {
+            int taskId;
+            using (var context = DaoContext.Create())
+            {
+                var agent = new AgentPoco(Guid.NewGuid()) { MachineName = "cleaned-after-error" };
+                context.Create<DaoAgent>().Save(agent);
+                taskId = StoreEndedTask(context, agent, new TaskPoco(), DateTime.UtcNow.AddDays(-60));
+            }
+            _manager.SetConfig("clean_tasks", "true");
+            _manager.SetConfig("clean_ended_tasks", "true");
+            _manager.SetConfig("clean_task_max_days", "30");
+            var run = typeof(DatabaseCleaner).GetMethod("CleanDatabase", BindingFlags.Instance | BindingFlags.NonPublic);
+
+            // A database error in the first step: its table is missing for this run.
+            _manager.Scalar("RENAME TABLE wp_notification_center TO wp_notification_away");
+            try
+            {
+                run.Invoke(DatabaseCleaner.CreateInstance(), new object[] { null });
+            }
+            finally
+            {
+                _manager.Scalar("RENAME TABLE wp_notification_away TO wp_notification_center");
+            }
+            Assert.Equal(1, Rows("wp_task", "Id", taskId));
+
+            run.Invoke(DatabaseCleaner.CreateInstance(), new object[] { null });
+            Assert.Equal(0, Rows("wp_task", "Id", taskId));
         }
     }
 }

@@ -170,208 +170,218 @@ namespace Miletia.Web.Manager.Pulse
 
                 var cleanDetails = new CleanDetails();
                 var transaction = _daoFactory.CreateDaoTransaction();
-                transaction.Begin(false);
-                if (DatabaseUtils.GetServerInfo(transaction, _logger).EngineEdition == EngineType.Express)
+                Timer timeoutTimer = null;
+                try
                 {
-                    var filesInfo = DatabaseUtils.GetDatabaseFilesInfo(transaction, _logger);
-                    if (filesInfo != null && filesInfo.Count > 0)
+                    transaction.Begin(false);
+                    if (DatabaseUtils.GetServerInfo(transaction, _logger).EngineEdition == EngineType.Express)
                     {
-                        long databaseSize = filesInfo.Sum(x => x.Size);
-                        // The sizes from GetDatabaseFilesInfo are summed, and anything over
-                        // 9437184 makes the administrators get a size warning. The check runs only
-                        // on an Express edition server, before any cleaning, so it reports the
-                        // size from before this run's deletions.
-                        if (databaseSize > 9437184)
+                        var filesInfo = DatabaseUtils.GetDatabaseFilesInfo(transaction, _logger);
+                        if (filesInfo != null && filesInfo.Count > 0)
                         {
-                            var mailUtils = new MailUtils(_daoFactory, transaction);
-                            mailUtils.SendExpressEditionDatabaseSizeToAdmin(databaseSize, _logger);
+                            long databaseSize = filesInfo.Sum(x => x.Size);
+                            // The sizes from GetDatabaseFilesInfo are summed, and anything over
+                            // 9437184 makes the administrators get a size warning. The check runs only
+                            // on an Express edition server, before any cleaning, so it reports the
+                            // size from before this run's deletions.
+                            if (databaseSize > 9437184)
+                            {
+                                var mailUtils = new MailUtils(_daoFactory, transaction);
+                                mailUtils.SendExpressEditionDatabaseSizeToAdmin(databaseSize, _logger);
+                            }
                         }
                     }
-                }
-                // Begin is called again on the same transaction after the size check, and nothing
-                // was committed in between. Each step below also calls Begin and Commit per item
-                // on this one transaction.
-                transaction.Begin(false);
-                var daoConfiguration = _daoFactory.CreateDaoManagerConfiguration(transaction);
-                daoConfiguration.LoadOrReloadConfiguration();
+                    // Begin is called again on the same transaction after the size check, and nothing
+                    // was committed in between. Each step below also calls Begin and Commit per item
+                    // on this one transaction.
+                    transaction.Begin(false);
+                    var daoConfiguration = _daoFactory.CreateDaoManagerConfiguration(transaction);
+                    daoConfiguration.LoadOrReloadConfiguration();
 
-                int cleanTimeout;
-                DaoManagerConfiguration.GetConfig(
-                    "clean_timeout_hours",
-                    out cleanTimeout,
-                    value => value <= 0 ? 4 : value);
+                    int cleanTimeout;
+                    DaoManagerConfiguration.GetConfig(
+                        "clean_timeout_hours",
+                        out cleanTimeout,
+                        value => value <= 0 ? 4 : value);
 
-                // Cleared before the timer starts so a timeout from an earlier run does not cancel
-                // this one.
-                TimeoutExceeded = false;
-                // One-shot timer with an infinite period (-1 ticks) that raises TimeoutExceeded
-                // once the budget runs out. Each step checks the flag before starting, and each
-                // item loop checks it after every commit, so a step in progress finishes its
-                // current item before stopping.
-                var timeoutTimer = new Timer(state => { TimeoutExceeded = true; }, null, TimeSpan.FromHours(cleanTimeout), new TimeSpan(-1));
+                    // Cleared before the timer starts so a timeout from an earlier run does not cancel
+                    // this one.
+                    TimeoutExceeded = false;
+                    // One-shot timer with an infinite period (-1 ticks) that raises TimeoutExceeded
+                    // once the budget runs out. Each step checks the flag before starting, and each
+                    // item loop checks it after every commit, so a step in progress finishes its
+                    // current item before stopping.
+                    timeoutTimer = new Timer(state => { TimeoutExceeded = true; }, null, TimeSpan.FromHours(cleanTimeout), new TimeSpan(-1));
 
-                int notificationMaxDays;
-                DaoManagerConfiguration.GetConfig(
-                    "clean_notification_max_days",
-                    out notificationMaxDays,
-                    value => 30);
+                    int notificationMaxDays;
+                    DaoManagerConfiguration.GetConfig(
+                        "clean_notification_max_days",
+                        out notificationMaxDays,
+                        value => 30);
 
-                // Perform cleaning.
-                if (!TimeoutExceeded)
-                {
-                    _logger.Info("Start clean notifications");
-                    cleanDetails.Notifications = CleanNotification(transaction, notificationMaxDays);
-                }
-
-                if (!TimeoutExceeded)
-                {
-                    _logger.Info("Start clean performance rules");
-                    cleanDetails.PerformanceRules = CleanPerformanceRules(transaction);
-                }
-
-                bool monitoringEnabled;
-                DaoManagerConfiguration.GetConfig("clean_monitoring", out monitoringEnabled);
-                if (monitoringEnabled && !TimeoutExceeded)
-                {
-                    int alertsMaxDays;
-                    DaoManagerConfiguration.GetConfig("clean_alert_max_days", out alertsMaxDays, value => 90);
-
-                    bool lowLevel;
-                    DaoManagerConfiguration.GetConfig("clean_lowlevel_alerts", out lowLevel);
-                    bool mediumLevel;
-                    DaoManagerConfiguration.GetConfig("clean_mediumlevel_alerts", out mediumLevel);
-                    bool highLevel;
-                    DaoManagerConfiguration.GetConfig("clean_highlevel_alerts", out highLevel);
-                    bool deletedRule;
-                    DaoManagerConfiguration.GetConfig("clean_deletedrule_alerts", out deletedRule);
-                    bool acked;
-                    DaoManagerConfiguration.GetConfig("clean_acked_alerts", out acked);
-
-                    if (deletedRule && !TimeoutExceeded)
+                    // Perform cleaning.
+                    if (!TimeoutExceeded)
                     {
-                        _logger.Info("Start clean removed monitoring rules");
-                        cleanDetails.DeletedRules = CleanMonitoringRules(transaction, alertsMaxDays, x => x.Removed);
-                    }
-
-                    if (acked && !TimeoutExceeded)
-                    {
-                        _logger.Info("Start clean acked alerts");
-                        cleanDetails.AckedAlerts = CleanAckedAlerts(transaction, alertsMaxDays);
-                    }
-
-                    if (highLevel && !TimeoutExceeded)
-                    {
-                        _logger.Info("Start clean high level monitoring rules");
-                        cleanDetails.HighLevelRules = CleanMonitoringRules(transaction, alertsMaxDays, x => x.AlertLevel == AlertLevel.HighLevel);
-                    }
-
-                    if (mediumLevel && !TimeoutExceeded)
-                    {
-                        _logger.Info("Start clean medium level monitoring rules");
-                        cleanDetails.MediumLevelRules = CleanMonitoringRules(transaction, alertsMaxDays, x => x.AlertLevel == AlertLevel.MediumLevel);
-                    }
-
-                    if (lowLevel && !TimeoutExceeded)
-                    {
-                        _logger.Info("Start clean low level monitoring rules");
-                        cleanDetails.LowLevelRules = CleanMonitoringRules(transaction, alertsMaxDays, x => x.AlertLevel == AlertLevel.LowLevel);
-                    }
-                }
-
-                bool tasksEnabled;
-                DaoManagerConfiguration.GetConfig("clean_tasks", out tasksEnabled);
-                if (tasksEnabled && !TimeoutExceeded)
-                {
-                    int taskMaxDays;
-                    DaoManagerConfiguration.GetConfig("clean_task_max_days", out taskMaxDays, value => 90);
-
-                    bool hiddenTasks;
-                    DaoManagerConfiguration.GetConfig("clean_hidden_tasks", out hiddenTasks);
-                    bool ackedTasks;
-                    DaoManagerConfiguration.GetConfig("clean_acked_tasks", out ackedTasks);
-                    bool endedTasks;
-                    DaoManagerConfiguration.GetConfig("clean_ended_tasks", out endedTasks);
-                    bool notPersistedTasks;
-                    DaoManagerConfiguration.GetConfig("clean_notpersisted_tasks", out notPersistedTasks);
-                    bool failedTasks;
-                    DaoManagerConfiguration.GetConfig("clean_failed_tasks", out failedTasks);
-                    bool partialFailedTasks;
-                    DaoManagerConfiguration.GetConfig("clean_partialfailed_tasks", out partialFailedTasks);
-                    bool stoppedTasks;
-                    DaoManagerConfiguration.GetConfig("clean_stopped_tasks", out stoppedTasks);
-                    bool obsoleteTasks;
-                    DaoManagerConfiguration.GetConfig("clean_obsolete_tasks", out obsoleteTasks);
-
-                    if (hiddenTasks && !TimeoutExceeded)
-                    {
-                        _logger.Info("Start clean hidden tasks");
-                        cleanDetails.HiddenTasks = CleanTasks(transaction, taskMaxDays, x => x.Hidden);
-                    }
-
-                    if (ackedTasks && !TimeoutExceeded)
-                    {
-                        _logger.Info("Start clean acked tasks");
-                        cleanDetails.AckedTasks = CleanTasks(transaction, taskMaxDays, x => x.Acknowledgement);
-                    }
-
-                    if (endedTasks && !TimeoutExceeded)
-                    {
-                        _logger.Info("Start clean ended tasks");
-                        cleanDetails.EndedTasks = CleanTasks(transaction, taskMaxDays, x => x.State == TaskState.Ended);
-                    }
-
-                    if (notPersistedTasks && !TimeoutExceeded)
-                    {
-                        _logger.Info("Start clean not persisted tasks");
-                        cleanDetails.NotPersistedTasks = CleanTasks(transaction, taskMaxDays, x => x.State == TaskState.NotPersisted);
-                    }
-
-                    if (failedTasks && !TimeoutExceeded)
-                    {
-                        _logger.Info("Start clean failed tasks");
-                        cleanDetails.FailedTasks = CleanTasks(transaction, taskMaxDays, x => x.State == TaskState.Failed);
-                    }
-
-                    if (partialFailedTasks && !TimeoutExceeded)
-                    {
-                        _logger.Info("Start clean partial failed tasks");
-                        cleanDetails.PartialFailedTasks = CleanTasks(transaction, taskMaxDays, x => x.State == TaskState.PartialFailed);
-                    }
-
-                    if (stoppedTasks && !TimeoutExceeded)
-                    {
-                        _logger.Info("Start clean stopped tasks");
-                        cleanDetails.StoppedTasks = CleanStoppedTasks(transaction, taskMaxDays);
-                    }
-
-                    if (obsoleteTasks && !TimeoutExceeded)
-                    {
-                        _logger.Info("Start clean obsolete tasks");
-                        cleanDetails.ObsoleteTasks = CleanObsoleteTasks(transaction, taskMaxDays);
+                        _logger.Info("Start clean notifications");
+                        cleanDetails.Notifications = CleanNotification(transaction, notificationMaxDays);
                     }
 
                     if (!TimeoutExceeded)
                     {
-                        _logger.Info("Start clean orphan agents files");
-                        CleanOrphanAgentsFiles(transaction);
+                        _logger.Info("Start clean performance rules");
+                        cleanDetails.PerformanceRules = CleanPerformanceRules(transaction);
                     }
+
+                    bool monitoringEnabled;
+                    DaoManagerConfiguration.GetConfig("clean_monitoring", out monitoringEnabled);
+                    if (monitoringEnabled && !TimeoutExceeded)
+                    {
+                        int alertsMaxDays;
+                        DaoManagerConfiguration.GetConfig("clean_alert_max_days", out alertsMaxDays, value => 90);
+
+                        bool lowLevel;
+                        DaoManagerConfiguration.GetConfig("clean_lowlevel_alerts", out lowLevel);
+                        bool mediumLevel;
+                        DaoManagerConfiguration.GetConfig("clean_mediumlevel_alerts", out mediumLevel);
+                        bool highLevel;
+                        DaoManagerConfiguration.GetConfig("clean_highlevel_alerts", out highLevel);
+                        bool deletedRule;
+                        DaoManagerConfiguration.GetConfig("clean_deletedrule_alerts", out deletedRule);
+                        bool acked;
+                        DaoManagerConfiguration.GetConfig("clean_acked_alerts", out acked);
+
+                        if (deletedRule && !TimeoutExceeded)
+                        {
+                            _logger.Info("Start clean removed monitoring rules");
+                            cleanDetails.DeletedRules = CleanMonitoringRules(transaction, alertsMaxDays, x => x.Removed);
+                        }
+
+                        if (acked && !TimeoutExceeded)
+                        {
+                            _logger.Info("Start clean acked alerts");
+                            cleanDetails.AckedAlerts = CleanAckedAlerts(transaction, alertsMaxDays);
+                        }
+
+                        if (highLevel && !TimeoutExceeded)
+                        {
+                            _logger.Info("Start clean high level monitoring rules");
+                            cleanDetails.HighLevelRules = CleanMonitoringRules(transaction, alertsMaxDays, x => x.AlertLevel == AlertLevel.HighLevel);
+                        }
+
+                        if (mediumLevel && !TimeoutExceeded)
+                        {
+                            _logger.Info("Start clean medium level monitoring rules");
+                            cleanDetails.MediumLevelRules = CleanMonitoringRules(transaction, alertsMaxDays, x => x.AlertLevel == AlertLevel.MediumLevel);
+                        }
+
+                        if (lowLevel && !TimeoutExceeded)
+                        {
+                            _logger.Info("Start clean low level monitoring rules");
+                            cleanDetails.LowLevelRules = CleanMonitoringRules(transaction, alertsMaxDays, x => x.AlertLevel == AlertLevel.LowLevel);
+                        }
+                    }
+
+                    bool tasksEnabled;
+                    DaoManagerConfiguration.GetConfig("clean_tasks", out tasksEnabled);
+                    if (tasksEnabled && !TimeoutExceeded)
+                    {
+                        int taskMaxDays;
+                        DaoManagerConfiguration.GetConfig("clean_task_max_days", out taskMaxDays, value => 90);
+
+                        bool hiddenTasks;
+                        DaoManagerConfiguration.GetConfig("clean_hidden_tasks", out hiddenTasks);
+                        bool ackedTasks;
+                        DaoManagerConfiguration.GetConfig("clean_acked_tasks", out ackedTasks);
+                        bool endedTasks;
+                        DaoManagerConfiguration.GetConfig("clean_ended_tasks", out endedTasks);
+                        bool notPersistedTasks;
+                        DaoManagerConfiguration.GetConfig("clean_notpersisted_tasks", out notPersistedTasks);
+                        bool failedTasks;
+                        DaoManagerConfiguration.GetConfig("clean_failed_tasks", out failedTasks);
+                        bool partialFailedTasks;
+                        DaoManagerConfiguration.GetConfig("clean_partialfailed_tasks", out partialFailedTasks);
+                        bool stoppedTasks;
+                        DaoManagerConfiguration.GetConfig("clean_stopped_tasks", out stoppedTasks);
+                        bool obsoleteTasks;
+                        DaoManagerConfiguration.GetConfig("clean_obsolete_tasks", out obsoleteTasks);
+
+                        if (hiddenTasks && !TimeoutExceeded)
+                        {
+                            _logger.Info("Start clean hidden tasks");
+                            cleanDetails.HiddenTasks = CleanTasks(transaction, taskMaxDays, x => x.Hidden);
+                        }
+
+                        if (ackedTasks && !TimeoutExceeded)
+                        {
+                            _logger.Info("Start clean acked tasks");
+                            cleanDetails.AckedTasks = CleanTasks(transaction, taskMaxDays, x => x.Acknowledgement);
+                        }
+
+                        if (endedTasks && !TimeoutExceeded)
+                        {
+                            _logger.Info("Start clean ended tasks");
+                            cleanDetails.EndedTasks = CleanTasks(transaction, taskMaxDays, x => x.State == TaskState.Ended);
+                        }
+
+                        if (notPersistedTasks && !TimeoutExceeded)
+                        {
+                            _logger.Info("Start clean not persisted tasks");
+                            cleanDetails.NotPersistedTasks = CleanTasks(transaction, taskMaxDays, x => x.State == TaskState.NotPersisted);
+                        }
+
+                        if (failedTasks && !TimeoutExceeded)
+                        {
+                            _logger.Info("Start clean failed tasks");
+                            cleanDetails.FailedTasks = CleanTasks(transaction, taskMaxDays, x => x.State == TaskState.Failed);
+                        }
+
+                        if (partialFailedTasks && !TimeoutExceeded)
+                        {
+                            _logger.Info("Start clean partial failed tasks");
+                            cleanDetails.PartialFailedTasks = CleanTasks(transaction, taskMaxDays, x => x.State == TaskState.PartialFailed);
+                        }
+
+                        if (stoppedTasks && !TimeoutExceeded)
+                        {
+                            _logger.Info("Start clean stopped tasks");
+                            cleanDetails.StoppedTasks = CleanStoppedTasks(transaction, taskMaxDays);
+                        }
+
+                        if (obsoleteTasks && !TimeoutExceeded)
+                        {
+                            _logger.Info("Start clean obsolete tasks");
+                            cleanDetails.ObsoleteTasks = CleanObsoleteTasks(transaction, taskMaxDays);
+                        }
+
+                        if (!TimeoutExceeded)
+                        {
+                            _logger.Info("Start clean orphan agents files");
+                            CleanOrphanAgentsFiles(transaction);
+                        }
+                    }
+
+                    UpdateNextCleanTime();
+                    cleanDetails.NextCleanTime = _nextCleanTime;
+
+                    _logger.Info("############################### End Clean Database ###############################");
                 }
-
-                timeoutTimer.Dispose();
-
-                UpdateNextCleanTime();
-                cleanDetails.NextCleanTime = _nextCleanTime;
-
-                _logger.Info("############################### End Clean Database ###############################");
-
-                // The flag is cleared only on the normal path, so an exception thrown above leaves
-                // _isRunning set and every later callback skips its work.
-                lock (_locker)
+                catch (Exception e)
                 {
-                    _isRunning = false;
+                    _logger.Error(e);
                 }
+                finally
+                {
+                    timeoutTimer?.Dispose();
 
-                transaction.CloseSession();
+                    // The flag is cleared even when a step threw, so the next callback cleans
+                    // again.
+                    lock (_locker)
+                    {
+                        _isRunning = false;
+                    }
+
+                    transaction.CloseSession();
+                }
             }
         }
 
