@@ -105,7 +105,7 @@ namespace Miletia.VncProxyEngine
         {
             if (agent != null)
             {
-                VncProxy vncProxy = vncProxies.FirstOrDefault(proxy => proxy.AgentIdentifier == agent.AgentIdentifier);
+                VncProxy vncProxy = this.GetVncProxy(agent.AgentIdentifier);
 
                 // In local mode a repeater id starts a fresh local websockify on a newly chosen
                 // viewer-range port.
@@ -186,7 +186,10 @@ namespace Miletia.VncProxyEngine
         /// <returns></returns>
         public VncProxy GetVncProxy(Guid agentIdentifier)
         {
-            return this.vncProxies.FirstOrDefault(proxy => proxy.AgentIdentifier == agentIdentifier);
+            lock (this.vncProxies)
+            {
+                return this.vncProxies.FirstOrDefault(proxy => proxy.AgentIdentifier == agentIdentifier);
+            }
         }
 
         /// <summary>
@@ -206,9 +209,14 @@ namespace Miletia.VncProxyEngine
         {
             // Only established sessions are listed, so a session still starting never reaches the
             // user's view.
-            IList<VncProxy> result = this.vncProxies
-                                        .Where(vncProxy => vncProxy.Users.Contains(user) && vncProxy.ConnectionEtablished == true)
-                                        .ToList();
+            IList<VncProxy> result;
+            lock (this.vncProxies)
+            {
+                result = this.vncProxies
+                             .Where(vncProxy => vncProxy.Users.Contains(user) && vncProxy.ConnectionEtablished == true)
+                             .ToList();
+            }
+
             int connectedUsersForDevice;
 
             // Refresh closeable attribute for all VncProxy instance
@@ -231,7 +239,10 @@ namespace Miletia.VncProxyEngine
 
         public IList<VncProxy> GetVncProxyList()
         {
-            return this.vncProxies.ToList();
+            lock (this.vncProxies)
+            {
+                return this.vncProxies.ToList();
+            }
         }
 
         /// <summary>
@@ -310,21 +321,26 @@ namespace Miletia.VncProxyEngine
         public VncProxy CreateVncProxy(AgentPoco agentPoco)
         {
             // An existing session for the device is reused, but Start still runs, choosing new
-            // ports and starting new processes.
-            VncProxy result = this.vncProxies.FirstOrDefault(proxy => proxy.AgentIdentifier == agentPoco.AgentIdentifier);
-
-            // If VNC connection doesn't exit
-            if (result == null)
+            // ports and starting new processes. The lookup and the add are one step under the
+            // list's lock, so two requests for one device share a single session.
+            VncProxy result;
+            lock (this.vncProxies)
             {
-                Logger.GetLogger(this).Debug("VncProxy for {0} device doesn't exist -> create VncProxy instance", agentPoco.AgentIdentifier);
+                result = this.vncProxies.FirstOrDefault(proxy => proxy.AgentIdentifier == agentPoco.AgentIdentifier);
 
-                // The flag is cleared so the next refresh waits for the agent to report the
-                // command as executed again.
-                agentPoco.VncProxyCommandExecuted = false;
+                // If VNC connection doesn't exit
+                if (result == null)
+                {
+                    Logger.GetLogger(this).Debug("VncProxy for {0} device doesn't exist -> create VncProxy instance", agentPoco.AgentIdentifier);
 
-                VncProxyFactory factory = new VncProxyFactory();
-                result = factory.CreateVncProxy(agentPoco);
-                this.vncProxies.Add(result);
+                    // The flag is cleared so the next refresh waits for the agent to report the
+                    // command as executed again.
+                    agentPoco.VncProxyCommandExecuted = false;
+
+                    VncProxyFactory factory = new VncProxyFactory();
+                    result = factory.CreateVncProxy(agentPoco);
+                    this.vncProxies.Add(result);
+                }
             }
 
             // Demarage process reflector
@@ -342,18 +358,21 @@ namespace Miletia.VncProxyEngine
 
             if (agentPoco != null)
             {
-                result = this.vncProxies.FirstOrDefault(proxy => proxy.AgentIdentifier == agentPoco.AgentIdentifier);
-
-                // If VNC connection doesn't exit
-                if (result == null)
+                lock (this.vncProxies)
                 {
-                    Logger.GetLogger(this).Debug("VncProxy for {0} device doesn't exist -> create VncProxy instance", agentPoco.AgentIdentifier);
+                    result = this.vncProxies.FirstOrDefault(proxy => proxy.AgentIdentifier == agentPoco.AgentIdentifier);
 
-                    agentPoco.VncProxyCommandExecuted = false;
+                    // If VNC connection doesn't exit
+                    if (result == null)
+                    {
+                        Logger.GetLogger(this).Debug("VncProxy for {0} device doesn't exist -> create VncProxy instance", agentPoco.AgentIdentifier);
 
-                    VncProxyFactory factory = new VncProxyFactory();
-                    result = factory.CreateVncProxy(agentPoco);
-                    this.vncProxies.Add(result);
+                        agentPoco.VncProxyCommandExecuted = false;
+
+                        VncProxyFactory factory = new VncProxyFactory();
+                        result = factory.CreateVncProxy(agentPoco);
+                        this.vncProxies.Add(result);
+                    }
                 }
             }
             return result;
@@ -394,7 +413,10 @@ namespace Miletia.VncProxyEngine
 
                 if (removeProxyOnList)
                 {
-                    this.vncProxies.Remove(vncProxy);
+                    lock (this.vncProxies)
+                    {
+                        this.vncProxies.Remove(vncProxy);
+                    }
                 }
 
                 UpdateVncProxyListView(vncProxy);
@@ -432,7 +454,10 @@ namespace Miletia.VncProxyEngine
 
                 if (removeOnList)
                 {
-                    this.vncProxies.Remove(vncProxy);
+                    lock (this.vncProxies)
+                    {
+                        this.vncProxies.Remove(vncProxy);
+                    }
                 }
                 UpdateVncProxyListView(vncProxy);
             }
@@ -519,10 +544,13 @@ namespace Miletia.VncProxyEngine
         {
             // A snapshot is iterated because sessions are removed from the live list inside the
             // loop.
-            foreach (VncProxy vncProxy in vncProxies.ToList())
+            foreach (VncProxy vncProxy in this.GetVncProxyList())
             {
                 this.StopVncProxy(vncProxy, false);
-                this.vncProxies.Remove(vncProxy);
+                lock (this.vncProxies)
+                {
+                    this.vncProxies.Remove(vncProxy);
+                }
             }
         }
 
@@ -535,7 +563,10 @@ namespace Miletia.VncProxyEngine
         {
             // Websockify ports are not checked here, so a new agent or viewer port can match one
             // that is not yet listening.
-            return this.vncProxies.Count(p => p.ViewerPort == port || p.Port == port) == 0;
+            lock (this.vncProxies)
+            {
+                return this.vncProxies.Count(p => p.ViewerPort == port || p.Port == port) == 0;
+            }
         }
     }
 }
