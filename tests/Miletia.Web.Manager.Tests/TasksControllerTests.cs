@@ -127,6 +127,23 @@ namespace Miletia.Web.Manager.Tests
             }
         }
 
+        [Fact]
+        public void ARecurrentTickThatFailsLeavesTheObserverAvailable()
+        {
+            var observer = new Miletia.Web.Manager.Pulse.TaskRecurrentObserver();
+            // A database error: the recurrences' table is missing for this tick.
+            _manager.Scalar("RENAME TABLE wp_task_config_recurrent TO wp_task_config_recurrent_away");
+            try
+            {
+                Assert.False(observer.Tick());
+            }
+            finally
+            {
+                _manager.Scalar("RENAME TABLE wp_task_config_recurrent_away TO wp_task_config_recurrent");
+            }
+            Assert.True(observer.IsAvailable);
+        }
+
         /// <summary>
         /// A daily recurrence whose previous occurrence (in the given state) stopped an hour ago
         /// and whose next one is due.

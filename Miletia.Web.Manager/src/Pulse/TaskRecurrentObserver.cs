@@ -78,9 +78,8 @@ namespace Miletia.Web.Manager.Pulse
         /// <returns>need update</returns>
         public bool Tick()
         {
-            // IsAvailable stays false for the whole tick. It is set back to true only after the
-            // comet events are raised, so an exception other than VersionException leaves it
-            // false.
+            // IsAvailable stays false for the whole tick. It is set back to true after the comet
+            // events are raised, also when the tick failed.
             this.IsAvailable = false;
 
             this.transaction = this.factory.CreateDaoTransaction();
@@ -98,6 +97,10 @@ namespace Miletia.Web.Manager.Pulse
                 this.transaction.Session.FlushMode = FlushMode.Auto;
             }
             catch (VersionException e)
+            {
+                Logger.GetLogger(this).Error(e);
+            }
+            catch (Exception e)
             {
                 Logger.GetLogger(this).Error(e);
             }
