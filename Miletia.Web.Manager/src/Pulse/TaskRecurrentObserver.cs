@@ -201,9 +201,12 @@ namespace Miletia.Web.Manager.Pulse
         private bool TaskIsNotFinished(TaskRecurrentPoco task)
         {
             bool updateTaskList = false;
+            // A task already Obsolete (the expiry job marks it at its stop date, or an earlier
+            // tick did) is not marked again, so its TaskObsolete trigger is raised only once.
             if (task.State != TaskPoco.TaskResponseState.Finished
                 && task.State != TaskPoco.TaskResponseState.FinishedSuccess
-                && task.State != TaskPoco.TaskResponseState.FinishedError)
+                && task.State != TaskPoco.TaskResponseState.FinishedError
+                && task.State != TaskPoco.TaskResponseState.Obsolete)
             {
                 updateTaskList = this.TaskIsObsolete(task);
             }
