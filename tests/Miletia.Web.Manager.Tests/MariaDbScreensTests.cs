@@ -12,6 +12,7 @@ using Miletia.Common.Mqtt.PatchManagement;
 using Miletia.Common.PatchManagement.WindowsUpdate;
 using Miletia.Dao;
 using Miletia.Dao.Models.Monitoring;
+using Miletia.Dao.Models.PatchManagement.WindowsUpdate;
 using Miletia.Dao.Repository.Common;
 using Miletia.Dao.Repository.Groups;
 using Miletia.Dao.Repository.Monitoring;
@@ -130,6 +131,17 @@ namespace Miletia.Web.Manager.Tests
             Assert.True(context2.Response.StatusCode == 200, output.ToString());
             var rows = JsonConvert.DeserializeAnonymousType(output.ToString(), new { rows = new[] { new { Taken = false, Agents = 0 } } }).rows;
             Assert.Equal(new[] { false, true }, rows.Select(x => x.Taken).OrderBy(x => x));
+        }
+
+        [Fact]
+        public void DeviceInfoComparesTheAgentVersionWithTheMinimumByNumber()
+        {
+            var agents = new[] { "10.0.0.0", "2.3.0.0" }.Select(v => StoreAgent("pc-pm-" + v, x => x.DeviceAgentVersion = v)).ToList();
+            TasksControllerTests.SignIn(_manager, "mdb-pm", out var sessionId);
+
+            var ready = agents.Select(a => ((DeviceInfoPoco)Assert.IsType<PartialViewResult>(MvcCall.Invoke<PatchManagementController>(_manager.Application, "GetDeviceInfo", "GET",
+                User("mdb-pm", "patch_management_right"), sessionId, "deviceId", a.AgentIdentifier.ToString())).Model).PatchManagementReady);
+            Assert.Equal(new[] { true, false }, ready);
         }
 
         [Fact]

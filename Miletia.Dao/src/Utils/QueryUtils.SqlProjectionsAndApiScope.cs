@@ -138,6 +138,22 @@ namespace Miletia.Dao.Utils
                                            NHibernateUtil.LocalDateTime, Projections.Constant(milliseconds), dateProjection);
         }
 
+        /// <summary>
+        /// A version's major and minor parts as one number, major * 100000 + minor, so versions
+        /// compare by number and not as text: "2.38.8.0" gives 200038 and "10.0.0.0" gives
+        /// 1000000. GetVersionNumber gives the same number for a Version.
+        /// </summary>
+        public static IProjection GetVersionNumberProjection(IProjection versionProjection)
+        {
+            var template = DialectExtensions.IsMySqlDialect
+                ? "(CAST(SUBSTRING_INDEX(?1, '.', 1) AS UNSIGNED) * 100000 + CAST(SUBSTRING_INDEX(SUBSTRING_INDEX(?1, '.', 2), '.', -1) AS UNSIGNED))"
+                : "(CAST(LEFT(?1, CHARINDEX('.', ?1 + '.') - 1) AS int) * 100000 + CAST(LEFT(SUBSTRING(?1, CHARINDEX('.', ?1) + 1, 4000), CHARINDEX('.', SUBSTRING(?1, CHARINDEX('.', ?1) + 1, 4000) + '.') - 1) AS int))";
+
+            return Projections.SqlFunction(new SQLFunctionTemplate(NHibernateUtil.Int32, template), NHibernateUtil.Int32, versionProjection);
+        }
+
+        public static int GetVersionNumber(Version version) => version.Major * 100000 + version.Minor;
+
         private static readonly Object lockAliases = new object();
 
         /// <summary>

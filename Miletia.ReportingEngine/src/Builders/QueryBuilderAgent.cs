@@ -167,13 +167,6 @@ namespace Miletia.ReportingEngine.Builders
         private const string SoftwareUpdatesAvailableMySql = "SELECT CAST(JSON_EXTRACT(pm_agent_info.AvailableUpdates, '$.SoftwareRecommended') AS SIGNED) + CAST(JSON_EXTRACT(pm_agent_info.AvailableUpdates, '$.SoftwareOptional') AS SIGNED) FROM wp_pm_agent_info pm_agent_info WHERE pm_agent_info.AgentId = {0}";
         private const string DriverUpdatesAvailableMySql = "SELECT CAST(JSON_EXTRACT(pm_agent_info.AvailableUpdates, '$.DriverRecommended') AS SIGNED) + CAST(JSON_EXTRACT(pm_agent_info.AvailableUpdates, '$.DriverOptional') AS SIGNED) FROM wp_pm_agent_info pm_agent_info WHERE pm_agent_info.AgentId = {0}";
         private const string WindowsUpdateServiceDisabled = "SELECT pm_agent_info.WindowsUpdateServiceDisabled FROM wp_pm_agent_info pm_agent_info WHERE pm_agent_info.AgentId = {0}";
-        /// <summary>
-        /// A version's major and minor parts as one number, major * 100000 + minor, so versions
-        /// compare by number and not as text. For example, "2.38.8.0" gives 200038 and "10.0.0.0"
-        /// gives 1000000.
-        /// </summary>
-        private const string VersionNumberMySql = "(CAST(SUBSTRING_INDEX(?1, '.', 1) AS UNSIGNED) * 100000 + CAST(SUBSTRING_INDEX(SUBSTRING_INDEX(?1, '.', 2), '.', -1) AS UNSIGNED))";
-        private const string VersionNumberSqlServer = "CAST(LEFT({0}, CHARINDEX('.', {0} + '.') - 1) AS int) * 100000 + CAST(LEFT(SUBSTRING({0}, CHARINDEX('.', {0}) + 1, 4000), CHARINDEX('.', SUBSTRING({0}, CHARINDEX('.', {0}) + 1, 4000) + '.') - 1) AS int)";
 
         /// <summary>
         /// Fallback lookup for GetProperty. Keys not handled by its switch are resolved here, and
@@ -1334,20 +1327,17 @@ namespace Miletia.ReportingEngine.Builders
             ICriterion enabledCriterion;
             // The agent version is compared by its major and minor numbers (the minimum has no
             // other parts), not as a string.
-            var windowsPatchManagementMinVersion = GlobalManagerData.PatchManagementMinimalVersion.Major * 100000 + GlobalManagerData.PatchManagementMinimalVersion.Minor;
-            var versionNumber = DialectExtensions.IsMySqlDialect
-                ? VersionNumberMySql
-                : this.CreateSqlFunction<int>("VersionNumber", string.Format(VersionNumberSqlServer, "@Version"), "@Version varchar(max)");
+            var windowsPatchManagementMinVersion = Miletia.Dao.Utils.QueryUtils.GetVersionNumber(GlobalManagerData.PatchManagementMinimalVersion);
 
             if (typeof(T) == typeof(AgentPoco))
             {
                 parameters = new IProjection[] { Projections.Property(() => rootPoco.Id) };
-                enabledCriterion = Restrictions.Ge(this.CreateSqlFunction<int>(versionNumber, Projections.Property(() => rootPoco.DeviceAgentVersion)), windowsPatchManagementMinVersion);
+                enabledCriterion = Restrictions.Ge(Miletia.Dao.Utils.QueryUtils.GetVersionNumberProjection(Projections.Property(() => rootPoco.DeviceAgentVersion)), windowsPatchManagementMinVersion);
             }
             else
             {
                 parameters = new IProjection[] { Projections.Property(() => agent.Id) };
-                enabledCriterion = Restrictions.Ge(this.CreateSqlFunction<int>(versionNumber, Projections.Property(() => agent.DeviceAgentVersion)), windowsPatchManagementMinVersion);
+                enabledCriterion = Restrictions.Ge(Miletia.Dao.Utils.QueryUtils.GetVersionNumberProjection(Projections.Property(() => agent.DeviceAgentVersion)), windowsPatchManagementMinVersion);
             }
 
             var sqlFunction = DialectExtensions.IsMySqlDialect

@@ -54,8 +54,8 @@ namespace Miletia.Dao.Repository.Common
                         .Add(Restrictions.Eq(Projections.Property(() => agentAlias.Licence), LicenseType.TrialLimited))
                         .Add(Restrictions.Eq(Projections.Property(() => agentAlias.Removed), false))
                         .Add(
-                            Restrictions.Ge(Projections.Property(() => agentAlias.DeviceAgentVersion),
-                                $"{GlobalManagerData.PatchManagementMinimalVersion}"))
+                            Restrictions.Ge(QueryUtils.GetVersionNumberProjection(Projections.Property(() => agentAlias.DeviceAgentVersion)),
+                                QueryUtils.GetVersionNumber(GlobalManagerData.PatchManagementMinimalVersion)))
                         .WithAgentInGroups(() => agentAlias, groups, includeUnassigned)
                         .ApplyAndroidRestrictions(excludeAndroidAgents)
                         .CreateCriteria<UpdatePoco>(() => agentUpdateAlias.Update, () => updateAlias)
@@ -99,8 +99,8 @@ namespace Miletia.Dao.Repository.Common
                         .Add(Restrictions.Eq(Projections.Property(() => agentAlias.Licence), LicenseType.TrialLimited))
                         .Add(Restrictions.Eq(Projections.Property(() => agentAlias.Removed), false))
                         .Add(
-                            Restrictions.Ge(Projections.Property(() => agentAlias.DeviceAgentVersion),
-                                $"{GlobalManagerData.PatchManagementMinimalVersion}"))
+                            Restrictions.Ge(QueryUtils.GetVersionNumberProjection(Projections.Property(() => agentAlias.DeviceAgentVersion)),
+                                QueryUtils.GetVersionNumber(GlobalManagerData.PatchManagementMinimalVersion)))
                         .Add(Restrictions.Eq(Projections.Property(() => agentAlias.Id), agent.Id))
                         .CreateCriteria<UpdatePoco>(() => agentUpdateAlias.Update, () => updateAlias)
                         .AddOrder(Projections.Property(() => updateAlias.Severity), SortOrder.Descending)

@@ -442,7 +442,7 @@ namespace Miletia.Dao.Repository.PatchManagement
 					.Add(Projections.GroupProperty(deploymentActionProjection).WithAlias(() => gridModel.DeploymentAction))
 				)
 				.CreateAlias("au.Agent", "agent")
-				.Add(Restrictions.Ge(Projections.Property("agent.DeviceAgentVersion"), String.Format("{0}", GlobalManagerData.PatchManagementMinimalVersion)))
+				.Add(Restrictions.Ge(QueryUtils.GetVersionNumberProjection(Projections.Property("agent.DeviceAgentVersion")), QueryUtils.GetVersionNumber(GlobalManagerData.PatchManagementMinimalVersion)))
 				.SetResultTransformer(Transformers.AliasToBean<UpdateGridModel>()), groups, includeUnassigned), Session, out records, gridData, Projections.Property("update.Identifier"));
 		}
 
@@ -617,7 +617,7 @@ namespace Miletia.Dao.Repository.PatchManagement
 			var criterionDeploymentActionUninstall = Restrictions.Eq(deploymentActionProjection, DeploymentAction.Uninstall);
 			return QueryUtils.List<UpdateGridModel>(CreateWindowsUpdatesCriteria(culture, gridData)
 				.CreateAlias("au.Agent", "agent")
-				.Add(Restrictions.Ge(Projections.Property("agent.DeviceAgentVersion"), String.Format("{0}", GlobalManagerData.PatchManagementMinimalVersion)))
+				.Add(Restrictions.Ge(QueryUtils.GetVersionNumberProjection(Projections.Property("agent.DeviceAgentVersion")), QueryUtils.GetVersionNumber(GlobalManagerData.PatchManagementMinimalVersion)))
 				.Add(Restrictions.Eq(Projections.Property("agent.Id"), agent.Id))
 				.Add(Restrictions.Disjunction().Add(criterionDeploymentActionInstall).Add(criterionDeploymentActionUninstall))
 				.SetProjection(Projections.ProjectionList()
@@ -780,7 +780,7 @@ namespace Miletia.Dao.Repository.PatchManagement
 							.Add(Restrictions.Eq(Projections.Property(() => agentAlias.EnrollementState), EnrollementState.Enrolled))
 							.Add(Restrictions.Eq(Projections.Property(() => agentAlias.Licence), LicenseType.Full))
 							.Add(Restrictions.Eq(Projections.Property(() => agentAlias.Removed), false))
-							.Add(Restrictions.Ge(Projections.Property(() => agentAlias.DeviceAgentVersion), $"{GlobalManagerData.PatchManagementMinimalVersion}"))
+							.Add(Restrictions.Ge(QueryUtils.GetVersionNumberProjection(Projections.Property(() => agentAlias.DeviceAgentVersion)), QueryUtils.GetVersionNumber(GlobalManagerData.PatchManagementMinimalVersion)))
 							.Add(Restrictions.Eq(Projections.Property(() => agentAlias.Id), agent.Id)), () => agentUpdateAlias.Update, () => updateAlias)
 					.Add(Restrictions.Disjunction().Add(criterionDeploymentActionInstall).Add(criterionDeploymentActionUninstall))
 					.SetProjection(Projections.ProjectionList()
@@ -828,7 +828,7 @@ namespace Miletia.Dao.Repository.PatchManagement
 							.Add(Restrictions.Eq(Projections.Property(() => agentAlias.EnrollementState), EnrollementState.Enrolled))
 							.Add(Restrictions.Eq(Projections.Property(() => agentAlias.Licence), LicenseType.Full))
 							.Add(Restrictions.Eq(Projections.Property(() => agentAlias.Removed), false))
-							.Add(Restrictions.Ge(Projections.Property(() => agentAlias.DeviceAgentVersion), $"{GlobalManagerData.PatchManagementMinimalVersion}")),
+							.Add(Restrictions.Ge(QueryUtils.GetVersionNumberProjection(Projections.Property(() => agentAlias.DeviceAgentVersion)), QueryUtils.GetVersionNumber(GlobalManagerData.PatchManagementMinimalVersion))),
 						() => agentAlias, groups, includeUnassigned), () => agentUpdateAlias.Update, () => updateAlias)
 					.Add(Restrictions.Disjunction().Add(criterionDeploymentActionInstall).Add(criterionDeploymentActionUninstall))
 					.SetProjection(Projections.ProjectionList()
@@ -879,9 +879,9 @@ namespace Miletia.Dao.Repository.PatchManagement
 			var dcWUServiceDisabled = DetachedCriteria.For<PatchManagementAgentInfoPoco>()
 				.Add(Restrictions.EqProperty("Agent", "agent.Id"))
 				.SetProjection(Projections.Property<PatchManagementAgentInfoPoco>(x => x.WindowsUpdateServiceDisabled));
-			// PatchManagementReady is computed in SQL as a lexical string comparison of the agent
-			// version against the minimum.
-			var projectionPMReady = Projections.Conditional(Restrictions.Ge(Projections.Property<AgentPoco>(x => x.DeviceAgentVersion), $"{GlobalManagerData.PatchManagementMinimalVersion}"),
+			// PatchManagementReady is computed in SQL by comparing the agent version's major and
+			// minor numbers with the minimum's.
+			var projectionPMReady = Projections.Conditional(Restrictions.Ge(QueryUtils.GetVersionNumberProjection(Projections.Property<AgentPoco>(x => x.DeviceAgentVersion)), QueryUtils.GetVersionNumber(GlobalManagerData.PatchManagementMinimalVersion)),
 								Projections.Constant(true, NHibernateUtil.Boolean),
 								Projections.Constant(false, NHibernateUtil.Boolean));
 
@@ -1218,7 +1218,7 @@ namespace Miletia.Dao.Repository.PatchManagement
 					.Add(Restrictions.WhereNot(() => agent.Removed))
 					.Add(Restrictions.Eq(Projections.Property(() => agent.EnrollementState), EnrollementState.Enrolled))
 					.Add(Restrictions.Eq(Projections.Property(() => agent.Licence), LicenseType.Full))
-					.Add(Restrictions.Ge(Projections.Property(() => agent.DeviceAgentVersion), $"{GlobalManagerData.PatchManagementMinimalVersion}"))
+					.Add(Restrictions.Ge(QueryUtils.GetVersionNumberProjection(Projections.Property(() => agent.DeviceAgentVersion)), QueryUtils.GetVersionNumber(GlobalManagerData.PatchManagementMinimalVersion)))
 					.Add(Subqueries.NotExists(subQuery))
 					.List<AgentPoco>();
 			}
@@ -1299,7 +1299,7 @@ namespace Miletia.Dao.Repository.PatchManagement
 						QueryUtils.CreateCriteria<AgentPoco>(
 						QueryUtils.CreateCriteria<AgentUpdatePoco>(Session, () => agentUpdateAlias)
 							.Add(Restrictions.Eq(Projections.Property(() => agentUpdateAlias.Category), UpdateCategory.DriverDeployment)), () => agentUpdateAlias.Agent, () => agentAlias)
-								.Add(Restrictions.Lt(Projections.Property(() => agentAlias.DeviceAgentVersion), $"{GlobalManagerData.PatchManagementMinimalVersion}")), () => agentUpdateAlias.Update, () => updateAlias),
+								.Add(Restrictions.Lt(QueryUtils.GetVersionNumberProjection(Projections.Property(() => agentAlias.DeviceAgentVersion)), QueryUtils.GetVersionNumber(GlobalManagerData.PatchManagementMinimalVersion))), () => agentUpdateAlias.Update, () => updateAlias),
 						() => updateAlias.Categories, () => categoryAlias)
 								.Add(Restrictions.Eq(Projections.Property(() => categoryAlias.Type), CategoryType.DriverClassification)).List<AgentUpdatePoco>();
 			}
