@@ -14,7 +14,6 @@ namespace Miletia.Web.Manager.Pulse
     using Miletia.Common.Logging;
     using Miletia.Controllers.Web.Common.Data;
     using Miletia.Dao;
-    using Miletia.Dao.Exceptions;
     using Miletia.Dao.Repository.Tasks;
     using Miletia.Engine.Pulse;
     using Miletia.Manager.Common.Domain.Config;
@@ -95,10 +94,6 @@ namespace Miletia.Web.Manager.Pulse
                 this.transaction.Commit();
                 // The session's flush mode goes back to Auto only after a successful commit.
                 this.transaction.Session.FlushMode = FlushMode.Auto;
-            }
-            catch (VersionException e)
-            {
-                Logger.GetLogger(this).Error(e);
             }
             catch (Exception e)
             {
