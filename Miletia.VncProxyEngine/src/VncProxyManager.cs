@@ -321,27 +321,8 @@ namespace Miletia.VncProxyEngine
         public VncProxy CreateVncProxy(AgentPoco agentPoco)
         {
             // An existing session for the device is reused, but Start still runs, choosing new
-            // ports and starting new processes. The lookup and the add are one step under the
-            // list's lock, so two requests for one device share a single session.
-            VncProxy result;
-            lock (this.vncProxies)
-            {
-                result = this.vncProxies.FirstOrDefault(proxy => proxy.AgentIdentifier == agentPoco.AgentIdentifier);
-
-                // If VNC connection doesn't exit
-                if (result == null)
-                {
-                    Logger.GetLogger(this).Debug("VncProxy for {0} device doesn't exist -> create VncProxy instance", agentPoco.AgentIdentifier);
-
-                    // The flag is cleared so the next refresh waits for the agent to report the
-                    // command as executed again.
-                    agentPoco.VncProxyCommandExecuted = false;
-
-                    VncProxyFactory factory = new VncProxyFactory();
-                    result = factory.CreateVncProxy(agentPoco);
-                    this.vncProxies.Add(result);
-                }
-            }
+            // ports and starting new processes.
+            VncProxy result = this.CreateUltraVncProxy(agentPoco);
 
             // Demarage process reflector
             result.Start();
@@ -351,6 +332,8 @@ namespace Miletia.VncProxyEngine
 
         /// <summary>
         /// Registers the session without starting any process; a null agent gives a null result.
+        /// The lookup and the add are one step under the list's lock, so two requests for one
+        /// device share a single session.
         /// </summary>
         public VncProxy CreateUltraVncProxy(AgentPoco agentPoco)
         {
@@ -367,6 +350,8 @@ namespace Miletia.VncProxyEngine
                     {
                         Logger.GetLogger(this).Debug("VncProxy for {0} device doesn't exist -> create VncProxy instance", agentPoco.AgentIdentifier);
 
+                        // The flag is cleared so the next refresh waits for the agent to report the
+                        // command as executed again.
                         agentPoco.VncProxyCommandExecuted = false;
 
                         VncProxyFactory factory = new VncProxyFactory();
