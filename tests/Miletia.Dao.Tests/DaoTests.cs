@@ -196,6 +196,18 @@ namespace Miletia.Dao.Tests
         }
 
         [Fact]
+        public void ASoleRuleWithTextOnANumericFieldRefusesTheQuery()
+        {
+            using (var context = DaoContext.Create(true))
+            {
+                var filter = new JsonFilter { groupOp = "AND" };
+                filter.rules.Add(new JsonFilter.JsonValueFilter { field = "Id", op = "eq", data = "abc" });
+
+                Assert.Throws<ArgumentException>(() => context.Transaction.Session.QueryOver<LocalizationPoco>().QueryFromRequest(filter).List());
+            }
+        }
+
+        [Fact]
         public void EnrolledAgentsOfAManualGroupAreListed()
         {
             int groupId, agentId;

@@ -320,6 +320,12 @@ namespace Miletia.Dao.Utils
                                 }
 
                                 Expression ruleExp = GetBoolExp<T>(exp, condition, rule.data, ref errors);
+                                // A value that cannot be converted to the field's type refuses the
+                                // query instead of dropping the rule.
+                                if (errors.Count > 0)
+                                {
+                                    throw new ArgumentException(string.Join("; ", errors));
+                                }
                                 if (notRule && ruleExp != null)
                                 {
                                     ruleExp = Expression.Not(ruleExp);
