@@ -208,6 +208,19 @@ namespace Miletia.Dao.Tests
         }
 
         [Fact]
+        public void AvailableValuesOfAnAutomaticGroupRefuseARuleWithTextOnANumericField()
+        {
+            using (var context = DaoContext.Create(true))
+            {
+                var filter = new JsonFilter { groupOp = "AND" };
+                filter.rules.Add(new JsonFilter.JsonValueFilter { field = "Agent.Id", op = "eq", data = "abc" });
+                var group = new GroupAuto { Property = "Agent.MachineName", RootEntity = "Agent" };
+
+                Assert.Throws<ArgumentException>(() => context.Create<DaoGroupAuto>().GetAvailablesValues(group, filter));
+            }
+        }
+
+        [Fact]
         public void EnrolledAgentsOfAManualGroupAreListed()
         {
             int groupId, agentId;

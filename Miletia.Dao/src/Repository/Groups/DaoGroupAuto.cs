@@ -163,7 +163,15 @@ namespace Miletia.Dao.Repository.Groups
             var daoRequest = factory.CreateDaoRequest(transaction);
             IList<string> errors = new List<string>();
 
-            return daoRequest.QueryFromRequest(request, ref errors, limit);
+            var values = daoRequest.QueryFromRequest(request, ref errors, limit);
+            // A rule the request could not build (e.g. text on a numeric field) refuses the call
+            // instead of being left out of the counts.
+            if (errors.Count > 0)
+            {
+                throw new ArgumentException(string.Join("; ", errors));
+            }
+
+            return values;
         }
 
         /// <summary>
