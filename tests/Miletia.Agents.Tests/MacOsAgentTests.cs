@@ -1,13 +1,18 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using Miletia.Agent.Core;
 using Miletia.Agent.Core.Adapters;
+using Miletia.Agent.Core.Utils;
 using Miletia.Agent.MacOS;
 using Miletia.Common.Actions;
 using Miletia.Common.Agent;
 using Miletia.Common.Commands.Inventory;
 using Miletia.Common.Models.Common;
+using Miletia.Common.Models.DeviceConfiguration;
 using Miletia.Common.Models.Inventory;
 using Xunit;
 
@@ -69,6 +74,64 @@ namespace Miletia.Agents.Tests
             {
                 Environment.SetEnvironmentVariable("PATH", path);
                 Directory.Delete(offline, true);
+            }
+        }
+
+        [Fact]
+        public void FtpConnectionTestWithoutAFileNameAnswersASuccessModel()
+        {
+            // A server that takes any login and lists one file over a passive data connection.
+            var control = new TcpListener(IPAddress.Loopback, 0);
+            var data = new TcpListener(IPAddress.Loopback, 0);
+            control.Start();
+            data.Start();
+            var dataPort = ((IPEndPoint)data.LocalEndpoint).Port;
+            Task.Run(() =>
+            {
+                while (true)
+                {
+                    using (var client = control.AcceptTcpClient())
+                    using (var reader = new StreamReader(client.GetStream()))
+                    using (var writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" })
+                    {
+                        try
+                        {
+                            writer.WriteLine("220 Ready");
+                            for (string line; (line = reader.ReadLine()) != null;)
+                            {
+                                var verb = line.Split(' ')[0].ToUpperInvariant();
+                                if (verb == "NLST" || verb == "LIST")
+                                {
+                                    writer.WriteLine("150 Opening data connection");
+                                    using (var listing = data.AcceptTcpClient())
+                                        listing.GetStream().Write(new byte[] { (byte)'a', 13, 10 }, 0, 3);
+                                    writer.WriteLine("226 Transfer complete");
+                                }
+                                else
+                                    writer.WriteLine(verb == "USER" ? "331 Password required" : verb == "PASS" ? "230 Logged in" : verb == "PWD" ? "257 \"/\" is current" : verb == "CWD" ? "250 OK"
+                                        : verb == "PASV" ? $"227 Entering Passive Mode (127,0,0,1,{dataPort / 256},{dataPort % 256})" : "200 OK");
+                            }
+                        }
+                        catch (IOException)
+                        {
+                            // The request's reachability probe, or its abort, closes the connection.
+                        }
+                    }
+                }
+            });
+            try
+            {
+                // The class the macOS agent's device configuration (AdapterDeviceConfigurationBase) tests the update server with; no file asked.
+                var answer = new FtpRequest("127.0.0.1", ((IPEndPoint)control.LocalEndpoint).Port, "miletia", "miletia").TestConnection("");
+
+                var model = Assert.IsType<FtpUpdateModel>(answer);
+                Assert.Equal(-1, model.MessageNumber);
+                Assert.StartsWith("150 Opening data connection", model.Message);
+            }
+            finally
+            {
+                control.Stop();
+                data.Stop();
             }
         }
     }

@@ -78,10 +78,9 @@ namespace Miletia.Adapter.Windows.DeviceConfiguration.Utils
                     }
                     else
                     {
-                        // When findFile is null, a successful listing still returns a ModelError
-                        // with number -1 and the server status text. The caller must tell success
-                        // from failure by the text, not by the type.
-                        model = new ModelError
+                        // When findFile is null, a successful listing answers an FtpUpdateModel
+                        // with number -1 and the server status text; failures land in the catch.
+                        model = new FtpUpdateModel
                         {
                             MessageNumber = -1,
                             Message = response.StatusDescription

@@ -91,7 +91,7 @@ namespace Miletia.Agent.Core.Utils
                     }
                     else
                     {
-                        retval = new ModelError { MessageNumber = -1, Message = response.StatusDescription };
+                        retval = new FtpUpdateModel { MessageNumber = -1, Message = response.StatusDescription };
                     }
                 }
                 else
