@@ -82,6 +82,22 @@ namespace Miletia.Manager.Domain.Tests
             Assert.EndsWith("Agent.MachineName;Agent.Comment;Agent.LastInventory" + Environment.NewLine + "LAB-004;\"Lyon\nfloor 3\";" + date + ";" + Environment.NewLine, csv);
         }
 
+        private class Inventory { public List<string> Disks { get; set; } }
+
+        [Fact]
+        public void CsvExportGivesSameNamedListsOfARowAndItsNestedObjectAColumnEach()
+        {
+            var rows = new List<object>
+            {
+                new Dictionary<string, object> { { "Agent.MachineName", "LAB-004" }, { "Agent.Disks", new List<string> { "C:", "D:" } }, { "Agent.Inventory", new Inventory { Disks = new List<string> { "sda" } } } },
+                new Dictionary<string, object> { { "Agent.MachineName", "LAB-005" }, { "Agent.Disks", new List<string>() }, { "Agent.Inventory", new Inventory { Disks = new List<string> { "sda", "sdb", "sdc" } } } }
+            };
+
+            var csv = (string)ExportUtils.Export(rows, ExportType.CSV);
+
+            Assert.EndsWith("Agent.MachineName;Disks;Inventory.Disks" + Environment.NewLine + "LAB-004;2;1;" + Environment.NewLine + "LAB-005;;3;" + Environment.NewLine, csv);
+        }
+
         [Fact]
         public void TryCastTakesNonStringValuesAndReadsAPlainNumberAsMilliseconds()
         {

@@ -21,6 +21,8 @@ namespace Miletia.Manager.Common.Utils
     {
         private readonly char SEPARATOR = ';';
         private Dictionary<string, List<string>> csvData;
+        // The column each list key writes to, so a list keeps one column over all rows.
+        private Dictionary<string, string> listColumns;
 
         private ExportUtils() { }
 
@@ -142,7 +144,7 @@ namespace Miletia.Manager.Common.Utils
                     if (!csvData.ContainsKey(kvp.Key))
                     {
                         // Only scalar, null and enum values create their column here; lists create
-                        // theirs under a shortened key below, and nested objects recurse.
+                        // theirs below, and nested objects recurse.
                         if (kvp.Value is string || kvp.Value is Guid || IsNumber(kvp.Value) || kvp.Value == null || kvp.Value is bool || kvp.Value is DateTime || IsEnumMember(kvp.Value))
                         {
                             csvData.Add(kvp.Key, new List<string>());
@@ -163,8 +165,15 @@ namespace Miletia.Manager.Common.Utils
                     }
                     else if (kvp.Value is IList)
                     {
-                        // Drops the type prefix, e.g. "Agent.Disks" becomes column "Disks".
-                        string key = kvp.Key.Substring(kvp.Key.IndexOf('.') + 1);
+                        // Drops the type prefix, e.g. "Agent.Disks" becomes column "Disks"; a list of
+                        // another type whose short name is already a column keeps its full key.
+                        if (!listColumns.ContainsKey(kvp.Key))
+                        {
+                            string shortKey = kvp.Key.Substring(kvp.Key.IndexOf('.') + 1);
+                            listColumns.Add(kvp.Key, csvData.ContainsKey(shortKey) ? kvp.Key : shortKey);
+                        }
+
+                        string key = listColumns[kvp.Key];
                         if (!csvData.ContainsKey(key))
                         {
                             csvData.Add(key, new List<string>());
@@ -242,6 +251,7 @@ namespace Miletia.Manager.Common.Utils
         public string CSVExport(object exportedObjects)
         {
             csvData = new Dictionary<string, List<string>>();
+            listColumns = new Dictionary<string, string>();
             // A ValidResponse is unwrapped so only its Data is exported, as JSONExport does.
             CSVExportEngine(exportedObjects is ValidResponse ? (exportedObjects as ValidResponse).Data : exportedObjects);
 
