@@ -208,6 +208,22 @@ namespace Miletia.Dao.Tests
         }
 
         [Fact]
+        public void AQueryJoinedOnADottedPathIsNotKeptOnceUnused()
+        {
+            WeakReference query = null;
+            // Built on a thread of its own, so no stack slot of this one still points at it.
+            var thread = new System.Threading.Thread(() => query = new WeakReference(NHibernate.Criterion.QueryOver.Of<AgentPoco>().JoinAlias("Group.Name")));
+            thread.Start();
+            thread.Join();
+
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
+
+            Assert.False(query.IsAlive);
+        }
+
+        [Fact]
         public void AvailableValuesOfAnAutomaticGroupRefuseARuleWithTextOnANumericField()
         {
             using (var context = DaoContext.Create(true))

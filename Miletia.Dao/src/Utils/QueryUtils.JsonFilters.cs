@@ -494,16 +494,15 @@ namespace Miletia.Dao.Utils
             lock (lockAliases)
             {
                 if (aliases == null)
-                    aliases = new Dictionary<IQueryOver, IList<string>>();
+                    aliases = new System.Runtime.CompilerServices.ConditionalWeakTable<IQueryOver, IList<string>>();
 
-                if (!aliases.ContainsKey(query))
-                    aliases.Add(query, new List<string>());
+                // The table holds its queries weakly, so an entry goes with its query once that
+                // is no longer used.
+                IList<string> queryAliases = aliases.GetValue(query, q => new List<string>());
 
-                // Entries are never removed from this dictionary, so every query that joins
-                // something stays referenced here for the life of the process.
-                if (!aliases[query].Contains(property))
+                if (!queryAliases.Contains(property))
                 {
-                    aliases[query].Add(property);
+                    queryAliases.Add(property);
 
                     Expression<Func<object>> path = GetPath<T>(property);
                     var aliasExp = GetAlias<T>(property);

@@ -24,19 +24,18 @@ namespace Miletia.Dao.Utils
 {
 	public static partial class QueryUtils
 	{
-		private static IDictionary<IQueryOver, IList<string>> aliases;
+		private static System.Runtime.CompilerServices.ConditionalWeakTable<IQueryOver, IList<string>> aliases;
 
 		/// <summary>
-		/// Drops the aliases recorded for this query so the shared dictionary does not keep it
-		/// alive. The query itself is returned unchanged.
+		/// Drops the aliases recorded for this query. The query itself is returned unchanged.
 		/// </summary>
 		public static IQueryOver<T, V> Clean<T, V>(this IQueryOver<T, V> query)
 		{
-			// aliases is a static dictionary shared by all callers, so every access takes the
+			// aliases is a static table shared by all callers, so every access takes the
 			// lock.
 			lock (lockAliases)
 			{
-				if ((aliases != null) && aliases.ContainsKey(query))
+				if (aliases != null)
 				{
 					aliases.Remove(query);
 				}
