@@ -108,5 +108,12 @@ namespace Miletia.Manager.Domain.Tests
             Assert.True(ManagerCommon.TryCast(typeof(TimeSpan), "5", out var duration));
             Assert.Equal(TimeSpan.FromMilliseconds(5), duration);
         }
+
+        [Fact]
+        public void ExpressionOfAPathThroughATypedListIsBuilt()
+        {
+            Assert.True(ManagerCommon.TryGetExpression(typeof(RequestModel), "Projections.Field", out var expression));
+            Assert.Equal(typeof(string), ((System.Linq.Expressions.Expression)expression).Type);
+        }
     }
 }

@@ -614,7 +614,7 @@ namespace Miletia.Dao.Utils
                 if (ManagerCommon.IsEnumerable(body.Type))
                 {
                     Type entityListType = body.Type.GetGenericArguments()[0];
-                    Type listType = typeof(List<object>);
+                    Type listType = typeof(System.Collections.IList);
                     // A collection step is rewritten as element 0 cast to its element type so that
                     // the next segment can name a member of the element; the expression is only
                     // read for its path and alias names and is never run.
@@ -658,7 +658,7 @@ namespace Miletia.Dao.Utils
                 if (ManagerCommon.IsEnumerable(body.Type))
                 {
                     Type entityListType = body.Type.GetGenericArguments()[0];
-                    Type listType = typeof(List<object>);
+                    Type listType = typeof(System.Collections.IList);
                     body = Expression.Convert(Expression.Call(Expression.Convert(body, listType), listType.GetMethod("get_Item"), Expression.Constant(0)), entityListType);
                 }
 

@@ -605,10 +605,10 @@ namespace Miletia.Manager.Common.Utils
                     {
                         propertyToFilterExpression = Expression.Property(Expression.Parameter(currentType, parameter), propertySegment);
                         // For a generic enumerable inside a longer path, element 0 is taken
-                        // through a List<object> indexer and converted to the element type.
+                        // through the non-generic IList indexer and converted to the element type.
                         if (propertyToFilterExpression.Type.IsEnumerable() && split.Length != 1)
                         {
-                            Type listType = typeof(List<object>);
+                            Type listType = typeof(System.Collections.IList);
                             MethodCallExpression firstItemExpression = Expression.Call((Expression.Convert(propertyToFilterExpression, listType)), listType.GetMethod("get_Item"), Expression.Constant(0));
                             Type elementType = (propertyToFilterExpression.Type.GetGenericArguments())[0];
                             propertyToFilterExpression = Expression.Convert(firstItemExpression, elementType);
