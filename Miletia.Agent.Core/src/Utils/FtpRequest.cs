@@ -315,7 +315,7 @@ namespace Miletia.Agent.Core.Utils
             {
                 var response = (FtpWebResponse)wex.Response;
 
-                var status = response.StatusCode;
+                var status = response?.StatusCode;
 
                 if (status == FtpStatusCode.ActionNotTakenFileUnavailableOrBusy || status == FtpStatusCode.ActionNotTakenFileUnavailable)
                 {
