@@ -140,11 +140,6 @@ namespace Miletia.Dao
         private FluentConfiguration fluentConfiguration;
 
         /// <summary>
-        /// Connection to the database.
-        /// </summary>
-        private IDbConnection connection;
-
-        /// <summary>
         /// Gets the current session.
         /// </summary>
         public ISession NHSession
@@ -719,16 +714,9 @@ namespace Miletia.Dao
         {
             IDbTransaction transaction = null;
             IDataReader dataReader = null;
-
-            // Only one raw connection is held at a time. Starting a new call closes the previous
-            // connection, and with it any IDataReader that call returned.
-            if (connection != null)
-            {
-                if (connection.State == ConnectionState.Connecting || connection.State == ConnectionState.Open)
-                {
-                    connection.Close();
-                }
-            }
+            // Each call has a connection of its own: closing the returned reader closes it, and in
+            // write mode it is closed when the call ends.
+            IDbConnection connection = null;
 
             try
             {
@@ -753,7 +741,7 @@ namespace Miletia.Dao
                 // reader on no row at all.
                 if (readOnly)
                 {
-                    dataReader = cmd.ExecuteReader();
+                    dataReader = cmd.ExecuteReader(CommandBehavior.CloseConnection);
                     dataReader.Read();
                 }
                 else
@@ -765,6 +753,7 @@ namespace Miletia.Dao
                 if (!readOnly)
                 {
                     transaction.Commit(); // no result
+                    connection.Close();
                 }
             }
             catch (Exception)
@@ -773,6 +762,7 @@ namespace Miletia.Dao
                 {
                     transaction.Rollback();
                 }
+                connection?.Close();
                 throw;
             }
 

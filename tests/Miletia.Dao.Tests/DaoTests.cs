@@ -444,5 +444,18 @@ namespace Miletia.Dao.Tests
 
             Assert.Equal(1, _database.Scalar("SELECT COUNT(*) FROM wp_secu_usersinroles l JOIN wp_secu_users u ON u.Id = l.secu_user_id WHERE u.Login = 'both'"));
         }
+
+        [Fact]
+        public void AReaderOfExecuteSqlStaysReadableAfterAnotherThreadsCall()
+        {
+            using (var reader = DaoHelper.CurrentHelper.ExecuteSql("SELECT 1 UNION ALL SELECT 2"))
+            {
+                System.Threading.Tasks.Task.Run(() => DaoHelper.CurrentHelper.ExecuteSql("SELECT 3").Dispose()).Wait();
+
+                Assert.Equal(1L, Convert.ToInt64(reader[0]));
+                Assert.True(reader.Read());
+                Assert.Equal(2L, Convert.ToInt64(reader[0]));
+            }
+        }
     }
 }
