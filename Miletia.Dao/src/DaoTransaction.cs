@@ -254,8 +254,8 @@ namespace Miletia.Dao
         }
 
         /// <summary>
-        /// Opens with ReadUncommitted isolation. Returns null when a non-interrupt failure occurs,
-        /// so Begin may leave transaction null.
+        /// Opens with ReadUncommitted isolation. A failure other than an interrupt is logged and
+        /// rethrown to Begin's caller.
         /// </summary>
         private ITransaction BeginTransaction()
         {
@@ -271,24 +271,27 @@ namespace Miletia.Dao
             catch (ADOException ex)
             {
                 // Only an interrupted thread retries, recursively and with no limit; other ADO
-                // errors fall through and return null.
-                if (ex.InnerException.GetType() == typeof(System.Threading.ThreadInterruptedException))
+                // errors are rethrown.
+                if (ex.InnerException?.GetType() == typeof(System.Threading.ThreadInterruptedException))
                 {
                     Logger.GetLogger(this).Error("NHibernate Session has a connection problem", ex);
                     Logger.GetLogger(this).Error("Problem during beginning new transaction, the system trying again.");
                     transaction = this.BeginTransaction();
                 }
+                else throw;
             }
             catch(Exception ex)
             {
                 Logger.GetLogger(this).Error(ex);
+                throw;
             }
 
             return transaction;
         }
 
         /// <summary>
-        /// The interrupt retry here begins a regular, not stateless, transaction.
+        /// The interrupt retry here begins a regular, not stateless, transaction; any other failure
+        /// reaches BeginStateless's caller.
         /// </summary>
         private ITransaction BeginStatelessTransaction()
         {
@@ -303,12 +306,13 @@ namespace Miletia.Dao
             }
             catch (ADOException ex)
             {
-                if (ex.InnerException.GetType() == typeof(System.Threading.ThreadInterruptedException))
+                if (ex.InnerException?.GetType() == typeof(System.Threading.ThreadInterruptedException))
                 {
                     Logger.GetLogger(this).Error("NHibernate Session has a connection problem", ex);
                     Logger.GetLogger(this).Error("Problem during beginning new transaction, the system trying again.");
                     transaction = this.BeginTransaction();
                 }
+                else throw;
             }
 
             return transaction;

@@ -94,12 +94,11 @@ namespace Miletia.Manager.Conformity
         private void UpdateConformity()
         {
             var daoTransaction = _daoFactory.CreateDaoTransaction();
-            daoTransaction.Begin(false);
-            // A read-only session is used for startup, since only the memory cache is filled here.
-            daoTransaction.IsReadOnly = true;
-
             try
             {
+                daoTransaction.Begin(false);
+                // A read-only session is used for startup, since only the memory cache is filled here.
+                daoTransaction.IsReadOnly = true;
                 var daoAgent = _daoFactory.CreateDaoAgent(daoTransaction);
                 var templates = _daoFactory.CreateDaoConformity(daoTransaction).GetAll();
                 _logger.Info($"{templates.Count} templates found");
@@ -179,11 +178,10 @@ namespace Miletia.Manager.Conformity
                 throw new ArgumentNullException("templates", "templates is null on DoConformityCalculation method");
 
             var daoTransaction = _daoFactory.CreateDaoTransaction();
-            daoTransaction.Begin(false);
-            daoTransaction.IsReadOnly = true;
-
             try
             {
+                daoTransaction.Begin(false);
+                daoTransaction.IsReadOnly = true;
                 // NHibernate Load returns a proxy rather than null. A missing agent surfaces as
                 // ObjectNotFoundException when the proxy is first read, which is caught below.
                 var agent = daoTransaction.Session.Load<ConformityAgentDetailPoco>(agentId);
@@ -328,10 +326,9 @@ namespace Miletia.Manager.Conformity
             var stopwatch = Stopwatch.StartNew();
 
             var daoTransaction = _daoFactory.CreateDaoTransaction();
-            daoTransaction.Begin(false);
-
             try
             {
+                daoTransaction.Begin(false);
                 var daoTemplateResult = _daoFactory.CreateDaoConformityTemplateResult(daoTransaction);
                 var currentTemplateResults = daoTemplateResult.GetAll(agentIds, templateIds);
                 _logger.Debug($"{currentTemplateResults.Count} template results found in database");
@@ -1593,10 +1590,9 @@ namespace Miletia.Manager.Conformity
             SetConformityCalculationState(templates);
             
             var transaction = _daoFactory.CreateDaoTransaction();
-            transaction.Begin(false);
-
             try
             {
+                transaction.Begin(false);
                 _logger.Debug($"Remove compliance for {agents.Count} devices");
                 var stopwatch = Stopwatch.StartNew();
 
@@ -1667,11 +1663,10 @@ namespace Miletia.Manager.Conformity
             SetConformityCalculationState(templates);
             
             var daoTransaction = _daoFactory.CreateDaoTransaction();
-            daoTransaction.Begin(false);
-            daoTransaction.IsReadOnly = true;
-
             try
             {
+                daoTransaction.Begin(false);
+                daoTransaction.IsReadOnly = true;
                 var stopwatch = Stopwatch.StartNew();
                 _logger.Debug($"Initialize compliance for {agents.Count} devices on {templates.Count} templates");
 
@@ -1705,11 +1700,10 @@ namespace Miletia.Manager.Conformity
         public void UpdateConformityInsideOneManualGroup(string info, IList<int> agentsFromGroup, int groupMovedId, int groupParentId)
         {
             var daoTransaction = _daoFactory.CreateDaoTransaction();
-            daoTransaction.Begin(false);
-            daoTransaction.IsReadOnly = true;
-
             try
             {
+                daoTransaction.Begin(false);
+                daoTransaction.IsReadOnly = true;
                 var daoConformity = _daoFactory.CreateDaoConformity(daoTransaction);
                 var daoGroupManual = _daoFactory.CreateDaoGroupManual(daoTransaction);
                 var groupMoved = daoGroupManual.Get(groupParentId);
@@ -1817,10 +1811,9 @@ namespace Miletia.Manager.Conformity
             SetConformityCalculationState(templates);
 
             var transaction = _daoFactory.CreateDaoTransaction();
-            transaction.Begin(false);
-
             try
             {
+                transaction.Begin(false);
                 var stopwatch = Stopwatch.StartNew();
                 var daoTemplateResult = _daoFactory.CreateDaoConformityTemplateResult(transaction);
                 var currentTemplateResults = daoTemplateResult.GetAll(templates);

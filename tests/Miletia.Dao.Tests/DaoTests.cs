@@ -17,6 +17,7 @@ using Miletia.Dao.Repository.Groups;
 using Miletia.Dao.Repository.Tasks;
 using Miletia.Dao.Repository.WebService;
 using Miletia.Dao.Utils;
+using Miletia.Dao.Wrapper;
 using Miletia.Manager.Common.Domain.Common;
 using Miletia.Manager.Common.Domain.Config;
 using Miletia.Manager.Common.Domain.Groups;
@@ -26,6 +27,7 @@ using Miletia.Manager.Common.Domain.WebManager;
 using Miletia.Manager.Common.Domain.WebService;
 using Miletia.Manager.Common.Models.WebService;
 using Miletia.Manager.Common.Utils;
+using Miletia.Tests;
 using Xunit;
 
 namespace Miletia.Dao.Tests
@@ -443,6 +445,29 @@ namespace Miletia.Dao.Tests
             }
 
             Assert.Equal(1, _database.Scalar("SELECT COUNT(*) FROM wp_secu_usersinroles l JOIN wp_secu_users u ON u.Id = l.secu_user_id WHERE u.Login = 'both'"));
+        }
+
+        [Fact]
+        public void BeginOnADatabaseThatCannotBeReachedThrows()
+        {
+            var configuration = new NHibernate.Cfg.Configuration().Configure(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hibernate.cfg.xml"));
+            configuration.SetProperty(NHibernate.Cfg.Environment.ConnectionString, TestDatabase.ConnectionString(_database.DatabaseName).Replace("Password=", "Password=wrong"));
+            configuration.SetProperty(NHibernate.Cfg.Environment.Hbm2ddlKeyWords, "none");
+            var transaction = new DaoTransaction();
+            transaction.SetWrapperDaoHelper(new FixedDaoHelper(configuration.BuildSessionFactory()));
+
+            Assert.ThrowsAny<NHibernate.HibernateException>(() => transaction.Begin());
+        }
+
+        private sealed class FixedDaoHelper : IWrapperDaoHelper, IDaoHelper
+        {
+            private readonly NHibernate.ISessionFactory _sessionFactory;
+
+            public FixedDaoHelper(NHibernate.ISessionFactory sessionFactory) => _sessionFactory = sessionFactory;
+
+            public IDaoHelper GetDaoHelper() => this;
+
+            public NHibernate.ISessionFactory GetSessionFactory() => _sessionFactory;
         }
 
         [Fact]

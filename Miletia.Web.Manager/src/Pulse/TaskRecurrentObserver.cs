@@ -82,14 +82,14 @@ namespace Miletia.Web.Manager.Pulse
             this.IsAvailable = false;
 
             this.transaction = this.factory.CreateDaoTransaction();
-            this.transaction.Begin();
-            // Flushing waits for Commit, so the configurations, tasks and template changes of this
-            // tick reach the database together or not at all.
-            this.transaction.Session.FlushMode = FlushMode.Commit;
-            DaoConfigurationTaskRecurrent daoConfigurationTask = this.factory.CreateDaoConfigurationTaskRecurrent(this.transaction);
             bool updateTaskList = false;
             try
             {
+                this.transaction.Begin();
+                // Flushing waits for Commit, so the configurations, tasks and template changes of
+                // this tick reach the database together or not at all.
+                this.transaction.Session.FlushMode = FlushMode.Commit;
+                DaoConfigurationTaskRecurrent daoConfigurationTask = this.factory.CreateDaoConfigurationTaskRecurrent(this.transaction);
                 updateTaskList = this.CheckActiveRecurrents(daoConfigurationTask);
                 this.transaction.Commit();
                 // The session's flush mode goes back to Auto only after a successful commit.
